@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+namespace rro230o {
+internal sealed class ConstantColumnNormalizer : StatementNormalizer {
+
+    public ConstantColumnNormalizer(EvdeFen.Sql.IDataMetadata metadata, IList<Exception> errors) : base(EvdeFen.Sql.NormalizationOptions.ConstantColumn, metadata, errors) {
+    }
+
+    protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
+        // Runs one modifier over the query statement.
+        TCY modifier = new TCY(null, Errors);
+        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+    }
+
+    protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
+        bool result = StatementNormalizer.IsValidQuery(statement);
+        return result;
+    }
+}
+}

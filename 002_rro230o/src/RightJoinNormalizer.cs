@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+namespace rro230o {
+internal sealed class RightJoinNormalizer : StatementNormalizer {
+
+    public RightJoinNormalizer(EvdeFen.Sql.IDataMetadata metadata, IList<Exception> errors) : base(EvdeFen.Sql.NormalizationOptions.RightJoin, metadata, errors) {
+    }
+
+    protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
+        TDf modifier = new TDf(null, Errors);
+        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+    }
+
+    protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
+        bool result = StatementNormalizer.IsValidQuery(statement);
+        return result;
+    }
+}
+}

@@ -1,0 +1,472 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Net;
+using System.Net.Sockets;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace App.Cryptography {
+#region ListenerBase class
+
+	internal abstract partial class ListenerBase : ProxiedSocket {
+
+#region Public Methods
+
+		protected internal override string ApplySetting(ConfigRequest p) {
+			string returnValue;
+			if (p.t("BindExclusively")) {
+				if (p.g()) {
+					returnValue = ""+ClearEventTarget();
+				} else {
+					this.SetExclusiveAddress(p.q());
+					returnValue = "";
+				}
+			} else if (p.t("ShareLocalPort")) {
+				if (p.g()) {
+					// ShareLocalPort is the inverse of BindExclusively: reading returns the
+					// negation, and writing stores the negation.
+					returnValue = ClearEventTarget() ? "false" : "true"; // 'bind exclusively' and 'share address' properties
+																		  // work in opposite directions.
+				} else {
+					this.SetExclusiveAddress(!p.q());
+					returnValue = "";
+				}
+			} else if (p.t("ServerSocketHandle") && p.g()) {
+				// Reading returns an empty string when there is no open listen socket.
+				returnValue = listenSocket != null && listenSocket.Handle != System.IntPtr.Zero ? listenSocket.Handle.ToString() : "";
+			} else if (p.t("UseBackgroundThread")) {
+				if (p.g()) {
+					returnValue = ""+useBackgroundThread;
+				} else {
+					useBackgroundThread = p.q();
+					returnValue = "";
+				}
+			} else {
+				returnValue = base.ApplySetting(p);
+			}
+			return returnValue;
+		}
+
+		public override void SetLocalPort( int newLocalPort) {
+			bool locked = false;
+			object this2 = ((ConnectionBase)this).R;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+				// The port is fixed once bound; the check and the change happen under the lock R.
+				if (listening) {
+					throw new QuicException(106, "Cannot change LocalPort when Listening is true.");
+				}
+				base.SetLocalPort(newLocalPort);
+			} finally {
+				if (locked) {
+					System.Threading.Monitor.Exit(this2);
+				}
+			}
+		}
+
+		public override void SetLocalHost(string newLocalHost) {
+			bool locked = false;
+			object this2 = ((ConnectionBase)this).R;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+				if (listening) {
+					throw new QuicException(107, "Cannot change LocalHost when Listening is true.");
+				}
+				localHost = newLocalHost;
+				socket.Qz(PacketUtil.M(newLocalHost));
+			} finally {
+				if (locked) {
+					System.Threading.Monitor.Exit(this2);
+				}
+			}
+		}
+
+		public override int GetLocalPort() {
+			bool locked = false;
+			int returnValue;
+			object this2 = ((ConnectionBase)this).R;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+				// While listening this reports the port actually bound, which can be an alternate
+				// port.
+				returnValue = listening ? DictionaryUtil.a(listenSocket) : base.GetLocalPort();
+			} finally {
+				if (locked) {
+#pragma warning disable 0618
+					System.Threading.Monitor.Exit(this2);
+#pragma warning restore 0618
+				}
+			}
+			return returnValue;
+		}
+
+		public override string GetLocalHost() {
+			string returnValue;
+			object this2 = ((ConnectionBase)this).R;
+			bool locked = false;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+				if (listening) {
+					returnValue = DictionaryUtil.V(listenSocket);
+				} else {
+					// If no host was set, this falls back to the default host only when
+					// useDefaultHostName is on; otherwise it returns an empty string.
+					if (localHost != null && localHost.Length > 0) {
+						returnValue = localHost;
+					} else {
+						if (useDefaultHostName) {
+							returnValue = GetDefaultHost();
+						} else {
+							returnValue = "";
+						}
+					}
+				}
+			} finally {
+				if (locked) {
+#pragma warning disable 0618
+					System.Threading.Monitor.Exit(this2);
+#pragma warning restore 0618
+				}
+			}
+			return returnValue;
+		}
+
+		protected internal virtual string GetDefaultHost() {
+			string returnValue = DictionaryUtil.a();
+			return returnValue;
+		}
+
+		public void SetExclusiveAddress(bool x) {
+			exclusiveAddress = x;
+		}
+
+		public bool ClearEventTarget() {
+			bool returnValue = exclusiveAddress;
+			return returnValue;
+		}
+
+		public bool GetTls13SupportedGroups() {
+			bool returnValue = listening;
+			return returnValue;
+		}
+
+		public virtual void SetListening(bool serve) {
+			String sslError;
+			if (serve) {
+				// Turning listening on while already listening first stops the running listener
+				// and waits for it to finish.
+				if (listening) {
+					GetServerCaCerts();
+				}
+				ResolveProxyMode();
+				// A certificate is required only when GetSocksVersion is 0 or 1.
+				if (GetSocksVersion() == 1 || GetSocksVersion() == 0) {
+					if (GetServerCertificate() == null) {
+						sslError = "A valid certificate is required before the server can be activated.";
+						throw new QuicException(282, sslError);
+					}
+					ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).GetServerCaCerts(), GetSslAlgorithms());
+				}
+				IPAddress localAddr = null;
+				String localHost = GetLocalHost();
+				int localPort = GetLocalPort();
+				Exception previousError = null;
+				try {
+					// GetKeepAlive selects IPv6 over IPv4 for the wildcard address and for the
+					// family preferred among DNS results. A literal host address overrides both.
+					localAddr = (GetKeepAlive() ? IPAddress.IPv6Any : IPAddress.Any);
+					if (localHost.Length > 0) {
+						bool isLiteral = IPAddress.TryParse(localHost.Trim(), out localAddr);
+						// this may cause a long timeout if the host name doesn't work...
+						IPHostEntry bindHost = isLiteral ? null : Dns.GetHostEntry(localHost);
+						if (bindHost != null && bindHost.AddressList.Length > 0) {
+							localAddr = bindHost.AddressList[0];
+							for (int i = 0; i < bindHost.AddressList.Length; i++) {
+								// The first resolved address is the fallback when none matches the
+								// preferred family.
+								if (bindHost.AddressList[i].AddressFamily == (GetKeepAlive() ? System.Net.Sockets.AddressFamily.InterNetworkV6 : System.Net.Sockets.AddressFamily.InterNetwork)) {
+									localAddr = bindHost.AddressList[i];
+									break;
+								}
+							}
+						}
+					}
+					listenSocket = new Socket(localAddr.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+				} catch (Exception exc) {
+					listenSocket = null;
+					previousError = exc;
+				}
+				// Without a host name, retry with the platform's default local address.
+				try {
+					// This second attempt runs only when no host name was given and
+					// allowDefaultHost is set; it reuses previousError when it too fails.
+					if (listenSocket == null && (localHost == null || localHost.Length == 0) && allowDefaultHost) {
+						localAddr = LocalAddressProvider.w();
+						listenSocket = new Socket(localAddr.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+					}
+				} catch (Exception exc) {
+					listenSocket = null;
+					previousError = exc;
+				}
+				if (this.listenSocket == null) {
+					sslError = "Could not create server socket";
+					if (previousError != null) {
+						sslError += ": " + QuicException.L(previousError);
+					} else {
+						sslError += ".";
+					}
+					throw new QuicException((previousError is System.Net.Sockets.SocketException ? QuicException.V(previousError) : 0), sslError);
+				}
+				try {
+					try {
+						// Dual-stack is enabled only for an IPv6 address when GetRecvBufferSize()
+						// returns 2; failures here are ignored and the socket stays as created.
+						if (localAddr.AddressFamily == AddressFamily.InterNetworkV6 &&
+							GetRecvBufferSize() == 2) {
+							this.listenSocket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
+						}
+					} catch (Exception ex) {
+					}
+					try {
+						// ExclusiveAddressUse is set only when not running on Mono.
+						if (System.Type.GetType("Mono.Runtime", false) == null) {
+							this.listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, exclusiveAddress ? 1 : 0);
+						}
+					} catch (System.TypeLoadException tle) {
+					}
+					int useReuseAddr = (int)this.listenSocket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress);
+					// ReuseAddress must end up as the opposite of exclusiveAddress; it is written
+					// only when the current value does not already match.
+					if ((useReuseAddr != 1) != exclusiveAddress) {
+						this.listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, !exclusiveAddress ? 1 : 0);
+					}
+				} catch (Exception exc) {
+					listenSocket = null;
+					sslError = "Could not configure server socket: " + QuicException.L(exc);
+					throw new QuicException((exc is System.Net.Sockets.SocketException ? QuicException.V(exc) : 0), sslError);
+				}
+				if (alternatePorts != null && alternatePorts.Length > 0) {
+					// With alternate ports configured, the first bind attempt uses the port q
+					// picks from the list, not the configured LocalPort.
+					this.localPort = q(alternatePorts, this.localPort);
+					localPort = this.localPort;
+				}
+				int lastLocalPort = this.localPort;
+				while (true) {
+					try {
+						this.listenSocket.Bind(new IPEndPoint(localAddr, localPort));
+						// A backlog of 0 means the default of 50.
+						this.listenSocket.Listen(backlog == 0 ? 50 : backlog);
+						this.localPort = localPort;
+					} catch (Exception exc) {
+						int errorCode = QuicException.V(exc);
+						sslError = "Could not bind server socket: " + QuicException.L(exc);
+						// The next port comes from q over alternatePorts; -1 means none are left,
+						// and the bind error is then thrown.
+						if (alternatePorts == null || !(alternatePorts.Length > 0) || (this.localPort = q(alternatePorts, this.localPort)) == -1) {
+							this.listenSocket = null;
+							throw new QuicException(errorCode, sslError);
+						} else {
+							// If q hands back the port it started from, every alternate has been
+							// tried, so the loop ends with the last bind error.
+							if (this.localPort == lastLocalPort) { // Tracked so that we dont loop infinitely.
+								this.listenSocket = null;
+								throw new QuicException(errorCode, sslError);
+							}
+							localPort = this.localPort;
+							// A failed bind on an alternate port is reported as an error but does
+							// not stop the retry loop.
+							NotifyError(errorCode, sslError);
+							continue;
+						}
+					}
+					break;
+				}
+				try {
+					listenerThread = new Thread(new ThreadStart(AcceptLoop));
+					this.listenerThread.IsBackground = useBackgroundThread;
+					this.listenerThread.Start();
+					// Wait until the listener thread has started.
+					while (!listening) {
+						WaitForTimeout(1);
+					}
+				} catch (QuicException) {
+					GetServerCaCerts();
+					throw;
+				}
+			} else {
+				if (listening) {
+					GetServerCaCerts();
+				}
+			}
+		}
+
+		protected internal new void GetServerCaCerts() {
+			Shutdown(true); // stopping the server waits for cleanup to finish.
+		}
+
+		protected internal virtual void Shutdown(bool waitForThreadPoolCleanup) {
+			bool locked = false;
+			object this2 = ((ConnectionBase)this).R;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+				// Returns at once when already stopped and the accept thread has exited, so
+				// repeated shutdowns are harmless.
+				if (!listening && listenerThread == null) {
+					return;
+				}
+				listening = false;
+				if (listenSocket != null) {
+					try {
+						// Closing the listen socket makes a blocked Accept throw, which ends the
+						// accept loop.
+						this.listenSocket.Close();
+					} catch (IOException exc) {
+					}
+				}
+				DictionaryUtil.J(((ConnectionBase)this).R);
+				if (waitForThreadPoolCleanup) {
+					// The accept thread clears listenerThread when it exits; waiting here while
+					// holding R relies on DictionaryUtil.c releasing R, otherwise the thread could
+					// never take the lock.
+					while (listenerThread != null) {
+						DictionaryUtil.c(((ConnectionBase)this).R, 20);
+					}
+				}
+			} finally {
+				if (locked) {
+#pragma warning disable 0618
+					System.Threading.Monitor.Exit(this2);
+#pragma warning restore 0618
+				}
+			}
+		}
+
+		protected internal virtual void AcceptLoop() {
+			listening = true;
+			while (listening) {
+				Socket tempSocket;
+				string errorMessage;
+				bool locked = false;
+				object this2 = ((ConnectionBase)this).R;
+				bool lckd2 = false;
+				try {
+#pragma warning disable 0618
+					System.Threading.Monitor.Enter(this2, ref lckd2);
+#pragma warning restore 0618
+					// listening is checked again under the lock so a Shutdown that ran between
+					// loop passes stops the loop before it calls Accept.
+					if (!listening) {
+						break;
+					}
+				} finally {
+					if (lckd2) {
+#pragma warning disable 0618
+						System.Threading.Monitor.Exit(this2);
+#pragma warning restore 0618
+					}
+				}
+				try {
+					tempSocket = this.listenSocket.Accept();
+					try {
+#pragma warning disable 0618
+						System.Threading.Monitor.Enter(this2, ref locked);
+#pragma warning restore 0618
+						// Once every connection slot is in use, a new client is refused: its
+						// socket is shut down and closed, and an error is reported.
+						if (!HasCapacity()) {
+							NotifyError(0, "Out of connection slots.");
+							try {
+								tempSocket.Shutdown(SocketShutdown.Both);
+							} catch (Exception exc) {
+							}
+							try {
+								tempSocket.Close();
+							} catch (Exception exc) {
+							}
+						} else {
+							try {
+								if (!TryAcceptConnection(tempSocket)) {
+									try {
+										tempSocket.Shutdown(SocketShutdown.Both);
+									} catch (Exception exc) {
+									}
+									try {
+										tempSocket.Close();
+									} catch (Exception exc) {
+									}
+								}
+								// If a handler stopped the listener during the accept, the loop
+								// clears its state and returns at once instead of calling Accept
+								// again.
+								if (!listening) {
+									listenSocket = null;
+									listenerThread = null;
+									DictionaryUtil.J(((ConnectionBase)this).R);
+									return;
+								}
+							} catch (Exception exc) {
+								try {
+									tempSocket.Shutdown(SocketShutdown.Both);
+								} catch (Exception exc2) {
+								}
+								try {
+									tempSocket.Close();
+								} catch (Exception exc2) {
+								}
+								errorMessage = "Listening error: " + QuicException.L(exc);
+								NotifyError(0, errorMessage);
+								h(exc);
+							}
+						}
+					} finally {
+						if (locked) {
+#pragma warning disable 0618
+							System.Threading.Monitor.Exit(this2);
+#pragma warning restore 0618
+						}
+					}
+				} catch (System.Net.Sockets.SocketException) {
+				} catch (System.IO.IOException) {
+				} catch (Exception exc) {
+					NotifyError(0, QuicException.L(exc));
+				}
+			}
+			bool l3 = false;
+			object this3 = ((ConnectionBase)this).R;
+			try {
+#pragma warning disable 0618
+				System.Threading.Monitor.Enter(this3, ref l3);
+#pragma warning restore 0618
+				listenSocket = null;
+				DictionaryUtil.J(((ConnectionBase)this).R);
+			} finally {
+				if (l3) {
+#pragma warning disable 0618
+					System.Threading.Monitor.Exit(this3);
+#pragma warning restore 0618
+				}
+			}
+			// Cleared last, outside the lock, to release a Shutdown that is waiting for the thread
+			// to exit.
+			listenerThread = null;
+		}
+#endregion
+
+	}
+
+#endregion
+
+}

@@ -1,0 +1,1548 @@
+using System;
+using System.Net;
+using System.IO;
+using System.Net.Sockets;
+using System.Security;
+using System.Threading;
+using System.Diagnostics;
+using System.Collections.Generic;
+using System.Security.Permissions;
+using System.Text;
+
+namespace App.Cryptography
+{
+    internal sealed class TcpConnection : SocketConnectionBase, ISocketConnection
+    {
+        private object remoteResolveToken = null;
+        private IPAddress remoteAddress = null;
+        private object localResolveToken = null;
+        private IPAddress localAddress = null;
+        private DualStackConnector dualStackConnector = null;
+        private string remoteHostName = "";
+        private int remotePort = 0;
+        private bool isIPv6 = false;
+        private int ipVersion = 0;
+        private string localHostName = "";
+        private int localPort = 0;
+        /// <summary>
+        /// Default buffers depend on NtlmProviderBase.O(): 64 KB when it is below 6, otherwise 1 MB
+        /// for receive and 256 KB for send.
+        /// </summary>
+        private int receiveBufferSize = NtlmProviderBase.O() < 6 ? 65536 : 1048576;
+        private int sendBufferSize = NtlmProviderBase.O() < 6 ? 65536 : 262144;
+        private bool lingerEnabled = true;
+        private int lingerTime = 0;
+        private bool debugEnabled = false;
+        private bool keepAliveEnabled = false;
+        private int keepAliveTime = 0;
+        private int keepAliveInterval = 0;
+        private bool connectPending = false;
+        private AsyncCallback receiveCallback = null;
+        private WaitCallback resolveRemoteCallback = null;
+        private WaitCallback resolveLocalCallback = null;
+        private WaitCallback pollWriteCallback = null;
+        private WaitCallback connectCallback = null;
+
+        public int SelectTimeout = 1000;
+
+        public int SendTimeout = -1;
+
+        public override void Close(bool disposing)
+        {
+            base.Close(disposing);
+        }
+
+        public string GetRemoteHost()
+        {
+            lock (R)
+            {
+                // Once a socket exists, the actual endpoint is reported instead of the name that
+                // was set.
+                if (bir != null && bir.RemoteEndPoint != null)
+                {
+                    try
+                    {
+                        return ((IPEndPoint)bir.RemoteEndPoint).Address.ToString();
+                    }
+                    catch (Exception e)
+                    {
+                        throw new QuicException(e);
+                    }
+                }
+
+                return remoteHostName;
+            }
+        }
+
+        public void SetRemoteHost(string remoteHost)
+        {
+            lock (R)
+            {
+                if (bir != null)
+                {
+                    throw new QuicException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
+                }
+
+                // Null is stored as empty, and empty means the remote is cleared with no lookup.
+                remoteHostName = remoteHost != null ? remoteHost : "";
+                remoteAddress = null;
+                if (remoteHostName.Length == 0)
+                    return;
+                if (!IPAddress.TryParse(remoteHostName, out remoteAddress))
+                {
+                    remoteAddress = null;
+                    // A fresh token makes any older lookup still queued return without writing,
+                    // because the callback compares its state with the current token.
+                    remoteResolveToken = new object();
+                    try
+                    {
+                        s.ResetConnectPhase();
+                        ThreadPool.QueueUserWorkItem(resolveRemoteCallback, remoteResolveToken);
+                        // The name is resolved on a pool thread while this thread pumps s.e();
+                        // ResolveRemoteHost sets remoteAddress and pulses R. The loop ends only
+                        // when an address is set, even if resolution fails.
+                        while (remoteAddress == null)
+                        {
+                            s.e();
+                        }
+                    }
+                    finally
+                    {
+                        remoteResolveToken = null;
+                    }
+                    return;
+                }
+                // With version 2 the IP family follows the parsed remote address, and a local
+                // address of the other family is dropped so a matching wildcard is chosen at
+                // connect time.
+                if (ipVersion == 2)
+                {
+                    isIPv6 = remoteAddress.AddressFamily == AddressFamily.InterNetworkV6;
+                    if (localAddress != null && localAddress.AddressFamily != remoteAddress.AddressFamily)
+                    {
+                        localAddress = null;
+                    }
+                }
+            }
+        }
+
+        public int GetRemotePort()
+        {
+            lock (R)
+            {
+                if (bir != null && bir.RemoteEndPoint != null)
+                {
+                    try
+                    {
+                        return ((IPEndPoint)bir.RemoteEndPoint).Port;
+                    }
+                    catch (Exception e)
+                    {
+                        throw new QuicException(e);
+                    }
+                }
+
+                return remotePort;
+            }
+        }
+
+        public string GetLocalHost()
+        {
+            lock (R)
+            {
+                if (bir != null && bir.LocalEndPoint != null)
+                {
+                    try
+                    {
+                        return ((IPEndPoint)bir.LocalEndPoint).Address.ToString();
+                    }
+                    catch (Exception e)
+                    {
+                        throw new QuicException(e);
+                    }
+                }
+
+                if (localHostName.Length > 0)
+                {
+                    return localHostName;
+                }
+
+                // With no local host set, the machine name is returned.
+                return Dns.GetHostName();
+            }
+        }
+
+        public void SetLocalHost(string localHost)
+        {
+            lock (R)
+            {
+                if (bir != null)
+                {
+                    throw new QuicException(1119, "Cannot change the LocalHost at this time. A connection is in progress.");
+                }
+
+                if (localHost == null)
+                {
+                    localHost = "";
+                }
+                localHostName = localHost;
+                localAddress = null;
+                if (localHostName.Length == 0)
+                    return;
+                if (!IPAddress.TryParse(localHostName, out localAddress))
+                {
+                    localResolveToken = new object();
+                    try
+                    {
+                        s.ResetConnectPhase();
+                        ThreadPool.QueueUserWorkItem(resolveLocalCallback, localResolveToken);
+                        // This loop also ends when resolution stores an error in x, so a failed
+                        // local lookup returns with localAddress still null.
+                        while (localAddress == null && ((ConnectionBase)s).x == null)
+                        {
+                            s.e();
+                        }
+                    }
+                    finally
+                    {
+                        localResolveToken = null;
+                    }
+                }
+            }
+        }
+
+        public int GetLocalPort()
+        {
+            lock (R)
+            {
+                if (bir != null && bir.LocalEndPoint != null)
+                {
+                    try
+                    {
+                        return ((IPEndPoint)bir.LocalEndPoint).Port;
+                    }
+                    catch (Exception e)
+                    {
+                        throw new QuicException(e);
+                    }
+                }
+
+                return localPort;
+            }
+        }
+
+        public void SetRemotePort(int remotePort)
+        {
+            lock (R)
+            {
+                if (bir == null)
+                    this.remotePort = remotePort;
+                else
+                {
+                    string message = "Cannot change the RemotePort at this time. A connection is in progress.";
+                    throw new QuicException(100, message);
+                }
+            }
+        }
+
+        public void SetLocalPort(int localPort)
+        {
+            lock (R)
+            {
+                if (bir != null)
+                {
+                    string message = "Cannot change the LocalPort at this time. A connection is in progress.";
+                    throw new QuicException(106, message);
+                }
+                this.localPort = localPort;
+            }
+        }
+
+        public void SetUseIPv6(bool useIPv6)
+        {
+            // This path never selects version 2 or 3, and it drops any dual-stack connector only
+            // by leaving the old one in place.
+            isIPv6 = useIPv6;
+            ipVersion = (useIPv6 ? 1 : 0);
+        }
+
+        public bool GetUseIPv6()
+        {
+            return isIPv6;
+        }
+
+        public void SetIPVersion(int version)
+        {
+            // Only 0 to 3 are accepted; 1 and 2 start in IPv6, and 3 enables dual-stack connect
+            // with a new connector, which drops any cached result.
+            if (version < 0 || version > 3)
+            {
+                throw new Exception("Invalid IPVersion value.");
+            }
+            ipVersion = version;
+            isIPv6 = (ipVersion == 1 || ipVersion == 2);
+            dualStackConnector = (ipVersion == 3) ? new DualStackConnector() : null;
+        }
+
+        public int GetIPVersion()
+        {
+            return ipVersion;
+        }
+
+        public int GetReceiveBufferLength()
+        {
+            lock (R)
+            {
+                return biw.Length;
+            }
+        }
+
+        public void ResizeReceiveBuffer(int newSize)
+        {
+            lock (R)
+            {
+                // The receive arrays are replaced here, so this is refused while connected to keep
+                // reads in flight off freed arrays.
+                if (bir != null && bir.Connected)
+                {
+                    throw new QuicException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
+                }
+
+                if (bir != null)
+                {
+                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
+                }
+                receiveBufferSize = newSize;
+                biw = new byte[newSize];
+                bjv = new byte[newSize];
+            }
+        }
+
+        public void SetReceiveBufferSize(int newSize)
+        {
+            lock (R)
+            {
+                if (bir != null && bir.Connected)
+                {
+                    try
+                    {
+                        // Sizes of 2048 or less are stored but not applied to the socket, matching
+                        // ApplySocketOptions.
+                        if (newSize > 2048)
+                        {
+                            bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
+                        }
+                    }
+                    catch { }
+                }
+                receiveBufferSize = newSize;
+            }
+        }
+
+        public int GetReceiveBufferSize()
+        {
+            lock (R)
+            {
+                return receiveBufferSize;
+            }
+        }
+
+        public void SetSendBufferSize(int newSize)
+        {
+            lock (R)
+            {
+                if (bir != null && bir.Connected)
+                {
+                    try
+                    {
+                        if (newSize > 2048)
+                        {
+                            bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, newSize);
+                        }
+                    }
+                    catch { }
+                }
+                sendBufferSize = newSize;
+            }
+        }
+
+        public int GetSendBufferSize()
+        {
+            lock (R)
+            {
+                return sendBufferSize;
+            }
+        }
+
+        public void SetOutOfBandInline(bool inline)
+        {
+            lock (R)
+            {
+                if (!V())
+                {
+                    return;
+                }
+                try
+                {
+                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, inline ? (1) : (0));
+                }
+                catch (Exception e)
+                {
+                    string message = "Could not set OutOfBand: " + e.Message;
+                    throw new QuicException(202, message);
+                }
+            }
+        }
+
+        public bool GetOutOfBandInline()
+        {
+            lock (R)
+            {
+                if (!V())
+                {
+                    return false;
+                }
+                return (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline) != 0;
+            }
+        }
+
+        public void SetLingerEnabled(bool enabled)
+        {
+            lock (R)
+            {
+                if (bir != null && bir.Connected)
+                {
+                    try
+                    {
+                        Object linger = null;
+                        // Enabled with time 0 turns SO_LINGER off so close returns at once;
+                        // disabled uses linger on with 0 seconds, which resets the connection on
+                        // close.
+                        if (enabled)
+                        {
+                            if (lingerTime == 0)
+                            {
+                                LingerOption lingerOpt = new LingerOption(false, 0);
+                                linger = lingerOpt;
+                            }
+                            else
+                            {
+                                LingerOption lingerOpt = new LingerOption(true, lingerTime);
+                                linger = lingerOpt;
+                            }
+                        }
+                        else
+                        {
+                            LingerOption lingerOpt = new LingerOption(true, 0);
+                            linger = lingerOpt;
+                        }
+                        bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
+                    }
+                    catch { }
+                }
+
+                lingerEnabled = enabled;
+            }
+        }
+
+        public bool GetLingerEnabled()
+        {
+            lock (R)
+            {
+                return lingerEnabled;
+            }
+        }
+
+        public void SetLingerTime(int time)
+        {
+            lingerTime = time;
+            SetLingerEnabled(lingerEnabled);
+        }
+
+        public int GetLingerTime()
+        {
+            lock (R)
+            {
+                return lingerTime;
+            }
+        }
+
+        public void SetKeepAlive(bool keepAlive)
+        {
+            lock (R)
+            {
+                if (bir != null && bir.Connected)
+                {
+                    try
+                    {
+                        // KeepAliveValues takes three 32-bit values: on flag, idle time and
+                        // interval in ms. A zero time gives 7200000 (two hours) and a zero
+                        // interval gives 1000. Without D() or a custom value, only the plain
+                        // on/off option is set.
+                        if (ConnectionBase.D() && keepAlive && (keepAliveTime > 0 || keepAliveInterval > 0))
+                        {
+                            byte[] bytes = new byte[12];
+                            BitConverter.GetBytes((uint)(keepAlive ? 1 : 0)).CopyTo(bytes, 0);
+                            BitConverter.GetBytes((uint)(keepAliveTime > 0 ? keepAliveTime : 7200000)).CopyTo(bytes, 4);
+                            BitConverter.GetBytes((uint)(keepAliveInterval > 0 ? keepAliveInterval : 1000)).CopyTo(bytes, 8);
+                            bir.IOControl(IOControlCode.KeepAliveValues, bytes, null);
+                        }
+                        else
+                        {
+                        bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, keepAlive ? (1) : (0));
+                        }
+                    }
+                    catch { }
+                }
+
+                keepAliveEnabled = keepAlive;
+            }
+        }
+
+        public bool GetKeepAlive()
+        {
+            lock (R)
+            {
+                return keepAliveEnabled;
+            }
+        }
+
+        public void SetKeepAliveTime(int time)
+        {
+            lock (R)
+            {
+                keepAliveTime = time;
+                // Setting a time above zero also turns keep-alive on; a zero keeps the current
+                // enabled state.
+                SetKeepAlive(time > 0 || keepAliveInterval > 0 || keepAliveEnabled);
+            }
+        }
+
+        public int GetKeepAliveTime()
+        {
+            lock (R)
+            {
+                return keepAliveTime;
+            }
+        }
+
+        public void SetKeepAliveInterval(int time)
+        {
+            lock (R)
+            {
+                keepAliveInterval = time;
+                SetKeepAlive(keepAliveTime > 0 || time > 0 || keepAliveEnabled);
+            }
+        }
+
+        public int GetKeepAliveInterval()
+        {
+            lock (R)
+            {
+                return keepAliveInterval;
+            }
+        }
+
+        public void SetDebug(bool debug)
+        {
+            lock (R)
+            {
+                if (bir != null && bir.Connected)
+                {
+                    try
+                    {
+                        bir.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debug);
+                    }
+                    catch { }
+                }
+
+                debugEnabled = debug;
+            }
+        }
+
+        public bool GetDebug()
+        {
+            lock (R)
+            {
+                return debugEnabled;
+            }
+        }
+
+        public void SetBlocking(bool blocking)
+        {
+            lock (R)
+            {
+                if (V())
+                {
+                    bir.Blocking = blocking;
+                }
+
+                biu = blocking;
+            }
+        }
+
+        public bool GetBlocking()
+        {
+            lock (R)
+            {
+                if (bir != null)
+                {
+                    return bir.Blocking;
+                }
+
+                return biu;
+            }
+        }
+
+        public bool IsConnected()
+        {
+            return g();
+        }
+
+        public override void BeginReceive()
+        {
+            // F stays true only while no receive is pending, so at most one BeginReceive runs at a
+            // time.
+            if (!F)
+            {
+                return;
+            }
+            int bufLen = L();
+            if (bufLen <= 0)
+            {
+                return;
+            }
+            F = false;
+            byte[] buf = biw;
+            int offset = bja;
+            if (bju != null)
+            {
+                // When bju already holds processed data, it is delivered at once without a socket
+                // read, and FQ() schedules the next receive.
+                if (bju.Qr())
+                {
+                    int bytes = bju.I(buf, offset, bufLen);
+                    s.A(1, buf, offset, bytes);
+                    bja = N(bja, bytes);
+                    F = true;
+                    FQ();
+                    return;
+                }
+                // With bju present, raw bytes go to the separate bjv buffer from offset 0, so biw
+                // keeps only processed data.
+                buf = bjv;
+                offset = 0;
+                bufLen = bjv.Length;
+            }
+            try
+            {
+                bir.BeginReceive(buf, offset, bufLen, SocketFlags.None, receiveCallback, bir);
+            }
+            catch (Exception ex)
+            {
+                X(new QuicException(ex));
+                try
+                {
+                    // If the read cannot start but the connection still stands and bjf is set, r
+                    // marks it for a later retry instead of closing.
+                    if (bjf && IsConnected())
+                    {
+                        r = true;
+                    }
+                    else
+                    {
+                        mQ(false, false);
+                    }
+                }
+                catch { }
+            }
+        }
+
+        public void SendOutOfBandData(byte[] data)
+        {
+            if (data != null && data.Length > 0 && V())
+            {
+                try
+                {
+                    bir.Send(data, 0, data.Length, SocketFlags.OutOfBand);
+                }
+                catch (Exception ex)
+                {
+                    string message = "Error sending TCP urgent data: " + ex.Message;
+                    throw new QuicException(0, message);
+                }
+            }
+        }
+
+        public override void SendData(byte[] data, int offset, int size, int evt, bool blocking)
+        {
+            // G counts the bytes sent by this call and starts at zero for each call.
+            G = 0;
+            try
+            {
+                bjc = true;
+                bjd = DictionaryUtil.O();
+                Socket lastSocket = bir;
+                while (size > 0)
+                {
+                    lock (R)
+                    {
+                        // Waits for writability only in blocking mode and only while the same
+                        // socket is in use; a pending error in bje or a socket swap ends the wait
+                        // at once.
+                        while (bje == null && blocking && bir != null && lastSocket == bir)
+                        {
+                            if (bir.Poll(SelectTimeout, SelectMode.SelectWrite))
+                            {
+                                break;
+                            }
+                            if (this.SendTimeout > 0)
+                            {
+                                s.WaitForTimeout(this.SendTimeout);
+                            }
+                            else
+                            {
+                                s.e();
+                            }
+                        }
+                        if (bje != null)
+                        {
+                            throw bje;
+                        }
+                        q();
+                        // If the socket was closed or replaced while waiting, the send must not go
+                        // to a new connection halfway through the data.
+                        if (lastSocket != bir || bir == null)
+                        {
+                            throw new QuicException(1117, "Action impossible while not connected.");
+                        }
+                    }
+                    int bytes;
+                    try
+                    {
+                        bytes = bir.Send(data, offset, size, SocketFlags.None);
+                        s.W(bytes);
+                        if (evt != 1)
+                        {
+                            // Only the bytes actually sent are passed on; a partial send of 10
+                            // bytes from a 100 byte buffer reports a copy of those 10 bytes.
+                            byte[] data2 = (bytes < data.Length ? PacketUtil.J(data, offset, bytes) : data);
+                            mF(bytes, data2);
+                        }
+                        G += bytes;
+                        offset += bytes;
+                        size -= bytes;
+                        lock (R)
+                        {
+                            bjq = SystemClock.L();
+                            m += bytes;
+                        }
+                        // In non-blocking mode a single partial send is enough; the count sent so
+                        // far is left in G.
+                        if (!blocking)
+                        {
+                            break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // Error 10035 is the would-block case on a non-blocking socket; any other
+                        // error drops the connection and is rethrown, while would-block hands the
+                        // wait to PollWritable.
+                        if (!(ex is SocketException) || QuicException.V(ex) != 10035)
+                        {
+                            QuicException err = new QuicException(ex);
+                            lock (R)
+                            {
+                                bjc = false;
+                                if (bir != null && bir.Connected)
+                                {
+                                    DisconnectSocket();
+                                    FG(err);
+                                }
+                            }
+                            throw err;
+                        }
+                        lock (R)
+                        {
+                            // The state snapshot carries the current socket so PollWritable can
+                            // stop if the connection is replaced while it waits.
+                            ConnectionWaitState pollState = new ConnectionWaitState(bir, blocking);
+                            ThreadPool.QueueUserWorkItem(pollWriteCallback, pollState);
+                            if (!blocking)
+                            {
+                                K();
+                                throw new QuicException(135, "Operation would block.");
+                            }
+                            // PollWritable sets bit once the socket can accept data; bit is
+                            // cleared here so the next would-block waits again.
+                            while (!bit)
+                            {
+                                try
+                                {
+                                    s.e();
+                                }
+                                catch (Exception e)
+                                {
+                                    // Marking the wait state as not pollable tells PollWritable
+                                    // the caller is gone, so it raises the writable event itself
+                                    // instead of leaving it to this thread.
+                                    pollState.pollable = false;
+                                    throw e;
+                                }
+                            }
+                            bit = false;
+                        }
+                    }
+                }
+                // After a full send the socket is taken as writable again, so the next send does
+                // not block waiting for a poll result.
+                bit = true;
+            }
+            finally
+            {
+                bjc = false;
+                bjd = null;
+            }
+        }
+
+        protected override void ConnectSocket()
+        {
+            ((ConnectionBase)s).x = null;
+            biy = biz = bja = 0;
+            bjb = 0;
+            if (remoteAddress == null)
+            {
+                if (!s.NeedsFirewall())
+                {
+                    throw new QuicException(102, "The RemoteHost address is invalid.");
+                }
+                else
+                {
+                    throw new QuicException(102, "The FirewallHost address is invalid.");
+                }
+            }
+            if (localAddress == null)
+            {
+                localAddress = isIPv6 ? IPAddress.IPv6Any : IPAddress.Any;
+            }
+            // The wildcard local address must match the address family of the remote, or Bind
+            // would fail on a socket of the other family.
+            if (localAddress == IPAddress.IPv6Any && !isIPv6)
+            {
+                localAddress = IPAddress.Any;
+            }
+            else if (localAddress == IPAddress.Any && isIPv6)
+            {
+                localAddress = IPAddress.IPv6Any;
+            }
+
+            // A socket handed in through bis is used as it is and skips family selection and the
+            // ReuseAddress option.
+            if (bis != null)
+            {
+                bir = bis;
+                bis = null;
+            }
+            else
+            {
+                // Happy Eyeballs
+                if (GetIPVersion() == 3)
+                {
+                    s.NotifyProgress(3, "HappyEyeballs: Local Address: " + localHostName + ", Remote Address: " + remoteHostName, "Info");
+                    dualStackConnector.SetHosts(localHostName, remoteHostName);
+                    // A cached success with bound addresses reuses the addresses of the earlier
+                    // connect; with numeric hosts only the IP family decision is kept and the
+                    // parsed addresses stay.
+                    if (dualStackConnector.IsSucceeded())
+                    {
+                        if (dualStackConnector.GetBoundRemoteAddress() != null)
+                        {
+                            remoteAddress = dualStackConnector.GetBoundRemoteAddress();
+                            localAddress = dualStackConnector.GetBoundLocalAddress();
+                        }
+                        s.NotifyProgress(3, "HappyEyeballs: Connect to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4"), "Info");
+                    }
+                    else
+                    {
+                        // The trial connect goes over IPv6; a null result falls back to resolving
+                        // both hosts again with DictionaryUtil.L(..., false), and a failure there
+                        // leaves the earlier addresses in place.
+                        bir = dualStackConnector.TryConnect(localPort, remotePort, Xz());
+                        if (bir == null)
+                        {
+                            s.NotifyProgress(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
+                            try
+                            {
+                                IPAddress Local = PacketUtil.uh(localHostName) ? IPAddress.Any : DictionaryUtil.L(localHostName, false);
+                                IPAddress Remote = DictionaryUtil.L(remoteHostName, false);
+                                remoteAddress = Remote;
+                                localAddress = Local;
+                            }
+                            catch (Exception) { }
+                        }
+                        else
+                        {
+                            s.NotifyProgress(3, "HappyEyeballs: Connected to remote host with IPv6 successfully", "Info");
+                        }
+                    }
+                }
+                // A new socket is made unless the trial connect already returned a connected one.
+                if (bir == null || !bir.Connected)
+                {
+                    bir = new Socket(remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                }
+                if (Xz())
+                {
+                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                }
+            }
+            // A connected trial socket goes straight to OnConnected; any other socket is bound and
+            // connected on a pool thread so the caller is not blocked.
+            if (!bir.Connected)
+            {
+                ThreadPool.QueueUserWorkItem(connectCallback, bir);
+            }
+            else
+            {
+                OnConnected(bir);
+            }
+        }
+
+        private void ConnectWorker(object state)
+        {
+            lock (R)
+            {
+                // A connect queued for an earlier socket is dropped if the socket has since been
+                // replaced or closed.
+                if (state != bir)
+                    return;
+                connectPending = true;
+            }
+            try
+            {
+                if (!bir.Connected)
+                {
+                    if (localPort == 0 && XQ())
+                    {
+                        bool bound = false;
+                        // With no local port and XQ() set, binding tries ports from a start
+                        // between 512 and 811 (time modulo 300) up to 999; a start of 700 gives at
+                        // most 300 tries, from 700 to 999.
+                        int port = 512 + (int)(SystemClock.L() % 300);
+                        while (!bound && port < 1000)
+                        {
+                            try
+                            {
+                                bir.Bind(new IPEndPoint(localAddress, port));
+                                bound = true;
+                            }
+                            catch (SocketException)
+                            {
+                                // address in use...
+                                s.W(0);
+                            }
+                            ++port;
+                        }
+                        if (!bound)
+                        {
+                            bje = new QuicException(5001, "All addresses are in use at this moment.");
+                        }
+                    }
+                    else
+                    {
+                        try
+                        {
+                            bir.Bind(new IPEndPoint(localAddress, localPort));
+                        }
+                        catch (Exception ex)
+                        {
+                            // A bind failure on port 0 is ignored when ConnectionBase.w() holds,
+                            // so Connect can still bind implicitly; an explicit local port must
+                            // bind or the connect fails.
+                            if (!ConnectionBase.w() || localPort != 0)
+                            {
+                                if (localPort == 0)
+                                {
+                                    bje = new QuicException(ex, 5001, String.Format("Could not bind to LocalAddress ({0}). Error: {1}", localAddress, ex.Message));
+                                }
+                                else
+                                {
+                                    bje = new QuicException(ex, 5001, String.Format("Could not bind to LocalAddress or LocalPort ({0}:{1}). Error: {2}", localAddress, localPort, ex.Message));
+                                }
+                            }
+                        }
+                    }
+                    // Connect is attempted only when binding set no error; a failure is stored in
+                    // bje and reported through OnConnected instead of being thrown on the pool
+                    // thread.
+                    if (bje == null)
+                    {
+                        try
+                        {
+                            bir.Connect(new IPEndPoint(remoteAddress, remotePort));
+                        }
+                        catch (Exception ex)
+                        {
+                            bje = new QuicException(ex, 700, "Connection failed: " + ex.Message);
+                        }
+                    }
+                }
+                // The spare buffer is allocated only when reduceMemoryAllocation is set, and it
+                // matches the receive buffer length.
+                bix = s.reduceMemoryAllocation ? new byte[biw.Length] : null;
+                OnConnected(bir);
+            }
+            catch
+            {
+            }
+            // The Happy Eyeballs result is saved only on success, so later connects to the same
+            // hosts skip the trial connection; a failure resets the connector so the next attempt
+            // starts over.
+            if (GetIPVersion() == 3)
+            {
+                if (bje == null)
+                {
+                    dualStackConnector.SetSucceeded(true);
+                    dualStackConnector.SetIPv6Connected(remoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
+                    s.NotifyProgress(3, "HappyEyeballs: Connected to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4") + " successfully", "Info");
+                    
+                }
+                else
+                {
+                    s.NotifyProgress(3, "Failed to connect to the remote host", "Info");                
+                    dualStackConnector.Reset();
+                }
+            }
+        }
+
+        private void ApplySocketOptions()
+        {
+            bir.Blocking = biu;
+            try
+            {
+                bir.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debugEnabled ? 1 : 0);
+            }
+            catch
+            {
+                try
+                {
+                    debugEnabled = ((int)bir.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) == 1);
+                }
+                catch
+                {
+                }
+            }
+            try
+            {
+                SetKeepAlive(keepAliveEnabled);
+            }
+            catch
+            {
+                try
+                {
+                    keepAliveEnabled = ((int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive) == 1);
+                }
+                catch
+                {
+                }
+            }
+            try
+            {
+                if (receiveBufferSize > 2048)
+                {
+                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, receiveBufferSize);
+                }
+            }
+            catch
+            {
+                try
+                {
+                    receiveBufferSize = (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer);
+                }
+                catch
+                {
+                }
+            }
+            try
+            {
+                if (sendBufferSize > 2048)
+                {
+                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, sendBufferSize);
+                }
+            }
+            catch
+            {
+                try
+                {
+                    sendBufferSize = (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer);
+                }
+                catch
+                {
+                }
+            }
+
+            LingerOption linger = null;
+            try
+            {
+                if (lingerEnabled)
+                {
+                    if (lingerTime == 0)
+                    {
+                        LingerOption lingerOpt = new LingerOption(false, 0);
+                        linger = lingerOpt;
+                    }
+                    else
+                    {
+                        LingerOption lingerOpt = new LingerOption(true, lingerTime);
+                        linger = lingerOpt;
+                    }
+                }
+                else
+                {
+                    LingerOption lingerOpt = new LingerOption(true, 0);
+                    linger = lingerOpt;
+                }
+                bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
+            }
+            catch
+            {
+            }
+        }
+        protected override void DisconnectSocket()
+        {
+            F = biv = false;
+            if (bir != null)
+            {
+                // A socket still inside ConnectWorker is only closed, not shut down, because
+                // Shutdown on an unconnected socket would fail.
+                if (!connectPending || bir.Connected)
+                {
+                    try
+                    {
+                        // Receive is shut down first so no more data is read while a send from
+                        // another thread finishes, and Send is shut down only after that send has
+                        // drained.
+                        bir.Shutdown(SocketShutdown.Receive);
+                    }
+                    catch (Exception e)
+                    {
+                        X(new QuicException(e));
+                    }
+                    // Waits only while a send is in flight on a different thread (bjd holds the
+                    // sending thread's id from DictionaryUtil.O()), so a send on the calling
+                    // thread cannot deadlock the shutdown; the loop also stops once bjb leaves the
+                    // 1 state set in OnConnected.
+                    while ((bjd != DictionaryUtil.O()) && bjc && bjb != 0 && bjb != 2)
+                    {
+                        s.e();
+                    }
+                    try
+                    {
+                        bir.Shutdown(SocketShutdown.Send);
+                    }
+                    catch (Exception e)
+                    {
+                        X(new QuicException(e));
+                    }
+                }
+                try
+                {
+                    bir.Close();
+                }
+                catch (Exception e)
+                {
+                    X(new QuicException(e));
+                }
+                bir = null;
+            }
+            biy = biz = bja = 0;
+            bjb = 0;
+        }
+
+        private void ResolveLocalHost(object state)
+        {
+            lock (R)
+            {
+                if (state != localResolveToken)
+                    return;
+                try
+                {
+                    IPHostEntry Entry = Dns.GetHostEntry(localHostName);
+                    // The first address is the fallback; the loop prefers the first one of the
+                    // family chosen by isIPv6. An empty list throws and is stored as the error.
+                    localAddress = Entry.AddressList[0];
+                    for (int i = 0; i < Entry.AddressList.Length; i++)
+                    {
+                        if ((int)Entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
+                        {
+                            localAddress = Entry.AddressList[i];
+                            break;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    ((ConnectionBase)s).x = new QuicException(e);
+                }
+                localResolveToken = null;
+                // Pulses waiters on R so the thread pumping in SetLocalHost sees the result.
+                DictionaryUtil.J(R);
+            }
+        }
+
+        private void ResolveRemoteHost(object state)
+        {
+            lock (R)
+            {
+                if (state != remoteResolveToken)
+                    return;
+                try
+                {
+                    IPHostEntry Entry = Dns.GetHostEntry(remoteHostName);
+                    remoteAddress = Entry.AddressList[0];
+                    for (int i = 0; i < Entry.AddressList.Length; i++)
+                    {
+                        if ((int)Entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
+                        {
+                            remoteAddress = Entry.AddressList[i];
+                            break;
+                        }
+                    }
+                    // Version 2 lets the resolved remote decide the family, the same way
+                    // SetRemoteHost does for a literal address.
+                    if (ipVersion == 2)
+                    {
+                        isIPv6 = remoteAddress.AddressFamily == AddressFamily.InterNetworkV6;
+                        if (localAddress != null && localAddress.AddressFamily != remoteAddress.AddressFamily)
+                        {
+                            localAddress = null;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    ((ConnectionBase)s).x = new QuicException(e);
+                }
+                DictionaryUtil.J(R);
+            }
+        }
+
+        private void OnReceive(IAsyncResult state)
+        {
+            lock (R)
+            {
+                try
+                {
+                    if (!PacketUtil.uh(((ServerContext)s).Y()))
+                        Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((ServerContext)s).Y());
+                    if (!PacketUtil.uh(s.O()))
+                        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(s.O());
+                }
+                catch { }
+                // Completions from an earlier socket are ignored once the connection has been
+                // replaced.
+                if (state.AsyncState != bir)
+                    return; 
+                int bytes = 0;
+                try
+                {
+                    bytes = bir.EndReceive(state);
+                }
+                catch (Exception ex)
+                {
+                    // Abort and reset errors are dropped when Xe() holds and no send is in
+                    // progress, so a peer close is treated as a normal end; f then gets 0 bytes.
+                    if (Xe() && ex is SocketException)
+                    {
+                        switch (QuicException.V(ex))
+                        {
+                            case 995: // WSAEOPERATIONABORTED
+                            case 10052: // WSAENETRESET
+                            case 10053: // WSAECONNABORTED
+                            case 10054: // WSAECONNRESET
+                                if (!bjc)
+                                    ex = null;
+                                break;
+                        }
+                    }
+                    if (ex != null)
+                    {
+                        bje = new QuicException(ex);
+                    }
+                }
+                
+                f(bytes);
+            }
+        }
+
+        private void PollWritable(object state)
+        {
+            lock (R)
+            {
+                ConnectionWaitState waitState = (ConnectionWaitState)state;
+                Object connection = waitState.Socket;
+                while (!bit)
+                {
+                    if (bir == null || connection != bir)
+                    {
+                        return;
+                    }
+                    try
+                    {
+                        // Each pass polls for up to 1000 microseconds and then waits on R for 10
+                        // ms, so the thread in SendData can run between polls.
+                        bit = bir.Poll(1000, SelectMode.SelectWrite);
+                        DictionaryUtil.c(R, 10);
+                        if (!waitState.pollable)
+                        {
+                            s.WaitForTimeout(1);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                // The socket may have been replaced during the wait, so bit is not set for a
+                // socket that is gone.
+                if (connection != bir)
+                {
+                    return;
+                }
+                bit = true;
+                // When the sender is no longer waiting, FG() raises the writable notice here.
+                if (!waitState.pollable)
+                {
+                    FG();
+                }
+                DictionaryUtil.J(R);
+            }
+        }
+
+        private void OnConnected(object state)
+        {
+            try
+            {
+                lock (R)
+                {
+                    connectPending = false;
+                    if (bir != null && bir.Connected)
+                    {
+                        // Options are applied only once the socket is connected, because the
+                        // setters in this class skip the socket until then.
+                        ApplySocketOptions();
+                        bjb = 1;
+                        bit = F = true;
+                        try
+                        {
+                            S();
+                        }
+                        catch (QuicException e)
+                        {
+                            // Error 303 with a configured path that does not exist closes the
+                            // connection and reports the error instead of rethrowing it.
+                            if (e.M() == 303 && ((ServerContext)s).S().Length > 0 && !File.Exists(((ServerContext)s).S()))
+                            {
+                                try
+                                {
+                                    i();
+                                }
+                                catch { }
+                                y(e);
+                                return;
+                            }
+                            throw e;
+                        }
+                        // If the socket changed during S(), the callback belongs to an old
+                        // connection and must not start reading.
+                        if (state != bir)
+                        {
+                            return;
+                        }
+                        FQ();
+                    }
+                    else
+                    {
+                        // A connect that failed closes the connection and reports the error stored
+                        // by ConnectWorker, then clears it for the next attempt.
+                        i();
+                        y(bje);
+                        bje = null;
+                    }
+                    DictionaryUtil.J(R);
+                }
+            }
+            catch { }
+        }
+
+        internal TcpConnection(ProxiedSocket owner, Socket socket, Object state)
+            : base(owner, socket, state)
+        {
+            // The delegates are made once and reused, so each callback can compare its state with
+            // the current socket or token.
+            receiveCallback = new AsyncCallback(OnReceive);
+            resolveLocalCallback = new WaitCallback(ResolveLocalHost);
+            resolveRemoteCallback = new WaitCallback(ResolveRemoteHost);
+            pollWriteCallback = new WaitCallback(PollWritable);
+            connectCallback = new WaitCallback(ConnectWorker);
+        }
+
+        /// <summary>
+        /// Carries the socket to wait on and whether a blocking sender is still waiting; the sender
+        /// clears pollable when it gives up.
+        /// </summary>
+        private sealed class ConnectionWaitState
+        {
+            public Object Socket = null;
+            public bool pollable = false;
+            public ConnectionWaitState(Object Connection, bool Blocking)
+            {
+                Socket = Connection;
+                pollable = Blocking;
+            }
+        }
+
+        private sealed class DualStackConnector
+        {
+            private string requestedLocal = "";
+            private string requestedRemote = "";
+            private int attemptDelay = 300;
+            private bool succeeded = false;
+            private bool ipv6Connected = false;
+            public System.Net.IPAddress BoundLocalAddress = null;
+            public System.Net.IPAddress BoundRemoteAddress = null;
+            public DualStackConnector()
+            {
+            }
+            public bool IsSucceeded()
+            {
+                return this.succeeded;
+            }
+            public void SetSucceeded(bool Ready)
+            {
+                this.succeeded = Ready;
+            }
+            public bool IsIPv6Connected()
+            {
+                return this.ipv6Connected;
+            }
+            public void SetIPv6Connected(bool V6Worked)
+            {
+                this.ipv6Connected = V6Worked;
+            }
+            public System.Net.IPAddress GetBoundLocalAddress()
+            {
+                return this.BoundLocalAddress;
+            }
+            public System.Net.IPAddress GetBoundRemoteAddress()
+            {
+                return this.BoundRemoteAddress;
+            }
+            public void SetHosts(string LocalAddress, string RemoteAddress)
+            {
+                // Cached addresses and results are kept while the same host pair is asked for
+                // again and are cleared when either host changes.
+                if (!this.requestedLocal.Equals(LocalAddress) || !this.requestedRemote.Equals(RemoteAddress))
+                {
+                    this.requestedLocal = LocalAddress;
+                    this.requestedRemote = RemoteAddress;
+                    this.BoundLocalAddress = null;
+                    this.BoundRemoteAddress = null;
+
+                    bool IsRequestLocalAll = (LocalAddress.Length == 0);
+                    bool IsRequestLocalV6 = IsV6(LocalAddress);
+                    bool IsRequestLocalV4 = IsV4(LocalAddress);
+                    bool IsRequestRemoteV6 = IsV6(RemoteAddress);
+                    bool IsRequestRemoteV4 = IsV4(RemoteAddress);
+
+                    // A blank local host with a numeric remote, or a given local host with any
+                    // numeric address, needs no trial; the family follows the remote literal.
+                    if (IsRequestLocalAll && (IsRequestRemoteV6 || IsRequestRemoteV4))
+                    {
+                        this.succeeded = true;
+                        this.ipv6Connected = IsRequestRemoteV6;
+                        return;
+                    }
+
+                    if (!IsRequestLocalAll && (IsRequestLocalV6 || IsRequestLocalV4 || IsRequestRemoteV6 || IsRequestRemoteV4))
+                    {
+                        this.succeeded = true;
+                        this.ipv6Connected = IsRequestRemoteV6;
+                        return;
+                    }
+
+                    // Otherwise the names must be resolved, so a trial IPv6 connect is due on the
+                    // next connect.
+                    this.succeeded = false;
+                    this.ipv6Connected = true;
+                }
+            }
+            public void Reset()
+            {
+                this.succeeded = false;
+                this.ipv6Connected = false;
+                this.requestedLocal = "";
+                this.requestedRemote = "";
+            }
+            public System.Net.Sockets.Socket TryConnect(int LocalPort, int RemotePort, bool ReuseLocalAddresses)
+            {
+                // The trial binds to the IPv6 wildcard unless a local host is given; the true flag
+                // passed to DictionaryUtil.L asks for IPv6 resolution.
+                IPAddress LocalIPAddress = System.Net.IPAddress.IPv6Any;
+                IPAddress RemoteIPAddress = null;
+                Socket Connection = null;
+                try
+                {
+                    if (!PacketUtil.uh(this.requestedLocal))
+                        LocalIPAddress = DictionaryUtil.L(this.requestedLocal, true);
+                    RemoteIPAddress = DictionaryUtil.L(this.requestedRemote, true);
+                    Connection = new Socket(RemoteIPAddress.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                    if (ReuseLocalAddresses)
+                    {
+                        Connection.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, 1);
+                    }
+                    Connection.Bind(new IPEndPoint(LocalIPAddress, LocalPort));
+                    Connection.Connect(new IPEndPoint(RemoteIPAddress, RemotePort));
+                    this.ipv6Connected = true;
+                    this.succeeded = true;
+                    this.BoundLocalAddress = LocalIPAddress;
+                    this.BoundRemoteAddress = RemoteIPAddress;
+                    return Connection;
+                }
+                catch (Exception)
+                {
+                    // Any failure, including resolution, gives null so the caller falls back to
+                    // IPv4; the partly made socket is not closed here.
+                    this.ipv6Connected = false;
+                }
+                return null;
+            }
+            private bool IsV6(string IPAddress)
+            {
+                if (IPAddress.Length == 0)
+                {
+                    return false;
+                }
+                IPAddress IP = null;
+                if (!System.Net.IPAddress.TryParse(IPAddress, out IP))
+                {
+                    return false;
+                }
+                return (IP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
+            }
+            private bool IsV4(string IPAddress)
+            {
+                if (IPAddress.Length == 0)
+                {
+                    return false;
+                }
+                IPAddress IP = null;
+                if (!System.Net.IPAddress.TryParse(IPAddress, out IP))
+                {
+                    return false;
+                }
+                return (IP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            }
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System.ComponentModel;
+using System.ComponentModel.Design;
+
+namespace System.Data.CData.RSS {
+  public class RSSConnectionDesigner : RSSBaseDesigner {
+
+    protected override DesignerVerbCollection GetVerbs() {
+      DesignerVerbCollection verbs = new DesignerVerbCollection();
+      verbs.Add(new DesignerVerb(DesignerMessages.VERB_CONNSTRING, OnConnectionString));
+      return verbs;
+    }
+
+    /// <summary>
+    /// The connection string is set through its property descriptor, so the designer records the
+    /// change and can undo it.
+    /// </summary>
+    public void OnConnectionString(object sender, EventArgs e) {
+      RSSConnectionStringEditor editor = new RSSConnectionStringEditor(Component.Site);
+      editor.Site = Component.Site;
+      RSSConnectionStringBuilder cnc = new RSSConnectionStringBuilder();
+      cnc.ConnectionString = (Component as System.Data.Common.DbConnection).ConnectionString;
+      editor.ConnectionStringBuilder = cnc;
+      if (editor.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
+        TypeDescriptor.GetProperties(Component)["ConnectionString"].SetValue(Component, editor.ConnectionStringBuilder.ConnectionString);
+      }
+    }
+  }
+}
