@@ -1447,7 +1447,7 @@ public string Views
 		{
 			// Any key with the _persist_ prefix is accepted and recorded in the undocumented
 			// dictionary.
-			UndocumentedProperties.Add(key, Convert.ToString(value));
+			UndocumentedProperties[key] = Convert.ToString(value);
 			ret = true;
 		}
 		//in base bcl connection string implementation, ignore non exist properties
@@ -1498,7 +1498,7 @@ public string Views
 		// Entries must stay lowercase and free of whitespace, because lookups normalize the key
 		// that way before calling Contains. An entry with a capital letter or a space could never
 		// be matched.
-		string[] array = new string[129]
+		string[] array = new string[130]
 		{
 			"allowloadlocalinfile",
 			"allowlocalinfile",
@@ -1514,6 +1514,7 @@ public string Views
 			"cachestatusconnection",
 			"cachestatusprovider",
 			"cachetransactionsize",
+			"cdataapp",
 			"charset",
 			"checkpromptmode",
 			"class",
