@@ -95,4 +95,30 @@ public class BuilderTests
 		Assert.Equal(48, ado.Keys.Count);
 		Assert.Contains("cdataapp=ado", ado.ConnectionString);
 	}
+
+	[Fact]
+	public void GridOffersCandidateValuesInDeclaredOrder()
+	{
+		var b = new RSSConnectionStringBuilder();
+		var sorted = TypeDescriptor.GetConverter(typeof(RSSConnectionStringBuilder)).GetProperties(null, b, new Attribute[] { BrowsableAttribute.Yes })
+			.Cast<PropertyDescriptor>().Select(p => p.Name).ToList();
+		Assert.Equal(new[] { "ConnectionString", "AuthScheme", "AuthToken" }, sorted.Take(3));
+		var auth = TypeDescriptor.GetProperties(typeof(RSSConnectionStringBuilder))["AuthScheme"];
+		var context = new Context(auth);
+		Assert.True(auth.Converter.GetStandardValuesSupported(context));
+		Assert.Equal(new[] { "None", "Basic", "Digest", "NTLM", "Negotiate" }, auth.Converter.GetStandardValues(context).Cast<string>());
+		var token = TypeDescriptor.GetProperties(typeof(RSSConnectionStringBuilder))["AuthToken"];
+		Assert.False(auth.Converter.GetStandardValuesSupported(new Context(token)));
+	}
+
+	class Context : ITypeDescriptorContext
+	{
+		public Context(PropertyDescriptor p) { PropertyDescriptor = p; }
+		public PropertyDescriptor PropertyDescriptor { get; }
+		public IContainer Container => null;
+		public object Instance => null;
+		public void OnComponentChanged() { }
+		public bool OnComponentChanging() => true;
+		public object GetService(Type t) => null;
+	}
 }
