@@ -1,5 +1,9 @@
 // YW: the engine's static string and file helpers.
 using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace rro230o {
 	static partial class YW {
@@ -11,5 +15,95 @@ namespace rro230o {
 
 		/// <summary>The key a property is stored under in a property map.</summary>
 		public static string hz(string name) { return hd(name); }
+	
+		/// <summary>Equality ignoring case.</summary>
+		public static bool sy(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+
+		/// <summary>The value, or the default when the value is empty.</summary>
+		public static string su(string value, string defaultValue) { return Lv(value) ? defaultValue : value; }
+
+		/// <summary>A boolean setting: TRUE/YES/1/ON or FALSE/NO/0/OFF, else the default.</summary>
+		public static bool sh(string value, bool defaultValue) {
+			if (Lv(value)) return defaultValue;
+			switch (value.Trim().ToUpperInvariant()) {
+			case "TRUE": case "YES": case "1": case "ON": return true;
+			case "FALSE": case "NO": case "0": case "OFF": return false;
+			default: return defaultValue;
+			}
+		}
+
+		/// <summary>Splits on a separator, dropping empty parts when asked.</summary>
+		public static string[] Bm(string value, bool dropEmpty, string separator) {
+			return value.Split(new[] { separator }, dropEmpty ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+		}
+
+		/// <summary>One part of a column name with its first letter in upper case.</summary>
+		public static string Lr(string part) { return Lv(part) ? part : char.ToUpperInvariant(part[0]) + part.Substring(1); }
+
+		/// <summary>A feed title made into a table name: no brackets or quotes, white space collapsed to single spaces.</summary>
+		public static string Ly(string title) { return Regex.Replace(Regex.Replace(title, "[\\[\\]\"`]", ""), @"\s+", " ").Trim(); }
+
+		/// <summary>A file path joined onto a folder, unless the folder is empty or the path absolute.</summary>
+		public static string B(string folder, string file) { return Lv(folder) ? file : Path.Combine(folder, file); }
+
+		/// <summary>The path a file URI names.</summary>
+		public static string W(string uri) {
+			if (uri.StartsWith("file://", StringComparison.OrdinalIgnoreCase)) return Uri.UnescapeDataString(new Uri(uri).LocalPath);
+			return uri;
+		}
+
+		/// <summary>The bytes of a file.</summary>
+		public static byte[] G(pCS context, string path) { return File.ReadAllBytes(path); }
+
+		/// <summary>Bytes decoded with the named encoding.</summary>
+		public static string U(byte[] data, int offset, int length, string encoding) { return Encoding.GetEncoding(encoding).GetString(data, offset, length); }
+
+		/// <summary>The encoding a byte order mark names, with the mark's length; "utf-8" without a mark.</summary>
+		public static string UK(byte[] data, bool[] hasMark, int[] offset) {
+			hasMark[0] = true;
+			if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF) { offset[0] = 3; return "utf-8"; }
+			if (data.Length >= 2 && data[0] == 0xFF && data[1] == 0xFE) { offset[0] = 2; return "utf-16"; }
+			if (data.Length >= 2 && data[0] == 0xFE && data[1] == 0xFF) { offset[0] = 2; return "utf-16BE"; }
+			hasMark[0] = false;
+			offset[0] = 0;
+			return "utf-8";
+		}
+
+		/// <summary>Base64 content decoded to its UTF-8 text.</summary>
+		public static string WJ(string content) { return Encoding.UTF8.GetString(Convert.FromBase64String(content.Trim())); }
+
+		/// <summary>HTML content made parseable as XML: named entities become characters and void elements are closed.</summary>
+		public static string Wh(string content) {
+			content = Regex.Replace(content, @"&([a-zA-Z][a-zA-Z0-9]*);", m => m.Value == "&amp;" || m.Value == "&lt;" || m.Value == "&gt;" || m.Value == "&quot;" || m.Value == "&apos;"
+				? m.Value : WebUtility.HtmlEncode(WebUtility.HtmlDecode(m.Value)));
+			return Regex.Replace(content, @"<(br|hr|img|meta|link|input|area|base|col|param|source|wbr)\b([^>]*?)/?>", "<$1$2/>", RegexOptions.IgnoreCase);
+		}
+
+		/// <summary>XML content that arrives escaped, unescaped.</summary>
+		public static string Lo(string content) { return WebUtility.HtmlDecode(content); }
+
+		/// <summary>Copies attributes onto an item, keeping those it has unless overwrite is set.</summary>
+		public static void Uj(pma source, pWg target, bool overwrite) {
+			pmaKeys keys = source.H();
+			while (keys.FP()) {
+				string name = (string)keys.FD();
+				if (overwrite || target.Ua(name) == null) target.cD(name, (string)source.A(name));
+			}
+		}
+	
+		/// <summary>Formats with the invariant culture.</summary>
+		public static string nC(string format, params object[] args) { return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args); }
+
+		/// <summary>A table name made safe as a file name.</summary>
+		public static string Lk(string name) {
+			foreach (char invalid in Path.GetInvalidFileNameChars()) name = name.Replace(invalid, '_');
+			return name;
+		}
+
+		/// <summary>Text as file data: its UTF-8 bytes in base64.</summary>
+		public static string Wu(string text) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
+
+		/// <summary>Text escaped for XML.</summary>
+		public static string Ln(string text) { return System.Security.SecurityElement.Escape(text); }
 	}
 }

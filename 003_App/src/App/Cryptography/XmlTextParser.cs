@@ -530,7 +530,7 @@ namespace App.Cryptography {
 			currentPath="";
 			lastResolvedPath="";
 			lastResolvedNode=null;
-			WriteText(null);
+			WriteText("");
 			markupFound=false;
 		}
 		/// <summary>
@@ -958,8 +958,8 @@ namespace App.Cryptography {
 			string content="";
 			if(textEnd>textStart)
 				content=GetNameText();
-			NotifyEvdeFen(keyword.Trim(), content);
-			if(buildDom&&keyword.Equals("EVDEFEN")&&CurrentNode!=null)
+			NotifyCData(keyword.Trim(), content);
+			if(buildDom&&keyword.Equals("CDATA")&&CurrentNode!=null)
 				CurrentNode.X+=content;
 			rawStart=rawEnd;
 			textStart=position;
@@ -1835,7 +1835,7 @@ namespace App.Cryptography {
 			if(sink!=null)
 				sink.s(text);
 		}
-		public void NotifyEvdeFen(string keyword, string text) {
+		public void NotifyCData(string keyword, string text) {
 			if(sink!=null)
 				sink.I(keyword, text);
 		}

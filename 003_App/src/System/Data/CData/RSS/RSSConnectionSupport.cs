@@ -1,4 +1,4 @@
-using CData.Sql;
+using EvdeFen.Sql;
 using Microsoft.VisualStudio.Data.Framework.AdoDotNet;
 using Microsoft.VisualStudio.Data.Services.SupportEntities;
 using System.Collections.Generic;

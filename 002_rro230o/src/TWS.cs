@@ -1,0 +1,18 @@
+// CEILING / CEIL: the smallest integer not less than a number.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class TWS : Xm {
+		public TWS() : base("CEILING", 8, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			I(args);
+			if (q(args[0])) {
+				return null;
+			}
+			double x = M.GetValueAsDouble(args[0], 0);
+			return Math.Ceiling(x);
+		}
+	}
+}

@@ -1,0 +1,97 @@
+// XR: the provider's internal connection: the properties of the connection string, as the engine and its ops read them.
+using System;
+using System.Collections.Generic;
+using System.Data.CData.RSS;
+using System.IO;
+using EvdeFen.Sql;
+
+namespace rro230o {
+	/// <summary>What an operation asks permission for: bhc to run, S to write files.</summary>
+	enum oE { bhc, S }
+
+	class XR : IDataConnection {
+		private readonly RSSConnectionStringBuilder builder;
+
+		public XR(RSSConnectionStringBuilder builder) { this.builder = builder; }
+
+		public string GetCatalogName() { return "RSS"; }
+
+		public string GetSchemaName() { return "RSS"; }
+
+		/// <summary>
+		/// A property of the connection string, documented or not, or else a name=value line of Other;
+		/// null when none is set.
+		/// </summary>
+		public string GetConnectionProperty(string name) {
+			object value;
+			if (builder.TryGetValue(name, out value) && value != null) return Convert.ToString(value);
+			foreach (string line in (builder.Other ?? "").Split(new[] { '\r', '\n', ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+				int equals = line.IndexOf('=');
+				if (equals > 0 && YW.sy(line.Substring(0, equals).Trim(), name)) return line.Substring(equals + 1).Trim();
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Refuses an operation the connection does not permit: with ProviderPermissions set only the
+		/// operations it lists run, and a ReadOnly connection writes no file.
+		/// </summary>
+		public void B(oE permission, string opName) {
+			string allowed = GetConnectionProperty("providerpermissions");
+			if (permission == oE.bhc && !YW.Lv(allowed) && Array.FindIndex(allowed.Split(','), name => YW.sy(name.Trim(), opName)) < 0)
+				throw new Vf(opName, "The operation is not permitted by the connection's ProviderPermissions.");
+			if (permission == oE.S && YW.sh(GetConnectionProperty("readonly"), false))
+				throw new Vf(opName, "The connection is read-only: no file may be written.");
+		}
+
+		/// <summary>The Location folder of the schema files, with %APPDATA% resolved.</summary>
+		public string jM() {
+			string location = builder.Location;
+			if (YW.Lv(location)) return location;
+			return Environment.ExpandEnvironmentVariables(location.Replace("%APPDATA%", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)))
+				.Replace('\\', Path.DirectorySeparatorChar);
+		}
+
+		internal RSSConnectionStringBuilder Builder { get { return builder; } }
+
+		/// <summary>The messages the ops left, such as a schema file written.</summary>
+		internal readonly List<string> Messages = new List<string>();
+
+		private List<string> tables;
+		private readonly Dictionary<string, ColumnInfo[]> columns = new Dictionary<string, ColumnInfo[]>(StringComparer.OrdinalIgnoreCase);
+
+		/// <summary>The tables of the connection: the feed's, as ListTables names it. Read once.</summary>
+		internal List<string> Tables() {
+			if (tables == null) {
+				tables = new List<string>();
+				foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) tables.Add(row.Ua("tablename"));
+			}
+			return tables;
+		}
+
+		/// <summary>
+		/// The columns of a table: those its schema file in Location defines, else those ListColumns
+		/// finds in the feed. Read once.
+		/// </summary>
+		internal ColumnInfo[] Columns(string table) {
+			ColumnInfo[] found;
+			if (columns.TryGetValue(table, out found)) return found;
+			found = TbV.SchemaColumns(this, table);
+			if (found == null) {
+				List<ColumnInfo> list = new List<ColumnInfo>();
+				foreach (pWg row in TbV.Run(this, "LISTCOLUMNS", TbV.FeedInput(this), null)) {
+					int size, precision;
+					int.TryParse(row.Ua("ColumnSize"), out size);
+					int.TryParse(row.Ua("NumericPrecision"), out precision);
+					ColumnInfo column = new ColumnInfo(row.Ua("ColumnName"), TVU.yS(row.Ua("DataTypeName")), size, precision, 0, YW.sh(row.Ua("IsKey"), false));
+					column.SetAttribute("other:xPath", row.Ua("other:xPath"));
+					column.SetAttribute("other:valueFormat", row.Ua("other:valueFormat"));
+					list.Add(column);
+				}
+				found = list.ToArray();
+			}
+			columns[table] = found;
+			return found;
+		}
+	}
+}

@@ -1,0 +1,28 @@
+// One configuration request, "Name" to read an option or "Name=Value" to set it.
+namespace App.Cryptography {
+	sealed partial class ConfigRequest {
+		internal readonly string Name;
+		readonly string value;
+		public ConfigRequest(string setting) {
+			int equals=setting.IndexOf('=');
+			Name=(equals<0?setting:setting.Substring(0, equals)).Trim();
+			value=equals<0?null:setting.Substring(equals+1);
+		}
+		internal bool t(string name) {
+			return string.Equals(Name, name, System.StringComparison.OrdinalIgnoreCase);
+		}
+		internal bool g() {
+			return value==null;
+		}
+		internal string L() {
+			return value??"";
+		}
+		internal bool q() {
+			string text=L().Trim();
+			return text=="1"||text.Equals("true", System.StringComparison.OrdinalIgnoreCase);
+		}
+		internal int P() {
+			return int.Parse(L().Trim(), System.Globalization.CultureInfo.InvariantCulture);
+		}
+	}
+}

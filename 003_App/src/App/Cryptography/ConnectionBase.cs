@@ -1,0 +1,34 @@
+// Base class of the library components: text encoding, option dispatch, error and release hooks.
+namespace App.Cryptography {
+	abstract partial class ConnectionBase {
+		string charset="utf-8";
+		/// <summary>The empty byte array.</summary>
+		internal static readonly byte[] ak=new byte[0];
+		/// <summary>An exception caught in a callback, raised on the caller's thread by S().</summary>
+		protected internal System.Exception PendingException;
+		protected ConnectionBase(object owner) {
+		}
+		/// <summary>Sets the text encoding by name; null or empty means UTF-8.</summary>
+		protected internal void L(string encoding) {
+			charset=string.IsNullOrEmpty(encoding)?"utf-8":encoding;
+		}
+		protected internal string V() {
+			return charset;
+		}
+		protected internal void S() {
+			System.Exception pending=PendingException;
+			if(pending!=null) {
+				PendingException=null;
+				throw pending;
+			}
+		}
+		/// <summary>The end of the option chain: no class above knew this option.</summary>
+		protected internal virtual string ApplyOption(ConfigRequest option) {
+			throw new QuicException(100, "Unknown configuration setting: "+option.Name);
+		}
+		public virtual void ReleaseReferences(bool disposing) {
+			PendingException=null;
+		}
+		public abstract void OnError(int code, string message);
+	}
+}
