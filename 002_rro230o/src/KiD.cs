@@ -29,6 +29,11 @@ namespace rro230o
     C.bS("MELMETRO.RSSADOOPS.LISTCOLUMNS", typeof(KiE));
     C.bS("MELMETRO.RSSADOOPS.LISTTABLES", typeof(KiC));
     C.bS("MELMETRO.RSSADOOPS.CREATESCHEMA", typeof(KiR));
+
+    dfs = new pKf<string, Type>();
+    dfs.bS("DOMGET", typeof(Kij));
+    dfs.bS("DOMSEARCH", typeof(Kio));
+    dfs.bS("CLOSE", typeof(KiW));
   }
 
   /// <summary>

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using EvdeFen.Sql;
 
@@ -28,8 +29,10 @@ namespace rro230o {
 				throw new Vf("Query", "The feed tables are read-only: only SELECT and EXEC are supported.");
 			string name = FindTable(connection, table.GetName());
 			columns = connection.Columns(name);
+			string file = RsdScript.File(connection, name);
 			List<object[]> rows = new List<object[]>();
-			foreach (pWg row in Run(connection, "MELMETRO.RSSADOOPS.GETFEED", FeedInput(connection), new QueryInfo(statement)))
+			foreach (pWg row in file != null ? RsdScript.Run(connection, file, new QueryInfo(statement))
+				: Run(connection, "MELMETRO.RSSADOOPS.GETFEED", FeedInput(connection), new QueryInfo(statement)))
 				rows.Add(ToValues(row, columns));
 			return rows;
 		}
@@ -42,12 +45,10 @@ namespace rro230o {
 			}
 			pWg last;
 			List<pWg> output = Run(connection, exec.GetProcedureName(), input, new QueryInfo(exec), out last);
-			string declared;
+			// An op that emits no rows, such as CreateSchema, answers with the output row it leaves.
+			if (output.Count == 0 && last.Names.Count > 0) output.Add(last);
 			List<string> names = new List<string>();
-			if (output.Count == 0 && procedureOutputs.TryGetValue(OpKey(exec.GetProcedureName()), out declared)) {
-				names.AddRange(declared.Split(','));
-				output.Add(last);
-			} else foreach (pWg row in output)
+			foreach (pWg row in output)
 				foreach (string name in row.Names)
 					if (!names.Exists(known => YW.sy(known, name))) names.Add(name);
 			columns = names.ConvertAll(name => new ColumnInfo(name, 16, 2000, 0, 0, false)).ToArray();
@@ -63,11 +64,13 @@ namespace rro230o {
 			return "MELMETRO.RSSADOOPS." + name.ToUpperInvariant();
 		}
 
-		/// <summary>
-		/// The result columns of the procedures whose op leaves one output row rather than emitting
-		/// rows, in their declared order.
-		/// </summary>
-		private static readonly Dictionary<string, string> procedureOutputs = new Dictionary<string, string> { { "MELMETRO.RSSADOOPS.CREATESCHEMA", "Result,FileData" } };
+		/// <summary>The class of an op: a DOM op by its name, else a feed op by its registry key.</summary>
+		internal static Type OpType(string name) {
+			string key = OpKey(name);
+			Type type = KiD.dfs.ContainsKey(name.ToUpperInvariant()) ? KiD.dfs.q(name.ToUpperInvariant()) : KiD.C.ContainsKey(key) ? KiD.C.q(key) : null;
+			if (type == null) throw new Vf(name, "Unknown operation or procedure.");
+			return type;
+		}
 
 		/// <summary>Runs an op with an input and returns the rows it emits.</summary>
 		internal static List<pWg> Run(XR connection, string opName, pWg input, QueryInfo query) {
@@ -77,9 +80,7 @@ namespace rro230o {
 
 		/// <summary>Runs an op and returns the rows it emits, and its output row as the op left it.</summary>
 		internal static List<pWg> Run(XR connection, string opName, pWg input, QueryInfo query, out pWg last) {
-			string key = OpKey(opName);
-			Type type = KiD.C.ContainsKey(key) ? KiD.C.q(key) : null;
-			if (type == null) throw new Vf(opName, "Unknown operation or procedure.");
+			Type type = OpType(opName);
 			Rows rows = new Rows();
 			pCS context = new pCS(input, rows);
 			context.cS("connection", connection);
@@ -98,13 +99,19 @@ namespace rro230o {
 		/// <summary>The input of the feed's ops: its uri and format.</summary>
 		internal static pWg FeedInput(XR connection) {
 			pWg input = new pWg();
-			input.cD("uri", connection.GetConnectionProperty("URI"));
+			string uri = connection.GetConnectionProperty("URI");
+			// A relative file path is the working folder's, also when a schema file written from it is read elsewhere.
+			if (!YW.Lv(uri) && KDg.I(uri, connection) == KDp.FILE && !Path.IsPathRooted(YW.W(uri))) uri = Path.GetFullPath(YW.W(uri));
+			input.cD("uri", uri);
 			input.cD("format", connection.GetConnectionProperty("Format"));
 			return input;
 		}
 
 		/// <summary>The columns a schema file in Location defines for a table, or null when there is none.</summary>
-		internal static ColumnInfo[] SchemaColumns(XR connection, string table) { return null; }
+		internal static ColumnInfo[] SchemaColumns(XR connection, string table) {
+			string file = RsdScript.File(connection, table);
+			return file == null ? null : RsdScript.Columns(file);
+		}
 
 		/// <summary>The table's name as the connection lists it, or an error when it lists no such table.</summary>
 		internal static string FindTable(XR connection, string name) {
@@ -116,7 +123,8 @@ namespace rro230o {
 		private static object[] ToValues(pWg row, ColumnInfo[] columns) {
 			object[] values = new object[columns.Length];
 			for (int index = 0; index < columns.Length; index++)
-				values[index] = Typed(row.Ua(columns[index].GetColumnName()), columns[index].GetDataType());
+				values[index] = Typed(row.Count(columns[index].GetColumnName()) > 1 ? string.Join(",", Enumerable.Range(0, row.Count(columns[index].GetColumnName())).Select(n => row.Get(columns[index].GetColumnName(), n)))
+					: row.Ua(columns[index].GetColumnName()), columns[index].GetDataType());
 			return values;
 		}
 

@@ -60,10 +60,10 @@ namespace rro230o {
 		private List<string> tables;
 		private readonly Dictionary<string, ColumnInfo[]> columns = new Dictionary<string, ColumnInfo[]>(StringComparer.OrdinalIgnoreCase);
 
-		/// <summary>The tables of the connection: the feed's, as ListTables names it. Read once.</summary>
+		/// <summary>The tables of the connection: those its schema files define, then the feed's, as ListTables names it. Read once.</summary>
 		internal List<string> Tables() {
 			if (tables == null) {
-				tables = new List<string>();
+				tables = RsdScript.Tables(this);
 				foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) tables.Add(row.Ua("tablename"));
 			}
 			return tables;

@@ -105,5 +105,20 @@ namespace rro230o {
 
 		/// <summary>Text escaped for XML.</summary>
 		public static string Ln(string text) { return System.Security.SecurityElement.Escape(text); }
+	
+		/// <summary>A boolean setting, as sh reads it.</summary>
+		public static bool sO(string value, bool defaultValue) { return sh(value, defaultValue); }
+
+		/// <summary>The entries whose names match a "prefix*" pattern, named without the prefix.</summary>
+		public static pma OG(pma all, string pattern) {
+			string prefix = pattern.TrimEnd('*');
+			pma matching = new pma();
+			pmaKeys keys = all.H();
+			while (keys.FP()) {
+				string name = (string)keys.FD();
+				if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && name.Length > prefix.Length) matching.aw(name.Substring(prefix.Length), all.A(name));
+			}
+			return matching;
+		}
 	}
 }

@@ -63,9 +63,10 @@ namespace rro230o {
 		public void yg(string name, string value) { output.cD(name, value); }
 		public void Sm(string name, string value, int index) { output.Set(name, value, index); }
 
-		/// <summary>Hands a copy of the current output row to the receiver.</summary>
+		/// <summary>Hands a copy of the current output row to the receiver, then starts a new row.</summary>
 		public void Fl() {
 			if (receiver != null) receiver.bl(output.Copy());
+			output.Ut("*");
 		}
 
 		/// <summary>Records a message for the caller, such as a schema file written.</summary>
@@ -73,7 +74,10 @@ namespace rro230o {
 
 		internal IList<string> Messages { get { return log; } }
 
-		public void St(jV op, pWg input, SY receiver) { op.xh(new pCS(this, input, receiver)); }
+		public void St(jV op, pWg input, SY receiver) { op.xh(Child(input, receiver)); }
+
+		/// <summary>The context a sub-operation runs in.</summary>
+		internal pCS Child(pWg input, SY receiver) { return new pCS(this, input, receiver); }
 		public void ci(jV op, pWg input) { St(op, input, null); }
 		public pWg Uz() { return output; }
 		public pWg Fw() { return new pWg(); }
