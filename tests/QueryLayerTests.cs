@@ -43,4 +43,13 @@ public class QueryLayerTests
 		Assert.Equal(new object[] { 2400L }, Column("SELECT EnclosureLength * 2 FROM [Example News] WHERE guid = 'n1'"));
 		Assert.Equal(new object[] { "n1-Ann" }, Column("SELECT guid + '-' + DcCreator AS k FROM [Example News] ORDER BY k LIMIT 1"));
 	}
+
+	[Fact]
+	public void FunctionsRunInColumnsWhereAndOrderBy()
+	{
+		Assert.Equal(new object[] { "TEAM WINS FINAL", "MARKETS RISE" }, Column("SELECT UPPER(Title) FROM [Example News] WHERE ENDSWITH(Link, '.html') = 1 ORDER BY LEN(Title) DESC"));
+		Assert.Equal(new object[] { 2 }, Column("SELECT DAYOFWEEK(PubDate) FROM [Example News] WHERE guid = 'n1'"));
+		Assert.Contains("requires 1 argument", Assert.ThrowsAny<System.Exception>(() => Column("SELECT UPPER() FROM [Example News]")).Message);
+		Assert.Contains("Unknown function", Assert.ThrowsAny<System.Exception>(() => Column("SELECT NOSUCH(Title) FROM [Example News]")).Message);
+	}
 }
