@@ -1,17 +1,42 @@
-// TlD: the top of the data-access chain: a query returns at most the connection's Max Rows rows.
+// TlD: the top of the data-access chain: a query is normalized, then returns at most the connection's Max Rows rows.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using EvdeFen.Sql;
 
 namespace rro230o {
 	class TlD : TbV {
 		public TlD(IDataConnection connection, IDataAccess inner) : base(connection, inner) { }
 
-		/// <summary>Max Rows becomes the query's LIMIT when it has none or a larger one, so it also goes down to the feed when it can.</summary>
+		/// <summary>
+		/// A query is first normalized with the options KiD configures. Max Rows becomes the query's LIMIT when it has none or
+		/// a larger one, so it also goes down to the feed when it can. What the normalizers recorded is told only when the
+		/// query then fails.
+		/// </summary>
 		public override IEnumerable<object[]> Execute(SqlStatement statement, IDictionary<string, object> parameters, out ColumnInfo[] columns) {
+			List<Exception> errors = new List<Exception>();
+			NormalizationOption options = KiD.H.GetOption(DbOptions.NormalizationOptions) as NormalizationOption;
+			if (statement is SqlQueryStatement && options != null) new SqlNormalizer(options, new Metadata(connection), errors).Normalize(statement);
 			SqlSelectStatement select = statement as SqlSelectStatement;
 			int maxRows = connection.Builder.MaxRows;
 			if (select != null && maxRows > 0 && (select.GetLimit() < 0 || select.GetLimit() > maxRows)) select.SetLimit(maxRows);
-			return inner.Execute(statement, parameters, out columns);
+			try {
+				return inner.Execute(statement, parameters, out columns);
+			} catch (Exception e) when (errors.Count > 0) {
+				throw new Vf(null, e.Message + " (normalization: " + string.Join("; ", errors.Select(x => x.Message)) + ")", e);
+			}
+		}
+
+		/// <summary>The columns of the connection's tables, for the normalizers; null for a table it does not list.</summary>
+		private sealed class Metadata : IDataMetadata {
+			private readonly XR connection;
+
+			internal Metadata(XR connection) { this.connection = connection; }
+
+			public ColumnInfo[] GetColumns(string catalog, string schema, string table) {
+				string name = connection.Tables().FirstOrDefault(t => YW.sy(t, table));
+				return name == null ? null : connection.Columns(name);
+			}
 		}
 	}
 }

@@ -408,7 +408,9 @@ namespace rro230o {
 					} else {
 						candidates = inList.GetValues().Select(each => Value(each, env));
 					}
-					return candidates.Any(candidate => candidate != null && Compare(value, candidate) == 0) != inList.IsNot();
+					List<object> all = candidates.ToList();
+					if (all.Any(candidate => candidate != null && Compare(value, candidate) == 0)) return !inList.IsNot();
+					return all.Contains(null) ? null : (object)inList.IsNot();
 				}
 				SqlExistsCriteria exists = expression as SqlExistsCriteria;
 				if (exists != null) {

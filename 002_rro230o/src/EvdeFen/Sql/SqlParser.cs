@@ -131,7 +131,11 @@ namespace EvdeFen.Sql {
 			if (AcceptKw("WHERE")) s.SetCriteria(ParseExpr());
 			if (AcceptKw("GROUP")) {
 				ExpectKw("BY");
-				s.SetGroupBy(ParseExprList());
+				// GROUP BY () is the empty grouping set: an unnamed formula without arguments.
+				if (IsOp("(") && IsOp(")", 1)) {
+					p += 2;
+					s.GetGroupBy().Add(new SqlFormulaColumn("", null, null, null));
+				} else s.SetGroupBy(ParseExprList());
 			}
 			if (AcceptKw("HAVING")) s.SetHaving(ParseExpr());
 			if (AcceptKw("ORDER")) {
