@@ -7,6 +7,7 @@ using System.Linq;
 using EvdeFen.Sql;
 
 namespace System.Data.CData.RSS {
+	[Designer(typeof(RSSCommandDesigner))]
 	public sealed class RSSCommand : DbCommand {
 		private readonly RSSParameterCollection parameters = new RSSParameterCollection();
 

@@ -7,6 +7,7 @@ using EvdeFen.Sql;
 using rro230o;
 
 namespace System.Data.CData.RSS {
+	[Designer(typeof(RSSConnectionDesigner)), ToolboxItem(typeof(RSSConnectionToolboxItem))]
 	public sealed class RSSConnection : DbConnection {
 		private RSSConnectionStringBuilder builder = new RSSConnectionStringBuilder();
 		private XR connection;

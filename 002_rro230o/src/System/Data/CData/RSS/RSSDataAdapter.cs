@@ -2,6 +2,7 @@
 using System.Data.Common;
 
 namespace System.Data.CData.RSS {
+	[System.ComponentModel.Designer(typeof(RSSDataAdapterDesigner)), System.ComponentModel.ToolboxItem(typeof(RSSDataAdapterToolboxItem))]
 	public sealed class RSSDataAdapter : DbDataAdapter {
 		public RSSDataAdapter() { }
 
