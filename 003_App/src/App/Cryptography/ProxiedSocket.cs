@@ -381,7 +381,7 @@ namespace App.Cryptography {
 		/// On explicit dispose, the connection is closed first and close errors are ignored. The
 		/// socket and the last replaced TLS session are disposed on every path.
 		/// </summary>
-		public override void DisposeResources(bool disposing) {
+		public override void ReleaseReferences(bool disposing) {
 			bool flag;
 			flag = !disposing || ((ConnectionBase) this).IsDisposed;
 			if (!(flag)) {
@@ -402,7 +402,7 @@ namespace App.Cryptography {
 				((System.IDisposable) previousSession).Dispose();
 			}
 
-			base.DisposeResources(disposing);
+			base.ReleaseReferences(disposing);
 		}
 
 		public void SetKeepReading(bool value) {
@@ -436,7 +436,7 @@ namespace App.Cryptography {
 		/// Handles named settings. A query returns the current value as text, and a set applies the
 		/// value and returns "". Names not handled here go to the base class.
 		/// </summary>
-		protected internal override string ApplySetting(ConfigRequest setting) {
+		protected internal override string ApplyOption(ConfigRequest setting) {
 			TcpConnection tcp;
 			System.Collections.Hashtable sslInfo;
 			string result;
@@ -1444,7 +1444,7 @@ namespace App.Cryptography {
 																																																																																					certFilter.RequireSessionReuse = setting.GetBool();
 																																																																																				} else {
 
-																																																																																					result = base.ApplySetting(setting);
+																																																																																					result = base.ApplyOption(setting);
 																																																																																					goto L_1;
 																																																																																				}
 																																																																																			}
@@ -3662,7 +3662,7 @@ namespace App.Cryptography {
 			L_0:
 				if (!(flag)) {
 					ConnectCore(false, false);
-					NotifyError(118, line);
+					OnError(118, line);
 					parts = new object[4];
 					parts[0] = "Firewall error while attempting digest authentication. Expected 401 or 407 but got: ";
 					parts[1] = code;
@@ -3801,7 +3801,7 @@ namespace App.Cryptography {
 				flag = status[0] == '2';
 				if (!(flag)) {
 					ConnectCore(false, false);
-					NotifyError(118, authBuffer.ToText());
+					OnError(118, authBuffer.ToText());
 					message = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
 					throw new QuicException(118, message);
 				}
@@ -3859,7 +3859,7 @@ namespace App.Cryptography {
 			L_0:
 				if (!(flag)) {
 					ConnectCore(false, false);
-					NotifyError(118, line);
+					OnError(118, line);
 					parts = new object[4];
 					parts[0] = "Firewall error while attempting NTLM authentication. Expected 401 or 407 but got: ";
 					parts[1] = code;
@@ -3980,7 +3980,7 @@ namespace App.Cryptography {
 				flag = status[0] == '2';
 				if (!(flag)) {
 					ConnectCore(false, false);
-					NotifyError(118, authBuffer.ToText());
+					OnError(118, authBuffer.ToText());
 					message = "Firewall error after NTLM authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
 					throw new QuicException(118, message);
 				}
@@ -5415,7 +5415,7 @@ namespace App.Cryptography {
 		public virtual void NotifyRawData(int direction, byte[] data) {
 		}
 
-		public override void NotifyError(int code, string description) {
+		public override void OnError(int code, string description) {
 			bool flag = listener == null;
 			if (!(flag)) {
 				listener.OnError(code, description);
