@@ -20,6 +20,8 @@ public class BuilderTests
 		Assert.Equal(b.ConnectionString, copy.ConnectionString);
 		Assert.Equal("C:\\a;b", copy.Location);
 		Assert.Equal(5, copy.MaxRows);
+		Assert.Equal("", new RSSConnectionStringBuilder("Location=''").Location);
+		Assert.Equal("%APPDATA%\\CData\\RSS Data Provider\\Schema", new RSSConnectionStringBuilder("Location=").Location);
 	}
 
 	[Fact]

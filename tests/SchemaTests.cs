@@ -38,6 +38,7 @@ public class SchemaTests
 		File.WriteAllText(Path.Combine(folder, "page.xml"), "<html><body/></html>");
 		Assert.Contains("No columns were able to be identified", Assert.ThrowsAny<Exception>(() =>
 			ProviderTests.Query("URI=" + Path.Combine(folder, "page.xml") + ";Location=" + folder, "EXEC CreateSchema TableName='News'")).Message);
+		Assert.Contains("The connection property 'Location' must be specified.", Assert.ThrowsAny<Exception>(() => ProviderTests.Query(ProviderTests.Rss + ";Location=''", "EXEC CreateSchema TableName='News'")).Message);
 		Assert.Contains("read-only", Assert.ThrowsAny<Exception>(() => ProviderTests.Query(ProviderTests.Rss + ";Location=" + folder + ";ReadOnly=true", "EXEC CreateSchema TableName='News'")).Message);
 		Assert.Contains("not permitted", Assert.ThrowsAny<Exception>(() => ProviderTests.Query(ProviderTests.Rss + ";ProviderPermissions=GetFeed", "EXEC CreateSchema TableName='News'")).Message);
 	}

@@ -9,7 +9,7 @@ namespace rro230o {
 			if (text.Length > 0) text.Append(';');
 			text.Append(key.Replace("=", "==")).Append('=');
 			if (value == null) return;
-			bool quote = value.IndexOfAny(new[] { ';', '"', '\'' }) >= 0 || value.Trim().Length != value.Length;
+			bool quote = value.Length == 0 || value.IndexOfAny(new[] { ';', '"', '\'' }) >= 0 || value.Trim().Length != value.Length;
 			if (!quote) text.Append(value);
 			else if (value.IndexOf('"') < 0) text.Append('"').Append(value).Append('"');
 			else if (value.IndexOf('\'') < 0) text.Append('\'').Append(value).Append('\'');

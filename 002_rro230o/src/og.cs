@@ -41,7 +41,9 @@ namespace rro230o {
 				return new op(key.ToString().Trim(), value.ToString());
 			}
 			while (position < text.Length && text[position] != ';') value.Append(text[position++]);
-			return new op(key.ToString().Trim(), value.ToString().Trim());
+			// An empty unquoted value is no value, as the base builder reads it; '' is an empty one.
+			string unquoted = value.ToString().Trim();
+			return new op(key.ToString().Trim(), unquoted.Length == 0 ? null : unquoted);
 		}
 	}
 
