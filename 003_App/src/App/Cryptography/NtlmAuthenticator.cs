@@ -74,34 +74,34 @@ namespace App.Cryptography
 
         private bool CanUseSystemSspi()
         {
-            bool good = !ComponentBase.w() && ComponentBase.D();
+            bool good = !ConnectionBase.w() && ConnectionBase.D();
             return good;
         }
 
         public static bool IsKerberosToken(string protocol)
         {
-            if (TextUtil.uh(protocol))
+            if (PacketUtil.uh(protocol))
             {
                 return false;
             }
 
-            return ByteBuffer.g(TextUtil.a(protocol), _kerberosOid) > 0;
+            return ByteBuffer.g(PacketUtil.a(protocol), _kerberosOid) > 0;
         }
 
         public static bool IsAuthenticateToken(string gssToken)
         {
-            if (TextUtil.uh(gssToken))
+            if (PacketUtil.uh(gssToken))
             {
                 return false;
             }
 
             if (gssToken.StartsWith("NTLM ", System.StringComparison.Ordinal))
             {
-                gssToken = TextUtil.ii(gssToken, 5);
+                gssToken = PacketUtil.ii(gssToken, 5);
             }
 
             byte[] ntlmMarker = { (byte)'N', (byte)'T', (byte)'L', (byte)'M', (byte)'S', (byte)'S', (byte)'P', (byte)'\0', (byte)3, (byte)'\0', (byte)'\0', (byte)'\0' };
-            return ByteBuffer.J(TextUtil.a(gssToken), ntlmMarker);
+            return ByteBuffer.J(PacketUtil.a(gssToken), ntlmMarker);
         }
 
         public byte[] GetAuthenticationToken(string protocol, string user, string domain, string password, string host, byte[] authToken, object cert)
@@ -116,8 +116,8 @@ namespace App.Cryptography
                 int i = user.IndexOf("\\", System.StringComparison.Ordinal);
                 if (i > -1)
                 {
-                    domain = TextUtil.CJ(user, 0, i);
-                    user = TextUtil.ii(user, i + 1);
+                    domain = PacketUtil.CJ(user, 0, i);
+                    user = PacketUtil.ii(user, i + 1);
                 }
             }
 
@@ -131,7 +131,7 @@ namespace App.Cryptography
 
             if (CanUseSystemSspi())
             {
-                if ((TextUtil.iy("Negotiate", protocol) || TextUtil.iy("Kerberos", protocol)) || (_user.Length == 0 && _password.Length == 0) || _useSspi)
+                if ((PacketUtil.iy("Negotiate", protocol) || PacketUtil.iy("Kerberos", protocol)) || (_user.Length == 0 && _password.Length == 0) || _useSspi)
                 {
                     if (authToken == null || authToken.Length == 0)
                     {
@@ -163,7 +163,7 @@ namespace App.Cryptography
                         }
 
                         string systemUser = CryptoApi.D(_securityContext, _credentials);
-                        if (!TextUtil.uh(systemUser))
+                        if (!PacketUtil.uh(systemUser))
                         {
                             _log.Fu("\tSystem User: ").Fu(systemUser).Fu("\r\n");
                         }
@@ -273,7 +273,7 @@ namespace App.Cryptography
             }
             else
             {
-                byte[] checksum = TextUtil.J(message, 0, 16);
+                byte[] checksum = PacketUtil.J(message, 0, 16);
                 byte[] realMessage = new byte[message.Length - checksum.Length];
                 System.Security.Cryptography.ICryptoTransform cipher = null;
                 if (_server)
@@ -534,7 +534,7 @@ namespace App.Cryptography
                  */
                 if ((_negotiationFlags & 48) != 0)
                 {
-                    byte[] tmp = HmacMd5Hash(TextUtil.iN(serverChallenge, blob), ntlmV2Hash);
+                    byte[] tmp = HmacMd5Hash(PacketUtil.iN(serverChallenge, blob), ntlmV2Hash);
                     tmp = HmacMd5Hash(tmp, ntlmV2Hash);
                     sessionKey = tmp;
                     if ((_negotiationFlags & 0x40000000) == 0x40000000)
@@ -580,7 +580,7 @@ namespace App.Cryptography
                     byte[] userKey = Md4Hash(hash);
                     if ((_negotiationFlags & 0x80000) == 0x80000)
                     {
-                        byte[] newKey = HmacMd5Hash(TextUtil.iN(serverChallenge, TextUtil.J(lm, 0, 8)), userKey);
+                        byte[] newKey = HmacMd5Hash(PacketUtil.iN(serverChallenge, PacketUtil.J(lm, 0, 8)), userKey);
                         sessionKey = CryptoHelpers.GenerateRandomBytes(16);
                         encryptedSessionKey = Rc4Encrypt(newKey, sessionKey, 0, sessionKey.Length);
                     }
@@ -634,7 +634,7 @@ namespace App.Cryptography
                 throw new CngUnavailableException(e);
             }
 
-            byte[] prefix = TextUtil.uD("tls-server-end-point:");
+            byte[] prefix = PacketUtil.uD("tls-server-end-point:");
 
             byte[] cb = new byte[prefix.Length + authValues.Length];
             ArrayUtil.U(prefix, 0, cb, 0, prefix.Length);
@@ -705,19 +705,19 @@ namespace App.Cryptography
 
             if ((_negotiationFlags & 0x80) == 0x80)
             {
-                byte[] tmp = TextUtil.J(lmHash, 0, 7);
-                byte[] k = TextUtil.J(lmResponse, 0, 8);
+                byte[] tmp = PacketUtil.J(lmHash, 0, 7);
+                byte[] k = PacketUtil.J(lmResponse, 0, 8);
                 byte[] response1 = new byte[8];
                 Transform(tmp, k, response1, 0);
                 byte[] response2 = new byte[8];
-                Transform(TextUtil.iN(tmp, new byte[] { 0xbd, 0xbd, 0xbd, 0xbd }), k, response2, 0);
+                Transform(PacketUtil.iN(tmp, new byte[] { 0xbd, 0xbd, 0xbd, 0xbd }), k, response2, 0);
 
-                ntlm = TextUtil.iN(response1, response2);
+                ntlm = PacketUtil.iN(response1, response2);
             }
             else if ((_negotiationFlags & 0x400000) == 0x400000)
             {
-                byte[] tmp = TextUtil.J(lmHash, 0, 7);
-                ntlm = TextUtil.iN(tmp, new byte[8]);
+                byte[] tmp = PacketUtil.J(lmHash, 0, 7);
+                ntlm = PacketUtil.iN(tmp, new byte[8]);
             }
             else
             {
@@ -739,11 +739,11 @@ namespace App.Cryptography
             {
                 if (direction.ToUpper(CultureInfo.InvariantCulture).Equals("CLIENT"))
                 {
-                    key = Md5(TextUtil.iN(sessionKey, TextUtil.uF(ClientSigningKeyMagic)));
+                    key = Md5(PacketUtil.iN(sessionKey, PacketUtil.uF(ClientSigningKeyMagic)));
                 }
                 else
                 {
-                    key = Md5(TextUtil.iN(sessionKey, TextUtil.uF(serverSigningKeyMagic)));
+                    key = Md5(PacketUtil.iN(sessionKey, PacketUtil.uF(serverSigningKeyMagic)));
                 }
             }
 
@@ -767,32 +767,32 @@ namespace App.Cryptography
                     }
                     else if ((_negotiationFlags & Negotiate56) == Negotiate56)
                     {
-                        k = TextUtil.J(sessionKey, 0, 7);
+                        k = PacketUtil.J(sessionKey, 0, 7);
                     }
                     else
                     {
-                        k = TextUtil.J(sessionKey, 0, 5);
+                        k = PacketUtil.J(sessionKey, 0, 5);
                     }
 
                     if (direction.ToUpper(CultureInfo.InvariantCulture).Equals("CLIENT"))
                     {
-                        k = Md5(TextUtil.iN(k, TextUtil.uF(ClientSealingKeyMagic)));
+                        k = Md5(PacketUtil.iN(k, PacketUtil.uF(ClientSealingKeyMagic)));
                     }
                     else
                     {
-                        k = Md5(TextUtil.iN(k, TextUtil.uF(serverSealingKeyMagic)));
+                        k = Md5(PacketUtil.iN(k, PacketUtil.uF(serverSealingKeyMagic)));
                     }
                 }
                 else
                 {
                     if ((_negotiationFlags & Negotiate56) == Negotiate56)
                     {
-                        k = TextUtil.J(sessionKey, 0, 8);
+                        k = PacketUtil.J(sessionKey, 0, 8);
                         k[k.Length - 1] = 0xa0;
                     }
                     else
                     {
-                        k = TextUtil.J(sessionKey, 0, 8);
+                        k = PacketUtil.J(sessionKey, 0, 8);
                         k[5] = 0xe5;
                         k[6] = 0x38;
                         k[7] = 0xb0;
@@ -896,8 +896,8 @@ namespace App.Cryptography
         private static byte[] ComputeDesResponse(byte[] key, byte[] data)
         {
             byte[] ret = new byte[24];
-            byte[] first = TextUtil.J(key, 0, 7);
-            byte[] second = TextUtil.J(key, 7, 7);
+            byte[] first = PacketUtil.J(key, 0, 7);
+            byte[] second = PacketUtil.J(key, 7, 7);
             byte[] third = new byte[] { key[14], key[15], 0, 0, 0, 0, 0 };
             Transform(SetParity(first), data, ret, 0);
             Transform(SetParity(second), data, ret, 8);
@@ -953,7 +953,7 @@ namespace App.Cryptography
 
         private static byte[] HmacMd5Hash(byte[] data, byte[] key)
         {
-            if (ComponentBase.ar)
+            if (ConnectionBase.ar)
             {
                 throw new CngUnavailableException("NTLMv2 is not supported in FIPS compliance mode.");
             }
@@ -992,7 +992,7 @@ namespace App.Cryptography
                 return string.Empty;
             }
 
-            return TextUtil.ua(TextUtil.i(bin, false));
+            return PacketUtil.ua(PacketUtil.i(bin, false));
         }
 
         internal static void LogToken(byte[] inMess, CharBuffer log)
@@ -1008,7 +1008,7 @@ namespace App.Cryptography
                 return;
             }
 
-            if (ByteBuffer.J(inMess, TextUtil.uF("NTLMSSP\0")))
+            if (ByteBuffer.J(inMess, PacketUtil.uF("NTLMSSP\0")))
             {
                 log.Fu("Found NTLM token:").Fu("\r\n");
                 log.Fu("\tLength: ").Fu((object)inMess.Length).Fu("\r\n");
@@ -1025,7 +1025,7 @@ namespace App.Cryptography
                         int targetNameMaxLen = buffer.q();
                         int targetNameOffset = buffer.N();
                         int negBuffer = buffer.N();
-                        log.Fu("\tFlags: ").Fu(TextUtil.ux(negBuffer)).Fu("\r\n");
+                        log.Fu("\tFlags: ").Fu(PacketUtil.ux(negBuffer)).Fu("\r\n");
                         string charset = "ASCII";
                         if ((negBuffer & 1) == 1)
                         {
@@ -1034,12 +1034,12 @@ namespace App.Cryptography
 
                         LogStringField("Target Name", buffer, targetNameOffset, targetNameLen, targetNameMaxLen, charset, log);
                         byte[] challenge = buffer.oI(8);
-                        log.Fu("\tChallenge: ").Fu(TextUtil.ua(HexEncoder.J(challenge, true))).Fu("\r\n");
+                        log.Fu("\tChallenge: ").Fu(PacketUtil.ua(HexEncoder.J(challenge, true))).Fu("\r\n");
 
                         if ((negBuffer & 0x4000) == 0x4000)
                         {
                             byte[] serverContext = buffer.oI(8);
-                            log.Fu("\tReserved: ").Fu(TextUtil.ua(HexEncoder.J(serverContext, true))).Fu("\r\n");
+                            log.Fu("\tReserved: ").Fu(PacketUtil.ua(HexEncoder.J(serverContext, true))).Fu("\r\n");
                         }
 
                         if ((negBuffer & 0x800000) == 0x800000)
@@ -1083,7 +1083,7 @@ namespace App.Cryptography
                                             break;
                                     }
 
-                                    string subItemValue = TextUtil.iV(item.U, "utf-16");
+                                    string subItemValue = PacketUtil.iV(item.U, "utf-16");
                                     if (item.m == 7)
                                     {
                                         NtlmMessage itemBuffer = new NtlmBuffer(item.N());
@@ -1113,7 +1113,7 @@ namespace App.Cryptography
                         log.Fu("\tNTLM Message Type: Negotiate").Fu("\r\n");
 
                         int localFlags = buffer.N();
-                        log.Fu("\tFlags: ").Fu(TextUtil.ux(localFlags)).Fu("\r\n");
+                        log.Fu("\tFlags: ").Fu(PacketUtil.ux(localFlags)).Fu("\r\n");
 
                         if (buffer.w() > 16)
                         {
@@ -1191,7 +1191,7 @@ namespace App.Cryptography
                             maxlenSession = buffer.q();
                             offsetSession = buffer.N();
                             negBuffer = buffer.N();
-                            log.Fu("\tFlags: ").Fu(TextUtil.ux(negBuffer)).Fu("\r\n");
+                            log.Fu("\tFlags: ").Fu(PacketUtil.ux(negBuffer)).Fu("\r\n");
                             if (buffer.D() < prevoffset || (prevoffset <= 0 && buffer.P() > 0))
                             {
                                 LogVersion(buffer, log);
@@ -1348,7 +1348,7 @@ namespace App.Cryptography
             if (len > 0)
             {
                 byte[] data = responseBuffer.w(offset, len < maxLength ? len : maxLength);
-                log.Fu("\t" + name + ": ").Fu(TextUtil.ua(TextUtil.y(8, data, true))).Fu("\r\n");
+                log.Fu("\t" + name + ": ").Fu(PacketUtil.ua(PacketUtil.y(8, data, true))).Fu("\r\n");
             }
         }
 
@@ -1382,7 +1382,7 @@ namespace App.Cryptography
                 {
                     log.Fu("use-session-key(").Fu((apOption[apOption.Length - 4] & 0x40) == 0x40 ? "1" : "0").Fu(") ");
                     log.Fu("mutual-required(").Fu((apOption[apOption.Length - 4] & 0x20) == 0x20 ? "1" : "0").Fu(") ");
-                    log.Fu(TextUtil.ua(TextUtil.y(8, apOption, true))).Fu("\r\n");
+                    log.Fu(PacketUtil.ua(PacketUtil.y(8, apOption, true))).Fu("\r\n");
                 }
                 else
                 {
@@ -1397,7 +1397,7 @@ namespace App.Cryptography
                 log.Fu(indent).Fu("Ticket: ").Fu("\r\n");
                 log.Fu(indent).Fu("\tTkt-vno: ").Fu((object)num.ReadInteger()).Fu("\r\n");
                 num = ticket.ReadNestedReader();
-                log.Fu(indent).Fu("\tRealm: ").Fu(TextUtil.uY(num.ReadValueBytes())).Fu("\r\n");
+                log.Fu(indent).Fu("\tRealm: ").Fu(PacketUtil.uY(num.ReadValueBytes())).Fu("\r\n");
 
                 num = ticket.ReadNestedReader();
                 num.TrimToContent();
@@ -1406,7 +1406,7 @@ namespace App.Cryptography
                 num.TrimToContent();
                 while (!num.IsExhausted())
                 {
-                    log.Fu(indent).Fu("\t\tName: ").Fu(TextUtil.uY(num.ReadValueBytes())).Fu("\r\n");
+                    log.Fu(indent).Fu("\t\tName: ").Fu(PacketUtil.uY(num.ReadValueBytes())).Fu("\r\n");
                 }
 
                 num = asn1.ReadNestedReader();

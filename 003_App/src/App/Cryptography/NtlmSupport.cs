@@ -1,0 +1,292 @@
+// What NtlmAuthenticator uses: its message buffer and AV pairs, channel bindings, and the shared helpers it calls.
+using System;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace App.Cryptography {
+	/// <summary>Little-endian NTLM message: appends at the end, reads from a position, patches at an offset.</summary>
+	class NtlmMessage {
+		readonly MemoryStream bytes;
+		int position;
+		public NtlmMessage() {
+			bytes=new MemoryStream();
+		}
+		public NtlmMessage(byte[] data) {
+			bytes=new MemoryStream();
+			bytes.Write(data, 0, data.Length);
+		}
+		void Put(long value, int count) {
+			for(int i=0; i<count; i++)
+				bytes.WriteByte((byte)(value>>(8*i)));
+		}
+		long Take(int count) {
+			byte[] data=oI(count);
+			long value=0;
+			for(int i=count-1; i>=0; i--)
+				value=value<<8|data[i];
+			return value;
+		}
+		/// <summary>Writes the signature "NTLMSSP", then suffix and the closing NUL.</summary>
+		internal void on(string suffix) {
+			Z(Encoding.ASCII.GetBytes("NTLMSSP"+suffix+"\0"));
+		}
+		internal void oF(byte value) {
+			bytes.WriteByte(value);
+		}
+		internal void oo(int value) {
+			bytes.WriteByte((byte)value);
+		}
+		internal void ot(int value) {
+			Put(value, 2);
+		}
+		internal void oX(int value) {
+			Put(value, 4);
+		}
+		internal void oy(long value) {
+			Put(value, 8);
+		}
+		internal void Z(byte[] data) {
+			bytes.Write(data, 0, data.Length);
+		}
+		/// <summary>Overwrites a 16-bit value at offset.</summary>
+		internal void k(int offset, int value) {
+			byte[] buffer=bytes.GetBuffer();
+			buffer[offset]=(byte)value;
+			buffer[offset+1]=(byte)(value>>8);
+		}
+		/// <summary>Overwrites a 32-bit value at offset.</summary>
+		internal void S(int offset, long value) {
+			k(offset, (int)value&0xffff);
+			k(offset+2, (int)(value>>16)&0xffff);
+		}
+		internal byte[] g() {
+			return bytes.ToArray();
+		}
+		/// <summary>Reads the NUL-terminated signature.</summary>
+		internal string J() {
+			StringBuilder text=new StringBuilder();
+			for(int value=R(); value!=0; value=R())
+				text.Append((char)value);
+			return text.ToString();
+		}
+		internal int N() {
+			return (int)Take(4);
+		}
+		internal int q() {
+			return (int)Take(2);
+		}
+		internal int R() {
+			return oI(1)[0];
+		}
+		internal long ws() {
+			return Take(8);
+		}
+		internal byte[] oI(int count) {
+			byte[] data=w(position, count);
+			position+=count;
+			return data;
+		}
+		/// <summary>count bytes at offset; error when the message is shorter.</summary>
+		internal byte[] w(int offset, int count) {
+			if(offset<0||count<0||offset+count>bytes.Length)
+				throw new CngUnavailableException(0, "NTLM message too short: "+count+" bytes at "+offset+" of "+bytes.Length+".");
+			return PacketUtil.J(bytes.GetBuffer(), offset, count);
+		}
+		internal int w() {
+			return (int)bytes.Length;
+		}
+		internal int D() {
+			return position;
+		}
+		internal int P() {
+			return (int)bytes.Length-position;
+		}
+	}
+
+	sealed class NtlmBuffer: NtlmMessage {
+		public NtlmBuffer() {
+		}
+		public NtlmBuffer(byte[] data): base(data) {
+		}
+		internal byte[] U() {
+			return g();
+		}
+	}
+
+	/// <summary>One AV_PAIR of an NTLM target information list; id 0 ends the list.</summary>
+	sealed class AvPair {
+		internal readonly int m;
+		internal readonly byte[] U;
+		public AvPair(NtlmMessage message) {
+			m=message.q();
+			U=message.oI(message.q());
+		}
+		public AvPair(int id, byte[] value) {
+			m=id;
+			U=value;
+		}
+		public AvPair(): this(0, ConnectionBase.EmptyBytes) {
+		}
+		internal byte[] N() {
+			NtlmBuffer buffer=new NtlmBuffer();
+			buffer.ot(m);
+			buffer.ot(U.Length);
+			buffer.Z(U);
+			return buffer.U();
+		}
+	}
+
+	/// <summary>gss_channel_bindings_struct with no addresses and L as the application data.</summary>
+	sealed class ChannelBindingsBlob {
+		internal byte[] L=ConnectionBase.EmptyBytes;
+		internal byte[] i() {
+			NtlmBuffer buffer=new NtlmBuffer();
+			for(int field=0; field<4; field++)
+				buffer.oX(0);
+			buffer.oX(L.Length);
+			buffer.Z(L);
+			return buffer.U();
+		}
+	}
+
+	sealed class HmacMd5: HMACMD5 {
+		public HmacMd5(byte[] key): base(key) {
+		}
+	}
+
+	/// <summary>An NTLM or crypto failure; a QuicException, so socket callers see its code.</summary>
+	sealed class CngUnavailableException: QuicException {
+		public CngUnavailableException(int code, string message): base(code, message) {
+		}
+		public CngUnavailableException(string message): base(0, message) {
+		}
+		public CngUnavailableException(Exception inner): base(inner) {
+		}
+		public CngUnavailableException(Exception inner, int code, string message): base(inner, code, message) {
+		}
+	}
+
+	partial class QuicException {
+		public QuicException(string message): this(0, message) {
+		}
+	}
+
+	sealed partial class Certificate {
+		/// <summary>The DER encoding, as hashed for the tls-server-end-point channel binding.</summary>
+		internal byte[] ll() {
+			return GetEncoded();
+		}
+	}
+
+	sealed partial class CharBuffer {
+		internal CharBuffer Fu(object value) {
+			text.Append(value);
+			return this;
+		}
+	}
+
+	abstract partial class ConnectionBase {
+		/// <summary>FIPS compliance mode: algorithms outside FIPS (MD5-based NTLMv2 among them) are refused.</summary>
+		internal static bool ar;
+		/// <summary>Random generator kind: 2 asks for hash_drbg, anything else the platform's RNG.</summary>
+		internal static int av;
+	}
+
+	abstract partial class NtlmProviderBase {
+		internal static readonly byte[] w=new byte[0];
+	}
+
+	static partial class PacketUtil {
+		internal static byte[] a(string base64) {
+			return Convert.FromBase64String(base64.Trim());
+		}
+		internal static byte[] iN(byte[] first, byte[] second) {
+			byte[] joined=new byte[first.Length+second.Length];
+			Buffer.BlockCopy(first, 0, joined, 0, first.Length);
+			Buffer.BlockCopy(second, 0, joined, first.Length, second.Length);
+			return joined;
+		}
+		internal static byte[] uD(string text) {
+			return ToBytes(text);
+		}
+		internal static byte[] uF(string text) {
+			return Encoding.UTF8.GetBytes(text);
+		}
+		internal static string uY(byte[] data) {
+			return Encoding.UTF8.GetString(data);
+		}
+		internal static string ua(byte[] data) {
+			return BytesToString(data);
+		}
+		internal static string iV(byte[] data, string charset) {
+			return DictionaryUtil.GetEncoding(charset).GetString(data);
+		}
+		internal static string ux(int value) {
+			return "0x"+value.ToString("X8");
+		}
+		/// <summary>Hex digits of data as bytes, upper or lower case.</summary>
+		internal static byte[] i(byte[] data, bool upper) {
+			return ToBytes(upper?ToHex(data).ToUpperInvariant():ToHex(data));
+		}
+		/// <summary>Hex digits of data as bytes, a space between groups of group bytes.</summary>
+		internal static byte[] y(int group, byte[] data, bool upper) {
+			StringBuilder text=new StringBuilder();
+			for(int at=0; at<data.Length; at+=group)
+				text.Append(at==0?"":" ").Append(ToHex(J(data, at, Math.Min(group, data.Length-at))));
+			return ToBytes(upper?text.ToString().ToUpperInvariant():text.ToString());
+		}
+	}
+
+	static class HexEncoder {
+		internal static byte[] J(byte[] data, bool upper) {
+			return PacketUtil.i(data, upper);
+		}
+	}
+
+	static class ByteBuffer {
+		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
+		internal static int g(byte[] data, byte[] pattern) {
+			for(int at=0; at<=data.Length-pattern.Length; at++)
+				if(RegionMatches(data, at, pattern))
+					return at;
+			return -1;
+		}
+		internal static bool J(byte[] data, byte[] prefix) {
+			return data.Length>=prefix.Length&&RegionMatches(data, 0, prefix);
+		}
+		static bool RegionMatches(byte[] data, int at, byte[] pattern) {
+			for(int i=0; i<pattern.Length; i++)
+				if(data[at+i]!=pattern[i])
+					return false;
+			return true;
+		}
+	}
+
+	static class ArrayUtil {
+		internal static void U(Array source, int sourceIndex, Array destination, int destinationIndex, int length) {
+			Array.Copy(source, sourceIndex, destination, destinationIndex, length);
+		}
+		internal static long L() {
+			return SystemClock.L();
+		}
+	}
+
+	static class AddressResolver {
+		internal static string a() {
+			return Dns.GetHostName();
+		}
+	}
+
+	/// <summary>A time given in milliseconds since 1970, shown in UTC.</summary>
+	sealed class FileTimeValue {
+		readonly long milliseconds;
+		public FileTimeValue(long milliseconds) {
+			this.milliseconds=milliseconds;
+		}
+		public override string ToString() {
+			return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds).ToString("yyyy-MM-dd HH:mm:ss.fff 'UTC'");
+		}
+	}
+}
