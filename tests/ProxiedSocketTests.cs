@@ -12,7 +12,7 @@ using App.Cryptography;
 using Xunit;
 
 public class ProxiedSocketTests {
-	static readonly X509Certificate2 ServerCert=MakeCert("CN=localhost"), OtherCert=MakeCert("CN=other");
+	internal static readonly X509Certificate2 ServerCert=MakeCert("CN=localhost"), OtherCert=MakeCert("CN=other");
 
 	/// <summary>A self-signed certificate with its key, made by openssl.</summary>
 	static X509Certificate2 MakeCert(string subject) {
@@ -29,7 +29,7 @@ public class ProxiedSocketTests {
 	}
 
 	/// <summary>Serves each accepted client on its own thread; returns the port.</summary>
-	static int Serve(Action<TcpClient> handler) {
+	internal static int Serve(Action<TcpClient> handler) {
 		TcpListener listener=new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
 		new Thread(() => {
@@ -56,7 +56,7 @@ public class ProxiedSocketTests {
 		}
 	});
 
-	static byte[] ReadExactly(Stream stream, int count) {
+	internal static byte[] ReadExactly(Stream stream, int count) {
 		byte[] data=new byte[count];
 		for(int read=0, n; read<count; read+=n)
 			if((n=stream.Read(data, read, count-read))<=0)
@@ -74,7 +74,7 @@ public class ProxiedSocketTests {
 	}
 
 	/// <summary>SOCKS5 with user/password "bob"/"pw" (RFC 1928/1929), connecting to the requested IPv4 port.</summary>
-	static readonly int Socks5Port=Serve(client => {
+	internal static readonly int Socks5Port=Serve(client => {
 		NetworkStream stream=client.GetStream();
 		byte[] greeting=ReadExactly(stream, 2);
 		byte[] methods=ReadExactly(stream, greeting[1]);
@@ -105,7 +105,7 @@ public class ProxiedSocketTests {
 	});
 
 	/// <summary>HTTP CONNECT proxy requiring Basic bob:pw.</summary>
-	static readonly int ConnectPort=Serve(client => {
+	internal static readonly int ConnectPort=Serve(client => {
 		NetworkStream stream=client.GetStream();
 		StringBuilder head=new StringBuilder();
 		while(!head.ToString().EndsWith("\r\n\r\n"))
@@ -118,7 +118,7 @@ public class ProxiedSocketTests {
 			Relay(stream, int.Parse(lines[0].Split(' ')[1].Split(':')[1]));
 	});
 
-	static readonly int SilentPort=Serve(client => Thread.Sleep(10000));
+	internal static readonly int SilentPort=Serve(client => Thread.Sleep(10000));
 
 	static ProxiedSocket NewSocket(int firewallType=0, int proxyPort=0, string user="bob") {
 		ProxiedSocket socket=new ProxiedSocket(null, new object());
