@@ -121,5 +121,6 @@ public class ProviderTests
 		Assert.Contains("Invalid column name", Assert.ThrowsAny<Exception>(() => Query(Rss, "SELECT Nope FROM [Example News]")).Message);
 		Assert.Contains("read-only", Assert.ThrowsAny<Exception>(() => Query(Rss, "DELETE FROM [Example News]")).Message);
 		Assert.ThrowsAny<Exception>(() => Query(Rss, "SELEC Title FROM x"));
+		Assert.Contains("Could not resolve URI", Assert.ThrowsAny<Exception>(() => Query("URI=/nowhere/feed.xml", "SELECT * FROM Feed")).Message);
 	}
 }

@@ -63,8 +63,9 @@ namespace rro230o {
 		/// <summary>The tables of the connection: those its schema files define, then the feed's, as ListTables names it. Read once.</summary>
 		internal List<string> Tables() {
 			if (tables == null) {
-				tables = RsdScript.Tables(this);
-				foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) tables.Add(row.Ua("tablename"));
+				List<string> found = RsdScript.Tables(this);
+				foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) found.Add(row.Ua("tablename"));
+				tables = found;
 			}
 			return tables;
 		}
