@@ -734,7 +734,7 @@ namespace App.Cryptography
         {
             if (usePss) 
             {
-                return this.SignPss(hash, NoPrefix, mgfHashName, saltLength);
+                return this.SignPss(hash, mgfHashName, mgfHashName, saltLength);
             }
             return this.SignPkcs1(hash, NoPrefix);
         }
