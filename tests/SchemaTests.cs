@@ -25,6 +25,10 @@ public class SchemaTests
 		Assert.Equal("News", ProviderTests.Query(connection, "SELECT TableName FROM sys_tables").Single()[0]);
 		Assert.Equal(ProviderTests.Query(ProviderTests.Rss, "SELECT guid, Title, Category, PubDate FROM [Example News]").Select(r => string.Join("|", r)),
 			ProviderTests.Query(connection, "SELECT guid, Title, Category, PubDate FROM News").Select(r => string.Join("|", r)));
+		// A repeated element mapped without the delimited format keeps all its values: GetFeed asks for vector items.
+		string file = Path.Combine(folder, "News.rsd");
+		File.WriteAllText(file, File.ReadAllText(file).Replace("other:valueFormat=\"delimited\"", ""));
+		Assert.Equal("business,markets", ProviderTests.Query(connection, "SELECT Category FROM News WHERE guid = 'n1'").Single()[0]);
 	}
 
 	[Fact]

@@ -10,8 +10,9 @@ namespace rro230o {
 		/// Reads the uri or text and emits one row per repeatelement, with the fields elementMapPath#
 		/// names elementMapName# (an "@name" path reads an attribute), and delimitedpath# fields whose
 		/// repeated values are joined with commas; at most limit rows. Paths outside the repeat element
-		/// (feed-level values) give their value to every row. With parsedata FALSE the content is only
-		/// sampled.
+		/// (feed-level values) give their value to every row. With usevectoritems TRUE a mapped element
+		/// that repeats in a row keeps all its values (a vector), else its first. With parsedata FALSE the
+		/// content is only sampled.
 		/// </summary>
 		public void xh(pCS context) {
 			if (YW.sh(context.OD("parsedata"), true)) x = new Rows(this, context);
@@ -24,9 +25,10 @@ namespace rro230o {
 			private readonly string repeat;
 			private readonly List<string[]> maps = new List<string[]>();
 			private readonly int limit;
+			private readonly bool vector;
 			private int count;
-			private Dictionary<string, string> row;
-			private readonly Dictionary<string, string> outside = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			private Dictionary<string, List<string>> row;
+			private readonly Dictionary<string, List<string>> outside = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
 			internal Rows(KiQ owner, pCS context) {
 				this.owner = owner;
@@ -37,6 +39,7 @@ namespace rro230o {
 				for (int index = 0; index < context.Oe("delimitedpath"); index++)
 					maps.Add(new[] { Normal(context.yQ("delimitedpath", index)), context.yQ("delimitedname", index), "," });
 				if (!int.TryParse(context.OD("limit"), out limit)) limit = -1;
+				vector = YW.sh(context.OD("usevectoritems"), false);
 			}
 
 			private static string Normal(string mapPath) { return "/" + mapPath.Trim('/'); }
@@ -46,7 +49,7 @@ namespace rro230o {
 			}
 
 			protected override void Start(string elementPath, IList<KeyValuePair<string, string>> attributes) {
-				if (elementPath == repeat) row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+				if (elementPath == repeat) row = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 				foreach (KeyValuePair<string, string> attribute in attributes) Take(elementPath + "@" + attribute.Key, attribute.Value);
 			}
 
@@ -56,9 +59,13 @@ namespace rro230o {
 					return;
 				}
 				context.Uz().Ut("*");
+				HashSet<string> mapped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 				foreach (string[] map in maps) {
-					string value;
-					if (row.TryGetValue(map[1], out value) || outside.TryGetValue(map[1], out value)) context.yg(map[1], value);
+					List<string> values;
+					if (!mapped.Add(map[1]) || !(row.TryGetValue(map[1], out values) || outside.TryGetValue(map[1], out values))) continue;
+					if (map[2] != "") context.yg(map[1], string.Join(map[2], values));
+					else if (!vector) context.yg(map[1], values[0]);
+					else for (int index = 0; index < values.Count; index++) context.Sm(map[1], values[index], index);
 				}
 				row = null;
 				context.Fl();
@@ -69,13 +76,15 @@ namespace rro230o {
 			}
 
 			private void Take(string valuePath, string value) {
-				foreach (string[] map in maps) {
-					if (!string.Equals(map[0], valuePath, StringComparison.OrdinalIgnoreCase)) continue;
-					Dictionary<string, string> target = Inside(valuePath) && row != null ? row : outside;
-					string known;
-					if (!target.TryGetValue(map[1], out known)) target[map[1]] = value;
-					else if (map[2] != "") target[map[1]] = known + map[2] + value;
-				}
+				bool inRow = Inside(valuePath) && row != null;
+				foreach (string[] map in maps)
+					if (string.Equals(map[0], valuePath, StringComparison.OrdinalIgnoreCase)) Add(inRow ? row : outside, map[1], value);
+			}
+
+			private static void Add(Dictionary<string, List<string>> fields, string name, string value) {
+				List<string> values;
+				if (!fields.TryGetValue(name, out values)) fields[name] = values = new List<string>();
+				values.Add(value);
 			}
 		}
 	}

@@ -43,6 +43,7 @@ namespace rro230o {
 		private readonly SqlStatement statement;
 		public QueryInfo(SqlStatement statement) { this.statement = statement; }
 		public SqlStatement GetStatement() { return statement; }
-		public SqlSelectStatement GetSelect() { return statement as SqlSelectStatement; }
+		/// <summary>The query as a SELECT; another statement, such as an EXEC, reads like a SELECT without a LIMIT.</summary>
+		public SqlSelectStatement GetSelect() { return statement as SqlSelectStatement ?? new SqlSelectStatement(); }
 	}
 }
