@@ -22,8 +22,8 @@ namespace rro230o {
 			if (select != null && maxRows > 0 && (select.GetLimit() < 0 || select.GetLimit() > maxRows)) select.SetLimit(maxRows);
 			try {
 				return inner.Execute(statement, parameters, out columns);
-			} catch (Exception e) when (errors.Count > 0) {
-				throw new Vf(null, e.Message + " (normalization: " + string.Join("; ", errors.Select(x => x.Message)) + ")", e);
+			} catch (Exception e) when (errors.Any(x => x.Message != e.Message)) {
+				throw new Vf(null, e.Message + " (normalization: " + string.Join("; ", errors.Select(x => x.Message).Where(x => x != e.Message).Distinct()) + ")", e);
 			}
 		}
 
