@@ -138,8 +138,11 @@ namespace rro230o {
 			"ProxyExceptions", "ProxySSLType", "FirewallType", "FirewallServer", "FirewallPort", "FirewallUser", "FirewallPassword", "SSLServerCert" };
 
 		/// <summary>Puts the connection's proxy, firewall and SSL settings on a request.</summary>
-		public static void v(pCS context, pWg request, XR connection) {
-			foreach (string name in settings) {
+		public static void v(pCS context, pWg request, XR connection) { Copy(settings, request, connection); }
+
+		/// <summary>Puts the connection's values of the named settings on a request that has none of its own.</summary>
+		internal static void Copy(string[] names, pWg request, IDataConnection connection) {
+			foreach (string name in names) {
 				string value = connection == null ? null : connection.GetConnectionProperty(name);
 				if (!YW.Lv(value) && YW.Lv(request.Ua(name))) request.cD(name, value);
 			}

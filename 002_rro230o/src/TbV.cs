@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using EvdeFen.Sql;
 
 namespace rro230o {
@@ -143,25 +142,17 @@ namespace rro230o {
 			}
 		}
 
-		private static readonly string[] dateFormats = { "ddd, d MMM yyyy HH:mm:ss zzz", "d MMM yyyy HH:mm:ss zzz", "ddd, d MMM yyyy HH:mm zzz", "ddd, d MMM yyyy HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", "yyyy-MM-dd" };
-
 		/// <summary>
 		/// A feed date: RFC-822 as RSS writes it (the KiD.s pattern, with zones such as +0000, GMT or
-		/// EST) or ISO 8601 as ATOM writes it; the result is in UTC when the text names a zone.
+		/// EST) or ISO 8601 as ATOM writes it, read as VW reads dates; the result is in UTC when the text
+		/// names a zone.
 		/// </summary>
 		internal static bool Date(string text, out DateTime value) {
-			string normal = Regex.Replace(text.Trim(), @"\s+", " ");
-			normal = Regex.Replace(normal, @" (UT|UTC|GMT|Z)$", " +00:00");
-			normal = Regex.Replace(normal, @" ([ECMP])([SD])T$", m => " -0" + ("ECMP".IndexOf(m.Groups[1].Value) + (m.Groups[2].Value == "S" ? 5 : 4)) + ":00");
-			normal = Regex.Replace(normal, @" ([+-]\d\d)(\d\d)$", " $1:$2");
-			DateTimeOffset parsed;
-			if (DateTimeOffset.TryParseExact(normal, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsed)
-				|| DateTimeOffset.TryParse(normal, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsed)) {
-				value = parsed.UtcDateTime;
-				return true;
-			}
-			value = DateTime.MinValue;
-			return false;
+			TimeSpan? offset;
+			if (!VW.P(text, out value, out offset)) return false;
+			if (offset.HasValue) value = new DateTimeOffset(DateTime.SpecifyKind(value, DateTimeKind.Unspecified), offset.Value).UtcDateTime;
+			value = DateTime.SpecifyKind(value, DateTimeKind.Utc);
+			return true;
 		}
 	}
 }

@@ -1,21 +1,8 @@
 // RTRIM: text without trailing spaces (or the characters given as second argument).
 namespace rro230o {
-	using System;
-	using EvdeFen.Sql;
+	class TiW : TrimFunction {
+		public TiW() : base("RTRIM") { }
 
-	class TiW : Xm {
-		public TiW() : base("RTRIM", 16, 1, 2) { }
-
-		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
-			I(args);
-			if (q(args[0])) {
-				return null;
-			}
-			string characters = args.Length > 1 ? M.GetValueAsString(args[1], null) : " ";
-			if (characters == null) {
-				return null;
-			}
-			return M.GetValueAsString(args[0], "").TrimEnd(characters.ToCharArray());
-		}
+		protected override string Cut(string text, char[] characters) { return text.TrimEnd(characters); }
 	}
 }

@@ -1,12 +1,18 @@
 // TRIM: text without leading and trailing spaces (or the characters given as second argument).
 namespace rro230o {
-	using System;
-	using EvdeFen.Sql;
+	class TjH : TrimFunction {
+		public TjH() : base("TRIM") { }
 
-	class TjH : Xm {
-		public TjH() : base("TRIM", 16, 1, 2) { }
+		protected override string Cut(string text, char[] characters) { return text.Trim(characters); }
+	}
 
-		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+	/// <summary>LTRIM, RTRIM and TRIM: text [, characters]; NULL in, NULL out.</summary>
+	abstract class TrimFunction : Xm {
+		protected TrimFunction(string name) : base(name, 16, 1, 2) { }
+
+		protected abstract string Cut(string text, char[] characters);
+
+		public override object Evaluate(EvdeFen.Sql.FunctionEvaluationContext context, object[] args) {
 			I(args);
 			if (q(args[0])) {
 				return null;
@@ -15,7 +21,7 @@ namespace rro230o {
 			if (characters == null) {
 				return null;
 			}
-			return M.GetValueAsString(args[0], "").Trim(characters.ToCharArray());
+			return Cut(M.GetValueAsString(args[0], ""), characters.ToCharArray());
 		}
 	}
 }

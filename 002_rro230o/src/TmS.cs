@@ -1,27 +1,11 @@
 // JSON_AVG(json [, path]): the average of the numbers in a JSON array (at a $-path).
 namespace rro230o {
-	using System;
 	using System.Collections.Generic;
-	using EvdeFen.Sql;
+	using System.Linq;
 
-	class TmS : Xm {
-		public TmS() : base("JSON_AVG", 8, 1, 2) { }
+	class TmS : JsonAggregate {
+		public TmS() : base("JSON_AVG") { }
 
-		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
-			I(args);
-			if (q(args[0])) {
-				return null;
-			}
-			List<double> numbers = JsonText.Numbers(M.GetValueAsString(args[0], ""), args.Length > 1 ? M.GetValueAsString(args[1], "$") : "$");
-
-			if (numbers.Count == 0) {
-				return null;
-			}
-			double sum = 0;
-			foreach (double number in numbers) {
-				sum += number;
-			}
-			return sum / numbers.Count;
-		}
+		protected override double Of(List<double> numbers) { return numbers.Average(); }
 	}
 }

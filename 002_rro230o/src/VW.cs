@@ -27,14 +27,16 @@ namespace rro230o {
 		// Parses a date text; a zone or offset in the text is converted to local time.
 		public static VW A(string text) {
 			if (text == null) throw new FormatException("No date given.");
-			TimeSpan? offset;
-			string s = Z(text, out offset);
 			DateTime d;
-			if (!DateTime.TryParseExact(s, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault, out d)
-				&& !DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d)) {
-				return Fail(text);
-			}
-			return L(d, offset);
+			TimeSpan? offset;
+			return P(text, out d, out offset) ? L(d, offset) : Fail(text);
+		}
+
+		// Reads a date text: its clock time, and the zone or offset the text names, if any.
+		internal static bool P(string text, out DateTime d, out TimeSpan? offset) {
+			string s = Z(text, out offset);
+			return DateTime.TryParseExact(s, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault, out d)
+				|| DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d);
 		}
 
 		// Parses a text with a .NET pattern that may end in a zone (Z or zzz); null when it does not match.

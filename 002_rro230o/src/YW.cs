@@ -7,6 +7,12 @@ using System.Text.RegularExpressions;
 
 namespace rro230o {
 	static partial class YW {
+		/// <summary>The line separator put into multi-line messages.</summary>
+		public static string atg = Environment.NewLine;
+
+		/// <summary>The message of an error, falling back to its type name.</summary>
+		public static string TL(Exception e) { return string.IsNullOrEmpty(e.Message) ? e.GetType().Name : e.Message; }
+
 		/// <summary>True when the text is null or empty.</summary>
 		public static bool Lv(string s) { return string.IsNullOrEmpty(s); }
 
@@ -92,7 +98,7 @@ namespace rro230o {
 		}
 	
 		/// <summary>Formats with the invariant culture.</summary>
-		public static string nC(string format, params object[] args) { return string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args); }
+		public static string nC(string format, params object[] args) { return oQ.E(format, args); }
 
 		/// <summary>A table name made safe as a file name.</summary>
 		public static string Lk(string name) {

@@ -28,12 +28,7 @@ namespace rro230o {
 		private static readonly string[] authSettings = { "AuthScheme", "User", "Password", "AuthToken", "Timeout", "UserAgent" };
 
 		/// <summary>Puts the connection's authentication and timeout settings on a request.</summary>
-		public static void X(pWg request, IDataConnection connection) {
-			foreach (string name in authSettings) {
-				string value = connection == null ? null : connection.GetConnectionProperty(name);
-				if (!YW.Lv(value) && YW.Lv(request.Ua(name))) request.cD(name, value);
-			}
-		}
+		public static void X(pWg request, IDataConnection connection) { KDo.Copy(authSettings, request, connection); }
 	}
 
 	class jj {

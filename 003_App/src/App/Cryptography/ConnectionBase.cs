@@ -2,8 +2,10 @@
 namespace App.Cryptography {
 	abstract partial class ConnectionBase {
 		string charset="utf-8";
-		/// <summary>The empty byte array.</summary>
-		internal static readonly byte[] ak=new byte[0];
+		/// <summary>The empty byte array, EmptyBytes.</summary>
+		internal static byte[] ak {
+			get { return EmptyBytes; }
+		}
 		/// <summary>An exception caught in a callback, raised on the caller's thread by S().</summary>
 		protected internal System.Exception PendingException;
 		protected ConnectionBase(object owner) {

@@ -554,7 +554,7 @@ namespace App.Cryptography
                     blobBuffer.Z(lmResp);
                     ntlm = ComputeDesResponse(hash, Md5(blobBuffer.g()));
                     lm = new byte[24];
-                    ArrayUtil.U(lmResp, 0, lm, 0, 8);
+                    SystemClock.U(lmResp, 0, lm, 0, 8);
 
                     for (int i = 8; i < 24; i++)
                     {
@@ -637,8 +637,8 @@ namespace App.Cryptography
             byte[] prefix = PacketUtil.uD("tls-server-end-point:");
 
             byte[] cb = new byte[prefix.Length + authValues.Length];
-            ArrayUtil.U(prefix, 0, cb, 0, prefix.Length);
-            ArrayUtil.U(authValues, 0, cb, prefix.Length, authValues.Length);
+            SystemClock.U(prefix, 0, cb, 0, prefix.Length);
+            SystemClock.U(authValues, 0, cb, prefix.Length, authValues.Length);
 
             ChannelBindingsBlob tls = new ChannelBindingsBlob();
             tls.L = cb;
@@ -654,7 +654,7 @@ namespace App.Cryptography
             outShellBuffer.oo(0);
             outShellBuffer.oo(0);
             outShellBuffer.oX(0);
-            long time = ArrayUtil.L();
+            long time = SystemClock.L();
             time += MillisecondsFrom1601To1970;
             time *= TicksPerMillisecond;
             outShellBuffer.oy(time);
@@ -975,12 +975,12 @@ namespace App.Cryptography
         private static byte[] ComputeNtlmV2Response(byte[] ntlmV2Hash, byte[] value, byte[] serverChallenge)
         {
             byte[] buff = new byte[serverChallenge.Length + value.Length];
-            ArrayUtil.U(serverChallenge, 0, buff, 0, serverChallenge.Length);
-            ArrayUtil.U(value, 0, buff, serverChallenge.Length, value.Length);
+            SystemClock.U(serverChallenge, 0, buff, 0, serverChallenge.Length);
+            SystemClock.U(value, 0, buff, serverChallenge.Length, value.Length);
             byte[] inner = HmacMd5Hash(buff, ntlmV2Hash);
             byte[] tmpbuff = new byte[inner.Length + value.Length];
-            ArrayUtil.U(inner, 0, tmpbuff, 0, inner.Length);
-            ArrayUtil.U(value, 0, tmpbuff, inner.Length, value.Length);
+            SystemClock.U(inner, 0, tmpbuff, 0, inner.Length);
+            SystemClock.U(value, 0, tmpbuff, inner.Length, value.Length);
             byte[] retval = tmpbuff;
             return retval;
         }

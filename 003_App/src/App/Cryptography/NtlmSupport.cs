@@ -195,7 +195,10 @@ namespace App.Cryptography {
 	}
 
 	abstract partial class NtlmProviderBase {
-		internal static readonly byte[] w=new byte[0];
+		/// <summary>The empty byte array, ConnectionBase.EmptyBytes.</summary>
+		internal static byte[] w {
+			get { return ConnectionBase.EmptyBytes; }
+		}
 	}
 
 	static partial class PacketUtil {
@@ -221,7 +224,7 @@ namespace App.Cryptography {
 			return BytesToString(data);
 		}
 		internal static string iV(byte[] data, string charset) {
-			return DictionaryUtil.GetEncoding(charset).GetString(data);
+			return Decode(data, charset);
 		}
 		internal static string ux(int value) {
 			return "0x"+value.ToString("X8");
@@ -261,15 +264,6 @@ namespace App.Cryptography {
 				if(data[at+i]!=pattern[i])
 					return false;
 			return true;
-		}
-	}
-
-	static class ArrayUtil {
-		internal static void U(Array source, int sourceIndex, Array destination, int destinationIndex, int length) {
-			Array.Copy(source, sourceIndex, destination, destinationIndex, length);
-		}
-		internal static long L() {
-			return SystemClock.L();
 		}
 	}
 

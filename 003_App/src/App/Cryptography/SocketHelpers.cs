@@ -52,7 +52,7 @@ namespace App.Cryptography {
 			return DictionaryUtil.GetEncoding(charset).GetBytes(text??"");
 		}
 		internal static string Decode(byte[] data, string charset) {
-			return DictionaryUtil.GetEncoding(charset).GetString(data);
+			return ig(data, charset);
 		}
 		/// <summary>Base64 text of data, as bytes.</summary>
 		internal static byte[] ToBase64(byte[] data) {
@@ -63,9 +63,7 @@ namespace App.Cryptography {
 			return BytesToString(Convert.FromBase64String((token??"").Trim()));
 		}
 		internal static byte[] CopyRange(byte[] data, int offset, int count) {
-			byte[] copy=new byte[count];
-			Buffer.BlockCopy(data, offset, copy, 0, count);
-			return copy;
+			return J(data, offset, count);
 		}
 		internal static byte[] CopyBytes(byte[] data) {
 			return data==null?ConnectionBase.EmptyBytes:(byte[])data.Clone();
@@ -174,7 +172,7 @@ namespace App.Cryptography {
 
 	static partial class SystemClock {
 		internal static void Copy(Array source, int sourceIndex, Array destination, int destinationIndex, int length) {
-			Array.Copy(source, sourceIndex, destination, destinationIndex, length);
+			U(source, sourceIndex, destination, destinationIndex, length);
 		}
 		/// <summary>Milliseconds since 1970 (UTC).</summary>
 		internal static long L() {
