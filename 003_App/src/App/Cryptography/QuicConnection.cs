@@ -225,9 +225,9 @@ namespace App.Cryptography
             DoAction(0);
         }
 
-        internal override void CheckIdleTimeout(int ff)
+        internal override void WaitForTimeout(int ff)
         {
-            base.CheckIdleTimeout(ff);
+            base.WaitForTimeout(ff);
 
             // The check only runs after the peer parameters set auk above 0 and a packet has
             // stamped aum. Both start at -1.
@@ -244,7 +244,7 @@ namespace App.Cryptography
             }
         }
 
-        protected internal override String GetParameter(ConfigRequest request)
+        protected internal override String ApplyOption(ConfigRequest request)
         {
             if (request.t("ConnectionTimeout"))
             {
@@ -373,7 +373,7 @@ namespace App.Cryptography
             }
             else
             {
-                return base.GetParameter(request);
+                return base.ApplyOption(request);
             }
 
             // Setters fall through here and return an empty string.

@@ -213,8 +213,8 @@ namespace App.Cryptography {
       }
     }
 
-    protected internal override string ReadConnectionId(ConfigRequest request) {
-      string id = base.ReadConnectionId(request);
+    protected internal override string ApplyOption(ConfigRequest request) {
+      string id = base.ApplyOption(request);
       return id;
     }
 

@@ -123,9 +123,9 @@ namespace App.Cryptography
 
 		#region Class Methods
 
-		public override void ReleaseResources(bool active)
+		public override void ReleaseReferences(bool active)
 		{
-			base.ReleaseResources(active);
+			base.ReleaseReferences(active);
 			if (ConnectionBase.D() && nativeHandle != IntPtr.Zero)
 			{
 				QosHelper.ReleaseQosHandle(ref nativeHandle);
@@ -133,7 +133,7 @@ namespace App.Cryptography
 		}
 
 
-		protected internal override string GetOption(ConfigRequest configProp)
+		protected internal override string ApplyOption(ConfigRequest configProp)
 		{
 			string result;
 			if (configProp.t("MaxPacketSize") || configProp.t("MaxMessageSize"))
@@ -409,7 +409,7 @@ namespace App.Cryptography
 			}
 			else
 			{
-				result = base.GetOption(configProp);
+				result = base.ApplyOption(configProp);
 			}
 			return result;
 		}

@@ -1,0 +1,91 @@
+// The QUIC client component: it owns the ConnectionForwarder (a QuicConnection) and raises that connection's events.
+namespace App.Cryptography {
+	internal class ConnectionHandler {
+		readonly ConnectionForwarder connection;
+
+		public ConnectionHandler() {
+			connection=new ConnectionForwarder(this, new object());
+		}
+		public void Connect(string host, int port) {
+			connection.SetServerName(host);
+			connection.Connect(host, port);
+		}
+		public void Close() {
+			connection.Close();
+		}
+		public bool IsConnected() {
+			return connection.IsConnected();
+		}
+		public long OpenStream(bool bidirectional) {
+			return bidirectional?connection.OpenStream():connection.OpenUnidirectionalStream();
+		}
+		/// <summary>Writes data on a stream; fin ends the stream's sending side after it.</summary>
+		public void SendData(long streamId, byte[] data, bool fin) {
+			connection.QueueStreamData(streamId, data, 0, data.Length, fin);
+		}
+		public void ResetStream(long streamId, long errorCode) {
+			connection.ResetStream(streamId, errorCode);
+		}
+		/// <summary>Reads ("Name") or sets ("Name=Value") a setting.</summary>
+		public string Config(string setting) {
+			return connection.ApplyOption(new ConfigRequest(setting));
+		}
+		public void SetTimeout(int seconds) {
+			connection.OnBytesSent(seconds);
+		}
+
+		internal void d(int code, string description) {
+			OnConnected(code, description);
+		}
+		internal void B(string name, int level, string message) {
+			OnLog(level, name+": "+message, "TRACE");
+		}
+		internal void C(int code, string description) {
+			OnDisconnected(code, description);
+		}
+		internal void j(int code, string description) {
+			OnError(code, description);
+		}
+		internal void k(int level, string message, string type) {
+			OnLog(level, message, type);
+		}
+		internal void Ap(long streamId) {
+			OnStreamReset(streamId);
+		}
+		internal void Am(long streamId) {
+			OnStreamOpened(streamId);
+		}
+		internal void v(long streamId, byte[] data, int offset, int count) {
+			OnStreamData(streamId, PacketUtil.CopyRange(data, offset, count));
+		}
+		internal void AA(long streamId) {
+			OnStreamClosed(streamId);
+		}
+		internal void G(string message) {
+			OnLog(1, message, "ALERT");
+		}
+		internal void p(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
+			OnSSLServerAuthentication(certificate, subject, issuer, status, accept);
+		}
+
+		public virtual void OnConnected(int code, string description) {
+		}
+		public virtual void OnDisconnected(int code, string description) {
+		}
+		public virtual void OnError(int code, string description) {
+		}
+		public virtual void OnLog(int level, string message, string type) {
+		}
+		public virtual void OnStreamOpened(long streamId) {
+		}
+		public virtual void OnStreamData(long streamId, byte[] data) {
+		}
+		public virtual void OnStreamReset(long streamId) {
+		}
+		public virtual void OnStreamClosed(long streamId) {
+		}
+		/// <summary>The server's certificate: accept[0] comes in true when it is trusted for the host; set it to accept or refuse.</summary>
+		public virtual void OnSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
+		}
+	}
+}

@@ -1,0 +1,120 @@
+// The members UdpSocketComponent and the QUIC classes take from ServerContext, the local address list,
+// and BaseConnection: UdpSocketComponent seen under the names QuicConnection and InitialPacketRouter use.
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
+namespace App.Cryptography {
+	abstract partial class ServerContext {
+		public virtual int GetLogLevel() {
+			return 0;
+		}
+		public virtual void SetLogLevel(int level) {
+		}
+		/// <summary>Forgets the last error and the running deadline.</summary>
+		internal virtual void ResetConnection() {
+			ClearLastError();
+			StopTimer();
+		}
+		/// <summary>AbsoluteTimeout: the deadline of a blocking operation is kept across its steps.</summary>
+		internal void t(bool absolute) {
+			KeepDeadline=absolute;
+		}
+		internal bool B() {
+			return KeepDeadline;
+		}
+		/// <summary>Starts the deadline of a blocking wait.</summary>
+		internal void Q() {
+			StartTimeout();
+		}
+		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
+		internal void T(int milliseconds) {
+			WaitForTimeout(milliseconds);
+			QuicException error=x;
+			if(error!=null) {
+				x=null;
+				throw error;
+			}
+		}
+	}
+
+	static class NetworkAddressList {
+		/// <summary>The addresses of the local interfaces, IPv6 or IPv4 ones.</summary>
+		internal static ArrayList w(bool ipv6) {
+			ArrayList addresses=new ArrayList();
+			AddressFamily family=ipv6?AddressFamily.InterNetworkV6:AddressFamily.InterNetwork;
+			foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+				foreach(UnicastIPAddressInformation unicast in adapter.GetIPProperties().UnicastAddresses)
+					if(unicast.Address.AddressFamily==family)
+						addresses.Add(unicast.Address);
+			return addresses;
+		}
+	}
+
+	/// <summary>UdpSocketComponent under the names the QUIC classes use for its events and calls.</summary>
+	internal class BaseConnection: UdpSocketComponent {
+		/// <summary>The router's connections by "host:port".</summary>
+		protected Hashtable Y=new Hashtable();
+		/// <summary>The sender thread runs in the background, so it never keeps the process alive.</summary>
+		protected bool H=true;
+
+		public BaseConnection(object owner, object context): base(context??new object()) {
+		}
+		public BaseConnection(): this(null, null) {
+		}
+		public override void Reinitialize() {
+			ResetForReuse();
+		}
+		public virtual void ResetForReuse() {
+			ResetState();
+		}
+		public override void OnDataReceived(byte[] data, string address, int port) {
+			ReceivePacket(data, address, port);
+		}
+		public virtual void ReceivePacket(byte[] data, string host, int port) {
+			ProcessInitialPacket(data, host, port);
+		}
+		public virtual void ProcessInitialPacket(byte[] data, string host, int port) {
+		}
+		public override void OnSendReady() {
+			OnReadyToSend();
+		}
+		public virtual void OnReadyToSend() {
+		}
+		public override void OnError(int code, string message) {
+			ReportError(code, message);
+		}
+		public virtual void ReportError(int code, string message) {
+		}
+		/// <summary>Timeout in seconds.</summary>
+		internal int q() {
+			return GetTimeout();
+		}
+		internal void h(Exception error) {
+			QuicException wrapped=error as QuicException??new QuicException(error);
+			ReportError(wrapped.M(), wrapped.Message);
+		}
+		internal void p(int code, string message) {
+			ReportError(code, message);
+		}
+		internal void oq(string host) {
+			SetRemoteHost(host);
+		}
+		internal void oh(int port) {
+			SetRemotePort(port);
+		}
+		internal void P(byte[] data) {
+			Send(data);
+		}
+	}
+}
+
+namespace App.Cryptography {
+	partial class QuicException {
+		public string i() {
+			return Message;
+		}
+	}
+}

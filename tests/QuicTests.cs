@@ -1,0 +1,193 @@
+// UdpSocketComponent between two components on 127.0.0.1; QuicConnection through ConnectionHandler against ngtcp2's gtlsserver.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using App.Cryptography;
+using Xunit;
+
+public class QuicTests {
+	class Udp: UdpSocketComponent {
+		public readonly List<string> Received=new List<string>(), Errors=new List<string>();
+		public Udp(): base(null) {
+		}
+		public override void OnDataReceived(byte[] data, string address, int port) {
+			lock(Received)
+				Received.Add(Encoding.ASCII.GetString(data)+"|"+address+"|"+port);
+		}
+		public override void OnError(int code, string message) {
+			lock(Errors)
+				Errors.Add(code+" "+message);
+		}
+	}
+
+	static void WaitFor(Func<bool> condition) {
+		for(int i=0; i<100&&!condition(); i++)
+			Thread.Sleep(50);
+	}
+
+	[Fact]
+	public void UdpComponentsExchangeDatagramsBothWays() {
+		Udp a=new Udp(), b=new Udp();
+		a.SetLocalHost("127.0.0.1");
+		b.SetLocalHost("127.0.0.1");
+		a.Start();
+		b.Start();
+		try {
+			a.SetRemoteHost("127.0.0.1");
+			a.SetRemotePort(b.GetLocalPort());
+			a.Send(Encoding.ASCII.GetBytes("ping"));
+			WaitFor(() => b.Received.Count>0);
+			Assert.Equal(new[] {"ping|127.0.0.1|"+a.GetLocalPort()}, b.Received);
+			b.SetRemoteHost("127.0.0.1");
+			b.SetRemotePort(a.GetLocalPort());
+			b.SendData(Encoding.ASCII.GetBytes("pong"));
+			WaitFor(() => a.Received.Count>0);
+			Assert.Equal(new[] {"pong|127.0.0.1|"+b.GetLocalPort()}, a.Received);
+		} finally {
+			a.Stop();
+			b.Stop();
+		}
+	}
+
+	[Fact]
+	public void UdpSendToClosedPortOrUnknownHostEndsInError() {
+		int closedPort;
+		using(Socket probe=new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+			probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+			closedPort=((IPEndPoint)probe.LocalEndPoint).Port;
+		}
+		Udp a=new Udp();
+		a.SetRemoteHost("127.0.0.1");
+		a.SetRemotePort(closedPort);
+		a.SetConnectOnBind(true);
+		a.Start();
+		try {
+			a.Send(Encoding.ASCII.GetBytes("anyone?"));
+			WaitFor(() => a.Errors.Count>0);
+			Assert.NotEmpty(a.Errors);
+			Assert.Empty(a.Received);
+		} finally {
+			a.Stop();
+		}
+		Udp c=new Udp();
+		c.Start();
+		try {
+			Assert.Throws<QuicException>(() => c.SetRemoteHost("no-such-host.invalid"));
+		} finally {
+			c.Stop();
+		}
+	}
+
+	class Client: ConnectionHandler {
+		public readonly List<string> Events=new List<string>();
+		public readonly System.IO.MemoryStream Response=new System.IO.MemoryStream();
+		public byte[] ServerCertificate;
+		void Add(string text) {
+			lock(Events)
+				Events.Add(text);
+		}
+		public override void OnConnected(int code, string description) {
+			Add("connected "+code);
+		}
+		public override void OnDisconnected(int code, string description) {
+			Add("disconnected "+code);
+		}
+		public override void OnError(int code, string description) {
+			Add("error "+code+" "+description);
+		}
+		public override void OnStreamData(long streamId, byte[] data) {
+			if(streamId==0)
+				lock(Response)
+					Response.Write(data, 0, data.Length);
+		}
+		public override void OnStreamClosed(long streamId) {
+			Add("closed "+streamId);
+		}
+		public override void OnSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
+			ServerCertificate=certificate;
+			accept[0]=true;
+		}
+	}
+
+	static int FreeUdpPort() {
+		using(Socket probe=new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+			probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+			return ((IPEndPoint)probe.LocalEndPoint).Port;
+		}
+	}
+
+	static void Run(string file, string arguments, string directory) {
+		using(System.Diagnostics.Process process=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, arguments) { WorkingDirectory=directory, UseShellExecute=false, RedirectStandardError=true }))
+			process.WaitForExit();
+	}
+
+	static byte[] Http3Get(string authority, string path) {
+		System.IO.MemoryStream fields=new System.IO.MemoryStream();
+		fields.Write(new byte[] {0, 0, 0xd1, 0xd7}, 0, 4);
+		foreach(var field in new[] {Tuple.Create(0x50, authority), Tuple.Create(0x51, path)}) {
+			fields.WriteByte((byte)field.Item1);
+			fields.WriteByte((byte)field.Item2.Length);
+			fields.Write(Encoding.ASCII.GetBytes(field.Item2), 0, field.Item2.Length);
+		}
+		byte[] frame=new byte[2+fields.Length];
+		frame[0]=1;
+		frame[1]=(byte)fields.Length;
+		fields.ToArray().CopyTo(frame, 2);
+		return frame;
+	}
+
+	[Fact]
+	public void QuicGetsAFileFromGtlsserver() {
+		string dir=System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "htdocs"));
+		string content="Hello over QUIC "+Guid.NewGuid();
+		System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "htdocs", "hello.txt"), content);
+		Run("openssl", "req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=localhost", dir);
+		int port=FreeUdpPort();
+		System.Diagnostics.Process server=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gtlsserver", "-q -d htdocs 127.0.0.1 "+port+" key.pem cert.pem") { WorkingDirectory=dir, UseShellExecute=false, RedirectStandardOutput=true, RedirectStandardError=true });
+		try {
+			Thread.Sleep(500);
+			Client client=new Client();
+			client.Config("ConnectionTimeout=10");
+			client.Connect("127.0.0.1", port);
+			Assert.True(client.IsConnected());
+			Assert.Contains("connected 0", client.Events);
+			Assert.Equal(PacketUtil.FromHex(System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "cert.pem")).Length>0?ToDerHex(System.IO.Path.Combine(dir, "cert.pem")):""), client.ServerCertificate);
+			long control=client.OpenStream(false);
+			client.SendData(control, new byte[] {0, 4, 0}, false);
+			long request=client.OpenStream(true);
+			Assert.Equal(0, request);
+			client.SendData(request, Http3Get("127.0.0.1:"+port, "/hello.txt"), true);
+			WaitFor(() => client.Events.Contains("closed 0"));
+			string body;
+			lock(client.Response)
+				body=Encoding.ASCII.GetString(client.Response.ToArray());
+			Assert.Contains(content, body);
+			client.Close();
+			Assert.Contains("disconnected 0", client.Events);
+			Assert.False(client.IsConnected());
+		} finally {
+			server.Kill();
+			server.WaitForExit();
+			System.IO.Directory.Delete(dir, true);
+		}
+	}
+
+	static string ToDerHex(string pemFile) {
+		string pem=System.IO.File.ReadAllText(pemFile);
+		int start=pem.IndexOf('\n')+1, end=pem.IndexOf("-----END", StringComparison.Ordinal);
+		return PacketUtil.ToHex(Convert.FromBase64String(pem.Substring(start, end-start).Replace("\n", "")));
+	}
+
+	[Fact]
+	public void QuicConnectToClosedPortTimesOut() {
+		Client client=new Client();
+		client.Config("ConnectionTimeout=2");
+		QuicException error=Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
+		Assert.Equal(201, error.M());
+		Assert.False(client.IsConnected());
+	}
+}
