@@ -149,6 +149,14 @@ public class HttpFeedTests {
 	}
 
 	[Fact]
+	public void AFailedFetchIsNotRetriedWithinAStatement() {
+		int accepted=0;
+		int port=ProxiedSocketTests.Serve(client => { System.Threading.Interlocked.Increment(ref accepted); System.Threading.Thread.Sleep(10000); });
+		Assert.Equal("Timeout.", Assert.ThrowsAny<Exception>(() => ProviderTests.Query(Uri(port)+";Timeout=1", "SELECT Title FROM [Example News]")).Message);
+		Assert.Equal(1, accepted);
+	}
+
+	[Fact]
 	public void ASilentServerTimesOut() {
 		DateTime start=DateTime.UtcNow;
 		TestFails(Uri(ProxiedSocketTests.SilentPort)+";Timeout=1");

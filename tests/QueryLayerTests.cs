@@ -16,6 +16,20 @@ public class QueryLayerTests
 	}
 
 	[Fact]
+	public void ABooleanComparesWithANumberAsOneOrZero()
+	{
+		Assert.Equal(new object[] { "guid" }, Column("SELECT ColumnName FROM sys_tablecolumns WHERE IsKey = 1"));
+		Assert.Equal(new object[] { 1 }, Column("SELECT COUNT(*) FROM sys_tablecolumns WHERE IsKey <> 0"));
+	}
+
+	[Fact]
+	public void AWhereColumnOfTheTableIsNotTakenOverByAFormulaAlias()
+	{
+		Assert.Equal(new object[] { "BOB" }, Column("SELECT UPPER(DcCreator) AS Category, Title FROM [Example News] WHERE Category = 'weather'"));
+		Assert.Equal(new object[] { "BOB" }, Column("SELECT UPPER(DcCreator) AS k FROM [Example News] WHERE k = 'BOB'"));
+	}
+
+	[Fact]
 	public void AggregatesGroupByHavingAndEmptyInput()
 	{
 		var rows = ProviderTests.Query(ProviderTests.Rss, "SELECT DcCreator, COUNT(*), MAX(PubDate) FROM [Example News] GROUP BY DcCreator HAVING COUNT(*) > 1");

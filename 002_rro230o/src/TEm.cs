@@ -60,9 +60,14 @@ namespace rro230o {
 
 	/// <summary>
 	/// A WHERE or HAVING column that names the alias of a formula in the select list reads that formula (an aggregate only
-	/// in HAVING). A formula that itself reads a column of that name keeps the name for the column.
+	/// in HAVING). A formula that itself reads a column of that name, or a WHERE whose table has a column of that name, keeps
+	/// the name for the column.
 	/// </summary>
 	class TWD {
+		private readonly IDataMetadata metadata;
+
+		public TWD(IDataMetadata metadata) { this.metadata = metadata; }
+
 		public void Modify(SqlParser parser) {
 			foreach (SqlSelectStatement q in TEV.Nested(parser.GetStatement()).OfType<SqlSelectStatement>()) {
 				q.SetCriteria(Replace(q, q.GetCriteria(), false));
@@ -70,12 +75,13 @@ namespace rro230o {
 			}
 		}
 
-		private static SqlExpression Replace(SqlSelectStatement q, SqlExpression e, bool aggregates) {
+		private SqlExpression Replace(SqlSelectStatement q, SqlExpression e, bool aggregates) {
 			return TEV.Map(e, x => {
 				SqlGeneralColumn r = TEV.Ref(x);
 				if (r == null || r.GetTable() != null) return x;
 				SqlColumn item = q.GetColumns().FirstOrDefault(c => !(c is SqlWildcardColumn) && TEV.Ref(c) == null && pap.Y(c.GetAlias(), r.GetColumnName()));
 				if (item == null || (!aggregates && TEV.HasAggregate(item)) || TEV.Any(item, y => TEV.Ref(y) != null && pap.Y(TEV.Ref(y).GetColumnName(), r.GetColumnName()))) return x;
+				if (!aggregates && TEV.IsSource(q, r.GetColumnName(), metadata) != false) return x;
 				return TEV.Copy(item);
 			});
 		}

@@ -15,6 +15,7 @@ namespace rro230o {
 		/// </summary>
 		public override IEnumerable<object[]> Execute(SqlStatement statement, IDictionary<string, object> parameters, out ColumnInfo[] columns) {
 			List<Exception> errors = new List<Exception>();
+			connection.Failed = null;
 			NormalizationOption options = KiD.H.GetOption(DbOptions.NormalizationOptions) as NormalizationOption;
 			if (statement is SqlQueryStatement && options != null) new SqlNormalizer(options, new Metadata(connection), errors).Normalize(statement);
 			SqlSelectStatement select = statement as SqlSelectStatement;

@@ -60,12 +60,21 @@ namespace rro230o {
 		private List<string> tables;
 		private readonly Dictionary<string, ColumnInfo[]> columns = new Dictionary<string, ColumnInfo[]>(StringComparer.OrdinalIgnoreCase);
 
+		/// <summary>The failure of the statement's table listing: told again instead of fetching the feed once more; a new statement clears it.</summary>
+		internal Exception Failed;
+
 		/// <summary>The tables of the connection: those its schema files define, then the feed's, as ListTables names it. Read once.</summary>
 		internal List<string> Tables() {
 			if (tables == null) {
-				List<string> found = RsdScript.Tables(this);
-				foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) found.Add(row.Ua("tablename"));
-				tables = found;
+				if (Failed != null) throw Failed;
+				try {
+					List<string> found = RsdScript.Tables(this);
+					foreach (pWg row in TbV.Run(this, "LISTTABLES", TbV.FeedInput(this), null)) found.Add(row.Ua("tablename"));
+					tables = found;
+				} catch (Exception e) {
+					Failed = e;
+					throw;
+				}
 			}
 			return tables;
 		}
