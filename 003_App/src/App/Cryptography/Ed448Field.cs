@@ -1,0 +1,552 @@
+// The other half of Ed448Core: arithmetic in GF(p), p = 2^448 - 2^224 - 1, the X448 ladder (RFC 7748), the
+// curve's constants (RFC 8032 5.2), the point types and the tables built from the base point on first use.
+using System;
+using System.Security.Cryptography;
+
+namespace App.Cryptography
+{
+	/// <summary>An element of GF(2^448 - 2^224 - 1) in sixteen 28-bit limbs, least significant first. Limbs are kept
+	/// carried (at most 2^28); the value itself is brought below p only where it is encoded or tested.</summary>
+	internal sealed class FieldElement
+	{
+		internal readonly uint[] limbs = new uint[16];
+	}
+
+	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = u/I, y = O/I; l and n are work space.</summary>
+	internal sealed class ExtendedPoint
+	{
+		internal FieldElement u = new FieldElement(), O = new FieldElement(), I = new FieldElement(), l = new FieldElement(), n = new FieldElement();
+	}
+
+	/// <summary>A point of the twisted curve -x² + y² = 1 - 39082x²y²: x = o/W, y = C/W, and H·J = o·C/W.</summary>
+	internal sealed class ProjectivePoint
+	{
+		internal FieldElement o = new FieldElement(), C = new FieldElement(), W = new FieldElement(), H = new FieldElement(), J = new FieldElement();
+	}
+
+	/// <summary>A twisted-curve point ready for addition: J = y - x, t = y + x, R = 2d·x·y (scaled by a common factor).</summary>
+	internal sealed class TwistedPoint
+	{
+		internal FieldElement J = new FieldElement(), t = new FieldElement(), R = new FieldElement();
+	}
+
+	/// <summary>A twisted point with its own projective factor wa (2Z).</summary>
+	internal sealed class PrecomputedPoint
+	{
+		internal TwistedPoint C = new TwistedPoint();
+		internal FieldElement wa = new FieldElement();
+	}
+
+	/// <summary>An affine Ed448 point: x in M, y in u.</summary>
+	internal sealed class ReductionState
+	{
+		internal FieldElement M = new FieldElement(), u = new FieldElement();
+	}
+
+	/// <summary>A modulus 2^(32(c-1)+M) - f: c words with M bits used in the top one, and f in its first l words.</summary>
+	internal sealed class ModulusInfo
+	{
+		internal uint M;
+		internal int c;
+		internal uint[] f;
+		internal int l;
+	}
+
+	/// <summary>Ed448's tables, each built the first time it is needed: the group order (we, wd), the base point's
+	/// doublings 2^i·B (M) and the comb table of the twisted base point (wc, x combs of e teeth wb apart).</summary>
+	internal static class ConstantTable
+	{
+		internal static ModulusInfo we;
+		internal static ExtendedPoint[] M;
+		internal static TwistedPoint[] wc;
+		internal static int x = 5, e = 5, wb = 18;
+		/// <summary>The halving table: zero in the first 14 words, the group order in the next 14.</summary>
+		internal static readonly uint[] wd = Ed448Core.HalvingTable();
+		static ExtendedPoint basePoint;
+		static readonly object Sync = new object();
+
+		/// <summary>The group order q = 2^446 - f.</summary>
+		internal static void P()
+		{
+			if (we == null)
+			{
+				we = new ModulusInfo { M = 30, c = 14, f = Ed448Core.Words("8335dc163bb124b65129c96fde933d8d723a70aadc873d6d54a7bb0d", 7), l = 7 };
+			}
+		}
+
+		/// <summary>The base point, checked to lie on the curve.</summary>
+		internal static void c()
+		{
+			lock (Sync)
+			{
+				if (basePoint == null)
+				{
+					ReductionState state = new ReductionState();
+					Ed448Core.ValidateReduction(state);
+					ExtendedPoint point = new ExtendedPoint();
+					Ed448Core.SetFromReduction(ref point, state);
+					basePoint = point;
+				}
+			}
+		}
+
+		/// <summary>M[i] = 2^i·B for i below 448.</summary>
+		internal static void f()
+		{
+			lock (Sync)
+			{
+				if (M != null)
+				{
+					return;
+				}
+				ExtendedPoint[] table = new ExtendedPoint[448];
+				table[0] = new ExtendedPoint();
+				Ed448Core.AddExtended(ref table[0], basePoint);
+				for (int i = 1; i < table.Length; i++)
+				{
+					table[i] = new ExtendedPoint();
+					Ed448Core.AddExtended(ref table[i], table[i - 1]);
+					Ed448Core.DoubleExtended(table[i]);
+				}
+				M = table;
+			}
+		}
+
+		/// <summary>
+		/// The comb table: for comb k and index i (e-1 bits), the twisted base point G times 2^(wb(e-1+ke)) plus or
+		/// minus 2^(wb(t+ke)) for each lower tooth t, plus where bit t of i is set, minus where it is clear; each entry
+		/// scaled to a unit projective factor.
+		/// </summary>
+		internal static void L()
+		{
+			lock (Sync)
+			{
+				if (wc != null)
+				{
+					return;
+				}
+				int half = 1 << (e - 1);
+				TwistedPoint[] table = new TwistedPoint[x * half];
+				ProjectivePoint walk = new ProjectivePoint();
+				Ed448Core.ConvertToProjective(ref walk, basePoint);
+				ProjectivePoint[] teeth = new ProjectivePoint[e];
+				PrecomputedPoint[] lower = new PrecomputedPoint[e - 1];
+				for (int comb = 0; comb < x; comb++)
+				{
+					for (int tooth = 0; tooth < e; tooth++)
+					{
+						teeth[tooth] = new ProjectivePoint();
+						Ed448Core.AddProjective(ref teeth[tooth], walk);
+						if (tooth < e - 1)
+						{
+							lower[tooth] = new PrecomputedPoint();
+							Ed448Core.PrecomputeFromProjective(ref lower[tooth], walk);
+						}
+						for (int k = 0; k < wb; k++)
+						{
+							Ed448Core.DoubleProjective(walk);
+						}
+					}
+					for (int index = 0; index < half; index++)
+					{
+						ProjectivePoint sum = new ProjectivePoint();
+						Ed448Core.AddProjective(ref sum, teeth[e - 1]);
+						for (int tooth = 0; tooth < e - 1; tooth++)
+						{
+							if ((index >> tooth & 1) != 0)
+							{
+								Ed448Core.AddPrecomputedPoint(ref sum, lower[tooth]);
+							}
+							else
+							{
+								Ed448Core.AddPrecomputedPointAlt(ref sum, lower[tooth]);
+							}
+						}
+						table[comb * half + index] = Ed448Core.Normalize(sum);
+					}
+				}
+				wc = table;
+			}
+		}
+	}
+
+	internal sealed partial class Ed448Core
+	{
+		const uint LimbMask = 0x0FFFFFFF;
+		/// <summary>p in limbs, and 2p (added before a subtraction so no limb goes below zero).</summary>
+		static readonly uint[] PrimeLimbs = { LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask - 1, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask };
+		static readonly uint[] TwicePrimeLimbs = { 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask - 2, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask };
+		/// <summary>p - 2 (inversion) and (p - 3)/4 (inverse square root), in 32-bit words.</summary>
+		static readonly uint[] InverseExponent = PrimeExponent(2, 0), InverseRootExponent = PrimeExponent(3, 2);
+
+		/// <summary>The Ed448 base point (RFC 8032 5.2): x in xf, y in xg.</summary>
+		internal static readonly FieldElement xf = FromHex("4f1970c66bed0ded221d15a622bf36da9e146570470f1767ea6de324a3d3a46412ae1af72ab66511433b80e18b00938e2626a82bc70cc05e");
+		internal static readonly FieldElement xg = FromHex("693f46716eb6bc248876203756c9c7624bea73736ca3984087789c1e05a0c2d73ad3ff1ce67c39c4fdbd132c4ed7c8ad9808795bf230fa14");
+		/// <summary>The halving table of the group order (see ConstantTable.wd).</summary>
+		internal static readonly uint[] xi = HalvingTable();
+
+		/// <summary>The group order q in 14 words.</summary>
+		internal static uint[] Words(string hex, int count)
+		{
+			uint[] words = new uint[count];
+			for (int i = 0; i < hex.Length; i++)
+			{
+				int nibble = hex.Length - 1 - i;
+				words[nibble / 8] |= (uint)Convert.ToInt32(hex.Substring(i, 1), 16) << (4 * (nibble % 8));
+			}
+			return words;
+		}
+
+		internal static uint[] HalvingTable()
+		{
+			uint[] table = new uint[28];
+			Array.Copy(Words("3fffffffffffffffffffffffffffffffffffffffffffffffffffffff7cca23e9c44edb49aed63690216cc2728dc58f552378c292ab5844f3", 14), 0, table, 14, 14);
+			return table;
+		}
+
+		static uint[] PrimeExponent(uint subtract, int shift)
+		{
+			uint[] words = Words("fffffffffffffffffffffffffffffffffffffffffffffffffffffffeffffffffffffffffffffffffffffffffffffffffffffffffffffffff", 14);
+			words[0] -= subtract;
+			for (int i = 0; i < words.Length; i++)
+			{
+				words[i] = (uint)((words[i] | (ulong)(i + 1 < words.Length ? words[i + 1] : 0u) << 32) >> shift);
+			}
+			return words;
+		}
+
+		static FieldElement FromHex(string hex)
+		{
+			FieldElement element = new FieldElement();
+			uint[] words = Words(hex, 14);
+			byte[] bytes = new byte[56];
+			Buffer.BlockCopy(words, 0, bytes, 0, 56);
+			LoadLimbs(element.limbs, bytes);
+			return element;
+		}
+
+		/// <summary>Reads 56 little-endian bytes into limbs, whatever their value.</summary>
+		static void LoadLimbs(uint[] limbs, byte[] bytes)
+		{
+			for (int pair = 0; pair < 8; pair++)
+			{
+				ulong value = 0;
+				for (int k = 6; k >= 0; k--)
+				{
+					value = value << 8 | bytes[7 * pair + k];
+				}
+				limbs[2 * pair] = (uint)value & LimbMask;
+				limbs[2 * pair + 1] = (uint)(value >> 28);
+			}
+		}
+
+		/// <summary>Carries the sums into limbs of 28 bits, folding any excess over 2^448 back in as 2^224 + 1.</summary>
+		static void Carry(FieldElement target, ulong[] sums)
+		{
+			for (int pass = 0; pass < 3; pass++)
+			{
+				ulong carry = 0;
+				for (int i = 0; i < 16; i++)
+				{
+					carry += sums[i];
+					sums[i] = carry & LimbMask;
+					carry >>= 28;
+				}
+				sums[0] += carry;
+				sums[8] += carry;
+			}
+			for (int i = 0; i < 16; i++)
+			{
+				target.limbs[i] = (uint)sums[i];
+			}
+		}
+
+		/// <summary>The value's limbs below p: carried once more, then p taken off when the value is not below it.</summary>
+		static uint[] Canonical(FieldElement element)
+		{
+			uint[] carried = new uint[16], reduced = new uint[16];
+			long carry = 0, borrow = 0;
+			for (int i = 0; i < 16; i++)
+			{
+				carry += element.limbs[i];
+				carried[i] = (uint)carry & LimbMask;
+				carry >>= 28;
+			}
+			for (int i = 0; i < 16; i++)
+			{
+				borrow += (long)carried[i] - PrimeLimbs[i];
+				reduced[i] = (uint)borrow & LimbMask;
+				borrow >>= 28;
+			}
+			// borrow + carry is the sign of value - p: -1 keeps the carried value.
+			uint keep = (uint)((borrow + carry) >> 63);
+			for (int i = 0; i < 16; i++)
+			{
+				reduced[i] = (carried[i] & keep) | (reduced[i] & ~keep);
+			}
+			return reduced;
+		}
+
+		public static void XX(ref FieldElement target, FieldElement source)
+		{
+			Array.Copy(source.limbs, target.limbs, 16);
+		}
+
+		public static void U(FieldElement element)
+		{
+			Array.Clear(element.limbs, 0, 16);
+		}
+
+		public static void OC(FieldElement element)
+		{
+			U(element);
+			element.limbs[0] = 1;
+		}
+
+		public static void a(ref FieldElement target, FieldElement left, FieldElement right)
+		{
+			ulong[] sums = new ulong[16];
+			for (int i = 0; i < 16; i++)
+			{
+				sums[i] = (ulong)left.limbs[i] + right.limbs[i];
+			}
+			Carry(target, sums);
+		}
+
+		public static void q(ref FieldElement target, FieldElement left, FieldElement right)
+		{
+			ulong[] sums = new ulong[16];
+			for (int i = 0; i < 16; i++)
+			{
+				sums[i] = (ulong)left.limbs[i] + TwicePrimeLimbs[i] - right.limbs[i];
+			}
+			Carry(target, sums);
+		}
+
+		public static void j(ref FieldElement target, FieldElement left, FieldElement right)
+		{
+			ulong[] product = new ulong[32];
+			for (int i = 0; i < 16; i++)
+			{
+				ulong word = left.limbs[i];
+				for (int k = 0; k < 16; k++)
+				{
+					product[i + k] += word * right.limbs[k];
+				}
+			}
+			// 2^448 = 2^224 + 1 (mod p): from the top down, each high limb goes 448 bits down and 224 bits down.
+			for (int i = 31; i >= 16; i--)
+			{
+				product[i - 16] += product[i];
+				product[i - 8] += product[i];
+			}
+			ulong[] sums = new ulong[16];
+			Array.Copy(product, sums, 16);
+			Carry(target, sums);
+		}
+
+		public static void Xl(ref FieldElement target, FieldElement source)
+		{
+			j(ref target, source, source);
+		}
+
+		/// <summary>Multiplies by a small constant (below 2^32).</summary>
+		public static void y(ref FieldElement target, FieldElement source, ulong factor)
+		{
+			ulong[] sums = new ulong[16];
+			for (int i = 0; i < 16; i++)
+			{
+				sums[i] = source.limbs[i] * factor;
+			}
+			Carry(target, sums);
+		}
+
+		static void Power(ref FieldElement target, FieldElement source, uint[] exponent)
+		{
+			FieldElement result = new FieldElement();
+			FieldElement basis = new FieldElement();
+			XX(ref basis, source);
+			OC(result);
+			for (int bit = 32 * exponent.Length - 1; bit >= 0; bit--)
+			{
+				Xl(ref result, result);
+				if ((exponent[bit >> 5] >> (bit & 31) & 1) != 0)
+				{
+					j(ref result, result, basis);
+				}
+			}
+			XX(ref target, result);
+		}
+
+		/// <summary>1/source (0 for 0).</summary>
+		public static void XJ(ref FieldElement target, FieldElement source)
+		{
+			Power(ref target, source, InverseExponent);
+		}
+
+		/// <summary>1/√source when source is a square (0 for 0).</summary>
+		public static void XU(ref FieldElement target, FieldElement source)
+		{
+			Power(ref target, source, InverseRootExponent);
+		}
+
+		public static void Xp(ref FieldElement target, FieldElement source)
+		{
+			FieldElement zero = new FieldElement();
+			q(ref target, zero, source);
+		}
+
+		/// <summary>Adds 1 when the low bit of flag is set (flag 1, or an all-ones mask).</summary>
+		public static void XO(ref FieldElement target, uint flag)
+		{
+			ulong[] sums = new ulong[16];
+			for (int i = 0; i < 16; i++)
+			{
+				sums[i] = target.limbs[i];
+			}
+			sums[0] += flag & 1u;
+			Carry(target, sums);
+		}
+
+		/// <summary>Subtracts a small value.</summary>
+		public static void Xf(ref FieldElement target, uint value)
+		{
+			ulong[] sums = new ulong[16];
+			for (int i = 0; i < 16; i++)
+			{
+				sums[i] = (ulong)target.limbs[i] + TwicePrimeLimbs[i];
+			}
+			sums[0] -= value;
+			Carry(target, sums);
+		}
+
+		/// <summary>Negates target when mask is all ones, leaves it when mask is 0, without branching.</summary>
+		public static void Xh(ref FieldElement target, uint mask)
+		{
+			FieldElement negated = new FieldElement();
+			Xp(ref negated, target);
+			uint select = (uint)-(int)(mask & 1u);
+			for (int i = 0; i < 16; i++)
+			{
+				target.limbs[i] = (negated.limbs[i] & select) | (target.limbs[i] & ~select);
+			}
+		}
+
+		/// <summary>Swaps first and second when the low bit of swap is set, without branching.</summary>
+		public static void D(ref FieldElement first, ref FieldElement second, int swap)
+		{
+			uint select = (uint)-(swap & 1);
+			for (int i = 0; i < 16; i++)
+			{
+				uint difference = (first.limbs[i] ^ second.limbs[i]) & select;
+				first.limbs[i] ^= difference;
+				second.limbs[i] ^= difference;
+			}
+		}
+
+		/// <summary>The low bit of the value (its sign in the encodings).</summary>
+		public static int Od(FieldElement element)
+		{
+			return (int)(Canonical(element)[0] & 1u);
+		}
+
+		/// <summary>1 when the value is zero, else 0.</summary>
+		public static int OG(FieldElement element)
+		{
+			uint bits = 0;
+			foreach (uint limb in Canonical(element))
+			{
+				bits |= limb;
+			}
+			return (int)((bits - 1) >> 31);
+		}
+
+		/// <summary>Writes the value below p as 56 little-endian bytes.</summary>
+		public static void XB(byte[] output, FieldElement element)
+		{
+			uint[] limbs = Canonical(element);
+			for (int pair = 0; pair < 8; pair++)
+			{
+				ulong value = limbs[2 * pair] | (ulong)limbs[2 * pair + 1] << 28;
+				for (int k = 0; k < 7; k++)
+				{
+					output[7 * pair + k] = (byte)(value >> (8 * k));
+				}
+			}
+		}
+
+		/// <summary>Reads 56 little-endian bytes; false when they are not a value below p.</summary>
+		public static bool Xd(ref FieldElement target, byte[] input)
+		{
+			LoadLimbs(target.limbs, input);
+			long borrow = 0;
+			for (int i = 0; i < 16; i++)
+			{
+				borrow += (long)target.limbs[i] - PrimeLimbs[i];
+				borrow >>= 28;
+			}
+			return borrow < 0;
+		}
+
+		/// <summary>X448 (RFC 7748 5): the u-coordinate of scalar (clamped) times the point with u-coordinate point.</summary>
+		public static void z(byte[] scalar, byte[] point, byte[] output)
+		{
+			byte[] clamped = (byte[])scalar.Clone();
+			clamped[0] &= 0xFC;
+			clamped[55] |= 0x80;
+			FieldElement x1 = new FieldElement(), x2 = new FieldElement(), z2 = new FieldElement(), x3 = new FieldElement(), z3 = new FieldElement();
+			FieldElement sum = new FieldElement(), sumSquared = new FieldElement(), difference = new FieldElement(), differenceSquared = new FieldElement();
+			FieldElement spread = new FieldElement(), cross = new FieldElement(), other = new FieldElement(), work = new FieldElement();
+			LoadLimbs(x1.limbs, point);
+			OC(x2);
+			XX(ref x3, x1);
+			OC(z3);
+			int swap = 0;
+			for (int bit = 447; bit >= 0; bit--)
+			{
+				int set = clamped[bit >> 3] >> (bit & 7) & 1;
+				swap ^= set;
+				D(ref x2, ref x3, swap);
+				D(ref z2, ref z3, swap);
+				swap = set;
+				a(ref sum, x2, z2);
+				Xl(ref sumSquared, sum);
+				q(ref difference, x2, z2);
+				Xl(ref differenceSquared, difference);
+				q(ref spread, sumSquared, differenceSquared);
+				a(ref other, x3, z3);
+				q(ref work, x3, z3);
+				j(ref cross, work, sum);
+				j(ref work, other, difference);
+				a(ref other, cross, work);
+				Xl(ref x3, other);
+				q(ref other, cross, work);
+				Xl(ref other, other);
+				j(ref z3, x1, other);
+				j(ref x2, sumSquared, differenceSquared);
+				y(ref work, spread, 39081uL);
+				a(ref work, sumSquared, work);
+				j(ref z2, spread, work);
+			}
+			D(ref x2, ref x3, swap);
+			D(ref z2, ref z3, swap);
+			XJ(ref z2, z2);
+			j(ref x2, x2, z2);
+			XB(output, x2);
+		}
+
+		/// <summary>The twisted point as a table entry: (y - x)/2, (y + x)/2, d·x·y.</summary>
+		internal static TwistedPoint Normalize(ProjectivePoint point)
+		{
+			PrecomputedPoint entry = new PrecomputedPoint();
+			PrecomputeFromProjective(ref entry, point);
+			FieldElement inverse = new FieldElement();
+			XJ(ref inverse, entry.wa);
+			TwistedPoint result = new TwistedPoint();
+			j(ref result.J, entry.C.J, inverse);
+			j(ref result.t, entry.C.t, inverse);
+			j(ref result.R, entry.C.R, inverse);
+			return result;
+		}
+	}
+}

@@ -1,0 +1,136 @@
+// BinaryFieldOps' scalar multiply and point decompression against BouncyCastle's named curves; Ed448Core's X448 and point encoding against RFC 7748 and RFC 8032.
+using System;
+using System.Linq;
+using App.Cryptography;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Math.EC;
+using Xunit;
+
+public class EllipticCurveTests {
+	static byte[] Hex(string hex) {
+		return Enumerable.Range(0, hex.Length/2).Select(i => Convert.ToByte(hex.Substring(2*i, 2), 16)).ToArray();
+	}
+	static BinaryPolynomial Words(BigInteger value, int count) {
+		BinaryPolynomial result=new BinaryPolynomial();
+		byte[] bytes=value.ToByteArrayUnsigned();
+		for(int i=0; i<bytes.Length; i++)
+			result.B[i/4]|=(uint)bytes[bytes.Length-1-i]<<(8*(i%4));
+		result.yp=count;
+		return result;
+	}
+	static BigInteger Value(BinaryPolynomial value) {
+		return new BigInteger(1, BinaryFieldOps.ToBytes(value));
+	}
+	static readonly BigInteger Scalar=new BigInteger("5d9e2c41f7a3b8064ce1d9a27b5f03e8c6a14d9f2e7b3058a9c4f16d2e8b7a0139", 16);
+
+	/// <summary>The field (prime, or reduction polynomial for code 24839), a and b in the curve's word count.</summary>
+	static BinaryPolynomial[] Curve(X9ECParameters curve, int code, out int words) {
+		BinaryPolynomial modulus=new BinaryPolynomial();
+		if(code==24839)
+			BinaryFieldOps.InitPolynomial(modulus, 233, 74, 0, 0);
+		else
+			modulus=Words(curve.Curve.Field.Characteristic, (curve.Curve.FieldSize+31)/32);
+		words=modulus.yp;
+		return new[] {modulus, Words(curve.Curve.A.ToBigInteger(), words), Words(curve.Curve.B.ToBigInteger(), words)};
+	}
+
+	[Fact]
+	public void ScalarMultiplyMatchesBouncyCastle() {
+		foreach(var (name, code) in new[] {("P-256", 24835), ("P-384", 24836), ("B-233", 24839)}) {
+			X9ECParameters curve=ECNamedCurveTable.GetByName(name);
+			BinaryPolynomial[] field=Curve(curve, code, out int words);
+			BigInteger k=Scalar.Mod(curve.N);
+			BinaryPolynomial x=new BinaryPolynomial(), y=new BinaryPolynomial(), scalar=Words(k, (k.BitLength+31)/32);
+			BinaryPolynomial gx=Words(curve.G.AffineXCoord.ToBigInteger(), words), gy=Words(curve.G.AffineYCoord.ToBigInteger(), words);
+			if(code==24839)
+				BinaryFieldOps.LadderFinal(gx, gy, field[1], field[2], field[0], scalar, code, ref x, ref y);
+			else
+				BinaryFieldOps.ScalarMultiply(gx, gy, field[0], field[1], scalar, code, ref x, ref y);
+			ECPoint expected=curve.G.Multiply(k).Normalize();
+			Assert.Equal(expected.AffineXCoord.ToBigInteger(), Value(x));
+			Assert.Equal(expected.AffineYCoord.ToBigInteger(), Value(y));
+		}
+	}
+
+	[Fact]
+	public void CompressedPointDecompresses() {
+		// P-256 takes the (p+1)/4 root, P-224 the Lucas-sequence root, B-233 the half-trace solve.
+		foreach(var (name, code) in new[] {("P-256", 24835), ("P-224", 24834), ("B-233", 24839)}) {
+			X9ECParameters curve=ECNamedCurveTable.GetByName(name);
+			BinaryPolynomial[] field=Curve(curve, code, out int words);
+			ECPoint point=curve.G.Multiply(Scalar.Mod(curve.N)).Normalize();
+			byte[] compressed=point.GetEncoded(true);
+			BinaryPolynomial x=Words(new BigInteger(1, compressed, 1, compressed.Length-1), words), y=new BinaryPolynomial();
+			bool found=code==24839
+				?BinaryFieldOps.TrySolveLinear(compressed[0]-2, x, field[1], field[2], field[0], code, ref y)
+				:BinaryFieldOps.CheckHalfTrace(compressed[0]-2, x, field[1], field[2], field[0], code, ref y);
+			Assert.True(found, name);
+			Assert.Equal(point.AffineYCoord.ToBigInteger(), Value(y));
+		}
+	}
+
+	static byte[] X448(string scalar, string u) {
+		byte[] output=new byte[56];
+		Ed448Core.Sign(Hex(scalar), u==null?new byte[] {5}.Concat(new byte[55]).ToArray():Hex(u), output);
+		return output;
+	}
+
+	[Fact]
+	public void X448MatchesRfc7748Vectors() {
+		Assert.Equal(Hex("ce3e4ff95a60dc6697da1db1d85e6afbdf79b50a2412d7546d5f239fe14fbaadeb445fc66a01b0779d98223961111e21766282f73dd96b6f"),
+			X448("3d262fddf9ec8e88495266fea19a34d28882acef045104d0d1aae121700a779c984c24f8cdd78fbff44943eba368f54b29259a4f1c600ad3",
+				"06fce640fa3487bfda5f6cf2d5263f8aad88334cbd07437f020f08f9814dc031ddbdc38c19c6da2583fa5429db94ada18aa7a7fb4ef8a086"));
+		Assert.Equal(Hex("884a02576239ff7a2f2f63b2db6a9ff37047ac13568e1e30fe63c4a7ad1b3ee3a5700df34321d62077e63633c575c1c954514e99da7c179d"),
+			X448("203d494428b8399352665ddca42f9de8fef600908e0d461cb021f8c538345dd77c3e4806e25f46d3315c44e0a5b4371282dd2c8d5be3095f",
+				"0fbcc2f993cd56d3305b0b7d9e55d4c1a8fb5dbb52f8e9a1e9b6201b165d015894e56c4d3570bee52fe205e28a78b91cdfbde71ce8d157db"));
+	}
+
+	[Fact]
+	public void X448DiffieHellmanMatchesRfc7748() {
+		const string alice="9a8f4925d1519f5775cf46b04b5800d4ee9ee8bae8bc5565d498c28dd9c9baf574a9419744897391006382a6f127ab1d9ac2d8c0a598726b";
+		const string bob="1c306a7ac2a0e2e0990b294470cba339e6453772b075811d8fad0d1d6927c120bb5ee8972b0d3e21374c9c921b09d1b0366f10b65173992d";
+		const string alicePublic="9b08f7cc31b7e3e67d22d5aea121074a273bd2b83de09c63faa73d2c22c5d9bbc836647241d953d40c5b12da88120d53177f80e532c41fa0";
+		const string bobPublic="3eb7a829b0cd20f5bcfc0b599b6feccf6da4627107bdb0d4f345b43027d8b972fc3e34fb4232a13ca706dcb57aec3dae07bdc1c67bf33609";
+		byte[] shared=Hex("07fff4181ac6cc95ec1c16a94a0f74d12da232ce40a77552281d282bb60c0b56fd2464c335543936521c24403085d59a449a5037514a879d");
+		// The public keys take the fixed-base path (u = 5), the shared secret the ladder.
+		Assert.Equal(Hex(alicePublic), X448(alice, null));
+		Assert.Equal(Hex(bobPublic), X448(bob, null));
+		Assert.Equal(shared, X448(alice, bobPublic));
+		Assert.Equal(shared, X448(bob, alicePublic));
+	}
+
+	[Fact]
+	public void Ed448BasePointEncodesAndDecodes() {
+		byte[] encoding=Hex("14fa30f25b790898adc8d74e2c13bdfdc4397ce61cffd33ad7c2a0051e9c78874098a36c7373ea4b62c7c9563720768824bcb66e71463f6900");
+		ReductionState state=new ReductionState();
+		Ed448Core.ValidateReduction(state);
+		ExtendedPoint basePoint=new ExtendedPoint();
+		Ed448Core.SetFromReduction(ref basePoint, state);
+		byte[] output=new byte[57];
+		Ed448Core.EncodePoint(output, basePoint);
+		Assert.Equal(encoding, output);
+
+		ExtendedPoint decoded=new ExtendedPoint();
+		Assert.True(Ed448Core.DecodePoint(ref decoded, encoding));
+		Ed448Core.AddExtendedPoints(ref decoded, basePoint);
+		Ed448Core.DoubleExtended(basePoint);
+		Ed448Core.EncodePoint(output, decoded);
+		byte[] twice=new byte[57];
+		Ed448Core.EncodePoint(twice, basePoint);
+		Assert.Equal(twice, output);
+	}
+
+	[Fact]
+	public void PointOffTheCurveIsRefused() {
+		ReductionState state=new ReductionState();
+		Ed448Core.ValidateReduction(state);
+		Assert.NotEqual(0, Ed448Core.ComputeReduction(state));
+		Ed448Core.Xf(ref state.u, 1);
+		Assert.Equal(0, Ed448Core.ComputeReduction(state));
+		// A y of p or more is no field element: decoding refuses it.
+		byte[] notBelowP=Enumerable.Repeat((byte)0xff, 57).ToArray();
+		ExtendedPoint point=new ExtendedPoint();
+		Assert.False(Ed448Core.DecodePoint(ref point, notBelowP));
+	}
+}
