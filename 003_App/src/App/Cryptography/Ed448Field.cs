@@ -12,7 +12,8 @@ namespace App.Cryptography
 		internal readonly uint[] limbs = new uint[16];
 	}
 
-	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = u/I, y = O/I; l and n are work space.</summary>
+	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = u/I, y = O/I; l·n = u·O/I after doubling, decoding and
+	/// SetFromReduction, work space in the addition.</summary>
 	internal sealed class ExtendedPoint
 	{
 		internal FieldElement u = new FieldElement(), O = new FieldElement(), I = new FieldElement(), l = new FieldElement(), n = new FieldElement();
@@ -185,7 +186,7 @@ namespace App.Cryptography
 		/// <summary>The halving table of the group order (see ConstantTable.wd).</summary>
 		internal static readonly uint[] xi = HalvingTable();
 
-		/// <summary>The group order q in 14 words.</summary>
+		/// <summary>A big-endian hex number as count 32-bit words, least significant first.</summary>
 		internal static uint[] Words(string hex, int count)
 		{
 			uint[] words = new uint[count];
@@ -197,6 +198,8 @@ namespace App.Cryptography
 			return words;
 		}
 
+		/// <summary>Zero in words 0-13, the group order q in words 14-27: HalveModulus adds the first half to an even
+		/// value and the second to an odd one.</summary>
 		internal static uint[] HalvingTable()
 		{
 			uint[] table = new uint[28];
