@@ -155,7 +155,7 @@ public class QuicTests {
 			client.Connect("127.0.0.1", port);
 			Assert.True(client.IsConnected());
 			Assert.Contains("connected 0", client.Events);
-			Assert.Equal(PacketUtil.FromHex(System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "cert.pem")).Length>0?ToDerHex(System.IO.Path.Combine(dir, "cert.pem")):""), client.ServerCertificate);
+			Assert.True(PacketUtil.CertificatesMatch(System.IO.File.ReadAllBytes(System.IO.Path.Combine(dir, "cert.pem")), client.ServerCertificate));
 			long control=client.OpenStream(false);
 			client.SendData(control, new byte[] {0, 4, 0}, false);
 			long request=client.OpenStream(true);
@@ -174,12 +174,6 @@ public class QuicTests {
 			server.WaitForExit();
 			System.IO.Directory.Delete(dir, true);
 		}
-	}
-
-	static string ToDerHex(string pemFile) {
-		string pem=System.IO.File.ReadAllText(pemFile);
-		int start=pem.IndexOf('\n')+1, end=pem.IndexOf("-----END", StringComparison.Ordinal);
-		return PacketUtil.ToHex(Convert.FromBase64String(pem.Substring(start, end-start).Replace("\n", "")));
 	}
 
 	[Fact]
