@@ -23,15 +23,9 @@ namespace App.Cryptography {
 		public void SendData(long streamId, byte[] data, bool fin) {
 			connection.QueueStreamData(streamId, data, 0, data.Length, fin);
 		}
-		public void ResetStream(long streamId, long errorCode) {
-			connection.ResetStream(streamId, errorCode);
-		}
 		/// <summary>Reads ("Name") or sets ("Name=Value") a setting.</summary>
 		public string Config(string setting) {
 			return connection.ApplyOption(new ConfigRequest(setting));
-		}
-		public void SetTimeout(int seconds) {
-			connection.OnBytesSent(seconds);
 		}
 
 		internal void d(int code, string description) {

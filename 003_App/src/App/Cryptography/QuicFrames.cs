@@ -92,10 +92,14 @@ namespace App.Cryptography {
 		}
 		/// <summary>Encoded size.</summary>
 		public int t() {
-			PacketBuffer buffer=new PacketBuffer(new byte[16384]);
-			Write(buffer);
-			return buffer.Position;
+			if(scratch==null)
+				scratch=new PacketBuffer(new byte[65536]);
+			scratch.As();
+			Write(scratch);
+			return scratch.Position;
 		}
+		[ThreadStatic]
+		static PacketBuffer scratch;
 		internal virtual void Write(PacketBuffer output) {
 			output.WriteVarint(type);
 			output.WriteBytes(body);
@@ -387,10 +391,6 @@ namespace App.Cryptography {
 
 	class MaxStreamsFrame: QuicFrame {
 		internal long p;
-		internal override void Write(PacketBuffer output) {
-			output.WriteVarint(type);
-			output.WriteVarint(p);
-		}
 	}
 
 	class DataBlockedFrame: QuicFrame {

@@ -54,7 +54,7 @@ namespace App.Cryptography {
 				text.Append(' ').Append(frame);
 			return text.ToString();
 		}
-		/// <summary>Long header type bits (0 Initial, 1 0-RTT, 2 Handshake).</summary>
+		/// <summary>Long header type bits of the packets sent (0 Initial, 2 Handshake); -1 for the short header.</summary>
 		protected virtual int LongType {
 			get { return -1; }
 		}
@@ -220,9 +220,6 @@ namespace App.Cryptography {
 	}
 
 	class ZeroRttPacket: QuicPacket {
-		protected override int LongType {
-			get { return 1; }
-		}
 	}
 
 	class OneRttPacket: QuicPacket {

@@ -8,10 +8,12 @@ using System.Net.Sockets;
 
 namespace App.Cryptography {
 	abstract partial class ServerContext {
+		int logLevel;
 		public virtual int GetLogLevel() {
-			return 0;
+			return logLevel;
 		}
 		public virtual void SetLogLevel(int level) {
+			logLevel=level;
 		}
 		/// <summary>Forgets the last error and the running deadline.</summary>
 		internal virtual void ResetConnection() {
