@@ -6,6 +6,10 @@ namespace nsoftware.Sys.Internal.Public {
 		public static bool IsCFAvailable() {
 			return false;
 		}
+		/// <summary>SecTrustEvaluate of a chain (leaf first).</summary>
+		public static int ClientTrustEvaluate(byte[][] chain) {
+			throw new PlatformNotSupportedException("CoreFoundation is not available here.");
+		}
 		public static void GetMacProxy(string url, ref string host, ref int port) {
 			throw new PlatformNotSupportedException("CoreFoundation is not available here.");
 		}

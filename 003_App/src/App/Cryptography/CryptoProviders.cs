@@ -317,7 +317,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>An elliptic-curve key: curve OID tw, private scalar tv, public key tu (an encoded point, or the raw key of X25519/X448/EdDSA).</summary>
-	sealed class EccKey {
+	sealed partial class EccKey {
 		internal string tw="";
 		internal byte[] tv, tu;
 		/// <summary>An Edwards curve (Ed25519, Ed448) key.</summary>

@@ -598,7 +598,7 @@ namespace App.Cryptography
 					BigNumber publicExponent = new BigNumber(1, rsaFields.bhl.C);
 					BigNumber privateExponent = new BigNumber(1, rsaFields.D.C);
 					BigNumber prime1 = new BigNumber(1, rsaFields.J.C);
-					BigNumber prime2 = new BigNumber(1, rsaFields.L.C);
+					BigNumber prime2 = new BigNumber(1, rsaFields.Prime2.C);
 					BigNumber exponent1 = new BigNumber(1, rsaFields.r.C);
 					BigNumber exponent2 = new BigNumber(1, rsaFields.F.C);
 					BigNumber coefficient = new BigNumber(1, rsaFields.B.C);

@@ -148,7 +148,7 @@ internal string PublicKeyAlgorithm(){
 internal void SetCaFilePaths(string value){
 	caFilePaths = value;
 }
-protected internal override string HandleSetting(ConfigRequest setting){
+protected internal override string ApplyOption(ConfigRequest setting){
 	byte[] extensionValue;
 	bool editable;
 	if (setting.Is("CertValidityTime")) {
@@ -572,7 +572,7 @@ protected internal override string HandleSetting(ConfigRequest setting){
 		}
 		CertificateChecker.CheckCrl(certificate, 0, certificate, chainList, "", true);
 	} else {
-		return base.HandleSetting(setting);
+		return base.ApplyOption(setting);
 	}
 	return "";
 }
@@ -924,7 +924,7 @@ internal void LogEvent(string name, int size, string algorithm, int flags){
 	}
 	output.WriteLine("" + name + "\t" + Convert.ToString(size) + "\t" + algorithm + "\t" + Convert.ToString(flags));
 }
-public override void LogMessage(int code, string message){
+public override void OnError(int code, string message){
 	if (listener != null) {
 		listener.OnError(code, message);
 	}

@@ -1,0 +1,249 @@
+// Keys and small records of the certificate stores: private keys and their factory, the key list of
+// CertificateManager, extensions, the PKCS#12 key derivation, RC4, and the file shims.
+using System;
+using System.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
+
+namespace App.Cryptography {
+	/// <summary>A key pair (or its public half) by name: RSA, DSA, EC or EdDSA.</summary>
+	sealed class EcPrivateKey {
+		internal AsymmetricKeyParameter Private, Public;
+		internal string Name="";
+		internal bool HasPrivateKey() {
+			return Private!=null;
+		}
+		internal void SetName(string name) {
+			Name=name??"";
+		}
+		/// <summary>The public key: the one read, else the one the private key gives.</summary>
+		internal AsymmetricKeyParameter GetPublic() {
+			if(Public!=null||Private==null)
+				return Public;
+			if(Private is RsaPrivateCrtKeyParameters) {
+				RsaPrivateCrtKeyParameters rsa=(RsaPrivateCrtKeyParameters)Private;
+				return new RsaKeyParameters(false, rsa.Modulus, rsa.PublicExponent);
+			}
+			if(Private is ECPrivateKeyParameters) {
+				ECPrivateKeyParameters ec=(ECPrivateKeyParameters)Private;
+				return new ECPublicKeyParameters(ec.AlgorithmName, ec.Parameters.G.Multiply(ec.D).Normalize(), ec.PublicKeyParamSet);
+			}
+			if(Private is DsaPrivateKeyParameters) {
+				DsaPrivateKeyParameters dsa=(DsaPrivateKeyParameters)Private;
+				return new DsaPublicKeyParameters(dsa.Parameters.G.ModPow(dsa.X, dsa.Parameters.P), dsa.Parameters);
+			}
+			if(Private is Ed25519PrivateKeyParameters)
+				return ((Ed25519PrivateKeyParameters)Private).GeneratePublicKey();
+			if(Private is Ed448PrivateKeyParameters)
+				return ((Ed448PrivateKeyParameters)Private).GeneratePublicKey();
+			throw new QuicException(289, "Unsupported key type.");
+		}
+		internal AsymmetricKeyHandle O() {
+			return new AsymmetricKeyHandle(Private);
+		}
+	}
+
+	/// <summary>Named keys, in the order added.</summary>
+	sealed class KeyCollection {
+		readonly ObjectList keys=new ObjectList();
+		internal EcPrivateKey Find(string name) {
+			foreach(EcPrivateKey key in keys)
+				if(key.Name==name)
+					return key;
+			return null;
+		}
+		internal void Remove(string name) {
+			EcPrivateKey key=Find(name);
+			if(key!=null)
+				keys.Remove(key);
+		}
+		internal void Add(EcPrivateKey key) {
+			keys.Add(key);
+		}
+		internal bool HasKeys() {
+			return keys.Count>0;
+		}
+		internal EcPrivateKey LastKey() {
+			return (EcPrivateKey)ListHelper.M(keys);
+		}
+	}
+
+	/// <summary>The numbers of a private key.</summary>
+	abstract class AsymmetricKeyParams {
+		internal abstract string Algorithm { get; }
+		internal abstract AsymmetricKeyParameter ToKey();
+		protected static BcBigInteger Big(BigNumber value) {
+			return new BcBigInteger(value.S());
+		}
+	}
+
+	sealed class RsaPrivateParams: AsymmetricKeyParams {
+		readonly BigNumber n, e, d, p, q, dp, dq, qi;
+		internal RsaPrivateParams(BigNumber n, BigNumber e, BigNumber d, BigNumber p, BigNumber q, BigNumber dp, BigNumber dq, BigNumber qi) {
+			this.n=n; this.e=e; this.d=d; this.p=p; this.q=q; this.dp=dp; this.dq=dq; this.qi=qi;
+		}
+		internal override string Algorithm { get { return "RSA"; } }
+		internal override AsymmetricKeyParameter ToKey() {
+			return new RsaPrivateCrtKeyParameters(Big(n), Big(e), Big(d), Big(p), Big(q), Big(dp), Big(dq), Big(qi));
+		}
+	}
+
+	sealed class DsaPrivateParams: AsymmetricKeyParams {
+		readonly BigNumber x, p, q, g;
+		internal DsaPrivateParams(BigNumber x, BigNumber p, BigNumber q, BigNumber g) {
+			this.x=x; this.p=p; this.q=q; this.g=g;
+		}
+		internal override string Algorithm { get { return "DSA"; } }
+		internal override AsymmetricKeyParameter ToKey() {
+			return new DsaPrivateKeyParameters(Big(x), new DsaParameters(Big(p), Big(q), Big(g)));
+		}
+	}
+
+	/// <summary>Makes private keys of one algorithm from their numbers.</summary>
+	sealed class AsymmetricKeyFactory {
+		readonly string algorithm;
+		internal AsymmetricKeyFactory(string algorithm) {
+			this.algorithm=algorithm;
+		}
+		internal AsymmetricKeyHandle mk(AsymmetricKeyParams parameters) {
+			if(!PacketUtil.iy(parameters.Algorithm, algorithm))
+				throw new QuicException(289, "A "+parameters.Algorithm+" key given to the "+algorithm+" key factory.");
+			return new AsymmetricKeyHandle(parameters.ToKey());
+		}
+	}
+
+	/// <summary>A certificate extension: OID, value (the extnValue octets) and criticality.</summary>
+	sealed class CertExtension {
+		string oid="";
+		byte[] value=ConnectionBase.EmptyBytes;
+		bool critical;
+		public CertExtension() {
+		}
+		public CertExtension(string oid, byte[] value, bool critical) {
+			this.oid=oid;
+			this.value=value;
+			this.critical=critical;
+		}
+		internal string GetOid() { return oid; }
+		internal void SetOid(string value) { oid=value; }
+		internal byte[] GetValue() { return value; }
+		internal void SetValue(byte[] data) { value=data; }
+		internal bool IsCritical() { return critical; }
+		internal void SetCritical(bool value) { critical=value; }
+	}
+
+	/// <summary>A BIT STRING of named bits: Value the bytes, Encode() its DER (trailing zero bits left out).</summary>
+	sealed class DerBitString {
+		internal byte[] Value=ConnectionBase.EmptyBytes;
+		internal byte[] Encode() {
+			int length=Value.Length;
+			while(length>0&&Value[length-1]==0)
+				length--;
+			int unused=0;
+			while(length>0&&unused<7&&(Value[length-1]>>unused&1)==0)
+				unused++;
+			return new Org.BouncyCastle.Asn1.DerBitString(PacketUtil.J(Value, 0, length), unused).GetEncoded(Org.BouncyCastle.Asn1.Asn1Encodable.Der);
+		}
+	}
+
+	/// <summary>
+	/// The PKCS#12 key derivation (RFC 7292 B.2): S salt, x hash name, L password; x(iterations, n) gives key bytes,
+	/// C(iterations, n) IV bytes. The password is a BMPString ending in a NUL; "" stands for no password at all (no
+	/// bytes) and "\0" for the empty one (the NUL alone).
+	/// </summary>
+	sealed class KeyDerivator {
+		byte[] salt=ConnectionBase.EmptyBytes, password=ConnectionBase.EmptyBytes;
+		string hashName="SHA1";
+		internal void S(byte[] value) {
+			salt=value;
+		}
+		internal void x(string name) {
+			hashName=name;
+		}
+		internal void L(string text) {
+			text=text??"";
+			password=PacketUtil.Encode(text.Length==0||text.EndsWith("\0", StringComparison.Ordinal)?text:text+"\0", "UTF-16BE");
+		}
+		internal byte[] x(int iterations, int length) {
+			return Derive(1, iterations, length);
+		}
+		internal byte[] C(int iterations, int length) {
+			return Derive(2, iterations, length);
+		}
+		byte[] Derive(byte id, int iterations, int length) {
+			System.Security.Cryptography.HashAlgorithm hash=CryptoHelpers.CreateHashAlgorithm(hashName);
+			int u=hash.HashSize/8, v=u>32?128:64;
+			byte[] input=new byte[Fill(salt.Length, v)+Fill(password.Length, v)];
+			for(int i=0; i<input.Length; i++)
+				input[i]=i<Fill(salt.Length, v)?salt[i%salt.Length]:password[(i-Fill(salt.Length, v))%password.Length];
+			byte[] result=new byte[length], diversifier=new byte[v];
+			for(int i=0; i<v; i++)
+				diversifier[i]=id;
+			for(int done=0; done<length; done+=u) {
+				byte[] block=hash.ComputeHash(PacketUtil.iN(diversifier, input));
+				for(int i=1; i<iterations; i++)
+					block=hash.ComputeHash(block);
+				Array.Copy(block, 0, result, done, Math.Min(u, length-done));
+				for(int at=0; at<input.Length; at+=v) {
+					int carry=1;
+					for(int i=v-1; i>=0; i--) {
+						carry+=input[at+i]+block[i%u];
+						input[at+i]=(byte)carry;
+						carry>>=8;
+					}
+				}
+			}
+			return result;
+		}
+		/// <summary>count rounded up to whole blocks of v, 0 for 0.</summary>
+		static int Fill(int count, int v) {
+			return (count+v-1)/v*v;
+		}
+	}
+
+	static class Rc4Cipher {
+		internal static byte[] H(byte[] data, byte[] key) {
+			Org.BouncyCastle.Crypto.Engines.RC4Engine engine=new Org.BouncyCastle.Crypto.Engines.RC4Engine();
+			engine.Init(false, new KeyParameter(key));
+			byte[] output=new byte[data.Length];
+			engine.ProcessBytes(data, 0, data.Length, output, 0);
+			return output;
+		}
+	}
+
+	/// <summary>A file by path.</summary>
+	sealed class FileHandle {
+		readonly string path;
+		public FileHandle(string path) {
+			this.path=path;
+		}
+		internal bool t() {
+			return File.Exists(path);
+		}
+		internal bool Exists() {
+			return t();
+		}
+		internal string h() {
+			return path;
+		}
+		/// <summary>The last write time in ticks (UTC); 0 without the file.</summary>
+		internal long LastWriteTime() {
+			return t()?File.GetLastWriteTimeUtc(path).Ticks:0;
+		}
+	}
+
+	/// <summary>Writes a file: mW writes, Au closes.</summary>
+	sealed class FileWriter {
+		readonly FileStream stream;
+		public FileWriter(string path) {
+			stream=new FileStream(path, FileMode.Create, FileAccess.Write);
+		}
+		internal void mW(byte[] data) {
+			stream.Write(data, 0, data.Length);
+		}
+		internal void Au() {
+			stream.Close();
+		}
+	}
+}

@@ -1,0 +1,172 @@
+// The shared helpers the certificate files use: PEM and base64 codecs, byte tests, platform switches, EccKey's curve and public key.
+using System;
+using System.Collections;
+using System.Text;
+
+namespace App.Cryptography {
+	static partial class PacketUtil {
+		internal static string GetString(byte[] data) {
+			return uY(data);
+		}
+		internal static byte[] GetBytes(string text) {
+			return uF(text);
+		}
+		internal static bool IsNullOrEmpty(string text) {
+			return uh(text);
+		}
+		internal static byte[] Copy(byte[] data, int offset, int length) {
+			return J(data, offset, length);
+		}
+		internal static string[] Split(string text, string separator) {
+			return text.Split(new[] {separator}, StringSplitOptions.None);
+		}
+		internal static byte[] R(byte[] data) {
+			return CopyBytes(data);
+		}
+		internal static bool R(byte[] a, byte[] b) {
+			return BytesEqual(a, b);
+		}
+		/// <summary>Hex (lower case) of count bytes from offset.</summary>
+		internal static string x(byte[] data, int offset, int count) {
+			return ToHex(J(data, offset, count));
+		}
+		/// <summary>Big-endian bytes of the low length bytes of value.</summary>
+		internal static byte[] IntToBytes(int value, int length) {
+			byte[] bytes=new byte[length];
+			for(int i=length-1; i>=0; i--, value>>=8)
+				bytes[i]=(byte)value;
+			return bytes;
+		}
+		/// <summary>Whether data holds bytes other than printable ASCII and white space.</summary>
+		internal static bool IsBinary(byte[] data) {
+			foreach(byte value in data??ConnectionBase.EmptyBytes)
+				if(value<32&&value!=9&&value!=10&&value!=13||value>126)
+					return true;
+			return false;
+		}
+		/// <summary>Looks like text, not binary.</summary>
+		internal static bool jM(byte[] data) {
+			return !IsBinary(data);
+		}
+		/// <summary>Whether data is one DER/BER SEQUENCE (with maybe bytes after it).</summary>
+		internal static bool uu(byte[] data) {
+			return data!=null&&data.Length>1&&data[0]==0x30&&BerCodec.CheckEncoding(data, true);
+		}
+		/// <summary>Base64 text (as bytes) decoded.</summary>
+		internal static byte[] i(byte[] base64) {
+			return a(BytesToString(base64));
+		}
+		/// <summary>Text encodings by number: 1 base64, 2 hex, 8 URL-safe base64 without padding.</summary>
+		internal static byte[] EncodeBytes(int format, byte[] data) {
+			switch(format) {
+				case 1: return ToBase64(data);
+				case 2: return ToBytes(ToHex(data));
+				case 8: return ToBytes(Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
+				default: throw new QuicException(202, "Unknown encoding format: "+format);
+			}
+		}
+		internal static string Encode(int format, string text) {
+			return BytesToString(EncodeBytes(format, uF(text)));
+		}
+		/// <summary>Decodes EncodeBytes' formats; base64 may come as PEM, its armour lines and white space are left out.</summary>
+		internal static byte[] g(int format, byte[] data) {
+			string text=BytesToString(data);
+			switch(format) {
+				case 1:
+					StringBuilder body=new StringBuilder();
+					foreach(string line in text.Split('\n'))
+						if(!line.TrimStart().StartsWith("-----", StringComparison.Ordinal))
+							body.Append(line.Trim());
+					return Convert.FromBase64String(body.ToString());
+				case 2: return FromHex(text.Trim());
+				case 8:
+					string padded=text.Trim().Replace('-', '+').Replace('_', '/');
+					return Convert.FromBase64String(padded+new string('=', (4-padded.Length%4)%4));
+				default: throw new QuicException(202, "Unknown encoding format: "+format);
+			}
+		}
+		/// <summary>PEM: data in base64 lines of 64 between BEGIN and END label lines.</summary>
+		internal static byte[] M(byte[] data, string label) {
+			string base64=Convert.ToBase64String(data);
+			StringBuilder text=new StringBuilder("-----BEGIN "+label+"-----\r\n");
+			for(int at=0; at<base64.Length; at+=64)
+				text.Append(base64, at, Math.Min(64, base64.Length-at)).Append("\r\n");
+			return ToBytes(text.Append("-----END "+label+"-----\r\n").ToString());
+		}
+		/// <summary>A registry store name with its %XX escapes decoded.</summary>
+		internal static string UnescapeName(string name) {
+			return Uri.UnescapeDataString(name);
+		}
+	}
+
+	sealed partial class IntegrityVerifier {
+		/// <summary>Whether count bytes of a from aOffset equal those of b from bOffset.</summary>
+		internal static bool w(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
+			if(aOffset<0||bOffset<0||aOffset+count>a.Length||bOffset+count>b.Length)
+				return false;
+			for(int i=0; i<count; i++)
+				if(a[aOffset+i]!=b[bOffset+i])
+					return false;
+			return true;
+		}
+		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
+		internal static int i(byte[] data, byte[] pattern) {
+			return ByteBuffer.g(data, pattern);
+		}
+		internal static bool AreEqual(byte[] a, byte[] b) {
+			return PacketUtil.BytesEqual(a, b);
+		}
+	}
+
+	static partial class DictionaryUtil {
+		internal static void SetValue(Hashtable table, string key, object value) {
+			table[key]=value;
+		}
+	}
+
+	partial class QuicException {
+		/// <summary>Wraps another error under a new message, keeping its code.</summary>
+		public QuicException(Exception inner, string message): this(inner, inner is QuicException?((QuicException)inner).M():0, message) {
+		}
+		public static string GetMessage(Exception ex) {
+			return L(ex);
+		}
+	}
+
+	abstract partial class ConnectionBase {
+		/// <summary>Whether the Windows APIs are used where the platform has them.</summary>
+		internal static bool UseNativeApi=true;
+		/// <summary>Trust only the Root store when checking a chain on Windows without the native chain engine.</summary>
+		internal static bool RootStoreOnly;
+		internal static bool IsWindows() {
+			return D();
+		}
+		internal static bool UseRootStoreOnly() {
+			return RootStoreOnly;
+		}
+		/// <summary>Keeps the last native error as LastError.</summary>
+		internal void RecordNativeError() {
+			SetLastError(new System.ComponentModel.Win32Exception());
+		}
+	}
+
+	sealed partial class EccKey {
+		/// <summary>Sets the curve by OID.</summary>
+		internal void S(string oid) {
+			tw=oid;
+		}
+		/// <summary>Computes the public key tu from the private key tv (Ed25519, Ed448, X25519, X448 or a named prime curve).</summary>
+		internal void t() {
+			switch(tw) {
+				case "1.3.101.112": tu=new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
+				case "1.3.101.113": tu=new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
+				case "1.3.101.110": tu=new Org.BouncyCastle.Crypto.Parameters.X25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
+				case "1.3.101.111": tu=new Org.BouncyCastle.Crypto.Parameters.X448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
+				default:
+					Org.BouncyCastle.Asn1.X9.X9ECParameters curve=Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(tw));
+					tu=curve.G.Multiply(new Org.BouncyCastle.Math.BigInteger(1, tv)).GetEncoded(false);
+					break;
+			}
+		}
+	}
+}
