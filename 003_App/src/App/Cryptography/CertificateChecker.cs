@@ -103,8 +103,12 @@ namespace App.Cryptography {
 			SymmetricAlgorithm cipher=CryptoHelpers.CreateSymmetricAlgorithm(cipherName.StartsWith("AES", StringComparison.Ordinal)?"aes":"3des");
 			CryptoHelpers.SetCipherMode(cipher, CipherMode.CBC);
 			CryptoHelpers.SetPaddingMode(cipher, PaddingMode.PKCS7);
-			using(ICryptoTransform transform=encrypt?cipher.CreateEncryptor(key, iv):cipher.CreateDecryptor(key, iv))
-				return transform.TransformFinalBlock(data, 0, data.Length);
+			try {
+				using(ICryptoTransform transform=encrypt?cipher.CreateEncryptor(key, iv):cipher.CreateDecryptor(key, iv))
+					return transform.TransformFinalBlock(data, 0, data.Length);
+			} catch(CryptographicException ex) {
+				throw new QuicException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
+			}
 		}
 
 		/// <summary>

@@ -91,6 +91,9 @@ internal void SetStoreContent(byte[] value){
 internal void SetStoreContent(byte[] value, int offset, int length){
 	storeContent = PacketUtil.Copy(value, offset, length);
 }
+internal void SetStorePassword(string value){
+	storePassword = value;
+}
 internal int ValidityDays(){
 	int result = validityDays;
 	return result;
