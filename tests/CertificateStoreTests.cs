@@ -120,6 +120,12 @@ public class CertificateStoreTests: IDisposable {
 	}
 
 	[Fact]
+	public void LegacyPfxWithEmptyPasswordOpens() {
+		Ssl("pkcs12 -export -legacy -inkey rsa.key -in rsa.crt -passout pass: -out store.pfx");
+		Assert.StartsWith("CN=rsa.example, O=Example, C=US\t", Manager(3, File.ReadAllBytes(P("store.pfx")), "", null).ListCertificates());
+	}
+
+	[Fact]
 	public void PrivateKeyPemOfPfxIsTheSameKey() {
 		Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -certfile ca.crt -passout pass:secret -out store.pfx");
 		Pkcs12Store store=new Pkcs12Store();

@@ -175,9 +175,9 @@ namespace App.Cryptography {
 		public void SetUsage(string names) {
 			int flags=0;
 			foreach(string name in (names??"").Split(new[] {',', ' '}, StringSplitOptions.RemoveEmptyEntries))
-				for(int bit=0; bit<9; bit++)
-					if(PacketUtil.iy(CertificateChecker.KeyUsageToString(0x8000>>bit), name))
-						flags|=0x8000>>bit;
+				foreach(int flag in CertificateChecker.UsageFlags)
+					if(PacketUtil.iy(CertificateChecker.KeyUsageToString(flag), name))
+						flags|=flag;
 			SetUsageFlags(flags);
 		}
 

@@ -115,6 +115,7 @@ namespace App.Cryptography {
 		/// Writes a PFX: the certificates (PEM or base64 DER, several allowed) with the private key of keyParams under
 		/// the password. certsAlg 0 encrypts the certificates with PBES2 AES-256, 1 with 3DES, 2 leaves them plain;
 		/// the key is always PBES2 AES-256. certInfo gives the friendly name; extKeys adds further keys (EcPrivateKey).
+		/// BouncyCastle's PFX writer uses its own iteration counts, so certsIter and macIter are not applied.
 		/// </summary>
 		internal static byte[] H(string certs, int certsAlg, string password, int certsIter, int macIter, Certificate keyParams, CertificateInfo certInfo, ObjectList extKeys, int lkID, string lkScheme, string lkResp) {
 			List<X509CertificateEntry> chain=new List<X509CertificateEntry>();
@@ -202,7 +203,7 @@ namespace App.Cryptography {
 			}
 		}
 
-		/// <summary>The private key as PEM: encrypted PKCS#8 (PBES2 AES-256) with a password, else by KeyFormat.</summary>
+		/// <summary>The private key as PEM: encrypted PKCS#8 (PKCS#12 PBE, SHA-1 and 3DES) with a password, else by KeyFormat.</summary>
 		internal static string ExportPrivateKey(EcPrivateKey key, string password) {
 			Org.BouncyCastle.Utilities.IO.Pem.PemObjectGenerator generator;
 			if(!string.IsNullOrEmpty(password)) {
@@ -244,20 +245,22 @@ namespace App.Cryptography {
 		}
 
 		static readonly string[] UsageNames={"digitalSignature", "nonRepudiation", "keyEncipherment", "dataEncipherment", "keyAgreement", "keyCertSign", "cRLSign", "encipherOnly", "decipherOnly"};
+		/// <summary>The flag of each usage name: the KeyUsage bit string's first octet in bits 0-7, its second in 8-15.</summary>
+		internal static readonly int[] UsageFlags={0x80, 0x40, 0x20, 0x10, 0x08, 0x04, 0x02, 0x01, 0x8000};
 
-		/// <summary>The KeyUsage bits as one int: the first octet in bits 8-15, the second in 0-7 (0x8000 digitalSignature).</summary>
+		/// <summary>The KeyUsage bits as one int (0x80 digitalSignature … 0x8000 decipherOnly); 0 without the extension.</summary>
 		internal static int DecodeKeyUsage(byte[] value) {
 			if(value==null||value.Length==0)
 				return 0;
 			byte[] bits=Org.BouncyCastle.Asn1.DerBitString.GetInstance(Asn1Object.FromByteArray(value)).GetBytes();
-			return (bits.Length>0?bits[0]<<8:0)|(bits.Length>1?bits[1]:0);
+			return (bits.Length>0?bits[0]:0)|(bits.Length>1?bits[1]<<8:0);
 		}
 
 		internal static string KeyUsageToString(int flags) {
 			List<string> names=new List<string>();
-			for(int bit=0; bit<UsageNames.Length; bit++)
-				if((flags&(0x8000>>bit))!=0)
-					names.Add(UsageNames[bit]);
+			for(int i=0; i<UsageNames.Length; i++)
+				if((flags&UsageFlags[i])!=0)
+					names.Add(UsageNames[i]);
 			return string.Join(", ", names);
 		}
 

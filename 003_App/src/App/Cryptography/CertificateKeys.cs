@@ -149,8 +149,8 @@ namespace App.Cryptography {
 
 	/// <summary>
 	/// The PKCS#12 key derivation (RFC 7292 B.2): S salt, x hash name, L password; x(iterations, n) gives key bytes,
-	/// C(iterations, n) IV bytes. The password is a BMPString ending in a NUL; "" stands for no password at all (no
-	/// bytes) and "\0" for the empty one (the NUL alone).
+	/// C(iterations, n) IV bytes. The password is a BMPString with its NUL terminator ("" the terminator alone); "\0"
+	/// stands for no password at all (no bytes), the other form an empty password takes in PFX files.
 	/// </summary>
 	sealed class KeyDerivator {
 		byte[] salt=ConnectionBase.EmptyBytes, password=ConnectionBase.EmptyBytes;
@@ -162,8 +162,7 @@ namespace App.Cryptography {
 			hashName=name;
 		}
 		internal void L(string text) {
-			text=text??"";
-			password=PacketUtil.Encode(text.Length==0||text.EndsWith("\0", StringComparison.Ordinal)?text:text+"\0", "UTF-16BE");
+			password=text=="\0"?ConnectionBase.EmptyBytes:PacketUtil.Encode((text??"")+"\0", "UTF-16BE");
 		}
 		internal byte[] x(int iterations, int length) {
 			return Derive(1, iterations, length);

@@ -30,10 +30,10 @@ namespace App.Cryptography {
 		internal static string x(byte[] data, int offset, int count) {
 			return ToHex(J(data, offset, count));
 		}
-		/// <summary>Big-endian bytes of the low length bytes of value.</summary>
+		/// <summary>The low length bytes of value, least significant first (so key usage flags become their bit string bytes).</summary>
 		internal static byte[] IntToBytes(int value, int length) {
 			byte[] bytes=new byte[length];
-			for(int i=length-1; i>=0; i--, value>>=8)
+			for(int i=0; i<length; i++, value>>=8)
 				bytes[i]=(byte)value;
 			return bytes;
 		}

@@ -117,8 +117,11 @@ namespace App.Cryptography {
 			Close();
 		}
 
+		/// <summary>The store types whose data is a file name (PEM key, public key, SSH, PPK, XML, JWK and BCFKS files).</summary>
+		static readonly int[] FileTypes={6, 8, 13, 14, 16, 18, 21};
+
 		void LoadPem(int storeType, byte[] data) {
-			if(storeType%2==0) {
+			if(Array.IndexOf(FileTypes, storeType)>=0) {
 				string path=PacketUtil.GetString(data);
 				if(!File.Exists(path))
 					throw new QuicException(303, "Could not open file ("+path+").");
@@ -175,17 +178,23 @@ namespace App.Cryptography {
 			throw new QuicException(702, storeType+" is not supported by this certificate store.");
 		}
 
-		/// <summary>The last entry whose subject holds subjectDN ("*" any), or whose encoding is derData.</summary>
+		/// <summary>
+		/// The entry whose encoding is derData, else the last whose subject is subjectDN ("*" any), else the last whose
+		/// subject holds it.
+		/// </summary>
 		CertificateEntry Match(string subjectDN, byte[] derData) {
-			CertificateEntry found=null;
+			CertificateEntry exact=null, partial=null;
 			for(int i=0; i<bdl.Count; i++) {
 				CertificateEntry entry=(CertificateEntry)bdl[i];
-				if(subjectDN.Equals("*")||PacketUtil.iy(N(entry.Certificate), subjectDN)||CertificateChecker.HX(N(entry.Certificate)).IndexOf(CertificateChecker.HX(subjectDN), StringComparison.OrdinalIgnoreCase)>-1)
-					found=entry;
+				string subject=CertificateChecker.HX(N(entry.Certificate));
 				if(PacketUtil.R(CertificateChecker.K(derData), D(entry.Certificate)))
-					found=entry;
+					return entry;
+				if(subjectDN.Equals("*")||PacketUtil.iy(subject, CertificateChecker.HX(subjectDN)))
+					exact=entry;
+				else if(subject.IndexOf(CertificateChecker.HX(subjectDN), StringComparison.OrdinalIgnoreCase)>-1)
+					partial=entry;
 			}
-			return found;
+			return exact??partial;
 		}
 
 		public virtual string GetCertificateAlias(string subjectDN, byte[] derData) {

@@ -403,7 +403,7 @@ namespace App.Cryptography {
 			return encoded;
 		}
 		public bool HasPrivateKey() {
-			return X509!=null&&X509.HasPrivateKey;
+			return PrivateKey!=null||X509!=null&&X509.HasPrivateKey;
 		}
 		public bool IsPkcs11() {
 			return false;
