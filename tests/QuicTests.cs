@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using App.Cryptography;
@@ -183,5 +184,8 @@ public class QuicTests {
 		QuicException error=Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
 		Assert.Equal(201, error.M());
 		Assert.False(client.IsConnected());
+		// The timed-out connection keeps its sender thread polling for a next Connect; the test stops it.
+		object connection=typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(client);
+		typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(connection, null);
 	}
 }

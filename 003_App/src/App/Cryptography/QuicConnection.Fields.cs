@@ -75,12 +75,6 @@ namespace App.Cryptography {
 		}
 	}
 
-	static partial class PacketUtil {
-		internal static byte[] R(byte[] data) {
-			return CopyBytes(data);
-		}
-	}
-
 	sealed partial class ConfigRequest {
 		internal string K() {
 			return Name;
