@@ -144,7 +144,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   public bool IsSecureServer() {
-    return pd.Qc();
+    return pd.IsSocksVersionSet();
   }
 
   public int GetServerPort() {
@@ -397,9 +397,9 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   private void SplitInto(string text, string separator, StringList target) {
-    StringSplitter splitter = new StringSplitter(text, separator, false);
-    while (splitter.O()) {
-      target.D(splitter.J());
+    PathTokenizer splitter = new PathTokenizer(text, separator);
+    while (splitter.HasMore()) {
+      target.D(splitter.Next());
     }
   }
 
@@ -418,7 +418,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       throw new QuicException(802, "The ServerAuthURL property must be set before calling this method.");
     }
 
-    TraceBuilder request = new TraceBuilder();
+    CharBuffer request = new CharBuffer();
     request.N("client_id=");
     request.Nw(oa);
     if (!IsEmpty(nx)) {
@@ -446,7 +446,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       throw new QuicException(809, "No AuthorizationCode specified. Call GetAuthorizationURL first to populate AuthorizationCode automatically.");
     }
 
-    TraceBuilder request = new TraceBuilder();
+    CharBuffer request = new CharBuffer();
     request.N("code=");
     request.Nw(l);
     request.N("&client_id=");
@@ -484,7 +484,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       throw new QuicException(810, "The ServerTokenURL property must be set before calling this method.");
     }
 
-    TraceBuilder request = new TraceBuilder();
+    CharBuffer request = new CharBuffer();
     if (op == 4) {
       if (qf == 1) {
         request.N("scope=");
@@ -769,18 +769,18 @@ internal sealed partial class OAuthFlow : HttpRequester {
     }
 
     if (((ListenerBase)pd).GetTls13SupportedGroups()) {
-      pd.c(true);
+      pd.SetRunning(true);
       if (pn > 0) {
         po = SystemClock.L() + pn * bd;
       }
-      while (pd.w() && !pp) {
+      while (pd.GetDefaultHost() && !pp) {
         e();
         pd.e();
         if (pp) {
-          pd.c(false);
+          pd.SetRunning(false);
         }
         if (pn > 0 && SystemClock.L() > po) {
-          pd.c(false);
+          pd.SetRunning(false);
           StopWebServer();
           throw new QuicException(201, "Timeout.");
         }
@@ -903,18 +903,18 @@ internal sealed partial class OAuthFlow : HttpRequester {
     }
 
     if (((ListenerBase)pd).GetTls13SupportedGroups()) {
-      pd.c(true);
+      pd.SetRunning(true);
       if (pn > 0) {
         po = SystemClock.L() + pn * bd;
       }
-      while (pd.w() && !pp) {
+      while (pd.GetDefaultHost() && !pp) {
         e();
         pd.e();
         if (pp) {
-          pd.c(false);
+          pd.SetRunning(false);
         }
         if (pn > 0 && SystemClock.L() > po) {
-          pd.c(false);
+          pd.SetRunning(false);
           StopWebServer();
           throw new QuicException(201, "Timeout.");
         }
@@ -926,7 +926,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   private void GetTokenWithPassword() {
-    TraceBuilder request = new TraceBuilder();
+    CharBuffer request = new CharBuffer();
     request.N("grant_type=password");
     if (oc.Length > 0) {
       request.N("&client_id=");
@@ -966,7 +966,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   private void GetTokenWithClientCredentials() {
-    TraceBuilder request = new TraceBuilder();
+    CharBuffer request = new CharBuffer();
     request.N("grant_type=client_credentials");
     if (nx.Length > 0) {
       request.N("&scope=");
@@ -1218,7 +1218,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       throw new QuicException(803, "The ClientId property must be set before calling this method.");
     }
 
-    TraceBuilder url = new TraceBuilder();
+    CharBuffer url = new CharBuffer();
     string result;
     if (pq == 4) {
       url.w("https://login.microsoftonline.com/common/adminconsent?");
@@ -1300,14 +1300,14 @@ internal sealed partial class OAuthFlow : HttpRequester {
   /// Starts the embedded web server.
   /// </summary>
   public void StartWebServer() {
-    pd.x(pg, GetServerPort());
+    pd.StartServer(pg, GetServerPort());
   }
 
   /// <summary>
   /// Closes the embedded web server.
   /// </summary>
   public void StopWebServer() {
-    pd.D();
+    pd.ClearEventTarget();
   }
 
   /// <summary>
@@ -1378,7 +1378,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     }
   }
 
-  protected internal override string ApplySetting(ConfigRequest setting) {
+  protected internal override string ApplyOption(ConfigRequest setting) {
     int index;
 
     if (setting.t("AuthorizationURL")) {
@@ -1769,15 +1769,15 @@ internal sealed partial class OAuthFlow : HttpRequester {
       SetPkceVerifier(setting.L());
     }
     else {
-      return base.ApplySetting(setting);
+      return base.ApplyOption(setting);
     }
 
     return "";
   }
 
-  internal override void PumpWhileWaiting(int timeout) {
+  internal override void WaitForTimeout(int timeout) {
     try {
-      base.PumpWhileWaiting(timeout);
+      base.WaitForTimeout(timeout);
     }
     finally {
       if ((object)DictionaryUtil.O() == (object)bg && !pe.a()) {
@@ -2047,7 +2047,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
           "              var url = window.location.href\n" +
           "              var pos = url.indexOf('#')\n" +
           "              var para = url.substring(pos + 1)\n" +
-          "              var getUrl = '" + (pd.Qc() ? "https://" : "http://") + pd.GetLocalHost() + ":" + pd.GetLocalPort() + "/nsoftwareURLFragmentResolver?' + para\n" +
+          "              var getUrl = '" + (pd.IsSocksVersionSet() ? "https://" : "http://") + pd.GetLocalHost() + ":" + pd.GetLocalPort() + "/nsoftwareURLFragmentResolver?' + para\n" +
           "              var http = new(this.XMLHttpRequest || ActiveXObject)('MSXML2.XMLHTTP.3.0');\n" +
           "              http.open('GET', getUrl, true);\n" +
           "              http.send(null);\n" +
@@ -2058,7 +2058,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
           "</HTML>";
         string resolverResponse = "HTTP/1.1 200 OK\r\nContent-Length: " + resolverPage.Length + "\r\nContent-Type: text/html\r\n";
         resolverResponse = resolverResponse + "\r\n" + resolverPage;
-        pd.t((object)connection, PacketUtil.uD(resolverResponse));
+        pd.SendBytes((object)connection, PacketUtil.uD(resolverResponse));
         return;
       }
 
@@ -2128,11 +2128,11 @@ internal sealed partial class OAuthFlow : HttpRequester {
       response = response + "Content-Length: " + body[0].Length + "\r\n";
     }
     response = response + "\r\n" + body[0];
-    pd.t((object)connection, PacketUtil.up(response));
-    pd.i((object)connection);
+    pd.SendBytes((object)connection, PacketUtil.up(response));
+    pd.CloseConnection((object)connection);
 
     if (!notFound) {
-      pd.c(false);
+      pd.SetRunning(false);
       ((ListenerBase)pd).GetServerCaCerts();
     }
   }

@@ -15,7 +15,7 @@ namespace App.Cryptography {
 		public const int TicksPerSecond=1000;
 
 		object syncRoot;
-		readonly string cultureName=Thread.CurrentThread.CurrentCulture.Name, uiCultureName=Thread.CurrentThread.CurrentUICulture.Name;
+		string cultureName=Thread.CurrentThread.CurrentCulture.Name, uiCultureName=Thread.CurrentThread.CurrentUICulture.Name;
 		/// <summary>Thread that receives events; null raises them on the thread that causes them.</summary>
 		public object EventThread;
 		/// <summary>Seconds for blocking operations (0 = none), seconds of allowed idleness, TLS provider bits (1 and 8 = internal, 2 = TLS 1.3).</summary>

@@ -1,4 +1,5 @@
-// HTTP/1.1 client on ProxiedSocket: GET and POST with Basic, Digest, NTLM or token auth, redirects, HTTPS, HTTP proxies and firewalls.
+// HTTP/1.1 client on ProxiedSocket: GET and POST with Basic, Digest, NTLM or token auth, redirects, HTTPS, HTTP proxies and firewalls;
+// its events (status, headers, cookies, transfer, redirect, log) are virtual hooks a subclass overrides.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,8 @@ namespace App.Cryptography {
 		readonly DigestAuthenticator digest=new DigestAuthenticator();
 		byte[] inbox=new byte[16384];
 		int head, tail;
+		long expected=-1;
+		bool transferStarted;
 		/// <summary>The headers of the last response, as name and value.</summary>
 		internal readonly List<KeyValuePair<string, string>> ResponseHeaders=new List<KeyValuePair<string, string>>();
 
@@ -120,15 +123,22 @@ namespace App.Cryptography {
 					request.Append("Content-Type: ").Append(contentType.Length>0?contentType:"application/x-www-form-urlencoded").Append("\r\nContent-Length: ").Append(body.Length).Append("\r\n");
 				request.Append("\r\n");
 				SendBytes(PacketUtil.ToBytes(request.ToString()));
-				if(body.Length>0)
+				if(body.Length>0) {
+					OnDataReceived(0);
 					SendBytes(body);
+					ForwardBlob(0, body.Length, 100, body);
+					OnRequestComplete(0);
+				}
 				ReadResponse(method);
 				if(statusCode==401&&authorization.Length==0&&tries++<3&&Challenge("WWW-Authenticate", authScheme, user, password, method, target, body, uri, ref auth))
 					continue;
 				if(statusCode==407&&absolute&&tries++<3&&Challenge("Proxy-Authenticate", proxyAuthScheme, proxyUser, proxyPassword, method, target, body, uri, ref proxyAuth))
 					continue;
 				string location=Header("Location");
-				if(statusCode/100==3&&statusCode!=304&&location!=null&&hops++<MaxRedirects) {
+				bool[] follow={true};
+				if(statusCode/100==3&&statusCode!=304&&location!=null)
+					ForwardFlags(location, follow);
+				if(statusCode/100==3&&statusCode!=304&&location!=null&&follow[0]&&hops++<MaxRedirects) {
 					uri=new Uri(uri, location);
 					if(statusCode==303||statusCode<=302&&method=="POST")
 						method="GET";
@@ -218,8 +228,14 @@ namespace App.Cryptography {
 				status=ReadLine().Split(new[] {' '}, 3);
 				if(status.Length<2||!status[0].StartsWith("HTTP/", StringComparison.Ordinal)||!int.TryParse(status[1], out statusCode))
 					throw new QuicException(152, "Not an HTTP response: "+string.Join(" ", status));
-				for(string line; (line=ReadLine()).Length>0;)
-					ResponseHeaders.Add(new KeyValuePair<string, string>(HttpHeaderParser.GetHeaderName(line), HttpHeaderParser.GetHeaderValue(line)));
+				ForwardNamedValue(status[0], statusCode, status.Length>2?status[2]:"");
+				for(string line; (line=ReadLine()).Length>0;) {
+					string name=HttpHeaderParser.GetHeaderName(line), value=HttpHeaderParser.GetHeaderValue(line);
+					ResponseHeaders.Add(new KeyValuePair<string, string>(name, value));
+					ForwardPair(name, value);
+					if(PacketUtil.EqualsIgnoreCase(name, "Set-Cookie"))
+						RaiseCookie(value);
+				}
 			} while(statusCode/100==1);
 			MemoryStream body=new MemoryStream();
 			string length=Header("Content-Length"), encoding=Header("Transfer-Encoding"), connection=Header("Connection");
@@ -231,11 +247,15 @@ namespace App.Cryptography {
 				while(ReadLine().Length>0) {
 				}
 			} else if(length!=null)
-				ReadBody(body, long.Parse(length.Trim()));
+				ReadBody(body, expected=long.Parse(length.Trim()));
 			else {
 				ReadBody(body, -1);
 				toClose=true;
 			}
+			if(transferStarted)
+				OnRequestComplete(1);
+			transferStarted=false;
+			expected=-1;
 			response=body.ToArray();
 			if(toClose||status[0]=="HTTP/1.0"&&!PacketUtil.EqualsIgnoreCase(connection, "keep-alive")||PacketUtil.EqualsIgnoreCase(connection, "close")) {
 				if(IsConnected())
@@ -250,6 +270,112 @@ namespace App.Cryptography {
 				if(PacketUtil.EqualsIgnoreCase(pair.Key, name))
 					return pair.Value;
 			return null;
+		}
+
+		/// <summary>Raises the cookie hook with a Set-Cookie value's name, value, expiry, domain, path and secure flag.</summary>
+		void RaiseCookie(string header) {
+			string[] parts=header.Split(';');
+			int equals=parts[0].IndexOf('=');
+			string expires="", domain="", path="";
+			bool secure=false;
+			for(int i=1; i<parts.Length; i++) {
+				string name=HttpHeaderParser.GetHeaderName(parts[i].Replace('=', ':')), value=parts[i].Substring(parts[i].IndexOf('=')+1).Trim();
+				if(PacketUtil.EqualsIgnoreCase(name, "expires"))
+					expires=value;
+				else if(PacketUtil.EqualsIgnoreCase(name, "domain"))
+					domain=value;
+				else if(PacketUtil.EqualsIgnoreCase(name, "path"))
+					path=value;
+				else if(PacketUtil.EqualsIgnoreCase(name, "secure"))
+					secure=true;
+			}
+			ForwardRecord(equals<0?parts[0].Trim():parts[0].Substring(0, equals).Trim(), equals<0?"":parts[0].Substring(equals+1).Trim(), expires, domain, path, secure);
+		}
+
+		/// <summary>Closes a connection kept open from the last request, so the next request connects anew.</summary>
+		public void Connect() {
+			lock(SyncRoot) {
+				if(IsConnected())
+					ConnectInternal(false);
+				connectedTo=null;
+			}
+		}
+
+		/// <summary>Clears the request, the response and the credentials.</summary>
+		public virtual void ResetFlow() {
+			ExecuteAction(4);
+			authorization=user=password="";
+			authScheme=3;
+		}
+
+		/// <summary>Interrupts the current request by closing its connection; the request then fails.</summary>
+		public virtual void CancelAuthorization() {
+			Connect();
+		}
+
+		/// <summary>Writes a line to the component's log (the Log hook).</summary>
+		public void LogAt(int level, string message, string type) {
+			ForwardTriple(level, message, type);
+		}
+
+		public override void NotifyProgress(int level, string message, string category) {
+			LogAt(level, message, category);
+		}
+		public override void NotifyStatus(int code, string description) {
+			base.NotifyStatus(code, description);
+			OnStatusReceived(code, description);
+		}
+		public override void NotifyFirewallStatus(string message, int code, string description, string detail) {
+			base.NotifyFirewallStatus(message, code, description, detail);
+			ForwardHeader(message, code, description, detail);
+		}
+		public override void NotifyDisconnectResult(int code, string description) {
+			base.NotifyDisconnectResult(code, description);
+			OnHeaderReceived(code, description);
+		}
+		public override void OnError(int code, string description) {
+			base.OnError(code, description);
+			OnErrorReceived(code, description);
+		}
+
+		// The event hooks. Those that report to nobody do nothing here; a subclass overrides them to raise its events.
+		/// <summary>Connected: the connection to the server is up (code 0) or failed.</summary>
+		public virtual void OnStatusReceived(int code, string description) {
+		}
+		/// <summary>ConnectionStatus: a step of the firewall or TLS setup.</summary>
+		public virtual void ForwardHeader(string message, int code, string description, string detail) {
+		}
+		/// <summary>Redirect: accept[0] false stops following location.</summary>
+		public virtual void ForwardFlags(string location, bool[] accept) {
+		}
+		/// <summary>Disconnected: the kept connection is gone.</summary>
+		public virtual void OnHeaderReceived(int code, string description) {
+			connectedTo=null;
+		}
+		/// <summary>Header: one response header.</summary>
+		public virtual void ForwardPair(string name, string value) {
+		}
+		/// <summary>SetCookie: a cookie the response sets.</summary>
+		public virtual void ForwardRecord(string name, string value, string expires, string domain, string path, bool secure) {
+		}
+		/// <summary>StartTransfer: direction 0 the request body, 1 the response body.</summary>
+		public virtual void OnDataReceived(int direction) {
+		}
+		/// <summary>Transfer: a part of the body, with the bytes so far and the percent done (0 when the length is unknown).</summary>
+		public virtual void ForwardBlob(int direction, long bytesTransferred, int percentDone, byte[] data) {
+		}
+		/// <summary>EndTransfer.</summary>
+		public virtual void OnRequestComplete(int direction) {
+		}
+		/// <summary>Error: an error of the connection.</summary>
+		public virtual void OnErrorReceived(int code, string description) {
+		}
+		/// <summary>Status: the status line's HTTP version, code and text.</summary>
+		public virtual void ForwardNamedValue(string version, int code, string description) {
+		}
+		/// <summary>Log: goes to the connection's log sink unless a subclass takes it.</summary>
+		public virtual void ForwardTriple(int level, string message, string type) {
+			LogInfo(message);
 		}
 
 		/// <summary>Receives the next bytes the connection delivers; false once it has closed.</summary>
@@ -301,6 +427,10 @@ namespace App.Cryptography {
 				}
 				int count=(int)Math.Min(tail-head, length<0?int.MaxValue:length);
 				body.Write(inbox, head, count);
+				if(!transferStarted)
+					OnDataReceived(1);
+				transferStarted=true;
+				ForwardBlob(1, body.Length, expected>0?(int)(100*body.Length/expected):0, PacketUtil.CopyRange(inbox, head, count));
 				head+=count;
 				if(length>0)
 					length-=count;

@@ -14,7 +14,7 @@ namespace App.Cryptography {
 
 #region Public Methods
 
-		protected internal override string ApplySetting(ConfigRequest p) {
+		protected internal override string ApplyOption(ConfigRequest p) {
 			string returnValue;
 			if (p.t("BindExclusively")) {
 				if (p.g()) {
@@ -44,7 +44,7 @@ namespace App.Cryptography {
 					returnValue = "";
 				}
 			} else {
-				returnValue = base.ApplySetting(p);
+				returnValue = base.ApplyOption(p);
 			}
 			return returnValue;
 		}
@@ -79,7 +79,7 @@ namespace App.Cryptography {
 					throw new QuicException(107, "Cannot change LocalHost when Listening is true.");
 				}
 				localHost = newLocalHost;
-				socket.Qz(PacketUtil.M(newLocalHost));
+				socket.SetLocalHost(PacketUtil.M(newLocalHost));
 			} finally {
 				if (locked) {
 					System.Threading.Monitor.Exit(this2);
@@ -175,7 +175,7 @@ namespace App.Cryptography {
 						sslError = "A valid certificate is required before the server can be activated.";
 						throw new QuicException(282, sslError);
 					}
-					ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).GetServerCaCerts(), GetSslAlgorithms());
+					ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).UsesInternalSecurityApi(), GetSslAlgorithms());
 				}
 				IPAddress localAddr = null;
 				String localHost = GetLocalHost();
@@ -286,7 +286,7 @@ namespace App.Cryptography {
 							localPort = this.localPort;
 							// A failed bind on an alternate port is reported as an error but does
 							// not stop the retry loop.
-							NotifyError(errorCode, sslError);
+							OnError(errorCode, sslError);
 							continue;
 						}
 					}
@@ -387,7 +387,7 @@ namespace App.Cryptography {
 						// Once every connection slot is in use, a new client is refused: its
 						// socket is shut down and closed, and an error is reported.
 						if (!HasCapacity()) {
-							NotifyError(0, "Out of connection slots.");
+							OnError(0, "Out of connection slots.");
 							try {
 								tempSocket.Shutdown(SocketShutdown.Both);
 							} catch (Exception exc) {
@@ -427,7 +427,7 @@ namespace App.Cryptography {
 								} catch (Exception exc2) {
 								}
 								errorMessage = "Listening error: " + QuicException.L(exc);
-								NotifyError(0, errorMessage);
+								OnError(0, errorMessage);
 								h(exc);
 							}
 						}
@@ -441,7 +441,7 @@ namespace App.Cryptography {
 				} catch (System.Net.Sockets.SocketException) {
 				} catch (System.IO.IOException) {
 				} catch (Exception exc) {
-					NotifyError(0, QuicException.L(exc));
+					OnError(0, QuicException.L(exc));
 				}
 			}
 			bool l3 = false;

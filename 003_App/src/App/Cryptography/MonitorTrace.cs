@@ -53,16 +53,16 @@ namespace App.Cryptography {
     /// <param name="disposing">
     /// true if the object is being disposed explicitly.
     /// </param>
-    public override void DisposeResources(bool disposing) {
+    public override void ReleaseReferences(bool disposing) {
       // Connections are dropped only on explicit disposal and when the F flag is not set;
       // finalizer-driven disposal skips this.
-      bool flag = !disposing || ((ConnectionBase)this).F;
+      bool flag = !disposing || ((ConnectionBase)this).IsDisposed;
 
       if (!flag) {
         ClearEventTarget();
       }
 
-      base.DisposeResources(disposing);
+      base.ReleaseReferences(disposing);
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <param name="ws"></param>
     /// <returns></returns>
-    protected internal override string ApplySetting(ConfigRequest ws) {
+    protected internal override string ApplyOption(ConfigRequest ws) {
       // Each branch either returns the current value when the request is a get, or applies the new
       // value and falls through to return an empty string.
       if (ws.t("MaxConnections")) {
@@ -307,12 +307,12 @@ namespace App.Cryptography {
         if (!PacketUtil.uh(ws.f())) {
 
           ProxiedSocket oe = GetConnection(ws.f());
-          return oe.ApplySetting(ws.K());
+          return oe.ApplyOption(ws.K());
         }
       }
       else {
         // return the properties, which belong to the listener
-        return base.ApplySetting(ws);
+        return base.ApplyOption(ws);
       }
    
       return "";
@@ -480,7 +480,7 @@ namespace App.Cryptography {
           }
         }
 
-        ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).L(), GetSslAlgorithms());
+        ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).UsesInternalSecurityApi(), GetSslAlgorithms());
       }
 
       base.SetListening(start);
@@ -937,7 +937,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <param name="layer"></param>
     /// <param name="debug"></param>
-    public override void NotifyError(int layer, string debug) {
+    public override void OnError(int layer, string debug) {
       // Server-level messages use "0" as their connection ID.
       NotifyLog("0", layer, debug);
     }
@@ -1081,7 +1081,7 @@ namespace App.Cryptography {
                   if (F.L() > 5 && F.y(" ", 5) >= 0) {
                       F.h(4, F.f(" "));
               
-                      M.s(label, F.w());
+                      M.LogRequestData(label, F.w());
                   }
                   else {
                       return;

@@ -274,7 +274,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>A time given in milliseconds since 1970, shown in UTC.</summary>
-	sealed class FileTimeValue {
+	sealed partial class FileTimeValue {
 		readonly long milliseconds;
 		public FileTimeValue(long milliseconds) {
 			this.milliseconds=milliseconds;

@@ -34,14 +34,14 @@ namespace App.Cryptography {
 #region Public methods
 		
 		public void SetLabel(string hostName) {
-			if (socket.Fe() != null) {
-				socket.Fe().SetExpectedHostName(hostName);
+			if (socket.GetSecureChannel() != null) {
+				socket.GetSecureChannel().SetExpectedHostName(hostName);
 			}
 		}
 
 		public string GetLabel() {
-			if (socket.Fe() != null) {
-				return ((TlsConnection)socket.Fe()).GetExpectedHostName();
+			if (socket.GetSecureChannel() != null) {
+				return ((TlsConnection)socket.GetSecureChannel()).GetExpectedHostName();
 			}
 			// Without a TLS layer the label reads as "*".
 			return "*";
@@ -91,7 +91,7 @@ namespace App.Cryptography {
 			handler.FinishConnection(target, controlNumber, controlText);
 		}
 
-		public override void NotifyError(int traceLevel, String traceMessage){
+		public override void OnError(int traceLevel, String traceMessage){
 			handler.LogConnection(target, traceLevel, traceMessage);
 		}
 

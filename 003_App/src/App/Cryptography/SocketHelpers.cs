@@ -310,7 +310,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	static class HttpResponseReader {
+	static partial class HttpResponseReader {
 		/// <summary>Most bytes one HTTP response line or read may hold: 16 MB.</summary>
 		public static int GetDefaultLimit() {
 			return 16*1024*1024;

@@ -1,0 +1,272 @@
+// The other halves of the TCP server classes (ListenerBase, ConnectionServer, WebServer, SocketConnection, KerberosLogger's base),
+// the observer and event-sink interfaces the server raises its events on, and the helpers these files call.
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace App.Cryptography {
+	/// <summary>The connection events of a ConnectionServer; every call names the connection by its id ("0" for the server itself).</summary>
+	interface IServerObserver {
+		/// <summary>A client asks to connect; accept[0] holds the verdict of the allow and block lists and may be changed.</summary>
+		void H(string host, int port, bool[] accept);
+		/// <summary>The connection reports its connect result (code 0 = connected).</summary>
+		void w(string connectionId, int code, string description);
+		/// <summary>The connection is ready to send more data.</summary>
+		void w(string connectionId);
+		/// <summary>Data came in; lineComplete is false for a part of a longer line.</summary>
+		void D(string connectionId, byte[] data, bool lineComplete);
+		/// <summary>The connection has closed and left the server.</summary>
+		void J(string connectionId, int code, string description);
+		void L(string connectionId, int level, string message);
+	}
+
+	/// <summary>The certificate and log events of a ConnectionServer's connections.</summary>
+	interface IServerEventSink {
+		void l(string connectionId, string message);
+		void m(string connectionId, byte[] certificate, string subject, string issuer, string status, bool[] accept);
+		void Q(string connectionId, string entity, string distinguishing, int[] lineRange, string[] xPaths, string[] xsls, string[] xsltParams);
+	}
+
+	/// <summary>What a connection hands to its server under its own id whatever id it is given.</summary>
+	interface ICertificateValidator {
+		void SendRecord(string endpoint, byte[] certificate, string subject, string issuer, string status, bool[] accept);
+		void SendText(string endpoint, string message);
+		void SendEnvelope(string endpoint, string entity, string distinguishing, int[] lineRange, string[] xPaths, string[] xsls, string[] xsltParams);
+	}
+
+	abstract partial class ListenerBase {
+		protected bool listening;
+		protected Socket listenSocket;
+		protected Thread listenerThread;
+		protected string localHost = "";
+		protected int localPort;
+		protected int backlog;
+		/// <summary>Ports tried in turn when the bind fails; null or empty means only LocalPort.</summary>
+		protected int[] alternatePorts;
+		protected bool exclusiveAddress, useBackgroundThread = true, useDefaultHostName, allowDefaultHost = true;
+
+		protected ListenerBase(object owner, object context) : base(owner, context) {
+		}
+
+		/// <summary>Whether another client may be accepted now.</summary>
+		protected internal abstract bool HasCapacity();
+		/// <summary>Takes over an accepted socket; false closes it.</summary>
+		protected internal abstract bool TryAcceptConnection(Socket socket);
+
+		/// <summary>An error while taking over a client is recorded as the last error; the accept loop goes on.</summary>
+		protected internal void h(Exception error) {
+			SetLastError(error);
+		}
+
+		/// <summary>The port after current in ports (the first when current is not among them); -1 when the list is empty.</summary>
+		protected internal int q(int[] ports, int current) {
+			if (ports == null || ports.Length == 0)
+				return -1;
+			int at = Array.IndexOf(ports, current);
+			return ports[(at + 1) % ports.Length];
+		}
+	}
+
+	partial class ConnectionServer {
+		int maxConnections, dhGroupBits, idleTimeout, logLevel, connectionTimeout, maxLineLength;
+		Hashtable connections;
+		ObjectList pendingRemovals;
+		string allowedClients = "", blockedClients = "";
+		byte[] keyData;
+		bool enabled, isStopping, isActive, I, l;
+		SecurityContext securityContext;
+		IServerObserver socketObserver;
+		IServerEventSink eventSink;
+
+		/// <summary>The owner receives the events: as IServerObserver, IServerEventSink, or both.</summary>
+		public ConnectionServer(object owner, object context) : base(null, context) {
+			socketObserver = owner as IServerObserver;
+			eventSink = owner as IServerEventSink;
+			Start();
+		}
+
+		/// <summary>The ALPN protocols the server offers; each accepted connection takes them over.</summary>
+		object ay {
+			get { return ApplyOption(new ConfigRequest("ALPN")); }
+		}
+	}
+
+	sealed partial class WebServer {
+		bool running;
+		readonly OAuthFlow M;
+		/// <summary>The request line being collected.</summary>
+		readonly CharBuffer F = new CharBuffer();
+
+		/// <summary>The web server of an OAuthFlow, which receives the request paths.</summary>
+		public WebServer(OAuthFlow owner, object context) : base(null, context) {
+			M = owner;
+		}
+	}
+
+	sealed partial class SocketConnection {
+		ConnectionServer handler;
+		string target;
+		int handshakeStage;
+		bool isActive;
+		byte[] N;
+
+		/// <summary>The lock this connection shares with its server.</summary>
+		internal object g() {
+			return R;
+		}
+	}
+
+	/// <summary>Base of the loggers that hand another component's log lines on.</summary>
+	abstract partial class LoggerBase {
+		protected readonly object owner, context;
+		protected LoggerBase(object owner, object context) {
+			this.owner = owner;
+			this.context = context;
+		}
+		public abstract void LogEvent(int level, string message, string details);
+		public abstract void LogDetail(int direction, string description);
+	}
+
+	sealed partial class KerberosLogger {
+		HttpRequester logger;
+	}
+
+	abstract partial class ConnectionBase {
+		/// <summary>IdleTimeout in seconds.</summary>
+		internal int t() {
+			return IdleTimeout;
+		}
+		internal void bp(int seconds) {
+			IdleTimeout = seconds;
+		}
+		/// <summary>The ALPN protocols offered in the TLS handshake.</summary>
+		internal void M(object protocols) {
+			ApplyOption(new ConfigRequest("ALPN=" + protocols));
+		}
+		internal const int bd = TicksPerSecond;
+		internal object bg {
+			get { return EventThread; }
+		}
+		/// <summary>The thread that receives events.</summary>
+		internal object o() {
+			return EventThread;
+		}
+		internal void N(object thread) {
+			EventThread = thread;
+		}
+		/// <summary>Sets the culture name (O) events run under.</summary>
+		internal void o(string name) {
+			cultureName = name ?? "";
+		}
+		/// <summary>Sets the UI culture name (Y) events run under.</summary>
+		internal void I(string name) {
+			uiCultureName = name ?? "";
+		}
+		/// <summary>Parses a whole number; error 201 when the text is not one.</summary>
+		internal int t(string value) {
+			int result;
+			if (!int.TryParse((value ?? "").Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result))
+				throw new QuicException(201, "Invalid number: " + value);
+			return result;
+		}
+	}
+
+	sealed partial class ConfigRequest {
+		/// <summary>The connection id or index given in brackets after the name ("Name[id]"), or "".</summary>
+		internal string f() {
+			return argument;
+		}
+		internal int y() {
+			int index;
+			return int.TryParse(argument, out index) ? index : -1;
+		}
+		internal string w() {
+			return L();
+		}
+		/// <summary>The same request without the bracketed id.</summary>
+		internal ConfigRequest K() {
+			return new ConfigRequest(value == null ? Name : Name + "=" + value);
+		}
+	}
+
+	static partial class DictionaryUtil {
+		internal static int K(Hashtable table) {
+			return table.Count;
+		}
+		internal static void M(Hashtable table, object key, object value) {
+			table[key] = value;
+		}
+		internal static IEnumerator N(Hashtable table) {
+			return table.Keys.GetEnumerator();
+		}
+		internal static object q(Hashtable table, object key) {
+			return key == null ? null : table[key];
+		}
+		/// <summary>The addresses of a host name; none when it does not resolve.</summary>
+		internal static string[] R(string host) {
+			try {
+				return Array.ConvertAll(Dns.GetHostAddresses(host), address => address.ToString());
+			} catch (SocketException) {
+				return new string[0];
+			}
+		}
+		internal static string V(Socket socket) {
+			return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
+		}
+		internal static int a(Socket socket) {
+			return ((IPEndPoint)socket.LocalEndPoint).Port;
+		}
+		internal static string a() {
+			return Dns.GetHostName();
+		}
+		internal static string f(Socket socket) {
+			return GetRemoteHost(socket);
+		}
+		internal static int x(Socket socket) {
+			return GetRemotePort(socket);
+		}
+	}
+
+	static partial class PacketUtil {
+		internal static string M(string text) {
+			return Normalize(text);
+		}
+		internal static string[] P(string text, string separator) {
+			return Split(text, separator, false);
+		}
+		internal static byte[] id(string text, string charset) {
+			return Encode(text, charset);
+		}
+	}
+
+	static class HostMatcher {
+		/// <summary>Whether host matches pattern, in which * stands for any run of characters and ? for one; case is ignored.</summary>
+		internal static bool D(string host, string pattern) {
+			string expression = "^" + System.Text.RegularExpressions.Regex.Escape(pattern.Trim()).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+			return System.Text.RegularExpressions.Regex.IsMatch(host ?? "", expression, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+		}
+	}
+
+	static class LocalAddressProvider {
+		/// <summary>The first IPv4 address of this host that is not loopback, else the loopback address.</summary>
+		internal static IPAddress w() {
+			try {
+				foreach (IPAddress address in Dns.GetHostAddresses(Dns.GetHostName()))
+					if (address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address))
+						return address;
+			} catch (SocketException) {
+			}
+			return IPAddress.Loopback;
+		}
+	}
+
+	/// <summary>The library-wide switch for diagnostic logging, on while any server logs (LogLevel above 0).</summary>
+	static class LogWriter {
+		internal static bool Enabled;
+		internal static void XX(bool on) {
+			Enabled = on;
+		}
+	}
+}
