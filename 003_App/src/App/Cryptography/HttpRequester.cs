@@ -211,7 +211,7 @@ namespace App.Cryptography {
 			else
 				ConnectToHost(uri.DnsSafeHost, uri.Port);
 			while(!IsConnected()) {
-				if(!IsConnecting())
+				if(IsDisconnected())
 					throw GetLastError()??new QuicException(32000, "Connection closed.");
 				DoEvents();
 			}

@@ -89,7 +89,7 @@ namespace App.Cryptography {
 
 		/// <summary>The ALPN protocols the server offers; each accepted connection takes them over.</summary>
 		object ay {
-			get { return ApplyOption(new ConfigRequest("ALPN")); }
+			get { return ApplyOption(new ConfigRequest("ALPNExtension")); }
 		}
 	}
 
@@ -143,7 +143,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The ALPN protocols offered in the TLS handshake.</summary>
 		internal void M(object protocols) {
-			ApplyOption(new ConfigRequest("ALPN=" + protocols));
+			ApplyOption(new ConfigRequest("ALPNExtension=" + protocols));
 		}
 		internal const int bd = TicksPerSecond;
 		internal object bg {
