@@ -307,7 +307,7 @@ namespace App.Cryptography {
         if (!PacketUtil.uh(ws.f())) {
 
           ProxiedSocket oe = GetConnection(ws.f());
-          return oe.ApplyOption(ws.K());
+          return oe.ApplyOption(new ConfigRequest(ws.K()));
         }
       }
       else {

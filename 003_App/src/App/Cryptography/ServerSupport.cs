@@ -185,24 +185,14 @@ namespace App.Cryptography {
 		internal string w() {
 			return L();
 		}
-		/// <summary>The same request without the bracketed id.</summary>
-		internal ConfigRequest K() {
-			return new ConfigRequest(value == null ? Name : Name + "=" + value);
-		}
 	}
 
 	static partial class DictionaryUtil {
 		internal static int K(Hashtable table) {
 			return table.Count;
 		}
-		internal static void M(Hashtable table, object key, object value) {
-			table[key] = value;
-		}
 		internal static IEnumerator N(Hashtable table) {
 			return table.Keys.GetEnumerator();
-		}
-		internal static object q(Hashtable table, object key) {
-			return key == null ? null : table[key];
 		}
 		/// <summary>The addresses of a host name; none when it does not resolve.</summary>
 		internal static string[] R(string host) {
