@@ -143,6 +143,35 @@ public class OAuthTests {
 		Assert.Matches("^POST /token HTTP/1.1 code=c-9&redirect_uri=http%3A%2F%2F127.0.0.1%3A[0-9]+&client_id=app&client_secret=secret&grant_type=authorization_code", requests[1]);
 	}
 
+	static byte[] Base64Url(string text) {
+		text=text.Replace('-', '+').Replace('_', '/');
+		return Convert.FromBase64String(text.PadRight(text.Length+(4-text.Length%4)%4, '='));
+	}
+
+	[Fact]
+	public void JwtBearerAssertionIsSignedRs256WithTheKeyOfAPfx() {
+		string dir=Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		foreach(string arguments in new[] {"req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=svc", "pkcs12 -export -out svc.pfx -inkey key.pem -in cert.pem -passout pass:pw"})
+			using(System.Diagnostics.Process openssl=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", arguments) { WorkingDirectory=dir, UseShellExecute=false, RedirectStandardError=true }))
+				openssl.WaitForExit();
+		System.Security.Cryptography.X509Certificates.X509Certificate2 cert=new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(dir, "cert.pem"));
+		List<string> claims=new List<string>();
+		string tokenUrl=Serve((line, body) => {
+			string[] jwt=Uri.UnescapeDataString(Regex.Match(body, "assertion=([^&]*)").Groups[1].Value).Split('.');
+			bool valid=((System.Security.Cryptography.RSACryptoServiceProvider)cert.PublicKey.Key).VerifyData(Encoding.ASCII.GetBytes(jwt[0]+"."+jwt[1]), "SHA256", Base64Url(jwt[2]));
+			claims.Add(Encoding.UTF8.GetString(Base64Url(jwt[0]))+Encoding.UTF8.GetString(Base64Url(jwt[1])));
+			return valid&&body.StartsWith("grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&") ? Token : Json(400, "{\"error\":\"invalid_grant\"}");
+		}, new List<string>())+"/token";
+		OAuthFlow flow=Flow(tokenUrl);
+		flow.SetClientProfile(4);
+		foreach(string setting in new[] {"JWTCertStoreType=2", "JWTCertStore="+Path.Combine(dir, "svc.pfx"), "JWTCertStorePassword=pw", "JWTCertSubject=*", "JWTIssuer=svc@example", "JWTAudience="+tokenUrl})
+			flow.ApplyOption(new ConfigRequest(setting));
+		Assert.Equal("Bearer tok-1", flow.GetBearerHeader());
+		Assert.Matches("^\\{\"typ\":\"JWT\",\"alg\":\"RS256\"\\}\\{\"iss\":\"svc@example\",\"aud\":\"http:\\\\/\\\\/127.0.0.1:[0-9]+\\\\/token\",\"iat\":[0-9]+,\"exp\":[0-9]+\\}$", claims[0]);
+		Directory.Delete(dir, true);
+	}
+
 	[Fact]
 	public void WebServerAnswersAGetAndHandsItsPathToTheFlow() {
 		Events events=new Events();
