@@ -73,7 +73,7 @@ public class ServerTests {
 			int port=server.GetLocalPort();
 			using(TcpClient first=Client(port, "one"))
 			using(TcpClient second=Client(port, "two")) {
-				string dataOne=observer.Await("data "), dataTwo=null;
+				string dataOne=null, dataTwo=null;
 				DateTime end=DateTime.Now.AddSeconds(10);
 				lock(observer.Events)
 					while(((dataOne=observer.Events.Find(e => e.EndsWith(" one")))==null||(dataTwo=observer.Events.Find(e => e.EndsWith(" two")))==null)&&DateTime.Now<end)

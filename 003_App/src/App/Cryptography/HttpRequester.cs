@@ -279,7 +279,8 @@ namespace App.Cryptography {
 			string expires="", domain="", path="";
 			bool secure=false;
 			for(int i=1; i<parts.Length; i++) {
-				string name=HttpHeaderParser.GetHeaderName(parts[i].Replace('=', ':')), value=parts[i].Substring(parts[i].IndexOf('=')+1).Trim();
+				int at=parts[i].IndexOf('=');
+				string name=(at<0?parts[i]:parts[i].Substring(0, at)).Trim(), value=at<0?"":parts[i].Substring(at+1).Trim();
 				if(PacketUtil.EqualsIgnoreCase(name, "expires"))
 					expires=value;
 				else if(PacketUtil.EqualsIgnoreCase(name, "domain"))

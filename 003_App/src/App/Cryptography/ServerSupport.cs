@@ -120,10 +120,8 @@ namespace App.Cryptography {
 
 	/// <summary>Base of the loggers that hand another component's log lines on.</summary>
 	abstract partial class LoggerBase {
-		protected readonly object owner, context;
+		/// <summary>Made as the library's components are, with an owner and a lock object; a logger needs neither.</summary>
 		protected LoggerBase(object owner, object context) {
-			this.owner = owner;
-			this.context = context;
 		}
 		public abstract void LogEvent(int level, string message, string details);
 		public abstract void LogDetail(int direction, string description);
