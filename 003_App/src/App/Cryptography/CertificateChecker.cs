@@ -14,7 +14,7 @@ using Org.BouncyCastle.Security;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace App.Cryptography {
-	static class CertificateChecker {
+	static partial class CertificateChecker {
 		/// <summary>The form ExportKey and ExportPrivateKey write: 0 PKCS#8, 1 the key type's own (PKCS#1, SEC1).</summary>
 		internal static int KeyFormat;
 

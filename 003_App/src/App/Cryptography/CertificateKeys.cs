@@ -212,7 +212,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>A file by path.</summary>
-	sealed class FileHandle {
+	sealed partial class FileHandle {
 		readonly string path;
 		public FileHandle(string path) {
 			this.path=path;
