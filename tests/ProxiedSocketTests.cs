@@ -122,7 +122,7 @@ public class ProxiedSocketTests {
 
 	static ProxiedSocket NewSocket(int firewallType=0, int proxyPort=0, string user="bob") {
 		ProxiedSocket socket=new ProxiedSocket(null, new object());
-		socket.OnBytesSent(5);
+		socket.OnBytesSent(20);
 		socket.SetPreamble(ConnectionBase.CrLf);
 		socket.StopReading();
 		if(firewallType!=0) {
