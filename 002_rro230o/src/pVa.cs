@@ -266,12 +266,11 @@ namespace rro230o {
 			/// <summary>Compares two values as SQL does: numbers by value (a boolean as 1 or 0), dates in time, text ignoring case; NULL first.</summary>
 			internal static int Compare(object a, object b) {
 				if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
-				if (IsNumber(a) && IsNumber(b)) return Convert.ToDecimal(a).CompareTo(Convert.ToDecimal(b));
+				if ((a is bool || IsNumber(a)) && (b is bool || IsNumber(b))) return Convert.ToDecimal(a).CompareTo(Convert.ToDecimal(b));
 				if (a is DateTime || b is DateTime) {
 					DateTime x, y;
 					if (AsDate(a, out x) && AsDate(b, out y)) return x.CompareTo(y);
 				}
-				if ((a is bool || IsNumber(a)) && (b is bool || IsNumber(b))) return Convert.ToDecimal(a).CompareTo(Convert.ToDecimal(b));
 				if (IsNumber(a) || IsNumber(b)) {
 					decimal x, y;
 					if (decimal.TryParse(Text(a), NumberStyles.Float, CultureInfo.InvariantCulture, out x) && decimal.TryParse(Text(b), NumberStyles.Float, CultureInfo.InvariantCulture, out y)) return x.CompareTo(y);
