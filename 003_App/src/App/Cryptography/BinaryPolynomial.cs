@@ -73,39 +73,19 @@ namespace App.Cryptography {
 			r.yp=a.yp;
 		}
 
-		/// <summary>r = a · b.</summary>
+		/// <summary>r = a · b, in a.yp + b.yp words.</summary>
 		internal static void D(BinaryPolynomial a, BinaryPolynomial b, ref BinaryPolynomial r) {
-			uint[] product=new uint[a.yp+b.yp];
-			for(int i=0; i<a.yp; i++) {
-				ulong carry=0;
-				ulong word=a.B[i];
-				for(int k=0; k<b.yp; k++) {
-					carry+=word*b.B[k]+product[i+k];
-					product[i+k]=(uint)carry;
-					carry>>=32;
-				}
-				product[i+b.yp]=(uint)carry;
-			}
-			Array.Copy(product, r.B, product.Length);
-			r.yp=product.Length;
+			FromNumber(ToNumber(a).V(ToNumber(b)), a.yp+b.yp, r);
 		}
 
 		static BigNumber ToNumber(BinaryPolynomial a) {
-			byte[] bytes=new byte[a.yp*4];
-			for(int i=0; i<a.yp; i++) {
-				int at=bytes.Length-4*i-4;
-				bytes[at]=(byte)(a.B[i]>>24);
-				bytes[at+1]=(byte)(a.B[i]>>16);
-				bytes[at+2]=(byte)(a.B[i]>>8);
-				bytes[at+3]=(byte)a.B[i];
-			}
-			return new BigNumber(1, bytes);
+			return new BigNumber(1, BinaryFieldOps.ToBytes(a));
 		}
 
-		/// <summary>Sets r to a number below modulus, in modulus.yp words.</summary>
-		static void FromNumber(BigNumber number, BinaryPolynomial modulus, BinaryPolynomial r) {
+		/// <summary>Sets r to a number that fits in words words.</summary>
+		static void FromNumber(BigNumber number, int words, BinaryPolynomial r) {
 			byte[] bytes=number.S();
-			r.yp=modulus.yp;
+			r.yp=words;
 			Array.Clear(r.B, 0, r.yp);
 			for(int i=0; i<bytes.Length&&i<4*r.yp; i++)
 				r.B[i/4]|=(uint)bytes[bytes.Length-1-i]<<(8*(i%4));
@@ -113,12 +93,12 @@ namespace App.Cryptography {
 
 		/// <summary>r = a mod m.</summary>
 		internal static void V(BinaryPolynomial a, BinaryPolynomial m, ref BinaryPolynomial r) {
-			FromNumber(ToNumber(a).P(ToNumber(m)), m, r);
+			FromNumber(ToNumber(a).P(ToNumber(m)), m.yp, r);
 		}
 
 		/// <summary>r = a^e mod m.</summary>
 		internal static void J(BinaryPolynomial a, BinaryPolynomial e, BinaryPolynomial m, ref BinaryPolynomial r) {
-			FromNumber(ToNumber(a).K(ToNumber(e), ToNumber(m)), m, r);
+			FromNumber(ToNumber(a).K(ToNumber(e), ToNumber(m)), m.yp, r);
 		}
 
 		/// <summary>a = a &lt;&lt; 1, growing by a word when a bit leaves the top.</summary>

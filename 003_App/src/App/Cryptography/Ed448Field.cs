@@ -62,7 +62,7 @@ namespace App.Cryptography
 		internal static TwistedPoint[] wc;
 		internal static int x = 5, e = 5, wb = 18;
 		/// <summary>The halving table: zero in the first 14 words, the group order in the next 14.</summary>
-		internal static readonly uint[] wd = Ed448Core.HalvingTable();
+		internal static readonly uint[] wd = Ed448Core.xi;
 		static ExtendedPoint basePoint;
 		static readonly object Sync = new object();
 
