@@ -149,4 +149,13 @@ public class CertificateStoreTests: IDisposable {
 		manager.SetCertificate(new Certificate(File.ReadAllBytes(P("stranger.crt"))));
 		Assert.EndsWith("\t20\t0", manager.CheckCertificateStatus().TrimEnd());
 	}
+
+	[Fact]
+	public void CustomExtensionSettingsTakeTheirIndex() {
+		CertificateManager manager=new CertificateManager(null, null);
+		manager.ApplyOption(new ConfigRequest("CertCustomExtensionCount=2"));
+		manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]=1.2.3.4"));
+		Assert.Equal("", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[0]")));
+		Assert.Equal("1.2.3.4", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]")));
+	}
 }

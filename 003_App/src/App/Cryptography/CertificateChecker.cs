@@ -155,9 +155,9 @@ namespace App.Cryptography {
 			}
 		}
 
-		/// <summary>The factory of private keys of the named algorithm (RSA, DSA).</summary>
+		/// <summary>The factory of private keys of the named algorithm (RSA, DSA): one factory serves both.</summary>
 		internal static AsymmetricKeyFactory Hn(string algorithm) {
-			return new AsymmetricKeyFactory(algorithm);
+			return new AsymmetricKeyFactory();
 		}
 
 		/// <summary>Reads a PKCS#8 key into key: kind 3 an EC key, 4 an Ed25519/Ed448 key.</summary>

@@ -71,7 +71,6 @@ namespace App.Cryptography {
 
 	/// <summary>The numbers of a private key.</summary>
 	abstract class AsymmetricKeyParams {
-		internal abstract string Algorithm { get; }
 		internal abstract AsymmetricKeyParameter ToKey();
 		protected static BcBigInteger Big(BigNumber value) {
 			return new BcBigInteger(value.S());
@@ -83,7 +82,6 @@ namespace App.Cryptography {
 		internal RsaPrivateParams(BigNumber n, BigNumber e, BigNumber d, BigNumber p, BigNumber q, BigNumber dp, BigNumber dq, BigNumber qi) {
 			this.n=n; this.e=e; this.d=d; this.p=p; this.q=q; this.dp=dp; this.dq=dq; this.qi=qi;
 		}
-		internal override string Algorithm { get { return "RSA"; } }
 		internal override AsymmetricKeyParameter ToKey() {
 			return new RsaPrivateCrtKeyParameters(Big(n), Big(e), Big(d), Big(p), Big(q), Big(dp), Big(dq), Big(qi));
 		}
@@ -94,21 +92,14 @@ namespace App.Cryptography {
 		internal DsaPrivateParams(BigNumber x, BigNumber p, BigNumber q, BigNumber g) {
 			this.x=x; this.p=p; this.q=q; this.g=g;
 		}
-		internal override string Algorithm { get { return "DSA"; } }
 		internal override AsymmetricKeyParameter ToKey() {
 			return new DsaPrivateKeyParameters(Big(x), new DsaParameters(Big(p), Big(q), Big(g)));
 		}
 	}
 
-	/// <summary>Makes private keys of one algorithm from their numbers.</summary>
+	/// <summary>Makes private keys from their numbers.</summary>
 	sealed class AsymmetricKeyFactory {
-		readonly string algorithm;
-		internal AsymmetricKeyFactory(string algorithm) {
-			this.algorithm=algorithm;
-		}
 		internal AsymmetricKeyHandle mk(AsymmetricKeyParams parameters) {
-			if(!PacketUtil.iy(parameters.Algorithm, algorithm))
-				throw new QuicException(289, "A "+parameters.Algorithm+" key given to the "+algorithm+" key factory.");
 			return new AsymmetricKeyHandle(parameters.ToKey());
 		}
 	}
@@ -148,7 +139,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>
-	/// The PKCS#12 key derivation (RFC 7292 B.2): S salt, x hash name, L password; x(iterations, n) gives key bytes,
+	/// The PKCS#12 key derivation (RFC 7292 B.2, BouncyCastle's generator): S salt, x hash name, L password; x(iterations, n) gives key bytes,
 	/// C(iterations, n) IV bytes. The password is a BMPString with its NUL terminator ("" the terminator alone); "\0"
 	/// stands for no password at all (no bytes), the other form an empty password takes in PFX files.
 	/// </summary>
@@ -165,49 +156,22 @@ namespace App.Cryptography {
 			password=text=="\0"?ConnectionBase.EmptyBytes:PacketUtil.Encode((text??"")+"\0", "UTF-16BE");
 		}
 		internal byte[] x(int iterations, int length) {
-			return Derive(1, iterations, length);
+			return ((KeyParameter)Generator(iterations).GenerateDerivedParameters("AES", length*8)).GetKey();
 		}
+		/// <summary>BouncyCastle derives the IV only along with a key: a one-byte key, left unused.</summary>
 		internal byte[] C(int iterations, int length) {
-			return Derive(2, iterations, length);
+			return ((ParametersWithIV)Generator(iterations).GenerateDerivedParameters("AES", 8, length*8)).GetIV();
 		}
-		byte[] Derive(byte id, int iterations, int length) {
-			System.Security.Cryptography.HashAlgorithm hash=CryptoHelpers.CreateHashAlgorithm(hashName);
-			int u=hash.HashSize/8, v=u>32?128:64;
-			byte[] input=new byte[Fill(salt.Length, v)+Fill(password.Length, v)];
-			for(int i=0; i<input.Length; i++)
-				input[i]=i<Fill(salt.Length, v)?salt[i%salt.Length]:password[(i-Fill(salt.Length, v))%password.Length];
-			byte[] result=new byte[length], diversifier=new byte[v];
-			for(int i=0; i<v; i++)
-				diversifier[i]=id;
-			for(int done=0; done<length; done+=u) {
-				byte[] block=hash.ComputeHash(PacketUtil.iN(diversifier, input));
-				for(int i=1; i<iterations; i++)
-					block=hash.ComputeHash(block);
-				Array.Copy(block, 0, result, done, Math.Min(u, length-done));
-				for(int at=0; at<input.Length; at+=v) {
-					int carry=1;
-					for(int i=v-1; i>=0; i--) {
-						carry+=input[at+i]+block[i%u];
-						input[at+i]=(byte)carry;
-						carry>>=8;
-					}
-				}
-			}
-			return result;
-		}
-		/// <summary>count rounded up to whole blocks of v, 0 for 0.</summary>
-		static int Fill(int count, int v) {
-			return (count+v-1)/v*v;
+		Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator Generator(int iterations) {
+			Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator generator=new Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator(Org.BouncyCastle.Security.DigestUtilities.GetDigest(hashName));
+			generator.Init(password, salt, iterations);
+			return generator;
 		}
 	}
 
 	static class Rc4Cipher {
 		internal static byte[] H(byte[] data, byte[] key) {
-			Org.BouncyCastle.Crypto.Engines.RC4Engine engine=new Org.BouncyCastle.Crypto.Engines.RC4Engine();
-			engine.Init(false, new KeyParameter(key));
-			byte[] output=new byte[data.Length];
-			engine.ProcessBytes(data, 0, data.Length, output, 0);
-			return output;
+			return CryptoHelpers.CreateSymmetricAlgorithm("rc4").CreateDecryptor(key, null).TransformFinalBlock(data, 0, data.Length);
 		}
 	}
 

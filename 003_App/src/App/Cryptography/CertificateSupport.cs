@@ -61,7 +61,7 @@ namespace App.Cryptography {
 			switch(format) {
 				case 1: return ToBase64(data);
 				case 2: return ToBytes(ToHex(data));
-				case 8: return ToBytes(Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
+				case 8: return O(14, data);
 				default: throw new QuicException(202, "Unknown encoding format: "+format);
 			}
 		}
@@ -155,18 +155,9 @@ namespace App.Cryptography {
 		internal void S(string oid) {
 			tw=oid;
 		}
-		/// <summary>Computes the public key tu from the private key tv (Ed25519, Ed448, X25519, X448 or a named prime curve).</summary>
+		/// <summary>Computes the public key tu from the private key tv of an Ed25519 or Ed448 key.</summary>
 		internal void t() {
-			switch(tw) {
-				case "1.3.101.112": tu=new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.113": tu=new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.110": tu=new Org.BouncyCastle.Crypto.Parameters.X25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.111": tu=new Org.BouncyCastle.Crypto.Parameters.X448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				default:
-					Org.BouncyCastle.Asn1.X9.X9ECParameters curve=Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(tw));
-					tu=curve.G.Multiply(new Org.BouncyCastle.Math.BigInteger(1, tv)).GetEncoded(false);
-					break;
-			}
+			tu=tw=="1.3.101.112"?new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded():new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded();
 		}
 	}
 }

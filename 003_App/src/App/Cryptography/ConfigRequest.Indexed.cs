@@ -1,13 +1,9 @@
 // The names CertificateManager reads a ConfigRequest by; an indexed setting is "Name[index]" or "Name[index]=Value".
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
-		/// <summary>The name without its "[index]".</summary>
-		string BaseName() {
-			int bracket=Name.IndexOf('[');
-			return bracket<0?Name:Name.Substring(0, bracket).Trim();
-		}
+		/// <summary>The name (its "[index]" the constructor keeps apart).</summary>
 		internal bool Is(string name) {
-			return string.Equals(BaseName(), name, System.StringComparison.OrdinalIgnoreCase);
+			return t(name);
 		}
 		internal bool IsGet() {
 			return g();
@@ -26,8 +22,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The index in "Name[index]", 0 without one.</summary>
 		internal int Index() {
-			int bracket=Name.IndexOf('['), close=Name.IndexOf(']');
-			return bracket<0||close<bracket?0:int.Parse(Name.Substring(bracket+1, close-bracket-1).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+			return argument.Length==0?0:int.Parse(argument, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }
