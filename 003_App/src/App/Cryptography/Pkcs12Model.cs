@@ -161,17 +161,21 @@ namespace App.Cryptography {
 		internal EncryptedContentValue o=new EncryptedContentValue();
 	}
 
-	/// <summary>The certificates of a SignedData: w() the count, L(i) the i-th X509Cert.</summary>
-	sealed class CertificateSet {
-		readonly ObjectList certificates=new ObjectList();
-		internal void Add(X509Cert certificate) {
-			certificates.Add(certificate);
-		}
+	/// <summary>Parsed items in order: w() the count, L(i) the i-th.</summary>
+	class ItemList {
+		protected readonly ObjectList items=new ObjectList();
 		internal int w() {
-			return certificates.Count;
+			return items.Count;
 		}
 		internal object L(int index) {
-			return certificates[index];
+			return items[index];
+		}
+	}
+
+	/// <summary>The certificates of a SignedData: X509Cert items.</summary>
+	sealed class CertificateSet: ItemList {
+		internal void Add(X509Cert certificate) {
+			items.Add(certificate);
 		}
 	}
 
@@ -181,34 +185,20 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>The AuthenticatedSafe: a sequence of ContentInfo.</summary>
-	sealed class SafeContentsList {
-		readonly ObjectList items=new ObjectList();
+	sealed class SafeContentsList: ItemList {
 		internal void L(byte[] data) {
 			Asn1Sequence sequence=Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
 			foreach(Asn1Encodable item in sequence)
 				items.Add(ContentInfoReader.Of(Org.BouncyCastle.Asn1.Pkcs.ContentInfo.GetInstance(item)));
 		}
-		internal int w() {
-			return items.Count;
-		}
-		internal object L(int index) {
-			return items[index];
-		}
 	}
 
 	/// <summary>SafeContents: a sequence of SafeBag.</summary>
-	sealed class SafeBagList {
-		readonly ObjectList items=new ObjectList();
+	sealed class SafeBagList: ItemList {
 		internal void L(byte[] data) {
 			Asn1Sequence sequence=Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
 			foreach(Asn1Encodable item in sequence)
 				items.Add(SafeBagItem.Of(Asn1Sequence.GetInstance(item)));
-		}
-		internal int w() {
-			return items.Count;
-		}
-		internal object L(int index) {
-			return items[index];
 		}
 	}
 
