@@ -148,11 +148,12 @@ namespace App.Cryptography {
 			}
 		}
 
-		void Add(X509Cert certificate) {
+		protected CertificateEntry Add(X509Cert certificate) {
 			CertificateEntry entry=new CertificateEntry();
 			entry.Certificate=certificate;
 			entry.LocalKeyId=N(certificate);
 			bdl.Add(entry);
+			return entry;
 		}
 
 		sealed class PemPassword: Org.BouncyCastle.OpenSsl.IPasswordFinder {
@@ -354,12 +355,9 @@ namespace App.Cryptography {
 			try {
 				store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
 				foreach(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate in store.Certificates) {
-					CertificateEntry entry=new CertificateEntry();
-					entry.Certificate=X509Cert.Parse(certificate.RawData);
-					entry.LocalKeyId=N(entry.Certificate);
+					CertificateEntry entry=Add(X509Cert.Parse(certificate.RawData));
 					entry.FriendlyName=certificate.FriendlyName??"";
 					entry.HasPrivateKey=certificate.HasPrivateKey;
-					bdl.Add(entry);
 				}
 			} catch(Exception ex) {
 				throw new QuicException(ex, 271, "Cannot open certificate store: "+ex.Message);
@@ -374,12 +372,8 @@ namespace App.Cryptography {
 		public override void Open(int storeType, byte[] data, string password) {
 			Close();
 			X=storeType;
-			foreach(byte[] certificate in CryptoApi.ReadSystemStore(storeType, PacketUtil.GetString(data))) {
-				CertificateEntry entry=new CertificateEntry();
-				entry.Certificate=X509Cert.Parse(certificate);
-				entry.LocalKeyId=N(entry.Certificate);
-				bdl.Add(entry);
-			}
+			foreach(byte[] certificate in CryptoApi.ReadSystemStore(storeType, PacketUtil.GetString(data)))
+				Add(X509Cert.Parse(certificate));
 		}
 	}
 }
