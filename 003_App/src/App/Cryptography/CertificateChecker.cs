@@ -155,7 +155,7 @@ namespace App.Cryptography {
 			}
 		}
 
-		/// <summary>The factory of private keys of the named algorithm (RSA, DSA): one factory serves both.</summary>
+		/// <summary>The factory of private keys (RSA, DSA).</summary>
 		internal static AsymmetricKeyFactory Hn(string algorithm) {
 			return new AsymmetricKeyFactory();
 		}
