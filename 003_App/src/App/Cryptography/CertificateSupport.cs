@@ -61,7 +61,7 @@ namespace App.Cryptography {
 			switch(format) {
 				case 1: return ToBase64(data);
 				case 2: return ToBytes(ToHex(data));
-				case 8: return ToBytes(Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
+				case 8: return O(14, data);
 				default: throw new QuicException(202, "Unknown encoding format: "+format);
 			}
 		}
@@ -102,25 +102,20 @@ namespace App.Cryptography {
 	sealed partial class IntegrityVerifier {
 		/// <summary>Whether count bytes of a from aOffset equal those of b from bOffset.</summary>
 		internal static bool w(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
-			if(aOffset<0||bOffset<0||aOffset+count>a.Length||bOffset+count>b.Length)
-				return false;
-			for(int i=0; i<count; i++)
-				if(a[aOffset+i]!=b[bOffset+i])
-					return false;
-			return true;
+			return aOffset>=0&&bOffset>=0&&aOffset+count<=a.Length&&bOffset+count<=b.Length&&q(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
 		}
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
 		internal static int i(byte[] data, byte[] pattern) {
 			return ByteBuffer.g(data, pattern);
 		}
 		internal static bool AreEqual(byte[] a, byte[] b) {
-			return PacketUtil.BytesEqual(a, b);
+			return q(a, b);
 		}
 	}
 
 	static partial class DictionaryUtil {
 		internal static void SetValue(Hashtable table, string key, object value) {
-			table[key]=value;
+			M(table, key, value);
 		}
 	}
 
@@ -155,18 +150,9 @@ namespace App.Cryptography {
 		internal void S(string oid) {
 			tw=oid;
 		}
-		/// <summary>Computes the public key tu from the private key tv (Ed25519, Ed448, X25519, X448 or a named prime curve).</summary>
+		/// <summary>Computes the public key tu from the private key tv of an Ed25519 or Ed448 key.</summary>
 		internal void t() {
-			switch(tw) {
-				case "1.3.101.112": tu=new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.113": tu=new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.110": tu=new Org.BouncyCastle.Crypto.Parameters.X25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				case "1.3.101.111": tu=new Org.BouncyCastle.Crypto.Parameters.X448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded(); break;
-				default:
-					Org.BouncyCastle.Asn1.X9.X9ECParameters curve=Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(tw));
-					tu=curve.G.Multiply(new Org.BouncyCastle.Math.BigInteger(1, tv)).GetEncoded(false);
-					break;
-			}
+			tu=tw=="1.3.101.112"?new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded():new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded();
 		}
 	}
 }
