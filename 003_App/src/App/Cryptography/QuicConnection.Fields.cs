@@ -80,11 +80,4 @@ namespace App.Cryptography {
 			return Name;
 		}
 	}
-
-	sealed partial class IntegrityVerifier {
-		/// <summary>Equal byte arrays.</summary>
-		internal static bool q(byte[] a, byte[] b) {
-			return PacketUtil.BytesEqual(a, b);
-		}
-	}
 }

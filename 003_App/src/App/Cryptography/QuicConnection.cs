@@ -446,7 +446,7 @@ namespace App.Cryptography
         {
             lock (((ConnectionBase) this).R)
             {
-                Q();
+                StartTimeout();
 
                 switch (action)
                 {
@@ -462,7 +462,7 @@ namespace App.Cryptography
                         ResetState();
 
                         // The connect deadline defaults to 60000 ms. ConnectionTimeout (auy, in
-                        // seconds) takes precedence, then this.q(). For example, auy = 5 gives
+                        // seconds) takes precedence, then GetTimeout(). For example, auy = 5 gives
                         // 5000 ms.
                         var deadline = SystemClock.L() + 60000;
 
@@ -470,9 +470,9 @@ namespace App.Cryptography
                         {
                             deadline = SystemClock.L() + auy * 1000;
                         }
-                        else if (this.q() > 0)
+                        else if (GetTimeout() > 0)
                         {
-                            deadline = SystemClock.L() + this.q() * 1000;
+                            deadline = SystemClock.L() + GetTimeout() * 1000;
                         }
 
                         // State 1 must be set before SendCryptoData, which builds the first
@@ -520,9 +520,9 @@ namespace App.Cryptography
                         }
 
                         // The looping WriteStream is used unless the call came from
-                        // SendStreamDataInternal or this.q() is not positive. The other path
+                        // SendStreamDataInternal or GetTimeout() is not positive. The other path
                         // writes once through WriteStreamDirect.
-                        if (!avj && this.q() > 0)
+                        if (!avj && GetTimeout() > 0)
                         {
                             WriteStream(stream, avf, avg, avh, avi);
                         }
@@ -745,7 +745,7 @@ namespace App.Cryptography
 
                 // If the integrity tag fails, the packet is dropped and the connection continues
                 // in state 1.
-                if (!IntegrityVerifier.q(integrityTag, pb))
+                if (!PacketUtil.BytesEqual(integrityTag, pb))
                 {
                     Trace("Failed to verify RETRY INTEGRITY TAG. Abort the connection.");
                     return;

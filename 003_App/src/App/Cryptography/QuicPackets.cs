@@ -150,7 +150,7 @@ namespace App.Cryptography {
 				throw new QuicException(1011, "No keys to read a "+GetType().Name+".");
 			int pnOffset=input.Position;
 			byte[] data=input.Data;
-			int pnLength=keys.UnprotectHeader(data, start, pnOffset);
+			int pnLength=keys.ProtectHeader(data, start, pnOffset, -1);
 			long truncated=0;
 			for(int i=0; i<pnLength; i++)
 				truncated=truncated<<8|data[pnOffset+i];
@@ -165,14 +165,8 @@ namespace App.Cryptography {
 		}
 	}
 
-	class InitialPacket: QuicPacket {
-		byte[] token=ConnectionBase.EmptyBytes;
-		internal override int Qp() {
-			return 0;
-		}
-		protected override int LongType {
-			get { return 0; }
-		}
+	/// <summary>The long-header packets this endpoint sends, with their version and both connection IDs.</summary>
+	class LongHeaderPacket: QuicPacket {
 		internal void w(int version) {
 			Version=version;
 		}
@@ -183,6 +177,16 @@ namespace App.Cryptography {
 		/// <summary>Sets the destination connection ID.</summary>
 		internal void J(byte[] dcid) {
 			Dcid=dcid;
+		}
+	}
+
+	class InitialPacket: LongHeaderPacket {
+		byte[] token=ConnectionBase.EmptyBytes;
+		internal override int Qp() {
+			return 0;
+		}
+		protected override int LongType {
+			get { return 0; }
 		}
 		internal void i(byte[] addressToken) {
 			token=addressToken??ConnectionBase.EmptyBytes;
@@ -201,21 +205,12 @@ namespace App.Cryptography {
 		}
 	}
 
-	class HandshakePacket: QuicPacket {
+	class HandshakePacket: LongHeaderPacket {
 		internal override int Qp() {
 			return 1;
 		}
 		protected override int LongType {
 			get { return 2; }
-		}
-		internal void w(int version) {
-			Version=version;
-		}
-		internal void D(byte[] scid) {
-			Scid=scid;
-		}
-		internal void J(byte[] dcid) {
-			Dcid=dcid;
 		}
 	}
 

@@ -183,8 +183,8 @@ namespace App.Cryptography {
 		readonly FlowControlledStream flow;
 		readonly MemoryStream sendData=new MemoryStream();
 		readonly List<long[]> resend=new List<long[]>();
-		readonly SortedDictionary<long, byte[]> received=new SortedDictionary<long, byte[]>();
-		long sendOffset, ackedBytes, receiveOffset, finalSize=-1, resetError;
+		readonly CryptoStreamBuffer received=new CryptoStreamBuffer();
+		long sendOffset, ackedBytes, finalSize=-1, resetError;
 		bool finRequested, finSent, finAcked, receiveDone, resetRequested, resetSent;
 		int taken;
 
@@ -258,28 +258,11 @@ namespace App.Cryptography {
 		internal byte[] M(StreamFrame frame) {
 			if(frame.Fin)
 				finalSize=frame.L+frame.x.Length;
-			if(frame.L+frame.x.Length>receiveOffset&&!received.ContainsKey(frame.L))
-				received[frame.L]=frame.x;
-			MemoryStream ready=new MemoryStream();
-			bool progress=true;
-			while(progress) {
-				progress=false;
-				foreach(KeyValuePair<long, byte[]> chunk in received) {
-					if(chunk.Key>receiveOffset)
-						break;
-					received.Remove(chunk.Key);
-					long skip=receiveOffset-chunk.Key;
-					if(skip<chunk.Value.Length) {
-						ready.Write(chunk.Value, (int)skip, chunk.Value.Length-(int)skip);
-						receiveOffset+=chunk.Value.Length-skip;
-					}
-					progress=true;
-					break;
-				}
-			}
-			if(finalSize>=0&&receiveOffset>=finalSize)
+			received.U(frame.L, frame.x);
+			byte[] ready=received.i();
+			if(finalSize>=0&&received.M()>=finalSize)
 				receiveDone=true;
-			return ready.Length>0?ready.ToArray():null;
+			return ready.Length>0?ready:null;
 		}
 		/// <summary>A STREAM frame of this stream was acknowledged.</summary>
 		internal void q(StreamFrame acked) {
@@ -320,7 +303,7 @@ namespace App.Cryptography {
 		/// <summary>The peer reset its sending side.</summary>
 		internal void R(ResetStreamFrame frame) {
 			receiveDone=true;
-			received.Clear();
+			received.Drop();
 			connection.OnStreamAborted(id);
 		}
 		/// <summary>The peer asks us to stop sending: the stream is reset with its error code.</summary>
@@ -336,7 +319,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>The bytes of one CRYPTO stream, put back in order.</summary>
+	/// <summary>The bytes of one CRYPTO stream, or of a stream's receive side, put back in order.</summary>
 	sealed class CryptoStreamBuffer {
 		readonly SortedDictionary<long, byte[]> chunks=new SortedDictionary<long, byte[]>();
 		long delivered;
@@ -375,6 +358,10 @@ namespace App.Cryptography {
 		internal void w() {
 			chunks.Clear();
 			delivered=0;
+		}
+		/// <summary>Forgets the bytes held out of order.</summary>
+		internal void Drop() {
+			chunks.Clear();
 		}
 	}
 }

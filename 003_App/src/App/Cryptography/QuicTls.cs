@@ -13,38 +13,18 @@ using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tls.Crypto;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 
 namespace App.Cryptography {
-	/// <summary>HKDF over SHA-256 (RFC 5869) and TLS 1.3's HKDF-Expand-Label.</summary>
+	/// <summary>HKDF over SHA-256 (RFC 5869) and TLS 1.3's HKDF-Expand-Label, from BouncyCastle's TLS crypto.</summary>
 	static class QuicHkdf {
+		static readonly BcTlsCrypto Crypto=new BcTlsCrypto();
 		internal static byte[] Extract(byte[] salt, byte[] key) {
-			using(HMACSHA256 hmac=new HMACSHA256(salt))
-				return hmac.ComputeHash(key);
-		}
-		internal static byte[] Expand(byte[] secret, byte[] info, int length) {
-			byte[] output=new byte[length], block=ConnectionBase.EmptyBytes;
-			using(HMACSHA256 hmac=new HMACSHA256(secret))
-				for(int done=0, counter=1; done<length; counter++) {
-					byte[] input=new byte[block.Length+info.Length+1];
-					block.CopyTo(input, 0);
-					info.CopyTo(input, block.Length);
-					input[input.Length-1]=(byte)counter;
-					block=hmac.ComputeHash(input);
-					Array.Copy(block, 0, output, done, Math.Min(block.Length, length-done));
-					done+=block.Length;
-				}
-			return output;
+			return Crypto.CreateSecret(salt).HkdfExtract(CryptoHashAlgorithm.sha256, Crypto.CreateSecret(key)).Extract();
 		}
 		internal static byte[] ExpandLabel(byte[] secret, string label, byte[] context, int length) {
-			byte[] name=Encoding.ASCII.GetBytes("tls13 "+label);
-			byte[] info=new byte[4+name.Length+context.Length];
-			info[0]=(byte)(length>>8);
-			info[1]=(byte)length;
-			info[2]=(byte)name.Length;
-			name.CopyTo(info, 3);
-			info[3+name.Length]=(byte)context.Length;
-			context.CopyTo(info, 4+name.Length);
-			return Expand(secret, info, length);
+			return TlsCryptoUtilities.HkdfExpandLabel(Crypto.CreateSecret(secret), CryptoHashAlgorithm.sha256, label, context, length).Extract();
 		}
 		internal static byte[] Hash(byte[] data) {
 			using(SHA256 sha=SHA256.Create())
@@ -90,25 +70,16 @@ namespace App.Cryptography {
 		internal byte[] Open(long number, byte[] header, byte[] payload) {
 			return QuicHkdf.Gcm(false, key, Nonce(number), header, payload);
 		}
-		byte[] Mask(byte[] data, int pnOffset) {
+		/// <summary>Applies header protection in place, or removes it when pnLength is -1 (the length then comes from the unmasked first byte); returns the packet number length.</summary>
+		internal int ProtectHeader(byte[] data, int start, int pnOffset, int pnLength) {
 			if(pnOffset+20>data.Length)
 				throw new QuicException(1010, "Packet too short for header protection.");
 			byte[] mask=new byte[16];
 			lock(headerCipher)
 				headerCipher.TransformBlock(data, pnOffset+4, 16, mask, 0);
-			return mask;
-		}
-		internal void ProtectHeader(byte[] data, int start, int pnOffset, int pnLength) {
-			byte[] mask=Mask(data, pnOffset);
 			data[start]^=(byte)(mask[0]&((data[start]&0x80)!=0?0x0f:0x1f));
-			for(int i=0; i<pnLength; i++)
-				data[pnOffset+i]^=mask[1+i];
-		}
-		/// <summary>Removes header protection in place; returns the packet number length.</summary>
-		internal int UnprotectHeader(byte[] data, int start, int pnOffset) {
-			byte[] mask=Mask(data, pnOffset);
-			data[start]^=(byte)(mask[0]&((data[start]&0x80)!=0?0x0f:0x1f));
-			int pnLength=(data[start]&3)+1;
+			if(pnLength<0)
+				pnLength=(data[start]&3)+1;
 			for(int i=0; i<pnLength; i++)
 				data[pnOffset+i]^=mask[1+i];
 			return pnLength;
@@ -188,11 +159,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The Retry integrity tag of the pseudo-packet: the original destination ID, then the Retry packet without its tag.</summary>
 		internal byte[] R(byte[] originalDcid, byte[] retryWithoutTag) {
-			byte[] pseudo=new byte[1+originalDcid.Length+retryWithoutTag.Length];
-			pseudo[0]=(byte)originalDcid.Length;
-			originalDcid.CopyTo(pseudo, 1);
-			retryWithoutTag.CopyTo(pseudo, 1+originalDcid.Length);
-			return QuicHkdf.Gcm(true, RetryKey, RetryNonce, pseudo, ConnectionBase.EmptyBytes);
+			return QuicHkdf.Gcm(true, RetryKey, RetryNonce, PacketUtil.iN(Vector(1, originalDcid), retryWithoutTag), ConnectionBase.EmptyBytes);
 		}
 
 		/// <summary>The ClientHello carrying the transport parameters; it starts a new transcript.</summary>
@@ -201,10 +168,7 @@ namespace App.Cryptography {
 			keyShare=new X25519PrivateKeyParameters(new SecureRandom());
 			MemoryStream body=new MemoryStream();
 			Put(body, 0x0303, 2);
-			byte[] random=new byte[32];
-			using(RandomNumberGenerator rng=RandomNumberGenerator.Create())
-				rng.GetBytes(random);
-			body.Write(random, 0, 32);
+			body.Write(CryptoHelpers.GenerateRandomBytes(32), 0, 32);
 			body.WriteByte(0);
 			Put(body, 2, 2);
 			Put(body, 0x1301, 2);
@@ -214,13 +178,13 @@ namespace App.Cryptography {
 			System.Net.IPAddress literal;
 			if(!string.IsNullOrEmpty(serverName)&&!System.Net.IPAddress.TryParse(serverName, out literal)) {
 				byte[] name=Encoding.ASCII.GetBytes(serverName);
-				Extension(extensions, 0, Vector(2, Concat(new byte[] {0}, Vector(2, name))));
+				Extension(extensions, 0, Vector(2, PacketUtil.iN(new byte[] {0}, Vector(2, name))));
 			}
 			Extension(extensions, 10, Vector(2, new byte[] {0, 0x1d}));
 			Extension(extensions, 13, Vector(2, new byte[] {4, 3, 8, 4, 4, 1, 5, 3, 8, 5, 5, 1, 8, 6, 6, 1, 8, 7}));
 			Extension(extensions, 16, Vector(2, Vector(1, Encoding.ASCII.GetBytes("h3"))));
 			Extension(extensions, 43, Vector(1, new byte[] {3, 4}));
-			Extension(extensions, 51, Vector(2, Concat(new byte[] {0, 0x1d}, Vector(2, keyShare.GeneratePublicKey().GetEncoded()))));
+			Extension(extensions, 51, Vector(2, PacketUtil.iN(new byte[] {0, 0x1d}, Vector(2, keyShare.GeneratePublicKey().GetEncoded()))));
 			Extension(extensions, 0x39, parameters.Encode());
 			byte[] extensionBytes=extensions.ToArray();
 			Put(body, extensionBytes.Length, 2);
@@ -440,25 +404,13 @@ namespace App.Cryptography {
 			output.Write(data, 0, data.Length);
 			return output.ToArray();
 		}
-		static byte[] Concat(byte[] a, byte[] b) {
-			byte[] both=new byte[a.Length+b.Length];
-			a.CopyTo(both, 0);
-			b.CopyTo(both, a.Length);
-			return both;
-		}
 		static void Extension(Stream output, int type, byte[] data) {
 			Put(output, type, 2);
 			Put(output, data.Length, 2);
 			output.Write(data, 0, data.Length);
 		}
 		static byte[] Message(int type, byte[] body) {
-			byte[] message=new byte[4+body.Length];
-			message[0]=(byte)type;
-			message[1]=(byte)(body.Length>>16);
-			message[2]=(byte)(body.Length>>8);
-			message[3]=(byte)body.Length;
-			body.CopyTo(message, 4);
-			return message;
+			return PacketUtil.iN(new[] {(byte)type}, Vector(3, body));
 		}
 	}
 
@@ -527,17 +479,11 @@ namespace App.Cryptography {
 
 	/// <summary>The connection IDs: this endpoint's source ID, the peer's current one and the first destination ID.</summary>
 	sealed class CryptoKeys {
-		readonly byte[] source=Random(QuicPacket.LocalCidLength), original=Random(8);
+		readonly byte[] source=CryptoHelpers.GenerateRandomBytes(QuicPacket.LocalCidLength), original=CryptoHelpers.GenerateRandomBytes(8);
 		byte[] destination;
 		readonly Hashtable peerIds=new Hashtable();
 		public CryptoKeys() {
 			destination=original;
-		}
-		static byte[] Random(int length) {
-			byte[] id=new byte[length];
-			using(RandomNumberGenerator rng=RandomNumberGenerator.Create())
-				rng.GetBytes(id);
-			return id;
 		}
 		/// <summary>This endpoint's connection ID.</summary>
 		internal byte[] D() {

@@ -199,7 +199,7 @@ namespace App.Cryptography {
           return;
         }
         if (packet.Length < 1200) {
-          p(1009, string.Concat("Ignore the QUIC initial packets that length < ", 1200));
+          ReportError(1009, string.Concat("Ignore the QUIC initial packets that length < ", 1200));
           return;
         }
         ServerConnection connection = CreateConnection(key);
@@ -235,9 +235,9 @@ namespace App.Cryptography {
     }
 
     public void HandlePacket(byte[] packet, string host, int port) {
-      this.oq(host);
-      oh(port);
-      this.P(packet);
+      this.SetRemoteHost(host);
+      SetRemotePort(port);
+      this.Send(packet);
     }
 
     public void CheckAddressToken(string host, int port, bool[] accepted) {

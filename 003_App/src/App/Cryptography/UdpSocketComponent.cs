@@ -1283,7 +1283,7 @@ namespace App.Cryptography
 					}
 					else
 					{
-						Q();
+						StartTimeout();
 						Dns.BeginGetHostEntry(localHost, localHostResolvedCallback, resolveRequestId);
 						while (LocalAddress == null)
 						{
@@ -1734,7 +1734,7 @@ namespace App.Cryptography
 				catch (Exception innerException)
 				{
 					QuicException error = new QuicException(innerException);
-					OnError(error.M(), error.i());
+					OnError(error.M(), error.GetDescription());
 				}
 			}
 		}

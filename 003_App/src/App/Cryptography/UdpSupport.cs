@@ -27,10 +27,6 @@ namespace App.Cryptography {
 		internal bool B() {
 			return KeepDeadline;
 		}
-		/// <summary>Starts the deadline of a blocking wait.</summary>
-		internal void Q() {
-			StartTimeout();
-		}
 		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
 		internal void T(int milliseconds) {
 			WaitForTimeout(milliseconds);
@@ -90,33 +86,9 @@ namespace App.Cryptography {
 		}
 		public virtual void ReportError(int code, string message) {
 		}
-		/// <summary>Timeout in seconds.</summary>
-		internal int q() {
-			return GetTimeout();
-		}
 		internal void h(Exception error) {
 			QuicException wrapped=error as QuicException??new QuicException(error);
 			ReportError(wrapped.M(), wrapped.Message);
-		}
-		internal void p(int code, string message) {
-			ReportError(code, message);
-		}
-		internal void oq(string host) {
-			SetRemoteHost(host);
-		}
-		internal void oh(int port) {
-			SetRemotePort(port);
-		}
-		internal void P(byte[] data) {
-			Send(data);
-		}
-	}
-}
-
-namespace App.Cryptography {
-	partial class QuicException {
-		public string i() {
-			return Message;
 		}
 	}
 }
