@@ -1069,7 +1069,7 @@ namespace App.Cryptography
 
                         // A per-stream MAX_STREAM_DATA update is queued only when that stream's
                         // window reports it needs one.
-                        if (stream.E().O())
+                        if (stream.E().R())
                         {
                             SendFlowControlUpdate(true, blockedFrame.x);
                         }

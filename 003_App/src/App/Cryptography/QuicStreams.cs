@@ -43,9 +43,6 @@ namespace App.Cryptography {
 		internal bool R() {
 			return w-bytesRead<=J*3/4;
 		}
-		internal bool O() {
-			return R();
-		}
 		void AdjustWindow() {
 			long readInEpoch=bytesRead-epochOffset, rtt=awp.GetCongestionController().SmoothedRtt;
 			if(readInEpoch<=J/4||rtt==0)
