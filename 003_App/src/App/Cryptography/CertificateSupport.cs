@@ -102,14 +102,14 @@ namespace App.Cryptography {
 	sealed partial class IntegrityVerifier {
 		/// <summary>Whether count bytes of a from aOffset equal those of b from bOffset.</summary>
 		internal static bool w(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
-			return aOffset>=0&&bOffset>=0&&aOffset+count<=a.Length&&bOffset+count<=b.Length&&q(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
+			return aOffset>=0&&bOffset>=0&&aOffset+count<=a.Length&&bOffset+count<=b.Length&&PacketUtil.BytesEqual(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
 		}
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
 		internal static int i(byte[] data, byte[] pattern) {
 			return ByteBuffer.g(data, pattern);
 		}
 		internal static bool AreEqual(byte[] a, byte[] b) {
-			return q(a, b);
+			return PacketUtil.BytesEqual(a, b);
 		}
 	}
 
