@@ -129,15 +129,19 @@ namespace App.Cryptography {
 			lock(SyncRoot)
 				Monitor.Wait(SyncRoot, milliseconds);
 		}
-		/// <summary>Waits a moment for the other threads, then raises a failed host lookup or an error recorded meanwhile.</summary>
-		public void DoEvents() {
-			QuicException before=LastError;
-			WaitForTimeout(20);
+		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
+		internal void T(int milliseconds) {
+			WaitForTimeout(milliseconds);
 			QuicException error=x;
 			if(error!=null) {
 				x=null;
 				throw error;
 			}
+		}
+		/// <summary>Waits a moment for the other threads, then raises a failed host lookup or an error recorded meanwhile.</summary>
+		public void DoEvents() {
+			QuicException before=LastError;
+			T(20);
 			if(LastError!=null&&LastError!=before)
 				throw LastError;
 		}

@@ -78,22 +78,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Same certificate: equal encodings, or equal DER after decoding a PEM or base64 form.</summary>
 		internal static bool CertificatesMatch(byte[] a, byte[] b) {
-			return BytesEqual(ToDer(a), ToDer(b));
-		}
-		static byte[] ToDer(byte[] data) {
-			if(data==null||data.Length==0||data[0]==0x30)
-				return data;
-			try {
-				string text=BytesToString(data);
-				int begin=text.IndexOf("-----BEGIN", StringComparison.Ordinal);
-				if(begin>=0) {
-					int start=text.IndexOf('\n', begin)+1, end=text.IndexOf("-----END", start, StringComparison.Ordinal);
-					text=text.Substring(start, end-start);
-				}
-				return Convert.FromBase64String(text.Replace("\r", "").Replace("\n", "").Trim());
-			} catch(Exception) {
-				return data;
-			}
+			return BytesEqual(CertificateChecker.K(a), CertificateChecker.K(b));
 		}
 		internal static string HexByte(byte value) {
 			return value.ToString("x2");

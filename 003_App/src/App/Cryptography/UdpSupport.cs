@@ -27,15 +27,6 @@ namespace App.Cryptography {
 		internal bool B() {
 			return KeepDeadline;
 		}
-		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
-		internal void T(int milliseconds) {
-			WaitForTimeout(milliseconds);
-			QuicException error=x;
-			if(error!=null) {
-				x=null;
-				throw error;
-			}
-		}
 	}
 
 	static class NetworkAddressList {
