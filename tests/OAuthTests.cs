@@ -48,17 +48,20 @@ public class OAuthTests {
 				read+=reader.Read(body, read, length-read);
 			lock(requests)
 				requests.Add(line+" "+new string(body));
-			byte[] response=Encoding.ASCII.GetBytes(answer(line, new string(body)));
+			byte[] response=Encoding.UTF8.GetBytes(answer(line, new string(body)));
 			client.GetStream().Write(response, 0, response.Length);
 		});
 		return "http://127.0.0.1:"+port;
 	}
 
 	static string Json(int status, string json) {
-		return "HTTP/1.1 "+status+" X\r\nContent-Type: application/json\r\nContent-Length: "+json.Length+"\r\nConnection: close\r\n\r\n"+json;
+		return "HTTP/1.1 "+status+" X\r\nContent-Type: application/json\r\nContent-Length: "+Encoding.UTF8.GetByteCount(json)+"\r\nConnection: close\r\n\r\n"+json;
 	}
 
-	static readonly string Token=Json(200, "{\"access_token\":\"tok-1\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"ref-2\"}");
+	/// <summary>A JWT access token whose payload, {"sub":"ann","n":"Zo\u00eb?"}, holds '_' in base64url.</summary>
+	const string Jwt="eyJhbGciOiJub25lIn0.eyJzdWIiOiJhbm4iLCJuIjoiWm_Dqz8ifQ.c2ln";
+
+	static readonly string Token=Json(200, "{\"access_token\":\""+Jwt+"\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"ref-2\"}");
 
 	static OAuthFlow Flow(string tokenUrl, Events events=null) {
 		OAuthFlow flow=new OAuthFlow(events, new object());
@@ -79,16 +82,20 @@ public class OAuthTests {
 		flow.ApplyOption(new ConfigRequest("Username=bob"));
 		if(grant==0)
 			flow.SetRefreshToken("old");
-		Assert.Equal("Bearer tok-1", flow.GetBearerHeader());
+		Assert.Equal("Bearer "+Jwt, flow.GetBearerHeader());
 		Assert.StartsWith("POST /token HTTP/1.1 "+expected, requests[0]);
 		Assert.Equal("ref-2", flow.GetRefreshToken());
+		Assert.Equal("{\"sub\":\"ann\",\"n\":\"Zo\u00eb?\"}", flow.ApplyOption(new ConfigRequest("JWTPayload")));
 	}
 
 	[Fact]
 	public void AnOAuthErrorGivesTheServersErrorText() {
-		OAuthFlow flow=Flow(Serve((line, body) => Json(400, "{\"error\":\"invalid_client\"}"), new List<string>())+"/token");
+		string description="Client inconnu \u00e0 Z\u00fcrich: "+new string('x', 300);
+		OAuthFlow flow=Flow(Serve((line, body) => Json(400, "{\"error\":\"invalid_client\",\"error_description\":\""+description+"\"}"), new List<string>())+"/token");
 		flow.SetFlowMode(3);
-		Assert.Contains("invalid_client", Assert.Throws<QuicException>(() => flow.GetBearerHeader()).Message);
+		string message=Assert.Throws<QuicException>(() => flow.GetBearerHeader()).Message;
+		Assert.Contains("invalid_client", message);
+		Assert.Contains(description, message);
 	}
 
 	[Fact]
@@ -103,7 +110,7 @@ public class OAuthTests {
 		flow.SetClientProfile(2);
 		Assert.Equal(809, Assert.Throws<QuicException>(() => flow.GetBearerHeader()).GetCode());
 		Assert.Equal("WXYZ", flow.ApplyOption(new ConfigRequest("DeviceUserCode")));
-		Assert.Equal("Bearer tok-1", flow.GetBearerHeader());
+		Assert.Equal("Bearer "+Jwt, flow.GetBearerHeader());
 		Assert.Equal(3, requests.Count);
 		Assert.Contains("code=dev-7&client_id=app", requests[2]);
 	}
@@ -139,7 +146,7 @@ public class OAuthTests {
 			Assert.Equal(809, Assert.Throws<QuicException>(() => flow.GetBearerHeader()).GetCode());
 			return;
 		}
-		Assert.Equal("Bearer tok-1", flow.GetBearerHeader());
+		Assert.Equal("Bearer "+Jwt, flow.GetBearerHeader());
 		Assert.Matches("^POST /token HTTP/1.1 code=c-9&redirect_uri=http%3A%2F%2F127.0.0.1%3A[0-9]+&client_id=app&client_secret=secret&grant_type=authorization_code", requests[1]);
 	}
 
@@ -167,7 +174,7 @@ public class OAuthTests {
 		flow.SetClientProfile(4);
 		foreach(string setting in new[] {"JWTCertStoreType=2", "JWTCertStore="+Path.Combine(dir, "svc.pfx"), "JWTCertStorePassword=pw", "JWTCertSubject=*", "JWTIssuer=svc@example", "JWTAudience="+tokenUrl})
 			flow.ApplyOption(new ConfigRequest(setting));
-		Assert.Equal("Bearer tok-1", flow.GetBearerHeader());
+		Assert.Equal("Bearer "+Jwt, flow.GetBearerHeader());
 		Assert.Matches("^\\{\"typ\":\"JWT\",\"alg\":\"RS256\"\\}\\{\"iss\":\"svc@example\",\"aud\":\"http:\\\\/\\\\/127.0.0.1:[0-9]+\\\\/token\",\"iat\":[0-9]+,\"exp\":[0-9]+\\}$", claims[0]);
 		Directory.Delete(dir, true);
 	}

@@ -148,7 +148,7 @@ namespace App.Cryptography {
 				break;
 			}
 			if(statusCode/100!=2)
-				throw new QuicException(statusCode, "HTTP error "+statusCode+" from "+uri.GetLeftPart(UriPartial.Query)+(response.Length>0&&response.Length<200?": "+PacketUtil.BytesToString(response).Trim():"."));
+				throw new QuicException(statusCode, "HTTP error "+statusCode+" from "+uri.GetLeftPart(UriPartial.Query)+(response.Length>0?": "+PacketUtil.uY(response).Trim():"."));
 		}
 
 		static string Basic(string name, string secret) {

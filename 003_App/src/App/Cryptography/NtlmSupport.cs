@@ -202,8 +202,9 @@ namespace App.Cryptography {
 	}
 
 	static partial class PacketUtil {
+		/// <summary>Base64 or base64url text decoded.</summary>
 		internal static byte[] a(string base64) {
-			return Convert.FromBase64String(base64.Trim());
+			return Convert.FromBase64String(base64.Trim().Replace('-', '+').Replace('_', '/'));
 		}
 		internal static byte[] iN(byte[] first, byte[] second) {
 			byte[] joined=new byte[first.Length+second.Length];
