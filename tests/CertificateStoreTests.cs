@@ -23,11 +23,11 @@ public class CertificateStoreTests: IDisposable {
 		Directory.Delete(dir, true);
 	}
 
-	string P(string name) {
+	internal string P(string name) {
 		return Path.Combine(dir, name);
 	}
 
-	string Ssl(string arguments) {
+	internal string Ssl(string arguments) {
 		ProcessStartInfo start=new ProcessStartInfo("openssl", arguments) {WorkingDirectory=dir, UseShellExecute=false, RedirectStandardOutput=true, RedirectStandardError=true};
 		using(Process process=Process.Start(start)) {
 			string output=process.StandardOutput.ReadToEnd(), errors=process.StandardError.ReadToEnd();
@@ -87,6 +87,7 @@ public class CertificateStoreTests: IDisposable {
 			content=File.ReadAllBytes(P("store.pfx"));
 			expected=new[] {"ec.crt", "ca.crt"};
 		} else if(kind=="pem bundle") {
+			File.AppendAllText(P("bundle.pem"), File.ReadAllText(P("rsa.key")));
 			storeType=6;
 			content=Encoding.UTF8.GetBytes(P("bundle.pem"));
 		} else {
@@ -107,8 +108,8 @@ public class CertificateStoreTests: IDisposable {
 			Assert.Equal(openssl[2], listed[2]);
 			byte[] der=Convert.FromBase64String(string.Concat(Encoding.ASCII.GetString(listener.Certificates[i]).Split('\n').Where(line => !line.StartsWith("-----"))));
 			Assert.Equal(openssl[3], BitConverter.ToString(SHA1.Create().ComputeHash(der)).Replace("-", ""));
-			// In a PFX the leaf's bag carries the key's local key id.
-			Assert.Equal(storeType<=3&&expected[i]!="ca.crt" ? "True" : "False", listed[3]);
+			// The leaf has its key (in a PFX by its bag's local key id, in PEM by its public key), the CA none.
+			Assert.Equal((storeType<=3||storeType==6)&&expected[i]!="ca.crt" ? "True" : "False", listed[3]);
 		}
 	}
 

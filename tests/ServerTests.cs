@@ -1,7 +1,9 @@
-// ConnectionServer on 127.0.0.1 with TcpClient peers: two clients at once, events by connection id, send and close, refusals.
+// ConnectionServer on 127.0.0.1 with TcpClient peers: two clients at once, events by connection id, send and close, refusals, TLS.
 using System;
 using System.Collections.Generic;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using App.Cryptography;
@@ -104,6 +106,36 @@ public class ServerTests {
 			}
 		} finally {
 			server.SetListening(false);
+		}
+	}
+
+	[Fact]
+	public void ServesTlsWithAPfxCertificate() {
+		using(CertificateStoreTests files=new CertificateStoreTests()) {
+			files.Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -passout pass:secret -out store.pfx");
+			string own=new X509Certificate2(files.P("rsa.crt")).GetCertHashString();
+			Observer observer=new Observer();
+			ConnectionServer server=new ConnectionServer(observer, new object());
+			server.SetLocalHost("127.0.0.1");
+			server.SetSocksVersion(1);
+			server.SetServerCertificate(new Certificate(2, Encoding.UTF8.GetBytes(files.P("store.pfx")), "secret", "*"));
+			server.SetListening(true);
+			try {
+				using(TcpClient client=new TcpClient("127.0.0.1", server.GetLocalPort()))
+				using(SslStream ssl=new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => certificate.GetCertHashString()==own)) {
+					client.ReceiveTimeout=10000;
+					ssl.AuthenticateAsClient("rsa.example");
+					ssl.Write(Encoding.ASCII.GetBytes("hello"));
+					string id=observer.Await("data ").Split(' ')[1];
+					Assert.Equal("data "+id+" hello", observer.Await("data "));
+					server.SendString(id, "bye");
+					byte[] reply=new byte[3];
+					Assert.Equal(3, ssl.Read(reply, 0, 3));
+					Assert.Equal("bye", Encoding.ASCII.GetString(reply));
+				}
+			} finally {
+				server.SetListening(false);
+			}
 		}
 	}
 }

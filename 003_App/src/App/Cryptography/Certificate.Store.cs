@@ -29,6 +29,14 @@ namespace App.Cryptography {
 
 		Certificate(StoreSelection selection): this(selection.Encoded) {
 			PrivateKey=selection.Key;
+			// SslStream takes the key only with the certificate: an in-memory PKCS#12 (3DES), which Mono loads.
+			if(PrivateKey!=null&&X509!=null) {
+				Org.BouncyCastle.Pkcs.Pkcs12Store pfx=new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+				pfx.SetKeyEntry("1", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(PrivateKey.Key), new[] {new Org.BouncyCastle.Pkcs.X509CertificateEntry(ToBouncyCastle())});
+				System.IO.MemoryStream output=new System.IO.MemoryStream();
+				pfx.Save(output, new char[0], new Org.BouncyCastle.Security.SecureRandom());
+				X509=new System.Security.Cryptography.X509Certificates.X509Certificate2(output.ToArray(), "");
+			}
 			friendlyName=selection.FriendlyName;
 			chain=new Certificate[selection.Chain.Count+1];
 			chain[0]=this;

@@ -250,13 +250,26 @@ namespace App.Cryptography {
 			}
 		}
 
-		/// <summary>A PEM store has a key for its certificates when it holds a private key at all.</summary>
+		/// <summary>The PKCS#8 encoding of the PEM private key whose public key is that of the certificate certId names, or null.</summary>
+		byte[] KeyFor(string certId) {
+			foreach(CertificateEntry entry in bdl)
+				if(entry.LocalKeyId==certId)
+					foreach(byte[] key in keys) {
+						EcPrivateKey pair=new EcPrivateKey();
+						pair.Private=PrivateKeyFactory.CreateKey(key);
+						if(PacketUtil.BytesEqual(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.GetPublic()).PublicKey.GetOctets(), entry.Certificate.Structure.SubjectPublicKeyInfo.PublicKey.GetOctets()))
+							return key;
+					}
+			return null;
+		}
+
 		public virtual bool HasPrivateKeyFor(string certId) {
-			return keys.Count>0;
+			return KeyFor(certId)!=null;
 		}
 
 		public virtual string GetPrivateKeyPem(string certId) {
-			return keys.Count==0?"":PacketUtil.ua(PacketUtil.M((byte[])keys[0], "PRIVATE KEY"));
+			byte[] key=KeyFor(certId);
+			return key==null?"":PacketUtil.ua(PacketUtil.M(key, "PRIVATE KEY"));
 		}
 
 		public virtual string GetFriendlyName(string id) {
@@ -274,9 +287,10 @@ namespace App.Cryptography {
 		}
 
 		public virtual AsymmetricKeyHandle GetPrivateKey(string certId) {
-			if(keys.Count==0)
+			byte[] key=KeyFor(certId);
+			if(key==null)
 				throw new QuicException(289, "Unable to parse private key");
-			return new AsymmetricKeyHandle(PrivateKeyFactory.CreateKey((byte[])keys[0]));
+			return new AsymmetricKeyHandle(PrivateKeyFactory.CreateKey(key));
 		}
 
 		/// <exception cref="QuicException">always: only PFX stores are written.</exception>
