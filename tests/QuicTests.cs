@@ -86,6 +86,7 @@ public class QuicTests {
 		public readonly List<string> Events=new List<string>();
 		public readonly System.IO.MemoryStream Response=new System.IO.MemoryStream();
 		public byte[] ServerCertificate;
+		public bool Refuse;
 		void Add(string text) {
 			lock(Events)
 				Events.Add(text);
@@ -100,7 +101,7 @@ public class QuicTests {
 			Add("error "+code+" "+description);
 		}
 		public override void OnStreamData(long streamId, byte[] data) {
-			if(streamId==0)
+			if(streamId % 4 == 0)
 				lock(Response)
 					Response.Write(data, 0, data.Length);
 		}
@@ -109,7 +110,7 @@ public class QuicTests {
 		}
 		public override void OnSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
 			ServerCertificate=certificate;
-			accept[0]=true;
+			accept[0] = !Refuse;
 		}
 	}
 
@@ -125,18 +126,21 @@ public class QuicTests {
 			process.WaitForExit();
 	}
 
-	static byte[] Http3Get(string authority, string path) {
+	// GET, or a POST whose body is bodyLength zero bytes, with the content-length gtlsserver checks the body against.
+	static byte[] Http3Request(string authority, string path, int bodyLength) {
 		System.IO.MemoryStream fields=new System.IO.MemoryStream();
-		fields.Write(new byte[] {0, 0, 0xd1, 0xd7}, 0, 4);
-		foreach(var field in new[] {Tuple.Create(0x50, authority), Tuple.Create(0x51, path)}) {
+		fields.Write(new byte[] {0, 0, (byte)(bodyLength > 0 ? 0xd4 : 0xd1), 0xd7}, 0, 4);
+		foreach(var field in new[] {Tuple.Create(0x50, authority), Tuple.Create(0x51, path), Tuple.Create(0x54, "" + bodyLength)}) {
 			fields.WriteByte((byte)field.Item1);
 			fields.WriteByte((byte)field.Item2.Length);
 			fields.Write(Encoding.ASCII.GetBytes(field.Item2), 0, field.Item2.Length);
 		}
-		byte[] frame=new byte[2+fields.Length];
+		byte[] frame=new byte[2+fields.Length + (bodyLength > 0 ? 5 + bodyLength : 0)];
 		frame[0]=1;
 		frame[1]=(byte)fields.Length;
 		fields.ToArray().CopyTo(frame, 2);
+		for (int i = 0; bodyLength > 0 && i < 4; i++)
+			frame[3 + fields.Length + i] = (byte)((0x80000000u | (uint)bodyLength) >> 24 - 8 * i);
 		return frame;
 	}
 
@@ -161,20 +165,44 @@ public class QuicTests {
 			client.SendData(control, new byte[] {0, 4, 0}, false);
 			long request=client.OpenStream(true);
 			Assert.Equal(0, request);
-			client.SendData(request, Http3Get("127.0.0.1:"+port, "/hello.txt"), true);
+			client.SendData(request, Http3Request("127.0.0.1:"+port, "/hello.txt", 0), true);
 			WaitFor(() => client.Events.Contains("closed 0"));
 			string body;
 			lock(client.Response)
 				body=Encoding.ASCII.GetString(client.Response.ToArray());
 			Assert.Contains(content, body);
+			// A body over 1 MiB goes whole with its FIN: gtlsserver answers only when it has all of it.
+			client.Response.SetLength(0);
+			client.SendData(client.OpenStream(true), Http3Request("127.0.0.1:" + port, "/hello.txt", 1500000), true);
+			for (int i = 0; i < 4 && !client.Events.Contains("closed 4"); i++)
+				WaitFor(() => client.Events.Contains("closed 4"));
+			lock(client.Response)
+				Assert.Contains(content, Encoding.ASCII.GetString(client.Response.ToArray()));
 			client.Close();
 			Assert.Contains("disconnected 0", client.Events);
 			Assert.False(client.IsConnected());
+			Client refusing = new Client { Refuse = true };
+			refusing.Config("ConnectionTimeout=10");
+			Assert.Equal(1014, Assert.Throws<QuicException>(() => refusing.Connect("127.0.0.1", port)).M());
+			object connection = typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(refusing);
+			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, null);
 		} finally {
 			server.Kill();
 			server.WaitForExit();
 			System.IO.Directory.Delete(dir, true);
 		}
+	}
+
+	[Fact]
+	public void QuicStreamClosesOnTheFrameThatCompletesIt() {
+		Client client = new Client();
+		object connection = typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+		((StreamManager)typeof(QuicConnection).GetField("Y", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).K(1);
+		QuicPacket packet = new QuicPacket();
+		packet.D(new StreamFrame(3, 2, new byte[1], true));
+		packet.D(new StreamFrame(3, 0, new byte[2], false));
+		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] {packet});
+		Assert.Equal(new[] {"closed 3"}, client.Events);
 	}
 
 	[Fact]

@@ -971,16 +971,13 @@ namespace App.Cryptography
                             stream.E().UpdateReceiveWindow(streamFrame.x.Length);
                         }
 
-                        // With the FIN bit set, the stream is closed and removed only when c()
-                        // reports 3.
-                        if (streamFrame.S())
+                        // The frame that completes the stream (c() reports 3), whether or not it
+                        // carries the FIN bit, closes and removes it.
+                        if (stream.c() == 3)
                         {
-                            if (stream.c() == 3)
-                            {
-                                OnStreamClosed(streamFrame.t);
+                            OnStreamClosed(streamFrame.t);
 
-                                Y.x(streamFrame.t);
-                            }
+                            Y.x(streamFrame.t);
                         }
 
                         continue;

@@ -308,8 +308,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The peer has our ACK: the numbers it covered need no further acknowledgement.</summary>
 		internal void K(int space, AckFrame ack) {
-			long below=((long[])ack.Ranges[ack.Ranges.Count-1])[0];
-			received[space].RemoveWhere(number => number<below&&number<ack.Largest);
+			received[space].RemoveWhere(ack.Contains);
 		}
 	}
 }

@@ -276,16 +276,13 @@ namespace App.Cryptography {
 			resetError=error;
 			resend.Clear();
 		}
-		/// <summary>Writes data (a FIN after it when fin); N() tells how much was taken; error 135 while the send buffer is full.</summary>
+		/// <summary>Keeps all data to send (a FIN after it when fin); flow control decides when it goes. N() tells how much was taken.</summary>
 		internal void O(byte[] data, int offset, int length, bool fin) {
 			if(resetRequested||finRequested)
 				throw new QuicException(202, "The stream is closed for sending.");
-			taken=(int)Math.Min(length, SendBufferLimit-(sendData.Length-ackedBytes));
-			if(taken<=0&&length>0)
-				throw new QuicException(135, "Operation would block.");
+			taken=length;
 			sendData.Write(data, offset, taken);
-			if(fin&&taken==length)
-				finRequested=true;
+			finRequested=fin;
 		}
 		internal bool L() {
 			return sendData.Length-ackedBytes<SendBufferLimit;

@@ -79,6 +79,7 @@ namespace App.Cryptography {
 		}
 		internal void h(Exception error) {
 			QuicException wrapped=error as QuicException??new QuicException(error);
+			SetLastError(wrapped);
 			ReportError(wrapped.M(), wrapped.Message);
 		}
 	}
