@@ -971,13 +971,16 @@ namespace App.Cryptography
                             stream.E().UpdateReceiveWindow(streamFrame.x.Length);
                         }
 
-                        // The frame that completes the stream (c() reports 3), whether or not it
-                        // carries the FIN bit, closes and removes it.
-                        if (stream.c() == 3)
+                        // The frame with the FIN bit, or the data that fills the last gap before it,
+                        // closes and removes the stream when c() reports 3.
+                        if (streamFrame.S() || streamFrame.x.Length > 0)
                         {
-                            OnStreamClosed(streamFrame.t);
+                            if (stream.c() == 3)
+                            {
+                                OnStreamClosed(streamFrame.t);
 
-                            Y.x(streamFrame.t);
+                                Y.x(streamFrame.t);
+                            }
                         }
 
                         continue;
