@@ -971,9 +971,9 @@ namespace App.Cryptography
                             stream.E().UpdateReceiveWindow(streamFrame.x.Length);
                         }
 
-                        // With the FIN bit set, the stream is closed and removed only when c()
-                        // reports 3.
-                        if (streamFrame.S())
+                        // The frame with the FIN bit, or the data that fills the last gap before it,
+                        // closes and removes the stream when c() reports 3.
+                        if (streamFrame.S() || streamFrame.x.Length > 0)
                         {
                             if (stream.c() == 3)
                             {
