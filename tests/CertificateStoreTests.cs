@@ -1,11 +1,13 @@
-// CertificateManager, Pkcs12Store and the trust check on certificates, PFX, PEM and .p7b files that openssl makes here.
+// CertificateManager, Pkcs12Store, the trust check and the OCSP/CRL checks on certificates, PFX, PEM, .p7b files, OCSP answers and CRLs that openssl makes here.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using App.Cryptography;
 using Xunit;
 
@@ -37,9 +39,9 @@ public class CertificateStoreTests: IDisposable {
 		}
 	}
 
-	void Leaf(string name, string key) {
+	void Leaf(string name, string key, string extensions = "") {
 		Ssl("req "+key+" -nodes -keyout "+name+".key -out "+name+".csr -subj \"/C=US/O=Example/CN="+name+".example\"");
-		Ssl("x509 -req -in "+name+".csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -out "+name+".crt");
+		Ssl("x509 -req -in " + name + ".csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -out " + name + ".crt" + extensions);
 	}
 
 	/// <summary>openssl's subject, issuer, serial and SHA-1 fingerprint of a certificate file.</summary>
@@ -157,5 +159,65 @@ public class CertificateStoreTests: IDisposable {
 		manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]=1.2.3.4"));
 		Assert.Equal("", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[0]")));
 		Assert.Equal("1.2.3.4", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]")));
+	}
+
+	/// <summary>CertificateManager on web.crt, a leaf whose OCSP responder and CRL are on 127.0.0.1, which answers with the file "served".</summary>
+	CertificateManager ServedLeaf() {
+		int port = ProxiedSocketTests.Serve(client => {
+			NetworkStream stream = client.GetStream();
+			Match length = Regex.Match(HttpFeedTests.ReadHead(stream), "Content-Length: (\\d+)", RegexOptions.IgnoreCase);
+			ProxiedSocketTests.ReadExactly(stream, length.Success ? int.Parse(length.Groups[1].Value) : 0);
+			byte[] body = File.ReadAllBytes(P("served"));
+			HttpFeedTests.Write(stream, "HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n", body);
+		});
+		File.WriteAllText(P("ca.cnf"), "authorityInfoAccess=OCSP;URI:http://127.0.0.1:" + port + "/\ncrlDistributionPoints=URI:http://127.0.0.1:" + port + "/\n[responder]\nextendedKeyUsage=OCSPSigning\n[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\ndefault_md=sha256\n");
+		File.WriteAllText(P("index.txt"), "");
+		Leaf("web", "-newkey rsa:2048", " -extfile ca.cnf");
+		File.WriteAllText(P("bundle.pem"), File.ReadAllText(P("web.crt")) + File.ReadAllText(P("ca.crt")));
+		CertificateManager manager = new CertificateManager(null, null);
+		manager.SetCertificate(new Certificate(6, Encoding.UTF8.GetBytes(P("bundle.pem")), "", "CN=web.example"));
+		return manager;
+	}
+
+	void Ca(string arguments) {
+		Ssl("ca -config ca.cnf -keyfile ca.key -cert ca.crt " + arguments);
+	}
+
+	/// <summary>The error the setting gives, 0 for none.</summary>
+	static int Check(CertificateManager manager, string setting) {
+		try {
+			manager.ApplyOption(new ConfigRequest(setting));
+			return 0;
+		} catch (QuicException error) {
+			return error.GetCode();
+		}
+	}
+
+	[Fact]
+	public void CheckOcspBelievesOnlyASignedGoodAnswer() {
+		CertificateManager manager = ServedLeaf();
+		Leaf("responder", "-newkey ec -pkeyopt ec_paramgen_curve:prime256v1", " -extfile ca.cnf -extensions responder");
+		Ssl("req -x509 -newkey rsa:2048 -nodes -keyout stranger.key -out stranger.crt -days 30 -subj /CN=Stranger");
+		Func<string, int> answer = signer => {
+			Ssl("ocsp -index index.txt -CA ca.crt -issuer ca.crt -cert web.crt -rsigner " + signer + ".crt -rkey " + signer + ".key -respout served");
+			return Check(manager, "CheckOCSP");
+		};
+		Assert.Equal(276, answer("ca"));
+		Ca("-valid web.crt");
+		Assert.Equal(0, answer("ca"));
+		Assert.Equal(0, answer("responder"));
+		Assert.Equal(276, answer("stranger"));
+		Ca("-revoke web.crt");
+		Assert.Equal(275, answer("ca"));
+	}
+
+	[Fact]
+	public void CheckCrlBelievesOnlyACurrentList() {
+		CertificateManager manager = ServedLeaf();
+		Ca("-revoke web.crt");
+		Ca("-gencrl -crldays 1 -out served");
+		Assert.Equal(275, Check(manager, "CheckCRL"));
+		Ca("-gencrl -crl_lastupdate 200101000000Z -crl_nextupdate 200201000000Z -out served");
+		Assert.Equal(276, Check(manager, "CheckCRL"));
 	}
 }

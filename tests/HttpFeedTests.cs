@@ -15,14 +15,14 @@ public class HttpFeedTests {
 	static readonly byte[] Feed=File.ReadAllBytes(ProviderTests.Data("news.xml"));
 	static readonly string BobPw="Basic "+Convert.ToBase64String(Encoding.ASCII.GetBytes("bob:pw"));
 
-	static string ReadHead(Stream stream) {
+	internal static string ReadHead(Stream stream) {
 		StringBuilder head=new StringBuilder();
 		while(!head.ToString().EndsWith("\r\n\r\n"))
 			head.Append((char)ProxiedSocketTests.ReadExactly(stream, 1)[0]);
 		return head.ToString();
 	}
 
-	static void Write(Stream stream, string text, byte[] body=null) {
+	internal static void Write(Stream stream, string text, byte[] body=null) {
 		byte[] data=Encoding.ASCII.GetBytes(text);
 		stream.Write(data, 0, data.Length);
 		if(body!=null)

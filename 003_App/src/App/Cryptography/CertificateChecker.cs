@@ -332,7 +332,8 @@ namespace App.Cryptography {
 
 		/// <summary>
 		/// Asks the certificate's OCSP responder (url, or the one its AuthorityInfoAccess names) whether it is revoked.
-		/// A revoked certificate is error 275; a failed check is error 276 when strict, else it passes.
+		/// Only a "good" answer signed by the issuer, or by a responder certificate it signed for OCSP signing, passes.
+		/// A revoked certificate is error 275; a failed check (also "unknown" or not mentioned) is error 276 when strict, else it passes.
 		/// </summary>
 		internal static void CheckOcsp(Certificate certificate, Certificate issuer, ObjectList chain, string url, bool strict) {
 			try {
@@ -353,9 +354,18 @@ namespace App.Cryptography {
 				if(response.Status!=0)
 					throw new QuicException(276, "OCSP responder error "+response.Status+".");
 				Org.BouncyCastle.Ocsp.BasicOcspResp basic=(Org.BouncyCastle.Ocsp.BasicOcspResp)response.GetResponseObject();
+				Func<BcCertificate, bool> signedBy = key => { try { return basic.Verify(key.GetPublicKey()); } catch (Exception) { return false; } };
+				if (!signedBy(signer) && !Array.Exists(basic.GetCerts(), carried => carried.GetExtendedKeyUsage()?.Contains(KeyPurposeID.id_kp_OCSPSigning) == true && VerifySignature(carried.GetEncoded(), signer.GetEncoded()) && signedBy(carried)))
+					throw new QuicException(276, "The OCSP response is signed neither by the issuer nor by its OCSP responder.");
+				bool good = false;
 				foreach(Org.BouncyCastle.Ocsp.SingleResp single in basic.Responses)
-					if(single.GetCertID().SerialNumber.Equals(subject.SerialNumber)&&single.GetCertStatus() is Org.BouncyCastle.Ocsp.RevokedStatus)
-						throw new QuicException(275, "The certificate has been revoked (OCSP).");
+					if (single.GetCertID().SerialNumber.Equals(subject.SerialNumber)) {
+						if (single.GetCertStatus() is Org.BouncyCastle.Ocsp.RevokedStatus)
+							throw new QuicException(275, "The certificate has been revoked (OCSP).");
+						good = single.GetCertStatus() == Org.BouncyCastle.Ocsp.CertificateStatus.Good;
+					}
+				if (!good)
+					throw new QuicException(276, "The OCSP response does not tell the certificate good.");
 			} catch(QuicException ex) {
 				if(ex.M()==275||strict)
 					throw;
@@ -366,8 +376,8 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Downloads the CRL (url, or the CRLDistributionPoints' first http URL), checks its signature by the issuer and
-		/// whether it lists the certificate. kind is not used by this check. Error 275 revoked; 276 failed, when strict.
+		/// Downloads the CRL (url, or the CRLDistributionPoints' first http URL), checks its signature by the issuer, that it is
+		/// not past its next update and whether it lists the certificate. kind is not used by this check. Error 275 revoked; 276 failed, when strict.
 		/// </summary>
 		internal static void CheckCrl(Certificate certificate, int kind, Certificate issuer, ObjectList chain, string url, bool strict) {
 			try {
@@ -385,6 +395,8 @@ namespace App.Cryptography {
 					throw new QuicException(276, "The certificate names no CRL distribution point.");
 				Org.BouncyCastle.X509.X509Crl crl=new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(Fetch(url, null));
 				crl.Verify(signer.GetPublicKey());
+				if (crl.NextUpdate < DateTime.UtcNow)
+					throw new QuicException(276, "The CRL is past its next update.");
 				if(crl.IsRevoked(subject))
 					throw new QuicException(275, "The certificate has been revoked (CRL).");
 			} catch(QuicException ex) {
