@@ -112,6 +112,14 @@ public class QuicTests {
 			ServerCertificate=certificate;
 			accept[0] = !Refuse;
 		}
+		/// <summary>The handler's QuicConnection.</summary>
+		public object Connection {
+			get { return typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(this); }
+		}
+		/// <summary>Stops the sender thread a failed Connect leaves polling for a next Connect.</summary>
+		public void StopSender() {
+			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(Connection, null);
+		}
 	}
 
 	static int FreeUdpPort() {
@@ -184,8 +192,7 @@ public class QuicTests {
 			Client refusing = new Client { Refuse = true };
 			refusing.Config("ConnectionTimeout=10");
 			Assert.Equal(1014, Assert.Throws<QuicException>(() => refusing.Connect("127.0.0.1", port)).M());
-			object connection = typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(refusing);
-			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, null);
+			refusing.StopSender();
 		} finally {
 			server.Kill();
 			server.WaitForExit();
@@ -196,7 +203,7 @@ public class QuicTests {
 	[Fact]
 	public void QuicStreamClosesOnTheFrameThatCompletesIt() {
 		Client client = new Client();
-		object connection = typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+		object connection = client.Connection;
 		((StreamManager)typeof(QuicConnection).GetField("Y", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).K(1);
 		QuicPacket packet = new QuicPacket();
 		packet.D(new StreamFrame(3, 2, new byte[1], true));
@@ -212,8 +219,6 @@ public class QuicTests {
 		QuicException error=Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
 		Assert.Equal(201, error.M());
 		Assert.False(client.IsConnected());
-		// The timed-out connection keeps its sender thread polling for a next Connect; the test stops it.
-		object connection=typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(client);
-		typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(connection, null);
+		client.StopSender();
 	}
 }

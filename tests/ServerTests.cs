@@ -126,8 +126,8 @@ public class ServerTests {
 					client.ReceiveTimeout=10000;
 					ssl.AuthenticateAsClient("rsa.example");
 					ssl.Write(Encoding.ASCII.GetBytes("hello"));
-					string id=observer.Await("data ").Split(' ')[1];
-					Assert.Equal("data "+id+" hello", observer.Await("data "));
+					string data=observer.Await("data "), id=data.Split(' ')[1];
+					Assert.Equal("data "+id+" hello", data);
 					server.SendString(id, "bye");
 					byte[] reply=new byte[3];
 					Assert.Equal(3, ssl.Read(reply, 0, 3));
