@@ -12,7 +12,7 @@ namespace App.Cryptography {
 			public int ErrorStatus, InfoStatus;
 		}
 
-		const string NoStoreApi="The Windows certificate store API (crypt32) is not available on this platform.";
+		const string NoStoreApi = "The Windows certificate store API (crypt32) is not available on this platform.";
 
 		/// <summary>Enumerates no store and fails, as a platform without crypt32.</summary>
 		public static bool EnumSystemStore(int flags, IntPtr location, IntPtr argument, StoreEnumCallback callback) {

@@ -9,8 +9,8 @@ namespace App.Cryptography {
 		}
 		/// <summary>Major, minor and build of the running OS.</summary>
 		public static int[] GetOsVersion() {
-			Version version=Environment.OSVersion.Version;
-			return new[] {version.Major, version.Minor, version.Build};
+			Version version = Environment.OSVersion.Version;
+			return new[] { version.Major, version.Minor, version.Build };
 		}
 		/// <summary>SChannel cipher ids (ALG_ID) are not available here: no name is known.</summary>
 		public static bool TryGetCipherId(string name, ref uint cipherId) {

@@ -6,20 +6,20 @@ namespace App.Cryptography {
 	/// <summary>A slot of a PKCS#11 module.</summary>
 	sealed class Pkcs11SlotInfo {
 		public int SlotId;
-		public string SlotDescription="", Manufacturer="", TokenLabel="", TokenModel="", TokenSerial="";
+		public string SlotDescription = "", Manufacturer = "", TokenLabel = "", TokenModel = "", TokenSerial = "";
 		public int TokenFlags;
 	}
 
 	/// <summary>A session with a PKCS#11 token: with no module and no token, there are no slots and nothing to open.</summary>
 	sealed class Pkcs11Session {
-		string dllPath="";
+		string dllPath = "";
 		public Pkcs11Session(object owner, object syncRoot) {
 		}
 		public string GetDllPath() {
 			return dllPath;
 		}
 		public void SetDllPath(string path) {
-			dllPath=path??"";
+			dllPath = path ?? "";
 		}
 		/// <summary>The slot that changed, -1 for none.</summary>
 		public int CheckSlotEvent() {

@@ -5,12 +5,12 @@ using System.Security.Cryptography;
 namespace App.Cryptography {
 	static partial class CryptoApi {
 		static PlatformNotSupportedException Unavailable(string api) {
-			return new PlatformNotSupportedException(api+" is not available on this platform.");
+			return new PlatformNotSupportedException(api + " is not available on this platform.");
 		}
 		/// <summary>Frees the SSPI credentials and context: here there are only the references to drop.</summary>
 		public static void c(ref object credentials, ref object context) {
-			credentials=null;
-			context=null;
+			credentials = null;
+			context = null;
 		}
 		/// <summary>One SSPI leg (AcquireCredentialsHandle, Initialize/AcceptSecurityContext).</summary>
 		public static byte[] u(string protocol, string host, string user, string domain, string password, byte[] token, bool server, ref object credentials, ref object context, object channelBinding, bool extendedProtection, int flags, CharBuffer log) {
@@ -30,7 +30,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>ECDSA/ECDH through Windows CNG.</summary>
-	sealed class EcdsaCngAlgorithm: AsymmetricAlgorithm {
+	sealed class EcdsaCngAlgorithm : AsymmetricAlgorithm {
 		public EcdsaCngAlgorithm() {
 			throw CryptoApi.CngUnavailable();
 		}
@@ -44,7 +44,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>DSA through Windows CNG.</summary>
-	sealed class DsaWrapperAlgorithm: AsymmetricAlgorithm {
+	sealed class DsaWrapperAlgorithm : AsymmetricAlgorithm {
 		public DsaWrapperAlgorithm() {
 			throw CryptoApi.CngUnavailable();
 		}

@@ -11,8 +11,8 @@ using System.Text.RegularExpressions;
 using App.Cryptography;
 using Xunit;
 
-public class CertificateStoreTests: IDisposable {
-	readonly string dir=Path.Combine(Path.GetTempPath(), "certstore-"+Guid.NewGuid().ToString("N"));
+public class CertificateStoreTests : IDisposable {
+	readonly string dir = Path.Combine(Path.GetTempPath(), "certstore-" + Guid.NewGuid().ToString("N"));
 
 	public CertificateStoreTests() {
 		Directory.CreateDirectory(dir);
@@ -30,28 +30,28 @@ public class CertificateStoreTests: IDisposable {
 	}
 
 	internal string Ssl(string arguments) {
-		ProcessStartInfo start=new ProcessStartInfo("openssl", arguments) {WorkingDirectory=dir, UseShellExecute=false, RedirectStandardOutput=true, RedirectStandardError=true};
-		using(Process process=Process.Start(start)) {
-			string output=process.StandardOutput.ReadToEnd(), errors=process.StandardError.ReadToEnd();
+		ProcessStartInfo start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+		using (Process process = Process.Start(start)) {
+			string output = process.StandardOutput.ReadToEnd(), errors = process.StandardError.ReadToEnd();
 			process.WaitForExit();
-			Assert.True(process.ExitCode==0, "openssl "+arguments+": "+errors);
+			Assert.True(process.ExitCode == 0, "openssl " + arguments + ": " + errors);
 			return output.Trim();
 		}
 	}
 
 	void Leaf(string name, string key, string extensions = "") {
-		Ssl("req "+key+" -nodes -keyout "+name+".key -out "+name+".csr -subj \"/C=US/O=Example/CN="+name+".example\"");
+		Ssl("req " + key + " -nodes -keyout " + name + ".key -out " + name + ".csr -subj \"/C=US/O=Example/CN=" + name + ".example\"");
 		Ssl("x509 -req -in " + name + ".csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 30 -out " + name + ".crt" + extensions);
 	}
 
 	/// <summary>openssl's subject, issuer, serial and SHA-1 fingerprint of a certificate file.</summary>
 	string[] Fields(string file) {
-		Func<string, string> value=option => Ssl("x509 -in "+file+" -noout -nameopt RFC2253 "+option).Split(new[] {'='}, 2)[1];
-		return new[] {value("-subject"), value("-issuer"), value("-serial"), value("-fingerprint -sha1").Replace(":", "")};
+		Func<string, string> value = option => Ssl("x509 -in " + file + " -noout -nameopt RFC2253 " + option).Split(new[] { '=' }, 2)[1];
+		return new[] { value("-subject"), value("-issuer"), value("-serial"), value("-fingerprint -sha1").Replace(":", "") };
 	}
 
-	sealed class Listener: ICertificateListener {
-		internal readonly List<byte[]> Certificates=new List<byte[]>();
+	sealed class Listener : ICertificateListener {
+		internal readonly List<byte[]> Certificates = new List<byte[]>();
 		public void OnCertificate(byte[] encoded, string subject, string issuer, string serialNumber, bool hasPrivateKey) { Certificates.Add(encoded); }
 		public void OnChainCertificate(byte[] encoded, string subject, string issuer, string serialNumber, int errorStatus, int infoStatus) { }
 		public void OnKeyInfo(string name, int size, string algorithm, int flags) { }
@@ -61,7 +61,7 @@ public class CertificateStoreTests: IDisposable {
 	}
 
 	CertificateManager Manager(int storeType, byte[] content, string password, object events) {
-		CertificateManager manager=new CertificateManager(events, null);
+		CertificateManager manager = new CertificateManager(events, null);
 		manager.SetStoreType(storeType);
 		manager.SetStoreContent(content);
 		manager.SetStorePassword(password);
@@ -75,50 +75,50 @@ public class CertificateStoreTests: IDisposable {
 	[InlineData("p7b DER")]
 	[InlineData("p7b PEM")]
 	public void ListCertificatesByStoreType(string kind) {
-		File.WriteAllText(P("bundle.pem"), File.ReadAllText(P("rsa.crt"))+File.ReadAllText(P("ca.crt")));
-		string[] expected={"rsa.crt", "ca.crt"};
+		File.WriteAllText(P("bundle.pem"), File.ReadAllText(P("rsa.crt")) + File.ReadAllText(P("ca.crt")));
+		string[] expected = { "rsa.crt", "ca.crt" };
 		int storeType;
 		byte[] content;
-		if(kind.StartsWith("pfx file")) {
+		if (kind.StartsWith("pfx file")) {
 			Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -certfile ca.crt -passout pass:secret -out store.pfx");
-			storeType=2;
-			content=Encoding.UTF8.GetBytes(P("store.pfx"));
-		} else if(kind.StartsWith("pfx bytes")) {
+			storeType = 2;
+			content = Encoding.UTF8.GetBytes(P("store.pfx"));
+		} else if (kind.StartsWith("pfx bytes")) {
 			Ssl("pkcs12 -export -legacy -inkey ec.key -in ec.crt -certfile ca.crt -passout pass:secret -out store.pfx");
-			storeType=3;
-			content=File.ReadAllBytes(P("store.pfx"));
-			expected=new[] {"ec.crt", "ca.crt"};
-		} else if(kind=="pem bundle") {
+			storeType = 3;
+			content = File.ReadAllBytes(P("store.pfx"));
+			expected = new[] { "ec.crt", "ca.crt" };
+		} else if (kind == "pem bundle") {
 			File.AppendAllText(P("bundle.pem"), File.ReadAllText(P("rsa.key")));
-			storeType=6;
-			content=Encoding.UTF8.GetBytes(P("bundle.pem"));
+			storeType = 6;
+			content = Encoding.UTF8.GetBytes(P("bundle.pem"));
 		} else {
 			// A .p7b store is sorted into a chain, root first.
-			bool der=kind.EndsWith("DER");
-			Ssl("crl2pkcs7 -nocrl -certfile bundle.pem -out store.p7b -outform "+(der?"DER":"PEM"));
-			storeType=der?11:12;
-			content=der?Encoding.UTF8.GetBytes(P("store.p7b")):File.ReadAllBytes(P("store.p7b"));
-			expected=new[] {"ca.crt", "rsa.crt"};
+			bool der = kind.EndsWith("DER");
+			Ssl("crl2pkcs7 -nocrl -certfile bundle.pem -out store.p7b -outform " + (der ? "DER" : "PEM"));
+			storeType = der ? 11 : 12;
+			content = der ? Encoding.UTF8.GetBytes(P("store.p7b")) : File.ReadAllBytes(P("store.p7b"));
+			expected = new[] { "ca.crt", "rsa.crt" };
 		}
-		Listener listener=new Listener();
-		string[] lines=Manager(storeType, content, "secret", listener).ListCertificates().Split(new[] {'\r', '\n'}, StringSplitOptions.RemoveEmptyEntries);
+		Listener listener = new Listener();
+		string[] lines = Manager(storeType, content, "secret", listener).ListCertificates().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		Assert.Equal(expected.Length, lines.Length);
-		for(int i=0; i<lines.Length; i++) {
-			string[] listed=lines[i].Split('\t'), openssl=Fields(expected[i]);
+		for (int i = 0; i < lines.Length; i++) {
+			string[] listed = lines[i].Split('\t'), openssl = Fields(expected[i]);
 			Assert.Equal(openssl[0], listed[0].Replace(", ", ","));
 			Assert.Equal(openssl[1], listed[1].Replace(", ", ","));
 			Assert.Equal(openssl[2], listed[2]);
-			byte[] der=Convert.FromBase64String(string.Concat(Encoding.ASCII.GetString(listener.Certificates[i]).Split('\n').Where(line => !line.StartsWith("-----"))));
+			byte[] der = Convert.FromBase64String(string.Concat(Encoding.ASCII.GetString(listener.Certificates[i]).Split('\n').Where(line => !line.StartsWith("-----"))));
 			Assert.Equal(openssl[3], BitConverter.ToString(SHA1.Create().ComputeHash(der)).Replace("-", ""));
 			// The leaf has its key (in a PFX by its bag's local key id, in PEM by its public key), the CA none.
-			Assert.Equal((storeType<=3||storeType==6)&&expected[i]!="ca.crt" ? "True" : "False", listed[3]);
+			Assert.Equal((storeType <= 3 || storeType == 6) && expected[i] != "ca.crt" ? "True" : "False", listed[3]);
 		}
 	}
 
 	[Fact]
 	public void WrongPfxPasswordIsTheStoresError() {
 		Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -passout pass:secret -out store.pfx");
-		QuicException error=Assert.Throws<QuicException>(() => Manager(3, File.ReadAllBytes(P("store.pfx")), "wrong", null).ListCertificates());
+		QuicException error = Assert.Throws<QuicException>(() => Manager(3, File.ReadAllBytes(P("store.pfx")), "wrong", null).ListCertificates());
 		Assert.Contains("password is not correct", error.Message);
 	}
 
@@ -131,11 +131,11 @@ public class CertificateStoreTests: IDisposable {
 	[Fact]
 	public void PrivateKeyPemOfPfxIsTheSameKey() {
 		Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -certfile ca.crt -passout pass:secret -out store.pfx");
-		Pkcs12Store store=new Pkcs12Store();
+		Pkcs12Store store = new Pkcs12Store();
 		store.Open(2, Encoding.UTF8.GetBytes(P("store.pfx")), "secret");
-		CertificateEntry leaf=store.bdl.Cast<CertificateEntry>().Single(entry => PkcsStoreBase.N(entry.Certificate).StartsWith("CN=rsa.example"));
+		CertificateEntry leaf = store.bdl.Cast<CertificateEntry>().Single(entry => PkcsStoreBase.N(entry.Certificate).StartsWith("CN=rsa.example"));
 		Assert.True(store.HasPrivateKeyFor(leaf.LocalKeyId));
-		string pem=store.GetPrivateKeyPem(leaf.LocalKeyId);
+		string pem = store.GetPrivateKeyPem(leaf.LocalKeyId);
 		Assert.StartsWith("-----BEGIN PRIVATE KEY-----", pem);
 		File.WriteAllText(P("out.key"), pem);
 		Assert.Equal(Ssl("pkey -in rsa.key -pubout"), Ssl("pkey -in out.key -pubout"));
@@ -145,8 +145,8 @@ public class CertificateStoreTests: IDisposable {
 	public void CheckCertificateStatusTrustsChainsToTheBundle() {
 		Ssl("req -x509 -newkey rsa:2048 -nodes -keyout stranger.key -out stranger.crt -days 30 -subj \"/CN=Stranger\"");
 		File.Copy(P("ca.crt"), P("ca-bundle.pem"));
-		CertificateManager manager=new CertificateManager(null, null);
-		manager.SetCaFilePaths(P("missing.pem")+";"+P("ca-bundle.pem"));
+		CertificateManager manager = new CertificateManager(null, null);
+		manager.SetCaFilePaths(P("missing.pem") + ";" + P("ca-bundle.pem"));
 		manager.SetCertificate(new Certificate(File.ReadAllBytes(P("rsa.crt"))));
 		Assert.EndsWith("\t0\t0", manager.CheckCertificateStatus().TrimEnd());
 		manager.SetCertificate(new Certificate(File.ReadAllBytes(P("stranger.crt"))));
@@ -155,7 +155,7 @@ public class CertificateStoreTests: IDisposable {
 
 	[Fact]
 	public void CustomExtensionSettingsTakeTheirIndex() {
-		CertificateManager manager=new CertificateManager(null, null);
+		CertificateManager manager = new CertificateManager(null, null);
 		manager.ApplyOption(new ConfigRequest("CertCustomExtensionCount=2"));
 		manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]=1.2.3.4"));
 		Assert.Equal("", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[0]")));

@@ -10,28 +10,28 @@ using App.Cryptography;
 using Xunit;
 
 public class QuicTests {
-	class Udp: UdpSocketComponent {
-		public readonly List<string> Received=new List<string>(), Errors=new List<string>();
-		public Udp(): base(null) {
+	class Udp : UdpSocketComponent {
+		public readonly List<string> Received = new List<string>(), Errors = new List<string>();
+		public Udp() : base(null) {
 		}
 		public override void OnDataReceived(byte[] data, string address, int port) {
-			lock(Received)
-				Received.Add(Encoding.ASCII.GetString(data)+"|"+address+"|"+port);
+			lock (Received)
+				Received.Add(Encoding.ASCII.GetString(data) + "|" + address + "|" + port);
 		}
 		public override void OnError(int code, string message) {
-			lock(Errors)
-				Errors.Add(code+" "+message);
+			lock (Errors)
+				Errors.Add(code + " " + message);
 		}
 	}
 
 	static void WaitFor(Func<bool> condition) {
-		for(int i=0; i<100&&!condition(); i++)
+		for (int i = 0; i < 100 && !condition(); i++)
 			Thread.Sleep(50);
 	}
 
 	[Fact]
 	public void UdpComponentsExchangeDatagramsBothWays() {
-		Udp a=new Udp(), b=new Udp();
+		Udp a = new Udp(), b = new Udp();
 		a.SetLocalHost("127.0.0.1");
 		b.SetLocalHost("127.0.0.1");
 		a.Start();
@@ -40,13 +40,13 @@ public class QuicTests {
 			a.SetRemoteHost("127.0.0.1");
 			a.SetRemotePort(b.GetLocalPort());
 			a.Send(Encoding.ASCII.GetBytes("ping"));
-			WaitFor(() => b.Received.Count>0);
-			Assert.Equal(new[] {"ping|127.0.0.1|"+a.GetLocalPort()}, b.Received);
+			WaitFor(() => b.Received.Count > 0);
+			Assert.Equal(new[] { "ping|127.0.0.1|" + a.GetLocalPort() }, b.Received);
 			b.SetRemoteHost("127.0.0.1");
 			b.SetRemotePort(a.GetLocalPort());
 			b.SendData(Encoding.ASCII.GetBytes("pong"));
-			WaitFor(() => a.Received.Count>0);
-			Assert.Equal(new[] {"pong|127.0.0.1|"+b.GetLocalPort()}, a.Received);
+			WaitFor(() => a.Received.Count > 0);
+			Assert.Equal(new[] { "pong|127.0.0.1|" + b.GetLocalPort() }, a.Received);
 		} finally {
 			a.Stop();
 			b.Stop();
@@ -56,24 +56,24 @@ public class QuicTests {
 	[Fact]
 	public void UdpSendToClosedPortOrUnknownHostEndsInError() {
 		int closedPort;
-		using(Socket probe=new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+		using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
 			probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-			closedPort=((IPEndPoint)probe.LocalEndPoint).Port;
+			closedPort = ((IPEndPoint)probe.LocalEndPoint).Port;
 		}
-		Udp a=new Udp();
+		Udp a = new Udp();
 		a.SetRemoteHost("127.0.0.1");
 		a.SetRemotePort(closedPort);
 		a.SetConnectOnBind(true);
 		a.Start();
 		try {
 			a.Send(Encoding.ASCII.GetBytes("anyone?"));
-			WaitFor(() => a.Errors.Count>0);
+			WaitFor(() => a.Errors.Count > 0);
 			Assert.NotEmpty(a.Errors);
 			Assert.Empty(a.Received);
 		} finally {
 			a.Stop();
 		}
-		Udp c=new Udp();
+		Udp c = new Udp();
 		c.Start();
 		try {
 			Assert.Throws<QuicException>(() => c.SetRemoteHost("no-such-host.invalid"));
@@ -82,70 +82,70 @@ public class QuicTests {
 		}
 	}
 
-	class Client: ConnectionHandler {
-		public readonly List<string> Events=new List<string>();
-		public readonly System.IO.MemoryStream Response=new System.IO.MemoryStream();
+	class Client : ConnectionHandler {
+		public readonly List<string> Events = new List<string>();
+		public readonly System.IO.MemoryStream Response = new System.IO.MemoryStream();
 		public byte[] ServerCertificate;
 		public bool Refuse;
 		void Add(string text) {
-			lock(Events)
+			lock (Events)
 				Events.Add(text);
 		}
 		public override void OnConnected(int code, string description) {
-			Add("connected "+code);
+			Add("connected " + code);
 		}
 		public override void OnDisconnected(int code, string description) {
-			Add("disconnected "+code);
+			Add("disconnected " + code);
 		}
 		public override void OnError(int code, string description) {
-			Add("error "+code+" "+description);
+			Add("error " + code + " " + description);
 		}
 		public override void OnStreamData(long streamId, byte[] data) {
-			if(streamId % 4 == 0)
-				lock(Response)
+			if (streamId % 4 == 0)
+				lock (Response)
 					Response.Write(data, 0, data.Length);
 		}
 		public override void OnStreamClosed(long streamId) {
-			Add("closed "+streamId);
+			Add("closed " + streamId);
 		}
 		public override void OnSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
-			ServerCertificate=certificate;
+			ServerCertificate = certificate;
 			accept[0] = !Refuse;
 		}
 		/// <summary>The handler's QuicConnection.</summary>
 		public object Connection {
-			get { return typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic|BindingFlags.Instance).GetValue(this); }
+			get { return typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
 		}
 		/// <summary>Stops the sender thread a failed Connect leaves polling for a next Connect.</summary>
 		public void StopSender() {
-			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic|BindingFlags.Instance).Invoke(Connection, null);
+			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Connection, null);
 		}
 	}
 
 	static int FreeUdpPort() {
-		using(Socket probe=new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+		using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
 			probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 			return ((IPEndPoint)probe.LocalEndPoint).Port;
 		}
 	}
 
 	static void Run(string file, string arguments, string directory) {
-		using(System.Diagnostics.Process process=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, arguments) { WorkingDirectory=directory, UseShellExecute=false, RedirectStandardError=true }))
+		using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, arguments) { WorkingDirectory = directory, UseShellExecute = false, RedirectStandardError = true }))
 			process.WaitForExit();
 	}
 
 	// GET, or a POST whose body is bodyLength zero bytes, with the content-length gtlsserver checks the body against.
 	static byte[] Http3Request(string authority, string path, int bodyLength) {
-		System.IO.MemoryStream fields=new System.IO.MemoryStream();
-		fields.Write(new byte[] {0, 0, (byte)(bodyLength > 0 ? 0xd4 : 0xd1), 0xd7}, 0, 4);
-		foreach(var field in new[] {Tuple.Create(0x50, authority), Tuple.Create(0x51, path), Tuple.Create(0x54, "" + bodyLength)}) {
+		System.IO.MemoryStream fields = new System.IO.MemoryStream();
+		fields.Write(new byte[] { 0, 0, (byte)(bodyLength > 0 ? 0xd4 : 0xd1), 0xd7 }, 0, 4);
+		foreach (var field in new[] { Tuple.Create(0x50, authority), Tuple.Create(0x51, path), Tuple.Create(0x54, "" + bodyLength) }) {
 			fields.WriteByte((byte)field.Item1);
 			fields.WriteByte((byte)field.Item2.Length);
 			fields.Write(Encoding.ASCII.GetBytes(field.Item2), 0, field.Item2.Length);
 		}
-		byte[] frame=new byte[2+fields.Length + (bodyLength > 0 ? 5 + bodyLength : 0)];
-		frame[0]=1;
-		frame[1]=(byte)fields.Length;
+		byte[] frame = new byte[2 + fields.Length + (bodyLength > 0 ? 5 + bodyLength : 0)];
+		frame[0] = 1;
+		frame[1] = (byte)fields.Length;
 		fields.ToArray().CopyTo(frame, 2);
 		for (int i = 0; bodyLength > 0 && i < 4; i++)
 			frame[3 + fields.Length + i] = (byte)((0x80000000u | (uint)bodyLength) >> 24 - 8 * i);
@@ -154,37 +154,37 @@ public class QuicTests {
 
 	[Fact]
 	public void QuicGetsAFileFromGtlsserver() {
-		string dir=System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 		System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "htdocs"));
-		string content="Hello over QUIC "+Guid.NewGuid();
+		string content = "Hello over QUIC " + Guid.NewGuid();
 		System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "htdocs", "hello.txt"), content);
 		Run("openssl", "req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=localhost", dir);
-		int port=FreeUdpPort();
-		System.Diagnostics.Process server=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gtlsserver", "-q -d htdocs 127.0.0.1 "+port+" key.pem cert.pem") { WorkingDirectory=dir, UseShellExecute=false, RedirectStandardOutput=true, RedirectStandardError=true });
+		int port = FreeUdpPort();
+		System.Diagnostics.Process server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gtlsserver", "-q -d htdocs 127.0.0.1 " + port + " key.pem cert.pem") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 		try {
 			Thread.Sleep(500);
-			Client client=new Client();
+			Client client = new Client();
 			client.Config("ConnectionTimeout=10");
 			client.Connect("127.0.0.1", port);
 			Assert.True(client.IsConnected());
 			Assert.Contains("connected 0", client.Events);
 			Assert.True(PacketUtil.CertificatesMatch(System.IO.File.ReadAllBytes(System.IO.Path.Combine(dir, "cert.pem")), client.ServerCertificate));
-			long control=client.OpenStream(false);
-			client.SendData(control, new byte[] {0, 4, 0}, false);
-			long request=client.OpenStream(true);
+			long control = client.OpenStream(false);
+			client.SendData(control, new byte[] { 0, 4, 0 }, false);
+			long request = client.OpenStream(true);
 			Assert.Equal(0, request);
-			client.SendData(request, Http3Request("127.0.0.1:"+port, "/hello.txt", 0), true);
+			client.SendData(request, Http3Request("127.0.0.1:" + port, "/hello.txt", 0), true);
 			WaitFor(() => client.Events.Contains("closed 0"));
 			string body;
-			lock(client.Response)
-				body=Encoding.ASCII.GetString(client.Response.ToArray());
+			lock (client.Response)
+				body = Encoding.ASCII.GetString(client.Response.ToArray());
 			Assert.Contains(content, body);
 			// A body over 1 MiB goes whole with its FIN: gtlsserver answers only when it has all of it.
 			client.Response.SetLength(0);
 			client.SendData(client.OpenStream(true), Http3Request("127.0.0.1:" + port, "/hello.txt", 1500000), true);
 			for (int i = 0; i < 4 && !client.Events.Contains("closed 4"); i++)
 				WaitFor(() => client.Events.Contains("closed 4"));
-			lock(client.Response)
+			lock (client.Response)
 				Assert.Contains(content, Encoding.ASCII.GetString(client.Response.ToArray()));
 			client.Close();
 			Assert.Contains("disconnected 0", client.Events);
@@ -208,15 +208,15 @@ public class QuicTests {
 		QuicPacket packet = new QuicPacket();
 		packet.D(new StreamFrame(3, 2, new byte[1], true));
 		packet.D(new StreamFrame(3, 0, new byte[2], false));
-		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] {packet});
-		Assert.Equal(new[] {"closed 3"}, client.Events);
+		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { packet });
+		Assert.Equal(new[] { "closed 3" }, client.Events);
 	}
 
 	[Fact]
 	public void QuicConnectToClosedPortTimesOut() {
-		Client client=new Client();
+		Client client = new Client();
 		client.Config("ConnectionTimeout=2");
-		QuicException error=Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
+		QuicException error = Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
 		Assert.Equal(201, error.M());
 		Assert.False(client.IsConnected());
 		client.StopSender();

@@ -21,7 +21,7 @@ namespace rro230o {
 
 		/// <summary>The key a property is stored under in a property map.</summary>
 		public static string hz(string name) { return hd(name); }
-	
+
 		/// <summary>Equality ignoring case.</summary>
 		public static bool sy(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 
@@ -32,9 +32,9 @@ namespace rro230o {
 		public static bool sh(string value, bool defaultValue) {
 			if (Lv(value)) return defaultValue;
 			switch (value.Trim().ToUpperInvariant()) {
-			case "TRUE": case "YES": case "1": case "ON": return true;
-			case "FALSE": case "NO": case "0": case "OFF": return false;
-			default: return defaultValue;
+				case "TRUE": case "YES": case "1": case "ON": return true;
+				case "FALSE": case "NO": case "0": case "OFF": return false;
+				default: return defaultValue;
 			}
 		}
 
@@ -96,7 +96,7 @@ namespace rro230o {
 				if (overwrite || target.Ua(name) == null) target.cD(name, (string)source.A(name));
 			}
 		}
-	
+
 		/// <summary>Formats with the invariant culture.</summary>
 		public static string nC(string format, params object[] args) { return oQ.E(format, args); }
 
@@ -111,7 +111,7 @@ namespace rro230o {
 
 		/// <summary>Text escaped for XML.</summary>
 		public static string Ln(string text) { return System.Security.SecurityElement.Escape(text); }
-	
+
 		/// <summary>A boolean setting, as sh reads it.</summary>
 		public static bool sO(string value, bool defaultValue) { return sh(value, defaultValue); }
 

@@ -3,7 +3,7 @@ namespace App.Cryptography {
 	sealed partial class AttributePattern {
 		readonly System.Text.RegularExpressions.Regex regex;
 		public AttributePattern(string pattern) {
-			regex=new System.Text.RegularExpressions.Regex(pattern);
+			regex = new System.Text.RegularExpressions.Regex(pattern);
 		}
 		internal CipherInfo M(string text) {
 			return new CipherInfo(regex.Match(text));
@@ -12,7 +12,7 @@ namespace App.Cryptography {
 	sealed partial class CipherInfo {
 		System.Text.RegularExpressions.Match match;
 		internal CipherInfo(System.Text.RegularExpressions.Match match) {
-			this.match=match;
+			this.match = match;
 		}
 		/// <summary>Whether the current match succeeded.</summary>
 		internal bool M() {
@@ -23,7 +23,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Moves to the next match; false when there is none.</summary>
 		internal bool x() {
-			match=match.NextMatch();
+			match = match.NextMatch();
 			return match.Success;
 		}
 	}

@@ -10,32 +10,32 @@ namespace App.Cryptography {
 	/// <summary>A key pair (or its public half) by name: RSA, DSA, EC or EdDSA.</summary>
 	sealed class EcPrivateKey {
 		internal AsymmetricKeyParameter Private, Public;
-		internal string Name="";
+		internal string Name = "";
 		internal bool HasPrivateKey() {
-			return Private!=null;
+			return Private != null;
 		}
 		internal void SetName(string name) {
-			Name=name??"";
+			Name = name ?? "";
 		}
 		/// <summary>The public key: the one read, else the one the private key gives.</summary>
 		internal AsymmetricKeyParameter GetPublic() {
-			if(Public!=null||Private==null)
+			if (Public != null || Private == null)
 				return Public;
-			if(Private is RsaPrivateCrtKeyParameters) {
-				RsaPrivateCrtKeyParameters rsa=(RsaPrivateCrtKeyParameters)Private;
+			if (Private is RsaPrivateCrtKeyParameters) {
+				RsaPrivateCrtKeyParameters rsa = (RsaPrivateCrtKeyParameters)Private;
 				return new RsaKeyParameters(false, rsa.Modulus, rsa.PublicExponent);
 			}
-			if(Private is ECPrivateKeyParameters) {
-				ECPrivateKeyParameters ec=(ECPrivateKeyParameters)Private;
+			if (Private is ECPrivateKeyParameters) {
+				ECPrivateKeyParameters ec = (ECPrivateKeyParameters)Private;
 				return new ECPublicKeyParameters(ec.AlgorithmName, ec.Parameters.G.Multiply(ec.D).Normalize(), ec.PublicKeyParamSet);
 			}
-			if(Private is DsaPrivateKeyParameters) {
-				DsaPrivateKeyParameters dsa=(DsaPrivateKeyParameters)Private;
+			if (Private is DsaPrivateKeyParameters) {
+				DsaPrivateKeyParameters dsa = (DsaPrivateKeyParameters)Private;
 				return new DsaPublicKeyParameters(dsa.Parameters.G.ModPow(dsa.X, dsa.Parameters.P), dsa.Parameters);
 			}
-			if(Private is Ed25519PrivateKeyParameters)
+			if (Private is Ed25519PrivateKeyParameters)
 				return ((Ed25519PrivateKeyParameters)Private).GeneratePublicKey();
-			if(Private is Ed448PrivateKeyParameters)
+			if (Private is Ed448PrivateKeyParameters)
 				return ((Ed448PrivateKeyParameters)Private).GeneratePublicKey();
 			throw new QuicException(289, "Unsupported key type.");
 		}
@@ -46,23 +46,23 @@ namespace App.Cryptography {
 
 	/// <summary>Named keys, in the order added.</summary>
 	sealed class KeyCollection {
-		readonly ObjectList keys=new ObjectList();
+		readonly ObjectList keys = new ObjectList();
 		internal EcPrivateKey Find(string name) {
-			foreach(EcPrivateKey key in keys)
-				if(key.Name==name)
+			foreach (EcPrivateKey key in keys)
+				if (key.Name == name)
 					return key;
 			return null;
 		}
 		internal void Remove(string name) {
-			EcPrivateKey key=Find(name);
-			if(key!=null)
+			EcPrivateKey key = Find(name);
+			if (key != null)
 				keys.Remove(key);
 		}
 		internal void Add(EcPrivateKey key) {
 			keys.Add(key);
 		}
 		internal bool HasKeys() {
-			return keys.Count>0;
+			return keys.Count > 0;
 		}
 		internal EcPrivateKey LastKey() {
 			return (EcPrivateKey)ListHelper.M(keys);
@@ -77,20 +77,20 @@ namespace App.Cryptography {
 		}
 	}
 
-	sealed class RsaPrivateParams: AsymmetricKeyParams {
+	sealed class RsaPrivateParams : AsymmetricKeyParams {
 		readonly BigNumber n, e, d, p, q, dp, dq, qi;
 		internal RsaPrivateParams(BigNumber n, BigNumber e, BigNumber d, BigNumber p, BigNumber q, BigNumber dp, BigNumber dq, BigNumber qi) {
-			this.n=n; this.e=e; this.d=d; this.p=p; this.q=q; this.dp=dp; this.dq=dq; this.qi=qi;
+			this.n = n; this.e = e; this.d = d; this.p = p; this.q = q; this.dp = dp; this.dq = dq; this.qi = qi;
 		}
 		internal override AsymmetricKeyParameter ToKey() {
 			return new RsaPrivateCrtKeyParameters(Big(n), Big(e), Big(d), Big(p), Big(q), Big(dp), Big(dq), Big(qi));
 		}
 	}
 
-	sealed class DsaPrivateParams: AsymmetricKeyParams {
+	sealed class DsaPrivateParams : AsymmetricKeyParams {
 		readonly BigNumber x, p, q, g;
 		internal DsaPrivateParams(BigNumber x, BigNumber p, BigNumber q, BigNumber g) {
-			this.x=x; this.p=p; this.q=q; this.g=g;
+			this.x = x; this.p = p; this.q = q; this.g = g;
 		}
 		internal override AsymmetricKeyParameter ToKey() {
 			return new DsaPrivateKeyParameters(Big(x), new DsaParameters(Big(p), Big(q), Big(g)));
@@ -106,33 +106,33 @@ namespace App.Cryptography {
 
 	/// <summary>A certificate extension: OID, value (the extnValue octets) and criticality.</summary>
 	sealed class CertExtension {
-		string oid="";
-		byte[] value=ConnectionBase.EmptyBytes;
+		string oid = "";
+		byte[] value = ConnectionBase.EmptyBytes;
 		bool critical;
 		public CertExtension() {
 		}
 		public CertExtension(string oid, byte[] value, bool critical) {
-			this.oid=oid;
-			this.value=value;
-			this.critical=critical;
+			this.oid = oid;
+			this.value = value;
+			this.critical = critical;
 		}
 		internal string GetOid() { return oid; }
-		internal void SetOid(string value) { oid=value; }
+		internal void SetOid(string value) { oid = value; }
 		internal byte[] GetValue() { return value; }
-		internal void SetValue(byte[] data) { value=data; }
+		internal void SetValue(byte[] data) { value = data; }
 		internal bool IsCritical() { return critical; }
-		internal void SetCritical(bool value) { critical=value; }
+		internal void SetCritical(bool value) { critical = value; }
 	}
 
 	/// <summary>A BIT STRING of named bits: Value the bytes, Encode() its DER (trailing zero bits left out).</summary>
 	sealed class DerBitString {
-		internal byte[] Value=ConnectionBase.EmptyBytes;
+		internal byte[] Value = ConnectionBase.EmptyBytes;
 		internal byte[] Encode() {
-			int length=Value.Length;
-			while(length>0&&Value[length-1]==0)
+			int length = Value.Length;
+			while (length > 0 && Value[length - 1] == 0)
 				length--;
-			int unused=0;
-			while(length>0&&unused<7&&(Value[length-1]>>unused&1)==0)
+			int unused = 0;
+			while (length > 0 && unused < 7 && (Value[length - 1] >> unused & 1) == 0)
 				unused++;
 			return new Org.BouncyCastle.Asn1.DerBitString(PacketUtil.J(Value, 0, length), unused).GetEncoded(Org.BouncyCastle.Asn1.Asn1Encodable.Der);
 		}
@@ -144,26 +144,26 @@ namespace App.Cryptography {
 	/// stands for no password at all (no bytes), the other form an empty password takes in PFX files.
 	/// </summary>
 	sealed class KeyDerivator {
-		byte[] salt=ConnectionBase.EmptyBytes, password=ConnectionBase.EmptyBytes;
-		string hashName="SHA1";
+		byte[] salt = ConnectionBase.EmptyBytes, password = ConnectionBase.EmptyBytes;
+		string hashName = "SHA1";
 		internal void S(byte[] value) {
-			salt=value;
+			salt = value;
 		}
 		internal void x(string name) {
-			hashName=name;
+			hashName = name;
 		}
 		internal void L(string text) {
-			password=text=="\0"?ConnectionBase.EmptyBytes:PacketUtil.Encode((text??"")+"\0", "UTF-16BE");
+			password = text == "\0" ? ConnectionBase.EmptyBytes : PacketUtil.Encode((text ?? "") + "\0", "UTF-16BE");
 		}
 		internal byte[] x(int iterations, int length) {
-			return ((KeyParameter)Generator(iterations).GenerateDerivedParameters("AES", length*8)).GetKey();
+			return ((KeyParameter)Generator(iterations).GenerateDerivedParameters("AES", length * 8)).GetKey();
 		}
 		/// <summary>BouncyCastle derives the IV only along with a key: a one-byte key, left unused.</summary>
 		internal byte[] C(int iterations, int length) {
-			return ((ParametersWithIV)Generator(iterations).GenerateDerivedParameters("AES", 8, length*8)).GetIV();
+			return ((ParametersWithIV)Generator(iterations).GenerateDerivedParameters("AES", 8, length * 8)).GetIV();
 		}
 		Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator Generator(int iterations) {
-			Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator generator=new Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator(Org.BouncyCastle.Security.DigestUtilities.GetDigest(hashName));
+			Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator generator = new Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator(Org.BouncyCastle.Security.DigestUtilities.GetDigest(hashName));
 			generator.Init(password, salt, iterations);
 			return generator;
 		}
@@ -179,7 +179,7 @@ namespace App.Cryptography {
 	sealed partial class FileHandle {
 		readonly string path;
 		public FileHandle(string path) {
-			this.path=path;
+			this.path = path;
 		}
 		internal bool t() {
 			return File.Exists(path);
@@ -192,7 +192,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The last write time in ticks (UTC); 0 without the file.</summary>
 		internal long LastWriteTime() {
-			return t()?File.GetLastWriteTimeUtc(path).Ticks:0;
+			return t() ? File.GetLastWriteTimeUtc(path).Ticks : 0;
 		}
 	}
 
@@ -200,7 +200,7 @@ namespace App.Cryptography {
 	sealed class FileWriter {
 		readonly FileStream stream;
 		public FileWriter(string path) {
-			stream=new FileStream(path, FileMode.Create, FileAccess.Write);
+			stream = new FileStream(path, FileMode.Create, FileAccess.Write);
 		}
 		internal void mW(byte[] data) {
 			stream.Write(data, 0, data.Length);

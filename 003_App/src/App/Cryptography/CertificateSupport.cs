@@ -18,7 +18,7 @@ namespace App.Cryptography {
 			return J(data, offset, length);
 		}
 		internal static string[] Split(string text, string separator) {
-			return text.Split(new[] {separator}, StringSplitOptions.None);
+			return text.Split(new[] { separator }, StringSplitOptions.None);
 		}
 		internal static byte[] R(byte[] data) {
 			return CopyBytes(data);
@@ -32,15 +32,15 @@ namespace App.Cryptography {
 		}
 		/// <summary>The low length bytes of value, least significant first (so key usage flags become their bit string bytes).</summary>
 		internal static byte[] IntToBytes(int value, int length) {
-			byte[] bytes=new byte[length];
-			for(int i=0; i<length; i++, value>>=8)
-				bytes[i]=(byte)value;
+			byte[] bytes = new byte[length];
+			for (int i = 0; i < length; i++, value >>= 8)
+				bytes[i] = (byte)value;
 			return bytes;
 		}
 		/// <summary>Whether data holds bytes other than printable ASCII and white space.</summary>
 		internal static bool IsBinary(byte[] data) {
-			foreach(byte value in data??ConnectionBase.EmptyBytes)
-				if(value<32&&value!=9&&value!=10&&value!=13||value>126)
+			foreach (byte value in data ?? ConnectionBase.EmptyBytes)
+				if (value < 32 && value != 9 && value != 10 && value != 13 || value > 126)
 					return true;
 			return false;
 		}
@@ -50,7 +50,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Whether data is one DER/BER SEQUENCE (with maybe bytes after it).</summary>
 		internal static bool uu(byte[] data) {
-			return data!=null&&data.Length>1&&data[0]==0x30&&BerCodec.CheckEncoding(data, true);
+			return data != null && data.Length > 1 && data[0] == 0x30 && BerCodec.CheckEncoding(data, true);
 		}
 		/// <summary>Base64 text (as bytes) decoded.</summary>
 		internal static byte[] i(byte[] base64) {
@@ -58,11 +58,11 @@ namespace App.Cryptography {
 		}
 		/// <summary>Text encodings by number: 1 base64, 2 hex, 8 URL-safe base64 without padding.</summary>
 		internal static byte[] EncodeBytes(int format, byte[] data) {
-			switch(format) {
+			switch (format) {
 				case 1: return ToBase64(data);
 				case 2: return ToBytes(ToHex(data));
 				case 8: return O(14, data);
-				default: throw new QuicException(202, "Unknown encoding format: "+format);
+				default: throw new QuicException(202, "Unknown encoding format: " + format);
 			}
 		}
 		internal static string Encode(int format, string text) {
@@ -70,28 +70,28 @@ namespace App.Cryptography {
 		}
 		/// <summary>Decodes EncodeBytes' formats; base64 may come as PEM, its armour lines and white space are left out.</summary>
 		internal static byte[] g(int format, byte[] data) {
-			string text=BytesToString(data);
-			switch(format) {
+			string text = BytesToString(data);
+			switch (format) {
 				case 1:
-					StringBuilder body=new StringBuilder();
-					foreach(string line in text.Split('\n'))
-						if(!line.TrimStart().StartsWith("-----", StringComparison.Ordinal))
+					StringBuilder body = new StringBuilder();
+					foreach (string line in text.Split('\n'))
+						if (!line.TrimStart().StartsWith("-----", StringComparison.Ordinal))
 							body.Append(line.Trim());
 					return Convert.FromBase64String(body.ToString());
 				case 2: return FromHex(text.Trim());
 				case 8:
-					string padded=text.Trim().Replace('-', '+').Replace('_', '/');
-					return Convert.FromBase64String(padded+new string('=', (4-padded.Length%4)%4));
-				default: throw new QuicException(202, "Unknown encoding format: "+format);
+					string padded = text.Trim().Replace('-', '+').Replace('_', '/');
+					return Convert.FromBase64String(padded + new string('=', (4 - padded.Length % 4) % 4));
+				default: throw new QuicException(202, "Unknown encoding format: " + format);
 			}
 		}
 		/// <summary>PEM: data in base64 lines of 64 between BEGIN and END label lines.</summary>
 		internal static byte[] M(byte[] data, string label) {
-			string base64=Convert.ToBase64String(data);
-			StringBuilder text=new StringBuilder("-----BEGIN "+label+"-----\r\n");
-			for(int at=0; at<base64.Length; at+=64)
-				text.Append(base64, at, Math.Min(64, base64.Length-at)).Append("\r\n");
-			return ToBytes(text.Append("-----END "+label+"-----\r\n").ToString());
+			string base64 = Convert.ToBase64String(data);
+			StringBuilder text = new StringBuilder("-----BEGIN " + label + "-----\r\n");
+			for (int at = 0; at < base64.Length; at += 64)
+				text.Append(base64, at, Math.Min(64, base64.Length - at)).Append("\r\n");
+			return ToBytes(text.Append("-----END " + label + "-----\r\n").ToString());
 		}
 		/// <summary>A registry store name with its %XX escapes decoded.</summary>
 		internal static string UnescapeName(string name) {
@@ -102,7 +102,7 @@ namespace App.Cryptography {
 	sealed partial class IntegrityVerifier {
 		/// <summary>Whether count bytes of a from aOffset equal those of b from bOffset.</summary>
 		internal static bool w(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
-			return aOffset>=0&&bOffset>=0&&aOffset+count<=a.Length&&bOffset+count<=b.Length&&PacketUtil.BytesEqual(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
+			return aOffset >= 0 && bOffset >= 0 && aOffset + count <= a.Length && bOffset + count <= b.Length && PacketUtil.BytesEqual(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
 		}
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
 		internal static int i(byte[] data, byte[] pattern) {
@@ -121,7 +121,7 @@ namespace App.Cryptography {
 
 	partial class QuicException {
 		/// <summary>Wraps another error under a new message, keeping its code.</summary>
-		public QuicException(Exception inner, string message): this(inner, inner is QuicException?((QuicException)inner).M():0, message) {
+		public QuicException(Exception inner, string message) : this(inner, inner is QuicException ? ((QuicException)inner).M() : 0, message) {
 		}
 		public static string GetMessage(Exception ex) {
 			return L(ex);
@@ -130,7 +130,7 @@ namespace App.Cryptography {
 
 	abstract partial class ConnectionBase {
 		/// <summary>Whether the Windows APIs are used where the platform has them.</summary>
-		internal static bool UseNativeApi=true;
+		internal static bool UseNativeApi = true;
 		/// <summary>Trust only the Root store when checking a chain on Windows without the native chain engine.</summary>
 		internal static bool RootStoreOnly;
 		internal static bool IsWindows() {
@@ -148,11 +148,11 @@ namespace App.Cryptography {
 	sealed partial class EccKey {
 		/// <summary>Sets the curve by OID.</summary>
 		internal void S(string oid) {
-			tw=oid;
+			tw = oid;
 		}
 		/// <summary>Computes the public key tu from the private key tv of an Ed25519 or Ed448 key.</summary>
 		internal void t() {
-			tu=tw=="1.3.101.112"?new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded():new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded();
+			tu = tw == "1.3.101.112" ? new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded() : new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded();
 		}
 	}
 }

@@ -3,10 +3,10 @@ namespace App.Cryptography {
 	sealed partial class CharBuffer {
 		readonly System.Text.StringBuilder text;
 		public CharBuffer() {
-			text=new System.Text.StringBuilder();
+			text = new System.Text.StringBuilder();
 		}
 		public CharBuffer(int capacity) {
-			text=new System.Text.StringBuilder(capacity);
+			text = new System.Text.StringBuilder(capacity);
 		}
 		internal CharBuffer Fu(string value) {
 			text.Append(value);
@@ -23,7 +23,7 @@ namespace App.Cryptography {
 			return text.Length;
 		}
 		internal void y(int length) {
-			text.Length=length;
+			text.Length = length;
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The index in "Name[index]", 0 without one.</summary>
 		internal int Index() {
-			return argument.Length==0?0:int.Parse(argument, System.Globalization.CultureInfo.InvariantCulture);
+			return argument.Length == 0 ? 0 : int.Parse(argument, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }

@@ -2,29 +2,29 @@
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
 		internal readonly string Name;
-		readonly string value, argument="";
+		readonly string value, argument = "";
 		public ConfigRequest(string setting) {
-			int equals=setting.IndexOf('=');
-			Name=(equals<0?setting:setting.Substring(0, equals)).Trim();
-			value=equals<0?null:setting.Substring(equals+1);
-			int bracket=Name.IndexOf('[');
-			if(bracket>0&&Name.EndsWith("]")) {
-				argument=Name.Substring(bracket+1, Name.Length-bracket-2).Trim();
-				Name=Name.Substring(0, bracket).Trim();
+			int equals = setting.IndexOf('=');
+			Name = (equals < 0 ? setting : setting.Substring(0, equals)).Trim();
+			value = equals < 0 ? null : setting.Substring(equals + 1);
+			int bracket = Name.IndexOf('[');
+			if (bracket > 0 && Name.EndsWith("]")) {
+				argument = Name.Substring(bracket + 1, Name.Length - bracket - 2).Trim();
+				Name = Name.Substring(0, bracket).Trim();
 			}
 		}
 		internal bool t(string name) {
 			return string.Equals(Name, name, System.StringComparison.OrdinalIgnoreCase);
 		}
 		internal bool g() {
-			return value==null;
+			return value == null;
 		}
 		internal string L() {
-			return value??"";
+			return value ?? "";
 		}
 		internal bool q() {
-			string text=L().Trim();
-			return text=="1"||text.Equals("true", System.StringComparison.OrdinalIgnoreCase);
+			string text = L().Trim();
+			return text == "1" || text.Equals("true", System.StringComparison.OrdinalIgnoreCase);
 		}
 		internal int P() {
 			return int.Parse(L().Trim(), System.Globalization.CultureInfo.InvariantCulture);

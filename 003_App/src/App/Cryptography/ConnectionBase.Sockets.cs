@@ -3,19 +3,19 @@ using System;
 using System.Threading;
 
 namespace App.Cryptography {
-	abstract partial class ConnectionBase: IDisposable {
-		public static readonly byte[] EmptyBytes=new byte[0];
-		public static readonly byte[] CrLf={13, 10};
+	abstract partial class ConnectionBase : IDisposable {
+		public static readonly byte[] EmptyBytes = new byte[0];
+		public static readonly byte[] CrLf = { 13, 10 };
 		/// <summary>The LF that ends each line of an HTTP proxy reply; the CR before it stays in the line.</summary>
-		public static readonly byte[] HeaderTerminator={10};
+		public static readonly byte[] HeaderTerminator = { 10 };
 		/// <summary>False after SSLProvider "Internal": then every component uses the internal TLS provider.</summary>
-		public static bool UsePlatformSecurity=true;
+		public static bool UsePlatformSecurity = true;
 		/// <summary>Extra cipher-suite names (an IDictionary of name to id) that CipherSuite.Find also accepts.</summary>
 		public static object CipherConfig;
-		public const int TicksPerSecond=1000;
+		public const int TicksPerSecond = 1000;
 
 		object syncRoot;
-		string cultureName=Thread.CurrentThread.CurrentCulture.Name, uiCultureName=Thread.CurrentThread.CurrentUICulture.Name;
+		string cultureName = Thread.CurrentThread.CurrentCulture.Name, uiCultureName = Thread.CurrentThread.CurrentUICulture.Name;
 		/// <summary>Thread that receives events; null raises them on the thread that causes them.</summary>
 		public object EventThread;
 		/// <summary>Seconds for blocking operations (0 = none), seconds of allowed idleness, TLS provider bits (1 and 8 = internal, 2 = TLS 1.3).</summary>
@@ -28,13 +28,13 @@ namespace App.Cryptography {
 		int platformFlags;
 
 		public static bool D() {
-			return Environment.OSVersion.Platform==PlatformID.Win32NT;
+			return Environment.OSVersion.Platform == PlatformID.Win32NT;
 		}
 		public static bool w() {
-			return Type.GetType("Mono.Runtime")!=null;
+			return Type.GetType("Mono.Runtime") != null;
 		}
 		public static bool IsMacOS() {
-			return Environment.OSVersion.Platform==PlatformID.MacOSX||System.IO.Directory.Exists("/System/Library/CoreServices");
+			return Environment.OSVersion.Platform == PlatformID.MacOSX || System.IO.Directory.Exists("/System/Library/CoreServices");
 		}
 		/// <summary>The platform TLS provider is the runtime's SslStream, present everywhere.</summary>
 		public static bool IsPlatformApiAvailable() {
@@ -42,17 +42,17 @@ namespace App.Cryptography {
 		}
 
 		public object SyncRoot {
-			get { return syncRoot??(syncRoot=this); }
+			get { return syncRoot ?? (syncRoot = this); }
 		}
 		public object R {
 			get { return SyncRoot; }
 		}
 		protected void InitContext(object context) {
-			syncRoot=context??this;
+			syncRoot = context ?? this;
 		}
 		public virtual void AttachContext(object context) {
-			if(context!=null)
-				syncRoot=context;
+			if (context != null)
+				syncRoot = context;
 		}
 		public string O() {
 			return cultureName;
@@ -68,46 +68,46 @@ namespace App.Cryptography {
 		}
 		/// <summary>Sets Timeout in seconds.</summary>
 		public virtual void OnBytesSent(int value) {
-			Timeout=value;
+			Timeout = value;
 		}
 		public QuicException GetLastError() {
 			return LastError;
 		}
 		public void SetLastError(Exception error) {
-			LastError=error==null?null:error as QuicException??new QuicException(error);
+			LastError = error == null ? null : error as QuicException ?? new QuicException(error);
 		}
 		public void ClearLastError() {
-			LastError=null;
+			LastError = null;
 		}
 		public bool GetFireFromMainThread() {
-			return EventThread!=null;
+			return EventThread != null;
 		}
 		/// <summary>On: events are queued and raised on the calling thread while it waits in this component.</summary>
 		public void SetFireFromMainThread(bool value) {
-			EventThread=value?DictionaryUtil.CurrentThread():null;
+			EventThread = value ? DictionaryUtil.CurrentThread() : null;
 		}
 		public bool UsesInternalSecurityApi() {
-			return !UsePlatformSecurity||(Options&9)!=0;
+			return !UsePlatformSecurity || (Options & 9) != 0;
 		}
 		public void SetUseInternalSecurityApi(bool value) {
-			Options=value?Options|1:Options&~1;
+			Options = value ? Options | 1 : Options & ~1;
 		}
 		public void SetPlatformFlags(int flags) {
-			platformFlags=flags;
+			platformFlags = flags;
 		}
 		/// <summary>Starts the deadline of a blocking operation: now plus Timeout seconds, none when Timeout is 0.</summary>
 		public void StartTimeout() {
-			Deadline=Timeout>0?SystemClock.Now()+Timeout*(long)TicksPerSecond:0;
-			TimedOut=false;
+			Deadline = Timeout > 0 ? SystemClock.Now() + Timeout * (long)TicksPerSecond : 0;
+			TimedOut = false;
 		}
 		internal virtual void ResetConnectPhase() {
 			StartTimeout();
 		}
 		public void StopTimer() {
-			Deadline=0;
+			Deadline = 0;
 		}
 		public void MarkActivity() {
-			LastActivity=SystemClock.Now();
+			LastActivity = SystemClock.Now();
 		}
 		internal void W(int bytes) {
 			MarkActivity();
@@ -117,32 +117,32 @@ namespace App.Cryptography {
 		}
 		/// <summary>Waits on the shared lock up to milliseconds (released meanwhile); error 301 once the deadline or the wait itself has run out.</summary>
 		internal virtual void WaitForTimeout(int milliseconds) {
-			if(Deadline!=0) {
-				long left=Deadline-SystemClock.Now();
-				if(left<milliseconds)
-					milliseconds=(int)left;
+			if (Deadline != 0) {
+				long left = Deadline - SystemClock.Now();
+				if (left < milliseconds)
+					milliseconds = (int)left;
 			}
-			if(milliseconds<=0) {
-				TimedOut=true;
+			if (milliseconds <= 0) {
+				TimedOut = true;
 				throw new QuicException(301, "Timeout.");
 			}
-			lock(SyncRoot)
+			lock (SyncRoot)
 				Monitor.Wait(SyncRoot, milliseconds);
 		}
 		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
 		internal void T(int milliseconds) {
 			WaitForTimeout(milliseconds);
-			QuicException error=x;
-			if(error!=null) {
-				x=null;
+			QuicException error = x;
+			if (error != null) {
+				x = null;
 				throw error;
 			}
 		}
 		/// <summary>Waits a moment for the other threads, then raises a failed host lookup or an error recorded meanwhile.</summary>
 		public void DoEvents() {
-			QuicException before=LastError;
+			QuicException before = LastError;
 			T(20);
-			if(LastError!=null&&LastError!=before)
+			if (LastError != null && LastError != before)
 				throw LastError;
 		}
 		internal void e() {
@@ -150,10 +150,10 @@ namespace App.Cryptography {
 		}
 		/// <summary>Runs after a timed operation ends.</summary>
 		internal virtual void OnDisconnected() {
-			TimedOut=false;
+			TimedOut = false;
 		}
 		public void HandleClose(QuicException error) {
-			if(error!=null)
+			if (error != null)
 				SetLastError(error);
 		}
 		public void ProcessPendingEvents() {
@@ -166,16 +166,16 @@ namespace App.Cryptography {
 			ReleaseReferences(false);
 		}
 		public void Dispose() {
-			if(IsDisposed)
+			if (IsDisposed)
 				return;
 			ReleaseReferences(true);
-			IsDisposed=true;
+			IsDisposed = true;
 		}
 	}
 
 	/// <summary>Base of the socket components: the context object passed in is the lock they share with their transport.</summary>
-	abstract partial class ServerContext: ConnectionBase {
-		protected ServerContext(object context): base(context) {
+	abstract partial class ServerContext : ConnectionBase {
+		protected ServerContext(object context) : base(context) {
 			InitContext(context);
 		}
 		/// <summary>Path of a file the connection reads while connecting; none at this level.</summary>

@@ -1,7 +1,7 @@
 // Base class of the library components: text encoding, option dispatch, error and release hooks.
 namespace App.Cryptography {
 	abstract partial class ConnectionBase {
-		string charset="utf-8";
+		string charset = "utf-8";
 		/// <summary>The empty byte array, EmptyBytes.</summary>
 		internal static byte[] ak {
 			get { return EmptyBytes; }
@@ -12,24 +12,24 @@ namespace App.Cryptography {
 		}
 		/// <summary>Sets the text encoding by name; null or empty means UTF-8.</summary>
 		protected internal void L(string encoding) {
-			charset=string.IsNullOrEmpty(encoding)?"utf-8":encoding;
+			charset = string.IsNullOrEmpty(encoding) ? "utf-8" : encoding;
 		}
 		protected internal string V() {
 			return charset;
 		}
 		protected internal void S() {
-			System.Exception pending=PendingException;
-			if(pending!=null) {
-				PendingException=null;
+			System.Exception pending = PendingException;
+			if (pending != null) {
+				PendingException = null;
 				throw pending;
 			}
 		}
 		/// <summary>The end of the option chain: no class above knew this option.</summary>
 		protected internal virtual string ApplyOption(ConfigRequest option) {
-			throw new QuicException(100, "Unknown configuration setting: "+option.Name);
+			throw new QuicException(100, "Unknown configuration setting: " + option.Name);
 		}
 		public virtual void ReleaseReferences(bool disposing) {
-			PendingException=null;
+			PendingException = null;
 		}
 		public abstract void OnError(int code, string message);
 	}

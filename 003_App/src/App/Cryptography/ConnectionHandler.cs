@@ -4,7 +4,7 @@ namespace App.Cryptography {
 		readonly ConnectionForwarder connection;
 
 		public ConnectionHandler() {
-			connection=new ConnectionForwarder(this, new object());
+			connection = new ConnectionForwarder(this, new object());
 		}
 		public void Connect(string host, int port) {
 			connection.SetServerName(host);
@@ -17,7 +17,7 @@ namespace App.Cryptography {
 			return connection.IsConnected();
 		}
 		public long OpenStream(bool bidirectional) {
-			return bidirectional?connection.OpenStream():connection.OpenUnidirectionalStream();
+			return bidirectional ? connection.OpenStream() : connection.OpenUnidirectionalStream();
 		}
 		/// <summary>Writes data on a stream; fin ends the stream's sending side after it.</summary>
 		public void SendData(long streamId, byte[] data, bool fin) {
@@ -32,7 +32,7 @@ namespace App.Cryptography {
 			OnConnected(code, description);
 		}
 		internal void B(string name, int level, string message) {
-			OnLog(level, name+": "+message, "TRACE");
+			OnLog(level, name + ": " + message, "TRACE");
 		}
 		internal void C(int code, string description) {
 			OnDisconnected(code, description);

@@ -11,27 +11,27 @@ using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 namespace App.Cryptography {
 	/// <summary>Creates algorithms by name. RSA is the Windows CSP there, else (and for selector 2) the library's own managed RsaProvider.</summary>
 	sealed class AlgorithmProviderFactory {
-		static readonly AlgorithmProviderFactory Platform=new AlgorithmProviderFactory(!ConnectionBase.D()), Managed=new AlgorithmProviderFactory(true);
+		static readonly AlgorithmProviderFactory Platform = new AlgorithmProviderFactory(!ConnectionBase.D()), Managed = new AlgorithmProviderFactory(true);
 		readonly bool managed;
 		AlgorithmProviderFactory(bool managed) {
-			this.managed=managed;
+			this.managed = managed;
 		}
 		internal static AlgorithmProviderFactory D() {
 			return Platform;
 		}
 		internal static AlgorithmProviderFactory E(int selector) {
-			return selector==2?Managed:Platform;
+			return selector == 2 ? Managed : Platform;
 		}
 		/// <summary>FIPS compliance mode: the library's own switch or the system's policy.</summary>
 		internal static bool c() {
-			return ConnectionBase.ar||CryptoConfig.AllowOnlyFipsAlgorithms;
+			return ConnectionBase.ar || CryptoConfig.AllowOnlyFipsAlgorithms;
 		}
 		static CryptographicException Unsupported(string kind, string name) {
-			return new CryptographicException(kind+" algorithm \""+name+"\" is not supported.");
+			return new CryptographicException(kind + " algorithm \"" + name + "\" is not supported.");
 		}
 		/// <summary>A cipher by family name, as CryptoHelpers' name pattern captures it.</summary>
 		internal SymmetricAlgorithm mm(string name) {
-			switch((name??"").ToLowerInvariant()) {
+			switch ((name ?? "").ToLowerInvariant()) {
 				case "des": return DES.Create();
 				case "3des": case "tripledes": return TripleDES.Create();
 				case "aes": case "rijndael": return Aes.Create();
@@ -41,14 +41,14 @@ namespace App.Cryptography {
 			}
 		}
 		internal RandomNumberGenerator mp(string name) {
-			if(PacketUtil.iy(name, "RNG"))
+			if (PacketUtil.iy(name, "RNG"))
 				return RandomNumberGenerator.Create();
-			if(PacketUtil.iy(name, "hash_drbg"))
+			if (PacketUtil.iy(name, "hash_drbg"))
 				return new DrbgRandom();
 			throw Unsupported("Random", name);
 		}
 		internal HashAlgorithm Y(string name) {
-			switch((name??"").ToLowerInvariant().Replace("-", "")) {
+			switch ((name ?? "").ToLowerInvariant().Replace("-", "")) {
 				case "md2": return new Md2Hash();
 				case "md4": return new Md4Hash();
 				case "md5": return new Md5Hash();
@@ -66,7 +66,7 @@ namespace App.Cryptography {
 			return Y(name);
 		}
 		internal KeyedHashAlgorithm z(string name) {
-			switch((name??"").ToLowerInvariant()) {
+			switch ((name ?? "").ToLowerInvariant()) {
 				case "hmacmd5": return new HMACMD5();
 				case "hmacsha1": return new HMACSHA1();
 				case "hmacsha256": return new HMACSHA256();
@@ -78,33 +78,33 @@ namespace App.Cryptography {
 		}
 		/// <summary>RSA and DSA; elliptic-curve algorithms have no provider in this build.</summary>
 		internal AsymmetricAlgorithm I(string name) {
-			if(PacketUtil.iy(name, "RSA"))
-				return managed?(AsymmetricAlgorithm)new RsaProvider():new RSACryptoServiceProvider();
-			if(PacketUtil.iy(name, "DSA"))
+			if (PacketUtil.iy(name, "RSA"))
+				return managed ? (AsymmetricAlgorithm)new RsaProvider() : new RSACryptoServiceProvider();
+			if (PacketUtil.iy(name, "DSA"))
 				return new DSACryptoServiceProvider();
 			throw Unsupported("Asymmetric", name);
 		}
 	}
 
 	/// <summary>A cipher that takes its key and IV through its own setters, without the BCL's size checks.</summary>
-	abstract class KeyIvAlgorithm: SymmetricAlgorithm {
+	abstract class KeyIvAlgorithm : SymmetricAlgorithm {
 		internal void d(byte[] iv) {
-			IVValue=(byte[])iv.Clone();
+			IVValue = (byte[])iv.Clone();
 		}
 		internal void C(byte[] key) {
-			KeyValue=(byte[])key.Clone();
-			KeySizeValue=key.Length*8;
+			KeyValue = (byte[])key.Clone();
+			KeySizeValue = key.Length * 8;
 		}
 	}
 
 	/// <summary>RC4 (BouncyCastle's engine); each transform keeps its key stream across calls.</summary>
-	sealed class Rc4Algorithm: KeyIvAlgorithm {
+	sealed class Rc4Algorithm : KeyIvAlgorithm {
 		public Rc4Algorithm() {
-			LegalKeySizesValue=new[] {new KeySizes(40, 2048, 8)};
-			LegalBlockSizesValue=new[] {new KeySizes(8, 8, 0)};
-			BlockSizeValue=8;
-			KeySizeValue=128;
-			FeedbackSizeValue=8;
+			LegalKeySizesValue = new[] { new KeySizes(40, 2048, 8) };
+			LegalBlockSizesValue = new[] { new KeySizes(8, 8, 0) };
+			BlockSizeValue = 8;
+			KeySizeValue = 128;
+			FeedbackSizeValue = 8;
 		}
 		public override ICryptoTransform CreateEncryptor(byte[] key, byte[] iv) {
 			return new StreamTransform(key);
@@ -113,13 +113,13 @@ namespace App.Cryptography {
 			return new StreamTransform(key);
 		}
 		public override void GenerateKey() {
-			KeyValue=CryptoHelpers.GenerateRandomBytes(KeySizeValue/8);
+			KeyValue = CryptoHelpers.GenerateRandomBytes(KeySizeValue / 8);
 		}
 		public override void GenerateIV() {
-			IVValue=ConnectionBase.EmptyBytes;
+			IVValue = ConnectionBase.EmptyBytes;
 		}
-		sealed class StreamTransform: ICryptoTransform {
-			readonly RC4Engine engine=new RC4Engine();
+		sealed class StreamTransform : ICryptoTransform {
+			readonly RC4Engine engine = new RC4Engine();
 			public StreamTransform(byte[] key) {
 				engine.Init(true, new KeyParameter(key));
 			}
@@ -132,7 +132,7 @@ namespace App.Cryptography {
 				return count;
 			}
 			public byte[] TransformFinalBlock(byte[] input, int offset, int count) {
-				byte[] output=new byte[count];
+				byte[] output = new byte[count];
 				TransformBlock(input, offset, count, output, 0);
 				return output;
 			}
@@ -142,25 +142,25 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>Hash_DRBG (SP 800-90A, SHA-256) seeded from the system's generator.</summary>
-	sealed class DrbgRandom: RandomNumberGenerator {
-		readonly SecureRandom drbg=new Org.BouncyCastle.Crypto.Prng.SP800SecureRandomBuilder().BuildHash(new Sha256Digest(), null, false);
+	sealed class DrbgRandom : RandomNumberGenerator {
+		readonly SecureRandom drbg = new Org.BouncyCastle.Crypto.Prng.SP800SecureRandomBuilder().BuildHash(new Sha256Digest(), null, false);
 		public override void GetBytes(byte[] data) {
 			drbg.NextBytes(data);
 		}
 		public override void GetNonZeroBytes(byte[] data) {
 			drbg.NextBytes(data);
-			for(int i=0; i<data.Length; i++)
-				while(data[i]==0)
-					data[i]=(byte)drbg.Next(256);
+			for (int i = 0; i < data.Length; i++)
+				while (data[i] == 0)
+					data[i] = (byte)drbg.Next(256);
 		}
 	}
 
 	/// <summary>A HashAlgorithm over a BouncyCastle digest.</summary>
-	abstract class DigestHash: HashAlgorithm {
+	abstract class DigestHash : HashAlgorithm {
 		readonly IDigest digest;
 		protected DigestHash(IDigest digest) {
-			this.digest=digest;
-			HashSizeValue=digest.GetDigestSize()*8;
+			this.digest = digest;
+			HashSizeValue = digest.GetDigestSize() * 8;
 		}
 		public override void Initialize() {
 			digest.Reset();
@@ -169,25 +169,25 @@ namespace App.Cryptography {
 			digest.BlockUpdate(data, offset, count);
 		}
 		protected override byte[] HashFinal() {
-			byte[] hash=new byte[digest.GetDigestSize()];
+			byte[] hash = new byte[digest.GetDigestSize()];
 			digest.DoFinal(hash, 0);
 			return hash;
 		}
 	}
-	sealed class Md2Hash: DigestHash { public Md2Hash(): base(new MD2Digest()) { } }
-	sealed class Md4Hash: DigestHash { public Md4Hash(): base(new MD4Digest()) { } }
-	sealed class Md5Hash: DigestHash { public Md5Hash(): base(new MD5Digest()) { } }
-	sealed class Sha1Hash: DigestHash { public Sha1Hash(): base(new Sha1Digest()) { } }
-	sealed class Sha224Hash: DigestHash { public Sha224Hash(): base(new Sha224Digest()) { } }
-	sealed class Sha256Hash: DigestHash { public Sha256Hash(): base(new Sha256Digest()) { } }
-	sealed class Sha384Hash: DigestHash { public Sha384Hash(): base(new Sha384Digest()) { } }
-	sealed class Sha512Hash: DigestHash { public Sha512Hash(): base(new Sha512Digest()) { } }
-	sealed class Ripemd160Hash: DigestHash { public Ripemd160Hash(): base(new RipeMD160Digest()) { } }
+	sealed class Md2Hash : DigestHash { public Md2Hash() : base(new MD2Digest()) { } }
+	sealed class Md4Hash : DigestHash { public Md4Hash() : base(new MD4Digest()) { } }
+	sealed class Md5Hash : DigestHash { public Md5Hash() : base(new MD5Digest()) { } }
+	sealed class Sha1Hash : DigestHash { public Sha1Hash() : base(new Sha1Digest()) { } }
+	sealed class Sha224Hash : DigestHash { public Sha224Hash() : base(new Sha224Digest()) { } }
+	sealed class Sha256Hash : DigestHash { public Sha256Hash() : base(new Sha256Digest()) { } }
+	sealed class Sha384Hash : DigestHash { public Sha384Hash() : base(new Sha384Digest()) { } }
+	sealed class Sha512Hash : DigestHash { public Sha512Hash() : base(new Sha512Digest()) { } }
+	sealed class Ripemd160Hash : DigestHash { public Ripemd160Hash() : base(new RipeMD160Digest()) { } }
 	/// <summary>MD5 then SHA-1 of the same data, 36 bytes (the TLS 1.0 signature hash).</summary>
-	sealed class Md5Sha1Hash: HashAlgorithm {
-		readonly HashAlgorithm md5=new Md5Hash(), sha1=new Sha1Hash();
+	sealed class Md5Sha1Hash : HashAlgorithm {
+		readonly HashAlgorithm md5 = new Md5Hash(), sha1 = new Sha1Hash();
 		public Md5Sha1Hash() {
-			HashSizeValue=288;
+			HashSizeValue = 288;
 		}
 		public override void Initialize() {
 			md5.Initialize();
@@ -206,23 +206,23 @@ namespace App.Cryptography {
 
 	/// <summary>Arbitrary-precision integer (BouncyCastle's) under the library's names.</summary>
 	sealed class BigNumber {
-		internal static readonly BigNumber aau=new BigNumber(BcBigInteger.Zero), aav=new BigNumber(BcBigInteger.One);
+		internal static readonly BigNumber aau = new BigNumber(BcBigInteger.Zero), aav = new BigNumber(BcBigInteger.One);
 		readonly BcBigInteger value;
 		BigNumber(BcBigInteger value) {
-			this.value=value;
+			this.value = value;
 		}
-		public BigNumber(int sign, byte[] magnitude): this(new BcBigInteger(sign, magnitude)) {
+		public BigNumber(int sign, byte[] magnitude) : this(new BcBigInteger(sign, magnitude)) {
 		}
-		public BigNumber(string digits): this(new BcBigInteger(digits)) {
+		public BigNumber(string digits) : this(new BcBigInteger(digits)) {
 		}
 		/// <summary>A probable prime of bits bits.</summary>
-		public BigNumber(int bits, int certainty, Random random): this(new BcBigInteger(bits, certainty, Secure(random))) {
+		public BigNumber(int bits, int certainty, Random random) : this(new BcBigInteger(bits, certainty, Secure(random))) {
 		}
 		/// <summary>A random number below 2^bits.</summary>
-		public BigNumber(int bits, Random random): this(new BcBigInteger(bits, Secure(random))) {
+		public BigNumber(int bits, Random random) : this(new BcBigInteger(bits, Secure(random))) {
 		}
 		static SecureRandom Secure(Random random) {
-			return random as SecureRandom??new SecureRandom();
+			return random as SecureRandom ?? new SecureRandom();
 		}
 		internal static BigNumber c(long number) { return new BigNumber(BcBigInteger.ValueOf(number)); }
 		internal BigNumber S(BigNumber other) { return new BigNumber(value.Add(other.value)); }
@@ -250,36 +250,36 @@ namespace App.Cryptography {
 		BigNumber next;
 		readonly BigNumber end, step;
 		public PrimalityTester(BigNumber start, BigNumber end, BigNumber step) {
-			next=start;
-			this.end=end;
-			this.step=step;
+			next = start;
+			this.end = end;
+			this.step = step;
 		}
 		internal BigNumber V() {
-			if(next==null||next.lD(end)>0)
-				return next=null;
-			BigNumber current=next;
-			next=next.S(step);
+			if (next == null || next.lD(end) > 0)
+				return next = null;
+			BigNumber current = next;
+			next = next.S(step);
 			return current;
 		}
 	}
 
 	/// <summary>The system's strong generator as a Random, for key generation.</summary>
-	sealed class SecureRandomSource: SecureRandom {
+	sealed class SecureRandomSource : SecureRandom {
 	}
 
 	/// <summary>PKCS #1 MGF1 mask generation with a named hash (SHA-1 by default).</summary>
 	sealed class Mgf1Generator {
-		string hashName="sha1";
+		string hashName = "sha1";
 		internal void g(string name) {
-			hashName=name;
+			hashName = name;
 		}
 		internal byte[] r(byte[] seed, int length) {
-			HashAlgorithm hash=CryptoHelpers.CreateHashAlgorithm(hashName);
-			byte[] mask=new byte[length];
-			for(int counter=0, done=0; done<length; counter++) {
-				byte[] block=hash.ComputeHash(PacketUtil.iN(seed, new[] {(byte)(counter>>24), (byte)(counter>>16), (byte)(counter>>8), (byte)counter}));
-				Array.Copy(block, 0, mask, done, Math.Min(block.Length, length-done));
-				done+=block.Length;
+			HashAlgorithm hash = CryptoHelpers.CreateHashAlgorithm(hashName);
+			byte[] mask = new byte[length];
+			for (int counter = 0, done = 0; done < length; counter++) {
+				byte[] block = hash.ComputeHash(PacketUtil.iN(seed, new[] { (byte)(counter >> 24), (byte)(counter >> 16), (byte)(counter >> 8), (byte)counter }));
+				Array.Copy(block, 0, mask, done, Math.Min(block.Length, length - done));
+				done += block.Length;
 			}
 			return mask;
 		}
@@ -288,41 +288,41 @@ namespace App.Cryptography {
 	static class HmacCipher {
 		/// <summary>Modulus size in bits, whole bytes, leading zero bytes not counted.</summary>
 		internal static int D(RSAParameters parameters) {
-			return (new BcBigInteger(1, parameters.Modulus).BitLength+7)/8*8;
+			return (new BcBigInteger(1, parameters.Modulus).BitLength + 7) / 8 * 8;
 		}
 	}
 
 	/// <summary>PBKDF2 (RFC 8018) with a named HMAC hash: x hash, f key bits, D salt, R iterations, N password, t derive.</summary>
 	sealed class KeyDerivationBuilder {
-		string hashName="sha1";
+		string hashName = "sha1";
 		int bits, iterations;
 		byte[] salt, password;
-		internal void x(string name) { hashName=name; }
-		internal void f(int keyBits) { bits=keyBits; }
-		internal void D(byte[] value) { salt=value; }
-		internal void R(int count) { iterations=count; }
-		internal void N(byte[] value) { password=value; }
+		internal void x(string name) { hashName = name; }
+		internal void f(int keyBits) { bits = keyBits; }
+		internal void D(byte[] value) { salt = value; }
+		internal void R(int count) { iterations = count; }
+		internal void N(byte[] value) { password = value; }
 		internal byte[] t() {
-			return Pbkdf2Deriver.o(iterations, hashName, salt, password, bits/8);
+			return Pbkdf2Deriver.o(iterations, hashName, salt, password, bits / 8);
 		}
 	}
 
 	static class Pbkdf2Deriver {
 		internal static byte[] o(int iterations, string hashName, byte[] salt, byte[] password, int length) {
-			IDigest digest=DigestUtilities.GetDigest(PacketUtil.iy(hashName, "sha1")?"SHA-1":hashName.ToUpperInvariant().Replace("SHA", "SHA-").Replace("--", "-"));
-			Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator generator=new Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator(digest);
+			IDigest digest = DigestUtilities.GetDigest(PacketUtil.iy(hashName, "sha1") ? "SHA-1" : hashName.ToUpperInvariant().Replace("SHA", "SHA-").Replace("--", "-"));
+			Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator generator = new Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator(digest);
 			generator.Init(password, salt, iterations);
-			return ((KeyParameter)generator.GenerateDerivedMacParameters(length*8)).GetKey();
+			return ((KeyParameter)generator.GenerateDerivedMacParameters(length * 8)).GetKey();
 		}
 	}
 
 	/// <summary>An elliptic-curve key: curve OID tw, private scalar tv, public key tu (an encoded point, or the raw key of X25519/X448/EdDSA).</summary>
 	sealed partial class EccKey {
-		internal string tw="";
+		internal string tw = "";
 		internal byte[] tv, tu;
 		/// <summary>An Edwards curve (Ed25519, Ed448) key.</summary>
 		internal bool Z() {
-			return tw=="1.3.101.112"||tw=="1.3.101.113";
+			return tw == "1.3.101.112" || tw == "1.3.101.113";
 		}
 		internal byte[] b() {
 			return tv;
@@ -330,7 +330,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>The library's managed ECDSA/EdDSA engine (its signing half is not in this build; the factory offers none); ECDH is here.</summary>
-	abstract class EcdsaManagedAlgorithm: AsymmetricAlgorithm {
+	abstract class EcdsaManagedAlgorithm : AsymmetricAlgorithm {
 		internal abstract void K(EccKey key);
 		internal abstract object g(bool includePrivate);
 		internal abstract byte[] L(byte[] data);
@@ -342,26 +342,26 @@ namespace App.Cryptography {
 		/// <summary>ECDH of a private scalar with the peer's public key on the peer's curve: the shared x, or with fullPoint the whole uncompressed point.</summary>
 		internal static byte[] Y(byte[] privateKey, EccKey peer, bool fullPoint) {
 			byte[] secret;
-			if(peer.tw=="1.3.101.110"||peer.tw=="1.3.101.111") {
-				bool x25519=peer.tw=="1.3.101.110";
-				secret=new byte[x25519?32:56];
-				bool ok=x25519?Org.BouncyCastle.Math.EC.Rfc7748.X25519.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0):Org.BouncyCastle.Math.EC.Rfc7748.X448.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0);
-				if(!ok)
+			if (peer.tw == "1.3.101.110" || peer.tw == "1.3.101.111") {
+				bool x25519 = peer.tw == "1.3.101.110";
+				secret = new byte[x25519 ? 32 : 56];
+				bool ok = x25519 ? Org.BouncyCastle.Math.EC.Rfc7748.X25519.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0) : Org.BouncyCastle.Math.EC.Rfc7748.X448.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0);
+				if (!ok)
 					throw new CryptographicException("ECDH failed: the peer's key is invalid.");
 				return secret;
 			}
-			Org.BouncyCastle.Asn1.X9.X9ECParameters curve=Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(peer.tw));
-			if(curve==null)
-				throw new CryptographicException("Unknown curve "+peer.tw+".");
-			Org.BouncyCastle.Math.EC.ECPoint shared=curve.Curve.DecodePoint(peer.tu).Multiply(new BcBigInteger(1, privateKey)).Normalize();
-			if(shared.IsInfinity)
+			Org.BouncyCastle.Asn1.X9.X9ECParameters curve = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(peer.tw));
+			if (curve == null)
+				throw new CryptographicException("Unknown curve " + peer.tw + ".");
+			Org.BouncyCastle.Math.EC.ECPoint shared = curve.Curve.DecodePoint(peer.tu).Multiply(new BcBigInteger(1, privateKey)).Normalize();
+			if (shared.IsInfinity)
 				throw new CryptographicException("ECDH failed: the shared point is at infinity.");
-			return fullPoint?shared.GetEncoded(false):shared.AffineXCoord.GetEncoded();
+			return fullPoint ? shared.GetEncoded(false) : shared.AffineXCoord.GetEncoded();
 		}
 	}
 
 	/// <summary>A provider's asymmetric algorithm that exports its parameters in its own form.</summary>
-	abstract class ParameterExportAlgorithm: AsymmetricAlgorithm {
+	abstract class ParameterExportAlgorithm : AsymmetricAlgorithm {
 		internal abstract object mT(bool includePrivate);
 	}
 
@@ -373,7 +373,7 @@ namespace App.Cryptography {
 	sealed partial class AttributePattern {
 		/// <summary>Flag 4 matches without regard to case.</summary>
 		public AttributePattern(string pattern, int flags) {
-			regex=new System.Text.RegularExpressions.Regex(pattern, (flags&4)!=0?System.Text.RegularExpressions.RegexOptions.IgnoreCase:System.Text.RegularExpressions.RegexOptions.None);
+			regex = new System.Text.RegularExpressions.Regex(pattern, (flags & 4) != 0 ? System.Text.RegularExpressions.RegexOptions.IgnoreCase : System.Text.RegularExpressions.RegexOptions.None);
 		}
 	}
 

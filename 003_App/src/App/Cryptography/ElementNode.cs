@@ -3,8 +3,8 @@ namespace App.Cryptography {
 	sealed class ElementNode {
 		readonly ElementNode parent;
 		public readonly QualifiedName Name;
-		public readonly ObjectList Children=new ObjectList();
-		internal string X=""; // text content, CDATA included
+		public readonly ObjectList Children = new ObjectList();
+		internal string X = ""; // text content, CDATA included
 		internal readonly int Start; // offset of the start tag's '<'
 		internal int bfi; // content start, after the start tag
 		internal int j; // content end, the end tag's '<'
@@ -12,12 +12,12 @@ namespace App.Cryptography {
 		internal ObjectList bfg; // attributes (AttributeInfo)
 		internal ObjectList H; // namespace declarations (NamespaceDeclaration)
 		public ElementNode(ElementNode parent, QualifiedName name, ObjectList attributes, ObjectList namespaces, int start, int contentStart) {
-			this.parent=parent;
-			Name=name;
-			bfg=attributes;
-			H=namespaces;
-			Start=start;
-			bfi=contentStart;
+			this.parent = parent;
+			Name = name;
+			bfg = attributes;
+			H = namespaces;
+			Start = start;
+			bfi = contentStart;
 		}
 		internal ElementNode g() {
 			return parent;
@@ -29,7 +29,7 @@ namespace App.Cryptography {
 			return X;
 		}
 		internal void R(string text) {
-			X=text;
+			X = text;
 		}
 		/// <summary>
 		/// Follows the remaining steps from this node. On an absolute path the first step names
@@ -37,52 +37,52 @@ namespace App.Cryptography {
 		/// matches nothing.
 		/// </summary>
 		internal ElementNode N(PathTokenizer steps, bool absolute) {
-			ElementNode node=this;
-			bool first=absolute;
-			while(node!=null&&steps.J()) {
-				string step=steps.Next();
-				if(step==".")
+			ElementNode node = this;
+			bool first = absolute;
+			while (node != null && steps.J()) {
+				string step = steps.Next();
+				if (step == ".")
 					continue;
-				if(step=="..")
-					node=node.parent;
+				if (step == "..")
+					node = node.parent;
 				else
-					node=Pick(first?new ObjectList {node}:node.Children, step);
-				first=false;
+					node = Pick(first ? new ObjectList { node } : node.Children, step);
+				first = false;
 			}
 			return node;
 		}
 		/// <summary>The n-th (from 1, default 1) of the nodes whose name matches the step.</summary>
 		static ElementNode Pick(ObjectList nodes, string step) {
-			int index=1;
-			int bracket=step.IndexOf('[');
-			if(bracket>0&&step.EndsWith("]", System.StringComparison.Ordinal)) {
-				if(!int.TryParse(step.Substring(bracket+1, step.Length-bracket-2), out index))
+			int index = 1;
+			int bracket = step.IndexOf('[');
+			if (bracket > 0 && step.EndsWith("]", System.StringComparison.Ordinal)) {
+				if (!int.TryParse(step.Substring(bracket + 1, step.Length - bracket - 2), out index))
 					return null;
-				step=step.Substring(0, bracket);
+				step = step.Substring(0, bracket);
 			}
-			foreach(ElementNode node in nodes) {
-				if(node.Matches(step)&&--index==0)
+			foreach (ElementNode node in nodes) {
+				if (node.Matches(step) && --index == 0)
 					return node;
 			}
 			return null;
 		}
 		/// <summary>A step matches the name as written, or the local name when the step has no prefix.</summary>
 		bool Matches(string step) {
-			return step=="*"||step==Name.O||(step.IndexOf(':')<0&&step==Name.C);
+			return step == "*" || step == Name.O || (step.IndexOf(':') < 0 && step == Name.C);
 		}
 		/// <summary>Absolute path of this node; a step gets its [n] only when same-named siblings exist.</summary>
 		internal string y() {
-			if(parent==null)
-				return "/"+Name.O;
-			int index=0, count=0;
-			foreach(ElementNode sibling in parent.Children) {
-				if(sibling.Name.O!=Name.O)
+			if (parent == null)
+				return "/" + Name.O;
+			int index = 0, count = 0;
+			foreach (ElementNode sibling in parent.Children) {
+				if (sibling.Name.O != Name.O)
 					continue;
 				++count;
-				if(sibling==this)
-					index=count;
+				if (sibling == this)
+					index = count;
 			}
-			return parent.y()+"/"+Name.O+(count>1?"["+index+"]":"");
+			return parent.y() + "/" + Name.O + (count > 1 ? "[" + index + "]" : "");
 		}
 	}
 }

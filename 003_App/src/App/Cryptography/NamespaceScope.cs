@@ -4,15 +4,15 @@ namespace App.Cryptography {
 		internal readonly string Uri;
 		internal readonly string Prefix;
 		public NamespaceDeclaration(string uri, string prefix) {
-			Uri=uri;
-			Prefix=prefix;
+			Uri = uri;
+			Prefix = prefix;
 		}
 		internal string L() {
 			return Uri;
 		}
 	}
 	sealed class NamespaceScope {
-		readonly System.Collections.Generic.List<System.Collections.Generic.List<NamespaceDeclaration>> scopes=new System.Collections.Generic.List<System.Collections.Generic.List<NamespaceDeclaration>>();
+		readonly System.Collections.Generic.List<System.Collections.Generic.List<NamespaceDeclaration>> scopes = new System.Collections.Generic.List<System.Collections.Generic.List<NamespaceDeclaration>>();
 		public NamespaceScope() {
 			P();
 		}
@@ -28,24 +28,24 @@ namespace App.Cryptography {
 			scopes.Add(new System.Collections.Generic.List<NamespaceDeclaration>());
 		}
 		internal void b() {
-			if(scopes.Count>1)
-				scopes.RemoveAt(scopes.Count-1);
+			if (scopes.Count > 1)
+				scopes.RemoveAt(scopes.Count - 1);
 		}
 		internal void c(NamespaceDeclaration declaration) {
-			scopes[scopes.Count-1].Add(declaration);
+			scopes[scopes.Count - 1].Add(declaration);
 		}
 		internal NamespaceDeclaration L(string prefix) {
-			for(int scope=scopes.Count-1; scope>=0; --scope) {
-				var declarations=scopes[scope];
-				for(int i=declarations.Count-1; i>=0; --i)
-					if(declarations[i].Prefix==prefix)
+			for (int scope = scopes.Count - 1; scope >= 0; --scope) {
+				var declarations = scopes[scope];
+				for (int i = declarations.Count - 1; i >= 0; --i)
+					if (declarations[i].Prefix == prefix)
 						return declarations[i];
 			}
 			return null;
 		}
 		/// <summary>Declarations made in the innermost element scope; none at document level.</summary>
 		internal System.Collections.Generic.IList<NamespaceDeclaration> N() {
-			return scopes.Count>1?scopes[scopes.Count-1]:null;
+			return scopes.Count > 1 ? scopes[scopes.Count - 1] : null;
 		}
 	}
 }

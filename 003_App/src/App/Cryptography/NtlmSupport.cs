@@ -11,26 +11,26 @@ namespace App.Cryptography {
 		readonly MemoryStream bytes;
 		int position;
 		public NtlmMessage() {
-			bytes=new MemoryStream();
+			bytes = new MemoryStream();
 		}
 		public NtlmMessage(byte[] data) {
-			bytes=new MemoryStream();
+			bytes = new MemoryStream();
 			bytes.Write(data, 0, data.Length);
 		}
 		void Put(long value, int count) {
-			for(int i=0; i<count; i++)
-				bytes.WriteByte((byte)(value>>(8*i)));
+			for (int i = 0; i < count; i++)
+				bytes.WriteByte((byte)(value >> (8 * i)));
 		}
 		long Take(int count) {
-			byte[] data=oI(count);
-			long value=0;
-			for(int i=count-1; i>=0; i--)
-				value=value<<8|data[i];
+			byte[] data = oI(count);
+			long value = 0;
+			for (int i = count - 1; i >= 0; i--)
+				value = value << 8 | data[i];
 			return value;
 		}
 		/// <summary>Writes the signature "NTLMSSP", then suffix and the closing NUL.</summary>
 		internal void on(string suffix) {
-			Z(Encoding.ASCII.GetBytes("NTLMSSP"+suffix+"\0"));
+			Z(Encoding.ASCII.GetBytes("NTLMSSP" + suffix + "\0"));
 		}
 		internal void oF(byte value) {
 			bytes.WriteByte(value);
@@ -52,22 +52,22 @@ namespace App.Cryptography {
 		}
 		/// <summary>Overwrites a 16-bit value at offset.</summary>
 		internal void k(int offset, int value) {
-			byte[] buffer=bytes.GetBuffer();
-			buffer[offset]=(byte)value;
-			buffer[offset+1]=(byte)(value>>8);
+			byte[] buffer = bytes.GetBuffer();
+			buffer[offset] = (byte)value;
+			buffer[offset + 1] = (byte)(value >> 8);
 		}
 		/// <summary>Overwrites a 32-bit value at offset.</summary>
 		internal void S(int offset, long value) {
-			k(offset, (int)value&0xffff);
-			k(offset+2, (int)(value>>16)&0xffff);
+			k(offset, (int)value & 0xffff);
+			k(offset + 2, (int)(value >> 16) & 0xffff);
 		}
 		internal byte[] g() {
 			return bytes.ToArray();
 		}
 		/// <summary>Reads the NUL-terminated signature.</summary>
 		internal string J() {
-			StringBuilder text=new StringBuilder();
-			for(int value=R(); value!=0; value=R())
+			StringBuilder text = new StringBuilder();
+			for (int value = R(); value != 0; value = R())
 				text.Append((char)value);
 			return text.ToString();
 		}
@@ -84,14 +84,14 @@ namespace App.Cryptography {
 			return Take(8);
 		}
 		internal byte[] oI(int count) {
-			byte[] data=w(position, count);
-			position+=count;
+			byte[] data = w(position, count);
+			position += count;
 			return data;
 		}
 		/// <summary>count bytes at offset; error when the message is shorter.</summary>
 		internal byte[] w(int offset, int count) {
-			if(offset<0||count<0||offset+count>bytes.Length)
-				throw new CngUnavailableException(0, "NTLM message too short: "+count+" bytes at "+offset+" of "+bytes.Length+".");
+			if (offset < 0 || count < 0 || offset + count > bytes.Length)
+				throw new CngUnavailableException(0, "NTLM message too short: " + count + " bytes at " + offset + " of " + bytes.Length + ".");
 			return PacketUtil.J(bytes.GetBuffer(), offset, count);
 		}
 		internal int w() {
@@ -101,14 +101,14 @@ namespace App.Cryptography {
 			return position;
 		}
 		internal int P() {
-			return (int)bytes.Length-position;
+			return (int)bytes.Length - position;
 		}
 	}
 
-	sealed class NtlmBuffer: NtlmMessage {
+	sealed class NtlmBuffer : NtlmMessage {
 		public NtlmBuffer() {
 		}
-		public NtlmBuffer(byte[] data): base(data) {
+		public NtlmBuffer(byte[] data) : base(data) {
 		}
 		internal byte[] U() {
 			return g();
@@ -120,17 +120,17 @@ namespace App.Cryptography {
 		internal readonly int m;
 		internal readonly byte[] U;
 		public AvPair(NtlmMessage message) {
-			m=message.q();
-			U=message.oI(message.q());
+			m = message.q();
+			U = message.oI(message.q());
 		}
 		public AvPair(int id, byte[] value) {
-			m=id;
-			U=value;
+			m = id;
+			U = value;
 		}
-		public AvPair(): this(0, ConnectionBase.EmptyBytes) {
+		public AvPair() : this(0, ConnectionBase.EmptyBytes) {
 		}
 		internal byte[] N() {
-			NtlmBuffer buffer=new NtlmBuffer();
+			NtlmBuffer buffer = new NtlmBuffer();
 			buffer.ot(m);
 			buffer.ot(U.Length);
 			buffer.Z(U);
@@ -140,10 +140,10 @@ namespace App.Cryptography {
 
 	/// <summary>gss_channel_bindings_struct with no addresses and L as the application data.</summary>
 	sealed class ChannelBindingsBlob {
-		internal byte[] L=ConnectionBase.EmptyBytes;
+		internal byte[] L = ConnectionBase.EmptyBytes;
 		internal byte[] i() {
-			NtlmBuffer buffer=new NtlmBuffer();
-			for(int field=0; field<4; field++)
+			NtlmBuffer buffer = new NtlmBuffer();
+			for (int field = 0; field < 4; field++)
 				buffer.oX(0);
 			buffer.oX(L.Length);
 			buffer.Z(L);
@@ -151,25 +151,25 @@ namespace App.Cryptography {
 		}
 	}
 
-	sealed class HmacMd5: HMACMD5 {
-		public HmacMd5(byte[] key): base(key) {
+	sealed class HmacMd5 : HMACMD5 {
+		public HmacMd5(byte[] key) : base(key) {
 		}
 	}
 
 	/// <summary>An NTLM or crypto failure; a QuicException, so socket callers see its code.</summary>
-	sealed class CngUnavailableException: QuicException {
-		public CngUnavailableException(int code, string message): base(code, message) {
+	sealed class CngUnavailableException : QuicException {
+		public CngUnavailableException(int code, string message) : base(code, message) {
 		}
-		public CngUnavailableException(string message): base(0, message) {
+		public CngUnavailableException(string message) : base(0, message) {
 		}
-		public CngUnavailableException(Exception inner): base(inner) {
+		public CngUnavailableException(Exception inner) : base(inner) {
 		}
-		public CngUnavailableException(Exception inner, int code, string message): base(inner, code, message) {
+		public CngUnavailableException(Exception inner, int code, string message) : base(inner, code, message) {
 		}
 	}
 
 	partial class QuicException {
-		public QuicException(string message): this(0, message) {
+		public QuicException(string message) : this(0, message) {
 		}
 	}
 
@@ -207,7 +207,7 @@ namespace App.Cryptography {
 			return Convert.FromBase64String(base64.Trim().Replace('-', '+').Replace('_', '/'));
 		}
 		internal static byte[] iN(byte[] first, byte[] second) {
-			byte[] joined=new byte[first.Length+second.Length];
+			byte[] joined = new byte[first.Length + second.Length];
 			Buffer.BlockCopy(first, 0, joined, 0, first.Length);
 			Buffer.BlockCopy(second, 0, joined, first.Length, second.Length);
 			return joined;
@@ -228,18 +228,18 @@ namespace App.Cryptography {
 			return Decode(data, charset);
 		}
 		internal static string ux(int value) {
-			return "0x"+value.ToString("X8");
+			return "0x" + value.ToString("X8");
 		}
 		/// <summary>Hex digits of data as bytes, upper or lower case.</summary>
 		internal static byte[] i(byte[] data, bool upper) {
-			return ToBytes(upper?ToHex(data).ToUpperInvariant():ToHex(data));
+			return ToBytes(upper ? ToHex(data).ToUpperInvariant() : ToHex(data));
 		}
 		/// <summary>Hex digits of data as bytes, a space between groups of group bytes.</summary>
 		internal static byte[] y(int group, byte[] data, bool upper) {
-			StringBuilder text=new StringBuilder();
-			for(int at=0; at<data.Length; at+=group)
-				text.Append(at==0?"":" ").Append(ToHex(J(data, at, Math.Min(group, data.Length-at))));
-			return ToBytes(upper?text.ToString().ToUpperInvariant():text.ToString());
+			StringBuilder text = new StringBuilder();
+			for (int at = 0; at < data.Length; at += group)
+				text.Append(at == 0 ? "" : " ").Append(ToHex(J(data, at, Math.Min(group, data.Length - at))));
+			return ToBytes(upper ? text.ToString().ToUpperInvariant() : text.ToString());
 		}
 	}
 
@@ -252,17 +252,17 @@ namespace App.Cryptography {
 	static class ByteBuffer {
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
 		internal static int g(byte[] data, byte[] pattern) {
-			for(int at=0; at<=data.Length-pattern.Length; at++)
-				if(RegionMatches(data, at, pattern))
+			for (int at = 0; at <= data.Length - pattern.Length; at++)
+				if (RegionMatches(data, at, pattern))
 					return at;
 			return -1;
 		}
 		internal static bool J(byte[] data, byte[] prefix) {
-			return data.Length>=prefix.Length&&RegionMatches(data, 0, prefix);
+			return data.Length >= prefix.Length && RegionMatches(data, 0, prefix);
 		}
 		static bool RegionMatches(byte[] data, int at, byte[] pattern) {
-			for(int i=0; i<pattern.Length; i++)
-				if(data[at+i]!=pattern[i])
+			for (int i = 0; i < pattern.Length; i++)
+				if (data[at + i] != pattern[i])
 					return false;
 			return true;
 		}
@@ -278,7 +278,7 @@ namespace App.Cryptography {
 	sealed partial class FileTimeValue {
 		readonly long milliseconds;
 		public FileTimeValue(long milliseconds) {
-			this.milliseconds=milliseconds;
+			this.milliseconds = milliseconds;
 		}
 		public override string ToString() {
 			return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds).ToString("yyyy-MM-dd HH:mm:ss.fff 'UTC'");

@@ -5,7 +5,7 @@ using Org.BouncyCastle.Security;
 namespace App.Cryptography {
 	sealed partial class Certificate {
 		/// <summary>As the byte[] form, with the store (a file name, or the data of a PFX or P7B blob one byte per character, or PEM text) given as text.</summary>
-		public Certificate(int storeType, string store, string password, string subject): this(storeType, storeType==3||storeType==12?PacketUtil.ToBytes(store):PacketUtil.uF(store??""), password, subject) {
+		public Certificate(int storeType, string store, string password, string subject) : this(storeType, storeType == 3 || storeType == 12 ? PacketUtil.ToBytes(store) : PacketUtil.uF(store ?? ""), password, subject) {
 		}
 		internal byte[] lI() {
 			return GetEncoded();
@@ -15,8 +15,8 @@ namespace App.Cryptography {
 	static partial class CertificateChecker {
 		/// <summary>The certificate's RSA private key, as CryptoHelpers.SignData takes it.</summary>
 		internal static object V(Certificate certificate) {
-			RsaPrivateCrtKeyParameters key=certificate.PrivateKey==null?null:certificate.PrivateKey.Key as RsaPrivateCrtKeyParameters;
-			if(key==null)
+			RsaPrivateCrtKeyParameters key = certificate.PrivateKey == null ? null : certificate.PrivateKey.Key as RsaPrivateCrtKeyParameters;
+			if (key == null)
 				throw new QuicException(292, "The certificate has no RSA private key.");
 			return DotNetUtilities.ToRSAParameters(key);
 		}

@@ -5,13 +5,13 @@ namespace App.Cryptography {
 		internal string C; // local name
 		internal string k; // namespace URI
 		internal string O; // name as written
-		public QualifiedName(string name): this("", name, "", name) {
+		public QualifiedName(string name) : this("", name, "", name) {
 		}
 		public QualifiedName(string prefix, string localName, string namespaceUri, string name) {
-			X=prefix;
-			C=localName;
-			k=namespaceUri;
-			O=name;
+			X = prefix;
+			C = localName;
+			k = namespaceUri;
+			O = name;
 		}
 	}
 	sealed class AttributeInfo {
@@ -20,16 +20,16 @@ namespace App.Cryptography {
 		public readonly string Prefix;
 		public readonly string Value;
 		public AttributeInfo(string name, string namespaceUri, string prefix, string value) {
-			Name=name;
-			NamespaceUri=namespaceUri;
-			Prefix=prefix;
-			Value=value;
+			Name = name;
+			NamespaceUri = namespaceUri;
+			Prefix = prefix;
+			Value = value;
 		}
 		internal string D() {
 			return Prefix;
 		}
 		internal void J(string namespaceUri) {
-			NamespaceUri=namespaceUri;
+			NamespaceUri = namespaceUri;
 		}
 	}
 }

@@ -71,7 +71,7 @@ namespace App.Cryptography {
 			return table[key];
 		}
 		internal static void M(Hashtable table, object key, object value) {
-			table[key]=value;
+			table[key] = value;
 		}
 	}
 

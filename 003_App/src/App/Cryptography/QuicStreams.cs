@@ -16,23 +16,23 @@ namespace App.Cryptography {
 		long bytesSent, bytesRead, lastBlockedAt, epochStart, epochOffset;
 
 		public FlowControlBase(QuicConnection connection) {
-			awp=connection;
-			epochStart=SystemClock.L();
+			awp = connection;
+			epochStart = SystemClock.L();
 		}
 		/// <summary>Counts bytes received and delivered.</summary>
 		public virtual void UpdateReceiveWindow(long bytes) {
-			bytesRead+=bytes;
+			bytesRead += bytes;
 		}
 		/// <summary>Counts bytes sent.</summary>
 		public virtual void OnStreamAcked(long bytes) {
-			bytesSent+=bytes;
+			bytesSent += bytes;
 		}
 		/// <summary>The new receive limit to advertise when an update is due (growing the window if the peer sends fast), else 0.</summary>
 		public virtual long GetSendAllowance() {
-			if(!R())
+			if (!R())
 				return 0;
 			AdjustWindow();
-			w=bytesRead+J;
+			w = bytesRead + J;
 			return w;
 		}
 		/// <summary>The bytes the peer still lets us send.</summary>
@@ -41,106 +41,106 @@ namespace App.Cryptography {
 		}
 		/// <summary>An update of the receive limit is due: less than three quarters of the window are left.</summary>
 		internal bool R() {
-			return w-bytesRead<=J*3/4;
+			return w - bytesRead <= J * 3 / 4;
 		}
 		void AdjustWindow() {
-			long readInEpoch=bytesRead-epochOffset, rtt=awp.GetCongestionController().SmoothedRtt;
-			if(readInEpoch<=J/4||rtt==0)
+			long readInEpoch = bytesRead - epochOffset, rtt = awp.GetCongestionController().SmoothedRtt;
+			if (readInEpoch <= J / 4 || rtt == 0)
 				return;
-			long now=SystemClock.L();
-			if(now-epochStart<4*readInEpoch*rtt/J) {
-				long grown=Math.Min(2*J, e);
-				if(grown>J)
-					h("Increasing receive window to "+grown);
-				J=grown;
+			long now = SystemClock.L();
+			if (now - epochStart < 4 * readInEpoch * rtt / J) {
+				long grown = Math.Min(2 * J, e);
+				if (grown > J)
+					h("Increasing receive window to " + grown);
+				J = grown;
 			}
 			K(now);
 		}
 		internal void h(string message) {
-			if(awp.ShouldLogFlowControl())
-				awp.LogDebug(ToString()+": "+message);
+			if (awp.ShouldLogFlowControl())
+				awp.LogDebug(ToString() + ": " + message);
 		}
 		/// <summary>Starts a new auto-tuning period.</summary>
 		internal void K(long now) {
-			epochStart=now;
-			epochOffset=bytesRead;
+			epochStart = now;
+			epochOffset = bytesRead;
 		}
 		/// <summary>The peer raises the send limit (MAX_DATA, MAX_STREAM_DATA).</summary>
 		public void L(long max) {
-			if(max>A)
-				A=max;
+			if (max > A)
+				A = max;
 		}
 		public long M() {
 			return A;
 		}
 		public long Qm() {
-			return Math.Max(0, A-bytesSent);
+			return Math.Max(0, A - bytesSent);
 		}
 		/// <summary>Newly blocked by the send limit: true once per limit.</summary>
 		public bool b() {
-			if(Qm()!=0||A==lastBlockedAt)
+			if (Qm() != 0 || A == lastBlockedAt)
 				return false;
-			lastBlockedAt=A;
+			lastBlockedAt = A;
 			return true;
 		}
 		/// <summary>The receive limit to send in MAX_DATA or MAX_STREAM_DATA.</summary>
 		public long CurrentWindow() {
-			long update=GetSendAllowance();
-			return update>0?update:w;
+			long update = GetSendAllowance();
+			return update > 0 ? update : w;
 		}
 		public override string ToString() {
-			return "send "+bytesSent+"/"+A+", received "+bytesRead+"/"+w+" (window "+J+")";
+			return "send " + bytesSent + "/" + A + ", received " + bytesRead + "/" + w + " (window " + J + ")";
 		}
 	}
 
 	/// <summary>The streams of a connection by ID, with the stream count limits of both sides.</summary>
 	sealed class StreamManager {
 		readonly QuicConnection connection;
-		readonly Hashtable streams=new Hashtable();
-		readonly Hashtable closed=new Hashtable();
+		readonly Hashtable streams = new Hashtable();
+		readonly Hashtable closed = new Hashtable();
 		long openedBidi, openedUni, peerMaxBidi, peerMaxUni, localMaxBidi, localMaxUni;
 
 		public StreamManager(QuicConnection connection) {
-			this.connection=connection;
+			this.connection = connection;
 		}
 		/// <summary>Opens a stream of this endpoint; null past the peer's limit.</summary>
 		internal QuicStream x(bool bidirectional, bool client) {
-			long index=bidirectional?openedBidi:openedUni;
-			if(index>=(bidirectional?peerMaxBidi:peerMaxUni))
+			long index = bidirectional ? openedBidi : openedUni;
+			if (index >= (bidirectional ? peerMaxBidi : peerMaxUni))
 				return null;
-			if(bidirectional)
+			if (bidirectional)
 				openedBidi++;
 			else
 				openedUni++;
-			return Add(index<<2|(client?0L:1L)|(bidirectional?0L:2L));
+			return Add(index << 2 | (client ? 0L : 1L) | (bidirectional ? 0L : 2L));
 		}
 		QuicStream Add(long id) {
-			bool local=(id&1)==(connection.IsDetached()?0:1), bidirectional=(id&2)==0;
-			TransportParameters peer=connection.GetPeerTransportParams();
-			long sendLimit=peer==null||!bidirectional&&!local?0:!bidirectional?peer.Uni:local?peer.BidiRemote:peer.BidiLocal;
-			QuicStream stream=new QuicStream(connection, id, local||bidirectional, !local||bidirectional,
+			bool local = (id & 1) == (connection.IsDetached() ? 0 : 1), bidirectional = (id & 2) == 0;
+			TransportParameters peer = connection.GetPeerTransportParams();
+			long sendLimit = peer == null || !bidirectional && !local ? 0 : !bidirectional ? peer.Uni : local ? peer.BidiRemote : peer.BidiLocal;
+			QuicStream stream = new QuicStream(connection, id, local || bidirectional, !local || bidirectional,
 				new FlowControlledStream(connection, id, connection.GetInitialStreamWindow(), connection.GetMaxStreamWindow(), sendLimit));
-			streams[id]=stream;
+			streams[id] = stream;
 			return stream;
 		}
 		/// <summary>Removes a finished stream.</summary>
 		internal void x(long id) {
 			streams.Remove(id);
-			closed[id]=true;
+			closed[id] = true;
 		}
 		internal QuicStream O(long id) {
 			return (QuicStream)streams[id];
 		}
 		internal ObjectList q() {
-			ObjectList list=new ObjectList();
+			ObjectList list = new ObjectList();
 			list.AddRange(streams.Values);
 			return list;
 		}
 		internal void q(long max) {
-			peerMaxUni=max;
+			peerMaxUni = max;
 		}
 		internal void R(long max) {
-			peerMaxBidi=max;
+			peerMaxBidi = max;
 		}
 		internal long c() {
 			return peerMaxBidi;
@@ -153,44 +153,44 @@ namespace App.Cryptography {
 		}
 		/// <summary>A stream the peer opens with its first frame; null for one of ours that is not open or past our limit.</summary>
 		internal QuicStream t(long id) {
-			if((id&1)==(connection.IsDetached()?0:1))
+			if ((id & 1) == (connection.IsDetached() ? 0 : 1))
 				return null;
-			if((id>>2)>=((id&2)==0?localMaxBidi:localMaxUni))
+			if ((id >> 2) >= ((id & 2) == 0 ? localMaxBidi : localMaxUni))
 				return null;
 			return Add(id);
 		}
 		/// <summary>Ends all streams.</summary>
 		internal void g() {
-			foreach(long id in new ArrayList(streams.Keys))
+			foreach (long id in new ArrayList(streams.Keys))
 				x(id);
 		}
 		internal void b(long max) {
-			localMaxBidi=max;
+			localMaxBidi = max;
 		}
 		internal void K(long max) {
-			localMaxUni=max;
+			localMaxUni = max;
 		}
 	}
 
 	/// <summary>One stream: the bytes written and what of them is sent, lost or acknowledged; the bytes received in order.</summary>
 	sealed class QuicStream {
-		const int SendBufferLimit=1024*1024;
+		const int SendBufferLimit = 1024 * 1024;
 		readonly QuicConnection connection;
 		readonly long id;
 		readonly FlowControlledStream flow;
-		readonly MemoryStream sendData=new MemoryStream();
-		readonly List<long[]> resend=new List<long[]>();
-		readonly CryptoStreamBuffer received=new CryptoStreamBuffer();
-		long sendOffset, ackedBytes, finalSize=-1, resetError;
+		readonly MemoryStream sendData = new MemoryStream();
+		readonly List<long[]> resend = new List<long[]>();
+		readonly CryptoStreamBuffer received = new CryptoStreamBuffer();
+		long sendOffset, ackedBytes, finalSize = -1, resetError;
 		bool finRequested, finSent, finAcked, receiveDone, resetRequested, resetSent;
 		int taken;
 
 		internal QuicStream(QuicConnection connection, long id, bool sends, bool receives, FlowControlledStream flow) {
-			this.connection=connection;
-			this.id=id;
-			this.flow=flow;
-			finSent=finAcked=!sends;
-			receiveDone=!receives;
+			this.connection = connection;
+			this.id = id;
+			this.flow = flow;
+			finSent = finAcked = !sends;
+			receiveDone = !receives;
 		}
 		internal long S() {
 			return id;
@@ -200,34 +200,34 @@ namespace App.Cryptography {
 		}
 		/// <summary>The stream is ending: reset, or its FIN sent and its receive side done.</summary>
 		internal bool a() {
-			return resetRequested||finSent&&receiveDone;
+			return resetRequested || finSent && receiveDone;
 		}
 		/// <summary>The next STREAM frame of at most maxBytes: lost data first, then new data within the flow-control limits.</summary>
 		internal StreamFrame a(int maxBytes) {
-			if(resetRequested)
+			if (resetRequested)
 				return null;
-			if(resend.Count>0) {
-				long[] range=resend[0];
-				int count=(int)Math.Min(range[1], maxBytes-StreamFrame.HeaderSize(id, range[0], maxBytes));
-				if(count<=0&&range[1]>0)
+			if (resend.Count > 0) {
+				long[] range = resend[0];
+				int count = (int)Math.Min(range[1], maxBytes - StreamFrame.HeaderSize(id, range[0], maxBytes));
+				if (count <= 0 && range[1] > 0)
 					return null;
-				bool fin=range[2]!=0&&count==range[1];
-				if(count==range[1])
+				bool fin = range[2] != 0 && count == range[1];
+				if (count == range[1])
 					resend.RemoveAt(0);
 				else
-					resend[0]=new[] {range[0]+count, range[1]-count, range[2]};
+					resend[0] = new[] { range[0] + count, range[1] - count, range[2] };
 				return new StreamFrame(id, range[0], Slice(range[0], count), fin);
 			}
-			long unsent=sendData.Length-sendOffset;
-			int size=(int)Math.Max(0, Math.Min(Math.Min(unsent, flow.GetMinSendLimit()), maxBytes-StreamFrame.HeaderSize(id, sendOffset, maxBytes)));
-			bool sendFin=finRequested&&!finSent&&size==unsent;
-			if(size==0&&!sendFin)
+			long unsent = sendData.Length - sendOffset;
+			int size = (int)Math.Max(0, Math.Min(Math.Min(unsent, flow.GetMinSendLimit()), maxBytes - StreamFrame.HeaderSize(id, sendOffset, maxBytes)));
+			bool sendFin = finRequested && !finSent && size == unsent;
+			if (size == 0 && !sendFin)
 				return null;
-			StreamFrame frame=new StreamFrame(id, sendOffset, Slice(sendOffset, size), sendFin);
-			sendOffset+=size;
+			StreamFrame frame = new StreamFrame(id, sendOffset, Slice(sendOffset, size), sendFin);
+			sendOffset += size;
 			flow.OnStreamAcked(size);
-			if(sendFin)
-				finSent=true;
+			if (sendFin)
+				finSent = true;
 			return frame;
 		}
 		byte[] Slice(long offset, int count) {
@@ -235,112 +235,112 @@ namespace App.Cryptography {
 		}
 		/// <summary>The frames that end a reset stream.</summary>
 		internal ObjectList D() {
-			ObjectList frames=new ObjectList();
-			if(resetRequested&&!resetSent) {
+			ObjectList frames = new ObjectList();
+			if (resetRequested && !resetSent) {
 				frames.Add(new ResetStreamFrame(id, resetError, sendOffset));
-				resetSent=true;
+				resetSent = true;
 			}
 			return frames;
 		}
 		/// <summary>A STREAM frame of this stream was lost: its bytes go out again.</summary>
 		internal void D(StreamFrame lost) {
-			if(!resetRequested)
-				resend.Add(new[] {lost.L, lost.x.Length, lost.Fin?1L:0L});
+			if (!resetRequested)
+				resend.Add(new[] { lost.L, lost.x.Length, lost.Fin ? 1L : 0L });
 		}
 		/// <summary>Something is left to send.</summary>
 		internal bool M() {
-			return !resetRequested&&(resend.Count>0||sendOffset<sendData.Length||finRequested&&!finSent);
+			return !resetRequested && (resend.Count > 0 || sendOffset < sendData.Length || finRequested && !finSent);
 		}
 		/// <summary>Takes a received STREAM frame; returns the bytes that now follow in order, or null.</summary>
 		internal byte[] M(StreamFrame frame) {
-			if(frame.Fin)
-				finalSize=frame.L+frame.x.Length;
+			if (frame.Fin)
+				finalSize = frame.L + frame.x.Length;
 			received.U(frame.L, frame.x);
-			byte[] ready=received.i();
-			if(finalSize>=0&&received.M()>=finalSize)
-				receiveDone=true;
-			return ready.Length>0?ready:null;
+			byte[] ready = received.i();
+			if (finalSize >= 0 && received.M() >= finalSize)
+				receiveDone = true;
+			return ready.Length > 0 ? ready : null;
 		}
 		/// <summary>A STREAM frame of this stream was acknowledged.</summary>
 		internal void q(StreamFrame acked) {
-			ackedBytes+=acked.x.Length;
-			if(acked.Fin)
-				finAcked=true;
+			ackedBytes += acked.x.Length;
+			if (acked.Fin)
+				finAcked = true;
 		}
 		/// <summary>The send side can still be reset.</summary>
 		internal bool i() {
-			return !resetRequested&&!finAcked;
+			return !resetRequested && !finAcked;
 		}
 		internal void i(long error) {
-			resetRequested=true;
-			resetError=error;
+			resetRequested = true;
+			resetError = error;
 			resend.Clear();
 		}
 		/// <summary>Keeps all data to send (a FIN after it when fin); flow control decides when it goes. N() tells how much was taken.</summary>
 		internal void O(byte[] data, int offset, int length, bool fin) {
-			if(resetRequested||finRequested)
+			if (resetRequested || finRequested)
 				throw new QuicException(202, "The stream is closed for sending.");
-			taken=length;
+			taken = length;
 			sendData.Write(data, offset, taken);
-			finRequested=fin;
+			finRequested = fin;
 		}
 		internal bool L() {
-			return sendData.Length-ackedBytes<SendBufferLimit;
+			return sendData.Length - ackedBytes < SendBufferLimit;
 		}
 		internal int N() {
 			return taken;
 		}
 		/// <summary>Written data or its FIN are not yet acknowledged.</summary>
 		internal bool awx() {
-			return !resetRequested&&(ackedBytes<sendData.Length||finRequested&&!finAcked);
+			return !resetRequested && (ackedBytes < sendData.Length || finRequested && !finAcked);
 		}
 		/// <summary>The peer reset its sending side.</summary>
 		internal void R(ResetStreamFrame frame) {
-			receiveDone=true;
+			receiveDone = true;
 			received.Drop();
 			connection.OnStreamAborted(id);
 		}
 		/// <summary>The peer asks us to stop sending: the stream is reset with its error code.</summary>
 		internal void b(StopSendingFrame frame) {
-			if(i()) {
+			if (i()) {
 				i(frame.Error);
 				connection.QueuePendingFrame((QuicFrame)D()[0]);
 			}
 		}
 		/// <summary>0 open, 1 FIN sent, 2 all received, 3 both.</summary>
 		internal int c() {
-			return (finSent?1:0)|(receiveDone?2:0);
+			return (finSent ? 1 : 0) | (receiveDone ? 2 : 0);
 		}
 	}
 
 	/// <summary>The bytes of one CRYPTO stream, or of a stream's receive side, put back in order.</summary>
 	sealed class CryptoStreamBuffer {
-		readonly SortedDictionary<long, byte[]> chunks=new SortedDictionary<long, byte[]>();
+		readonly SortedDictionary<long, byte[]> chunks = new SortedDictionary<long, byte[]>();
 		long delivered;
 		/// <summary>Stores a CRYPTO frame's data: -1 when already had, 1 when a gap is before it, 0 when it continues the stream.</summary>
 		internal int U(long offset, byte[] data) {
-			if(offset+data.Length<=delivered||chunks.ContainsKey(offset)&&chunks[offset].Length>=data.Length)
+			if (offset + data.Length <= delivered || chunks.ContainsKey(offset) && chunks[offset].Length >= data.Length)
 				return -1;
-			chunks[offset]=data;
-			return offset>delivered?1:0;
+			chunks[offset] = data;
+			return offset > delivered ? 1 : 0;
 		}
 		/// <summary>The bytes now in order that were not handed out before.</summary>
 		internal byte[] i() {
-			MemoryStream ready=new MemoryStream();
-			while(chunks.Count>0) {
-				long offset=0;
-				foreach(long key in chunks.Keys) {
-					offset=key;
+			MemoryStream ready = new MemoryStream();
+			while (chunks.Count > 0) {
+				long offset = 0;
+				foreach (long key in chunks.Keys) {
+					offset = key;
 					break;
 				}
-				if(offset>delivered)
+				if (offset > delivered)
 					break;
-				byte[] data=chunks[offset];
+				byte[] data = chunks[offset];
 				chunks.Remove(offset);
-				long skip=delivered-offset;
-				if(skip<data.Length) {
-					ready.Write(data, (int)skip, data.Length-(int)skip);
-					delivered+=data.Length-skip;
+				long skip = delivered - offset;
+				if (skip < data.Length) {
+					ready.Write(data, (int)skip, data.Length - (int)skip);
+					delivered += data.Length - skip;
 				}
 			}
 			return ready.ToArray();
@@ -351,7 +351,7 @@ namespace App.Cryptography {
 		}
 		internal void w() {
 			chunks.Clear();
-			delivered=0;
+			delivered = 0;
 		}
 		/// <summary>Forgets the bytes held out of order.</summary>
 		internal void Drop() {

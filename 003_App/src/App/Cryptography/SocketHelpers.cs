@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace App.Cryptography {
 	static partial class PacketUtil {
-		static readonly Encoding Latin1=Encoding.GetEncoding("ISO-8859-1");
+		static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 		internal static bool IsEmpty(string text) {
 			return uh(text);
 		}
@@ -23,24 +23,24 @@ namespace App.Cryptography {
 		}
 		/// <summary>Null becomes "", and spaces around are dropped.</summary>
 		internal static string Normalize(string text) {
-			return text==null?"":text.Trim();
+			return text == null ? "" : text.Trim();
 		}
 		internal static string[] Split(string text, string separator, bool trim) {
-			string[] parts=text.Split(new[] {separator}, StringSplitOptions.RemoveEmptyEntries);
-			if(trim)
-				for(int i=0; i<parts.Length; i++)
-					parts[i]=parts[i].Trim();
-			return Array.FindAll(parts, part => part.Length>0);
+			string[] parts = text.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+			if (trim)
+				for (int i = 0; i < parts.Length; i++)
+					parts[i] = parts[i].Trim();
+			return Array.FindAll(parts, part => part.Length > 0);
 		}
 		/// <summary>One byte per character (ISO-8859-1), as protocol text goes on the wire.</summary>
 		internal static byte[] ToBytes(string text) {
-			return Latin1.GetBytes(text??"");
+			return Latin1.GetBytes(text ?? "");
 		}
 		internal static byte[] ToByteArray(string text) {
 			return ToBytes(text);
 		}
 		internal static string BytesToString(byte[] data) {
-			return Latin1.GetString(data??ConnectionBase.EmptyBytes);
+			return Latin1.GetString(data ?? ConnectionBase.EmptyBytes);
 		}
 		internal static string AsString(byte[] data) {
 			return BytesToString(data);
@@ -49,7 +49,7 @@ namespace App.Cryptography {
 			return Encoding.ASCII.GetString(data, offset, count);
 		}
 		internal static byte[] Encode(string text, string charset) {
-			return DictionaryUtil.GetEncoding(charset).GetBytes(text??"");
+			return DictionaryUtil.GetEncoding(charset).GetBytes(text ?? "");
 		}
 		internal static string Decode(byte[] data, string charset) {
 			return ig(data, charset);
@@ -60,19 +60,19 @@ namespace App.Cryptography {
 		}
 		/// <summary>Decodes a base64 token to a byte-per-character string; "" stays "".</summary>
 		internal static string DecodeToken(string token) {
-			return BytesToString(Convert.FromBase64String((token??"").Trim()));
+			return BytesToString(Convert.FromBase64String((token ?? "").Trim()));
 		}
 		internal static byte[] CopyRange(byte[] data, int offset, int count) {
 			return J(data, offset, count);
 		}
 		internal static byte[] CopyBytes(byte[] data) {
-			return data==null?ConnectionBase.EmptyBytes:(byte[])data.Clone();
+			return data == null ? ConnectionBase.EmptyBytes : (byte[])data.Clone();
 		}
 		internal static bool BytesEqual(byte[] a, byte[] b) {
-			if(a==null||b==null||a.Length!=b.Length)
-				return a==b;
-			for(int i=0; i<a.Length; i++)
-				if(a[i]!=b[i])
+			if (a == null || b == null || a.Length != b.Length)
+				return a == b;
+			for (int i = 0; i < a.Length; i++)
+				if (a[i] != b[i])
 					return false;
 			return true;
 		}
@@ -84,23 +84,23 @@ namespace App.Cryptography {
 			return value.ToString("x2");
 		}
 		internal static string ToHex(byte[] data) {
-			StringBuilder text=new StringBuilder();
-			foreach(byte value in data??ConnectionBase.EmptyBytes)
+			StringBuilder text = new StringBuilder();
+			foreach (byte value in data ?? ConnectionBase.EmptyBytes)
 				text.Append(HexByte(value));
 			return text.ToString();
 		}
 		internal static byte[] FromHex(string hex) {
-			hex=(hex??"").Replace(" ", "");
-			byte[] data=new byte[hex.Length/2];
-			for(int i=0; i<data.Length; i++)
-				data[i]=Convert.ToByte(hex.Substring(2*i, 2), 16);
+			hex = (hex ?? "").Replace(" ", "");
+			byte[] data = new byte[hex.Length / 2];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
 			return data;
 		}
 		/// <summary>Printable ASCII as is, other bytes as [hh].</summary>
 		internal static string ToPrintable(byte[] data) {
-			StringBuilder text=new StringBuilder();
-			foreach(byte value in data??ConnectionBase.EmptyBytes)
-				if(value>=32&&value<127)
+			StringBuilder text = new StringBuilder();
+			foreach (byte value in data ?? ConnectionBase.EmptyBytes)
+				if (value >= 32 && value < 127)
 					text.Append((char)value);
 				else
 					text.Append('[').Append(HexByte(value)).Append(']');
@@ -125,7 +125,7 @@ namespace App.Cryptography {
 			return table[key];
 		}
 		internal static void PulseAll(object monitor) {
-			lock(monitor)
+			lock (monitor)
 				Monitor.PulseAll(monitor);
 		}
 		internal static void J(object monitor) {
@@ -133,7 +133,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Waits on the monitor up to milliseconds; the lock is taken if the caller does not hold it.</summary>
 		internal static void Wait(object monitor, int milliseconds) {
-			lock(monitor)
+			lock (monitor)
 				Monitor.Wait(monitor, Math.Max(0, milliseconds));
 		}
 		internal static void c(object monitor, int milliseconds) {
@@ -142,13 +142,13 @@ namespace App.Cryptography {
 		/// <summary>The host's address of the asked family (IPv6 or IPv4); error 101 when it has none.</summary>
 		internal static IPAddress L(string host, bool ipv6) {
 			IPAddress address;
-			AddressFamily family=ipv6?AddressFamily.InterNetworkV6:AddressFamily.InterNetwork;
-			if(IPAddress.TryParse(host, out address)&&address.AddressFamily==family)
+			AddressFamily family = ipv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
+			if (IPAddress.TryParse(host, out address) && address.AddressFamily == family)
 				return address;
-			foreach(IPAddress candidate in Dns.GetHostAddresses(host))
-				if(candidate.AddressFamily==family)
+			foreach (IPAddress candidate in Dns.GetHostAddresses(host))
+				if (candidate.AddressFamily == family)
 					return candidate;
-			throw new QuicException(101, "No "+(ipv6?"IPv6":"IPv4")+" address for host "+host+".");
+			throw new QuicException(101, "No " + (ipv6 ? "IPv6" : "IPv4") + " address for host " + host + ".");
 		}
 		internal static string ResolveHost(string host, bool ipv6) {
 			return L(host, ipv6).ToString();
@@ -161,7 +161,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Milliseconds since 1970 (UTC).</summary>
 		internal static long L() {
-			return (DateTime.UtcNow.Ticks-621355968000000000L)/TimeSpan.TicksPerMillisecond;
+			return (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond;
 		}
 		internal static long Now() {
 			return L();
@@ -172,11 +172,11 @@ namespace App.Cryptography {
 		int limit;
 		/// <summary>Caps the content; a write past it fails with error 0. 0 means no cap.</summary>
 		internal void SetLimit(int value) {
-			limit=value;
+			limit = value;
 		}
 		internal void Write(byte[] data, int offset, int count) {
-			if(limit>0&&bytes.Length+count>limit)
-				throw new QuicException(0, "The data exceeds the limit of "+limit+" bytes.");
+			if (limit > 0 && bytes.Length + count > limit)
+				throw new QuicException(0, "The data exceeds the limit of " + limit + " bytes.");
 			bytes.Write(data, offset, count);
 		}
 		internal void Append(byte[] data) {
@@ -184,7 +184,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Appends data[start..end).</summary>
 		internal void AppendRange(byte[] data, int start, int end) {
-			Write(data, start, end-start);
+			Write(data, start, end - start);
 		}
 		internal int Length() {
 			return (int)bytes.Length;
@@ -200,11 +200,11 @@ namespace App.Cryptography {
 		}
 		/// <summary>Bytes [start..end).</summary>
 		internal byte[] Slice(int start, int end) {
-			return PacketUtil.CopyRange(bytes.GetBuffer(), start, end-start);
+			return PacketUtil.CopyRange(bytes.GetBuffer(), start, end - start);
 		}
 		/// <summary>Drops bytes [start..end) and returns this buffer.</summary>
 		internal IntegrityVerifier RemoveRange(int start, int end) {
-			byte[] rest=PacketUtil.CopyRange(bytes.GetBuffer(), end, (int)bytes.Length-end);
+			byte[] rest = PacketUtil.CopyRange(bytes.GetBuffer(), end, (int)bytes.Length - end);
 			bytes.SetLength(start);
 			bytes.Write(rest, 0, rest.Length);
 			return this;
@@ -233,8 +233,8 @@ namespace App.Cryptography {
 		}
 		/// <summary>The socket error code of ex (Windows numbering, such as 10061 for refused), else 0.</summary>
 		public static int V(Exception ex) {
-			SocketException socketError=ex as SocketException;
-			return socketError==null?0:(int)socketError.SocketErrorCode;
+			SocketException socketError = ex as SocketException;
+			return socketError == null ? 0 : (int)socketError.SocketErrorCode;
 		}
 	}
 
@@ -269,9 +269,9 @@ namespace App.Cryptography {
 	abstract partial class NtlmProviderBase {
 		/// <summary>Framework generation: 6 from .NET Framework 4.6 on (Array.Empty exists), 5 before; the major version on later runtimes.</summary>
 		internal static int O() {
-			if(Environment.Version.Major>=5)
+			if (Environment.Version.Major >= 5)
 				return Environment.Version.Major;
-			return typeof(Array).GetMethod("Empty")!=null?6:5;
+			return typeof(Array).GetMethod("Empty") != null ? 6 : 5;
 		}
 		internal static string GetPlatformName() {
 			return Environment.OSVersion.VersionString;
@@ -286,19 +286,19 @@ namespace App.Cryptography {
 
 	static class HttpHeaderParser {
 		public static string GetHeaderName(string line) {
-			int colon=line.IndexOf(':');
-			return (colon<0?line:line.Substring(0, colon)).Trim();
+			int colon = line.IndexOf(':');
+			return (colon < 0 ? line : line.Substring(0, colon)).Trim();
 		}
 		public static string GetHeaderValue(string line) {
-			int colon=line.IndexOf(':');
-			return colon<0?"":line.Substring(colon+1).Trim();
+			int colon = line.IndexOf(':');
+			return colon < 0 ? "" : line.Substring(colon + 1).Trim();
 		}
 	}
 
 	static partial class HttpResponseReader {
 		/// <summary>Most bytes one HTTP response line or read may hold: 16 MB.</summary>
 		public static int GetDefaultLimit() {
-			return 16*1024*1024;
+			return 16 * 1024 * 1024;
 		}
 	}
 }

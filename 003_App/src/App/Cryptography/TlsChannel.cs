@@ -14,73 +14,73 @@ namespace App.Cryptography {
 	/// handshake and decrypts on a worker thread, plaintext waits until the connection pulls it (Qr/I),
 	/// and records go out through the connection's SendRaw.
 	/// </summary>
-	abstract class TlsConnectionBase: ConnectionBase {
+	abstract class TlsConnectionBase : ConnectionBase {
 		protected ProxiedSocket owner;
 		SocketConnectionBase connection;
-		protected bool client=true, requireClientCertificate, checkRevocation, enableResumption, includeChain, extendedMasterSecret;
-		protected int protocolFlags=4032;
-		protected string serverName="", cipherSuites="*", ocspResponderUrl="";
+		protected bool client = true, requireClientCertificate, checkRevocation, enableResumption, includeChain, extendedMasterSecret;
+		protected int protocolFlags = 4032;
+		protected string serverName = "", cipherSuites = "*", ocspResponderUrl = "";
 		Certificate localCertificate;
 		object resumableSession;
 		SecurityContext sessionCache;
 		SslStream ssl;
 		ChannelPipe pipe;
-		readonly MemoryStream plaintext=new MemoryStream();
+		readonly MemoryStream plaintext = new MemoryStream();
 		int plaintextRead;
 		volatile bool closing;
 		internal bool InputClosed;
 
-		protected TlsConnectionBase(): base(null) {
+		protected TlsConnectionBase() : base(null) {
 		}
 		public override void OnError(int code, string message) {
-			if(owner!=null)
+			if (owner != null)
 				owner.OnError(code, message);
 		}
 		public void SetStateSinks(ProxiedSocket socket) {
-			owner=socket;
+			owner = socket;
 		}
 		/// <summary>The own certificate: the server certificate in server mode, the client certificate otherwise.</summary>
 		public void SetLocalCertificate(Certificate certificate) {
-			localCertificate=certificate;
+			localCertificate = certificate;
 		}
 		public void SetRequireClientCertificate(bool value) {
-			requireClientCertificate=value;
+			requireClientCertificate = value;
 		}
 		public void SetResumableSession(object session) {
-			resumableSession=session;
+			resumableSession = session;
 		}
 		public void SetSessionCache(SecurityContext cache) {
-			sessionCache=cache;
+			sessionCache = cache;
 		}
 		/// <summary>SslProtocols bits; 0x3000 is TLS 1.3.</summary>
 		public void SetProtocolFlags(int flags) {
-			protocolFlags=flags;
+			protocolFlags = flags;
 		}
 		public void SetServerName(string name) {
-			serverName=name??"";
+			serverName = name ?? "";
 		}
 		public void SetEnableResumption(bool value) {
-			enableResumption=value;
+			enableResumption = value;
 		}
 		/// <summary>Whether the own certificate's chain is sent.</summary>
 		public void SetIsClosed(bool value) {
-			includeChain=value;
+			includeChain = value;
 		}
 		/// <summary>The enabled cipher suites ("*" = the provider's defaults).</summary>
 		public void SetExpectedHostName(string suites) {
-			cipherSuites=suites??"*";
+			cipherSuites = suites ?? "*";
 		}
 		public void SetEnableExtendedMasterSecret(bool value) {
-			extendedMasterSecret=value;
+			extendedMasterSecret = value;
 		}
 		public void SetOcspResponderUrl(string url) {
-			ocspResponderUrl=url??"";
+			ocspResponderUrl = url ?? "";
 		}
 		/// <summary>Endpoint channel binding of the session (for NTLM extended protection), or null.</summary>
 		public object GetNullState() {
 			try {
-				return ssl==null?null:ssl.TransportContext.GetChannelBinding(System.Security.Authentication.ExtendedProtection.ChannelBindingKind.Endpoint);
-			} catch(Exception) {
+				return ssl == null ? null : ssl.TransportContext.GetChannelBinding(System.Security.Authentication.ExtendedProtection.ChannelBindingKind.Endpoint);
+			} catch (Exception) {
 				return null;
 			}
 		}
@@ -89,15 +89,15 @@ namespace App.Cryptography {
 			return null;
 		}
 		internal Hashtable GetInfo() {
-			if(ssl==null||!ssl.IsAuthenticated)
+			if (ssl == null || !ssl.IsAuthenticated)
 				return null;
-			Hashtable info=new Hashtable();
-			info["SSLNegotiatedVersion"]=ssl.SslProtocol.ToString();
-			info["SSLNegotiatedCipher"]=ssl.CipherAlgorithm.ToString();
-			info["SSLNegotiatedCipherSuite"]=ssl.CipherAlgorithm+"_"+ssl.HashAlgorithm;
-			info["SSLNegotiatedKeySize"]=ssl.CipherStrength.ToString();
-			info["SSLNegotiatedKeyExchange"]=ssl.KeyExchangeAlgorithm.ToString();
-			info["SSLNegotiatedKeyExchangeSize"]=ssl.KeyExchangeStrength.ToString();
+			Hashtable info = new Hashtable();
+			info["SSLNegotiatedVersion"] = ssl.SslProtocol.ToString();
+			info["SSLNegotiatedCipher"] = ssl.CipherAlgorithm.ToString();
+			info["SSLNegotiatedCipherSuite"] = ssl.CipherAlgorithm + "_" + ssl.HashAlgorithm;
+			info["SSLNegotiatedKeySize"] = ssl.CipherStrength.ToString();
+			info["SSLNegotiatedKeyExchange"] = ssl.KeyExchangeAlgorithm.ToString();
+			info["SSLNegotiatedKeyExchangeSize"] = ssl.KeyExchangeStrength.ToString();
 			return info;
 		}
 		protected string NegotiatedAlpn() {
@@ -105,71 +105,71 @@ namespace App.Cryptography {
 		}
 
 		internal void Start(SocketConnectionBase connection) {
-			this.connection=connection;
+			this.connection = connection;
 			AttachContext(connection.SyncRoot);
-			pipe=new ChannelPipe(connection);
-			Thread worker=new Thread(Run);
-			worker.IsBackground=true;
+			pipe = new ChannelPipe(connection);
+			Thread worker = new Thread(Run);
+			worker.IsBackground = true;
 			worker.Start();
 		}
 		void Run() {
-			QuicException failure=null;
+			QuicException failure = null;
 			try {
-				ssl=new SslStream(pipe, false, Validate, SelectCertificate);
-				X509CertificateCollection own=new X509CertificateCollection();
-				if(localCertificate!=null&&localCertificate.X509!=null)
+				ssl = new SslStream(pipe, false, Validate, SelectCertificate);
+				X509CertificateCollection own = new X509CertificateCollection();
+				if (localCertificate != null && localCertificate.X509 != null)
 					own.Add(localCertificate.X509);
-				if(client)
+				if (client)
 					ssl.AuthenticateAsClient(serverName, own, (SslProtocols)protocolFlags, checkRevocation);
 				else
-					ssl.AuthenticateAsServer(localCertificate==null?null:localCertificate.X509, requireClientCertificate, (SslProtocols)protocolFlags, checkRevocation);
-			} catch(Exception ex) {
-				failure=LastError??new QuicException(ex, 273, "SSL handshake failed: "+ex.Message);
+					ssl.AuthenticateAsServer(localCertificate == null ? null : localCertificate.X509, requireClientCertificate, (SslProtocols)protocolFlags, checkRevocation);
+			} catch (Exception ex) {
+				failure = LastError ?? new QuicException(ex, 273, "SSL handshake failed: " + ex.Message);
 			}
-			lock(R) {
-				if(closing)
+			lock (R) {
+				if (closing)
 					return;
 				SetLastError(failure);
-				if(failure==null)
+				if (failure == null)
 					connection.SetHandshakeComplete(true);
 				owner.OnSslHandshakeDone(failure);
 				DictionaryUtil.J(R);
 			}
-			if(failure!=null)
+			if (failure != null)
 				return;
-			QuicException readError=null;
+			QuicException readError = null;
 			try {
-				byte[] buffer=new byte[16384];
-				for(int count; (count=ssl.Read(buffer, 0, buffer.Length))>0;) {
-					lock(R) {
+				byte[] buffer = new byte[16384];
+				for (int count; (count = ssl.Read(buffer, 0, buffer.Length)) > 0;) {
+					lock (R) {
 						plaintext.Write(buffer, 0, count);
 					}
 					connection.OnChannelData();
 				}
-			} catch(Exception ex) {
-				readError=new QuicException(ex);
+			} catch (Exception ex) {
+				readError = new QuicException(ex);
 			}
-			lock(R) {
-				InputClosed=true;
-				if(!closing)
+			lock (R) {
+				InputClosed = true;
+				if (!closing)
 					connection.OnChannelClosed(readError);
 			}
 		}
 		/// <summary>The runtime's verdict (no policy errors) is preset; the owner's certificate rules may turn it.</summary>
 		bool Validate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
-			if(!client&&certificate==null)
+			if (!client && certificate == null)
 				return !requireClientCertificate;
-			if(certificate==null)
+			if (certificate == null)
 				return false;
-			bool[] accept={errors==SslPolicyErrors.None};
-			lock(R)
-				owner.OnCertificate(certificate.GetRawCertData(), certificate.Subject, certificate.Issuer, errors==SslPolicyErrors.None?"OK":errors.ToString(), accept);
-			if(!accept[0])
-				SetLastError(new QuicException(270, "Could not authenticate the server certificate: "+errors+"."));
+			bool[] accept = { errors == SslPolicyErrors.None };
+			lock (R)
+				owner.OnCertificate(certificate.GetRawCertData(), certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
+			if (!accept[0])
+				SetLastError(new QuicException(270, "Could not authenticate the server certificate: " + errors + "."));
 			return accept[0];
 		}
 		X509Certificate SelectCertificate(object sender, string target, X509CertificateCollection local, X509Certificate remote, string[] issuers) {
-			return local.Count>0?local[0]:null;
+			return local.Count > 0 ? local[0] : null;
 		}
 		internal void Feed(byte[] data, int offset, int count) {
 			pipe.Feed(data, offset, count);
@@ -179,83 +179,83 @@ namespace App.Cryptography {
 		}
 		/// <summary>Plaintext is waiting.</summary>
 		internal bool Qr() {
-			return plaintext.Length>plaintextRead;
+			return plaintext.Length > plaintextRead;
 		}
 		/// <summary>Moves waiting plaintext into buffer; returns the count.</summary>
 		internal int I(byte[] buffer, int offset, int count) {
-			int n=(int)Math.Min(count, plaintext.Length-plaintextRead);
+			int n = (int)Math.Min(count, plaintext.Length - plaintextRead);
 			Buffer.BlockCopy(plaintext.GetBuffer(), plaintextRead, buffer, offset, n);
-			plaintextRead+=n;
-			if(plaintextRead==plaintext.Length) {
+			plaintextRead += n;
+			if (plaintextRead == plaintext.Length) {
 				plaintext.SetLength(0);
-				plaintextRead=0;
+				plaintextRead = 0;
 			}
 			return n;
 		}
 		internal void Write(byte[] data, int offset, int count) {
-			if(ssl==null||!ssl.IsAuthenticated)
+			if (ssl == null || !ssl.IsAuthenticated)
 				throw new QuicException(1117, "SSL is not negotiated.");
-			Task write=ssl.WriteAsync(data, offset, count);
-			if(!Await(write, System.Threading.Timeout.Infinite))
+			Task write = ssl.WriteAsync(data, offset, count);
+			if (!Await(write, System.Threading.Timeout.Infinite))
 				throw new QuicException(write.Exception.InnerException);
 		}
 		/// <summary>Waits for the TLS layer's task with the shared lock released, as the task sends through the socket, which takes that lock.</summary>
 		bool Await(Task task, int milliseconds) {
-			long end=SystemClock.Now()+milliseconds;
-			lock(R)
-				while(!task.IsCompleted&&(milliseconds<0||SystemClock.Now()<end))
+			long end = SystemClock.Now() + milliseconds;
+			lock (R)
+				while (!task.IsCompleted && (milliseconds < 0 || SystemClock.Now() < end))
 					Monitor.Wait(R, 10);
-			return task.IsCompleted&&!task.IsFaulted&&!task.IsCanceled;
+			return task.IsCompleted && !task.IsFaulted && !task.IsCanceled;
 		}
 		/// <summary>Stops the channel; graceful first sends the TLS close alert.</summary>
 		internal void Close(bool graceful) {
-			closing=true;
+			closing = true;
 			try {
-				if(graceful&&ssl!=null&&ssl.IsAuthenticated)
+				if (graceful && ssl != null && ssl.IsAuthenticated)
 					Await(ssl.ShutdownAsync(), 1000);
-			} catch(Exception) {
+			} catch (Exception) {
 			}
-			if(pipe!=null)
+			if (pipe != null)
 				pipe.End();
 		}
 
 		/// <summary>The stream SslStream runs on: reads wait for fed ciphertext, writes go straight to the socket.</summary>
-		sealed class ChannelPipe: Stream {
+		sealed class ChannelPipe : Stream {
 			readonly SocketConnectionBase connection;
-			readonly MemoryStream input=new MemoryStream();
+			readonly MemoryStream input = new MemoryStream();
 			int read;
 			bool ended;
 			public ChannelPipe(SocketConnectionBase connection) {
-				this.connection=connection;
+				this.connection = connection;
 			}
 			public void Feed(byte[] data, int offset, int count) {
-				lock(input) {
+				lock (input) {
 					input.Write(data, offset, count);
 					Monitor.PulseAll(input);
 				}
 			}
 			public void End() {
-				lock(input) {
-					ended=true;
+				lock (input) {
+					ended = true;
 					Monitor.PulseAll(input);
 				}
 			}
 			public override int Read(byte[] buffer, int offset, int count) {
-				lock(input) {
-					while(input.Length==read&&!ended)
+				lock (input) {
+					while (input.Length == read && !ended)
 						Monitor.Wait(input);
-					int n=(int)Math.Min(count, input.Length-read);
+					int n = (int)Math.Min(count, input.Length - read);
 					Buffer.BlockCopy(input.GetBuffer(), read, buffer, offset, n);
-					read+=n;
-					if(read==input.Length) {
+					read += n;
+					if (read == input.Length) {
 						input.SetLength(0);
-						read=0;
+						read = 0;
 					}
 					return n;
 				}
 			}
 			public override void Write(byte[] buffer, int offset, int count) {
-				if(ended)
+				if (ended)
 					throw new IOException("The connection is closed.");
 				connection.SendRaw(PacketUtil.CopyRange(buffer, offset, count));
 			}
@@ -272,19 +272,19 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>The platform TLS provider: the runtime's own TLS (SslStream).</summary>
-	sealed class PlatformSslStream: TlsConnectionBase {
-		string alpnProtocols="";
+	sealed class PlatformSslStream : TlsConnectionBase {
+		string alpnProtocols = "";
 		public PlatformSslStream(bool client, bool useDefaultCredentials, int cipherStrength, string provider, int securityFlags, bool reuseSession, int chainFlags, bool includeChain) {
-			this.client=client;
-			this.includeChain=includeChain;
-			enableResumption=reuseSession;
+			this.client = client;
+			this.includeChain = includeChain;
+			enableResumption = reuseSession;
 		}
 		/// <summary>ALPN names to offer; SslStream on this framework cannot negotiate them.</summary>
 		public void SetAlpnProtocols(string protocols) {
-			alpnProtocols=protocols??"";
+			alpnProtocols = protocols ?? "";
 		}
 		public void SetCertFilter(SslCertFilter filter) {
-			checkRevocation=filter!=null&&(filter.CheckCrl>0||filter.CheckOcsp>0);
+			checkRevocation = filter != null && (filter.CheckCrl > 0 || filter.CheckOcsp > 0);
 		}
 		public string GetNegotiatedAlpn() {
 			return NegotiatedAlpn();
@@ -295,37 +295,37 @@ namespace App.Cryptography {
 	/// The internal TLS provider. Its record layer is also the runtime's SslStream; its option lists
 	/// are validated and kept, and those SslStream exposes (revocation checks) are applied.
 	/// </summary>
-	sealed class TlsConnection: TlsConnectionBase {
-		static readonly string[] Groups12={"ecdhe_secp256r1", "ecdhe_secp384r1", "ecdhe_secp521r1", "ecdhe_x25519", "ecdhe_x448"};
-		static readonly string[] Groups13={"ecdhe_x25519", "ecdhe_x448", "ecdhe_secp256r1", "ecdhe_secp384r1", "ecdhe_secp521r1", "ffdhe_2048", "ffdhe_3072", "ffdhe_4096", "ffdhe_6144", "ffdhe_8192"};
-		static readonly string[] Schemes13={"rsa_pss_sha256", "rsa_pss_sha384", "rsa_pss_sha512", "rsa_pkcs1_sha256", "rsa_pkcs1_sha384", "rsa_pkcs1_sha512", "ecdsa_secp256r1_sha256", "ecdsa_secp384r1_sha384", "ecdsa_secp521r1_sha512", "ed25519", "ed448"};
-		readonly Hashtable options=new Hashtable();
+	sealed class TlsConnection : TlsConnectionBase {
+		static readonly string[] Groups12 = { "ecdhe_secp256r1", "ecdhe_secp384r1", "ecdhe_secp521r1", "ecdhe_x25519", "ecdhe_x448" };
+		static readonly string[] Groups13 = { "ecdhe_x25519", "ecdhe_x448", "ecdhe_secp256r1", "ecdhe_secp384r1", "ecdhe_secp521r1", "ffdhe_2048", "ffdhe_3072", "ffdhe_4096", "ffdhe_6144", "ffdhe_8192" };
+		static readonly string[] Schemes13 = { "rsa_pss_sha256", "rsa_pss_sha384", "rsa_pss_sha512", "rsa_pkcs1_sha256", "rsa_pkcs1_sha384", "rsa_pkcs1_sha512", "ecdsa_secp256r1_sha256", "ecdsa_secp384r1_sha384", "ecdsa_secp521r1_sha512", "ed25519", "ed448" };
+		readonly Hashtable options = new Hashtable();
 
 		public TlsConnection(bool client, int securityFlags) {
-			this.client=client;
+			this.client = client;
 		}
 		static string ValidateList(string value, string setting, Predicate<string> known) {
-			string[] names=PacketUtil.Split(value??"", ",", true);
-			foreach(string name in names)
-				if(!known(name.ToLowerInvariant()))
-					throw new QuicException(202, "Invalid "+setting+" value: "+name+".");
+			string[] names = PacketUtil.Split(value ?? "", ",", true);
+			foreach (string name in names)
+				if (!known(name.ToLowerInvariant()))
+					throw new QuicException(202, "Invalid " + setting + " value: " + name + ".");
 			return string.Join(",", names);
 		}
 		public static string ValidateNamedGroups(string value, bool tls13) {
-			return ValidateList(value, tls13?"TLS13 groups":"TLS12SupportedGroups", name => Array.IndexOf(tls13?Groups13:Groups12, name)>=0);
+			return ValidateList(value, tls13 ? "TLS13 groups" : "TLS12SupportedGroups", name => Array.IndexOf(tls13 ? Groups13 : Groups12, name) >= 0);
 		}
 		/// <summary>Names of the form hash-algorithm, such as sha256-rsa.</summary>
 		public static string ValidateTls12SignatureAlgorithms(string value) {
 			return ValidateList(value, "TLS12SignatureAlgorithms", name => {
-				int dash=name.IndexOf('-');
-				return dash>0&&Array.IndexOf(new[] {"sha1", "sha224", "sha256", "sha384", "sha512"}, name.Substring(0, dash))>=0&&Array.IndexOf(new[] {"rsa", "dsa", "ecdsa", "rsapss"}, name.Substring(dash+1))>=0;
+				int dash = name.IndexOf('-');
+				return dash > 0 && Array.IndexOf(new[] { "sha1", "sha224", "sha256", "sha384", "sha512" }, name.Substring(0, dash)) >= 0 && Array.IndexOf(new[] { "rsa", "dsa", "ecdsa", "rsapss" }, name.Substring(dash + 1)) >= 0;
 			});
 		}
 		public static string ValidateTls13SignatureAlgorithms(string value) {
-			return ValidateList(value, "TLS13SignatureAlgorithms", name => Array.IndexOf(Schemes13, name)>=0);
+			return ValidateList(value, "TLS13SignatureAlgorithms", name => Array.IndexOf(Schemes13, name) >= 0);
 		}
 		void Set(string name, object value) {
-			options[name]=value;
+			options[name] = value;
 		}
 		public void SetUseExplicitNonce(bool value) {
 			Set("AllowPlatformAES", value);
@@ -370,11 +370,11 @@ namespace App.Cryptography {
 		}
 		public void SetVerificationPolicy(SslCertFilter filter) {
 			Set("Filter", filter);
-			if(filter!=null&&(filter.CheckCrl>0||filter.CheckOcsp>0))
-				checkRevocation=true;
+			if (filter != null && (filter.CheckCrl > 0 || filter.CheckOcsp > 0))
+				checkRevocation = true;
 		}
 		public void SetRevocationCheck(bool value) {
-			checkRevocation=value;
+			checkRevocation = value;
 		}
 		public void SetKeyLogFile(string value) {
 			Set("SSLKeyLogFile", value);
@@ -392,38 +392,38 @@ namespace App.Cryptography {
 		readonly byte[] encoded;
 		internal readonly X509Certificate2 X509;
 		public Certificate(byte[] encoded) {
-			this.encoded=encoded??ConnectionBase.EmptyBytes;
-			if(this.encoded.Length>1)
+			this.encoded = encoded ?? ConnectionBase.EmptyBytes;
+			if (this.encoded.Length > 1)
 				try {
-					X509=new X509Certificate2(this.encoded);
-				} catch(Exception) {
+					X509 = new X509Certificate2(this.encoded);
+				} catch (Exception) {
 				}
 		}
 		public byte[] GetEncoded() {
 			return encoded;
 		}
 		public bool HasPrivateKey() {
-			return PrivateKey!=null||X509!=null&&X509.HasPrivateKey;
+			return PrivateKey != null || X509 != null && X509.HasPrivateKey;
 		}
 		public bool IsPkcs11() {
 			return false;
 		}
 		public bool HasCertificateData() {
-			return X509!=null;
+			return X509 != null;
 		}
 		public IntPtr GetHandle() {
-			return X509==null?IntPtr.Zero:X509.Handle;
+			return X509 == null ? IntPtr.Zero : X509.Handle;
 		}
 	}
 
 	static partial class ProtocolConstants {
 		/// <summary>A trusted certificate with these bytes accepts any server certificate.</summary>
-		public static readonly byte[] AnyCertificate={(byte)'*'};
+		public static readonly byte[] AnyCertificate = { (byte)'*' };
 	}
 
 	/// <summary>Cipher suites the internal provider knows, by IANA name.</summary>
 	static class CipherSuite {
-		static readonly Hashtable Known=new Hashtable(StringComparer.OrdinalIgnoreCase) {
+		static readonly Hashtable Known = new Hashtable(StringComparer.OrdinalIgnoreCase) {
 			{"TLS_AES_128_GCM_SHA256", 0x1301}, {"TLS_AES_256_GCM_SHA384", 0x1302}, {"TLS_CHACHA20_POLY1305_SHA256", 0x1303},
 			{"TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256", 0xC02B}, {"TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384", 0xC02C},
 			{"TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256", 0xC02F}, {"TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384", 0xC030},
@@ -437,17 +437,17 @@ namespace App.Cryptography {
 		};
 		/// <summary>The suite's id, or 0 when unknown; names in config (an IDictionary) are accepted too.</summary>
 		public static int Find(string name, object config) {
-			string key=(name??"").Trim();
-			IDictionary extra=config as IDictionary;
-			object id=Known[key]??(extra!=null&&extra.Contains(key)?extra[key]:null);
-			return id==null?0:Convert.ToInt32(id);
+			string key = (name ?? "").Trim();
+			IDictionary extra = config as IDictionary;
+			object id = Known[key] ?? (extra != null && extra.Contains(key) ? extra[key] : null);
+			return id == null ? 0 : Convert.ToInt32(id);
 		}
 	}
 
 	/// <summary>Certificate checks asked of the TLS provider.</summary>
 	sealed class SslCertFilter {
 		public int CheckCrl, CheckOcsp;
-		public string ExcludedCaCerts="";
+		public string ExcludedCaCerts = "";
 		public bool RequireSessionReuse, UseExtendedMasterSecret;
 	}
 

@@ -13,7 +13,7 @@ namespace App.Cryptography {
 			return logLevel;
 		}
 		public virtual void SetLogLevel(int level) {
-			logLevel=level;
+			logLevel = level;
 		}
 		/// <summary>Forgets the last error and the running deadline.</summary>
 		internal virtual void ResetConnection() {
@@ -22,7 +22,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>AbsoluteTimeout: the deadline of a blocking operation is kept across its steps.</summary>
 		internal void t(bool absolute) {
-			KeepDeadline=absolute;
+			KeepDeadline = absolute;
 		}
 		internal bool B() {
 			return KeepDeadline;
@@ -32,26 +32,26 @@ namespace App.Cryptography {
 	static class NetworkAddressList {
 		/// <summary>The addresses of the local interfaces, IPv6 or IPv4 ones.</summary>
 		internal static ArrayList w(bool ipv6) {
-			ArrayList addresses=new ArrayList();
-			AddressFamily family=ipv6?AddressFamily.InterNetworkV6:AddressFamily.InterNetwork;
-			foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
-				foreach(UnicastIPAddressInformation unicast in adapter.GetIPProperties().UnicastAddresses)
-					if(unicast.Address.AddressFamily==family)
+			ArrayList addresses = new ArrayList();
+			AddressFamily family = ipv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
+			foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+				foreach (UnicastIPAddressInformation unicast in adapter.GetIPProperties().UnicastAddresses)
+					if (unicast.Address.AddressFamily == family)
 						addresses.Add(unicast.Address);
 			return addresses;
 		}
 	}
 
 	/// <summary>UdpSocketComponent under the names the QUIC classes use for its events and calls.</summary>
-	internal class BaseConnection: UdpSocketComponent {
+	internal class BaseConnection : UdpSocketComponent {
 		/// <summary>The router's connections by "host:port".</summary>
-		protected Hashtable Y=new Hashtable();
+		protected Hashtable Y = new Hashtable();
 		/// <summary>The sender thread runs in the background, so it never keeps the process alive.</summary>
-		protected bool H=true;
+		protected bool H = true;
 
-		public BaseConnection(object owner, object context): base(context??new object()) {
+		public BaseConnection(object owner, object context) : base(context ?? new object()) {
 		}
-		public BaseConnection(): this(null, null) {
+		public BaseConnection() : this(null, null) {
 		}
 		public override void Reinitialize() {
 			ResetForReuse();
@@ -78,7 +78,7 @@ namespace App.Cryptography {
 		public virtual void ReportError(int code, string message) {
 		}
 		internal void h(Exception error) {
-			QuicException wrapped=error as QuicException??new QuicException(error);
+			QuicException wrapped = error as QuicException ?? new QuicException(error);
 			SetLastError(wrapped);
 			ReportError(wrapped.M(), wrapped.Message);
 		}

@@ -4,13 +4,13 @@ namespace App.Cryptography {
 	static partial class PacketUtil {
 		/// <summary>A copy of length bytes from offset.</summary>
 		internal static byte[] J(byte[] data, int offset, int length) {
-			byte[] copy=new byte[length];
+			byte[] copy = new byte[length];
 			System.Array.Copy(data, offset, copy, 0, length);
 			return copy;
 		}
 		/// <summary>Text from start up to, not including, end.</summary>
 		internal static string CJ(string text, int start, int end) {
-			return text.Substring(start, end-start);
+			return text.Substring(start, end - start);
 		}
 		internal static string ii(string text, int start) {
 			return text.Substring(start);
@@ -39,7 +39,7 @@ namespace App.Cryptography {
 		internal static System.Text.Encoding GetEncoding(string name) {
 			try {
 				return System.Text.Encoding.GetEncoding(name);
-			} catch(System.ArgumentException) {
+			} catch (System.ArgumentException) {
 				return System.Text.Encoding.UTF8;
 			}
 		}
@@ -52,12 +52,12 @@ namespace App.Cryptography {
 	static partial class ListHelper {
 		/// <summary>The last element, or null for an empty list.</summary>
 		internal static object M(ObjectList list) {
-			return list.Count==0?null:list[list.Count-1];
+			return list.Count == 0 ? null : list[list.Count - 1];
 		}
 	}
 	/// <summary>Growable byte buffer.</summary>
 	sealed partial class IntegrityVerifier {
-		readonly System.IO.MemoryStream bytes=new System.IO.MemoryStream();
+		readonly System.IO.MemoryStream bytes = new System.IO.MemoryStream();
 		internal void i(byte[] data) {
 			bytes.Write(data, 0, data.Length);
 		}
@@ -73,10 +73,10 @@ namespace App.Cryptography {
 		readonly string[] tokens;
 		int next;
 		public PathTokenizer(string text, string delimiters) {
-			tokens=text.Split(delimiters.ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
+			tokens = text.Split(delimiters.ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
 		}
 		internal bool J() {
-			return next<tokens.Length;
+			return next < tokens.Length;
 		}
 		internal string Next() {
 			return tokens[next++];
