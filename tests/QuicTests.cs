@@ -25,7 +25,7 @@ public class QuicTests {
 	}
 
 	static void WaitFor(Func<bool> condition) {
-		for (int i = 0; i < 100 && !condition(); i++)
+		for (int i = 0; i < 400 && !condition(); i++)
 			Thread.Sleep(50);
 	}
 

@@ -86,9 +86,9 @@ namespace rro230o {
 				XmlElement element = node as XmlElement;
 				if (element == null || element.NamespaceURI != Api) continue;
 				switch (element.LocalName) {
-					case "set": if (!setsApplied) Set(element, input, context.Uz()); break;
-					case "push": output.Rows.Add(context.Uz().Copy()); break;
-					case "call": Call(element, context, input.Copy(), output); break;
+				case "set": if (!setsApplied) Set(element, input, context.Uz()); break;
+				case "push": output.Rows.Add(context.Uz().Copy()); break;
+				case "call": Call(element, context, input.Copy(), output); break;
 				}
 			}
 		}

@@ -16,18 +16,18 @@ namespace rro230o {
 			DateTime t = M.GetValueAsRSBDateTime(args[2], new VW()).SC();
 			try {
 				switch (part) {
-					case 0: return new VW(t.AddYears(number));
-					case 1: return new VW(t.AddMonths(number * 3));
-					case 2: return new VW(t.AddMonths(number));
-					case 5:
-					case 13: return new VW(t.AddDays(number * 7.0));
-					case 7: return new VW(t.AddHours(number));
-					case 8: return new VW(t.AddMinutes(number));
-					case 9: return new VW(t.AddSeconds(number));
-					case 10: return new VW(t.AddMilliseconds(number));
-					case 11: return new VW(t.AddTicks(number * 10L));
-					case 12: return new VW(t.AddTicks(number / 100));
-					default: return new VW(t.AddDays(number));
+				case 0: return new VW(t.AddYears(number));
+				case 1: return new VW(t.AddMonths(number * 3));
+				case 2: return new VW(t.AddMonths(number));
+				case 5:
+				case 13: return new VW(t.AddDays(number * 7.0));
+				case 7: return new VW(t.AddHours(number));
+				case 8: return new VW(t.AddMinutes(number));
+				case 9: return new VW(t.AddSeconds(number));
+				case 10: return new VW(t.AddMilliseconds(number));
+				case 11: return new VW(t.AddTicks(number * 10L));
+				case 12: return new VW(t.AddTicks(number / 100));
+				default: return new VW(t.AddDays(number));
 				}
 			} catch (ArgumentOutOfRangeException) {
 				throw TmD.N("Function", TmD.J("Adding a value to a date caused an overflow.", new object[0]), new object[0]);

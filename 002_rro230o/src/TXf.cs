@@ -30,24 +30,24 @@ namespace rro230o {
 		internal static int V(VW date, int part) {
 			DateTime t = date.SC();
 			switch (part) {
-				case 0: return t.Year;
-				case 1: return (t.Month + 2) / 3;
-				case 2: return t.Month;
-				case 3: return t.DayOfYear;
-				case 4: return t.Day;
-				case 5: return date.T();
-				case 6: return date.g() + 1;
-				case 7: return t.Hour;
-				case 8: return t.Minute;
-				case 9: return t.Second;
-				case 10: return t.Millisecond;
-				case 11: return (int)(t.Ticks % TimeSpan.TicksPerSecond / 10);
-				case 12: return (int)(t.Ticks % TimeSpan.TicksPerSecond * 100);
-				default:
-					if (t.DayOfWeek >= DayOfWeek.Monday && t.DayOfWeek <= DayOfWeek.Wednesday) {
-						t = t.AddDays(3);
-					}
-					return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(t, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+			case 0: return t.Year;
+			case 1: return (t.Month + 2) / 3;
+			case 2: return t.Month;
+			case 3: return t.DayOfYear;
+			case 4: return t.Day;
+			case 5: return date.T();
+			case 6: return date.g() + 1;
+			case 7: return t.Hour;
+			case 8: return t.Minute;
+			case 9: return t.Second;
+			case 10: return t.Millisecond;
+			case 11: return (int)(t.Ticks % TimeSpan.TicksPerSecond / 10);
+			case 12: return (int)(t.Ticks % TimeSpan.TicksPerSecond * 100);
+			default:
+				if (t.DayOfWeek >= DayOfWeek.Monday && t.DayOfWeek <= DayOfWeek.Wednesday) {
+					t = t.AddDays(3);
+				}
+				return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(t, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
 			}
 		}
 

@@ -132,13 +132,13 @@ namespace rro230o {
 			if (text == null) return null;
 			CultureInfo invariant = CultureInfo.InvariantCulture;
 			switch (type) {
-				case 2: return YW.sh(text, false);
-				case 3: case 4: case 11: { int value; return int.TryParse(text.Trim(), NumberStyles.Integer, invariant, out value) ? (object)value : null; }
-				case 12: { long value; return long.TryParse(text.Trim(), NumberStyles.Integer, invariant, out value) ? (object)value : null; }
-				case 7: { decimal value; return decimal.TryParse(text.Trim(), NumberStyles.Float, invariant, out value) ? (object)value : null; }
-				case 8: case 9: { double value; return double.TryParse(text.Trim(), NumberStyles.Float, invariant, out value) ? (object)value : null; }
-				case 5: case 6: case 14: { DateTime value; return Date(text, out value) ? (object)value : null; }
-				default: return text;
+			case 2: return YW.sh(text, false);
+			case 3: case 4: case 11: { int value; return int.TryParse(text.Trim(), NumberStyles.Integer, invariant, out value) ? (object)value : null; }
+			case 12: { long value; return long.TryParse(text.Trim(), NumberStyles.Integer, invariant, out value) ? (object)value : null; }
+			case 7: { decimal value; return decimal.TryParse(text.Trim(), NumberStyles.Float, invariant, out value) ? (object)value : null; }
+			case 8: case 9: { double value; return double.TryParse(text.Trim(), NumberStyles.Float, invariant, out value) ? (object)value : null; }
+			case 5: case 6: case 14: { DateTime value; return Date(text, out value) ? (object)value : null; }
+			default: return text;
 			}
 		}
 

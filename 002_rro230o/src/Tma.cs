@@ -17,21 +17,21 @@ namespace rro230o {
 			byte[] data = args[1] as byte[] ?? Encoding.UTF8.GetBytes(M.GetValueAsString(args[1], ""));
 			HashAlgorithm hash;
 			switch (algorithm) {
-				case "MD5":
-					hash = MD5.Create();
-					break;
-				case "SHA":
-				case "SHA1":
-					hash = SHA1.Create();
-					break;
-				case "SHA2_256":
-					hash = SHA256.Create();
-					break;
-				case "SHA2_512":
-					hash = SHA512.Create();
-					break;
-				default:
-					throw TmD.N("Function", TmD.J("The hash algorithm '{0}' is not supported.", new object[] { algorithm }), new object[0]);
+			case "MD5":
+				hash = MD5.Create();
+				break;
+			case "SHA":
+			case "SHA1":
+				hash = SHA1.Create();
+				break;
+			case "SHA2_256":
+				hash = SHA256.Create();
+				break;
+			case "SHA2_512":
+				hash = SHA512.Create();
+				break;
+			default:
+				throw TmD.N("Function", TmD.J("The hash algorithm '{0}' is not supported.", new object[] { algorithm }), new object[0]);
 			}
 			using (hash) {
 				return hash.ComputeHash(data);

@@ -32,9 +32,9 @@ namespace rro230o {
 		public static bool sh(string value, bool defaultValue) {
 			if (Lv(value)) return defaultValue;
 			switch (value.Trim().ToUpperInvariant()) {
-				case "TRUE": case "YES": case "1": case "ON": return true;
-				case "FALSE": case "NO": case "0": case "OFF": return false;
-				default: return defaultValue;
+			case "TRUE": case "YES": case "1": case "ON": return true;
+			case "FALSE": case "NO": case "0": case "OFF": return false;
+			default: return defaultValue;
 			}
 		}
 

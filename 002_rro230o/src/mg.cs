@@ -45,12 +45,12 @@ namespace rro230o {
 		/// <summary>The type code of a type name; unknown names are strings.</summary>
 		public static int yS(string typeName) {
 			switch ((typeName ?? "").ToLowerInvariant()) {
-				case "boolean": case "bit": return 2;
-				case "integer": return 11;
-				case "bigint": return 12;
-				case "guid": return 10;
-				case "real": return 9;
-				case "varchar": case "text": return 16;
+			case "boolean": case "bit": return 2;
+			case "integer": return 11;
+			case "bigint": return 12;
+			case "guid": return 10;
+			case "real": return 9;
+			case "varchar": case "text": return 16;
 			}
 			int code = Array.IndexOf(names, (typeName ?? "").ToLowerInvariant());
 			return code > 0 ? code : 16;
@@ -66,14 +66,14 @@ namespace rro230o {
 		public static int[] E(XR connection, int type, string size, string precision, string scale, bool isKey) {
 			int[] defaults;
 			switch (type) {
-				case 16: case 1: defaults = new[] { isKey ? 255 : 2000, 0, 0 }; break;
-				case 11: defaults = new[] { 4, 10, 0 }; break;
-				case 12: defaults = new[] { 8, 19, 0 }; break;
-				case 8: defaults = new[] { 8, 15, 0 }; break;
-				case 9: defaults = new[] { 4, 7, 0 }; break;
-				case 7: defaults = new[] { 16, 38, 10 }; break;
-				case 6: case 14: defaults = new[] { 8, 23, 3 }; break;
-				default: defaults = new[] { 0, 0, 0 }; break;
+			case 16: case 1: defaults = new[] { isKey ? 255 : 2000, 0, 0 }; break;
+			case 11: defaults = new[] { 4, 10, 0 }; break;
+			case 12: defaults = new[] { 8, 19, 0 }; break;
+			case 8: defaults = new[] { 8, 15, 0 }; break;
+			case 9: defaults = new[] { 4, 7, 0 }; break;
+			case 7: defaults = new[] { 16, 38, 10 }; break;
+			case 6: case 14: defaults = new[] { 8, 23, 3 }; break;
+			default: defaults = new[] { 0, 0, 0 }; break;
 			}
 			int value;
 			if (int.TryParse(size, out value)) defaults[0] = value;

@@ -251,13 +251,13 @@ namespace rro230o {
 				object value = rows.Select(row => row[index]).FirstOrDefault(each => each != null);
 				if (value == null) return 16;
 				switch (System.Type.GetTypeCode(value.GetType())) {
-					case TypeCode.Boolean: return 2;
-					case TypeCode.Int32: case TypeCode.Int16: case TypeCode.Byte: return 11;
-					case TypeCode.Int64: return 12;
-					case TypeCode.Double: case TypeCode.Single: return 8;
-					case TypeCode.Decimal: return 7;
-					case TypeCode.DateTime: return 6;
-					default: return 16;
+				case TypeCode.Boolean: return 2;
+				case TypeCode.Int32: case TypeCode.Int16: case TypeCode.Byte: return 11;
+				case TypeCode.Int64: return 12;
+				case TypeCode.Double: case TypeCode.Single: return 8;
+				case TypeCode.Decimal: return 7;
+				case TypeCode.DateTime: return 6;
+				default: return 16;
 				}
 			}
 
@@ -345,11 +345,11 @@ namespace rro230o {
 					List<object> values = env.Group.Select(row => all ? 1 : Value(arguments.Get(0), new Env(env.Relation, row, env.Outer))).Where(value => value != null).ToList();
 					if (formula.IsDistinct()) values = values.Where((value, index) => values.FindIndex(other => Compare(other, value) == 0) == index).ToList();
 					switch (name) {
-						case "COUNT": return values.Count;
-						case "MIN": return values.Count == 0 ? null : values.Aggregate((a, b) => Compare(a, b) <= 0 ? a : b);
-						case "MAX": return values.Count == 0 ? null : values.Aggregate((a, b) => Compare(a, b) >= 0 ? a : b);
-						case "SUM": return values.Count == 0 ? null : (object)values.Sum(value => Convert.ToDecimal(value, CultureInfo.InvariantCulture));
-						default: return values.Count == 0 ? null : (object)values.Average(value => Convert.ToDecimal(value, CultureInfo.InvariantCulture));
+					case "COUNT": return values.Count;
+					case "MIN": return values.Count == 0 ? null : values.Aggregate((a, b) => Compare(a, b) <= 0 ? a : b);
+					case "MAX": return values.Count == 0 ? null : values.Aggregate((a, b) => Compare(a, b) >= 0 ? a : b);
+					case "SUM": return values.Count == 0 ? null : (object)values.Sum(value => Convert.ToDecimal(value, CultureInfo.InvariantCulture));
+					default: return values.Count == 0 ? null : (object)values.Average(value => Convert.ToDecimal(value, CultureInfo.InvariantCulture));
 					}
 				}
 				IFunction function;
@@ -365,13 +365,13 @@ namespace rro230o {
 					object left = Value(comparison.GetLeft(), env), right = Value(comparison.GetRight(), env);
 					if (left == null || right == null) return null;
 					switch (comparison.GetOperator()) {
-						case SqlComparisonType.EQUAL: return Compare(left, right) == 0;
-						case SqlComparisonType.NOT_EQUAL: return Compare(left, right) != 0;
-						case SqlComparisonType.LESS: return Compare(left, right) < 0;
-						case SqlComparisonType.LESS_EQUAL: return Compare(left, right) <= 0;
-						case SqlComparisonType.GREATER: return Compare(left, right) > 0;
-						case SqlComparisonType.GREATER_EQUAL: return Compare(left, right) >= 0;
-						default: return Like(Text(left), Text(right)) == (comparison.GetOperator() == SqlComparisonType.LIKE);
+					case SqlComparisonType.EQUAL: return Compare(left, right) == 0;
+					case SqlComparisonType.NOT_EQUAL: return Compare(left, right) != 0;
+					case SqlComparisonType.LESS: return Compare(left, right) < 0;
+					case SqlComparisonType.LESS_EQUAL: return Compare(left, right) <= 0;
+					case SqlComparisonType.GREATER: return Compare(left, right) > 0;
+					case SqlComparisonType.GREATER_EQUAL: return Compare(left, right) >= 0;
+					default: return Like(Text(left), Text(right)) == (comparison.GetOperator() == SqlComparisonType.LIKE);
 					}
 				}
 				SqlLogicalCriteria logical = expression as SqlLogicalCriteria;

@@ -107,11 +107,11 @@ namespace App.Cryptography {
 			foreach (Match pair in Regex.Matches(challenge, "(\\w+)\\s*=\\s*(?:\"([^\"]*)\"|([^,\\s]*))")) {
 				string value = pair.Groups[2].Success ? pair.Groups[2].Value : pair.Groups[3].Value;
 				switch (pair.Groups[1].Value.ToLowerInvariant()) {
-					case "realm": realm = value; break;
-					case "nonce": nonce = value; break;
-					case "opaque": opaque = value; break;
-					case "algorithm": algorithm = value; break;
-					case "qop": qop = value; break;
+				case "realm": realm = value; break;
+				case "nonce": nonce = value; break;
+				case "opaque": opaque = value; break;
+				case "algorithm": algorithm = value; break;
+				case "qop": qop = value; break;
 				}
 			}
 		}

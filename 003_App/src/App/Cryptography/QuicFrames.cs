@@ -115,75 +115,75 @@ namespace App.Cryptography {
 			int start = input.Position;
 			int kind = (int)input.ReadVarint();
 			switch (kind) {
-				case 0:
-					int count = 1;
-					while (input.P() > 0 && input.Data[input.Position] == 0) {
-						input.Position++;
-						count++;
-					}
-					return new PaddingFrame(count);
-				case 1:
-					return new PingFrame();
-				case 2:
-				case 3:
-					return AckFrame.Read(input, kind);
-				case 4:
-					return new ResetStreamFrame(input.ReadVarint(), input.ReadVarint(), input.ReadVarint());
-				case 5:
-					StopSendingFrame stop = new StopSendingFrame();
-					stop.s = input.ReadVarint();
-					stop.Error = input.ReadVarint();
-					return stop;
-				case 6:
-					long offset = input.ReadVarint();
-					return new CryptoFrame(offset, input.ReadBytes((int)input.ReadVarint()));
-				case 7:
-					input.ReadBytes((int)input.ReadVarint());
-					break;
-				case 0x10:
-					return new MaxDataFrame(input.ReadVarint());
-				case 0x11:
-					return new MaxStreamDataFrame(input.ReadVarint(), input.ReadVarint());
-				case 0x12:
-				case 0x13:
-					MaxStreamsFrame streams = new MaxStreamsFrame();
-					streams.type = kind;
-					streams.p = input.ReadVarint();
-					return streams;
-				case 0x14:
-					return new DataBlockedFrame(input.ReadVarint());
-				case 0x15:
-					return new StreamDataBlockedFrame(input.ReadVarint(), input.ReadVarint());
-				case 0x16:
-				case 0x17:
-				case 0x19:
-					input.ReadVarint();
-					break;
-				case 0x18:
-					NewConnectionIdFrame newId = new NewConnectionIdFrame();
-					newId.s = input.ReadVarint();
-					input.ReadVarint();
-					newId.G = input.ReadBytes(input.ReadByte());
-					input.ReadBytes(16);
-					return newId;
-				case 0x1a:
-				case 0x1b:
-					input.ReadBytes(8);
-					break;
-				case 0x1c:
-				case 0x1d:
-					long code = input.ReadVarint();
-					long frameType = kind == 0x1c ? input.ReadVarint() : 0;
-					byte[] reason = input.ReadBytes((int)input.ReadVarint());
-					ConnectionCloseInfo close = new ConnectionCloseInfo(kind, code, "", frameType);
-					close.B = reason;
-					return close;
-				case 0x1e:
-					break;
-				default:
-					if (kind >= 8 && kind <= 15)
-						return StreamFrame.Read(input, kind);
-					throw new QuicException(1007, "Unknown frame type 0x" + kind.ToString("x") + ".");
+			case 0:
+				int count = 1;
+				while (input.P() > 0 && input.Data[input.Position] == 0) {
+					input.Position++;
+					count++;
+				}
+				return new PaddingFrame(count);
+			case 1:
+				return new PingFrame();
+			case 2:
+			case 3:
+				return AckFrame.Read(input, kind);
+			case 4:
+				return new ResetStreamFrame(input.ReadVarint(), input.ReadVarint(), input.ReadVarint());
+			case 5:
+				StopSendingFrame stop = new StopSendingFrame();
+				stop.s = input.ReadVarint();
+				stop.Error = input.ReadVarint();
+				return stop;
+			case 6:
+				long offset = input.ReadVarint();
+				return new CryptoFrame(offset, input.ReadBytes((int)input.ReadVarint()));
+			case 7:
+				input.ReadBytes((int)input.ReadVarint());
+				break;
+			case 0x10:
+				return new MaxDataFrame(input.ReadVarint());
+			case 0x11:
+				return new MaxStreamDataFrame(input.ReadVarint(), input.ReadVarint());
+			case 0x12:
+			case 0x13:
+				MaxStreamsFrame streams = new MaxStreamsFrame();
+				streams.type = kind;
+				streams.p = input.ReadVarint();
+				return streams;
+			case 0x14:
+				return new DataBlockedFrame(input.ReadVarint());
+			case 0x15:
+				return new StreamDataBlockedFrame(input.ReadVarint(), input.ReadVarint());
+			case 0x16:
+			case 0x17:
+			case 0x19:
+				input.ReadVarint();
+				break;
+			case 0x18:
+				NewConnectionIdFrame newId = new NewConnectionIdFrame();
+				newId.s = input.ReadVarint();
+				input.ReadVarint();
+				newId.G = input.ReadBytes(input.ReadByte());
+				input.ReadBytes(16);
+				return newId;
+			case 0x1a:
+			case 0x1b:
+				input.ReadBytes(8);
+				break;
+			case 0x1c:
+			case 0x1d:
+				long code = input.ReadVarint();
+				long frameType = kind == 0x1c ? input.ReadVarint() : 0;
+				byte[] reason = input.ReadBytes((int)input.ReadVarint());
+				ConnectionCloseInfo close = new ConnectionCloseInfo(kind, code, "", frameType);
+				close.B = reason;
+				return close;
+			case 0x1e:
+				break;
+			default:
+				if (kind >= 8 && kind <= 15)
+					return StreamFrame.Read(input, kind);
+				throw new QuicException(1007, "Unknown frame type 0x" + kind.ToString("x") + ".");
 			}
 			return new QuicFrame(kind, PacketUtil.CopyRange(input.Data, start + 1, input.Position - start - 1));
 		}

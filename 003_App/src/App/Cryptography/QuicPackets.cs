@@ -116,16 +116,16 @@ namespace App.Cryptography {
 					packet = retry;
 				} else {
 					switch ((first >> 4) & 3) {
-						case 0:
-							packet = new InitialPacket();
-							((InitialPacket)packet).i(input.ReadBytes((int)input.ReadVarint()));
-							break;
-						case 1:
-							packet = new ZeroRttPacket();
-							break;
-						default:
-							packet = new HandshakePacket();
-							break;
+					case 0:
+						packet = new InitialPacket();
+						((InitialPacket)packet).i(input.ReadBytes((int)input.ReadVarint()));
+						break;
+					case 1:
+						packet = new ZeroRttPacket();
+						break;
+					default:
+						packet = new HandshakePacket();
+						break;
 					}
 					end = (int)input.ReadVarint();
 					end += input.Position;

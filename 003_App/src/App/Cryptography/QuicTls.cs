@@ -218,33 +218,33 @@ namespace App.Cryptography {
 			body.Position = 4;
 			byte[] hashBefore = QuicHkdf.Hash(transcript.ToArray());
 			switch (state * 100 + type) {
-				case 102:
-					ServerHello(body);
-					transcript.Write(message, 0, message.Length);
-					DeriveHandshakeKeys();
-					state = 2;
+			case 102:
+				ServerHello(body);
+				transcript.Write(message, 0, message.Length);
+				DeriveHandshakeKeys();
+				state = 2;
+				return;
+			case 208:
+				Extensions(body, Read(body, 2));
+				state = 3;
+				break;
+			case 311:
+				Certificate(body);
+				state = 4;
+				break;
+			case 415:
+				CertificateVerify(body, hashBefore);
+				state = 5;
+				break;
+			case 520:
+				transcript.Write(message, 0, message.Length);
+				Finished(body, hashBefore);
+				state = 6;
+				return;
+			default:
+				if (type == 4 && state == 6)
 					return;
-				case 208:
-					Extensions(body, Read(body, 2));
-					state = 3;
-					break;
-				case 311:
-					Certificate(body);
-					state = 4;
-					break;
-				case 415:
-					CertificateVerify(body, hashBefore);
-					state = 5;
-					break;
-				case 520:
-					transcript.Write(message, 0, message.Length);
-					Finished(body, hashBefore);
-					state = 6;
-					return;
-				default:
-					if (type == 4 && state == 6)
-						return;
-					throw new QuicException(1013, "Unexpected TLS handshake message " + type + ".");
+				throw new QuicException(1013, "Unexpected TLS handshake message " + type + ".");
 			}
 			transcript.Write(message, 0, message.Length);
 		}
@@ -342,16 +342,16 @@ namespace App.Cryptography {
 			byte[] signature = body.ReadBytes(Read(body, 2));
 			string algorithm;
 			switch (scheme) {
-				case 0x0403: algorithm = "SHA256WITHECDSA"; break;
-				case 0x0503: algorithm = "SHA384WITHECDSA"; break;
-				case 0x0804: algorithm = "SHA256WITHRSAANDMGF1"; break;
-				case 0x0805: algorithm = "SHA384WITHRSAANDMGF1"; break;
-				case 0x0806: algorithm = "SHA512WITHRSAANDMGF1"; break;
-				case 0x0401: algorithm = "SHA256WITHRSA"; break;
-				case 0x0501: algorithm = "SHA384WITHRSA"; break;
-				case 0x0601: algorithm = "SHA512WITHRSA"; break;
-				case 0x0807: algorithm = "Ed25519"; break;
-				default: throw new QuicException(1013, "Unsupported signature scheme 0x" + scheme.ToString("x4") + ".");
+			case 0x0403: algorithm = "SHA256WITHECDSA"; break;
+			case 0x0503: algorithm = "SHA384WITHECDSA"; break;
+			case 0x0804: algorithm = "SHA256WITHRSAANDMGF1"; break;
+			case 0x0805: algorithm = "SHA384WITHRSAANDMGF1"; break;
+			case 0x0806: algorithm = "SHA512WITHRSAANDMGF1"; break;
+			case 0x0401: algorithm = "SHA256WITHRSA"; break;
+			case 0x0501: algorithm = "SHA384WITHRSA"; break;
+			case 0x0601: algorithm = "SHA512WITHRSA"; break;
+			case 0x0807: algorithm = "Ed25519"; break;
+			default: throw new QuicException(1013, "Unsupported signature scheme 0x" + scheme.ToString("x4") + ".");
 			}
 			byte[] content = new byte[64 + 34 + transcriptHash.Length];
 			for (int i = 0; i < 64; i++)
@@ -459,15 +459,15 @@ namespace App.Cryptography {
 				long id = input.ReadVarint();
 				PacketBuffer value = new PacketBuffer(input.ReadBytes((int)input.ReadVarint()));
 				switch ((int)Math.Min(id, 0x100)) {
-					case 0x01: peer.x = (int)value.ReadVarint(); break;
-					case 0x04: peer.L = value.ReadVarint(); break;
-					case 0x05: peer.BidiLocal = value.ReadVarint(); break;
-					case 0x06: peer.BidiRemote = value.ReadVarint(); break;
-					case 0x07: peer.Uni = value.ReadVarint(); break;
-					case 0x08: peer.avl = value.ReadVarint(); break;
-					case 0x09: peer.p = value.ReadVarint(); break;
-					case 0x0b: peer.n = value.ReadVarint(); break;
-					case 0x0f: peer.I = value.Data; break;
+				case 0x01: peer.x = (int)value.ReadVarint(); break;
+				case 0x04: peer.L = value.ReadVarint(); break;
+				case 0x05: peer.BidiLocal = value.ReadVarint(); break;
+				case 0x06: peer.BidiRemote = value.ReadVarint(); break;
+				case 0x07: peer.Uni = value.ReadVarint(); break;
+				case 0x08: peer.avl = value.ReadVarint(); break;
+				case 0x09: peer.p = value.ReadVarint(); break;
+				case 0x0b: peer.n = value.ReadVarint(); break;
+				case 0x0f: peer.I = value.Data; break;
 				}
 			}
 			return peer;

@@ -57,16 +57,16 @@ namespace System.Data.CData.RSS {
 
 		public override Type GetFieldType(int ordinal) {
 			switch (Columns[ordinal].GetDataType()) {
-				case 1: return typeof(byte[]);
-				case 2: return typeof(bool);
-				case 3: return typeof(byte);
-				case 4: return typeof(short);
-				case 5: case 6: case 14: return typeof(DateTime);
-				case 7: return typeof(decimal);
-				case 8: case 9: return typeof(double);
-				case 11: return typeof(int);
-				case 12: return typeof(long);
-				default: return typeof(string);
+			case 1: return typeof(byte[]);
+			case 2: return typeof(bool);
+			case 3: return typeof(byte);
+			case 4: return typeof(short);
+			case 5: case 6: case 14: return typeof(DateTime);
+			case 7: return typeof(decimal);
+			case 8: case 9: return typeof(double);
+			case 11: return typeof(int);
+			case 12: return typeof(long);
+			default: return typeof(string);
 			}
 		}
 
