@@ -41,6 +41,7 @@ namespace System.Data.CData.RSS {
           changeService.ComponentChanged -= OnComponentChanged;
           changeService = null;
         }
+      base.Dispose(disposing);
     }
 
     /// <summary>

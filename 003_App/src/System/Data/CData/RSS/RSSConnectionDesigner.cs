@@ -15,7 +15,7 @@ namespace System.Data.CData.RSS {
     /// change and can undo it.
     /// </summary>
     public void OnConnectionString(object sender, EventArgs e) {
-      RSSConnectionStringEditor editor = new RSSConnectionStringEditor(Component.Site);
+      using RSSConnectionStringEditor editor = new RSSConnectionStringEditor(Component.Site);
       editor.Site = Component.Site;
       RSSConnectionStringBuilder cnc = new RSSConnectionStringBuilder();
       cnc.ConnectionString = (Component as System.Data.Common.DbConnection).ConnectionString;

@@ -72,8 +72,8 @@ namespace System.Data.CData.RSS {
       }
 
       IDictionary<string, string> sqlinfo = new Dictionary<string, string>();
-      RSSCommand command = new RSSCommand("SELECT NAME, VALUE FROM sys_sqlinfo", (RSSConnection)(object)Connection);
-      RSSDataReader reader = command.ExecuteReader();
+      using RSSCommand command = new RSSCommand("SELECT NAME, VALUE FROM sys_sqlinfo", (RSSConnection)(object)Connection);
+      using RSSDataReader reader = command.ExecuteReader();
       while (reader.Read()) {
         object name = reader.GetValue("NAME");
         object value = reader.GetValue("VALUE");

@@ -148,7 +148,7 @@ namespace System.Data.CData.RSS {
     /// the connection is created with an empty connection string.
     /// </summary>
     protected override IComponent[] CreateComponentsCore(IDesignerHost host, IDictionary defaultValues) {
-      RSSConnectionStringEditor editor = new RSSConnectionStringEditor(host);
+      using RSSConnectionStringEditor editor = new RSSConnectionStringEditor(host);
       editor.ConnectionStringBuilder = new RSSConnectionStringBuilder();
       IComponent[] comps = base.CreateComponentsCore(host, defaultValues);
       if (editor.ShowDialog() == DialogResult.OK) {
