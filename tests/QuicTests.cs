@@ -204,12 +204,38 @@ public class QuicTests {
 	public void QuicStreamClosesOnTheFrameThatCompletesIt() {
 		Client client = new Client();
 		object connection = client.Connection;
-		((StreamManager)typeof(QuicConnection).GetField("Y", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).K(1);
+		((StreamManager)typeof(QuicConnection).GetField("Y", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).K(2);
 		QuicPacket packet = new QuicPacket();
 		packet.D(new StreamFrame(3, 2, new byte[1], true));
 		packet.D(new StreamFrame(3, 0, new byte[2], false));
 		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { packet });
 		Assert.Equal(new[] { "closed 3" }, client.Events);
+		// A frame of the closed stream neither ends its packet nor fails when a packet carrying one is lost.
+		packet = new QuicPacket();
+		packet.D(new StreamFrame(3, 0, new byte[2], false));
+		packet.D(new StreamFrame(7, 0, new byte[1], true));
+		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { packet });
+		Assert.Equal(new[] { "closed 3", "closed 7" }, client.Events);
+		OneRttPacket lost = new OneRttPacket();
+		lost.D(new StreamFrame(3, 0, new byte[2], false));
+		((QuicConnection)connection).ProcessLostPackets(new ObjectList { new SentPacketInfo(lost, 0) });
+	}
+
+	[Fact]
+	public void QuicIgnoredRetryKeepsTheHandshakeState() {
+		Client client = new Client();
+		object connection = client.Connection;
+		FieldInfo recovery = typeof(QuicConnection).GetField("atx", BindingFlags.NonPublic | BindingFlags.Instance), ids = typeof(QuicConnection).GetField("atw", BindingFlags.NonPublic | BindingFlags.Instance);
+		object before = recovery.GetValue(connection);
+		byte[] destination = ((CryptoKeys)ids.GetValue(connection)).V();
+		// A RETRY after the first one (state 2), and one whose integrity tag fails (state 1).
+		foreach (int state in new[] { 2, 1 }) {
+			typeof(QuicConnection).GetField("auc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, state);
+			RetryPacket retry = new RetryPacket { Scid = new byte[] { 1, 2, 3, 4 }, Token = new byte[4], Tag = new byte[16], Pseudo = new byte[] { 0xf0, 0, 0, 0, 1 } };
+			typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { retry });
+			Assert.Same(before, recovery.GetValue(connection));
+			Assert.Same(destination, ((CryptoKeys)ids.GetValue(connection)).V());
+		}
 	}
 
 	[Fact]

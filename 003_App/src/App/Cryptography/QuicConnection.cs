@@ -724,12 +724,6 @@ namespace App.Cryptography
             }
             else if (packet is RetryPacket retryPacket)
             {
-                // Replacing atx on RETRY also restarts the avu, H and D counters used as packet
-                // numbers.
-                atx = new LossRecovery(this);
-
-                atw.D(retryPacket.M());
-
                 // Only the first RETRY, seen while auc is still 1, is acted on.
                 if (auc != 1)
                 {
@@ -750,6 +744,12 @@ namespace App.Cryptography
                     Trace("Failed to verify RETRY INTEGRITY TAG. Abort the connection.");
                     return;
                 }
+
+                // Replacing atx on RETRY also restarts the avu, H and D counters used as packet
+                // numbers.
+                atx = new LossRecovery(this);
+
+                atw.D(retryPacket.M());
 
                 // aun becomes the token written into every later Initial by BuildInitialPacket.
                 aun = retryPacket.K();
@@ -939,7 +939,7 @@ namespace App.Cryptography
                             {
                                 LogVerbose("Recv STREAM frame for an old stream: " + streamFrame.t + ", ignore it");
 
-                                return;
+                                continue;
                             }
 
                             LogVerbose("Open stream: " + streamFrame.t);
@@ -2131,6 +2131,12 @@ namespace App.Cryptography
                         {
                             var streamFrame = (StreamFrame) frame;
                             var stream = Y.O(streamFrame.t);
+
+                            // The stream may be closed already: nothing of it is left to resend.
+                            if (stream == null)
+                            {
+                                continue;
+                            }
 
                             stream.D(streamFrame);
 
