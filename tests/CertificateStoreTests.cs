@@ -221,4 +221,14 @@ public class CertificateStoreTests : IDisposable {
 		Ca("-gencrl -crl_lastupdate 200101000000Z -crl_nextupdate 200201000000Z -out served");
 		Assert.Equal(276, Check(manager, "CheckCRL"));
 	}
+
+	[Fact]
+	public void BerCodecReadsOnAfterAnIndefiniteValueAndWritesATaggedOid() {
+		BerCodec reader = new BerCodec(new byte[] { 0x30, 0x80, 0x04, 0x01, 0x41, 0x00, 0x00, 0x04, 0x01, 0x42 });
+		Assert.Equal(new byte[] { 0x41 }, reader.ReadValueBytes());
+		Assert.Equal(new byte[] { 0x42 }, reader.ReadValueBytes());
+		BerCodec writer = new BerCodec();
+		writer.WriteOidWithTag("1.2.840", 0x88);
+		Assert.Equal(new byte[] { 0x88, 0x03, 0x2A, 0x86, 0x48 }, writer.GetEncoded());
+	}
 }

@@ -127,9 +127,10 @@ public class OAuthTests {
 	}
 
 	[Theory]
-	[InlineData("s-42", true)]
-	[InlineData("forged", false)]
-	public void AuthorizationCodeComesToTheWebServerWithItsState(string returnedState, bool accepted) {
+	[InlineData("s-42", true, false)]
+	[InlineData("forged", false, false)]
+	[InlineData("s-42", true, true)]
+	public void AuthorizationCodeComesToTheWebServerWithItsState(string returnedState, bool accepted, bool pkce) {
 		InstallBrowser();
 		List<string> requests = new List<string>();
 		string server = Serve((line, body) => {
@@ -142,12 +143,18 @@ public class OAuthTests {
 		flow.SetServerAuthURL(server + "/authorize");
 		flow.SetState("s-42");
 		flow.ApplyOption(new ConfigRequest("WebServerHost=127.0.0.1"));
+		if (pkce) {
+			// The flow builds the URL again before the browser opens it.
+			flow.ApplyOption(new ConfigRequest("CodeChallengeMethod=1"));
+			flow.BuildAuthorizationUrl();
+		}
 		if (!accepted) {
 			Assert.Equal(809, Assert.Throws<QuicException>(() => flow.GetBearerHeader()).GetCode());
 			return;
 		}
 		Assert.Equal("Bearer " + Jwt, flow.GetBearerHeader());
-		Assert.Matches("^POST /token HTTP/1.1 code=c-9&redirect_uri=http%3A%2F%2F127.0.0.1%3A[0-9]+&client_id=app&client_secret=secret&grant_type=authorization_code", requests[1]);
+		string verifier = pkce ? "code_verifier=" + Regex.Escape(Regex.Match(requests[0], "code_challenge=([^& ]+)").Groups[1].Value) + "&" : "";
+		Assert.Matches("^POST /token HTTP/1.1 code=c-9&redirect_uri=http%3A%2F%2F127.0.0.1%3A[0-9]+&client_id=app&client_secret=secret&" + verifier + "grant_type=authorization_code", requests[1]);
 	}
 
 	static byte[] Base64Url(string text) {

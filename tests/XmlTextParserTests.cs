@@ -77,6 +77,8 @@ public class XmlTextParserTests
 		Assert.Equal(new[] { "<a t=x+y", "T:1 + 2 &lt;&#233;&#x41;", "/a" }, sink.Log);
 		var (p, _) = Parse("<a t=\"x&amp;y\">1 &amp; 2 &lt;&#233;&#x41;</a>", 3, true);
 		Assert.Equal("1 & 2 <\u00e9A", p.GetCurrentNodeText());
+		var (_, unquoted) = Parse("<a t=\"x&amp;y\" u=p&amp;q v=r&s></a>", 3);
+		Assert.Equal("<a t=x+y u=p+q v=r&s", unquoted.Log[0]);
 	}
 
 	[Fact]

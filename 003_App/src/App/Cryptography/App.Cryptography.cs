@@ -1263,7 +1263,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
         AddRequestParam("redirect_uri", pb);
         AddRequestParam("scope", nx);
         AddRequestParam("state", pr);
-        if (pq == 0 && qt != 0) {
+        if (pq == 0 && qt != 0 && FindParam("code_challenge", true) < 0) {
           AddRequestParam("code_challenge", CreateCodeChallenge());
           if (qt == 2) {
             AddRequestParam("code_challenge_method", "S256");

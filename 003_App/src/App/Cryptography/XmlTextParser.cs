@@ -1221,6 +1221,7 @@ namespace App.Cryptography {
 								attributeValue.Fu(GetBufferRange(tokenStart, tokenEnd));
 							}
 							attributeValue.Fu(resolved);
+							tokenStart=tokenEnd=entityEnd;
 							state=7;
 							if(ch!=';')
 								position--;
@@ -1698,6 +1699,11 @@ namespace App.Cryptography {
 						while(true) {
 							bool isClose=ch=='>';
 							if(ch=='&') {
+								if(!hasEntityValue) {
+									hasEntityValue=true;
+									attributeValue.y(0);
+								}
+								tokenEnd=position-1;
 								state=15;
 								entityStart=position;
 								break;

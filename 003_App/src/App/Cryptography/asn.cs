@@ -487,6 +487,7 @@ namespace App.Cryptography
 			}
 			else
 			{
+				IsIndefinite = false;
 				ContentLength = lengthByte;
 			}
 
@@ -671,7 +672,7 @@ namespace App.Cryptography
 
 		internal void WriteOidWithTag(string oid, int tagValue)
 		{
-			WriteOidContent(ParseOid(oid), 6);
+			WriteOidContent(ParseOid(oid), tagValue);
 		}
 
 		internal void WriteOid(string oid)
