@@ -1,10 +1,19 @@
-// BinaryFieldOps' scalar multiply and point decompression against BouncyCastle's named curves; Ed448Core's X448 and point encoding against RFC 7748 and RFC 8032.
+// BinaryFieldOps' scalar multiply and point decompression against BouncyCastle's named curves; Ed448Core's X448 and point encoding against RFC 7748 and RFC 8032; RsaProvider's OAEP, PSS and keys against BouncyCastle and the BCL.
 using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using App.Cryptography;
 using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Security;
+using ECPoint = Org.BouncyCastle.Math.EC.ECPoint;
 using Xunit;
 
 public class EllipticCurveTests {
@@ -126,5 +135,60 @@ public class EllipticCurveTests {
 		byte[] notBelowP = Enumerable.Repeat((byte)0xff, 57).ToArray();
 		ExtendedPoint point = new ExtendedPoint();
 		Assert.False(Ed448Core.DecodePoint(ref point, notBelowP));
+	}
+
+	static RSAParameters RsaKey() {
+		using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
+			return rsa.ExportParameters(true);
+	}
+
+	[Fact]
+	public void RsaOaepMatchesBouncyCastle() {
+		RSAParameters key = RsaKey();
+		AsymmetricCipherKeyPair pair = DotNetUtilities.GetRsaKeyPair(key);
+		RsaProvider rsa = new RsaProvider();
+		rsa.ImportParameters(key);
+		byte[] message = Encoding.ASCII.GetBytes("feed item");
+		// MD5 with no label, and the default SHA-1 with a label.
+		foreach (var (hash, label, digest) in new (string, byte[], IDigest)[] { ("MD5", null, new MD5Digest()), (null, Encoding.ASCII.GetBytes("label"), new Sha1Digest()) }) {
+			OaepEncoding oaep = new OaepEncoding(new RsaEngine(), digest, label);
+			oaep.Init(false, pair.Private);
+			byte[] cipher = rsa.EncryptWithPadding(message, true, label, hash, hash);
+			Assert.Equal(message, oaep.ProcessBlock(cipher, 0, cipher.Length));
+			oaep.Init(true, pair.Public);
+			cipher = oaep.ProcessBlock(message, 0, message.Length);
+			Assert.Equal(message, rsa.DecryptWithPadding(cipher, true, label, hash, hash));
+		}
+	}
+
+	[Fact]
+	public void RsaPssSignatureVerifiesInBouncyCastle() {
+		RSAParameters key = RsaKey();
+		RsaProvider rsa = new RsaProvider();
+		rsa.ImportParameters(key);
+		byte[] message = Encoding.ASCII.GetBytes("feed item");
+		byte[] signature = rsa.SignHashPss(new SHA256Managed().ComputeHash(message), true, "SHA256", -1);
+		PssSigner pss = new PssSigner(new RsaEngine(), new Sha256Digest(), 32);
+		pss.Init(false, DotNetUtilities.GetRsaKeyPair(key).Public);
+		pss.BlockUpdate(message, 0, message.Length);
+		Assert.True(pss.VerifySignature(signature));
+	}
+
+	[Fact]
+	public void RsaKeysImportAndExport() {
+		// A key given by its private exponent alone replaces the primes of the key before it.
+		RsaProvider rsa = new RsaProvider();
+		rsa.ImportParameters(RsaKey());
+		RSAParameters second = RsaKey();
+		rsa.ImportParameters(new RSAParameters { Modulus = second.Modulus, Exponent = second.Exponent, D = second.D });
+		byte[] message = Encoding.ASCII.GetBytes("feed item");
+		using (RSACryptoServiceProvider bcl = new RSACryptoServiceProvider()) {
+			bcl.ImportParameters(second);
+			Assert.Equal(message, rsa.DecryptWithPadding(bcl.Encrypt(message, false), false, null, null, null));
+		}
+		// A generated 1024-bit key exports its modulus in 128 bytes, as the other fields, unsigned.
+		Assert.Equal(128, new RsaProvider().ExportParameters(false).Modulus.Length);
+		// A size fixed by a step of 0, as DES gives its key sizes.
+		Assert.True(CryptoHelpers.IsValidKeySize(new[] { new KeySizes(64, 64, 0) }, 64));
 	}
 }

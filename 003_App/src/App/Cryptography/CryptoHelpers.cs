@@ -465,8 +465,8 @@ namespace App.Cryptography
                         ret = saRSACH.VerifySignatureWithHash(ba2, str, ba1, useSaltInELGAMAL, str2, i, useSaltInERSA);
                     }
                 } else if (key is EccKey) {
-                    // ECC verification always asks for "ECDSA", even for keys where Z() is true.
-                    AsymmetricAlgorithm aa = CreateAsymmetricAlgorithm("ECDSA");
+                    // EdDSA or ECDSA is chosen from the key, as SignHashCoreWithPadding signs.
+                    AsymmetricAlgorithm aa = CreateAsymmetricAlgorithm(((EccKey)key).Z() ? "EdDSA" : "ECDSA");
                     if (aa is EcdsaCngAlgorithm) {
                         EcdsaCngAlgorithm NetECDsa = (EcdsaCngAlgorithm)aa;
                         NetECDsa.q((EccKey)key);
@@ -593,10 +593,10 @@ namespace App.Cryptography
 
         private static byte[] DeriveKeyPbkdf2Fips(int i, string str, byte[] ba1, byte[] ba2, int i2)
         {
-            // This check runs on the fourth argument, which DeriveKeyPbkdf2 passes as the password
-            // bytes, even though the message speaks of the salt.
-            if (ba2.Length < 16) {
-                throw new CryptographicException("Salt too short. FIPS mode requires that salt must be at least 16 bytes (128 bits), but the salt is only " + ba2.Length + " bytes.");
+            // This check runs on the third argument, which DeriveKeyPbkdf2 passes as the salt;
+            // the fourth holds the password bytes.
+            if (ba1.Length < 16) {
+                throw new CryptographicException("Salt too short. FIPS mode requires that salt must be at least 16 bytes (128 bits), but the salt is only " + ba1.Length + " bytes.");
             }
             if (ConnectionBase.D()) {
                 return Pbkdf2Deriver.o(i, str, ba1, ba2, i2);
@@ -758,7 +758,7 @@ namespace App.Cryptography
 
         /// <summary>
         /// A size is valid when it lies within a range and is a whole step from its minimum. A step
-        /// of 0 throws DivideByZeroException as soon as a size falls within that range.
+        /// of 0 allows the minimum alone.
         /// </summary>
         public static bool IsValidKeySize(KeySizes[] keySizes, int num)
         {
@@ -766,7 +766,7 @@ namespace App.Cryptography
                 KeySizes ks = keySizes[i];
                 if (num >= GetMinKeySize(ks) && num <= GetMaxKeySize(ks)) {
                     int j = num - GetMinKeySize(ks);
-                    if (j % GetSkipSize(ks) == 0) {
+                    if (GetSkipSize(ks) == 0 ? j == 0 : j % GetSkipSize(ks) == 0) {
                         return true;
                     }
                 }

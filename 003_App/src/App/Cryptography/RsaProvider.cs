@@ -262,7 +262,7 @@ namespace App.Cryptography
                 }
                 else 
                 {
-                    labelHash = EmptySha1Hash;
+                    labelHash = hash.ComputeHash(ConnectionBase.EmptyBytes);
                 }
             }
             else if (hash != null) 
@@ -271,7 +271,7 @@ namespace App.Cryptography
             }
             else 
             {
-                labelHash = EmptySha1Hash;
+                labelHash = CryptoHelpers.CreateHashAlgorithm("SHA1").ComputeHash(label);
             }
             for (int i = 0; i < hashLength; i++) 
             {
@@ -393,7 +393,7 @@ namespace App.Cryptography
                 }
                 else 
                 {
-                    labelHash = EmptySha1Hash;
+                    labelHash = hash.ComputeHash(ConnectionBase.EmptyBytes);
                 }
             }
             else if (hash != null) 
@@ -402,7 +402,7 @@ namespace App.Cryptography
             }
             else 
             {
-                labelHash = EmptySha1Hash;
+                labelHash = CryptoHelpers.CreateHashAlgorithm("SHA1").ComputeHash(label);
             }
             int offset = 0;
             Array.Copy(labelHash, 0, dataBlock, offset, labelHash.Length);
@@ -505,7 +505,7 @@ namespace App.Cryptography
                 this.GenerateKeyPair();
             }
             RSAParameters parameters = default(RSAParameters);
-            parameters.Modulus = this.modulus.S();
+            parameters.Modulus = CryptoHelpers.ToUnsignedBytes(this.modulus);
             parameters.Exponent = CryptoHelpers.ToUnsignedBytes(this.exponent);
             if (includePrivateParameters) 
             {
@@ -557,6 +557,7 @@ namespace App.Cryptography
                 CryptoHelpers.ThrowInvalidKeySize(LegalKeySizesValue);
             }
             KeySizeValue = newModulus.i();
+            this.ClearKeyData();
             this.modulus = newModulus;
             this.exponent = newExponent;
             this.privateExponent = newPrivateExponent;
