@@ -118,7 +118,28 @@ public class ProxiedSocketTests {
 			Relay(stream, int.Parse(lines[0].Split(' ')[1].Split(':')[1]));
 	});
 
+	/// <summary>HTTP CONNECT proxy that answers every request with 503.</summary>
+	static readonly int BusyProxyPort = Serve(client => {
+		NetworkStream stream = client.GetStream();
+		for (string head = ""; !head.EndsWith("\r\n\r\n");)
+			head += (char)ReadExactly(stream, 1)[0];
+		byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 503 Service Unavailable\r\n\r\n");
+		stream.Write(reply, 0, reply.Length);
+		Thread.Sleep(10000);
+	});
+
 	internal static readonly int SilentPort = Serve(client => Thread.Sleep(10000));
+
+	/// <summary>Records the progress messages, such as the dual-stack connect results.</summary>
+	class ProgressSocket : ProxiedSocket {
+		public readonly System.Collections.Generic.List<string> Progress = new System.Collections.Generic.List<string>();
+		public ProgressSocket() : base(null, new object()) {
+		}
+		public override void NotifyProgress(int level, string message, string category) {
+			lock (Progress)
+				Progress.Add(message);
+		}
+	}
 
 	static ProxiedSocket NewSocket(int firewallType = 0, int proxyPort = 0, string user = "bob") {
 		ProxiedSocket socket = new ProxiedSocket(null, new object());
@@ -159,6 +180,7 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket();
 		socket.ConnectToHost("127.0.0.1", EchoPort);
 		Assert.True(socket.IsConnected());
+		Assert.True(socket.IsEndOfLine());
 		AssertEchoes(socket);
 		socket.ConnectInternal(false);
 		Assert.False(socket.IsConnected());
@@ -173,8 +195,14 @@ public class ProxiedSocketTests {
 		int proxyPort = firewallType == 1 ? ConnectPort : firewallType == 3 ? Socks5Port : Socks4Port;
 		ProxiedSocket socket = NewSocket(firewallType, proxyPort);
 		socket.ConnectToHost("127.0.0.1", EchoPort);
+		Assert.True(socket.IsEndOfLine());
 		AssertEchoes(socket);
 		Assert.Equal(118, ConnectFails(NewSocket(firewallType, proxyPort, "eve"), EchoPort).GetCode());
+	}
+
+	[Fact]
+	public void ConnectProxyErrorStatusFails() {
+		Assert.Equal(118, ConnectFails(NewSocket(1, BusyProxyPort), EchoPort).GetCode());
 	}
 
 	[Theory]
@@ -208,6 +236,15 @@ public class ProxiedSocketTests {
 		int port = ((IPEndPoint)closed.LocalEndpoint).Port;
 		closed.Stop();
 		Assert.Equal(700, ConnectFails(NewSocket(), port).GetCode());
+		// Dual stack (IP version 3): the failed connect is reported as a failure, not a success.
+		ProgressSocket dual = new ProgressSocket();
+		dual.OnBytesSent(20);
+		dual.SetRecvBufferSize(3);
+		Assert.Equal(700, ConnectFails(dual, port).GetCode());
+		Func<string> result = () => { lock (dual.Progress) return dual.Progress.Find(m => m.StartsWith("Failed") || m.EndsWith("successfully")); };
+		for (int i = 0; i < 200 && result() == null; i++)
+			Thread.Sleep(50);
+		Assert.Equal("Failed to connect to the remote host", result());
 		int closingPort = Serve(client => client.GetStream().Write(Encoding.ASCII.GetBytes("bye\r\n"), 0, 5));
 		ProxiedSocket socket = NewSocket();
 		socket.ConnectToHost("127.0.0.1", closingPort);

@@ -3510,10 +3510,7 @@ namespace App.Cryptography {
 						if (!(flag)) {
 							OnTunnelEstablished();
 						} else {
-							flag = !(proxyStatusLine[9] == '4');
-							if (!(flag)) {
-								throw new QuicException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
-							}
+							throw new QuicException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
 						}
 					} catch (System.Exception ) {
 						throw new QuicException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
@@ -5289,18 +5286,6 @@ namespace App.Cryptography {
 				}
 			}
 
-			flag = base.LastError != null;
-			if (!(flag)) {
-				socket.SetHandshakeComplete(true);
-				socket.BeginReceive();
-			} else {
-				try {
-					ConnectCore(false, false);
-				} catch (QuicException ex) {
-					closeError = ex;
-				}
-			}
-
 			flag = connectionState != 2 && error == null;
 			if (!(flag)) {
 				NotifyConnectResult(error);
@@ -5352,12 +5337,9 @@ namespace App.Cryptography {
 				flag = !(error == null);
 				if (!(flag)) {
 					NotifyStatus(0, "OK");
-					// The ready event is raised here only for direct connections. Tunnelled ones
-					// raise it elsewhere.
-					flag = !NeedsFirewall();
-					if (!(flag)) {
-						RaiseReadyToSend();
-					}
+					// The ready event follows every successful connect, direct or tunnelled.
+					// TryFinishConnect raises it again once a blocked send can go on.
+					RaiseReadyToSend();
 				} else {
 					NotifyStatus(error.GetCode(), error.GetDescription());
 				}

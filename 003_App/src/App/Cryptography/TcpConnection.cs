@@ -911,6 +911,9 @@ namespace App.Cryptography
 
         private void ConnectWorker(object state)
         {
+            // OnConnected clears bje once it has reported a failed connect, so the Happy Eyeballs
+            // check below reads the error kept here.
+            QuicException connectError = null;
             lock (R)
             {
                 // A connect queued for an earlier socket is dropped if the socket has since been
@@ -991,6 +994,7 @@ namespace App.Cryptography
                 // The spare buffer is allocated only when reduceMemoryAllocation is set, and it
                 // matches the receive buffer length.
                 bix = s.reduceMemoryAllocation ? new byte[biw.Length] : null;
+                connectError = bje;
                 OnConnected(bir);
             }
             catch
@@ -1001,7 +1005,7 @@ namespace App.Cryptography
             // starts over.
             if (GetIPVersion() == 3)
             {
-                if (bje == null)
+                if (connectError == null)
                 {
                     dualStackConnector.SetSucceeded(true);
                     dualStackConnector.SetIPv6Connected(remoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
