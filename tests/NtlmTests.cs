@@ -1,4 +1,4 @@
-// NtlmAuthenticator's client tokens checked against MS-NLMP computed here, and an NTLM CONNECT through an in-test proxy.
+// NtlmAuthenticator's client tokens and sealed messages checked against MS-NLMP computed here, and an NTLM CONNECT through an in-test proxy.
 using System;
 using System.Linq;
 using System.Net.Sockets;
@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using App.Cryptography;
 using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
 using Xunit;
 
 public class NtlmTests {
@@ -118,6 +120,34 @@ public class NtlmTests {
 		byte[] data = MD5.Create().ComputeHash(ServerChallenge.Concat(clientChallenge).ToArray()).Take(8).ToArray();
 		byte[] expected = Des(ntHash.Take(7).ToArray(), data).Concat(Des(ntHash.Skip(7).Take(7).ToArray(), data)).Concat(Des(new byte[] { ntHash[14], ntHash[15], 0, 0, 0, 0, 0 }, data)).ToArray();
 		Assert.Equal(expected, Field(m, 20));
+	}
+
+	[Fact]
+	public void SealedServerMessagesAreVerifiedAndDecryptedInTurn() {
+		NtlmAuthenticator ntlm = new NtlmAuthenticator(false, false, false);
+		ntlm.SetAuthComplete(true);
+		byte[] m = ntlm.GetAuthenticationToken("NTLM", "User", "Domain", "Password", "proxy", Challenge(0x1 | 0x10 | 0x20 | 0x200 | 0x80000 | 0x20000000 | 0x40000000, true), null);
+		// MS-NLMP 3.3.2, 3.4.5: the exported session key is sent under HMAC-MD5(NTOWFv2, NTProofStr); the server's keys come from it.
+		byte[] key = new byte[16], proof = Field(m, 20).Take(16).ToArray();
+		RC4Engine rc4 = new RC4Engine();
+		rc4.Init(true, new KeyParameter(new HMACMD5(NtowfV2()).ComputeHash(proof)));
+		rc4.ProcessBytes(Field(m, 52), 0, 16, key, 0);
+		Func<string, byte[]> serverKey = use => MD5.Create().ComputeHash(key.Concat(Encoding.ASCII.GetBytes("session key to server-to-client " + use + " key magic constant\0")).ToArray());
+		rc4.Init(true, new KeyParameter(serverKey("sealing")));
+		// MS-NLMP 3.4.3: version 1, checksum RC4(HMAC-MD5(signing key, seq + message)[0..8]) after the message on the same stream, seq.
+		Func<int, string, byte[]> seal = (seq, text) => {
+			byte[] plain = Encoding.ASCII.GetBytes(text), number = BitConverter.GetBytes(seq), sealedMessage = new byte[16 + plain.Length];
+			rc4.ProcessBytes(plain, 0, plain.Length, sealedMessage, 16);
+			rc4.ProcessBytes(new HMACMD5(serverKey("signing")).ComputeHash(number.Concat(plain).ToArray()), 0, 8, sealedMessage, 4);
+			sealedMessage[0] = 1;
+			number.CopyTo(sealedMessage, 12);
+			return sealedMessage;
+		};
+		Assert.Equal("first", Encoding.ASCII.GetString(ntlm.ProcessMessage(seal(0, "first"), 0, new bool[1])));
+		Assert.Equal("second", Encoding.ASCII.GetString(ntlm.ProcessMessage(seal(1, "second"), 0, new bool[1])));
+		byte[] damaged = seal(2, "third");
+		damaged[16] ^= 1;
+		Assert.Contains("signature", Assert.ThrowsAny<Exception>(() => ntlm.ProcessMessage(damaged, 0, new bool[1])).Message);
 	}
 
 	[Fact]

@@ -1,4 +1,4 @@
-// ConnectionServer on 127.0.0.1 with TcpClient peers: two clients at once, events by connection id, send and close, refusals, TLS.
+// ConnectionServer on 127.0.0.1 with TcpClient peers: two clients at once, events by connection id, send and close, refusals, a stop from the accept thread, a short first message, TLS.
 using System;
 using System.Collections.Generic;
 using System.Net.Security;
@@ -13,6 +13,8 @@ public class ServerTests {
 	/// <summary>Records the server's connect, data and disconnect events as "kind id [text]".</summary>
 	internal sealed class Observer : IServerObserver {
 		public readonly List<string> Events = new List<string>();
+		/// <summary>Run on the accept thread when a client is offered.</summary>
+		public Action Accepting;
 		void Add(string line) {
 			lock (Events) {
 				Events.Add(line);
@@ -20,6 +22,8 @@ public class ServerTests {
 			}
 		}
 		public void H(string host, int port, bool[] accept) {
+			if (Accepting != null)
+				Accepting();
 		}
 		public void w(string id, int code, string description) {
 			Add("connect " + id);
@@ -107,6 +111,30 @@ public class ServerTests {
 		} finally {
 			server.SetListening(false);
 		}
+	}
+
+	[Fact]
+	public void AHandlerOnTheAcceptThreadStopsListening() {
+		Observer observer = new Observer();
+		ConnectionServer server = new ConnectionServer(observer, new object());
+		ManualResetEvent stopped = new ManualResetEvent(false);
+		observer.Accepting = () => {
+			server.SetListening(false);
+			stopped.Set();
+		};
+		server.SetLocalHost("127.0.0.1");
+		server.SetListening(true);
+		using (Client(server.GetLocalPort(), "one"))
+			Assert.True(stopped.WaitOne(10000));
+	}
+
+	[Fact]
+	public void AFirstMessageUnderFourBytesIsPassedOn() {
+		Observer observer = new Observer();
+		SocketConnection connection = new SocketConnection(new ConnectionServer(observer, new object()), null, new object(), "id");
+		connection.SetSocksVersion(1);
+		connection.NotifyData(new byte[] { 20 }, false);
+		Assert.Equal("data id \u0014", observer.Await("data "));
 	}
 
 	[Fact]

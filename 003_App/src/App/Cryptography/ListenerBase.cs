@@ -337,10 +337,11 @@ namespace App.Cryptography {
 					}
 				}
 				DictionaryUtil.J(((ConnectionBase)this).R);
-				if (waitForThreadPoolCleanup) {
+				if (waitForThreadPoolCleanup && listenerThread != Thread.CurrentThread) {
 					// The accept thread clears listenerThread when it exits; waiting here while
 					// holding R relies on DictionaryUtil.c releasing R, otherwise the thread could
-					// never take the lock.
+					// never take the lock. A handler on the accept thread does not wait for itself:
+					// the accept loop clears its state once the handler returns.
 					while (listenerThread != null) {
 						DictionaryUtil.c(((ConnectionBase)this).R, 20);
 					}

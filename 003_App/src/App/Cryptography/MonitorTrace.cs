@@ -812,12 +812,14 @@ namespace App.Cryptography {
       // code removes it right after the observer is told.
       if (connections.ContainsKey(o)) {
         if (code == 0)
-          pendingRemovals.Add(o);
+          lock (((ConnectionBase)this).R)
+            pendingRemovals.Add(o);
 
         NotifyDisconnect((string) o, code, debug);
 
-        if (code != 0 && connections.ContainsKey(o))
-          connections.Remove(o);
+        lock (((ConnectionBase)this).R)
+          if (code != 0 && connections.ContainsKey(o))
+            connections.Remove(o);
       }
     }
 

@@ -26,6 +26,7 @@ namespace App.Cryptography
         private bool _useSspi = false;
         private bool _extProtection = false;
         private bool _reuseNtResponse = true;
+        private int _receivedSequenceNumber = 0;
         private object _credentials = null;
         private object _securityContext = null;
         private int _flags = 0;
@@ -292,6 +293,31 @@ namespace App.Cryptography
                     if (cipher != null)
                     {
                         cipher.TransformBlock(message, checksum.Length, realMessage.Length, realMessage, 0);
+                        messageEncrypted[0] = true;
+
+                        // The signature (MS-NLMP 3.4.4) is checked against this side's sequence number;
+                        // its encrypted part runs through the same cipher, keeping it in step for the next message.
+                        byte[] seqNum = BitConverter.GetBytes(_receivedSequenceNumber++);
+                        byte[] signingKey = _server ? _clientSigningKey : _serverSigningKey;
+                        byte[] expected = null;
+                        if (signingKey != null)
+                        {
+                            expected = PacketUtil.J(HmacMd5Hash(PacketUtil.iN(seqNum, realMessage), signingKey), 0, 8);
+                            if ((_negotiationFlags & 0x40000000) == 0x40000000)
+                            {
+                                cipher.TransformBlock(expected, 0, 8, expected, 0);
+                            }
+                        }
+                        else
+                        {
+                            cipher.TransformBlock(message, 4, 12, checksum, 4);
+                            expected = PacketUtil.iN(PacketUtil.J(checksum, 4, 4), Crc32(realMessage));
+                        }
+
+                        if (!PacketUtil.BytesEqual(checksum, PacketUtil.iN(PacketUtil.iN(new byte[] { 1, 0, 0, 0 }, expected), seqNum)))
+                        {
+                            throw new CngUnavailableException(0, "Invalid message signature.");
+                        }
                     }
                 }
                 catch (Exception e)
@@ -801,6 +827,21 @@ namespace App.Cryptography
 
                 return k;
             }
+        }
+
+        private static byte[] Crc32(byte[] data)
+        {
+            uint crc = 0xffffffff;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++)
+                {
+                    crc = (crc & 1) == 1 ? (crc >> 1) ^ 0xedb88320 : crc >> 1;
+                }
+            }
+
+            return BitConverter.GetBytes(~crc);
         }
 
         private static byte[] Md4Hash(byte[] data)

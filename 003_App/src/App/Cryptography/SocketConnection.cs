@@ -77,8 +77,8 @@ namespace App.Cryptography {
 		public override void NotifyData(byte[] buffer, bool isText) {
 			// A four-byte message starting 20,0,0,12 right after OnReady armed the flag is
 			// swallowed instead of passed on. Any other data clears the flag, so only the first
-			// message is checked. The buffer must hold at least four bytes when the flag is set.
-			bool compatMessage  = handshakeStage > 0 && (buffer[0] == 20 && buffer[1] == 0 && buffer[2] == 0 && buffer[3] == 12);
+			// message is checked. A message of fewer than four bytes is passed on.
+			bool compatMessage  = handshakeStage > 0 && buffer.Length >= 4 && (buffer[0] == 20 && buffer[1] == 0 && buffer[2] == 0 && buffer[3] == 12);
 			if (compatMessage) {
 				handshakeStage = 0;
 			} else {
