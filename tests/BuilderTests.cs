@@ -69,6 +69,11 @@ public class BuilderTests
 		b.Clear();
 		Assert.Equal(60, b.Timeout);
 		Assert.Null(b["user"]);
+		b = new RSSConnectionStringBuilder("URI=u;Timeout=5");
+		b.ConnectionString = "URI=v";
+		Assert.Equal("uri=v", b.ConnectionString);
+		b.ConnectionString = "";
+		Assert.Equal("", b.ConnectionString);
 	}
 
 	[Fact]

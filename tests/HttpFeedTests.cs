@@ -148,6 +148,24 @@ public class HttpFeedTests {
 		TestFails(Uri(HttpPort) + firewall + "eve");
 	}
 
+	class TypeListener : rro230o.nU {
+		internal string Type;
+		public void v(string contentType) { Type = contentType; }
+		public void E(string content) { }
+		public void P() { }
+		public void wy(char[] buffer) { }
+		public void P(char[] buffer, int start, int count) { }
+		public void h() { }
+		public void m() { }
+	}
+
+	[Fact]
+	public void TheContentTypeReachesTheListenerInAnyLetterCase() {
+		TypeListener listener = new TypeListener();
+		new rro230o.Kia(null, listener).F("content-type", "text/xml");
+		Assert.Equal("text/xml", listener.Type);
+	}
+
 	[Fact]
 	public void AFailedFetchIsNotRetriedWithinAStatement() {
 		int accepted = 0;

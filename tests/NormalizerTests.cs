@@ -2,7 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.CData.RSS;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EvdeFen.Sql;
 using rro230o;
 using Xunit;
@@ -69,6 +71,7 @@ public class NormalizerTests
 		Assert.Equal(new object[] { "Markets rise", "Rain expected", "Team wins final" }, Column("SELECT title AS guid FROM [Example News] ORDER BY guid DESC LIMIT 3").Reverse());
 		Assert.Equal(new object[] { "ANN", "BOB" }, Column("SELECT guid FROM [Example News] WHERE UPPER(DcCreator) IN (SELECT UPPER(DcCreator) AS c FROM [Example News] GROUP BY c) AND guid <> 'n3' ORDER BY 1").Select(g => g.ToString() == "n1" ? "ANN" : "BOB"));
 		Assert.Equal(new[] { "a", "a1", "guid", "guid1", "UPPER", "UPPER1" }, Names("SELECT guid AS a, title AS a, x.guid, y.guid, UPPER(x.title), UPPER(y.title) FROM [Example News] x, [Example News] y WHERE x.guid = y.guid"));
+		Assert.Equal("SELECT [b] AS [a], [c] AS [a2], [a] AS [a1] FROM [t]", Norm("SELECT b AS a, c AS a, a AS a1 FROM t", NormalizationOptions.FixUniqueAlias));
 	}
 
 	[Fact]
@@ -96,5 +99,26 @@ public class NormalizerTests
 		Assert.Equal("SELECT COUNT([value]) AS [n] FROM (SELECT DISTINCT [b] AS [value] FROM [t]) AS [T_distinct]", Norm("SELECT COUNT(DISTINCT b) AS n FROM t", NormalizationOptions.Count_Distinct));
 		Assert.Equal("SELECT CONCAT([a], [b], [c]), LEN([a]) FROM [t]", Norm("SELECT CONCAT(a, CONCAT(b, c)), LENGTH(a) FROM t", NormalizationOptions.ConcatFlatten, NormalizationOptions.FunctionSubstitute));
 		Assert.Equal("SELECT 1 AS [x]", Norm("SELECT 1 AS x FROM DUAL", NormalizationOptions.DummyTable));
+	}
+
+	[Fact]
+	public void ANormalizerUsedTwiceRunsEachStepOncePerStatement()
+	{
+		var normalizer = new SqlNormalizer(new NormalizationOption(NormalizationOptions.Distinct), new Tables(), new List<Exception>());
+		var trace = new StringWriter();
+		TextWriter console = Console.Out;
+		Console.SetOut(TextWriter.Synchronized(trace));
+		TDm.i = true;
+		try
+		{
+			normalizer.Normalize(new SqlParser("SELECT DISTINCT b FROM t").GetStatement());
+			normalizer.Normalize(new SqlParser("SELECT DISTINCT c FROM t").GetStatement());
+		}
+		finally
+		{
+			TDm.i = false;
+			Console.SetOut(console);
+		}
+		Assert.Equal(2, Regex.Matches(trace.ToString(), "After <Distinct>").Count);
 	}
 }

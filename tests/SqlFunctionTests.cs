@@ -72,6 +72,7 @@ public class SqlFunctionTests
 		Assert.Equal(3.0, F("CEIL", "2.1"));
 		Assert.Equal(-1.0, F("SIGN", -0.5));
 		Assert.Equal(Math.PI, F("PI"));
+		Assert.Equal(Math.Exp(1.1), (double)F("EXP", 1.1), 12);
 		Assert.Equal(F("RAND", 7), F("RAND", 7));
 		Assert.Null(F("FLOOR", DBNull.Value));
 	}
@@ -109,6 +110,9 @@ public class SqlFunctionTests
 		Assert.Equal(1, F("ISDATE", "Tue, 10 Jun 2003 04:00:00 GMT"));
 		Assert.Equal(0, F("ISDATE", "not a date"));
 		Assert.Equal("2024-03-05", F("DATE_FORMAT", "2024-03-05 10:00", "%Y-%m-%d"));
+		Assert.Equal("2024-01", F("DATE_FORMAT", "2024-01-01", "%X-%V"));
+		Assert.Equal("2022-52", F("DATE_FORMAT", "2023-01-01", "%x-%v"));
+		Assert.Equal(new DateTime(1901, 1, 1), D(F("DATE_TRUNC", "2000-06-15", "CC")));
 		Assert.Equal(new DateTime(2024, 3, 31), D(F("EOMONTH", "2024-03-05")));
 		Assert.Throws<Vf>(() => F("DATEPART", "fortnight", "2024-01-01"));
 	}

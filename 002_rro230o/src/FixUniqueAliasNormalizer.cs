@@ -110,6 +110,14 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
                         // The suffix is the number of matching columns, e.g. alias "qty" with 2
                         // matches becomes "qty2".
                         string newAlias = alias + count;
+                        // The suffix grows past an alias already in use, e.g. "a", "a", "a1"
+                        // become "a", "a2", "a1".
+                        for (int otherIndex = 0; otherIndex < columns.Size(); otherIndex++) {
+                            if (otherIndex != index && pap.Y(newAlias, columns.Get(otherIndex).GetAlias())) {
+                                newAlias = alias + ++count;
+                                otherIndex = -1;
+                            }
+                        }
                         // A new column is built with the new alias and the other fields copied
                         // over from the old column.
                         if (column is EvdeFen.Sql.SqlGeneralColumn) {

@@ -41,13 +41,13 @@ namespace rro230o
 
       bool keyFound = false;
 
-      // Names with the item prefix are item columns; only the first matching the key name becomes
-      // the key.
+      // Names with the item prefix and its separator are item columns; only the first matching the
+      // key name becomes the key.
       foreach (pWg row in this.rows)
       {
 	string name = row.Ua("ColumnName");
 
-	if (name.StartsWith(this.Y))
+	if (name.StartsWith(this.Y + "_"))
 	{
 	  if (!keyFound && YW.sy(name, this.Y + "_" + base.W))
 	  {

@@ -133,13 +133,13 @@ namespace rro230o
     }
 
     /// <summary>
-    /// Encoded twice, so the title ends up double-escaped inside the attribute.
+    /// Escaped once, as the schema reader unescapes attribute values once.
     /// </summary>
     private string EncodeAttribute (string value)
     {
       if (YW.Lv (value))
 	return value;
-      return YW.Ln(YW.Ln (value));
+      return YW.Ln (value);
     }
 
     private string EncodeValue (string value)

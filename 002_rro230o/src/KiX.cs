@@ -313,7 +313,7 @@ namespace rro230o
     
     // Content-Type is forwarded only when a listener exists and the caller has not asked to ignore
     // it.
-    if (this.listener == null || this.ignoreContentType || !name.Equals("Content-Type"))
+    if (this.listener == null || this.ignoreContentType || !YW.sy(name, "Content-Type"))
       return;
 
     this.listener.v(value);

@@ -25,8 +25,9 @@ internal sealed class SqlNormalizer {
     /// sees the output of the one before it.
     /// </summary>
     public void Normalize(EvdeFen.Sql.SqlStatement statement) {
-        // Steps are built from the options at the start of the run. The call order inside
+        // Steps are built afresh from the options at the start of each run. The call order inside
         // RegisterNormalizers is the order in which they run.
+        normalizers = new Tbo<StatementNormalizer>();
         RegisterNormalizers(options);
         // show normalization information
         if (TDm.i) {

@@ -142,11 +142,13 @@ namespace rro230o {
 					builder.Fi(date.g());
 					break;
 				case 'X':
-					builder.Fi(string.Format("{0:0000}", date.T()));
+					// The year of the %V week: that week rule puts January 1st in week 1, so it is the date's year.
+					builder.Fi(string.Format("{0:0000}", date.M()));
 					break;
 				case 'x':
-					builder.Fi(string.Format("{0:0000}", DateTimeFormatInfo.CurrentInfo.Calendar.GetWeekOfYear(date.SC(), CalendarWeekRule.FirstFullWeek,
-						DayOfWeek.Monday)));
+					// The year of the %v week: January days before the first full week belong to the last year's last week.
+					builder.Fi(string.Format("{0:0000}", date.M() - (date.o() == 1 && DateTimeFormatInfo.CurrentInfo.Calendar.GetWeekOfYear(date.SC(), CalendarWeekRule.FirstFullWeek,
+						DayOfWeek.Monday) > 50 ? 1 : 0)));
 					break;
 				case 'Y':
 					builder.Fi(date.wQ("yyyy"));

@@ -4,6 +4,9 @@ namespace rro230o {
 	
 	class TXZ {
 		private static pKo<string, IFunction> functions;
+
+		// The type initializer fills the registry once, before any thread's call to B can see it.
+		static TXZ() { B(); }
 	
 		public static pKo<string, IFunction> B() {
 			if (functions == null) {

@@ -64,7 +64,7 @@ namespace rro230o {
 				{
 					var year = date.M();
 					if (year > 99) {
-						var century = year / 100;
+						var century = (year - 1) / 100;
 						year = century * 100 + 1;
 					}
 					return new VW(year, 1, 1, 0, 0, 0);

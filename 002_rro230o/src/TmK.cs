@@ -13,7 +13,7 @@ namespace rro230o {
 			if (q(args[0])) {
 				return null;
 			}
-			float exponent = M.GetValueAsFloat(args[0], 1);
+			double exponent = M.GetValueAsDouble(args[0], 1);
 			return Math.Pow(Math.E, exponent);
 		}
 	}

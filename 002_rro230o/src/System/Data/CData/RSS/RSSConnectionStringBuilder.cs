@@ -1285,11 +1285,12 @@ public string Views
 		}
 	}
 	/// <summary>
-	/// This resets the manager and drops every undocumented value. The cached keyword list stays,
-	/// because it does not depend on values.
+	/// This resets the manager and drops every stored pair and undocumented value. The cached
+	/// keyword list stays, because it does not depend on values.
 	/// </summary>
 	public override void Clear()
 	{
+		base.Clear();
 		PropertyManagerInternal.zx();
 		_undocumentedProperties = null;
 	}
