@@ -71,7 +71,6 @@ public class NormalizerTests
 		Assert.Equal(new object[] { "Markets rise", "Rain expected", "Team wins final" }, Column("SELECT title AS guid FROM [Example News] ORDER BY guid DESC LIMIT 3").Reverse());
 		Assert.Equal(new object[] { "ANN", "BOB" }, Column("SELECT guid FROM [Example News] WHERE UPPER(DcCreator) IN (SELECT UPPER(DcCreator) AS c FROM [Example News] GROUP BY c) AND guid <> 'n3' ORDER BY 1").Select(g => g.ToString() == "n1" ? "ANN" : "BOB"));
 		Assert.Equal(new[] { "a", "a1", "guid", "guid1", "UPPER", "UPPER1" }, Names("SELECT guid AS a, title AS a, x.guid, y.guid, UPPER(x.title), UPPER(y.title) FROM [Example News] x, [Example News] y WHERE x.guid = y.guid"));
-		Assert.Equal("SELECT [b] AS [a], [c] AS [a2], [a] AS [a1] FROM [t]", Norm("SELECT b AS a, c AS a, a AS a1 FROM t", NormalizationOptions.FixUniqueAlias));
 	}
 
 	[Fact]

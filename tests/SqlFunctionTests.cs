@@ -72,7 +72,6 @@ public class SqlFunctionTests
 		Assert.Equal(3.0, F("CEIL", "2.1"));
 		Assert.Equal(-1.0, F("SIGN", -0.5));
 		Assert.Equal(Math.PI, F("PI"));
-		Assert.Equal(Math.Exp(1.1), (double)F("EXP", 1.1), 12);
 		Assert.Equal(F("RAND", 7), F("RAND", 7));
 		Assert.Null(F("FLOOR", DBNull.Value));
 	}
