@@ -122,9 +122,22 @@ public class CertificateStoreTests : IDisposable {
 		Assert.Contains("password is not correct", error.Message);
 	}
 
-	[Fact]
-	public void LegacyPfxWithEmptyPasswordOpens() {
-		Ssl("pkcs12 -export -legacy -inkey rsa.key -in rsa.crt -passout pass: -out store.pfx");
+	/// <summary>openssl derives the empty password's keys from its NUL terminator, BouncyCastle from no bytes.</summary>
+	[Theory]
+	[InlineData("openssl")]
+	[InlineData("BouncyCastle")]
+	public void LegacyPfxWithEmptyPasswordOpens(string maker) {
+		if (maker == "openssl") {
+			Ssl("pkcs12 -export -legacy -inkey rsa.key -in rsa.crt -passout pass: -out store.pfx");
+		} else {
+			Org.BouncyCastle.Pkcs.Pkcs12Store pfx = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+			object key = new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(File.ReadAllText(P("rsa.key")))).ReadObject();
+			Org.BouncyCastle.X509.X509Certificate certificate = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(File.ReadAllBytes(P("rsa.crt")));
+			pfx.SetKeyEntry("rsa", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry((Org.BouncyCastle.Crypto.AsymmetricKeyParameter)key), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(certificate) });
+			using (FileStream output = File.Create(P("store.pfx"))) {
+				pfx.Save(output, new char[0], new Org.BouncyCastle.Security.SecureRandom());
+			}
+		}
 		Assert.StartsWith("CN=rsa.example, O=Example, C=US\t", Manager(3, File.ReadAllBytes(P("store.pfx")), "", null).ListCertificates());
 	}
 
@@ -139,6 +152,31 @@ public class CertificateStoreTests : IDisposable {
 		Assert.StartsWith("-----BEGIN PRIVATE KEY-----", pem);
 		File.WriteAllText(P("out.key"), pem);
 		Assert.Equal(Ssl("pkey -in rsa.key -pubout"), Ssl("pkey -in out.key -pubout"));
+	}
+
+	[Fact]
+	public void KeyInAnUnencryptedBagIsRead() {
+		Ssl("pkcs12 -export -keypbe NONE -inkey ec.key -in ec.crt -passout pass:secret -out store.pfx");
+		Pkcs12Store store = new Pkcs12Store();
+		store.Open(3, File.ReadAllBytes(P("store.pfx")), "secret");
+		string id = store.bdl.Cast<CertificateEntry>().Single().LocalKeyId;
+		Assert.Equal(3, store.GetKeyAlgorithmIndex());
+		File.WriteAllText(P("pem.key"), store.GetPrivateKeyPem(id));
+		File.WriteAllText(P("handle.key"), "-----BEGIN PRIVATE KEY-----\n" + Convert.ToBase64String(store.GetPrivateKey(id).ToPkcs8()) + "\n-----END PRIVATE KEY-----\n");
+		Assert.Equal(Ssl("pkey -in ec.key -pubout"), Ssl("pkey -in pem.key -pubout"));
+		Assert.Equal(Ssl("pkey -in ec.key -pubout"), Ssl("pkey -in handle.key -pubout"));
+		Assert.Equal("", store.GetCertificateAlias("CN=nobody", ConnectionBase.EmptyBytes));
+	}
+
+	[Fact]
+	public void P7bKeepsEveryCertificateChainFirst() {
+		File.WriteAllText(P("inter.cnf"), "basicConstraints=CA:true\n");
+		Leaf("inter", "-newkey rsa:2048", " -extfile inter.cnf");
+		Ssl("x509 -req -in rsa.csr -CA inter.crt -CAkey inter.key -CAcreateserial -days 30 -out rsa.crt");
+		File.WriteAllText(P("bundle.pem"), File.ReadAllText(P("inter.crt")) + File.ReadAllText(P("ca.crt")) + File.ReadAllText(P("rsa.crt")) + File.ReadAllText(P("ec.crt")));
+		Ssl("crl2pkcs7 -nocrl -certfile bundle.pem -out store.p7b");
+		string[] lines = Manager(12, File.ReadAllBytes(P("store.p7b")), "", null).ListCertificates().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+		Assert.Equal(new[] { "CN=Test CA", "CN=inter.example", "CN=rsa.example", "CN=ec.example" }, lines.Select(line => line.Split(',')[0]));
 	}
 
 	[Fact]
@@ -160,6 +198,13 @@ public class CertificateStoreTests : IDisposable {
 		manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]=1.2.3.4"));
 		Assert.Equal("", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[0]")));
 		Assert.Equal("1.2.3.4", manager.ApplyOption(new ConfigRequest("CertCustomExtensionOID[1]")));
+	}
+
+	[Fact]
+	public void CertUsageNamesWithoutACertificate() {
+		CertificateManager manager = new CertificateManager(null, null);
+		manager.ApplyOption(new ConfigRequest("CertUsage=digitalSignature, keyEncipherment"));
+		Assert.Equal("digitalSignature, keyEncipherment", manager.ApplyOption(new ConfigRequest("CertUsage")));
 	}
 
 	/// <summary>CertificateManager on web.crt, a leaf whose OCSP responder and CRL are on 127.0.0.1, which answers with the file "served".</summary>

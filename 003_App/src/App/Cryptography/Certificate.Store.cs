@@ -181,12 +181,7 @@ namespace App.Cryptography {
 
 		/// <summary>Key usage by names as KeyUsageToString writes them, comma separated.</summary>
 		public void SetUsage(string names) {
-			int flags = 0;
-			foreach (string name in (names ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-				foreach (int flag in CertificateChecker.UsageFlags)
-					if (PacketUtil.iy(CertificateChecker.KeyUsageToString(flag), name))
-						flags |= flag;
-			SetUsageFlags(flags);
+			SetUsageFlags(CertificateChecker.KeyUsageFromString(names));
 		}
 
 		public void SetSubjectAltNames(string names) {

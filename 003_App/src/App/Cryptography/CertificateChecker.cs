@@ -256,6 +256,16 @@ namespace App.Cryptography {
 			return (bits.Length > 0 ? bits[0] : 0) | (bits.Length > 1 ? bits[1] << 8 : 0);
 		}
 
+		/// <summary>The flags of usage names as KeyUsageToString writes them, comma or space separated.</summary>
+		internal static int KeyUsageFromString(string names) {
+			int flags = 0;
+			foreach (string name in (names ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+				for (int i = 0; i < UsageNames.Length; i++)
+					if (PacketUtil.iy(UsageNames[i], name))
+						flags |= UsageFlags[i];
+			return flags;
+		}
+
 		internal static string KeyUsageToString(int flags) {
 			List<string> names = new List<string>();
 			for (int i = 0; i < UsageNames.Length; i++)

@@ -208,16 +208,26 @@ namespace App.Cryptography
 					found = entry;
 				}
 			}
-			// Throws a NullReferenceException when no entry matches.
-			return PkcsStoreBase.J(found.Certificate);
+			// No matching entry gives "".
+			return found == null ? "" : PkcsStoreBase.J(found.Certificate);
 		}
 
 		private byte[] DecryptWithPasswordFallback(byte[] encrypted, string algorithmOid, Asn1Element parameters)
 		{
-			byte[] array = DecryptContent(encrypted, algorithmOid, parameters);
-			// An empty password may have been encoded either as "" or as "\0". If the result is
-			// not valid BER, the other form is tried, and the password is restored afterwards.
-			if ((F.Equals("") || F.Equals("\0")) && !BerCodec.IsValid(array))
+			byte[] array = null;
+			QuicException error = null;
+			try
+			{
+				array = DecryptContent(encrypted, algorithmOid, parameters);
+			}
+			catch (QuicException ex)
+			{
+				error = ex;
+			}
+			// An empty password may have been encoded either as "" or as "\0". If decryption
+			// fails or its result is not valid BER, the other form is tried, and the password is
+			// restored afterwards.
+			if ((F.Equals("") || F.Equals("\0")) && (array == null || !BerCodec.IsValid(array)))
 			{
 				string savedPassword = F;
 				try
@@ -227,6 +237,7 @@ namespace App.Cryptography
 					if (BerCodec.IsValid(array2))
 					{
 						array = array2;
+						error = null;
 					}
 				}
 				catch (Exception)
@@ -236,6 +247,10 @@ namespace App.Cryptography
 				{
 					F = savedPassword;
 				}
+			}
+			if (error != null)
+			{
+				throw error;
 			}
 			return array;
 		}
@@ -409,8 +424,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>
-		/// Returns "" for key types other than RSA, DSA, EC, Ed25519 and Ed448. Only encrypted key
-		/// bags are decoded.
+		/// Returns "" for key types other than RSA, DSA, EC, Ed25519 and Ed448.
 		/// </summary>
 		public override string GetPrivateKeyPem(string certId)
 		{
@@ -421,7 +435,7 @@ namespace App.Cryptography
 			}
 			try
 			{
-				byte[] data = BuildPrivateKeyInfo(entry.EncryptedKeyBag);
+				byte[] data = BuildPrivateKeyInfo(entry.EncryptedKeyBag, entry.PlainKeyBag);
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
 					return PacketUtil.ua(PacketUtil.M(data, "PRIVATE KEY"));
@@ -434,9 +448,9 @@ namespace App.Cryptography
 			}
 		}
 
-		private byte[] BuildPrivateKeyInfo(EncryptedKeyBag keyBag)
+		private byte[] BuildPrivateKeyInfo(EncryptedKeyBag keyBag, PlainKeyBag plainKeyBag)
 		{
-			byte[] data = null;
+			byte[] data = (plainKeyBag != null) ? plainKeyBag.K() : null;
 			if (keyBag != null)
 			{
 				string algorithmOid = keyBag.w.i.C;
@@ -533,11 +547,16 @@ namespace App.Cryptography
 			{
 				EncryptedKeyBag keyBag = ((SafeBagEntry)keyEntries[0]).EncryptedKeyBag;
 				byte[] data = null;
-				string algorithmOid = keyBag.w.i.C;
-				Asn1Element parameters = keyBag.w.s;
-				data = DecryptWithPasswordFallback(keyBag.bgh.C, algorithmOid, parameters);
-				PrivateKeyInfo keyInfo = new PrivateKeyInfo();
-				keyInfo.L(data);
+				// An unencrypted key bag is already a parsed PrivateKeyInfo.
+				PrivateKeyInfo keyInfo = ((SafeBagEntry)keyEntries[0]).PlainKeyBag;
+				if (keyBag != null)
+				{
+					string algorithmOid = keyBag.w.i.C;
+					Asn1Element parameters = keyBag.w.s;
+					data = DecryptWithPasswordFallback(keyBag.bgh.C, algorithmOid, parameters);
+					keyInfo = new PrivateKeyInfo();
+					keyInfo.L(data);
+				}
 				keyAlgorithmOid = keyInfo.bgc.i.C;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
@@ -582,6 +601,7 @@ namespace App.Cryptography
 					if (entry.PlainKeyBag != null)
 					{
 						keyInfo = entry.PlainKeyBag;
+						array = keyInfo.K();
 					}
 				}
 				if (keyInfo == null)
@@ -627,8 +647,8 @@ namespace App.Cryptography
 						if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 						{
 							EcPrivateKey ekeyParser = new EcPrivateKey();
-							// EC and EdDSA keys are parsed from the decrypted bytes, which stay
-							// null for a plain key bag.
+							// EC and EdDSA keys are parsed from the PKCS#8 bytes, decrypted or
+							// those of the plain key bag.
 							CertificateChecker.B(ekeyParser, 3, array);
 							result = CertificateChecker.Hr(ekeyParser, base.n).O();
 						}

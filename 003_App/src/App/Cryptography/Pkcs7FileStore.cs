@@ -138,7 +138,7 @@ namespace App.Cryptography
 		/// <summary>
 		/// Reorders the list in place into a chain: the issuers found are put before the first
 		/// entry, and then the certificates it issued are put after it. Entries that link to
-		/// neither end are dropped from the list.
+		/// neither end follow the chain in their order.
 		/// </summary>
 		private void SortChain(ObjectList before)
 		{
@@ -163,9 +163,9 @@ namespace App.Cryptography
 				}
 				break;
 			}
-			// Restarts at the current head (the topmost issuer found) and walks down, appending
-			// each certificate whose issuer matches the tail.
-			result = (CertificateEntry)list[0];
+			// Restarts at the first entry, now the tail, and walks down, appending each
+			// certificate whose issuer matches the tail.
+			result = (CertificateEntry)list[list.Count - 1];
 			while (true)
 			{
 			 CertificateEntry result2 = TakeLinkedCertificate(result, before, false);
@@ -176,6 +176,10 @@ namespace App.Cryptography
 			  continue;
 			 }
 			 break;
+			}
+			for (int i = 0; i < before.Count; i++)
+			{
+			 list.Add(before[i]);
 			}
 			before.Clear();
 			for (int i = 0; i < list.Count; i++)

@@ -283,9 +283,10 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			}
 		} else {
 			byte[] encoded = null;
-			if (setting.IntValue() != 0) {
+			int usage = CertificateChecker.KeyUsageFromString(setting.Value());
+			if (usage != 0) {
 				DerBitString bits = new DerBitString();
-				bits.Value = PacketUtil.IntToBytes(setting.IntValue(), 2);
+				bits.Value = PacketUtil.IntToBytes(usage, 2);
 				encoded = bits.Encode();
 			}
 			SetExtension("2.5.29.15", encoded);
