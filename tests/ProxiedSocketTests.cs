@@ -104,13 +104,18 @@ public class ProxiedSocketTests {
 			Relay(stream, request[2] << 8 | request[3]);
 	});
 
-	/// <summary>HTTP CONNECT proxy requiring Basic bob:pw.</summary>
-	internal static readonly int ConnectPort = Serve(client => {
-		NetworkStream stream = client.GetStream();
+	/// <summary>Reads a request's head, up to and with its blank line.</summary>
+	static string ReadHead(NetworkStream stream) {
 		StringBuilder head = new StringBuilder();
 		while (!head.ToString().EndsWith("\r\n\r\n"))
 			head.Append((char)ReadExactly(stream, 1)[0]);
-		string[] lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
+		return head.ToString();
+	}
+
+	/// <summary>HTTP CONNECT proxy requiring Basic bob:pw.</summary>
+	internal static readonly int ConnectPort = Serve(client => {
+		NetworkStream stream = client.GetStream();
+		string[] lines = ReadHead(stream).Split(new[] { "\r\n" }, StringSplitOptions.None);
 		bool authorized = Array.IndexOf(lines, "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("bob:pw"))) > 0;
 		byte[] reply = Encoding.ASCII.GetBytes(authorized ? "HTTP/1.0 200 Connection established\r\nProxy-agent: test\r\n\r\n" : "HTTP/1.0 407 Proxy Authentication Required\r\n\r\n");
 		stream.Write(reply, 0, reply.Length);
@@ -121,8 +126,7 @@ public class ProxiedSocketTests {
 	/// <summary>HTTP CONNECT proxy that answers every request with 503.</summary>
 	static readonly int BusyProxyPort = Serve(client => {
 		NetworkStream stream = client.GetStream();
-		for (string head = ""; !head.EndsWith("\r\n\r\n");)
-			head += (char)ReadExactly(stream, 1)[0];
+		ReadHead(stream);
 		byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 503 Service Unavailable\r\n\r\n");
 		stream.Write(reply, 0, reply.Length);
 		Thread.Sleep(10000);
