@@ -1,9 +1,4 @@
-using Microsoft.Win32;
-using System.Timers;
 using System.Windows;
-using System.Windows.Interop;
-using static System.Net.Mime.MediaTypeNames;
-using static System.Net.WebRequestMethods;
 
 namespace MibeNia
 {
