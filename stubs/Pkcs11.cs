@@ -30,9 +30,9 @@ namespace App.Cryptography {
 		public List<Pkcs11SlotInfo> GetSlots() {
 			return new List<Pkcs11SlotInfo>();
 		}
-		/// <exception cref="QuicException">always: no token is present.</exception>
+		/// <exception cref="ErrorCodeException">always: no token is present.</exception>
 		public void Open(string location, string pin) {
-			throw new QuicException(271, "Cannot open PKCS#11 store: no token is present.");
+			throw new ErrorCodeException(271, "Cannot open PKCS#11 store: no token is present.");
 		}
 		public ObjectList GetCertificates() {
 			return new ObjectList();

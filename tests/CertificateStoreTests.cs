@@ -118,7 +118,7 @@ public class CertificateStoreTests : IDisposable {
 	[Fact]
 	public void WrongPfxPasswordIsTheStoresError() {
 		Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -passout pass:secret -out store.pfx");
-		QuicException error = Assert.Throws<QuicException>(() => Manager(3, File.ReadAllBytes(P("store.pfx")), "wrong", null).ListCertificates());
+		ErrorCodeException error = Assert.Throws<ErrorCodeException>(() => Manager(3, File.ReadAllBytes(P("store.pfx")), "wrong", null).ListCertificates());
 		Assert.Contains("password is not correct", error.Message);
 	}
 
@@ -146,7 +146,7 @@ public class CertificateStoreTests : IDisposable {
 		Ssl("pkcs12 -export -inkey rsa.key -in rsa.crt -certfile ca.crt -passout pass:secret -out store.pfx");
 		Pkcs12Store store = new Pkcs12Store();
 		store.Open(2, Encoding.UTF8.GetBytes(P("store.pfx")), "secret");
-		CertificateEntry leaf = store.bdl.Cast<CertificateEntry>().Single(entry => PkcsStoreBase.N(entry.Certificate).StartsWith("CN=rsa.example"));
+		CertificateEntry leaf = store.Entries.Cast<CertificateEntry>().Single(entry => PkcsStoreBase.GetSubject(entry.Certificate).StartsWith("CN=rsa.example"));
 		Assert.True(store.HasPrivateKeyFor(leaf.LocalKeyId));
 		string pem = store.GetPrivateKeyPem(leaf.LocalKeyId);
 		Assert.StartsWith("-----BEGIN PRIVATE KEY-----", pem);
@@ -159,7 +159,7 @@ public class CertificateStoreTests : IDisposable {
 		Ssl("pkcs12 -export -keypbe NONE -inkey ec.key -in ec.crt -passout pass:secret -out store.pfx");
 		Pkcs12Store store = new Pkcs12Store();
 		store.Open(3, File.ReadAllBytes(P("store.pfx")), "secret");
-		string id = store.bdl.Cast<CertificateEntry>().Single().LocalKeyId;
+		string id = store.Entries.Cast<CertificateEntry>().Single().LocalKeyId;
 		Assert.Equal(3, store.GetKeyAlgorithmIndex());
 		File.WriteAllText(P("pem.key"), store.GetPrivateKeyPem(id));
 		File.WriteAllText(P("handle.key"), "-----BEGIN PRIVATE KEY-----\n" + Convert.ToBase64String(store.GetPrivateKey(id).ToPkcs8()) + "\n-----END PRIVATE KEY-----\n");
@@ -234,7 +234,7 @@ public class CertificateStoreTests : IDisposable {
 		try {
 			manager.ApplyOption(new ConfigRequest(setting));
 			return 0;
-		} catch (QuicException error) {
+		} catch (ErrorCodeException error) {
 			return error.GetCode();
 		}
 	}

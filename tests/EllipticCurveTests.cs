@@ -24,8 +24,8 @@ public class EllipticCurveTests {
 		BinaryPolynomial result = new BinaryPolynomial();
 		byte[] bytes = value.ToByteArrayUnsigned();
 		for (int i = 0; i < bytes.Length; i++)
-			result.B[i / 4] |= (uint)bytes[bytes.Length - 1 - i] << (8 * (i % 4));
-		result.yp = count;
+			result.Words[i / 4] |= (uint)bytes[bytes.Length - 1 - i] << (8 * (i % 4));
+		result.UsedWords = count;
 		return result;
 	}
 	static BigInteger Value(BinaryPolynomial value) {
@@ -40,7 +40,7 @@ public class EllipticCurveTests {
 			BinaryFieldOps.InitPolynomial(modulus, 233, 74, 0, 0);
 		else
 			modulus = Words(curve.Curve.Field.Characteristic, (curve.Curve.FieldSize + 31) / 32);
-		words = modulus.yp;
+		words = modulus.UsedWords;
 		return new[] { modulus, Words(curve.Curve.A.ToBigInteger(), words), Words(curve.Curve.B.ToBigInteger(), words) };
 	}
 
@@ -53,7 +53,7 @@ public class EllipticCurveTests {
 			BinaryPolynomial x = new BinaryPolynomial(), y = new BinaryPolynomial(), scalar = Words(k, (k.BitLength + 31) / 32);
 			BinaryPolynomial gx = Words(curve.G.AffineXCoord.ToBigInteger(), words), gy = Words(curve.G.AffineYCoord.ToBigInteger(), words);
 			if (code == 24839)
-				BinaryFieldOps.LadderFinal(gx, gy, field[1], field[2], field[0], scalar, code, ref x, ref y);
+				BinaryFieldOps.BinaryScalarMultiply(gx, gy, field[1], field[2], field[0], scalar, code, ref x, ref y);
 			else
 				BinaryFieldOps.ScalarMultiply(gx, gy, field[0], field[1], scalar, code, ref x, ref y);
 			ECPoint expected = curve.G.Multiply(k).Normalize();
@@ -72,8 +72,8 @@ public class EllipticCurveTests {
 			byte[] compressed = point.GetEncoded(true);
 			BinaryPolynomial x = Words(new BigInteger(1, compressed, 1, compressed.Length - 1), words), y = new BinaryPolynomial();
 			bool found = code == 24839
-				? BinaryFieldOps.TrySolveLinear(compressed[0] - 2, x, field[1], field[2], field[0], code, ref y)
-				: BinaryFieldOps.CheckHalfTrace(compressed[0] - 2, x, field[1], field[2], field[0], code, ref y);
+				? BinaryFieldOps.TryDecompressBinaryPoint(compressed[0] - 2, x, field[1], field[2], field[0], code, ref y)
+				: BinaryFieldOps.TryDecompressPrimePoint(compressed[0] - 2, x, field[1], field[2], field[0], code, ref y);
 			Assert.True(found, name);
 			Assert.Equal(point.AffineYCoord.ToBigInteger(), Value(y));
 		}
@@ -81,7 +81,7 @@ public class EllipticCurveTests {
 
 	static byte[] X448(string scalar, string u) {
 		byte[] output = new byte[56];
-		Ed448Core.Sign(Hex(scalar), u == null ? new byte[] { 5 }.Concat(new byte[55]).ToArray() : Hex(u), output);
+		Ed448Core.X448(Hex(scalar), u == null ? new byte[] { 5 }.Concat(new byte[55]).ToArray() : Hex(u), output);
 		return output;
 	}
 
@@ -106,10 +106,10 @@ public class EllipticCurveTests {
 	[Fact]
 	public void Ed448BasePointEncodesAndDecodes() {
 		byte[] encoding = Hex("14fa30f25b790898adc8d74e2c13bdfdc4397ce61cffd33ad7c2a0051e9c78874098a36c7373ea4b62c7c9563720768824bcb66e71463f6900");
-		ReductionState state = new ReductionState();
-		Ed448Core.ValidateReduction(state);
+		AffinePoint state = new AffinePoint();
+		Ed448Core.LoadBasePoint(state);
 		ExtendedPoint basePoint = new ExtendedPoint();
-		Ed448Core.SetFromReduction(ref basePoint, state);
+		Ed448Core.SetFromAffine(ref basePoint, state);
 		byte[] output = new byte[57];
 		Ed448Core.EncodePoint(output, basePoint);
 		Assert.Equal(encoding, output);
@@ -126,11 +126,11 @@ public class EllipticCurveTests {
 
 	[Fact]
 	public void PointOffTheCurveIsRefused() {
-		ReductionState state = new ReductionState();
-		Ed448Core.ValidateReduction(state);
-		Assert.NotEqual(0, Ed448Core.ComputeReduction(state));
-		Ed448Core.Xf(ref state.u, 1);
-		Assert.Equal(0, Ed448Core.ComputeReduction(state));
+		AffinePoint state = new AffinePoint();
+		Ed448Core.LoadBasePoint(state);
+		Assert.NotEqual(0, Ed448Core.IsOnCurve(state));
+		Ed448Core.SubtractSmall(ref state.Y, 1);
+		Assert.Equal(0, Ed448Core.IsOnCurve(state));
 		// A y of p or more is no field element: decoding refuses it.
 		byte[] notBelowP = Enumerable.Repeat((byte)0xff, 57).ToArray();
 		ExtendedPoint point = new ExtendedPoint();
@@ -186,7 +186,7 @@ public class EllipticCurveTests {
 			bcl.ImportParameters(second);
 			Assert.Equal(message, rsa.DecryptWithPadding(bcl.Encrypt(message, false), false, null, null, null));
 		}
-		// A generated 1024-bit key exports its modulus in 128 bytes, as the other fields, unsigned.
+		// A generated 1024-writable key exports its modulus in 128 bytes, as the other fields, unsigned.
 		Assert.Equal(128, new RsaProvider().ExportParameters(false).Modulus.Length);
 		// A size fixed by a step of 0, as DES gives its key sizes.
 		Assert.True(CryptoHelpers.IsValidKeySize(new[] { new KeySizes(64, 64, 0) }, 64));

@@ -148,21 +148,21 @@ public class HttpFeedTests {
 		TestFails(Uri(HttpPort) + firewall + "eve");
 	}
 
-	class TypeListener : rro230o.nU {
+	class TypeListener : rro230o.IContentListener {
 		internal string Type;
-		public void v(string contentType) { Type = contentType; }
-		public void E(string content) { }
-		public void P() { }
-		public void wy(char[] buffer) { }
-		public void P(char[] buffer, int start, int count) { }
-		public void h() { }
-		public void m() { }
+		public void SetContentType(string contentType) { Type = contentType; }
+		public void WriteText(string content) { }
+		public void Flush() { }
+		public void Write(char[] buffer) { }
+		public void Write(char[] buffer, int start, int count) { }
+		public void Begin() { }
+		public void Finish() { }
 	}
 
 	[Fact]
 	public void TheContentTypeReachesTheListenerInAnyLetterCase() {
 		TypeListener listener = new TypeListener();
-		new rro230o.Kia(null, listener).F("content-type", "text/xml");
+		new rro230o.HttpHeaderHandler(null, listener).OnHeader("content-type", "text/xml");
 		Assert.Equal("text/xml", listener.Type);
 	}
 

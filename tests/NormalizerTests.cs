@@ -107,7 +107,7 @@ public class NormalizerTests
 		var trace = new StringWriter();
 		TextWriter console = Console.Out;
 		Console.SetOut(TextWriter.Synchronized(trace));
-		TDm.i = true;
+		NormalizationTrace.Enabled = true;
 		try
 		{
 			normalizer.Normalize(new SqlParser("SELECT DISTINCT b FROM t").GetStatement());
@@ -115,7 +115,7 @@ public class NormalizerTests
 		}
 		finally
 		{
-			TDm.i = false;
+			NormalizationTrace.Enabled = false;
 			Console.SetOut(console);
 		}
 		Assert.Equal(2, Regex.Matches(trace.ToString(), "After <Distinct>").Count);

@@ -100,7 +100,7 @@ public class NtlmTests {
 		// The published NTOWFv2 of MS-NLMP 4.2.4.1.1 anchors the computation the checks below rely on.
 		Assert.Equal(Hex("0c868a403bfd7a93a3001ef22ef02e3f"), NtowfV2());
 		NtlmAuthenticator ntlm = new NtlmAuthenticator(false, false, false);
-		ntlm.SetAuthComplete(true);
+		ntlm.SetUseNtlmV2(true);
 		byte[] blob = AssertNtlmV2(ntlm.GetAuthenticationToken("NTLM", "User", "Domain", "Password", "proxy", Challenge(0x1 | 0x200 | 0x80000, true), null));
 		byte[] pairs = blob.Skip(28).ToArray();
 		Assert.Equal(AvPair(2, "Domain").Concat(AvPair(1, "Server")).Concat(new byte[8]), pairs);
@@ -125,7 +125,7 @@ public class NtlmTests {
 	[Fact]
 	public void SealedServerMessagesAreVerifiedAndDecryptedInTurn() {
 		NtlmAuthenticator ntlm = new NtlmAuthenticator(false, false, false);
-		ntlm.SetAuthComplete(true);
+		ntlm.SetUseNtlmV2(true);
 		byte[] m = ntlm.GetAuthenticationToken("NTLM", "User", "Domain", "Password", "proxy", Challenge(0x1 | 0x10 | 0x20 | 0x200 | 0x80000 | 0x20000000 | 0x40000000, true), null);
 		// MS-NLMP 3.3.2, 3.4.5: the exported session key is sent under HMAC-MD5(NTOWFv2, NTProofStr); the server's keys come from it.
 		byte[] key = new byte[16], proof = Field(m, 20).Take(16).ToArray();
@@ -181,7 +181,7 @@ public class NtlmTests {
 		});
 		ProxiedSocket socket = new ProxiedSocket(null, new object());
 		socket.OnBytesSent(5);
-		socket.SetPreamble(ConnectionBase.CrLf);
+		socket.SetEol(ConnectionBase.CrLf);
 		socket.StopReading();
 		socket.SetNtlmV2(true);
 		FirewallSettings firewall = new FirewallSettings();

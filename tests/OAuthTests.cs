@@ -12,26 +12,26 @@ public class OAuthTests {
 	/// <summary>Records the flow's send-response and log events.</summary>
 	internal sealed class Events : IOAuthEvents {
 		public readonly List<string> Lines = new List<string>();
-		public void i(string path, string query, string[] headers, string[] body) {
+		public void OnSendResponse(string path, string query, string[] headers, string[] body) {
 			lock (Lines)
 				Lines.Add("response " + path + "?" + query);
 		}
-		public void c(int level, string message, string type) {
+		public void OnLog(int level, string message, string type) {
 			lock (Lines)
 				Lines.Add("log " + level + " " + message + " " + type);
 		}
-		public void w(string[] url, string[] command) { }
-		public void H(int code, string description) { }
-		public void i(string message, int code, string description) { }
-		public void r(string location, bool[] accept) { }
-		public void D(int code, string description) { }
-		public void L(string name, string value) { }
-		public void s(string name, string value, string expires, string domain, string path, bool secure) { }
-		public void D(int direction) { }
-		public void M(int direction, long bytesTransferred, int percentDone, byte[] data) { }
-		public void w(int direction) { }
-		public void J(int code, string description) { }
-		public void M(string version, int code, string description) { }
+		public void OnLaunchBrowser(string[] url, string[] command) { }
+		public void OnConnected(int code, string description) { }
+		public void OnConnectionStatus(string message, int code, string description) { }
+		public void OnRedirect(string location, bool[] accept) { }
+		public void OnDisconnected(int code, string description) { }
+		public void OnHeader(string name, string value) { }
+		public void OnSetCookie(string name, string value, string expires, string domain, string path, bool secure) { }
+		public void OnStartTransfer(int direction) { }
+		public void OnTransfer(int direction, long bytesTransferred, int percentDone, byte[] data) { }
+		public void OnEndTransfer(int direction) { }
+		public void OnError(int code, string description) { }
+		public void OnStatus(string version, int code, string description) { }
 	}
 
 	/// <summary>An HTTP/1.1 server answering each request (request line, then body) with answer's full response; returns its base URL.</summary>
@@ -93,7 +93,7 @@ public class OAuthTests {
 		string description = "Client inconnu \u00e0 Z\u00fcrich: " + new string('x', 300);
 		OAuthFlow flow = Flow(Serve((line, body) => Json(400, "{\"error\":\"invalid_client\",\"error_description\":\"" + description + "\"}"), new List<string>()) + "/token");
 		flow.SetFlowMode(3);
-		string message = Assert.Throws<QuicException>(() => flow.GetBearerHeader()).Message;
+		string message = Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).Message;
 		Assert.Contains("invalid_client", message);
 		Assert.Contains(description, message);
 	}
@@ -108,7 +108,7 @@ public class OAuthTests {
 		OAuthFlow flow = Flow(server + "/token");
 		flow.SetServerAuthURL(server + "/device");
 		flow.SetClientProfile(2);
-		Assert.Equal(809, Assert.Throws<QuicException>(() => flow.GetBearerHeader()).GetCode());
+		Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetCode());
 		Assert.Equal("WXYZ", flow.ApplyOption(new ConfigRequest("DeviceUserCode")));
 		Assert.Equal("Bearer " + Jwt, flow.GetBearerHeader());
 		Assert.Equal(3, requests.Count);
@@ -149,7 +149,7 @@ public class OAuthTests {
 			flow.BuildAuthorizationUrl();
 		}
 		if (!accepted) {
-			Assert.Equal(809, Assert.Throws<QuicException>(() => flow.GetBearerHeader()).GetCode());
+			Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetCode());
 			return;
 		}
 		Assert.Equal("Bearer " + Jwt, flow.GetBearerHeader());
@@ -191,7 +191,7 @@ public class OAuthTests {
 		Events events = new Events();
 		OAuthFlow flow = new OAuthFlow(events, new object());
 		flow.StartWebServer();
-		flow.pd.SetRunning(true);
+		flow.EmbeddedServer.SetRunning(true);
 		Assert.StartsWith("HTTP/1.1 404 Not Found", Get(flow.GetServerPort(), "/favicon.ico"));
 		string page = Get(flow.GetServerPort(), "/?code=abc&state=");
 		Assert.StartsWith("HTTP/1.1 200 OK", page);

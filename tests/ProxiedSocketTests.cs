@@ -148,7 +148,7 @@ public class ProxiedSocketTests {
 	static ProxiedSocket NewSocket(int firewallType = 0, int proxyPort = 0, string user = "bob") {
 		ProxiedSocket socket = new ProxiedSocket(null, new object());
 		socket.OnBytesSent(20);
-		socket.SetPreamble(ConnectionBase.CrLf);
+		socket.SetEol(ConnectionBase.CrLf);
 		socket.StopReading();
 		if (firewallType != 0) {
 			FirewallSettings firewall = new FirewallSettings();
@@ -166,15 +166,15 @@ public class ProxiedSocketTests {
 		socket.SendText("hello\r\nworld\r\n");
 		Assert.Equal("hello", socket.ReadUntil(0, null));
 		Assert.Equal("world", socket.ReadUntil(0, null));
-		socket.SetPreamble(ConnectionBase.EmptyBytes);
+		socket.SetEol(ConnectionBase.EmptyBytes);
 		socket.SetMaxLineLength(4);
 		socket.SendBytes(Encoding.ASCII.GetBytes("0123456789"));
 		Assert.Equal("0123", socket.ReadUntil(4, null));
 		Assert.Equal("456789", socket.ReadUntil(6, null));
 	}
 
-	static QuicException ConnectFails(ProxiedSocket socket, int port) {
-		QuicException error = Assert.Throws<QuicException>(() => socket.ConnectToHost("127.0.0.1", port));
+	static ErrorCodeException ConnectFails(ProxiedSocket socket, int port) {
+		ErrorCodeException error = Assert.Throws<ErrorCodeException>(() => socket.ConnectToHost("127.0.0.1", port));
 		Assert.False(socket.IsConnected());
 		return error;
 	}
@@ -184,7 +184,7 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket();
 		socket.ConnectToHost("127.0.0.1", EchoPort);
 		Assert.True(socket.IsConnected());
-		Assert.True(socket.IsEndOfLine());
+		Assert.True(socket.IsReadyToSend());
 		AssertEchoes(socket);
 		socket.ConnectInternal(false);
 		Assert.False(socket.IsConnected());
@@ -199,7 +199,7 @@ public class ProxiedSocketTests {
 		int proxyPort = firewallType == 1 ? ConnectPort : firewallType == 3 ? Socks5Port : Socks4Port;
 		ProxiedSocket socket = NewSocket(firewallType, proxyPort);
 		socket.ConnectToHost("127.0.0.1", EchoPort);
-		Assert.True(socket.IsEndOfLine());
+		Assert.True(socket.IsReadyToSend());
 		AssertEchoes(socket);
 		Assert.Equal(118, ConnectFails(NewSocket(firewallType, proxyPort, "eve"), EchoPort).GetCode());
 	}
@@ -215,8 +215,8 @@ public class ProxiedSocketTests {
 	[InlineData(true, 3)]
 	public void TlsAcceptsTrustedOrAnyCertificate(bool any, int firewallType) {
 		ProxiedSocket socket = NewSocket(firewallType, Socks5Port);
-		socket.SetSocksVersion(1);
-		socket.SetLocalCertificate(new Certificate(any ? ProtocolConstants.AnyCertificate : ServerCert.RawData));
+		socket.SetSslStartMode(1);
+		socket.SetTrustedServerCertificate(new Certificate(any ? ProtocolConstants.AnyCertificate : ServerCert.RawData));
 		socket.ConnectToHost("127.0.0.1", TlsEchoPort);
 		Assert.Equal(ServerCert.RawData, socket.GetCurrentCertificate().GetEncoded());
 		AssertEchoes(socket);
@@ -225,11 +225,11 @@ public class ProxiedSocketTests {
 	[Fact]
 	public void TlsRefusesOtherOrUntrustedCertificate() {
 		ProxiedSocket socket = NewSocket();
-		socket.SetSocksVersion(1);
-		socket.SetLocalCertificate(new Certificate(OtherCert.RawData));
+		socket.SetSslStartMode(1);
+		socket.SetTrustedServerCertificate(new Certificate(OtherCert.RawData));
 		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetCode());
 		socket = NewSocket();
-		socket.SetSocksVersion(1);
+		socket.SetSslStartMode(1);
 		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetCode());
 	}
 
@@ -243,7 +243,7 @@ public class ProxiedSocketTests {
 		// Dual stack (IP version 3): the failed connect is reported as a failure, not a success.
 		ProgressSocket dual = new ProgressSocket();
 		dual.OnBytesSent(20);
-		dual.SetRecvBufferSize(3);
+		dual.SetIPVersion(3);
 		Assert.Equal(700, ConnectFails(dual, port).GetCode());
 		Func<string> result = () => { lock (dual.Progress) return dual.Progress.Find(m => m.StartsWith("Failed") || m.EndsWith("successfully")); };
 		for (int i = 0; i < 200 && result() == null; i++)
@@ -253,7 +253,7 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket();
 		socket.ConnectToHost("127.0.0.1", closingPort);
 		Assert.Equal("bye", socket.ReadUntil(0, null));
-		Assert.Equal(32000, Assert.Throws<QuicException>(() => socket.ReadUntil(0, null)).GetCode());
+		Assert.Equal(32000, Assert.Throws<ErrorCodeException>(() => socket.ReadUntil(0, null)).GetCode());
 	}
 
 	[Fact]

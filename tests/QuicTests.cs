@@ -76,7 +76,7 @@ public class QuicTests {
 		Udp c = new Udp();
 		c.Start();
 		try {
-			Assert.Throws<QuicException>(() => c.SetRemoteHost("no-such-host.invalid"));
+			Assert.Throws<ErrorCodeException>(() => c.SetRemoteHost("no-such-host.invalid"));
 		} finally {
 			c.Stop();
 		}
@@ -116,7 +116,7 @@ public class QuicTests {
 		public object Connection {
 			get { return typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
 		}
-		/// <summary>Stops the sender thread a failed Connect leaves polling for a next Connect.</summary>
+		/// <summary>Stops the sender thread a failed Disconnect leaves polling for a next Disconnect.</summary>
 		public void StopSender() {
 			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Connection, null);
 		}
@@ -191,7 +191,7 @@ public class QuicTests {
 			Assert.False(client.IsConnected());
 			Client refusing = new Client { Refuse = true };
 			refusing.Config("ConnectionTimeout=10");
-			Assert.Equal(1014, Assert.Throws<QuicException>(() => refusing.Connect("127.0.0.1", port)).M());
+			Assert.Equal(1014, Assert.Throws<ErrorCodeException>(() => refusing.Connect("127.0.0.1", port)).GetErrorCode());
 			refusing.StopSender();
 		} finally {
 			server.Kill();
@@ -204,20 +204,20 @@ public class QuicTests {
 	public void QuicStreamClosesOnTheFrameThatCompletesIt() {
 		Client client = new Client();
 		object connection = client.Connection;
-		((StreamManager)typeof(QuicConnection).GetField("Y", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).K(2);
+		((StreamManager)typeof(QuicConnection).GetField("streamManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection)).SetLocalMaxUni(2);
 		QuicPacket packet = new QuicPacket();
-		packet.D(new StreamFrame(3, 2, new byte[1], true));
-		packet.D(new StreamFrame(3, 0, new byte[2], false));
+		packet.AddFrame(new StreamFrame(3, 2, new byte[1], true));
+		packet.AddFrame(new StreamFrame(3, 0, new byte[2], false));
 		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { packet });
 		Assert.Equal(new[] { "closed 3" }, client.Events);
 		// A frame of the closed stream neither ends its packet nor fails when a packet carrying one is lost.
 		packet = new QuicPacket();
-		packet.D(new StreamFrame(3, 0, new byte[2], false));
-		packet.D(new StreamFrame(7, 0, new byte[1], true));
+		packet.AddFrame(new StreamFrame(3, 0, new byte[2], false));
+		packet.AddFrame(new StreamFrame(7, 0, new byte[1], true));
 		typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { packet });
 		Assert.Equal(new[] { "closed 3", "closed 7" }, client.Events);
 		OneRttPacket lost = new OneRttPacket();
-		lost.D(new StreamFrame(3, 0, new byte[2], false));
+		lost.AddFrame(new StreamFrame(3, 0, new byte[2], false));
 		((QuicConnection)connection).ProcessLostPackets(new ObjectList { new SentPacketInfo(lost, 0) });
 	}
 
@@ -225,16 +225,16 @@ public class QuicTests {
 	public void QuicIgnoredRetryKeepsTheHandshakeState() {
 		Client client = new Client();
 		object connection = client.Connection;
-		FieldInfo recovery = typeof(QuicConnection).GetField("atx", BindingFlags.NonPublic | BindingFlags.Instance), ids = typeof(QuicConnection).GetField("atw", BindingFlags.NonPublic | BindingFlags.Instance);
+		FieldInfo recovery = typeof(QuicConnection).GetField("lossRecovery", BindingFlags.NonPublic | BindingFlags.Instance), ids = typeof(QuicConnection).GetField("connectionIds", BindingFlags.NonPublic | BindingFlags.Instance);
 		object before = recovery.GetValue(connection);
-		byte[] destination = ((CryptoKeys)ids.GetValue(connection)).V();
+		byte[] destination = ((QuicConnectionIds)ids.GetValue(connection)).GetDestinationId();
 		// A RETRY after the first one (state 2), and one whose integrity tag fails (state 1).
 		foreach (int state in new[] { 2, 1 }) {
-			typeof(QuicConnection).GetField("auc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, state);
+			typeof(QuicConnection).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, state);
 			RetryPacket retry = new RetryPacket { Scid = new byte[] { 1, 2, 3, 4 }, Token = new byte[4], Tag = new byte[16], Pseudo = new byte[] { 0xf0, 0, 0, 0, 1 } };
 			typeof(QuicConnection).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connection, new object[] { retry });
 			Assert.Same(before, recovery.GetValue(connection));
-			Assert.Same(destination, ((CryptoKeys)ids.GetValue(connection)).V());
+			Assert.Same(destination, ((QuicConnectionIds)ids.GetValue(connection)).GetDestinationId());
 		}
 	}
 
@@ -242,8 +242,8 @@ public class QuicTests {
 	public void QuicConnectToClosedPortTimesOut() {
 		Client client = new Client();
 		client.Config("ConnectionTimeout=2");
-		QuicException error = Assert.Throws<QuicException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
-		Assert.Equal(201, error.M());
+		ErrorCodeException error = Assert.Throws<ErrorCodeException>(() => client.Connect("127.0.0.1", FreeUdpPort()));
+		Assert.Equal(201, error.GetErrorCode());
 		Assert.False(client.IsConnected());
 		client.StopSender();
 	}

@@ -21,22 +21,22 @@ public class ServerTests {
 				Monitor.PulseAll(Events);
 			}
 		}
-		public void H(string host, int port, bool[] accept) {
+		public void OnConnectionRequest(string host, int port, bool[] accept) {
 			if (Accepting != null)
 				Accepting();
 		}
-		public void w(string id, int code, string description) {
+		public void OnConnected(string id, int code, string description) {
 			Add("connect " + id);
 		}
-		public void w(string id) {
+		public void OnReadyToSend(string id) {
 		}
-		public void D(string id, byte[] data, bool lineComplete) {
+		public void OnDataIn(string id, byte[] data, bool lineComplete) {
 			Add("data " + id + " " + Encoding.ASCII.GetString(data));
 		}
-		public void J(string id, int code, string description) {
+		public void OnDisconnected(string id, int code, string description) {
 			Add("disconnect " + id);
 		}
-		public void L(string id, int level, string message) {
+		public void OnError(string id, int level, string message) {
 		}
 		/// <summary>Waits up to 10 s for an event starting with prefix; returns it.</summary>
 		public string Await(string prefix) {
@@ -132,7 +132,7 @@ public class ServerTests {
 	public void AFirstMessageUnderFourBytesIsPassedOn() {
 		Observer observer = new Observer();
 		SocketConnection connection = new SocketConnection(new ConnectionServer(observer, new object()), null, new object(), "id");
-		connection.SetSocksVersion(1);
+		connection.SetSslStartMode(1);
 		connection.NotifyData(new byte[] { 20 }, false);
 		Assert.Equal("data id \u0014", observer.Await("data "));
 	}
@@ -145,7 +145,7 @@ public class ServerTests {
 			Observer observer = new Observer();
 			ConnectionServer server = new ConnectionServer(observer, new object());
 			server.SetLocalHost("127.0.0.1");
-			server.SetSocksVersion(1);
+			server.SetSslStartMode(1);
 			server.SetServerCertificate(new Certificate(2, Encoding.UTF8.GetBytes(files.P("store.pfx")), "secret", "*"));
 			server.SetListening(true);
 			try {

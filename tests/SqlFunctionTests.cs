@@ -1,4 +1,4 @@
-// Tests of the SQL scalar functions, called by name through the TXZ registry.
+// Tests of the SQL scalar functions, called by name through the FunctionRegistry registry.
 using System;
 using System.IO;
 using EvdeFen.Sql;
@@ -12,11 +12,11 @@ public class SqlFunctionTests
 	static object Call(FunctionEvaluationContext context, string name, params object[] args)
 	{
 		IFunction fn;
-		Assert.True(TXZ.B().TryGetValue(name, out fn), name);
+		Assert.True(FunctionRegistry.GetFunctions().TryGetValue(name, out fn), name);
 		return fn.Evaluate(context, args);
 	}
 
-	static DateTime D(object value) { return ((VW)value).SC(); }
+	static DateTime D(object value) { return ((DateTimeValue)value).ToDateTime(); }
 
 	[Fact]
 	public void StringFunctions()
@@ -52,7 +52,7 @@ public class SqlFunctionTests
 		Assert.Equal("FF", F("HEX", 255));
 		Assert.Equal(1, F("CONTAINS", "Feed", "EE"));
 		Assert.Equal("  ", F("SPACE", 2));
-		var ex = Assert.Throws<Vf>(() => F("LEFT", "abc", -1));
+		var ex = Assert.Throws<OperationException>(() => F("LEFT", "abc", -1));
 		Assert.Contains("LEFT", ex.Message);
 	}
 
@@ -79,9 +79,9 @@ public class SqlFunctionTests
 	[Fact]
 	public void DateFunctions()
 	{
-		Assert.Equal(new DateTimeOffset(2003, 6, 10, 4, 0, 0, TimeSpan.Zero).LocalDateTime, VW.A("Tue, 10 Jun 2003 04:00:00 GMT").SC());
-		Assert.Equal(new DateTimeOffset(2024, 1, 15, 10, 0, 0, TimeSpan.FromHours(2)).LocalDateTime, VW.A("2024-01-15T10:00:00+02:00").SC());
-		Assert.Equal(new DateTime(2024, 1, 15, 10, 30, 0), VW.A("2024-01-15 10:30:00").SC());
+		Assert.Equal(new DateTimeOffset(2003, 6, 10, 4, 0, 0, TimeSpan.Zero).LocalDateTime, DateTimeValue.Parse("Tue, 10 Jun 2003 04:00:00 GMT").ToDateTime());
+		Assert.Equal(new DateTimeOffset(2024, 1, 15, 10, 0, 0, TimeSpan.FromHours(2)).LocalDateTime, DateTimeValue.Parse("2024-01-15T10:00:00+02:00").ToDateTime());
+		Assert.Equal(new DateTime(2024, 1, 15, 10, 30, 0), DateTimeValue.Parse("2024-01-15 10:30:00").ToDateTime());
 		Assert.Equal(new DateTime(2024, 2, 29), D(F("DATEADD", "month", 1, "2024-01-31")));
 		Assert.Equal(1, F("DATEDIFF", "year", "2023-12-31", "2024-01-01"));
 		Assert.Equal(1, F("DATEDIFF", "month", "2024-01-31", "2024-02-01"));
@@ -105,7 +105,7 @@ public class SqlFunctionTests
 		Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(86400).LocalDateTime, D(F("FROM_UNIXTIME", 86400)));
 		Assert.Equal(new TimeSpan(0, 10, 30, 15, 500), F("TIMEFROMPARTS", 10, 30, 15, 5, 1));
 		Assert.Null(F("DATEFROMPARTS", 2024, null, 1));
-		Assert.Throws<Vf>(() => F("DATEFROMPARTS", 2024, 2, 30));
+		Assert.Throws<OperationException>(() => F("DATEFROMPARTS", 2024, 2, 30));
 		Assert.Equal(1, F("ISDATE", "Tue, 10 Jun 2003 04:00:00 GMT"));
 		Assert.Equal(0, F("ISDATE", "not a date"));
 		Assert.Equal("2024-03-05", F("DATE_FORMAT", "2024-03-05 10:00", "%Y-%m-%d"));
@@ -113,7 +113,7 @@ public class SqlFunctionTests
 		Assert.Equal("2022-52", F("DATE_FORMAT", "2023-01-01", "%x-%v"));
 		Assert.Equal(new DateTime(1901, 1, 1), D(F("DATE_TRUNC", "2000-06-15", "CC")));
 		Assert.Equal(new DateTime(2024, 3, 31), D(F("EOMONTH", "2024-03-05")));
-		Assert.Throws<Vf>(() => F("DATEPART", "fortnight", "2024-01-01"));
+		Assert.Throws<OperationException>(() => F("DATEPART", "fortnight", "2024-01-01"));
 	}
 
 	[Fact]
@@ -131,8 +131,8 @@ public class SqlFunctionTests
 		Assert.Equal(2.0, F("JSON_AVG", "[1,2,3]"));
 		Assert.Equal(3, F("JSON_COUNT", "[1,\"a\",null]"));
 		Assert.Equal("a\\\"b\\n", F("JSON_ESCAPE", "a\"b\n"));
-		Assert.Throws<Vf>(() => F("JSON_EXTRACT", "{\"a\":", "$.a"));
-		Assert.Throws<Vf>(() => F("JSON_EXTRACT", json, "a.b"));
+		Assert.Throws<OperationException>(() => F("JSON_EXTRACT", "{\"a\":", "$.a"));
+		Assert.Throws<OperationException>(() => F("JSON_EXTRACT", json, "a.b"));
 	}
 
 	[Fact]
@@ -143,7 +143,7 @@ public class SqlFunctionTests
 		Assert.Equal("Ann", F("XML_EXTRACT", xml, "//dc:creator"));
 		Assert.Equal("2", F("XML_EXTRACT", xml, "count(//item)"));
 		Assert.Null(F("XML_EXTRACT", xml, "//none"));
-		Assert.Throws<Vf>(() => F("XML_EXTRACT", "<a>", "/a"));
+		Assert.Throws<OperationException>(() => F("XML_EXTRACT", "<a>", "/a"));
 		Assert.Equal("&lt;a &amp; &apos;b&apos;&gt;", F("XML_ESCAPE", "<a & 'b'>"));
 	}
 
@@ -174,12 +174,12 @@ public class SqlFunctionTests
 	[Fact]
 	public void WrongArgumentCountFails()
 	{
-		var ex = Assert.Throws<Vf>(() => F("ABS"));
+		var ex = Assert.Throws<OperationException>(() => F("ABS"));
 		Assert.Contains("ABS", ex.Message);
-		Assert.Throws<Vf>(() => F("SUBSTRING", "a", 1, 2, 3));
+		Assert.Throws<OperationException>(() => F("SUBSTRING", "a", 1, 2, 3));
 		IFunction fn;
-		TXZ.B().TryGetValue("LEFT", out fn);
-		Assert.Throws<Vf>(() => fn.Prepare(new IFunctionArg[1]));
+		FunctionRegistry.GetFunctions().TryGetValue("LEFT", out fn);
+		Assert.Throws<OperationException>(() => fn.Prepare(new IFunctionArg[1]));
 		Assert.Equal(16, fn.Prepare(new IFunctionArg[2]).GetDynamicBinding().GetDataType());
 	}
 
@@ -192,11 +192,11 @@ public class SqlFunctionTests
 		Assert.Equal(-6L, F("EXPR", "-2 * 3"));
 		Assert.Equal("ab", F("EXPR", "'a' || 'b'"));
 		Assert.Equal(3L, F("EXPR", "+", 1, 2));
-		var ex = Assert.Throws<Vf>(() => F("EXPR", "1 + * 2"));
+		var ex = Assert.Throws<OperationException>(() => F("EXPR", "1 + * 2"));
 		Assert.Contains("    ^", ex.Message);
 		IFunction fn;
-		TXZ.B().TryGetValue("EXPR", out fn);
-		var concat = new Tli(null, new SqlValue(SqlValueType.STRING, "||"));
-		Assert.Equal(16, fn.Prepare(new IFunctionArg[] { concat, new Tli(null, null), new Tli(null, null) }).GetDynamicBinding().GetDataType());
+		FunctionRegistry.GetFunctions().TryGetValue("EXPR", out fn);
+		var concat = new FunctionArg(null, new SqlValue(SqlValueType.STRING, "||"));
+		Assert.Equal(16, fn.Prepare(new IFunctionArg[] { concat, new FunctionArg(null, null), new FunctionArg(null, null) }).GetDynamicBinding().GetDataType());
 	}
 }

@@ -19,21 +19,21 @@ public class XmlTextParserTests
 		public readonly List<string> Log = new List<string>();
 		public readonly List<string> Errors = new List<string>();
 		void Text(string t) { if (Log.Count > 0 && Log[Log.Count - 1].StartsWith("T:")) Log[Log.Count - 1] += t; else Log.Add("T:" + t); }
-		public void X(string text) { Text(text); }
-		public void K(string text) { Text(text); }
-		public void s(string text) { Log.Add("!--" + text); }
-		public void I(string keyword, string text) { Log.Add(keyword + ":" + text); }
-		public void h(string text) { }
-		public void B(string text) { }
-		public void i(string ns, string local, string qname, bool empty)
+		public void OnText(string text) { Text(text); }
+		public void OnWhitespace(string text) { Text(text); }
+		public void OnComment(string text) { Log.Add("!--" + text); }
+		public void OnCData(string keyword, string text) { Log.Add(keyword + ":" + text); }
+		public void OnDirective(string text) { }
+		public void OnXmlDeclaration(string text) { }
+		public void OnStartElement(string ns, string local, string qname, bool empty)
 		{
 			Log.Add("<" + (ns == "" ? "" : "{" + ns + "}") + local + string.Concat(Parser.GetAttributes().Cast<AttributeInfo>().Select(a => " " + a.Name + "=" + a.Value)));
 		}
-		public void F(string ns, string local, string qname, bool empty) { Log.Add("/" + local); }
-		public void l(string prefix, string uri) { Log.Add("ns " + prefix + "=" + uri); }
-		public void L(string uri) { }
-		public void O(string name, string[] expansion) { if (name == "amp" && expansion[0] == "&amp;") expansion[0] = "+"; }
-		public void u(int code, string message) { Errors.Add(code + " " + message); }
+		public void OnEndElement(string ns, string local, string qname, bool empty) { Log.Add("/" + local); }
+		public void OnNamespaceDeclared(string prefix, string uri) { Log.Add("ns " + prefix + "=" + uri); }
+		public void OnNamespaceEnd(string uri) { }
+		public void OnEvalEntity(string name, string[] expansion) { if (name == "amp" && expansion[0] == "&amp;") expansion[0] = "+"; }
+		public void OnError(int code, string message) { Errors.Add(code + " " + message); }
 	}
 
 	static (XmlTextParser, Sink) Parse(string xml, int chunk, bool dom = false, params string[] options)
@@ -41,7 +41,7 @@ public class XmlTextParserTests
 		var sink = new Sink();
 		var p = new XmlTextParser(sink, null);
 		sink.Parser = p;
-		p.SetFragmentMode(dom);
+		p.SetBuildDom(dom);
 		foreach (var o in options)
 			p.ApplyOption(new ConfigRequest(o));
 		for (int i = 0; i < xml.Length; i += chunk)
@@ -93,11 +93,11 @@ public class XmlTextParserTests
 		Assert.True(p.SelectPath("/feed/entry/content"));
 		Assert.Equal("<i>x</i> & y", p.GetCurrentNodeText());
 		Assert.Equal("<![CDATA[<i>x</i> & y]]>", p.GetCurrentValue());
-		var lang = p.ResolvePath("/feed").bfg.Cast<AttributeInfo>().Single();
+		var lang = p.ResolvePath("/feed").Attributes.Cast<AttributeInfo>().Single();
 		Assert.Equal("lang=en http://www.w3.org/XML/1998/namespace", lang.Name + "=" + lang.Value + " " + lang.NamespaceUri);
 		Assert.True(p.SelectPath("../link"));
 		Assert.Equal("http://example.com/1?a=1&b=2", p.GetAttributes().Cast<AttributeInfo>().Single(a => a.Name == "href").Value);
-		Assert.Equal("Tom & Jerry", p.ResolvePath("/feed/title").x());
+		Assert.Equal("Tom & Jerry", p.ResolvePath("/feed/title").GetText());
 	}
 
 	[Fact]
@@ -109,22 +109,22 @@ public class XmlTextParserTests
 		Assert.False(p.NodeExists("/feed"));
 		Assert.True(p.SelectPath("/rss/channel/item[2]/title"));
 		Assert.Equal("Second", p.GetCurrentNodeText());
-		Assert.Equal("/rss/channel/item[2]/title", p.ResolvePath("/rss/channel/*[3]/title").y());
+		Assert.Equal("/rss/channel/item[2]/title", p.ResolvePath("/rss/channel/*[3]/title").GetPath());
 		Assert.True(p.SelectPath("/rss/channel/item[1]"));
-		Assert.Equal("Ann", p.ResolvePath("creator").x());
-		Assert.Equal("<p>Hello <b>world</b></p>", p.ResolvePath("dc:creator/../description").x());
-		Assert.Equal(new[] { "title", "item", "item" }, p.ResolvePath("/rss/channel").Children.Cast<ElementNode>().Select(n => n.Name.C));
-		Assert.Equal(207, Assert.Throws<QuicException>(() => p.ValidateXPath("/rss/nothing")).M());
+		Assert.Equal("Ann", p.ResolvePath("creator").GetText());
+		Assert.Equal("<p>Hello <b>world</b></p>", p.ResolvePath("dc:creator/../description").GetText());
+		Assert.Equal(new[] { "title", "item", "item" }, p.ResolvePath("/rss/channel").Children.Cast<ElementNode>().Select(n => n.Name.LocalName));
+		Assert.Equal(207, Assert.Throws<ErrorCodeException>(() => p.ValidateXPath("/rss/nothing")).GetErrorCode());
 	}
 
 	[Fact]
 	public void MalformedDocumentsFail()
 	{
-		Assert.Equal(201, Assert.Throws<QuicException>(() => Parse("<a><b></a>", 4, true)).M());
-		Assert.Equal(206, Assert.Throws<QuicException>(() => Parse("<a><b></b>", 4, true)).M());
-		Assert.Equal(210, Assert.Throws<QuicException>(() => Parse("just text", 4, true)).M());
-		Assert.Equal(205, Assert.Throws<QuicException>(() => Parse("<a>x</a><b", 4)).M());
-		Assert.Equal(204, Assert.Throws<QuicException>(() => Parse("<a>1 < 2</a>", 4, true)).M());
+		Assert.Equal(201, Assert.Throws<ErrorCodeException>(() => Parse("<a><b></a>", 4, true)).GetErrorCode());
+		Assert.Equal(206, Assert.Throws<ErrorCodeException>(() => Parse("<a><b></b>", 4, true)).GetErrorCode());
+		Assert.Equal(210, Assert.Throws<ErrorCodeException>(() => Parse("just text", 4, true)).GetErrorCode());
+		Assert.Equal(205, Assert.Throws<ErrorCodeException>(() => Parse("<a>x</a><b", 4)).GetErrorCode());
+		Assert.Equal(204, Assert.Throws<ErrorCodeException>(() => Parse("<a>1 < 2</a>", 4, true)).GetErrorCode());
 		var (_, lenient) = Parse("<a>1 < 2</a>", 4);
 		Assert.Equal(new[] { "<a", "T:1 < 2", "/a" }, lenient.Log);
 		var (_, unknown) = Parse("<x:a/>", 4, true);
@@ -138,7 +138,7 @@ public class XmlTextParserTests
 		Assert.Equal("True", p.ApplyOption(new ConfigRequest("cachecontent")));
 		p.ApplyOption(new ConfigRequest("CacheContent = false"));
 		Assert.False(p.GetCaptureText());
-		Assert.Equal(100, Assert.Throws<QuicException>(() => p.ApplyOption(new ConfigRequest("NoSuchOption=1"))).M());
+		Assert.Equal(100, Assert.Throws<ErrorCodeException>(() => p.ApplyOption(new ConfigRequest("NoSuchOption=1"))).GetErrorCode());
 	}
 
 	[Fact]
@@ -149,13 +149,13 @@ public class XmlTextParserTests
 		{
 			System.IO.File.WriteAllBytes(path, System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes("<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><rss><t>caf\u00e9</t></rss>"));
 			var p = new XmlTextParser(null, null);
-			p.SetFragmentMode(true);
+			p.SetBuildDom(true);
 			p.ParseSource(path);
-			Assert.Equal("caf\u00e9", p.ResolvePath("/rss/t").x());
+			Assert.Equal("caf\u00e9", p.ResolvePath("/rss/t").GetText());
 			System.IO.File.WriteAllBytes(path, System.Text.Encoding.Unicode.GetPreamble().Concat(System.Text.Encoding.Unicode.GetBytes("<rss><t>\u00e9t\u00e9</t></rss>")).ToArray());
 			p.Reset();
 			p.ParseSource(path);
-			Assert.Equal("\u00e9t\u00e9", p.ResolvePath("/rss/t").x());
+			Assert.Equal("\u00e9t\u00e9", p.ResolvePath("/rss/t").GetText());
 		}
 		finally { System.IO.File.Delete(path); }
 	}

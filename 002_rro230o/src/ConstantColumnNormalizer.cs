@@ -8,8 +8,8 @@ internal sealed class ConstantColumnNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         // Runs one modifier over the query statement.
-        TCY modifier = new TCY(null, Errors);
-        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        ConstantGroupByModifier modifier = new ConstantGroupByModifier(null, Errors);
+        modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

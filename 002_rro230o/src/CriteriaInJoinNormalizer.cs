@@ -7,9 +7,9 @@ internal sealed class CriteriaInJoinNormalizer : StatementNormalizer {
     }
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        // The modifier is called through its TEV type.
-        TEX modifier = new TEX(null, Errors);
-        ((TEV)modifier).o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        // The modifier is called through its StatementModifier type.
+        OuterToInnerJoinModifier modifier = new OuterToInnerJoinModifier(null, Errors);
+        ((StatementModifier)modifier).Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

@@ -13,7 +13,7 @@ internal sealed class CriteriaNormalizer : StatementNormalizer {
         EvdeFen.Sql.SqlParser parser = new EvdeFen.Sql.SqlParser(statement);
         // A failure is added to Errors instead of stopping the remaining steps.
         try {
-            new TEm().Modify(parser);
+            new CriteriaModifier().Modify(parser);
         } catch (Exception e) {
             Errors.Add(e);
         }

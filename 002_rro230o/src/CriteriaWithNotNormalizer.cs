@@ -14,7 +14,7 @@ internal sealed class CriteriaWithNotNormalizer : StatementNormalizer {
         // An exception from the modifier is recorded in the shared list, and the run goes on to
         // the next step.
         try {
-            new TCg().Modify(parser);
+            new NotCriteriaModifier().Modify(parser);
         } catch (Exception e) {
             Errors.Add(e);
         }

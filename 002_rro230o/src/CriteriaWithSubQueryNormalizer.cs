@@ -11,8 +11,8 @@ internal sealed class CriteriaWithSubQueryNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         // The modifier is given this step's own option.
-        TWb modifier = new TWb(EvdeFen.Sql.NormalizationOptions.CriteriaWithSubQuery, null, Errors);
-        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        SubQueryCriteriaModifier modifier = new SubQueryCriteriaModifier(EvdeFen.Sql.NormalizationOptions.CriteriaWithSubQuery, null, Errors);
+        modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

@@ -7,7 +7,7 @@ internal sealed class EmptyGroupByNormalizer : StatementNormalizer {
     }
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        new TCR(null, Errors).o(statement, Metadata);
+        new EmptyGroupByModifier(null, Errors).Modify(statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

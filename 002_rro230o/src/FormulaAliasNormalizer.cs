@@ -8,7 +8,7 @@ internal sealed class FormulaAliasNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         try {
-            new TWD(Metadata).Modify(new EvdeFen.Sql.SqlParser(statement));
+            new FormulaAliasModifier(Metadata).Modify(new EvdeFen.Sql.SqlParser(statement));
         } catch (Exception e) {
             Errors.Add(e);
         }

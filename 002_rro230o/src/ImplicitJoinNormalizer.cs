@@ -11,21 +11,21 @@ internal sealed class ImplicitJoinNormalizer : StatementNormalizer {
 
     /// <summary>
     /// Only a cross join passes null as the first modifier argument. The other join types pass a
-    /// TEo.
+    /// WhereToJoinConditionModifier.
     /// </summary>
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        TCK modifier = null;
+        ImplicitJoinModifier modifier = null;
         if (EvdeFen.Sql.NormalizationOptions.ImplicitCrossJoin == Option) {
-            modifier = new TCK(null, this.Errors, EvdeFen.Sql.JoinType.CROSS);
+            modifier = new ImplicitJoinModifier(null, this.Errors, EvdeFen.Sql.JoinType.CROSS);
         } else {
             if (EvdeFen.Sql.NormalizationOptions.ImplicitNaturalJoin == Option) {
-                modifier = new TCK(new TEo(null, Errors), this.Errors, EvdeFen.Sql.JoinType.NATURAL);
+                modifier = new ImplicitJoinModifier(new WhereToJoinConditionModifier(null, Errors), this.Errors, EvdeFen.Sql.JoinType.NATURAL);
             } else {
                 if (EvdeFen.Sql.NormalizationOptions.ImplicitCommaJoin == Option) {
-                    modifier = new TCK(new TEo(null, Errors), this.Errors, EvdeFen.Sql.JoinType.COMMA);
+                    modifier = new ImplicitJoinModifier(new WhereToJoinConditionModifier(null, Errors), this.Errors, EvdeFen.Sql.JoinType.COMMA);
                 } else {
                     if (EvdeFen.Sql.NormalizationOptions.ImplicitInnerJoin == Option) {
-                        modifier = new TCK(new TEo(null, Errors), this.Errors, EvdeFen.Sql.JoinType.INNER);
+                        modifier = new ImplicitJoinModifier(new WhereToJoinConditionModifier(null, Errors), this.Errors, EvdeFen.Sql.JoinType.INNER);
                     }
                 }
             }
@@ -36,7 +36,7 @@ internal sealed class ImplicitJoinNormalizer : StatementNormalizer {
             // nothing to do
         } else {
             // The cast holds because CanApply accepts only query statements.
-            modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+            modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
         }
     }
 

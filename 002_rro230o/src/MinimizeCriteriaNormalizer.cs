@@ -7,20 +7,20 @@ internal sealed class MinimizeCriteriaNormalizer : StatementNormalizer {
     }
 
     /// <summary>
-    /// Queries are rewritten through the parser, while insert, update and delete go through TCX.
+    /// Queries are rewritten through the parser, while insert, update and delete go through MinimizeDmlCriteriaModifier.
     /// Parser failures are recorded in Errors.
     /// </summary>
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         if (StatementNormalizer.IsValidQuery(statement)) {
             try {
-                new TCn().Modify(new EvdeFen.Sql.SqlParser(statement));
+                new MinimizeCriteriaModifier().Modify(new EvdeFen.Sql.SqlParser(statement));
             } catch (Exception e) {
                 Errors.Add(e);
             }
         } else {
             if (StatementNormalizer.IsValidModification(statement)) {
-                TCX modifier = new TCX(null, Errors);
-                modifier.o(statement, Metadata);
+                MinimizeDmlCriteriaModifier modifier = new MinimizeDmlCriteriaModifier(null, Errors);
+                modifier.Modify(statement, Metadata);
             }
         }
     }

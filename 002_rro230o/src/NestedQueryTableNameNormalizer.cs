@@ -7,9 +7,9 @@ internal sealed class NestedQueryTableNameNormalizer : StatementNormalizer {
     }
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        TEV modifier = new TDR(null, Errors);
+        StatementModifier modifier = new SubQueryAliasModifier(null, Errors);
         // The statement is passed without a cast to a query type.
-        modifier.o(statement, Metadata);
+        modifier.Modify(statement, Metadata);
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ internal sealed class OperationExpressionNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         try {
-            new TDa().Modify(new EvdeFen.Sql.SqlParser(statement));
+            new ConstantOperationModifier().Modify(new EvdeFen.Sql.SqlParser(statement));
         } catch (Exception e) {
             Errors.Add(e);
         }

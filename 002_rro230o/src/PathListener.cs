@@ -1,4 +1,4 @@
-// PathListener: the content listener the feed ops hand to KiX: it parses the characters with the project's
+// PathListener: the content listener the feed ops hand to ContentLoader: it parses the characters with the project's
 // XmlTextParser and reports each element's path (as "/a/b"), attributes and text to the op.
 using System;
 using System.Collections.Generic;
@@ -6,14 +6,14 @@ using System.Text;
 using App.Cryptography;
 
 namespace rro230o {
-	abstract class PathListener : nU, IDocumentSink {
+	abstract class PathListener : IContentListener, IDocumentSink {
 		private XmlTextParser parser;
 		private readonly List<string> path = new List<string>();
 		private readonly List<StringBuilder> texts = new List<StringBuilder>();
-		/// <summary>Set once the op has all it wants: the rest of the content is ignored.</summary>
+		/// <summary>SetOption once the op has all it wants: the rest of the content is ignored.</summary>
 		protected bool stopped;
 
-		protected PathListener() { h(); }
+		protected PathListener() { Begin(); }
 
 		/// <summary>An element starts: its path and its attributes.</summary>
 		protected abstract void Start(string elementPath, IList<KeyValuePair<string, string>> attributes);
@@ -23,7 +23,7 @@ namespace rro230o {
 
 		private string Current() { return "/" + string.Join("/", path); }
 
-		public void h() {
+		public void Begin() {
 			parser = new XmlTextParser(this, null);
 			parser.ApplyOption(new ConfigRequest("StringProcessingOptions=1"));
 			parser.ApplyOption(new ConfigRequest("CacheContent=false"));
@@ -31,26 +31,26 @@ namespace rro230o {
 			texts.Clear();
 		}
 
-		public void wy(char[] buffer) { P(buffer, 0, buffer.Length); }
+		public void Write(char[] buffer) { Write(buffer, 0, buffer.Length); }
 
-		public void P(char[] buffer, int start, int count) {
+		public void Write(char[] buffer, int start, int count) {
 			if (!stopped) parser.AppendChars(buffer, start, count);
 		}
 
-		public void m() { }
+		public void Finish() { }
 
-		public void E(string content) {
+		public void WriteText(string content) {
 			if (!stopped) parser.WriteText(content);
 		}
 
-		public void P() {
+		public void Flush() {
 			if (!stopped) parser.FinishParsing();
 		}
 
 		/// <summary>The content is parsed as XML whatever type the server declares.</summary>
-		public void v(string contentType) { }
+		public void SetContentType(string contentType) { }
 
-		void IDocumentSink.i(string namespaceUri, string localName, string qualifiedName, bool empty) {
+		void IDocumentSink.OnStartElement(string namespaceUri, string localName, string qualifiedName, bool empty) {
 			if (stopped) return;
 			path.Add(qualifiedName);
 			texts.Add(new StringBuilder());
@@ -62,7 +62,7 @@ namespace rro230o {
 			Start(Current(), attributes);
 		}
 
-		void IDocumentSink.F(string namespaceUri, string localName, string qualifiedName, bool empty) {
+		void IDocumentSink.OnEndElement(string namespaceUri, string localName, string qualifiedName, bool empty) {
 			if (stopped || path.Count == 0) return;
 			string elementPath = Current();
 			string text = texts[texts.Count - 1].ToString().Trim();
@@ -71,20 +71,20 @@ namespace rro230o {
 			End(elementPath, text);
 		}
 
-		void IDocumentSink.X(string text) { Append(text); }
-		void IDocumentSink.K(string text) { Append(text); }
-		void IDocumentSink.I(string keyword, string text) { if (keyword == "CDATA") Append(text); }
+		void IDocumentSink.OnText(string text) { Append(text); }
+		void IDocumentSink.OnWhitespace(string text) { Append(text); }
+		void IDocumentSink.OnCData(string keyword, string text) { if (keyword == "CDATA") Append(text); }
 
 		private void Append(string text) {
 			if (texts.Count > 0) texts[texts.Count - 1].Append(text);
 		}
 
-		void IDocumentSink.s(string text) { }
-		void IDocumentSink.h(string text) { }
-		void IDocumentSink.B(string text) { }
-		void IDocumentSink.l(string prefix, string uri) { }
-		void IDocumentSink.L(string uri) { }
-		void IDocumentSink.O(string name, string[] expansion) { }
-		void IDocumentSink.u(int code, string message) { }
+		void IDocumentSink.OnComment(string text) { }
+		void IDocumentSink.OnDirective(string text) { }
+		void IDocumentSink.OnXmlDeclaration(string text) { }
+		void IDocumentSink.OnNamespaceDeclared(string prefix, string uri) { }
+		void IDocumentSink.OnNamespaceEnd(string uri) { }
+		void IDocumentSink.OnEvalEntity(string name, string[] expansion) { }
+		void IDocumentSink.OnError(int code, string message) { }
 	}
 }

@@ -8,7 +8,7 @@ internal sealed class ResolveTableAliasNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         // A single modifier with no inner one. The cast relies on CanApply accepting only queries.
-        new TWC(null, Errors).o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        new ResolveTableAliasModifier(null, Errors).Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

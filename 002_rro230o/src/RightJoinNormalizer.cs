@@ -7,8 +7,8 @@ internal sealed class RightJoinNormalizer : StatementNormalizer {
     }
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        TDf modifier = new TDf(null, Errors);
-        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        RightJoinModifier modifier = new RightJoinModifier(null, Errors);
+        modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

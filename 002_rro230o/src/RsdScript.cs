@@ -13,19 +13,19 @@ namespace rro230o {
 		private const string Api = "http://apiscript.com/ns?v1";
 
 		/// <summary>The tables the schema files in Location define, named after their files.</summary>
-		internal static List<string> Tables(XR connection) {
+		internal static List<string> Tables(FeedConnection connection) {
 			List<string> tables = new List<string>();
-			string location = connection.jM();
-			if (!YW.Lv(location) && Directory.Exists(location))
+			string location = connection.GetLocation();
+			if (!EngineUtil.IsEmpty(location) && Directory.Exists(location))
 				foreach (string file in Directory.GetFiles(location, "*.rsd")) tables.Add(Path.GetFileNameWithoutExtension(file));
 			tables.Sort(StringComparer.OrdinalIgnoreCase);
 			return tables;
 		}
 
 		/// <summary>The schema file of a table, or null when Location has none.</summary>
-		internal static string File(XR connection, string table) {
+		internal static string File(FeedConnection connection, string table) {
 			foreach (string name in Tables(connection))
-				if (YW.sy(name, table)) return Path.Combine(connection.jM(), name + ".rsd");
+				if (EngineUtil.EqualsIgnoreCase(name, table)) return Path.Combine(connection.GetLocation(), name + ".rsd");
 			return null;
 		}
 
@@ -42,9 +42,9 @@ namespace rro230o {
 				foreach (XmlNode node in info.ChildNodes) {
 					XmlElement attr = node as XmlElement;
 					if (attr == null || attr.LocalName != "attr") continue;
-					int type = TVU.yS(Attribute(attr, "xs:type"));
-					int[] sizes = TVU.E(null, type, Attribute(attr, "columnsize"), Attribute(attr, "precision"), Attribute(attr, "scale"), YW.sh(Attribute(attr, "key"), false));
-					ColumnInfo column = new ColumnInfo(Attribute(attr, "name"), type, sizes[0], sizes[1], sizes[2], YW.sh(Attribute(attr, "key"), false));
+					int type = DataTypes.GetCode(Attribute(attr, "xs:type"));
+					int[] sizes = DataTypes.GetSizes(null, type, Attribute(attr, "columnsize"), Attribute(attr, "precision"), Attribute(attr, "scale"), EngineUtil.ParseBool(Attribute(attr, "key"), false));
+					ColumnInfo column = new ColumnInfo(Attribute(attr, "name"), type, sizes[0], sizes[1], sizes[2], EngineUtil.ParseBool(Attribute(attr, "key"), false));
 					foreach (XmlAttribute each in attr.Attributes) column.SetAttribute(each.Name, each.Value);
 					columns.Add(column);
 				}
@@ -57,71 +57,71 @@ namespace rro230o {
 		}
 
 		/// <summary>Runs the script's GET method and returns the rows it pushes.</summary>
-		internal static List<pWg> Run(XR connection, string path, QueryInfo query) {
+		internal static List<AttributeItem> Run(FeedConnection connection, string path, QueryInfo query) {
 			Output output = new Output();
-			pCS context = new pCS(new pWg(), null);
-			context.cS("connection", connection);
-			context.cS("query", query);
-			context.cS("schemafile", path);
-			pWg input = new pWg();
-			input.cD("filelocation", Path.GetDirectoryName(Path.GetFullPath(path)));
+			OperationContext context = new OperationContext(new AttributeItem(), null);
+			context.SetVariable("connection", connection);
+			context.SetVariable("query", query);
+			context.SetVariable("schemafile", path);
+			AttributeItem input = new AttributeItem();
+			input.Set("filelocation", Path.GetDirectoryName(Path.GetFullPath(path)));
 			XmlElement root = Load(path).DocumentElement;
 			foreach (XmlNode node in root.ChildNodes) {
 				XmlElement element = node as XmlElement;
 				if (element == null || element.NamespaceURI != Api) continue;
 				if (element.LocalName == "set") Set(element, input, null);
-				else if (element.LocalName == "script" && YW.sy(Attribute(element, "method"), "GET")) Block(element, context, input, output);
+				else if (element.LocalName == "script" && EngineUtil.EqualsIgnoreCase(Attribute(element, "method"), "GET")) Block(element, context, input, output);
 			}
 			connection.Messages.AddRange(context.Messages);
 			return output.Rows;
 		}
 
 		private sealed class Output {
-			internal readonly List<pWg> Rows = new List<pWg>();
+			internal readonly List<AttributeItem> Rows = new List<AttributeItem>();
 		}
 
 		/// <summary>Runs a script block; a call's body runs with its api:set lines already applied to the call's input.</summary>
-		private static void Block(XmlElement body, pCS context, pWg input, Output output, bool setsApplied = false) {
+		private static void Block(XmlElement body, OperationContext context, AttributeItem input, Output output, bool setsApplied = false) {
 			foreach (XmlNode node in body.ChildNodes) {
 				XmlElement element = node as XmlElement;
 				if (element == null || element.NamespaceURI != Api) continue;
 				switch (element.LocalName) {
-				case "set": if (!setsApplied) Set(element, input, context.Uz()); break;
-				case "push": output.Rows.Add(context.Uz().Copy()); break;
+				case "set": if (!setsApplied) Set(element, input, context.GetOutput()); break;
+				case "push": output.Rows.Add(context.GetOutput().Copy()); break;
 				case "call": Call(element, context, input.Copy(), output); break;
 				}
 			}
 		}
 
 		/// <summary>Runs the op an api:call names; its body runs for each row the op emits.</summary>
-		private static void Call(XmlElement call, pCS context, pWg input, Output output) {
-			Type type = TbV.OpType(Attribute(call, "op"));
+		private static void Call(XmlElement call, OperationContext context, AttributeItem input, Output output) {
+			Type type = FeedDataAccess.OpType(Attribute(call, "op"));
 			foreach (XmlNode node in call.ChildNodes) {
 				XmlElement element = node as XmlElement;
-				if (element != null && element.NamespaceURI == Api && element.LocalName == "set") Set(element, input, context.Uz());
+				if (element != null && element.NamespaceURI == Api && element.LocalName == "set") Set(element, input, context.GetOutput());
 			}
 			Rows rows = new Rows(call, input, output);
 			rows.Context = context.Child(input, rows);
-			((jV)Activator.CreateInstance(type)).xh(rows.Context);
+			((IOperation)Activator.CreateInstance(type)).Run(rows.Context);
 		}
 
-		private sealed class Rows : SY {
+		private sealed class Rows : IRowReceiver {
 			private readonly XmlElement call;
-			private readonly pWg input;
+			private readonly AttributeItem input;
 			private readonly Output output;
-			internal pCS Context;
+			internal OperationContext Context;
 
-			internal Rows(XmlElement call, pWg input, Output output) {
+			internal Rows(XmlElement call, AttributeItem input, Output output) {
 				this.call = call;
 				this.input = input;
 				this.output = output;
 			}
 
-			public void bl(pWg row) { Block(call, Context, input.Copy(), output, true); }
+			public void OnRow(AttributeItem row) { Block(call, Context, input.Copy(), output, true); }
 		}
 
 		/// <summary>api:set: an input attribute, its value with [name] standing for a field of the current row or an input, and \\, \[ and \] for themselves.</summary>
-		private static void Set(XmlElement set, pWg input, pWg row) {
+		private static void Set(XmlElement set, AttributeItem input, AttributeItem row) {
 			string value = Attribute(set, "value") ?? set.InnerText;
 			StringBuilder text = new StringBuilder();
 			for (int index = 0; index < value.Length; index++) {
@@ -130,11 +130,11 @@ namespace rro230o {
 				else if (each == '[' && value.IndexOf(']', index) > index) {
 					int end = value.IndexOf(']', index);
 					string name = value.Substring(index + 1, end - index - 1);
-					text.Append((row == null ? null : row.Ua(name)) ?? input.Ua(name) ?? "");
+					text.Append((row == null ? null : row.Get(name)) ?? input.Get(name) ?? "");
 					index = end;
 				} else text.Append(each);
 			}
-			input.cD(Attribute(set, "attr"), text.ToString());
+			input.Set(Attribute(set, "attr"), text.ToString());
 		}
 	}
 }

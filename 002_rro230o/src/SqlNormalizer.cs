@@ -9,7 +9,7 @@ internal sealed class SqlNormalizer {
     private readonly EvdeFen.Sql.NormalizationOption       options;  // applied options
     private readonly IList<Exception>                    errors;   // exception list
     private readonly EvdeFen.Sql.IDataMetadata             metadata;
-    private          Tbo<StatementNormalizer>            normalizers = new Tbo<StatementNormalizer>();
+    private          IterableList<StatementNormalizer>            normalizers = new IterableList<StatementNormalizer>();
     /// <summary>
     /// Every step added later gets this same error list, so failures from all steps end up in one
     /// place the caller can inspect.
@@ -27,21 +27,21 @@ internal sealed class SqlNormalizer {
     public void Normalize(EvdeFen.Sql.SqlStatement statement) {
         // Steps are built afresh from the options at the start of each run. The call order inside
         // RegisterNormalizers is the order in which they run.
-        normalizers = new Tbo<StatementNormalizer>();
+        normalizers = new IterableList<StatementNormalizer>();
         RegisterNormalizers(options);
         // show normalization information
-        if (TDm.i) {
+        if (NormalizationTrace.Enabled) {
             Console.Out.WriteLine("***** Entering normalization *****");
             Console.Out.WriteLine(statement.ToString());
         }
         // The using block disposes the enumerator even when a step throws. Any exception a step
         // does not catch leaves this loop and reaches the caller.
-        using (pmj<StatementNormalizer> enumerator = this.normalizers.L()) {
+        using (ListIterator<StatementNormalizer> enumerator = this.normalizers.GetIterator()) {
             while (enumerator.MoveNext()) {
                 StatementNormalizer normalizer = enumerator.Current;
                 normalizer.Normalize(statement);
                 // show normalization information
-                if (TDm.i) {
+                if (NormalizationTrace.Enabled) {
                     // The label is the step's option, so each printed statement can be traced to
                     // the step that produced it.
                     Console.Out.WriteLine("*****After <" + normalizer.GetOption() + "> *****");
@@ -54,7 +54,7 @@ internal sealed class SqlNormalizer {
     /// <summary>
     /// The order of these checks fixes the execution order. Moving a check changes results because
     /// later steps rewrite what earlier ones produced. The implicit-join options exclude each
-    /// other: only the first enabled one in the order Comma, Natural, Cross, Inner is added. For
+    /// other: only the first defaultSingleLineMode one in the order Comma, Natural, Cross, Inner is added. For
     /// example, with Comma and Inner both on, only Comma is added.
     /// </summary>
     private void RegisterNormalizers(EvdeFen.Sql.NormalizationOption option) {
@@ -118,7 +118,7 @@ internal sealed class SqlNormalizer {
         if (option.NormalizeTableExprWithQuery()) {
             AddNormalizer(EvdeFen.Sql.NormalizationOptions.TableExprWithQuery);
         }
-        // RemoveDistinctIfColumnUnique is also checked earlier, so when enabled its step is added
+        // RemoveDistinctIfColumnUnique is also checked earlier, so when defaultSingleLineMode its step is added
         // at both positions and runs twice.
         if (option.NormalizeRemoveDistinctIfColumnUnique()) {
             AddNormalizer(EvdeFen.Sql.NormalizationOptions.RemoveDistinctIfColumnUnique);
@@ -205,24 +205,24 @@ internal sealed class SqlNormalizer {
     /// Maps one option to its step and appends it. An option with no case here adds nothing and
     /// raises no error.
     /// </summary>
-    private void AddNormalizer(EvdeFen.Sql.NormalizationOptions o) {
-        switch (o) {
+    private void AddNormalizer(EvdeFen.Sql.NormalizationOptions option) {
+        switch (option) {
             // All four implicit-join options use one class, which picks its behaviour from the
             // option passed in.
             case EvdeFen.Sql.NormalizationOptions.ImplicitCommaJoin:
-                this.normalizers.Add(new ImplicitJoinNormalizer(o, metadata, errors));
+                this.normalizers.Add(new ImplicitJoinNormalizer(option, metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ImplicitNaturalJoin:
-                this.normalizers.Add(new ImplicitJoinNormalizer(o, metadata, errors));
+                this.normalizers.Add(new ImplicitJoinNormalizer(option, metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ImplicitCrossJoin:
-                this.normalizers.Add(new ImplicitJoinNormalizer(o, metadata, errors));
+                this.normalizers.Add(new ImplicitJoinNormalizer(option, metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ImplicitInnerJoin:
-                this.normalizers.Add(new ImplicitJoinNormalizer(o, metadata, errors));
+                this.normalizers.Add(new ImplicitJoinNormalizer(option, metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.TableExprWithQuery:
-                this.normalizers.Add(new TableExprWithQueryNormalizer(o, metadata, errors));
+                this.normalizers.Add(new TableExprWithQueryNormalizer(option, metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.CriteriaWithSubQuery:
                 this.normalizers.Add(new CriteriaWithSubQueryNormalizer(metadata, errors));
@@ -267,80 +267,80 @@ internal sealed class SqlNormalizer {
                 this.normalizers.Add(new FormulaAliasNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.NestedJoin:
-                this.normalizers.Add(new TfH(metadata, errors));
+                this.normalizers.Add(new NestedJoinNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.Distinct:
-                this.normalizers.Add(new TfE(metadata, errors));
+                this.normalizers.Add(new DistinctNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.Count_Distinct:
-                this.normalizers.Add(new TfC(metadata, errors));
+                this.normalizers.Add(new CountDistinctNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.PredictTrue:
-                this.normalizers.Add(new Tff(metadata, errors));
+                this.normalizers.Add(new PredictTrueNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.EquiInnerJoin:
-                this.normalizers.Add(new TfD(metadata, errors));
+                this.normalizers.Add(new EquiInnerJoinNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.FullOuterJoin:
-                this.normalizers.Add(new TDY(metadata, errors));
+                this.normalizers.Add(new FullOuterJoinNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.SemiAntiJoinIN:
-                this.normalizers.Add(new TfW(metadata, errors));
+                this.normalizers.Add(new SemiAntiJoinInNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.SemiAntiJoinEXISTS:
-                this.normalizers.Add(new Tfm(metadata, errors));
+                this.normalizers.Add(new SemiAntiJoinExistsNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.FunctionSubstitute:
                 // FunctionSubstitute and CoreFunctionSubstitute share this class and differ only
                 // in their option and their last argument.
-                this.normalizers.Add(new Tfa(EvdeFen.Sql.NormalizationOptions.FunctionSubstitute, metadata, errors, TCT.R));
+                this.normalizers.Add(new FunctionSubstituteNormalizer(EvdeFen.Sql.NormalizationOptions.FunctionSubstitute, metadata, errors, FunctionSynonyms.Full));
                 break;
             case EvdeFen.Sql.NormalizationOptions.CoreFunctionSubstitute:
-                this.normalizers.Add(new Tfa(EvdeFen.Sql.NormalizationOptions.CoreFunctionSubstitute, metadata, errors, TCT.H));
+                this.normalizers.Add(new FunctionSubstituteNormalizer(EvdeFen.Sql.NormalizationOptions.CoreFunctionSubstitute, metadata, errors, FunctionSynonyms.Core));
                 break;
             case EvdeFen.Sql.NormalizationOptions.RemoveDistinctIfColumnUnique:
-                this.normalizers.Add(new Tfi(metadata, errors));
+                this.normalizers.Add(new RemoveDistinctIfColumnUniqueNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.StrExprOrderBy:
-                this.normalizers.Add(new Tfj(metadata, errors));
+                this.normalizers.Add(new StrExprOrderByNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.WrapSubExpr:
-                this.normalizers.Add(new Tfo(metadata, errors));
+                this.normalizers.Add(new WrapSubExprNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ConcatFlatten:
-                this.normalizers.Add(new TfQ(metadata, errors));
+                this.normalizers.Add(new ConcatFlattenNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ExpandAsterisk:
-                this.normalizers.Add(new TfS(metadata, errors));
+                this.normalizers.Add(new ExpandAsteriskNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.AnonymousAlias:
-                this.normalizers.Add(new TfZ(metadata, errors));
+                this.normalizers.Add(new AnonymousAliasNormalizer(metadata, errors));
                 break;
             // The GROUP BY and ORDER BY variants share one class, which receives the option to
             // tell them apart.
             case EvdeFen.Sql.NormalizationOptions.ReplaceAliasInGroupBy:
             case EvdeFen.Sql.NormalizationOptions.ReplaceAliasInOrderBy:
-                this.normalizers.Add(new TDl(metadata, errors, o));
+                this.normalizers.Add(new ReplaceAliasNormalizer(metadata, errors, option));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ReplaceByAliasInGroupBy:
             case EvdeFen.Sql.NormalizationOptions.ReplaceByAliasInOrderBy:
-                this.normalizers.Add(new TDT(metadata, errors, o));
+                this.normalizers.Add(new ReplaceByAliasNormalizer(metadata, errors, option));
                 break;
             // This is the only step built without metadata.
             case EvdeFen.Sql.NormalizationOptions.DummyTable:
-                this.normalizers.Add(new TDp(errors));
+                this.normalizers.Add(new DummyTableNormalizer(errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ResolveObjectNames:
-                this.normalizers.Add(new TDK(metadata, errors));
+                this.normalizers.Add(new ResolveObjectNamesNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.AnnotateTableName:
-                this.normalizers.Add(new TDn(metadata, errors));
+                this.normalizers.Add(new AnnotateTableNameNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ReplaceAliasInProjection:
-                this.normalizers.Add(new TDU(metadata, errors));
+                this.normalizers.Add(new ReplaceAliasInProjectionNormalizer(metadata, errors));
                 break;
             case EvdeFen.Sql.NormalizationOptions.ReplaceOrLogicalOperatorWithInClause:
-                this.normalizers.Add(new TDV(metadata, errors));
+                this.normalizers.Add(new OrToInNormalizer(metadata, errors));
                 break;
         }
     }

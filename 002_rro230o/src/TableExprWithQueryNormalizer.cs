@@ -10,12 +10,12 @@ internal sealed class TableExprWithQueryNormalizer : StatementNormalizer {
     }
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
-        // Each modifier wraps the one built before it, so TWC is outermost and receives the call.
+        // Each modifier wraps the one built before it, so ResolveTableAliasModifier is outermost and receives the call.
         // Changing the construction order changes the nesting.
-        TEV modifier = new TCb(null, Errors);
-        modifier = new TCH(modifier, Errors);
-        modifier = new TWC(modifier, Errors);
-        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        StatementModifier modifier = new TableExpressionNameModifier(null, Errors);
+        modifier = new TableExpressionMergeModifier(modifier, Errors);
+        modifier = new ResolveTableAliasModifier(modifier, Errors);
+        modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

@@ -11,8 +11,8 @@ internal sealed class UniqueAliasNormalizer : StatementNormalizer {
 
     protected internal override void Apply(EvdeFen.Sql.SqlStatement statement) {
         // Applied to the whole query through one modifier with no inner one.
-        TEV modifier = new TWf(null, Errors);
-        modifier.o((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
+        StatementModifier modifier = new UniqueAliasModifier(null, Errors);
+        modifier.Modify((EvdeFen.Sql.SqlQueryStatement)statement, Metadata);
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {

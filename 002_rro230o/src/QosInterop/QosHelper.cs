@@ -7,12 +7,12 @@ namespace QosInterop
     // Helpers that apply and release QOS settings on sockets.
     internal sealed class QosHelper
     {
-        public static void UpdateQos(Socket sender, Socket receiver, ref IntPtr qosHandle, short dscpValue, ref int flowId, int rate)
+        public static void UpdateQos(Socket socket, Socket remoteSocket, ref IntPtr qosHandle, short trafficType, ref int flowId, int flags)
         {
-            // Zero priority and zero rate together mean no QOS was requested, so the native update
+            // Zero priority and zero flags together mean no QOS was requested, so the native update
             // is skipped and qosHandle and flowId stay unchanged.
-            if (dscpValue != 0 || rate != 0)
-                NSSystem.UpdateQOS(sender, receiver, null, ref qosHandle, dscpValue, ref flowId, rate);
+            if (trafficType != 0 || flags != 0)
+                NSSystem.UpdateQOS(socket, remoteSocket, null, ref qosHandle, trafficType, ref flowId, flags);
         }
 
         public static void CloseQosHandle(ref IntPtr qosHandle)

@@ -13,11 +13,11 @@ namespace EvdeFen.Sql {
 		};
 		private static readonly string[] NiladicFunctions = { "CURRENT_TIMESTAMP", "CURRENT_DATE", "CURRENT_TIME" };
 
-		// Set instead of throwing when the text does not parse; GetStatement() then throws it.
+		// SetOption instead of throwing when the text does not parse; GetStatement() then throws it.
 		public Exception failedParseException;
 		private SqlStatement statement;
 		private List<Token> tokens;
-		private int p;
+		private int tokenIndex;
 
 		public SqlParser(SqlStatement statement) { this.statement = statement; }
 
@@ -54,19 +54,19 @@ namespace EvdeFen.Sql {
 			return statement;
 		}
 
-		private Token Peek(int k = 0) { return tokens[Math.Min(p + k, tokens.Count - 1)]; }
+		private Token Peek(int k = 0) { return tokens[Math.Min(tokenIndex + k, tokens.Count - 1)]; }
 		private bool IsKw(string kw, int k = 0) { Token t = Peek(k); return t.Kind == TokenKind.Word && t.Text.Equals(kw, StringComparison.OrdinalIgnoreCase); }
 		private bool IsOp(string op, int k = 0) { Token t = Peek(k); return t.Kind == TokenKind.Op && t.Text == op; }
 
 		private bool AcceptKw(string kw) {
 			if (!IsKw(kw)) return false;
-			p++;
+			tokenIndex++;
 			return true;
 		}
 
 		private bool AcceptOp(string op) {
 			if (!IsOp(op)) return false;
-			p++;
+			tokenIndex++;
 			return true;
 		}
 
@@ -86,14 +86,14 @@ namespace EvdeFen.Sql {
 
 		private string ParseIdentifier() {
 			if (!IsIdentifier()) throw Error("Expected an identifier but found");
-			return tokens[p++].Text;
+			return tokens[tokenIndex++].Text;
 		}
 
 		private int ParseInt() {
 			Token t = Peek();
 			int value;
 			if (t.Kind != TokenKind.Number || !int.TryParse(t.Text, NumberStyles.None, CultureInfo.InvariantCulture, out value)) throw Error("Expected an integer but found");
-			p++;
+			tokenIndex++;
 			return value;
 		}
 
@@ -133,7 +133,7 @@ namespace EvdeFen.Sql {
 				ExpectKw("BY");
 				// GROUP BY () is the empty grouping set: an unnamed formula without arguments.
 				if (IsOp("(") && IsOp(")", 1)) {
-					p += 2;
+					tokenIndex += 2;
 					s.GetGroupBy().Add(new SqlFormulaColumn("", null, null, null));
 				} else s.SetGroupBy(ParseExprList());
 			}
@@ -280,7 +280,7 @@ namespace EvdeFen.Sql {
 			do {
 				Token t = Peek();
 				bool named = IsOp("=", 1) && (t.Kind == TokenKind.Param || t.Kind == TokenKind.Word || t.Kind == TokenKind.QuotedId);
-				if (named) p += 2;
+				if (named) tokenIndex += 2;
 				string name = !named ? null : t.Kind == TokenKind.Param ? t.Text.Substring(1) : t.Text;
 				s.GetParameters().Add(new SqlExecParameter(name, named && t.Kind == TokenKind.Param, ParseExpr()));
 			} while (AcceptOp(","));
@@ -316,11 +316,11 @@ namespace EvdeFen.Sql {
 			Token t = Peek();
 			int ci = t.Kind == TokenKind.Op ? Array.IndexOf(ComparisonOps, t.Text) : -1;
 			if (ci >= 0) {
-				p++;
+				tokenIndex++;
 				return new SqlComparisonCriteria(left, ComparisonTypes[ci], ParseConcat());
 			}
 			bool not = IsKw("NOT") && (IsKw("LIKE", 1) || IsKw("IN", 1) || IsKw("BETWEEN", 1));
-			if (not) p++;
+			if (not) tokenIndex++;
 			if (AcceptKw("LIKE")) return new SqlComparisonCriteria(left, not ? SqlComparisonType.NOT_LIKE : SqlComparisonType.LIKE, ParseConcat());
 			if (AcceptKw("IN")) {
 				ExpectOp("(");
@@ -395,13 +395,13 @@ namespace EvdeFen.Sql {
 			Token t = Peek();
 			switch (t.Kind) {
 				case TokenKind.Number:
-					p++;
+					tokenIndex++;
 					return new SqlConstantColumn(new SqlValue(SqlValueType.NUMBER, t.Text));
 				case TokenKind.String:
-					p++;
+					tokenIndex++;
 					return new SqlConstantColumn(new SqlValue(SqlValueType.STRING, t.Text));
 				case TokenKind.Param:
-					p++;
+					tokenIndex++;
 					return new SqlConstantColumn(new SqlValue(SqlValueType.PARAMETER, t.Text));
 				case TokenKind.Op:
 					if (AcceptOp("*")) return new SqlWildcardColumn();
@@ -414,7 +414,7 @@ namespace EvdeFen.Sql {
 				case TokenKind.Word:
 					string word = t.Text.ToUpperInvariant();
 					if (word == "NULL" || word == "TRUE" || word == "FALSE") {
-						p++;
+						tokenIndex++;
 						return new SqlConstantColumn(word == "NULL" ? new SqlValue(SqlValueType.NULL, null) : new SqlValue(SqlValueType.BOOLEAN, word.ToLowerInvariant()));
 					}
 					if (AcceptKw("EXISTS")) {
@@ -426,7 +426,7 @@ namespace EvdeFen.Sql {
 					if (AcceptKw("CASE")) return ParseCase();
 					if (IsOp("(", 1) && (!Reserved.Contains(word) || word == "LEFT" || word == "RIGHT")) return ParseFunction();
 					if (Array.IndexOf(NiladicFunctions, word) >= 0) {
-						p++;
+						tokenIndex++;
 						return new SqlFormulaColumn(t.Text, null, null, null);
 					}
 					break;
@@ -443,8 +443,8 @@ namespace EvdeFen.Sql {
 		}
 
 		private SqlExpression ParseFunction() {
-			string name = tokens[p].Text;
-			p += 2;
+			string name = tokens[tokenIndex].Text;
+			tokenIndex += 2;
 			SqlCollection<SqlExpression> args = new SqlCollection<SqlExpression>();
 			bool distinct = AcceptKw("DISTINCT");
 			if (!IsOp(")")) args = ParseExprList();

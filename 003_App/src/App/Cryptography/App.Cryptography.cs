@@ -8,54 +8,54 @@ namespace App.Cryptography {
 internal sealed partial class OAuthFlow : HttpRequester {
 
   public string GetAccessToken() {
-    return nv;
+    return accessToken;
   }
 
-  public void ConfigureProxy(string value) {
-    nv = value;
+  public void SetAccessToken(string value) {
+    accessToken = value;
   }
 
-  public void SetRange(string value) {
-    l = value;
+  public void SetAuthorizationCode(string value) {
+    authorizationCode = value;
   }
 
   public string GetPkceVerifier() {
-    return lH;
+    return pkceVerifier;
   }
 
   public void SetPkceVerifier(string value) {
-    lH = value;
+    pkceVerifier = value;
   }
 
-  public int InitializeDefaults() {
-    return pq;
+  public int GetFlowMode() {
+    return grantType;
   }
 
   public void SetFlowMode(int value) {
-    pq = value;
+    grantType = value;
     // Make sure the value specified in valid.
-    if (!(pq >= 0 && pq <= 4)) {
-      pq = 0;
+    if (!(grantType >= 0 && grantType <= 4)) {
+      grantType = 0;
     }
   }
 
   public void SetRefreshToken(string value) {
-    pa = value;
+    refreshToken = value;
   }
 
-  public void Head(string value) {
+  public void SetTokenType(string value) {
     value = value.ToLower(CultureInfo.InvariantCulture);
     if (value.Equals("bearer")) {
-      pj = 0; // TOKEN_TYPE_BEARER
+      tokenType = 0; // TOKEN_TYPE_BEARER
     }
     else if (value.Equals("mac")) {
-      pj = 1; // TOKEN_TYPE_MAC
+      tokenType = 1; // TOKEN_TYPE_MAC
     }
   }
 
   public string GetTokenType() {
     string result;
-    switch (pj) {
+    switch (tokenType) {
       case 0:
         result = "Bearer";
         break;
@@ -71,71 +71,71 @@ internal sealed partial class OAuthFlow : HttpRequester {
     return result;
   }
 
-  public int GetRemainingPollTime() {
-    return pm;
+  public int GetExpiresIn() {
+    return expiresIn;
   }
 
   private void SetExpiresIn(string value) {
     if (!IsEmpty(value)) {
-      pm = ((ConnectionBase)this).t(value);
+      expiresIn = ((ConnectionBase)this).ParseInt(value);
     }
   }
 
-  public string PurgeInvalidCookies() {
-    return lN;
+  public string GetServiceAccountKey() {
+    return serviceAccountKey;
   }
 
-  public void Post(string value) {
-    lN = value;
+  public void SetServiceAccountKey(string value) {
+    serviceAccountKey = value;
     string data = value;
     FileStreamSource stream = null;
     try {
       FileHandle file = new FileHandle(data);
-      if (file.t()) {
+      if (file.FileExists()) {
         stream = new FileStreamSource(file);
-        byte[] content = new byte[stream.AT()];
-        stream.G(content, 0, content.Length);
-        data = PacketUtil.uY(content);
+        byte[] content = new byte[stream.Available()];
+        stream.ReadFully(content, 0, content.Length);
+        data = PacketUtil.Utf8String(content);
       }
 
       JsonReader json = new JsonReader(null, new object());
-      json.i(true);
-      json.x(true);
-      json.Cv(data);
+      json.SetBuildTree(true);
+      json.SetStrict(true);
+      json.Parse(data);
 
       string privateKey = ReadJsonValue(json, "/json/private_key");
       if (privateKey.Length > 0) {
-        py = privateKey;
-        px = 7;
-        pz = "";
-        qa = "*";
+        jwtCertStore = privateKey;
+        jwtCertStoreType = 7;
+        jwtCertStorePassword = "";
+        jwtCertSubject = "*";
       }
 
       string clientEmail = ReadJsonValue(json, "/json/client_email");
       if (clientEmail.Length > 0) {
-        qc = clientEmail;
+        jwtIssuer = clientEmail;
       }
 
-      string clientId = ReadJsonValue(json, "/json/client_id");
-      if (clientId.Length > 0) {
-        oa = clientId;
+      string jsonClientId = ReadJsonValue(json, "/json/client_id");
+      if (jsonClientId.Length > 0) {
+        clientId = jsonClientId;
       }
 
       string tokenUri = ReadJsonValue(json, "/json/token_uri");
       if (tokenUri.Length > 0) {
-        pc = tokenUri;
-        U = tokenUri;
+        serverTokenUrl = tokenUri;
+        jwtAudience = tokenUri;
       }
 
       string authUri = ReadJsonValue(json, "/json/auth_uri");
       if (authUri.Length > 0) {
-        v = authUri;
+        serverAuthUrl = authUri;
       }
     } catch (Exception) {
     } finally {
       if (stream != null) {
         try {
-          stream.Au();
+          stream.CloseSource();
         } catch (Exception) {
         }
         stream = null;
@@ -144,19 +144,19 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   public bool IsSecureServer() {
-    return pd.IsSocksVersionSet();
+    return EmbeddedServer.IsSslEnabled();
   }
 
   public int GetServerPort() {
-    return pd.GetLocalPort();
+    return EmbeddedServer.GetLocalPort();
   }
 
   public string GetResponseType() {
-    return ps;
+    return responseType;
   }
 
   public void SetResponseType(string value) {
-    ps = value;
+    responseType = value;
   }
 
   public bool IsComplete() {
@@ -164,27 +164,27 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   public string GetSuccessPage() {
-    return t;
+    return successPage;
   }
 
-  public void Delete(string value) {
-    t = value;
+  public void SetSuccessPage(string value) {
+    successPage = value;
   }
 
   public string GetFailurePage() {
-    return pk;
+    return failurePage;
   }
 
   public void SetFailurePage(string value) {
-    pk = value;
+    failurePage = value;
   }
 
   public string GetProductImageTag() {
-    return BuildImageTag(li);
+    return BuildImageTag(productImage);
   }
 
-  public string GetAuthorization() {
-    return BuildImageTag(lF);
+  public string GetCompanyImageTag() {
+    return BuildImageTag(companyImage);
   }
 
   /// <summary>
@@ -196,35 +196,35 @@ internal sealed partial class OAuthFlow : HttpRequester {
       result = "<img src=\"" + source + "\" />";
     } else {
       FileHandle file = new FileHandle(source);
-      if (file.t()) {
-        IntegrityVerifier buffer = new IntegrityVerifier();
+      if (file.FileExists()) {
+        GrowableByteBuffer buffer = new GrowableByteBuffer();
         byte[] chunk = new byte[65536];
         int count;
         FileStreamSource stream = null;
         try {
           stream = new FileStreamSource(file);
-          while ((count = stream.mj(chunk)) > 0) {
-            buffer.J(chunk, 0, count);
+          while ((count = stream.ReadChunk(chunk)) > 0) {
+            buffer.WriteBytes(chunk, 0, count);
           }
-          stream.Au();
+          stream.CloseSource();
         }
         catch (Exception) {
-          throw new QuicException(305, "Could not read file (" + file.h() + ").");
+          throw new ErrorCodeException(305, "Could not read file (" + file.GetPath() + ").");
         }
         finally {
           if (stream != null) {
             try {
-              stream.Au();
+              stream.CloseSource();
             }
             catch (Exception) {
             }
           }
         }
         if (source.EndsWith(".svg", StringComparison.Ordinal)) {
-          result = PacketUtil.uY(buffer.J());
+          result = PacketUtil.Utf8String(buffer.GetBytes());
         }
         else {
-          string encoded = PacketUtil.D(buffer.J());
+          string encoded = PacketUtil.ToBase64Text(buffer.GetBytes());
           result = "<img src=\"data:image/png;base64," + encoded + "\" />";
         }
       }
@@ -235,56 +235,56 @@ internal sealed partial class OAuthFlow : HttpRequester {
     return result;
   }
 
-  private void ResetState() {
-    nv = "";
-    l = "";
-    nx = "";
-    ny = "";
-    nz = true;
-    oz.Clear();
-    pa = "";
-    pb = "";
-    pp = false;
-    pn = 0;
-    po = 0L;
-    pt.Clear();
-    pu.Clear();
-    J = "https://www.googleapis.com/oauth2/v1/tokeninfo";
-    lv = "http://oauth.net/grant_type/device/1.0";
-    u = true;
-    py = "";
-    px = 0;
-    pz = "";
-    qa = "*";
-    qb = "";
-    qc = "";
-    U = "";
-    qd = 3600;
-    z = "RS256";
-    pw = "";
-    pv = "";
-    qf = 0;
-    qh.O();
-    qj.O();
-    ll = "";
-    lP = "";
-    lk = "";
-    pq = 0;
-    pr = "";
-    ps = "";
+  private void ResetFlowState() {
+    accessToken = "";
+    authorizationCode = "";
+    authorizationScope = "";
+    authorizationUrl = "";
+    buildAuthorizationUrl = true;
+    parameters.Clear();
+    refreshToken = "";
+    returnUrl = "";
+    cancelled = false;
+    browserResponseTimeout = 0;
+    browserDeadline = 0L;
+    tokenInfoFieldNames.Clear();
+    tokenInfoFieldValues.Clear();
+    tokenInfoUrl = "https://www.googleapis.com/oauth2/v1/tokeninfo";
+    deviceGrantType = "http://oauth.net/grant_type/device/1.0";
+    createNoWindow = true;
+    jwtCertStore = "";
+    jwtCertStoreType = 0;
+    jwtCertStorePassword = "";
+    jwtCertSubject = "*";
+    jwtSubject = "";
+    jwtIssuer = "";
+    jwtAudience = "";
+    jwtValidityTime = 3600;
+    jwtAlgorithm = "RS256";
+    jwtPayload = "";
+    jwtAssertion = "";
+    jwtServiceProvider = 0;
+    formVarNames.Clear();
+    formVarValues.Clear();
+    office365ServiceCapability = "";
+    office365ServiceApiVersion = "";
+    office365ServiceEndpoint = "";
+    grantType = 0;
+    state = "";
+    responseType = "";
     qm = false;
     qp = true;
-    qy = true;
-    y = true;
-    qt = 0;
-    lH = "";
+    encodeBearerToken = true;
+    allowLaunchBrowser = true;
+    pkceChallengeEncoding = 0;
+    pkceVerifier = "";
     lQ = "";
     qv.Clear();
     qx.Clear();
   }
 
   private bool IsFlow(int mode) {
-    return mode == pq && (op == 0 || op == 3);
+    return mode == grantType && (clientProfile == 0 || clientProfile == 3);
   }
 
   private static bool IsEmpty(string value) {
@@ -303,15 +303,15 @@ internal sealed partial class OAuthFlow : HttpRequester {
     if (index < 0) {
       return "";
     }
-    FormParameter param = (FormParameter)oz[index];
-    return param.i();
+    FormParameter param = (FormParameter)parameters[index];
+    return param.GetValue();
   }
 
   private int FindParam(string name, bool isRequest) {
     name = name.ToLower(CultureInfo.InvariantCulture);
-    for (int index = 0; index < oz.Count; index++) {
-      FormParameter param = (FormParameter)oz[index];
-      if (param.w() == isRequest && param.M().Equals(name)) {
+    for (int index = 0; index < parameters.Count; index++) {
+      FormParameter param = (FormParameter)parameters[index];
+      if (param.IsRequest() == isRequest && param.GetName().Equals(name)) {
         return index;
       }
     }
@@ -320,7 +320,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
 
   private void AddRequestParam(string name, string value) {
     if (!(FindParam(name, true) >= 0 || IsEmpty(value))) {
-      oz.Add(new FormParameter(name, value));
+      parameters.Add(new FormParameter(name, value));
     }
   }
 
@@ -370,7 +370,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       if (wait) {
         ProcessErrorCollector collector = new ProcessErrorCollector();
         Process process = new Process();
-        collector.w = new StringBuilder();
+        collector.errors = new StringBuilder();
 
         process.StartInfo.WorkingDirectory = Environment.SystemDirectory;
         process.StartInfo.UseShellExecute = false;
@@ -383,8 +383,8 @@ internal sealed partial class OAuthFlow : HttpRequester {
         process.BeginErrorReadLine();
         process.WaitForExit();
         process.Close();
-        if (collector.w.ToString() != "") {
-          throw new Exception(collector.w.ToString());
+        if (collector.errors.ToString() != "") {
+          throw new Exception(collector.errors.ToString());
         }
       }
       else {
@@ -392,145 +392,145 @@ internal sealed partial class OAuthFlow : HttpRequester {
       }
     }
     catch (IOException e) {
-      throw new QuicException((Exception)e);
+      throw new ErrorCodeException((Exception)e);
     }
   }
 
   private void SplitInto(string text, string separator, StringList target) {
     PathTokenizer splitter = new PathTokenizer(text, separator);
     while (splitter.HasMore()) {
-      target.D(splitter.Next());
+      target.Add(splitter.Next());
     }
   }
 
   private void WaitSeconds(int seconds) {
-    FileTimeValue deadline = new FileTimeValue().N(seconds);
-    while (!pp && deadline.O(FileTimeValue.N()) > 0) {
-      e();
+    FileTimeValue deadline = new FileTimeValue().AddSeconds(seconds);
+    while (!cancelled && deadline.MillisecondsSince(FileTimeValue.Now()) > 0) {
+      PumpEvents();
     }
   }
 
   private void RequestDeviceCode() {
-    if (IsEmpty(oa)) {
-      throw new QuicException(803, "The ClientId property must be set before calling this method.");
+    if (IsEmpty(clientId)) {
+      throw new ErrorCodeException(803, "The ClientId property must be set before calling this method.");
     }
-    if (IsEmpty(v)) {
-      throw new QuicException(802, "The ServerAuthURL property must be set before calling this method.");
+    if (IsEmpty(serverAuthUrl)) {
+      throw new ErrorCodeException(802, "The ServerAuthURL property must be set before calling this method.");
     }
 
     CharBuffer request = new CharBuffer();
-    request.N("client_id=");
-    request.Nw(oa);
-    if (!IsEmpty(nx)) {
-      request.N("&scope=");
-      request.Nw(nx);
+    request.AppendText("client_id=");
+    request.AppendEncoded(clientId);
+    if (!IsEmpty(authorizationScope)) {
+      request.AppendText("&scope=");
+      request.AppendEncoded(authorizationScope);
     }
-    PostTokenRequest(v, request.w(), true);
+    PostTokenRequest(serverAuthUrl, request.GetText(), true);
 
-    l = GetResponseParam("device_code");
+    authorizationCode = GetResponseParam("device_code");
     SetExpiresIn(GetResponseParam("expires_in"));
     string interval = GetResponseParam("interval");
     if (!IsEmpty(interval)) {
-      pl = ((ConnectionBase)this).t(interval);
+      pollingInterval = ((ConnectionBase)this).ParseInt(interval);
     }
   }
 
   private void PollDeviceToken() {
-    if (IsEmpty(oa)) {
-      throw new QuicException(803, "The ClientId property must be set before calling this method.");
+    if (IsEmpty(clientId)) {
+      throw new ErrorCodeException(803, "The ClientId property must be set before calling this method.");
     }
-    if (IsEmpty(pc)) {
-      throw new QuicException(810, "The ServerTokenURL property must be set before calling this method.");
+    if (IsEmpty(serverTokenUrl)) {
+      throw new ErrorCodeException(810, "The ServerTokenURL property must be set before calling this method.");
     }
-    if (IsEmpty(l)) {
-      throw new QuicException(809, "No AuthorizationCode specified. Call GetAuthorizationURL first to populate AuthorizationCode automatically.");
+    if (IsEmpty(authorizationCode)) {
+      throw new ErrorCodeException(809, "No AuthorizationCode specified. Call GetAuthorizationURL first to populate AuthorizationCode automatically.");
     }
 
     CharBuffer request = new CharBuffer();
-    request.N("code=");
-    request.Nw(l);
-    request.N("&client_id=");
-    request.Nw(oa);
-    if (!IsEmpty(os)) {
-      request.N("&client_secret=");
-      request.Nw(os);
+    request.AppendText("code=");
+    request.AppendEncoded(authorizationCode);
+    request.AppendText("&client_id=");
+    request.AppendEncoded(clientId);
+    if (!IsEmpty(clientSecret)) {
+      request.AppendText("&client_secret=");
+      request.AppendEncoded(clientSecret);
     }
-    request.N("&grant_type=");
-    request.N(lv);
+    request.AppendText("&grant_type=");
+    request.AppendText(deviceGrantType);
 
     string error = "authorization_pending";
-    while (!pp && pm > 0 && IsEmpty(nv) && EqualsIgnoreCase(error, "authorization_pending")) {
-      WaitSeconds(pl);
-      pm -= pl;
-      PostTokenRequest(pc, request.w(), false);
+    while (!cancelled && expiresIn > 0 && IsEmpty(accessToken) && EqualsIgnoreCase(error, "authorization_pending")) {
+      WaitSeconds(pollingInterval);
+      expiresIn -= pollingInterval;
+      PostTokenRequest(serverTokenUrl, request.GetText(), false);
       error = GetResponseParam("error");
     }
 
     if (!IsEmpty(error)) {
-      throw new QuicException(811, "Error: " + error);
+      throw new ErrorCodeException(811, "Error: " + error);
     }
   }
 
   private void RequestToken(bool refresh) {
-    if (op != 4) {
-      if (IsEmpty(oa)) {
-        throw new QuicException(803, "The ClientId property must be set before calling this method.");
+    if (clientProfile != 4) {
+      if (IsEmpty(clientId)) {
+        throw new ErrorCodeException(803, "The ClientId property must be set before calling this method.");
       }
-      if (!refresh && IsEmpty(l)) {
-        throw new QuicException(809, "No AuthorizationCode specified.");
+      if (!refresh && IsEmpty(authorizationCode)) {
+        throw new ErrorCodeException(809, "No AuthorizationCode specified.");
       }
     }
-    if (IsEmpty(pc)) {
-      throw new QuicException(810, "The ServerTokenURL property must be set before calling this method.");
+    if (IsEmpty(serverTokenUrl)) {
+      throw new ErrorCodeException(810, "The ServerTokenURL property must be set before calling this method.");
     }
 
     CharBuffer request = new CharBuffer();
-    if (op == 4) {
-      if (qf == 1) {
-        request.N("scope=");
-        request.Nw(nx);
-        request.N("&client_id=");
-        request.Nw(oa);
-        request.N("&client_assertion_type=");
-        request.Nw("urn:ietf:params:oauth:client-assertion-type:jwt-bearer");
-        request.N("&client_assertion=");
-        request.Nw(pv);
-        request.N("&grant_type=client_credentials");
+    if (clientProfile == 4) {
+      if (jwtServiceProvider == 1) {
+        request.AppendText("scope=");
+        request.AppendEncoded(authorizationScope);
+        request.AppendText("&client_id=");
+        request.AppendEncoded(clientId);
+        request.AppendText("&client_assertion_type=");
+        request.AppendEncoded("urn:ietf:params:oauth:client-assertion-type:jwt-bearer");
+        request.AppendText("&client_assertion=");
+        request.AppendEncoded(jwtAssertion);
+        request.AppendText("&grant_type=client_credentials");
       }
-      else if (qf == 0) {
-        request.N("grant_type=");
-        request.Nw("urn:ietf:params:oauth:grant-type:jwt-bearer");
-        request.N("&assertion=");
-        request.Nw(pv);
+      else if (jwtServiceProvider == 0) {
+        request.AppendText("grant_type=");
+        request.AppendEncoded("urn:ietf:params:oauth:grant-type:jwt-bearer");
+        request.AppendText("&assertion=");
+        request.AppendEncoded(jwtAssertion);
       }
     }
     else {
       if (refresh) {
-        request.N("refresh_token=");
-        request.Nw(pa);
+        request.AppendText("refresh_token=");
+        request.AppendEncoded(refreshToken);
       }
       else {
-        request.N("code=");
-        request.Nw(l);
-        if (pb.Length > 0 || ql) {
-          request.N("&redirect_uri=");
-          request.Nw(pb);
+        request.AppendText("code=");
+        request.AppendEncoded(authorizationCode);
+        if (returnUrl.Length > 0 || includeEmptyRedirectUri) {
+          request.AppendText("&redirect_uri=");
+          request.AppendEncoded(returnUrl);
         }
       }
 
-      if (qs == 1) {
+      if (authMethod == 1) {
         SetAuthScheme(0);
-        SetProxyUser(oa);
-        SetProxyPassword(os);
+        SetUser(clientId);
+        SetPassword(clientSecret);
       }
       else {
-        request.N("&client_id=");
-        request.Nw(oa);
-        if (!IsEmpty(os)) {
-          request.N("&client_secret=");
-          request.Nw(os);
+        request.AppendText("&client_id=");
+        request.AppendEncoded(clientId);
+        if (!IsEmpty(clientSecret)) {
+          request.AppendText("&client_secret=");
+          request.AppendEncoded(clientSecret);
         }
-        else if (qf == 1 && !PacketUtil.uh(py)) {
+        else if (jwtServiceProvider == 1 && !PacketUtil.HasNoText(jwtCertStore)) {
           string assertion = "";
           try {
             assertion = BuildJwt();
@@ -538,80 +538,80 @@ internal sealed partial class OAuthFlow : HttpRequester {
           catch (Exception) {
           }
           if (assertion.Length > 0) {
-            pv = assertion;
-            request.N("&client_assertion_type=");
-            request.Nw("urn:ietf:params:oauth:client-assertion-type:jwt-bearer");
-            request.N("&client_assertion=");
-            request.Nw(assertion);
+            jwtAssertion = assertion;
+            request.AppendText("&client_assertion_type=");
+            request.AppendEncoded("urn:ietf:params:oauth:client-assertion-type:jwt-bearer");
+            request.AppendText("&client_assertion=");
+            request.AppendEncoded(assertion);
           }
         }
       }
 
-      if (pq == 0 && qt != 0) {
-        request.N("&code_verifier=");
-        request.Nw(lH);
+      if (grantType == 0 && pkceChallengeEncoding != 0) {
+        request.AppendText("&code_verifier=");
+        request.AppendEncoded(pkceVerifier);
       }
-      request.N("&grant_type=" + (refresh ? "refresh_token" : "authorization_code"));
+      request.AppendText("&grant_type=" + (refresh ? "refresh_token" : "authorization_code"));
     }
 
-    if (!(IsEmpty(ll) || IsEmpty(lP) || !IsEmpty(GetResource()))) {
+    if (!(IsEmpty(office365ServiceCapability) || IsEmpty(office365ServiceApiVersion) || !IsEmpty(GetResource()))) {
       SetResource("https://api.office.com/discovery/");
     }
 
-    for (int index = 0; index < qh.U(); index++) {
-      request.N("&");
-      request.N(qh.w(index));
-      request.N("=");
-      request.Nw(qj.w(index));
+    for (int index = 0; index < formVarNames.GetCount(); index++) {
+      request.AppendText("&");
+      request.AppendText(formVarNames.Get(index));
+      request.AppendText("=");
+      request.AppendEncoded(formVarValues.Get(index));
     }
 
-    PostTokenRequest(pc, request.w(), true);
+    PostTokenRequest(serverTokenUrl, request.GetText(), true);
 
-    if (!(refresh || IsEmpty(nv) || IsEmpty(ll) || IsEmpty(lP))) {
+    if (!(refresh || IsEmpty(accessToken) || IsEmpty(office365ServiceCapability) || IsEmpty(office365ServiceApiVersion))) {
       DiscoverOffice365Service();
     }
   }
 
   private void DiscoverOffice365Service() {
-    QuicException error = null;
-    string authorization = this.Fu();
+    ErrorCodeException error = null;
+    string authorization = this.GetAuthorizationValue();
     string resourceId = null;
 
     try {
-      Connect();
-      SetAuthorizationValue("Bearer " + PacketUtil.h(3, nv));
-      SendRequest("https://api.office.com/discovery/v2.0/me/services");
+      Disconnect();
+      SetAuthorizationValue("Bearer " + PacketUtil.EncodeTextWithMode(3, accessToken));
+      SetUrl("https://api.office.com/discovery/v2.0/me/services");
       ExecuteAction(1);
     }
-    catch (QuicException e) {
+    catch (ErrorCodeException e) {
       error = e;
     }
     finally {
       SetAuthorizationValue(authorization);
     }
 
-    string response = HttpResponseReader.O(GetResponseBytes());
+    string response = HttpResponseReader.GetBodyText(GetResponseBytes());
     if (error != null && IsEmpty(response)) {
       throw error;
     }
 
     response = response.Trim();
     if (response.StartsWith("{", StringComparison.Ordinal)) {
-      ph.b();
-      ph.i(true);
-      ph.x(true);
-      ph.Cv(response);
+      responseJson.Reset();
+      responseJson.SetBuildTree(true);
+      responseJson.SetStrict(true);
+      responseJson.Parse(response);
       string path = "/json/value";
-      if (ph.CK(path)) {
-        ph.CQ(path);
-        int count = ph.uv();
+      if (responseJson.PathExists(path)) {
+        responseJson.SelectPath(path);
+        int count = responseJson.GetChildCount();
         for (int index = 1; index <= count; index++) {
           string itemPath = path + "/[" + index + "]";
-          ph.CQ(itemPath);
+          responseJson.SelectPath(itemPath);
           string capability = GetJsonValue("capability");
           string apiVersion = GetJsonValue("serviceApiVersion");
-          if (PacketUtil.iy(capability, ll) && PacketUtil.iy(apiVersion, lP)) {
-            lk = GetJsonValue("serviceEndpointUri");
+          if (PacketUtil.SameIgnoreCase(capability, office365ServiceCapability) && PacketUtil.SameIgnoreCase(apiVersion, office365ServiceApiVersion)) {
+            office365ServiceEndpoint = GetJsonValue("serviceEndpointUri");
             resourceId = GetJsonValue("serviceResourceId");
             break;
           }
@@ -619,7 +619,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       }
     }
     else {
-      throw new QuicException(811, "Unexpected response: " + response);
+      throw new ErrorCodeException(811, "Unexpected response: " + response);
     }
 
     if (error != null) {
@@ -631,65 +631,65 @@ internal sealed partial class OAuthFlow : HttpRequester {
       RequestToken(true);
     }
     else {
-      throw new QuicException(812, "An Office 365 service matching the specified capability and API version could not be found.");
+      throw new ErrorCodeException(812, "An Office 365 service matching the specified capability and API version could not be found.");
     }
   }
 
   private string GetJsonValue(string path) {
     string value = "";
-    if (ph.CK(path)) {
-      ph.CQ(path);
-      value = ph.ua();
-      ph.CQ("..");
+    if (responseJson.PathExists(path)) {
+      responseJson.SelectPath(path);
+      value = responseJson.GetText();
+      responseJson.SelectPath("..");
     }
     return value;
   }
 
   private void PostTokenRequest(string url, string body, bool checkError) {
-    QuicException error = null;
+    ErrorCodeException error = null;
     try {
-      SetPostData(PacketUtil.up(body));
+      SetPostData(PacketUtil.TextToBytes(body));
       SetContentType("application/x-www-form-urlencoded");
-      SendRequest(url);
+      SetUrl(url);
       ExecuteAction(2);
     }
-    catch (QuicException e) {
+    catch (ErrorCodeException e) {
       error = e;
     }
 
-    string response = HttpResponseReader.O(GetResponseBytes());
+    string response = HttpResponseReader.GetBodyText(GetResponseBytes());
     if (error != null && IsEmpty(response)) {
       throw error;
     }
 
-    oz.Clear();
+    parameters.Clear();
     response = response.Trim();
     if (response.StartsWith("{", StringComparison.Ordinal)) {
-      ph.b();
-      ph.i(true);
-      ph.x(true);
-      ph.Cv(response);
-      ph.CQ("/");
-      XmlNode node = ph.apf.Z();
+      responseJson.Reset();
+      responseJson.SetBuildTree(true);
+      responseJson.SetStrict(true);
+      responseJson.Parse(response);
+      responseJson.SelectPath("/");
+      JsonNode node = responseJson.Current.GetFirstChild();
       while (node != null) {
-        oz.Add(new FormParameter(node.h(), node.sh(), false));
-        node = node.sX();
+        parameters.Add(new FormParameter(node.GetName(), node.GetText(), false));
+        node = node.GetNext();
       }
     }
     else {
-      throw new QuicException(811, "Unexpected response: " + response);
+      throw new ErrorCodeException(811, "Unexpected response: " + response);
     }
 
-    for (int index = 0; index < oz.Count; index++) {
-      FormParameter param = (FormParameter)oz[index];
-      if (param.w()) {
+    for (int index = 0; index < parameters.Count; index++) {
+      FormParameter param = (FormParameter)parameters[index];
+      if (param.IsRequest()) {
         continue;
       }
-      string name = param.M().ToLower(CultureInfo.InvariantCulture);
+      string name = param.GetName().ToLower(CultureInfo.InvariantCulture);
       if (name.Equals("access_token")) {
-        ConfigureProxy(param.i());
-        string[] parts = PacketUtil.P(nv, ".");
-        if (parts.Length == 3 && PacketUtil.uj(PacketUtil.uD(parts[1]))) {
+        SetAccessToken(param.GetValue());
+        string[] parts = PacketUtil.SplitOn(accessToken, ".");
+        if (parts.Length == 3 && PacketUtil.IsBase64Text(PacketUtil.ToLatin1Bytes(parts[1]))) {
           if (parts[1].Length % 4 == 2) {
             parts[1] = parts[1] + "==";
           }
@@ -697,25 +697,25 @@ internal sealed partial class OAuthFlow : HttpRequester {
             parts[1] = parts[1] + "=";
           }
           try {
-            pw = PacketUtil.uq(PacketUtil.a(parts[1]));
+            jwtPayload = PacketUtil.BytesToText(PacketUtil.DecodeBase64(parts[1]));
           }
           catch (Exception) {
             continue;
           }
-          pi.b();
-          pi.i(true);
-          pi.x(true);
-          pi.Cv(pw);
+          jwtPayloadJson.Reset();
+          jwtPayloadJson.SetBuildTree(true);
+          jwtPayloadJson.SetStrict(true);
+          jwtPayloadJson.Parse(jwtPayload);
         }
       }
       else if (name.Equals("refresh_token")) {
-        SetRefreshToken(param.i());
+        SetRefreshToken(param.GetValue());
       }
       else if (name.Equals("token_type")) {
-        Head(param.i());
+        SetTokenType(param.GetValue());
       }
       else if (name.Equals("expires_in")) {
-        SetExpiresIn(param.i());
+        SetExpiresIn(param.GetValue());
       }
     }
 
@@ -725,78 +725,78 @@ internal sealed partial class OAuthFlow : HttpRequester {
       }
       string errorCode = GetResponseParam("error");
       if (!IsEmpty(errorCode)) {
-        if (pq == 4) {
+        if (grantType == 4) {
           string description = GetResponseParam("error_description");
-          throw new QuicException(811, "Error: " + errorCode + (description.Length > 0 ? ", description: " + description : ""));
+          throw new ErrorCodeException(811, "Error: " + errorCode + (description.Length > 0 ? ", description: " + description : ""));
         }
-        throw new QuicException(811, "Error: " + errorCode);
+        throw new ErrorCodeException(811, "Error: " + errorCode);
       }
     }
   }
 
   private void AuthorizeInBrowser(bool codeSupplied, bool forceServer) {
     if (!GetAllowLaunchBrowser()) {
-      throw new QuicException(816, "AllowLaunchBrowser is false, launch browser failed.");
+      throw new ErrorCodeException(816, "AllowLaunchBrowser is false, launch browser failed.");
     }
 
-    if (IsEmpty(pb) || forceServer) {
-      if (!((ListenerBase)pd).GetTls13SupportedGroups()) {
+    if (IsEmpty(returnUrl) || forceServer) {
+      if (!((ListenerBase)EmbeddedServer).IsListening()) {
         StartWebServer();
       }
-      if (IsEmpty(pb)) {
-        pb = (IsSecureServer() ? "https" : "http") + "://" + pg + ":" + pd.GetLocalPort();
+      if (IsEmpty(returnUrl)) {
+        returnUrl = (IsSecureServer() ? "https" : "http") + "://" + webServerHost + ":" + EmbeddedServer.GetLocalPort();
       }
     }
 
-    if (nz) {
-      ny = BuildAuthorizationUrl();
+    if (buildAuthorizationUrl) {
+      authorizationUrl = BuildAuthorizationUrl();
     }
-    nz = true;
+    buildAuthorizationUrl = true;
 
     string[] command = new string[1];
     command[0] = GetBrowserCommand();
-    if (op == 3) {
+    if (clientProfile == 3) {
       command[0] = "";
     }
     string[] url = new string[1];
-    url[0] = ny;
+    url[0] = authorizationUrl;
     RaiseLaunchBrowser(url, command);
-    ny = url[0];
+    authorizationUrl = url[0];
 
     if (!IsEmpty(command[0])) {
-      LogInfo("Launching a browser with the authorization URL: " + ny);
-      LaunchBrowser(command[0], ny, true, u);
+      LogInfo("Launching a browser with the authorization URL: " + authorizationUrl);
+      LaunchBrowser(command[0], authorizationUrl, true, createNoWindow);
     }
 
-    if (((ListenerBase)pd).GetTls13SupportedGroups()) {
-      pd.SetRunning(true);
-      if (pn > 0) {
-        po = SystemClock.L() + pn * bd;
+    if (((ListenerBase)EmbeddedServer).IsListening()) {
+      EmbeddedServer.SetRunning(true);
+      if (browserResponseTimeout > 0) {
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
       }
-      while (pd.GetDefaultHost() && !pp) {
-        e();
-        pd.e();
-        if (pp) {
-          pd.SetRunning(false);
+      while (EmbeddedServer.IsRunning() && !cancelled) {
+        PumpEvents();
+        EmbeddedServer.PumpEvents();
+        if (cancelled) {
+          EmbeddedServer.SetRunning(false);
         }
-        if (pn > 0 && SystemClock.L() > po) {
-          pd.SetRunning(false);
+        if (browserResponseTimeout > 0 && SystemClock.CurrentTimeMillis() > browserDeadline) {
+          EmbeddedServer.SetRunning(false);
           StopWebServer();
-          throw new QuicException(201, "Timeout.");
+          throw new ErrorCodeException(201, "Timeout.");
         }
       }
-      if (!pf) {
+      if (!reuseWebServer) {
         StopWebServer();
       }
     }
     else if (!codeSupplied) {
-      throw new QuicException(809, "The AuthorizationCode property must be set before calling this method.");
+      throw new ErrorCodeException(809, "The AuthorizationCode property must be set before calling this method.");
     }
   }
 
   private void GetTokenWithBrowser() {
-    if (IsEmpty(nv)) {
-      if (IsEmpty(l)) {
+    if (IsEmpty(accessToken)) {
+      if (IsEmpty(authorizationCode)) {
         AuthorizeInBrowser(false, false);
       }
       RequestToken(false);
@@ -804,34 +804,34 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   private void GetTokenWithoutBrowser() {
-    if (IsEmpty(nv)) {
-      if (IsEmpty(l)) {
-        if (nz) {
-          ny = BuildAuthorizationUrl();
+    if (IsEmpty(accessToken)) {
+      if (IsEmpty(authorizationCode)) {
+        if (buildAuthorizationUrl) {
+          authorizationUrl = BuildAuthorizationUrl();
         }
-        nz = true;
-        throw new QuicException(809, "The AuthorizationCode property must be set before calling this method.");
+        buildAuthorizationUrl = true;
+        throw new ErrorCodeException(809, "The AuthorizationCode property must be set before calling this method.");
       }
       RequestToken(false);
     }
   }
 
   private void GetTokenWithJwt() {
-    if (IsEmpty(nv)) {
-      pv = BuildJwt();
+    if (IsEmpty(accessToken)) {
+      jwtAssertion = BuildJwt();
       RequestToken(false);
     }
   }
 
   private string BuildJwt() {
-    string issuer = qc;
-    string subject = qb;
-    if (qf == 1) {
-      if (PacketUtil.uh(issuer)) {
-        issuer = oa;
+    string issuer = jwtIssuer;
+    string subject = jwtSubject;
+    if (jwtServiceProvider == 1) {
+      if (PacketUtil.HasNoText(issuer)) {
+        issuer = clientId;
       }
-      if (PacketUtil.uh(subject)) {
-        subject = oa;
+      if (PacketUtil.HasNoText(subject)) {
+        subject = clientId;
       }
     }
 
@@ -839,87 +839,87 @@ internal sealed partial class OAuthFlow : HttpRequester {
     CharBuffer buffer = new CharBuffer();
     BeginJson(buffer);
     AppendJsonField("typ", "JWT", buffer);
-    AppendJsonField("alg", z, buffer);
-    if (qf == 1) {
-      Certificate certificate = new Certificate(px, py, pz, qa);
-      AppendJsonField("x5t", PacketUtil.x(PacketUtil.uo(certificate.lI())), buffer);
+    AppendJsonField("alg", jwtAlgorithm, buffer);
+    if (jwtServiceProvider == 1) {
+      Certificate certificate = new Certificate(jwtCertStoreType, jwtCertStore, jwtCertStorePassword, jwtCertSubject);
+      AppendJsonField("x5t", PacketUtil.ToBase64String(PacketUtil.Sha1(certificate.GetDerEncoding())), buffer);
     }
     EndJson(buffer);
-    jwt = PacketUtil.h(14, buffer.g());
+    jwt = PacketUtil.EncodeTextWithMode(14, buffer.GetText());
 
-    long now = FileTimeValue.N().S() / 1000L;
+    long now = FileTimeValue.Now().GetMilliseconds() / 1000L;
     buffer = new CharBuffer();
     BeginJson(buffer);
     AppendJsonField("iss", issuer, buffer);
-    AppendJsonField("scope", nx, buffer);
-    AppendJsonField("aud", U, buffer);
+    AppendJsonField("scope", authorizationScope, buffer);
+    AppendJsonField("aud", jwtAudience, buffer);
     AppendJsonField("iat", now, buffer);
-    AppendJsonField("exp", now + qd, buffer);
+    AppendJsonField("exp", now + jwtValidityTime, buffer);
     AppendJsonField("sub", subject, buffer);
     EndJson(buffer);
-    jwt = jwt + "." + PacketUtil.h(14, buffer.g());
+    jwt = jwt + "." + PacketUtil.EncodeTextWithMode(14, buffer.GetText());
 
-    if (IsEmpty(z) || !PacketUtil.iy(z, "RS256")) {
-      throw new QuicException(814, "Invalid JWT signature algorithm.");
+    if (IsEmpty(jwtAlgorithm) || !PacketUtil.SameIgnoreCase(jwtAlgorithm, "RS256")) {
+      throw new ErrorCodeException(814, "Invalid JWT signature algorithm.");
     }
-    jwt = jwt + "." + PacketUtil.uY(PacketUtil.O(14, SignJwt(jwt, px, py, pz, qa)));
+    jwt = jwt + "." + PacketUtil.Utf8String(PacketUtil.EncodeWithMode(14, SignJwt(jwt, jwtCertStoreType, jwtCertStore, jwtCertStorePassword, jwtCertSubject)));
     return jwt;
   }
 
   private void GetTokenImplicit() {
-    if (!IsEmpty(nv)) {
+    if (!IsEmpty(accessToken)) {
       return;
     }
 
     if (!GetAllowLaunchBrowser()) {
-      throw new QuicException(816, "AllowLaunchBrowser is false, launch browser failed.");
+      throw new ErrorCodeException(816, "AllowLaunchBrowser is false, launch browser failed.");
     }
 
-    if (IsEmpty(pb)) {
-      if (!((ListenerBase)pd).GetTls13SupportedGroups()) {
+    if (IsEmpty(returnUrl)) {
+      if (!((ListenerBase)EmbeddedServer).IsListening()) {
         StartWebServer();
       }
-      pb = (IsSecureServer() ? "https" : "http") + "://" + pg + ":" + pd.GetLocalPort();
+      returnUrl = (IsSecureServer() ? "https" : "http") + "://" + webServerHost + ":" + EmbeddedServer.GetLocalPort();
     }
 
-    if (nz) {
-      ny = BuildAuthorizationUrl();
+    if (buildAuthorizationUrl) {
+      authorizationUrl = BuildAuthorizationUrl();
     }
-    nz = true;
+    buildAuthorizationUrl = true;
 
     string[] command = new string[1];
     command[0] = GetBrowserCommand();
-    if (op == 3) {
+    if (clientProfile == 3) {
       command[0] = "";
     }
     string[] url = new string[1];
-    url[0] = ny;
+    url[0] = authorizationUrl;
     RaiseLaunchBrowser(url, command);
-    ny = url[0];
+    authorizationUrl = url[0];
 
     if (!IsEmpty(command[0])) {
-      LogInfo("Launching a browser with the authorization URL: " + ny);
-      LaunchBrowser(command[0], ny, false, u);
+      LogInfo("Launching a browser with the authorization URL: " + authorizationUrl);
+      LaunchBrowser(command[0], authorizationUrl, false, createNoWindow);
     }
 
-    if (((ListenerBase)pd).GetTls13SupportedGroups()) {
-      pd.SetRunning(true);
-      if (pn > 0) {
-        po = SystemClock.L() + pn * bd;
+    if (((ListenerBase)EmbeddedServer).IsListening()) {
+      EmbeddedServer.SetRunning(true);
+      if (browserResponseTimeout > 0) {
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
       }
-      while (pd.GetDefaultHost() && !pp) {
-        e();
-        pd.e();
-        if (pp) {
-          pd.SetRunning(false);
+      while (EmbeddedServer.IsRunning() && !cancelled) {
+        PumpEvents();
+        EmbeddedServer.PumpEvents();
+        if (cancelled) {
+          EmbeddedServer.SetRunning(false);
         }
-        if (pn > 0 && SystemClock.L() > po) {
-          pd.SetRunning(false);
+        if (browserResponseTimeout > 0 && SystemClock.CurrentTimeMillis() > browserDeadline) {
+          EmbeddedServer.SetRunning(false);
           StopWebServer();
-          throw new QuicException(201, "Timeout.");
+          throw new ErrorCodeException(201, "Timeout.");
         }
       }
-      if (!pf) {
+      if (!reuseWebServer) {
         StopWebServer();
       }
     }
@@ -927,90 +927,90 @@ internal sealed partial class OAuthFlow : HttpRequester {
 
   private void GetTokenWithPassword() {
     CharBuffer request = new CharBuffer();
-    request.N("grant_type=password");
-    if (oc.Length > 0) {
-      request.N("&client_id=");
-      request.Nw(oa);
-      request.N("&username=");
-      request.Nw(oc);
+    request.AppendText("grant_type=password");
+    if (username.Length > 0) {
+      request.AppendText("&client_id=");
+      request.AppendEncoded(clientId);
+      request.AppendText("&username=");
+      request.AppendEncoded(username);
     }
     else {
-      request.N("&username=");
-      request.Nw(oa);
+      request.AppendText("&username=");
+      request.AppendEncoded(clientId);
     }
 
-    request.N("&password=");
-    request.Nw(os);
+    request.AppendText("&password=");
+    request.AppendEncoded(clientSecret);
 
-    if (nx.Length > 0) {
-      request.N("&scope=");
-      request.Nw(nx);
+    if (authorizationScope.Length > 0) {
+      request.AppendText("&scope=");
+      request.AppendEncoded(authorizationScope);
     }
 
-    for (int index = 0; index < qh.U(); index++) {
-      request.N("&");
-      request.N(qh.w(index));
-      request.N("=");
-      request.Nw(qj.w(index));
+    for (int index = 0; index < formVarNames.GetCount(); index++) {
+      request.AppendText("&");
+      request.AppendText(formVarNames.Get(index));
+      request.AppendText("=");
+      request.AppendEncoded(formVarValues.Get(index));
     }
 
     try {
-      SetProxyUser(oc.Length > 0 ? oc : oa);
-      SetProxyPassword(os);
-      PostTokenRequest(pc, request.w(), true);
+      SetUser(username.Length > 0 ? username : clientId);
+      SetPassword(clientSecret);
+      PostTokenRequest(serverTokenUrl, request.GetText(), true);
     }
     finally {
-      SetProxyUser("");
-      SetProxyPassword("");
+      SetUser("");
+      SetPassword("");
     }
   }
 
   private void GetTokenWithClientCredentials() {
     CharBuffer request = new CharBuffer();
-    request.N("grant_type=client_credentials");
-    if (nx.Length > 0) {
-      request.N("&scope=");
-      request.Nw(nx);
+    request.AppendText("grant_type=client_credentials");
+    if (authorizationScope.Length > 0) {
+      request.AppendText("&scope=");
+      request.AppendEncoded(authorizationScope);
     }
 
-    for (int index = 0; index < qh.U(); index++) {
-      request.N("&");
-      request.N(qh.w(index));
-      request.N("=");
-      request.Nw(qj.w(index));
+    for (int index = 0; index < formVarNames.GetCount(); index++) {
+      request.AppendText("&");
+      request.AppendText(formVarNames.Get(index));
+      request.AppendText("=");
+      request.AppendEncoded(formVarValues.Get(index));
     }
 
     try {
-      if (qz) {
-        request.N("&client_id=");
-        request.Nw(oa);
-        request.N("&client_secret=");
-        request.Nw(os);
+      if (includeClientCredsInBody) {
+        request.AppendText("&client_id=");
+        request.AppendEncoded(clientId);
+        request.AppendText("&client_secret=");
+        request.AppendEncoded(clientSecret);
       }
       else {
-        SetProxyUser(oa);
-        SetProxyPassword(os);
+        SetUser(clientId);
+        SetPassword(clientSecret);
       }
-      PostTokenRequest(pc, request.w(), true);
+      PostTokenRequest(serverTokenUrl, request.GetText(), true);
     }
     finally {
-      SetProxyUser("");
-      SetProxyPassword("");
+      SetUser("");
+      SetPassword("");
     }
   }
 
   private void RequestAdminConsent() {
-    ny = BuildAuthorizationUrl();
-    bool savedFlag = nz;
+    authorizationUrl = BuildAuthorizationUrl();
+    bool savedFlag = buildAuthorizationUrl;
     try {
-      nz = false;
+      buildAuthorizationUrl = false;
       AuthorizeInBrowser(false, true);
     }
     finally {
-      nz = savedFlag;
+      buildAuthorizationUrl = savedFlag;
     }
-    if (lS.Length == 0) {
-      throw new QuicException(812, "Failed to get tenant");
+    if (adminConsentTenant.Length == 0) {
+      throw new ErrorCodeException(812, "Failed to get tenant");
     }
   }
 
@@ -1018,10 +1018,10 @@ internal sealed partial class OAuthFlow : HttpRequester {
     byte[] signature = null;
     try {
       Certificate certificate = new Certificate(storeType, store, password, subject);
-      signature = CryptoHelpers.SignData(CertificateChecker.V(certificate), PacketUtil.up(data), "sha256");
+      signature = CryptoHelpers.SignData(CertificateChecker.GetRsaSigningKey(certificate), PacketUtil.TextToBytes(data), "sha256");
     }
     catch (Exception e) {
-      throw new QuicException(e, 815, "The JWT signature operation failed: " + QuicException.L(e));
+      throw new ErrorCodeException(e, 815, "The JWT signature operation failed: " + ErrorCodeException.MessageOf(e));
     }
     return signature;
   }
@@ -1031,26 +1031,26 @@ internal sealed partial class OAuthFlow : HttpRequester {
       return;
     }
 
-    buffer.Fu("\"").Fu(name).Fu("\":");
+    buffer.Append("\"").Append(name).Append("\":");
     if (value is string) {
-      buffer.Fu("\"");
+      buffer.Append("\"");
     }
-    buffer.Fu(EscapeJson(value == null ? "" : value.ToString()));
+    buffer.Append(EscapeJson(value == null ? "" : value.ToString()));
     if (value is string) {
-      buffer.Fu("\"");
+      buffer.Append("\"");
     }
-    buffer.Fu(",");
+    buffer.Append(",");
   }
 
   private static void BeginJson(CharBuffer buffer) {
-    buffer.Fu("{");
+    buffer.Append("{");
   }
 
   private static void EndJson(CharBuffer buffer) {
-    if (buffer.y() > 0 && buffer.V(buffer.y() - 1) == ',') {
-      buffer.y(buffer.y() - 1);
+    if (buffer.GetLength() > 0 && buffer.CharAt(buffer.GetLength() - 1) == ',') {
+      buffer.SetLength(buffer.GetLength() - 1);
     }
-    buffer.Fu("}");
+    buffer.Append("}");
   }
 
   private static string EscapeJson(string text) {
@@ -1082,9 +1082,9 @@ internal sealed partial class OAuthFlow : HttpRequester {
 
   private static string ReadJsonValue(JsonReader json, string path) {
     try {
-      if (json.CK(path)) {
-        json.CQ(path);
-        return json.ua();
+      if (json.PathExists(path)) {
+        json.SelectPath(path);
+        return json.GetText();
       }
     }
     catch (Exception) {
@@ -1093,63 +1093,63 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   private string GetJwtSignatureAlgorithm() {
-    if (EqualsIgnoreCase(z, "RS256")) {
+    if (EqualsIgnoreCase(jwtAlgorithm, "RS256")) {
       return "RSA-SHA256";
     }
-    return z;
+    return jwtAlgorithm;
   }
 
   private void SetJwtSignatureAlgorithm(string value) {
     if (EqualsIgnoreCase(value, "RSA-SHA256")) {
-      z = "RS256";
+      jwtAlgorithm = "RS256";
     } else {
-      z = value;
+      jwtAlgorithm = value;
     }
   }
 
   private void GetTokenWithDeviceCode() {
-    if (IsEmpty(nv)) {
-      if (IsEmpty(l)) {
-        ny = BuildAuthorizationUrl();
-        throw new QuicException(809, "DeviceUserCode must be set before calling this method.");
+    if (IsEmpty(accessToken)) {
+      if (IsEmpty(authorizationCode)) {
+        authorizationUrl = BuildAuthorizationUrl();
+        throw new ErrorCodeException(809, "DeviceUserCode must be set before calling this method.");
       }
       PollDeviceToken();
     }
   }
 
   private void SetResource(string value) {
-    int index = qh.g("resource");
+    int index = formVarNames.IndexOf("resource");
     if (index > -1) {
-      qj.w(index, value);
+      formVarValues.Set(index, value);
     } else {
-      qh.D("resource");
-      qj.D(value);
+      formVarNames.Add("resource");
+      formVarValues.Add(value);
     }
   }
 
   private string GetResource() {
-    int index = qh.g("resource");
+    int index = formVarNames.IndexOf("resource");
     if (index > -1) {
-      return qj.w(index);
+      return formVarValues.Get(index);
     }
     return "";
   }
 
   private string CreateCodeChallenge() {
-    lH = PacketUtil.x(CryptoHelpers.GenerateRandomBytes(32));
-    lH = PacketUtil.P(lH, "=")[0];
-    lH = lH.Replace("+", "-");
-    lH = lH.Replace("/", "_");
+    pkceVerifier = PacketUtil.ToBase64String(CryptoHelpers.GenerateRandomBytes(32));
+    pkceVerifier = PacketUtil.SplitOn(pkceVerifier, "=")[0];
+    pkceVerifier = pkceVerifier.Replace("+", "-");
+    pkceVerifier = pkceVerifier.Replace("/", "_");
 
     string challenge;
-    if (qt == 1) {
-      challenge = lH;
-    } else if (qt == 2) {
+    if (pkceChallengeEncoding == 1) {
+      challenge = pkceVerifier;
+    } else if (pkceChallengeEncoding == 2) {
       string hash = "";
       try {
-        byte[] digest = CryptoHelpers.ComputeHashOfBytes("SHA256", PacketUtil.uF(lH));
-        hash = PacketUtil.x(digest);
-        hash = PacketUtil.P(hash, "=")[0].Replace("+", "-").Replace("/", "_");
+        byte[] digest = CryptoHelpers.ComputeHashOfBytes("SHA256", PacketUtil.ToUtf8Bytes(pkceVerifier));
+        hash = PacketUtil.ToBase64String(digest);
+        hash = PacketUtil.SplitOn(hash, "=")[0].Replace("+", "-").Replace("/", "_");
       }
       catch (Exception) {
       }
@@ -1162,13 +1162,13 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   public string GetBearerHeader() {
-    pp = false;
+    cancelled = false;
 
-    if (IsEmpty(pa)) {
-      switch (op) {
+    if (IsEmpty(refreshToken)) {
+      switch (clientProfile) {
       case 0:
       case 3:
-        switch (pq) {
+        switch (grantType) {
         case 1:
           GetTokenImplicit();
           break;
@@ -1203,91 +1203,91 @@ internal sealed partial class OAuthFlow : HttpRequester {
       RequestToken(true);
     }
 
-    if (IsComplete() && IsEmpty(nv)) {
-      throw new QuicException(801, "The server did not return an access token.");
+    if (IsComplete() && IsEmpty(accessToken)) {
+      throw new ErrorCodeException(801, "The server did not return an access token.");
     }
-    if (pj != 0) {
-      throw new QuicException(806, "Unsupported token type. Only the Bearer token type is allowed.");
+    if (tokenType != 0) {
+      throw new ErrorCodeException(806, "Unsupported token type. Only the Bearer token type is allowed.");
     }
 
-    return "Bearer " + (qy ? PacketUtil.h(3, nv) : nv);
+    return "Bearer " + (encodeBearerToken ? PacketUtil.EncodeTextWithMode(3, accessToken) : accessToken);
   }
 
   public string BuildAuthorizationUrl() {
-    if (IsEmpty(oa)) {
-      throw new QuicException(803, "The ClientId property must be set before calling this method.");
+    if (IsEmpty(clientId)) {
+      throw new ErrorCodeException(803, "The ClientId property must be set before calling this method.");
     }
 
     CharBuffer url = new CharBuffer();
     string result;
-    if (pq == 4) {
-      url.w("https://login.microsoftonline.com/common/adminconsent?");
-      AddRequestParam("client_id", oa);
-      AddRequestParam("redirect_uri", pb);
-      AddRequestParam("state", pr);
-      for (int index = 0; index < oz.Count; index++) {
-        FormParameter param = (FormParameter)oz[index];
-        if (param.w()) {
-          url.Nw(param.M());
-          url.M('=');
-          url.Nw(param.i());
-          url.M('&');
+    if (grantType == 4) {
+      url.SetText("https://login.microsoftonline.com/common/adminconsent?");
+      AddRequestParam("client_id", clientId);
+      AddRequestParam("redirect_uri", returnUrl);
+      AddRequestParam("state", state);
+      for (int index = 0; index < parameters.Count; index++) {
+        FormParameter param = (FormParameter)parameters[index];
+        if (param.IsRequest()) {
+          url.AppendEncoded(param.GetName());
+          url.AppendChar('=');
+          url.AppendEncoded(param.GetValue());
+          url.AppendChar('&');
         }
       }
-      url.NO(url.L() - 1);
-      result = url.w();
+      url.TruncateTo(url.CurrentLength() - 1);
+      result = url.GetText();
     } else {
-      if (IsEmpty(v)) {
-        throw new QuicException(802, "The ServerAuthURL property must be set before calling this method.");
+      if (IsEmpty(serverAuthUrl)) {
+        throw new ErrorCodeException(802, "The ServerAuthURL property must be set before calling this method.");
       }
 
-      if (op == 2) {
+      if (clientProfile == 2) {
         RequestDeviceCode();
-        if (PacketUtil.uh(GetResponseParam("verification_url"))) {
+        if (PacketUtil.HasNoText(GetResponseParam("verification_url"))) {
           result = GetResponseParam("verification_uri");
         } else {
           result = GetResponseParam("verification_url");
         }
       } else {
-        url.w(v);
-        url.M(v.IndexOf("?", StringComparison.Ordinal) < 0 ? '?' : '&');
-        AddRequestParam("client_id", oa);
+        url.SetText(serverAuthUrl);
+        url.AppendChar(serverAuthUrl.IndexOf("?", StringComparison.Ordinal) < 0 ? '?' : '&');
+        AddRequestParam("client_id", clientId);
 
-        if (PacketUtil.uh(ps)) {
+        if (PacketUtil.HasNoText(responseType)) {
           AddRequestParam("response_type", IsFlow(1) ? "token" : "code");
         }
         else {
-          AddRequestParam("response_type", ps);
+          AddRequestParam("response_type", responseType);
         }
 
-        AddRequestParam("redirect_uri", pb);
-        AddRequestParam("scope", nx);
-        AddRequestParam("state", pr);
-        if (pq == 0 && qt != 0 && FindParam("code_challenge", true) < 0) {
+        AddRequestParam("redirect_uri", returnUrl);
+        AddRequestParam("scope", authorizationScope);
+        AddRequestParam("state", state);
+        if (grantType == 0 && pkceChallengeEncoding != 0 && FindParam("code_challenge", true) < 0) {
           AddRequestParam("code_challenge", CreateCodeChallenge());
-          if (qt == 2) {
+          if (pkceChallengeEncoding == 2) {
             AddRequestParam("code_challenge_method", "S256");
           }
         }
 
-        for (int index = 0; index < oz.Count; index++) {
-          FormParameter param = (FormParameter)oz[index];
-          if (param.w()) {
-            url.Nw(param.M());
-            url.M('=');
-            url.Nw(param.i());
-            url.M('&');
+        for (int index = 0; index < parameters.Count; index++) {
+          FormParameter param = (FormParameter)parameters[index];
+          if (param.IsRequest()) {
+            url.AppendEncoded(param.GetName());
+            url.AppendChar('=');
+            url.AppendEncoded(param.GetValue());
+            url.AppendChar('&');
           }
         }
-        url.NO(url.L() - 1);
-        result = url.w();
+        url.TruncateTo(url.CurrentLength() - 1);
+        result = url.GetText();
       }
     }
     return result;
   }
 
   public bool GetAllowLaunchBrowser() {
-    return y;
+    return allowLaunchBrowser;
   }
 
   public void ReceiveBulkEvent(int eventId, string first, string second, string third, string fourth, string fifth, string[] names, string[] values, long[] sizes, long[] offsets) {
@@ -1300,51 +1300,51 @@ internal sealed partial class OAuthFlow : HttpRequester {
   /// Starts the embedded web server.
   /// </summary>
   public void StartWebServer() {
-    pd.StartServer(pg, GetServerPort());
+    EmbeddedServer.StartServer(webServerHost, GetServerPort());
   }
 
   /// <summary>
   /// Closes the embedded web server.
   /// </summary>
   public void StopWebServer() {
-    pd.ClearEventTarget();
+    EmbeddedServer.StopServer();
   }
 
   /// <summary>
   /// Resets the state of the component.
   /// </summary>
   public override void ResetFlow() {
-    ResetState();
-    SetPostData(ConnectionBase.ak);
+    ResetFlowState();
+    SetPostData(ConnectionBase.NoBytes);
     base.ExecuteAction(4);
   }
 
   /// <summary>
   /// Interrupts the current method.
   /// </summary>
-  public override void CancelAuthorization() {
-    pp = true;
-    base.CancelAuthorization();
+  public override void Interrupt() {
+    cancelled = true;
+    base.Interrupt();
   }
 
   /// <summary>
   /// Validates the access token against the token info service and collects the returned fields.
   /// </summary>
   public void ValidateAccessToken() {
-    pu.Clear();
-    pt.Clear();
-    QuicException error = null;
+    tokenInfoFieldValues.Clear();
+    tokenInfoFieldNames.Clear();
+    ErrorCodeException error = null;
 
     try {
-      SetPostData(ConnectionBase.ak);
-      SendRequest(J + "?access_token=" + GetAccessToken());
+      SetPostData(ConnectionBase.NoBytes);
+      SetUrl(tokenInfoUrl + "?access_token=" + GetAccessToken());
       ExecuteAction(1);
     }
-    catch (QuicException e) {
+    catch (ErrorCodeException e) {
       error = e;
     }
 
-    string response = HttpResponseReader.O(GetResponseBytes());
+    string response = HttpResponseReader.GetBodyText(GetResponseBytes());
     if (error != null && IsEmpty(response)) {
       throw error;
     }
@@ -1352,421 +1352,421 @@ internal sealed partial class OAuthFlow : HttpRequester {
     string errorText = "";
     response = response.Trim();
     if (response.StartsWith("{", StringComparison.Ordinal)) {
-      ph.b();
-      ph.i(true);
-      ph.x(true);
-      ph.Cv(response);
-      ph.CQ("/");
-      XmlNode node = ph.apf.Z();
+      responseJson.Reset();
+      responseJson.SetBuildTree(true);
+      responseJson.SetStrict(true);
+      responseJson.Parse(response);
+      responseJson.SelectPath("/");
+      JsonNode node = responseJson.Current.GetFirstChild();
       while (node != null) {
-        string name = node.h().ToLower(CultureInfo.InvariantCulture);
-        string value = node.sh();
+        string name = node.GetName().ToLower(CultureInfo.InvariantCulture);
+        string value = node.GetText();
         if (name.Equals("error")) {
           errorText = value;
         }
-        pt.Add(name);
-        pu.Add(value);
-        node = node.sX();
+        tokenInfoFieldNames.Add(name);
+        tokenInfoFieldValues.Add(value);
+        node = node.GetNext();
       }
     }
     else {
-      throw new QuicException(811, "Unexpected response: " + response);
+      throw new ErrorCodeException(811, "Unexpected response: " + response);
     }
 
     if (error != null) {
-      throw new QuicException(error.M(), errorText);
+      throw new ErrorCodeException(error.GetErrorCode(), errorText);
     }
   }
 
   protected internal override string ApplyOption(ConfigRequest setting) {
     int index;
 
-    if (setting.t("AuthorizationURL")) {
-      if (setting.g()) {
-        return ny;
+    if (setting.NameEquals("AuthorizationURL")) {
+      if (setting.IsGetRequest()) {
+        return authorizationUrl;
       }
-      ny = setting.L();
-      nz = IsEmpty(ny);
+      authorizationUrl = setting.GetValueText();
+      buildAuthorizationUrl = IsEmpty(authorizationUrl);
     }
-    else if (setting.t("WebServerHost")) {
-      if (setting.g()) {
-        return pg;
+    else if (setting.NameEquals("WebServerHost")) {
+      if (setting.IsGetRequest()) {
+        return webServerHost;
       }
-      pg = setting.L();
+      webServerHost = setting.GetValueText();
     }
-    else if (setting.t("ReUseWebServer")) {
-      if (setting.g()) {
-        return pf.ToString();
+    else if (setting.NameEquals("ReUseWebServer")) {
+      if (setting.IsGetRequest()) {
+        return reuseWebServer.ToString();
       }
-      pf = setting.q();
+      reuseWebServer = setting.ParseBool();
     }
-    else if (setting.t("AuthorizationTokenType")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("AuthorizationTokenType")) {
+      if (setting.IsGetRequest()) {
         return GetTokenType();
       }
-      Head(setting.L());
+      SetTokenType(setting.GetValueText());
     }
-    else if (setting.t("WebServerResponse")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("WebServerResponse")) {
+      if (setting.IsGetRequest()) {
         return GetSuccessPage();
       }
-      Delete(setting.L());
+      SetSuccessPage(setting.GetValueText());
     }
-    else if (setting.t("WebServerFailedResponse")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("WebServerFailedResponse")) {
+      if (setting.IsGetRequest()) {
         return GetFailurePage();
       }
-      SetFailurePage(setting.L());
+      SetFailurePage(setting.GetValueText());
     }
-    else if (setting.t("PollingInterval")) {
-      if (setting.g()) {
-        return pl.ToString();
+    else if (setting.NameEquals("PollingInterval")) {
+      if (setting.IsGetRequest()) {
+        return pollingInterval.ToString();
       }
-      pl = setting.P();
+      pollingInterval = setting.ParseInt();
     }
-    else if (setting.t("BrowserResponseTimeout")) {
-      if (setting.g()) {
-        return pn.ToString();
+    else if (setting.NameEquals("BrowserResponseTimeout")) {
+      if (setting.IsGetRequest()) {
+        return browserResponseTimeout.ToString();
       }
-      pn = setting.P();
+      browserResponseTimeout = setting.ParseInt();
     }
-    else if (setting.t("DeviceUserCode") && setting.g()) {
+    else if (setting.NameEquals("DeviceUserCode") && setting.IsGetRequest()) {
       return GetResponseParam("user_code");
     }
-    else if (setting.t("TokenInfoURL")) {
-      if (setting.g()) {
-        return J ?? "";
+    else if (setting.NameEquals("TokenInfoURL")) {
+      if (setting.IsGetRequest()) {
+        return tokenInfoUrl ?? "";
       }
-      J = setting.w();
+      tokenInfoUrl = setting.GetStringValue();
     }
-    else if (setting.t("ValidateToken")) {
+    else if (setting.NameEquals("ValidateToken")) {
       ValidateAccessToken();
     }
-    else if (setting.t("TokenInfoFieldCount")) {
-      if (setting.g()) {
-        return pt.Count.ToString();
+    else if (setting.NameEquals("TokenInfoFieldCount")) {
+      if (setting.IsGetRequest()) {
+        return tokenInfoFieldNames.Count.ToString();
       }
     }
-    else if (setting.t("TokenInfoFieldName")) {
-      if (setting.g()) {
-        return string.Concat(pt[setting.y()]);
+    else if (setting.NameEquals("TokenInfoFieldName")) {
+      if (setting.IsGetRequest()) {
+        return string.Concat(tokenInfoFieldNames[setting.ParseIndex()]);
       }
     }
-    else if (setting.t("TokenInfoFieldValue")) {
-      if (setting.g()) {
-        return string.Concat(pu[setting.y()]);
+    else if (setting.NameEquals("TokenInfoFieldValue")) {
+      if (setting.IsGetRequest()) {
+        return string.Concat(tokenInfoFieldValues[setting.ParseIndex()]);
       }
     }
-    else if (setting.t("JWTCertStoreType")) {
-      if (setting.g()) {
-        return px.ToString();
+    else if (setting.NameEquals("JWTCertStoreType")) {
+      if (setting.IsGetRequest()) {
+        return jwtCertStoreType.ToString();
       }
-      px = setting.P();
+      jwtCertStoreType = setting.ParseInt();
     }
-    else if (setting.t("JWTCertStore")) {
-      if (setting.g()) {
-        return py;
+    else if (setting.NameEquals("JWTCertStore")) {
+      if (setting.IsGetRequest()) {
+        return jwtCertStore;
       }
-      py = setting.L();
+      jwtCertStore = setting.GetValueText();
     }
-    else if (setting.t("JWTCertStorePassword")) {
-      if (setting.g()) {
-        return pz;
+    else if (setting.NameEquals("JWTCertStorePassword")) {
+      if (setting.IsGetRequest()) {
+        return jwtCertStorePassword;
       }
-      pz = setting.L();
+      jwtCertStorePassword = setting.GetValueText();
     }
-    else if (setting.t("JWTCertSubject")) {
-      if (setting.g()) {
-        return qa;
+    else if (setting.NameEquals("JWTCertSubject")) {
+      if (setting.IsGetRequest()) {
+        return jwtCertSubject;
       }
-      qa = setting.L();
+      jwtCertSubject = setting.GetValueText();
     }
-    else if (setting.t("JWTIssuer")) {
-      if (setting.g()) {
-        return qc;
+    else if (setting.NameEquals("JWTIssuer")) {
+      if (setting.IsGetRequest()) {
+        return jwtIssuer;
       }
-      qc = setting.L();
+      jwtIssuer = setting.GetValueText();
     }
-    else if (setting.t("JWTAudience")) {
-      if (setting.g()) {
-        return U;
+    else if (setting.NameEquals("JWTAudience")) {
+      if (setting.IsGetRequest()) {
+        return jwtAudience;
       }
-      U = setting.L();
+      jwtAudience = setting.GetValueText();
     }
-    else if (setting.t("JWTSubject")) {
-      if (setting.g()) {
-        return qb;
+    else if (setting.NameEquals("JWTSubject")) {
+      if (setting.IsGetRequest()) {
+        return jwtSubject;
       }
-      qb = setting.L();
+      jwtSubject = setting.GetValueText();
     }
-    else if (setting.t("JWTSignatureAlgorithm")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("JWTSignatureAlgorithm")) {
+      if (setting.IsGetRequest()) {
         return GetJwtSignatureAlgorithm();
       }
-      SetJwtSignatureAlgorithm(setting.L());
+      SetJwtSignatureAlgorithm(setting.GetValueText());
     }
-    else if (setting.t("JWTValidityTime")) {
-      if (setting.g()) {
-        return qd.ToString();
+    else if (setting.NameEquals("JWTValidityTime")) {
+      if (setting.IsGetRequest()) {
+        return jwtValidityTime.ToString();
       }
-      qd = setting.P();
+      jwtValidityTime = setting.ParseInt();
     }
-    else if (setting.t("")) {
-      if (setting.g()) {
-        return PurgeInvalidCookies();
+    else if (setting.NameEquals("")) {
+      if (setting.IsGetRequest()) {
+        return GetServiceAccountKey();
       }
-      Post(setting.L());
+      SetServiceAccountKey(setting.GetValueText());
     }
-    else if (setting.t("JWTServiceProvider")) {
-      if (setting.g()) {
-        return qf.ToString();
+    else if (setting.NameEquals("JWTServiceProvider")) {
+      if (setting.IsGetRequest()) {
+        return jwtServiceProvider.ToString();
       }
-      qf = setting.P();
+      jwtServiceProvider = setting.ParseInt();
     }
-    else if (setting.t("JWTPayload")) {
-      if (setting.g()) {
-        return pw;
-      }
-    }
-    else if (setting.t("JWTXPath")) {
-      if (setting.g()) {
-        return pi.uR();
-      }
-      pi.CQ(setting.L());
-    }
-    else if (setting.t("JWTXText")) {
-      if (setting.g()) {
-        return pi.ua();
+    else if (setting.NameEquals("JWTPayload")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayload;
       }
     }
-    else if (setting.t("JWTXChildCount")) {
-      if (setting.g()) {
-        return pi.uv().ToString();
+    else if (setting.NameEquals("JWTXPath")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetPath();
+      }
+      jwtPayloadJson.SelectPath(setting.GetValueText());
+    }
+    else if (setting.NameEquals("JWTXText")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetText();
       }
     }
-    else if (setting.t("JWTXChildName")) {
-      if (setting.g()) {
-        index = setting.y();
-        if (index >= 0 && index < pi.uv()) {
-          return ((XmlNode)pi.uW()[index]).h();
+    else if (setting.NameEquals("JWTXChildCount")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetChildCount().ToString();
+      }
+    }
+    else if (setting.NameEquals("JWTXChildName")) {
+      if (setting.IsGetRequest()) {
+        index = setting.ParseIndex();
+        if (index >= 0 && index < jwtPayloadJson.GetChildCount()) {
+          return ((JsonNode)jwtPayloadJson.GetChildren()[index]).GetName();
         }
       }
     }
-    else if (setting.t("JWTXChildXText")) {
-      if (setting.g()) {
-        index = setting.y();
-        if (index >= 0 && index < pi.uv()) {
-          return ((XmlNode)pi.uW()[index]).sh();
+    else if (setting.NameEquals("JWTXChildXText")) {
+      if (setting.IsGetRequest()) {
+        index = setting.ParseIndex();
+        if (index >= 0 && index < jwtPayloadJson.GetChildCount()) {
+          return ((JsonNode)jwtPayloadJson.GetChildren()[index]).GetText();
         }
       }
     }
-    else if (setting.t("JWTXElement")) {
-      if (setting.g()) {
-        return pi.us();
+    else if (setting.NameEquals("JWTXElement")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetName();
       }
     }
-    else if (setting.t("JWTXParent")) {
-      if (setting.g()) {
-        return pi.ub();
+    else if (setting.NameEquals("JWTXParent")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetParentName();
       }
     }
-    else if (setting.t("JWTXSubTree")) {
-      if (setting.g()) {
-        return pi.ui();
+    else if (setting.NameEquals("JWTXSubTree")) {
+      if (setting.IsGetRequest()) {
+        return jwtPayloadJson.GetJson();
       }
     }
-    else if (setting.t("FormVarCount")) {
-      if (setting.g()) {
-        return qh.U().ToString();
+    else if (setting.NameEquals("FormVarCount")) {
+      if (setting.IsGetRequest()) {
+        return formVarNames.GetCount().ToString();
       }
-      int count = setting.P();
-      qh.J(count);
-      qj.J(count);
+      int count = setting.ParseInt();
+      formVarNames.SetCount(count);
+      formVarValues.SetCount(count);
     }
-    else if (setting.t("FormVarValue")) {
-      index = setting.y();
-      if (!(index < qj.U())) {
+    else if (setting.NameEquals("FormVarValue")) {
+      index = setting.ParseIndex();
+      if (!(index < formVarValues.GetCount())) {
         return "";
       }
-      if (setting.g()) {
-        return qj.w(index);
+      if (setting.IsGetRequest()) {
+        return formVarValues.Get(index);
       }
-      qj.w(index, setting.L());
+      formVarValues.Set(index, setting.GetValueText());
       return "";
     }
-    else if (setting.t("FormVarName")) {
-      index = setting.y();
-      if (!(index < qh.U())) {
+    else if (setting.NameEquals("FormVarName")) {
+      index = setting.ParseIndex();
+      if (!(index < formVarNames.GetCount())) {
         return "";
       }
-      if (setting.g()) {
-        return qh.w(index);
+      if (setting.IsGetRequest()) {
+        return formVarNames.Get(index);
       }
-      qh.w(index, setting.L());
+      formVarNames.Set(index, setting.GetValueText());
       return "";
     }
-    else if (setting.t("Office365Resource")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("Office365Resource")) {
+      if (setting.IsGetRequest()) {
         return GetResource();
       }
-      SetResource(setting.L());
+      SetResource(setting.GetValueText());
       return "";
     }
-    else if (setting.t("Office365ServiceCapability")) {
-      if (setting.g()) {
-        return ll;
+    else if (setting.NameEquals("Office365ServiceCapability")) {
+      if (setting.IsGetRequest()) {
+        return office365ServiceCapability;
       }
-      ll = setting.L();
+      office365ServiceCapability = setting.GetValueText();
       return "";
     }
-    else if (setting.t("Office365ServiceAPIVersion")) {
-      if (setting.g()) {
-        return lP;
+    else if (setting.NameEquals("Office365ServiceAPIVersion")) {
+      if (setting.IsGetRequest()) {
+        return office365ServiceApiVersion;
       }
-      lP = setting.L();
+      office365ServiceApiVersion = setting.GetValueText();
       return "";
     }
-    else if (setting.t("Office365ServiceEndpoint")) {
-      if (setting.g()) {
-        return lk;
+    else if (setting.NameEquals("Office365ServiceEndpoint")) {
+      if (setting.IsGetRequest()) {
+        return office365ServiceEndpoint;
       }
       return "";
     }
-    else if (setting.t("IncludeEmptyRedirectURI")) {
-      if (setting.g()) {
-        return ql ? "True" : "False";
+    else if (setting.NameEquals("IncludeEmptyRedirectURI")) {
+      if (setting.IsGetRequest()) {
+        return includeEmptyRedirectUri ? "True" : "False";
       }
-      ql = setting.q();
+      includeEmptyRedirectUri = setting.ParseBool();
     }
-    else if (setting.t("AccessTokenExp") && setting.g()) {
-      return GetRemainingPollTime().ToString();
+    else if (setting.NameEquals("AccessTokenExp") && setting.IsGetRequest()) {
+      return GetExpiresIn().ToString();
     }
-    else if (setting.t("AuthMethod")) {
-      if (setting.g()) {
-        return qs.ToString();
+    else if (setting.NameEquals("AuthMethod")) {
+      if (setting.IsGetRequest()) {
+        return authMethod.ToString();
       }
-      qs = setting.P();
+      authMethod = setting.ParseInt();
     }
-    else if (setting.t("CodeChallengeMethod") || setting.t("PKCEChallengeEncoding")) {
-      if (setting.g()) {
-        return qt.ToString();
+    else if (setting.NameEquals("CodeChallengeMethod") || setting.NameEquals("PKCEChallengeEncoding")) {
+      if (setting.IsGetRequest()) {
+        return pkceChallengeEncoding.ToString();
       }
-      qt = setting.P();
+      pkceChallengeEncoding = setting.ParseInt();
     }
-    else if (setting.t("DeviceGrantType")) {
-      if (setting.g()) {
-        return lv;
+    else if (setting.NameEquals("DeviceGrantType")) {
+      if (setting.IsGetRequest()) {
+        return deviceGrantType;
       }
-      lv = setting.L();
+      deviceGrantType = setting.GetValueText();
     }
-    else if (setting.t("CreateNoWindow")) {
-      if (setting.g()) {
-        return u.ToString();
+    else if (setting.NameEquals("CreateNoWindow")) {
+      if (setting.IsGetRequest()) {
+        return createNoWindow.ToString();
       }
-      u = setting.q();
+      createNoWindow = setting.ParseBool();
     }
-    else if (setting.t("EncodeBearerToken")) {
-      if (setting.g()) {
-        return qy ? "True" : "False";
+    else if (setting.NameEquals("EncodeBearerToken")) {
+      if (setting.IsGetRequest()) {
+        return encodeBearerToken ? "True" : "False";
       }
-      qy = setting.q();
+      encodeBearerToken = setting.ParseBool();
     }
-    else if (setting.t("ResponseSuccessHeading")) {
-      if (setting.g()) {
-        return lM;
+    else if (setting.NameEquals("ResponseSuccessHeading")) {
+      if (setting.IsGetRequest()) {
+        return successHeading;
       }
-      lM = setting.w();
-      t = "";
+      successHeading = setting.GetStringValue();
+      successPage = "";
     }
-    else if (setting.t("ResponseSuccessMessage")) {
-      if (setting.g()) {
-        return lX;
+    else if (setting.NameEquals("ResponseSuccessMessage")) {
+      if (setting.IsGetRequest()) {
+        return successMessage;
       }
-      lX = setting.w();
-      t = "";
+      successMessage = setting.GetStringValue();
+      successPage = "";
     }
-    else if (setting.t("ResponseFailureHeading")) {
-      if (setting.g()) {
-        return lt;
+    else if (setting.NameEquals("ResponseFailureHeading")) {
+      if (setting.IsGetRequest()) {
+        return failureHeading;
       }
-      lt = setting.w();
-      pk = "";
+      failureHeading = setting.GetStringValue();
+      failurePage = "";
     }
-    else if (setting.t("ResponseFailureMessage")) {
-      if (setting.g()) {
-        return lr;
+    else if (setting.NameEquals("ResponseFailureMessage")) {
+      if (setting.IsGetRequest()) {
+        return failureMessage;
       }
-      lr = setting.w();
-      pk = "";
+      failureMessage = setting.GetStringValue();
+      failurePage = "";
     }
-    else if (setting.t("ResponseHelpURL")) {
-      if (setting.g()) {
-        return lG;
+    else if (setting.NameEquals("ResponseHelpURL")) {
+      if (setting.IsGetRequest()) {
+        return helpUrl;
       }
-      lG = setting.w();
+      helpUrl = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("ResponseLicenseURL")) {
-      if (setting.g()) {
-        return lE;
+    else if (setting.NameEquals("ResponseLicenseURL")) {
+      if (setting.IsGetRequest()) {
+        return licenseUrl;
       }
-      lE = setting.w();
+      licenseUrl = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("ResponseCompanyURL")) {
-      if (setting.g()) {
-        return lA;
+    else if (setting.NameEquals("ResponseCompanyURL")) {
+      if (setting.IsGetRequest()) {
+        return companyUrl;
       }
-      lA = setting.w();
+      companyUrl = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("ResponseProductURL")) {
-      if (setting.g()) {
-        return lJ;
+    else if (setting.NameEquals("ResponseProductURL")) {
+      if (setting.IsGetRequest()) {
+        return productUrl;
       }
-      lJ = setting.w();
+      productUrl = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("ResponseProductImage")) {
-      if (setting.g()) {
-        return li;
+    else if (setting.NameEquals("ResponseProductImage")) {
+      if (setting.IsGetRequest()) {
+        return productImage;
       }
-      li = setting.w();
+      productImage = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("ResponseCompanyImage")) {
-      if (setting.g()) {
-        return lF;
+    else if (setting.NameEquals("ResponseCompanyImage")) {
+      if (setting.IsGetRequest()) {
+        return companyImage;
       }
-      lF = setting.w();
+      companyImage = setting.GetStringValue();
       ResetResponsePages();
     }
-    else if (setting.t("Microsoft365AdminConsentTenant") && setting.g()) {
-      return lS;
+    else if (setting.NameEquals("Microsoft365AdminConsentTenant") && setting.IsGetRequest()) {
+      return adminConsentTenant;
     }
-    else if (setting.t("Microsoft365AdminConsentError") && setting.g()) {
-      return lb;
+    else if (setting.NameEquals("Microsoft365AdminConsentError") && setting.IsGetRequest()) {
+      return adminConsentError;
     }
-    else if (setting.t("Microsoft365AdminConsentErrorDesc") && setting.g()) {
-      return lw;
+    else if (setting.NameEquals("Microsoft365AdminConsentErrorDesc") && setting.IsGetRequest()) {
+      return adminConsentErrorDescription;
     }
-    else if (setting.t("Username") || setting.t("PasswordGrantUsername")) {
-      if (setting.g()) {
-        return oc;
+    else if (setting.NameEquals("Username") || setting.NameEquals("PasswordGrantUsername")) {
+      if (setting.IsGetRequest()) {
+        return username;
       }
-      oc = setting.w();
+      username = setting.GetStringValue();
     }
-    else if (setting.t("IncludeClientCredsInBody")) {
-      if (setting.g()) {
-        return qz.ToString();
+    else if (setting.NameEquals("IncludeClientCredsInBody")) {
+      if (setting.IsGetRequest()) {
+        return includeClientCredsInBody.ToString();
       }
-      qz = setting.q();
+      includeClientCredsInBody = setting.ParseBool();
     }
-    else if (setting.t("PKCEVerifier")) {
-      if (setting.g()) {
+    else if (setting.NameEquals("PKCEVerifier")) {
+      if (setting.IsGetRequest()) {
         return GetPkceVerifier();
       }
-      SetPkceVerifier(setting.L());
+      SetPkceVerifier(setting.GetValueText());
     }
     else {
       return base.ApplyOption(setting);
@@ -1780,40 +1780,40 @@ internal sealed partial class OAuthFlow : HttpRequester {
       base.WaitForTimeout(timeout);
     }
     finally {
-      if ((object)DictionaryUtil.O() == (object)bg && !pe.a()) {
-        pe.O();
+      if ((object)DictionaryUtil.O() == (object)CurrentEventThread && !requestHandoff.IsIdle()) {
+        requestHandoff.AnswerQueued();
       }
     }
   }
 
   private void WaitForRequestHandled() {
-    lock (((ConnectionBase)this).R) {
-      DictionaryUtil.J(((ConnectionBase)this).R);
-      while (!pe.a()) {
-        DictionaryUtil.c(((ConnectionBase)this).R, 20);
+    lock (((ConnectionBase)this).SharedLock) {
+      DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+      while (!requestHandoff.IsIdle()) {
+        DictionaryUtil.c(((ConnectionBase)this).SharedLock, 20);
       }
-      DictionaryUtil.J(((ConnectionBase)this).R);
+      DictionaryUtil.J(((ConnectionBase)this).SharedLock);
     }
   }
 
   private void ResetResponsePages() {
-    t = "";
-    pk = "";
+    successPage = "";
+    failurePage = "";
   }
 
   private string BuildResponsePage(string title, string message) {
     string productIcon = "";
     string logo = "";
-    string help = lG.Length > 0 ? "            <a href=\"" + lG + "\" target=\"_blank\">Help</a>\n" : "";
-    string license = lE.Length > 0 ? "            <a href=\"" + lE + "\" target=\"_blank\">License</a>\n" : "";
+    string help = helpUrl.Length > 0 ? "            <a href=\"" + helpUrl + "\" target=\"_blank\">Help</a>\n" : "";
+    string license = licenseUrl.Length > 0 ? "            <a href=\"" + licenseUrl + "\" target=\"_blank\">License</a>\n" : "";
     string page;
 
-    if (li.Length > 0) {
-      productIcon = "            <div class=\"product-icon\">\n              <a href=\"" + lJ + "\">\n                " + GetProductImageTag() + "\n              </a>\n            </div>\n";
+    if (productImage.Length > 0) {
+      productIcon = "            <div class=\"product-icon\">\n              <a href=\"" + productUrl + "\">\n                " + GetProductImageTag() + "\n              </a>\n            </div>\n";
     }
 
-    if (lF.Length > 0) {
-      logo = "            <div class=\"logo\">\n              <a href=\"" + lA + "\">\n                " + GetAuthorization() + "\n              </a>\n            </div>\n";
+    if (companyImage.Length > 0) {
+      logo = "            <div class=\"logo\">\n              <a href=\"" + companyUrl + "\">\n                " + GetCompanyImageTag() + "\n              </a>\n            </div>\n";
     }
 
     page =
@@ -1986,9 +1986,9 @@ internal sealed partial class OAuthFlow : HttpRequester {
     return page;
   }
 
-  internal void LogRequestData(string connection, string request) {
-    if (!(bg == null || (object)DictionaryUtil.O() == (object)bg)) {
-      pe.c(connection, request);
+  internal void HandleRedirectRequest(string connectionId, string request) {
+    if (!(CurrentEventThread == null || (object)DictionaryUtil.O() == (object)CurrentEventThread)) {
+      requestHandoff.Enqueue(connectionId, request);
       WaitForRequestHandled();
       return;
     }
@@ -1998,42 +1998,42 @@ internal sealed partial class OAuthFlow : HttpRequester {
     string query = "";
     int queryStart = request.IndexOf("?", StringComparison.Ordinal);
     if (queryStart > 0) {
-      path = PacketUtil.CJ(request, 0, queryStart);
-      query = PacketUtil.ii(request, queryStart + 1);
+      path = PacketUtil.SubstringRange(request, 0, queryStart);
+      query = PacketUtil.Tail(request, queryStart + 1);
     }
 
     bool success = false;
     StringList pairs = new StringList();
     SplitInto(query, "&", pairs);
-    oz.Clear();
+    parameters.Clear();
     StringList pair = new StringList();
-    for (int index = 0; index < pairs.U(); index++) {
-      pair.O();
-      SplitInto(pairs.w(index), "=", pair);
-      if (pair.U() == 2) {
-        pair.w(1, PacketUtil.t(pair.w(1)));
-        oz.Add(new FormParameter(pair.w(0), pair.w(1), false));
+    for (int index = 0; index < pairs.GetCount(); index++) {
+      pair.Clear();
+      SplitInto(pairs.Get(index), "=", pair);
+      if (pair.GetCount() == 2) {
+        pair.Set(1, PacketUtil.UrlDecode(pair.Get(1)));
+        parameters.Add(new FormParameter(pair.Get(0), pair.Get(1), false));
       }
     }
 
-    bool stateMatches = IsEmpty(pr) || pr.Equals(GetResponseParam("state"));
+    bool stateMatches = IsEmpty(state) || state.Equals(GetResponseParam("state"));
 
-    if (pq == 4) {
-      for (int index = 0; stateMatches && index < oz.Count; index++) {
-        string name = ((FormParameter)oz[index]).M().ToLower(CultureInfo.InvariantCulture);
-        string value = ((FormParameter)oz[index]).i();
+    if (grantType == 4) {
+      for (int index = 0; stateMatches && index < parameters.Count; index++) {
+        string name = ((FormParameter)parameters[index]).GetName().ToLower(CultureInfo.InvariantCulture);
+        string value = ((FormParameter)parameters[index]).GetValue();
         if (name.Equals("tenant")) {
-          lS = value;
+          adminConsentTenant = value;
         }
         else if (name.Equals("admin_consent")) {
-          success = PacketUtil.iy(value, "true");
-          qk = success;
+          success = PacketUtil.SameIgnoreCase(value, "true");
+          adminConsentGranted = success;
         }
         else if (name.Equals("error")) {
-          lb = value;
+          adminConsentError = value;
         }
         else if (name.Equals("error_description")) {
-          lw = value;
+          adminConsentErrorDescription = value;
         }
       }
     } else if (IsFlow(1)) {
@@ -2047,7 +2047,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
           "              var url = window.location.href\n" +
           "              var pos = url.indexOf('#')\n" +
           "              var para = url.substring(pos + 1)\n" +
-          "              var getUrl = '" + (pd.IsSocksVersionSet() ? "https://" : "http://") + pd.GetLocalHost() + ":" + pd.GetLocalPort() + "/nsoftwareURLFragmentResolver?' + para\n" +
+          "              var getUrl = '" + (EmbeddedServer.IsSslEnabled() ? "https://" : "http://") + EmbeddedServer.GetLocalHost() + ":" + EmbeddedServer.GetLocalPort() + "/nsoftwareURLFragmentResolver?' + para\n" +
           "              var http = new(this.XMLHttpRequest || ActiveXObject)('MSXML2.XMLHTTP.3.0');\n" +
           "              http.open('GET', getUrl, true);\n" +
           "              http.send(null);\n" +
@@ -2058,35 +2058,35 @@ internal sealed partial class OAuthFlow : HttpRequester {
           "</HTML>";
         string resolverResponse = "HTTP/1.1 200 OK\r\nContent-Length: " + resolverPage.Length + "\r\nContent-Type: text/html\r\n";
         resolverResponse = resolverResponse + "\r\n" + resolverPage;
-        pd.SendBytes((object)connection, PacketUtil.uD(resolverResponse));
+        EmbeddedServer.SendBytes((object)connectionId, PacketUtil.ToLatin1Bytes(resolverResponse));
         return;
       }
 
       path = "/";
-      for (int index = 0; stateMatches && index < oz.Count; index++) {
-        string name = ((FormParameter)oz[index]).M().ToLower(CultureInfo.InvariantCulture);
-        string value = ((FormParameter)oz[index]).i();
+      for (int index = 0; stateMatches && index < parameters.Count; index++) {
+        string name = ((FormParameter)parameters[index]).GetName().ToLower(CultureInfo.InvariantCulture);
+        string value = ((FormParameter)parameters[index]).GetValue();
         if (name.Equals("access_token")) {
-          ConfigureProxy(value);
+          SetAccessToken(value);
           success = true;
         }
         else if (name.Equals("refresh_token")) {
           SetRefreshToken(value);
         }
         else if (name.Equals("token_type")) {
-          Head(value);
+          SetTokenType(value);
         }
         else if (name.Equals("expires_in")) {
           SetExpiresIn(value);
         }
         else if (name.Equals("code")) {
-          SetRange(value);
+          SetAuthorizationCode(value);
         }
       }
     } else {
-      for (int index = 0; stateMatches && index < oz.Count; index++) {
-        if (EqualsIgnoreCase(((FormParameter)oz[index]).M(), "code")) {
-          l = ((FormParameter)oz[index]).i();
+      for (int index = 0; stateMatches && index < parameters.Count; index++) {
+        if (EqualsIgnoreCase(((FormParameter)parameters[index]).GetName(), "code")) {
+          authorizationCode = ((FormParameter)parameters[index]).GetValue();
           success = true;
           break;
         }
@@ -2095,19 +2095,19 @@ internal sealed partial class OAuthFlow : HttpRequester {
 
     bool notFound = !(path == null || path.Equals("/"));
 
-    if (t.Length == 0) {
-      t = BuildResponsePage(lM, lX);
+    if (successPage.Length == 0) {
+      successPage = BuildResponsePage(successHeading, successMessage);
     }
 
-    if (pk.Length == 0) {
-      pk = BuildResponsePage(lt, lr);
+    if (failurePage.Length == 0) {
+      failurePage = BuildResponsePage(failureHeading, failureMessage);
     }
 
     // Generate HTTP response to browser
     string[] headers = new string[1];
     headers[0] = "Content-Type: text/html\r\n";
     string[] body = new string[1];
-    body[0] = success ? t : pk;
+    body[0] = success ? successPage : failurePage;
 
     if (notFound) {
       headers[0] = "HTTP/1.1 404 Not Found\r\nConnection: Close\r\n";
@@ -2128,107 +2128,107 @@ internal sealed partial class OAuthFlow : HttpRequester {
       response = response + "Content-Length: " + body[0].Length + "\r\n";
     }
     response = response + "\r\n" + body[0];
-    pd.SendBytes((object)connection, PacketUtil.up(response));
-    pd.CloseConnection((object)connection);
+    EmbeddedServer.SendBytes((object)connectionId, PacketUtil.TextToBytes(response));
+    EmbeddedServer.CloseConnection((object)connectionId);
 
     if (!notFound) {
-      pd.SetRunning(false);
-      ((ListenerBase)pd).GetServerCaCerts();
+      EmbeddedServer.SetRunning(false);
+      ((ListenerBase)EmbeddedServer).StopListening();
     }
   }
 
   /* Give the user a chance to set or modify the html which is returned to the
      browser as a result of being redirected to the embedded web server.*/
   public void RaiseSendResponse(string path, string query, string[] headers, string[] body) {
-    if (nt != null) {
-      nt.i(path, query, headers, body);
+    if (events != null) {
+      events.OnSendResponse(path, query, headers, body);
     }
   }
 
   /* Give the user the chance to modify the authorization url or the browser command */
   public void RaiseLaunchBrowser(string[] url, string[] command) {
-    if (nt != null) {
-      nt.w(url, command);
+    if (events != null) {
+      events.OnLaunchBrowser(url, command);
     }
   }
 
-  public override void OnStatusReceived(int code, string description) {
-    if (nt != null) {
-      nt.H(code, description);
+  public override void RaiseConnected(int code, string description) {
+    if (events != null) {
+      events.OnConnected(code, description);
     }
   }
 
-  public override void ForwardHeader(string first, int code, string second, string third) {
-    if (nt != null) {
-      nt.i(first, code, second);
+  public override void RaiseConnectionStatus(string message, int code, string description, string detail) {
+    if (events != null) {
+      events.OnConnectionStatus(message, code, description);
     }
   }
 
-  public override void ForwardFlags(string text, bool[] flags) {
-    if (nt != null) {
-      nt.r(text, flags);
+  public override void RaiseRedirect(string location, bool[] accept) {
+    if (events != null) {
+      events.OnRedirect(location, accept);
     }
   }
 
-  public override void OnHeaderReceived(int code, string text) {
-    base.OnHeaderReceived(code, text);
-    if (nt != null) {
-      nt.D(code, text);
+  public override void RaiseDisconnected(int code, string description) {
+    base.RaiseDisconnected(code, description);
+    if (events != null) {
+      events.OnDisconnected(code, description);
     }
   }
 
-  public override void ForwardPair(string first, string second) {
-    if (nt != null) {
-      nt.L(first, second);
+  public override void RaiseHeader(string name, string value) {
+    if (events != null) {
+      events.OnHeader(name, value);
     }
   }
 
-  public override void ForwardRecord(string first, string second, string third, string fourth, string fifth, bool flag) {
-    if (nt != null) {
-      nt.s(first, second, third, fourth, fifth, flag);
+  public override void RaiseSetCookie(string name, string value, string expires, string domain, string path, bool secure) {
+    if (events != null) {
+      events.OnSetCookie(name, value, expires, domain, path, secure);
     }
   }
 
-  public override void OnDataReceived(int direction) {
-    if (direction == 1 && nt != null) {
-      nt.D(direction);
+  public override void RaiseStartTransfer(int direction) {
+    if (direction == 1 && events != null) {
+      events.OnStartTransfer(direction);
     }
   }
 
-  public override void ForwardBlob(int direction, long position, int length, byte[] data) {
-    if (direction == 1 && nt != null) {
-      nt.M(direction, position, length, data);
+  public override void RaiseTransfer(int direction, long bytesTransferred, int percentDone, byte[] data) {
+    if (direction == 1 && events != null) {
+      events.OnTransfer(direction, bytesTransferred, percentDone, data);
     }
   }
 
-  public override void OnRequestComplete(int direction) {
-    if (direction == 1 && nt != null) {
-      nt.w(direction);
+  public override void RaiseEndTransfer(int direction) {
+    if (direction == 1 && events != null) {
+      events.OnEndTransfer(direction);
     }
   }
 
-  public override void OnErrorReceived(int code, string description) {
-    if (nt != null) {
-      nt.J(code, description);
+  public override void RaiseError(int code, string description) {
+    if (events != null) {
+      events.OnError(code, description);
     }
   }
 
-  public override void ForwardNamedValue(string name, int code, string value) {
-    if (nt != null) {
-      nt.M(name, code, value);
+  public override void RaiseStatus(string name, int code, string value) {
+    if (events != null) {
+      events.OnStatus(name, code, value);
     }
   }
 
-  public override void ForwardTriple(int code, string first, string second) {
-    if (nt != null) {
-      nt.c(code, first, second);
+  public override void RaiseLog(int level, string message, string type) {
+    if (events != null) {
+      events.OnLog(level, message, type);
     }
   }
 
   private sealed partial class ProcessErrorCollector {
     public void OnErrorDataReceived(object sender, DataReceivedEventArgs e) {
       if (!string.IsNullOrEmpty(e.Data)) {
-        w.Append(e.Data + Environment.NewLine);
+        errors.Append(e.Data + Environment.NewLine);
       }
     }
   }

@@ -12,504 +12,504 @@ namespace App.Cryptography {
 		/// Reduces a 12-word product into 6 words by folding the high words back onto the low half;
 		/// value must have room for 12 words because unused high words are cleared first.
 		/// </summary>
-		public static void Karatsuba6Multiply(BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void ReduceP192(BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial acc, BinaryPolynomial term) {
-			int i = value.yp;
+			int i = value.UsedWords;
 			while (i < 2 * 6) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			acc.B[0] = value.B[0];
-			acc.B[1] = value.B[1];
-			acc.B[2] = value.B[2];
-			acc.B[3] = value.B[3];
-			acc.B[4] = value.B[4];
-			acc.B[5] = value.B[5];
-			acc.yp = 6;
+			acc.Words[0] = value.Words[0];
+			acc.Words[1] = value.Words[1];
+			acc.Words[2] = value.Words[2];
+			acc.Words[3] = value.Words[3];
+			acc.Words[4] = value.Words[4];
+			acc.Words[5] = value.Words[5];
+			acc.UsedWords = 6;
 
-			term.B[0] = value.B[6];
-			term.B[1] = value.B[7];
-			term.B[2] = value.B[6];
-			term.B[3] = value.B[7];
-			term.yp = 4;
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[6];
+			term.Words[1] = value.Words[7];
+			term.Words[2] = value.Words[6];
+			term.Words[3] = value.Words[7];
+			term.UsedWords = 4;
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = 0;
-			term.B[1] = 0;
-			term.B[2] = value.B[8];
-			term.B[3] = value.B[9];
-			term.B[4] = value.B[8];
-			term.B[5] = value.B[9];
-			term.yp = 6;
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = value.Words[8];
+			term.Words[3] = value.Words[9];
+			term.Words[4] = value.Words[8];
+			term.Words[5] = value.Words[9];
+			term.UsedWords = 6;
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[10];
-			term.B[1] = value.B[11];
-			term.B[2] = value.B[10];
-			term.B[3] = value.B[11];
-			term.B[4] = value.B[10];
-			term.B[5] = value.B[11];
-			term.yp = 6;
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[10];
+			term.Words[1] = value.Words[11];
+			term.Words[2] = value.Words[10];
+			term.Words[3] = value.Words[11];
+			term.Words[4] = value.Words[10];
+			term.Words[5] = value.Words[11];
+			term.UsedWords = 6;
+			BinaryPolynomial.Add(acc, term, acc);
 
 			// Trims leading zero words so that the comparison j sees the true length, then
 			// subtracts the modulus until the value is below it.
-			i = acc.yp - 1;
-			while (i > 0 && acc.B[i] == 0) {
+			i = acc.UsedWords - 1;
+			while (i > 0 && acc.Words[i] == 0) {
 				i--;
 			}
-			acc.yp = i + 1;
+			acc.UsedWords = i + 1;
 
-			while (BinaryPolynomial.j(acc, modulus)) {
-				BinaryPolynomial.K(acc, modulus, acc);
+			while (BinaryPolynomial.GreaterOrEqual(acc, modulus)) {
+				BinaryPolynomial.Subtract(acc, modulus, acc);
 			}
 
-			BinaryPolynomial.H(ref value, acc);
+			BinaryPolynomial.Copy(ref value, acc);
 		}
 
-		public static void Karatsuba7Multiply(BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void ReduceP224(BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial acc, BinaryPolynomial term) {
-			int i = value.yp;
+			int i = value.UsedWords;
 			while (i < 2 * 7) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			acc.yp = 7;
-			term.yp = 7;
+			acc.UsedWords = 7;
+			term.UsedWords = 7;
 
-			acc.B[0] = value.B[0];
-			acc.B[1] = value.B[1];
-			acc.B[2] = value.B[2];
-			acc.B[3] = value.B[3];
-			acc.B[4] = value.B[4];
-			acc.B[5] = value.B[5];
-			acc.B[6] = value.B[6];
-			term.B[0] = 0;
-			term.B[1] = 0;
-			term.B[2] = 0;
-			term.B[3] = value.B[7];
-			term.B[4] = value.B[8];
-			term.B[5] = value.B[9];
-			term.B[6] = value.B[10];
-			BinaryPolynomial.Y(acc, term, acc);
-			term.B[3] = value.B[11];
-			term.B[4] = value.B[12];
-			term.B[5] = value.B[13];
-			term.B[6] = 0;
-			BinaryPolynomial.Y(acc, term, acc);
+			acc.Words[0] = value.Words[0];
+			acc.Words[1] = value.Words[1];
+			acc.Words[2] = value.Words[2];
+			acc.Words[3] = value.Words[3];
+			acc.Words[4] = value.Words[4];
+			acc.Words[5] = value.Words[5];
+			acc.Words[6] = value.Words[6];
+			term.Words[0] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[7];
+			term.Words[4] = value.Words[8];
+			term.Words[5] = value.Words[9];
+			term.Words[6] = value.Words[10];
+			BinaryPolynomial.Add(acc, term, acc);
+			term.Words[3] = value.Words[11];
+			term.Words[4] = value.Words[12];
+			term.Words[5] = value.Words[13];
+			term.Words[6] = 0;
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[7];
-			term.B[1] = value.B[8];
-			term.B[2] = value.B[9];
-			term.B[3] = value.B[10];
-			term.B[4] = value.B[11];
-			term.B[5] = value.B[12];
-			term.B[6] = value.B[13];
-			i = term.yp - 1;
-			while (i > 0 && term.B[i] == 0) {
+			term.Words[0] = value.Words[7];
+			term.Words[1] = value.Words[8];
+			term.Words[2] = value.Words[9];
+			term.Words[3] = value.Words[10];
+			term.Words[4] = value.Words[11];
+			term.Words[5] = value.Words[12];
+			term.Words[6] = value.Words[13];
+			i = term.UsedWords - 1;
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
+			term.UsedWords = i + 1;
 			// Before subtracting term, the modulus is added when term is larger than acc, so the
 			// unsigned difference never goes below zero.
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[0] = value.B[11];
-			term.B[1] = value.B[12];
-			term.B[2] = value.B[13];
-			term.B[3] = 0;
-			term.B[4] = 0;
-			term.B[5] = 0;
-			term.B[6] = 0;
+			term.Words[0] = value.Words[11];
+			term.Words[1] = value.Words[12];
+			term.Words[2] = value.Words[13];
+			term.Words[3] = 0;
+			term.Words[4] = 0;
+			term.Words[5] = 0;
+			term.Words[6] = 0;
 			i = 2;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			i = acc.yp - 1;
-			while (i > 0 && acc.B[i] == 0) {
+			i = acc.UsedWords - 1;
+			while (i > 0 && acc.Words[i] == 0) {
 				i--;
 			}
-			acc.yp = i + 1;
-			while (BinaryPolynomial.j(acc, modulus)) {
-				BinaryPolynomial.K(acc, modulus, acc);
+			acc.UsedWords = i + 1;
+			while (BinaryPolynomial.GreaterOrEqual(acc, modulus)) {
+				BinaryPolynomial.Subtract(acc, modulus, acc);
 			}
 
 			// Done.
-			BinaryPolynomial.H(ref value, acc);
+			BinaryPolynomial.Copy(ref value, acc);
 		}
 
-		public static void Karatsuba8Multiply(BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void ReduceP256(BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial acc, BinaryPolynomial term) {
-			int i = value.yp;
+			int i = value.UsedWords;
 			while (i < 2 * 8) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			acc.yp = 8;
-			term.yp = 8;
+			acc.UsedWords = 8;
+			term.UsedWords = 8;
 
-			acc.B[0] = value.B[0];
-			acc.B[1] = value.B[1];
-			acc.B[2] = value.B[2];
-			acc.B[3] = value.B[3];
-			acc.B[4] = value.B[4];
-			acc.B[5] = value.B[5];
-			acc.B[6] = value.B[6];
-			acc.B[7] = value.B[7];
-			term.B[0] = 0;
-			term.B[1] = 0;
-			term.B[2] = 0;
-			term.B[3] = value.B[11];
-			term.B[4] = value.B[12];
-			term.B[5] = value.B[13];
-			term.B[6] = value.B[14];
-			term.B[7] = value.B[15];
-			BinaryPolynomial.Y(acc, term, acc);
+			acc.Words[0] = value.Words[0];
+			acc.Words[1] = value.Words[1];
+			acc.Words[2] = value.Words[2];
+			acc.Words[3] = value.Words[3];
+			acc.Words[4] = value.Words[4];
+			acc.Words[5] = value.Words[5];
+			acc.Words[6] = value.Words[6];
+			acc.Words[7] = value.Words[7];
+			term.Words[0] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[11];
+			term.Words[4] = value.Words[12];
+			term.Words[5] = value.Words[13];
+			term.Words[6] = value.Words[14];
+			term.Words[7] = value.Words[15];
+			BinaryPolynomial.Add(acc, term, acc);
 			// The same high words are folded in twice on purpose, because the reduction takes
 			// twice this term.
-			BinaryPolynomial.Y(acc, term, acc); // Yes, twice
+			BinaryPolynomial.Add(acc, term, acc); // Yes, twice
 
-			term.B[0] = 0;
-			term.B[1] = 0;
-			term.B[2] = 0;
-			term.B[3] = value.B[12];
-			term.B[4] = value.B[13];
-			term.B[5] = value.B[14];
-			term.B[6] = value.B[15];
-			term.B[7] = 0;
-			BinaryPolynomial.Y(acc, term, acc);
-			BinaryPolynomial.Y(acc, term, acc); // Yes, twice
+			term.Words[0] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[12];
+			term.Words[4] = value.Words[13];
+			term.Words[5] = value.Words[14];
+			term.Words[6] = value.Words[15];
+			term.Words[7] = 0;
+			BinaryPolynomial.Add(acc, term, acc);
+			BinaryPolynomial.Add(acc, term, acc); // Yes, twice
 
-			term.B[0] = value.B[8];
-			term.B[1] = value.B[9];
-			term.B[2] = value.B[10];
-			term.B[3] = 0;
-			term.B[4] = 0;
-			term.B[5] = 0;
-			term.B[6] = value.B[14];
-			term.B[7] = value.B[15];
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[8];
+			term.Words[1] = value.Words[9];
+			term.Words[2] = value.Words[10];
+			term.Words[3] = 0;
+			term.Words[4] = 0;
+			term.Words[5] = 0;
+			term.Words[6] = value.Words[14];
+			term.Words[7] = value.Words[15];
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[9];
-			term.B[1] = value.B[10];
-			term.B[2] = value.B[11];
-			term.B[3] = value.B[13];
-			term.B[4] = value.B[14];
-			term.B[5] = value.B[15];
-			term.B[6] = value.B[13];
-			term.B[7] = value.B[8];
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[9];
+			term.Words[1] = value.Words[10];
+			term.Words[2] = value.Words[11];
+			term.Words[3] = value.Words[13];
+			term.Words[4] = value.Words[14];
+			term.Words[5] = value.Words[15];
+			term.Words[6] = value.Words[13];
+			term.Words[7] = value.Words[8];
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[11];
-			term.B[1] = value.B[12];
-			term.B[2] = value.B[13];
-			term.B[3] = 0;
-			term.B[4] = 0;
-			term.B[5] = 0;
-			term.B[6] = value.B[8];
-			term.B[7] = value.B[10];
+			term.Words[0] = value.Words[11];
+			term.Words[1] = value.Words[12];
+			term.Words[2] = value.Words[13];
+			term.Words[3] = 0;
+			term.Words[4] = 0;
+			term.Words[5] = 0;
+			term.Words[6] = value.Words[8];
+			term.Words[7] = value.Words[10];
 			i = 7;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[0] = value.B[12];
-			term.B[1] = value.B[13];
-			term.B[2] = value.B[14];
-			term.B[3] = value.B[15];
-			term.B[4] = 0;
-			term.B[5] = 0;
-			term.B[6] = value.B[9];
-			term.B[7] = value.B[11];
+			term.Words[0] = value.Words[12];
+			term.Words[1] = value.Words[13];
+			term.Words[2] = value.Words[14];
+			term.Words[3] = value.Words[15];
+			term.Words[4] = 0;
+			term.Words[5] = 0;
+			term.Words[6] = value.Words[9];
+			term.Words[7] = value.Words[11];
 			i = 7;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[0] = value.B[13];
-			term.B[1] = value.B[14];
-			term.B[2] = value.B[15];
-			term.B[3] = value.B[8];
-			term.B[4] = value.B[9];
-			term.B[5] = value.B[10];
-			term.B[6] = 0;
-			term.B[7] = value.B[12];
+			term.Words[0] = value.Words[13];
+			term.Words[1] = value.Words[14];
+			term.Words[2] = value.Words[15];
+			term.Words[3] = value.Words[8];
+			term.Words[4] = value.Words[9];
+			term.Words[5] = value.Words[10];
+			term.Words[6] = 0;
+			term.Words[7] = value.Words[12];
 			i = 7;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[0] = value.B[14];
-			term.B[1] = value.B[15];
-			term.B[2] = 0;
-			term.B[3] = value.B[9];
-			term.B[4] = value.B[10];
-			term.B[5] = value.B[11];
-			term.B[6] = 0;
-			term.B[7] = value.B[13];
+			term.Words[0] = value.Words[14];
+			term.Words[1] = value.Words[15];
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[9];
+			term.Words[4] = value.Words[10];
+			term.Words[5] = value.Words[11];
+			term.Words[6] = 0;
+			term.Words[7] = value.Words[13];
 			i = 7;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			i = acc.yp - 1;
-			while (i > 0 && acc.B[i] == 0) {
+			i = acc.UsedWords - 1;
+			while (i > 0 && acc.Words[i] == 0) {
 				i--;
 			}
-			acc.yp = i + 1;
-			while (BinaryPolynomial.j(acc, modulus)) {
-				BinaryPolynomial.K(acc, modulus, acc);
+			acc.UsedWords = i + 1;
+			while (BinaryPolynomial.GreaterOrEqual(acc, modulus)) {
+				BinaryPolynomial.Subtract(acc, modulus, acc);
 			}
 
 			// Done.
-			BinaryPolynomial.H(ref value, acc);
+			BinaryPolynomial.Copy(ref value, acc);
 		}
 
-		public static void Karatsuba12Multiply(BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void ReduceP384(BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial acc, BinaryPolynomial term) {
-			int i = value.yp;
+			int i = value.UsedWords;
 			while (i < 2 * 12) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			acc.yp = 12;
-			term.yp = 12;
+			acc.UsedWords = 12;
+			term.UsedWords = 12;
 
-			acc.B[0] = value.B[0];
-			acc.B[1] = value.B[1];
-			acc.B[2] = value.B[2];
-			acc.B[3] = value.B[3];
-			acc.B[4] = value.B[4];
-			acc.B[5] = value.B[5];
-			acc.B[6] = value.B[6];
-			acc.B[7] = value.B[7];
-			acc.B[8] = value.B[8];
-			acc.B[9] = value.B[9];
-			acc.B[10] = value.B[10];
-			acc.B[11] = value.B[11];
-			term.B[0] = 0;
-			term.B[1] = 0;
-			term.B[2] = 0;
-			term.B[3] = 0;
-			term.B[4] = value.B[21];
-			term.B[5] = value.B[22];
-			term.B[6] = value.B[23];
-			term.B[7] = 0;
-			term.B[8] = 0;
-			term.B[9] = 0;
-			term.B[10] = 0;
-			term.B[11] = 0;
-			BinaryPolynomial.Y(acc, term, acc);
-			BinaryPolynomial.Y(acc, term, acc); // Yes, twice
+			acc.Words[0] = value.Words[0];
+			acc.Words[1] = value.Words[1];
+			acc.Words[2] = value.Words[2];
+			acc.Words[3] = value.Words[3];
+			acc.Words[4] = value.Words[4];
+			acc.Words[5] = value.Words[5];
+			acc.Words[6] = value.Words[6];
+			acc.Words[7] = value.Words[7];
+			acc.Words[8] = value.Words[8];
+			acc.Words[9] = value.Words[9];
+			acc.Words[10] = value.Words[10];
+			acc.Words[11] = value.Words[11];
+			term.Words[0] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = 0;
+			term.Words[3] = 0;
+			term.Words[4] = value.Words[21];
+			term.Words[5] = value.Words[22];
+			term.Words[6] = value.Words[23];
+			term.Words[7] = 0;
+			term.Words[8] = 0;
+			term.Words[9] = 0;
+			term.Words[10] = 0;
+			term.Words[11] = 0;
+			BinaryPolynomial.Add(acc, term, acc);
+			BinaryPolynomial.Add(acc, term, acc); // Yes, twice
 
-			term.B[0] = value.B[12];
-			term.B[1] = value.B[13];
-			term.B[2] = value.B[14];
-			term.B[3] = value.B[15];
-			term.B[4] = value.B[16];
-			term.B[5] = value.B[17];
-			term.B[6] = value.B[18];
-			term.B[7] = value.B[19];
-			term.B[8] = value.B[20];
-			term.B[9] = value.B[21];
-			term.B[10] = value.B[22];
-			term.B[11] = value.B[23];
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[12];
+			term.Words[1] = value.Words[13];
+			term.Words[2] = value.Words[14];
+			term.Words[3] = value.Words[15];
+			term.Words[4] = value.Words[16];
+			term.Words[5] = value.Words[17];
+			term.Words[6] = value.Words[18];
+			term.Words[7] = value.Words[19];
+			term.Words[8] = value.Words[20];
+			term.Words[9] = value.Words[21];
+			term.Words[10] = value.Words[22];
+			term.Words[11] = value.Words[23];
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[21];
-			term.B[1] = value.B[22];
-			term.B[2] = value.B[23];
-			term.B[3] = value.B[12];
-			term.B[4] = value.B[13];
-			term.B[5] = value.B[14];
-			term.B[6] = value.B[15];
-			term.B[7] = value.B[16];
-			term.B[8] = value.B[17];
-			term.B[9] = value.B[18];
-			term.B[10] = value.B[19];
-			term.B[11] = value.B[20];
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[21];
+			term.Words[1] = value.Words[22];
+			term.Words[2] = value.Words[23];
+			term.Words[3] = value.Words[12];
+			term.Words[4] = value.Words[13];
+			term.Words[5] = value.Words[14];
+			term.Words[6] = value.Words[15];
+			term.Words[7] = value.Words[16];
+			term.Words[8] = value.Words[17];
+			term.Words[9] = value.Words[18];
+			term.Words[10] = value.Words[19];
+			term.Words[11] = value.Words[20];
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = 0;
-			term.B[1] = value.B[23];
-			term.B[2] = 0;
-			term.B[3] = value.B[20];
-			term.B[4] = value.B[12];
-			term.B[5] = value.B[13];
-			term.B[6] = value.B[14];
-			term.B[7] = value.B[15];
-			term.B[8] = value.B[16];
-			term.B[9] = value.B[17];
-			term.B[10] = value.B[18];
-			term.B[11] = value.B[19];
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = 0;
+			term.Words[1] = value.Words[23];
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[20];
+			term.Words[4] = value.Words[12];
+			term.Words[5] = value.Words[13];
+			term.Words[6] = value.Words[14];
+			term.Words[7] = value.Words[15];
+			term.Words[8] = value.Words[16];
+			term.Words[9] = value.Words[17];
+			term.Words[10] = value.Words[18];
+			term.Words[11] = value.Words[19];
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[1] = 0;
-			term.B[3] = 0;
-			term.B[4] = value.B[20];
-			term.B[5] = value.B[21];
-			term.B[6] = value.B[22];
-			term.B[7] = value.B[23];
-			term.B[8] = 0;
-			term.B[9] = 0;
-			term.B[10] = 0;
-			term.B[11] = 0;
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[1] = 0;
+			term.Words[3] = 0;
+			term.Words[4] = value.Words[20];
+			term.Words[5] = value.Words[21];
+			term.Words[6] = value.Words[22];
+			term.Words[7] = value.Words[23];
+			term.Words[8] = 0;
+			term.Words[9] = 0;
+			term.Words[10] = 0;
+			term.Words[11] = 0;
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[20];
-			term.B[3] = value.B[21];
-			term.B[4] = value.B[22];
-			term.B[5] = value.B[23];
-			term.B[6] = 0;
-			term.B[7] = 0;
-			term.B[8] = 0;
-			term.B[9] = 0;
-			term.B[10] = 0;
-			term.B[11] = 0;
-			BinaryPolynomial.Y(acc, term, acc);
+			term.Words[0] = value.Words[20];
+			term.Words[3] = value.Words[21];
+			term.Words[4] = value.Words[22];
+			term.Words[5] = value.Words[23];
+			term.Words[6] = 0;
+			term.Words[7] = 0;
+			term.Words[8] = 0;
+			term.Words[9] = 0;
+			term.Words[10] = 0;
+			term.Words[11] = 0;
+			BinaryPolynomial.Add(acc, term, acc);
 
-			term.B[0] = value.B[23];
-			term.B[1] = value.B[12];
-			term.B[2] = value.B[13];
-			term.B[3] = value.B[14];
-			term.B[4] = value.B[15];
-			term.B[5] = value.B[16];
-			term.B[6] = value.B[17];
-			term.B[7] = value.B[18];
-			term.B[8] = value.B[19];
-			term.B[9] = value.B[20];
-			term.B[10] = value.B[21];
-			term.B[11] = value.B[22];
+			term.Words[0] = value.Words[23];
+			term.Words[1] = value.Words[12];
+			term.Words[2] = value.Words[13];
+			term.Words[3] = value.Words[14];
+			term.Words[4] = value.Words[15];
+			term.Words[5] = value.Words[16];
+			term.Words[6] = value.Words[17];
+			term.Words[7] = value.Words[18];
+			term.Words[8] = value.Words[19];
+			term.Words[9] = value.Words[20];
+			term.Words[10] = value.Words[21];
+			term.Words[11] = value.Words[22];
 			i = 11;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[0] = 0;
-			term.B[1] = value.B[20];
-			term.B[2] = value.B[21];
-			term.B[3] = value.B[22];
-			term.B[4] = value.B[23];
-			term.B[5] = 0;
-			term.B[6] = 0;
-			term.B[7] = 0;
-			term.B[8] = 0;
-			term.B[9] = 0;
-			term.B[10] = 0;
-			term.B[11] = 0;
+			term.Words[0] = 0;
+			term.Words[1] = value.Words[20];
+			term.Words[2] = value.Words[21];
+			term.Words[3] = value.Words[22];
+			term.Words[4] = value.Words[23];
+			term.Words[5] = 0;
+			term.Words[6] = 0;
+			term.Words[7] = 0;
+			term.Words[8] = 0;
+			term.Words[9] = 0;
+			term.Words[10] = 0;
+			term.Words[11] = 0;
 			i = 11;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			term.B[1] = 0;
-			term.B[2] = 0;
-			term.B[3] = value.B[23];
-			term.B[4] = value.B[23];
-			term.B[5] = 0;
-			term.B[6] = 0;
-			term.B[7] = 0;
-			term.B[8] = 0;
-			term.B[9] = 0;
-			term.B[10] = 0;
-			term.B[11] = 0;
+			term.Words[1] = 0;
+			term.Words[2] = 0;
+			term.Words[3] = value.Words[23];
+			term.Words[4] = value.Words[23];
+			term.Words[5] = 0;
+			term.Words[6] = 0;
+			term.Words[7] = 0;
+			term.Words[8] = 0;
+			term.Words[9] = 0;
+			term.Words[10] = 0;
+			term.Words[11] = 0;
 			i = 11;
-			while (i > 0 && term.B[i] == 0) {
+			while (i > 0 && term.Words[i] == 0) {
 				i--;
 			}
-			term.yp = i + 1;
-			if (BinaryPolynomial.j(term, acc)) {
-				BinaryPolynomial.Y(acc, modulus, acc);
+			term.UsedWords = i + 1;
+			if (BinaryPolynomial.GreaterOrEqual(term, acc)) {
+				BinaryPolynomial.Add(acc, modulus, acc);
 			}
-			BinaryPolynomial.K(acc, term, acc);
+			BinaryPolynomial.Subtract(acc, term, acc);
 
-			i = acc.yp - 1;
-			while (i > 0 && acc.B[i] == 0) {
+			i = acc.UsedWords - 1;
+			while (i > 0 && acc.Words[i] == 0) {
 				i--;
 			}
-			acc.yp = i + 1;
-			while (BinaryPolynomial.j(acc, modulus)) {
-				BinaryPolynomial.K(acc, modulus, acc);
+			acc.UsedWords = i + 1;
+			while (BinaryPolynomial.GreaterOrEqual(acc, modulus)) {
+				BinaryPolynomial.Subtract(acc, modulus, acc);
 			}
 
 			// Done.
-			BinaryPolynomial.H(ref value, acc);
+			BinaryPolynomial.Copy(ref value, acc);
 		}
 
 		/// <summary>
-		/// Splits the value at bit 521 (word 16 keeps 9 bits, since 16·32 + 9 = 521) and adds the
+		/// Splits the value at writable 521 (word 16 keeps 9 bits, since 16·32 + 9 = 521) and adds the
 		/// high part to the low part, which reduces modulo 2^521 - 1.
 		/// </summary>
 		public static void ReduceP521(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial high) {
-			int i = value.yp;
+			int i = value.UsedWords;
 			while (i < 35) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			high.yp = 17;
+			high.UsedWords = 17;
 
 			i = 0;
 			while (i < 17) {
 				// Each high word takes 23 bits from one word and 9 from the next, so high holds
-				// bits 521 and up, aligned to bit 0.
-				high.B[i] = (value.B[16 + i] >> 9) | (value.B[17 + i] << 23);
+				// bits 521 and up, aligned to writable 0.
+				high.Words[i] = (value.Words[16 + i] >> 9) | (value.Words[17 + i] << 23);
 				i++;
 			}
-			value.B[16] = (value.B[16]) & 0x1ff;
+			value.Words[16] = (value.Words[16]) & 0x1ff;
 			i = 17;
 			while (i < 17 * 2) {
-				value.B[i] = 0;
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 17;
-			BinaryPolynomial.Y(value, high, value);
+			value.UsedWords = 17;
+			BinaryPolynomial.Add(value, high, value);
 
-			i = value.yp - 1;
-			while (i > 0 && value.B[i] == 0) {
+			i = value.UsedWords - 1;
+			while (i > 0 && value.Words[i] == 0) {
 				i--;
 			}
-			value.yp = i + 1;
-			while (BinaryPolynomial.j(value, modulus)) {
-				BinaryPolynomial.K(value, modulus, value);
+			value.UsedWords = i + 1;
+			while (BinaryPolynomial.GreaterOrEqual(value, modulus)) {
+				BinaryPolynomial.Subtract(value, modulus, value);
 			}
 		}
 
@@ -521,146 +521,146 @@ namespace App.Cryptography {
 			int i = 10;
 			uint word;
 			while (i >= 6) {
-				word = value.B[i];
-				value.B[i - 6] ^= word << 29;
-				value.B[i - 5] ^= word << 4 ^ word << 3 ^ word ^ word >> 3;
-				value.B[i - 4] ^= word >> 28 ^ word >> 29;
+				word = value.Words[i];
+				value.Words[i - 6] ^= word << 29;
+				value.Words[i - 5] ^= word << 4 ^ word << 3 ^ word ^ word >> 3;
+				value.Words[i - 4] ^= word >> 28 ^ word >> 29;
 				i--;
 			}
-			// Bits 163 and up of word 5 (bit 163 is bit 3 of word 5) are folded last, then masked
+			// Bits 163 and up of word 5 (writable 163 is writable 3 of word 5) are folded last, then masked
 			// off.
-			word = (value.B[5]) >> 3;
-			value.B[0] ^= word << 7 ^ word << 6 ^ word << 3 ^ word;
-			value.B[1] ^= word >> 25 ^ word >> 26;
-			value.B[5] = (value.B[5]) & 0x7;
+			word = (value.Words[5]) >> 3;
+			value.Words[0] ^= word << 7 ^ word << 6 ^ word << 3 ^ word;
+			value.Words[1] ^= word >> 25 ^ word >> 26;
+			value.Words[5] = (value.Words[5]) & 0x7;
 			i = 6;
-			while (i < value.yp) {
-				value.B[i] = 0;
+			while (i < value.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 6;
+			value.UsedWords = 6;
 		}
 
 		/// <summary>
-		/// Same top-down fold for a 233-bit field: word 7 keeps 9 bits, because 7·32 + 9 = 233.
+		/// Same top-down fold for a 233-writable field: word 7 keeps 9 bits, because 7·32 + 9 = 233.
 		/// </summary>
 		public static void ReduceK233(BinaryPolynomial value) {
 			int i = 15;
 			uint word;
 			while (i >= 8) {
-				word = value.B[i];
-				value.B[i - 8] ^= word << 23;
-				value.B[i - 7] ^= word >> 9;
-				value.B[i - 5] ^= word << 1;
-				value.B[i - 4] ^= word >> 31;
+				word = value.Words[i];
+				value.Words[i - 8] ^= word << 23;
+				value.Words[i - 7] ^= word >> 9;
+				value.Words[i - 5] ^= word << 1;
+				value.Words[i - 4] ^= word >> 31;
 				i--;
 			}
-			word = (value.B[7]) >> 9;
-			value.B[0] ^= word;
-			value.B[2] ^= word << 10;
-			value.B[3] ^= word >> 22;
-			value.B[7] = (value.B[7]) & 0x1ff;
+			word = (value.Words[7]) >> 9;
+			value.Words[0] ^= word;
+			value.Words[2] ^= word << 10;
+			value.Words[3] ^= word >> 22;
+			value.Words[7] = (value.Words[7]) & 0x1ff;
 			i = 8;
-			while (i < value.yp) {
-				value.B[i] = 0;
+			while (i < value.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 8;
+			value.UsedWords = 8;
 		}
 
 		/// <summary>
-		/// 283-bit fold: word 8 keeps 27 bits, because 8·32 + 27 = 283.
+		/// 283-writable fold: word 8 keeps 27 bits, because 8·32 + 27 = 283.
 		/// </summary>
 		public static void ReduceK283(BinaryPolynomial value) {
 			int i = 17;
 			uint word;
 			while (i >= 9) {
-				word = value.B[i];
-				value.B[i - 9] ^= word << 5 ^ word << 10 ^ word << 12 ^ word << 17;
-				value.B[i - 8] ^= word >> 27 ^ word >> 22 ^ word >> 20 ^ word >> 15;
+				word = value.Words[i];
+				value.Words[i - 9] ^= word << 5 ^ word << 10 ^ word << 12 ^ word << 17;
+				value.Words[i - 8] ^= word >> 27 ^ word >> 22 ^ word >> 20 ^ word >> 15;
 				i--;
 			}
-			word = (value.B[8]) >> 27;
-			value.B[0] ^= word ^ word << 5 ^ word << 7 ^ word << 12;
-			value.B[8] = (value.B[8]) & 0x7ffffff;
+			word = (value.Words[8]) >> 27;
+			value.Words[0] ^= word ^ word << 5 ^ word << 7 ^ word << 12;
+			value.Words[8] = (value.Words[8]) & 0x7ffffff;
 			i = 9;
-			while (i < value.yp) {
-				value.B[i] = 0;
+			while (i < value.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 9;
+			value.UsedWords = 9;
 		}
 
 		/// <summary>
-		/// 409-bit fold: word 12 keeps 25 bits, because 12·32 + 25 = 409.
+		/// 409-writable fold: word 12 keeps 25 bits, because 12·32 + 25 = 409.
 		/// </summary>
 		public static void ReduceK409(BinaryPolynomial value) {
 			int i = 25;
 			uint word;
 			while (i >= 13) {
-				word = value.B[i];
-				value.B[i - 13] ^= word << 7;
-				value.B[i - 12] ^= word >> 25;
-				value.B[i - 11] ^= word << 30;
-				value.B[i - 10] ^= word >> 2;
+				word = value.Words[i];
+				value.Words[i - 13] ^= word << 7;
+				value.Words[i - 12] ^= word >> 25;
+				value.Words[i - 11] ^= word << 30;
+				value.Words[i - 10] ^= word >> 2;
 				i--;
 			}
-			word = (value.B[12]) >> 25;
-			value.B[0] ^= word;
-			value.B[2] ^= word << 23;
-			value.B[12] = (value.B[12]) & 0x1ffffff;
+			word = (value.Words[12]) >> 25;
+			value.Words[0] ^= word;
+			value.Words[2] ^= word << 23;
+			value.Words[12] = (value.Words[12]) & 0x1ffffff;
 			i = 13;
-			while (i < value.yp) {
-				value.B[i] = 0;
+			while (i < value.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 13;
+			value.UsedWords = 13;
 		}
 
 		/// <summary>
-		/// 571-bit fold: word 17 keeps 27 bits, because 17·32 + 27 = 571.
+		/// 571-writable fold: word 17 keeps 27 bits, because 17·32 + 27 = 571.
 		/// </summary>
 		public static void ReduceK571(BinaryPolynomial value) {
 			int i = 35;
 			uint word;
 			while (i >= 18) {
-				word = value.B[i];
-				value.B[i - 18] ^= word << 5 ^ word << 7 ^ word << 10 ^ word << 15;
-				value.B[i - 17] ^= word >> 27 ^ word >> 25 ^ word >> 22 ^ word >> 17;
+				word = value.Words[i];
+				value.Words[i - 18] ^= word << 5 ^ word << 7 ^ word << 10 ^ word << 15;
+				value.Words[i - 17] ^= word >> 27 ^ word >> 25 ^ word >> 22 ^ word >> 17;
 				i--;
 			}
-			word = (value.B[17]) >> 27;
-			value.B[0] ^= word ^ word << 2 ^ word << 5 ^ word << 10;
-			value.B[17] = (value.B[17]) & 0x7ffffff;
+			word = (value.Words[17]) >> 27;
+			value.Words[0] ^= word ^ word << 2 ^ word << 5 ^ word << 10;
+			value.Words[17] = (value.Words[17]) & 0x7ffffff;
 			i = 18;
-			while (i < value.yp) {
-				value.B[i] = 0;
+			while (i < value.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = 18;
+			value.UsedWords = 18;
 		}
 
 		/**
-		 * Set to zero.
+		 * SetOption to zero.
 		 */
 		public static void SetZero(ref BinaryPolynomial target, BinaryPolynomial modulus) {
-			target.yp = modulus.yp;
+			target.UsedWords = modulus.UsedWords;
 			int i = 0;
-			while (i < target.yp) {
-				target.B[i] = 0;
+			while (i < target.UsedWords) {
+				target.Words[i] = 0;
 				i++;
 			}
 		}
 
 		/**
-		 * Set to the multiplicative identity (1).
+		 * SetOption to the multiplicative identity (1).
 		 */
 		public static void SetOne(ref BinaryPolynomial target, BinaryPolynomial modulus) {
-			target.yp = modulus.yp;
-			target.B[0] = 1;
+			target.UsedWords = modulus.UsedWords;
+			target.Words[0] = 1;
 			int i = 1;
-			while (i < target.yp) {
-				target.B[i] = 0;
+			while (i < target.UsedWords) {
+				target.Words[i] = 0;
 				i++;
 			}
 		}
@@ -668,11 +668,11 @@ namespace App.Cryptography {
 		/**
 		 * Initialize from a small integer.
 		 */
-		public static void ShiftInWord(ref BinaryPolynomial target, BinaryPolynomial modulus, uint low) {
-			target.yp = modulus.yp;
+		public static void SetWord(ref BinaryPolynomial target, BinaryPolynomial modulus, uint low) {
+			target.UsedWords = modulus.UsedWords;
 			// Copies the words of s above the low word; the low word is then set to low.
-			Array.Copy(BinaryPolynomial.s.B, 0, target.B, 1, target.yp - 1);
-			target.B[0] = low;
+			Array.Copy(BinaryPolynomial.Zero.Words, 0, target.Words, 1, target.UsedWords - 1);
+			target.Words[0] = low;
 		}
 
 		/**
@@ -680,12 +680,12 @@ namespace App.Cryptography {
 		 */
 		public static bool IsOne(BinaryPolynomial value, BinaryPolynomial modulus) {
 			bool result;
-			if (value.B[0] != 1) {
+			if (value.Words[0] != 1) {
 				result = false;
 			} else {
 				int i = 1;
-				while (i < modulus.yp) {
-					if (value.B[i] != 0) {
+				while (i < modulus.UsedWords) {
+					if (value.Words[i] != 0) {
 						result = false;
 						return result;
 					}
@@ -701,8 +701,8 @@ namespace App.Cryptography {
 		 */
 		public static bool IsZero(BinaryPolynomial value, BinaryPolynomial modulus) {
 			int i = 0;
-			while (i < modulus.yp) {
-				if (value.B[i] != 0) {
+			while (i < modulus.UsedWords) {
+				if (value.Words[i] != 0) {
 					bool result = false;
 					return result;
 				}
@@ -714,22 +714,22 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Squares value by multiplying it with itself.
 		/// </summary>
-		public static void ExponentiateInto(BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void SquareModP(BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial temp0, BinaryPolynomial temp1, int curve, ref BinaryPolynomial result) {
-			InvertInto(value, value, modulus, temp0, temp1, curve, ref result);
+			MultiplyModP(value, value, modulus, temp0, temp1, curve, ref result);
 		}
 
-		public static void InvertInto(BinaryPolynomial left, BinaryPolynomial right,
+		public static void MultiplyModP(BinaryPolynomial left, BinaryPolynomial right,
 			BinaryPolynomial modulus, BinaryPolynomial temp0, BinaryPolynomial temp1, int curve, ref BinaryPolynomial result) {
-			BinaryPolynomial.D(left, right, ref result);
-			SelectMultiply(ref result, modulus, temp0, temp1, curve);
+			BinaryPolynomial.Multiply(left, right, ref result);
+			ReduceModP(ref result, modulus, temp0, temp1, curve);
 		}
 
 		/// <summary>
 		/// The curve code picks a specialised reduction; any other code falls back to the generic V
 		/// reduction, and the result is always padded to the modulus word count.
 		/// </summary>
-		public static void SelectMultiply(ref BinaryPolynomial value, BinaryPolynomial modulus,
+		public static void ReduceModP(ref BinaryPolynomial value, BinaryPolynomial modulus,
 			BinaryPolynomial temp0, BinaryPolynomial temp1, int curve) {
 			#region SWITCH
 
@@ -737,32 +737,32 @@ namespace App.Cryptography {
 			int selector = curve;
 			switch (selector) {
 			case 24833:
-				Karatsuba6Multiply(value, modulus, temp0, temp1);
+				ReduceP192(value, modulus, temp0, temp1);
 				break;
 			case 24834:
-				Karatsuba7Multiply(value, modulus, temp0, temp1);
+				ReduceP224(value, modulus, temp0, temp1);
 				break;
 			case 24835:
-				Karatsuba8Multiply(value, modulus, temp0, temp1);
+				ReduceP256(value, modulus, temp0, temp1);
 				break;
 			case 24836:
-				Karatsuba12Multiply(value, modulus, temp0, temp1);
+				ReduceP384(value, modulus, temp0, temp1);
 				break;
 			case 24837:
 				ReduceP521(value, modulus, temp0);
 				break;
 			default:
-				BinaryPolynomial.V(value, modulus, ref temp0);
-				BinaryPolynomial.H(ref value, temp0);
+				BinaryPolynomial.Mod(value, modulus, ref temp0);
+				BinaryPolynomial.Copy(ref value, temp0);
 				break;
 			}
 			#endregion SWITCH
-			i = value.yp;
-			while (i < modulus.yp) {
-				value.B[i] = 0;
+			i = value.UsedWords;
+			while (i < modulus.UsedWords) {
+				value.Words[i] = 0;
 				i++;
 			}
-			value.yp = modulus.yp;
+			value.UsedWords = modulus.UsedWords;
 		}
 
 		/**
@@ -770,11 +770,11 @@ namespace App.Cryptography {
 		 * @return -1, 0 or 1
 		 */
 		public static int CompareWords(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus) {
-			int i = modulus.yp - 1;
+			int i = modulus.UsedWords - 1;
 			int result;
 			while (i >= 0) {
-				if (left.B[i] != right.B[i]) {
-					result = ((left.B[i] > right.B[i]) ? 1 : -1);
+				if (left.Words[i] != right.Words[i]) {
+					result = ((left.Words[i] > right.Words[i]) ? 1 : -1);
 					return result;
 				}
 				i--;
@@ -783,15 +783,15 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public static void MultiplyPadded(BinaryPolynomial value, BinaryPolynomial exponent,
+		public static void PowerModP(BinaryPolynomial value, BinaryPolynomial exponent,
 			BinaryPolynomial modulus, ref BinaryPolynomial result) {
-			BinaryPolynomial.J(value, exponent, modulus, ref result);
-			int i = result.yp;
-			while (i < modulus.yp) {
-				result.B[i] = 0;
+			BinaryPolynomial.ModPow(value, exponent, modulus, ref result);
+			int i = result.UsedWords;
+			while (i < modulus.UsedWords) {
+				result.Words[i] = 0;
 				i++;
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		/**
@@ -802,13 +802,13 @@ namespace App.Cryptography {
 			uint carry = 0;
 			uint sum;
 			int i = 0;
-			while (i < modulus.yp) {
+			while (i < modulus.UsedWords) {
 				// Adding the low 31 bits separately keeps the sum inside a uint, and the top bits
 				// are combined through carry; for example 0xFFFFFFFF + 1 gives sum 0x80000000 and
 				// carry 1.
-				sum = (left.B[i] & 0x7FFFFFFF) + (right.B[i] & 0x7FFFFFFF) + carry;
-				carry = (left.B[i] >> 31) + (right.B[i] >> 31) + (sum >> 31);
-				result.B[i] = sum & 0x7FFFFFFF | (carry << 31);
+				sum = (left.Words[i] & 0x7FFFFFFF) + (right.Words[i] & 0x7FFFFFFF) + carry;
+				carry = (left.Words[i] >> 31) + (right.Words[i] >> 31) + (sum >> 31);
+				result.Words[i] = sum & 0x7FFFFFFF | (carry << 31);
 				carry >>= 1;
 				i++;
 			}
@@ -818,25 +818,25 @@ namespace App.Cryptography {
 			if (carry != 0 || CompareWords(result, modulus, modulus) >= 0) {
 				carry = 0;
 				i = 0;
-				while (i < modulus.yp) {
-					sum = modulus.B[i];
+				while (i < modulus.UsedWords) {
+					sum = modulus.Words[i];
 					if (carry != 0) {
-						if (result.B[i] > sum) {
+						if (result.Words[i] > sum) {
 							carry = 0;
 						}
-						result.B[i] -= sum + 1;
+						result.Words[i] -= sum + 1;
 					} else {
-						if (result.B[i] < sum) {
+						if (result.Words[i] < sum) {
 							// carry acts as a borrow flag here: any nonzero value means the next
 							// word must take one more off.
 							carry = ~carry; // all bits set
 						}
-						result.B[i] -= sum;
+						result.Words[i] -= sum;
 					}
 					i++;
 				}
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		/**
@@ -853,45 +853,45 @@ namespace App.Cryptography {
 				carry = 0;
 				borrow = 0;
 				i = 0;
-				while (i < modulus.yp) {
-					sum = (left.B[i] & 0x7FFFFFFF) + (modulus.B[i] & 0x7FFFFFFF) + carry;
-					carry = (left.B[i] >> 31) + (modulus.B[i] >> 31) + (sum >> 31);
+				while (i < modulus.UsedWords) {
+					sum = (left.Words[i] & 0x7FFFFFFF) + (modulus.Words[i] & 0x7FFFFFFF) + carry;
+					carry = (left.Words[i] >> 31) + (modulus.Words[i] >> 31) + (sum >> 31);
 					sum = sum & 0x7FFFFFFF | (carry << 31);
 					carry >>= 1;
-					word = right.B[i];
+					word = right.Words[i];
 					if ((borrow & 1) != 0) {
 						if (sum > word) {
 							borrow = 0;
 						}
-						result.B[i] = sum - word - 1;
+						result.Words[i] = sum - word - 1;
 					} else {
 						if (sum < word) {
 							borrow = ~borrow; // all bits set
 						}
-						result.B[i] = sum - word;
+						result.Words[i] = sum - word;
 					}
 					i++;
 				}
 			} else {
 				borrow = 0;
 				i = 0;
-				while (i < modulus.yp) {
-					word = right.B[i];
+				while (i < modulus.UsedWords) {
+					word = right.Words[i];
 					if (borrow != 0) {
-						if (left.B[i] > word) {
+						if (left.Words[i] > word) {
 							borrow = 0;
 						}
-						result.B[i] = left.B[i] - word - 1;
+						result.Words[i] = left.Words[i] - word - 1;
 					} else {
-						if (left.B[i] < word) {
+						if (left.Words[i] < word) {
 							borrow = ~borrow; // all bits set
 						}
-						result.B[i] = left.B[i] - word;
+						result.Words[i] = left.Words[i] - word;
 					}
 					i++;
 				}
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		/**
@@ -899,61 +899,61 @@ namespace App.Cryptography {
 		 */
 		public static void HalveModP(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result) {
 			// If the value is odd, the modulus is added first; the final carry
-			// becomes the most significant bit after the right shift.
+			// becomes the most significant writable after the right shift.
 			int i;
 			// An odd value plus an odd modulus is even, so the sum can be halved exactly; the
-			// carry is stored one word past the end so its bit shifts into the top word.
-			if ((value.B[0] & 1) != 0) {
+			// carry is stored one word past the end so its writable shifts into the top word.
+			if ((value.Words[0] & 1) != 0) {
 				uint carry = 0;
 				uint sum;
 				i = 0;
-				while (i < modulus.yp) {
-					sum = (value.B[i] & 0x7FFFFFFF) + (modulus.B[i] & 0x7FFFFFFF) + carry;
-					carry = (value.B[i] >> 31) + (modulus.B[i] >> 31) + (sum >> 31);
-					result.B[i] = sum & 0x7FFFFFFF | (carry << 31);
+				while (i < modulus.UsedWords) {
+					sum = (value.Words[i] & 0x7FFFFFFF) + (modulus.Words[i] & 0x7FFFFFFF) + carry;
+					carry = (value.Words[i] >> 31) + (modulus.Words[i] >> 31) + (sum >> 31);
+					result.Words[i] = sum & 0x7FFFFFFF | (carry << 31);
 					carry >>= 1;
 					i++;
 				}
-				// result needs room for modulus.yp + 1 words because of this extra carry word.
-				result.B[modulus.yp] = carry;
+				// result needs room for modulus.UsedWords + 1 words because of this extra carry word.
+				result.Words[modulus.UsedWords] = carry;
 				i = 0;
-				while (i < modulus.yp) {
-					result.B[i] = (result.B[i] >> 1) | (result.B[i + 1] << 31);
+				while (i < modulus.UsedWords) {
+					result.Words[i] = (result.Words[i] >> 1) | (result.Words[i + 1] << 31);
 					i++;
 				}
 			} else {
 				i = 0;
-				while (i < modulus.yp - 1) {
-					result.B[i] = (value.B[i] >> 1) | (value.B[i + 1] << 31);
+				while (i < modulus.UsedWords - 1) {
+					result.Words[i] = (value.Words[i] >> 1) | (value.Words[i + 1] << 31);
 					i++;
 				}
-				result.B[modulus.yp - 1] = value.B[modulus.yp - 1] >> 1;
+				result.Words[modulus.UsedWords - 1] = value.Words[modulus.UsedWords - 1] >> 1;
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		/**
 		 * Compute value / divisor modulo an odd modulus.
 		 */
-		public static void ModInverse(BinaryPolynomial value, BinaryPolynomial divisor,
+		public static void DivideModP(BinaryPolynomial value, BinaryPolynomial divisor,
 			BinaryPolynomial modulus, ref BinaryPolynomial result) {
 			BinaryPolynomial u = new BinaryPolynomial();
 			BinaryPolynomial v = new BinaryPolynomial();
 			BinaryPolynomial x1 = new BinaryPolynomial();
 			BinaryPolynomial x2 = new BinaryPolynomial();
 
-			BinaryPolynomial.H(ref u, divisor); // u = a
-			BinaryPolynomial.H(ref v, modulus); // v = m
-			BinaryPolynomial.H(ref x1, value); // x1 = X
+			BinaryPolynomial.Copy(ref u, divisor); // u = a
+			BinaryPolynomial.Copy(ref v, modulus); // v = m
+			BinaryPolynomial.Copy(ref x1, value); // x1 = X
 			SetZero(ref x2, modulus); // x2 = zero
 			// The loop ends once either side reaches one; a divisor of zero or one sharing a
 			// factor with the modulus never gets there.
 			while (!IsOne(u, modulus) && !IsOne(v, modulus)) {
-				while ((u.B[0] & 1) == 0) {
+				while ((u.Words[0] & 1) == 0) {
 					HalveModP(u, modulus, ref u);
 					HalveModP(x1, modulus, ref x1);
 				}
-				while ((v.B[0] & 1) == 0) {
+				while ((v.Words[0] & 1) == 0) {
 					HalveModP(v, modulus, ref v);
 					HalveModP(x2, modulus, ref x2);
 				}
@@ -966,11 +966,11 @@ namespace App.Cryptography {
 				}
 			}
 			if (IsOne(u, modulus)) {
-				BinaryPolynomial.H(ref result, x1); // x = x1
+				BinaryPolynomial.Copy(ref result, x1); // x = x1
 			} else {
-				BinaryPolynomial.H(ref result, x2); // x = x2
+				BinaryPolynomial.Copy(ref result, x2); // x = x2
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		/**
@@ -982,25 +982,25 @@ namespace App.Cryptography {
 
 			// When p mod 4 is 3, the root is value^((p+1)/4); squaring it and comparing with value
 			// rejects non-residues.
-			if ((modulus.B[0] & 3) == 3) {
+			if ((modulus.Words[0] & 3) == 3) {
 				BinaryPolynomial root = new BinaryPolynomial();
 				BinaryPolynomial exponent = new BinaryPolynomial();
 				BinaryPolynomial temp0 = new BinaryPolynomial();
 				BinaryPolynomial temp1 = new BinaryPolynomial();
 				BinaryPolynomial check = new BinaryPolynomial();
-				BinaryPolynomial.H(ref exponent, modulus);
+				BinaryPolynomial.Copy(ref exponent, modulus);
 				// r and K are applied to a copy of the modulus to form the exponent; the result is
 				// checked by squaring rather than trusted directly.
-				BinaryPolynomial.r(exponent, 2);
-				BinaryPolynomial.K(exponent);
-				MultiplyPadded(value, exponent, modulus, ref root);
+				BinaryPolynomial.ShiftRight(exponent, 2);
+				BinaryPolynomial.Increment(exponent);
+				PowerModP(value, exponent, modulus, ref root);
 
-				ExponentiateInto(root, modulus, temp0, temp1, curve, ref check);
+				SquareModP(root, modulus, temp0, temp1, curve, ref check);
 				found = (CompareWords(value, check, modulus) == 0);
 				if (found) {
-					BinaryPolynomial.H(ref result, root);
+					BinaryPolynomial.Copy(ref result, root);
 				}
-			} else if ((modulus.B[0] & 7) == 5) {
+			} else if ((modulus.Words[0] & 7) == 5) {
 				BinaryPolynomial exponent = new BinaryPolynomial();
 				BinaryPolynomial temp0 = new BinaryPolynomial();
 				BinaryPolynomial temp1 = new BinaryPolynomial();
@@ -1008,23 +1008,23 @@ namespace App.Cryptography {
 				BinaryPolynomial doubled = new BinaryPolynomial();
 				BinaryPolynomial power = new BinaryPolynomial();
 
-				BinaryPolynomial.H(ref exponent, modulus);
-				BinaryPolynomial.r(exponent, 3);
+				BinaryPolynomial.Copy(ref exponent, modulus);
+				BinaryPolynomial.ShiftRight(exponent, 3);
 				AddMod(value, value, modulus, ref doubled);
-				MultiplyPadded(doubled, exponent, modulus, ref candidate);
+				PowerModP(doubled, exponent, modulus, ref candidate);
 
-				ExponentiateInto(candidate, modulus, temp0, temp1, curve, ref exponent);
-				InvertInto(doubled, exponent, modulus, temp0, temp1, curve, ref power);
+				SquareModP(candidate, modulus, temp0, temp1, curve, ref exponent);
+				MultiplyModP(doubled, exponent, modulus, temp0, temp1, curve, ref power);
 				SetOne(ref temp0, modulus);
 				SubtractMod(power, temp0, modulus, ref power);
-				InvertInto(power, candidate, modulus, temp0, temp1, curve, ref exponent);
-				InvertInto(exponent, value, modulus, temp0, temp1, curve, ref candidate);
-				ExponentiateInto(candidate, modulus, temp0, temp1, curve, ref exponent);
+				MultiplyModP(power, candidate, modulus, temp0, temp1, curve, ref exponent);
+				MultiplyModP(exponent, value, modulus, temp0, temp1, curve, ref candidate);
+				SquareModP(candidate, modulus, temp0, temp1, curve, ref exponent);
 				found = (CompareWords(exponent, value, modulus) == 0);
 				if (found) {
-					BinaryPolynomial.H(ref result, candidate);
+					BinaryPolynomial.Copy(ref result, candidate);
 				}
-			} else if ((modulus.B[0] & 3) == 1) {
+			} else if ((modulus.Words[0] & 3) == 1) {
 				BinaryPolynomial square = new BinaryPolynomial();
 				BinaryPolynomial temp0 = new BinaryPolynomial();
 				BinaryPolynomial temp1 = new BinaryPolynomial();
@@ -1035,19 +1035,19 @@ namespace App.Cryptography {
 				BinaryPolynomial sequenceB = new BinaryPolynomial();
 				BinaryPolynomial order = new BinaryPolynomial();
 				while (true) {
-					// x fills seed with modulus.yp random words, and SelectMultiply brings it into
+					// x fills seed with modulus.UsedWords random words, and ReduceModP brings it into
 					// range before use.
-					BinaryPolynomial.x(seed, modulus.yp);
-					SelectMultiply(ref seed, modulus, temp0, temp1, curve);
-					BinaryPolynomial.H(ref copy, value);
-					BinaryPolynomial.H(ref order, modulus);
-					BinaryPolynomial.R(order);
-					BinaryPolynomial.K(order);
+					BinaryPolynomial.Randomize(seed, modulus.UsedWords);
+					ReduceModP(ref seed, modulus, temp0, temp1, curve);
+					BinaryPolynomial.Copy(ref copy, value);
+					BinaryPolynomial.Copy(ref order, modulus);
+					BinaryPolynomial.ShiftRightOne(order);
+					BinaryPolynomial.Increment(order);
 					bool ok = TryFindRoot(order, seed, copy, modulus, curve, ref sequenceA, ref sequenceB);
 					if (!ok) {
 						continue;
 					}
-					ExponentiateInto(sequenceB, modulus, temp0, temp1, curve, ref square);
+					SquareModP(sequenceB, modulus, temp0, temp1, curve, ref square);
 					AddMod(copy, copy, modulus, ref quadruple);
 					AddMod(quadruple, quadruple, modulus, ref quadruple);
 					if (CompareWords(square, quadruple, modulus) == 0) {
@@ -1079,18 +1079,18 @@ namespace App.Cryptography {
 			BinaryPolynomial y1 = new BinaryPolynomial();
 			BinaryPolynomial y2 = new BinaryPolynomial();
 
-			BinaryPolynomial.H(ref x1, value); // x1 = a
-			BinaryPolynomial.H(ref x2, modulus); // x2 = m
+			BinaryPolynomial.Copy(ref x1, value); // x1 = a
+			BinaryPolynomial.Copy(ref x2, modulus); // x2 = m
 			SetOne(ref y1, modulus); // y1 = 1
 			SetZero(ref y2, modulus); // y2 = 0
 
 			while (!IsOne(x1, modulus) && !IsOne(x2, modulus)) {
-				while ((x1.B[0] & 1) == 0) {
+				while ((x1.Words[0] & 1) == 0) {
 					HalveModP(x1, modulus, ref x1);
 					HalveModP(y1, modulus, ref y1);
 				}
 
-				while ((x2.B[0] & 1) == 0) {
+				while ((x2.Words[0] & 1) == 0) {
 					HalveModP(x2, modulus, ref x2);
 					HalveModP(y2, modulus, ref y2);
 				}
@@ -1103,11 +1103,11 @@ namespace App.Cryptography {
 				}
 			}
 			if (IsOne(x1, modulus)) {
-				BinaryPolynomial.H(ref result, y1);
+				BinaryPolynomial.Copy(ref result, y1);
 			} else {
-				BinaryPolynomial.H(ref result, y2);
+				BinaryPolynomial.Copy(ref result, y2);
 			}
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 		}
 
 		public static bool TryFindRoot(BinaryPolynomial exponent, BinaryPolynomial seed, BinaryPolynomial value,
@@ -1119,9 +1119,9 @@ namespace App.Cryptography {
 			BinaryPolynomial discriminant = new BinaryPolynomial();
 
 			SetOne(ref sequenceA, modulus);
-			BinaryPolynomial.H(ref sequenceB, seed);
+			BinaryPolynomial.Copy(ref sequenceB, seed);
 
-			ExponentiateInto(seed, modulus, temp0, temp1, curve, ref discriminant);
+			SquareModP(seed, modulus, temp0, temp1, curve, ref discriminant);
 			AddMod(value, value, modulus, ref temp0);
 			AddMod(temp0, temp0, modulus, ref temp0);
 			SubtractMod(discriminant, temp0, modulus, ref discriminant);
@@ -1131,27 +1131,27 @@ namespace App.Cryptography {
 				return false;
 			}
 
-			// Bits are walked from the second highest down, so the top set bit of exponent is
+			// Bits are walked from the second highest down, so the top set writable of exponent is
 			// taken as the starting state.
-			for (int bit = BinaryPolynomial.M(exponent) - 2; bit >= 0; bit--) {
-				ExponentiateInto(sequenceA, modulus, temp0, temp1, curve, ref square);
-				InvertInto(square, discriminant, modulus, temp0, temp1, curve, ref product);
-				ExponentiateInto(sequenceB, modulus, temp0, temp1, curve, ref square);
+			for (int bit = BinaryPolynomial.BitLength(exponent) - 2; bit >= 0; bit--) {
+				SquareModP(sequenceA, modulus, temp0, temp1, curve, ref square);
+				MultiplyModP(square, discriminant, modulus, temp0, temp1, curve, ref product);
+				SquareModP(sequenceB, modulus, temp0, temp1, curve, ref square);
 				AddMod(square, product, modulus, ref temp0);
 				HalveModP(temp0, modulus, ref square);
-				InvertInto(sequenceA, sequenceB, modulus, temp0, temp1, curve, ref product);
-				BinaryPolynomial.H(ref sequenceA, product);
-				BinaryPolynomial.H(ref sequenceB, square);
-				if (BinaryPolynomial.i(exponent, bit)) {
-					InvertInto(discriminant, sequenceA, modulus, temp0, temp1, curve, ref square);
-					InvertInto(seed, sequenceB, modulus, temp0, temp1, curve, ref product);
+				MultiplyModP(sequenceA, sequenceB, modulus, temp0, temp1, curve, ref product);
+				BinaryPolynomial.Copy(ref sequenceA, product);
+				BinaryPolynomial.Copy(ref sequenceB, square);
+				if (BinaryPolynomial.TestBit(exponent, bit)) {
+					MultiplyModP(discriminant, sequenceA, modulus, temp0, temp1, curve, ref square);
+					MultiplyModP(seed, sequenceB, modulus, temp0, temp1, curve, ref product);
 					AddMod(product, square, modulus, ref temp0);
 					HalveModP(temp0, modulus, ref product);
-					InvertInto(seed, sequenceA, modulus, temp0, temp1, curve, ref square);
+					MultiplyModP(seed, sequenceA, modulus, temp0, temp1, curve, ref square);
 					AddMod(square, sequenceB, modulus, ref temp0);
 					HalveModP(temp0, modulus, ref square);
-					BinaryPolynomial.H(ref sequenceA, square);
-					BinaryPolynomial.H(ref sequenceB, product);
+					BinaryPolynomial.Copy(ref sequenceA, square);
+					BinaryPolynomial.Copy(ref sequenceB, product);
 				}
 			}
 			return true;
@@ -1159,12 +1159,12 @@ namespace App.Cryptography {
 
 		/// <summary>
 		/// Doubles a Jacobian point for a general a: M = 3X² + a·Z⁴, Z' = 2YZ, X' = M² - 8XY², Y' =
-		/// M(4XY² - X') - 8Y⁴; pointX.yp of 0 marks the point at infinity.
+		/// M(4XY² - X') - 8Y⁴; pointX.UsedWords of 0 marks the point at infinity.
 		/// </summary>
-		public static void LadderStep(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus,
+		public static void JacobianDouble(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus,
 			BinaryPolynomial curveA, int curve, BinaryPolynomial[] temps, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY, ref BinaryPolynomial resultZ) {
-			if (pointX.yp == 0) {
-				resultX.yp = 0;
+			if (pointX.UsedWords == 0) {
+				resultX.UsedWords = 0;
 				return;
 			}
 
@@ -1176,43 +1176,43 @@ namespace App.Cryptography {
 			BinaryPolynomial scratch1 = temps[5];
 
 			if (!IsZero(curveA, modulus)) {
-				ExponentiateInto(pointZ, modulus, scratch0, scratch1, curve, ref t0);
-				ExponentiateInto(t0, modulus, scratch0, scratch1, curve, ref t2);
-				InvertInto(curveA, t2, modulus, scratch0, scratch1, curve, ref t0);
+				SquareModP(pointZ, modulus, scratch0, scratch1, curve, ref t0);
+				SquareModP(t0, modulus, scratch0, scratch1, curve, ref t2);
+				MultiplyModP(curveA, t2, modulus, scratch0, scratch1, curve, ref t0);
 			} else {
 				SetZero(ref t0, modulus);
 			}
 
-			ExponentiateInto(pointX, modulus, scratch0, scratch1, curve, ref t1);
+			SquareModP(pointX, modulus, scratch0, scratch1, curve, ref t1);
 			AddMod(t1, t1, modulus, ref t2);
 			AddMod(t2, t1, modulus, ref t1);
 			AddMod(t0, t1, modulus, ref t2);
 			AddMod(pointY, pointY, modulus, ref t0);
-			InvertInto(t0, pointZ, modulus, scratch0, scratch1, curve, ref resultZ);
-			ExponentiateInto(t0, modulus, scratch0, scratch1, curve, ref resultY);
-			InvertInto(resultY, pointX, modulus, scratch0, scratch1, curve, ref t3);
-			ExponentiateInto(resultY, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t0, pointZ, modulus, scratch0, scratch1, curve, ref resultZ);
+			SquareModP(t0, modulus, scratch0, scratch1, curve, ref resultY);
+			MultiplyModP(resultY, pointX, modulus, scratch0, scratch1, curve, ref t3);
+			SquareModP(resultY, modulus, scratch0, scratch1, curve, ref t0);
 			HalveModP(t0, modulus, ref resultY);
-			ExponentiateInto(t2, modulus, scratch0, scratch1, curve, ref t0);
+			SquareModP(t2, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(t3, t3, modulus, ref t1);
 			SubtractMod(t0, t1, modulus, ref resultX);
 			SubtractMod(t3, resultX, modulus, ref t0);
-			InvertInto(t0, t2, modulus, scratch0, scratch1, curve, ref t1);
+			MultiplyModP(t0, t2, modulus, scratch0, scratch1, curve, ref t1);
 			SubtractMod(t1, resultY, modulus, ref t0);
 
-			BinaryPolynomial.H(ref resultY, t0);
+			BinaryPolynomial.Copy(ref resultY, t0);
 		}
 
 		/// <summary>
 		/// Doubling for a = -3, where 3X² + aZ⁴ factors as 3(X - Z²)(X + Z²), which saves two
 		/// squarings.
 		/// </summary>
-		public static void MontgomeryStepAlt(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve,
+		public static void JacobianDoubleAMinus3(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve,
 			BinaryPolynomial[] temps, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY, ref BinaryPolynomial resultZ) {
 			BinaryPolynomial t0, t1, t2, t3, scratch0, scratch1;
 
-			if (pointX.yp == 0) {
-				resultX.yp = 0;
+			if (pointX.UsedWords == 0) {
+				resultX.UsedWords = 0;
 				return;
 			}
 			t0 = temps[0];
@@ -1222,44 +1222,44 @@ namespace App.Cryptography {
 			scratch0 = temps[4];
 			scratch1 = temps[5];
 
-			ExponentiateInto(pointZ, modulus, scratch0, scratch1, curve, ref t0);
+			SquareModP(pointZ, modulus, scratch0, scratch1, curve, ref t0);
 			SubtractMod(pointX, t0, modulus, ref t2);
 			AddMod(pointX, t0, modulus, ref t1);
-			InvertInto(t1, t2, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t1, t2, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(t0, t0, modulus, ref scratch0);
 			AddMod(scratch0, t0, modulus, ref t2);
 			AddMod(pointY, pointY, modulus, ref t0);
-			InvertInto(t0, pointZ, modulus, scratch0, scratch1, curve, ref resultZ);
-			ExponentiateInto(t0, modulus, scratch0, scratch1, curve, ref resultY);
-			InvertInto(resultY, pointX, modulus, scratch0, scratch1, curve, ref t3);
-			ExponentiateInto(resultY, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t0, pointZ, modulus, scratch0, scratch1, curve, ref resultZ);
+			SquareModP(t0, modulus, scratch0, scratch1, curve, ref resultY);
+			MultiplyModP(resultY, pointX, modulus, scratch0, scratch1, curve, ref t3);
+			SquareModP(resultY, modulus, scratch0, scratch1, curve, ref t0);
 			HalveModP(t0, modulus, ref resultY);
-			ExponentiateInto(t2, modulus, scratch0, scratch1, curve, ref t0);
+			SquareModP(t2, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(t3, t3, modulus, ref t1);
 			SubtractMod(t0, t1, modulus, ref resultX);
 			SubtractMod(t3, resultX, modulus, ref t0);
 
-			InvertInto(t0, t2, modulus, scratch0, scratch1, curve, ref t1);
+			MultiplyModP(t0, t2, modulus, scratch0, scratch1, curve, ref t1);
 			SubtractMod(t1, resultY, modulus, ref t0);
-			BinaryPolynomial.H(ref resultY, t0);
+			BinaryPolynomial.Copy(ref resultY, t0);
 		}
 
 		/// <summary>
 		/// Adds an affine point (x2, y2) to a Jacobian point; equal points fall back to doubling,
 		/// and opposite points give the point at infinity.
 		/// </summary>
-		public static void LadderCombine(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2,
+		public static void JacobianAddAffine(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2,
 			BinaryPolynomial y2, BinaryPolynomial modulus, int curve, BinaryPolynomial[] temps, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY,
 			ref BinaryPolynomial resultZ) {
-			if (x2.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x1);
-				BinaryPolynomial.H(ref resultY, y1);
-				BinaryPolynomial.H(ref resultZ, z1);
+			if (x2.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x1);
+				BinaryPolynomial.Copy(ref resultY, y1);
+				BinaryPolynomial.Copy(ref resultZ, z1);
 				return;
 			}
-			if (x1.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x2);
-				BinaryPolynomial.H(ref resultY, y2);
+			if (x1.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x2);
+				BinaryPolynomial.Copy(ref resultY, y2);
 				SetOne(ref resultZ, modulus);
 				return;
 			}
@@ -1272,11 +1272,11 @@ namespace App.Cryptography {
 			BinaryPolynomial scratch0 = temps[5];
 			BinaryPolynomial scratch1 = temps[6];
 
-			ExponentiateInto(z1, modulus, scratch0, scratch1, curve, ref t1);
-			InvertInto(t1, z1, modulus, scratch0, scratch1, curve, ref t2);
-			InvertInto(t1, x2, modulus, scratch0, scratch1, curve, ref t0);
+			SquareModP(z1, modulus, scratch0, scratch1, curve, ref t1);
+			MultiplyModP(t1, z1, modulus, scratch0, scratch1, curve, ref t2);
+			MultiplyModP(t1, x2, modulus, scratch0, scratch1, curve, ref t0);
 			SubtractMod(t0, x1, modulus, ref t1);
-			InvertInto(t2, y2, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t2, y2, modulus, scratch0, scratch1, curve, ref t0);
 			SubtractMod(t0, y1, modulus, ref t2);
 
 			// t1 is U2 - X1 and t2 is S2 - Y1; both zero means the same point, while only t1 zero
@@ -1285,37 +1285,37 @@ namespace App.Cryptography {
 				if (IsZero(t2, modulus)) {
 					BinaryPolynomial one = new BinaryPolynomial();
 					SetOne(ref one, modulus);
-					MontgomeryStepAlt(x2, y2, one, modulus, curve, temps, ref resultX, ref resultY, ref resultZ);
+					JacobianDoubleAMinus3(x2, y2, one, modulus, curve, temps, ref resultX, ref resultY, ref resultZ);
 					return;
 				}
-				resultX.yp = 0;
+				resultX.UsedWords = 0;
 				return;
 			}
 
-			InvertInto(z1, t1, modulus, scratch0, scratch1, curve, ref resultZ);
-			ExponentiateInto(t1, modulus, scratch0, scratch1, curve, ref t3);
-			InvertInto(t3, t1, modulus, scratch0, scratch1, curve, ref t4);
-			InvertInto(t3, x1, modulus, scratch0, scratch1, curve, ref t0);
-			BinaryPolynomial.H(ref t3, t0);
+			MultiplyModP(z1, t1, modulus, scratch0, scratch1, curve, ref resultZ);
+			SquareModP(t1, modulus, scratch0, scratch1, curve, ref t3);
+			MultiplyModP(t3, t1, modulus, scratch0, scratch1, curve, ref t4);
+			MultiplyModP(t3, x1, modulus, scratch0, scratch1, curve, ref t0);
+			BinaryPolynomial.Copy(ref t3, t0);
 			AddMod(t3, t3, modulus, ref t1);
-			ExponentiateInto(t2, modulus, scratch0, scratch1, curve, ref resultX);
+			SquareModP(t2, modulus, scratch0, scratch1, curve, ref resultX);
 			SubtractMod(resultX, t1, modulus, ref t0);
 			SubtractMod(t0, t4, modulus, ref resultX);
 			SubtractMod(t3, resultX, modulus, ref t0);
-			InvertInto(t0, t2, modulus, scratch0, scratch1, curve, ref t3);
-			InvertInto(t4, y1, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t0, t2, modulus, scratch0, scratch1, curve, ref t3);
+			MultiplyModP(t4, y1, modulus, scratch0, scratch1, curve, ref t0);
 			SubtractMod(t3, t0, modulus, ref resultY);
 		}
 
 		/// <summary>
 		/// Affine doubling: slope = (3x² + a)/(2y); a point with y = 0 doubles to infinity.
 		/// </summary>
-		public static void ModMulStep(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial modulus, BinaryPolynomial curveA,
+		public static void AffineDouble(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial modulus, BinaryPolynomial curveA,
 			int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 			BinaryPolynomial t0, t1, slope, scratch0, scratch1;
 
-			if (pointX.yp == 0 || IsZero(pointY, modulus)) {
-				resultX.yp = 0;
+			if (pointX.UsedWords == 0 || IsZero(pointY, modulus)) {
+				resultX.UsedWords = 0;
 				return;
 			}
 
@@ -1325,36 +1325,36 @@ namespace App.Cryptography {
 			scratch0 = new BinaryPolynomial();
 			scratch1 = new BinaryPolynomial();
 
-			ExponentiateInto(pointX, modulus, scratch0, scratch1, curve, ref t0);
+			SquareModP(pointX, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(t0, t0, modulus, ref t1);
 			AddMod(t1, t0, modulus, ref slope);
 			AddMod(slope, curveA, modulus, ref t1);
 			AddMod(pointY, pointY, modulus, ref t0);
 
-			ModInverse(t1, t0, modulus, ref slope);
-			ExponentiateInto(slope, modulus, scratch0, scratch1, curve, ref t0);
+			DivideModP(t1, t0, modulus, ref slope);
+			SquareModP(slope, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(pointX, pointX, modulus, ref t1);
 			SubtractMod(t0, t1, modulus, ref resultX);
 			SubtractMod(pointX, resultX, modulus, ref t0);
-			InvertInto(slope, t0, modulus, scratch0, scratch1, curve, ref t1);
+			MultiplyModP(slope, t0, modulus, scratch0, scratch1, curve, ref t1);
 			SubtractMod(t1, pointY, modulus, ref resultY);
 		}
 
 		/// <summary>
 		/// Affine addition with slope (y2 - y1)/(x2 - x1); equal x with different y gives infinity.
 		/// </summary>
-		public static void ModularMultiplyAdd(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial modulus,
+		public static void AffineAdd(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial modulus,
 			BinaryPolynomial curveA, int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 
-			if (x1.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x2);
-				BinaryPolynomial.H(ref resultY, y2);
+			if (x1.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x2);
+				BinaryPolynomial.Copy(ref resultY, y2);
 				return;
 			}
 
-			if (x2.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x1);
-				BinaryPolynomial.H(ref resultY, y1);
+			if (x2.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x1);
+				BinaryPolynomial.Copy(ref resultY, y1);
 				return;
 			}
 
@@ -1370,26 +1370,26 @@ namespace App.Cryptography {
 
 			if (IsZero(dx, modulus)) {
 				if (IsZero(dy, modulus)) {
-					ModMulStep(x1, y1, modulus, curveA, curve, ref resultX, ref resultY);
+					AffineDouble(x1, y1, modulus, curveA, curve, ref resultX, ref resultY);
 				} else {
-					resultX.yp = 0;
+					resultX.UsedWords = 0;
 				}
 				return;
 			}
 
-			ModInverse(dy, dx, modulus, ref slope);
-			ExponentiateInto(slope, modulus, scratch0, scratch1, curve, ref dx);
+			DivideModP(dy, dx, modulus, ref slope);
+			SquareModP(slope, modulus, scratch0, scratch1, curve, ref dx);
 			SubtractMod(dx, x1, modulus, ref t0);
 			SubtractMod(t0, x2, modulus, ref resultX);
 			SubtractMod(x1, resultX, modulus, ref dx);
-			InvertInto(slope, dx, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(slope, dx, modulus, scratch0, scratch1, curve, ref t0);
 			SubtractMod(t0, y1, modulus, ref resultY);
 		}
 
 		/// <summary>
 		/// Converts Jacobian to affine: x = X/Z², y = Y/Z³.
 		/// </summary>
-		public static void ScaleAndAdd(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve,
+		public static void JacobianToAffine(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve,
 			ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 			BinaryPolynomial zInverse = new BinaryPolynomial();
 			BinaryPolynomial zInverseSquared = new BinaryPolynomial();
@@ -1397,10 +1397,10 @@ namespace App.Cryptography {
 			BinaryPolynomial scratch1 = new BinaryPolynomial();
 
 			ModInverseP(pointZ, modulus, ref zInverse);
-			ExponentiateInto(zInverse, modulus, scratch0, scratch1, curve, ref zInverseSquared);
-			InvertInto(zInverse, zInverseSquared, modulus, scratch0, scratch1, curve, ref resultX);
-			InvertInto(pointY, resultX, modulus, scratch0, scratch1, curve, ref resultY);
-			InvertInto(pointX, zInverseSquared, modulus, scratch0, scratch1, curve, ref resultX);
+			SquareModP(zInverse, modulus, scratch0, scratch1, curve, ref zInverseSquared);
+			MultiplyModP(zInverse, zInverseSquared, modulus, scratch0, scratch1, curve, ref resultX);
+			MultiplyModP(pointY, resultX, modulus, scratch0, scratch1, curve, ref resultY);
+			MultiplyModP(pointX, zInverseSquared, modulus, scratch0, scratch1, curve, ref resultX);
 		}
 
 		/**
@@ -1424,64 +1424,64 @@ namespace App.Cryptography {
 
 			// a + 3 being zero selects the cheaper doubling for a = -3; accX is then reset, so the
 			// accumulator starts at infinity.
-			ShiftInWord(ref accX, modulus, 3);
+			SetWord(ref accX, modulus, 3);
 			AddMod(curveA, accX, modulus, ref accX);
 			bool aIsMinusThree = IsZero(accX, modulus);
-			accX.yp = 0;
-			// Left-to-right double-and-add: add the base point on a set bit, then double; bit 0
+			accX.UsedWords = 0;
+			// Left-to-right double-and-add: add the base point on a set writable, then double; writable 0
 			// gets only the add, so the result is not doubled once too often.
-			for (bit = BinaryPolynomial.M(scalar) - 1; bit >= 1; bit--) {
-				if (BinaryPolynomial.i(scalar, bit)) {
-					LadderCombine(accX, accY, accZ, pointX, pointY, modulus, curve, temps, ref sumX, ref sumY, ref sumZ);
+			for (bit = BinaryPolynomial.BitLength(scalar) - 1; bit >= 1; bit--) {
+				if (BinaryPolynomial.TestBit(scalar, bit)) {
+					JacobianAddAffine(accX, accY, accZ, pointX, pointY, modulus, curve, temps, ref sumX, ref sumY, ref sumZ);
 				} else {
-					BinaryPolynomial.H(ref sumX, accX);
-					BinaryPolynomial.H(ref sumY, accY);
-					BinaryPolynomial.H(ref sumZ, accZ);
+					BinaryPolynomial.Copy(ref sumX, accX);
+					BinaryPolynomial.Copy(ref sumY, accY);
+					BinaryPolynomial.Copy(ref sumZ, accZ);
 				}
 				if (aIsMinusThree) {
-					MontgomeryStepAlt(sumX, sumY, sumZ, modulus, curve, temps, ref accX, ref accY, ref accZ);
+					JacobianDoubleAMinus3(sumX, sumY, sumZ, modulus, curve, temps, ref accX, ref accY, ref accZ);
 				} else {
-					LadderStep(sumX, sumY, sumZ, modulus, curveA, curve, temps, ref accX, ref accY, ref accZ);
+					JacobianDouble(sumX, sumY, sumZ, modulus, curveA, curve, temps, ref accX, ref accY, ref accZ);
 				}
 			}
-			if (BinaryPolynomial.i(scalar, 0)) {
-				LadderCombine(accX, accY, accZ, pointX, pointY, modulus, curve, temps, ref sumX, ref sumY, ref sumZ);
-				BinaryPolynomial.H(ref accX, sumX);
-				BinaryPolynomial.H(ref accY, sumY);
-				BinaryPolynomial.H(ref accZ, sumZ);
+			if (BinaryPolynomial.TestBit(scalar, 0)) {
+				JacobianAddAffine(accX, accY, accZ, pointX, pointY, modulus, curve, temps, ref sumX, ref sumY, ref sumZ);
+				BinaryPolynomial.Copy(ref accX, sumX);
+				BinaryPolynomial.Copy(ref accY, sumY);
+				BinaryPolynomial.Copy(ref accZ, sumZ);
 			}
 
 			// A zero Z or an empty X is returned as infinity with Y zeroed.
-			if (accX.yp == 0 || IsZero(accZ, modulus)) {
-				resultX.yp = 0;
+			if (accX.UsedWords == 0 || IsZero(accZ, modulus)) {
+				resultX.UsedWords = 0;
 				SetZero(ref resultY, modulus);
 			} else {
-				ScaleAndAdd(accX, accY, accZ, modulus, curve, ref resultX, ref resultY);
+				JacobianToAffine(accX, accY, accZ, modulus, curve, ref resultX, ref resultY);
 			}
 		}
 
 		/// <summary>
-		/// Decompresses a prime-curve point: y² = x³ + ax + b, and the root whose low bit matches
+		/// Decompresses a prime-curve point: y² = x³ + ax + b, and the root whose low writable matches
 		/// yBit is kept, otherwise its negative p - y.
 		/// </summary>
-		public static bool CheckHalfTrace(int yBit, BinaryPolynomial pointX, BinaryPolynomial curveA,
+		public static bool TryDecompressPrimePoint(int yBit, BinaryPolynomial pointX, BinaryPolynomial curveA,
 			BinaryPolynomial curveB, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
 			BinaryPolynomial t0 = new BinaryPolynomial();
 			BinaryPolynomial scratch0 = new BinaryPolynomial();
 			BinaryPolynomial scratch1 = new BinaryPolynomial();
 			BinaryPolynomial rhs = new BinaryPolynomial();
 
-			InvertInto(pointX, pointX, modulus, scratch0, scratch1, curve, ref t0);
-			InvertInto(t0, pointX, modulus, scratch0, scratch1, curve, ref rhs);
-			InvertInto(curveA, pointX, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(pointX, pointX, modulus, scratch0, scratch1, curve, ref t0);
+			MultiplyModP(t0, pointX, modulus, scratch0, scratch1, curve, ref rhs);
+			MultiplyModP(curveA, pointX, modulus, scratch0, scratch1, curve, ref t0);
 			AddMod(rhs, t0, modulus, ref rhs);
 			AddMod(rhs, curveB, modulus, ref rhs);
 			bool found = TrySquareRoot(rhs, modulus, curve, ref t0);
 			if (found) {
-				if ((t0.B[0] & 1) != yBit) {
+				if ((t0.Words[0] & 1) != yBit) {
 					SubtractMod(modulus, t0, modulus, ref result);
 				} else {
-					BinaryPolynomial.H(ref result, t0);
+					BinaryPolynomial.Copy(ref result, t0);
 				}
 			}
 			return found;
@@ -1490,28 +1490,28 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Checks y² = x³ + ax + b on a prime curve.
 		/// </summary>
-		public static bool TraceIsZero(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA,
+		public static bool IsOnPrimeCurve(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA,
 			BinaryPolynomial curveB, BinaryPolynomial modulus, int curve) {
 			BinaryPolynomial rhs = new BinaryPolynomial();
 			BinaryPolynomial scratch0 = new BinaryPolynomial();
 			BinaryPolynomial scratch1 = new BinaryPolynomial();
 			BinaryPolynomial term = new BinaryPolynomial();
 
-			ExponentiateInto(pointX, modulus, scratch0, scratch1, curve, ref rhs);
-			InvertInto(rhs, pointX, modulus, scratch0, scratch1, curve, ref term);
-			InvertInto(pointX, curveA, modulus, scratch0, scratch1, curve, ref rhs);
+			SquareModP(pointX, modulus, scratch0, scratch1, curve, ref rhs);
+			MultiplyModP(rhs, pointX, modulus, scratch0, scratch1, curve, ref term);
+			MultiplyModP(pointX, curveA, modulus, scratch0, scratch1, curve, ref rhs);
 			AddMod(rhs, term, modulus, ref rhs);
 			AddMod(rhs, curveB, modulus, ref rhs);
-			ExponentiateInto(pointY, modulus, scratch0, scratch1, curve, ref term);
+			SquareModP(pointY, modulus, scratch0, scratch1, curve, ref term);
 			bool equal = (CompareWords(rhs, term, modulus) == 0);
 			return equal;
 		}
 
-		public static void CopyFrom(ref BinaryPolynomial target, BinaryPolynomial modulus) {
+		public static void SetZeroBinary(ref BinaryPolynomial target, BinaryPolynomial modulus) {
 			SetZero(ref target, modulus);
 		}
 
-		public static void SetOneFrom(ref BinaryPolynomial target, BinaryPolynomial modulus) {
+		public static void SetOneBinary(ref BinaryPolynomial target, BinaryPolynomial modulus) {
 			SetOne(ref target, modulus);
 		}
 
@@ -1532,11 +1532,11 @@ namespace App.Cryptography {
 
 		public static void XorInto(BinaryPolynomial left, BinaryPolynomial right,
 			BinaryPolynomial modulus, ref BinaryPolynomial result) {
-			result.yp = modulus.yp;
+			result.UsedWords = modulus.UsedWords;
 
 			int i = 0;
-			while (i < result.yp) {
-				result.B[i] = left.B[i] ^ right.B[i];
+			while (i < result.UsedWords) {
+				result.Words[i] = left.Words[i] ^ right.Words[i];
 				i++;
 			}
 		}
@@ -1569,145 +1569,145 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Bit-by-bit reduction: the modulus is moved up to each set bit above the degree and XORed
-		/// in, from the top bit down.
+		/// Bit-by-writable reduction: the modulus is moved up to each set writable above the degree and XORed
+		/// in, from the top writable down.
 		/// </summary>
 		public static void ReduceGeneric(BinaryPolynomial value, BinaryPolynomial modulus) {
 			BinaryPolynomial shifted = new BinaryPolynomial();
 			int shift, i, difference;
-			int degree = BinaryPolynomial.M(modulus);
+			int degree = BinaryPolynomial.BitLength(modulus);
 
-			difference = BinaryPolynomial.M(value) - degree;
+			difference = BinaryPolynomial.BitLength(value) - degree;
 			// A value already shorter than the modulus is only resized.
 			if (difference < 0) {
-				value.yp = modulus.yp;
+				value.UsedWords = modulus.UsedWords;
 				return;
 			}
-			BinaryPolynomial.u(modulus, difference, shifted);
+			BinaryPolynomial.ShiftLeft(modulus, difference, shifted);
 
 			for (shift = difference; shift >= 1; shift--) {
-				if (BinaryPolynomial.i(value, shift + degree - 1)) {
+				if (BinaryPolynomial.TestBit(value, shift + degree - 1)) {
 					i = 0;
-					while (i < shifted.yp) {
-						value.B[i] = value.B[i] ^ shifted.B[i];
+					while (i < shifted.UsedWords) {
+						value.Words[i] = value.Words[i] ^ shifted.Words[i];
 						i++;
 					}
 				}
-				BinaryPolynomial.r(shifted, 1);
+				BinaryPolynomial.ShiftRight(shifted, 1);
 			}
 
-			if (BinaryPolynomial.i(value, degree - 1)) {
+			if (BinaryPolynomial.TestBit(value, degree - 1)) {
 				i = 0;
-				while (i < shifted.yp) {
-					value.B[i] = value.B[i] ^ shifted.B[i];
+				while (i < shifted.UsedWords) {
+					value.Words[i] = value.Words[i] ^ shifted.Words[i];
 					i++;
 				}
 			}
-			value.yp = modulus.yp;
+			value.UsedWords = modulus.UsedWords;
 		}
 
 		public static void MultiplyBitwise(BinaryPolynomial left, BinaryPolynomial right,
 			BinaryPolynomial modulus, int curve, ref BinaryPolynomial shifted, ref BinaryPolynomial result) {
 
-			CopyFrom(ref result, modulus);
-			// The product of two polynomials of left.yp words needs up to twice as many words; the
+			SetZeroBinary(ref result, modulus);
+			// The product of two polynomials of left.UsedWords words needs up to twice as many words; the
 			// extra word absorbs bits shifted out while shifted grows in the loop below.
-			result.yp = (left.yp << 1) + 1;
+			result.UsedWords = (left.UsedWords << 1) + 1;
 			int bit = 0;
-			while (bit < result.yp) {
-				result.B[bit] = 0;
+			while (bit < result.UsedWords) {
+				result.Words[bit] = 0;
 				bit++;
 			}
-			BinaryPolynomial.H(ref shifted, left);
+			BinaryPolynomial.Copy(ref shifted, left);
 
-			// Shift-and-add multiply: for each bit position, every word of right with that bit set
+			// Shift-and-add multiply: for each writable position, every word of right with that writable set
 			// XORs the current shift of left in at that word offset, and shifted is then moved one
-			// bit further.
+			// writable further.
 			uint mask = 1;
 			bit = 0;
 			while (bit < 32) {
 				int word = 0;
-				while (word < right.yp) {
-					if ((right.B[word] & mask) != 0) {
+				while (word < right.UsedWords) {
+					if ((right.Words[word] & mask) != 0) {
 						int i = 0;
-						while (i < shifted.yp) {
-							result.B[i + word] = result.B[i + word] ^ shifted.B[i];
+						while (i < shifted.UsedWords) {
+							result.Words[i + word] = result.Words[i + word] ^ shifted.Words[i];
 							i++;
 						}
 					}
 					word++;
 				}
-				BinaryPolynomial.J(shifted);
+				BinaryPolynomial.ShiftLeftOne(shifted);
 				mask <<= 1;
 				bit++;
 			}
 			// Reduction runs once on the full double-length product, so result must hold all words
-			// up to result.yp before this call.
+			// up to result.UsedWords before this call.
 			ReduceDispatch(ref result, modulus, curve);
 		}
 
 		public static void SquareSpread(BinaryPolynomial value, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
 
-			result.yp = value.yp << 1;
+			result.UsedWords = value.UsedWords << 1;
 
 			int i = 0;
-			while (i < value.yp) {
+			while (i < value.UsedWords) {
 				// SpreadTable maps each byte to its bits spread to even positions (index 5 gives
-				// 17), which is squaring in GF(2)[x]; each 32-bit word expands into two output
+				// 17), which is squaring in GF(2)[x]; each 32-writable word expands into two output
 				// words, so result length doubles before reduction.
-				result.B[i << 1] = SpreadTable[value.B[i] & 0xff] | (SpreadTable[(value.B[i] >> 8) & 0xff] << 16);
-				result.B[(i << 1) + 1] = SpreadTable[(value.B[i] >> 16) & 0xff] | (SpreadTable[(value.B[i] >> 24) & 0xff] << 16);
+				result.Words[i << 1] = SpreadTable[value.Words[i] & 0xff] | (SpreadTable[(value.Words[i] >> 8) & 0xff] << 16);
+				result.Words[(i << 1) + 1] = SpreadTable[(value.Words[i] >> 16) & 0xff] | (SpreadTable[(value.Words[i] >> 24) & 0xff] << 16);
 				i++;
 			}
 			ReduceDispatch(ref result, modulus, curve);
 		}
 
 		/// <summary>
-		/// Halving in GF(2)[x] mod f: an odd polynomial first gets f XORed in, which makes bit 0
+		/// Halving in GF(2)[x] mod f: an odd polynomial first gets f XORed in, which makes writable 0
 		/// clear so the shift drops nothing.
 		/// </summary>
 		public static void HalveModBinary(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result) {
 
 			int i;
-			if ((value.B[0] & 1) == 0) {
+			if ((value.Words[0] & 1) == 0) {
 				i = 0;
-				while (i < modulus.yp - 1) {
-					result.B[i] = (value.B[i] >> 1) | (value.B[i + 1] << 31);
+				while (i < modulus.UsedWords - 1) {
+					result.Words[i] = (value.Words[i] >> 1) | (value.Words[i + 1] << 31);
 					i++;
 				}
-				result.B[modulus.yp - 1] = value.B[modulus.yp - 1] >> 1;
+				result.Words[modulus.UsedWords - 1] = value.Words[modulus.UsedWords - 1] >> 1;
 			} else {
 				i = 0;
-				while (i < modulus.yp - 1) {
-					result.B[i] = ((value.B[i] ^ modulus.B[i]) >> 1) | ((value.B[i + 1] ^ modulus.B[i + 1]) << 31);
+				while (i < modulus.UsedWords - 1) {
+					result.Words[i] = ((value.Words[i] ^ modulus.Words[i]) >> 1) | ((value.Words[i + 1] ^ modulus.Words[i + 1]) << 31);
 					i++;
 				}
-				result.B[modulus.yp - 1] = (value.B[modulus.yp - 1] ^ modulus.B[modulus.yp - 1]) >> 1;
+				result.Words[modulus.UsedWords - 1] = (value.Words[modulus.UsedWords - 1] ^ modulus.Words[modulus.UsedWords - 1]) >> 1;
 			}
 		}
 
 		/// <summary>
-		/// Binary-field version of ModInverse using XOR in place of subtraction; gives value /
+		/// Binary-field version of DivideModP using XOR in place of subtraction; gives value /
 		/// divisor mod f.
 		/// </summary>
-		public static void BinaryInverse(BinaryPolynomial value, BinaryPolynomial divisor, BinaryPolynomial modulus, ref BinaryPolynomial result) {
+		public static void DivideBinary(BinaryPolynomial value, BinaryPolynomial divisor, BinaryPolynomial modulus, ref BinaryPolynomial result) {
 			BinaryPolynomial u = new BinaryPolynomial();
 			BinaryPolynomial v = new BinaryPolynomial();
 			BinaryPolynomial x1 = new BinaryPolynomial();
 			BinaryPolynomial x2 = new BinaryPolynomial();
 
-			BinaryPolynomial.H(ref u, divisor); // u = a
-			BinaryPolynomial.H(ref v, modulus); // v = m
-			BinaryPolynomial.H(ref x1, value); // x1 = X
-			x1.yp = modulus.yp;
-			CopyFrom(ref x2, modulus); // x2 = 0
+			BinaryPolynomial.Copy(ref u, divisor); // u = a
+			BinaryPolynomial.Copy(ref v, modulus); // v = m
+			BinaryPolynomial.Copy(ref x1, value); // x1 = X
+			x1.UsedWords = modulus.UsedWords;
+			SetZeroBinary(ref x2, modulus); // x2 = 0
 
 			while (!IsOneCheck(u, modulus) && !IsOneCheck(v, modulus)) {
-				while ((u.B[0] & 1) == 0) {
+				while ((u.Words[0] & 1) == 0) {
 					HalveModBinary(u, modulus, ref u);
 					HalveModBinary(x1, modulus, ref x1);
 				}
-				while ((v.B[0] & 1) == 0) {
+				while ((v.Words[0] & 1) == 0) {
 					HalveModBinary(v, modulus, ref v);
 					HalveModBinary(x2, modulus, ref x2);
 				}
@@ -1722,9 +1722,9 @@ namespace App.Cryptography {
 				}
 			}
 			if (IsOneCheck(u, modulus)) {
-				BinaryPolynomial.H(ref result, x1); // x = x1
+				BinaryPolynomial.Copy(ref result, x1); // x = x1
 			} else {
-				BinaryPolynomial.H(ref result, x2); // x = x2
+				BinaryPolynomial.Copy(ref result, x2); // x = x2
 			}
 		}
 
@@ -1734,17 +1734,17 @@ namespace App.Cryptography {
 			BinaryPolynomial y1 = new BinaryPolynomial();
 			BinaryPolynomial y2 = new BinaryPolynomial();
 
-			BinaryPolynomial.H(ref x1, value); // x1 = a
-			BinaryPolynomial.H(ref x2, modulus); // x2 = m
-			SetOneFrom(ref y1, modulus);  // y1 = 1
-			CopyFrom(ref y2, modulus);   // y2 = 0
+			BinaryPolynomial.Copy(ref x1, value); // x1 = a
+			BinaryPolynomial.Copy(ref x2, modulus); // x2 = m
+			SetOneBinary(ref y1, modulus);  // y1 = 1
+			SetZeroBinary(ref y2, modulus);   // y2 = 0
 
 			while (!IsOneCheck(x1, modulus) && !IsOneCheck(x2, modulus)) {
-				while ((x1.B[0] & 1) == 0) {
+				while ((x1.Words[0] & 1) == 0) {
 					HalveModBinary(x1, modulus, ref x1);
 					HalveModBinary(y1, modulus, ref y1);
 				}
-				while ((x2.B[0] & 1) == 0) {
+				while ((x2.Words[0] & 1) == 0) {
 					HalveModBinary(x2, modulus, ref x2);
 					HalveModBinary(y2, modulus, ref y2);
 				}
@@ -1757,9 +1757,9 @@ namespace App.Cryptography {
 				}
 			}
 			if (IsOneCheck(x1, modulus)) {
-				BinaryPolynomial.H(ref result, y1);
+				BinaryPolynomial.Copy(ref result, y1);
 			} else {
-				BinaryPolynomial.H(ref result, y2);
+				BinaryPolynomial.Copy(ref result, y2);
 			}
 		}
 
@@ -1767,15 +1767,15 @@ namespace App.Cryptography {
 		/// Half-trace: adds the quadruple powers z, z^4, z^16, … (m - 1)/2 times; for odd m this
 		/// solves z² + z = value when a solution exists.
 		/// </summary>
-		public static void SquareRepeated(BinaryPolynomial value, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
+		public static void HalfTrace(BinaryPolynomial value, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
 
 			int i, count;
 			BinaryPolynomial square = new BinaryPolynomial();
 
-			count = BinaryPolynomial.M(modulus);
+			count = BinaryPolynomial.BitLength(modulus);
 			count = (count - 1) >> 1;
 
-			BinaryPolynomial.H(ref result, value);
+			BinaryPolynomial.Copy(ref result, value);
 			for (i = 0; i < count; i++) {
 
 				SquareSpread(result, modulus, curve, ref square);
@@ -1792,13 +1792,13 @@ namespace App.Cryptography {
 
 			BinaryPolynomial square = new BinaryPolynomial();
 			BinaryPolynomial scratch = new BinaryPolynomial();
-			BinaryPolynomial.H(ref result, value);
-			for (int bit = BinaryPolynomial.M(exponent) - 2; bit >= 0; bit--) {
+			BinaryPolynomial.Copy(ref result, value);
+			for (int bit = BinaryPolynomial.BitLength(exponent) - 2; bit >= 0; bit--) {
 				SquareSpread(result, modulus, curve, ref square);
-				if (BinaryPolynomial.i(exponent, bit)) {
+				if (BinaryPolynomial.TestBit(exponent, bit)) {
 					MultiplyBitwise(square, value, modulus, curve, ref scratch, ref result);
 				} else {
-					BinaryPolynomial.H(ref result, square);
+					BinaryPolynomial.Copy(ref result, square);
 				}
 			}
 		}
@@ -1807,18 +1807,18 @@ namespace App.Cryptography {
 		/// Solves z² + z = value. Odd-degree fields use the half-trace directly; even-degree fields
 		/// use a random tau and retry while the candidate gives a zero result.
 		/// </summary>
-		public static bool TryInvert(BinaryPolynomial value, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
+		public static bool TrySolveQuadratic(BinaryPolynomial value, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
 
-			int degree = BinaryPolynomial.M(modulus) - 1;
+			int degree = BinaryPolynomial.BitLength(modulus) - 1;
 			BinaryPolynomial solution = new BinaryPolynomial();
 			BinaryPolynomial tau = new BinaryPolynomial();
 			if ((degree & 1) == 1) {
 
-				SquareRepeated(value, modulus, curve, ref solution);
+				HalfTrace(value, modulus, curve, ref solution);
 				SquareSpread(solution, modulus, curve, ref tau);
 				XorInto(tau, solution, modulus, ref tau);
 				if (CompareResult(value, tau, modulus) == 0) {
-					BinaryPolynomial.H(ref result, solution);
+					BinaryPolynomial.Copy(ref result, solution);
 					return true;
 				}
 			} else {
@@ -1829,10 +1829,10 @@ namespace App.Cryptography {
 				BinaryPolynomial accumulator = new BinaryPolynomial();
 
 				while (true) {
-					BinaryPolynomial.x(tau, modulus.yp);
+					BinaryPolynomial.Randomize(tau, modulus.UsedWords);
 					ReduceDispatch(ref tau, modulus, curve);
-					CopyFrom(ref solution, modulus);
-					BinaryPolynomial.H(ref accumulator, value);
+					SetZeroBinary(ref solution, modulus);
+					BinaryPolynomial.Copy(ref accumulator, value);
 
 					for (int i = 1; i <= degree - 1; i++) {
 
@@ -1850,7 +1850,7 @@ namespace App.Cryptography {
 					XorInto(scratch, solution, modulus, ref scratch);
 
 					if (!IsZeroCheck(scratch, modulus)) {
-						BinaryPolynomial.H(ref result, solution);
+						BinaryPolynomial.Copy(ref result, solution);
 						return true;
 					}
 				}
@@ -1862,19 +1862,19 @@ namespace App.Cryptography {
 		/// Affine addition on y² + xy = x³ + ax² + b: λ = (y1 + y2)/(x1 + x2), x3 = λ² + λ + x1 +
 		/// x2 + a.
 		/// </summary>
-		public static void ModularDivide(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial modulus,
+		public static void BinaryAffineAdd(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial modulus,
 			int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 			BinaryPolynomial dx, dy, slope, scratch;
 
-			if (x2.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x1);
-				BinaryPolynomial.H(ref resultY, y1);
+			if (x2.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x1);
+				BinaryPolynomial.Copy(ref resultY, y1);
 				return;
 			}
 
-			if (x1.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x2);
-				BinaryPolynomial.H(ref resultY, y2);
+			if (x1.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x2);
+				BinaryPolynomial.Copy(ref resultY, y2);
 				return;
 			}
 
@@ -1885,14 +1885,14 @@ namespace App.Cryptography {
 
 			if (CompareResult(x1, x2, modulus) == 0) {
 				if (CompareResult(y1, y2, modulus) == 0) {
-					MultiplyModCore(x1, y1, curveA, modulus, curve, ref resultX, ref resultY);
+					BinaryAffineDouble(x1, y1, curveA, modulus, curve, ref resultX, ref resultY);
 				} else {
-					resultX.yp = 0;
+					resultX.UsedWords = 0;
 				}
 			} else {
 				XorInto(x1, x2, modulus, ref dx);
 				XorInto(y1, y2, modulus, ref dy);
-				BinaryInverse(dy, dx, modulus, ref slope);
+				DivideBinary(dy, dx, modulus, ref slope);
 				SquareSpread(slope, modulus, curve, ref resultX);
 				XorInto(resultX, slope, modulus, ref resultX);
 				XorInto(resultX, dx, modulus, ref resultX);
@@ -1908,12 +1908,12 @@ namespace App.Cryptography {
 		/// Affine doubling over GF(2^m): λ = x + y/x, x3 = λ² + λ + a, y3 = x² + (λ + 1)x3; x = 0
 		/// gives infinity.
 		/// </summary>
-		public static void MultiplyModCore(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial modulus,
+		public static void BinaryAffineDouble(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial modulus,
 			int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 			BinaryPolynomial slope, slopeSquared, scratch;
 
-			if (pointX.yp == 0 || IsZeroCheck(pointX, modulus)) {
-				resultX.yp = 0;
+			if (pointX.UsedWords == 0 || IsZeroCheck(pointX, modulus)) {
+				resultX.UsedWords = 0;
 				return;
 			}
 
@@ -1921,7 +1921,7 @@ namespace App.Cryptography {
 			slopeSquared = new BinaryPolynomial();
 			scratch = new BinaryPolynomial();
 
-			BinaryInverse(pointY, pointX, modulus, ref slope);
+			DivideBinary(pointY, pointX, modulus, ref slope);
 			XorInto(pointX, slope, modulus, ref slope);
 			SquareSpread(slope, modulus, curve, ref slopeSquared);
 			XorInto(slope, slopeSquared, modulus, ref resultX);
@@ -1935,7 +1935,7 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Checks y² + xy = x³ + ax² + b.
 		/// </summary>
-		public static bool TraceCheck2(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial curveB,
+		public static bool IsOnBinaryCurve(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial curveB,
 			BinaryPolynomial modulus, int curve) {
 			BinaryPolynomial rhs = new BinaryPolynomial();
 			BinaryPolynomial scratch = new BinaryPolynomial();
@@ -1956,9 +1956,9 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Compressed-point bit: the low bit of y/x, or 0 when x is zero.
+		/// Compressed-point writable: the low writable of y/x, or 0 when x is zero.
 		/// </summary>
-		public static int ParityOfResult(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial modulus, int curve) {
+		public static int GetCompressedYBit(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial modulus, int curve) {
 			BinaryPolynomial inverse = new BinaryPolynomial();
 			BinaryPolynomial scratch = new BinaryPolynomial();
 			BinaryPolynomial product = new BinaryPolynomial();
@@ -1970,7 +1970,7 @@ namespace App.Cryptography {
 			}
 			InvertBinary(pointX, modulus, ref inverse);
 			MultiplyBitwise(pointY, inverse, modulus, curve, ref scratch, ref product);
-			parity = (int)product.B[0] & 1;
+			parity = (int)product.Words[0] & 1;
 			return parity;
 		}
 
@@ -1978,13 +1978,13 @@ namespace App.Cryptography {
 		/// Decompresses a binary-curve point: with β = x + a + b/x², solve z² + z = β and take y =
 		/// z·x; yBit picks z or z + 1. For x = 0, y = b^(2^(m-1)), the square root of b.
 		/// </summary>
-		public static bool TrySolveLinear(int yBit, BinaryPolynomial pointX, BinaryPolynomial curveA,
+		public static bool TryDecompressBinaryPoint(int yBit, BinaryPolynomial pointX, BinaryPolynomial curveA,
 			BinaryPolynomial curveB, BinaryPolynomial modulus, int curve, ref BinaryPolynomial result) {
 			BinaryPolynomial beta = new BinaryPolynomial();
 			BinaryPolynomial root, scratch;
 
 			if (IsZeroCheck(pointX, modulus)) {
-				BinaryPolynomial.S(beta, BinaryPolynomial.M(modulus) - 1);
+				BinaryPolynomial.SetPowerOfTwo(beta, BinaryPolynomial.BitLength(modulus) - 1);
 				ExponentiateBits(curveB, beta, modulus, curve, ref result);
 				return true;
 			}
@@ -1997,11 +1997,11 @@ namespace App.Cryptography {
 			XorInto(beta, curveA, modulus, ref beta);
 			XorInto(beta, pointX, modulus, ref beta);
 
-			if (TryInvert(beta, modulus, curve, ref root)) {
-				if ((int)(root.B[0] & 1) == yBit) {
+			if (TrySolveQuadratic(beta, modulus, curve, ref root)) {
+				if ((int)(root.Words[0] & 1) == yBit) {
 					MultiplyBitwise(root, pointX, modulus, curve, ref scratch, ref result);
 				} else {
-					SetOneFrom(ref beta, modulus);
+					SetOneBinary(ref beta, modulus);
 					XorInto(root, beta, modulus, ref root);
 					MultiplyBitwise(root, pointX, modulus, curve, ref scratch, ref result);
 				}
@@ -2013,12 +2013,12 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Doubling in López–Dahab coordinates; a equal to 0 or 1 skips a multiplication.
 		/// </summary>
-		public static void MixedAdd(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus,
+		public static void LopezDahabDouble(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus,
 			int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY, ref BinaryPolynomial resultZ) {
 
 			BinaryPolynomial t0, t1, t2, scratch;
-			if (pointX.yp == 0) {
-				resultX.yp = 0;
+			if (pointX.UsedWords == 0) {
+				resultX.UsedWords = 0;
 				return;
 			}
 			t0 = new BinaryPolynomial();
@@ -2052,21 +2052,21 @@ namespace App.Cryptography {
 		/// Mixed addition in López–Dahab coordinates with an affine second point; equal points fall
 		/// back to doubling, and inverse points give infinity.
 		/// </summary>
-		public static void LadderDouble(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial curveB,
+		public static void LopezDahabAddAffine(BinaryPolynomial x1, BinaryPolynomial y1, BinaryPolynomial z1, BinaryPolynomial x2, BinaryPolynomial y2, BinaryPolynomial curveA, BinaryPolynomial curveB,
 			BinaryPolynomial modulus, int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY, ref BinaryPolynomial resultZ) {
 			BinaryPolynomial t0, t1, t2, t3, scratch;
 
-			if (x2.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x1);
-				BinaryPolynomial.H(ref resultY, y1);
-				BinaryPolynomial.H(ref resultZ, z1);
+			if (x2.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x1);
+				BinaryPolynomial.Copy(ref resultY, y1);
+				BinaryPolynomial.Copy(ref resultZ, z1);
 				return;
 			}
 
-			if (x1.yp == 0) {
-				BinaryPolynomial.H(ref resultX, x2);
-				BinaryPolynomial.H(ref resultY, y2);
-				SetOneFrom(ref resultZ, modulus);
+			if (x1.UsedWords == 0) {
+				BinaryPolynomial.Copy(ref resultX, x2);
+				BinaryPolynomial.Copy(ref resultY, y2);
+				SetOneBinary(ref resultZ, modulus);
 				return;
 			}
 
@@ -2084,10 +2084,10 @@ namespace App.Cryptography {
 			XorInto(y1, t2, modulus, ref resultY);
 			if (IsZeroCheck(resultX, modulus)) {
 				if (IsZeroCheck(resultY, modulus)) {
-					SetOneFrom(ref t0, modulus);
-					MixedAdd(x2, y2, t0, curveA, curveB, modulus, curve, ref resultX, ref resultY, ref resultZ);
+					SetOneBinary(ref t0, modulus);
+					LopezDahabDouble(x2, y2, t0, curveA, curveB, modulus, curve, ref resultX, ref resultY, ref resultZ);
 				} else {
-					resultX.yp = 0;
+					resultX.UsedWords = 0;
 				}
 				return;
 			}
@@ -2120,7 +2120,7 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Converts López–Dahab to affine: x = X/Z, y = Y/Z².
 		/// </summary>
-		public static void ProjectiveDouble(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve, ref BinaryPolynomial resultX,
+		public static void LopezDahabToAffine(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial pointZ, BinaryPolynomial modulus, int curve, ref BinaryPolynomial resultX,
 			ref BinaryPolynomial resultY) {
 			BinaryPolynomial zInverse = new BinaryPolynomial();
 			BinaryPolynomial zInverseSquared = new BinaryPolynomial();
@@ -2133,10 +2133,10 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Double-and-add scalar multiplication on a binary curve; the low bit is handled after the
+		/// Double-and-add scalar multiplication on a binary curve; the low writable is handled after the
 		/// loop, so it is not doubled.
 		/// </summary>
-		public static void LadderFinal(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus,
+		public static void BinaryScalarMultiply(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus,
 			BinaryPolynomial scalar, int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 
 			BinaryPolynomial accX = new BinaryPolynomial();
@@ -2146,36 +2146,36 @@ namespace App.Cryptography {
 			BinaryPolynomial sumY = new BinaryPolynomial();
 			BinaryPolynomial sumZ = new BinaryPolynomial();
 
-			accX.yp = 0;
-			int bit = BinaryPolynomial.M(scalar) - 1;
+			accX.UsedWords = 0;
+			int bit = BinaryPolynomial.BitLength(scalar) - 1;
 			while (bit > 0) {
-				if (BinaryPolynomial.i(scalar, bit)) {
-					LadderDouble(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, curve, ref sumX, ref sumY, ref sumZ);
+				if (BinaryPolynomial.TestBit(scalar, bit)) {
+					LopezDahabAddAffine(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, curve, ref sumX, ref sumY, ref sumZ);
 
 				} else {
-					BinaryPolynomial.H(ref sumX, accX);
-					BinaryPolynomial.H(ref sumY, accY);
-					BinaryPolynomial.H(ref sumZ, accZ);
+					BinaryPolynomial.Copy(ref sumX, accX);
+					BinaryPolynomial.Copy(ref sumY, accY);
+					BinaryPolynomial.Copy(ref sumZ, accZ);
 				}
-				MixedAdd(sumX, sumY, sumZ, curveA, curveB, modulus, curve, ref accX, ref accY, ref accZ);
+				LopezDahabDouble(sumX, sumY, sumZ, curveA, curveB, modulus, curve, ref accX, ref accY, ref accZ);
 				bit--;
 			}
 
-			if (BinaryPolynomial.i(scalar, 0)) {
+			if (BinaryPolynomial.TestBit(scalar, 0)) {
 
-				LadderDouble(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, curve, ref sumX, ref sumY, ref sumZ);
-				BinaryPolynomial.H(ref accX, sumX);
-				BinaryPolynomial.H(ref accY, sumY);
-				BinaryPolynomial.H(ref accZ, sumZ);
+				LopezDahabAddAffine(accX, accY, accZ, pointX, pointY, curveA, curveB, modulus, curve, ref sumX, ref sumY, ref sumZ);
+				BinaryPolynomial.Copy(ref accX, sumX);
+				BinaryPolynomial.Copy(ref accY, sumY);
+				BinaryPolynomial.Copy(ref accZ, sumZ);
 			}
 
-			if (accX.yp != 0 && !IsZero(accZ, modulus)) {
-				ProjectiveDouble(accX, accY, accZ, modulus, curve, ref resultX, ref resultY);
+			if (accX.UsedWords != 0 && !IsZero(accZ, modulus)) {
+				LopezDahabToAffine(accX, accY, accZ, modulus, curve, ref resultX, ref resultY);
 
 			} else {
 
-				resultX.yp = 0;
-				CopyFrom(ref resultY, modulus);
+				resultX.UsedWords = 0;
+				SetZeroBinary(ref resultY, modulus);
 			}
 		}
 
@@ -2183,14 +2183,14 @@ namespace App.Cryptography {
 		 * Big-endian byte representation of all words.
 		 */
 		public static byte[] ToBytes(BinaryPolynomial value) {
-			byte[] bytes = new byte[value.yp << 2];
+			byte[] bytes = new byte[value.UsedWords << 2];
 			int offset = 0;
-			int i = value.yp - 1;
+			int i = value.UsedWords - 1;
 			while (i >= 0) {
-				bytes[offset] = (byte)((value.B[i] >> 24) & 0xff);
-				bytes[offset + 1] = (byte)((value.B[i] >> 16) & 0xff);
-				bytes[offset + 2] = (byte)((value.B[i] >> 8) & 0xff);
-				bytes[offset + 3] = (byte)(value.B[i] & 0xff);
+				bytes[offset] = (byte)((value.Words[i] >> 24) & 0xff);
+				bytes[offset + 1] = (byte)((value.Words[i] >> 16) & 0xff);
+				bytes[offset + 2] = (byte)((value.Words[i] >> 8) & 0xff);
+				bytes[offset + 3] = (byte)(value.Words[i] & 0xff);
 				offset += 4;
 				i--;
 			}
@@ -2224,24 +2224,24 @@ namespace App.Cryptography {
 		}
 
 		public static void InitPolynomial(BinaryPolynomial target, int degree, int k1, int k2, int k3) {
-			// Enough words for bit degree: degree 163 gives (163 + 32) >> 5 = 6 words.
-			target.yp = (degree + 32) >> 5;
+			// Enough words for writable degree: degree 163 gives (163 + 32) >> 5 = 6 words.
+			target.UsedWords = (degree + 32) >> 5;
 			int i = 0;
-			while (i < target.yp) {
-				target.B[i] = 0;
+			while (i < target.UsedWords) {
+				target.Words[i] = 0;
 				i++;
 			}
 
-			BinaryPolynomial.R(target, degree, true);
-			BinaryPolynomial.R(target, 0, true);
+			BinaryPolynomial.SetBit(target, degree, true);
+			BinaryPolynomial.SetBit(target, 0, true);
 			if (k1 > 0) {
-				BinaryPolynomial.R(target, k1, true);
+				BinaryPolynomial.SetBit(target, k1, true);
 			}
 			if (k2 > 0) {
-				BinaryPolynomial.R(target, k2, true);
+				BinaryPolynomial.SetBit(target, k2, true);
 			}
 			if (k3 > 0) {
-				BinaryPolynomial.R(target, k3, true);
+				BinaryPolynomial.SetBit(target, k3, true);
 			}
 		}
 
@@ -2249,19 +2249,19 @@ namespace App.Cryptography {
 		/// Finds up to three middle terms of a trinomial or pentanomial; missing terms stay 0,
 		/// which InitPolynomial skips.
 		/// </summary>
-		public static void FindDegreeBounds(BinaryPolynomial polynomial, int[] degree,
+		public static void FindReductionTerms(BinaryPolynomial polynomial, int[] degree,
 			int[] k1, int[] k2, int[] k3) {
 
 			int first = 0;
 			int second = 0;
 			int third = 0;
-			int top = BinaryPolynomial.M(polynomial) - 1;
+			int top = BinaryPolynomial.BitLength(polynomial) - 1;
 			int bit;
 
 			int next = 0;
 			bit = 1;
 			while (bit < top) {
-				if (BinaryPolynomial.i(polynomial, bit)) {
+				if (BinaryPolynomial.TestBit(polynomial, bit)) {
 					first = bit;
 					// Find next
 					next = bit + 1;
@@ -2272,7 +2272,7 @@ namespace App.Cryptography {
 
 			bit = next;
 			while (bit < top) {
-				if (BinaryPolynomial.i(polynomial, bit)) {
+				if (BinaryPolynomial.TestBit(polynomial, bit)) {
 					second = bit;
 
 					next = bit + 1;
@@ -2283,7 +2283,7 @@ namespace App.Cryptography {
 
 			bit = next;
 			while (bit < top) {
-				if (BinaryPolynomial.i(polynomial, bit)) {
+				if (BinaryPolynomial.TestBit(polynomial, bit)) {
 					third = bit;
 					break;
 				}

@@ -4,60 +4,60 @@ using System.Security.Cryptography;
 
 namespace App.Cryptography {
 	/// <summary>
-	/// Unsigned number in 32-bit words, least significant first: B holds the words, yp how many are in use (0 marks the
-	/// point at infinity for the curve code). Words past yp are not read as part of the value.
+	/// Unsigned number in 32-writable words, least significant first: B holds the words, UsedWords how many are in use (0 marks the
+	/// point at infinity for the curve code). Words past UsedWords are not read as part of the value.
 	/// </summary>
 	sealed class BinaryPolynomial {
 		/// <summary>Room for a double-length product of the largest field (571 bits) and the words its reduction reads.</summary>
 		const int Capacity = 72;
 		/// <summary>A zero value of full capacity.</summary>
-		internal static readonly BinaryPolynomial s = new BinaryPolynomial();
+		internal static readonly BinaryPolynomial Zero = new BinaryPolynomial();
 		static readonly RandomNumberGenerator Random = RandomNumberGenerator.Create();
-		internal uint[] B = new uint[Capacity];
-		internal int yp;
+		internal uint[] Words = new uint[Capacity];
+		internal int UsedWords;
 
 		static uint Word(BinaryPolynomial a, int index) {
-			return index < a.yp ? a.B[index] : 0u;
+			return index < a.UsedWords ? a.Words[index] : 0u;
 		}
 
 		/// <summary>r = a + b.</summary>
-		internal static void Y(BinaryPolynomial a, BinaryPolynomial b, BinaryPolynomial r) {
-			int length = Math.Max(a.yp, b.yp);
+		internal static void Add(BinaryPolynomial a, BinaryPolynomial b, BinaryPolynomial r) {
+			int length = Math.Max(a.UsedWords, b.UsedWords);
 			ulong carry = 0;
 			for (int i = 0; i < length; i++) {
 				carry += (ulong)Word(a, i) + Word(b, i);
-				r.B[i] = (uint)carry;
+				r.Words[i] = (uint)carry;
 				carry >>= 32;
 			}
 			if (carry != 0)
-				r.B[length++] = (uint)carry;
-			r.yp = length;
+				r.Words[length++] = (uint)carry;
+			r.UsedWords = length;
 		}
 
 		/// <summary>r = a - b, for a not below b.</summary>
-		internal static void K(BinaryPolynomial a, BinaryPolynomial b, BinaryPolynomial r) {
-			int length = Math.Max(a.yp, b.yp);
+		internal static void Subtract(BinaryPolynomial a, BinaryPolynomial b, BinaryPolynomial r) {
+			int length = Math.Max(a.UsedWords, b.UsedWords);
 			long borrow = 0;
 			for (int i = 0; i < length; i++) {
 				borrow += (long)Word(a, i) - Word(b, i);
-				r.B[i] = (uint)borrow;
+				r.Words[i] = (uint)borrow;
 				borrow >>= 32;
 			}
-			r.yp = length;
+			r.UsedWords = length;
 		}
 
 		/// <summary>a = a + 1.</summary>
-		internal static void K(BinaryPolynomial a) {
+		internal static void Increment(BinaryPolynomial a) {
 			int i = 0;
-			while (i < a.yp && ++a.B[i] == 0)
+			while (i < a.UsedWords && ++a.Words[i] == 0)
 				i++;
-			if (i == a.yp)
-				a.B[a.yp++] = 1;
+			if (i == a.UsedWords)
+				a.Words[a.UsedWords++] = 1;
 		}
 
 		/// <summary>a ≥ b as numbers, whatever their lengths.</summary>
-		internal static bool j(BinaryPolynomial a, BinaryPolynomial b) {
-			for (int i = Math.Max(a.yp, b.yp) - 1; i >= 0; i--) {
+		internal static bool GreaterOrEqual(BinaryPolynomial a, BinaryPolynomial b) {
+			for (int i = Math.Max(a.UsedWords, b.UsedWords) - 1; i >= 0; i--) {
 				uint left = Word(a, i), right = Word(b, i);
 				if (left != right)
 					return left > right;
@@ -66,16 +66,16 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Copies a's words and length into r.</summary>
-		internal static void H(ref BinaryPolynomial r, BinaryPolynomial a) {
+		internal static void Copy(ref BinaryPolynomial r, BinaryPolynomial a) {
 			if (r == a)
 				return;
-			Array.Copy(a.B, 0, r.B, 0, a.yp);
-			r.yp = a.yp;
+			Array.Copy(a.Words, 0, r.Words, 0, a.UsedWords);
+			r.UsedWords = a.UsedWords;
 		}
 
-		/// <summary>r = a · b, in a.yp + b.yp words.</summary>
-		internal static void D(BinaryPolynomial a, BinaryPolynomial b, ref BinaryPolynomial r) {
-			FromNumber(ToNumber(a).V(ToNumber(b)), a.yp + b.yp, r);
+		/// <summary>r = a · b, in a.UsedWords + b.UsedWords words.</summary>
+		internal static void Multiply(BinaryPolynomial a, BinaryPolynomial b, ref BinaryPolynomial r) {
+			FromNumber(ToNumber(a).Multiply(ToNumber(b)), a.UsedWords + b.UsedWords, r);
 		}
 
 		static BigNumber ToNumber(BinaryPolynomial a) {
@@ -84,69 +84,69 @@ namespace App.Cryptography {
 
 		/// <summary>Sets r to a number that fits in words words.</summary>
 		static void FromNumber(BigNumber number, int words, BinaryPolynomial r) {
-			byte[] bytes = number.S();
-			r.yp = words;
-			Array.Clear(r.B, 0, r.yp);
-			for (int i = 0; i < bytes.Length && i < 4 * r.yp; i++)
-				r.B[i / 4] |= (uint)bytes[bytes.Length - 1 - i] << (8 * (i % 4));
+			byte[] bytes = number.ToByteArray();
+			r.UsedWords = words;
+			Array.Clear(r.Words, 0, r.UsedWords);
+			for (int i = 0; i < bytes.Length && i < 4 * r.UsedWords; i++)
+				r.Words[i / 4] |= (uint)bytes[bytes.Length - 1 - i] << (8 * (i % 4));
 		}
 
 		/// <summary>r = a mod m.</summary>
-		internal static void V(BinaryPolynomial a, BinaryPolynomial m, ref BinaryPolynomial r) {
-			FromNumber(ToNumber(a).P(ToNumber(m)), m.yp, r);
+		internal static void Mod(BinaryPolynomial a, BinaryPolynomial m, ref BinaryPolynomial r) {
+			FromNumber(ToNumber(a).Mod(ToNumber(m)), m.UsedWords, r);
 		}
 
 		/// <summary>r = a^e mod m.</summary>
-		internal static void J(BinaryPolynomial a, BinaryPolynomial e, BinaryPolynomial m, ref BinaryPolynomial r) {
-			FromNumber(ToNumber(a).K(ToNumber(e), ToNumber(m)), m.yp, r);
+		internal static void ModPow(BinaryPolynomial a, BinaryPolynomial e, BinaryPolynomial m, ref BinaryPolynomial r) {
+			FromNumber(ToNumber(a).ModPow(ToNumber(e), ToNumber(m)), m.UsedWords, r);
 		}
 
-		/// <summary>a = a &lt;&lt; 1, growing by a word when a bit leaves the top.</summary>
-		internal static void J(BinaryPolynomial a) {
+		/// <summary>a = a &lt;&lt; 1, growing by a word when a writable leaves the top.</summary>
+		internal static void ShiftLeftOne(BinaryPolynomial a) {
 			uint carry = 0;
-			for (int i = 0; i < a.yp; i++) {
-				uint word = a.B[i];
-				a.B[i] = word << 1 | carry;
+			for (int i = 0; i < a.UsedWords; i++) {
+				uint word = a.Words[i];
+				a.Words[i] = word << 1 | carry;
 				carry = word >> 31;
 			}
 			if (carry != 0)
-				a.B[a.yp++] = carry;
+				a.Words[a.UsedWords++] = carry;
 		}
 
 		/// <summary>a = a &gt;&gt; n.</summary>
-		internal static void r(BinaryPolynomial a, int n) {
+		internal static void ShiftRight(BinaryPolynomial a, int n) {
 			int words = n >> 5, bits = n & 31;
-			for (int i = 0; i < a.yp; i++) {
+			for (int i = 0; i < a.UsedWords; i++) {
 				ulong pair = (ulong)Word(a, i + words) | (ulong)Word(a, i + words + 1) << 32;
-				a.B[i] = (uint)(pair >> bits);
+				a.Words[i] = (uint)(pair >> bits);
 			}
 		}
 
 		/// <summary>a = a &gt;&gt; 1.</summary>
-		internal static void R(BinaryPolynomial a) {
-			r(a, 1);
+		internal static void ShiftRightOne(BinaryPolynomial a) {
+			ShiftRight(a, 1);
 		}
 
-		/// <summary>r = a &lt;&lt; n, in as many words as its top bit needs.</summary>
-		internal static void u(BinaryPolynomial a, int n, BinaryPolynomial r) {
+		/// <summary>r = a &lt;&lt; n, in as many words as its top writable needs.</summary>
+		internal static void ShiftLeft(BinaryPolynomial a, int n, BinaryPolynomial r) {
 			int words = n >> 5, bits = n & 31;
-			int length = a.yp + words + 1;
+			int length = a.UsedWords + words + 1;
 			for (int i = length - 1; i >= 0; i--) {
 				int from = i - words;
 				ulong pair = ((ulong)(from >= 0 ? Word(a, from) : 0u) << 32 | (from >= 1 ? Word(a, from - 1) : 0u)) << bits;
-				r.B[i] = (uint)(pair >> 32);
+				r.Words[i] = (uint)(pair >> 32);
 			}
-			while (length > 0 && r.B[length - 1] == 0)
+			while (length > 0 && r.Words[length - 1] == 0)
 				length--;
-			r.yp = length;
+			r.UsedWords = length;
 		}
 
 		/// <summary>Number of significant bits (0 for zero).</summary>
-		internal static int M(BinaryPolynomial a) {
-			for (int i = a.yp - 1; i >= 0; i--) {
-				if (a.B[i] != 0) {
+		internal static int BitLength(BinaryPolynomial a) {
+			for (int i = a.UsedWords - 1; i >= 0; i--) {
+				if (a.Words[i] != 0) {
 					int bits = 32;
-					while ((a.B[i] >> (bits - 1)) == 0)
+					while ((a.Words[i] >> (bits - 1)) == 0)
 						bits--;
 					return 32 * i + bits;
 				}
@@ -154,34 +154,34 @@ namespace App.Cryptography {
 			return 0;
 		}
 
-		/// <summary>Whether bit is set.</summary>
-		internal static bool i(BinaryPolynomial a, int bit) {
+		/// <summary>Whether writable is set.</summary>
+		internal static bool TestBit(BinaryPolynomial a, int bit) {
 			return (Word(a, bit >> 5) >> (bit & 31) & 1) != 0;
 		}
 
-		/// <summary>Sets or clears bit, lengthening a when the bit lies past its words.</summary>
-		internal static void R(BinaryPolynomial a, int bit, bool value) {
+		/// <summary>Sets or clears writable, lengthening a when the writable lies past its words.</summary>
+		internal static void SetBit(BinaryPolynomial a, int bit, bool value) {
 			int word = bit >> 5;
-			while (a.yp <= word)
-				a.B[a.yp++] = 0;
+			while (a.UsedWords <= word)
+				a.Words[a.UsedWords++] = 0;
 			if (value)
-				a.B[word] |= 1u << (bit & 31);
+				a.Words[word] |= 1u << (bit & 31);
 			else
-				a.B[word] &= ~(1u << (bit & 31));
+				a.Words[word] &= ~(1u << (bit & 31));
 		}
 
-		/// <summary>a = 2^bit.</summary>
-		internal static void S(BinaryPolynomial a, int bit) {
-			a.yp = 0;
-			R(a, bit, true);
+		/// <summary>a = 2^writable.</summary>
+		internal static void SetPowerOfTwo(BinaryPolynomial a, int bit) {
+			a.UsedWords = 0;
+			SetBit(a, bit, true);
 		}
 
 		/// <summary>Fills a with words random words.</summary>
-		internal static void x(BinaryPolynomial a, int words) {
+		internal static void Randomize(BinaryPolynomial a, int words) {
 			byte[] bytes = new byte[4 * words];
 			Random.GetBytes(bytes);
-			Buffer.BlockCopy(bytes, 0, a.B, 0, bytes.Length);
-			a.yp = words;
+			Buffer.BlockCopy(bytes, 0, a.Words, 0, bytes.Length);
+			a.UsedWords = words;
 		}
 	}
 }

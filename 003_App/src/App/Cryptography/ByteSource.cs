@@ -6,14 +6,14 @@ namespace App.Cryptography {
 			this.inner = inner;
 		}
 		/// <summary>The next byte, or -1 at the end.</summary>
-		internal int AG() {
+		internal int ReadNext() {
 			return inner.ReadByte();
 		}
 		/// <summary>Bytes that can still be read without blocking, 0 when unknown.</summary>
-		internal int AT() {
+		internal int Available() {
 			return inner.CanSeek ? (int)System.Math.Min(int.MaxValue, System.Math.Max(0, inner.Length - inner.Position)) : 0;
 		}
-		internal void Au() {
+		internal void CloseSource() {
 			Dispose();
 		}
 		public override int ReadByte() => inner.ReadByte();

@@ -61,10 +61,10 @@ namespace App.Cryptography {
 					keyStore.Open(storeType, store, password);
 					CertificateHandle found = keyStore.FindCertificate(subject, ConnectionBase.EmptyBytes);
 					if (found == null)
-						throw new QuicException(272, "Cannot find specified certificate.");
+						throw new ErrorCodeException(272, "Cannot find specified certificate.");
 					StoreSelection selection = new StoreSelection();
-					selection.Encoded = found.Certificate.w();
-					foreach (CertificateEntry entry in keyStore.bdl)
+					selection.Encoded = found.Certificate.GetEncoded();
+					foreach (CertificateEntry entry in keyStore.Entries)
 						if (entry.Certificate == found.Certificate) {
 							selection.FriendlyName = entry.FriendlyName.Length > 0 ? entry.FriendlyName : keyStore.GetFriendlyName(entry.LocalKeyId);
 							if (keyStore.HasPrivateKeyFor(entry.LocalKeyId))
@@ -73,11 +73,11 @@ namespace App.Cryptography {
 					// The issuers found in the same store, leaf first.
 					for (X509Cert current = found.Certificate; current != null;) {
 						X509Cert next = null;
-						foreach (CertificateEntry entry in keyStore.bdl)
-							if (!selection.Chain.Contains(entry.Certificate.w()) && entry.Certificate != found.Certificate && current.Structure.Issuer.Equivalent(entry.Certificate.Structure.Subject) && CertificateChecker.VerifySignature(current.w(), entry.Certificate.w()))
+						foreach (CertificateEntry entry in keyStore.Entries)
+							if (!selection.Chain.Contains(entry.Certificate.GetEncoded()) && entry.Certificate != found.Certificate && current.Structure.Issuer.Equivalent(entry.Certificate.Structure.Subject) && CertificateChecker.VerifySignature(current.GetEncoded(), entry.Certificate.GetEncoded()))
 								next = entry.Certificate;
 						if (next != null)
-							selection.Chain.Add(next.w());
+							selection.Chain.Add(next.GetEncoded());
 						current = next;
 					}
 					return selection;
@@ -92,7 +92,7 @@ namespace App.Cryptography {
 			if (parsed == null && GetRawData().Length > 1)
 				try {
 					parsed = X509Cert.Parse(GetRawData());
-				} catch (QuicException) {
+				} catch (ErrorCodeException) {
 				}
 			return parsed;
 		}
@@ -103,12 +103,12 @@ namespace App.Cryptography {
 
 		/// <summary>The DER encoding (the bytes given may be PEM or base64).</summary>
 		public byte[] GetRawData() {
-			return CertificateChecker.K(GetEncoded());
+			return CertificateChecker.ToDer(GetEncoded());
 		}
 
 		/// <summary>The certificate as PEM.</summary>
 		public byte[] GetCertData() {
-			return GetRawData().Length == 0 ? ConnectionBase.EmptyBytes : PacketUtil.M(GetRawData(), "CERTIFICATE");
+			return GetRawData().Length == 0 ? ConnectionBase.EmptyBytes : PacketUtil.ToPem(GetRawData(), "CERTIFICATE");
 		}
 
 		public string GetSubject() {
@@ -162,10 +162,10 @@ namespace App.Cryptography {
 			return all;
 		}
 
-		/// <exception cref="QuicException">202 when the certificate is not editable.</exception>
+		/// <exception cref="ErrorCodeException">202 when the certificate is not editable.</exception>
 		public void SetExtension(string oid, byte[] value) {
 			if (!editable)
-				throw new QuicException(202, "The certificate cannot be changed.");
+				throw new ErrorCodeException(202, "The certificate cannot be changed.");
 			for (int i = changedExtensions.Count - 1; i >= 0; i--)
 				if (((CertExtension)changedExtensions[i]).GetOid() == oid)
 					changedExtensions.RemoveAt(i);

@@ -19,7 +19,7 @@ namespace App.Cryptography {
 		internal static int KeyFormat;
 
 		/// <summary>The file's bytes, null when there is no such file.</summary>
-		internal static byte[] DL(string path) {
+		internal static byte[] ReadFileIfExists(string path) {
 			return File.Exists(path) ? File.ReadAllBytes(path) : null;
 		}
 		internal static byte[] ReadFileBytes(string path) {
@@ -27,18 +27,18 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>The DER of an encoding given as DER, PEM or base64; null gives the empty array.</summary>
-		internal static byte[] K(byte[] data) {
-			if (data == null || data.Length == 0 || PacketUtil.uu(data))
+		internal static byte[] ToDer(byte[] data) {
+			if (data == null || data.Length == 0 || PacketUtil.IsDerSequence(data))
 				return data ?? ConnectionBase.EmptyBytes;
 			try {
-				return PacketUtil.g(1, data);
+				return PacketUtil.DecodeBytes(1, data);
 			} catch (FormatException) {
 				return data;
 			}
 		}
 
 		/// <summary>A distinguished name in one form for matching: its parts trimmed, attribute names upper case, ", " between.</summary>
-		internal static string HX(string name) {
+		internal static string NormalizeName(string name) {
 			List<string> parts = new List<string>();
 			StringBuilder part = new StringBuilder();
 			bool quoted = false;
@@ -82,7 +82,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>The hex digest (upper case) of data by hash name: a certificate's thumbprint.</summary>
-		internal static string M(string hashName, byte[] data) {
+		internal static string Thumbprint(string hashName, byte[] data) {
 			return PacketUtil.ToHex(CryptoHelpers.ComputeHashOfBytes(hashName, data)).ToUpperInvariant();
 		}
 
@@ -97,9 +97,9 @@ namespace App.Cryptography {
 		/// PBES2 (PKCS#5): the key is PBKDF2 of the UTF-8 password with the PRF ("hmacsha256"), the cipher
 		/// AES-128-CBC, AES-256-CBC or DES-EDE3-CBC with PKCS#7 padding; encrypt true encrypts, false decrypts.
 		/// </summary>
-		internal static byte[] y(byte[] data, string password, string cipherName, byte[] salt, bool encrypt, string prfName, int iterations, byte[] iv) {
+		internal static byte[] Pbes2Crypt(byte[] data, string password, string cipherName, byte[] salt, bool encrypt, string prfName, int iterations, byte[] iv) {
 			int keyLength = cipherName == "AES-256-CBC" ? 32 : cipherName == "AES-128-CBC" ? 16 : 24;
-			byte[] key = CryptoHelpers.DeriveKeyPbkdf2(iterations, prfName.Replace("hmac", ""), salt, PacketUtil.uF(password ?? ""), keyLength);
+			byte[] key = CryptoHelpers.DeriveKeyPbkdf2(iterations, prfName.Replace("hmac", ""), salt, PacketUtil.ToUtf8Bytes(password ?? ""), keyLength);
 			SymmetricAlgorithm cipher = CryptoHelpers.CreateSymmetricAlgorithm(cipherName.StartsWith("AES", StringComparison.Ordinal) ? "aes" : "3des");
 			CryptoHelpers.SetCipherMode(cipher, CipherMode.CBC);
 			CryptoHelpers.SetPaddingMode(cipher, PaddingMode.PKCS7);
@@ -107,17 +107,17 @@ namespace App.Cryptography {
 				using (ICryptoTransform transform = encrypt ? cipher.CreateEncryptor(key, iv) : cipher.CreateDecryptor(key, iv))
 					return transform.TransformFinalBlock(data, 0, data.Length);
 			} catch (CryptographicException ex) {
-				throw new QuicException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
+				throw new ErrorCodeException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
 			}
 		}
 
 		/// <summary>
 		/// Writes a PFX: the certificates (PEM or base64 DER, several allowed) with the private key of keyParams under
 		/// the password. certsAlg 0 encrypts the certificates with PBES2 AES-256, 1 with 3DES, 2 leaves them plain;
-		/// the key is always PBES2 AES-256. certInfo gives the friendly name; extKeys adds further keys (EcPrivateKey).
+		/// the key is always PBES2 AES-256. certInfo gives the friendly name; extKeys adds further keys (NamedKeyPair).
 		/// BouncyCastle's PFX writer uses its own iteration counts, so certsIter and macIter are not applied.
 		/// </summary>
-		internal static byte[] H(string certs, int certsAlg, string password, int certsIter, int macIter, Certificate keyParams, CertificateInfo certInfo, ObjectList extKeys, int lkID, string lkScheme, string lkResp) {
+		internal static byte[] BuildPfx(string certs, int certsAlg, string password, int certsIter, int macIter, Certificate keyParams, CertificateInfo certInfo, ObjectList extKeys, int lkID, string lkScheme, string lkResp) {
 			List<X509CertificateEntry> chain = new List<X509CertificateEntry>();
 			string text = certs ?? "";
 			if (text.IndexOf("-----BEGIN", StringComparison.Ordinal) >= 0) {
@@ -145,7 +145,7 @@ namespace App.Cryptography {
 				for (int i = 0; i < chain.Count; i++)
 					store.SetCertificateEntry(i == 0 ? alias : alias + "-" + i, chain[i]);
 			for (int i = 0; extKeys != null && i < extKeys.Count; i++) {
-				EcPrivateKey extra = extKeys[i] as EcPrivateKey;
+				NamedKeyPair extra = extKeys[i] as NamedKeyPair;
 				if (extra != null && extra.HasPrivateKey())
 					store.SetKeyEntry(extra.Name.Length > 0 ? extra.Name : "key" + i, new AsymmetricKeyEntry(extra.Private), new X509CertificateEntry[0]);
 			}
@@ -156,30 +156,30 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>The factory of private keys (RSA, DSA).</summary>
-		internal static AsymmetricKeyFactory Hn(string algorithm) {
+		internal static AsymmetricKeyFactory GetKeyFactory(string algorithm) {
 			return new AsymmetricKeyFactory();
 		}
 
 		/// <summary>Reads a PKCS#8 key into key: kind 3 an EC key, 4 an Ed25519/Ed448 key.</summary>
-		internal static void B(EcPrivateKey key, int kind, byte[] pkcs8) {
+		internal static void LoadPkcs8Key(NamedKeyPair key, int kind, byte[] pkcs8) {
 			AsymmetricKeyParameter parameters = PrivateKeyFactory.CreateKey(pkcs8);
 			bool edwards = parameters is Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters || parameters is Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters;
 			if (kind == 3 && !(parameters is Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters) || kind == 4 && !edwards)
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			key.Private = parameters;
 		}
 
 		/// <summary>The key for the key provider asked for (n of the store); BouncyCastle's serves every provider here.</summary>
-		internal static EcPrivateKey Hr(EcPrivateKey key, int provider) {
+		internal static NamedKeyPair ForProvider(NamedKeyPair key, int provider) {
 			return key;
 		}
 
-		internal static string ExportKey(EcPrivateKey key) {
+		internal static string ExportKey(NamedKeyPair key) {
 			return ExportPrivateKey(key, "");
 		}
 
 		/// <summary>Reads a PEM private or public key, or base64 PKCS#8 or SubjectPublicKeyInfo, into key.</summary>
-		internal static void ImportKey(EcPrivateKey key, string text) {
+		internal static void ImportKey(NamedKeyPair key, string text) {
 			text = text ?? "";
 			if (text.IndexOf("-----BEGIN", StringComparison.Ordinal) >= 0) {
 				object item = new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(text)).ReadObject();
@@ -192,7 +192,7 @@ namespace App.Cryptography {
 					else
 						key.Public = (AsymmetricKeyParameter)item;
 				else
-					throw new QuicException(289, "Unable to parse key: no key found.");
+					throw new ErrorCodeException(289, "Unable to parse key: no key found.");
 				return;
 			}
 			byte[] der = Convert.FromBase64String(text.Trim());
@@ -204,7 +204,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>The private key as PEM: encrypted PKCS#8 (PKCS#12 PBE, SHA-1 and 3DES) with a password, else by KeyFormat.</summary>
-		internal static string ExportPrivateKey(EcPrivateKey key, string password) {
+		internal static string ExportPrivateKey(NamedKeyPair key, string password) {
 			Org.BouncyCastle.Utilities.IO.Pem.PemObjectGenerator generator;
 			if (!string.IsNullOrEmpty(password)) {
 				Org.BouncyCastle.OpenSsl.Pkcs8Generator pkcs8 = new Org.BouncyCastle.OpenSsl.Pkcs8Generator(key.Private, Org.BouncyCastle.OpenSsl.Pkcs8Generator.PbeSha1_3DES);
@@ -217,7 +217,7 @@ namespace App.Cryptography {
 			return WritePem(generator);
 		}
 
-		internal static string ExportPublicKey(EcPrivateKey key) {
+		internal static string ExportPublicKey(NamedKeyPair key) {
 			return WritePem(new Org.BouncyCastle.OpenSsl.MiscPemGenerator(key.GetPublic()));
 		}
 
@@ -230,10 +230,10 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Orders store entries so that the end-entity certificates (those that issued none of the others) come last.</summary>
-		internal static void Dn(ObjectList entries) {
+		internal static void SortLeavesLast(ObjectList entries) {
 			ObjectList issuers = new ObjectList(), leaves = new ObjectList();
 			foreach (CertificateEntry entry in entries) {
-				string subject = PkcsStoreBase.N(entry.Certificate);
+				string subject = PkcsStoreBase.GetSubject(entry.Certificate);
 				bool issued = false;
 				foreach (CertificateEntry other in entries)
 					issued |= other != entry && FormatName(other.Certificate.Structure.Issuer) == subject;
@@ -245,7 +245,7 @@ namespace App.Cryptography {
 		}
 
 		static readonly string[] UsageNames = { "digitalSignature", "nonRepudiation", "keyEncipherment", "dataEncipherment", "keyAgreement", "keyCertSign", "cRLSign", "encipherOnly", "decipherOnly" };
-		/// <summary>The flag of each usage name: the KeyUsage bit string's first octet in bits 0-7, its second in 8-15.</summary>
+		/// <summary>The flag of each usage name: the KeyUsage writable string's first octet in bits 0-7, its second in 8-15.</summary>
 		internal static readonly int[] UsageFlags = { 0x80, 0x40, 0x20, 0x10, 0x08, 0x04, 0x02, 0x01, 0x8000 };
 
 		/// <summary>The KeyUsage bits as one int (0x80 digitalSignature … 0x8000 decipherOnly); 0 without the extension.</summary>
@@ -261,7 +261,7 @@ namespace App.Cryptography {
 			int flags = 0;
 			foreach (string name in (names ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
 				for (int i = 0; i < UsageNames.Length; i++)
-					if (PacketUtil.iy(UsageNames[i], name))
+					if (PacketUtil.SameIgnoreCase(UsageNames[i], name))
 						flags |= UsageFlags[i];
 			return flags;
 		}
@@ -302,11 +302,11 @@ namespace App.Cryptography {
 				string entry = item.Trim();
 				int colon = entry.IndexOf(':');
 				string kind = colon > 0 ? entry.Substring(0, colon).Trim() : "DNS", name = colon > 0 ? entry.Substring(colon + 1).Trim() : entry;
-				int tag = Array.FindIndex(NameKinds, known => PacketUtil.iy(known, kind));
-				if (PacketUtil.iy(kind, "IP Address"))
+				int tag = Array.FindIndex(NameKinds, known => PacketUtil.SameIgnoreCase(known, kind));
+				if (PacketUtil.SameIgnoreCase(kind, "IP Address"))
 					tag = 7;
 				if (tag < 0)
-					throw new QuicException(202, "Unknown subject alternative name kind: " + kind);
+					throw new ErrorCodeException(202, "Unknown subject alternative name kind: " + kind);
 				names.Add(new GeneralName(tag, name));
 			}
 			return new SubjectAltNameEncoder(new GeneralNames(names.ToArray()));
@@ -332,8 +332,8 @@ namespace App.Cryptography {
 		/// <summary>Whether issuer's public key verifies certificate's signature (both DER, PEM or base64).</summary>
 		internal static bool VerifySignature(byte[] certificate, byte[] issuer) {
 			try {
-				BcCertificate subject = new BcCertificate(X509Cert.Parse(K(certificate)).Structure);
-				subject.Verify(new BcCertificate(X509Cert.Parse(K(issuer)).Structure).GetPublicKey());
+				BcCertificate subject = new BcCertificate(X509Cert.Parse(ToDer(certificate)).Structure);
+				subject.Verify(new BcCertificate(X509Cert.Parse(ToDer(issuer)).Structure).GetPublicKey());
 				return true;
 			} catch (Exception) {
 				return false;
@@ -355,33 +355,33 @@ namespace App.Cryptography {
 							url = ((IAsn1String)description.AccessLocation.Name).GetString();
 				}
 				if (string.IsNullOrEmpty(url))
-					throw new QuicException(276, "The certificate names no OCSP responder.");
+					throw new ErrorCodeException(276, "The certificate names no OCSP responder.");
 				Org.BouncyCastle.Ocsp.CertificateID id = new Org.BouncyCastle.Ocsp.CertificateID(Org.BouncyCastle.Ocsp.CertificateID.HashSha1, signer, subject.SerialNumber);
 				Org.BouncyCastle.Ocsp.OcspReqGenerator request = new Org.BouncyCastle.Ocsp.OcspReqGenerator();
 				request.AddRequest(id);
 				byte[] reply = Fetch(url, request.Generate().GetEncoded());
 				Org.BouncyCastle.Ocsp.OcspResp response = new Org.BouncyCastle.Ocsp.OcspResp(reply);
 				if (response.Status != 0)
-					throw new QuicException(276, "OCSP responder error " + response.Status + ".");
+					throw new ErrorCodeException(276, "OCSP responder error " + response.Status + ".");
 				Org.BouncyCastle.Ocsp.BasicOcspResp basic = (Org.BouncyCastle.Ocsp.BasicOcspResp)response.GetResponseObject();
 				Func<BcCertificate, bool> signedBy = key => { try { return basic.Verify(key.GetPublicKey()); } catch (Exception) { return false; } };
 				if (!signedBy(signer) && !Array.Exists(basic.GetCerts(), carried => carried.GetExtendedKeyUsage()?.Contains(KeyPurposeID.id_kp_OCSPSigning) == true && VerifySignature(carried.GetEncoded(), signer.GetEncoded()) && signedBy(carried)))
-					throw new QuicException(276, "The OCSP response is signed neither by the issuer nor by its OCSP responder.");
+					throw new ErrorCodeException(276, "The OCSP response is signed neither by the issuer nor by its OCSP responder.");
 				bool good = false;
 				foreach (Org.BouncyCastle.Ocsp.SingleResp single in basic.Responses)
 					if (single.GetCertID().SerialNumber.Equals(subject.SerialNumber)) {
 						if (single.GetCertStatus() is Org.BouncyCastle.Ocsp.RevokedStatus)
-							throw new QuicException(275, "The certificate has been revoked (OCSP).");
+							throw new ErrorCodeException(275, "The certificate has been revoked (OCSP).");
 						good = single.GetCertStatus() == Org.BouncyCastle.Ocsp.CertificateStatus.Good;
 					}
 				if (!good)
-					throw new QuicException(276, "The OCSP response does not tell the certificate good.");
-			} catch (QuicException ex) {
-				if (ex.M() == 275 || strict)
+					throw new ErrorCodeException(276, "The OCSP response does not tell the certificate good.");
+			} catch (ErrorCodeException ex) {
+				if (ex.GetErrorCode() == 275 || strict)
 					throw;
 			} catch (Exception ex) {
 				if (strict)
-					throw new QuicException(ex, 276, "OCSP check failed: " + ex.Message);
+					throw new ErrorCodeException(ex, 276, "OCSP check failed: " + ex.Message);
 			}
 		}
 
@@ -402,19 +402,19 @@ namespace App.Cryptography {
 										url = ((IAsn1String)name.Name).GetString();
 				}
 				if (string.IsNullOrEmpty(url))
-					throw new QuicException(276, "The certificate names no CRL distribution point.");
+					throw new ErrorCodeException(276, "The certificate names no CRL distribution point.");
 				Org.BouncyCastle.X509.X509Crl crl = new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(Fetch(url, null));
 				crl.Verify(signer.GetPublicKey());
 				if (crl.NextUpdate < DateTime.UtcNow)
-					throw new QuicException(276, "The CRL is past its next update.");
+					throw new ErrorCodeException(276, "The CRL is past its next update.");
 				if (crl.IsRevoked(subject))
-					throw new QuicException(275, "The certificate has been revoked (CRL).");
-			} catch (QuicException ex) {
-				if (ex.M() == 275 || strict)
+					throw new ErrorCodeException(275, "The certificate has been revoked (CRL).");
+			} catch (ErrorCodeException ex) {
+				if (ex.GetErrorCode() == 275 || strict)
 					throw;
 			} catch (Exception ex) {
 				if (strict)
-					throw new QuicException(ex, 276, "CRL check failed: " + ex.Message);
+					throw new ErrorCodeException(ex, 276, "CRL check failed: " + ex.Message);
 			}
 		}
 
@@ -425,7 +425,7 @@ namespace App.Cryptography {
 			foreach (Certificate member in chain)
 				if (member != certificate && VerifySignature(certificate.GetRawData(), member.GetRawData()))
 					return member;
-			throw new QuicException(276, "The issuer of the certificate is not known.");
+			throw new ErrorCodeException(276, "The issuer of the certificate is not known.");
 		}
 
 		/// <summary>GETs url, or POSTs body as an OCSP request.</summary>

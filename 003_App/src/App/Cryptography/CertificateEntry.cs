@@ -26,7 +26,7 @@ namespace App.Cryptography
 		 // An empty string means not yet computed; with no certificate the cache stays empty.
 		 if (Md5Cache.Length == 0 && Certificate != null)
 		 {
-		  Md5Cache = CertificateChecker.M("MD5", Certificate.w());
+		  Md5Cache = CertificateChecker.Thumbprint("MD5", Certificate.GetEncoded());
 		 }
 		 result = Md5Cache;
 		 return result;
@@ -37,7 +37,7 @@ namespace App.Cryptography
 		 string result;
 		 if (Sha1Cache.Length == 0 && Certificate != null)
 		 {
-		  Sha1Cache = CertificateChecker.M("SHA1", Certificate.w());
+		  Sha1Cache = CertificateChecker.Thumbprint("SHA1", Certificate.GetEncoded());
 		 }
 		 result = Sha1Cache;
 		 return result;
@@ -48,7 +48,7 @@ namespace App.Cryptography
 		 string result;
 		 if (Sha256Cache.Length == 0 && Certificate != null)
 		 {
-		  Sha256Cache = CertificateChecker.M("SHA256", Certificate.w());
+		  Sha256Cache = CertificateChecker.Thumbprint("SHA256", Certificate.GetEncoded());
 		 }
 		 result = Sha256Cache;
 		 return result;

@@ -8,7 +8,7 @@ using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 
 namespace App.Cryptography {
 	/// <summary>A key pair (or its public half) by name: RSA, DSA, EC or EdDSA.</summary>
-	sealed class EcPrivateKey {
+	sealed class NamedKeyPair {
 		internal AsymmetricKeyParameter Private, Public;
 		internal string Name = "";
 		internal bool HasPrivateKey() {
@@ -37,9 +37,9 @@ namespace App.Cryptography {
 				return ((Ed25519PrivateKeyParameters)Private).GeneratePublicKey();
 			if (Private is Ed448PrivateKeyParameters)
 				return ((Ed448PrivateKeyParameters)Private).GeneratePublicKey();
-			throw new QuicException(289, "Unsupported key type.");
+			throw new ErrorCodeException(289, "Unsupported key type.");
 		}
-		internal AsymmetricKeyHandle O() {
+		internal AsymmetricKeyHandle ToPrivateKeyHandle() {
 			return new AsymmetricKeyHandle(Private);
 		}
 	}
@@ -47,25 +47,25 @@ namespace App.Cryptography {
 	/// <summary>Named keys, in the order added.</summary>
 	sealed class KeyCollection {
 		readonly ObjectList keys = new ObjectList();
-		internal EcPrivateKey Find(string name) {
-			foreach (EcPrivateKey key in keys)
+		internal NamedKeyPair Find(string name) {
+			foreach (NamedKeyPair key in keys)
 				if (key.Name == name)
 					return key;
 			return null;
 		}
 		internal void Remove(string name) {
-			EcPrivateKey key = Find(name);
+			NamedKeyPair key = Find(name);
 			if (key != null)
 				keys.Remove(key);
 		}
-		internal void Add(EcPrivateKey key) {
+		internal void Add(NamedKeyPair key) {
 			keys.Add(key);
 		}
 		internal bool HasKeys() {
 			return keys.Count > 0;
 		}
-		internal EcPrivateKey LastKey() {
-			return (EcPrivateKey)ListHelper.M(keys);
+		internal NamedKeyPair LastKey() {
+			return (NamedKeyPair)ListHelper.LastOrNull(keys);
 		}
 	}
 
@@ -73,7 +73,7 @@ namespace App.Cryptography {
 	abstract class AsymmetricKeyParams {
 		internal abstract AsymmetricKeyParameter ToKey();
 		protected static BcBigInteger Big(BigNumber value) {
-			return new BcBigInteger(value.S());
+			return new BcBigInteger(value.ToByteArray());
 		}
 	}
 
@@ -99,7 +99,7 @@ namespace App.Cryptography {
 
 	/// <summary>Makes private keys from their numbers.</summary>
 	sealed class AsymmetricKeyFactory {
-		internal AsymmetricKeyHandle mk(AsymmetricKeyParams parameters) {
+		internal AsymmetricKeyHandle CreatePrivateKey(AsymmetricKeyParams parameters) {
 			return new AsymmetricKeyHandle(parameters.ToKey());
 		}
 	}
@@ -124,7 +124,7 @@ namespace App.Cryptography {
 		internal void SetCritical(bool value) { critical = value; }
 	}
 
-	/// <summary>A BIT STRING of named bits: Value the bytes, Encode() its DER (trailing zero bits left out).</summary>
+	/// <summary>A BIT STRING of named bits: ParseValue the bytes, Encode() its DER (trailing zero bits left out).</summary>
 	sealed class DerBitString {
 		internal byte[] Value = ConnectionBase.EmptyBytes;
 		internal byte[] Encode() {
@@ -134,7 +134,7 @@ namespace App.Cryptography {
 			int unused = 0;
 			while (length > 0 && unused < 7 && (Value[length - 1] >> unused & 1) == 0)
 				unused++;
-			return new Org.BouncyCastle.Asn1.DerBitString(PacketUtil.J(Value, 0, length), unused).GetEncoded(Org.BouncyCastle.Asn1.Asn1Encodable.Der);
+			return new Org.BouncyCastle.Asn1.DerBitString(PacketUtil.SubArray(Value, 0, length), unused).GetEncoded(Org.BouncyCastle.Asn1.Asn1Encodable.Der);
 		}
 	}
 
@@ -146,20 +146,20 @@ namespace App.Cryptography {
 	sealed class KeyDerivator {
 		byte[] salt = ConnectionBase.EmptyBytes, password = ConnectionBase.EmptyBytes;
 		string hashName = "SHA1";
-		internal void S(byte[] value) {
+		internal void SetSalt(byte[] value) {
 			salt = value;
 		}
-		internal void x(string name) {
+		internal void SetHashName(string name) {
 			hashName = name;
 		}
-		internal void L(string text) {
+		internal void SetPassword(string text) {
 			password = text == "\0" ? ConnectionBase.EmptyBytes : PacketUtil.Encode((text ?? "") + "\0", "UTF-16BE");
 		}
-		internal byte[] x(int iterations, int length) {
+		internal byte[] DeriveKey(int iterations, int length) {
 			return ((KeyParameter)Generator(iterations).GenerateDerivedParameters("AES", length * 8)).GetKey();
 		}
 		/// <summary>BouncyCastle derives the IV only along with a key: a one-byte key, left unused.</summary>
-		internal byte[] C(int iterations, int length) {
+		internal byte[] DeriveIv(int iterations, int length) {
 			return ((ParametersWithIV)Generator(iterations).GenerateDerivedParameters("AES", 8, length * 8)).GetIV();
 		}
 		Org.BouncyCastle.Crypto.Generators.Pkcs12ParametersGenerator Generator(int iterations) {
@@ -170,7 +170,7 @@ namespace App.Cryptography {
 	}
 
 	static class Rc4Cipher {
-		internal static byte[] H(byte[] data, byte[] key) {
+		internal static byte[] Decrypt(byte[] data, byte[] key) {
 			return CryptoHelpers.CreateSymmetricAlgorithm("rc4").CreateDecryptor(key, null).TransformFinalBlock(data, 0, data.Length);
 		}
 	}
@@ -181,31 +181,31 @@ namespace App.Cryptography {
 		public FileHandle(string path) {
 			this.path = path;
 		}
-		internal bool t() {
+		internal bool FileExists() {
 			return File.Exists(path);
 		}
 		internal bool Exists() {
-			return t();
+			return FileExists();
 		}
-		internal string h() {
+		internal string GetPath() {
 			return path;
 		}
 		/// <summary>The last write time in ticks (UTC); 0 without the file.</summary>
 		internal long LastWriteTime() {
-			return t() ? File.GetLastWriteTimeUtc(path).Ticks : 0;
+			return FileExists() ? File.GetLastWriteTimeUtc(path).Ticks : 0;
 		}
 	}
 
-	/// <summary>Writes a file: mW writes, Au closes.</summary>
+	/// <summary>Writes a file: Write writes, Close closes.</summary>
 	sealed class FileWriter {
 		readonly FileStream stream;
 		public FileWriter(string path) {
 			stream = new FileStream(path, FileMode.Create, FileAccess.Write);
 		}
-		internal void mW(byte[] data) {
+		internal void Write(byte[] data) {
 			stream.Write(data, 0, data.Length);
 		}
-		internal void Au() {
+		internal void Close() {
 			stream.Close();
 		}
 	}

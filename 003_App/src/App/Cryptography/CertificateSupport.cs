@@ -6,31 +6,31 @@ using System.Text;
 namespace App.Cryptography {
 	static partial class PacketUtil {
 		internal static string GetString(byte[] data) {
-			return uY(data);
+			return Utf8String(data);
 		}
 		internal static byte[] GetBytes(string text) {
-			return uF(text);
+			return ToUtf8Bytes(text);
 		}
 		internal static bool IsNullOrEmpty(string text) {
-			return uh(text);
+			return HasNoText(text);
 		}
 		internal static byte[] Copy(byte[] data, int offset, int length) {
-			return J(data, offset, length);
+			return SubArray(data, offset, length);
 		}
 		internal static string[] Split(string text, string separator) {
 			return text.Split(new[] { separator }, StringSplitOptions.None);
 		}
-		internal static byte[] R(byte[] data) {
+		internal static byte[] CloneBytes(byte[] data) {
 			return CopyBytes(data);
 		}
-		internal static bool R(byte[] a, byte[] b) {
+		internal static bool ArraysEqual(byte[] a, byte[] b) {
 			return BytesEqual(a, b);
 		}
 		/// <summary>Hex (lower case) of count bytes from offset.</summary>
-		internal static string x(byte[] data, int offset, int count) {
-			return ToHex(J(data, offset, count));
+		internal static string ToHex(byte[] data, int offset, int count) {
+			return ToHex(SubArray(data, offset, count));
 		}
-		/// <summary>The low length bytes of value, least significant first (so key usage flags become their bit string bytes).</summary>
+		/// <summary>The low length bytes of value, least significant first (so key usage flags become their writable string bytes).</summary>
 		internal static byte[] IntToBytes(int value, int length) {
 			byte[] bytes = new byte[length];
 			for (int i = 0; i < length; i++, value >>= 8)
@@ -45,31 +45,31 @@ namespace App.Cryptography {
 			return false;
 		}
 		/// <summary>Looks like text, not binary.</summary>
-		internal static bool jM(byte[] data) {
+		internal static bool IsText(byte[] data) {
 			return !IsBinary(data);
 		}
 		/// <summary>Whether data is one DER/BER SEQUENCE (with maybe bytes after it).</summary>
-		internal static bool uu(byte[] data) {
+		internal static bool IsDerSequence(byte[] data) {
 			return data != null && data.Length > 1 && data[0] == 0x30 && BerCodec.CheckEncoding(data, true);
 		}
 		/// <summary>Base64 text (as bytes) decoded.</summary>
-		internal static byte[] i(byte[] base64) {
-			return a(BytesToString(base64));
+		internal static byte[] FromBase64(byte[] base64) {
+			return DecodeBase64(BytesToString(base64));
 		}
 		/// <summary>Text encodings by number: 1 base64, 2 hex, 8 URL-safe base64 without padding.</summary>
 		internal static byte[] EncodeBytes(int format, byte[] data) {
 			switch (format) {
 				case 1: return ToBase64(data);
 				case 2: return ToBytes(ToHex(data));
-				case 8: return O(14, data);
-				default: throw new QuicException(202, "Unknown encoding format: " + format);
+				case 8: return EncodeWithMode(14, data);
+				default: throw new ErrorCodeException(202, "Unknown encoding format: " + format);
 			}
 		}
 		internal static string Encode(int format, string text) {
-			return BytesToString(EncodeBytes(format, uF(text)));
+			return BytesToString(EncodeBytes(format, ToUtf8Bytes(text)));
 		}
 		/// <summary>Decodes EncodeBytes' formats; base64 may come as PEM, its armour lines and white space are left out.</summary>
-		internal static byte[] g(int format, byte[] data) {
+		internal static byte[] DecodeBytes(int format, byte[] data) {
 			string text = BytesToString(data);
 			switch (format) {
 				case 1:
@@ -82,11 +82,11 @@ namespace App.Cryptography {
 				case 8:
 					string padded = text.Trim().Replace('-', '+').Replace('_', '/');
 					return Convert.FromBase64String(padded + new string('=', (4 - padded.Length % 4) % 4));
-				default: throw new QuicException(202, "Unknown encoding format: " + format);
+				default: throw new ErrorCodeException(202, "Unknown encoding format: " + format);
 			}
 		}
 		/// <summary>PEM: data in base64 lines of 64 between BEGIN and END label lines.</summary>
-		internal static byte[] M(byte[] data, string label) {
+		internal static byte[] ToPem(byte[] data, string label) {
 			string base64 = Convert.ToBase64String(data);
 			StringBuilder text = new StringBuilder("-----BEGIN " + label + "-----\r\n");
 			for (int at = 0; at < base64.Length; at += 64)
@@ -99,14 +99,14 @@ namespace App.Cryptography {
 		}
 	}
 
-	sealed partial class IntegrityVerifier {
+	sealed partial class GrowableByteBuffer {
 		/// <summary>Whether count bytes of a from aOffset equal those of b from bOffset.</summary>
-		internal static bool w(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
-			return aOffset >= 0 && bOffset >= 0 && aOffset + count <= a.Length && bOffset + count <= b.Length && PacketUtil.BytesEqual(PacketUtil.J(a, aOffset, count), PacketUtil.J(b, bOffset, count));
+		internal static bool RangeEquals(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
+			return aOffset >= 0 && bOffset >= 0 && aOffset + count <= a.Length && bOffset + count <= b.Length && PacketUtil.BytesEqual(PacketUtil.SubArray(a, aOffset, count), PacketUtil.SubArray(b, bOffset, count));
 		}
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
-		internal static int i(byte[] data, byte[] pattern) {
-			return ByteBuffer.g(data, pattern);
+		internal static int IndexOf(byte[] data, byte[] pattern) {
+			return ByteBuffer.IndexOf(data, pattern);
 		}
 		internal static bool AreEqual(byte[] a, byte[] b) {
 			return PacketUtil.BytesEqual(a, b);
@@ -115,16 +115,16 @@ namespace App.Cryptography {
 
 	static partial class DictionaryUtil {
 		internal static void SetValue(Hashtable table, string key, object value) {
-			M(table, key, value);
+			SetEntry(table, key, value);
 		}
 	}
 
-	partial class QuicException {
+	partial class ErrorCodeException {
 		/// <summary>Wraps another error under a new message, keeping its code.</summary>
-		public QuicException(Exception inner, string message) : this(inner, inner is QuicException ? ((QuicException)inner).M() : 0, message) {
+		public ErrorCodeException(Exception inner, string message) : this(inner, inner is ErrorCodeException ? ((ErrorCodeException)inner).GetErrorCode() : 0, message) {
 		}
 		public static string GetMessage(Exception ex) {
-			return L(ex);
+			return MessageOf(ex);
 		}
 	}
 
@@ -134,7 +134,7 @@ namespace App.Cryptography {
 		/// <summary>Trust only the Root store when checking a chain on Windows without the native chain engine.</summary>
 		internal static bool RootStoreOnly;
 		internal static bool IsWindows() {
-			return D();
+			return IsWindowsNT();
 		}
 		internal static bool UseRootStoreOnly() {
 			return RootStoreOnly;
@@ -147,12 +147,12 @@ namespace App.Cryptography {
 
 	sealed partial class EccKey {
 		/// <summary>Sets the curve by OID.</summary>
-		internal void S(string oid) {
-			tw = oid;
+		internal void SetCurve(string oid) {
+			CurveOid = oid;
 		}
-		/// <summary>Computes the public key tu from the private key tv of an Ed25519 or Ed448 key.</summary>
-		internal void t() {
-			tu = tw == "1.3.101.112" ? new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded() : new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(tv).GeneratePublicKey().GetEncoded();
+		/// <summary>Computes the public key PublicKey from the private key PrivateKey of an Ed25519 or Ed448 key.</summary>
+		internal void ComputePublicKey() {
+			PublicKey = CurveOid == "1.3.101.112" ? new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(PrivateKey).GeneratePublicKey().GetEncoded() : new Org.BouncyCastle.Crypto.Parameters.Ed448PrivateKeyParameters(PrivateKey).GeneratePublicKey().GetEncoded();
 		}
 	}
 }

@@ -8,21 +8,21 @@ namespace App.Cryptography {
 		public CharBuffer(int capacity) {
 			text = new System.Text.StringBuilder(capacity);
 		}
-		internal CharBuffer Fu(string value) {
+		internal CharBuffer Append(string value) {
 			text.Append(value);
 			return this;
 		}
-		internal CharBuffer Fu(char value) {
+		internal CharBuffer Append(char value) {
 			text.Append(value);
 			return this;
 		}
-		internal string g() {
+		internal string GetText() {
 			return text.ToString();
 		}
-		internal int y() {
+		internal int GetLength() {
 			return text.Length;
 		}
-		internal void y(int length) {
+		internal void SetLength(int length) {
 			text.Length = length;
 		}
 	}

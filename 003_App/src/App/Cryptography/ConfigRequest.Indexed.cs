@@ -1,24 +1,24 @@
-// The names CertificateManager reads a ConfigRequest by; an indexed setting is "Name[index]" or "Name[index]=Value".
+// The names CertificateManager reads a ConfigRequest by; an indexed setting is "Name[index]" or "Name[index]=ParseValue".
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
 		/// <summary>The name (its "[index]" the constructor keeps apart).</summary>
 		internal bool Is(string name) {
-			return t(name);
+			return NameEquals(name);
 		}
 		internal bool IsGet() {
-			return g();
+			return IsGetRequest();
 		}
 		internal int IntValue() {
-			return P();
+			return ParseInt();
 		}
 		internal bool BoolValue() {
-			return q();
+			return ParseBool();
 		}
 		internal string Value() {
-			return L();
+			return GetValueText();
 		}
 		internal string RawValue() {
-			return L();
+			return GetValueText();
 		}
 		/// <summary>The index in "Name[index]", 0 without one.</summary>
 		internal int Index() {

@@ -1,4 +1,4 @@
-// One configuration request, "Name" to read an option or "Name=Value" to set it.
+// One configuration request, "Name" to read an option or "Name=ParseValue" to set it.
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
 		internal readonly string Name;
@@ -13,21 +13,21 @@ namespace App.Cryptography {
 				Name = Name.Substring(0, bracket).Trim();
 			}
 		}
-		internal bool t(string name) {
+		internal bool NameEquals(string name) {
 			return string.Equals(Name, name, System.StringComparison.OrdinalIgnoreCase);
 		}
-		internal bool g() {
+		internal bool IsGetRequest() {
 			return value == null;
 		}
-		internal string L() {
+		internal string GetValueText() {
 			return value ?? "";
 		}
-		internal bool q() {
-			string text = L().Trim();
+		internal bool ParseBool() {
+			string text = GetValueText().Trim();
 			return text == "1" || text.Equals("true", System.StringComparison.OrdinalIgnoreCase);
 		}
-		internal int P() {
-			return int.Parse(L().Trim(), System.Globalization.CultureInfo.InvariantCulture);
+		internal int ParseInt() {
+			return int.Parse(GetValueText().Trim(), System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }

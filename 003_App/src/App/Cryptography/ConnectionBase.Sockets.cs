@@ -22,15 +22,15 @@ namespace App.Cryptography {
 		public int Timeout, IdleTimeout, Options;
 		public long Deadline, LastActivity;
 		public bool KeepDeadline, TimedOut, IsDisposed;
-		public QuicException LastError;
+		public ErrorCodeException LastError;
 		/// <summary>Error of an asynchronous host lookup, raised by the next DoEvents.</summary>
-		protected internal QuicException x;
+		protected internal ErrorCodeException LookupError;
 		int platformFlags;
 
-		public static bool D() {
+		public static bool IsWindowsNT() {
 			return Environment.OSVersion.Platform == PlatformID.Win32NT;
 		}
-		public static bool w() {
+		public static bool IsMono() {
 			return Type.GetType("Mono.Runtime") != null;
 		}
 		public static bool IsMacOS() {
@@ -44,7 +44,7 @@ namespace App.Cryptography {
 		public object SyncRoot {
 			get { return syncRoot ?? (syncRoot = this); }
 		}
-		public object R {
+		public object SharedLock {
 			get { return SyncRoot; }
 		}
 		protected void InitContext(object context) {
@@ -54,14 +54,14 @@ namespace App.Cryptography {
 			if (context != null)
 				syncRoot = context;
 		}
-		public string O() {
+		public string GetCultureName() {
 			return cultureName;
 		}
-		public string Y() {
+		public string GetUICultureName() {
 			return uiCultureName;
 		}
 		public string GetCharset() {
-			return V();
+			return GetCharsetName();
 		}
 		public int GetTimeout() {
 			return Timeout;
@@ -70,11 +70,11 @@ namespace App.Cryptography {
 		public virtual void OnBytesSent(int value) {
 			Timeout = value;
 		}
-		public QuicException GetLastError() {
+		public ErrorCodeException GetLastError() {
 			return LastError;
 		}
 		public void SetLastError(Exception error) {
-			LastError = error == null ? null : error as QuicException ?? new QuicException(error);
+			LastError = error == null ? null : error as ErrorCodeException ?? new ErrorCodeException(error);
 		}
 		public void ClearLastError() {
 			LastError = null;
@@ -109,10 +109,10 @@ namespace App.Cryptography {
 		public void MarkActivity() {
 			LastActivity = SystemClock.Now();
 		}
-		internal void W(int bytes) {
+		internal void RecordBytesSent(int bytes) {
 			MarkActivity();
 		}
-		internal void A(int direction, byte[] data, int offset, int count) {
+		internal void RecordData(int direction, byte[] data, int offset, int count) {
 			MarkActivity();
 		}
 		/// <summary>Waits on the shared lock up to milliseconds (released meanwhile); error 301 once the deadline or the wait itself has run out.</summary>
@@ -124,40 +124,40 @@ namespace App.Cryptography {
 			}
 			if (milliseconds <= 0) {
 				TimedOut = true;
-				throw new QuicException(301, "Timeout.");
+				throw new ErrorCodeException(301, "Timeout.");
 			}
 			lock (SyncRoot)
 				Monitor.Wait(SyncRoot, milliseconds);
 		}
 		/// <summary>Waits up to milliseconds, then raises a failed host lookup.</summary>
-		internal void T(int milliseconds) {
+		internal void WaitThenRaiseLookupError(int milliseconds) {
 			WaitForTimeout(milliseconds);
-			QuicException error = x;
+			ErrorCodeException error = LookupError;
 			if (error != null) {
-				x = null;
+				LookupError = null;
 				throw error;
 			}
 		}
 		/// <summary>Waits a moment for the other threads, then raises a failed host lookup or an error recorded meanwhile.</summary>
 		public void DoEvents() {
-			QuicException before = LastError;
-			T(20);
+			ErrorCodeException before = LastError;
+			WaitThenRaiseLookupError(20);
 			if (LastError != null && LastError != before)
 				throw LastError;
 		}
-		internal void e() {
+		internal void PumpEvents() {
 			DoEvents();
 		}
 		/// <summary>Runs after a timed operation ends.</summary>
 		internal virtual void OnDisconnected() {
 			TimedOut = false;
 		}
-		public void HandleClose(QuicException error) {
+		public void HandleClose(ErrorCodeException error) {
 			if (error != null)
 				SetLastError(error);
 		}
 		public void ProcessPendingEvents() {
-			S();
+			ThrowPendingException();
 		}
 		public virtual void CloseInternal() {
 			ReleaseResources();
@@ -179,7 +179,7 @@ namespace App.Cryptography {
 			InitContext(context);
 		}
 		/// <summary>Path of a file the connection reads while connecting; none at this level.</summary>
-		internal new string S() {
+		internal string GetConnectFilePath() {
 			return "";
 		}
 	}

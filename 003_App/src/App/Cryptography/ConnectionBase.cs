@@ -3,7 +3,7 @@ namespace App.Cryptography {
 	abstract partial class ConnectionBase {
 		string charset = "utf-8";
 		/// <summary>The empty byte array, EmptyBytes.</summary>
-		internal static byte[] ak {
+		internal static byte[] NoBytes {
 			get { return EmptyBytes; }
 		}
 		/// <summary>An exception caught in a callback, raised on the caller's thread by S().</summary>
@@ -11,13 +11,13 @@ namespace App.Cryptography {
 		protected ConnectionBase(object owner) {
 		}
 		/// <summary>Sets the text encoding by name; null or empty means UTF-8.</summary>
-		protected internal void L(string encoding) {
+		protected internal void SetCharset(string encoding) {
 			charset = string.IsNullOrEmpty(encoding) ? "utf-8" : encoding;
 		}
-		protected internal string V() {
+		protected internal string GetCharsetName() {
 			return charset;
 		}
-		protected internal void S() {
+		protected internal void ThrowPendingException() {
 			System.Exception pending = PendingException;
 			if (pending != null) {
 				PendingException = null;
@@ -26,7 +26,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>The end of the option chain: no class above knew this option.</summary>
 		protected internal virtual string ApplyOption(ConfigRequest option) {
-			throw new QuicException(100, "Unknown configuration setting: " + option.Name);
+			throw new ErrorCodeException(100, "Unknown configuration setting: " + option.Name);
 		}
 		public virtual void ReleaseReferences(bool disposing) {
 			PendingException = null;

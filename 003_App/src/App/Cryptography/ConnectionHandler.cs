@@ -23,42 +23,42 @@ namespace App.Cryptography {
 		public void SendData(long streamId, byte[] data, bool fin) {
 			connection.QueueStreamData(streamId, data, 0, data.Length, fin);
 		}
-		/// <summary>Reads ("Name") or sets ("Name=Value") a setting.</summary>
+		/// <summary>Reads ("Name") or sets ("Name=ParseValue") a setting.</summary>
 		public string Config(string setting) {
 			return connection.ApplyOption(new ConfigRequest(setting));
 		}
 
-		internal void d(int code, string description) {
+		internal void RaiseConnected(int code, string description) {
 			OnConnected(code, description);
 		}
-		internal void B(string name, int level, string message) {
+		internal void RaiseTrace(string name, int level, string message) {
 			OnLog(level, name + ": " + message, "TRACE");
 		}
-		internal void C(int code, string description) {
+		internal void RaiseDisconnected(int code, string description) {
 			OnDisconnected(code, description);
 		}
-		internal void j(int code, string description) {
+		internal void RaiseError(int code, string description) {
 			OnError(code, description);
 		}
-		internal void k(int level, string message, string type) {
+		internal void RaiseLog(int level, string message, string type) {
 			OnLog(level, message, type);
 		}
-		internal void Ap(long streamId) {
+		internal void RaiseStreamReset(long streamId) {
 			OnStreamReset(streamId);
 		}
-		internal void Am(long streamId) {
+		internal void RaiseStreamOpened(long streamId) {
 			OnStreamOpened(streamId);
 		}
-		internal void v(long streamId, byte[] data, int offset, int count) {
+		internal void RaiseStreamData(long streamId, byte[] data, int offset, int count) {
 			OnStreamData(streamId, PacketUtil.CopyRange(data, offset, count));
 		}
-		internal void AA(long streamId) {
+		internal void RaiseStreamClosed(long streamId) {
 			OnStreamClosed(streamId);
 		}
-		internal void G(string message) {
+		internal void RaiseAlert(string message) {
 			OnLog(1, message, "ALERT");
 		}
-		internal void p(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
+		internal void RaiseSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
 			OnSSLServerAuthentication(certificate, subject, issuer, status, accept);
 		}
 

@@ -11,26 +11,26 @@ using BcBigInteger = Org.BouncyCastle.Math.BigInteger;
 namespace App.Cryptography {
 	/// <summary>Creates algorithms by name. RSA is the Windows CSP there, else (and for selector 2) the library's own managed RsaProvider.</summary>
 	sealed class AlgorithmProviderFactory {
-		static readonly AlgorithmProviderFactory Platform = new AlgorithmProviderFactory(!ConnectionBase.D()), Managed = new AlgorithmProviderFactory(true);
+		static readonly AlgorithmProviderFactory Platform = new AlgorithmProviderFactory(!ConnectionBase.IsWindowsNT()), Managed = new AlgorithmProviderFactory(true);
 		readonly bool managed;
 		AlgorithmProviderFactory(bool managed) {
 			this.managed = managed;
 		}
-		internal static AlgorithmProviderFactory D() {
+		internal static AlgorithmProviderFactory GetDefault() {
 			return Platform;
 		}
-		internal static AlgorithmProviderFactory E(int selector) {
+		internal static AlgorithmProviderFactory GetForSelector(int selector) {
 			return selector == 2 ? Managed : Platform;
 		}
 		/// <summary>FIPS compliance mode: the library's own switch or the system's policy.</summary>
-		internal static bool c() {
-			return ConnectionBase.ar || CryptoConfig.AllowOnlyFipsAlgorithms;
+		internal static bool IsFipsMode() {
+			return ConnectionBase.FipsMode || CryptoConfig.AllowOnlyFipsAlgorithms;
 		}
 		static CryptographicException Unsupported(string kind, string name) {
 			return new CryptographicException(kind + " algorithm \"" + name + "\" is not supported.");
 		}
 		/// <summary>A cipher by family name, as CryptoHelpers' name pattern captures it.</summary>
-		internal SymmetricAlgorithm mm(string name) {
+		internal SymmetricAlgorithm CreateSymmetric(string name) {
 			switch ((name ?? "").ToLowerInvariant()) {
 				case "des": return DES.Create();
 				case "3des": case "tripledes": return TripleDES.Create();
@@ -40,14 +40,14 @@ namespace App.Cryptography {
 				default: throw Unsupported("Symmetric", name);
 			}
 		}
-		internal RandomNumberGenerator mp(string name) {
-			if (PacketUtil.iy(name, "RNG"))
+		internal RandomNumberGenerator CreateRandom(string name) {
+			if (PacketUtil.SameIgnoreCase(name, "RNG"))
 				return RandomNumberGenerator.Create();
-			if (PacketUtil.iy(name, "hash_drbg"))
+			if (PacketUtil.SameIgnoreCase(name, "hash_drbg"))
 				return new DrbgRandom();
 			throw Unsupported("Random", name);
 		}
-		internal HashAlgorithm Y(string name) {
+		internal HashAlgorithm CreateHash(string name) {
 			switch ((name ?? "").ToLowerInvariant().Replace("-", "")) {
 				case "md2": return new Md2Hash();
 				case "md4": return new Md4Hash();
@@ -62,10 +62,10 @@ namespace App.Cryptography {
 				default: throw Unsupported("Hash", name);
 			}
 		}
-		internal HashAlgorithm o(string name) {
-			return Y(name);
+		internal HashAlgorithm CreateNamedHash(string name) {
+			return CreateHash(name);
 		}
-		internal KeyedHashAlgorithm z(string name) {
+		internal KeyedHashAlgorithm CreateKeyedHash(string name) {
 			switch ((name ?? "").ToLowerInvariant()) {
 				case "hmacmd5": return new HMACMD5();
 				case "hmacsha1": return new HMACSHA1();
@@ -77,10 +77,10 @@ namespace App.Cryptography {
 			}
 		}
 		/// <summary>RSA and DSA; elliptic-curve algorithms have no provider in this build.</summary>
-		internal AsymmetricAlgorithm I(string name) {
-			if (PacketUtil.iy(name, "RSA"))
+		internal AsymmetricAlgorithm CreateAsymmetric(string name) {
+			if (PacketUtil.SameIgnoreCase(name, "RSA"))
 				return managed ? (AsymmetricAlgorithm)new RsaProvider() : new RSACryptoServiceProvider();
-			if (PacketUtil.iy(name, "DSA"))
+			if (PacketUtil.SameIgnoreCase(name, "DSA"))
 				return new DSACryptoServiceProvider();
 			throw Unsupported("Asymmetric", name);
 		}
@@ -88,10 +88,10 @@ namespace App.Cryptography {
 
 	/// <summary>A cipher that takes its key and IV through its own setters, without the BCL's size checks.</summary>
 	abstract class KeyIvAlgorithm : SymmetricAlgorithm {
-		internal void d(byte[] iv) {
+		internal void SetRawIV(byte[] iv) {
 			IVValue = (byte[])iv.Clone();
 		}
-		internal void C(byte[] key) {
+		internal void SetRawKey(byte[] key) {
 			KeyValue = (byte[])key.Clone();
 			KeySizeValue = key.Length * 8;
 		}
@@ -200,13 +200,13 @@ namespace App.Cryptography {
 		protected override byte[] HashFinal() {
 			md5.TransformFinalBlock(ConnectionBase.EmptyBytes, 0, 0);
 			sha1.TransformFinalBlock(ConnectionBase.EmptyBytes, 0, 0);
-			return PacketUtil.iN(md5.Hash, sha1.Hash);
+			return PacketUtil.Concat(md5.Hash, sha1.Hash);
 		}
 	}
 
 	/// <summary>Arbitrary-precision integer (BouncyCastle's) under the library's names.</summary>
 	sealed class BigNumber {
-		internal static readonly BigNumber aau = new BigNumber(BcBigInteger.Zero), aav = new BigNumber(BcBigInteger.One);
+		internal static readonly BigNumber Zero = new BigNumber(BcBigInteger.Zero), One = new BigNumber(BcBigInteger.One);
 		readonly BcBigInteger value;
 		BigNumber(BcBigInteger value) {
 			this.value = value;
@@ -224,41 +224,41 @@ namespace App.Cryptography {
 		static SecureRandom Secure(Random random) {
 			return random as SecureRandom ?? new SecureRandom();
 		}
-		internal static BigNumber c(long number) { return new BigNumber(BcBigInteger.ValueOf(number)); }
-		internal BigNumber S(BigNumber other) { return new BigNumber(value.Add(other.value)); }
-		internal BigNumber E(BigNumber other) { return new BigNumber(value.Subtract(other.value)); }
-		internal BigNumber V(BigNumber other) { return new BigNumber(value.Multiply(other.value)); }
-		internal BigNumber P(BigNumber modulus) { return new BigNumber(value.Mod(modulus.value)); }
-		internal BigNumber K(BigNumber exponent, BigNumber modulus) { return new BigNumber(value.ModPow(exponent.value, modulus.value)); }
-		internal BigNumber K(int exponent) { return new BigNumber(value.Pow(exponent)); }
-		internal BigNumber a(int bits) { return new BigNumber(value.ShiftLeft(bits)); }
-		internal BigNumber t(BigNumber modulus) { return new BigNumber(value.ModInverse(modulus.value)); }
-		internal BigNumber b(BigNumber other) { return new BigNumber(value.Gcd(other.value)); }
-		internal int lD(BigNumber other) { return value.CompareTo(other.value); }
-		internal int i() { return value.BitLength; }
-		internal bool N(int bit) { return value.TestBit(bit); }
-		internal bool lI(int certainty) { return value.IsProbablePrime(certainty); }
+		internal static BigNumber ValueOf(long number) { return new BigNumber(BcBigInteger.ValueOf(number)); }
+		internal BigNumber Add(BigNumber other) { return new BigNumber(value.Add(other.value)); }
+		internal BigNumber Subtract(BigNumber other) { return new BigNumber(value.Subtract(other.value)); }
+		internal BigNumber Multiply(BigNumber other) { return new BigNumber(value.Multiply(other.value)); }
+		internal BigNumber Mod(BigNumber modulus) { return new BigNumber(value.Mod(modulus.value)); }
+		internal BigNumber ModPow(BigNumber exponent, BigNumber modulus) { return new BigNumber(value.ModPow(exponent.value, modulus.value)); }
+		internal BigNumber Pow(int exponent) { return new BigNumber(value.Pow(exponent)); }
+		internal BigNumber ShiftLeft(int bits) { return new BigNumber(value.ShiftLeft(bits)); }
+		internal BigNumber ModInverse(BigNumber modulus) { return new BigNumber(value.ModInverse(modulus.value)); }
+		internal BigNumber Gcd(BigNumber other) { return new BigNumber(value.Gcd(other.value)); }
+		internal int CompareTo(BigNumber other) { return value.CompareTo(other.value); }
+		internal int BitLength() { return value.BitLength; }
+		internal bool TestBit(int bit) { return value.TestBit(bit); }
+		internal bool IsProbablePrime(int certainty) { return value.IsProbablePrime(certainty); }
 		/// <summary>Two's-complement big-endian bytes.</summary>
-		internal byte[] S() { return value.ToByteArray(); }
+		internal byte[] ToByteArray() { return value.ToByteArray(); }
 		public override bool Equals(object other) { return other is BigNumber && value.Equals(((BigNumber)other).value); }
 		public override int GetHashCode() { return value.GetHashCode(); }
 		public override string ToString() { return value.ToString(); }
 	}
 
 	/// <summary>Walks start, start+step, … up to end; null after the last.</summary>
-	sealed class PrimalityTester {
+	sealed class CandidateSequence {
 		BigNumber next;
 		readonly BigNumber end, step;
-		public PrimalityTester(BigNumber start, BigNumber end, BigNumber step) {
+		public CandidateSequence(BigNumber start, BigNumber end, BigNumber step) {
 			next = start;
 			this.end = end;
 			this.step = step;
 		}
-		internal BigNumber V() {
-			if (next == null || next.lD(end) > 0)
+		internal BigNumber Next() {
+			if (next == null || next.CompareTo(end) > 0)
 				return next = null;
 			BigNumber current = next;
-			next = next.S(step);
+			next = next.Add(step);
 			return current;
 		}
 	}
@@ -270,14 +270,14 @@ namespace App.Cryptography {
 	/// <summary>PKCS #1 MGF1 mask generation with a named hash (SHA-1 by default).</summary>
 	sealed class Mgf1Generator {
 		string hashName = "sha1";
-		internal void g(string name) {
+		internal void SetHashName(string name) {
 			hashName = name;
 		}
-		internal byte[] r(byte[] seed, int length) {
+		internal byte[] GenerateMask(byte[] seed, int length) {
 			HashAlgorithm hash = CryptoHelpers.CreateHashAlgorithm(hashName);
 			byte[] mask = new byte[length];
 			for (int counter = 0, done = 0; done < length; counter++) {
-				byte[] block = hash.ComputeHash(PacketUtil.iN(seed, new[] { (byte)(counter >> 24), (byte)(counter >> 16), (byte)(counter >> 8), (byte)counter }));
+				byte[] block = hash.ComputeHash(PacketUtil.Concat(seed, new[] { (byte)(counter >> 24), (byte)(counter >> 16), (byte)(counter >> 8), (byte)counter }));
 				Array.Copy(block, 0, mask, done, Math.Min(block.Length, length - done));
 				done += block.Length;
 			}
@@ -285,9 +285,9 @@ namespace App.Cryptography {
 		}
 	}
 
-	static class HmacCipher {
+	static class RsaKeySize {
 		/// <summary>Modulus size in bits, whole bytes, leading zero bytes not counted.</summary>
-		internal static int D(RSAParameters parameters) {
+		internal static int GetModulusBits(RSAParameters parameters) {
 			return (new BcBigInteger(1, parameters.Modulus).BitLength + 7) / 8 * 8;
 		}
 	}
@@ -297,63 +297,63 @@ namespace App.Cryptography {
 		string hashName = "sha1";
 		int bits, iterations;
 		byte[] salt, password;
-		internal void x(string name) { hashName = name; }
-		internal void f(int keyBits) { bits = keyBits; }
-		internal void D(byte[] value) { salt = value; }
-		internal void R(int count) { iterations = count; }
-		internal void N(byte[] value) { password = value; }
-		internal byte[] t() {
-			return Pbkdf2Deriver.o(iterations, hashName, salt, password, bits / 8);
+		internal void SetHashName(string name) { hashName = name; }
+		internal void SetKeyBits(int keyBits) { bits = keyBits; }
+		internal void SetSalt(byte[] value) { salt = value; }
+		internal void SetIterations(int count) { iterations = count; }
+		internal void SetPassword(byte[] value) { password = value; }
+		internal byte[] DeriveKey() {
+			return Pbkdf2Deriver.Derive(iterations, hashName, salt, password, bits / 8);
 		}
 	}
 
 	static class Pbkdf2Deriver {
-		internal static byte[] o(int iterations, string hashName, byte[] salt, byte[] password, int length) {
-			IDigest digest = DigestUtilities.GetDigest(PacketUtil.iy(hashName, "sha1") ? "SHA-1" : hashName.ToUpperInvariant().Replace("SHA", "SHA-").Replace("--", "-"));
+		internal static byte[] Derive(int iterations, string hashName, byte[] salt, byte[] password, int length) {
+			IDigest digest = DigestUtilities.GetDigest(PacketUtil.SameIgnoreCase(hashName, "sha1") ? "SHA-1" : hashName.ToUpperInvariant().Replace("SHA", "SHA-").Replace("--", "-"));
 			Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator generator = new Org.BouncyCastle.Crypto.Generators.Pkcs5S2ParametersGenerator(digest);
 			generator.Init(password, salt, iterations);
 			return ((KeyParameter)generator.GenerateDerivedMacParameters(length * 8)).GetKey();
 		}
 	}
 
-	/// <summary>An elliptic-curve key: curve OID tw, private scalar tv, public key tu (an encoded point, or the raw key of X25519/X448/EdDSA).</summary>
+	/// <summary>An elliptic-curve key: curve OID CurveOid, private scalar PrivateKey, public key PublicKey (an encoded point, or the raw key of X25519/X448/EdDSA).</summary>
 	sealed partial class EccKey {
-		internal string tw = "";
-		internal byte[] tv, tu;
+		internal string CurveOid = "";
+		internal byte[] PrivateKey, PublicKey;
 		/// <summary>An Edwards curve (Ed25519, Ed448) key.</summary>
-		internal bool Z() {
-			return tw == "1.3.101.112" || tw == "1.3.101.113";
+		internal bool IsEdwardsCurve() {
+			return CurveOid == "1.3.101.112" || CurveOid == "1.3.101.113";
 		}
-		internal byte[] b() {
-			return tv;
+		internal byte[] GetPrivateKey() {
+			return PrivateKey;
 		}
 	}
 
 	/// <summary>The library's managed ECDSA/EdDSA engine (its signing half is not in this build; the factory offers none); ECDH is here.</summary>
 	abstract class EcdsaManagedAlgorithm : AsymmetricAlgorithm {
-		internal abstract void K(EccKey key);
-		internal abstract object g(bool includePrivate);
-		internal abstract byte[] L(byte[] data);
-		internal abstract bool Y(byte[] data, byte[] signature);
-		internal abstract byte[] w(byte[] hash);
-		internal abstract bool N(byte[] hash, byte[] signature);
-		internal abstract void y(int option);
-		internal abstract void f(int keySize);
+		internal abstract void ImportKey(EccKey key);
+		internal abstract object ExportKey(bool includePrivate);
+		internal abstract byte[] SignData(byte[] data);
+		internal abstract bool VerifyData(byte[] data, byte[] signature);
+		internal abstract byte[] SignHash(byte[] hash);
+		internal abstract bool VerifyHash(byte[] hash, byte[] signature);
+		internal abstract void SetOption(int option);
+		internal abstract void SetKeySize(int keySize);
 		/// <summary>ECDH of a private scalar with the peer's public key on the peer's curve: the shared x, or with fullPoint the whole uncompressed point.</summary>
-		internal static byte[] Y(byte[] privateKey, EccKey peer, bool fullPoint) {
+		internal static byte[] DeriveSharedSecret(byte[] privateKey, EccKey peer, bool fullPoint) {
 			byte[] secret;
-			if (peer.tw == "1.3.101.110" || peer.tw == "1.3.101.111") {
-				bool x25519 = peer.tw == "1.3.101.110";
+			if (peer.CurveOid == "1.3.101.110" || peer.CurveOid == "1.3.101.111") {
+				bool x25519 = peer.CurveOid == "1.3.101.110";
 				secret = new byte[x25519 ? 32 : 56];
-				bool ok = x25519 ? Org.BouncyCastle.Math.EC.Rfc7748.X25519.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0) : Org.BouncyCastle.Math.EC.Rfc7748.X448.CalculateAgreement(privateKey, 0, peer.tu, 0, secret, 0);
+				bool ok = x25519 ? Org.BouncyCastle.Math.EC.Rfc7748.X25519.CalculateAgreement(privateKey, 0, peer.PublicKey, 0, secret, 0) : Org.BouncyCastle.Math.EC.Rfc7748.X448.CalculateAgreement(privateKey, 0, peer.PublicKey, 0, secret, 0);
 				if (!ok)
 					throw new CryptographicException("ECDH failed: the peer's key is invalid.");
 				return secret;
 			}
-			Org.BouncyCastle.Asn1.X9.X9ECParameters curve = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(peer.tw));
+			Org.BouncyCastle.Asn1.X9.X9ECParameters curve = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(new Org.BouncyCastle.Asn1.DerObjectIdentifier(peer.CurveOid));
 			if (curve == null)
-				throw new CryptographicException("Unknown curve " + peer.tw + ".");
-			Org.BouncyCastle.Math.EC.ECPoint shared = curve.Curve.DecodePoint(peer.tu).Multiply(new BcBigInteger(1, privateKey)).Normalize();
+				throw new CryptographicException("Unknown curve " + peer.CurveOid + ".");
+			Org.BouncyCastle.Math.EC.ECPoint shared = curve.Curve.DecodePoint(peer.PublicKey).Multiply(new BcBigInteger(1, privateKey)).Normalize();
 			if (shared.IsInfinity)
 				throw new CryptographicException("ECDH failed: the shared point is at infinity.");
 			return fullPoint ? shared.GetEncoded(false) : shared.AffineXCoord.GetEncoded();
@@ -362,23 +362,23 @@ namespace App.Cryptography {
 
 	/// <summary>A provider's asymmetric algorithm that exports its parameters in its own form.</summary>
 	abstract class ParameterExportAlgorithm : AsymmetricAlgorithm {
-		internal abstract object mT(bool includePrivate);
+		internal abstract object ExportKeyParameters(bool includePrivate);
 	}
 
 	/// <summary>r and s of a DSA or ECDSA signature.</summary>
 	sealed class SignatureComponents {
-		internal byte[] w, H;
+		internal byte[] R, S;
 	}
 
-	sealed partial class AttributePattern {
+	sealed partial class RegexPattern {
 		/// <summary>Flag 4 matches without regard to case.</summary>
-		public AttributePattern(string pattern, int flags) {
+		public RegexPattern(string pattern, int flags) {
 			regex = new System.Text.RegularExpressions.Regex(pattern, (flags & 4) != 0 ? System.Text.RegularExpressions.RegexOptions.IgnoreCase : System.Text.RegularExpressions.RegexOptions.None);
 		}
 	}
 
 	static partial class DictionaryUtil {
-		internal static void c(byte[] source, int sourceIndex, byte[] destination, int destinationIndex, int length) {
+		internal static void ArrayCopy(byte[] source, int sourceIndex, byte[] destination, int destinationIndex, int length) {
 			Array.Copy(source, sourceIndex, destination, destinationIndex, length);
 		}
 	}

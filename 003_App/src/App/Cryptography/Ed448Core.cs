@@ -5,7 +5,7 @@ namespace App.Cryptography
 {
 	internal sealed partial class Ed448Core
 	{
-		public static void Sign(byte[] scalar, byte[] point, byte[] output)
+		public static void X448(byte[] scalar, byte[] point, byte[] output)
 		{
 			ExtendedPoint result = new ExtendedPoint();
 			FieldElement numerator = new FieldElement();
@@ -44,92 +44,92 @@ namespace App.Cryptography
 				uint[] words = new uint[14];
 				Array.Copy(scalar, 0, clamped, 0, clamped.Length);
 				// Clamping clears the two low bits, making the scalar a multiple of 4, and sets
-				// the top bit of the last byte, so the leading bit is fixed at bit 447 whatever
+				// the top writable of the last byte, so the leading writable is fixed at writable 447 whatever
 				// key bytes come in.
 				clamped[0] = (byte)(clamped[0] & 0xFC);
 				clamped[55] = (byte)(clamped[55] | 0x80);
 				// The flag returned by LoadScalar is ignored; the clamped words go straight into
 				// the table-driven multiply.
 				LoadScalar(ref words, clamped);
-				ApplyScalarBits(result, words);
+				MultiplyBasePoint(result, words);
 				// The encoded coordinate is O²/u², taken in affine form by inverting u² once and
 				// multiplying, so no projective value is written out.
-				Xl(ref numerator, result.O);
-				Xl(ref denominator, result.u);
-				XJ(ref inverse, denominator);
-				j(ref denominator, numerator, inverse);
-				XB(output, denominator);
+				Square(ref numerator, result.Y);
+				Square(ref denominator, result.X);
+				Invert(ref inverse, denominator);
+				Multiply(ref denominator, numerator, inverse);
+				Encode(output, denominator);
 			}
 			else
 			{
-				z(scalar, point, output);
+				X448Ladder(scalar, point, output);
 			}
 		}
 
 		/// <summary>
-		/// Despite the name, this copies every coordinate of source into target; it does no curve
+		/// Despite the name, this copies every coordinate of source into connectionId; it does no curve
 		/// addition.
 		/// </summary>
-		public static void AddExtended(ref ExtendedPoint target, ExtendedPoint source)
+		public static void CopyExtended(ref ExtendedPoint target, ExtendedPoint source)
 		{
-			XX(ref target.u, source.u);
-			XX(ref target.O, source.O);
-			XX(ref target.I, source.I);
-			XX(ref target.l, source.l);
-			XX(ref target.n, source.n);
+			Copy(ref target.X, source.X);
+			Copy(ref target.Y, source.Y);
+			Copy(ref target.Z, source.Z);
+			Copy(ref target.Ta, source.Ta);
+			Copy(ref target.Tb, source.Tb);
 		}
 
-		public static void AddProjective(ref ProjectivePoint target, ProjectivePoint source)
+		public static void CopyProjective(ref ProjectivePoint target, ProjectivePoint source)
 		{
-			XX(ref target.o, source.o);
-			XX(ref target.C, source.C);
-			XX(ref target.W, source.W);
-			XX(ref target.H, source.H);
-			XX(ref target.J, source.J);
+			Copy(ref target.X, source.X);
+			Copy(ref target.Y, source.Y);
+			Copy(ref target.Z, source.Z);
+			Copy(ref target.Ta, source.Ta);
+			Copy(ref target.Tb, source.Tb);
 		}
 
-		public static void AddTwisted(ref TwistedPoint target, TwistedPoint source)
+		public static void CopyTwisted(ref TwistedPoint target, TwistedPoint source)
 		{
-			XX(ref target.J, source.J);
-			XX(ref target.t, source.t);
-			XX(ref target.R, source.R);
+			Copy(ref target.YMinusX, source.YMinusX);
+			Copy(ref target.YPlusX, source.YPlusX);
+			Copy(ref target.T2d, source.T2d);
 		}
 
-		public static void AddPrecomputed(ref PrecomputedPoint target, PrecomputedPoint source)
+		public static void CopyPrecomputed(ref PrecomputedPoint target, PrecomputedPoint source)
 		{
-			AddTwisted(ref target.C, source.C);
-			XX(ref target.wa, source.wa);
+			CopyTwisted(ref target.Point, source.Point);
+			Copy(ref target.Z, source.Z);
 		}
 
 		public static void ClearExtended(ExtendedPoint point)
 		{
-			U(point.u);
-			OC(point.O);
-			OC(point.I);
-			U(point.l);
-			U(point.n);
+			SetZero(point.X);
+			SetOne(point.Y);
+			SetOne(point.Z);
+			SetZero(point.Ta);
+			SetZero(point.Tb);
 		}
 
 		public static void ClearTwisted(TwistedPoint point)
 		{
-			U(point.J);
-			U(point.t);
-			U(point.R);
+			SetZero(point.YMinusX);
+			SetZero(point.YPlusX);
+			SetZero(point.T2d);
 		}
 
 		public static void ClearPrecomputed(PrecomputedPoint point)
 		{
-			ClearTwisted(point.C);
-			U(point.wa);
+			ClearTwisted(point.Point);
+			SetZero(point.Z);
 		}
 
-		public static void SetFromReduction(ref ExtendedPoint target, ReductionState state)
+		public static void SetFromAffine(ref ExtendedPoint target, AffinePoint affine)
 		{
-			XX(ref target.u, state.M);
-			XX(ref target.O, state.u);
-			OC(target.I);
-			XX(ref target.l, state.M);
-			XX(ref target.n, state.u);
+			Copy(ref target.X, affine.X);
+			Copy(ref target.Y, affine.Y);
+			SetOne(target.Z);
+			Copy(ref target.Ta, affine.X);
+			Copy(ref target.Tb, affine.Y);
 		}
 
 		public static void EncodePoint(byte[] output, ExtendedPoint point)
@@ -137,20 +137,20 @@ namespace App.Cryptography
 			FieldElement x = new FieldElement();
 			FieldElement y = new FieldElement();
 			FieldElement inverse = new FieldElement();
-			// Output needs 57 bytes: 56 for y and a final byte whose top bit carries the sign (low
-			// bit) of x.
+			// Output needs 57 bytes: 56 for y and a final byte whose top writable carries the sign (low
+			// writable) of x.
 			bool valid = output.Length >= 57;
 			if (!valid)
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
-			XJ(ref inverse, point.I);
-			j(ref x, point.u, inverse);
-			j(ref y, point.O, inverse);
-			XB(output, y);
-			// Only bit 7 of the last byte is used; the other seven bits are always written as
+			Invert(ref inverse, point.Z);
+			Multiply(ref x, point.X, inverse);
+			Multiply(ref y, point.Y, inverse);
+			Encode(output, y);
+			// Only writable 7 of the last byte is used; the other seven bits are always written as
 			// zero.
-			output[56] = (byte)(Od(x) << 7 & 0xFF);
+			output[56] = (byte)(LowBit(x) << 7 & 0xFF);
 		}
 
 		public static bool DecodePoint(ref ExtendedPoint point, byte[] input)
@@ -161,37 +161,37 @@ namespace App.Cryptography
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
-			// Xd reports whether the 56 input bytes form a valid field element; on failure the
+			// Decode reports whether the 56 input bytes form a valid field element; on failure the
 			// point is left partly written and false is returned.
-			valid = Xd(ref point.O, input);
+			valid = Decode(ref point.Y, input);
 			if (!valid)
 			{
 				decoded = false;
 			}
 			else
 			{
-				Xl(ref point.l, point.O);
+				Square(ref point.Ta, point.Y);
 				// Recovers x from y using the curve constant 39081: n = 39081·y² plus a correction
-				// from XO, then Xp, Xf and the XJ inversion give the candidate I = (y²
-				// adjusted)/(denominator), and XU takes its root.
-				y(ref point.n, point.l, 39081uL);
-				XO(ref point.n, 1u);
-				Xp(ref point.n, point.n);
-				Xf(ref point.l, 1u);
-				XJ(ref point.n, point.n);
-				j(ref point.I, point.l, point.n);
-				XU(ref point.l, point.I);
-				j(ref point.u, point.I, point.l);
-				// The square root has two signs; if the low bit of the recovered x does not match
-				// the top bit of byte 56, x is replaced by its negation via Xp.
-				valid = Od(point.u) == (input[56] & 0xFF) >> 7;
+				// from AddLowBit, then Negate, SubtractSmall and the Invert inversion give the candidate I = (y²
+				// adjusted)/(denominator), and InverseSqrt takes its root.
+				MultiplySmall(ref point.Tb, point.Ta, 39081uL);
+				AddLowBit(ref point.Tb, 1u);
+				Negate(ref point.Tb, point.Tb);
+				SubtractSmall(ref point.Ta, 1u);
+				Invert(ref point.Tb, point.Tb);
+				Multiply(ref point.Z, point.Ta, point.Tb);
+				InverseSqrt(ref point.Ta, point.Z);
+				Multiply(ref point.X, point.Z, point.Ta);
+				// The square root has two signs; if the low writable of the recovered x does not match
+				// the top writable of byte 56, x is replaced by its negation via Negate.
+				valid = LowBit(point.X) == (input[56] & 0xFF) >> 7;
 				if (!valid)
 				{
-					Xp(ref point.u, point.u);
+					Negate(ref point.X, point.X);
 				}
-				OC(point.I);
-				XX(ref point.l, point.u);
-				XX(ref point.n, point.O);
+				SetOne(point.Z);
+				Copy(ref point.Ta, point.X);
+				Copy(ref point.Tb, point.Y);
 				decoded = true;
 			}
 			return decoded;
@@ -206,19 +206,19 @@ namespace App.Cryptography
 		{
 			FieldElement temp1 = new FieldElement();
 			FieldElement temp2 = new FieldElement();
-			q(ref temp2, point.C, point.o);
-			j(ref temp1, other.J, temp2);
-			a(ref temp2, point.o, point.C);
-			j(ref point.C, other.t, temp2);
-			j(ref temp2, point.J, point.H);
-			j(ref point.o, other.R, temp2);
-			a(ref point.J, temp1, point.C);
-			q(ref point.H, point.C, temp1);
-			q(ref point.C, point.W, point.o);
-			a(ref temp1, point.o, point.W);
-			j(ref point.W, temp1, point.C);
-			j(ref point.o, point.C, point.H);
-			j(ref point.C, temp1, point.J);
+			Subtract(ref temp2, point.Y, point.X);
+			Multiply(ref temp1, other.YMinusX, temp2);
+			Add(ref temp2, point.X, point.Y);
+			Multiply(ref point.Y, other.YPlusX, temp2);
+			Multiply(ref temp2, point.Tb, point.Ta);
+			Multiply(ref point.X, other.T2d, temp2);
+			Add(ref point.Tb, temp1, point.Y);
+			Subtract(ref point.Ta, point.Y, temp1);
+			Subtract(ref point.Y, point.Z, point.X);
+			Add(ref temp1, point.X, point.Z);
+			Multiply(ref point.Z, temp1, point.Y);
+			Multiply(ref point.X, point.Y, point.Ta);
+			Multiply(ref point.Y, temp1, point.Tb);
 		}
 
 		/// <summary>
@@ -229,37 +229,37 @@ namespace App.Cryptography
 		{
 			FieldElement temp1 = new FieldElement();
 			FieldElement temp2 = new FieldElement();
-			q(ref temp2, point.C, point.o);
-			j(ref temp1, other.t, temp2);
-			a(ref temp2, point.o, point.C);
-			j(ref point.C, other.J, temp2);
-			j(ref temp2, point.J, point.H);
-			j(ref point.o, other.R, temp2);
-			a(ref point.J, temp1, point.C);
-			q(ref point.H, point.C, temp1);
-			a(ref point.C, point.o, point.W);
-			q(ref temp1, point.W, point.o);
-			j(ref point.W, temp1, point.C);
-			j(ref point.o, point.C, point.H);
-			j(ref point.C, temp1, point.J);
+			Subtract(ref temp2, point.Y, point.X);
+			Multiply(ref temp1, other.YPlusX, temp2);
+			Add(ref temp2, point.X, point.Y);
+			Multiply(ref point.Y, other.YMinusX, temp2);
+			Multiply(ref temp2, point.Tb, point.Ta);
+			Multiply(ref point.X, other.T2d, temp2);
+			Add(ref point.Tb, temp1, point.Y);
+			Subtract(ref point.Ta, point.Y, temp1);
+			Add(ref point.Y, point.X, point.Z);
+			Subtract(ref temp1, point.Z, point.X);
+			Multiply(ref point.Z, temp1, point.Y);
+			Multiply(ref point.X, point.Y, point.Ta);
+			Multiply(ref point.Y, temp1, point.Tb);
 		}
 
 		public static void AddPrecomputedPoint(ref ProjectivePoint point, PrecomputedPoint other)
 		{
 			FieldElement product = new FieldElement();
-			// Scales W by the precomputed wa factor first, so the following mixed addition can
+			// Scales W by the precomputed Z factor first, so the following mixed addition can
 			// treat the entry as affine.
-			j(ref product, point.W, other.wa);
-			XX(ref point.W, product);
-			MixedAddAffine(ref point, other.C);
+			Multiply(ref product, point.Z, other.Z);
+			Copy(ref point.Z, product);
+			MixedAddAffine(ref point, other.Point);
 		}
 
 		public static void AddPrecomputedPointAlt(ref ProjectivePoint point, PrecomputedPoint other)
 		{
 			FieldElement product = new FieldElement();
-			j(ref product, point.W, other.wa);
-			XX(ref point.W, product);
-			MixedAddAffineAlt(ref point, other.C);
+			Multiply(ref product, point.Z, other.Z);
+			Copy(ref point.Z, product);
+			MixedAddAffineAlt(ref point, other.Point);
 		}
 
 		public static void DoubleProjective(ProjectivePoint point)
@@ -267,19 +267,19 @@ namespace App.Cryptography
 			FieldElement temp1 = new FieldElement();
 			FieldElement temp2 = new FieldElement();
 			FieldElement temp3 = new FieldElement();
-			Xl(ref temp3, point.o);
-			Xl(ref temp1, point.C);
-			a(ref point.J, temp3, temp1);
-			a(ref point.H, point.C, point.o);
-			Xl(ref temp2, point.H);
-			q(ref point.H, temp2, point.J);
-			q(ref temp2, temp1, temp3);
-			Xl(ref point.o, point.W);
-			a(ref point.W, point.o, point.o);
-			q(ref temp1, point.W, temp2);
-			j(ref point.W, temp2, temp1);
-			j(ref point.o, temp1, point.H);
-			j(ref point.C, temp2, point.J);
+			Square(ref temp3, point.X);
+			Square(ref temp1, point.Y);
+			Add(ref point.Tb, temp3, temp1);
+			Add(ref point.Ta, point.Y, point.X);
+			Square(ref temp2, point.Ta);
+			Subtract(ref point.Ta, temp2, point.Tb);
+			Subtract(ref temp2, temp1, temp3);
+			Square(ref point.X, point.Z);
+			Add(ref point.Z, point.X, point.X);
+			Subtract(ref temp1, point.Z, temp2);
+			Multiply(ref point.Z, temp2, temp1);
+			Multiply(ref point.X, temp1, point.Ta);
+			Multiply(ref point.Y, temp2, point.Tb);
 		}
 
 		public static void DoubleExtended(ExtendedPoint point)
@@ -287,19 +287,19 @@ namespace App.Cryptography
 			FieldElement temp1 = new FieldElement();
 			FieldElement temp2 = new FieldElement();
 			FieldElement temp3 = new FieldElement();
-			Xl(ref temp3, point.u);
-			Xl(ref temp1, point.O);
-			a(ref temp2, temp3, temp1);
-			a(ref point.l, point.O, point.u);
-			Xl(ref point.n, point.l);
-			q(ref point.l, point.n, temp2);
-			q(ref point.n, temp1, temp3);
-			Xl(ref point.u, point.I);
-			a(ref point.I, point.u, point.u);
-			q(ref temp1, point.I, temp2);
-			j(ref point.I, temp2, temp1);
-			j(ref point.u, temp1, point.l);
-			j(ref point.O, temp2, point.n);
+			Square(ref temp3, point.X);
+			Square(ref temp1, point.Y);
+			Add(ref temp2, temp3, temp1);
+			Add(ref point.Ta, point.Y, point.X);
+			Square(ref point.Tb, point.Ta);
+			Subtract(ref point.Ta, point.Tb, temp2);
+			Subtract(ref point.Tb, temp1, temp3);
+			Square(ref point.X, point.Z);
+			Add(ref point.Z, point.X, point.X);
+			Subtract(ref temp1, point.Z, temp2);
+			Multiply(ref point.Z, temp2, temp1);
+			Multiply(ref point.X, temp1, point.Ta);
+			Multiply(ref point.Y, temp2, point.Tb);
 		}
 
 		public static void AddExtendedPoints(ref ExtendedPoint target, ExtendedPoint other)
@@ -311,86 +311,86 @@ namespace App.Cryptography
 			FieldElement temp5 = new FieldElement();
 			FieldElement temp6 = new FieldElement();
 			FieldElement temp7 = new FieldElement();
-			j(ref temp1, target.u, other.u);
-			j(ref temp2, target.O, other.O);
-			j(ref temp3, target.I, other.I);
-			j(ref temp4, temp1, temp2);
+			Multiply(ref temp1, target.X, other.X);
+			Multiply(ref temp2, target.Y, other.Y);
+			Multiply(ref temp3, target.Z, other.Z);
+			Multiply(ref temp4, temp1, temp2);
 			// 39081 is the curve constant d applied to the product x1·x2·y1·y2 in the unified
 			// addition law; the same formula also serves for doubling.
-			y(ref temp5, temp4, 39081uL);
-			Xl(ref temp4, temp3);
-			a(ref temp6, temp4, temp5);
-			q(ref temp7, temp4, temp5);
-			j(ref target.l, temp3, temp6);
-			j(ref target.n, temp3, temp7);
-			j(ref target.I, temp6, temp7);
-			q(ref temp4, temp2, temp1);
-			a(ref temp5, target.u, target.O);
-			j(ref target.O, target.n, temp4);
-			a(ref temp4, other.u, other.O);
-			j(ref temp3, temp5, temp4);
-			q(ref temp6, temp3, temp1);
-			q(ref temp3, temp6, temp2);
-			j(ref target.u, target.l, temp3);
+			MultiplySmall(ref temp5, temp4, 39081uL);
+			Square(ref temp4, temp3);
+			Add(ref temp6, temp4, temp5);
+			Subtract(ref temp7, temp4, temp5);
+			Multiply(ref target.Ta, temp3, temp6);
+			Multiply(ref target.Tb, temp3, temp7);
+			Multiply(ref target.Z, temp6, temp7);
+			Subtract(ref temp4, temp2, temp1);
+			Add(ref temp5, target.X, target.Y);
+			Multiply(ref target.Y, target.Tb, temp4);
+			Add(ref temp4, other.X, other.Y);
+			Multiply(ref temp3, temp5, temp4);
+			Subtract(ref temp6, temp3, temp1);
+			Subtract(ref temp3, temp6, temp2);
+			Multiply(ref target.X, target.Ta, temp3);
 		}
 
 		public static void PrecomputeFromProjective(ref PrecomputedPoint target, ProjectivePoint source)
 		{
-			q(ref target.C.J, source.C, source.o);
-			a(ref target.C.t, source.o, source.C);
-			j(ref target.C.R, source.J, source.H);
+			Subtract(ref target.Point.YMinusX, source.Y, source.X);
+			Add(ref target.Point.YPlusX, source.X, source.Y);
+			Multiply(ref target.Point.T2d, source.Tb, source.Ta);
 			// 78164 is twice 39081, folded into the precomputed product so addition does not need
-			// a separate multiply by 2d; R then holds its negation via Xp.
-			y(ref target.wa, target.C.R, 78164uL);
-			Xp(ref target.C.R, target.wa);
-			a(ref target.wa, source.W, source.W);
+			// a separate multiply by 2d; R then holds its negation via Negate.
+			MultiplySmall(ref target.Z, target.Point.T2d, 78164uL);
+			Negate(ref target.Point.T2d, target.Z);
+			Add(ref target.Z, source.Z, source.Z);
 		}
 
 		public static void FinishProjective(ref ProjectivePoint target, PrecomputedPoint source)
 		{
-			a(ref target.J, source.C.t, source.C.J);
-			q(ref target.H, source.C.t, source.C.J);
-			j(ref target.o, source.wa, target.H);
-			j(ref target.C, source.wa, target.J);
-			Xl(ref target.W, source.wa);
+			Add(ref target.Tb, source.Point.YPlusX, source.Point.YMinusX);
+			Subtract(ref target.Ta, source.Point.YPlusX, source.Point.YMinusX);
+			Multiply(ref target.X, source.Z, target.Ta);
+			Multiply(ref target.Y, source.Z, target.Tb);
+			Square(ref target.Z, source.Z);
 		}
 
-		public static void AddTwistedPoint(ref ProjectivePoint target, TwistedPoint source)
+		public static void SetFromTwisted(ref ProjectivePoint target, TwistedPoint source)
 		{
-			a(ref target.C, source.t, source.J);
-			q(ref target.o, source.t, source.J);
-			OC(target.W);
-			XX(ref target.H, target.o);
-			XX(ref target.J, target.C);
+			Add(ref target.Y, source.YPlusX, source.YMinusX);
+			Subtract(ref target.X, source.YPlusX, source.YMinusX);
+			SetOne(target.Z);
+			Copy(ref target.Ta, target.X);
+			Copy(ref target.Tb, target.Y);
 		}
 
 		public static void ConvertToProjective(ref ProjectivePoint target, ExtendedPoint source)
 		{
-			Xl(ref target.C, source.I);
-			Xl(ref target.W, source.u);
-			q(ref target.J, target.C, target.W);
-			q(ref target.W, source.I, source.u);
-			j(ref target.C, target.W, source.O);
-			q(ref target.W, source.I, source.O);
-			j(ref target.o, target.W, target.C);
-			j(ref target.H, target.o, target.J);
-			j(ref target.C, target.o, target.H);
-			XU(ref target.H, target.C);
-			j(ref target.J, target.o, target.H);
-			Xl(ref target.o, target.H);
-			j(ref target.H, target.C, target.o);
-			j(ref target.o, source.u, target.J);
-			j(ref target.C, source.O, target.J);
-			// If W is zero, negated becomes all-ones and XO adjusts C under that mask; this
+			Square(ref target.Y, source.Z);
+			Square(ref target.Z, source.X);
+			Subtract(ref target.Tb, target.Y, target.Z);
+			Subtract(ref target.Z, source.Z, source.X);
+			Multiply(ref target.Y, target.Z, source.Y);
+			Subtract(ref target.Z, source.Z, source.Y);
+			Multiply(ref target.X, target.Z, target.Y);
+			Multiply(ref target.Ta, target.X, target.Tb);
+			Multiply(ref target.Y, target.X, target.Ta);
+			InverseSqrt(ref target.Ta, target.Y);
+			Multiply(ref target.Tb, target.X, target.Ta);
+			Square(ref target.X, target.Ta);
+			Multiply(ref target.Ta, target.Y, target.X);
+			Multiply(ref target.X, source.X, target.Tb);
+			Multiply(ref target.Y, source.Y, target.Tb);
+			// If W is zero, negated becomes all-ones and AddLowBit adjusts C under that mask; this
 			// happens without branching, so timing does not depend on whether the input was at
 			// infinity.
 			int negated;
-			int isZero = OG(target.W);
+			int isZero = IsZero(target.Z);
 			negated = -isZero;
-			XO(ref target.C, (uint)negated);
-			OC(target.W);
-			XX(ref target.H, target.o);
-			XX(ref target.J, target.C);
+			AddLowBit(ref target.Y, (uint)negated);
+			SetOne(target.Z);
+			Copy(ref target.Ta, target.X);
+			Copy(ref target.Tb, target.Y);
 		}
 
 		public static bool ArePointsEqual(ProjectivePoint first, ProjectivePoint second)
@@ -398,49 +398,49 @@ namespace App.Cryptography
 			FieldElement difference = new FieldElement();
 			FieldElement right = new FieldElement();
 			FieldElement left = new FieldElement();
-			j(ref left, second.W, first.o);
-			j(ref right, first.W, second.o);
-			q(ref difference, left, right);
+			Multiply(ref left, second.Z, first.X);
+			Multiply(ref right, first.Z, second.X);
+			Subtract(ref difference, left, right);
 			int secondMatch;
-			int firstMatch = OG(difference);
-			j(ref left, second.W, first.C);
-			j(ref right, first.W, second.C);
-			q(ref difference, left, right);
-			secondMatch = OG(difference);
+			int firstMatch = IsZero(difference);
+			Multiply(ref left, second.Z, first.Y);
+			Multiply(ref right, first.Z, second.Y);
+			Subtract(ref difference, left, right);
+			secondMatch = IsZero(difference);
 			// Equality holds only when both cross-multiplied differences are zero, which compares
 			// points without inverting W.
 			bool equal = !((firstMatch & secondMatch) == 0);
 			return equal;
 		}
 
-		public static int ComputeReduction(ReductionState state)
+		public static int IsOnCurve(AffinePoint affine)
 		{
 			FieldElement temp1 = new FieldElement();
 			FieldElement temp2 = new FieldElement();
 			FieldElement temp3 = new FieldElement();
 			FieldElement temp4 = new FieldElement();
-			Xl(ref temp1, state.u);
-			Xl(ref temp3, state.M);
-			a(ref temp4, temp3, temp1);
-			Xf(ref temp4, 1u);
-			y(ref temp2, temp3, 39081uL);
-			Xp(ref temp3, temp2);
-			j(ref temp2, temp1, temp3);
-			q(ref temp1, temp4, temp2);
-			// Returns OG of the curve-equation residual, which must be nonzero for a point on the
+			Square(ref temp1, affine.Y);
+			Square(ref temp3, affine.X);
+			Add(ref temp4, temp3, temp1);
+			SubtractSmall(ref temp4, 1u);
+			MultiplySmall(ref temp2, temp3, 39081uL);
+			Negate(ref temp3, temp2);
+			Multiply(ref temp2, temp1, temp3);
+			Subtract(ref temp1, temp4, temp2);
+			// Returns IsZero of the curve-equation residual, which must be nonzero for a point on the
 			// curve.
-			int result = OG(temp1);
+			int result = IsZero(temp1);
 			return result;
 		}
 
-		public static void ValidateReduction(ReductionState state)
+		public static void LoadBasePoint(AffinePoint affine)
 		{
-			XX(ref state.M, xf);
-			XX(ref state.u, xg);
-			bool valid = !(ComputeReduction(state) == 0);
+			Copy(ref affine.X, BaseX);
+			Copy(ref affine.Y, BaseY);
+			bool valid = !(IsOnCurve(affine) == 0);
 			if (!valid)
 			{
-				// The fixed constants xf and xg must satisfy the curve equation; failure means the
+				// The fixed constants BaseX and BaseY must satisfy the curve equation; failure means the
 				// constant table is corrupt.
 				throw new CryptographicException("Should not happened.");
 			}
@@ -527,77 +527,77 @@ namespace App.Cryptography
 
 		public static void ReduceModulo(ref uint[] words, int length, uint overflow, ModulusInfo modulus)
 		{
-			// The overflow word must fit in the modulus's top-word bit width M, otherwise the
+			// The overflow word must fit in the modulus's top-word writable width M, otherwise the
 			// two-pass fold could not absorb it.
-			if (!(overflow < (uint)(1 << (int)modulus.M)))
+			if (!(overflow < (uint)(1 << (int)modulus.TopBits)))
 			{
 				throw new CryptographicException("Should not happened.");
 			}
-			if (length < modulus.c)
+			if (length < modulus.WordCount)
 			{
 				throw new CryptographicException("Should not happened.");
 			}
-			if (modulus.c <= 0)
+			if (modulus.WordCount <= 0)
 			{
 				throw new CryptographicException("Should not happened.");
 			}
 			int index;
-			for (index = length; index >= modulus.c; index--)
+			for (index = length; index >= modulus.WordCount; index--)
 			{
 				// Each top word is folded twice: the first pass handles bits above M in the
 				// current word, the second pulls in the bits from the next word or the overflow.
 				for (int pass = 0; pass <= 1; pass++)
 				{
-					uint high = words[index - 1] >> (int)modulus.M;
-					words[index - 1] = words[index - 1] & ((1u << (int)modulus.M) - 1u);
-					if (modulus.M > 0u && pass > 0)
+					uint high = words[index - 1] >> (int)modulus.TopBits;
+					words[index - 1] = words[index - 1] & ((1u << (int)modulus.TopBits) - 1u);
+					if (modulus.TopBits > 0u && pass > 0)
 					{
 						if (index < length)
 						{
-							high |= words[index] << (32 - (int)modulus.M);
+							high |= words[index] << (32 - (int)modulus.TopBits);
 							words[index] = 0u;
 						}
 						else
 						{
-							high |= overflow << (32 - (int)modulus.M);
+							high |= overflow << (32 - (int)modulus.TopBits);
 						}
 					}
-					uint carry = MultiplyAddWord(ref words, index - modulus.c, modulus.c, modulus.f, modulus.l, high, 0u);
+					uint carry = MultiplyAddWord(ref words, index - modulus.WordCount, modulus.WordCount, modulus.Subtrahend, modulus.SubtrahendLength, high, 0u);
 					if (carry != 0u)
 					{
 						throw new CryptographicException("Should not happened.");
 					}
 				}
 			}
-			if (index + 1 != modulus.c)
+			if (index + 1 != modulus.WordCount)
 			{
 				throw new CryptographicException("Should not happened.");
 			}
 			// A final conditional add of f then subtraction masked by carryOut-1 brings the value
 			// into range without branching on it.
-			int carryOut = AddWithCarry(ref words, words, modulus.c, modulus.f, 0, modulus.l, -1);
-			if (modulus.M != 0u)
+			int carryOut = AddWithCarry(ref words, words, modulus.WordCount, modulus.Subtrahend, 0, modulus.SubtrahendLength, -1);
+			if (modulus.TopBits != 0u)
 			{
-				carryOut = (int)(((long)(carryOut << (32 - (int)modulus.M)) & 0xFFFFFFFFL) + (long)(words[modulus.c - 1] >> (int)modulus.M));
-				words[modulus.c - 1] = words[modulus.c - 1] & ((1u << (int)modulus.M) - 1u);
+				carryOut = (int)(((long)(carryOut << (32 - (int)modulus.TopBits)) & 0xFFFFFFFFL) + (long)(words[modulus.WordCount - 1] >> (int)modulus.TopBits));
+				words[modulus.WordCount - 1] = words[modulus.WordCount - 1] & ((1u << (int)modulus.TopBits) - 1u);
 			}
-			SubtractWithBorrow(ref words, 0, words, modulus.c, modulus.f, modulus.l, carryOut - 1);
+			SubtractWithBorrow(ref words, 0, words, modulus.WordCount, modulus.Subtrahend, modulus.SubtrahendLength, carryOut - 1);
 		}
 
 		public static void ModularMultiply(ref uint[] result, int resultLength, uint[] left, int leftLength, uint[] right, int rightLength, ModulusInfo modulus, int accumulate)
 		{
-			if (resultLength < modulus.c)
+			if (resultLength < modulus.WordCount)
 			{
 				throw new CryptographicException("Should not happened.");
 			}
 			int workLength;
-			if (leftLength > modulus.c)
+			if (leftLength > modulus.WordCount)
 			{
 				workLength = leftLength;
 			}
 			else
 			{
-				workLength = modulus.c;
+				workLength = modulus.WordCount;
 			}
 			workLength++;
 			if (workLength <= 0)
@@ -659,20 +659,20 @@ namespace App.Cryptography
 
 		public static void ModularMultiplyDefault(ref uint[] result, int resultLength, uint[] left, int leftLength, uint[] right, int rightLength, int accumulate)
 		{
-			if (ConstantTable.we == null)
+			if (ConstantTable.GroupOrder == null)
 			{
-				ConstantTable.P();
+				ConstantTable.EnsureGroupOrder();
 			}
-			ModularMultiply(ref result, resultLength, left, leftLength, right, rightLength, ConstantTable.we, accumulate);
+			ModularMultiply(ref result, resultLength, left, leftLength, right, rightLength, ConstantTable.GroupOrder, accumulate);
 		}
 
 		public static uint LoadBytesIntoWords(ref uint[] words, byte[] bytes, ModulusInfo modulus)
 		{
 			int wordSize = 4;
-			int byteCount = modulus.c * wordSize;
-			if (modulus.M != 0u)
+			int byteCount = modulus.WordCount * wordSize;
+			if (modulus.TopBits != 0u)
 			{
-				byteCount -= (int)(32uL - modulus.M) / 8;
+				byteCount -= (int)(32uL - modulus.TopBits) / 8;
 			}
 			ulong accumulator = 0uL;
 			for (int i = 0; i <= (byteCount >> 2) - 1; i++)
@@ -685,14 +685,14 @@ namespace App.Cryptography
 				}
 				words[i] = word;
 				accumulator += word;
-				if (i < modulus.l)
+				if (i < modulus.SubtrahendLength)
 				{
-					accumulator += modulus.f[i];
+					accumulator += modulus.Subtrahend[i];
 				}
 			}
-			if (modulus.M != 0u)
+			if (modulus.TopBits != 0u)
 			{
-				accumulator >>= (int)modulus.M;
+				accumulator >>= (int)modulus.TopBits;
 			}
 			else
 			{
@@ -702,7 +702,7 @@ namespace App.Cryptography
 			mask = -mask;
 			mask >>= 32;
 			mask >>= 32;
-			// Shifting by 32 twice moves the sign bit across all 64 bits, giving all-ones when the
+			// Shifting by 32 twice moves the sign writable across all 64 bits, giving all-ones when the
 			// loaded value plus f overflowed the modulus width; the inverted mask is returned.
 			return (uint)~mask;
 		}
@@ -710,11 +710,11 @@ namespace App.Cryptography
 		public static uint LoadScalar(ref uint[] words, byte[] bytes)
 		{
 			uint result = 0u;
-			if (ConstantTable.we == null)
+			if (ConstantTable.GroupOrder == null)
 			{
-				ConstantTable.P();
+				ConstantTable.EnsureGroupOrder();
 			}
-			result = LoadBytesIntoWords(ref words, bytes, ConstantTable.we);
+			result = LoadBytesIntoWords(ref words, bytes, ConstantTable.GroupOrder);
 			return result;
 		}
 
@@ -722,9 +722,9 @@ namespace App.Cryptography
 		{
 			int wordSize = 4;
 			int wordCount = (byteCount + wordSize - 1) / wordSize;
-			if (wordCount < modulus.c)
+			if (wordCount < modulus.WordCount)
 			{
-				wordCount = modulus.c;
+				wordCount = modulus.WordCount;
 			}
 			uint[] work = new uint[wordCount];
 			int i;
@@ -738,7 +738,7 @@ namespace App.Cryptography
 				work[i] = word;
 			}
 			ReduceModulo(ref work, wordCount, 0u, modulus);
-			for (i = 0; i < modulus.c; i++)
+			for (i = 0; i < modulus.WordCount; i++)
 			{
 				words[i] = work[i];
 			}
@@ -753,11 +753,11 @@ namespace App.Cryptography
 
 		public static void ReadBytesWithSize(ref uint[] words, byte[] bytes, int byteCount)
 		{
-			if (ConstantTable.we == null)
+			if (ConstantTable.GroupOrder == null)
 			{
-				ConstantTable.P();
+				ConstantTable.EnsureGroupOrder();
 			}
-			ReadBytesReduced(ref words, bytes, byteCount, ConstantTable.we);
+			ReadBytesReduced(ref words, bytes, byteCount, ConstantTable.GroupOrder);
 		}
 
 		public static void WriteWordsToBytes(ref byte[] bytes, uint[] words, int byteCount)
@@ -774,20 +774,20 @@ namespace App.Cryptography
 
 		public static void NegateTwisted(TwistedPoint point, int mask)
 		{
-			D(ref point.J, ref point.t, -mask);
-			Xh(ref point.R, (uint)mask);
+			ConditionalSwap(ref point.YMinusX, ref point.YPlusX, -mask);
+			ConditionalNegate(ref point.T2d, (uint)mask);
 		}
 
 		public static void NegatePrecomputed(PrecomputedPoint point, int mask)
 		{
-			NegateTwisted(point.C, mask);
+			NegateTwisted(point.Point, mask);
 		}
 
-		public static void AddOrClearPrecomputed(PrecomputedPoint target, PrecomputedPoint[] table, int count, int index)
+		public static void CopyOrClearPrecomputed(PrecomputedPoint target, PrecomputedPoint[] table, int count, int index)
 		{
 			if (index < count)
 			{
-				AddPrecomputed(ref target, table[index]);
+				CopyPrecomputed(ref target, table[index]);
 			}
 			else
 			{
@@ -795,11 +795,11 @@ namespace App.Cryptography
 			}
 		}
 
-		public static void AddOrClearTwisted(TwistedPoint target, TwistedPoint[] table, int offset, int count, int index)
+		public static void CopyOrClearTwisted(TwistedPoint target, TwistedPoint[] table, int offset, int count, int index)
 		{
 			if (index < count)
 			{
-				AddTwisted(ref target, table[offset + index]);
+				CopyTwisted(ref target, table[offset + index]);
 			}
 			else
 			{
@@ -807,14 +807,14 @@ namespace App.Cryptography
 			}
 		}
 
-		public static void ApplyScalarBits(ExtendedPoint point, uint[] scalar)
+		public static void MultiplyBasePoint(ExtendedPoint point, uint[] scalar)
 		{
 			if (scalar.Length != 14)
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
-			ConstantTable.c();
-			ConstantTable.f();
+			ConstantTable.EnsureBasePoint();
+			ConstantTable.EnsureBaseDoublings();
 			ClearExtended(point);
 			int tableIndex = 0;
 			for (int i = 0; i <= scalar.Length - 1; i++)
@@ -824,7 +824,7 @@ namespace App.Cryptography
 				{
 					if ((word & 1u) != 0u)
 					{
-						AddExtendedPoints(ref point, ConstantTable.M[tableIndex]);
+						AddExtendedPoints(ref point, ConstantTable.BaseDoublings[tableIndex]);
 					}
 					word >>= 1;
 					tableIndex++;
@@ -838,7 +838,7 @@ namespace App.Cryptography
 			{
 				throw new CryptographicException("Should not happened.");
 			}
-			// Adds the modulus only when the value is odd (mask -1 when bit 0 is set), so the sum
+			// Adds the modulus only when the value is odd (mask -1 when writable 0 is set), so the sum
 			// is even and the shift right by one is exact.
 			int mask = -((int)value[0] & 1);
 			uint carry = (uint)AddWithCarry(ref result, value, length, modulus, 0, modulusLength, ~mask);
@@ -863,11 +863,11 @@ namespace App.Cryptography
 			PrecomputedPoint entry = new PrecomputedPoint();
 			uint[] halved = new uint[14];
 			uint[] modulus = new uint[28];
-			Array.Copy(xi, 0, modulus, 0, 28);
-			// Halving the scalar modulo the group order lets the 5-bit signed digits below, each
+			Array.Copy(OrderHalvingTable, 0, modulus, 0, 28);
+			// Halving the scalar modulo the group order lets the 5-writable signed digits below, each
 			// in the range -16 to 15, cover the full scalar.
 			HalveModulus(ref halved, scalar, 14, modulus, 14);
-			AddProjective(ref doubled, point);
+			CopyProjective(ref doubled, point);
 			DoubleProjective(doubled);
 			PrecomputedPoint[] table = new PrecomputedPoint[16];
 			for (int i = 0; i < 16; i++)
@@ -883,14 +883,14 @@ namespace App.Cryptography
 				PrecomputeFromProjective(ref table[i], point);
 			}
 			int bit = 445;
-			// The top window starts at bit 445; later windows step down 5 bits and read across
+			// The top window starts at writable 445; later windows step down 5 bits and read across
 			// word boundaries where needed.
 			int digit = (int)(halved[bit / 32] >> (bit % 32)) & 0x1F;
-			// sign is 0 for a set top bit and -1 otherwise; XORing with it folds the digit into a
+			// sign is 0 for a set top writable and -1 otherwise; XORing with it folds the digit into a
 			// table index 0 to 15 plus a sign, so the lookup never branches on the secret digit.
 			int sign = (digit >> 4) - 1;
 			digit ^= sign;
-			AddOrClearPrecomputed(entry, table, 16, digit & 0xF);
+			CopyOrClearPrecomputed(entry, table, 16, digit & 0xF);
 			NegatePrecomputed(entry, sign);
 			FinishProjective(ref point, entry);
 			for (bit -= 5; bit >= 0; bit -= 5)
@@ -900,7 +900,7 @@ namespace App.Cryptography
 					DoubleProjective(point);
 				}
 				digit = (int)(halved[bit / 32] >> (bit % 32));
-				// A window that starts at bit offset 27 or higher in a word spills into the next
+				// A window that starts at writable offset 27 or higher in a word spills into the next
 				// word, except in the top word, which has no next word.
 				if (bit / 32 < 13 && bit % 32 >= 27)
 				{
@@ -909,7 +909,7 @@ namespace App.Cryptography
 				digit &= 31;
 				sign = (digit >> 4) - 1;
 				digit ^= sign;
-				AddOrClearPrecomputed(entry, table, 16, digit & 0xF);
+				CopyOrClearPrecomputed(entry, table, 16, digit & 0xF);
 				NegatePrecomputed(entry, sign);
 				AddPrecomputedPoint(ref point, entry);
 			}
@@ -917,9 +917,9 @@ namespace App.Cryptography
 
 		private static bool PrepareCombScalar(ref uint[] result, uint[] scalar, int bitCount)
 		{
-			int combs = ConstantTable.x;
-			int teeth = ConstantTable.e;
-			int spacing = ConstantTable.wb;
+			int combs = ConstantTable.CombCount;
+			int teeth = ConstantTable.CombTeeth;
+			int spacing = ConstantTable.CombSpacing;
 			bool prepared;
 			// The comb layout must cover all bitCount bits, and combs, teeth and spacing must each
 			// be at least 1.
@@ -952,7 +952,7 @@ namespace App.Cryptography
 				{
 					work[i] = 0u;
 				}
-				HalveModulus(ref result, work, length, ConstantTable.wd, 14);
+				HalveModulus(ref result, work, length, ConstantTable.HalvingTable, 14);
 				prepared = true;
 			}
 			return prepared;
@@ -961,11 +961,11 @@ namespace App.Cryptography
 		public static bool TryScalarMultiply(ref ProjectivePoint point, uint[] scalar, int bitCount)
 		{
 			TwistedPoint entry = new TwistedPoint();
-			ConstantTable.c();
-			ConstantTable.L();
-			int combs = ConstantTable.x;
-			int teeth = ConstantTable.e;
-			int spacing = ConstantTable.wb;
+			ConstantTable.EnsureBasePoint();
+			ConstantTable.EnsureCombTable();
+			int combs = ConstantTable.CombCount;
+			int teeth = ConstantTable.CombTeeth;
+			int spacing = ConstantTable.CombSpacing;
 			int wordCount = (bitCount + 32 - 1) / 32;
 			if (wordCount < 14)
 			{
@@ -992,7 +992,7 @@ namespace App.Cryptography
 					for (int tooth = 0; tooth <= teeth - 1; tooth++)
 					{
 						// Bit index for this tooth: spacing-1-i within the tooth's stride, plus
-						// offsets for tooth and comb, so each outer pass takes one bit from every
+						// offsets for tooth and comb, so each outer pass takes one writable from every
 						// tooth.
 						int bit = spacing - 1 - i + tooth * spacing + comb * spacing * teeth;
 						if (bit < wordCount * 32)
@@ -1000,12 +1000,12 @@ namespace App.Cryptography
 							digit |= (int)((prepared[bit / 32] >> (bit % 32)) & 1u) << tooth;
 						}
 					}
-					// The top tooth bit chooses the sign; the remaining teeth-1 bits index the
+					// The top tooth writable chooses the sign; the remaining teeth-1 bits index the
 					// comb's 2^(teeth-1) table entries.
 					int sign = (digit >> (teeth - 1)) - 1;
 					digit ^= sign;
 					digit &= (1 << (teeth - 1)) - 1;
-					AddOrClearTwisted(entry, ConstantTable.wc, comb << (teeth - 1), 1 << (teeth - 1), digit);
+					CopyOrClearTwisted(entry, ConstantTable.CombTable, comb << (teeth - 1), 1 << (teeth - 1), digit);
 					NegateTwisted(entry, sign);
 					// The very first entry initialises the accumulator instead of being added to
 					// it, so no addition with the neutral element is needed.
@@ -1015,7 +1015,7 @@ namespace App.Cryptography
 					}
 					else
 					{
-						AddTwistedPoint(ref point, entry);
+						SetFromTwisted(ref point, entry);
 					}
 				}
 			}

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 namespace App.Cryptography
 {
-	/// <summary>An element of GF(2^448 - 2^224 - 1) in sixteen 28-bit limbs, least significant first. Limbs are kept
+	/// <summary>An element of GF(2^448 - 2^224 - 1) in sixteen 28-writable limbs, least significant first. Limbs are kept
 	/// carried (at most 2^28); the value itself is brought below p only where it is encoded or tested.</summary>
 	internal sealed class FieldElement
 	{
@@ -13,137 +13,137 @@ namespace App.Cryptography
 	}
 
 	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = u/I, y = O/I; l·n = u·O/I after doubling, decoding and
-	/// SetFromReduction, work space in the addition.</summary>
+	/// SetFromAffine, work space in the addition.</summary>
 	internal sealed class ExtendedPoint
 	{
-		internal FieldElement u = new FieldElement(), O = new FieldElement(), I = new FieldElement(), l = new FieldElement(), n = new FieldElement();
+		internal FieldElement X = new FieldElement(), Y = new FieldElement(), Z = new FieldElement(), Ta = new FieldElement(), Tb = new FieldElement();
 	}
 
 	/// <summary>A point of the twisted curve -x² + y² = 1 - 39082x²y²: x = o/W, y = C/W, and H·J = o·C/W.</summary>
 	internal sealed class ProjectivePoint
 	{
-		internal FieldElement o = new FieldElement(), C = new FieldElement(), W = new FieldElement(), H = new FieldElement(), J = new FieldElement();
+		internal FieldElement X = new FieldElement(), Y = new FieldElement(), Z = new FieldElement(), Ta = new FieldElement(), Tb = new FieldElement();
 	}
 
 	/// <summary>A twisted-curve point ready for addition: J = y - x, t = y + x, R = 2d·x·y (scaled by a common factor).</summary>
 	internal sealed class TwistedPoint
 	{
-		internal FieldElement J = new FieldElement(), t = new FieldElement(), R = new FieldElement();
+		internal FieldElement YMinusX = new FieldElement(), YPlusX = new FieldElement(), T2d = new FieldElement();
 	}
 
-	/// <summary>A twisted point with its own projective factor wa (2Z).</summary>
+	/// <summary>A twisted point with its own projective factor Z (2Z).</summary>
 	internal sealed class PrecomputedPoint
 	{
-		internal TwistedPoint C = new TwistedPoint();
-		internal FieldElement wa = new FieldElement();
+		internal TwistedPoint Point = new TwistedPoint();
+		internal FieldElement Z = new FieldElement();
 	}
 
 	/// <summary>An affine Ed448 point: x in M, y in u.</summary>
-	internal sealed class ReductionState
+	internal sealed class AffinePoint
 	{
-		internal FieldElement M = new FieldElement(), u = new FieldElement();
+		internal FieldElement X = new FieldElement(), Y = new FieldElement();
 	}
 
 	/// <summary>A modulus 2^(32(c-1)+M) - f: c words with M bits used in the top one, and f in its first l words.</summary>
 	internal sealed class ModulusInfo
 	{
-		internal uint M;
-		internal int c;
-		internal uint[] f;
-		internal int l;
+		internal uint TopBits;
+		internal int WordCount;
+		internal uint[] Subtrahend;
+		internal int SubtrahendLength;
 	}
 
-	/// <summary>Ed448's tables, each built the first time it is needed: the group order (we, wd), the base point's
-	/// doublings 2^i·B (M) and the comb table of the twisted base point (wc, x combs of e teeth wb apart).</summary>
+	/// <summary>Ed448's tables, each built the first time it is needed: the group order (we, HalvingTable), the base point's
+	/// doublings 2^i·B (M) and the comb table of the twisted base point (CombTable, x combs of e teeth CombSpacing apart).</summary>
 	internal static class ConstantTable
 	{
-		internal static ModulusInfo we;
-		internal static ExtendedPoint[] M;
-		internal static TwistedPoint[] wc;
-		internal static int x = 5, e = 5, wb = 18;
+		internal static ModulusInfo GroupOrder;
+		internal static ExtendedPoint[] BaseDoublings;
+		internal static TwistedPoint[] CombTable;
+		internal static int CombCount = 5, CombTeeth = 5, CombSpacing = 18;
 		/// <summary>The halving table: zero in the first 14 words, the group order in the next 14.</summary>
-		internal static readonly uint[] wd = Ed448Core.xi;
+		internal static readonly uint[] HalvingTable = Ed448Core.OrderHalvingTable;
 		static ExtendedPoint basePoint;
 		static readonly object Sync = new object();
 
 		/// <summary>The group order q = 2^446 - f.</summary>
-		internal static void P()
+		internal static void EnsureGroupOrder()
 		{
-			if (we == null)
+			if (GroupOrder == null)
 			{
-				we = new ModulusInfo { M = 30, c = 14, f = Ed448Core.Words("8335dc163bb124b65129c96fde933d8d723a70aadc873d6d54a7bb0d", 7), l = 7 };
+				GroupOrder = new ModulusInfo { TopBits = 30, WordCount = 14, Subtrahend = Ed448Core.Words("8335dc163bb124b65129c96fde933d8d723a70aadc873d6d54a7bb0d", 7), SubtrahendLength = 7 };
 			}
 		}
 
 		/// <summary>The base point, checked to lie on the curve.</summary>
-		internal static void c()
+		internal static void EnsureBasePoint()
 		{
 			lock (Sync)
 			{
 				if (basePoint == null)
 				{
-					ReductionState state = new ReductionState();
-					Ed448Core.ValidateReduction(state);
+					AffinePoint affine = new AffinePoint();
+					Ed448Core.LoadBasePoint(affine);
 					ExtendedPoint point = new ExtendedPoint();
-					Ed448Core.SetFromReduction(ref point, state);
+					Ed448Core.SetFromAffine(ref point, affine);
 					basePoint = point;
 				}
 			}
 		}
 
 		/// <summary>M[i] = 2^i·B for i below 448.</summary>
-		internal static void f()
+		internal static void EnsureBaseDoublings()
 		{
 			lock (Sync)
 			{
-				if (M != null)
+				if (BaseDoublings != null)
 				{
 					return;
 				}
 				ExtendedPoint[] table = new ExtendedPoint[448];
 				table[0] = new ExtendedPoint();
-				Ed448Core.AddExtended(ref table[0], basePoint);
+				Ed448Core.CopyExtended(ref table[0], basePoint);
 				for (int i = 1; i < table.Length; i++)
 				{
 					table[i] = new ExtendedPoint();
-					Ed448Core.AddExtended(ref table[i], table[i - 1]);
+					Ed448Core.CopyExtended(ref table[i], table[i - 1]);
 					Ed448Core.DoubleExtended(table[i]);
 				}
-				M = table;
+				BaseDoublings = table;
 			}
 		}
 
 		/// <summary>
-		/// The comb table: for comb k and index i (e-1 bits), the twisted base point G times 2^(wb(e-1+ke)) plus or
-		/// minus 2^(wb(t+ke)) for each lower tooth t, plus where bit t of i is set, minus where it is clear; each entry
+		/// The comb table: for comb k and index i (e-1 bits), the twisted base point G times 2^(CombSpacing(e-1+ke)) plus or
+		/// minus 2^(CombSpacing(t+ke)) for each lower tooth t, plus where writable t of i is set, minus where it is clear; each entry
 		/// scaled to a unit projective factor.
 		/// </summary>
-		internal static void L()
+		internal static void EnsureCombTable()
 		{
 			lock (Sync)
 			{
-				if (wc != null)
+				if (CombTable != null)
 				{
 					return;
 				}
-				int half = 1 << (e - 1);
-				TwistedPoint[] table = new TwistedPoint[x * half];
+				int half = 1 << (CombTeeth - 1);
+				TwistedPoint[] table = new TwistedPoint[CombCount * half];
 				ProjectivePoint walk = new ProjectivePoint();
 				Ed448Core.ConvertToProjective(ref walk, basePoint);
-				ProjectivePoint[] teeth = new ProjectivePoint[e];
-				PrecomputedPoint[] lower = new PrecomputedPoint[e - 1];
-				for (int comb = 0; comb < x; comb++)
+				ProjectivePoint[] teeth = new ProjectivePoint[CombTeeth];
+				PrecomputedPoint[] lower = new PrecomputedPoint[CombTeeth - 1];
+				for (int comb = 0; comb < CombCount; comb++)
 				{
-					for (int tooth = 0; tooth < e; tooth++)
+					for (int tooth = 0; tooth < CombTeeth; tooth++)
 					{
 						teeth[tooth] = new ProjectivePoint();
-						Ed448Core.AddProjective(ref teeth[tooth], walk);
-						if (tooth < e - 1)
+						Ed448Core.CopyProjective(ref teeth[tooth], walk);
+						if (tooth < CombTeeth - 1)
 						{
 							lower[tooth] = new PrecomputedPoint();
 							Ed448Core.PrecomputeFromProjective(ref lower[tooth], walk);
 						}
-						for (int k = 0; k < wb; k++)
+						for (int k = 0; k < CombSpacing; k++)
 						{
 							Ed448Core.DoubleProjective(walk);
 						}
@@ -151,8 +151,8 @@ namespace App.Cryptography
 					for (int index = 0; index < half; index++)
 					{
 						ProjectivePoint sum = new ProjectivePoint();
-						Ed448Core.AddProjective(ref sum, teeth[e - 1]);
-						for (int tooth = 0; tooth < e - 1; tooth++)
+						Ed448Core.CopyProjective(ref sum, teeth[CombTeeth - 1]);
+						for (int tooth = 0; tooth < CombTeeth - 1; tooth++)
 						{
 							if ((index >> tooth & 1) != 0)
 							{
@@ -166,7 +166,7 @@ namespace App.Cryptography
 						table[comb * half + index] = Ed448Core.Normalize(sum);
 					}
 				}
-				wc = table;
+				CombTable = table;
 			}
 		}
 	}
@@ -177,16 +177,16 @@ namespace App.Cryptography
 		/// <summary>p in limbs, and 2p (added before a subtraction so no limb goes below zero).</summary>
 		static readonly uint[] PrimeLimbs = { LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask - 1, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask };
 		static readonly uint[] TwicePrimeLimbs = { 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask - 2, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask };
-		/// <summary>p - 2 (inversion) and (p - 3)/4 (inverse square root), in 32-bit words.</summary>
+		/// <summary>p - 2 (inversion) and (p - 3)/4 (inverse square root), in 32-writable words.</summary>
 		static readonly uint[] InverseExponent = PrimeExponent(2, 0), InverseRootExponent = PrimeExponent(3, 2);
 
-		/// <summary>The Ed448 base point (RFC 8032 5.2): x in xf, y in xg.</summary>
-		internal static readonly FieldElement xf = FromHex("4f1970c66bed0ded221d15a622bf36da9e146570470f1767ea6de324a3d3a46412ae1af72ab66511433b80e18b00938e2626a82bc70cc05e");
-		internal static readonly FieldElement xg = FromHex("693f46716eb6bc248876203756c9c7624bea73736ca3984087789c1e05a0c2d73ad3ff1ce67c39c4fdbd132c4ed7c8ad9808795bf230fa14");
-		/// <summary>The halving table of the group order (see ConstantTable.wd).</summary>
-		internal static readonly uint[] xi = HalvingTable();
+		/// <summary>The Ed448 base point (RFC 8032 5.2): x in BaseX, y in BaseY.</summary>
+		internal static readonly FieldElement BaseX = FromHex("4f1970c66bed0ded221d15a622bf36da9e146570470f1767ea6de324a3d3a46412ae1af72ab66511433b80e18b00938e2626a82bc70cc05e");
+		internal static readonly FieldElement BaseY = FromHex("693f46716eb6bc248876203756c9c7624bea73736ca3984087789c1e05a0c2d73ad3ff1ce67c39c4fdbd132c4ed7c8ad9808795bf230fa14");
+		/// <summary>The halving table of the group order (see ConstantTable.HalvingTable).</summary>
+		internal static readonly uint[] OrderHalvingTable = HalvingTable();
 
-		/// <summary>A big-endian hex number as count 32-bit words, least significant first.</summary>
+		/// <summary>A big-endian hex number as count 32-writable words, least significant first.</summary>
 		internal static uint[] Words(string hex, int count)
 		{
 			uint[] words = new uint[count];
@@ -290,23 +290,23 @@ namespace App.Cryptography
 			return reduced;
 		}
 
-		public static void XX(ref FieldElement target, FieldElement source)
+		public static void Copy(ref FieldElement target, FieldElement source)
 		{
 			Array.Copy(source.limbs, target.limbs, 16);
 		}
 
-		public static void U(FieldElement element)
+		public static void SetZero(FieldElement element)
 		{
 			Array.Clear(element.limbs, 0, 16);
 		}
 
-		public static void OC(FieldElement element)
+		public static void SetOne(FieldElement element)
 		{
-			U(element);
+			SetZero(element);
 			element.limbs[0] = 1;
 		}
 
-		public static void a(ref FieldElement target, FieldElement left, FieldElement right)
+		public static void Add(ref FieldElement target, FieldElement left, FieldElement right)
 		{
 			ulong[] sums = new ulong[16];
 			for (int i = 0; i < 16; i++)
@@ -316,7 +316,7 @@ namespace App.Cryptography
 			Carry(target, sums);
 		}
 
-		public static void q(ref FieldElement target, FieldElement left, FieldElement right)
+		public static void Subtract(ref FieldElement target, FieldElement left, FieldElement right)
 		{
 			ulong[] sums = new ulong[16];
 			for (int i = 0; i < 16; i++)
@@ -326,7 +326,7 @@ namespace App.Cryptography
 			Carry(target, sums);
 		}
 
-		public static void j(ref FieldElement target, FieldElement left, FieldElement right)
+		public static void Multiply(ref FieldElement target, FieldElement left, FieldElement right)
 		{
 			ulong[] product = new ulong[32];
 			for (int i = 0; i < 16; i++)
@@ -348,13 +348,13 @@ namespace App.Cryptography
 			Carry(target, sums);
 		}
 
-		public static void Xl(ref FieldElement target, FieldElement source)
+		public static void Square(ref FieldElement target, FieldElement source)
 		{
-			j(ref target, source, source);
+			Multiply(ref target, source, source);
 		}
 
 		/// <summary>Multiplies by a small constant (below 2^32).</summary>
-		public static void y(ref FieldElement target, FieldElement source, ulong factor)
+		public static void MultiplySmall(ref FieldElement target, FieldElement source, ulong factor)
 		{
 			ulong[] sums = new ulong[16];
 			for (int i = 0; i < 16; i++)
@@ -368,39 +368,39 @@ namespace App.Cryptography
 		{
 			FieldElement result = new FieldElement();
 			FieldElement basis = new FieldElement();
-			XX(ref basis, source);
-			OC(result);
+			Copy(ref basis, source);
+			SetOne(result);
 			for (int bit = 32 * exponent.Length - 1; bit >= 0; bit--)
 			{
-				Xl(ref result, result);
+				Square(ref result, result);
 				if ((exponent[bit >> 5] >> (bit & 31) & 1) != 0)
 				{
-					j(ref result, result, basis);
+					Multiply(ref result, result, basis);
 				}
 			}
-			XX(ref target, result);
+			Copy(ref target, result);
 		}
 
 		/// <summary>1/source (0 for 0).</summary>
-		public static void XJ(ref FieldElement target, FieldElement source)
+		public static void Invert(ref FieldElement target, FieldElement source)
 		{
 			Power(ref target, source, InverseExponent);
 		}
 
 		/// <summary>1/√source when source is a square (0 for 0).</summary>
-		public static void XU(ref FieldElement target, FieldElement source)
+		public static void InverseSqrt(ref FieldElement target, FieldElement source)
 		{
 			Power(ref target, source, InverseRootExponent);
 		}
 
-		public static void Xp(ref FieldElement target, FieldElement source)
+		public static void Negate(ref FieldElement target, FieldElement source)
 		{
 			FieldElement zero = new FieldElement();
-			q(ref target, zero, source);
+			Subtract(ref target, zero, source);
 		}
 
-		/// <summary>Adds 1 when the low bit of flag is set (flag 1, or an all-ones mask).</summary>
-		public static void XO(ref FieldElement target, uint flag)
+		/// <summary>Adds 1 when the low writable of flag is set (flag 1, or an all-ones mask).</summary>
+		public static void AddLowBit(ref FieldElement target, uint flag)
 		{
 			ulong[] sums = new ulong[16];
 			for (int i = 0; i < 16; i++)
@@ -412,7 +412,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>Subtracts a small value.</summary>
-		public static void Xf(ref FieldElement target, uint value)
+		public static void SubtractSmall(ref FieldElement target, uint value)
 		{
 			ulong[] sums = new ulong[16];
 			for (int i = 0; i < 16; i++)
@@ -423,11 +423,11 @@ namespace App.Cryptography
 			Carry(target, sums);
 		}
 
-		/// <summary>Negates target when mask is all ones, leaves it when mask is 0, without branching.</summary>
-		public static void Xh(ref FieldElement target, uint mask)
+		/// <summary>Negates connectionId when mask is all ones, leaves it when mask is 0, without branching.</summary>
+		public static void ConditionalNegate(ref FieldElement target, uint mask)
 		{
 			FieldElement negated = new FieldElement();
-			Xp(ref negated, target);
+			Negate(ref negated, target);
 			uint select = (uint)-(int)(mask & 1u);
 			for (int i = 0; i < 16; i++)
 			{
@@ -435,8 +435,8 @@ namespace App.Cryptography
 			}
 		}
 
-		/// <summary>Swaps first and second when the low bit of swap is set, without branching.</summary>
-		public static void D(ref FieldElement first, ref FieldElement second, int swap)
+		/// <summary>Swaps first and second when the low writable of swap is set, without branching.</summary>
+		public static void ConditionalSwap(ref FieldElement first, ref FieldElement second, int swap)
 		{
 			uint select = (uint)-(swap & 1);
 			for (int i = 0; i < 16; i++)
@@ -447,14 +447,14 @@ namespace App.Cryptography
 			}
 		}
 
-		/// <summary>The low bit of the value (its sign in the encodings).</summary>
-		public static int Od(FieldElement element)
+		/// <summary>The low writable of the value (its sign in the encodings).</summary>
+		public static int LowBit(FieldElement element)
 		{
 			return (int)(Canonical(element)[0] & 1u);
 		}
 
 		/// <summary>1 when the value is zero, else 0.</summary>
-		public static int OG(FieldElement element)
+		public static int IsZero(FieldElement element)
 		{
 			uint bits = 0;
 			foreach (uint limb in Canonical(element))
@@ -465,7 +465,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>Writes the value below p as 56 little-endian bytes.</summary>
-		public static void XB(byte[] output, FieldElement element)
+		public static void Encode(byte[] output, FieldElement element)
 		{
 			uint[] limbs = Canonical(element);
 			for (int pair = 0; pair < 8; pair++)
@@ -479,7 +479,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>Reads 56 little-endian bytes; false when they are not a value below p.</summary>
-		public static bool Xd(ref FieldElement target, byte[] input)
+		public static bool Decode(ref FieldElement target, byte[] input)
 		{
 			LoadLimbs(target.limbs, input);
 			long borrow = 0;
@@ -492,7 +492,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>X448 (RFC 7748 5): the u-coordinate of scalar (clamped) times the point with u-coordinate point.</summary>
-		public static void z(byte[] scalar, byte[] point, byte[] output)
+		public static void X448Ladder(byte[] scalar, byte[] point, byte[] output)
 		{
 			byte[] clamped = (byte[])scalar.Clone();
 			clamped[0] &= 0xFC;
@@ -501,41 +501,41 @@ namespace App.Cryptography
 			FieldElement sum = new FieldElement(), sumSquared = new FieldElement(), difference = new FieldElement(), differenceSquared = new FieldElement();
 			FieldElement spread = new FieldElement(), cross = new FieldElement(), other = new FieldElement(), work = new FieldElement();
 			LoadLimbs(x1.limbs, point);
-			OC(x2);
-			XX(ref x3, x1);
-			OC(z3);
+			SetOne(x2);
+			Copy(ref x3, x1);
+			SetOne(z3);
 			int swap = 0;
 			for (int bit = 447; bit >= 0; bit--)
 			{
 				int set = clamped[bit >> 3] >> (bit & 7) & 1;
 				swap ^= set;
-				D(ref x2, ref x3, swap);
-				D(ref z2, ref z3, swap);
+				ConditionalSwap(ref x2, ref x3, swap);
+				ConditionalSwap(ref z2, ref z3, swap);
 				swap = set;
-				a(ref sum, x2, z2);
-				Xl(ref sumSquared, sum);
-				q(ref difference, x2, z2);
-				Xl(ref differenceSquared, difference);
-				q(ref spread, sumSquared, differenceSquared);
-				a(ref other, x3, z3);
-				q(ref work, x3, z3);
-				j(ref cross, work, sum);
-				j(ref work, other, difference);
-				a(ref other, cross, work);
-				Xl(ref x3, other);
-				q(ref other, cross, work);
-				Xl(ref other, other);
-				j(ref z3, x1, other);
-				j(ref x2, sumSquared, differenceSquared);
-				y(ref work, spread, 39081uL);
-				a(ref work, sumSquared, work);
-				j(ref z2, spread, work);
+				Add(ref sum, x2, z2);
+				Square(ref sumSquared, sum);
+				Subtract(ref difference, x2, z2);
+				Square(ref differenceSquared, difference);
+				Subtract(ref spread, sumSquared, differenceSquared);
+				Add(ref other, x3, z3);
+				Subtract(ref work, x3, z3);
+				Multiply(ref cross, work, sum);
+				Multiply(ref work, other, difference);
+				Add(ref other, cross, work);
+				Square(ref x3, other);
+				Subtract(ref other, cross, work);
+				Square(ref other, other);
+				Multiply(ref z3, x1, other);
+				Multiply(ref x2, sumSquared, differenceSquared);
+				MultiplySmall(ref work, spread, 39081uL);
+				Add(ref work, sumSquared, work);
+				Multiply(ref z2, spread, work);
 			}
-			D(ref x2, ref x3, swap);
-			D(ref z2, ref z3, swap);
-			XJ(ref z2, z2);
-			j(ref x2, x2, z2);
-			XB(output, x2);
+			ConditionalSwap(ref x2, ref x3, swap);
+			ConditionalSwap(ref z2, ref z3, swap);
+			Invert(ref z2, z2);
+			Multiply(ref x2, x2, z2);
+			Encode(output, x2);
 		}
 
 		/// <summary>The twisted point as a table entry: (y - x)/2, (y + x)/2, d·x·y.</summary>
@@ -544,11 +544,11 @@ namespace App.Cryptography
 			PrecomputedPoint entry = new PrecomputedPoint();
 			PrecomputeFromProjective(ref entry, point);
 			FieldElement inverse = new FieldElement();
-			XJ(ref inverse, entry.wa);
+			Invert(ref inverse, entry.Z);
 			TwistedPoint result = new TwistedPoint();
-			j(ref result.J, entry.C.J, inverse);
-			j(ref result.t, entry.C.t, inverse);
-			j(ref result.R, entry.C.R, inverse);
+			Multiply(ref result.YMinusX, entry.Point.YMinusX, inverse);
+			Multiply(ref result.YPlusX, entry.Point.YPlusX, inverse);
+			Multiply(ref result.T2d, entry.Point.T2d, inverse);
 			return result;
 		}
 	}

@@ -4,42 +4,42 @@ namespace App.Cryptography {
 		readonly ElementNode parent;
 		public readonly QualifiedName Name;
 		public readonly ObjectList Children = new ObjectList();
-		internal string X = ""; // text content, CDATA included
+		internal string Text = ""; // text content, CDATA included
 		internal readonly int Start; // offset of the start tag's '<'
-		internal int bfi; // content start, after the start tag
-		internal int j; // content end, the end tag's '<'
-		internal int bfh; // offset after the end tag
-		internal ObjectList bfg; // attributes (AttributeInfo)
-		internal ObjectList H; // namespace declarations (NamespaceDeclaration)
+		internal int ContentStart; // content start, after the start tag
+		internal int ContentEnd; // content end, the end tag's '<'
+		internal int End; // offset after the end tag
+		internal ObjectList Attributes; // attributes (AttributeInfo)
+		internal ObjectList Namespaces; // namespace declarations (NamespaceDeclaration)
 		public ElementNode(ElementNode parent, QualifiedName name, ObjectList attributes, ObjectList namespaces, int start, int contentStart) {
 			this.parent = parent;
 			Name = name;
-			bfg = attributes;
-			H = namespaces;
+			Attributes = attributes;
+			Namespaces = namespaces;
 			Start = start;
-			bfi = contentStart;
+			ContentStart = contentStart;
 		}
-		internal ElementNode g() {
+		internal ElementNode GetParent() {
 			return parent;
 		}
-		internal void g(ElementNode child) {
+		internal void AddChild(ElementNode child) {
 			Children.Add(child);
 		}
-		internal string x() {
-			return X;
+		internal string GetText() {
+			return Text;
 		}
-		internal void R(string text) {
-			X = text;
+		internal void SetText(string text) {
+			Text = text;
 		}
 		/// <summary>
 		/// Follows the remaining steps from this node. On an absolute path the first step names
 		/// this node itself (the root); every other step picks among the children. Null when a step
 		/// matches nothing.
 		/// </summary>
-		internal ElementNode N(PathTokenizer steps, bool absolute) {
+		internal ElementNode Resolve(PathTokenizer steps, bool absolute) {
 			ElementNode node = this;
 			bool first = absolute;
-			while (node != null && steps.J()) {
+			while (node != null && steps.HasMoreTokens()) {
 				string step = steps.Next();
 				if (step == ".")
 					continue;
@@ -68,21 +68,21 @@ namespace App.Cryptography {
 		}
 		/// <summary>A step matches the name as written, or the local name when the step has no prefix.</summary>
 		bool Matches(string step) {
-			return step == "*" || step == Name.O || (step.IndexOf(':') < 0 && step == Name.C);
+			return step == "*" || step == Name.FullName || (step.IndexOf(':') < 0 && step == Name.LocalName);
 		}
 		/// <summary>Absolute path of this node; a step gets its [n] only when same-named siblings exist.</summary>
-		internal string y() {
+		internal string GetPath() {
 			if (parent == null)
-				return "/" + Name.O;
+				return "/" + Name.FullName;
 			int index = 0, count = 0;
 			foreach (ElementNode sibling in parent.Children) {
-				if (sibling.Name.O != Name.O)
+				if (sibling.Name.FullName != Name.FullName)
 					continue;
 				++count;
 				if (sibling == this)
 					index = count;
 			}
-			return parent.y() + "/" + Name.O + (count > 1 ? "[" + index + "]" : "");
+			return parent.GetPath() + "/" + Name.FullName + (count > 1 ? "[" + index + "]" : "");
 		}
 	}
 }

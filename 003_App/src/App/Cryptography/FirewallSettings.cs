@@ -121,7 +121,7 @@ namespace App.Cryptography {
 		}
 		public void ComputeResponse(string method, string uri, byte[] body) {
 			if (nonce == null)
-				throw new QuicException(118, "No Digest challenge received.");
+				throw new ErrorCodeException(118, "No Digest challenge received.");
 			string chosenQop = null;
 			if (qop != null)
 				foreach (string option in qop.Split(','))
@@ -171,7 +171,7 @@ namespace App.Cryptography {
 					AddProxy(settings, "https", all);
 			} catch (UriFormatException ex) {
 				if (raiseErrors)
-					throw new QuicException(ex, 118, "Invalid system proxy setting: " + ex.Message);
+					throw new ErrorCodeException(ex, 118, "Invalid system proxy setting: " + ex.Message);
 			}
 			return settings.ToString();
 		}

@@ -29,7 +29,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Sets the URL the next action requests.</summary>
-		public void SendRequest(string value) {
+		public void SetUrl(string value) {
 			url = value ?? "";
 		}
 		public void SetPostData(byte[] value) {
@@ -48,18 +48,18 @@ namespace App.Cryptography {
 			authScheme = value;
 		}
 		/// <summary>The server's user (the callers' name for it: it is not the proxy's).</summary>
-		public void SetProxyUser(string value) {
+		public void SetUser(string value) {
 			user = value ?? "";
 		}
 		/// <summary>The server's password (the callers' name for it: it is not the proxy's).</summary>
-		public void SetProxyPassword(string value) {
+		public void SetPassword(string value) {
 			password = value ?? "";
 		}
 		/// <summary>An Authorization header value sent as is (such as "Bearer token"); it replaces the scheme's.</summary>
 		public void SetAuthorizationValue(string value) {
 			authorization = value ?? "";
 		}
-		public string Fu() {
+		public string GetAuthorizationValue() {
 			return authorization;
 		}
 		public void SetUserAgent(string value) {
@@ -89,7 +89,7 @@ namespace App.Cryptography {
 				return;
 			}
 			if (action != 1 && action != 2)
-				throw new QuicException(100, "Unknown action: " + action + ".");
+				throw new ErrorCodeException(100, "Unknown action: " + action + ".");
 			try {
 				Execute(action == 2 ? "POST" : "GET");
 			} finally {
@@ -103,7 +103,7 @@ namespace App.Cryptography {
 		void Execute(string method) {
 			Uri uri;
 			if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "http" && uri.Scheme != "https")
-				throw new QuicException(151, "Invalid URL: " + url);
+				throw new ErrorCodeException(151, "Invalid URL: " + url);
 			string auth = authorization.Length > 0 ? authorization : authScheme == 0 && user.Length > 0 ? Basic(user, password) : "";
 			string proxyAuth = "";
 			for (int hops = 0, tries = 0; ;) {
@@ -124,10 +124,10 @@ namespace App.Cryptography {
 				request.Append("\r\n");
 				SendBytes(PacketUtil.ToBytes(request.ToString()));
 				if (body.Length > 0) {
-					OnDataReceived(0);
+					RaiseStartTransfer(0);
 					SendBytes(body);
-					ForwardBlob(0, body.Length, 100, body);
-					OnRequestComplete(0);
+					RaiseTransfer(0, body.Length, 100, body);
+					RaiseEndTransfer(0);
 				}
 				ReadResponse(method);
 				if (statusCode == 401 && authorization.Length == 0 && tries++ < 3 && Challenge("WWW-Authenticate", authScheme, user, password, method, target, body, uri, ref auth))
@@ -137,7 +137,7 @@ namespace App.Cryptography {
 				string location = Header("Location");
 				bool[] follow = { true };
 				if (statusCode / 100 == 3 && statusCode != 304 && location != null)
-					ForwardFlags(location, follow);
+					RaiseRedirect(location, follow);
 				if (statusCode / 100 == 3 && statusCode != 304 && location != null && follow[0] && hops++ < MaxRedirects) {
 					uri = new Uri(uri, location);
 					if (statusCode == 303 || statusCode <= 302 && method == "POST")
@@ -148,7 +148,7 @@ namespace App.Cryptography {
 				break;
 			}
 			if (statusCode / 100 != 2)
-				throw new QuicException(statusCode, "HTTP error " + statusCode + " from " + uri.GetLeftPart(UriPartial.Query) + (response.Length > 0 ? ": " + PacketUtil.uY(response).Trim() : "."));
+				throw new ErrorCodeException(statusCode, "HTTP error " + statusCode + " from " + uri.GetLeftPart(UriPartial.Query) + (response.Length > 0 ? ": " + PacketUtil.Utf8String(response).Trim() : "."));
 		}
 
 		static string Basic(string name, string secret) {
@@ -203,7 +203,7 @@ namespace App.Cryptography {
 				}
 			}
 			base.SetFirewallSettings(firewall);
-			SetSocksVersion(tls ? 1 : 3);
+			SetSslStartMode(tls ? 1 : 3);
 			StopReading();
 			head = tail = 0;
 			if (absolute)
@@ -212,7 +212,7 @@ namespace App.Cryptography {
 				ConnectToHost(uri.DnsSafeHost, uri.Port);
 			while (!IsConnected()) {
 				if (IsDisconnected())
-					throw GetLastError() ?? new QuicException(32000, "Connection closed.");
+					throw GetLastError() ?? new ErrorCodeException(32000, "Connection closed.");
 				DoEvents();
 			}
 			connectedTo = key;
@@ -227,14 +227,14 @@ namespace App.Cryptography {
 				ResponseHeaders.Clear();
 				status = ReadLine().Split(new[] { ' ' }, 3);
 				if (status.Length < 2 || !status[0].StartsWith("HTTP/", StringComparison.Ordinal) || !int.TryParse(status[1], out statusCode))
-					throw new QuicException(152, "Not an HTTP response: " + string.Join(" ", status));
-				ForwardNamedValue(status[0], statusCode, status.Length > 2 ? status[2] : "");
+					throw new ErrorCodeException(152, "Not an HTTP response: " + string.Join(" ", status));
+				RaiseStatus(status[0], statusCode, status.Length > 2 ? status[2] : "");
 				for (string line; (line = ReadLine()).Length > 0;) {
 					string name = HttpHeaderParser.GetHeaderName(line), value = HttpHeaderParser.GetHeaderValue(line);
 					ResponseHeaders.Add(new KeyValuePair<string, string>(name, value));
-					ForwardPair(name, value);
+					RaiseHeader(name, value);
 					if (PacketUtil.EqualsIgnoreCase(name, "Set-Cookie"))
-						RaiseCookie(value);
+						ParseSetCookie(value);
 				}
 			} while (statusCode / 100 == 1);
 			MemoryStream body = new MemoryStream();
@@ -253,7 +253,7 @@ namespace App.Cryptography {
 				toClose = true;
 			}
 			if (transferStarted)
-				OnRequestComplete(1);
+				RaiseEndTransfer(1);
 			transferStarted = false;
 			expected = -1;
 			response = body.ToArray();
@@ -272,8 +272,8 @@ namespace App.Cryptography {
 			return null;
 		}
 
-		/// <summary>Raises the cookie hook with a Set-Cookie value's name, value, expiry, domain, path and secure flag.</summary>
-		void RaiseCookie(string header) {
+		/// <summary>Raises the cookie hook with a SetOption-Cookie value's name, value, expiry, domain, path and secure flag.</summary>
+		void ParseSetCookie(string header) {
 			string[] parts = header.Split(';');
 			int equals = parts[0].IndexOf('=');
 			string expires = "", domain = "", path = "";
@@ -290,11 +290,11 @@ namespace App.Cryptography {
 				else if (PacketUtil.EqualsIgnoreCase(name, "secure"))
 					secure = true;
 			}
-			ForwardRecord(equals < 0 ? parts[0].Trim() : parts[0].Substring(0, equals).Trim(), equals < 0 ? "" : parts[0].Substring(equals + 1).Trim(), expires, domain, path, secure);
+			RaiseSetCookie(equals < 0 ? parts[0].Trim() : parts[0].Substring(0, equals).Trim(), equals < 0 ? "" : parts[0].Substring(equals + 1).Trim(), expires, domain, path, secure);
 		}
 
 		/// <summary>Closes a connection kept open from the last request, so the next request connects anew.</summary>
-		public void Connect() {
+		public void Disconnect() {
 			lock (SyncRoot) {
 				if (IsConnected())
 					ConnectInternal(false);
@@ -310,72 +310,72 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Interrupts the current request by closing its connection; the request then fails.</summary>
-		public virtual void CancelAuthorization() {
-			Connect();
+		public virtual void Interrupt() {
+			Disconnect();
 		}
 
 		/// <summary>Writes a line to the component's log (the Log hook).</summary>
 		public void LogAt(int level, string message, string type) {
-			ForwardTriple(level, message, type);
+			RaiseLog(level, message, type);
 		}
 
 		public override void NotifyProgress(int level, string message, string category) {
 			LogAt(level, message, category);
 		}
-		public override void NotifyStatus(int code, string description) {
-			base.NotifyStatus(code, description);
-			OnStatusReceived(code, description);
+		public override void NotifyConnected(int code, string description) {
+			base.NotifyConnected(code, description);
+			RaiseConnected(code, description);
 		}
-		public override void NotifyFirewallStatus(string message, int code, string description, string detail) {
-			base.NotifyFirewallStatus(message, code, description, detail);
-			ForwardHeader(message, code, description, detail);
+		public override void NotifyConnectionStatus(string message, int code, string description, string detail) {
+			base.NotifyConnectionStatus(message, code, description, detail);
+			RaiseConnectionStatus(message, code, description, detail);
 		}
 		public override void NotifyDisconnectResult(int code, string description) {
 			base.NotifyDisconnectResult(code, description);
-			OnHeaderReceived(code, description);
+			RaiseDisconnected(code, description);
 		}
 		public override void OnError(int code, string description) {
 			base.OnError(code, description);
-			OnErrorReceived(code, description);
+			RaiseError(code, description);
 		}
 
 		// The event hooks. Those that report to nobody do nothing here; a subclass overrides them to raise its events.
 		/// <summary>Connected: the connection to the server is up (code 0) or failed.</summary>
-		public virtual void OnStatusReceived(int code, string description) {
+		public virtual void RaiseConnected(int code, string description) {
 		}
 		/// <summary>ConnectionStatus: a step of the firewall or TLS setup.</summary>
-		public virtual void ForwardHeader(string message, int code, string description, string detail) {
+		public virtual void RaiseConnectionStatus(string message, int code, string description, string detail) {
 		}
 		/// <summary>Redirect: accept[0] false stops following location.</summary>
-		public virtual void ForwardFlags(string location, bool[] accept) {
+		public virtual void RaiseRedirect(string location, bool[] accept) {
 		}
 		/// <summary>Disconnected: the kept connection is gone.</summary>
-		public virtual void OnHeaderReceived(int code, string description) {
+		public virtual void RaiseDisconnected(int code, string description) {
 			connectedTo = null;
 		}
 		/// <summary>Header: one response header.</summary>
-		public virtual void ForwardPair(string name, string value) {
+		public virtual void RaiseHeader(string name, string value) {
 		}
 		/// <summary>SetCookie: a cookie the response sets.</summary>
-		public virtual void ForwardRecord(string name, string value, string expires, string domain, string path, bool secure) {
+		public virtual void RaiseSetCookie(string name, string value, string expires, string domain, string path, bool secure) {
 		}
 		/// <summary>StartTransfer: direction 0 the request body, 1 the response body.</summary>
-		public virtual void OnDataReceived(int direction) {
+		public virtual void RaiseStartTransfer(int direction) {
 		}
 		/// <summary>Transfer: a part of the body, with the bytes so far and the percent done (0 when the length is unknown).</summary>
-		public virtual void ForwardBlob(int direction, long bytesTransferred, int percentDone, byte[] data) {
+		public virtual void RaiseTransfer(int direction, long bytesTransferred, int percentDone, byte[] data) {
 		}
 		/// <summary>EndTransfer.</summary>
-		public virtual void OnRequestComplete(int direction) {
+		public virtual void RaiseEndTransfer(int direction) {
 		}
 		/// <summary>Error: an error of the connection.</summary>
-		public virtual void OnErrorReceived(int code, string description) {
+		public virtual void RaiseError(int code, string description) {
 		}
 		/// <summary>Status: the status line's HTTP version, code and text.</summary>
-		public virtual void ForwardNamedValue(string version, int code, string description) {
+		public virtual void RaiseStatus(string version, int code, string description) {
 		}
 		/// <summary>Log: goes to the connection's log sink unless a subclass takes it.</summary>
-		public virtual void ForwardTriple(int level, string message, string type) {
+		public virtual void RaiseLog(int level, string message, string type) {
 			LogInfo(message);
 		}
 
@@ -386,7 +386,7 @@ namespace App.Cryptography {
 				head = tail = 0;
 			try {
 				data = PacketUtil.ToBytes(ReadUntil(1, null));
-			} catch (QuicException) {
+			} catch (ErrorCodeException) {
 				if (IsConnected())
 					throw;
 				return false;
@@ -414,7 +414,7 @@ namespace App.Cryptography {
 				}
 				scanned = tail - head;
 				if (!Fill())
-					throw new QuicException(32000, "Connection closed before the response ended.");
+					throw new ErrorCodeException(32000, "Connection closed before the response ended.");
 			}
 		}
 
@@ -424,14 +424,14 @@ namespace App.Cryptography {
 				if (head == tail && !Fill()) {
 					if (length < 0)
 						return;
-					throw new QuicException(32000, "Connection closed before the response ended.");
+					throw new ErrorCodeException(32000, "Connection closed before the response ended.");
 				}
 				int count = (int)Math.Min(tail - head, length < 0 ? int.MaxValue : length);
 				body.Write(inbox, head, count);
 				if (!transferStarted)
-					OnDataReceived(1);
+					RaiseStartTransfer(1);
 				transferStarted = true;
-				ForwardBlob(1, body.Length, expected > 0 ? (int)(100 * body.Length / expected) : 0, PacketUtil.CopyRange(inbox, head, count));
+				RaiseTransfer(1, body.Length, expected > 0 ? (int)(100 * body.Length / expected) : 0, PacketUtil.CopyRange(inbox, head, count));
 				head += count;
 				if (length > 0)
 					length -= count;

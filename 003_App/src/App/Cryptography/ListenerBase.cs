@@ -14,75 +14,75 @@ namespace App.Cryptography {
 
 #region Public Methods
 
-		protected internal override string ApplyOption(ConfigRequest p) {
+		protected internal override string ApplyOption(ConfigRequest setting) {
 			string returnValue;
-			if (p.t("BindExclusively")) {
-				if (p.g()) {
-					returnValue = ""+ClearEventTarget();
+			if (setting.NameEquals("BindExclusively")) {
+				if (setting.IsGetRequest()) {
+					returnValue = ""+GetExclusiveAddress();
 				} else {
-					this.SetExclusiveAddress(p.q());
+					this.SetExclusiveAddress(setting.ParseBool());
 					returnValue = "";
 				}
-			} else if (p.t("ShareLocalPort")) {
-				if (p.g()) {
+			} else if (setting.NameEquals("ShareLocalPort")) {
+				if (setting.IsGetRequest()) {
 					// ShareLocalPort is the inverse of BindExclusively: reading returns the
 					// negation, and writing stores the negation.
-					returnValue = ClearEventTarget() ? "false" : "true"; // 'bind exclusively' and 'share address' properties
+					returnValue = GetExclusiveAddress() ? "false" : "true"; // 'bind exclusively' and 'share address' properties
 																		  // work in opposite directions.
 				} else {
-					this.SetExclusiveAddress(!p.q());
+					this.SetExclusiveAddress(!setting.ParseBool());
 					returnValue = "";
 				}
-			} else if (p.t("ServerSocketHandle") && p.g()) {
+			} else if (setting.NameEquals("ServerSocketHandle") && setting.IsGetRequest()) {
 				// Reading returns an empty string when there is no open listen socket.
 				returnValue = listenSocket != null && listenSocket.Handle != System.IntPtr.Zero ? listenSocket.Handle.ToString() : "";
-			} else if (p.t("UseBackgroundThread")) {
-				if (p.g()) {
+			} else if (setting.NameEquals("UseBackgroundThread")) {
+				if (setting.IsGetRequest()) {
 					returnValue = ""+useBackgroundThread;
 				} else {
-					useBackgroundThread = p.q();
+					useBackgroundThread = setting.ParseBool();
 					returnValue = "";
 				}
 			} else {
-				returnValue = base.ApplyOption(p);
+				returnValue = base.ApplyOption(setting);
 			}
 			return returnValue;
 		}
 
 		public override void SetLocalPort( int newLocalPort) {
 			bool locked = false;
-			object this2 = ((ConnectionBase)this).R;
+			object syncRoot = ((ConnectionBase)this).SharedLock;
 			try {
 #pragma warning disable 0618
-				System.Threading.Monitor.Enter(this2, ref locked);
+				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
 				// The port is fixed once bound; the check and the change happen under the lock R.
 				if (listening) {
-					throw new QuicException(106, "Cannot change LocalPort when Listening is true.");
+					throw new ErrorCodeException(106, "Cannot change LocalPort when Listening is true.");
 				}
 				base.SetLocalPort(newLocalPort);
 			} finally {
 				if (locked) {
-					System.Threading.Monitor.Exit(this2);
+					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public override void SetLocalHost(string newLocalHost) {
 			bool locked = false;
-			object this2 = ((ConnectionBase)this).R;
+			object syncRoot = ((ConnectionBase)this).SharedLock;
 			try {
 #pragma warning disable 0618
-				System.Threading.Monitor.Enter(this2, ref locked);
+				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
 				if (listening) {
-					throw new QuicException(107, "Cannot change LocalHost when Listening is true.");
+					throw new ErrorCodeException(107, "Cannot change LocalHost when Listening is true.");
 				}
 				localHost = newLocalHost;
-				socket.SetLocalHost(PacketUtil.M(newLocalHost));
+				socket.SetLocalHost(PacketUtil.NormalizeText(newLocalHost));
 			} finally {
 				if (locked) {
-					System.Threading.Monitor.Exit(this2);
+					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
@@ -90,18 +90,18 @@ namespace App.Cryptography {
 		public override int GetLocalPort() {
 			bool locked = false;
 			int returnValue;
-			object this2 = ((ConnectionBase)this).R;
+			object syncRoot = ((ConnectionBase)this).SharedLock;
 			try {
 #pragma warning disable 0618
-				System.Threading.Monitor.Enter(this2, ref locked);
+				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
 				// While listening this reports the port actually bound, which can be an alternate
 				// port.
-				returnValue = listening ? DictionaryUtil.a(listenSocket) : base.GetLocalPort();
+				returnValue = listening ? DictionaryUtil.GetLocalPort(listenSocket) : base.GetLocalPort();
 			} finally {
 				if (locked) {
 #pragma warning disable 0618
-					System.Threading.Monitor.Exit(this2);
+					System.Threading.Monitor.Exit(syncRoot);
 #pragma warning restore 0618
 				}
 			}
@@ -110,14 +110,14 @@ namespace App.Cryptography {
 
 		public override string GetLocalHost() {
 			string returnValue;
-			object this2 = ((ConnectionBase)this).R;
+			object syncRoot = ((ConnectionBase)this).SharedLock;
 			bool locked = false;
 			try {
 #pragma warning disable 0618
-				System.Threading.Monitor.Enter(this2, ref locked);
+				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
 				if (listening) {
-					returnValue = DictionaryUtil.V(listenSocket);
+					returnValue = DictionaryUtil.GetLocalHost(listenSocket);
 				} else {
 					// If no host was set, this falls back to the default host only when
 					// useDefaultHostName is on; otherwise it returns an empty string.
@@ -134,7 +134,7 @@ namespace App.Cryptography {
 			} finally {
 				if (locked) {
 #pragma warning disable 0618
-					System.Threading.Monitor.Exit(this2);
+					System.Threading.Monitor.Exit(syncRoot);
 #pragma warning restore 0618
 				}
 			}
@@ -142,20 +142,20 @@ namespace App.Cryptography {
 		}
 
 		protected internal virtual string GetDefaultHost() {
-			string returnValue = DictionaryUtil.a();
+			string returnValue = DictionaryUtil.GetHostName();
 			return returnValue;
 		}
 
-		public void SetExclusiveAddress(bool x) {
-			exclusiveAddress = x;
+		public void SetExclusiveAddress(bool value) {
+			exclusiveAddress = value;
 		}
 
-		public bool ClearEventTarget() {
+		public bool GetExclusiveAddress() {
 			bool returnValue = exclusiveAddress;
 			return returnValue;
 		}
 
-		public bool GetTls13SupportedGroups() {
+		public bool IsListening() {
 			bool returnValue = listening;
 			return returnValue;
 		}
@@ -166,14 +166,14 @@ namespace App.Cryptography {
 				// Turning listening on while already listening first stops the running listener
 				// and waits for it to finish.
 				if (listening) {
-					GetServerCaCerts();
+					StopListening();
 				}
-				ResolveProxyMode();
-				// A certificate is required only when GetSocksVersion is 0 or 1.
-				if (GetSocksVersion() == 1 || GetSocksVersion() == 0) {
+				ResolveSslStartMode();
+				// A certificate is required only when GetSslStartMode is 0 or 1.
+				if (GetSslStartMode() == 1 || GetSslStartMode() == 0) {
 					if (GetServerCertificate() == null) {
 						sslError = "A valid certificate is required before the server can be activated.";
-						throw new QuicException(282, sslError);
+						throw new ErrorCodeException(282, sslError);
 					}
 					ProxiedSocket.ValidateCipherSuites(((ConnectionBase)this).UsesInternalSecurityApi(), GetSslAlgorithms());
 				}
@@ -182,9 +182,9 @@ namespace App.Cryptography {
 				int localPort = GetLocalPort();
 				Exception previousError = null;
 				try {
-					// GetKeepAlive selects IPv6 over IPv4 for the wildcard address and for the
+					// GetUseIPv6 selects IPv6 over IPv4 for the wildcard address and for the
 					// family preferred among DNS results. A literal host address overrides both.
-					localAddr = (GetKeepAlive() ? IPAddress.IPv6Any : IPAddress.Any);
+					localAddr = (GetUseIPv6() ? IPAddress.IPv6Any : IPAddress.Any);
 					if (localHost.Length > 0) {
 						bool isLiteral = IPAddress.TryParse(localHost.Trim(), out localAddr);
 						// this may cause a long timeout if the host name doesn't work...
@@ -194,7 +194,7 @@ namespace App.Cryptography {
 							for (int i = 0; i < bindHost.AddressList.Length; i++) {
 								// The first resolved address is the fallback when none matches the
 								// preferred family.
-								if (bindHost.AddressList[i].AddressFamily == (GetKeepAlive() ? System.Net.Sockets.AddressFamily.InterNetworkV6 : System.Net.Sockets.AddressFamily.InterNetwork)) {
+								if (bindHost.AddressList[i].AddressFamily == (GetUseIPv6() ? System.Net.Sockets.AddressFamily.InterNetworkV6 : System.Net.Sockets.AddressFamily.InterNetwork)) {
 									localAddr = bindHost.AddressList[i];
 									break;
 								}
@@ -211,7 +211,7 @@ namespace App.Cryptography {
 					// This second attempt runs only when no host name was given and
 					// allowDefaultHost is set; it reuses previousError when it too fails.
 					if (listenSocket == null && (localHost == null || localHost.Length == 0) && allowDefaultHost) {
-						localAddr = LocalAddressProvider.w();
+						localAddr = LocalAddressProvider.GetDefaultAddress();
 						listenSocket = new Socket(localAddr.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 					}
 				} catch (Exception exc) {
@@ -221,18 +221,18 @@ namespace App.Cryptography {
 				if (this.listenSocket == null) {
 					sslError = "Could not create server socket";
 					if (previousError != null) {
-						sslError += ": " + QuicException.L(previousError);
+						sslError += ": " + ErrorCodeException.MessageOf(previousError);
 					} else {
 						sslError += ".";
 					}
-					throw new QuicException((previousError is System.Net.Sockets.SocketException ? QuicException.V(previousError) : 0), sslError);
+					throw new ErrorCodeException((previousError is System.Net.Sockets.SocketException ? ErrorCodeException.GetSocketErrorCode(previousError) : 0), sslError);
 				}
 				try {
 					try {
-						// Dual-stack is enabled only for an IPv6 address when GetRecvBufferSize()
+						// Dual-stack is defaultSingleLineMode only for an IPv6 address when GetIPVersion()
 						// returns 2; failures here are ignored and the socket stays as created.
 						if (localAddr.AddressFamily == AddressFamily.InterNetworkV6 &&
-							GetRecvBufferSize() == 2) {
+							GetIPVersion() == 2) {
 							this.listenSocket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
 						}
 					} catch (Exception ex) {
@@ -252,13 +252,13 @@ namespace App.Cryptography {
 					}
 				} catch (Exception exc) {
 					listenSocket = null;
-					sslError = "Could not configure server socket: " + QuicException.L(exc);
-					throw new QuicException((exc is System.Net.Sockets.SocketException ? QuicException.V(exc) : 0), sslError);
+					sslError = "Could not configure server socket: " + ErrorCodeException.MessageOf(exc);
+					throw new ErrorCodeException((exc is System.Net.Sockets.SocketException ? ErrorCodeException.GetSocketErrorCode(exc) : 0), sslError);
 				}
 				if (alternatePorts != null && alternatePorts.Length > 0) {
 					// With alternate ports configured, the first bind attempt uses the port q
 					// picks from the list, not the configured LocalPort.
-					this.localPort = q(alternatePorts, this.localPort);
+					this.localPort = NextAlternatePort(alternatePorts, this.localPort);
 					localPort = this.localPort;
 				}
 				int lastLocalPort = this.localPort;
@@ -269,19 +269,19 @@ namespace App.Cryptography {
 						this.listenSocket.Listen(backlog == 0 ? 50 : backlog);
 						this.localPort = localPort;
 					} catch (Exception exc) {
-						int errorCode = QuicException.V(exc);
-						sslError = "Could not bind server socket: " + QuicException.L(exc);
+						int errorCode = ErrorCodeException.GetSocketErrorCode(exc);
+						sslError = "Could not bind server socket: " + ErrorCodeException.MessageOf(exc);
 						// The next port comes from q over alternatePorts; -1 means none are left,
 						// and the bind error is then thrown.
-						if (alternatePorts == null || !(alternatePorts.Length > 0) || (this.localPort = q(alternatePorts, this.localPort)) == -1) {
+						if (alternatePorts == null || !(alternatePorts.Length > 0) || (this.localPort = NextAlternatePort(alternatePorts, this.localPort)) == -1) {
 							this.listenSocket = null;
-							throw new QuicException(errorCode, sslError);
+							throw new ErrorCodeException(errorCode, sslError);
 						} else {
 							// If q hands back the port it started from, every alternate has been
 							// tried, so the loop ends with the last bind error.
 							if (this.localPort == lastLocalPort) { // Tracked so that we dont loop infinitely.
 								this.listenSocket = null;
-								throw new QuicException(errorCode, sslError);
+								throw new ErrorCodeException(errorCode, sslError);
 							}
 							localPort = this.localPort;
 							// A failed bind on an alternate port is reported as an error but does
@@ -300,27 +300,27 @@ namespace App.Cryptography {
 					while (!listening) {
 						WaitForTimeout(1);
 					}
-				} catch (QuicException) {
-					GetServerCaCerts();
+				} catch (ErrorCodeException) {
+					StopListening();
 					throw;
 				}
 			} else {
 				if (listening) {
-					GetServerCaCerts();
+					StopListening();
 				}
 			}
 		}
 
-		protected internal new void GetServerCaCerts() {
+		protected internal void StopListening() {
 			Shutdown(true); // stopping the server waits for cleanup to finish.
 		}
 
 		protected internal virtual void Shutdown(bool waitForThreadPoolCleanup) {
 			bool locked = false;
-			object this2 = ((ConnectionBase)this).R;
+			object syncRoot = ((ConnectionBase)this).SharedLock;
 			try {
 #pragma warning disable 0618
-				System.Threading.Monitor.Enter(this2, ref locked);
+				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
 				// Returns at once when already stopped and the accept thread has exited, so
 				// repeated shutdowns are harmless.
@@ -336,20 +336,20 @@ namespace App.Cryptography {
 					} catch (IOException exc) {
 					}
 				}
-				DictionaryUtil.J(((ConnectionBase)this).R);
+				DictionaryUtil.J(((ConnectionBase)this).SharedLock);
 				if (waitForThreadPoolCleanup && listenerThread != Thread.CurrentThread) {
 					// The accept thread clears listenerThread when it exits; waiting here while
 					// holding R relies on DictionaryUtil.c releasing R, otherwise the thread could
 					// never take the lock. A handler on the accept thread does not wait for itself:
 					// the accept loop clears its state once the handler returns.
 					while (listenerThread != null) {
-						DictionaryUtil.c(((ConnectionBase)this).R, 20);
+						DictionaryUtil.c(((ConnectionBase)this).SharedLock, 20);
 					}
 				}
 			} finally {
 				if (locked) {
 #pragma warning disable 0618
-					System.Threading.Monitor.Exit(this2);
+					System.Threading.Monitor.Exit(syncRoot);
 #pragma warning restore 0618
 				}
 			}
@@ -361,13 +361,13 @@ namespace App.Cryptography {
 				Socket tempSocket;
 				string errorMessage;
 				bool locked = false;
-				object this2 = ((ConnectionBase)this).R;
+				object this2 = ((ConnectionBase)this).SharedLock;
 				bool lckd2 = false;
 				try {
 #pragma warning disable 0618
 					System.Threading.Monitor.Enter(this2, ref lckd2);
 #pragma warning restore 0618
-					// listening is checked again under the lock so a Shutdown that ran between
+					// listening is checked again under the lock so a SetDefaultSingleLineMode that ran between
 					// loop passes stops the loop before it calls Accept.
 					if (!listening) {
 						break;
@@ -415,7 +415,7 @@ namespace App.Cryptography {
 								if (!listening) {
 									listenSocket = null;
 									listenerThread = null;
-									DictionaryUtil.J(((ConnectionBase)this).R);
+									DictionaryUtil.J(((ConnectionBase)this).SharedLock);
 									return;
 								}
 							} catch (Exception exc) {
@@ -427,9 +427,9 @@ namespace App.Cryptography {
 									tempSocket.Close();
 								} catch (Exception exc2) {
 								}
-								errorMessage = "Listening error: " + QuicException.L(exc);
+								errorMessage = "Listening error: " + ErrorCodeException.MessageOf(exc);
 								OnError(0, errorMessage);
-								h(exc);
+								RecordAcceptError(exc);
 							}
 						}
 					} finally {
@@ -442,17 +442,17 @@ namespace App.Cryptography {
 				} catch (System.Net.Sockets.SocketException) {
 				} catch (System.IO.IOException) {
 				} catch (Exception exc) {
-					OnError(0, QuicException.L(exc));
+					OnError(0, ErrorCodeException.MessageOf(exc));
 				}
 			}
 			bool l3 = false;
-			object this3 = ((ConnectionBase)this).R;
+			object this3 = ((ConnectionBase)this).SharedLock;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(this3, ref l3);
 #pragma warning restore 0618
 				listenSocket = null;
-				DictionaryUtil.J(((ConnectionBase)this).R);
+				DictionaryUtil.J(((ConnectionBase)this).SharedLock);
 			} finally {
 				if (l3) {
 #pragma warning disable 0618
@@ -460,7 +460,7 @@ namespace App.Cryptography {
 #pragma warning restore 0618
 				}
 			}
-			// Cleared last, outside the lock, to release a Shutdown that is waiting for the thread
+			// Cleared last, outside the lock, to release a SetDefaultSingleLineMode that is waiting for the thread
 			// to exit.
 			listenerThread = null;
 		}

@@ -21,22 +21,22 @@ namespace App.Cryptography {
       maxConnections = 100000;
 
       isStopping = false;
-      isActive = false;
+      sslNegotiated = false;
       securityContext = new SecurityContext();
       dhGroupBits = 2048;
       connections = new Hashtable();
-      pendingRemovals = new ObjectList();
-      keyData = ConnectionBase.ak;
-      enabled = false;
+      connectedIds = new ObjectList();
+      defaultEol = ConnectionBase.NoBytes;
+      defaultSingleLineMode = false;
       logLevel = 0;
-      connectionTimeout = 0;
-      maxLineLength = 2048;
+      defaultConnectionTimeout = 0;
+      defaultMaxLineLength = 2048;
       // The log level on the base object starts at zero, matching logLevel.
       OnBytesSent(0);
 
       // The buffer sizes are raised only when the version check returns 6 or more; otherwise the
       // base defaults stay.
-      bool isLessThanNet46 = NtlmProviderBase.O() < 6;
+      bool isLessThanNet46 = NtlmProviderBase.GetFrameworkGeneration() < 6;
       if (!isLessThanNet46) {
         SetInBufferSize(65536);
         SetOutBufferSize(16384);
@@ -54,12 +54,12 @@ namespace App.Cryptography {
     /// true if the object is being disposed explicitly.
     /// </param>
     public override void ReleaseReferences(bool disposing) {
-      // Connections are dropped only on explicit disposal and when the F flag is not set;
+      // Connections are dropped only on explicit disposal and when the F collect is not set;
       // finalizer-driven disposal skips this.
       bool flag = !disposing || ((ConnectionBase)this).IsDisposed;
 
       if (!flag) {
-        ClearEventTarget();
+        DisconnectAll();
       }
 
       base.ReleaseReferences(disposing);
@@ -68,54 +68,54 @@ namespace App.Cryptography {
     /// <summary>
     /// Passes a name to the specified connection.
     /// </summary>
-    /// <param name="o"></param>
-    /// <param name="debug"></param>
-    public virtual void SetConnectionName(object o, string debug) {
-      GetConnection(o).ReceiveFile(debug);
+    /// <param name="connectionId"></param>
+    /// <param name="fileName"></param>
+    public virtual void SendFile(object connectionId, string fileName) {
+      GetConnection(connectionId).SendFile(fileName);
     }
 
     /// <summary>
-    /// Sends data to the specified connection.
+    /// Sends certificate to the specified connection.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <param name="data"></param>
-    public void SendBytes(object o, byte[] data) {
-      GetConnection(o).SendNonEmpty(data);
+    public void SendBytes(object connectionId, byte[] data) {
+      GetConnection(connectionId).SendNonEmpty(data);
     }
 
     /// <summary>
-    /// Queues data for the specified connection.
+    /// Queues certificate for the specified connection.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <param name="data"></param>
-    public void QueueBytes(object o, byte[] data) {
-      GetConnection(o).SendBytes(data);
+    public void QueueBytes(object connectionId, byte[] data) {
+      GetConnection(connectionId).SendBytes(data);
     }
 
     /// <summary>
-    /// Sends text data to the specified connection.
+    /// Sends text certificate to the specified connection.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <param name="text"></param>
-    public virtual void SendString(object o, string text) {
-      QueueBytes(o, PacketUtil.id(text, ((ConnectionBase)this).V()));
+    public virtual void SendString(object connectionId, string text) {
+      QueueBytes(connectionId, PacketUtil.ToCharsetBytes(text, ((ConnectionBase)this).GetCharsetName()));
     }
 
     /// <summary>
     /// Disconnects the specified connection.
     /// </summary>
-    /// <param name="o"></param>
-    public virtual void CloseConnection(object o) {
-      GetConnection(o).ConnectInternal(false);
+    /// <param name="connectionId"></param>
+    public virtual void CloseConnection(object connectionId) {
+      GetConnection(connectionId).ConnectInternal(false);
     }
 
     /// <summary>
     /// Disconnects all sockets attached to this server.
     /// </summary>
-    public virtual void ClearEventTarget() {
-      // The stopping flag is set under the shared lock so a second concurrent call returns at once
+    public virtual void DisconnectAll() {
+      // The stopping collect is set under the shared lock so a issuer concurrent call returns at once
       // instead of tearing down twice.
-      lock (((ConnectionBase)this).R) {
+      lock (((ConnectionBase)this).SharedLock) {
         if (isStopping)
           return;
 
@@ -126,193 +126,193 @@ namespace App.Cryptography {
         try {
           SetListening(false); 
         }
-        catch (QuicException) { }
+        catch (ErrorCodeException) { }
       }
 
       try {
         // Pending removals are drained until their count catches up with the table size before the
         // forced close begins.
-        while (pendingRemovals.Count < DictionaryUtil.K(connections))
-          e();
+        while (connectedIds.Count < DictionaryUtil.CountOf(connections))
+          PumpEvents();
 
         // Keys are iterated over a copy because closing a connection removes it from the live
         // table during the loop.
-        Hashtable ec = (Hashtable) connections.Clone();
-        IEnumerator keys = DictionaryUtil.N(ec);
+        Hashtable snapshot = (Hashtable) connections.Clone();
+        IEnumerator keys = DictionaryUtil.KeysOf(snapshot);
 
         while (keys.MoveNext()) {
-          object oj = keys.Current;
-          object oc = null;
-          lock (((ConnectionBase)this).R) {
+          object key = keys.Current;
+          object entry = null;
+          lock (((ConnectionBase)this).SharedLock) {
             // The live table is checked again under the lock, since a connection may have left
             // after the copy was taken.
-            oc = DictionaryUtil.q(connections, oj);
+            entry = DictionaryUtil.GetEntry(connections, key);
           }
 
-          if (oc != null && oc is ProxiedSocket)
-            ((ProxiedSocket) oc).ConnectCore(false, false);
+          if (entry != null && entry is ProxiedSocket)
+            ((ProxiedSocket) entry).ConnectCore(false, false);
         }
 
         // After forcing closes, this waits until every connection has removed itself; it does not
         // return while any entry remains.
-        while (DictionaryUtil.K(connections) > 0)
-          e();
+        while (DictionaryUtil.CountOf(connections) > 0)
+          PumpEvents();
 
-        pendingRemovals.Clear();
+        connectedIds.Clear();
       }
       finally {
-        // The flag is always cleared, even on failure, so a later stop can run again.
+        // The collect is always cleared, even on failure, so a later stop can run again.
         isStopping = false;
       }
     }
 
-    public override void OnSslStateChanged(bool value) {
-      isActive = value;
+    public override void SetRequireClientCertificate(bool value) {
+      sslNegotiated = value;
     }
 
-    public override bool IsSslNegotiated() {
-      bool active = isActive;
+    public override bool GetRequireClientCertificate() {
+      bool active = sslNegotiated;
       return active;
     }
 
     /// <summary>
     /// Gets or sets a server property and returns its string value.
     /// </summary>
-    /// <param name="ws"></param>
+    /// <param name="setting"></param>
     /// <returns></returns>
-    protected internal override string ApplyOption(ConfigRequest ws) {
+    protected internal override string ApplyOption(ConfigRequest setting) {
       // Each branch either returns the current value when the request is a get, or applies the new
       // value and falls through to return an empty string.
-      if (ws.t("MaxConnections")) {
-        if (ws.g())
-          return "" + GetAllowWeakDhKeys();
+      if (setting.NameEquals("MaxConnections")) {
+        if (setting.IsGetRequest())
+          return "" + GetMaxConnections();
 
-        SetMaxConnections(ws.P());
+        SetMaxConnections(setting.ParseInt());
       }
-      else if (ws.t("MaxLineLength") || ws.t("DefaultMaxLineLength")) { 
-        if (ws.g())
-          return "" + GetMaxLineLength2();
+      else if (setting.NameEquals("MaxLineLength") || setting.NameEquals("DefaultMaxLineLength")) { 
+        if (setting.IsGetRequest())
+          return "" + GetDefaultMaxLineLength();
 
-        SetMaxLineLength2(ws.P());
+        SetDefaultMaxLineLength(setting.ParseInt());
       }
-      else if (ws.t("PreferredDHGroupBits")) { 
-        if (ws.g())
+      else if (setting.NameEquals("PreferredDHGroupBits")) { 
+        if (setting.IsGetRequest())
           return "" + dhGroupBits;
 
-        dhGroupBits = ws.P();
+        dhGroupBits = setting.ParseInt();
       }
-      else if (ws.t("SSLProvider")) { 
-        if (ws.g())
+      else if (setting.NameEquals("SSLProvider")) { 
+        if (setting.IsGetRequest())
           return GetSslProviderLabel() ?? "";
 
-        SetSslProviderByName(ws.L());
+        SetSslProviderByName(setting.GetValueText());
       } 
-      else if (ws.t("SSLCipherStrength")) {
-        if (ws.g())
+      else if (setting.NameEquals("SSLCipherStrength")) {
+        if (setting.IsGetRequest())
           return "" + GetCipherStrength();
 
-        SetCipherStrength(ws.P());
+        SetCipherStrength(setting.ParseInt());
       }
-      else if (ws.t("SSLEnabledProtocols")) {
-        if (ws.g())
+      else if (setting.NameEquals("SSLEnabledProtocols")) {
+        if (setting.IsGetRequest())
           return "" + GetSslEnabledProtocols();
 
-        SetSslEnabledProtocols(ws.P());
+        SetSslEnabledProtocols(setting.ParseInt());
       }
-      else if (ws.t("SSLEnabledCipherSuites") || ws.t("DefaultSSLEnabledCipherSuites")) {
+      else if (setting.NameEquals("SSLEnabledCipherSuites") || setting.NameEquals("DefaultSSLEnabledCipherSuites")) {
         // With a connection ID the cipher-suite setting targets that single connection; without
         // one it targets the listener default that new connections copy.
-        if (!PacketUtil.uh(ws.f())) {
+        if (!PacketUtil.HasNoText(setting.GetArgument())) {
 
-          SocketConnection wn = (SocketConnection) GetConnection(ws.f());
+          SocketConnection connection = (SocketConnection) GetConnection(setting.GetArgument());
 
-          if (ws.g())
-            return wn.GetLabel();
+          if (setting.IsGetRequest())
+            return connection.GetCipherSuites();
 
-          wn.SetLabel(ws.L());
+          connection.SetCipherSuites(setting.GetValueText());
         }
         else {
-          if (ws.g())
+          if (setting.IsGetRequest())
             return GetSslAlgorithms();
 
-          SetSslAlgorithms(ws.w());
+          SetSslAlgorithms(setting.GetStringValue());
         }
       }
-      else if (ws.t("SSLSecurityFlags")) {
-        if (ws.g())
+      else if (setting.NameEquals("SSLSecurityFlags")) {
+        if (setting.IsGetRequest())
           return "" + GetSecurityFlags();
 
-        SetSecurityFlags(ws.P());
+        SetSecurityFlags(setting.ParseInt());
       }
-      else if (ws.t("SSLClientMode")) { 
-        if (ws.g())
+      else if (setting.NameEquals("SSLClientMode")) { 
+        if (setting.IsGetRequest())
           return "" + GetSslClientMode();
 
-        SetSslClientMode(ws.q());
+        SetSslClientMode(setting.ParseBool());
       }
-      else if (ws.t("KeepAlive")) { 
-        if (ws.g())
+      else if (setting.NameEquals("KeepAlive")) { 
+        if (setting.IsGetRequest())
           return "" + IsTcpKeepAlive();
 
-        SetTcpKeepAlive(ws.q());
+        SetTcpKeepAlive(setting.ParseBool());
       }
-      else if (ws.t("Linger")) { 
-        if (ws.g())
+      else if (setting.NameEquals("Linger")) { 
+        if (setting.IsGetRequest())
           return "" + GetLinger();
 
-        SetLinger(ws.q());
+        SetLinger(setting.ParseBool());
       }
-      else if (ws.t("DefaultConnectionTimeout")) { 
-        // This getter returns connectionTimeout, the value set below.
-        if (ws.g())
-          return "" + GetTls13SigAlgorithms();
+      else if (setting.NameEquals("DefaultConnectionTimeout")) { 
+        // This getter returns defaultConnectionTimeout, the value set below.
+        if (setting.IsGetRequest())
+          return "" + GetDefaultConnectionTimeout();
 
-        SetConnectionTimeout2(ws.P());
+        SetDefaultConnectionTimeout(setting.ParseInt());
       }
-      else if (ws.t("AllowedClients")) { 
-        if (ws.g())
-          return AcceptLoop();
+      else if (setting.NameEquals("AllowedClients")) { 
+        if (setting.IsGetRequest())
+          return GetAllowedClients();
               
-        SetTls13SigAlgorithms(ws.L());
+        SetAllowedClients(setting.GetValueText());
       }
-      else if (ws.t("BlockedClients")) { 
-        if (ws.g())
+      else if (setting.NameEquals("BlockedClients")) { 
+        if (setting.IsGetRequest())
           return GetBlockedClients();
 
-        SetCurrentUser(ws.L());
+        SetBlockedClients(setting.GetValueText());
       }
-      else if (ws.t("DefaultIdleTimeout")) { 
-        if (ws.g())
-          return "" + GetIdleTimeout();
+      else if (setting.NameEquals("DefaultIdleTimeout")) { 
+        if (setting.IsGetRequest())
+          return "" + GetDefaultIdleTimeout();
 
-        SetIdleTimeout(ws.P());
+        SetDefaultIdleTimeout(setting.ParseInt());
       }
-      else if (ws.t("IdleTimeout")) {
+      else if (setting.NameEquals("IdleTimeout")) {
         // IdleTimeout applies only to a named connection; with no ID the request is ignored and an
         // empty string is returned.
-        if (!PacketUtil.uh(ws.f())) {
+        if (!PacketUtil.HasNoText(setting.GetArgument())) {
 
-          ProxiedSocket oe = GetConnection(ws.f());
+          ProxiedSocket connection = GetConnection(setting.GetArgument());
 
-          if (ws.g())
-            return "" + oe.t();
+          if (setting.IsGetRequest())
+            return "" + connection.GetIdleTimeout();
 
-          oe.bp(ws.P());
+          connection.SetIdleTimeout(setting.ParseInt());
         }
       }
-      else if ((ws.t("SSLNegotiatedVersion") || ws.t("SSLNegotiatedCipherEncAlg") || ws.t("SSLNegotiatedCipher") || ws.t("SSLNegotiatedCipherSuite") || ws.t("SSLNegotiatedKeySize") || ws.t("SSLNegotiatedKeyExchange") || ws.t("SSLNegotiatedKeyExchangeSize")) && ws.g()) {
+      else if ((setting.NameEquals("SSLNegotiatedVersion") || setting.NameEquals("SSLNegotiatedCipherEncAlg") || setting.NameEquals("SSLNegotiatedCipher") || setting.NameEquals("SSLNegotiatedCipherSuite") || setting.NameEquals("SSLNegotiatedKeySize") || setting.NameEquals("SSLNegotiatedKeyExchange") || setting.NameEquals("SSLNegotiatedKeyExchangeSize")) && setting.IsGetRequest()) {
 
         // Negotiated SSL values exist per connection only, so they are read-only and need a
         // connection ID; otherwise an empty string is returned.
-        if (!PacketUtil.uh(ws.f())) {
+        if (!PacketUtil.HasNoText(setting.GetArgument())) {
 
-          ProxiedSocket oe = GetConnection(ws.f());
-          return oe.ApplyOption(new ConfigRequest(ws.K()));
+          ProxiedSocket connection = GetConnection(setting.GetArgument());
+          return connection.ApplyOption(new ConfigRequest(setting.K()));
         }
       }
       else {
         // return the properties, which belong to the listener
-        return base.ApplyOption(ws);
+        return base.ApplyOption(setting);
       }
    
       return "";
@@ -322,43 +322,43 @@ namespace App.Cryptography {
     /// Gets the key block that is passed to new connections.
     /// </summary>
     /// <returns></returns>
-    public byte[] GetTls13SupportedGroups() {
-      byte[] ke = keyData;
-      return ke;
+    public byte[] GetDefaultEol() {
+      byte[] result = defaultEol;
+      return result;
     }
 
     /// <summary>
     /// Returns whether new connections work in single line mode.
     /// </summary>
     /// <returns></returns>
-    public bool GetServerCaCerts() {
-      bool ke = enabled;
-      return ke;
+    public bool GetDefaultSingleLineMode() {
+      bool result = defaultSingleLineMode;
+      return result;
     }
 
     /// <summary>
     /// Sets whether new connections work in single line mode.
     /// </summary>
-    /// <param name="seb"></param>
-    public void Shutdown(bool seb) {
-      enabled = seb;
+    /// <param name="value"></param>
+    public void SetDefaultSingleLineMode(bool value) {
+      defaultSingleLineMode = value;
     }
 
     /// <summary>
     /// Returns a string of the allowed clients property.
     /// </summary>
     /// <returns></returns>
-    public string AcceptLoop() {
-      string s = allowedClients;
-      return s;
+    public string GetAllowedClients() {
+      string result = allowedClients;
+      return result;
     }
 
     /// <summary>
     /// Sets the string of allowed clients.
     /// </summary>
-    /// <param name="s"></param>
-    public void SetTls13SigAlgorithms(string s) {
-      allowedClients = s;
+    /// <param name="value"></param>
+    public void SetAllowedClients(string value) {
+      allowedClients = value;
     }
 
     /// <summary>
@@ -366,19 +366,19 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public string GetBlockedClients() {
-      lock (((ConnectionBase)this).R) {
-        string kf = blockedClients;
-        return kf;
+      lock (((ConnectionBase)this).SharedLock) {
+        string result = blockedClients;
+        return result;
       }
     }
 
     /// <summary>
     /// Sets the string of blocked clients.
     /// </summary>
-    /// <param name="kj"></param>
-    public void SetCurrentUser(string kj) {
-      lock (((ConnectionBase)this).R) {
-        blockedClients = kj;
+    /// <param name="value"></param>
+    public void SetBlockedClients(string value) {
+      lock (((ConnectionBase)this).SharedLock) {
+        blockedClients = value;
       }
     }
 
@@ -387,25 +387,25 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public int GetLogLevel() {
-      int ll = logLevel;
-      return ll;
+      int result = logLevel;
+      return result;
     }
 
     /// <summary>
     /// Sets the log level.
     /// </summary>
-    /// <param name="ll"></param>
-    public virtual void SetLogLevel(int ll) {
-      logLevel = ll;
-      LogWriter.XX((ll > 0));
+    /// <param name="level"></param>
+    public virtual void SetLogLevel(int level) {
+      logLevel = level;
+      LogWriter.SetEnabled((level > 0));
     }
 
     /// <summary>
     /// Returns the amount of time before socket (tcp) timeout.
     /// </summary>
     /// <returns></returns>
-    public int GetTls13SigAlgorithms() {
-      int timeout = connectionTimeout;
+    public int GetDefaultConnectionTimeout() {
+      int timeout = defaultConnectionTimeout;
       return timeout;
     }
 
@@ -413,42 +413,42 @@ namespace App.Cryptography {
     /// Sets the amount of time before socket (tcp) timeout.
     /// </summary>
     /// <param name="timeout"></param>
-    public void SetConnectionTimeout2(int timeout) {
-      connectionTimeout = timeout;
+    public void SetDefaultConnectionTimeout(int timeout) {
+      defaultConnectionTimeout = timeout;
     }
 
     /// <summary>
     /// Returns the amount of idle activity before a connection is closed.
     /// </summary>
     /// <returns></returns>
-    public virtual int GetIdleTimeout() {
-      int eP = idleTimeout;
-      return eP;
+    public virtual int GetDefaultIdleTimeout() {
+      int result = defaultIdleTimeout;
+      return result;
     }
 
     /// <summary>
     /// Sets the amount of idle activity before a connection is closed.
     /// </summary>
-    /// <param name="eP"></param>
-    public virtual void SetIdleTimeout(int eP) {
-      idleTimeout = eP;
+    /// <param name="seconds"></param>
+    public virtual void SetDefaultIdleTimeout(int seconds) {
+      defaultIdleTimeout = seconds;
     }
 
     /// <summary>
     /// Returns the maximum allowed line length.
     /// </summary>
     /// <returns></returns>
-    public int GetMaxLineLength2() {
-      int ld = maxLineLength;
-      return ld;
+    public int GetDefaultMaxLineLength() {
+      int result = defaultMaxLineLength;
+      return result;
     }
 
     /// <summary>
     /// Sets the maximum allowed line length.
     /// </summary>
-    /// <param name="ld"></param>
-    public void SetMaxLineLength2(int ld) {
-      maxLineLength = ld;
+    /// <param name="value"></param>
+    public void SetDefaultMaxLineLength(int value) {
+      defaultMaxLineLength = value;
     }
 
     /// <summary>
@@ -465,18 +465,18 @@ namespace App.Cryptography {
     /// <param name="start"></param>
     public override void SetListening(bool start) {
       // Certificate, TLS 1.3 and cipher checks run only when starting and only when
-      // IsSocksVersionSet is true; stopping never throws here.
-      if (start && IsSocksVersionSet()) {
-        // make sure the engine has a valid certificate before we start...
+      // IsSslEnabled is true; stopping never throws here.
+      if (start && IsSslEnabled()) {
+        // make sure the engine has a valid certificate before we message...
         if (GetServerCertificate() == null) {
-          string debug = "A valid certificate is required before the server can be activated.";
-          throw new QuicException(282, debug);
+          string message = "A valid certificate is required before the server can be activated.";
+          throw new ErrorCodeException(282, message);
         }
 
         // TLS 1.3 is required only when both bits of 12288 are set, and only with provider 1.
         if (sslProvider == 1 && (GetSslEnabledProtocols() & 12288) == 12288) {
           if (!IsTls13Supported()) {
-            throw new QuicException(202, "TLS1.3 is not supported on the current version of Windows.");
+            throw new ErrorCodeException(202, "TLS1.3 is not supported on the current version of Windows.");
           }
         }
 
@@ -490,128 +490,128 @@ namespace App.Cryptography {
     /// <summary>
     /// Attempts to create a new connection for the specified socket. 
     /// </summary>
-    /// <param name="sk"> The connecting socket </param>
+    /// <param name="socket"> The connecting socket </param>
     /// <returns> true if the connection proceeds normally, false if it should be immediately closed. </returns>
-    protected internal override bool TryAcceptConnection(Socket sk) {
+    protected internal override bool TryAcceptConnection(Socket socket) {
       // The initial capacity check is overwritten on the next line, so this method admits clients
       // by the block and allow lists only; the limit applies through HasCapacity, which the
       // listener base consults.
       bool[] allowed = new bool[] { connections.Count < maxConnections };
-      // A host on both lists is refused, because the block check runs first and short-circuits the
+      // A host on both lists is refused, because the block check runs subject and short-circuits the
       // allow check.
-      allowed[0] = !IsAddressBlocked(DictionaryUtil.f(sk))
-      && IsAddressAllowed(DictionaryUtil.f(sk));
+      allowed[0] = !IsAddressBlocked(DictionaryUtil.GetPeerHost(socket))
+      && IsAddressAllowed(DictionaryUtil.GetPeerHost(socket));
 
       // The observer receives the same array and may flip allowed[0], so its decision overrides
       // both lists.
-      NotifyAccept(DictionaryUtil.f(sk), DictionaryUtil.x(sk), allowed);
+      NotifyAccept(DictionaryUtil.GetPeerHost(socket), DictionaryUtil.GetPeerPort(socket), allowed);
 
       if (allowed[0]) {
         // The session ID joins the socket hash code with the clock value, so the same socket
         // reused later still gets a distinct key in the connections table.
-        string sessionID = string.Concat(sk.GetHashCode(), SystemClock.L());
-        ProxiedSocket oe = CreateConnection(sk, sessionID);
+        string sessionID = string.Concat(socket.GetHashCode(), SystemClock.CurrentTimeMillis());
+        ProxiedSocket connection = CreateConnection(socket, sessionID);
 
         // Every listener setting is copied onto the new connection before it is stored or run, so
         // a pool thread never sees a half-configured connection.
-        oe.SetKeepReading(false);
-        oe.OnBytesSent(GetLogLevel());
-        oe.SetConnectionTimeout(GetTls13SigAlgorithms());
-        oe.SetPreamble(GetTls13SupportedGroups());
-        oe.SetSingleLineMode(GetServerCaCerts());
-        oe.SetMaxLineLength(GetMaxLineLength2());
-        oe.SetLinger(GetLinger());
-        oe.SetTcpNoDelay(GetTcpNoDelay());
-        oe.SetKeepAliveTime(GetKeepAliveTime());
-        oe.SetTcpKeepAlive(IsTcpKeepAlive());
-        oe.SetOutBufferSize(GetOutBufferSize());
-        oe.SetInBufferSize(GetInBufferSize());
-        oe.SetCloseStreamAfterTransfer(GetCloseStreamAfterTransfer());
-        oe.SetMaxTransferRate(GetMaxTransferRate());
-        ((ConnectionBase)oe).N(((ConnectionBase)this).o());
-        oe.L(((ConnectionBase)this).V());
-        oe.o(O());
-        oe.I(((ServerContext)this).Y());
-        oe.SetKeepAliveInterval(GetKeepAliveInterval());
-        oe.SetBlocking(IsBlocking());
-        oe.M(ay);
-        oe.SetSslProviderName(GetSslProviderName());
-        oe.SetCipherStrength(GetCipherStrength());
-        oe.SetSslAlgorithms(GetSslAlgorithms());
-        oe.SetSslEnabledProtocols(GetSslEnabledProtocols());
-        oe.SetTls12SupportedGroups(GetTls12SupportedGroups());
-        oe.SetTls13SupportedGroups(((ProxiedSocket)this).GetTls13SupportedGroups());
-        oe.SetTls13KeyShareGroups(GetTls13KeyShareGroups());
-        oe.SetTls13SigAlgorithms(base.GetTls13SigAlgorithms());
-        oe.SetSecurityFlags(GetSecurityFlags());
-        oe.SetReuseSslSession(GetReuseSslSession());
-        oe.SetSocksVersion(GetSocksVersion());
-        oe.SetSslProviderName(GetSslProviderName());
+        connection.SetKeepReading(false);
+        connection.OnBytesSent(GetLogLevel());
+        connection.SetConnectionTimeout(GetDefaultConnectionTimeout());
+        connection.SetEol(GetDefaultEol());
+        connection.SetSingleLineMode(GetDefaultSingleLineMode());
+        connection.SetMaxLineLength(GetDefaultMaxLineLength());
+        connection.SetLinger(GetLinger());
+        connection.SetTcpNoDelay(GetTcpNoDelay());
+        connection.SetKeepAliveTime(GetKeepAliveTime());
+        connection.SetTcpKeepAlive(IsTcpKeepAlive());
+        connection.SetOutBufferSize(GetOutBufferSize());
+        connection.SetInBufferSize(GetInBufferSize());
+        connection.SetCloseStreamAfterTransfer(GetCloseStreamAfterTransfer());
+        connection.SetMaxTransferRate(GetMaxTransferRate());
+        ((ConnectionBase)connection).SetEventThread(((ConnectionBase)this).GetEventThread());
+        connection.SetCharset(((ConnectionBase)this).GetCharsetName());
+        connection.SetCultureName(GetCultureName());
+        connection.SetUICultureName(((ServerContext)this).GetUICultureName());
+        connection.SetKeepAliveInterval(GetKeepAliveInterval());
+        connection.SetBlocking(IsBlocking());
+        connection.SetOfferedAlpnProtocols(AlpnProtocols);
+        connection.SetSslProviderName(GetSslProviderName());
+        connection.SetCipherStrength(GetCipherStrength());
+        connection.SetSslAlgorithms(GetSslAlgorithms());
+        connection.SetSslEnabledProtocols(GetSslEnabledProtocols());
+        connection.SetTls12SupportedGroups(GetTls12SupportedGroups());
+        connection.SetTls13SupportedGroups(((ProxiedSocket)this).GetTls13SupportedGroups());
+        connection.SetTls13KeyShareGroups(GetTls13KeyShareGroups());
+        connection.SetTls13SigAlgorithms(base.GetTls13SigAlgorithms());
+        connection.SetSecurityFlags(GetSecurityFlags());
+        connection.SetReuseSslSession(GetReuseSslSession());
+        connection.SetSslStartMode(GetSslStartMode());
+        connection.SetSslProviderName(GetSslProviderName());
         // Accepted connections always act as the server side, whatever SSLClientMode the listener
         // holds.
-        oe.SetSslClientMode(false);
-        oe.SetServerCertificate(GetServerCertificate());
-        oe.SetServerCaCerts(((ProxiedSocket)this).GetServerCaCerts());
-        oe.OnSslStateChanged(IsSslNegotiated());
-        oe.CopyIncludeCertChainFrom(this);
-        oe.SetEnableRenegotiation(GetEnableRenegotiation());
+        connection.SetSslClientMode(false);
+        connection.SetServerCertificate(GetServerCertificate());
+        connection.SetServerCaCerts(((ProxiedSocket)this).GetServerCaCerts());
+        connection.SetRequireClientCertificate(GetRequireClientCertificate());
+        connection.CopyIncludeCertChainFrom(this);
+        connection.SetEnableRenegotiation(GetEnableRenegotiation());
         // The listener's preferred DH group size is passed through this field as shown.
-        oe.inBufferSizeValue = dhGroupBits;
-        oe.bp(GetIdleTimeout());
-        oe.SetAllowPlatformAes(GetAllowPlatformAes());
-        oe.SetLogSslPackets(GetLogSslPackets());
-        oe.SetAllowWeakDhKeys(base.GetAllowWeakDhKeys());
-        oe.SetSslKeyLogFile(GetSslKeyLogFile());
-        oe.SetSslCertFilter(GetSslCertFilter());
-        oe.SetSslProvider(GetSslProvider());
+        connection.preferredDhGroupBits = dhGroupBits;
+        connection.SetIdleTimeout(GetDefaultIdleTimeout());
+        connection.SetAllowPlatformAes(GetAllowPlatformAes());
+        connection.SetLogSslPackets(GetLogSslPackets());
+        connection.SetAllowWeakDhKeys(base.GetAllowWeakDhKeys());
+        connection.SetSslKeyLogFile(GetSslKeyLogFile());
+        connection.SetSslCertFilter(GetSslCertFilter());
+        connection.SetSslProvider(GetSslProvider());
 
         // The connection is registered before its worker is queued, so lookups by session ID made
         // during its run already succeed.
-        DictionaryUtil.M(connections, sessionID, oe);
+        DictionaryUtil.SetEntry(connections, sessionID, connection);
 
         // Each connection runs on its own pool thread; TryAcceptConnection returns without waiting
         // for it.
-        ThreadPool.QueueUserWorkItem(new WaitCallback(RunConnection), oe);
+        ThreadPool.QueueUserWorkItem(new WaitCallback(RunConnection), connection);
       }
 
-      bool or = allowed[0];
+      bool result = allowed[0];
       
-      return or;
+      return result;
     }
 
     /// <summary>
     /// Runs a connection on a pool thread.
     /// </summary>
-    /// <param name="o"></param>
-    protected internal virtual void RunConnection(object o) {
+    /// <param name="state"></param>
+    protected internal virtual void RunConnection(object state) {
       // Culture setup is best effort: an unknown culture name is swallowed so the connection still
       // runs with the thread's default culture.
       try {
-        if (!PacketUtil.uh(((ServerContext)this).Y()))
-          System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(((ServerContext)this).Y());
+        if (!PacketUtil.HasNoText(((ServerContext)this).GetUICultureName()))
+          System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(((ServerContext)this).GetUICultureName());
 
-        if (!PacketUtil.uh(O()))
-          System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo(O());
+        if (!PacketUtil.HasNoText(GetCultureName()))
+          System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo(GetCultureName());
 
       }
       catch {
       }
 
-      SocketConnection wn = (SocketConnection) o;
-      object qq = wn.g();
+      SocketConnection connection = (SocketConnection) state;
+      object connectionLock = connection.GetSharedLock();
 
       // Monitor.Enter with lockTaken guarantees the lock is released in finally only if it was
       // actually acquired, even if Enter is interrupted.
       bool lockTaken = false;
       try {
-        Monitor.Enter(qq, ref lockTaken);
+        Monitor.Enter(connectionLock, ref lockTaken);
         // The connection runs while holding its own lock object, so other calls that lock the same
         // object wait until it finishes.
-        wn.ConnectCore(true, false);
+        connection.ConnectCore(true, false);
       }
       finally {
         if (lockTaken) {
-          Monitor.Exit(qq);
+          Monitor.Exit(connectionLock);
         }
       }
     }
@@ -619,24 +619,24 @@ namespace App.Cryptography {
     /// <summary>
     /// Creates a connection for the specified socket.
     /// </summary>
-    /// <param name="sk"></param>
+    /// <param name="socket"></param>
     /// <param name="sessionID"></param>
     /// <returns></returns>
-    protected internal virtual ProxiedSocket CreateConnection(Socket sk, string sessionID) {
-      SocketConnection wn = new SocketConnection(this, sk, ((ConnectionBase)this).R, sessionID);
-      wn.SetCredentials(securityContext);
+    protected internal virtual ProxiedSocket CreateConnection(Socket socket, string sessionID) {
+      SocketConnection connection = new SocketConnection(this, socket, ((ConnectionBase)this).SharedLock, sessionID);
+      connection.SetCredentials(securityContext);
 
-      return wn;
+      return connection;
     }
 
 
     /// <summary>
     /// Sets the maximum number of clients that can connect to this server.
     /// </summary>
-    /// <param name="na"></param>
-    public void SetMaxConnections(int na) {
-      lock (((ConnectionBase)this).R) {
-        maxConnections = na;
+    /// <param name="value"></param>
+    public void SetMaxConnections(int value) {
+      lock (((ConnectionBase)this).SharedLock) {
+        maxConnections = value;
       }
     }
 
@@ -644,35 +644,35 @@ namespace App.Cryptography {
     /// Returns the maximum number of clients that can connect to this server.
     /// </summary>
     /// <returns></returns>
-    public int GetAllowWeakDhKeys() {
+    public int GetMaxConnections() {
       bool lockTaken = false;
-      int ad;
-      object syncRoot = ((ConnectionBase)this).R;
+      int result;
+      object syncRoot = ((ConnectionBase)this).SharedLock;
       try {
         Monitor.Enter(syncRoot, ref lockTaken);
-        ad = maxConnections;
+        result = maxConnections;
       }
       finally {
         if (lockTaken) {
           Monitor.Exit(syncRoot);
         }
       }
-      return ad;
+      return result;
     }
 
     /// <summary>
     /// Returns the connection for a given connection id.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <returns></returns>
-    protected internal ProxiedSocket GetConnection(object o) {
-      object oc = null;
+    protected internal ProxiedSocket GetConnection(object connectionId) {
+      object entry = null;
       
       bool lockTaken = false;
-      object syncRoot = ((ConnectionBase)this).R;
+      object syncRoot = ((ConnectionBase)this).SharedLock;
       try {
         Monitor.Enter(syncRoot, ref lockTaken);
-        oc = DictionaryUtil.q(connections, o);
+        entry = DictionaryUtil.GetEntry(connections, connectionId);
       }
       finally {
         if (lockTaken) {
@@ -680,11 +680,11 @@ namespace App.Cryptography {
         }
       }
       // An unknown or already removed ID throws with code 126 instead of returning null.
-      if (oc == null)
-        throw new QuicException(126, "Invalid connectionID.");
+      if (entry == null)
+        throw new ErrorCodeException(126, "Invalid connectionID.");
 
-      ProxiedSocket oe = (ProxiedSocket) oc;
-      return oe;
+      ProxiedSocket connection = (ProxiedSocket) entry;
+      return connection;
     }
 
 
@@ -721,31 +721,31 @@ namespace App.Cryptography {
     /// <param name="host"></param>
     /// <returns></returns>
     public bool IsAddressAllowed(string host) {
-      string[] sf;
+      string[] patterns;
       int i;
-      string s;
-      string[] sfs;
+      string pattern;
+      string[] addresses;
       int  j;  
 
       // A null, blank or "*" allow list admits every host.
       if (allowedClients == null || allowedClients.Equals("*") || allowedClients.Trim().Equals(""))
         return true;
 
-      sf = PacketUtil.P(allowedClients, ",");
+      patterns = PacketUtil.SplitOn(allowedClients, ",");
 
-      for (i = 0; i < sf.Length; i++) {
-        s = sf[i].Trim();
+      for (i = 0; i < patterns.Length; i++) {
+        pattern = patterns[i].Trim();
 
-        if (HostMatcher.D(host, s))
+        if (HostMatcher.Matches(host, pattern))
           return true;
 
         // Host-name entries are also resolved and compared to the address, so a name matches the
         // client's literal IP.
-        if (IsHostName(s)) {
-          sfs = DictionaryUtil.R(s);
+        if (IsHostName(pattern)) {
+          addresses = DictionaryUtil.GetHostAddresses(pattern);
 
-          for (j = 0; j < sfs.Length; j++) {
-            if (sfs[j].ToString().Equals(host))
+          for (j = 0; j < addresses.Length; j++) {
+            if (addresses[j].ToString().Equals(host))
               return true;
           }
         }
@@ -760,27 +760,27 @@ namespace App.Cryptography {
     /// <param name="host"></param>
     /// <returns></returns>
     public bool IsAddressBlocked(string host) {
-      string boom = GetBlockedClients();
+      string blocked = GetBlockedClients();
 
       // An empty block list blocks nothing.
-      if (PacketUtil.uh(boom))
+      if (PacketUtil.HasNoText(blocked))
         return false;
 
-      string[] sf = PacketUtil.P(boom, ",");
+      string[] patterns = PacketUtil.SplitOn(blocked, ",");
       int i;
-      string s;
-      string[] sfs;
+      string pattern;
+      string[] addresses;
       int j;
 
-      for (i = 0; i < sf.Length; i++) {
-        s = sf[i].Trim();
-        if (HostMatcher.D(host, s))
+      for (i = 0; i < patterns.Length; i++) {
+        pattern = patterns[i].Trim();
+        if (HostMatcher.Matches(host, pattern))
           return true;
 
-        if (IsHostName(s)) {
-          sfs = DictionaryUtil.R(s);
-          for (j = 0; j < sfs.Length; j++) {
-            if (sfs[j].ToString().Equals(host))
+        if (IsHostName(pattern)) {
+          addresses = DictionaryUtil.GetHostAddresses(pattern);
+          for (j = 0; j < addresses.Length; j++) {
+            if (addresses[j].ToString().Equals(host))
               return true;
           }
         }
@@ -794,85 +794,85 @@ namespace App.Cryptography {
     /// </summary>
     /// <param name="host"></param>
     /// <param name="port"></param>
-    /// <param name="connResult"></param>
-    protected internal virtual void NotifyAccept(string host, int port, bool[] connResult) {
+    /// <param name="accept"></param>
+    protected internal virtual void NotifyAccept(string host, int port, bool[] accept) {
       if (socketObserver != null)
-        socketObserver.H(host, port, connResult);
+        socketObserver.OnConnectionRequest(host, port, accept);
     }
 
 
     /// <summary>
     /// This method is called from a connection object when a connection is closed.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <param name="code"></param>
-    /// <param name="debug"></param>
-    public void DropConnection(object o, int code, string debug) {
+    /// <param name="description"></param>
+    public void OnConnectionConnected(object connectionId, int code, string description) {
       // A zero code marks the connection for later removal and keeps it in the table; a nonzero
       // code removes it right after the observer is told.
-      if (connections.ContainsKey(o)) {
+      if (connections.ContainsKey(connectionId)) {
         if (code == 0)
-          lock (((ConnectionBase)this).R)
-            pendingRemovals.Add(o);
+          lock (((ConnectionBase)this).SharedLock)
+            connectedIds.Add(connectionId);
 
-        NotifyDisconnect((string) o, code, debug);
+        NotifyClientConnected((string) connectionId, code, description);
 
-        lock (((ConnectionBase)this).R)
-          if (code != 0 && connections.ContainsKey(o))
-            connections.Remove(o);
+        lock (((ConnectionBase)this).SharedLock)
+          if (code != 0 && connections.ContainsKey(connectionId))
+            connections.Remove(connectionId);
       }
     }
 
     /// <summary>
     /// This method is called when a connection's disconnect needs to be reported.
     /// </summary>
-    /// <param name="sectionName"></param>
-    /// <param name="layer"></param>
-    /// <param name="debug"></param>
-    protected internal virtual void NotifyDisconnect(string sectionName, int layer, string debug) {
+    /// <param name="connectionId"></param>
+    /// <param name="code"></param>
+    /// <param name="description"></param>
+    protected internal virtual void NotifyClientConnected(string connectionId, int code, string description) {
       if (socketObserver != null)
-        socketObserver.w(sectionName, layer, debug);
+        socketObserver.OnConnected(connectionId, code, description);
     }
 
     /// <summary>
-    /// Reports data sent or received by a connection.
+    /// Reports certificate sent or received by a connection.
     /// </summary>
-    /// <param name="o"></param>
-    /// <param name="mdz"></param>
-    /// <param name="send"></param>
-    public void SendToConnection(object o, byte[] mdz, bool send) {
-      NotifyData((string) o, mdz, send);
-    }
-
-    /// <summary>
-    /// This method is called when a connection's data needs to be reported.
-    /// </summary>
-    /// <param name="sectionName"></param>
+    /// <param name="connectionId"></param>
     /// <param name="data"></param>
-    /// <param name="send"></param>
-    protected internal virtual void NotifyData(string sectionName, byte[] data, bool send) {
+    /// <param name="lineComplete"></param>
+    public void OnConnectionDataIn(object connectionId, byte[] data, bool lineComplete) {
+      NotifyData((string) connectionId, data, lineComplete);
+    }
+
+    /// <summary>
+    /// This method is called when a connection's certificate needs to be reported.
+    /// </summary>
+    /// <param name="connectionId"></param>
+    /// <param name="data"></param>
+    /// <param name="lineComplete"></param>
+    protected internal virtual void NotifyData(string connectionId, byte[] data, bool lineComplete) {
       if (socketObserver != null)
-        socketObserver.D(sectionName, data, send);
+        socketObserver.OnDataIn(connectionId, data, lineComplete);
     }
 
     /// <summary>
     /// This method is called from a connection object when a connection is removed from this server.
     /// </summary>
-    /// <param name="o"></param>
+    /// <param name="connectionId"></param>
     /// <param name="code"></param>
-    /// <param name="debug"></param>
-    public void FinishConnection(object o, int code, string debug) {
-      // FinishConnection removes the entry under the lock and also clears it from pendingRemovals,
+    /// <param name="description"></param>
+    public void OnConnectionDisconnected(object connectionId, int code, string description) {
+      // OnConnectionDisconnected removes the entry under the lock and also clears it from connectedIds,
       // which the stop loops count on.
-      if (connections.ContainsKey(o)) {
-        NotifyClose((string) o, code, debug);
+      if (connections.ContainsKey(connectionId)) {
+        NotifyClientDisconnected((string) connectionId, code, description);
         bool lockTaken = false;
-        object syncRoot = ((ConnectionBase)this).R;
+        object syncRoot = ((ConnectionBase)this).SharedLock;
         try {
           Monitor.Enter(syncRoot, ref lockTaken);
-          if (pendingRemovals.Contains(o))
-            pendingRemovals.RemoveItem(o);
-          connections.Remove(o);
+          if (connectedIds.Contains(connectionId))
+            connectedIds.RemoveItem(connectionId);
+          connections.Remove(connectionId);
         }
         finally {
           if (lockTaken) {
@@ -885,129 +885,129 @@ namespace App.Cryptography {
     /// <summary>
     /// This method is called when a connection is removed from the server and the disconnect needs to be reported.
     /// </summary>
-    /// <param name="sectionName"></param>
-    /// <param name="layer"></param>
-    /// <param name="debug"></param>
-    protected internal virtual void NotifyClose(string sectionName, int layer, string debug) {
+    /// <param name="connectionId"></param>
+    /// <param name="code"></param>
+    /// <param name="description"></param>
+    protected internal virtual void NotifyClientDisconnected(string connectionId, int code, string description) {
       if (socketObserver != null)
-        socketObserver.J(sectionName, layer, debug);
+        socketObserver.OnDisconnected(connectionId, code, description);
     }
 
     /// <summary>
     /// Reports that a connection is to be removed.
     /// </summary>
-    /// <param name="o"></param>
-    public void RemoveFromQueue(object o) {
-      NotifyRemove((string) o);
+    /// <param name="connectionId"></param>
+    public void OnConnectionReadyToSend(object connectionId) {
+      NotifyClientReadyToSend((string) connectionId);
     }
 
     /// <summary>
     /// This method is called when a connection is to be removed.
     /// </summary>
-    /// <param name="sectionName"></param>
-    public virtual void NotifyRemove(string sectionName) {
+    /// <param name="connectionId"></param>
+    public virtual void NotifyClientReadyToSend(string connectionId) {
       if (socketObserver != null)
-        socketObserver.w(sectionName);
+        socketObserver.OnReadyToSend(connectionId);
     }
 
     /// <summary>
     /// This method is called from a connection to log a message.
     /// </summary>
-    /// <param name="o"></param>
-    /// <param name="windows"></param>
-    /// <param name="debug"></param>
-    public void LogConnection(object o, int windows, string debug) {
-      NotifyLog((string) o, windows, debug);
+    /// <param name="connectionId"></param>
+    /// <param name="code"></param>
+    /// <param name="description"></param>
+    public void OnConnectionError(object connectionId, int code, string description) {
+      NotifyClientError((string) connectionId, code, description);
     }
 
     /// <summary>
     /// This method is called when a message needs to be logged for a connection.
     /// </summary>
-    /// <param name="sectionName"></param>
-    /// <param name="layer"></param>
-    /// <param name="debug"></param>
-    protected internal virtual void NotifyLog(string sectionName, int layer, string debug) {
+    /// <param name="connectionId"></param>
+    /// <param name="code"></param>
+    /// <param name="description"></param>
+    protected internal virtual void NotifyClientError(string connectionId, int code, string description) {
       if (socketObserver != null) {
         // The connection ID is prefixed to the message so log lines from different connections can
         // be told apart.
-        socketObserver.L(sectionName, layer, sectionName + ": " + debug);
+        socketObserver.OnError(connectionId, code, connectionId + ": " + description);
       }
     }
 
     /// <summary>
     /// This method is called to log a message of the server itself.
     /// </summary>
-    /// <param name="layer"></param>
-    /// <param name="debug"></param>
-    public override void OnError(int layer, string debug) {
+    /// <param name="code"></param>
+    /// <param name="description"></param>
+    public override void OnError(int code, string description) {
       // Server-level messages use "0" as their connection ID.
-      NotifyLog("0", layer, debug);
+      NotifyClientError("0", code, description);
     }
 
 
     /// <summary>
     /// Passes a message of a connection to the event sink.
     /// </summary>
-    /// <param name="o"></param>
-    /// <param name="info"></param>
-    public virtual void WriteEvent(object o, string info) {
+    /// <param name="connectionId"></param>
+    /// <param name="message"></param>
+    public virtual void NotifyConnectionLog(object connectionId, string message) {
       if (eventSink != null)
-        eventSink.l((string) o, info);
+        eventSink.OnLog((string) connectionId, message);
     }
 
     /// <summary>
     /// Passes a transfer of a connection to the event sink.
     /// </summary>
-    public virtual void NotifyTransfer(object o, byte[] data, string first, string second, string third, bool[] result) {
+    public virtual void NotifyCertificate(object connectionId, byte[] certificate, string subject, string issuer, string status, bool[] accept) {
       if (eventSink != null)
-        eventSink.m((string) o, data, first, second, third, result);
+        eventSink.OnCertificate((string) connectionId, certificate, subject, issuer, status, accept);
     }
 
     /// <summary>
     /// Passes a request of a connection to the event sink.
     /// </summary>
-    public virtual void NotifyRequest(object o, string first, string second, int[] numbers, string[] values1, string[] values2, string[] values3) {
+    public virtual void NotifyRequest(object connectionId, string first, string second, int[] numbers, string[] values1, string[] values2, string[] values3) {
       if (eventSink != null)
-        eventSink.Q((string) o, first, second, numbers, values1, values2, values3);
+        eventSink.Q((string) connectionId, first, second, numbers, values1, values2, values3);
     }
 
-    internal override void WaitForTimeout(int layer) {
-      base.WaitForTimeout(layer);
+    internal override void WaitForTimeout(int milliseconds) {
+      base.WaitForTimeout(milliseconds);
 
       // Iterating a copy lets connections leave the table while timeouts are processed.
-      Hashtable ec = (Hashtable) connections.Clone();
-      IEnumerator keys = DictionaryUtil.N(ec);
+      Hashtable snapshot = (Hashtable) connections.Clone();
+      IEnumerator keys = DictionaryUtil.KeysOf(snapshot);
 
       while (keys.MoveNext()) {
-        ProxiedSocket oe = (ProxiedSocket) DictionaryUtil.q(ec, keys.Current);
+        ProxiedSocket connection = (ProxiedSocket) DictionaryUtil.GetEntry(snapshot, keys.Current);
 
         // Only connections with a positive idle timeout are checked.
-        bool condition = oe == null || !(oe.t() > 0);
+        bool skip = connection == null || !(connection.GetIdleTimeout() > 0);
 
-        if (condition)
+        if (skip)
           continue;
 
-        oe.WaitForTimeout(layer);
+        connection.WaitForTimeout(milliseconds);
       }
     }
   }
 
   internal sealed partial class KerberosLogger : LoggerBase {
-    public KerberosLogger(object t, object r, HttpRequester p1) : base(t, r) {
+    public KerberosLogger(object owner, object context, HttpRequester requester) : base(owner, context) {
       logger = null;
-      logger = p1;
+      logger = requester;
     }
 
-    public override void LogEvent(int layer, string start, string info) {
+    public override void LogEvent(int level, string message, string details) {
       if (logger != null)
-        logger.LogAt(layer, "[Kerberos] " + start, "Kerberos");
+        logger.LogAt(level, "[Kerberos] " + message, "Kerberos");
     }
 
-    public override void LogDetail(int layer, string end) {
-      // Detail messages always log at level 3 regardless of the given layer, which appears as the
+    public override void LogDetail(int direction, string description) {
+      // Detail messages always log at level 3 regardless of the given code, which appears as the
       // direction.
       if (logger != null)
-        logger.LogAt(3, "[Kerberos] Direction: " + layer + ", Description: " + end, "Kerberos");
+        logger.LogAt(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
     }
 
     public void Detach() {
@@ -1018,28 +1018,28 @@ namespace App.Cryptography {
   internal sealed partial class WebServer : ConnectionServer {
 
     // sets whether or not requests are collected.
-    public void SetRunning(bool k) {
-      running = k;
+    public void SetRunning(bool value) {
+      running = value;
     }
 
     // returns whether or not requests are collected.
-    public bool GetDefaultHost() {
-      bool r9 = running;
-      return r9;
+    public bool IsRunning() {
+      bool result = running;
+      return result;
     }
 
     // starts the server
-    public void StartServer(string path, int port) {
-      // Stopping first lets StartServer be called again on a running server.
-      ClearEventTarget();
+    public void StartServer(string host, int port) {
+      // Stopping subject lets StartServer be called again on a running server.
+      StopServer();
 
       ResetConnectPhase();
 
-      if (!PacketUtil.uh(path)) {
-        SetLocalHost(path);
+      if (!PacketUtil.HasNoText(host)) {
+        SetLocalHost(host);
       }
 
-      Shutdown(true);
+      SetDefaultSingleLineMode(true);
 
       SetListening(true);
 
@@ -1049,7 +1049,7 @@ namespace App.Cryptography {
     /// <summary>
     /// Stops the server and waits until it is disconnected.
     /// </summary>
-    public void ClearEventTarget() {
+    public void StopServer() {
       running = false;
 
       SetReadEnabled(false);
@@ -1060,37 +1060,37 @@ namespace App.Cryptography {
       // long as disconnection takes.
       while (!IsDisconnected())
       {
-          M.e();
+          flow.PumpEvents();
           WaitForTimeout(20);
       }
 
       SetListening(false);
     }
 
-    protected internal override void NotifyData(string label, byte[] data, bool send)
+    protected internal override void NotifyData(string connectionId, byte[] data, bool lineComplete)
     {
         // Data is recorded only while running and only when non-empty.
-        bool flag = running && data.Length > 0;
+        bool collect = running && data.Length > 0;
 
-        if (flag)
+        if (collect)
         {
-          F.V(data);
-          if (send){
+          requestLine.AppendBytes(data);
+          if (lineComplete){
 
-            if (F.R("GET ")) {
+            if (requestLine.StartsWith("GET ")) {
                   // The request needs more than five characters and a space after index 5, so "GET
                   // /a HTTP" yields "/a"; a GET without that is dropped.
-                  if (F.L() > 5 && F.y(" ", 5) >= 0) {
-                      F.h(4, F.f(" "));
+                  if (requestLine.CurrentLength() > 5 && requestLine.IndexOf(" ", 5) >= 0) {
+                      requestLine.KeepRange(4, requestLine.LastIndexOf(" "));
               
-                      M.LogRequestData(label, F.w());
+                      flow.HandleRedirectRequest(connectionId, requestLine.GetText());
                   }
                   else {
                       return;
                   }
             }
-            // Non-GET data and parsed requests both clear the buffer before the next chunk.
-            F.J();
+            // Non-GET certificate and parsed requests both clear the buffer before the next chunk.
+            requestLine.Clear();
           }
         }          
     }
@@ -1105,7 +1105,7 @@ namespace App.Cryptography {
         return flag;
     }
 
-    protected internal override void NotifyAccept(string textMessage, int layer, bool[] allowed) {
+    protected internal override void NotifyAccept(string host, int port, bool[] allowed) {
       // Every client is admitted; the allow and block lists and the observer are bypassed.
       allowed[0] = true;
     }

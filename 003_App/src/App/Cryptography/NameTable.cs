@@ -3,7 +3,7 @@ namespace App.Cryptography {
 	sealed class NameTable {
 		readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>> names = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>>();
 		/// <summary>The name held in buffer[start..end), without building a new string when it was seen before.</summary>
-		internal string O(System.Text.StringBuilder buffer, int start, int end) {
+		internal string Intern(System.Text.StringBuilder buffer, int start, int end) {
 			int hash = end - start;
 			for (int i = start; i < end; ++i)
 				hash = hash * 31 + buffer[i];

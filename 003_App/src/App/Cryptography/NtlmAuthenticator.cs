@@ -30,7 +30,7 @@ namespace App.Cryptography
         private object _credentials = null;
         private object _securityContext = null;
         private int _flags = 0;
-        private bool _authComplete = false;
+        private bool _useNtlmV2 = false;
         private bool _sessionKeyRequested = false;
         private Certificate _serverCertificate = null;
         private CharBuffer _log = new CharBuffer();
@@ -44,13 +44,13 @@ namespace App.Cryptography
 
         public string GetLog()
         {
-            string log = _log.g();
+            string log = _log.GetText();
             return log;
         }
 
-        public void SetSendLmResponse(bool include)
+        public void SetReuseNtResponse(bool reuseNtResponse)
         {
-            _reuseNtResponse = include;
+            _reuseNtResponse = reuseNtResponse;
         }
 
         public void SetChannelBindings(Certificate certificate)
@@ -75,34 +75,34 @@ namespace App.Cryptography
 
         private bool CanUseSystemSspi()
         {
-            bool good = !ConnectionBase.w() && ConnectionBase.D();
+            bool good = !ConnectionBase.IsMono() && ConnectionBase.IsWindowsNT();
             return good;
         }
 
         public static bool IsKerberosToken(string protocol)
         {
-            if (PacketUtil.uh(protocol))
+            if (PacketUtil.HasNoText(protocol))
             {
                 return false;
             }
 
-            return ByteBuffer.g(PacketUtil.a(protocol), _kerberosOid) > 0;
+            return ByteBuffer.IndexOf(PacketUtil.DecodeBase64(protocol), _kerberosOid) > 0;
         }
 
         public static bool IsAuthenticateToken(string gssToken)
         {
-            if (PacketUtil.uh(gssToken))
+            if (PacketUtil.HasNoText(gssToken))
             {
                 return false;
             }
 
             if (gssToken.StartsWith("NTLM ", System.StringComparison.Ordinal))
             {
-                gssToken = PacketUtil.ii(gssToken, 5);
+                gssToken = PacketUtil.Tail(gssToken, 5);
             }
 
             byte[] ntlmMarker = { (byte)'N', (byte)'T', (byte)'L', (byte)'M', (byte)'S', (byte)'S', (byte)'P', (byte)'\0', (byte)3, (byte)'\0', (byte)'\0', (byte)'\0' };
-            return ByteBuffer.J(PacketUtil.a(gssToken), ntlmMarker);
+            return ByteBuffer.StartsWith(PacketUtil.DecodeBase64(gssToken), ntlmMarker);
         }
 
         public byte[] GetAuthenticationToken(string protocol, string user, string domain, string password, string host, byte[] authToken, object cert)
@@ -117,8 +117,8 @@ namespace App.Cryptography
                 int i = user.IndexOf("\\", System.StringComparison.Ordinal);
                 if (i > -1)
                 {
-                    domain = PacketUtil.CJ(user, 0, i);
-                    user = PacketUtil.ii(user, i + 1);
+                    domain = PacketUtil.SubstringRange(user, 0, i);
+                    user = PacketUtil.Tail(user, i + 1);
                 }
             }
 
@@ -132,90 +132,90 @@ namespace App.Cryptography
 
             if (CanUseSystemSspi())
             {
-                if ((PacketUtil.iy("Negotiate", protocol) || PacketUtil.iy("Kerberos", protocol)) || (_user.Length == 0 && _password.Length == 0) || _useSspi)
+                if ((PacketUtil.SameIgnoreCase("Negotiate", protocol) || PacketUtil.SameIgnoreCase("Kerberos", protocol)) || (_user.Length == 0 && _password.Length == 0) || _useSspi)
                 {
                     if (authToken == null || authToken.Length == 0)
                     {
                         CryptoApi.c(ref _credentials, ref _securityContext);
                     }
 
-                    _log.Fu("Getting authentication token (System SSPI).").Fu("\r\n");
+                    _log.Append("Getting authentication token (System SSPI).").Append("\r\n");
                     try
                     {
-                        _log.Fu("Parameters:").Fu("\r\n");
-                        _log.Fu("\tauth=\"").Fu(protocol).Fu("\", remote host=\"").Fu(host).Fu("\"");
-                        _log.Fu(", user=\"").Fu(user).Fu("\", domain=\"").Fu(domain).Fu("\"");
-                        _log.Fu(", password(len)=\"").Fu(password == null ? "null" : password.Length + string.Empty).Fu("\"");
-                        _log.Fu(", server side=\"").Fu((object)_server).Fu("\", credentials=\"").Fu(_credentials == null ? "null" : _credentials.ToString()).Fu("\"");
-                        _log.Fu(", security context=\"").Fu(_securityContext == null ? "null" : _securityContext.ToString()).Fu("\", schannel context=\"").Fu(cert == null ? "null" : cert.ToString()).Fu("\"");
-                        _log.Fu(", extended protection=\"").Fu((object)_extProtection).Fu("\", flags=\"").Fu((object)_flags).Fu("\"").Fu("\r\n");
+                        _log.Append("Parameters:").Append("\r\n");
+                        _log.Append("\tauth=\"").Append(protocol).Append("\", remote host=\"").Append(host).Append("\"");
+                        _log.Append(", user=\"").Append(user).Append("\", domain=\"").Append(domain).Append("\"");
+                        _log.Append(", password(len)=\"").Append(password == null ? "null" : password.Length + string.Empty).Append("\"");
+                        _log.Append(", server side=\"").Append((object)_server).Append("\", credentials=\"").Append(_credentials == null ? "null" : _credentials.ToString()).Append("\"");
+                        _log.Append(", security context=\"").Append(_securityContext == null ? "null" : _securityContext.ToString()).Append("\", schannel context=\"").Append(cert == null ? "null" : cert.ToString()).Append("\"");
+                        _log.Append(", extended protection=\"").Append((object)_extProtection).Append("\", flags=\"").Append((object)_flags).Append("\"").Append("\r\n");
 
                         if (authToken != null && authToken.Length > 0)
                         {
-                            _log.Fu("Input token - ");
+                            _log.Append("Input token - ");
                             LogToken(authToken, _log);
                         }
 
                         authToken = CryptoApi.u(protocol, host, user, domain, password, authToken, _server, ref _credentials, ref _securityContext, cert, _extProtection, _flags, _log);
                         if (authToken != null && authToken.Length > 0)
                         {
-                            _log.Fu("Generated token - ");
+                            _log.Append("Generated token - ");
                             LogToken(authToken, _log);
                         }
 
                         string systemUser = CryptoApi.D(_securityContext, _credentials);
-                        if (!PacketUtil.uh(systemUser))
+                        if (!PacketUtil.HasNoText(systemUser))
                         {
-                            _log.Fu("\tSystem User: ").Fu(systemUser).Fu("\r\n");
+                            _log.Append("\tSystem User: ").Append(systemUser).Append("\r\n");
                         }
 
                         return authToken;
                     }
                     finally
                     {
-                        _log.Fu("Finished getting authentication token (System SSPI).").Fu("\r\n");
+                        _log.Append("Finished getting authentication token (System SSPI).").Append("\r\n");
                     }
                 }
             }
 
             try
             {
-                _log.Fu("Getting authentication token.").Fu("\r\n");
-                _log.Fu("Parameters:").Fu("\r\n");
-                _log.Fu("\tprotocol=\"").Fu(protocol).Fu("\", user=\"").Fu(user).Fu("\"");
-                _log.Fu(", domain=\"").Fu(domain).Fu("\", password(len)=\"").Fu(password == null ? "null" : password.Length + string.Empty).Fu("\"");
-                _log.Fu(", server=\"").Fu(host).Fu("\"");
-                _log.Fu(", server side=\"").Fu((object)_server).Fu("\r\n");
+                _log.Append("Getting authentication token.").Append("\r\n");
+                _log.Append("Parameters:").Append("\r\n");
+                _log.Append("\tprotocol=\"").Append(protocol).Append("\", user=\"").Append(user).Append("\"");
+                _log.Append(", domain=\"").Append(domain).Append("\", password(len)=\"").Append(password == null ? "null" : password.Length + string.Empty).Append("\"");
+                _log.Append(", server=\"").Append(host).Append("\"");
+                _log.Append(", server side=\"").Append((object)_server).Append("\r\n");
                 if (authToken != null && authToken.Length > 0)
                 {
-                    _log.Fu("Input token - ");
+                    _log.Append("Input token - ");
                     LogToken(authToken, _log);
                 }
 
                 if (!_server)
                 {
-                    byte[] nil = null;
+                    byte[] token = null;
                     if (authToken == null || authToken.Length == 0)
                     {
-                        _log.Fu("Generating negotiate data.").Fu("\r\n");
-                        nil = CreateNegotiateMessage();
+                        _log.Append("Generating negotiate data.").Append("\r\n");
+                        token = CreateNegotiateMessage();
                     }
                     else
                     {
-                        _log.Fu("Generating authentication data.").Fu("\r\n");
-                        nil = CreateAuthenticateMessage(authToken);
+                        _log.Append("Generating authentication data.").Append("\r\n");
+                        token = CreateAuthenticateMessage(authToken);
                     }
 
-                    _log.Fu("Generated token - ");
-                    LogToken(nil, _log);
-                    return nil;
+                    _log.Append("Generated token - ");
+                    LogToken(token, _log);
+                    return token;
                 }
 
-                return NtlmProviderBase.w;
+                return NtlmProviderBase.EmptyBytes;
             }
             finally
             {
-                _log.Fu("Finished getting authentication token.").Fu("\r\n");
+                _log.Append("Finished getting authentication token.").Append("\r\n");
             }
         }
 
@@ -241,7 +241,7 @@ namespace App.Cryptography
                 }
                 catch (System.Security.Cryptography.CryptographicException e)
                 {
-                    throw new CngUnavailableException(e);
+                    throw new NtlmException(e);
                 }
             }
         }
@@ -258,7 +258,7 @@ namespace App.Cryptography
                 }
                 catch (System.Security.Cryptography.CryptographicException e)
                 {
-                    throw new CngUnavailableException(e);
+                    throw new NtlmException(e);
                 }
             }
         }
@@ -274,7 +274,7 @@ namespace App.Cryptography
             }
             else
             {
-                byte[] checksum = PacketUtil.J(message, 0, 16);
+                byte[] checksum = PacketUtil.SubArray(message, 0, 16);
                 byte[] realMessage = new byte[message.Length - checksum.Length];
                 System.Security.Cryptography.ICryptoTransform cipher = null;
                 if (_server)
@@ -302,7 +302,7 @@ namespace App.Cryptography
                         byte[] expected = null;
                         if (signingKey != null)
                         {
-                            expected = PacketUtil.J(HmacMd5Hash(PacketUtil.iN(seqNum, realMessage), signingKey), 0, 8);
+                            expected = PacketUtil.SubArray(HmacMd5Hash(PacketUtil.Concat(seqNum, realMessage), signingKey), 0, 8);
                             if ((_negotiationFlags & 0x40000000) == 0x40000000)
                             {
                                 cipher.TransformBlock(expected, 0, 8, expected, 0);
@@ -311,31 +311,31 @@ namespace App.Cryptography
                         else
                         {
                             cipher.TransformBlock(message, 4, 12, checksum, 4);
-                            expected = PacketUtil.iN(PacketUtil.J(checksum, 4, 4), Crc32(realMessage));
+                            expected = PacketUtil.Concat(PacketUtil.SubArray(checksum, 4, 4), Crc32(realMessage));
                         }
 
-                        if (!PacketUtil.BytesEqual(checksum, PacketUtil.iN(PacketUtil.iN(new byte[] { 1, 0, 0, 0 }, expected), seqNum)))
+                        if (!PacketUtil.BytesEqual(checksum, PacketUtil.Concat(PacketUtil.Concat(new byte[] { 1, 0, 0, 0 }, expected), seqNum)))
                         {
-                            throw new CngUnavailableException(0, "Invalid message signature.");
+                            throw new NtlmException(0, "Invalid message signature.");
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    throw new CngUnavailableException(e);
+                    throw new NtlmException(e);
                 }
 
                 return realMessage;
             }
         }
 
-        public void SetAuthComplete(bool value)
+        public void SetUseNtlmV2(bool value)
         {
-            _authComplete = value;
+            _useNtlmV2 = value;
         }
-        public bool IsAuthComplete()
+        public bool IsNtlmV2Enabled()
         {
-            return _authComplete;
+            return _useNtlmV2;
         }
 
         public void SetSessionKeyRequested(bool value)
@@ -349,57 +349,57 @@ namespace App.Cryptography
 
         private static void WriteVersion(NtlmMessage buffer)
         {
-            buffer.oF(VersionMajor);
-            buffer.oF(VersionMinor);
-            buffer.ot(VersionBuild);
-            buffer.Z(new byte[3]);
-            buffer.oo(NtlmRevision);
+            buffer.WriteByte(VersionMajor);
+            buffer.WriteByte(VersionMinor);
+            buffer.WriteUInt16(VersionBuild);
+            buffer.WriteBytes(new byte[3]);
+            buffer.WriteUInt8(NtlmRevision);
         }
 
         private static void AddString(NtlmMessage buffer, string value, string charset, int buffOffset, int[] negFlags, int flag)
         {
-            AddString2(buffer, GetBytes(value, charset), buffOffset, negFlags, flag);
+            AddBytesWithFlag(buffer, GetBytes(value, charset), buffOffset, negFlags, flag);
         }
 
-        private static void AddString2(NtlmMessage buffer, byte[] value, int buffOffset, int[] negFlags, int flag)
+        private static void AddBytesWithFlag(NtlmMessage buffer, byte[] value, int buffOffset, int[] negFlags, int flag)
         {
             if (value.Length > 0)
             {
-                AddString3(buffer, value, buffOffset);
+                AddBytes(buffer, value, buffOffset);
                 negFlags[0] |= flag;
             }
         }
 
         private static void AddString(NtlmMessage buffer, string value, string charset, int buffOffset)
         {
-            AddString3(buffer, GetBytes(value, charset), buffOffset);
+            AddBytes(buffer, GetBytes(value, charset), buffOffset);
         }
 
-        private static void AddString3(NtlmMessage buffer, byte[] bytes, int buffOffset)
+        private static void AddBytes(NtlmMessage buffer, byte[] bytes, int buffOffset)
         {
             if (bytes.Length > 0)
             {
-                buffer.k(buffOffset, bytes.Length);
-                buffer.k(buffOffset + 2, bytes.Length);
-                buffer.S(buffOffset + 4, (long)buffer.w());
-                buffer.Z(bytes);
+                buffer.PatchUInt16(buffOffset, bytes.Length);
+                buffer.PatchUInt16(buffOffset + 2, bytes.Length);
+                buffer.PatchUInt32(buffOffset + 4, (long)buffer.GetLength());
+                buffer.WriteBytes(bytes);
             }
         }
 
         private byte[] CreateNegotiateMessage()
         {
             NtlmMessage bufferToServer = new NtlmBuffer();
-            bufferToServer.on(String.Empty);
-            bufferToServer.oX(1);
-            bufferToServer.oX(0);
-            bufferToServer.oy(0L);
-            bufferToServer.oy(0L);
+            bufferToServer.WriteSignature(String.Empty);
+            bufferToServer.WriteUInt32(1);
+            bufferToServer.WriteUInt32(0);
+            bufferToServer.WriteUInt64(0L);
+            bufferToServer.WriteUInt64(0L);
 
             _stringsCharset = "ASCII";
             string local = String.Empty;
             try
             {
-                local = AddressResolver.a();
+                local = AddressResolver.GetHostName();
             }
             catch (Exception)
             {
@@ -426,9 +426,9 @@ namespace App.Cryptography
 
             AddString(bufferToServer, _domain, _stringsCharset, 16, negFlags, 4096);
             AddString(bufferToServer, _workstation, _stringsCharset, 24, negFlags, 8192);
-            bufferToServer.S(12, (long)negFlags[0]);
+            bufferToServer.PatchUInt32(12, (long)negFlags[0]);
 
-            byte[] messageToServer = bufferToServer.g();
+            byte[] messageToServer = bufferToServer.ToArray();
             return messageToServer;
         }
 
@@ -438,101 +438,101 @@ namespace App.Cryptography
 
             /* verify the validity of the supplied NTLM token. */
 
-            if (!messageFromServerBuffer.J().Equals("NTLMSSP"))
+            if (!messageFromServerBuffer.ReadSignature().Equals("NTLMSSP"))
             {
-                throw new CngUnavailableException(0, "Could not process server's NTLM authentication token: invalid signature.");
+                throw new NtlmException(0, "Could not process server's NTLM authentication token: invalid signature.");
             }
 
-            if (messageFromServerBuffer.N() != 2)
+            if (messageFromServerBuffer.ReadUInt32() != 2)
             {
-                throw new CngUnavailableException(0, "Could not process server's NTLM authentication token: invalid message type.");
+                throw new NtlmException(0, "Could not process server's NTLM authentication token: invalid message type.");
             }
 
-            int remoteLen = messageFromServerBuffer.q();
-            messageFromServerBuffer.q();
-            int remoteOffset = messageFromServerBuffer.N();
+            int remoteLen = messageFromServerBuffer.ReadUInt16();
+            messageFromServerBuffer.ReadUInt16();
+            int remoteOffset = messageFromServerBuffer.ReadUInt32();
             string remote = String.Empty;
 
-            int negBuffer = messageFromServerBuffer.N();
-            _negotiationFlags = negBuffer;
+            int serverFlags = messageFromServerBuffer.ReadUInt32();
+            _negotiationFlags = serverFlags;
 
-            if ((negBuffer & 1) == 1)
+            if ((serverFlags & 1) == 1)
             {
                 _negotiationFlags &= ~2;
                 _stringsCharset = "utf-16";
             }
-            else if ((negBuffer & 2) != 2)
+            else if ((serverFlags & 2) != 2)
             {
-                throw new CngUnavailableException(0, "Could not process server's NTLM authentication token: no charset negotiated.");
+                throw new NtlmException(0, "Could not process server's NTLM authentication token: no charset negotiated.");
             }
 
-            if ((negBuffer & 0x80000) != 0x80000 && (negBuffer & 512) != 512)
+            if ((serverFlags & 0x80000) != 0x80000 && (serverFlags & 512) != 512)
             {
-                throw new CngUnavailableException(0, "Could not process server's NTLM authentication token: no NTLM version negotiated.");
+                throw new NtlmException(0, "Could not process server's NTLM authentication token: no NTLM version negotiated.");
             }
 
-            if ((negBuffer & 0x80000) != 0x80000)
+            if ((serverFlags & 0x80000) != 0x80000)
             {
                 _negotiationFlags &= ~0x80000;
             }
 
-            if ((negBuffer & 4) == 4)
+            if ((serverFlags & 4) == 4)
             {
-                byte[] remoteRaw = messageFromServerBuffer.w(remoteOffset, remoteLen);
+                byte[] remoteRaw = messageFromServerBuffer.GetBytesAt(remoteOffset, remoteLen);
                 remote = ConvertToString(remoteRaw, _stringsCharset);
                 _negotiationFlags |= 0x800000;
             }
 
-            byte[] serverChallenge = messageFromServerBuffer.oI(8);
+            byte[] serverChallenge = messageFromServerBuffer.ReadBytes(8);
 
-            messageFromServerBuffer.oI(8);
+            messageFromServerBuffer.ReadBytes(8);
 
-            NtlmMessage serverContextBuffer_local = null;
+            NtlmMessage targetInfoBuffer = null;
             ObjectList targetInfoList = new ObjectList();
-            if ((negBuffer & 0x800000) == 0x800000)
+            if ((serverFlags & 0x800000) == 0x800000)
             {
-                int targetInfoLen = messageFromServerBuffer.q();
-                messageFromServerBuffer.q();
-                int targetInfoOffset = messageFromServerBuffer.N();
-                serverContextBuffer_local = new NtlmBuffer(messageFromServerBuffer.w(targetInfoOffset, targetInfoLen));
-                AvPair targetName = new AvPair(serverContextBuffer_local);
-                while (targetName.m != 0)
+                int targetInfoLen = messageFromServerBuffer.ReadUInt16();
+                messageFromServerBuffer.ReadUInt16();
+                int targetInfoOffset = messageFromServerBuffer.ReadUInt32();
+                targetInfoBuffer = new NtlmBuffer(messageFromServerBuffer.GetBytesAt(targetInfoOffset, targetInfoLen));
+                AvPair pair = new AvPair(targetInfoBuffer);
+                while (pair.Id != 0)
                 {
-                    targetInfoList.Add(targetName);
-                    targetName = new AvPair(serverContextBuffer_local);
+                    targetInfoList.Add(pair);
+                    pair = new AvPair(targetInfoBuffer);
                 }
             }
 
-            if ((negBuffer & 0x2000000) == 0x2000000)
+            if ((serverFlags & 0x2000000) == 0x2000000)
             {
-                messageFromServerBuffer.R();
-                messageFromServerBuffer.R();
-                messageFromServerBuffer.q();
-                messageFromServerBuffer.oI(3);
-                messageFromServerBuffer.R();
+                messageFromServerBuffer.ReadByte();
+                messageFromServerBuffer.ReadByte();
+                messageFromServerBuffer.ReadUInt16();
+                messageFromServerBuffer.ReadBytes(3);
+                messageFromServerBuffer.ReadByte();
             }
 
             NtlmMessage messageData = new NtlmBuffer();
-            messageData.on(String.Empty);
-            messageData.oX(3);
-            messageData.oy(0L);
-            messageData.oy(0L);
-            messageData.oy(0L);
-            messageData.oy(0L);
-            messageData.oy(0L);
-            messageData.oy(0L);
-            messageData.oX(_negotiationFlags);
+            messageData.WriteSignature(String.Empty);
+            messageData.WriteUInt32(3);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt64(0L);
+            messageData.WriteUInt32(_negotiationFlags);
 
             WriteVersion(messageData);
 
             byte[] hash = GetNtHash();
 
             byte[] ntlm = null, lm = null;
-            byte[] encryptedSessionKey = NtlmProviderBase.w;
+            byte[] encryptedSessionKey = NtlmProviderBase.EmptyBytes;
             byte[] sessionKey = null;
 
             /* Determine the appropriate response keys to return to the server. */
-            if (IsAuthComplete())
+            if (IsNtlmV2Enabled())
             {
                 byte[] clientChallenge = CryptoHelpers.GenerateRandomBytes(8);
                 byte[] ntlmV2Hash = HmacMd5Hash(GetBytes(_user.ToUpper(CultureInfo.InvariantCulture) + _domain, "utf-16"), hash);
@@ -545,10 +545,10 @@ namespace App.Cryptography
                     lm = ComputeNtlmV2Response(ntlmV2Hash, clientChallenge, serverChallenge);
                 }
 
-                byte[] targetInfoBlob = GetChannelBindingHash();
-                if (targetInfoBlob != null)
+                byte[] channelBindingHash = GetChannelBindingHash();
+                if (channelBindingHash != null)
                 {
-                    targetInfoList.Add(new AvPair(10, targetInfoBlob));
+                    targetInfoList.Add(new AvPair(10, channelBindingHash));
                 }
 
                 targetInfoList.Add(new AvPair());
@@ -560,7 +560,7 @@ namespace App.Cryptography
                  */
                 if ((_negotiationFlags & 48) != 0)
                 {
-                    byte[] tmp = HmacMd5Hash(PacketUtil.iN(serverChallenge, blob), ntlmV2Hash);
+                    byte[] tmp = HmacMd5Hash(PacketUtil.Concat(serverChallenge, blob), ntlmV2Hash);
                     tmp = HmacMd5Hash(tmp, ntlmV2Hash);
                     sessionKey = tmp;
                     if ((_negotiationFlags & 0x40000000) == 0x40000000)
@@ -576,11 +576,11 @@ namespace App.Cryptography
                 {
                     byte[] lmResp = CryptoHelpers.GenerateRandomBytes(8);
                     NtlmMessage blobBuffer = new NtlmBuffer();
-                    blobBuffer.Z(serverChallenge);
-                    blobBuffer.Z(lmResp);
-                    ntlm = ComputeDesResponse(hash, Md5(blobBuffer.g()));
+                    blobBuffer.WriteBytes(serverChallenge);
+                    blobBuffer.WriteBytes(lmResp);
+                    ntlm = ComputeDesResponse(hash, Md5(blobBuffer.ToArray()));
                     lm = new byte[24];
-                    SystemClock.U(lmResp, 0, lm, 0, 8);
+                    SystemClock.CopyArray(lmResp, 0, lm, 0, 8);
 
                     for (int i = 8; i < 24; i++)
                     {
@@ -606,7 +606,7 @@ namespace App.Cryptography
                     byte[] userKey = Md4Hash(hash);
                     if ((_negotiationFlags & 0x80000) == 0x80000)
                     {
-                        byte[] newKey = HmacMd5Hash(PacketUtil.iN(serverChallenge, PacketUtil.J(lm, 0, 8)), userKey);
+                        byte[] newKey = HmacMd5Hash(PacketUtil.Concat(serverChallenge, PacketUtil.SubArray(lm, 0, 8)), userKey);
                         sessionKey = CryptoHelpers.GenerateRandomBytes(16);
                         encryptedSessionKey = Rc4Encrypt(newKey, sessionKey, 0, sessionKey.Length);
                     }
@@ -633,11 +633,11 @@ namespace App.Cryptography
             AddString(messageData, _user, _stringsCharset, 36);
             AddString(messageData, _workstation, _stringsCharset, 44);
 
-            AddString3(messageData, lm, 12);
-            AddString3(messageData, ntlm, 20);
-            AddString3(messageData, encryptedSessionKey, 52);
+            AddBytes(messageData, lm, 12);
+            AddBytes(messageData, ntlm, 20);
+            AddBytes(messageData, encryptedSessionKey, 52);
 
-            byte[] messageToServer = messageData.g();
+            byte[] messageToServer = messageData.ToArray();
             return messageToServer;
         }
 
@@ -648,55 +648,55 @@ namespace App.Cryptography
                 return null;
             }
 
-            byte[] authValues = null;
+            byte[] certificateHash = null;
             try
             {
-                HashAlgorithm md = CryptoHelpers.CreateHashAlgorithm("sha256");
-                md.Initialize();
-                authValues = md.ComputeHash(_serverCertificate.ll());
+                HashAlgorithm sha256 = CryptoHelpers.CreateHashAlgorithm("sha256");
+                sha256.Initialize();
+                certificateHash = sha256.ComputeHash(_serverCertificate.GetDerBytes());
             }
             catch (CryptographicException e)
             {
-                throw new CngUnavailableException(e);
+                throw new NtlmException(e);
             }
 
-            byte[] prefix = PacketUtil.uD("tls-server-end-point:");
+            byte[] prefix = PacketUtil.ToLatin1Bytes("tls-server-end-point:");
 
-            byte[] cb = new byte[prefix.Length + authValues.Length];
-            SystemClock.U(prefix, 0, cb, 0, prefix.Length);
-            SystemClock.U(authValues, 0, cb, prefix.Length, authValues.Length);
+            byte[] bindingData = new byte[prefix.Length + certificateHash.Length];
+            SystemClock.CopyArray(prefix, 0, bindingData, 0, prefix.Length);
+            SystemClock.CopyArray(certificateHash, 0, bindingData, prefix.Length, certificateHash.Length);
 
-            ChannelBindingsBlob tls = new ChannelBindingsBlob();
-            tls.L = cb;
-            byte[] @out = Md5(tls.i());
-            return @out;
+            ChannelBindingsBlob bindings = new ChannelBindingsBlob();
+            bindings.ApplicationData = bindingData;
+            byte[] digest = Md5(bindings.Encode());
+            return digest;
         }
 
         private static byte[] CreateBlob(ObjectList targetInfoList, byte[] clientChallenge)
         {
-            NtlmBuffer outShellBuffer = new NtlmBuffer();
-            outShellBuffer.oo(1);
-            outShellBuffer.oo(1);
-            outShellBuffer.oo(0);
-            outShellBuffer.oo(0);
-            outShellBuffer.oX(0);
-            long time = SystemClock.L();
+            NtlmBuffer blob = new NtlmBuffer();
+            blob.WriteUInt8(1);
+            blob.WriteUInt8(1);
+            blob.WriteUInt8(0);
+            blob.WriteUInt8(0);
+            blob.WriteUInt32(0);
+            long time = SystemClock.CurrentTimeMillis();
             time += MillisecondsFrom1601To1970;
             time *= TicksPerMillisecond;
-            outShellBuffer.oy(time);
-            outShellBuffer.Z(clientChallenge);
-            outShellBuffer.oX(0);
+            blob.WriteUInt64(time);
+            blob.WriteBytes(clientChallenge);
+            blob.WriteUInt32(0);
             if (targetInfoList != null)
             {
                 for (int i = 0; i < targetInfoList.Count; i++)
                 {
                     AvPair item = (AvPair)targetInfoList[i];
-                    outShellBuffer.Z(item.N());
+                    blob.WriteBytes(item.Encode());
                 }
             }
 
-            outShellBuffer.oX(0);
-            byte[] ret = outShellBuffer.U();
+            blob.WriteUInt32(0);
+            byte[] ret = blob.ToByteArray();
             return ret;
         }
 
@@ -708,7 +708,7 @@ namespace App.Cryptography
             }
             catch (System.Exception e)
             {
-                throw new CngUnavailableException(e, 0, "Could not get bytes for charset \"" + charset + "\".");
+                throw new NtlmException(e, 0, "Could not get bytes for charset \"" + charset + "\".");
             }
         }
 
@@ -720,7 +720,7 @@ namespace App.Cryptography
             }
             catch (System.Exception e)
             {
-                throw new CngUnavailableException(e, 0, "Could not get string for charset \"" + charset + "\".");
+                throw new NtlmException(e, 0, "Could not get string for charset \"" + charset + "\".");
             }
         }
 
@@ -731,19 +731,19 @@ namespace App.Cryptography
 
             if ((_negotiationFlags & 0x80) == 0x80)
             {
-                byte[] tmp = PacketUtil.J(lmHash, 0, 7);
-                byte[] k = PacketUtil.J(lmResponse, 0, 8);
+                byte[] tmp = PacketUtil.SubArray(lmHash, 0, 7);
+                byte[] k = PacketUtil.SubArray(lmResponse, 0, 8);
                 byte[] response1 = new byte[8];
                 Transform(tmp, k, response1, 0);
                 byte[] response2 = new byte[8];
-                Transform(PacketUtil.iN(tmp, new byte[] { 0xbd, 0xbd, 0xbd, 0xbd }), k, response2, 0);
+                Transform(PacketUtil.Concat(tmp, new byte[] { 0xbd, 0xbd, 0xbd, 0xbd }), k, response2, 0);
 
-                ntlm = PacketUtil.iN(response1, response2);
+                ntlm = PacketUtil.Concat(response1, response2);
             }
             else if ((_negotiationFlags & 0x400000) == 0x400000)
             {
-                byte[] tmp = PacketUtil.J(lmHash, 0, 7);
-                ntlm = PacketUtil.iN(tmp, new byte[8]);
+                byte[] tmp = PacketUtil.SubArray(lmHash, 0, 7);
+                ntlm = PacketUtil.Concat(tmp, new byte[8]);
             }
             else
             {
@@ -765,11 +765,11 @@ namespace App.Cryptography
             {
                 if (direction.ToUpper(CultureInfo.InvariantCulture).Equals("CLIENT"))
                 {
-                    key = Md5(PacketUtil.iN(sessionKey, PacketUtil.uF(ClientSigningKeyMagic)));
+                    key = Md5(PacketUtil.Concat(sessionKey, PacketUtil.ToUtf8Bytes(ClientSigningKeyMagic)));
                 }
                 else
                 {
-                    key = Md5(PacketUtil.iN(sessionKey, PacketUtil.uF(serverSigningKeyMagic)));
+                    key = Md5(PacketUtil.Concat(sessionKey, PacketUtil.ToUtf8Bytes(serverSigningKeyMagic)));
                 }
             }
 
@@ -793,32 +793,32 @@ namespace App.Cryptography
                     }
                     else if ((_negotiationFlags & Negotiate56) == Negotiate56)
                     {
-                        k = PacketUtil.J(sessionKey, 0, 7);
+                        k = PacketUtil.SubArray(sessionKey, 0, 7);
                     }
                     else
                     {
-                        k = PacketUtil.J(sessionKey, 0, 5);
+                        k = PacketUtil.SubArray(sessionKey, 0, 5);
                     }
 
                     if (direction.ToUpper(CultureInfo.InvariantCulture).Equals("CLIENT"))
                     {
-                        k = Md5(PacketUtil.iN(k, PacketUtil.uF(ClientSealingKeyMagic)));
+                        k = Md5(PacketUtil.Concat(k, PacketUtil.ToUtf8Bytes(ClientSealingKeyMagic)));
                     }
                     else
                     {
-                        k = Md5(PacketUtil.iN(k, PacketUtil.uF(serverSealingKeyMagic)));
+                        k = Md5(PacketUtil.Concat(k, PacketUtil.ToUtf8Bytes(serverSealingKeyMagic)));
                     }
                 }
                 else
                 {
                     if ((_negotiationFlags & Negotiate56) == Negotiate56)
                     {
-                        k = PacketUtil.J(sessionKey, 0, 8);
+                        k = PacketUtil.SubArray(sessionKey, 0, 8);
                         k[k.Length - 1] = 0xa0;
                     }
                     else
                     {
-                        k = PacketUtil.J(sessionKey, 0, 8);
+                        k = PacketUtil.SubArray(sessionKey, 0, 8);
                         k[5] = 0xe5;
                         k[6] = 0x38;
                         k[7] = 0xb0;
@@ -852,7 +852,7 @@ namespace App.Cryptography
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                throw new CngUnavailableException(e, 0, "Could not create MD4 hash.");
+                throw new NtlmException(e, 0, "Could not create MD4 hash.");
             }
         }
 
@@ -864,7 +864,7 @@ namespace App.Cryptography
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                throw new CngUnavailableException(e, 0, "Could not create MD5 hash.");
+                throw new NtlmException(e, 0, "Could not create MD5 hash.");
             }
         }
 
@@ -879,7 +879,7 @@ namespace App.Cryptography
             }
             catch (Exception e)
             {
-                throw new CngUnavailableException(e);
+                throw new NtlmException(e);
             }
         }
 
@@ -929,7 +929,7 @@ namespace App.Cryptography
                 }
                 catch (System.Exception e)
                 {
-                    throw new CngUnavailableException(e, 0, "Could not DES-encrypt data.");
+                    throw new NtlmException(e, 0, "Could not DES-encrypt data.");
                 }
             }
         }
@@ -937,8 +937,8 @@ namespace App.Cryptography
         private static byte[] ComputeDesResponse(byte[] key, byte[] data)
         {
             byte[] ret = new byte[24];
-            byte[] first = PacketUtil.J(key, 0, 7);
-            byte[] second = PacketUtil.J(key, 7, 7);
+            byte[] first = PacketUtil.SubArray(key, 0, 7);
+            byte[] second = PacketUtil.SubArray(key, 7, 7);
             byte[] third = new byte[] { key[14], key[15], 0, 0, 0, 0, 0 };
             Transform(SetParity(first), data, ret, 0);
             Transform(SetParity(second), data, ret, 8);
@@ -994,9 +994,9 @@ namespace App.Cryptography
 
         private static byte[] HmacMd5Hash(byte[] data, byte[] key)
         {
-            if (ConnectionBase.ar)
+            if (ConnectionBase.FipsMode)
             {
-                throw new CngUnavailableException("NTLMv2 is not supported in FIPS compliance mode.");
+                throw new NtlmException("NTLMv2 is not supported in FIPS compliance mode.");
             }
 
             byte[] hash = null;
@@ -1007,7 +1007,7 @@ namespace App.Cryptography
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                throw new CngUnavailableException(e);
+                throw new NtlmException(e);
             }
 
             return hash;
@@ -1016,12 +1016,12 @@ namespace App.Cryptography
         private static byte[] ComputeNtlmV2Response(byte[] ntlmV2Hash, byte[] value, byte[] serverChallenge)
         {
             byte[] buff = new byte[serverChallenge.Length + value.Length];
-            SystemClock.U(serverChallenge, 0, buff, 0, serverChallenge.Length);
-            SystemClock.U(value, 0, buff, serverChallenge.Length, value.Length);
+            SystemClock.CopyArray(serverChallenge, 0, buff, 0, serverChallenge.Length);
+            SystemClock.CopyArray(value, 0, buff, serverChallenge.Length, value.Length);
             byte[] inner = HmacMd5Hash(buff, ntlmV2Hash);
             byte[] tmpbuff = new byte[inner.Length + value.Length];
-            SystemClock.U(inner, 0, tmpbuff, 0, inner.Length);
-            SystemClock.U(value, 0, tmpbuff, inner.Length, value.Length);
+            SystemClock.CopyArray(inner, 0, tmpbuff, 0, inner.Length);
+            SystemClock.CopyArray(value, 0, tmpbuff, inner.Length, value.Length);
             byte[] retval = tmpbuff;
             return retval;
         }
@@ -1033,146 +1033,146 @@ namespace App.Cryptography
                 return string.Empty;
             }
 
-            return PacketUtil.ua(PacketUtil.i(bin, false));
+            return PacketUtil.Latin1String(PacketUtil.ToHexBytes(bin, false));
         }
 
-        internal static void LogToken(byte[] inMess, CharBuffer log)
+        internal static void LogToken(byte[] token, CharBuffer log)
         {
             if (log == null)
             {
                 return;
             }
 
-            if (inMess == null || inMess.Length == 0)
+            if (token == null || token.Length == 0)
             {
-                log.Fu("Token is empty.").Fu("\r\n");
+                log.Append("Token is empty.").Append("\r\n");
                 return;
             }
 
-            if (ByteBuffer.J(inMess, PacketUtil.uF("NTLMSSP\0")))
+            if (ByteBuffer.StartsWith(token, PacketUtil.ToUtf8Bytes("NTLMSSP\0")))
             {
-                log.Fu("Found NTLM token:").Fu("\r\n");
-                log.Fu("\tLength: ").Fu((object)inMess.Length).Fu("\r\n");
+                log.Append("Found NTLM token:").Append("\r\n");
+                log.Append("\tLength: ").Append((object)token.Length).Append("\r\n");
                 try
                 {
-                    NtlmMessage buffer = new NtlmBuffer(inMess);
-                    string sig = buffer.J();
-                    int type = buffer.N();
-                    log.Fu("\tNTLMSSP Signature: " + sig).Fu("\r\n");
+                    NtlmMessage buffer = new NtlmBuffer(token);
+                    string sig = buffer.ReadSignature();
+                    int type = buffer.ReadUInt32();
+                    log.Append("\tNTLMSSP Signature: " + sig).Append("\r\n");
                     if (type == 2)
                     {
-                        log.Fu("\tNTLM Message Type: Challenge").Fu("\r\n");
-                        int targetNameLen = buffer.q();
-                        int targetNameMaxLen = buffer.q();
-                        int targetNameOffset = buffer.N();
-                        int negBuffer = buffer.N();
-                        log.Fu("\tFlags: ").Fu(PacketUtil.ux(negBuffer)).Fu("\r\n");
+                        log.Append("\tNTLM Message Type: Challenge").Append("\r\n");
+                        int targetNameLen = buffer.ReadUInt16();
+                        int targetNameMaxLen = buffer.ReadUInt16();
+                        int targetNameOffset = buffer.ReadUInt32();
+                        int flags = buffer.ReadUInt32();
+                        log.Append("\tFlags: ").Append(PacketUtil.FormatHex32(flags)).Append("\r\n");
                         string charset = "ASCII";
-                        if ((negBuffer & 1) == 1)
+                        if ((flags & 1) == 1)
                         {
                             charset = "utf-16";
                         }
 
                         LogStringField("Target Name", buffer, targetNameOffset, targetNameLen, targetNameMaxLen, charset, log);
-                        byte[] challenge = buffer.oI(8);
-                        log.Fu("\tChallenge: ").Fu(PacketUtil.ua(HexEncoder.J(challenge, true))).Fu("\r\n");
+                        byte[] challenge = buffer.ReadBytes(8);
+                        log.Append("\tChallenge: ").Append(PacketUtil.Latin1String(HexEncoder.ToHexBytes(challenge, true))).Append("\r\n");
 
-                        if ((negBuffer & 0x4000) == 0x4000)
+                        if ((flags & 0x4000) == 0x4000)
                         {
-                            byte[] serverContext = buffer.oI(8);
-                            log.Fu("\tReserved: ").Fu(PacketUtil.ua(HexEncoder.J(serverContext, true))).Fu("\r\n");
+                            byte[] serverContext = buffer.ReadBytes(8);
+                            log.Append("\tReserved: ").Append(PacketUtil.Latin1String(HexEncoder.ToHexBytes(serverContext, true))).Append("\r\n");
                         }
 
-                        if ((negBuffer & 0x800000) == 0x800000)
+                        if ((flags & 0x800000) == 0x800000)
                         {
-                            int targetInfoLen = buffer.q();
-                            int targetInfoMaxLen = buffer.q();
-                            int targetInfoOffset = buffer.N();
+                            int targetInfoLen = buffer.ReadUInt16();
+                            int targetInfoMaxLen = buffer.ReadUInt16();
+                            int targetInfoOffset = buffer.ReadUInt32();
                             if (targetInfoLen > 0)
                             {
-                                byte[] targetInfoRaw = buffer.w(targetInfoOffset, targetInfoLen < targetInfoMaxLen ? targetInfoLen : targetInfoMaxLen);
-                                log.Fu("\tTarget Information: ");
+                                byte[] targetInfoRaw = buffer.GetBytesAt(targetInfoOffset, targetInfoLen < targetInfoMaxLen ? targetInfoLen : targetInfoMaxLen);
+                                log.Append("\tTarget Information: ");
                                 NtlmMessage targetInfoBuffer = new NtlmBuffer(targetInfoRaw);
                                 AvPair item = new AvPair(targetInfoBuffer);
-                                while (item.m != 0)
+                                while (item.Id != 0)
                                 {
-                                    log.Fu("Type: ");
-                                    switch (item.m)
+                                    log.Append("Type: ");
+                                    switch (item.Id)
                                     {
                                         case 1:
-                                            log.Fu("1 (Server name)");
+                                            log.Append("1 (Server name)");
                                             break;
 
                                         case 2:
-                                            log.Fu("2 (Domain name)");
+                                            log.Append("2 (Domain name)");
                                             break;
 
                                         case 3:
-                                            log.Fu("3 (DNS server name)");
+                                            log.Append("3 (DNS server name)");
                                             break;
 
                                         case 4:
-                                            log.Fu("4 (DNS domain name)");
+                                            log.Append("4 (DNS domain name)");
                                             break;
 
                                         case 7:
-                                            log.Fu("7 (Timestamp)");
+                                            log.Append("7 (Timestamp)");
                                             break;
 
                                         default:
-                                            log.Fu((object)item.m);
+                                            log.Append((object)item.Id);
                                             break;
                                     }
 
-                                    string subItemValue = PacketUtil.iV(item.U, "utf-16");
-                                    if (item.m == 7)
+                                    string subItemValue = PacketUtil.DecodeCharset(item.Value, "utf-16");
+                                    if (item.Id == 7)
                                     {
-                                        NtlmMessage itemBuffer = new NtlmBuffer(item.N());
-                                        itemBuffer.oI(4);
-                                        long time = itemBuffer.ws() / TicksPerMillisecond;
+                                        NtlmMessage itemBuffer = new NtlmBuffer(item.Encode());
+                                        itemBuffer.ReadBytes(4);
+                                        long time = itemBuffer.ReadUInt64() / TicksPerMillisecond;
                                         time -= MillisecondsFrom1601To1970;
                                         FileTimeValue date = new FileTimeValue(time);
                                         subItemValue = date.ToString();
                                     }
 
-                                    log.Fu(", Data: ").Fu(subItemValue);
-                                    log.Fu("\t");
+                                    log.Append(", Data: ").Append(subItemValue);
+                                    log.Append("\t");
                                     item = new AvPair(targetInfoBuffer);
                                 }
 
-                                log.Fu("\r\n");
+                                log.Append("\r\n");
                             }
                         }
 
-                        if ((negBuffer & 0x2000000) == 0x2000000)
+                        if ((flags & 0x2000000) == 0x2000000)
                         {
                             LogVersion(buffer, log);
                         }
                     }
                     else if (type == 1)
                     {
-                        log.Fu("\tNTLM Message Type: Negotiate").Fu("\r\n");
+                        log.Append("\tNTLM Message Type: Negotiate").Append("\r\n");
 
-                        int localFlags = buffer.N();
-                        log.Fu("\tFlags: ").Fu(PacketUtil.ux(localFlags)).Fu("\r\n");
+                        int localFlags = buffer.ReadUInt32();
+                        log.Append("\tFlags: ").Append(PacketUtil.FormatHex32(localFlags)).Append("\r\n");
 
-                        if (buffer.w() > 16)
+                        if (buffer.GetLength() > 16)
                         {
                             /* read domain information from the header */
-                            int len = buffer.q();
-                            int maxlen = buffer.q();
-                            int offset = buffer.N();
+                            int len = buffer.ReadUInt16();
+                            int maxlen = buffer.ReadUInt16();
+                            int offset = buffer.ReadUInt32();
                             int prevoffset = offset;
 
-                            int lenWork = buffer.q();
-                            int maxlenWork = buffer.q();
-                            int offsetWork = buffer.N();
+                            int lenWork = buffer.ReadUInt16();
+                            int maxlenWork = buffer.ReadUInt16();
+                            int offsetWork = buffer.ReadUInt32();
                             if (prevoffset > offsetWork)
                             {
                                 prevoffset = offsetWork;
                             }
 
-                            if (buffer.D() < prevoffset || (prevoffset <= 0 && buffer.P() > 0))
+                            if (buffer.GetPosition() < prevoffset || (prevoffset <= 0 && buffer.GetRemaining() > 0))
                             {
                                 LogVersion(buffer, log);
                             }
@@ -1183,39 +1183,39 @@ namespace App.Cryptography
                     }
                     else if (type == 3)
                     {
-                        log.Fu("\tNTLM Message Type: Authenticate").Fu("\r\n");
-                        int lenLm = buffer.q();
-                        int maxlenLm = buffer.q();
-                        int offsetLm = buffer.N();
+                        log.Append("\tNTLM Message Type: Authenticate").Append("\r\n");
+                        int lenLm = buffer.ReadUInt16();
+                        int maxlenLm = buffer.ReadUInt16();
+                        int offsetLm = buffer.ReadUInt32();
                         int prevoffset = offsetLm;
 
-                        int lenNtlm = buffer.q();
-                        int maxlenNtlm = buffer.q();
-                        int offsetNtlm = buffer.N();
+                        int lenNtlm = buffer.ReadUInt16();
+                        int maxlenNtlm = buffer.ReadUInt16();
+                        int offsetNtlm = buffer.ReadUInt32();
                         if (prevoffset > offsetNtlm)
                         {
                             prevoffset = offsetNtlm;
                         }
 
-                        int len = buffer.q();
-                        int maxlen = buffer.q();
-                        int offset = buffer.N();
+                        int len = buffer.ReadUInt16();
+                        int maxlen = buffer.ReadUInt16();
+                        int offset = buffer.ReadUInt32();
                         if (prevoffset > offset)
                         {
                             prevoffset = offset;
                         }
 
-                        int lenUser = buffer.q();
-                        int maxlenUser = buffer.q();
-                        int offsetUser = buffer.N();
+                        int lenUser = buffer.ReadUInt16();
+                        int maxlenUser = buffer.ReadUInt16();
+                        int offsetUser = buffer.ReadUInt32();
                         if (prevoffset > offsetUser)
                         {
                             prevoffset = offsetUser;
                         }
 
-                        int lenWork = buffer.q();
-                        int maxlenWork = buffer.q();
-                        int offsetWork = buffer.N();
+                        int lenWork = buffer.ReadUInt16();
+                        int maxlenWork = buffer.ReadUInt16();
+                        int offsetWork = buffer.ReadUInt32();
                         if (prevoffset > offsetWork)
                         {
                             prevoffset = offsetWork;
@@ -1224,23 +1224,23 @@ namespace App.Cryptography
                         int lenSession = 0;
                         int maxlenSession = 0;
                         int offsetSession = 0;
-                        int negBuffer = 0;
+                        int flags = 0;
 
-                        if (buffer.D() < prevoffset || (prevoffset <= 0 && buffer.P() > 0))
+                        if (buffer.GetPosition() < prevoffset || (prevoffset <= 0 && buffer.GetRemaining() > 0))
                         {
-                            lenSession = buffer.q();
-                            maxlenSession = buffer.q();
-                            offsetSession = buffer.N();
-                            negBuffer = buffer.N();
-                            log.Fu("\tFlags: ").Fu(PacketUtil.ux(negBuffer)).Fu("\r\n");
-                            if (buffer.D() < prevoffset || (prevoffset <= 0 && buffer.P() > 0))
+                            lenSession = buffer.ReadUInt16();
+                            maxlenSession = buffer.ReadUInt16();
+                            offsetSession = buffer.ReadUInt32();
+                            flags = buffer.ReadUInt32();
+                            log.Append("\tFlags: ").Append(PacketUtil.FormatHex32(flags)).Append("\r\n");
+                            if (buffer.GetPosition() < prevoffset || (prevoffset <= 0 && buffer.GetRemaining() > 0))
                             {
                                 LogVersion(buffer, log);
                             }
                         }
 
                         string charset = "ASCII";
-                        if ((negBuffer & 1) == 1)
+                        if ((flags & 1) == 1)
                         {
                             charset = "utf-16";
                         }
@@ -1255,42 +1255,42 @@ namespace App.Cryptography
                 }
                 catch (System.Exception e)
                 {
-                    log.Fu("Log token error: " + CngUnavailableException.L(e)).Fu("\r\n");
+                    log.Append("Log token error: " + NtlmException.MessageOf(e)).Append("\r\n");
                 }
             }
-            else if ((inMess[0] & 0x60) == 0x60)
+            else if ((token[0] & 0x60) == 0x60)
             {
-                log.Fu("Found GSS-API token:").Fu("\r\n");
+                log.Append("Found GSS-API token:").Append("\r\n");
                 try
                 {
-                    BerCodec asn1 = new BerCodec(inMess);
+                    BerCodec asn1 = new BerCodec(token);
                     asn1.TrimToContent();
                     string oid = asn1.ReadOidString();
-                    log.Fu("\tOID: ").Fu(oid).Fu("\r\n");
+                    log.Append("\tOID: ").Append(oid).Append("\r\n");
                     if (oid != null && oid.Equals("1.3.6.1.5.5.2"))
                     {
-                        log.Fu("\tFound SPNEGO token. ");
+                        log.Append("\tFound SPNEGO token. ");
                         asn1 = asn1.ReadNestedReader();
                         if (asn1.GetTag() == 160)
                         {
-                            log.Fu("Init token (NegTokenInit):").Fu("\r\n");
+                            log.Append("Init token (NegTokenInit):").Append("\r\n");
                             asn1 = asn1.ReadNestedReader();
                             while (!asn1.IsExhausted())
                             {
                                 BerCodec sub = asn1.ReadNestedReader();
                                 if (sub.GetTag() == 160)
                                 {
-                                    log.Fu("\t\tFound mech types: ").Fu("\r\n");
+                                    log.Append("\t\tFound mech types: ").Append("\r\n");
                                     sub = sub.ReadNestedReader();
                                     while (!sub.IsExhausted())
                                     {
-                                        log.Fu("\t\t\t").Fu(sub.ReadOidString()).Fu("\r\n");
+                                        log.Append("\t\t\t").Append(sub.ReadOidString()).Append("\r\n");
                                     }
                                 }
                                 else if (sub.GetTag() == 162)
                                 {
                                     byte[] mechData = sub.ReadValueBytes();
-                                    log.Fu("\t\tFound mech token, length is ").Fu((object)mechData.Length).Fu(".");
+                                    log.Append("\t\tFound mech token, length is ").Append((object)mechData.Length).Append(".");
                                     if (mechData.Length > 0 && (mechData[0] & 0x60) == 0x60)
                                     {
                                         BerCodec subAsn = new BerCodec(mechData);
@@ -1298,89 +1298,89 @@ namespace App.Cryptography
                                         string subMech = subAsn.ReadOidString();
                                         if (subMech != null && subMech.Equals("1.2.840.113554.1.2.2"))
                                         {
-                                            log.Fu(" Kerberos ");
+                                            log.Append(" Kerberos ");
                                             int tokenId = subAsn.ReadByte();
                                             subAsn.ReadByte();
                                             if (tokenId == 1)
                                             {
-                                                log.Fu("KRB_AP_REQ token:").Fu("\r\n");
+                                                log.Append("KRB_AP_REQ token:").Append("\r\n");
                                                 LogKerberosToken(subAsn, log, "\t\t\t");
                                             }
                                             else if (tokenId == 2)
                                             {
-                                                log.Fu("KRB_AP_REP token:").Fu("\r\n");
+                                                log.Append("KRB_AP_REP token:").Append("\r\n");
                                                 LogKerberosToken(subAsn, log, "\t\t\t");
                                             }
                                             else if (tokenId == 3)
                                             {
-                                                log.Fu("KRB_ERROR token:").Fu("\r\n");
+                                                log.Append("KRB_ERROR token:").Append("\r\n");
                                                 LogKerberosToken(subAsn, log, "\t\t\t");
                                             }
                                             else
                                             {
-                                                log.Fu("Unknown type(").Fu((object)tokenId).Fu(")").Fu("\r\n");
+                                                log.Append("Unknown type(").Append((object)tokenId).Append(")").Append("\r\n");
                                             }
                                         }
                                         else
                                         {
-                                            log.Fu("\t\tUnknown mech token, OID is ").Fu(subMech).Fu("\r\n");
+                                            log.Append("\t\tUnknown mech token, OID is ").Append(subMech).Append("\r\n");
                                         }
                                     }
                                     else
                                     {
-                                        log.Fu("\r\n");
+                                        log.Append("\r\n");
                                     }
                                 }
                             }
                         }
                         else if (asn1.GetTag() == 161)
                         {
-                            log.Fu("Response token (NegTokenTarg).").Fu("\r\n");
+                            log.Append("Response token (NegTokenTarg).").Append("\r\n");
                         }
                         else
                         {
-                            log.Fu("Unknown token type (").Fu((object)asn1.GetTag()).Fu(").").Fu("\r\n");
+                            log.Append("Unknown token type (").Append((object)asn1.GetTag()).Append(").").Append("\r\n");
                         }
                     }
                     else
                     {
-                        log.Fu("Unknown token OID.");
+                        log.Append("Unknown token OID.");
                     }
                 }
                 catch (System.Exception e)
                 {
-                    log.Fu("Log token error: " + CngUnavailableException.L(e)).Fu("\r\n");
+                    log.Append("Log token error: " + NtlmException.MessageOf(e)).Append("\r\n");
                 }
             }
             else
             {
-                log.Fu("Unknown token type.").Fu("\r\n");
+                log.Append("Unknown token type.").Append("\r\n");
             }
 
-            log.Fu("\tRaw Data: ").Fu(ToHexString(inMess)).Fu("\r\n");
+            log.Append("\tRaw Data: ").Append(ToHexString(token)).Append("\r\n");
         }
 
         private static void LogVersion(NtlmMessage buffer, CharBuffer log)
         {
-            log.Fu("\tOS Version: Version ");
-            log.Fu(buffer.R());
-            log.Fu('.');
-            log.Fu(buffer.R());
-            log.Fu(" (Build ");
-            log.Fu((object)buffer.q());
-            log.Fu("); ");
+            log.Append("\tOS Version: Version ");
+            log.Append(buffer.ReadByte());
+            log.Append('.');
+            log.Append(buffer.ReadByte());
+            log.Append(" (Build ");
+            log.Append((object)buffer.ReadUInt16());
+            log.Append("); ");
 
-            buffer.oI(3);
-            log.Fu("NTLM Current Revision ");
-            log.Fu(buffer.R()).Fu("\r\n");
+            buffer.ReadBytes(3);
+            log.Append("NTLM Current Revision ");
+            log.Append(buffer.ReadByte()).Append("\r\n");
         }
 
         private static void LogStringField(string name, NtlmMessage responseBuffer, int offset, int len, int maxLength, string charset, CharBuffer log)
         {
             if (len > 0)
             {
-                byte[] data = responseBuffer.w(offset, len < maxLength ? len : maxLength);
-                log.Fu("\t" + name + ": ").Fu(ConvertToString(data, charset)).Fu("\r\n");
+                byte[] data = responseBuffer.GetBytesAt(offset, len < maxLength ? len : maxLength);
+                log.Append("\t" + name + ": ").Append(ConvertToString(data, charset)).Append("\r\n");
             }
         }
 
@@ -1388,8 +1388,8 @@ namespace App.Cryptography
         {
             if (len > 0)
             {
-                byte[] data = responseBuffer.w(offset, len < maxLength ? len : maxLength);
-                log.Fu("\t" + name + ": ").Fu(PacketUtil.ua(PacketUtil.y(8, data, true))).Fu("\r\n");
+                byte[] data = responseBuffer.GetBytesAt(offset, len < maxLength ? len : maxLength);
+                log.Append("\t" + name + ": ").Append(PacketUtil.Latin1String(PacketUtil.ToGroupedHexBytes(8, data, true))).Append("\r\n");
             }
         }
 
@@ -1409,25 +1409,25 @@ namespace App.Cryptography
             asn1.TrimToContent();
 
             BerCodec num = asn1.ReadNestedReader();
-            log.Fu(indent).Fu("Pvno : ").Fu((object)num.ReadInteger()).Fu("\r\n");
+            log.Append(indent).Append("Pvno : ").Append((object)num.ReadInteger()).Append("\r\n");
             num = asn1.ReadNestedReader();
             int ptype = num.ReadInteger();
-            log.Fu(indent).Fu("NSG Type : ");
+            log.Append(indent).Append("NSG Type : ");
             if (ptype == 14)
             {
-                log.Fu("AP-REQ (14)").Fu("\r\n");
+                log.Append("AP-REQ (14)").Append("\r\n");
                 num = asn1.ReadNestedReader();
-                log.Fu(indent).Fu("APOptions: ");
+                log.Append(indent).Append("APOptions: ");
                 byte[] apOption = num.ReadValueBytes();
                 if (apOption != null && apOption.Length >= 4)
                 {
-                    log.Fu("use-session-key(").Fu((apOption[apOption.Length - 4] & 0x40) == 0x40 ? "1" : "0").Fu(") ");
-                    log.Fu("mutual-required(").Fu((apOption[apOption.Length - 4] & 0x20) == 0x20 ? "1" : "0").Fu(") ");
-                    log.Fu(PacketUtil.ua(PacketUtil.y(8, apOption, true))).Fu("\r\n");
+                    log.Append("use-session-key(").Append((apOption[apOption.Length - 4] & 0x40) == 0x40 ? "1" : "0").Append(") ");
+                    log.Append("mutual-required(").Append((apOption[apOption.Length - 4] & 0x20) == 0x20 ? "1" : "0").Append(") ");
+                    log.Append(PacketUtil.Latin1String(PacketUtil.ToGroupedHexBytes(8, apOption, true))).Append("\r\n");
                 }
                 else
                 {
-                    log.Fu("Unknown").Fu("\r\n");
+                    log.Append("Unknown").Append("\r\n");
                 }
 
                 num = asn1.ReadNestedReader();
@@ -1435,34 +1435,34 @@ namespace App.Cryptography
                 ticket.TrimToContent();
 
                 num = ticket.ReadNestedReader();
-                log.Fu(indent).Fu("Ticket: ").Fu("\r\n");
-                log.Fu(indent).Fu("\tTkt-vno: ").Fu((object)num.ReadInteger()).Fu("\r\n");
+                log.Append(indent).Append("Ticket: ").Append("\r\n");
+                log.Append(indent).Append("\tTkt-vno: ").Append((object)num.ReadInteger()).Append("\r\n");
                 num = ticket.ReadNestedReader();
-                log.Fu(indent).Fu("\tRealm: ").Fu(PacketUtil.uY(num.ReadValueBytes())).Fu("\r\n");
+                log.Append(indent).Append("\tRealm: ").Append(PacketUtil.Utf8String(num.ReadValueBytes())).Append("\r\n");
 
                 num = ticket.ReadNestedReader();
                 num.TrimToContent();
-                log.Fu(indent).Fu("\tPrincipal Name: type(").Fu((object)num.ReadNestedReader().ReadInteger()).Fu(")").Fu("\r\n");
+                log.Append(indent).Append("\tPrincipal Name: type(").Append((object)num.ReadNestedReader().ReadInteger()).Append(")").Append("\r\n");
                 num = num.ReadNestedReader();
                 num.TrimToContent();
                 while (!num.IsExhausted())
                 {
-                    log.Fu(indent).Fu("\t\tName: ").Fu(PacketUtil.uY(num.ReadValueBytes())).Fu("\r\n");
+                    log.Append(indent).Append("\t\tName: ").Append(PacketUtil.Utf8String(num.ReadValueBytes())).Append("\r\n");
                 }
 
                 num = asn1.ReadNestedReader();
 
                 num = num.ReadNestedReader();
                 num.TrimToContent();
-                log.Fu(indent).Fu("Authenticator Encryption Type: ").Fu((object)num.ReadInteger()).Fu("\r\n");
+                log.Append(indent).Append("Authenticator Encryption Type: ").Append((object)num.ReadInteger()).Append("\r\n");
             }
             else if (ptype == 30)
             {
-                log.Fu("KRB-ERROR (30)").Fu("\r\n");
+                log.Append("KRB-ERROR (30)").Append("\r\n");
             }
             else
             {
-                log.Fu("Unknown (").Fu((object)ptype).Fu(")").Fu("\r\n");
+                log.Append("Unknown (").Append((object)ptype).Append(")").Append("\r\n");
             }
         }
 

@@ -22,85 +22,85 @@ namespace App.Cryptography {
 				bytes.WriteByte((byte)(value >> (8 * i)));
 		}
 		long Take(int count) {
-			byte[] data = oI(count);
+			byte[] data = ReadBytes(count);
 			long value = 0;
 			for (int i = count - 1; i >= 0; i--)
 				value = value << 8 | data[i];
 			return value;
 		}
 		/// <summary>Writes the signature "NTLMSSP", then suffix and the closing NUL.</summary>
-		internal void on(string suffix) {
-			Z(Encoding.ASCII.GetBytes("NTLMSSP" + suffix + "\0"));
+		internal void WriteSignature(string suffix) {
+			WriteBytes(Encoding.ASCII.GetBytes("NTLMSSP" + suffix + "\0"));
 		}
-		internal void oF(byte value) {
+		internal void WriteByte(byte value) {
 			bytes.WriteByte(value);
 		}
-		internal void oo(int value) {
+		internal void WriteUInt8(int value) {
 			bytes.WriteByte((byte)value);
 		}
-		internal void ot(int value) {
+		internal void WriteUInt16(int value) {
 			Put(value, 2);
 		}
-		internal void oX(int value) {
+		internal void WriteUInt32(int value) {
 			Put(value, 4);
 		}
-		internal void oy(long value) {
+		internal void WriteUInt64(long value) {
 			Put(value, 8);
 		}
-		internal void Z(byte[] data) {
+		internal void WriteBytes(byte[] data) {
 			bytes.Write(data, 0, data.Length);
 		}
-		/// <summary>Overwrites a 16-bit value at offset.</summary>
-		internal void k(int offset, int value) {
+		/// <summary>Overwrites a 16-writable value at offset.</summary>
+		internal void PatchUInt16(int offset, int value) {
 			byte[] buffer = bytes.GetBuffer();
 			buffer[offset] = (byte)value;
 			buffer[offset + 1] = (byte)(value >> 8);
 		}
-		/// <summary>Overwrites a 32-bit value at offset.</summary>
-		internal void S(int offset, long value) {
-			k(offset, (int)value & 0xffff);
-			k(offset + 2, (int)(value >> 16) & 0xffff);
+		/// <summary>Overwrites a 32-writable value at offset.</summary>
+		internal void PatchUInt32(int offset, long value) {
+			PatchUInt16(offset, (int)value & 0xffff);
+			PatchUInt16(offset + 2, (int)(value >> 16) & 0xffff);
 		}
-		internal byte[] g() {
+		internal byte[] ToArray() {
 			return bytes.ToArray();
 		}
 		/// <summary>Reads the NUL-terminated signature.</summary>
-		internal string J() {
+		internal string ReadSignature() {
 			StringBuilder text = new StringBuilder();
-			for (int value = R(); value != 0; value = R())
+			for (int value = ReadByte(); value != 0; value = ReadByte())
 				text.Append((char)value);
 			return text.ToString();
 		}
-		internal int N() {
+		internal int ReadUInt32() {
 			return (int)Take(4);
 		}
-		internal int q() {
+		internal int ReadUInt16() {
 			return (int)Take(2);
 		}
-		internal int R() {
-			return oI(1)[0];
+		internal int ReadByte() {
+			return ReadBytes(1)[0];
 		}
-		internal long ws() {
+		internal long ReadUInt64() {
 			return Take(8);
 		}
-		internal byte[] oI(int count) {
-			byte[] data = w(position, count);
+		internal byte[] ReadBytes(int count) {
+			byte[] data = GetBytesAt(position, count);
 			position += count;
 			return data;
 		}
 		/// <summary>count bytes at offset; error when the message is shorter.</summary>
-		internal byte[] w(int offset, int count) {
+		internal byte[] GetBytesAt(int offset, int count) {
 			if (offset < 0 || count < 0 || offset + count > bytes.Length)
-				throw new CngUnavailableException(0, "NTLM message too short: " + count + " bytes at " + offset + " of " + bytes.Length + ".");
-			return PacketUtil.J(bytes.GetBuffer(), offset, count);
+				throw new NtlmException(0, "NTLM message too short: " + count + " bytes at " + offset + " of " + bytes.Length + ".");
+			return PacketUtil.SubArray(bytes.GetBuffer(), offset, count);
 		}
-		internal int w() {
+		internal int GetLength() {
 			return (int)bytes.Length;
 		}
-		internal int D() {
+		internal int GetPosition() {
 			return position;
 		}
-		internal int P() {
+		internal int GetRemaining() {
 			return (int)bytes.Length - position;
 		}
 	}
@@ -110,44 +110,44 @@ namespace App.Cryptography {
 		}
 		public NtlmBuffer(byte[] data) : base(data) {
 		}
-		internal byte[] U() {
-			return g();
+		internal byte[] ToByteArray() {
+			return ToArray();
 		}
 	}
 
-	/// <summary>One AV_PAIR of an NTLM target information list; id 0 ends the list.</summary>
+	/// <summary>One AV_PAIR of an NTLM connectionId information list; id 0 ends the list.</summary>
 	sealed class AvPair {
-		internal readonly int m;
-		internal readonly byte[] U;
+		internal readonly int Id;
+		internal readonly byte[] Value;
 		public AvPair(NtlmMessage message) {
-			m = message.q();
-			U = message.oI(message.q());
+			Id = message.ReadUInt16();
+			Value = message.ReadBytes(message.ReadUInt16());
 		}
 		public AvPair(int id, byte[] value) {
-			m = id;
-			U = value;
+			Id = id;
+			Value = value;
 		}
 		public AvPair() : this(0, ConnectionBase.EmptyBytes) {
 		}
-		internal byte[] N() {
+		internal byte[] Encode() {
 			NtlmBuffer buffer = new NtlmBuffer();
-			buffer.ot(m);
-			buffer.ot(U.Length);
-			buffer.Z(U);
-			return buffer.U();
+			buffer.WriteUInt16(Id);
+			buffer.WriteUInt16(Value.Length);
+			buffer.WriteBytes(Value);
+			return buffer.ToByteArray();
 		}
 	}
 
 	/// <summary>gss_channel_bindings_struct with no addresses and L as the application data.</summary>
 	sealed class ChannelBindingsBlob {
-		internal byte[] L = ConnectionBase.EmptyBytes;
-		internal byte[] i() {
+		internal byte[] ApplicationData = ConnectionBase.EmptyBytes;
+		internal byte[] Encode() {
 			NtlmBuffer buffer = new NtlmBuffer();
 			for (int field = 0; field < 4; field++)
-				buffer.oX(0);
-			buffer.oX(L.Length);
-			buffer.Z(L);
-			return buffer.U();
+				buffer.WriteUInt32(0);
+			buffer.WriteUInt32(ApplicationData.Length);
+			buffer.WriteBytes(ApplicationData);
+			return buffer.ToByteArray();
 		}
 	}
 
@@ -156,32 +156,32 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>An NTLM or crypto failure; a QuicException, so socket callers see its code.</summary>
-	sealed class CngUnavailableException : QuicException {
-		public CngUnavailableException(int code, string message) : base(code, message) {
+	/// <summary>An NTLM or crypto failure; a ErrorCodeException, so socket callers see its code.</summary>
+	sealed class NtlmException : ErrorCodeException {
+		public NtlmException(int code, string message) : base(code, message) {
 		}
-		public CngUnavailableException(string message) : base(0, message) {
+		public NtlmException(string message) : base(0, message) {
 		}
-		public CngUnavailableException(Exception inner) : base(inner) {
+		public NtlmException(Exception inner) : base(inner) {
 		}
-		public CngUnavailableException(Exception inner, int code, string message) : base(inner, code, message) {
+		public NtlmException(Exception inner, int code, string message) : base(inner, code, message) {
 		}
 	}
 
-	partial class QuicException {
-		public QuicException(string message) : this(0, message) {
+	partial class ErrorCodeException {
+		public ErrorCodeException(string message) : this(0, message) {
 		}
 	}
 
 	sealed partial class Certificate {
 		/// <summary>The DER encoding, as hashed for the tls-server-end-point channel binding.</summary>
-		internal byte[] ll() {
+		internal byte[] GetDerBytes() {
 			return GetEncoded();
 		}
 	}
 
 	sealed partial class CharBuffer {
-		internal CharBuffer Fu(object value) {
+		internal CharBuffer Append(object value) {
 			text.Append(value);
 			return this;
 		}
@@ -189,75 +189,75 @@ namespace App.Cryptography {
 
 	abstract partial class ConnectionBase {
 		/// <summary>FIPS compliance mode: algorithms outside FIPS (MD5-based NTLMv2 among them) are refused.</summary>
-		internal static bool ar;
+		internal static bool FipsMode;
 		/// <summary>Random generator kind: 2 asks for hash_drbg, anything else the platform's RNG.</summary>
-		internal static int av;
+		internal static int RandomGeneratorKind;
 	}
 
 	abstract partial class NtlmProviderBase {
 		/// <summary>The empty byte array, ConnectionBase.EmptyBytes.</summary>
-		internal static byte[] w {
+		internal static byte[] EmptyBytes {
 			get { return ConnectionBase.EmptyBytes; }
 		}
 	}
 
 	static partial class PacketUtil {
 		/// <summary>Base64 or base64url text decoded.</summary>
-		internal static byte[] a(string base64) {
+		internal static byte[] DecodeBase64(string base64) {
 			return Convert.FromBase64String(base64.Trim().Replace('-', '+').Replace('_', '/'));
 		}
-		internal static byte[] iN(byte[] first, byte[] second) {
+		internal static byte[] Concat(byte[] first, byte[] second) {
 			byte[] joined = new byte[first.Length + second.Length];
 			Buffer.BlockCopy(first, 0, joined, 0, first.Length);
 			Buffer.BlockCopy(second, 0, joined, first.Length, second.Length);
 			return joined;
 		}
-		internal static byte[] uD(string text) {
+		internal static byte[] ToLatin1Bytes(string text) {
 			return ToBytes(text);
 		}
-		internal static byte[] uF(string text) {
+		internal static byte[] ToUtf8Bytes(string text) {
 			return Encoding.UTF8.GetBytes(text);
 		}
-		internal static string uY(byte[] data) {
+		internal static string Utf8String(byte[] data) {
 			return Encoding.UTF8.GetString(data);
 		}
-		internal static string ua(byte[] data) {
+		internal static string Latin1String(byte[] data) {
 			return BytesToString(data);
 		}
-		internal static string iV(byte[] data, string charset) {
+		internal static string DecodeCharset(byte[] data, string charset) {
 			return Decode(data, charset);
 		}
-		internal static string ux(int value) {
+		internal static string FormatHex32(int value) {
 			return "0x" + value.ToString("X8");
 		}
 		/// <summary>Hex digits of data as bytes, upper or lower case.</summary>
-		internal static byte[] i(byte[] data, bool upper) {
+		internal static byte[] ToHexBytes(byte[] data, bool upper) {
 			return ToBytes(upper ? ToHex(data).ToUpperInvariant() : ToHex(data));
 		}
 		/// <summary>Hex digits of data as bytes, a space between groups of group bytes.</summary>
-		internal static byte[] y(int group, byte[] data, bool upper) {
+		internal static byte[] ToGroupedHexBytes(int group, byte[] data, bool upper) {
 			StringBuilder text = new StringBuilder();
 			for (int at = 0; at < data.Length; at += group)
-				text.Append(at == 0 ? "" : " ").Append(ToHex(J(data, at, Math.Min(group, data.Length - at))));
+				text.Append(at == 0 ? "" : " ").Append(ToHex(SubArray(data, at, Math.Min(group, data.Length - at))));
 			return ToBytes(upper ? text.ToString().ToUpperInvariant() : text.ToString());
 		}
 	}
 
 	static class HexEncoder {
-		internal static byte[] J(byte[] data, bool upper) {
-			return PacketUtil.i(data, upper);
+		internal static byte[] ToHexBytes(byte[] data, bool upper) {
+			return PacketUtil.ToHexBytes(data, upper);
 		}
 	}
 
 	static class ByteBuffer {
 		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
-		internal static int g(byte[] data, byte[] pattern) {
+		internal static int IndexOf(byte[] data, byte[] pattern) {
 			for (int at = 0; at <= data.Length - pattern.Length; at++)
 				if (RegionMatches(data, at, pattern))
 					return at;
 			return -1;
 		}
-		internal static bool J(byte[] data, byte[] prefix) {
+		internal static bool StartsWith(byte[] data, byte[] prefix) {
 			return data.Length >= prefix.Length && RegionMatches(data, 0, prefix);
 		}
 		static bool RegionMatches(byte[] data, int at, byte[] pattern) {
@@ -269,7 +269,7 @@ namespace App.Cryptography {
 	}
 
 	static class AddressResolver {
-		internal static string a() {
+		internal static string GetHostName() {
 			return Dns.GetHostName();
 		}
 	}

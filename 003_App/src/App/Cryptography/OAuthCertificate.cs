@@ -5,19 +5,19 @@ using Org.BouncyCastle.Security;
 namespace App.Cryptography {
 	sealed partial class Certificate {
 		/// <summary>As the byte[] form, with the store (a file name, or the data of a PFX or P7B blob one byte per character, or PEM text) given as text.</summary>
-		public Certificate(int storeType, string store, string password, string subject) : this(storeType, storeType == 3 || storeType == 12 ? PacketUtil.ToBytes(store) : PacketUtil.uF(store ?? ""), password, subject) {
+		public Certificate(int storeType, string store, string password, string subject) : this(storeType, storeType == 3 || storeType == 12 ? PacketUtil.ToBytes(store) : PacketUtil.ToUtf8Bytes(store ?? ""), password, subject) {
 		}
-		internal byte[] lI() {
+		internal byte[] GetDerEncoding() {
 			return GetEncoded();
 		}
 	}
 
 	static partial class CertificateChecker {
 		/// <summary>The certificate's RSA private key, as CryptoHelpers.SignData takes it.</summary>
-		internal static object V(Certificate certificate) {
+		internal static object GetRsaSigningKey(Certificate certificate) {
 			RsaPrivateCrtKeyParameters key = certificate.PrivateKey == null ? null : certificate.PrivateKey.Key as RsaPrivateCrtKeyParameters;
 			if (key == null)
-				throw new QuicException(292, "The certificate has no RSA private key.");
+				throw new ErrorCodeException(292, "The certificate has no RSA private key.");
 			return DotNetUtilities.ToRSAParameters(key);
 		}
 	}

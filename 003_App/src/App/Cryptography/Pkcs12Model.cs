@@ -5,12 +5,12 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 
 namespace App.Cryptography {
-	/// <summary>One encoded value: C its content octets, agd its tag number, K() its whole encoding.</summary>
+	/// <summary>One encoded value: C its content octets, Tag its tag number, K() its whole encoding.</summary>
 	sealed class Asn1Element {
-		internal byte[] C = ConnectionBase.EmptyBytes;
-		internal int agd;
+		internal byte[] Content = ConnectionBase.EmptyBytes;
+		internal int Tag;
 		byte[] encoding = ConnectionBase.EmptyBytes;
-		internal byte[] K() {
+		internal byte[] GetEncoding() {
 			return encoding;
 		}
 		internal static Asn1Element Of(Asn1Encodable value) {
@@ -19,28 +19,28 @@ namespace App.Cryptography {
 				return element;
 			element.encoding = value.ToAsn1Object().GetEncoded(Asn1Encodable.Der);
 			BerCodec reader = new BerCodec(element.encoding);
-			element.agd = element.encoding[0] & 0x1f;
-			element.C = reader.ReadValueBytes();
+			element.Tag = element.encoding[0] & 0x1f;
+			element.Content = reader.ReadValueBytes();
 			return element;
 		}
 	}
 
 	/// <summary>An OBJECT IDENTIFIER in dotted form.</summary>
 	sealed class OidValue {
-		internal string C = "";
+		internal string Value = "";
 	}
 
 	/// <summary>An INTEGER small enough for an int.</summary>
 	sealed class IntValue {
-		internal int J;
+		internal int Value;
 	}
 
 	/// <summary>The octets of an OCTET STRING, or the unsigned big-endian bytes of an INTEGER.</summary>
 	sealed class OctetStringValue {
-		internal byte[] C = ConnectionBase.EmptyBytes;
+		internal byte[] Value = ConnectionBase.EmptyBytes;
 		internal static OctetStringValue Of(byte[] data) {
 			OctetStringValue value = new OctetStringValue();
-			value.C = data;
+			value.Value = data;
 			return value;
 		}
 		internal static OctetStringValue Of(DerInteger number) {
@@ -50,28 +50,28 @@ namespace App.Cryptography {
 
 	/// <summary>An AlgorithmIdentifier: i the algorithm, s its parameters (null when absent).</summary>
 	sealed class AlgorithmId {
-		internal OidValue i = new OidValue();
-		internal Asn1Element s;
+		internal OidValue Oid = new OidValue();
+		internal Asn1Element Parameters;
 		internal static AlgorithmId Of(AlgorithmIdentifier id) {
 			AlgorithmId result = new AlgorithmId();
-			result.i.C = id.Algorithm.Id;
-			result.s = id.Parameters == null ? null : Asn1Element.Of(id.Parameters);
+			result.Oid.Value = id.Algorithm.Id;
+			result.Parameters = id.Parameters == null ? null : Asn1Element.Of(id.Parameters);
 			return result;
 		}
 		internal AlgorithmIdentifier ToAsn1() {
-			Asn1Encodable parameters = s != null ? Asn1Object.FromByteArray(s.K()) : i.C == "1.2.840.113549.1.1.1" ? DerNull.Instance : null;
-			return new AlgorithmIdentifier(new DerObjectIdentifier(i.C), parameters);
+			Asn1Encodable parameters = Parameters != null ? Asn1Object.FromByteArray(Parameters.GetEncoding()) : Oid.Value == "1.2.840.113549.1.1.1" ? DerNull.Instance : null;
+			return new AlgorithmIdentifier(new DerObjectIdentifier(Oid.Value), parameters);
 		}
 	}
 
 	/// <summary>A content whose kind is told by its class: x.</summary>
 	sealed class ContentValue {
-		internal object x;
+		internal object Value;
 	}
 
 	/// <summary>The attributes of a bag: c an ObjectList of Attribute.</summary>
 	sealed class AttributeSet {
-		internal ObjectList c = new ObjectList();
+		internal ObjectList Items = new ObjectList();
 	}
 
 	/// <summary>The values of an attribute.</summary>
@@ -80,15 +80,15 @@ namespace App.Cryptography {
 		internal void Add(Asn1Element value) {
 			values.Add(value);
 		}
-		internal Asn1Element L(int index) {
+		internal Asn1Element ValueAt(int index) {
 			return (Asn1Element)values[index];
 		}
 	}
 
-	/// <summary>A PKCS#9 bag attribute: w its type, bgb its values.</summary>
+	/// <summary>A PKCS#9 bag attribute: w its type, Values its values.</summary>
 	sealed class Attribute {
-		internal OidValue w = new OidValue();
-		internal AttributeValues bgb = new AttributeValues();
+		internal OidValue Type = new OidValue();
+		internal AttributeValues Values = new AttributeValues();
 	}
 
 	static class Asn1Reader {
@@ -96,50 +96,50 @@ namespace App.Cryptography {
 		internal static T Parse<T>(byte[] data, Func<Asn1Object, T> parse) {
 			try {
 				return parse(Asn1Object.FromByteArray(data));
-			} catch (QuicException) {
+			} catch (ErrorCodeException) {
 				throw;
 			} catch (Exception ex) {
-				throw new QuicException(ex, 446, "Error decoding.");
+				throw new ErrorCodeException(ex, 446, "Error decoding.");
 			}
 		}
 	}
 
 	/// <summary>A PFX: f its authSafe content.</summary>
 	sealed class AuthSafeReader {
-		internal ContentInfoReader f;
-		internal void L(byte[] data) {
-			f = Asn1Reader.Parse(data, value => ContentInfoReader.Of(Org.BouncyCastle.Asn1.Pkcs.Pfx.GetInstance(value).AuthSafe));
+		internal ContentInfoReader AuthSafe;
+		internal void Decode(byte[] data) {
+			AuthSafe = Asn1Reader.Parse(data, value => ContentInfoReader.Of(Org.BouncyCastle.Asn1.Pkcs.Pfx.GetInstance(value).AuthSafe));
 		}
 	}
 
-	/// <summary>A PKCS#7 ContentInfo; g.x is DataContent, EnvelopedDataContent (encrypted data) or SignedDataContent, else null.</summary>
+	/// <summary>A PKCS#7 ContentInfo; g.x is DataContent, EncryptedDataContent (encrypted data) or SignedDataContent, else null.</summary>
 	sealed class ContentInfoReader {
-		internal ContentValue g = new ContentValue();
-		internal void L(byte[] data) {
-			g = Asn1Reader.Parse(data, value => Of(Org.BouncyCastle.Asn1.Pkcs.ContentInfo.GetInstance(value))).g;
+		internal ContentValue Content = new ContentValue();
+		internal void Decode(byte[] data) {
+			Content = Asn1Reader.Parse(data, value => Of(Org.BouncyCastle.Asn1.Pkcs.ContentInfo.GetInstance(value))).Content;
 		}
 		internal static ContentInfoReader Of(Org.BouncyCastle.Asn1.Pkcs.ContentInfo info) {
 			ContentInfoReader reader = new ContentInfoReader();
 			string type = info.ContentType.Id;
 			if (type == "1.2.840.113549.1.7.1") {
 				DataContent data = new DataContent();
-				data.C = Asn1OctetString.GetInstance(info.Content).GetOctets();
-				reader.g.x = data;
+				data.Octets = Asn1OctetString.GetInstance(info.Content).GetOctets();
+				reader.Content.Value = data;
 			} else if (type == "1.2.840.113549.1.7.6") {
-				EnvelopedDataContent encrypted = new EnvelopedDataContent();
+				EncryptedDataContent encrypted = new EncryptedDataContent();
 				Org.BouncyCastle.Asn1.Pkcs.EncryptedData content = Org.BouncyCastle.Asn1.Pkcs.EncryptedData.GetInstance(info.Content);
-				encrypted.o.bgp = AlgorithmId.Of(content.EncryptionAlgorithm);
-				encrypted.o.p.C = content.Content.GetOctets();
-				reader.g.x = encrypted;
+				encrypted.EncryptedContentInfo.Algorithm = AlgorithmId.Of(content.EncryptionAlgorithm);
+				encrypted.EncryptedContentInfo.EncryptedContent.Value = content.Content.GetOctets();
+				reader.Content.Value = encrypted;
 			} else if (type == "1.2.840.113549.1.7.2") {
 				SignedDataContent signed = new SignedDataContent();
 				Asn1Set certificates = Org.BouncyCastle.Asn1.Pkcs.SignedData.GetInstance(info.Content).Certificates;
 				for (int i = 0; certificates != null && i < certificates.Count; i++) {
 					X509Cert certificate = new X509Cert();
-					certificate.L(certificates[i].ToAsn1Object().GetEncoded(Asn1Encodable.Der));
-					signed.o.Add(certificate);
+					certificate.Decode(certificates[i].ToAsn1Object().GetEncoded(Asn1Encodable.Der));
+					signed.Certificates.Add(certificate);
 				}
-				reader.g.x = signed;
+				reader.Content.Value = signed;
 			}
 			return reader;
 		}
@@ -147,27 +147,27 @@ namespace App.Cryptography {
 
 	/// <summary>id-data: C the octets.</summary>
 	sealed class DataContent {
-		internal byte[] C = ConnectionBase.EmptyBytes;
+		internal byte[] Octets = ConnectionBase.EmptyBytes;
 	}
 
-	/// <summary>The encrypted content of an EncryptedData: bgp the algorithm, p the encrypted octets.</summary>
+	/// <summary>The encrypted content of an EncryptedData: Algorithm the algorithm, p the encrypted octets.</summary>
 	sealed class EncryptedContentValue {
-		internal AlgorithmId bgp = new AlgorithmId();
-		internal OctetStringValue p = new OctetStringValue();
+		internal AlgorithmId Algorithm = new AlgorithmId();
+		internal OctetStringValue EncryptedContent = new OctetStringValue();
 	}
 
 	/// <summary>id-encryptedData: o its encrypted content.</summary>
-	sealed class EnvelopedDataContent {
-		internal EncryptedContentValue o = new EncryptedContentValue();
+	sealed class EncryptedDataContent {
+		internal EncryptedContentValue EncryptedContentInfo = new EncryptedContentValue();
 	}
 
 	/// <summary>Parsed items in order: w() the count, L(i) the i-th.</summary>
 	class ItemList {
 		protected readonly ObjectList items = new ObjectList();
-		internal int w() {
+		internal int GetCount() {
 			return items.Count;
 		}
-		internal object L(int index) {
+		internal object ItemAt(int index) {
 			return items[index];
 		}
 	}
@@ -181,12 +181,12 @@ namespace App.Cryptography {
 
 	/// <summary>id-signedData: o its certificate set.</summary>
 	sealed class SignedDataContent {
-		internal CertificateSet o = new CertificateSet();
+		internal CertificateSet Certificates = new CertificateSet();
 	}
 
 	/// <summary>The AuthenticatedSafe: a sequence of ContentInfo.</summary>
 	sealed class SafeContentsList : ItemList {
-		internal void L(byte[] data) {
+		internal void Decode(byte[] data) {
 			Asn1Sequence sequence = Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
 			foreach (Asn1Encodable item in sequence)
 				items.Add(ContentInfoReader.Of(Org.BouncyCastle.Asn1.Pkcs.ContentInfo.GetInstance(item)));
@@ -195,7 +195,7 @@ namespace App.Cryptography {
 
 	/// <summary>SafeContents: a sequence of SafeBag.</summary>
 	sealed class SafeBagList : ItemList {
-		internal void L(byte[] data) {
+		internal void Decode(byte[] data) {
 			Asn1Sequence sequence = Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
 			foreach (Asn1Encodable item in sequence)
 				items.Add(SafeBagItem.Of(Asn1Sequence.GetInstance(item)));
@@ -204,8 +204,8 @@ namespace App.Cryptography {
 
 	/// <summary>A SafeBag: p.x is X509CertBag, EncryptedKeyBag or PlainKeyBag (null for other bags), w its attributes.</summary>
 	sealed class SafeBagItem {
-		internal ContentValue p = new ContentValue();
-		internal AttributeSet w = new AttributeSet();
+		internal ContentValue BagValue = new ContentValue();
+		internal AttributeSet Attributes = new AttributeSet();
 		internal static SafeBagItem Of(Asn1Sequence bag) {
 			SafeBagItem item = new SafeBagItem();
 			string type = DerObjectIdentifier.GetInstance(bag[0]).Id;
@@ -213,65 +213,65 @@ namespace App.Cryptography {
 			if (type == "1.2.840.113549.1.12.10.1.3") {
 				Asn1Sequence certBag = Asn1Sequence.GetInstance(value);
 				X509CertBag cert = new X509CertBag();
-				cert.w.C = DerObjectIdentifier.GetInstance(certBag[0]).Id;
-				cert.bgj.x = OctetStringValue.Of(Asn1OctetString.GetInstance(Asn1TaggedObject.GetInstance(certBag[1]).GetExplicitBaseObject()).GetOctets());
-				item.p.x = cert;
+				cert.CertId.Value = DerObjectIdentifier.GetInstance(certBag[0]).Id;
+				cert.CertValue.Value = OctetStringValue.Of(Asn1OctetString.GetInstance(Asn1TaggedObject.GetInstance(certBag[1]).GetExplicitBaseObject()).GetOctets());
+				item.BagValue.Value = cert;
 			} else if (type == "1.2.840.113549.1.12.10.1.2") {
 				Org.BouncyCastle.Asn1.Pkcs.EncryptedPrivateKeyInfo info = Org.BouncyCastle.Asn1.Pkcs.EncryptedPrivateKeyInfo.GetInstance(value);
 				EncryptedKeyBag key = new EncryptedKeyBag();
-				key.w = AlgorithmId.Of(info.EncryptionAlgorithm);
-				key.bgh.C = info.GetEncryptedData();
-				item.p.x = key;
+				key.Algorithm = AlgorithmId.Of(info.EncryptionAlgorithm);
+				key.EncryptedData.Value = info.GetEncryptedData();
+				item.BagValue.Value = key;
 			} else if (type == "1.2.840.113549.1.12.10.1.1") {
 				PlainKeyBag key = new PlainKeyBag();
-				key.L(value.GetEncoded(Asn1Encodable.Der));
-				item.p.x = key;
+				key.Decode(value.GetEncoded(Asn1Encodable.Der));
+				item.BagValue.Value = key;
 			}
 			if (bag.Count > 2)
 				foreach (Asn1Encodable entry in Asn1Set.GetInstance(bag[2])) {
 					Asn1Sequence pair = Asn1Sequence.GetInstance(entry);
 					Attribute attribute = new Attribute();
-					attribute.w.C = DerObjectIdentifier.GetInstance(pair[0]).Id;
+					attribute.Type.Value = DerObjectIdentifier.GetInstance(pair[0]).Id;
 					foreach (Asn1Encodable attributeValue in Asn1Set.GetInstance(pair[1]))
-						attribute.bgb.Add(Asn1Element.Of(attributeValue));
-					item.w.c.Add(attribute);
+						attribute.Values.Add(Asn1Element.Of(attributeValue));
+					item.Attributes.Items.Add(attribute);
 				}
 			return item;
 		}
 	}
 
-	/// <summary>A CertBag: w the certificate type, bgj.x its OctetStringValue.</summary>
+	/// <summary>A CertBag: w the certificate type, CertValue.x its OctetStringValue.</summary>
 	sealed class X509CertBag {
-		internal OidValue w = new OidValue();
-		internal ContentValue bgj = new ContentValue();
+		internal OidValue CertId = new OidValue();
+		internal ContentValue CertValue = new ContentValue();
 	}
 
-	/// <summary>A PKCS8ShroudedKeyBag: w the encryption algorithm, bgh the encrypted PrivateKeyInfo.</summary>
+	/// <summary>A PKCS8ShroudedKeyBag: w the encryption algorithm, EncryptedData the encrypted PrivateKeyInfo.</summary>
 	sealed class EncryptedKeyBag {
-		internal AlgorithmId w = new AlgorithmId();
-		internal OctetStringValue bgh = new OctetStringValue();
+		internal AlgorithmId Algorithm = new AlgorithmId();
+		internal OctetStringValue EncryptedData = new OctetStringValue();
 	}
 
-	/// <summary>A PKCS#8 PrivateKeyInfo: w version, bgc algorithm, bgd the private key octets, bgf the encoded [1] public key (or null).</summary>
+	/// <summary>A PKCS#8 PrivateKeyInfo: w version, Algorithm algorithm, PrivateKey the private key octets, PublicKey the encoded [1] public key (or null).</summary>
 	class PrivateKeyInfo {
-		internal IntValue w = new IntValue();
-		internal AlgorithmId bgc = new AlgorithmId();
-		internal OctetStringValue bgd = new OctetStringValue();
-		internal byte[] bgf;
-		internal void L(byte[] data) {
+		internal IntValue Version = new IntValue();
+		internal AlgorithmId Algorithm = new AlgorithmId();
+		internal OctetStringValue PrivateKey = new OctetStringValue();
+		internal byte[] PublicKey;
+		internal void Decode(byte[] data) {
 			Asn1Sequence sequence = Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
-			w.J = DerInteger.GetInstance(sequence[0]).IntValueExact;
-			bgc = AlgorithmId.Of(AlgorithmIdentifier.GetInstance(sequence[1]));
-			bgd.C = Asn1OctetString.GetInstance(sequence[2]).GetOctets();
-			bgf = null;
+			Version.Value = DerInteger.GetInstance(sequence[0]).IntValueExact;
+			Algorithm = AlgorithmId.Of(AlgorithmIdentifier.GetInstance(sequence[1]));
+			PrivateKey.Value = Asn1OctetString.GetInstance(sequence[2]).GetOctets();
+			PublicKey = null;
 			for (int i = 3; i < sequence.Count; i++)
 				if (Asn1TaggedObject.GetInstance(sequence[i]).TagNo == 1)
-					bgf = sequence[i].ToAsn1Object().GetEncoded(Asn1Encodable.Der);
+					PublicKey = sequence[i].ToAsn1Object().GetEncoded(Asn1Encodable.Der);
 		}
-		internal byte[] K() {
-			Asn1EncodableVector items = new Asn1EncodableVector(new DerInteger(w.J), bgc.ToAsn1(), new DerOctetString(bgd.C));
-			if (bgf != null && bgf.Length > 0)
-				items.Add(Asn1Object.FromByteArray(bgf));
+		internal byte[] Encode() {
+			Asn1EncodableVector items = new Asn1EncodableVector(new DerInteger(Version.Value), Algorithm.ToAsn1(), new DerOctetString(PrivateKey.Value));
+			if (PublicKey != null && PublicKey.Length > 0)
+				items.Add(Asn1Object.FromByteArray(PublicKey));
 			return new DerSequence(items).GetEncoded(Asn1Encodable.Der);
 		}
 	}
@@ -280,52 +280,52 @@ namespace App.Cryptography {
 	sealed class PlainKeyBag : PrivateKeyInfo {
 	}
 
-	/// <summary>pkcs-12PbeParams: w the salt, bgi the iteration count.</summary>
+	/// <summary>pkcs-12PbeParams: w the salt, Iterations the iteration count.</summary>
 	sealed class Pkcs12PbeParams {
-		internal OctetStringValue w = new OctetStringValue();
-		internal IntValue bgi = new IntValue();
-		internal void L(byte[] data) {
+		internal OctetStringValue Salt = new OctetStringValue();
+		internal IntValue Iterations = new IntValue();
+		internal void Decode(byte[] data) {
 			Asn1Sequence sequence = Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
-			w.C = Asn1OctetString.GetInstance(sequence[0]).GetOctets();
-			bgi.J = DerInteger.GetInstance(sequence[1]).IntValueExact;
+			Salt.Value = Asn1OctetString.GetInstance(sequence[0]).GetOctets();
+			Iterations.Value = DerInteger.GetInstance(sequence[1]).IntValueExact;
 		}
 	}
 
-	/// <summary>A PKCS#1 RSAPrivateKey: bhk n, bhl e, D d, J p, Prime2 q, r dp, F dq, B qinv.</summary>
+	/// <summary>A PKCS#1 RSAPrivateKey: Modulus n, PublicExponent e, D d, J p, Prime2 q, r dp, F dq, B qinv.</summary>
 	sealed class RsaKeyFields {
-		internal OctetStringValue bhk, bhl, D, J, Prime2, r, F, B;
-		internal void L(byte[] data) {
+		internal OctetStringValue Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient;
+		internal void Decode(byte[] data) {
 			Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure key = Asn1Reader.Parse(data, Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure.GetInstance);
-			bhk = Of(key.Modulus);
-			bhl = Of(key.PublicExponent);
-			D = Of(key.PrivateExponent);
-			J = Of(key.Prime1);
+			Modulus = Of(key.Modulus);
+			PublicExponent = Of(key.PublicExponent);
+			PrivateExponent = Of(key.PrivateExponent);
+			Prime1 = Of(key.Prime1);
 			Prime2 = Of(key.Prime2);
-			r = Of(key.Exponent1);
-			F = Of(key.Exponent2);
-			B = Of(key.Coefficient);
+			Exponent1 = Of(key.Exponent1);
+			Exponent2 = Of(key.Exponent2);
+			Coefficient = Of(key.Coefficient);
 		}
 		static OctetStringValue Of(Org.BouncyCastle.Math.BigInteger value) {
 			return OctetStringValue.Of(value.ToByteArrayUnsigned());
 		}
 	}
 
-	/// <summary>DSA domain parameters: w p, bhq q, D g.</summary>
+	/// <summary>DSA domain parameters: w p, Q q, D g.</summary>
 	sealed class DsaKeyParams {
-		internal OctetStringValue w, bhq, D;
-		internal void L(byte[] data) {
+		internal OctetStringValue P, Q, G;
+		internal void Decode(byte[] data) {
 			Asn1Sequence sequence = Asn1Reader.Parse(data, Asn1Sequence.GetInstance);
-			w = OctetStringValue.Of(DerInteger.GetInstance(sequence[0]));
-			bhq = OctetStringValue.Of(DerInteger.GetInstance(sequence[1]));
-			D = OctetStringValue.Of(DerInteger.GetInstance(sequence[2]));
+			P = OctetStringValue.Of(DerInteger.GetInstance(sequence[0]));
+			Q = OctetStringValue.Of(DerInteger.GetInstance(sequence[1]));
+			G = OctetStringValue.Of(DerInteger.GetInstance(sequence[2]));
 		}
 	}
 
 	/// <summary>A DSA private key: the INTEGER x as C.</summary>
 	sealed class DsaPrivateKey {
-		internal byte[] C = ConnectionBase.EmptyBytes;
-		internal void L(byte[] data) {
-			C = Asn1Reader.Parse(data, DerInteger.GetInstance).Value.ToByteArrayUnsigned();
+		internal byte[] X = ConnectionBase.EmptyBytes;
+		internal void Decode(byte[] data) {
+			X = Asn1Reader.Parse(data, DerInteger.GetInstance).Value.ToByteArrayUnsigned();
 		}
 	}
 
@@ -333,16 +333,16 @@ namespace App.Cryptography {
 	sealed class X509Cert {
 		byte[] encoded = ConnectionBase.EmptyBytes;
 		internal X509CertificateStructure Structure;
-		internal void L(byte[] data) {
+		internal void Decode(byte[] data) {
 			Structure = Asn1Reader.Parse(data, X509CertificateStructure.GetInstance);
 			encoded = Structure.GetEncoded(Asn1Encodable.Der);
 		}
-		internal byte[] w() {
+		internal byte[] GetEncoded() {
 			return encoded;
 		}
 		internal static X509Cert Parse(byte[] data) {
 			X509Cert certificate = new X509Cert();
-			certificate.L(data);
+			certificate.Decode(data);
 			return certificate;
 		}
 	}

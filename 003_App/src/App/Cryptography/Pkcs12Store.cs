@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace App.Cryptography
 {
 	/// <summary>
-	/// Reads PKCS#12 stores: certificate bags go into bdl and key bags are kept in keyEntries,
+	/// Reads PKCS#12 stores: certificate bags go into Entries and key bags are kept in keyEntries,
 	/// matched by local key id.
 	/// </summary>
 	internal sealed class Pkcs12Store : PkcsStoreBase
@@ -30,25 +30,25 @@ namespace App.Cryptography
 		/// <param name="storeType">Type of the store; 2 means that the data holds a file name.</param>
 		/// <param name="data">The data.</param>
 		/// <param name="password">The password of the store.</param>
-		/// <exception cref="QuicException">
+		/// <exception cref="ErrorCodeException">
 		/// Cannot open certificate store: Invalid format or the specified password is not correct.
 		/// </exception>
 		public override void LoadPkcs12(int storeType, byte[] data, string password)
 		{
-			F = password;
+			Password = password;
 			// The password, source bytes and store type are kept so that Save can write back to
 			// the same file or buffer.
-			s = PacketUtil.R(data);
-			X = storeType;
+			SourceData = PacketUtil.CloneBytes(data);
+			StoreType = storeType;
 			if (storeType == 2)
 			{
-				byte[] array = CertificateChecker.DL(PacketUtil.uY(data));
+				byte[] fileData = CertificateChecker.ReadFileIfExists(PacketUtil.Utf8String(data));
 				// A missing or empty file leaves the store empty without raising an error.
-				if (array == null || array.Length == 0)
+				if (fileData == null || fileData.Length == 0)
 				{
 					return;
 				}
-				data = array;
+				data = fileData;
 			}
 			else
 			{
@@ -57,53 +57,53 @@ namespace App.Cryptography
 					return;
 				}
 			}
-			if (!PacketUtil.uu(data))
+			if (!PacketUtil.IsDerSequence(data))
 			{
-				data = PacketUtil.g(1, data);
+				data = PacketUtil.DecodeBytes(1, data);
 			}
 			try
 			{
 				ParseAuthenticatedSafe(data);
 			}
-			catch (QuicException ex)
+			catch (ErrorCodeException ex)
 			{
 				// Error 4001 marks a FIPS-mode algorithm refusal and is passed on as is instead of
 				// being reported as a wrong password.
-				if (ex.M() == 4001)
+				if (ex.GetErrorCode() == 4001)
 				{
 					throw;
 				}
-				throw new QuicException(ex, "Cannot open certificate store: Invalid format or the specified password is not correct.");
+				throw new ErrorCodeException(ex, "Cannot open certificate store: Invalid format or the specified password is not correct.");
 			}
 		}
 
 		private void ParseAuthenticatedSafe(byte[] data)
 		{
 			AuthSafeReader reader = new AuthSafeReader();
-			reader.L(data);
+			reader.Decode(data);
 			SafeContentsList contents = new SafeContentsList();
-			if (reader.f.g.x is DataContent)
+			if (reader.AuthSafe.Content.Value is DataContent)
 			{
-				contents.L(((DataContent)reader.f.g.x).C);
+				contents.Decode(((DataContent)reader.AuthSafe.Content.Value).Octets);
 			}
-			for (int i = 0; i < contents.w(); i++)
+			for (int i = 0; i < contents.GetCount(); i++)
 			{
-				ContentInfoReader info = (ContentInfoReader)contents.L(i);
-				if (info.g.x is DataContent)
+				ContentInfoReader info = (ContentInfoReader)contents.ItemAt(i);
+				if (info.Content.Value is DataContent)
 				{
-					ParseSafeContents(((DataContent)info.g.x).C);
+					ParseSafeContents(((DataContent)info.Content.Value).Octets);
 				}
 				else
 				{
-					if (info.g.x is EnvelopedDataContent)
+					if (info.Content.Value is EncryptedDataContent)
 					{
-						EnvelopedDataContent encrypted = (EnvelopedDataContent)info.g.x;
-						string algorithmOid = encrypted.o.bgp.i.C;
-						Asn1Element parameters = encrypted.o.bgp.s;
+						EncryptedDataContent encrypted = (EncryptedDataContent)info.Content.Value;
+						string algorithmOid = encrypted.EncryptedContentInfo.Algorithm.Oid.Value;
+						Asn1Element parameters = encrypted.EncryptedContentInfo.Algorithm.Parameters;
 						// Encrypted safe contents are decrypted with the store password, and their
 						// bags are then parsed like plain ones.
-						byte[] data2 = DecryptWithPasswordFallback(encrypted.o.p.C, algorithmOid, parameters);
-						ParseSafeContents(data2);
+						byte[] decrypted = DecryptWithPasswordFallback(encrypted.EncryptedContentInfo.EncryptedContent.Value, algorithmOid, parameters);
+						ParseSafeContents(decrypted);
 					}
 				}
 			}
@@ -112,44 +112,44 @@ namespace App.Cryptography
 		private void ParseSafeContents(byte[] data)
 		{
 			SafeBagList bags = new SafeBagList();
-			bags.L(data);
-			for (int i = 0; i < bags.w(); i++)
+			bags.Decode(data);
+			for (int i = 0; i < bags.GetCount(); i++)
 			{
-				SafeBagItem bag = (SafeBagItem)bags.L(i);
-				if (bag.p.x is X509CertBag)
+				SafeBagItem bag = (SafeBagItem)bags.ItemAt(i);
+				if (bag.BagValue.Value is X509CertBag)
 				{
-					X509CertBag certBag = (X509CertBag)bag.p.x;
+					X509CertBag certBag = (X509CertBag)bag.BagValue.Value;
 					// Only X.509 certificate bags are loaded; other certificate types are skipped.
-					if (certBag.w.C.Equals("1.2.840.113549.1.9.22.1"))
+					if (certBag.CertId.Value.Equals("1.2.840.113549.1.9.22.1"))
 					{
 						X509Cert certificate = new X509Cert();
-						certificate.L(((OctetStringValue)certBag.bgj.x).C);
+						certificate.Decode(((OctetStringValue)certBag.CertValue.Value).Value);
 						CertificateEntry entry = new CertificateEntry();
-						entry.LocalKeyId = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.21");
-						entry.FriendlyName = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.20");
+						entry.LocalKeyId = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.21");
+						entry.FriendlyName = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.20");
 						entry.Certificate = certificate;
-						bdl.Add(entry);
+						Entries.Add(entry);
 					}
 				}
 				else
 				{
-					if (bag.p.x is EncryptedKeyBag)
+					if (bag.BagValue.Value is EncryptedKeyBag)
 					{
 						SafeBagEntry keyEntry = new SafeBagEntry();
-						keyEntry.LocalKeyId = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.21");
-						keyEntry.FriendlyName = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.20");
-						keyEntry.EncryptedKeyBag = (EncryptedKeyBag)bag.p.x;
+						keyEntry.LocalKeyId = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.21");
+						keyEntry.FriendlyName = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.20");
+						keyEntry.EncryptedKeyBag = (EncryptedKeyBag)bag.BagValue.Value;
 						keyEntries.Add(keyEntry);
 					}
 					else
 					{
-						if (bag.p.x is PlainKeyBag)
+						if (bag.BagValue.Value is PlainKeyBag)
 						{
-							SafeBagEntry keyEntry2 = new SafeBagEntry();
-							keyEntry2.LocalKeyId = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.21");
-							keyEntry2.FriendlyName = GetBagAttribute(bag.w.c, "1.2.840.113549.1.9.20");
-							keyEntry2.PlainKeyBag = (PlainKeyBag)bag.p.x;
-							keyEntries.Add(keyEntry2);
+							SafeBagEntry plainKeyEntry = new SafeBagEntry();
+							plainKeyEntry.LocalKeyId = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.21");
+							plainKeyEntry.FriendlyName = GetBagAttribute(bag.Attributes.Items, "1.2.840.113549.1.9.20");
+							plainKeyEntry.PlainKeyBag = (PlainKeyBag)bag.BagValue.Value;
+							keyEntries.Add(plainKeyEntry);
 						}
 					}
 				}
@@ -161,23 +161,23 @@ namespace App.Cryptography
 			for (int i = 0; i < attributes.Count; i++)
 			{
 				Attribute attribute = (Attribute)attributes[i];
-				if (attribute.w.C.Equals(oid))
+				if (attribute.Type.Value.Equals(oid))
 				{
-					Asn1Element value = attribute.bgb.L(0);
-					byte[] c = value.C;
+					Asn1Element value = attribute.Values.ValueAt(0);
+					byte[] content = value.Content;
 					// The local key id must be an OCTET STRING (tag 4) and the friendly name a
 					// BMPString (tag 30); other tags give "".
-					if (oid.Equals("1.2.840.113549.1.9.21") && value.agd == 4)
+					if (oid.Equals("1.2.840.113549.1.9.21") && value.Tag == 4)
 					{
-						return "" + PacketUtil.x(c, 0, c.Length);
+						return "" + PacketUtil.ToHex(content, 0, content.Length);
 					}
-					if (oid.Equals("1.2.840.113549.1.9.20") && value.agd == 30)
+					if (oid.Equals("1.2.840.113549.1.9.20") && value.Tag == 30)
 					{
-						string text = PacketUtil.iV(c, "UTF-16BE");
+						string text = PacketUtil.DecodeCharset(content, "UTF-16BE");
 						// Trailing NUL characters are removed from the decoded UTF-16BE name.
 						while (text.Length > 0 && text[text.Length - 1] == '\0')
 						{
-							text = PacketUtil.CJ(text, 0, text.Length - 1);
+							text = PacketUtil.SubstringRange(text, 0, text.Length - 1);
 						}
 						return text;
 					}
@@ -189,54 +189,54 @@ namespace App.Cryptography
 		public override string GetCertificateAlias(string subjectDN, byte[] derData)
 		{
 			CertificateEntry found = null;
-			for (int i = 0; i < bdl.Count; i++)
+			for (int i = 0; i < Entries.Count; i++)
 			{
-				CertificateEntry entry = (CertificateEntry)bdl[i];
+				CertificateEntry entry = (CertificateEntry)Entries[i];
 				if (subjectDN.Equals("*"))
 				{
 					found = entry;
 				}
 				else
 				{
-					if (CertificateChecker.HX(PkcsStoreBase.N(entry.Certificate)).IndexOf(CertificateChecker.HX(subjectDN), StringComparison.Ordinal) > -1)
+					if (CertificateChecker.NormalizeName(PkcsStoreBase.GetSubject(entry.Certificate)).IndexOf(CertificateChecker.NormalizeName(subjectDN), StringComparison.Ordinal) > -1)
 					{
 						found = entry;
 					}
 				}
-				if (PacketUtil.R(derData, this.D(entry.Certificate)))
+				if (PacketUtil.ArraysEqual(derData, this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}
 			}
 			// No matching entry gives "".
-			return found == null ? "" : PkcsStoreBase.J(found.Certificate);
+			return found == null ? "" : PkcsStoreBase.GetAlias(found.Certificate);
 		}
 
 		private byte[] DecryptWithPasswordFallback(byte[] encrypted, string algorithmOid, Asn1Element parameters)
 		{
-			byte[] array = null;
-			QuicException error = null;
+			byte[] decrypted = null;
+			ErrorCodeException error = null;
 			try
 			{
-				array = DecryptContent(encrypted, algorithmOid, parameters);
+				decrypted = DecryptContent(encrypted, algorithmOid, parameters);
 			}
-			catch (QuicException ex)
+			catch (ErrorCodeException ex)
 			{
 				error = ex;
 			}
 			// An empty password may have been encoded either as "" or as "\0". If decryption
 			// fails or its result is not valid BER, the other form is tried, and the password is
 			// restored afterwards.
-			if ((F.Equals("") || F.Equals("\0")) && (array == null || !BerCodec.IsValid(array)))
+			if ((Password.Equals("") || Password.Equals("\0")) && (decrypted == null || !BerCodec.IsValid(decrypted)))
 			{
-				string savedPassword = F;
+				string savedPassword = Password;
 				try
 				{
-					F = ((!F.Equals("")) ? "" : "\0");
-					byte[] array2 = DecryptContent(encrypted, algorithmOid, parameters);
-					if (BerCodec.IsValid(array2))
+					Password = ((!Password.Equals("")) ? "" : "\0");
+					byte[] retried = DecryptContent(encrypted, algorithmOid, parameters);
+					if (BerCodec.IsValid(retried))
 					{
-						array = array2;
+						decrypted = retried;
 						error = null;
 					}
 				}
@@ -245,21 +245,21 @@ namespace App.Cryptography
 				}
 				finally
 				{
-					F = savedPassword;
+					Password = savedPassword;
 				}
 			}
 			if (error != null)
 			{
 				throw error;
 			}
-			return array;
+			return decrypted;
 		}
 
-		private byte[] DecryptContent(byte[] ebCont, string algID, Asn1Element ap)
+		private byte[] DecryptContent(byte[] encrypted, string algorithmOid, Asn1Element parameters)
 		{
-			if (algID.Equals("1.2.840.113549.1.5.13"))
+			if (algorithmOid.Equals("1.2.840.113549.1.5.13"))
 			{
-				BerCodec pbes2 = new BerCodec(ap.C);
+				BerCodec pbes2 = new BerCodec(parameters.Content);
 				// Parses the PBES2 parameters: salt, iteration count, an optional key length
 				// (INTEGER, tag 2) that is skipped, and the PRF. Then the cipher OID and IV are
 				// read.
@@ -280,7 +280,7 @@ namespace App.Cryptography
 				}
 				else
 				{
-					throw new QuicException(271, "Cannot open certificate store: The specified hash algorithm is not supported for PBES2, oid=" + prfName);
+					throw new ErrorCodeException(271, "Cannot open certificate store: The specified hash algorithm is not supported for PBES2, oid=" + prfName);
 				}
 				if (cipherName.Equals("2.16.840.1.101.3.4.1.42"))
 				{
@@ -300,46 +300,46 @@ namespace App.Cryptography
 						}
 						else
 						{
-							throw new QuicException(271, "Cannot open certificate store: The specified encryption algorithm is not supported for PBES2, oid=" + cipherName);
+							throw new ErrorCodeException(271, "Cannot open certificate store: The specified encryption algorithm is not supported for PBES2, oid=" + cipherName);
 						}
 					}
 				}
-				return CertificateChecker.y(ebCont, F, cipherName, salt, false, prfName, iterations, iv);
+				return CertificateChecker.Pbes2Crypt(encrypted, Password, cipherName, salt, false, prfName, iterations, iv);
 			}
 			// PKCS#12 PBE OIDs map to a key size in bits; keyBits / 8 gives the key bytes, for
 			// example 192 / 8 = 24 for 3DES. An unknown OID leaves 0.
 			int keyBits = 0;
-			if (algID.Equals("1.2.840.113549.1.12.1.1"))
+			if (algorithmOid.Equals("1.2.840.113549.1.12.1.1"))
 			{
 				keyBits = 128;
 			}
 			else
 			{
-				if (algID.Equals("1.2.840.113549.1.12.1.2"))
+				if (algorithmOid.Equals("1.2.840.113549.1.12.1.2"))
 				{
 					keyBits = 40;
 				}
 				else
 				{
-					if (algID.Equals("1.2.840.113549.1.12.1.3"))
+					if (algorithmOid.Equals("1.2.840.113549.1.12.1.3"))
 					{
 						keyBits = 192;
 					}
 					else
 					{
-						if (algID.Equals("1.2.840.113549.1.12.1.4"))
+						if (algorithmOid.Equals("1.2.840.113549.1.12.1.4"))
 						{
 							keyBits = 128;
 						}
 						else
 						{
-							if (algID.Equals("1.2.840.113549.1.12.1.5"))
+							if (algorithmOid.Equals("1.2.840.113549.1.12.1.5"))
 							{
 								keyBits = 128;
 							}
 							else
 							{
-								if (algID.Equals("1.2.840.113549.1.12.1.6"))
+								if (algorithmOid.Equals("1.2.840.113549.1.12.1.6"))
 								{
 									keyBits = 40;
 								}
@@ -348,58 +348,58 @@ namespace App.Cryptography
 					}
 				}
 			}
-			byte[] encodedParams = ap.K();
+			byte[] encodedParams = parameters.GetEncoding();
 			Pkcs12PbeParams pbeParams = new Pkcs12PbeParams();
-			pbeParams.L(encodedParams);
+			pbeParams.Decode(encodedParams);
 			KeyDerivator derivator = new KeyDerivator();
-			derivator.S(pbeParams.w.C);
-			derivator.x("SHA1");
-			derivator.L(F);
+			derivator.SetSalt(pbeParams.Salt.Value);
+			derivator.SetHashName("SHA1");
+			derivator.SetPassword(Password);
 			try
 			{
-				byte[] key = derivator.x(pbeParams.bgi.J, keyBits / 8);
+				byte[] key = derivator.DeriveKey(pbeParams.Iterations.Value, keyBits / 8);
 				// An 8-byte IV is derived for the 8-byte-block ciphers; RC4 does not use it.
-				byte[] array = derivator.C(pbeParams.bgi.J, 8);
+				byte[] derivedIv = derivator.DeriveIv(pbeParams.Iterations.Value, 8);
 				ICryptoTransform cryptoTransform = null;
 				byte[] result;
-				if (algID.Equals("1.2.840.113549.1.12.1.1") || algID.Equals("1.2.840.113549.1.12.1.2"))
+				if (algorithmOid.Equals("1.2.840.113549.1.12.1.1") || algorithmOid.Equals("1.2.840.113549.1.12.1.2"))
 				{
-					if (ConnectionBase.ar)
+					if (ConnectionBase.FipsMode)
 					{
-						throw new QuicException(4001, "Error decrypting. RC4 is not supported in FIPS compliance mode.");
+						throw new ErrorCodeException(4001, "Error decrypting. RC4 is not supported in FIPS compliance mode.");
 					}
-					result = Rc4Cipher.H(ebCont, key);
+					result = Rc4Cipher.Decrypt(encrypted, key);
 				}
 				else
 				{
-					if (algID.Equals("1.2.840.113549.1.12.1.3") || algID.Equals("1.2.840.113549.1.12.1.4"))
+					if (algorithmOid.Equals("1.2.840.113549.1.12.1.3") || algorithmOid.Equals("1.2.840.113549.1.12.1.4"))
 					{
-						SymmetricAlgorithm symmetricAlgorithm = CryptoHelpers.CreateSymmetricAlgorithm("3des");
-						CryptoHelpers.SetPaddingMode(symmetricAlgorithm, PaddingMode.PKCS7);
-						CryptoHelpers.SetCipherMode(symmetricAlgorithm, CipherMode.CBC);
-						cryptoTransform = symmetricAlgorithm.CreateDecryptor(key, array);
-						result = cryptoTransform.TransformFinalBlock(ebCont, 0, ebCont.Length);
+						SymmetricAlgorithm tripleDes = CryptoHelpers.CreateSymmetricAlgorithm("3des");
+						CryptoHelpers.SetPaddingMode(tripleDes, PaddingMode.PKCS7);
+						CryptoHelpers.SetCipherMode(tripleDes, CipherMode.CBC);
+						cryptoTransform = tripleDes.CreateDecryptor(key, derivedIv);
+						result = cryptoTransform.TransformFinalBlock(encrypted, 0, encrypted.Length);
 					}
 					else
 					{
-						if (algID.Equals("1.2.840.113549.1.12.1.5") || algID.Equals("1.2.840.113549.1.12.1.6"))
+						if (algorithmOid.Equals("1.2.840.113549.1.12.1.5") || algorithmOid.Equals("1.2.840.113549.1.12.1.6"))
 						{
-							if (ConnectionBase.ar)
+							if (ConnectionBase.FipsMode)
 							{
-								throw new QuicException(4001, "Error decrypting. RC2 is not supported in FIPS compliance mode.");
+								throw new ErrorCodeException(4001, "Error decrypting. RC2 is not supported in FIPS compliance mode.");
 							}
-							SymmetricAlgorithm symmetricAlgorithm2 = CryptoHelpers.CreateSymmetricAlgorithm("rc2");
-							CryptoHelpers.SetPaddingMode(symmetricAlgorithm2, PaddingMode.PKCS7);
-							CryptoHelpers.SetCipherMode(symmetricAlgorithm2, CipherMode.CBC);
-							CryptoHelpers.SetKeySize(symmetricAlgorithm2, keyBits);
-							cryptoTransform = symmetricAlgorithm2.CreateDecryptor(key, array);
-							result = cryptoTransform.TransformFinalBlock(ebCont, 0, ebCont.Length);
+							SymmetricAlgorithm rc2 = CryptoHelpers.CreateSymmetricAlgorithm("rc2");
+							CryptoHelpers.SetPaddingMode(rc2, PaddingMode.PKCS7);
+							CryptoHelpers.SetCipherMode(rc2, CipherMode.CBC);
+							CryptoHelpers.SetKeySize(rc2, keyBits);
+							cryptoTransform = rc2.CreateDecryptor(key, derivedIv);
+							result = cryptoTransform.TransformFinalBlock(encrypted, 0, encrypted.Length);
 						}
 						else
 						{
-							// For an unknown PBE OID the shared value ConnectionBase.ak is
+							// For an unknown PBE OID the shared value ConnectionBase.NoBytes is
 							// returned instead of decrypted data.
-							result = ConnectionBase.ak;
+							result = ConnectionBase.NoBytes;
 						}
 					}
 				}
@@ -407,20 +407,20 @@ namespace App.Cryptography
 			}
 			catch (Exception ex)
 			{
-				if (ex is QuicException && ((QuicException)ex).M() == 4001)
+				if (ex is ErrorCodeException && ((ErrorCodeException)ex).GetErrorCode() == 4001)
 				{
-					throw (QuicException)ex;
+					throw (ErrorCodeException)ex;
 				}
 				// Any other failure, such as a padding error, is reported as a wrong password.
-				throw new QuicException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
+				throw new ErrorCodeException(ex, 271, "Cannot open certificate store: The specified password is not correct.");
 			}
 		}
 
-		/// <exception cref="QuicException">Method not supported.</exception>
+		/// <exception cref="ErrorCodeException">Method not supported.</exception>
 		/// <param name="storeType">Type of the store.</param>
 		public override void RejectUnsupported(string storeType)
 		{
-			throw new QuicException(702, "Not implemented.");
+			throw new ErrorCodeException(702, "Not implemented.");
 		}
 
 		/// <summary>
@@ -431,86 +431,86 @@ namespace App.Cryptography
 			SafeBagEntry entry = FindKeyEntry(certId);
 			if (entry == null)
 			{
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			}
 			try
 			{
 				byte[] data = BuildPrivateKeyInfo(entry.EncryptedKeyBag, entry.PlainKeyBag);
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
-					return PacketUtil.ua(PacketUtil.M(data, "PRIVATE KEY"));
+					return PacketUtil.Latin1String(PacketUtil.ToPem(data, "PRIVATE KEY"));
 				}
 				return "";
 			}
 			catch (Exception)
 			{
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			}
 		}
 
 		private byte[] BuildPrivateKeyInfo(EncryptedKeyBag keyBag, PlainKeyBag plainKeyBag)
 		{
-			byte[] data = (plainKeyBag != null) ? plainKeyBag.K() : null;
+			byte[] data = (plainKeyBag != null) ? plainKeyBag.Encode() : null;
 			if (keyBag != null)
 			{
-				string algorithmOid = keyBag.w.i.C;
-				Asn1Element parameters = keyBag.w.s;
-				data = DecryptWithPasswordFallback(keyBag.bgh.C, algorithmOid, parameters);
+				string algorithmOid = keyBag.Algorithm.Oid.Value;
+				Asn1Element parameters = keyBag.Algorithm.Parameters;
+				data = DecryptWithPasswordFallback(keyBag.EncryptedData.Value, algorithmOid, parameters);
 			}
 			PrivateKeyInfo keyInfo = new PrivateKeyInfo();
-			keyInfo.L(data);
+			keyInfo.Decode(data);
 			// Sets keyAlgorithmOid, which GetPrivateKeyPem reads right after this call returns.
-			keyAlgorithmOid = keyInfo.bgc.i.C;
+			keyAlgorithmOid = keyInfo.Algorithm.Oid.Value;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 			{
-				byte[] keyData = PacketUtil.R(keyInfo.bgd.C);
+				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
 				keyInfo = new PrivateKeyInfo();
-				keyInfo.w.J = 0;
-				keyInfo.bgc.i.C = keyAlgorithmOid;
-				keyInfo.bgd.C = keyData;
-				return PacketUtil.R(keyInfo.K());
+				keyInfo.Version.Value = 0;
+				keyInfo.Algorithm.Oid.Value = keyAlgorithmOid;
+				keyInfo.PrivateKey.Value = keyData;
+				return PacketUtil.CloneBytes(keyInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 			{
-				byte[] keyData = PacketUtil.R(keyInfo.bgd.C);
+				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo dsaInfo = new PrivateKeyInfo();
-				dsaInfo.w.J = 0;
-				dsaInfo.bgc = keyInfo.bgc;
-				dsaInfo.bgd.C = keyData;
-				return PacketUtil.R(dsaInfo.K());
+				dsaInfo.Version.Value = 0;
+				dsaInfo.Algorithm = keyInfo.Algorithm;
+				dsaInfo.PrivateKey.Value = keyData;
+				return PacketUtil.CloneBytes(dsaInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 			{
-				byte[] keyData = PacketUtil.R(keyInfo.bgd.C);
+				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo ecInfo = new PrivateKeyInfo();
-				ecInfo.w.J = 0;
-				ecInfo.bgc = keyInfo.bgc;
-				ecInfo.bgd.C = keyData;
-				return PacketUtil.R(ecInfo.K());
+				ecInfo.Version.Value = 0;
+				ecInfo.Algorithm = keyInfo.Algorithm;
+				ecInfo.PrivateKey.Value = keyData;
+				return PacketUtil.CloneBytes(ecInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 			{
-				byte[] keyData = PacketUtil.R(keyInfo.bgd.C);
+				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo edInfo = new PrivateKeyInfo();
 				// Ed25519/Ed448 keys use PrivateKeyInfo version 1 together with the public key. If
 				// the key has no public key, one is derived from the private key and written with
 				// tag 129.
-				edInfo.w.J = 1;
-				edInfo.bgc = keyInfo.bgc;
-				edInfo.bgd.C = keyData;
-				if (keyInfo.bgf == null || keyInfo.bgf.Length == 0)
+				edInfo.Version.Value = 1;
+				edInfo.Algorithm = keyInfo.Algorithm;
+				edInfo.PrivateKey.Value = keyData;
+				if (keyInfo.PublicKey == null || keyInfo.PublicKey.Length == 0)
 				{
 					EccKey eccKey = new EccKey();
-					eccKey.S(keyInfo.bgc.i.C);
+					eccKey.SetCurve(keyInfo.Algorithm.Oid.Value);
 					BerCodec privateKey = new BerCodec(keyData);
-					eccKey.tv = privateKey.ReadValueBytes();
-					eccKey.t();
+					eccKey.PrivateKey = privateKey.ReadValueBytes();
+					eccKey.ComputePublicKey();
 					BerCodec publicKey = new BerCodec();
-					publicKey.WriteBytes(eccKey.tu, 129);
-					keyInfo.bgf = publicKey.GetEncoded();
+					publicKey.WriteBytes(eccKey.PublicKey, 129);
+					keyInfo.PublicKey = publicKey.GetEncoded();
 				}
-				edInfo.bgf = keyInfo.bgf;
-				return PacketUtil.R(edInfo.K());
+				edInfo.PublicKey = keyInfo.PublicKey;
+				return PacketUtil.CloneBytes(edInfo.Encode());
 			}
 			// Returns null for any other key algorithm.
 			return null;
@@ -551,13 +551,13 @@ namespace App.Cryptography
 				PrivateKeyInfo keyInfo = ((SafeBagEntry)keyEntries[0]).PlainKeyBag;
 				if (keyBag != null)
 				{
-					string algorithmOid = keyBag.w.i.C;
-					Asn1Element parameters = keyBag.w.s;
-					data = DecryptWithPasswordFallback(keyBag.bgh.C, algorithmOid, parameters);
+					string algorithmOid = keyBag.Algorithm.Oid.Value;
+					Asn1Element parameters = keyBag.Algorithm.Parameters;
+					data = DecryptWithPasswordFallback(keyBag.EncryptedData.Value, algorithmOid, parameters);
 					keyInfo = new PrivateKeyInfo();
-					keyInfo.L(data);
+					keyInfo.Decode(data);
 				}
-				keyAlgorithmOid = keyInfo.bgc.i.C;
+				keyAlgorithmOid = keyInfo.Algorithm.Oid.Value;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					return 1;
@@ -583,82 +583,82 @@ namespace App.Cryptography
 			SafeBagEntry entry = FindKeyEntry(certId);
 			if (entry == null)
 			{
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			}
 			AsymmetricKeyHandle result;
 			try
 			{
-				byte[] array = null;
+				byte[] pkcs8 = null;
 				PrivateKeyInfo keyInfo = null;
 				if (entry.EncryptedKeyBag != null)
 				{
-					string algorithmOid = entry.EncryptedKeyBag.w.i.C;
-					Asn1Element parameters = entry.EncryptedKeyBag.w.s;
-					array = DecryptWithPasswordFallback(entry.EncryptedKeyBag.bgh.C, algorithmOid, parameters);
+					string algorithmOid = entry.EncryptedKeyBag.Algorithm.Oid.Value;
+					Asn1Element parameters = entry.EncryptedKeyBag.Algorithm.Parameters;
+					pkcs8 = DecryptWithPasswordFallback(entry.EncryptedKeyBag.EncryptedData.Value, algorithmOid, parameters);
 				}
 				else
 				{
 					if (entry.PlainKeyBag != null)
 					{
 						keyInfo = entry.PlainKeyBag;
-						array = keyInfo.K();
+						pkcs8 = keyInfo.Encode();
 					}
 				}
 				if (keyInfo == null)
 				{
 					keyInfo = new PrivateKeyInfo();
-					keyInfo.L(array);
+					keyInfo.Decode(pkcs8);
 				}
-				keyAlgorithmOid = keyInfo.bgc.i.C;
+				keyAlgorithmOid = keyInfo.Algorithm.Oid.Value;
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 				{
 					RsaKeyFields rsaFields = new RsaKeyFields();
-					rsaFields.L(keyInfo.bgd.C);
-					BigNumber modulus = new BigNumber(1, rsaFields.bhk.C);
-					BigNumber publicExponent = new BigNumber(1, rsaFields.bhl.C);
-					BigNumber privateExponent = new BigNumber(1, rsaFields.D.C);
-					BigNumber prime1 = new BigNumber(1, rsaFields.J.C);
-					BigNumber prime2 = new BigNumber(1, rsaFields.Prime2.C);
-					BigNumber exponent1 = new BigNumber(1, rsaFields.r.C);
-					BigNumber exponent2 = new BigNumber(1, rsaFields.F.C);
-					BigNumber coefficient = new BigNumber(1, rsaFields.B.C);
-					AsymmetricKeyParams keyParams = new RsaPrivateParams(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
-					AsymmetricKeyFactory factory = CertificateChecker.Hn("RSA");
-					result = factory.mk(keyParams);
+					rsaFields.Decode(keyInfo.PrivateKey.Value);
+					BigNumber modulus = new BigNumber(1, rsaFields.Modulus.Value);
+					BigNumber publicExponent = new BigNumber(1, rsaFields.PublicExponent.Value);
+					BigNumber privateExponent = new BigNumber(1, rsaFields.PrivateExponent.Value);
+					BigNumber prime1 = new BigNumber(1, rsaFields.Prime1.Value);
+					BigNumber prime2 = new BigNumber(1, rsaFields.Prime2.Value);
+					BigNumber exponent1 = new BigNumber(1, rsaFields.Exponent1.Value);
+					BigNumber exponent2 = new BigNumber(1, rsaFields.Exponent2.Value);
+					BigNumber coefficient = new BigNumber(1, rsaFields.Coefficient.Value);
+					AsymmetricKeyParams rsaParams = new RsaPrivateParams(modulus, publicExponent, privateExponent, prime1, prime2, exponent1, exponent2, coefficient);
+					AsymmetricKeyFactory rsaFactory = CertificateChecker.GetKeyFactory("RSA");
+					result = rsaFactory.CreatePrivateKey(rsaParams);
 				}
 				else
 				{
 					if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 					{
 						DsaKeyParams dsaParams = new DsaKeyParams();
-						dsaParams.L(keyInfo.bgc.s.K());
+						dsaParams.Decode(keyInfo.Algorithm.Parameters.GetEncoding());
 						DsaPrivateKey dsaKey = new DsaPrivateKey();
-						dsaKey.L(keyInfo.bgd.C);
-						BigNumber x = new BigNumber(1, dsaKey.C);
-						BigNumber p = new BigNumber(1, dsaParams.w.C);
-						BigNumber q = new BigNumber(1, dsaParams.bhq.C);
-						BigNumber g = new BigNumber(1, dsaParams.D.C);
-						AsymmetricKeyParams keyParams2 = new DsaPrivateParams(x, p, q, g);
-						AsymmetricKeyFactory factory2 = CertificateChecker.Hn("DSA");
-						result = factory2.mk(keyParams2);
+						dsaKey.Decode(keyInfo.PrivateKey.Value);
+						BigNumber x = new BigNumber(1, dsaKey.X);
+						BigNumber p = new BigNumber(1, dsaParams.P.Value);
+						BigNumber q = new BigNumber(1, dsaParams.Q.Value);
+						BigNumber g = new BigNumber(1, dsaParams.G.Value);
+						AsymmetricKeyParams dsaPrivateParams = new DsaPrivateParams(x, p, q, g);
+						AsymmetricKeyFactory dsaFactory = CertificateChecker.GetKeyFactory("DSA");
+						result = dsaFactory.CreatePrivateKey(dsaPrivateParams);
 					}
 					else
 					{
 						if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 						{
-							EcPrivateKey ekeyParser = new EcPrivateKey();
+							NamedKeyPair ecKey = new NamedKeyPair();
 							// EC and EdDSA keys are parsed from the PKCS#8 bytes, decrypted or
 							// those of the plain key bag.
-							CertificateChecker.B(ekeyParser, 3, array);
-							result = CertificateChecker.Hr(ekeyParser, base.n).O();
+							CertificateChecker.LoadPkcs8Key(ecKey, 3, pkcs8);
+							result = CertificateChecker.ForProvider(ecKey, base.KeyProvider).ToPrivateKeyHandle();
 						}
 						else
 						{
 							if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 							{
-								EcPrivateKey ekeyParser2 = new EcPrivateKey();
-								CertificateChecker.B(ekeyParser2, 4, array);
-								result = CertificateChecker.Hr(ekeyParser2, base.n).O();
+								NamedKeyPair edKey = new NamedKeyPair();
+								CertificateChecker.LoadPkcs8Key(edKey, 4, pkcs8);
+								result = CertificateChecker.ForProvider(edKey, base.KeyProvider).ToPrivateKeyHandle();
 							}
 							else
 							{
@@ -670,7 +670,7 @@ namespace App.Cryptography
 			}
 			catch (Exception)
 			{
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			}
 			return result;
 		}
@@ -678,36 +678,36 @@ namespace App.Cryptography
 	    /// <param name="store">The store to set.</param>
 	    public override void ExportCertificates(CertificateManager store)
 		{
-			for (int i = 0; i < bdl.Count; i++)
+			for (int i = 0; i < Entries.Count; i++)
 			{
-				X509Cert certificate = ((CertificateEntry)bdl[i]).Certificate;
+				X509Cert certificate = ((CertificateEntry)Entries[i]).Certificate;
 				// A certificate is flagged as having a key when a key bag with its local key id
 				// exists, or through the first-key fallback.
-				store.LogCertificateDetails(PacketUtil.M(this.D(certificate), "CERTIFICATE"), PkcsStoreBase.N(certificate), U(certificate), base.O(certificate), HasPrivateKeyFor(((CertificateEntry)bdl[i]).LocalKeyId));
+				store.LogCertificateDetails(PacketUtil.ToPem(this.GetEncoded(certificate), "CERTIFICATE"), PkcsStoreBase.GetSubject(certificate), GetIssuer(certificate), base.GetSerialNumber(certificate), HasPrivateKeyFor(((CertificateEntry)Entries[i]).LocalKeyId));
 			}
 		}
 
 		public override CertificateHandle FindCertificate(string subjectDN, byte[] derData)
 		{
 			CertificateEntry found = null;
-			// bdl is passed to CertificateChecker.Dn before matching; the last matching entry
+			// Entries is passed to CertificateChecker.SortLeavesLast before matching; the last matching entry
 			// wins, and a DER match overrides a name match.
-			CertificateChecker.Dn(bdl);
-			for (int i = 0; i < bdl.Count; i++)
+			CertificateChecker.SortLeavesLast(Entries);
+			for (int i = 0; i < Entries.Count; i++)
 			{
-				CertificateEntry entry = (CertificateEntry)bdl[i];
+				CertificateEntry entry = (CertificateEntry)Entries[i];
 				if (subjectDN.Equals("*"))
 				{
 					found = entry;
 				}
 				else
 				{
-					if (PkcsStoreBase.N(entry.Certificate).IndexOf(subjectDN, StringComparison.Ordinal) > -1)
+					if (PkcsStoreBase.GetSubject(entry.Certificate).IndexOf(subjectDN, StringComparison.Ordinal) > -1)
 					{
 						found = entry;
 					}
 				}
-				if (PacketUtil.R(derData, this.D(entry.Certificate)))
+				if (PacketUtil.ArraysEqual(derData, this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}
@@ -716,7 +716,7 @@ namespace App.Cryptography
 			{
 				return null;
 			}
-			return wH(found.Certificate);
+			return ToHandle(found.Certificate);
 		}
 
 		private SafeBagEntry FindKeyEntry(string id)
@@ -736,29 +736,29 @@ namespace App.Cryptography
 			return null;
 		}
 
-	    /// <exception cref="QuicException">if the store cannot be written</exception>
+	    /// <exception cref="ErrorCodeException">if the store cannot be written</exception>
 	    public override void Save(string certs, int certsAlg, int certsIter, int macIter, Certificate keyParams, CertificateInfo certInfo, ObjectList extKeys, string key, int lkID, string lkScheme, string lkResp)
 	    {
 	        try
 	        {
-	            byte[] r = CertificateChecker.H(certs, certsAlg, this.F, certsIter, macIter, keyParams, certInfo, extKeys, lkID, lkScheme, lkResp);
+	            byte[] pfx = CertificateChecker.BuildPfx(certs, certsAlg, this.Password, certsIter, macIter, keyParams, certInfo, extKeys, lkID, lkScheme, lkResp);
 	            // Store type 2 writes back to the file the store was loaded from; any other type
 	            // replaces the kept byte buffer.
-	            switch (this.X)
+	            switch (this.StoreType)
 	            {
 	                case 2:
-	                    FileWriter writer = new FileWriter(PacketUtil.uY(this.s));
-	                    writer.mW(r);
-	                    writer.Au();
+	                    FileWriter writer = new FileWriter(PacketUtil.Utf8String(this.SourceData));
+	                    writer.Write(pfx);
+	                    writer.Close();
 	                    break;
 	                default:
-	                    this.s = PacketUtil.R(r);
+	                    this.SourceData = PacketUtil.CloneBytes(pfx);
 	                    break;
 	            }
 	        }
 	        catch (Exception ex)
 	        {
-	            throw new QuicException(291, QuicException.L(ex));
+	            throw new ErrorCodeException(291, ErrorCodeException.MessageOf(ex));
 	        }
 	    }
 	}

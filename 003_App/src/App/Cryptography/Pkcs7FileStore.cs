@@ -15,7 +15,7 @@ namespace App.Cryptography
         /// <param name="storeType">Type of the store; 11 means that the data holds a file name.</param>
         /// <param name="data">The store data or the file name.</param>
         /// <param name="password">The password.</param>
-        /// <exception cref="QuicException">
+        /// <exception cref="ErrorCodeException">
         /// file not found
         /// or
         /// Not PKCS7
@@ -24,47 +24,47 @@ namespace App.Cryptography
 		{
 			string path;
             // Store type 11 means data holds a file name; the bytes are swapped for the file
-            // contents before any PEM check.
+            // contents entries any PEM check.
             if (storeType == 11)
             {
-                path = PacketUtil.uY(data);
+                path = PacketUtil.Utf8String(data);
                 FileHandle file = new FileHandle(path);
-                if (!file.t())
+                if (!file.FileExists())
                 {
-                    throw new QuicException(303, "Could not open file (" + file.h() + ").");
+                    throw new ErrorCodeException(303, "Could not open file (" + file.GetPath() + ").");
                 }
                 try
                 {
                     // Any read failure is reported as error 305 so callers see one error for an
                     // unreadable file.
-                    data = CertificateChecker.DL(path);
+                    data = CertificateChecker.ReadFileIfExists(path);
                 }
                 catch (Exception)
                 {
-                    throw new QuicException(305, "Could not read file (" + file.h() + ").");
+                    throw new ErrorCodeException(305, "Could not read file (" + file.GetPath() + ").");
                 }
             }
 
             byte[] beginMarker;
             byte[] endMarker;
-            beginMarker = PacketUtil.uD("-----BEGIN PKCS7-----");
-            endMarker = PacketUtil.uD("-----END PKCS7-----");
+            beginMarker = PacketUtil.ToLatin1Bytes("-----BEGIN PKCS7-----");
+            endMarker = PacketUtil.ToLatin1Bytes("-----END PKCS7-----");
 			// PEM form: the base64 body lies between the markers with leading and trailing CR/LF
 			// removed.
-			if (IntegrityVerifier.w(beginMarker, 0, data, 0, beginMarker.Length))
+			if (GrowableByteBuffer.RangeEquals(beginMarker, 0, data, 0, beginMarker.Length))
 			{
 				int start = beginMarker.Length;
 				while (start < data.Length && (data[start] == 13 || data[start] == 10))
 				{
 					start++;
 				}
-                int stop = IntegrityVerifier.i(data, endMarker);
+                int stop = GrowableByteBuffer.IndexOf(data, endMarker);
 				if (stop < 0)
 				{
-					throw new QuicException(0, "Cannot find '-----END PKCS7-----' in the P7B file.");
+					throw new ErrorCodeException(0, "Cannot find '-----END PKCS7-----' in the P7B file.");
 				}
 				// stop is the index of the end marker, so step back one to reach the last body
-				// byte before trimming line breaks.
+				// byte entries trimming line breaks.
 				stop--;
 				while (stop >= 0 && (data[stop] == 13 || data[stop] == 10))
 				{
@@ -72,30 +72,30 @@ namespace App.Cryptography
 				}
 				// stop - start + 1 is the body length; for example, start 23 and stop 122 give 100
 				// bytes.
-				data = PacketUtil.i(PacketUtil.J(data, start, stop - start + 1));
+				data = PacketUtil.FromBase64(PacketUtil.SubArray(data, start, stop - start + 1));
 			}
             else
             {
                 // Second PEM spelling; if its base64 fails to decode, data stays as it was and is
                 // parsed as DER.
-                if (PacketUtil.jM(data))
+                if (PacketUtil.IsText(data))
                 {
-                    string szB64 = PacketUtil.uY(data);
-                    int pos = szB64.IndexOf("-----BEGIN PKCS #7 SIGNED DATA-----", StringComparison.Ordinal);
-                    if (pos >= 0)
+                    string text = PacketUtil.Utf8String(data);
+                    int begin = text.IndexOf("-----BEGIN PKCS #7 SIGNED DATA-----", StringComparison.Ordinal);
+                    if (begin >= 0)
                     {
-                        int pos1 = szB64.IndexOf("-----END PKCS #7 SIGNED DATA-----", pos, StringComparison.Ordinal);
-                        if (pos1 > pos)
+                        int end = text.IndexOf("-----END PKCS #7 SIGNED DATA-----", begin, StringComparison.Ordinal);
+                        if (end > begin)
                         {
-                            pos += "-----BEGIN PKCS #7 SIGNED DATA-----".Length;
-                            szB64 = PacketUtil.CJ(szB64, pos, pos1);
+                            begin += "-----BEGIN PKCS #7 SIGNED DATA-----".Length;
+                            text = PacketUtil.SubstringRange(text, begin, end);
                             // Whitespace inside the block is removed so the base64 decoder sees
                             // one continuous string.
-                            szB64 = szB64.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", "");
+                            text = text.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", "");
                             try
                             {
-                                byte[] data1 = PacketUtil.a(szB64);
-                                data = data1;
+                                byte[] decoded = PacketUtil.DecodeBase64(text);
+                                data = decoded;
                             }
                             catch (Exception)
                             {
@@ -111,98 +111,98 @@ namespace App.Cryptography
 	    ///     Reads the certificates of a PKCS#7 signed data structure into the store and orders them as a chain.
 	    /// </summary>
 	    /// <param name="buffer">The byte array that contains the PKCS#7 structure.</param>
-	    /// <exception cref="QuicException">if the buffer is not a PKCS#7 signed data structure</exception>
+	    /// <exception cref="ErrorCodeException">if the buffer is not a PKCS#7 signed data structure</exception>
 	    private void ParseCertificates(byte[] buffer)
 	    {
 	        ContentInfoReader reader = new ContentInfoReader();
-	        reader.L(buffer);
+	        reader.Decode(buffer);
 	        // Only a signed-data content carries the certificate set; any other content type is
 	        // rejected with error 271.
-	        if (!(reader.g.x is SignedDataContent))
+	        if (!(reader.Content.Value is SignedDataContent))
 	        {
-	            throw new QuicException(271, "Blob is not a correct PKCS7 structure.");
+	            throw new ErrorCodeException(271, "Blob is not a correct PKCS7 structure.");
 	        }
-	        SignedDataContent signedData = (SignedDataContent) reader.g.x;
-	        for (int i = 0; i < signedData.o.w(); i++)
+	        SignedDataContent signedData = (SignedDataContent) reader.Content.Value;
+	        for (int i = 0; i < signedData.Certificates.GetCount(); i++)
 	        {
 	            CertificateEntry entry = new CertificateEntry();
-	            entry.Certificate = (X509Cert) signedData.o.L(i);
+	            entry.Certificate = (X509Cert) signedData.Certificates.ItemAt(i);
 	            // For PKCS#7 entries the local key id is set to the same value used as the
 	            // certificate's subject string.
-	            entry.LocalKeyId = PkcsStoreBase.N(entry.Certificate);
-	            bdl.Add(entry);
+	            entry.LocalKeyId = PkcsStoreBase.GetSubject(entry.Certificate);
+	            Entries.Add(entry);
 	        }
-	        this.SortChain(bdl);
+	        this.SortChain(Entries);
 	    }
 
 		/// <summary>
-		/// Reorders the list in place into a chain: the issuers found are put before the first
+		/// Reorders the chain in place into a chain: the issuers found are put entries the first
 		/// entry, and then the certificates it issued are put after it. Entries that link to
 		/// neither end follow the chain in their order.
 		/// </summary>
-		private void SortChain(ObjectList before)
+		private void SortChain(ObjectList entries)
 		{
-			if (before.Count <= 1)
+			if (entries.Count <= 1)
 			{
 			 return;
 			}
-			ObjectList list = new ObjectList();
-			CertificateEntry result = (CertificateEntry)before[0];
-			before.RemoveAt(0);
-			list.Add(result);
-			// Walks up the chain: each issuer found is put at the front, so the list ends up
+			ObjectList chain = new ObjectList();
+			CertificateEntry current = (CertificateEntry)entries[0];
+			entries.RemoveAt(0);
+			chain.Add(current);
+			// Walks up the chain: each issuer found is put at the front, so the chain ends up
 			// ordered root first.
 			while (true)
 			{
-				CertificateEntry result2 = this.TakeLinkedCertificate(result, before, true);
-				if (result2 != null)
+				CertificateEntry linked = this.TakeLinkedCertificate(current, entries, true);
+				if (linked != null)
 				{
-					result = result2;
-					list.InsertAt(result, 0);
+					current = linked;
+					chain.InsertAt(current, 0);
 					continue;
 				}
 				break;
 			}
 			// Restarts at the first entry, now the tail, and walks down, appending each
 			// certificate whose issuer matches the tail.
-			result = (CertificateEntry)list[list.Count - 1];
+			current = (CertificateEntry)chain[chain.Count - 1];
 			while (true)
 			{
-			 CertificateEntry result2 = TakeLinkedCertificate(result, before, false);
-			 if (result2 != null)
+			 CertificateEntry linked = TakeLinkedCertificate(current, entries, false);
+			 if (linked != null)
 			 {
-			  result = result2;
-			  list.Add(result);
+			  current = linked;
+			  chain.Add(current);
 			  continue;
 			 }
 			 break;
 			}
-			for (int i = 0; i < before.Count; i++)
+			for (int i = 0; i < entries.Count; i++)
 			{
-			 list.Add(before[i]);
+			 chain.Add(entries[i]);
 			}
-			before.Clear();
-			for (int i = 0; i < list.Count; i++)
+			entries.Clear();
+			for (int i = 0; i < chain.Count; i++)
 			{
-			 before.Add(list[i]);
+			 entries.Add(chain[i]);
 			}
 		}
 
 		/// <summary>
-		/// Removes and returns the first entry in list that links to x. When subjectCert is true it
+		/// Removes and returns the first entry in chain that links to x. When findIssuer is true it
 		/// looks for x's issuer, otherwise for a certificate x issued. Returns null when nothing
 		/// matches.
 		/// </summary>
-		private CertificateEntry TakeLinkedCertificate(CertificateEntry x, ObjectList list, bool subjectCert)
+		private CertificateEntry TakeLinkedCertificate(CertificateEntry entry, ObjectList list, bool findIssuer)
 		{
-			string subject = PkcsStoreBase.N(x.Certificate);
-			string issuer = U(x.Certificate);
-			if (subjectCert)
+			string subject = PkcsStoreBase.GetSubject(entry.Certificate);
+			string issuer = GetIssuer(entry.Certificate);
+			if (findIssuer)
 			{
 				for (int i = 0; i < list.Count; i++)
 				{
 					CertificateEntry candidate = (CertificateEntry)list[i];
-					string candidateSubject = PkcsStoreBase.N(candidate.Certificate);
+					string candidateSubject = PkcsStoreBase.GetSubject(candidate.Certificate);
 					// Issuer and subject strings are compared exactly, so the same name encoded
 					// differently will not link.
 					if (issuer.Equals(candidateSubject))
@@ -217,7 +217,7 @@ namespace App.Cryptography
 				for (int j = 0; j < list.Count; j++)
 				{
 					CertificateEntry candidate2 = (CertificateEntry)list[j];
-					string candidateIssuer = U(candidate2.Certificate);
+					string candidateIssuer = GetIssuer(candidate2.Certificate);
 					if (subject.Equals(candidateIssuer))
 					{
 						list.RemoveAt(j);
@@ -233,7 +233,7 @@ namespace App.Cryptography
 		/// <returns>
 		/// The information of the selected certificate.
 		/// </returns>
-		/// <exception cref="QuicException">
+		/// <exception cref="ErrorCodeException">
 		/// Cannot find specified certificate.
 		/// </exception>
 		public override CertificateInfo SelectCertificate(string certId, byte[] certData)
@@ -241,17 +241,17 @@ namespace App.Cryptography
 			// The last matching entry wins. "*" selects the final certificate, and a byte-for-byte
 			// match on the encoding overrides a name match.
 			CertificateEntry found = null;
-			for (int i = 0; i < bdl.Count; i++)
+			for (int i = 0; i < Entries.Count; i++)
 			{
-				CertificateEntry entry = (CertificateEntry)bdl[i];
-				string text = PkcsStoreBase.N(entry.Certificate);
+				CertificateEntry entry = (CertificateEntry)Entries[i];
+				string text = PkcsStoreBase.GetSubject(entry.Certificate);
 				if (certId.Equals("*"))
 				{
 					found = entry;
 				}
 				else
 				{
-					if (PacketUtil.iy(text, certId) || PacketUtil.iy(CertificateChecker.HX(text), CertificateChecker.HX(certId)))
+					if (PacketUtil.SameIgnoreCase(text, certId) || PacketUtil.SameIgnoreCase(CertificateChecker.NormalizeName(text), CertificateChecker.NormalizeName(certId)))
 					{
 						found = entry;
 					}
@@ -261,14 +261,14 @@ namespace App.Cryptography
 						// entry has matched.
 						if (found == null)
 						{
-							if (text.ToLower(System.Globalization.CultureInfo.InvariantCulture).IndexOf(certId.ToLower(System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal) > -1 || CertificateChecker.HX(text).ToLower(System.Globalization.CultureInfo.InvariantCulture).IndexOf(CertificateChecker.HX(certId.ToLower(System.Globalization.CultureInfo.InvariantCulture)), StringComparison.Ordinal) > -1)
+							if (text.ToLower(System.Globalization.CultureInfo.InvariantCulture).IndexOf(certId.ToLower(System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal) > -1 || CertificateChecker.NormalizeName(text).ToLower(System.Globalization.CultureInfo.InvariantCulture).IndexOf(CertificateChecker.NormalizeName(certId.ToLower(System.Globalization.CultureInfo.InvariantCulture)), StringComparison.Ordinal) > -1)
 							{
 								found = entry;
 							}
 						}
 					}
 				}
-				if (PacketUtil.R(CertificateChecker.K(certData), this.D(entry.Certificate)))
+				if (PacketUtil.ArraysEqual(CertificateChecker.ToDer(certData), this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}
@@ -276,34 +276,34 @@ namespace App.Cryptography
 			CertificateInfo result = new CertificateInfo();
 			if (found != null)
 			{
-				bdm = PkcsStoreBase.N(found.Certificate);
-				byte[] encoded = this.D(found.Certificate);
-				result.S(encoded);
-				result.E(c(found.Certificate));
-				result.V(this.P(found.Certificate));
-				result.y(g(found.Certificate));
-				result.U(U(found.Certificate));
-				result.D(this.V(found.Certificate));
-				result.K(found.LocalKeyId);
-				result.b(R(found.Certificate));
-				result.P(this.q(found.Certificate));
-				result.M(O(found.Certificate));
-				result.t(this.M(found.Certificate));
-				result.a(bdm);
-				result.c(PkcsStoreBase.ws(found.Certificate));
-				result.w(CertificateChecker.M("MD5", encoded));
-				result.R(CertificateChecker.M("SHA1", encoded));
-				result.N(CertificateChecker.M("SHA256", encoded));
-				result.Z(ww(found.Certificate));
-				result.f(found.FriendlyName);
+				SelectedSubject = PkcsStoreBase.GetSubject(found.Certificate);
+				byte[] encoded = this.GetEncoded(found.Certificate);
+				result.SetRawData(encoded);
+				result.SetEffectiveDate(GetEffectiveDate(found.Certificate));
+				result.SetExpirationDate(this.GetExpirationDate(found.Certificate));
+				result.SetPublicKey(GetPublicKey(found.Certificate));
+				result.SetIssuer(GetIssuer(found.Certificate));
+				result.SetPublicKeyAlgorithm(this.GetPublicKeyAlgorithm(found.Certificate));
+				result.SetLocalKeyId(found.LocalKeyId);
+				result.SetSignatureAlgorithm(GetSignatureAlgorithm(found.Certificate));
+				result.SetKeyLength(this.GetKeyLength(found.Certificate));
+				result.SetSerialNumber(GetSerialNumber(found.Certificate));
+				result.SetVersion(this.GetVersion(found.Certificate));
+				result.SetSubject(SelectedSubject);
+				result.SetSubjectAltNames(PkcsStoreBase.GetSubjectAltNames(found.Certificate));
+				result.SetMd5(CertificateChecker.Thumbprint("MD5", encoded));
+				result.SetSha1(CertificateChecker.Thumbprint("SHA1", encoded));
+				result.SetSha256(CertificateChecker.Thumbprint("SHA256", encoded));
+				result.SetUsageFlags(GetUsageFlags(found.Certificate));
+				result.SetFriendlyName(found.FriendlyName);
 			}
 			else
 			{
-				throw new QuicException(272, "Cannot find specified certificate.");
+				throw new ErrorCodeException(272, "Cannot find specified certificate.");
 			}
-			// The chosen certificate's subject and a property of the result are kept in the
+			// The chosen certificate's subject and a property of the current are kept in the
 			// store's state for later calls.
-			bdo = result.R();
+			SelectedThumbprint = result.GetSha1();
 			return result;
 		}
     }

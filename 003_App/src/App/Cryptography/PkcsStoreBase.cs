@@ -51,41 +51,41 @@ namespace App.Cryptography {
 		byte[] rawData = ConnectionBase.EmptyBytes;
 		internal string EffectiveDate = "", ExpirationDate = "", PublicKey = "", Issuer = "", PublicKeyAlgorithm = "", LocalKeyId = "", SignatureAlgorithm = "", SerialNumber = "", Version = "", Subject = "", SubjectAltNames = "", Md5 = "", Sha1 = "", Sha256 = "", FriendlyName = "";
 		internal int KeyLength, UsageFlags;
-		internal void S(byte[] value) { rawData = value; }
-		internal void E(string value) { EffectiveDate = value; }
-		internal void V(string value) { ExpirationDate = value; }
-		internal void y(string value) { PublicKey = value; }
-		internal void U(string value) { Issuer = value; }
-		internal void D(string value) { PublicKeyAlgorithm = value; }
-		internal void K(string value) { LocalKeyId = value; }
-		internal void b(string value) { SignatureAlgorithm = value; }
-		internal void P(int value) { KeyLength = value; }
-		internal void M(string value) { SerialNumber = value; }
-		internal void t(string value) { Version = value; }
-		internal void a(string value) { Subject = value; }
-		internal void c(string value) { SubjectAltNames = value; }
-		internal void w(string value) { Md5 = value; }
-		internal void R(string value) { Sha1 = value; }
-		internal void N(string value) { Sha256 = value; }
-		internal void Z(int value) { UsageFlags = value; }
-		internal void f(string value) { FriendlyName = value; }
-		internal string R() { return Sha1; }
+		internal void SetRawData(byte[] value) { rawData = value; }
+		internal void SetEffectiveDate(string value) { EffectiveDate = value; }
+		internal void SetExpirationDate(string value) { ExpirationDate = value; }
+		internal void SetPublicKey(string value) { PublicKey = value; }
+		internal void SetIssuer(string value) { Issuer = value; }
+		internal void SetPublicKeyAlgorithm(string value) { PublicKeyAlgorithm = value; }
+		internal void SetLocalKeyId(string value) { LocalKeyId = value; }
+		internal void SetSignatureAlgorithm(string value) { SignatureAlgorithm = value; }
+		internal void SetKeyLength(int value) { KeyLength = value; }
+		internal void SetSerialNumber(string value) { SerialNumber = value; }
+		internal void SetVersion(string value) { Version = value; }
+		internal void SetSubject(string value) { Subject = value; }
+		internal void SetSubjectAltNames(string value) { SubjectAltNames = value; }
+		internal void SetMd5(string value) { Md5 = value; }
+		internal void SetSha1(string value) { Sha1 = value; }
+		internal void SetSha256(string value) { Sha256 = value; }
+		internal void SetUsageFlags(int value) { UsageFlags = value; }
+		internal void SetFriendlyName(string value) { FriendlyName = value; }
+		internal string GetSha1() { return Sha1; }
 		internal string GetSubject() { return Subject; }
 		internal byte[] GetRawData() { return rawData; }
 	}
 
 	/// <summary>
-	/// A store of certificates: F password, s source (bytes or file name), X store type, bdl the CertificateEntry list,
-	/// bdm the selected subject, bdo the selected SHA-1 thumbprint, n the key provider asked for. Store types 2/3 go to
+	/// A store of certificates: F password, s source (bytes or file name), X store type, Entries the CertificateEntry list,
+	/// SelectedSubject the selected subject, SelectedThumbprint the selected SHA-1 thumbprint, n the key provider asked for. Store types 2/3 go to
 	/// LoadPkcs12, 11/12 to LoadPkcs7, the others to the PEM/DER reader here (even types from 6 on name a file).
 	/// </summary>
 	class PkcsStoreBase : IKeyStore, IDisposable {
-		protected internal string F = "";
-		protected internal byte[] s = ConnectionBase.EmptyBytes;
-		protected internal int X;
-		protected internal ObjectList bdl = new ObjectList();
-		protected internal string bdm = "", bdo = "";
-		protected internal int n;
+		protected internal string Password = "";
+		protected internal byte[] SourceData = ConnectionBase.EmptyBytes;
+		protected internal int StoreType;
+		protected internal ObjectList Entries = new ObjectList();
+		protected internal string SelectedSubject = "", SelectedThumbprint = "";
+		protected internal int KeyProvider;
 		/// <summary>PKCS#8 encodings of the PEM private keys read.</summary>
 		readonly ObjectList keys = new ObjectList();
 
@@ -94,13 +94,13 @@ namespace App.Cryptography {
 
 		public virtual void Open(int storeType, byte[] data, string password) {
 			Close();
-			F = password ?? "";
-			s = PacketUtil.R(data);
-			X = storeType;
+			Password = password ?? "";
+			SourceData = PacketUtil.CloneBytes(data);
+			StoreType = storeType;
 			if (storeType == 2 || storeType == 3)
-				LoadPkcs12(storeType, data, F);
+				LoadPkcs12(storeType, data, Password);
 			else if (storeType == 11 || storeType == 12)
-				LoadPkcs7(storeType, data, F);
+				LoadPkcs7(storeType, data, Password);
 			else if (storeType < 6 || storeType == 20 || storeType == 23 || storeType == 99)
 				RejectUnsupported(CertificateChecker.StoreTypeName(storeType));
 			else
@@ -108,9 +108,9 @@ namespace App.Cryptography {
 		}
 
 		public virtual void Close() {
-			bdl.Clear();
+			Entries.Clear();
 			keys.Clear();
-			bdm = bdo = "";
+			SelectedSubject = SelectedThumbprint = "";
 		}
 
 		public void Dispose() {
@@ -124,15 +124,15 @@ namespace App.Cryptography {
 			if (Array.IndexOf(FileTypes, storeType) >= 0) {
 				string path = PacketUtil.GetString(data);
 				if (!File.Exists(path))
-					throw new QuicException(303, "Could not open file (" + path + ").");
-				data = CertificateChecker.DL(path);
+					throw new ErrorCodeException(303, "Could not open file (" + path + ").");
+				data = CertificateChecker.ReadFileIfExists(path);
 			}
-			if (PacketUtil.uu(data)) {
+			if (PacketUtil.IsDerSequence(data)) {
 				Add(X509Cert.Parse(data));
 				return;
 			}
 			try {
-				Org.BouncyCastle.OpenSsl.PemReader reader = new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(PacketUtil.BytesToString(data)), new PemPassword(F));
+				Org.BouncyCastle.OpenSsl.PemReader reader = new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(PacketUtil.BytesToString(data)), new PemPassword(Password));
 				for (object item = reader.ReadObject(); item != null; item = reader.ReadObject()) {
 					if (item is Org.BouncyCastle.X509.X509Certificate)
 						Add(X509Cert.Parse(((Org.BouncyCastle.X509.X509Certificate)item).GetEncoded()));
@@ -141,18 +141,18 @@ namespace App.Cryptography {
 					else if (item is AsymmetricKeyParameter && ((AsymmetricKeyParameter)item).IsPrivate)
 						keys.Add(new AsymmetricKeyHandle((AsymmetricKeyParameter)item).ToPkcs8());
 				}
-			} catch (QuicException) {
+			} catch (ErrorCodeException) {
 				throw;
 			} catch (Exception ex) {
-				throw new QuicException(ex, 271, "Cannot open certificate store: " + ex.Message);
+				throw new ErrorCodeException(ex, 271, "Cannot open certificate store: " + ex.Message);
 			}
 		}
 
 		protected CertificateEntry Add(X509Cert certificate) {
 			CertificateEntry entry = new CertificateEntry();
 			entry.Certificate = certificate;
-			entry.LocalKeyId = N(certificate);
-			bdl.Add(entry);
+			entry.LocalKeyId = GetSubject(certificate);
+			Entries.Add(entry);
 			return entry;
 		}
 
@@ -174,9 +174,9 @@ namespace App.Cryptography {
 			RejectUnsupported(CertificateChecker.StoreTypeName(storeType));
 		}
 
-		/// <exception cref="QuicException">always: this store does not do it.</exception>
+		/// <exception cref="ErrorCodeException">always: this store does not do it.</exception>
 		public virtual void RejectUnsupported(string storeType) {
-			throw new QuicException(702, storeType + " is not supported by this certificate store.");
+			throw new ErrorCodeException(702, storeType + " is not supported by this certificate store.");
 		}
 
 		/// <summary>
@@ -185,14 +185,14 @@ namespace App.Cryptography {
 		/// </summary>
 		CertificateEntry Match(string subjectDN, byte[] derData) {
 			CertificateEntry exact = null, partial = null;
-			for (int i = 0; i < bdl.Count; i++) {
-				CertificateEntry entry = (CertificateEntry)bdl[i];
-				string subject = CertificateChecker.HX(N(entry.Certificate));
-				if (PacketUtil.R(CertificateChecker.K(derData), D(entry.Certificate)))
+			for (int i = 0; i < Entries.Count; i++) {
+				CertificateEntry entry = (CertificateEntry)Entries[i];
+				string subject = CertificateChecker.NormalizeName(GetSubject(entry.Certificate));
+				if (PacketUtil.ArraysEqual(CertificateChecker.ToDer(derData), GetEncoded(entry.Certificate)))
 					return entry;
-				if (subjectDN.Equals("*") || PacketUtil.iy(subject, CertificateChecker.HX(subjectDN)))
+				if (subjectDN.Equals("*") || PacketUtil.SameIgnoreCase(subject, CertificateChecker.NormalizeName(subjectDN)))
 					exact = entry;
-				else if (subject.IndexOf(CertificateChecker.HX(subjectDN), StringComparison.OrdinalIgnoreCase) > -1)
+				else if (subject.IndexOf(CertificateChecker.NormalizeName(subjectDN), StringComparison.OrdinalIgnoreCase) > -1)
 					partial = entry;
 			}
 			return exact ?? partial;
@@ -200,21 +200,21 @@ namespace App.Cryptography {
 
 		public virtual string GetCertificateAlias(string subjectDN, byte[] derData) {
 			CertificateEntry found = Match(subjectDN, derData);
-			return found == null ? "" : J(found.Certificate);
+			return found == null ? "" : GetAlias(found.Certificate);
 		}
 
 		public virtual CertificateHandle FindCertificate(string subjectDN, byte[] derData) {
 			CertificateEntry found = Match(subjectDN, derData);
-			return found == null ? null : wH(found.Certificate);
+			return found == null ? null : ToHandle(found.Certificate);
 		}
 
 		public virtual CertificateInfo SelectCertificate(string certId, byte[] certData) {
 			CertificateEntry found = Match(certId, certData);
 			if (found == null)
-				throw new QuicException(272, "Cannot find specified certificate.");
+				throw new ErrorCodeException(272, "Cannot find specified certificate.");
 			CertificateInfo info = Describe(found);
-			bdm = info.Subject;
-			bdo = info.R();
+			SelectedSubject = info.Subject;
+			SelectedThumbprint = info.GetSha1();
 			return info;
 		}
 
@@ -222,40 +222,40 @@ namespace App.Cryptography {
 		internal CertificateInfo Describe(CertificateEntry entry) {
 			X509Cert certificate = entry.Certificate;
 			CertificateInfo info = new CertificateInfo();
-			info.S(D(certificate));
-			info.E(c(certificate));
-			info.V(P(certificate));
-			info.y(g(certificate));
-			info.U(U(certificate));
-			info.D(V(certificate));
-			info.K(entry.LocalKeyId);
-			info.b(R(certificate));
-			info.P(q(certificate));
-			info.M(O(certificate));
-			info.t(M(certificate));
-			info.a(N(certificate));
-			info.c(ws(certificate));
-			info.w(entry.GetMd5Thumbprint());
-			info.R(entry.GetSha1Thumbprint());
-			info.N(entry.GetSha256Thumbprint());
-			info.Z(ww(certificate));
-			info.f(entry.FriendlyName);
+			info.SetRawData(GetEncoded(certificate));
+			info.SetEffectiveDate(GetEffectiveDate(certificate));
+			info.SetExpirationDate(GetExpirationDate(certificate));
+			info.SetPublicKey(GetPublicKey(certificate));
+			info.SetIssuer(GetIssuer(certificate));
+			info.SetPublicKeyAlgorithm(GetPublicKeyAlgorithm(certificate));
+			info.SetLocalKeyId(entry.LocalKeyId);
+			info.SetSignatureAlgorithm(GetSignatureAlgorithm(certificate));
+			info.SetKeyLength(GetKeyLength(certificate));
+			info.SetSerialNumber(GetSerialNumber(certificate));
+			info.SetVersion(GetVersion(certificate));
+			info.SetSubject(GetSubject(certificate));
+			info.SetSubjectAltNames(GetSubjectAltNames(certificate));
+			info.SetMd5(entry.GetMd5Thumbprint());
+			info.SetSha1(entry.GetSha1Thumbprint());
+			info.SetSha256(entry.GetSha256Thumbprint());
+			info.SetUsageFlags(GetUsageFlags(certificate));
+			info.SetFriendlyName(entry.FriendlyName);
 			return info;
 		}
 
 		public virtual void ExportCertificates(CertificateManager manager) {
-			for (int i = 0; i < bdl.Count; i++) {
-				CertificateEntry entry = (CertificateEntry)bdl[i];
-				manager.LogCertificateDetails(PacketUtil.M(D(entry.Certificate), "CERTIFICATE"), N(entry.Certificate), U(entry.Certificate), O(entry.Certificate), entry.HasPrivateKey || HasPrivateKeyFor(entry.LocalKeyId));
+			for (int i = 0; i < Entries.Count; i++) {
+				CertificateEntry entry = (CertificateEntry)Entries[i];
+				manager.LogCertificateDetails(PacketUtil.ToPem(GetEncoded(entry.Certificate), "CERTIFICATE"), GetSubject(entry.Certificate), GetIssuer(entry.Certificate), GetSerialNumber(entry.Certificate), entry.HasPrivateKey || HasPrivateKeyFor(entry.LocalKeyId));
 			}
 		}
 
 		/// <summary>The PKCS#8 encoding of the PEM private key whose public key is that of the certificate certId names, or null.</summary>
 		byte[] KeyFor(string certId) {
-			foreach (CertificateEntry entry in bdl)
+			foreach (CertificateEntry entry in Entries)
 				if (entry.LocalKeyId == certId)
 					foreach (byte[] key in keys) {
-						EcPrivateKey pair = new EcPrivateKey();
+						NamedKeyPair pair = new NamedKeyPair();
 						pair.Private = PrivateKeyFactory.CreateKey(key);
 						if (PacketUtil.BytesEqual(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.GetPublic()).PublicKey.GetOctets(), entry.Certificate.Structure.SubjectPublicKeyInfo.PublicKey.GetOctets()))
 							return key;
@@ -269,7 +269,7 @@ namespace App.Cryptography {
 
 		public virtual string GetPrivateKeyPem(string certId) {
 			byte[] key = KeyFor(certId);
-			return key == null ? "" : PacketUtil.ua(PacketUtil.M(key, "PRIVATE KEY"));
+			return key == null ? "" : PacketUtil.Latin1String(PacketUtil.ToPem(key, "PRIVATE KEY"));
 		}
 
 		public virtual string GetFriendlyName(string id) {
@@ -281,60 +281,60 @@ namespace App.Cryptography {
 			if (keys.Count == 0)
 				return -1;
 			PrivateKeyInfo info = new PrivateKeyInfo();
-			info.L((byte[])keys[0]);
-			int index = Array.IndexOf(new[] { "1.2.840.113549.1.1.1", "1.2.840.10040.4.1", "1.2.840.10045.2.1", "1.3.101.112" }, info.bgc.i.C == "1.3.101.113" ? "1.3.101.112" : info.bgc.i.C);
+			info.Decode((byte[])keys[0]);
+			int index = Array.IndexOf(new[] { "1.2.840.113549.1.1.1", "1.2.840.10040.4.1", "1.2.840.10045.2.1", "1.3.101.112" }, info.Algorithm.Oid.Value == "1.3.101.113" ? "1.3.101.112" : info.Algorithm.Oid.Value);
 			return index < 0 ? -1 : index + 1;
 		}
 
 		public virtual AsymmetricKeyHandle GetPrivateKey(string certId) {
 			byte[] key = KeyFor(certId);
 			if (key == null)
-				throw new QuicException(289, "Unable to parse private key");
+				throw new ErrorCodeException(289, "Unable to parse private key");
 			return new AsymmetricKeyHandle(PrivateKeyFactory.CreateKey(key));
 		}
 
-		/// <exception cref="QuicException">always: only PFX stores are written.</exception>
+		/// <exception cref="ErrorCodeException">always: only PFX stores are written.</exception>
 		public virtual void Save(string certs, int certsAlg, int certsIter, int macIter, Certificate keyParams, CertificateInfo certInfo, ObjectList extKeys, string key, int lkID, string lkScheme, string lkResp) {
-			RejectUnsupported(CertificateChecker.StoreTypeName(X));
+			RejectUnsupported(CertificateChecker.StoreTypeName(StoreType));
 		}
 
 		// The fields of an X.509 certificate.
-		internal byte[] D(X509Cert certificate) {
-			return certificate.w();
+		internal byte[] GetEncoded(X509Cert certificate) {
+			return certificate.GetEncoded();
 		}
-		internal static string N(X509Cert certificate) {
+		internal static string GetSubject(X509Cert certificate) {
 			return CertificateChecker.FormatName(certificate.Structure.Subject);
 		}
 		/// <summary>The alias: the subject's common name, or the whole subject when it has none.</summary>
-		internal static string J(X509Cert certificate) {
+		internal static string GetAlias(X509Cert certificate) {
 			System.Collections.Generic.IList<string> names = certificate.Structure.Subject.GetValueList(X509Name.CN);
-			return names.Count > 0 ? names[names.Count - 1] : N(certificate);
+			return names.Count > 0 ? names[names.Count - 1] : GetSubject(certificate);
 		}
-		internal string U(X509Cert certificate) {
+		internal string GetIssuer(X509Cert certificate) {
 			return CertificateChecker.FormatName(certificate.Structure.Issuer);
 		}
 		/// <summary>The serial number in hex, as openssl shows it.</summary>
-		internal string O(X509Cert certificate) {
+		internal string GetSerialNumber(X509Cert certificate) {
 			return PacketUtil.ToHex(certificate.Structure.SerialNumber.Value.ToByteArrayUnsigned()).ToUpperInvariant();
 		}
-		internal string c(X509Cert certificate) {
+		internal string GetEffectiveDate(X509Cert certificate) {
 			return certificate.Structure.StartDate.ToDateTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 		}
-		internal string P(X509Cert certificate) {
+		internal string GetExpirationDate(X509Cert certificate) {
 			return certificate.Structure.EndDate.ToDateTime().ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 		}
 		/// <summary>The public key, hex.</summary>
-		internal string g(X509Cert certificate) {
+		internal string GetPublicKey(X509Cert certificate) {
 			return PacketUtil.ToHex(certificate.Structure.SubjectPublicKeyInfo.PublicKey.GetOctets());
 		}
-		internal string V(X509Cert certificate) {
+		internal string GetPublicKeyAlgorithm(X509Cert certificate) {
 			return certificate.Structure.SubjectPublicKeyInfo.Algorithm.Algorithm.Id;
 		}
-		internal string R(X509Cert certificate) {
+		internal string GetSignatureAlgorithm(X509Cert certificate) {
 			return certificate.Structure.SignatureAlgorithm.Algorithm.Id;
 		}
 		/// <summary>The key length in bits.</summary>
-		internal int q(X509Cert certificate) {
+		internal int GetKeyLength(X509Cert certificate) {
 			AsymmetricKeyParameter key = PublicKeyFactory.CreateKey(certificate.Structure.SubjectPublicKeyInfo);
 			if (key is Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)
 				return ((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)key).Modulus.BitLength;
@@ -344,17 +344,17 @@ namespace App.Cryptography {
 				return ((Org.BouncyCastle.Crypto.Parameters.DsaKeyParameters)key).Parameters.P.BitLength;
 			return certificate.Structure.SubjectPublicKeyInfo.PublicKey.GetOctets().Length * 8;
 		}
-		internal string M(X509Cert certificate) {
+		internal string GetVersion(X509Cert certificate) {
 			return "X509v" + certificate.Structure.Version;
 		}
-		internal static string ws(X509Cert certificate) {
+		internal static string GetSubjectAltNames(X509Cert certificate) {
 			byte[] names = CertificateChecker.ExtensionValue(certificate, "2.5.29.17");
 			return names == null ? "" : CertificateChecker.DecodeSubjectAltNames(names);
 		}
-		internal int ww(X509Cert certificate) {
+		internal int GetUsageFlags(X509Cert certificate) {
 			return CertificateChecker.DecodeKeyUsage(CertificateChecker.ExtensionValue(certificate, "2.5.29.15"));
 		}
-		internal CertificateHandle wH(X509Cert certificate) {
+		internal CertificateHandle ToHandle(X509Cert certificate) {
 			return new CertificateHandle(certificate);
 		}
 	}
@@ -363,8 +363,8 @@ namespace App.Cryptography {
 	sealed class SystemCertStore : PkcsStoreBase {
 		public override void Open(int storeType, byte[] data, string password) {
 			Close();
-			X = storeType;
-			s = PacketUtil.R(data);
+			StoreType = storeType;
+			SourceData = PacketUtil.CloneBytes(data);
 			System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(PacketUtil.GetString(data), storeType == 1 ? System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine : System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
 			try {
 				store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
@@ -374,7 +374,7 @@ namespace App.Cryptography {
 					entry.HasPrivateKey = certificate.HasPrivateKey;
 				}
 			} catch (Exception ex) {
-				throw new QuicException(ex, 271, "Cannot open certificate store: " + ex.Message);
+				throw new ErrorCodeException(ex, 271, "Cannot open certificate store: " + ex.Message);
 			} finally {
 				store.Close();
 			}
@@ -385,7 +385,7 @@ namespace App.Cryptography {
 	sealed class NativeCertStore : PkcsStoreBase {
 		public override void Open(int storeType, byte[] data, string password) {
 			Close();
-			X = storeType;
+			StoreType = storeType;
 			foreach (byte[] certificate in CryptoApi.ReadSystemStore(storeType, PacketUtil.GetString(data)))
 				Add(X509Cert.Parse(certificate));
 		}

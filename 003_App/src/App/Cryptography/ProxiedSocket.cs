@@ -16,7 +16,7 @@ namespace App.Cryptography {
 
 		private bool readEnabled = true;
 
-		private byte[] preamble = ConnectionBase.EmptyBytes;
+		private byte[] eol = ConnectionBase.EmptyBytes;
 
 		private int maxLineLength = 2048;
 
@@ -26,11 +26,11 @@ namespace App.Cryptography {
 
 		private string remoteHost = "";
 
-		protected internal int localPort2 = 0;
+		protected internal int boundLocalPort = 0;
 
-		protected internal string localHost2 = "";
+		protected internal string boundLocalHost = "";
 
-		protected internal bool endOfLine = false;
+		protected internal bool readyToSend = false;
 
 		private string socksBoundAddress = "";
 
@@ -65,9 +65,9 @@ namespace App.Cryptography {
 
 		private string proxyExceptions = "";
 
-		private IntegrityVerifier lineBuffer = new IntegrityVerifier();
+		private GrowableByteBuffer lineBuffer = new GrowableByteBuffer();
 
-		private IntegrityVerifier authBuffer = new IntegrityVerifier();
+		private GrowableByteBuffer authBuffer = new GrowableByteBuffer();
 
 		private int contentLength = 0;
 
@@ -77,7 +77,7 @@ namespace App.Cryptography {
 
 		private byte[] proxyStatusLine = ConnectionBase.EmptyBytes;
 
-		private bool useRemoteDns = false;
+		private bool useSocksBind = false;
 
 		private EventRouter eventRouter = null;
 
@@ -112,7 +112,7 @@ namespace App.Cryptography {
 
 		public int enabledProtocols = 4032;
 
-		public int inBufferSizeValue = 2048;
+		public int preferredDhGroupBits = 2048;
 
 		private Certificate currentCertificate = null;
 
@@ -126,7 +126,7 @@ namespace App.Cryptography {
 
 		private string alpnProtocols = "";
 
-		private string currentUser = "";
+		private string negotiatedAlpn = "";
 
 		private string caCerts = "";
 
@@ -152,7 +152,7 @@ namespace App.Cryptography {
 
 		public string sslProviderName = "*";
 
-		private Certificate localCertificate = null;
+		private Certificate trustedServerCertificate = null;
 
 		protected internal Certificate remoteCertificate = null;
 
@@ -164,9 +164,9 @@ namespace App.Cryptography {
 
 		protected internal int connectPhase = 0;
 
-		private int socksVersion = 3;
+		private int sslStartMode = 3;
 
-		protected internal int proxyMode = 3;
+		protected internal int effectiveSslStartMode = 3;
 
 		private bool sslClientMode = true;
 
@@ -210,7 +210,7 @@ namespace App.Cryptography {
 
 		private int frameSize = 0;
 
-		private IntegrityVerifier frameBuffer = new IntegrityVerifier();
+		private GrowableByteBuffer frameBuffer = new GrowableByteBuffer();
 
 		private bool framing = false;
 
@@ -227,7 +227,7 @@ namespace App.Cryptography {
 		/// </summary>
 		public ProxiedSocket(object owner, System.Net.Sockets.Socket acceptedSocket, object context) : base(context) {
 			this.SetEventTarget(owner);
-			socksVersion = 3;
+			sslStartMode = 3;
 			eventRouter = new EventRouter(this);
 			socket = new TcpConnection(this, acceptedSocket, context);
 			bool flag;
@@ -237,7 +237,7 @@ namespace App.Cryptography {
 				remotePort = DictionaryUtil.GetRemotePort(acceptedSocket);
 			}
 			// ExtendedProtection defaults to on only for Windows NT versions above 6.0, that is
-			// 6.1 or any major version above 6. ResetState sets it back to false.
+			// 6.1 or any major version above 6. ResetFlowState sets it back to false.
 			flag = System.Environment.OSVersion.Platform != System.PlatformID.Win32NT || System.Environment.OSVersion.Version.Major <= 6 && (System.Environment.OSVersion.Version.Major != 6 || !(System.Environment.OSVersion.Version.Minor > 0));
 			if (!(flag)) {
 				extendedProtection = true;
@@ -255,14 +255,14 @@ namespace App.Cryptography {
 			firewallStep = 0;
 			connectMode = 0;
 			readEnabled = true;
-			preamble = ConnectionBase.EmptyBytes;
+			eol = ConnectionBase.EmptyBytes;
 			maxLineLength = 2048;
 			singleLineMode = false;
 			remotePort = 0;
 			remoteHost = "";
-			localPort2 = 0;
-			localHost2 = "";
-			endOfLine = false;
+			boundLocalPort = 0;
+			boundLocalHost = "";
+			readyToSend = false;
 			socksBoundAddress = "";
 			domain = "";
 			ntlm = null;
@@ -277,13 +277,13 @@ namespace App.Cryptography {
 			savedEol = ConnectionBase.EmptyBytes;
 			digest = new DigestAuthenticator();
 			proxyExceptions = "";
-			lineBuffer = new IntegrityVerifier();
-			authBuffer = new IntegrityVerifier();
+			lineBuffer = new GrowableByteBuffer();
+			authBuffer = new GrowableByteBuffer();
 			contentLength = 0;
 			contentRead = 0;
 			chunked = false;
 			proxyStatusLine = ConnectionBase.EmptyBytes;
-			useRemoteDns = false;
+			useSocksBind = false;
 			syncStatusEvents = false;
 			outputStream = null;
 			closeStreamAfterTransfer = true;
@@ -302,14 +302,14 @@ namespace App.Cryptography {
 			previousSession = null;
 			sslAlgorithms = "*";
 			enabledProtocols = 4032;
-			inBufferSizeValue = 2048;
+			preferredDhGroupBits = 2048;
 			this.currentCertificate = null;
 			securityContext = null;
 			session = null;
 			tls12SignatureAlgorithms = "sha512-ecdsa,sha512-rsa,sha512-dsa,sha384-ecdsa,sha384-rsa,sha384-dsa,sha256-ecdsa,sha256-rsa,sha256-dsa,sha224-ecdsa,sha224-rsa,sha224-dsa,sha1-ecdsa,sha1-rsa,sha1-dsa";
 			tls12SupportedGroups = "ecdhe_secp256r1,ecdhe_secp384r1,ecdhe_secp521r1";
 			alpnProtocols = "";
-			currentUser = "";
+			negotiatedAlpn = "";
 			caCerts = "";
 			serverCaCerts = "";
 			allowWeakDhKeys = false;
@@ -319,12 +319,12 @@ namespace App.Cryptography {
 			tls13SupportedGroups = "ecdhe_x25519,ecdhe_x448,ecdhe_secp256r1,ecdhe_secp384r1,ecdhe_secp521r1,ffdhe_2048,ffdhe_3072,ffdhe_4096,ffdhe_6144,ffdhe_8192";
 			tls13KeyShareGroups = "ecdhe_x25519,ecdhe_secp256r1,ecdhe_secp384r1,ffdhe_2048,ffdhe_3072";
 			sslProviderName = "*";
-			localCertificate = null;
+			trustedServerCertificate = null;
 			remoteCertificate = null;
 			serverCertificate = null;
 			connectPhase = 0;
-			socksVersion = 3;
-			proxyMode = 3;
+			sslStartMode = 3;
+			effectiveSslStartMode = 3;
 			sslClientMode = true;
 			useDefaultCredentials = false;
 			reuseSslSession = false;
@@ -341,7 +341,7 @@ namespace App.Cryptography {
 			kerberosKdc = "";
 			readLength = 0;
 			frameSize = 0;
-			frameBuffer = new IntegrityVerifier();
+			frameBuffer = new GrowableByteBuffer();
 			httpErrorEncoding = "UTF-8";
 			caCertFilePaths = "/etc/ssl/ca-bundle.pem;/etc/pki/tls/certs/ca-bundle.crt;/etc/ssl/certs/ca-certificates.crt;/etc/pki/tls/cacert.pem";
 			this.spareOption = false;
@@ -409,12 +409,12 @@ namespace App.Cryptography {
 			keepReading = value;
 		}
 
-		public void SetCurrentUser(string value) {
-			currentUser = value;
+		public void SetNegotiatedAlpn(string value) {
+			negotiatedAlpn = value;
 		}
 
-		public string GetCurrentUser() {
-			string result = currentUser;
+		public string GetNegotiatedAlpn() {
+			string result = negotiatedAlpn;
 			return result;
 		}
 
@@ -427,7 +427,7 @@ namespace App.Cryptography {
 			logSslPackets = value;
 		}
 
-		public string GetNtlmUserName() {
+		public string GetNtlmLog() {
 			string result = ntlm.GetLog();
 			return result;
 		}
@@ -500,11 +500,11 @@ namespace App.Cryptography {
 								if (!(flag)) {
 									flag = !setting.IsQuery();
 									if (!(flag)) {
-										result = string.Concat(GetUseRemoteDns());
+										result = string.Concat(GetUseSocksBind());
 										goto L_1;
 									}
 
-									SetUseRemoteDns(setting.GetBool());
+									SetUseSocksBind(setting.GetBool());
 								} else {
 
 									flag = !setting.NameIs("SingleLineMode");
@@ -600,19 +600,19 @@ namespace App.Cryptography {
 																	if (!(flag)) {
 																		flag = !setting.IsQuery();
 																		if (!(flag)) {
-																			result = string.Concat(GetKeepAlive());
+																			result = string.Concat(GetUseIPv6());
 																			goto L_1;
 																		}
 
-																		// A value of "2" or "3" goes to SetRecvBufferSize.
+																		// A value of "2" or "3" goes to SetIPVersion.
 																		// Any other value is read as a boolean for
-																		// SetKeepAlive. A query always returns GetKeepAlive.
+																		// SetUseIPv6. A query always returns GetUseIPv6.
 																		flag = !setting.GetString().Trim().Equals(string.Concat(2)) && !setting.GetString().Trim().Equals(string.Concat(3));
 																		if (!(flag)) {
-																			SetRecvBufferSize(setting.GetInt());
+																			SetIPVersion(setting.GetInt());
 																		} else {
 
-																			SetKeepAlive(setting.GetBool());
+																			SetUseIPv6(setting.GetBool());
 																		}
 																	} else {
 
@@ -1624,21 +1624,21 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public void SetKeepAlive(bool value) {
+		public void SetUseIPv6(bool value) {
 			socket.SetUseIPv6(value);
 		}
 
-		public bool GetKeepAlive() {
+		public bool GetUseIPv6() {
 			bool result = socket.GetUseIPv6();
 			return result;
 		}
 
-		public int GetRecvBufferSize() {
+		public int GetIPVersion() {
 			int result = socket.GetIPVersion();
 			return result;
 		}
 
-		public void SetRecvBufferSize(int value) {
+		public void SetIPVersion(int value) {
 			socket.SetIPVersion(value);
 		}
 
@@ -1730,7 +1730,7 @@ namespace App.Cryptography {
 		/// Pumps events in 20 ms waits while the connection, or an active firewall handshake, is
 		/// up. The countdown starts at Timeout times TicksPerSecond and drops by 20 per pass.
 		/// </summary>
-		protected internal void DrainSendBuffer() {
+		protected internal void WaitWhileConnected() {
 			object syncRoot = default(object);
 			int remaining = GetTimeout() * TicksPerSecond;
 			goto L_1;
@@ -1820,7 +1820,7 @@ namespace App.Cryptography {
 
 		}
 
-		public void SetUseRemoteDns(bool value) {
+		public void SetUseSocksBind(bool value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
 			bool flag;
@@ -1831,9 +1831,9 @@ namespace App.Cryptography {
 				// 107.
 				flag = connectionState != 0 && connectionState != 3;
 				if (!(flag)) {
-					useRemoteDns = value;
+					useSocksBind = value;
 				} else {
-					throw new QuicException(211, "Action impossible in control's present state.");
+					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 			} finally {
@@ -1845,8 +1845,8 @@ namespace App.Cryptography {
 
 		}
 
-		public bool GetUseRemoteDns() {
-			bool result = useRemoteDns;
+		public bool GetUseSocksBind() {
+			bool result = useSocksBind;
 			return result;
 		}
 
@@ -1898,9 +1898,9 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Refused in states 1 and 2. OnReady runs only when the value actually changes.
+		/// Refused in states 1 and 2. OnSslStartModeChanged runs only when the value actually changes.
 		/// </summary>
-		public virtual void SetSocksVersion(int value) {
+		public virtual void SetSslStartMode(int value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
 			bool flag;
@@ -1908,13 +1908,13 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				flag = connectionState != 1 && connectionState != 2;
 				if (!(flag)) {
-					throw new QuicException(212, "Action impossible while connected.");
+					throw new ErrorCodeException(212, "Action impossible while connected.");
 				}
 
-				flag = value == socksVersion;
+				flag = value == sslStartMode;
 				if (!(flag)) {
-					socksVersion = value;
-					this.OnReady();
+					sslStartMode = value;
+					this.OnSslStartModeChanged();
 				}
 
 			} finally {
@@ -1925,22 +1925,22 @@ namespace App.Cryptography {
 			}
 		}
 
-		public virtual int GetSocksVersion() {
-			int result = socksVersion;
+		public virtual int GetSslStartMode() {
+			int result = sslStartMode;
 			return result;
 		}
 
-		public bool IsSocksVersionSet() {
-			bool result = !(socksVersion == 3);
+		public bool IsSslEnabled() {
+			bool result = !(sslStartMode == 3);
 			return result;
 		}
 
 		/// <summary>
-		/// socksVersion 0 maps to mode 1. Other values are used as they are, and the default 3
+		/// sslStartMode 0 maps to mode 1. Other values are used as they are, and the default 3
 		/// means no TLS in CompleteConnection.
 		/// </summary>
-		internal virtual void ResolveProxyMode() {
-			proxyMode = socksVersion == 0 ? 1 : socksVersion;
+		internal virtual void ResolveSslStartMode() {
+			effectiveSslStartMode = sslStartMode == 0 ? 1 : sslStartMode;
 		}
 
 		public bool GetSslClientMode() {
@@ -1979,17 +1979,17 @@ namespace App.Cryptography {
 			useDefaultCredentials = value;
 		}
 
-		public virtual void SetLocalCertificate(Certificate value) {
-			localCertificate = value;
+		public virtual void SetTrustedServerCertificate(Certificate value) {
+			trustedServerCertificate = value;
 		}
 
-		public virtual Certificate GetLocalCertificate() {
-			Certificate result = localCertificate;
+		public virtual Certificate GetTrustedServerCertificate() {
+			Certificate result = trustedServerCertificate;
 			return result;
 		}
 
-		public Certificate GetCertificateForPlatform() {
-			Certificate result = localCertificate;
+		public Certificate GetTrustedCertificate() {
+			Certificate result = trustedServerCertificate;
 			return result;
 		}
 
@@ -2016,12 +2016,12 @@ namespace App.Cryptography {
 
 			flag = ConnectionBase.UsePlatformSecurity || !(value == 1);
 			if (!(flag)) {
-				throw new QuicException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
+				throw new ErrorCodeException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
 			}
 
 			flag = value >= 0 && !(value > 2);
 			if (!(flag)) {
-				throw new QuicException(202, "Invalid value for SSLProvider");
+				throw new ErrorCodeException(202, "Invalid value for SSLProvider");
 			}
 
 			sslProvider = value;
@@ -2037,17 +2037,17 @@ namespace App.Cryptography {
 			if (!(flag)) {
 				flag = value.HasPrivateKey();
 				if (!(flag)) {
-					throw new QuicException(223, "SSLCert must have a private key.");
+					throw new ErrorCodeException(223, "SSLCert must have a private key.");
 				}
 
 				flag = !value.IsPkcs11();
 				if (!(flag)) {
-					throw new QuicException(702, "PKCS11 certificates are not yet supported for this operation.");
+					throw new ErrorCodeException(702, "PKCS11 certificates are not yet supported for this operation.");
 				}
 
 				flag = value.HasCertificateData() || !(value.GetHandle() == System.IntPtr.Zero);
 				if (!(flag)) {
-					throw new QuicException(281, "SSLCert must have an X509 certificate.");
+					throw new ErrorCodeException(281, "SSLCert must have an X509 certificate.");
 				}
 
 			}
@@ -2136,10 +2136,10 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public virtual void OnSslStateChanged(bool value) {
+		public virtual void SetRequireClientCertificate(bool value) {
 		}
 
-		public virtual bool IsSslNegotiated() {
+		public virtual bool GetRequireClientCertificate() {
 			bool result = false;
 			return result;
 		}
@@ -2168,7 +2168,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Options bit 2 follows whether both bits of 12288 (0x3000) are set. For example, 4032
+		/// Options writable 2 follows whether both bits of 12288 (0x3000) are set. For example, 4032
 		/// leaves it clear, and 4032 | 12288 sets it.
 		/// </summary>
 		public void SetSslEnabledProtocols(int value) {
@@ -2234,7 +2234,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				flag = connectionState == 0;
 				if (!(flag)) {
-					throw new QuicException(211, "Action impossible in control's present state.");
+					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 				socket.AttachSocket(value);
@@ -2269,7 +2269,7 @@ namespace App.Cryptography {
 			bool flag;
 			flag = connectionState == 2;
 			if (!(flag)) {
-				throw new QuicException(1117, "Action impossible while not connected.");
+				throw new ErrorCodeException(1117, "Action impossible while not connected.");
 			}
 
 			readLength = length;
@@ -2283,7 +2283,7 @@ namespace App.Cryptography {
 		L_0: ;
 			flag = IsConnected();
 			if (!(flag)) {
-				throw ((base.LastError == null) ? new QuicException(32000, "Connection closed.") : base.LastError);
+				throw ((base.LastError == null) ? new ErrorCodeException(32000, "Connection closed.") : base.LastError);
 			}
 
 			DoEvents();
@@ -2346,7 +2346,7 @@ namespace App.Cryptography {
 						firewall = null;
 					}
 				} else {
-					throw new QuicException(211, "Action impossible in control's present state.");
+					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 			} finally {
@@ -2381,7 +2381,7 @@ namespace App.Cryptography {
 						SystemClock.Copy(data, offset, connectPayload, 0, length);
 					}
 				} else {
-					throw new QuicException(211, "Action impossible in control's present state.");
+					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 			} finally {
@@ -2408,11 +2408,11 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				flag = connectionState != 0 && connectionState != 3;
 				if (!(flag)) {
-					localHost2 = value;
+					boundLocalHost = value;
 					socket.SetLocalHost(PacketUtil.Normalize(value));
 				} else {
 					message = "Cannot change the LocalHost at this time. A connection is in progress.";
-					throw new QuicException(107, message);
+					throw new ErrorCodeException(107, message);
 				}
 
 			} finally {
@@ -2424,7 +2424,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// While connected, a SOCKS5 BIND endpoint in localHost2 takes priority over the socket's
+		/// While connected, a SOCKS5 BIND endpoint in boundLocalHost takes priority over the socket's
 		/// own value.
 		/// </summary>
 		public virtual string GetLocalHost() {
@@ -2433,7 +2433,7 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				result = connectionState == 2 && localHost2.Length > 0 ? localHost2 : socket.GetLocalHost();
+				result = connectionState == 2 && boundLocalHost.Length > 0 ? boundLocalHost : socket.GetLocalHost();
 			} finally {
 				bool flag = !lockTaken;
 				if (!(flag)) {
@@ -2456,7 +2456,7 @@ namespace App.Cryptography {
 					socket.SetLocalPort(value);
 				} else {
 					message = "Cannot change the LocalPort at this time. A connection is in progress.";
-					throw new QuicException(106, message);
+					throw new ErrorCodeException(106, message);
 				}
 
 			} finally {
@@ -2468,7 +2468,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// The same priority applies to the port, for localPort2.
+		/// The same priority applies to the port, for boundLocalPort.
 		/// </summary>
 		public virtual int GetLocalPort() {
 			bool lockTaken = false;
@@ -2476,7 +2476,7 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				result = connectionState == 2 && localPort2 != 0 ? localPort2 : socket.GetLocalPort();
+				result = connectionState == 2 && boundLocalPort != 0 ? boundLocalPort : socket.GetLocalPort();
 			} finally {
 				bool flag = !lockTaken;
 				if (!(flag)) {
@@ -2499,7 +2499,7 @@ namespace App.Cryptography {
 					remoteHost = PacketUtil.Normalize(value);
 				} else {
 					message = "Cannot change the RemoteHost at this time. A connection is in progress.";
-					throw new QuicException(101, message);
+					throw new ErrorCodeException(101, message);
 				}
 
 			} finally {
@@ -2547,7 +2547,7 @@ namespace App.Cryptography {
 					remotePort = value;
 				} else {
 					message = "Cannot change the RemotePort at this time. A connection is in progress.";
-					throw new QuicException(100, message);
+					throw new ErrorCodeException(100, message);
 				}
 
 			} finally {
@@ -2587,12 +2587,12 @@ namespace App.Cryptography {
 				if (!(flag)) {
 					flag = !(connectionState == 1);
 					if (!(flag)) {
-						throw new QuicException(1105, "Already connecting. If you want to reconnect, close the current connection first.");
+						throw new ErrorCodeException(1105, "Already connecting. If you want to reconnect, close the current connection first.");
 					}
 
 					flag = !(connectionState == 2);
 					if (!(flag)) {
-						throw new QuicException(104, "Already connected. If you want to reconnect, close the current connection first.");
+						throw new ErrorCodeException(104, "Already connected. If you want to reconnect, close the current connection first.");
 					}
 
 					flag = !(resetTimer);
@@ -2635,7 +2635,7 @@ namespace App.Cryptography {
 			bool restoreTimeout = false;
 			bool excluded;
 			int initialState;
-			QuicException error;
+			ErrorCodeException error;
 			bool wasConnected;
 			bool flag = !connect || !blocking;
 			if (!(flag)) {
@@ -2660,7 +2660,7 @@ namespace App.Cryptography {
 			try {
 				flag = !connect;
 				if (!(flag)) {
-					ResolveProxyMode();
+					ResolveSslStartMode();
 					// System proxy detection runs only when FirewallAutoDetect is on, no host/port
 					// was set explicitly, and the connection is not already up.
 					flag = IsConnected() || firewall == null || !firewall.GetAutoDetect() || firewall.HasExplicitSettings();
@@ -2683,7 +2683,7 @@ namespace App.Cryptography {
 						firewall.SetEnabled(!excluded);
 					}
 
-					// With an active firewall the TCP target is the proxy, and
+					// With an active firewall the TCP connectionId is the proxy, and
 					// remoteHost/remotePort travel inside the proxy handshake instead.
 					flag = !NeedsFirewall();
 					if (!(flag)) {
@@ -2694,7 +2694,7 @@ namespace App.Cryptography {
 						socket.SetRemotePort(remotePort);
 					}
 
-					currentUser = "";
+					negotiatedAlpn = "";
 					// The state moves to 1 before the socket call, so the wait loop below can see
 					// the change made by the callbacks.
 					connectionState = 1;
@@ -2718,7 +2718,7 @@ namespace App.Cryptography {
 				initialState = connectionState;
 				try {
 					socket.ChangeConnection(connect, blocking);
-				} catch (QuicException ex) {
+				} catch (ErrorCodeException ex) {
 					error = ex;
 					// A failed start resets the state to 0, so a later connect is not refused as
 					// "already connecting".
@@ -2732,7 +2732,7 @@ namespace App.Cryptography {
 				L_0: ;
 					try {
 						DoEvents();
-					} catch (QuicException ex) {
+					} catch (ErrorCodeException ex) {
 						error = ex;
 						// If the failure comes after the connection was up, listeners get a
 						// disconnect event. If it comes during setup, they get only the thrown
@@ -2881,7 +2881,7 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public bool IsConnecting() {
+		public bool IsDisconnecting() {
 			bool result = connectionState == 3;
 			return result;
 		}
@@ -2927,16 +2927,16 @@ namespace App.Cryptography {
 		/// The bytes are copied, so later changes to the caller's array have no effect. The copy
 		/// reaches the socket as its EOL now if connected, otherwise at RestoreLineSettings.
 		/// </summary>
-		public void SetPreamble(byte[] value) {
+		public void SetEol(byte[] value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
 			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				preamble = PacketUtil.CopyBytes(value);
+				eol = PacketUtil.CopyBytes(value);
 				flag = !(connectionState == 2);
 				if (!(flag)) {
-					socket.SetEol(preamble);
+					socket.SetEol(eol);
 				}
 
 			} finally {
@@ -2947,31 +2947,31 @@ namespace App.Cryptography {
 			}
 		}
 
-		public byte[] GetPreamble() {
-			byte[] result = preamble;
+		public byte[] GetEol() {
+			byte[] result = eol;
 			return result;
 		}
 
-		public virtual void ReceiveFile(string path) {
+		public virtual void SendFile(string path) {
 			try {
 				sendingFile = true;
 				fileBytesSent = 0;
-				ReceiveFromStream(new StreamByteSource(new FileStreamSource(path)), true);
+				SendFromStream(new StreamByteSource(new FileStreamSource(path)), true);
 			} catch (System.IO.IOException ex) {
-				string message = "Could not open file: " + QuicException.Describe(ex);
-				throw new QuicException(303, message);
+				string message = "Could not open file: " + ErrorCodeException.Describe(ex);
+				throw new ErrorCodeException(303, message);
 			}
 		}
 
-		public void ReceiveStream(ByteSource source) {
+		public void SendStream(ByteSource source) {
 			sendingFile = false;
-			ReceiveFromStream(source, closeStreamAfterTransfer);
+			SendFromStream(source, closeStreamAfterTransfer);
 		}
 
 		/// <summary>
 		/// Streams the source out through SendChunksDefault.
 		/// </summary>
-		public virtual void ReceiveFromStream(ByteSource source, bool closeSource) {
+		public virtual void SendFromStream(ByteSource source, bool closeSource) {
 			object syncRoot = default(object);
 			bool resetTimer;
 			byte[] buffer;
@@ -2983,7 +2983,7 @@ namespace App.Cryptography {
 				try {
 					flag = socket.GetBlocking() || this.GetTimeout() != 0;
 					if (!(flag)) {
-						throw new QuicException(702, "This operation cannot be performed in a non-blocking manner.");
+						throw new ErrorCodeException(702, "This operation cannot be performed in a non-blocking manner.");
 					}
 
 					resetTimer = Timeout > 0 && Deadline == 0;
@@ -3034,7 +3034,7 @@ namespace App.Cryptography {
 
 				} catch (System.IO.IOException ex) {
 					error = ex;
-					throw new QuicException(305, "Cannot read from stream: " + QuicException.Describe(error));
+					throw new ErrorCodeException(305, "Cannot read from stream: " + ErrorCodeException.Describe(error));
 				}
 
 			} finally {
@@ -3054,10 +3054,10 @@ namespace App.Cryptography {
 			outputStream = value;
 		}
 
-		protected internal virtual void ReconnectQuietly() {
+		protected internal virtual void DisconnectQuietly() {
 			try {
 				ConnectCore(false, false);
-			} catch (QuicException ) {
+			} catch (ErrorCodeException ) {
 			}
 		}
 
@@ -3107,7 +3107,7 @@ namespace App.Cryptography {
 						}
 					}
 				} else {
-					throw new QuicException(1117, "Action impossible while not connected.");
+					throw new ErrorCodeException(1117, "Action impossible while not connected.");
 				}
 
 			} finally {
@@ -3132,7 +3132,7 @@ namespace App.Cryptography {
 			L_0: ;
 				flag = connectionState == 2;
 				if (!(flag)) {
-					throw new QuicException(1117, "Action impossible while not connected.");
+					throw new ErrorCodeException(1117, "Action impossible while not connected.");
 				}
 
 				count = length > chunkSize ? chunkSize : length;
@@ -3203,8 +3203,8 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public virtual bool IsEndOfLine() {
-			bool result = endOfLine;
+		public virtual bool IsReadyToSend() {
+			bool result = readyToSend;
 			return result;
 		}
 
@@ -3427,7 +3427,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// True only when a firewall exists, its type is not 0, and it was not disabled by
+		/// WithoutTrueConditions only when a firewall exists, its type is not 0, and it was not disabled by
 		/// ProxyExceptionsList.
 		/// </summary>
 		public bool NeedsFirewall() {
@@ -3455,7 +3455,7 @@ namespace App.Cryptography {
 		/// </summary>
 		private void SendHttpConnect() {
 			string request, authorization;
-			// HTTP/1.0 is used for every CONNECT form here, and the target is always host:port.
+			// HTTP/1.0 is used for every CONNECT form here, and the connectionId is always host:port.
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\n";
 			authorization = firewall.GetAuthorization();
 			bool flag = authorization.Length <= 0;
@@ -3466,13 +3466,13 @@ namespace App.Cryptography {
 			}
 
 			request += BuildUserAgentHeader();
-			this.SendFrame(PacketUtil.ToBytes(request.ToString()));
+			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
 			flag = connectPayload.Length <= 0;
 			if (!(flag)) {
-				this.SendFrame(connectPayload);
+				this.SendRaw(connectPayload);
 			}
 
-			this.SendFrame(ConnectionBase.CrLf);
+			this.SendRaw(ConnectionBase.CrLf);
 		}
 
 		/// <summary>
@@ -3489,7 +3489,7 @@ namespace App.Cryptography {
 					authBuffer.AppendRange(data, 0, data.Length);
 					length = authBuffer.Length();
 					// A trailing CR is dropped from both the stored line and the copy handed to
-					// OnDataReceived.
+					// RaiseStartTransfer.
 					flag = !(authBuffer.ByteAt(length - 1) == '\r');
 					if (!(flag)) {
 						length--;
@@ -3510,10 +3510,10 @@ namespace App.Cryptography {
 						if (!(flag)) {
 							OnTunnelEstablished();
 						} else {
-							throw new QuicException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
+							throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
 						}
 					} catch (System.Exception ) {
-						throw new QuicException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
+						throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
 					}
 				}
 			}
@@ -3540,7 +3540,7 @@ namespace App.Cryptography {
 		/// none.
 		/// </summary>
 		private object GetChannelBindingState() {
-			object result = socket.GetSecureChannel() == null ? null : socket.GetSecureChannel().GetNullState();
+			object result = socket.GetSecureChannel() == null ? null : socket.GetSecureChannel().GetChannelBinding();
 			return result;
 		}
 
@@ -3553,12 +3553,12 @@ namespace App.Cryptography {
 			bool flag = !(ntlm == null);
 			if (!(flag)) {
 				ntlm = new NtlmAuthenticator(false, useSystemSspi, extendedProtection);
-				ntlm.SetAuthComplete(GetNtlmV2());
+				ntlm.SetUseNtlmV2(GetNtlmV2());
 				ntlm.SetChannelBindings(GetCurrentCertificate());
 			}
 
 			try {
-				ntlm.SetSendLmResponse(noLmResponse);
+				ntlm.SetReuseNtResponse(noLmResponse);
 				challengeBytes = PacketUtil.ToByteArray(PacketUtil.DecodeToken(challenge));
 				tokenBytes = ntlm.GetAuthenticationToken(scheme, user, domain, password, host, challengeBytes, GetChannelBindingState());
 				flag = !(tokenBytes == null);
@@ -3572,14 +3572,14 @@ namespace App.Cryptography {
 				// one header line.
 				result = encoded.Replace("\r\n", "");
 			} catch (System.Exception ex) {
-				throw new QuicException(0, QuicException.Describe(ex));
+				throw new ErrorCodeException(0, ErrorCodeException.Describe(ex));
 			}
 
 		L_1: ;
 			return result;
 		}
 
-		protected internal virtual void SendFrame(byte[] data) {
+		protected internal virtual void SendRaw(byte[] data) {
 			socket.SendRaw(data);
 		}
 
@@ -3589,13 +3589,13 @@ namespace App.Cryptography {
 		/// </summary>
 		private void SendNtlmConnect() {
 			string token = this.GetNtlmToken(GetProxyAuthScheme(), firewall.GetUser(), firewall.GetPassword(), GetRemoteHost(), "");
-			NotifyProgress(2, GetNtlmUserName(), "Info");
+			NotifyProgress(2, GetNtlmLog(), "Info");
 			string request;
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\nProxy-Authorization: " + GetProxyAuthScheme() + " " + token + "\r\nProxy-Connection: Keep-Alive\r\n" + BuildUserAgentHeader() + "\r\n";
-			this.SendFrame(PacketUtil.ToBytes(request.ToString()));
+			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
 			bool flag = connectPayload.Length <= 0;
 			if (!(flag)) {
-				this.SendFrame(connectPayload);
+				this.SendRaw(connectPayload);
 			}
 
 			firewallStep = 1;
@@ -3604,10 +3604,10 @@ namespace App.Cryptography {
 		private void SendDigestConnect() {
 			string request;
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\nHost: " + remoteHost + ":" + remotePort + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + BuildUserAgentHeader() + "\r\n";
-			this.SendFrame(PacketUtil.ToBytes(request.ToString()));
+			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
 			bool flag = connectPayload.Length <= 0;
 			if (!(flag)) {
-				this.SendFrame(connectPayload);
+				this.SendRaw(connectPayload);
 			}
 
 			firewallStep = 1;
@@ -3666,7 +3666,7 @@ namespace App.Cryptography {
 					parts[2] = " ";
 					parts[3] = reason;
 					message = string.Concat(parts);
-					throw new QuicException(118, message);
+					throw new ErrorCodeException(118, message);
 				}
 
 				lineBuffer.Clear();
@@ -3739,7 +3739,7 @@ namespace App.Cryptography {
 						firewallStep = 4;
 					}
 				} catch (System.Exception ex) {
-					throw new QuicException(118, "Failed to parse trunked length: " + QuicException.Describe(ex));
+					throw new ErrorCodeException(118, "Failed to parse trunked length: " + ErrorCodeException.Describe(ex));
 				}
 				break;
 			case 3:
@@ -3785,7 +3785,7 @@ namespace App.Cryptography {
 				parts[7] = BuildUserAgentHeader();
 				parts[8] = "\r\n";
 				request = string.Concat(parts);
-				this.SendFrame(PacketUtil.ToBytes(request));
+				this.SendRaw(PacketUtil.ToBytes(request));
 				firewallStep = 5;
 				break;
 			case 5:
@@ -3800,7 +3800,7 @@ namespace App.Cryptography {
 					ConnectCore(false, false);
 					OnError(118, authBuffer.ToText());
 					message = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
-					throw new QuicException(118, message);
+					throw new ErrorCodeException(118, message);
 				}
 
 				lineBuffer.Clear();
@@ -3863,7 +3863,7 @@ namespace App.Cryptography {
 					parts[2] = " ";
 					parts[3] = reason;
 					message = string.Concat(parts);
-					throw new QuicException(118, message);
+					throw new ErrorCodeException(118, message);
 				}
 
 				lineBuffer.Clear();
@@ -3948,7 +3948,7 @@ namespace App.Cryptography {
 					parts[9] = BuildUserAgentHeader();
 					parts[10] = "\r\n";
 					request = string.Concat(parts);
-					this.SendFrame(PacketUtil.ToBytes(request));
+					this.SendRaw(PacketUtil.ToBytes(request));
 					// Chunk and length counters are cleared so that the final reply starts clean.
 					chunked = false;
 					contentRead = contentLength = 0;
@@ -3979,7 +3979,7 @@ namespace App.Cryptography {
 					ConnectCore(false, false);
 					OnError(118, authBuffer.ToText());
 					message = "Firewall error after NTLM authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
-					throw new QuicException(118, message);
+					throw new ErrorCodeException(118, message);
 				}
 
 				lineBuffer.Clear();
@@ -4012,10 +4012,10 @@ namespace App.Cryptography {
 			bool flag = address[0] == 1;
 			if (!(flag)) {
 				try {
-					remoteHost = DictionaryUtil.ResolveHost(remoteHost, GetKeepAlive());
+					remoteHost = DictionaryUtil.ResolveHost(remoteHost, GetUseIPv6());
 					address = this.EncodeSocksAddress(remoteHost);
 				} catch (System.Exception ) {
-					throw new QuicException(118, "Firewall error. Only resolved ip addresses are accepted.");
+					throw new ErrorCodeException(118, "Firewall error. Only resolved ip addresses are accepted.");
 				}
 			}
 
@@ -4031,7 +4031,7 @@ namespace App.Cryptography {
 			SystemClock.Copy(address, 1, request, 4, 4);
 			SystemClock.Copy(user, 0, request, 8, user.Length);
 			request[request.Length - 1] = 0;
-			this.SendFrame(request);
+			this.SendRaw(request);
 		}
 
 		private void ProcessSocks4Response(byte[] data, bool lineComplete) {
@@ -4048,7 +4048,7 @@ namespace App.Cryptography {
 					detail = data[1] + ": <not known>";
 				}
 
-				throw new QuicException(118, "Firewall error. " + detail + ".");
+				throw new ErrorCodeException(118, "Firewall error. " + detail + ".");
 			}
 		}
 
@@ -4071,7 +4071,7 @@ namespace App.Cryptography {
 			request[8 + user.Length] = 0;
 			SystemClock.Copy(host, 0, request, 9 + user.Length, hostLength);
 			request[request.Length - 1] = 0;
-			this.SendFrame(request);
+			this.SendRaw(request);
 		}
 
 		private void SendSocks5Greeting() {
@@ -4083,7 +4083,7 @@ namespace App.Cryptography {
 			greeting[1] = 2;
 			greeting[2] = 0;
 			greeting[3] = 2;
-			this.SendFrame(greeting);
+			this.SendRaw(greeting);
 		}
 
 		private void SendSocks5Credentials() {
@@ -4098,7 +4098,7 @@ namespace App.Cryptography {
 			SystemClock.Copy(user, 0, request, 2, user.Length);
 			request[2 + user.Length] = (byte) password.Length;
 			SystemClock.Copy(password, 0, request, 3 + user.Length, password.Length);
-			this.SendFrame(request);
+			this.SendRaw(request);
 		}
 
 		private byte[] EncodeSocksAddress(string host) {
@@ -4153,13 +4153,13 @@ namespace App.Cryptography {
 			// status, reserved, address type and the first address byte. ReadSocks5AddressType
 			// then sets how many bytes remain.
 			socket.SetMaxLineLength(5);
-			bool flag = !(useRemoteDns);
-			// With FirewallListener (useRemoteDns) set, a BIND is sent instead of a CONNECT. The
+			bool flag = !(useSocksBind);
+			// With FirewallListener (useSocksBind) set, a BIND is sent instead of a CONNECT. The
 			// local and remote endpoints are cleared so that ProcessSocks5Address can fill them
 			// from the two BIND replies.
 			if (!(flag)) {
-				localHost2 = "";
-				localPort2 = 0;
+				boundLocalHost = "";
+				boundLocalPort = 0;
 				remoteHost = "";
 				remotePort = 0;
 				SendSocks5Bind();
@@ -4178,7 +4178,7 @@ namespace App.Cryptography {
 			SystemClock.Copy(address, 0, request, 3, addressLength);
 			request[3 + addressLength] = (byte) (remotePort >> 8);
 			request[4 + addressLength] = (byte) (remotePort & 0xff);
-			this.SendFrame(request);
+			this.SendRaw(request);
 		}
 
 		private void SendSocks5Bind() {
@@ -4193,7 +4193,7 @@ namespace App.Cryptography {
 			SystemClock.Copy(address, 0, request, 3, addressLength);
 			request[3 + addressLength] = 0;
 			request[4 + addressLength] = 0;
-			this.SendFrame(request);
+			this.SendRaw(request);
 		}
 
 		/// <summary>
@@ -4220,12 +4220,12 @@ namespace App.Cryptography {
 				remaining = 17;
 				break;
 			default:
-				throw new QuicException(118, "Firewall error. " + PacketUtil.ToPrintable(proxyStatusLine) + ".");
+				throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.ToPrintable(proxyStatusLine) + ".");
 			}
 
 			// The partial address is kept only for BIND. A null socksBoundAddress later tells
 			// ProcessSocks5Address to finish the tunnel without parsing.
-			bool flag = !useRemoteDns;
+			bool flag = !useSocksBind;
 			if (!(flag)) {
 				socksBoundAddress = prefix;
 			}
@@ -4294,19 +4294,19 @@ namespace App.Cryptography {
 					// The port is big-endian. Bytes 0x1F, 0x90 give 8080.
 					port = ((data[index] & 255) << 8) | (data[index + 1] & 255);
 				} catch (System.Exception ) {
-					throw new QuicException(118, "Firewall error. " + PacketUtil.ToPrintable(proxyStatusLine) + ".");
+					throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.ToPrintable(proxyStatusLine) + ".");
 				}
 
-				// localHost2 is empty only on the first BIND reply, because SendSocks5Request
+				// boundLocalHost is empty only on the first BIND reply, because SendSocks5Request
 				// cleared it.
-				flag = localHost2.Length == 0;
+				flag = boundLocalHost.Length == 0;
 				if (!(flag)) {
 					remoteHost = socksBoundAddress;
 					remotePort = port;
 					OnTunnelEstablished();
 				} else {
-					localHost2 = socksBoundAddress;
-					localPort2 = port;
+					boundLocalHost = socksBoundAddress;
+					boundLocalPort = port;
 					firewallStep = 3;
 				}
 
@@ -4340,9 +4340,9 @@ namespace App.Cryptography {
 						flag = !(data[1] == 255);
 						if (!(flag)) {
 							firewallStep = 0;
-							throw new QuicException(118, "Firewall error. Authentication method not accepted by server.");
+							throw new ErrorCodeException(118, "Firewall error. Authentication method not accepted by server.");
 						} else {
-							throw new QuicException(118, "Firewall error. Authentication method not accepted by server.");
+							throw new ErrorCodeException(118, "Firewall error. Authentication method not accepted by server.");
 						}
 					}
 				}
@@ -4353,7 +4353,7 @@ namespace App.Cryptography {
 					firewallStep = 3;
 					SendSocks5Request();
 				} else {
-					throw new QuicException(118, "Firewall error. User " + firewall.GetUser() + " not accepted.");
+					throw new ErrorCodeException(118, "Firewall error. User " + firewall.GetUser() + " not accepted.");
 				}
 				break;
 			case 3:
@@ -4369,7 +4369,7 @@ namespace App.Cryptography {
 						detail = (int) data[1] + ": Unassigned";
 					}
 
-					throw new QuicException(118, "Firewall error." + detail + ".");
+					throw new ErrorCodeException(118, "Firewall error." + detail + ".");
 				}
 				break;
 			case 4:
@@ -4383,7 +4383,7 @@ namespace App.Cryptography {
 		/// them.
 		/// </summary>
 		private void RestoreLineSettings() {
-			socket.SetEol(preamble);
+			socket.SetEol(eol);
 			socket.SetMaxLineLength(maxLineLength);
 			socket.SetSingleLineMode(singleLineMode);
 		}
@@ -4394,7 +4394,7 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Called when the TCP connect finishes.
 		/// </summary>
-		internal void OnConnected(QuicException error) {
+		internal void OnConnected(ErrorCodeException error) {
 			bool flag = error == null;
 			if (!(flag)) {
 				LogEvent("Remote host disconnected.", error);
@@ -4463,7 +4463,7 @@ namespace App.Cryptography {
 					}
 
 				L_0: ;
-				} catch (QuicException ex) {
+				} catch (ErrorCodeException ex) {
 					SetLastError(ex);
 					// Only a blocking connect resets the state here. The ConnectCore wait loop
 					// watches the state and would otherwise keep waiting.
@@ -4474,7 +4474,7 @@ namespace App.Cryptography {
 
 					try {
 						socket.ChangeConnection(false, false);
-					} catch (QuicException ) {
+					} catch (ErrorCodeException ) {
 					}
 				}
 			}
@@ -4592,7 +4592,7 @@ namespace App.Cryptography {
 						}
 
 					L_3: ;
-					} catch (QuicException ex) {
+					} catch (ErrorCodeException ex) {
 						SetLastError(ex);
 						flag = !(connectMode == 1);
 						if (!(flag)) {
@@ -4601,7 +4601,7 @@ namespace App.Cryptography {
 
 						try {
 							socket.ChangeConnection(false, false);
-						} catch (QuicException ) {
+						} catch (ErrorCodeException ) {
 						}
 					}
 				}
@@ -4614,7 +4614,7 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Raised when the connect or the connection ends.
 		/// </summary>
-		internal void OnConnectFailed(QuicException error) {
+		internal void OnConnectFailed(ErrorCodeException error) {
 			bool flag = error == null;
 			if (!(flag)) {
 				SetLastError(error);
@@ -4624,7 +4624,7 @@ namespace App.Cryptography {
 			connectPhase = 0;
 			flag = !(connectionState == 1);
 			if (!(flag)) {
-				NotifyConnectResult(base.LastError == null ? new QuicException(32000, "Could not establish connection.") : base.LastError);
+				NotifyConnectResult(base.LastError == null ? new ErrorCodeException(32000, "Could not establish connection.") : base.LastError);
 			} else {
 				flag = connectionState == 0;
 				if (!(flag)) {
@@ -4641,7 +4641,7 @@ namespace App.Cryptography {
 		/// <summary>
 		/// Close handling runs only for an established connection.
 		/// </summary>
-		internal void OnClosing(QuicException error) {
+		internal void OnClosing(ErrorCodeException error) {
 			bool flag = !(connectionState == 2);
 			if (!(flag)) {
 				HandleClose(error);
@@ -4649,12 +4649,12 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// With socksVersion 1 the ready event waits for connectPhase 3, which the TLS handshake
+		/// With sslStartMode 1 the ready event waits for connectPhase 3, which the TLS handshake
 		/// callbacks set. Otherwise it waits for state 2.
 		/// </summary>
 		internal void TryFinishConnect() {
 			bool ready = connectionState == 2;
-			bool flag = !(socksVersion == 1);
+			bool flag = !(sslStartMode == 1);
 			if (!(flag)) {
 				ready = connectPhase == 3;
 			}
@@ -4665,8 +4665,8 @@ namespace App.Cryptography {
 			}
 		}
 
-		internal void ClearEolFlag() {
-			endOfLine = false;
+		internal void ClearReadyToSend() {
+			readyToSend = false;
 		}
 
 		/// <summary>
@@ -4694,7 +4694,7 @@ namespace App.Cryptography {
 					if (!(flag)) {
 						flag = ConnectionBase.IsPlatformApiAvailable();
 						if (!(flag)) {
-							throw new QuicException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
+							throw new ErrorCodeException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
 						}
 
 						channel = new PlatformSslStream(sslClientMode, useDefaultCredentials, GetCipherStrength(), GetSslProviderName(), GetSecurityFlags(), reuseSslSession, certChainFlags, includeCertChain);
@@ -4719,7 +4719,7 @@ namespace App.Cryptography {
 						((TlsConnection) channel).SetServerNameList(alpnProtocols);
 						((TlsConnection) channel).SetExtraExtensions(sslExtensions);
 						((TlsConnection) channel).SetAllowInsecureCiphers(allowWeakDhKeys);
-						((TlsConnection) channel).SetRsaKeyBits(inBufferSizeValue);
+						((TlsConnection) channel).SetRsaKeyBits(preferredDhGroupBits);
 						((TlsConnection) channel).SetRequiredSubject(caCertFilePaths);
 						((TlsConnection) channel).SetLogMessages(logSslPackets);
 						((TlsConnection) channel).SetCertificateChainPath(caCerts);
@@ -4738,9 +4738,9 @@ namespace App.Cryptography {
 					}
 
 					ValidateCipherSuites(useInternal, sslAlgorithms);
-					channel.SetStateSinks(this);
+					channel.SetOwner(this);
 					channel.SetLocalCertificate(serverCertificate);
-					channel.SetRequireClientCertificate(IsSslNegotiated());
+					channel.SetRequireClientCertificate(GetRequireClientCertificate());
 					channel.SetResumableSession(session);
 					channel.SetSessionCache(securityContext);
 					channel.SetProtocolFlags(enabledProtocols);
@@ -4748,8 +4748,8 @@ namespace App.Cryptography {
 					// mode the local host is used.
 					channel.SetServerName(sslClientMode ? (PacketUtil.IsEmpty(sslServerName) ? GetRemoteHost() : sslServerName) : GetLocalHost());
 					channel.SetEnableResumption(reuseSslSession);
-					channel.SetIsClosed(useInternal ? includeCertChainInternal : includeCertChain);
-					channel.SetExpectedHostName(sslAlgorithms);
+					channel.SetIncludeChain(useInternal ? includeCertChainInternal : includeCertChain);
+					channel.SetCipherSuites(sslAlgorithms);
 					channel.SetEnableExtendedMasterSecret(enableRenegotiation);
 					channel.SetOcspResponderUrl(serverCaCerts);
 					socket.SetSecureChannel(channel);
@@ -4785,16 +4785,16 @@ namespace App.Cryptography {
 								}
 							}
 
-							throw new QuicException(32000, "Remote host disconnected during SSL negotiation.");
+							throw new ErrorCodeException(32000, "Remote host disconnected during SSL negotiation.");
 						}
 
 						flag = useInternal;
 						if (!(flag)) {
 							// After the handshake, the negotiated ALPN value is stored in
-							// currentUser.
-							currentUser = ((PlatformSslStream) channel).GetNegotiatedAlpn();
+							// negotiatedAlpn.
+							negotiatedAlpn = ((PlatformSslStream) channel).GetNegotiatedAlpn();
 						} else {
-							currentUser = ((TlsConnection) channel).GetAlpnProtocols();
+							negotiatedAlpn = ((TlsConnection) channel).GetAlpnProtocols();
 						}
 					}
 
@@ -4822,7 +4822,7 @@ namespace App.Cryptography {
 			bool tls13Available;
 			bool flag = ConnectionBase.UsePlatformSecurity || !(sslProvider == 1);
 			if (!(flag)) {
-				throw new QuicException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
+				throw new ErrorCodeException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
 			}
 
 			tls13Available = false;
@@ -4841,7 +4841,7 @@ namespace App.Cryptography {
 				} else {
 					flag = ignoreUnsupportedTlsVersions;
 					if (!(flag)) {
-						throw new QuicException(202, "TLS1.3 is not supported on the current version of Windows.");
+						throw new ErrorCodeException(202, "TLS1.3 is not supported on the current version of Windows.");
 					}
 				}
 			}
@@ -4915,7 +4915,7 @@ namespace App.Cryptography {
 			} else {
 				flag = ConnectionBase.IsPlatformApiAvailable();
 				if (!(flag)) {
-					throw new QuicException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
+					throw new ErrorCodeException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
 				}
 
 				cipherId = 0;
@@ -4925,7 +4925,7 @@ namespace App.Cryptography {
 
 			flag = valid;
 			if (!(flag)) {
-				throw new QuicException(202, "Invalid SSLEnabledCipherSuites Value: " + names[index] + ".");
+				throw new ErrorCodeException(202, "Invalid SSLEnabledCipherSuites Value: " + names[index] + ".");
 			}
 
 			index++;
@@ -4964,7 +4964,7 @@ namespace App.Cryptography {
 					timeoutSeconds = GetConnectionTimeout();
 				}
 
-				int mode = proxyMode;
+				int mode = effectiveSslStartMode;
 				switch (mode) {
 				case 3:
 					break;
@@ -5008,7 +5008,7 @@ namespace App.Cryptography {
 				NotifyConnectResult(GetLastError());
 				try {
 					socket.ChangeConnection(false, false);
-				} catch (QuicException ) {
+				} catch (ErrorCodeException ) {
 				}
 			}
 		}
@@ -5088,7 +5088,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				try {
 					ConnectCore(false, false);
-				} catch (QuicException ) {
+				} catch (ErrorCodeException ) {
 				}
 
 				ReleaseResources();
@@ -5104,7 +5104,7 @@ namespace App.Cryptography {
 			LogInfo(message);
 		}
 
-		public virtual void OnReady() {
+		public virtual void OnSslStartModeChanged() {
 		}
 
 		/// <summary>
@@ -5146,7 +5146,7 @@ namespace App.Cryptography {
 				eventRouter.QueueCertificate(certData, subject, issuer, status, accept);
 				WaitForEvents();
 			} else {
-				trusted = GetCertificateForPlatform();
+				trusted = GetTrustedCertificate();
 				received = new Certificate(certData);
 				flag = !acceptAnyServerCert;
 				if (!(flag)) {
@@ -5210,7 +5210,7 @@ namespace App.Cryptography {
 		/// On success, the resumable session is kept for the next connect. The previous distinct
 		/// session object is disposed only when a new one replaces it.
 		/// </summary>
-		public virtual void OnSslHandshakeDone(QuicException error) {
+		public virtual void OnSslHandshakeDone(ErrorCodeException error) {
 			object newSession;
 			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
 			if (!(flag)) {
@@ -5241,7 +5241,7 @@ namespace App.Cryptography {
 					LogEvent("SSL connection broken.", base.LastError);
 					try {
 						ConnectCore(false, false);
-					} catch (QuicException ) {
+					} catch (ErrorCodeException ) {
 					}
 				}
 
@@ -5256,7 +5256,7 @@ namespace App.Cryptography {
 			}
 		}
 
-		internal void OnSslNegotiated(QuicException error, object state, object context) {
+		internal void OnSslNegotiated(ErrorCodeException error, object state, object context) {
 			bool flag = !(error == null);
 			if (!(flag)) {
 				LogEvent("SSL handshake complete.", base.LastError);
@@ -5272,8 +5272,8 @@ namespace App.Cryptography {
 		/// With no error, the handshake is marked complete and receiving starts. Otherwise the
 		/// connection is closed, and close errors are ignored.
 		/// </summary>
-		internal void FinishSslNegotiation(QuicException error, object state, object context, bool notify) {
-			QuicException closeError;
+		internal void FinishSslNegotiation(ErrorCodeException error, object state, object context, bool notify) {
+			ErrorCodeException closeError;
 			bool flag = base.LastError != null;
 			if (!(flag)) {
 				socket.SetHandshakeComplete(true);
@@ -5281,7 +5281,7 @@ namespace App.Cryptography {
 			} else {
 				try {
 					ConnectCore(false, false);
-				} catch (QuicException ex) {
+				} catch (ErrorCodeException ex) {
 					closeError = ex;
 				}
 			}
@@ -5295,15 +5295,15 @@ namespace App.Cryptography {
 		}
 
 		private void RaiseReadyToSend() {
-			endOfLine = true;
-			NotifyClosed();
+			readyToSend = true;
+			NotifyReadyToSend();
 		}
 
 		/// <summary>
 		/// Status messages are marshalled to the event thread only when
 		/// SynchronizeConnectionStatusEvent is on. Otherwise they are raised on the calling thread.
 		/// </summary>
-		public void LogEvent(string message, QuicException error) {
+		public void LogEvent(string message, ErrorCodeException error) {
 			bool flag = !syncStatusEvents || EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
 			if (!(flag)) {
 				eventRouter.QueueStatus(message, error);
@@ -5311,9 +5311,9 @@ namespace App.Cryptography {
 			} else {
 				flag = !(error == null);
 				if (!(flag)) {
-					NotifyFirewallStatus(message, 0, "OK", "");
+					NotifyConnectionStatus(message, 0, "OK", "");
 				} else {
-					NotifyFirewallStatus(message, error.GetCode(), error.GetDescription(), "");
+					NotifyConnectionStatus(message, error.GetCode(), error.GetDescription(), "");
 				}
 			}
 		}
@@ -5322,7 +5322,7 @@ namespace App.Cryptography {
 		/// This is the only place that sets the state to 2 (success) or 0 (failure) from the
 		/// connect result. Off the event thread it is queued, and the caller waits.
 		/// </summary>
-		public void NotifyConnectResult(QuicException error) {
+		public void NotifyConnectResult(ErrorCodeException error) {
 			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
 			if (!(flag)) {
 				eventRouter.QueueConnectResult(error);
@@ -5336,12 +5336,12 @@ namespace App.Cryptography {
 
 				flag = !(error == null);
 				if (!(flag)) {
-					NotifyStatus(0, "OK");
+					NotifyConnected(0, "OK");
 					// The ready event follows every successful connect, direct or tunnelled.
 					// TryFinishConnect raises it again once a blocked send can go on.
 					RaiseReadyToSend();
 				} else {
-					NotifyStatus(error.GetCode(), error.GetDescription());
+					NotifyConnected(error.GetCode(), error.GetDescription());
 				}
 			}
 		}
@@ -5350,7 +5350,7 @@ namespace App.Cryptography {
 		/// Clears both phase and state before notifying, so that listeners see a disconnected
 		/// object.
 		/// </summary>
-		public void NotifyDisconnected(QuicException error) {
+		public void NotifyDisconnected(ErrorCodeException error) {
 			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
 			if (!(flag)) {
 				eventRouter.QueueDisconnected(error);
@@ -5373,14 +5373,14 @@ namespace App.Cryptography {
 			}
 		}
 
-		public virtual void NotifyStatus(int code, string description) {
+		public virtual void NotifyConnected(int code, string description) {
 			bool flag = listener == null;
 			if (!(flag)) {
 				listener.OnConnected(code, description);
 			}
 		}
 
-		public virtual void NotifyFirewallStatus(string message, int code, string description, string detail) {
+		public virtual void NotifyConnectionStatus(string message, int code, string description, string detail) {
 			bool flag = listener == null;
 			if (!(flag)) {
 				listener.OnConnectionStatus(message, code, description);
@@ -5404,7 +5404,7 @@ namespace App.Cryptography {
 			}
 		}
 
-		public virtual void NotifyClosed() {
+		public virtual void NotifyReadyToSend() {
 			bool flag = listener == null;
 			if (!(flag)) {
 				listener.OnReadyToSend();

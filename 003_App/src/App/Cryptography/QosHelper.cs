@@ -8,8 +8,8 @@ namespace App.Cryptography
 	{
 		public static void UpdateQos(Socket socket, Socket remoteSocket, ref IntPtr qosHandle, short trafficType, ref int flowId, int flags)
 		{
-			bool flag = trafficType == 0 && flags == 0;
-			if (!flag)
+			bool nothingRequested = trafficType == 0 && flags == 0;
+			if (!nothingRequested)
 			{
 				// Only reached when a traffic type or flags are set; with both zero no
 				// quality-of-service call is made and the handle and flow id are left unchanged.
@@ -19,8 +19,8 @@ namespace App.Cryptography
 
 		public static void ReleaseQosHandle(ref IntPtr qosHandle)
 		{
-			bool flag = !(qosHandle != IntPtr.Zero);
-			if (!flag)
+			bool noHandle = !(qosHandle != IntPtr.Zero);
+			if (!noHandle)
 			{
 				nsoftware.Sys.Internal.Public.NSSystem.QOSCloseHandle(qosHandle);
 				// Zeroing the handle makes a repeated release a no-op instead of closing it twice.

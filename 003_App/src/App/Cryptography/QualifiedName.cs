@@ -1,17 +1,17 @@
 // XML names: an element or attribute name split into prefix, local name and namespace URI, and a parsed attribute.
 namespace App.Cryptography {
 	sealed class QualifiedName {
-		internal string X; // prefix
-		internal string C; // local name
-		internal string k; // namespace URI
-		internal string O; // name as written
+		internal string Prefix; // prefix
+		internal string LocalName; // local name
+		internal string NamespaceUri; // namespace URI
+		internal string FullName; // name as written
 		public QualifiedName(string name) : this("", name, "", name) {
 		}
 		public QualifiedName(string prefix, string localName, string namespaceUri, string name) {
-			X = prefix;
-			C = localName;
-			k = namespaceUri;
-			O = name;
+			Prefix = prefix;
+			LocalName = localName;
+			NamespaceUri = namespaceUri;
+			FullName = name;
 		}
 	}
 	sealed class AttributeInfo {
@@ -25,10 +25,10 @@ namespace App.Cryptography {
 			Prefix = prefix;
 			Value = value;
 		}
-		internal string D() {
+		internal string GetPrefix() {
 			return Prefix;
 		}
-		internal void J(string namespaceUri) {
+		internal void SetNamespaceUri(string namespaceUri) {
 			NamespaceUri = namespaceUri;
 		}
 	}

@@ -14,98 +14,98 @@ namespace App.Cryptography
         public QuicConnection(object owner, object context, InitialPacketRouter router)
                 : base(owner, context)
         {
-            ats = null;
-            att = 1;
+            packetRouter = null;
+            version = 1;
             atu = false;
-            atv = null;
-            q = new TransportParameters();
-            g = null;
-            atw = new CryptoKeys();
-            Y = null;
-            atx = null;
-            aty = null;
-            atz = new CongestionController();
-            aua = null;
-            aub = null;
+            tls = null;
+            localParameters = new TransportParameters();
+            peerParameters = null;
+            connectionIds = new QuicConnectionIds();
+            streamManager = null;
+            lossRecovery = null;
+            ackTracker = null;
+            rttEstimator = new RttEstimator();
+            congestionWindow = null;
+            flowControl = null;
             X = false;
-            auc = 0;
-            aud = null;
-            aue = 0;
-            K = true;
-            auf = false;
-            aug = false;
-            auh = new System.Collections.Hashtable();
-            s = new ObjectList();
-            aui = new ObjectList();
-            e = new ObjectList();
-            auj = false;
-            m = false;
-            auk = -1;
-            aul = -1;
-            aum = -1;
-            aun = ConnectionBase.ak;
+            state = 0;
+            senderThread = null;
+            probeRequest = 0;
+            socketWritable = true;
+            handshakeFinished = false;
+            handshakeAckReceived = false;
+            scheduledStreamIds = new System.Collections.Hashtable();
+            scheduledStreams = new ObjectList();
+            pendingFrames = new ObjectList();
+            queuedPackets = new ObjectList();
+            initialKeysDiscarded = false;
+            handshakeKeysDiscarded = false;
+            idleTimeoutMs = -1;
+            lastReceiveTime = -1;
+            idleStart = -1;
+            retryToken = ConnectionBase.NoBytes;
             // The window defaults in bytes are 524288 for the connection start, 15728640 for its
             // maximum, 524288 for a stream start and 6291456 for a stream maximum.
-            auo = 512 * 1024;
-            aup = 15 * 1024 * 1024;
-            auq = 512 * 1024;
-            aur = 6 * 1024 * 1024;
-            aus = false;
-            n = true;
-            aut = true;
-            auu = true;
-            auv = true;
-            auw = true;
-            aux = true;
-            auy = 0;
-            // auz is MaxCloseDelay in seconds. It caps the wait after a local CONNECTION_CLOSE.
-            auz = 3;
+            initialConnectionWindow = 512 * 1024;
+            maxConnectionWindow = 15 * 1024 * 1024;
+            initialStreamWindow = 512 * 1024;
+            maxStreamWindow = 6 * 1024 * 1024;
+            keepAlive = false;
+            logCongestionControl = true;
+            logFlowControl = true;
+            logRtt = true;
+            logLossDetection = true;
+            logReceivedPackets = true;
+            useBidirectionalStream = true;
+            connectionTimeout = 0;
+            // maxCloseDelay is MaxCloseDelay in seconds. It caps the wait after a local CONNECTION_CLOSE.
+            maxCloseDelay = 3;
             // One 1500-byte buffer is reused for every encoded outgoing packet.
-            G = new PacketBuffer(new byte[1500]);
-            ava = new CryptoStreamBuffer();
-            avb = new CryptoStreamBuffer();
-            avc = new ObjectList();
-            avd = new ObjectList();
-            ave = 0;
-            avf = null;
-            avg = 0;
-            avh = 0;
-            avi = false;
-            avj = false;
-            avk = 0;
-            ats = router;
+            sendBuffer = new PacketBuffer(new byte[1500]);
+            initialCrypto = new CryptoStreamBuffer();
+            handshakeCrypto = new CryptoStreamBuffer();
+            pendingHandshakeDatagrams = new ObjectList();
+            pendingAppDatagrams = new ObjectList();
+            actionStreamId = 0;
+            actionData = null;
+            actionOffset = 0;
+            actionLength = 0;
+            actionFin = false;
+            writeDirect = false;
+            resetErrorCode = 0;
+            packetRouter = router;
             ResetState();
         }
 
         public ObjectList GetOpenStreams()
         {
-            ObjectList streams = Y.q();
+            ObjectList streams = streamManager.GetAll();
             return streams;
         }
 
         public bool IsConnected()
         {
-            return auc == 4;
+            return state == 4;
         }
 
         public void SetServerName(String name)
         {
-            atv.w(name);
+            tls.SetServerName(name);
         }
 
         public int GetLocalStreamLimit()
         {
-            return q.s;
+            return localParameters.InitialMaxStreamData;
         }
 
         public long GetInitialStreamWindow()
         {
-            return auq;
+            return initialStreamWindow;
         }
 
         public long GetMaxStreamWindow()
         {
-            return aur;
+            return maxStreamWindow;
         }
 
         /// <summary>
@@ -114,9 +114,9 @@ namespace App.Cryptography
         /// </summary>
         public override void ResetForReuse()
         {
-            auy = 0;
-            aux = true;
-            auz = 3;
+            connectionTimeout = 0;
+            useBidirectionalStream = true;
+            maxCloseDelay = 3;
 
             ResetState();
         }
@@ -134,31 +134,31 @@ namespace App.Cryptography
 
         public long OpenStream()
         {
-            // aux chooses between a bidirectional and a unidirectional stream. Y.x returns null
+            // useBidirectionalStream chooses between a bidirectional and a unidirectional stream. Y.x returns null
             // once the stream limit is reached.
-            QuicStream stream = Y.x(aux, IsDetached());
+            QuicStream stream = streamManager.OpenStream(useBidirectionalStream, IsDetached());
 
             if (stream == null)
             {
-                throw new QuicException(202, "The number of streams created exceeded the maximum allowed value");
+                throw new ErrorCodeException(202, "The number of streams created exceeded the maximum allowed value");
             }
             else
             {
-                return stream.S();
+                return stream.GetId();
             }
         }
 
         public long OpenUnidirectionalStream()
         {
-            QuicStream stream = Y.x(false, IsDetached());
+            QuicStream stream = streamManager.OpenStream(false, IsDetached());
 
             if (stream == null)
             {
-                throw new QuicException(202, "The number of streams created exceeded the maximum allowed value");
+                throw new ErrorCodeException(202, "The number of streams created exceeded the maximum allowed value");
             }
             else
             {
-                return stream.S();
+                return stream.GetId();
             }
         }
 
@@ -177,20 +177,20 @@ namespace App.Cryptography
         {
             // Arguments reach DoAction through these fields, because DoAction takes only an action
             // code.
-            ave = streamId;
-            avf = data;
-            avg = offset;
-            avh = length;
-            avi = fin;
+            actionStreamId = streamId;
+            actionData = data;
+            actionOffset = offset;
+            actionLength = length;
+            actionFin = fin;
 
             DoAction(2);
         }
 
         public void SendStreamDataInternal(long streamId, byte[] data, int offset, int length, bool fin)
         {
-            // avj makes DoAction choose WriteStreamDirect. The finally block clears it even if the
+            // writeDirect makes DoAction choose WriteStreamDirect. The finally block clears it even if the
             // write throws.
-            avj = true;
+            writeDirect = true;
 
             try
             {
@@ -198,14 +198,14 @@ namespace App.Cryptography
             }
             finally
             {
-                avj = false;
+                writeDirect = false;
             }
         }
 
         public void ResetStream(long streamId, long errorCode)
         {
-            ave = streamId;
-            avk = errorCode;
+            actionStreamId = streamId;
+            resetErrorCode = errorCode;
 
             DoAction(4);
         }
@@ -225,129 +225,129 @@ namespace App.Cryptography
             DoAction(0);
         }
 
-        internal override void WaitForTimeout(int ff)
+        internal override void WaitForTimeout(int milliseconds)
         {
-            base.WaitForTimeout(ff);
+            base.WaitForTimeout(milliseconds);
 
-            // The check only runs after the peer parameters set auk above 0 and a packet has
-            // stamped aum. Both start at -1.
-            if (auk > 0 && aum > 0)
+            // The check only runs after the peer parameters set idleTimeoutMs above 0 and a packet has
+            // stamped idleStart. Both start at -1.
+            if (idleTimeoutMs > 0 && idleStart > 0)
             {
-                if (auk + aum < SystemClock.L())
+                if (idleTimeoutMs + idleStart < SystemClock.CurrentTimeMillis())
                 {
-                    // Clearing aum before throwing makes later calls skip this check. Otherwise
+                    // Clearing idleStart before throwing makes later calls skip this check. Otherwise
                     // every call would raise the same timeout again.
-                    aum = 0;
+                    idleStart = 0;
 
-                    throw new QuicException(1005, "Idle timeout");
+                    throw new ErrorCodeException(1005, "Idle timeout");
                 }
             }
         }
 
         protected internal override String ApplyOption(ConfigRequest request)
         {
-            if (request.t("ConnectionTimeout"))
+            if (request.NameEquals("ConnectionTimeout"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return "" + auy;
+                    return "" + connectionTimeout;
                 }
 
-                auy = request.P();
+                connectionTimeout = request.ParseInt();
             }
-            else if (request.t("IdleTimeout"))
+            else if (request.NameEquals("IdleTimeout"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
                     // IdleTimeout is the local value offered in the transport parameters. It only
                     // takes effect after ApplyPeerTransportParams.
-                    return "" + this.q.x;
+                    return "" + this.localParameters.MaxIdleTimeout;
                 }
 
-                this.q.x = request.P();
+                this.localParameters.MaxIdleTimeout = request.ParseInt();
             }
-            else if (request.t("KeepAlive"))
+            else if (request.NameEquals("KeepAlive"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return aus ? "True" : "False";
+                    return keepAlive ? "True" : "False";
                 }
 
-                aus = request.q();
+                keepAlive = request.ParseBool();
             }
-            else if (request.t("LogCongestionControl"))
+            else if (request.NameEquals("LogCongestionControl"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return n ? "True" : "False";
+                    return logCongestionControl ? "True" : "False";
                 }
 
-                n = request.q();
+                logCongestionControl = request.ParseBool();
             }
-            else if (request.t("LogFlowControl"))
+            else if (request.NameEquals("LogFlowControl"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return aut ? "True" : "False";
+                    return logFlowControl ? "True" : "False";
                 }
 
-                aut = request.q();
+                logFlowControl = request.ParseBool();
             }
-            else if (request.t("LogRTT"))
+            else if (request.NameEquals("LogRTT"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return auu ? "True" : "False";
+                    return logRtt ? "True" : "False";
                 }
 
-                auu = request.q();
+                logRtt = request.ParseBool();
             }
-            else if (request.t("LogLossDetection"))
+            else if (request.NameEquals("LogLossDetection"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return auv ? "True" : "False";
+                    return logLossDetection ? "True" : "False";
                 }
 
-                auv = request.q();
+                logLossDetection = request.ParseBool();
             }
-            else if (request.t("LogReceivedPackets"))
+            else if (request.NameEquals("LogReceivedPackets"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return auw ? "True" : "False";
+                    return logReceivedPackets ? "True" : "False";
                 }
 
-                auw = request.q();
+                logReceivedPackets = request.ParseBool();
             }
-            else if (request.t("UseBidirectionalStream"))
+            else if (request.NameEquals("UseBidirectionalStream"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return aux ? "True" : "False";
+                    return useBidirectionalStream ? "True" : "False";
                 }
 
-                aux = request.q();
+                useBidirectionalStream = request.ParseBool();
             }
-            else if (request.t("MaxCloseDelay"))
+            else if (request.NameEquals("MaxCloseDelay"))
             {
-                if (request.g())
+                if (request.IsGetRequest())
                 {
-                    return "" + auz;
+                    return "" + maxCloseDelay;
                 }
 
-                auz = request.P();
+                maxCloseDelay = request.ParseInt();
             }
-            else if (request.g() && (request.t("SSLNegotiatedVersion") || request.t("SSLNegotiatedCipher") ||
-                                 request.t("SSLNegotiatedCipherEncAlg") || request.t("SSLNegotiatedCipherSuite") ||
-                                 request.t("SSLNegotiatedKeySize") ||
-                                 request.t("SSLNegotiatedKeyExchange") || request.t("SSLNegotiatedKeyExchangeSize")))
+            else if (request.IsGetRequest() && (request.NameEquals("SSLNegotiatedVersion") || request.NameEquals("SSLNegotiatedCipher") ||
+                                 request.NameEquals("SSLNegotiatedCipherEncAlg") || request.NameEquals("SSLNegotiatedCipherSuite") ||
+                                 request.NameEquals("SSLNegotiatedKeySize") ||
+                                 request.NameEquals("SSLNegotiatedKeyExchange") || request.NameEquals("SSLNegotiatedKeyExchangeSize")))
             {
                 System.Collections.Hashtable sslInfo = null;
 
-                if (atv != null)
+                if (tls != null)
                 {
-                    sslInfo = atv.Hw();
+                    sslInfo = tls.GetNegotiatedInfo();
                 }
 
                 // Before a TLS session exists, or when it has no negotiated info, every SSL query
@@ -359,9 +359,9 @@ namespace App.Cryptography
 
                 // SSLNegotiatedCipherEncAlg returns the SSLNegotiatedCipher value from the same
                 // table.
-                if (request.t("SSLNegotiatedCipherEncAlg") && sslInfo.ContainsKey("SSLNegotiatedCipher"))
+                if (request.NameEquals("SSLNegotiatedCipherEncAlg") && sslInfo.ContainsKey("SSLNegotiatedCipher"))
                 {
-                    return (String) DictionaryUtil.q(sslInfo, "SSLNegotiatedCipher");
+                    return (String) DictionaryUtil.GetEntry(sslInfo, "SSLNegotiatedCipher");
                 }
 
                 if (!sslInfo.ContainsKey(request.K()))
@@ -369,7 +369,7 @@ namespace App.Cryptography
                     return "";
                 }
 
-                return (String) DictionaryUtil.q(sslInfo, request.K());
+                return (String) DictionaryUtil.GetEntry(sslInfo, request.K());
             }
             else
             {
@@ -382,7 +382,7 @@ namespace App.Cryptography
 
         protected internal bool IsDetached()
         {
-            return ats == null;
+            return packetRouter == null;
         }
 
         public override void ReceivePacket(byte[] data, String host, int port)
@@ -396,22 +396,22 @@ namespace App.Cryptography
                 if (IsDetached())
                 {
                     // Datagram should be one or more quic packets
-                    while (buffer.P() > 0)
+                    while (buffer.Remaining() > 0)
                     {
                         // Queue packets whose decryption key is not available yet
-                        if (!auf)
+                        if (!handshakeFinished)
                         {
-                            int headType = QuicPacket.J(buffer);
-                            if (headType == 0xE0 && !atv.HD())
+                            int headType = QuicPacket.PeekHeaderType(buffer);
+                            if (headType == 0xE0 && !tls.HasHandshakeKeys())
                             {
-                                avc.Add(PacketUtil.R(data));
+                                pendingHandshakeDatagrams.Add(PacketUtil.CloneBytes(data));
                                 LogDebug("Queueing handshake packet (" + data.Length + "bytes) for later decryption");
 
                                 break;
                             }
-                            else if (headType == 0x40 && !atv.HJ())
+                            else if (headType == 0x40 && !tls.HasOneRttKeys())
                             {
-                                avd.Add(PacketUtil.R(data));
+                                pendingAppDatagrams.Add(PacketUtil.CloneBytes(data));
                                 LogDebug("Queueing app packet (" + data.Length + "bytes) for later decryption");
 
                                 break;
@@ -423,11 +423,11 @@ namespace App.Cryptography
                         {
                             // A parse failure is reported and ends processing of this datagram.
                             // Packets already handled from it remain applied.
-                            packet = QuicPacket.w(buffer, atv);
+                            packet = QuicPacket.Parse(buffer, tls);
                         }
                         catch (Exception ex)
                         {
-                            HandleError(QuicException.V(ex), "Failed to parse the received packet: " + QuicException.L(ex));
+                            HandleError(ErrorCodeException.GetSocketErrorCode(ex), "Failed to parse the received packet: " + ErrorCodeException.MessageOf(ex));
 
                             break;
                         }
@@ -438,13 +438,13 @@ namespace App.Cryptography
             }
             catch (Exception ex)
             {
-                h(ex);
+                ReportException(ex);
             }
         }
 
         void DoAction(int action)
         {
-            lock (((ConnectionBase) this).R)
+            lock (((ConnectionBase) this).SharedLock)
             {
                 StartTimeout();
 
@@ -461,23 +461,23 @@ namespace App.Cryptography
 
                         ResetState();
 
-                        // The connect deadline defaults to 60000 ms. ConnectionTimeout (auy, in
-                        // seconds) takes precedence, then GetTimeout(). For example, auy = 5 gives
+                        // The connect deadline defaults to 60000 ms. ConnectionTimeout (defaultConnectionTimeout, in
+                        // seconds) takes precedence, then GetTimeout(). For example, defaultConnectionTimeout = 5 gives
                         // 5000 ms.
-                        var deadline = SystemClock.L() + 60000;
+                        var deadline = SystemClock.CurrentTimeMillis() + 60000;
 
-                        if (auy > 0)
+                        if (connectionTimeout > 0)
                         {
-                            deadline = SystemClock.L() + auy * 1000;
+                            deadline = SystemClock.CurrentTimeMillis() + connectionTimeout * 1000;
                         }
                         else if (GetTimeout() > 0)
                         {
-                            deadline = SystemClock.L() + GetTimeout() * 1000;
+                            deadline = SystemClock.CurrentTimeMillis() + GetTimeout() * 1000;
                         }
 
                         // State 1 must be set before SendCryptoData, which builds the first
-                        // Initial based on auc.
-                        auc = 1;
+                        // Initial based on state.
+                        state = 1;
                         // The socket and the sender thread start only on the first connect. On
                         // later connects they are reused.
                         if (!((UdpSocketComponent) this).IsActive())
@@ -489,16 +489,16 @@ namespace App.Cryptography
 
                         SendCryptoData(null);
 
-                        while (!IsConnected() && SystemClock.L() < deadline)
+                        while (!IsConnected() && SystemClock.CurrentTimeMillis() < deadline)
                         {
-                            e();
+                            PumpEvents();
                         }
 
-                        // On timeout the connection stays in its handshake state. The next Connect
-                        // calls ResetState again.
+                        // On timeout the connection stays in its handshake state. The next Disconnect
+                        // calls ResetFlowState again.
                         if (!IsConnected())
                         {
-                            throw new QuicException(201, "Connection timeout");
+                            throw new ErrorCodeException(201, "Connection timeout");
                         }
 
                         LogInfo("Connected to the remote server successfully");
@@ -509,61 +509,61 @@ namespace App.Cryptography
                     {
                         if (!IsConnected())
                         {
-                            throw new QuicException(1006, "Action impossible while not connected.");
+                            throw new ErrorCodeException(1006, "Action impossible while not connected.");
                         }
 
-                        var stream = Y.O(ave);
+                        var stream = streamManager.Get(actionStreamId);
 
                         if (stream == null)
                         {
-                            throw new QuicException(202, "invalid stream id");
+                            throw new ErrorCodeException(202, "invalid stream id");
                         }
 
                         // The looping WriteStream is used unless the call came from
                         // SendStreamDataInternal or GetTimeout() is not positive. The other path
                         // writes once through WriteStreamDirect.
-                        if (!avj && GetTimeout() > 0)
+                        if (!writeDirect && GetTimeout() > 0)
                         {
-                            WriteStream(stream, avf, avg, avh, avi);
+                            WriteStream(stream, actionData, actionOffset, actionLength, actionFin);
                         }
                         else
                         {
-                            WriteStreamDirect(stream, avf, avg, avh, avi);
+                            WriteStreamDirect(stream, actionData, actionOffset, actionLength, actionFin);
                         }
                     }
                         break;
                     case 4:
                     {
-                        LogInfo("Close stream: " + ave + ", Error: " + avk);
+                        LogInfo("Close stream: " + actionStreamId + ", Error: " + resetErrorCode);
 
-                        var stream = Y.O(ave);
+                        var stream = streamManager.Get(actionStreamId);
 
                         if (stream == null)
                         {
-                            throw new QuicException(202, "invalid stream id");
+                            throw new ErrorCodeException(202, "invalid stream id");
                         }
 
-                        if (stream.i())
+                        if (stream.CanReset())
                         {
                             // A stream for which i() is true is reset with the code, and the
                             // method waits until the stream leaves Y.
-                            stream.i(avk);
+                            stream.Reset(resetErrorCode);
 
                             ScheduleStream(stream);
-                            while (Y.O(stream.S()) != null)
+                            while (streamManager.Get(stream.GetId()) != null)
                             {
-                                e();
+                                PumpEvents();
                             }
                         }
 
-                        Y.x(stream.S());
+                        streamManager.Remove(stream.GetId());
                     }
                         break;
                     case 1:
                     {
                         LogInfo("Start to disconnect from the remote server");
 
-                        var closeInfo = new ConnectionCloseInfo(29, 0, "", 0);
+                        var closeInfo = new ConnectionCloseFrame(29, 0, "", 0);
                         Disconnect(true, closeInfo);
 
                         LogInfo("Disconnect from the remote server successfully");
@@ -579,36 +579,36 @@ namespace App.Cryptography
 
             while (true)
             {
-                if (sentLen < length && !stream.a())
+                if (sentLen < length && !stream.IsEnding())
                 {
                     try
                     {
                         ScheduleStream(stream);
 
-                        stream.O(data, offset + sentLen, length - sentLen, fin);
+                        stream.Write(data, offset + sentLen, length - sentLen, fin);
                     }
-                    catch (QuicException ex)
+                    catch (ErrorCodeException ex)
                     {
                         // Code 135 means the stream cannot take more data yet. The loop repeats
                         // e() until stream.L() is true, then counts what N() reports.
-                        if (ex.M() != 135)
+                        if (ex.GetErrorCode() != 135)
                         {
                             throw ex;
                         }
 
-                        while (!stream.L())
+                        while (!stream.CanAcceptData())
                         {
-                            e();
+                            PumpEvents();
                         }
                     }
 
                     // sentLen grows by stream.N() after each attempt. The outer loop ends once
-                    // everything is written, or a() is true, and awx() is false.
-                    sentLen += stream.N();
+                    // everything is written, or a() is true, and HasUnackedData() is false.
+                    sentLen += stream.GetBytesTaken();
                 }
-                else if (stream.awx())
+                else if (stream.HasUnackedData())
                 {
-                    e();
+                    PumpEvents();
                 }
                 else
                 {
@@ -620,14 +620,14 @@ namespace App.Cryptography
         void WriteStreamDirect(QuicStream stream, byte[] data, int offset, int length, bool fin)
         {
             ScheduleStream(stream);
-            stream.O(data, offset, length, fin);
+            stream.Write(data, offset, length, fin);
         }
 
         void Trace(String message)
         {
         }
 
-        void Disconnect(bool localClose, ConnectionCloseInfo closeInfo)
+        void Disconnect(bool localClose, ConnectionCloseFrame closeInfo)
         {
             try
             {
@@ -637,14 +637,14 @@ namespace App.Cryptography
                 {
                     SendPacket(BuildOneRttPacket(closeInfo));
 
-                    auc = 5;
+                    state = 5;
                 }
                 else if (IsConnected())
                 {
                     // When the peer closes while this side is connected, the peer's code and
                     // reason are rethrown. The finally block still tears down the streams,
                     // deactivates the socket and reports the disconnect.
-                    throw new QuicException((int) closeInfo.G, closeInfo.L());
+                    throw new ErrorCodeException((int) closeInfo.ErrorCode, closeInfo.GetPeerCloseMessage());
                 }
                 else
                 {
@@ -653,30 +653,30 @@ namespace App.Cryptography
                     return;
                 }
 
-                // The wait after sending CONNECTION_CLOSE is three times the value atz.N returns
+                // The wait after sending CONNECTION_CLOSE is three times the value rttEstimator.N returns
                 // for the peer parameter n. It is passed 0 before the peer's transport parameters
                 // arrive.
-                long delay = 3L * atz.N(GetPeerTransportParams() == null ? 0 : GetPeerTransportParams().n); // At least 3 times of pto
+                long delay = 3L * rttEstimator.GetProbeTimeout(GetPeerTransportParams() == null ? 0 : GetPeerTransportParams().MaxAckDelay); // At least 3 times of pto
 
-                // auz is in seconds and caps the wait. The default is 3, so any longer delay
-                // becomes 3000 ms. A negative auz removes the cap.
-                if (auz >= 0 && delay > auz * 1000)
+                // maxCloseDelay is in seconds and caps the wait. The default is 3, so any longer delay
+                // becomes 3000 ms. A negative maxCloseDelay removes the cap.
+                if (maxCloseDelay >= 0 && delay > maxCloseDelay * 1000)
                 {
-                    delay = auz * 1000;
+                    delay = maxCloseDelay * 1000;
                 }
 
-                var deadline = delay + SystemClock.L();
+                var deadline = delay + SystemClock.CurrentTimeMillis();
 
-                while (SystemClock.L() < deadline)
+                while (SystemClock.CurrentTimeMillis() < deadline)
                 {
-                    e();
+                    PumpEvents();
                 }
             }
             finally
             {
                 try
                 {
-                    Y.g();
+                    streamManager.RemoveAll();
                 }
                 catch (Exception)
                 {
@@ -691,9 +691,9 @@ namespace App.Cryptography
                 }
 
                 // 7 is the final state after any disconnect path, whether local, remote or failed.
-                auc = 7;
+                state = 7;
 
-                OnDisconnected((int) closeInfo.G, PacketUtil.uY(closeInfo.B));
+                OnDisconnected((int) closeInfo.ErrorCode, PacketUtil.Utf8String(closeInfo.Reason));
             }
         }
 
@@ -706,63 +706,63 @@ namespace App.Cryptography
 
             if (packet is InitialPacket initialPacket)
             {
-                if (packet.f() == 0)
+                if (packet.GetFrameCount() == 0)
                 {
                     LogVerbose("Receive Initial packet without any frames, drop it");
                     return;
                 }
 
-                // After DiscardKeys(0) sets auj, Initial packets are dropped before their frames
+                // After DiscardKeys(0) sets initialKeysDiscarded, Initial packets are dropped before their frames
                 // are read.
-                if (auj)
+                if (initialKeysDiscarded)
                 {
                     LogVerbose("Receive Initial packet after the InitialKey has been discarded, drop it");
                     return;
                 }
 
-                atw.D(initialPacket.M());
+                connectionIds.SetDestinationId(initialPacket.GetSourceId());
             }
             else if (packet is RetryPacket retryPacket)
             {
-                // Only the first RETRY, seen while auc is still 1, is acted on.
-                if (auc != 1)
+                // Only the first RETRY, seen while state is still 1, is acted on.
+                if (state != 1)
                 {
                     HandleError(1002, "Ignore duplicated RETRY packet.");
                     return;
                 }
 
-                var token = retryPacket.O();
-                var integrityTag = retryPacket.E();
+                var retryWithoutTag = retryPacket.GetPseudoPacket();
+                var integrityTag = retryPacket.GetTag();
 
-                var pseudo = atw.y();
-                var pb = atv.R(pseudo, token);
+                var originalDcid = connectionIds.GetOriginalDestinationId();
+                var expectedTag = tls.ComputeRetryTag(originalDcid, retryWithoutTag);
 
                 // If the integrity tag fails, the packet is dropped and the connection continues
                 // in state 1.
-                if (!PacketUtil.BytesEqual(integrityTag, pb))
+                if (!PacketUtil.BytesEqual(integrityTag, expectedTag))
                 {
                     Trace("Failed to verify RETRY INTEGRITY TAG. Abort the connection.");
                     return;
                 }
 
-                // Replacing atx on RETRY also restarts the avu, H and D counters used as packet
+                // Replacing lossRecovery on RETRY also restarts the NextInitialNumber, H and D counters used as packet
                 // numbers.
-                atx = new LossRecovery(this);
+                lossRecovery = new LossRecovery(this);
 
-                atw.D(retryPacket.M());
+                connectionIds.SetDestinationId(retryPacket.GetSourceId());
 
-                // aun becomes the token written into every later Initial by BuildInitialPacket.
-                aun = retryPacket.K();
+                // retryToken becomes the retryWithoutTag written into every later Initial by BuildInitialPacket.
+                retryToken = retryPacket.GetToken();
 
-                // State 2 makes SendCryptoData rebuild the first Initial carrying the new token.
-                auc = 2;
+                // State 2 makes SendCryptoData rebuild the first Initial carrying the new retryWithoutTag.
+                state = 2;
                 SendCryptoData(null);
 
                 return;
             }
             else if (packet is HandshakePacket)
             {
-                if (m)
+                if (handshakeKeysDiscarded)
                 {
                     LogVerbose("Receive Handshake packet after the HandshakeKey has been discarded, drop it");
                     return;
@@ -770,18 +770,18 @@ namespace App.Cryptography
 
                 // Any accepted Handshake packet moves the state to 3, which SendCryptoData expects
                 // for sending Handshake crypto.
-                auc = 3;
+                state = 3;
             }
             else if (packet is VersionNegotiationPacket)
             {
                 HandleError(0, "Version negotiate is not supported, drop the connect");
 
-                throw new QuicException(1999, "Unsupported QUIC version");
+                throw new ErrorCodeException(1999, "Unsupported QUIC version");
             }
 
-            foreach (QuicFrame frame in packet.P())
+            foreach (QuicFrame frame in packet.GetFrames())
             {
-                int frameType = frame.J();
+                int frameType = frame.GetFrameType();
 
                 switch (frameType)
                 {
@@ -790,14 +790,14 @@ namespace App.Cryptography
                         continue;
                     case 2: // ACK
                     {
-                        // An ACK in space 1 sets aug. CanSendData uses aug to allow sending before
+                        // An ACK in space 1 sets handshakeAckReceived. CanSendData uses handshakeAckReceived to allow sending before
                         // HANDSHAKE_DONE.
-                        if (packet.Qp() == 1)
+                        if (packet.GetSpace() == 1)
                         {
-                            aug = true;
+                            handshakeAckReceived = true;
                         }
 
-                        atx.U(packet.Qp(), (AckFrame) frame, SystemClock.L());
+                        lossRecovery.OnAckReceived(packet.GetSpace(), (AckFrame) frame, SystemClock.CurrentTimeMillis());
 
                         continue;
                     }
@@ -808,15 +808,15 @@ namespace App.Cryptography
                     case 4: // RESET_STREAM
                     {
                         ResetStreamFrame resetFrame = (ResetStreamFrame) frame;
-                        QuicStream stream = Y.O(resetFrame.i);
+                        QuicStream stream = streamManager.Get(resetFrame.StreamId);
 
                         if (stream == null)
                         {
-                            HandleError(1001, "Received a RESET_STREAM for an unknow stream: " + resetFrame.i);
+                            HandleError(1001, "Received a RESET_STREAM for an unknow stream: " + resetFrame.StreamId);
                         }
                         else
                         {
-                            stream.R(resetFrame);
+                            stream.OnPeerReset(resetFrame);
                         }
 
                         continue;
@@ -824,33 +824,33 @@ namespace App.Cryptography
                     case 5: // STOP_SENDING
                     {
                         StopSendingFrame stopFrame = (StopSendingFrame) frame;
-                        // atx.b returns the sent packets tied to this stream. They are passed to
-                        // ProcessAckFrames as acknowledged, which updates aua and the stream state
+                        // lossRecovery.b returns the sent packets tied to this stream. They are passed to
+                        // ProcessAckedPackets as acknowledged, which updates congestionWindow and the stream state
                         // for each one.
-                        ObjectList sentPackets = atx.b(stopFrame.s);
-                        QuicStream stream = Y.O(stopFrame.s);
+                        ObjectList sentPackets = lossRecovery.TakeStreamPackets(stopFrame.StreamId);
+                        QuicStream stream = streamManager.Get(stopFrame.StreamId);
 
                         if (stream == null)
                         {
-                            HandleError(1001, "Received a STOP_SENDING for an unknow stream: " + stopFrame.s);
+                            HandleError(1001, "Received a STOP_SENDING for an unknow stream: " + stopFrame.StreamId);
 
                             continue;
                         }
 
-                        ProcessAckFrames(sentPackets);
+                        ProcessAckedPackets(sentPackets);
 
-                        stream.b(stopFrame);
+                        stream.OnStopSending(stopFrame);
 
-                        // Unscheduling on STOP_SENDING clears both auh and s, keeping them in
+                        // Unscheduling on STOP_SENDING clears both scheduledStreamIds and s, keeping them in
                         // step.
-                        auh.Remove(stream.S());
-                        for (var i = 0; i < s.Count; i++)
+                        scheduledStreamIds.Remove(stream.GetId());
+                        for (var i = 0; i < scheduledStreams.Count; i++)
                         {
-                            var pending = (QuicStream) s[i];
+                            var pending = (QuicStream) scheduledStreams[i];
 
-                            if (pending.S() == stream.S())
+                            if (pending.GetId() == stream.GetId())
                             {
-                                s.RemoveAt(i);
+                                scheduledStreams.RemoveAt(i);
 
                                 break;
                             }
@@ -864,11 +864,11 @@ namespace App.Cryptography
 
                         if ((packet is InitialPacket) || (packet is HandshakePacket))
                         {
-                            CryptoStreamBuffer cryptoBuffer = packet is InitialPacket ? ava : avb;
+                            CryptoStreamBuffer cryptoBuffer = packet is InitialPacket ? initialCrypto : handshakeCrypto;
                             // A result of -1 means a duplicate and 1 means data arrived ahead of a
                             // gap. Both leave the TLS session untouched until contiguous bytes are
                             // available.
-                            int result = cryptoBuffer.U(cryptoFrame.s, cryptoFrame.B);
+                            int result = cryptoBuffer.Store(cryptoFrame.Offset, cryptoFrame.Data);
                             if (result == -1)
                             {
                                 LogVerbose("Duplicated Crypto frame: " + cryptoFrame);
@@ -879,13 +879,13 @@ namespace App.Cryptography
                             }
                             else
                             {
-                                byte[] cryptoData = cryptoBuffer.i();
-                                atv.J(cryptoData);
+                                byte[] cryptoData = cryptoBuffer.TakeReady();
+                                tls.ReceiveCryptoData(cryptoData);
 
                                 // OnKeyAvailable(1) runs once all Initial crypto bytes have been
-                                // read, that is, when ava.M() equals the length just returned.
+                                // read, that is, when initialCrypto.M() equals the length just returned.
                                 // This replays the queued Handshake datagrams.
-                                if (packet is InitialPacket && ava.M() == cryptoData.Length)
+                                if (packet is InitialPacket && initialCrypto.GetDeliveredLength() == cryptoData.Length)
                                 {
                                     OnKeyAvailable(1);
                                 }
@@ -893,7 +893,7 @@ namespace App.Cryptography
                                 if (packet is HandshakePacket)
                                 {
                                     // Crypto data from a Handshake packet applies the peer
-                                    // transport parameters. Those parameters set auk, the flow
+                                    // transport parameters. Those parameters set idleTimeoutMs, the flow
                                     // window and the stream limits.
                                     ApplyPeerTransportParams();
                                 }
@@ -930,56 +930,56 @@ namespace App.Cryptography
                     case 15:
                     {
                         StreamFrame streamFrame = (StreamFrame) frame;
-                        QuicStream stream = Y.O(streamFrame.t);
+                        QuicStream stream = streamManager.Get(streamFrame.StreamId);
 
                         if (stream == null)
                         {
                             // This stream may be a closed, check the sequence number
-                            if (Y.a(streamFrame.t))
+                            if (streamManager.IsClosed(streamFrame.StreamId))
                             {
-                                LogVerbose("Recv STREAM frame for an old stream: " + streamFrame.t + ", ignore it");
+                                LogVerbose("Recv STREAM frame for an old stream: " + streamFrame.StreamId + ", ignore it");
 
                                 continue;
                             }
 
-                            LogVerbose("Open stream: " + streamFrame.t);
+                            LogVerbose("Open stream: " + streamFrame.StreamId);
 
-                            stream = Y.t(streamFrame.t);
+                            stream = streamManager.AcceptRemoteStream(streamFrame.StreamId);
                             if (stream == null)
                             {
-                                LogVerbose("Cannot create the stream for '" + streamFrame.t + "'");
+                                LogVerbose("Cannot create the stream for '" + streamFrame.StreamId + "'");
 
                                 continue;
                             }
                         }
 
-                        if (!(streamFrame.N() && streamFrame.L != 0))
+                        if (!(streamFrame.IsOffsetPresent() && streamFrame.Offset != 0))
                         {
-                            OnStreamReset(streamFrame.t);
+                            OnStreamOpened(streamFrame.StreamId);
                         }
 
-                        if (streamFrame.x.Length > 0)
+                        if (streamFrame.Data.Length > 0)
                         {
-                            byte[] received = stream.M(streamFrame);
+                            byte[] received = stream.Receive(streamFrame);
                             if (received != null)
                             {
-                                OnStreamData(streamFrame.t, received, 0, received.Length);
+                                OnStreamData(streamFrame.StreamId, received, 0, received.Length);
                             }
 
                             // The receive window is credited with the payload length after the
                             // data has been handed to OnStreamData.
-                            stream.E().UpdateReceiveWindow(streamFrame.x.Length);
+                            stream.GetFlowControl().UpdateReceiveWindow(streamFrame.Data.Length);
                         }
 
-                        // The frame with the FIN bit, or the data that fills the last gap before it,
+                        // The frame with the FIN writable, or the data that fills the last gap before it,
                         // closes and removes the stream when c() reports 3.
-                        if (streamFrame.S() || streamFrame.x.Length > 0)
+                        if (streamFrame.IsFin() || streamFrame.Data.Length > 0)
                         {
-                            if (stream.c() == 3)
+                            if (stream.GetState() == 3)
                             {
-                                OnStreamClosed(streamFrame.t);
+                                OnStreamClosed(streamFrame.StreamId);
 
-                                Y.x(streamFrame.t);
+                                streamManager.Remove(streamFrame.StreamId);
                             }
                         }
 
@@ -988,23 +988,23 @@ namespace App.Cryptography
                     case 16: // MAX_DATA
                     {
                         MaxDataFrame maxDataFrame = (MaxDataFrame) frame;
-                        aub.L(maxDataFrame.t);
+                        flowControl.UpdateSendLimit(maxDataFrame.Maximum);
 
                         continue;
                     }
                     case 17: // MAX_STREAM_DATA
                     {
                         MaxStreamDataFrame maxStreamDataFrame = (MaxStreamDataFrame) frame;
-                        QuicStream stream = Y.O(maxStreamDataFrame.p);
+                        QuicStream stream = streamManager.Get(maxStreamDataFrame.StreamId);
 
                         if (stream == null)
                         {
-                            HandleError(1001, "Received a MAX_STREAM_DATA for an unknow stream: " + maxStreamDataFrame.p);
+                            HandleError(1001, "Received a MAX_STREAM_DATA for an unknow stream: " + maxStreamDataFrame.StreamId);
 
                             continue;
                         }
 
-                        stream.E().L(maxStreamDataFrame.K);
+                        stream.GetFlowControl().UpdateSendLimit(maxStreamDataFrame.Maximum);
 
                         continue;
                     }
@@ -1013,9 +1013,9 @@ namespace App.Cryptography
                         MaxStreamsFrame maxStreamsFrame = (MaxStreamsFrame) frame;
 
                         // MAX_STREAMS values that do not raise the current limit are ignored.
-                        if (maxStreamsFrame.p > Y.c())
+                        if (maxStreamsFrame.Maximum > streamManager.GetPeerMaxBidi())
                         {
-                            Y.R(maxStreamsFrame.p);
+                            streamManager.SetPeerMaxBidi(maxStreamsFrame.Maximum);
                         }
                         else
                         {
@@ -1030,9 +1030,9 @@ namespace App.Cryptography
 
                         // Type 19 follows the same rule against Y.E() and updates the limit
                         // through Y.q.
-                        if (maxStreamsFrame.p > Y.E())
+                        if (maxStreamsFrame.Maximum > streamManager.GetPeerMaxUni())
                         {
-                            Y.q(maxStreamsFrame.p);
+                            streamManager.SetPeerMaxUni(maxStreamsFrame.Maximum);
                         }
                         else
                         {
@@ -1043,8 +1043,8 @@ namespace App.Cryptography
                     }
                     case 20: // DATA_BLOCKED
                     {
-                        // A MAX_DATA update is queued only when aub.R() is true.
-                        if (aub.R())
+                        // A MAX_DATA update is queued only when flowControl.R() is true.
+                        if (flowControl.IsReceiveUpdateDue())
                         {
                             SendFlowControlUpdate(false, -1);
                         }
@@ -1058,24 +1058,24 @@ namespace App.Cryptography
                     case 21: // STREAM_DATA_BLOCKED
                     {
                         StreamDataBlockedFrame blockedFrame = (StreamDataBlockedFrame) frame;
-                        QuicStream stream = Y.O(blockedFrame.x);
+                        QuicStream stream = streamManager.Get(blockedFrame.StreamId);
 
                         if (stream == null)
                         {
-                            HandleError(1001, "Received a STREAM_DATA_BLOCKED for an unknow stream: " + blockedFrame.x);
+                            HandleError(1001, "Received a STREAM_DATA_BLOCKED for an unknow stream: " + blockedFrame.StreamId);
 
                             continue;
                         }
 
                         // A per-stream MAX_STREAM_DATA update is queued only when that stream's
                         // window reports it needs one.
-                        if (stream.E().R())
+                        if (stream.GetFlowControl().IsReceiveUpdateDue())
                         {
-                            SendFlowControlUpdate(true, blockedFrame.x);
+                            SendFlowControlUpdate(true, blockedFrame.StreamId);
                         }
                         else
                         {
-                            LogVerbose("Received a STREAM_DATA_BLOCKED frame for stream: " + blockedFrame.x + ", but the receive window is large enough, ignore it");
+                            LogVerbose("Received a STREAM_DATA_BLOCKED frame for stream: " + blockedFrame.StreamId + ", but the receive window is large enough, ignore it");
                         }
 
                         continue;
@@ -1088,7 +1088,7 @@ namespace App.Cryptography
                     case 24: // NEW_CONNECTION_ID
                     {
                         NewConnectionIdFrame newIdFrame = (NewConnectionIdFrame) frame;
-                        atw.D(newIdFrame.s, newIdFrame.G);
+                        connectionIds.AddPeerId(newIdFrame.Sequence, newIdFrame.ConnectionId);
 
                         continue;
                     }
@@ -1107,7 +1107,7 @@ namespace App.Cryptography
                     case 28: // CONNECTION_CLOSE
                     case 29:
                     {
-                        ConnectionCloseInfo closeFrame = (ConnectionCloseInfo) frame;
+                        ConnectionCloseFrame closeFrame = (ConnectionCloseFrame) frame;
                         // Disconnect(false, ...) throws while connected, so frames after a
                         // CONNECTION_CLOSE are not processed.
                         Disconnect(false, closeFrame);
@@ -1122,9 +1122,9 @@ namespace App.Cryptography
                             // DoAction.
                             MarkHandshakeFinished();
 
-                            auc = 4;
+                            state = 4;
 
-                            OnConnectionClosed(0, "OK");
+                            OnConnected(0, "OK");
                         }
                         else
                         {
@@ -1137,15 +1137,15 @@ namespace App.Cryptography
                 }
             }
 
-            // aty.x records the packet only after all of its frames have been handled.
-            aty.x(packet);
+            // ackTracker.x records the packet only after all of its frames have been handled.
+            ackTracker.OnPacketReceived(packet);
 
-            // Every processed packet restarts the idle period. It also sets aul, which lets the
+            // Every processed packet restarts the idle period. It also sets lastReceiveTime, which lets the
             // next qualifying send in SendPacket restart it once more.
-            if (auk > 0)
+            if (idleTimeoutMs > 0)
             {
-                aum = SystemClock.L();
-                aul = aum;
+                idleStart = SystemClock.CurrentTimeMillis();
+                lastReceiveTime = idleStart;
             }
         }
 
@@ -1182,58 +1182,58 @@ namespace App.Cryptography
 
         public bool ShouldLogCongestion()
         {
-            return LogLevel >= 3 && n;
+            return LogLevel >= 3 && logCongestionControl;
         }
 
         public bool ShouldLogFlowControl()
         {
-            return LogLevel >= 3 && aut;
+            return LogLevel >= 3 && logFlowControl;
         }
 
         public bool ShouldLogRtt()
         {
-            return LogLevel >= 3 && auu;
+            return LogLevel >= 3 && logRtt;
         }
 
         public bool ShouldLogLossDetection()
         {
-            return LogLevel >= 3 && auv;
+            return LogLevel >= 3 && logLossDetection;
         }
 
         public bool ShouldLogReceivedPackets()
         {
-            return LogLevel >= 3 && auw;
+            return LogLevel >= 3 && logReceivedPackets;
         }
 
         void StartSenderThread()
         {
-            aud = new System.Threading.Thread(new System.Threading.ThreadStart(RunSender));
-            aud.IsBackground = base.H;
-            aud.Name = "QUIC-Sender-Thread";
-            aud.Start();
+            senderThread = new System.Threading.Thread(new System.Threading.ThreadStart(RunSender));
+            senderThread.IsBackground = base.UseBackgroundThreads;
+            senderThread.Name = "QUIC-Sender-Thread";
+            senderThread.Start();
         }
 
         void StopSenderThread()
         {
-            // Setting auc to 0 ends RunSender's loop. The method then repeats e() under the lock
-            // until RunSender clears aud on exit.
-            auc = 0;
+            // Setting state to 0 ends RunSender's loop. The method then repeats e() under the lock
+            // until RunSender clears senderThread on exit.
+            state = 0;
 
-            lock (((ConnectionBase) this).R)
+            lock (((ConnectionBase) this).SharedLock)
             {
-                while (aud != null)
+                while (senderThread != null)
                 {
-                    e();
+                    PumpEvents();
                 }
             }
         }
 
         void RunSender()
         {
-            // The sender runs until StopSenderThread sets auc to 0.
-            while (auc != 0)
+            // The sender runs until StopSenderThread sets state to 0.
+            while (state != 0)
             {
-                lock (((ConnectionBase) this).R)
+                lock (((ConnectionBase) this).SharedLock)
                 {
                     QueueBlockedFrames();
                     QueueAckFrames();
@@ -1241,9 +1241,9 @@ namespace App.Cryptography
 
                     var sent = false;
 
-                    // aue is a one-shot probe request from RequestProbe. The values 1, 2 and 3
+                    // probeRequest is a one-shot probe request from RequestProbe. The values 1, 2 and 3
                     // force a send in space 0, 1 or 2. Any other value runs the normal pass.
-                    switch (aue)
+                    switch (probeRequest)
                     {
                         case 0:
                             // Because of the short-circuit ||, at most one space sends per pass,
@@ -1251,7 +1251,7 @@ namespace App.Cryptography
                             sent = SendForSpace(0, false);
                             sent = sent || SendForSpace(1, false);
 
-                            if (auf)
+                            if (handshakeFinished)
                             {
                                 sent = sent || SendForSpace(2, false);
                             }
@@ -1274,16 +1274,16 @@ namespace App.Cryptography
                             break;
                     }
 
-                    // Resetting aue here means a probe request is served by exactly one pass.
-                    aue = 0;
+                    // Resetting probeRequest here means a probe request is served by exactly one pass.
+                    probeRequest = 0;
 
                     // Keep-alive applies only when nothing else was sent in this pass, an idle
-                    // timeout is negotiated and KeepAlive is on. For example, with auk = 30000 a
-                    // forced app-space send starts once fewer than 1000 ms remain before aum +
+                    // timeout is negotiated and KeepAlive is on. For example, with idleTimeoutMs = 30000 a
+                    // forced app-space send starts once fewer than 1000 ms remain before idleStart +
                     // 30000.
-                    if (!sent && auk > 0 && aum > 0 && aus)
+                    if (!sent && idleTimeoutMs > 0 && idleStart > 0 && keepAlive)
                     {
-                        var remaining = auk + aum - SystemClock.L();
+                        var remaining = idleTimeoutMs + idleStart - SystemClock.CurrentTimeMillis();
                         if (remaining > 0 && remaining < 1000)
                         {
                             sent = SendForSpace(2, true);
@@ -1297,36 +1297,36 @@ namespace App.Cryptography
                         {
                             // Waiting on the shared lock object lets DoAction and the receive path
                             // run between sender passes.
-                            DictionaryUtil.c(((ConnectionBase) this).R, wait);
+                            DictionaryUtil.c(((ConnectionBase) this).SharedLock, wait);
                         }
                     }
                 }
             }
 
             LogDebug("Sender thread exited.");
-            // Clearing aud is what releases StopSenderThread.
-            aud = null;
+            // Clearing senderThread is what releases StopSenderThread.
+            senderThread = null;
         }
 
         int GetSenderWaitTime()
         {
-            if (!auf)
+            if (!handshakeFinished)
             {
                 // Returning 0 before the handshake finishes keeps the handshake sender polling
                 // without waiting.
                 return 0;
             }
 
-            // A value of 0 from aty.M() means no reference time yet, so the full 20 ms is used.
-            long last = aty.M();
+            // A value of 0 from ackTracker.M() means no reference time yet, so the full 20 ms is used.
+            long last = ackTracker.GetLastReceiveTime();
             if (last == 0)
             {
                 return 20;
             }
 
-            // The sender waits at most 20 ms, and less when the time since aty.M() is shorter.
+            // The sender waits at most 20 ms, and less when the time since ackTracker.M() is shorter.
             // Before the handshake finishes the wait is 0, so the loop runs again at once.
-            return (int) System.Math.Min(20, SystemClock.L() - last);
+            return (int) System.Math.Min(20, SystemClock.CurrentTimeMillis() - last);
         }
 
         bool SendForSpace(int space, bool force)
@@ -1365,16 +1365,16 @@ namespace App.Cryptography
         {
             AckFrame ackFrame = null;
 
-            // Only the most recently queued ACK frame is taken. Other queued frames stay in aui.
-            for (int i = aui.Count - 1; i >= 0; i--)
+            // Only the most recently queued ACK frame is taken. Other queued frames stay in pendingFrames.
+            for (int i = pendingFrames.Count - 1; i >= 0; i--)
             {
-                QuicFrame frame = (QuicFrame) aui[i];
+                QuicFrame frame = (QuicFrame) pendingFrames[i];
 
                 if (frame is AckFrame)
                 {
                     ackFrame = (AckFrame) frame;
 
-                    aui.RemoveAt(i);
+                    pendingFrames.RemoveAt(i);
 
                     break;
                 }
@@ -1394,7 +1394,7 @@ namespace App.Cryptography
         bool SendHandshakeSpace(int space, bool force)
         {
             // A packet already waiting in e for this space is sent before any PTO resend is built.
-            var index = FindPacketIndex(e, space);
+            var index = FindPacketIndex(queuedPackets, space);
 
             if (index < 0)
             {
@@ -1403,18 +1403,18 @@ namespace App.Cryptography
                     return false;
                 }
 
-                // With nothing queued, a forced send resends a packet from atx.P(space) under a
-                // new packet number. If atx.P returns null, there is nothing to resend.
-                var info = atx.P(space);
+                // With nothing queued, a forced send resends a packet from lossRecovery.P(space) under a
+                // new packet number. If lossRecovery.P returns null, there is nothing to resend.
+                var info = lossRecovery.GetProbeCandidate(space);
                 if (info == null)
                 {
                     return false;
                 }
 
                 // The new packet is appended at index e.Count, so the lookup below picks it up.
-                index = e.Count;
+                index = queuedPackets.Count;
 
-                var frames = info.O().P();
+                var frames = info.GetPacket().GetFrames();
                 // Only the last ACK frame is removed from the old frames, so the resent packet
                 // does not repeat that ACK.
                 for (var i = frames.Count - 1; i >= 0; i--)
@@ -1439,14 +1439,14 @@ namespace App.Cryptography
 
                 if (ShouldLogLossDetection())
                 {
-                    LogDebug("PTO timeout during handshake, resent an unacked packet: " + info.O());
+                    LogDebug("PTO timeout during handshake, resent an unacked packet: " + info.GetPacket());
                 }
 
-                e.Add(resend);
+                queuedPackets.Add(resend);
             }
 
-            var packet = (QuicPacket) e[index];
-            e.RemoveAt(index);
+            var packet = (QuicPacket) queuedPackets[index];
+            queuedPackets.RemoveAt(index);
 
             SendPacket(packet);
 
@@ -1469,13 +1469,13 @@ namespace App.Cryptography
         OneRttPacket CollectAppPacket()
         {
             // Each 1-RTT packet carries at most 1200 bytes of frames, and less when the window
-            // from aua.y() is smaller.
-            var availableCwnd = 1200;
+            // from congestionWindow.y() is smaller.
+            var maxBytes = 1200;
 
-            int mtu = 0;
+            int usedBytes = 0;
             ObjectList frames = new ObjectList();
 
-            var congestWindow = aua.y();
+            var congestWindow = congestionWindow.GetAvailable();
             var congested = false;
             if (congestWindow <= 0)
             {
@@ -1483,57 +1483,57 @@ namespace App.Cryptography
                 // acknowledgements still flow while data is held back.
                 congested = true;
             }
-            else if (congestWindow < availableCwnd)
+            else if (congestWindow < maxBytes)
             {
-                availableCwnd = (int) congestWindow;
+                maxBytes = (int) congestWindow;
             }
 
             // The loop walks backwards so that RemoveAt(i) does not shift entries it has not
             // visited yet. As a result, frames queued most recently go first.
-            for (var i = aui.Count - 1; i >= 0; i--)
+            for (var i = pendingFrames.Count - 1; i >= 0; i--)
             {
-                QuicFrame frame = (QuicFrame) aui[i];
+                QuicFrame frame = (QuicFrame) pendingFrames[i];
                 if (congested && !(frame is AckFrame))
                 {
                     continue;
                 }
 
-                var size = frame.t();
+                var size = frame.GetEncodedSize();
                 // The first frame that does not fit ends the loop. Older frames stay queued for a
                 // later packet.
-                if ((mtu + size) > availableCwnd)
+                if ((usedBytes + size) > maxBytes)
                 {
                     break;
                 }
 
                 frames.Add(frame);
-                mtu += size;
+                usedBytes += size;
 
-                aui.RemoveAt(i);
+                pendingFrames.RemoveAt(i);
                 if (congested)
                 {
                     break;
                 }
             }
 
-            // Stream data is added only when aub.Qm() allows more bytes, the window is open and
+            // Stream data is added only when flowControl.GetSendCredit() allows more bytes, the window is open and
             // streams are scheduled.
-            if (aub.Qm() > 0 && !congested && s.Count > 0)
+            if (flowControl.GetSendCredit() > 0 && !congested && scheduledStreams.Count > 0)
             {
                 // 128 bytes stay reserved, so no new stream frame starts once less than 128 bytes
                 // of room remain. For example, with 1200 available and 1100 used, the loop stops.
                 var overhead = 128;
-                while ((overhead + mtu) <= availableCwnd)
+                while ((overhead + usedBytes) <= maxBytes)
                 {
                     // The first stream that has send data
                     int index = 0;
-                    var stream = (QuicStream) s[index];
-                    if (stream.E().Qm() == 0)
+                    var stream = (QuicStream) scheduledStreams[index];
+                    if (stream.GetFlowControl().GetSendCredit() == 0)
                     {
-                        while (++index < s.Count)
+                        while (++index < scheduledStreams.Count)
                         {
-                            stream = (QuicStream) s[index];
-                            if (stream.E().Qm() == 0)
+                            stream = (QuicStream) scheduledStreams[index];
+                            if (stream.GetFlowControl().GetSendCredit() == 0)
                             {
                                 continue;
                             }
@@ -1542,54 +1542,54 @@ namespace App.Cryptography
                         }
                     }
 
-                    if (index >= s.Count)
+                    if (index >= scheduledStreams.Count)
                     {
                         break;
                     }
 
                     // The chosen stream leaves the queue. It is appended at the back only if it
                     // still has work, which rotates the streams.
-                    s.RemoveAt(index);
+                    scheduledStreams.RemoveAt(index);
 
-                    var limit = availableCwnd - mtu;
-                    var streamFrame = stream.a(limit);
+                    var limit = maxBytes - usedBytes;
+                    var streamFrame = stream.NextFrame(limit);
 
                     if (streamFrame != null)
                     {
                         frames.Add(streamFrame);
-                        mtu += streamFrame.t();
+                        usedBytes += streamFrame.GetEncodedSize();
                     }
-                    else if (stream.a())
+                    else if (stream.IsEnding())
                     {
                         // A stream with no data frame left but a true a() gets its closing frames
                         // sent and is then reported closed and removed.
-                        var closingFrames = stream.D();
+                        var closingFrames = stream.GetClosingFrames();
 
                         for (var i = 0; i < closingFrames.Count; i++)
                         {
                             var f = (QuicFrame) closingFrames[i];
 
                             frames.Add(f);
-                            mtu += f.t();
+                            usedBytes += f.GetEncodedSize();
                         }
 
-                        OnStreamClosed(stream.S());
-                        Y.x(stream.S());
+                        OnStreamClosed(stream.GetId());
+                        streamManager.Remove(stream.GetId());
                     }
 
                     // A stream stays scheduled while a() is false and M() is true, or while a() is
-                    // true and it just produced a frame. Otherwise its auh entry is dropped so
+                    // true and it just produced a frame. Otherwise its scheduledStreamIds entry is dropped so
                     // that ScheduleStream can add it again later.
-                    if ((!stream.a() && stream.M()) || (stream.a() && streamFrame != null))
+                    if ((!stream.IsEnding() && stream.HasDataToSend()) || (stream.IsEnding() && streamFrame != null))
                     {
-                        s.Add(stream);
+                        scheduledStreams.Add(stream);
                     }
                     else
                     {
-                        auh.Remove(stream.S());
+                        scheduledStreamIds.Remove(stream.GetId());
                     }
 
-                    if (s.Count <= 0)
+                    if (scheduledStreams.Count <= 0)
                     {
                         break;
                     }
@@ -1635,17 +1635,17 @@ namespace App.Cryptography
 
         void QueueBlockedFrames()
         {
-            if (aub.b())
+            if (flowControl.IsNewlyBlocked())
             {
-                QueuePendingFrame(new DataBlockedFrame(aub.M()));
+                QueuePendingFrame(new DataBlockedFrame(flowControl.GetSendLimit()));
             }
 
-            for (var i = 0; i < s.Count; i++)
+            for (var i = 0; i < scheduledStreams.Count; i++)
             {
-                var stream = (QuicStream) s[i];
-                if (stream.E().b())
+                var stream = (QuicStream) scheduledStreams[i];
+                if (stream.GetFlowControl().IsNewlyBlocked())
                 {
-                    var frame = new StreamDataBlockedFrame(stream.S(), stream.E().M());
+                    var frame = new StreamDataBlockedFrame(stream.GetId(), stream.GetFlowControl().GetSendLimit());
                     QueuePendingFrame(frame);
                 }
             }
@@ -1653,25 +1653,25 @@ namespace App.Cryptography
 
         void QueueAckFrames()
         {
-            if (!auf)
+            if (!handshakeFinished)
             {
                 // Before the handshake finishes, Initial and Handshake ACKs become standalone
                 // packets in e. An app-space ACK is always queued as a frame instead.
-                var first = aty.O(0, true);
+                var first = ackTracker.BuildAckFrame(0, true);
                 if (first != null)
                 {
-                    // aty.O is called with true here, as in SendCryptoData and BuildOneRttPacket.
-                    e.Add(BuildInitialAckPacket((QuicFrame) first));
+                    // ackTracker.O is called with true here, as in SendCryptoData and BuildOneRttPacket.
+                    queuedPackets.Add(BuildInitialAckPacket((QuicFrame) first));
                 }
 
-                var second = aty.O(1, true);
+                var second = ackTracker.BuildAckFrame(1, true);
                 if (second != null)
                 {
-                    e.Add(BuildHandshakeAckPacket(second));
+                    queuedPackets.Add(BuildHandshakeAckPacket(second));
                 }
             }
 
-            var appPendingFrame = aty.O(2, true);
+            var appPendingFrame = ackTracker.BuildAckFrame(2, true);
             if (appPendingFrame != null)
             {
                 QueuePendingFrame(appPendingFrame);
@@ -1680,11 +1680,11 @@ namespace App.Cryptography
 
         void CheckLossTimer()
         {
-            // atx.J is a time in clock milliseconds. A value of 0 or less means no loss timer is
+            // lossRecovery.J is a time in clock milliseconds. A value of 0 or less means no loss timer is
             // set.
-            if (atx.J > 0 && SystemClock.L() > atx.J)
+            if (lossRecovery.TimerDeadline > 0 && SystemClock.CurrentTimeMillis() > lossRecovery.TimerDeadline)
             {
-                atx.b();
+                lossRecovery.OnTimerFired();
             }
         }
 
@@ -1692,23 +1692,23 @@ namespace App.Cryptography
         {
             QuicPacket packet = null;
 
-            switch (auc)
+            switch (state)
             {
                 case 1:
                 case 2:
                 {
                     var frames = new ObjectList();
 
-                    this.q.I = atw.D();
-                    LogVerbose("Transport Parameter: " + this.q);
+                    this.localParameters.InitialSourceConnectionId = connectionIds.GetSourceId();
+                    LogVerbose("Transport Parameter: " + this.localParameters);
 
-                    var pb = atv.L(this.q);
+                    var clientHello = tls.BuildClientHello(this.localParameters);
 
-                    var cryptoFrame = new CryptoFrame(0, pb);
+                    var cryptoFrame = new CryptoFrame(0, clientHello);
 
                     frames.Add(cryptoFrame);
 
-                    var ackFrame = aty.O(0, true);
+                    var ackFrame = ackTracker.BuildAckFrame(0, true);
                     if (ackFrame != null)
                     {
                         frames.Add(ackFrame);
@@ -1717,13 +1717,13 @@ namespace App.Cryptography
                     // Padding brings the frames to 1200 bytes in total. For example, a 300-byte
                     // crypto payload plus a 20-byte ACK gives 1200 - 300 - 20 = 880 padding bytes.
                     // This branch runs for state 1 and state 2, so a RETRY causes the Initial to
-                    // be rebuilt with the new token.
-                    frames.Add(new PaddingFrame(1200 - pb.Length - (ackFrame == null ? 0 : ackFrame.t())));
+                    // be rebuilt with the new retryWithoutTag.
+                    frames.Add(new PaddingFrame(1200 - clientHello.Length - (ackFrame == null ? 0 : ackFrame.GetEncodedSize())));
 
                     var initialPacket = BuildInitialPacket(frames);
 
-                    atv.D(initialPacket.b());
-                    e.Add(initialPacket);
+                    tls.DeriveInitialKeys(initialPacket.GetDestinationId());
+                    queuedPackets.Add(initialPacket);
                 }
                     break;
                 case 3:
@@ -1734,18 +1734,18 @@ namespace App.Cryptography
 
                     frames.Add(cryptoFrame);
 
-                    var ackFrame = aty.O(1, true);
+                    var ackFrame = ackTracker.BuildAckFrame(1, true);
                     if (ackFrame != null)
                     {
                         frames.Add(ackFrame);
                     }
 
                     // The Handshake packet is padded to 1200 bytes like the Initial. This uses
-                    // data.Length, so data must not be null when auc is 3.
-                    frames.Add(new PaddingFrame(1200 - data.Length - (ackFrame == null ? 0 : ackFrame.t())));
+                    // data.Length, so data must not be null when state is 3.
+                    frames.Add(new PaddingFrame(1200 - data.Length - (ackFrame == null ? 0 : ackFrame.GetEncodedSize())));
 
                     var handshakePacket = BuildHandshakePacket(frames);
-                    e.Add(handshakePacket);
+                    queuedPackets.Add(handshakePacket);
 
                     if (IsDetached())
                     {
@@ -1759,10 +1759,10 @@ namespace App.Cryptography
                 {
                     var appPacket = new OneRttPacket();
                     {
-                        appPacket.g(atw.V());
-                        appPacket.w(atx.D++);
+                        appPacket.SetDestinationId(connectionIds.GetDestinationId());
+                        appPacket.SetPacketNumber(lossRecovery.NextAppNumber++);
 
-                        appPacket.g(atw.V());
+                        appPacket.SetDestinationId(connectionIds.GetDestinationId());
                     }
                     packet = appPacket;
                     SendPacket(packet);
@@ -1777,22 +1777,22 @@ namespace App.Cryptography
             {
                 // G is one 1500-byte buffer shared by every send. It is reset and refilled for
                 // each packet.
-                G.As();
-                packet.o(G, atv);
+                sendBuffer.Reset();
+                packet.Encode(sendBuffer, tls);
 
-                // atx.N records the packet before it reaches the wire or the router.
-                atx.N(packet);
+                // lossRecovery.N records the packet before it reaches the wire or the router.
+                lossRecovery.OnPacketSent(packet);
 
                 if (GetLogLevel() >= 2)
                 {
                     LogVerbose("==>" + packet);
                 }
 
-                if (ats != null)
+                if (packetRouter != null)
                 {
-                    byte[] encoded = G.g();
+                    byte[] encoded = sendBuffer.ToArray();
 
-                    ats.HandlePacket(encoded, GetRemoteHostName(), GetLocalPort());
+                    packetRouter.SendPacketTo(encoded, GetRemoteHostName(), GetLocalPort());
                 }
                 else
                 {
@@ -1803,33 +1803,33 @@ namespace App.Cryptography
                         {
                             // After a send fails with 135, K stays false until OnReadyToSend sets
                             // it. Only then is the same buffer sent again.
-                            while (!K)
+                            while (!socketWritable)
                             {
-                                e();
+                                PumpEvents();
                             }
 
-                            SendBytes(((IBufferView) G).U(), 0, G.w());
+                            SendBytes(((IBufferView) sendBuffer).GetArray(), 0, sendBuffer.WrittenLength());
 
                             break;
                         }
-                        catch (QuicException ex)
+                        catch (ErrorCodeException ex)
                         {
-                            if (ex.M() != 135)
+                            if (ex.GetErrorCode() != 135)
                             {
                                 throw ex;
                             }
 
-                            K = false;
+                            socketWritable = false;
                         }
                     }
                 }
 
                 // Only the first send for which packet.O() is true after a receive restarts the
-                // idle clock. Setting aul to 0 stops later sends from pushing it further.
-                if (aul > 0 && packet.O())
+                // idle clock. Setting lastReceiveTime to 0 stops later sends from pushing it further.
+                if (lastReceiveTime > 0 && packet.IsAckEliciting())
                 {
-                    aum = SystemClock.L();
-                    aul = 0;
+                    idleStart = SystemClock.CurrentTimeMillis();
+                    lastReceiveTime = 0;
                 }
             }
             catch (Exception)
@@ -1893,7 +1893,7 @@ namespace App.Cryptography
 
             // A standalone Initial ACK is padded to the same 1200-byte total. For example, a
             // 25-byte ACK gets 1175 padding bytes.
-            frames.Add(new PaddingFrame(1200 - ackFrame.t()));
+            frames.Add(new PaddingFrame(1200 - ackFrame.GetEncodedSize()));
 
             var packet = BuildInitialPacket(frames);
             return packet;
@@ -1903,21 +1903,21 @@ namespace App.Cryptography
         {
             InitialPacket packet = new InitialPacket();
             {
-                packet.w(att);
+                packet.SetVersion(version);
 
-                packet.D(atw.D());
-                packet.J(atw.V());
+                packet.SetSourceId(connectionIds.GetSourceId());
+                packet.SetDestinationId(connectionIds.GetDestinationId());
 
-                ((QuicPacket) packet).w(atx.avu++);
+                ((QuicPacket) packet).SetPacketNumber(lossRecovery.NextInitialNumber++);
 
-                packet.i(aun);
+                packet.SetToken(retryToken);
             }
 
             for (var i = 0; i < frames.Count; i++)
             {
                 var f = (QuicFrame) frames[i];
 
-                ((QuicPacket) packet).D(f);
+                ((QuicPacket) packet).AddFrame(f);
             }
 
             return packet;
@@ -1936,22 +1936,22 @@ namespace App.Cryptography
         {
             HandshakePacket packet = new HandshakePacket();
             {
-                packet.w(att);
+                packet.SetVersion(version);
 
-                packet.D(atw.D());
-                packet.J(atw.V());
+                packet.SetSourceId(connectionIds.GetSourceId());
+                packet.SetDestinationId(connectionIds.GetDestinationId());
 
-                ((QuicPacket) packet).w(atx.H++);
+                ((QuicPacket) packet).SetPacketNumber(lossRecovery.NextHandshakeNumber++);
 
-                packet.D(atw.D());
-                packet.J(atw.V());
+                packet.SetSourceId(connectionIds.GetSourceId());
+                packet.SetDestinationId(connectionIds.GetDestinationId());
             }
 
             for (var i = 0; i < frames.Count; i++)
             {
                 var f = (QuicFrame) frames[i];
 
-                ((QuicPacket) packet).D(f);
+                ((QuicPacket) packet).AddFrame(f);
             }
 
             return packet;
@@ -1970,7 +1970,7 @@ namespace App.Cryptography
         {
             // Any pending app-space ACK is added to every 1-RTT packet built here, including
             // CONNECTION_CLOSE and PINGs.
-            var ackFrame = aty.O(2, true);
+            var ackFrame = ackTracker.BuildAckFrame(2, true);
             if (ackFrame != null)
             {
                 frames.Add(ackFrame);
@@ -1978,14 +1978,14 @@ namespace App.Cryptography
 
             OneRttPacket packet = new OneRttPacket();
             {
-                packet.g(atw.V());
-                packet.w(atx.D++);
-                packet.g(atw.V());
+                packet.SetDestinationId(connectionIds.GetDestinationId());
+                packet.SetPacketNumber(lossRecovery.NextAppNumber++);
+                packet.SetDestinationId(connectionIds.GetDestinationId());
             }
 
             for (var i = 0; i < frames.Count; i++)
             {
-                packet.D((QuicFrame) frames[i]);
+                packet.AddFrame((QuicFrame) frames[i]);
             }
 
             return packet;
@@ -1997,7 +1997,7 @@ namespace App.Cryptography
             {
                 // Without a router, data may be sent only after the handshake finishes or after a
                 // Handshake-space ACK arrives. Under a router it is always allowed.
-                return auf || aug;
+                return handshakeFinished || handshakeAckReceived;
             }
 
             return true;
@@ -2005,32 +2005,32 @@ namespace App.Cryptography
 
         public bool IsHandshakeFinished()
         {
-            return auf;
+            return handshakeFinished;
         }
 
         public bool IsSendEnabledFlag()
         {
-            return K;
+            return socketWritable;
         }
 
         public TlsSession GetTlsHandler()
         {
-            return atv;
+            return tls;
         }
 
-        public CongestionController GetCongestionController()
+        public RttEstimator GetRttEstimator()
         {
-            return atz;
+            return rttEstimator;
         }
 
         public FlowControlledConnection GetFlowController()
         {
-            return aub;
+            return flowControl;
         }
 
         public TransportParameters GetPeerTransportParams()
         {
-            return g;
+            return peerParameters;
         }
 
         public long GetAvailableSendBytes()
@@ -2040,27 +2040,27 @@ namespace App.Cryptography
                 return 0;
             }
 
-            // The sendable amount is the smaller of the send window and aub.Qm(), or 0 while
+            // The sendable amount is the smaller of the send window and flowControl.GetSendCredit(), or 0 while
             // sending is held back after code 135.
-            return System.Math.Min(aua.y(), aub.Qm());
+            return System.Math.Min(congestionWindow.GetAvailable(), flowControl.GetSendCredit());
         }
 
-        public void MarkBytesAcked(SentPacketInfo sentPacket)
+        public void AddBytesInFlight(SentPacketInfo sentPacket)
         {
-            aua.L(sentPacket.w);
+            congestionWindow.AddInFlight(sentPacket.Size);
         }
 
-        public void ProcessAckFrames(ObjectList sentPackets)
+        public void ProcessAckedPackets(ObjectList sentPackets)
         {
-            aua.K(sentPackets);
+            congestionWindow.OnPacketsAcked(sentPackets);
 
             for (var i = 0; i < sentPackets.Count; i++)
             {
                 var sentPacket = (SentPacketInfo) sentPackets[i];
-                var packet = sentPacket.O();
+                var packet = sentPacket.GetPacket();
                 if (packet is OneRttPacket)
                 {
-                    var frames = packet.P();
+                    var frames = packet.GetFrames();
 
                     for (var j = 0; j < frames.Count; j++)
                     {
@@ -2070,11 +2070,11 @@ namespace App.Cryptography
                             var streamFrame = (StreamFrame) frame;
 
                             // Stream may be closed already.
-                            var stream = Y.O(streamFrame.t);
+                            var stream = streamManager.Get(streamFrame.StreamId);
 
                             if (stream != null)
                             {
-                                stream.q(streamFrame);
+                                stream.OnFrameAcked(streamFrame);
                             }
                             else
                             {
@@ -2083,7 +2083,7 @@ namespace App.Cryptography
                         }
                         else if (frame is AckFrame)
                         {
-                            aty.K(packet.Qp(), (AckFrame) frame);
+                            ackTracker.OnAckAcknowledged(packet.GetSpace(), (AckFrame) frame);
                         }
                     }
                 }
@@ -2092,45 +2092,45 @@ namespace App.Cryptography
 
         public void ProcessLostPackets(ObjectList lostPackets)
         {
-            aua.y(lostPackets);
+            congestionWindow.OnPacketsLost(lostPackets);
 
             for (var i = 0; i < lostPackets.Count; i++)
             {
                 var sentPacket = (SentPacketInfo) lostPackets[i];
-                var packet = sentPacket.O();
-                var oldNumber = packet.L();
+                var packet = sentPacket.GetPacket();
+                var oldNumber = packet.GetPacketNumber();
 
                 if (packet is InitialPacket)
                 {
-                    // A lost Initial is resent whole under a new packet number from avu.
-                    packet.w(atx.avu++);
+                    // A lost Initial is resent whole under a new packet number from NextInitialNumber.
+                    packet.SetPacketNumber(lossRecovery.NextInitialNumber++);
 
-                    e.Add(packet);
+                    queuedPackets.Add(packet);
 
-                    LogVerbose("Retransmit packet: OldPkNum(" + oldNumber + "), NewPkNum(" + packet.L() + ")");
+                    LogVerbose("Retransmit packet: OldPkNum(" + oldNumber + "), NewPkNum(" + packet.GetPacketNumber() + ")");
                 }
                 else if (packet is HandshakePacket)
                 {
                     // A lost Handshake packet is resent whole under a new number from H.
-                    packet.w(atx.H++);
+                    packet.SetPacketNumber(lossRecovery.NextHandshakeNumber++);
 
-                    e.Add(packet);
+                    queuedPackets.Add(packet);
 
-                    LogVerbose("Retransmit packet: OldPkNum(" + oldNumber + "), NewPkNum(" + packet.L() + ")");
+                    LogVerbose("Retransmit packet: OldPkNum(" + oldNumber + "), NewPkNum(" + packet.GetPacketNumber() + ")");
                 }
                 else if (packet is OneRttPacket)
                 {
-                    var frames = packet.P();
+                    var frames = packet.GetFrames();
 
                     for (var j = 0; j < frames.Count; j++)
                     {
                         var frame = (QuicFrame) frames[j];
                         // Stream frames from a lost 1-RTT packet go back to their stream for
-                        // resending. Other frames are queued in aui to ride in a later packet.
+                        // resending. Other frames are queued in pendingFrames to ride in a later packet.
                         if (frame is StreamFrame)
                         {
                             var streamFrame = (StreamFrame) frame;
-                            var stream = Y.O(streamFrame.t);
+                            var stream = streamManager.Get(streamFrame.StreamId);
 
                             // The stream may be closed already: nothing of it is left to resend.
                             if (stream == null)
@@ -2138,26 +2138,26 @@ namespace App.Cryptography
                                 continue;
                             }
 
-                            stream.D(streamFrame);
+                            stream.OnFrameLost(streamFrame);
 
                             ScheduleStream(stream);
                         }
                         else
                         {
-                            aui.Add(frame);
+                            pendingFrames.Add(frame);
                         }
                     }
                 }
                 else
                 {
-                    HandleError(-1, "Unhandled loss packet for: " + packet.c());
+                    HandleError(-1, "Unhandled loss packet for: " + packet.Describe());
                 }
             }
         }
 
         public void RequestProbe(int space, bool force)
         {
-            lock (((ConnectionBase) this).R)
+            lock (((ConnectionBase) this).SharedLock)
             {
                 // An app-space probe is accepted only when forced. Spaces 0 and 1 may be probed
                 // either way.
@@ -2171,13 +2171,13 @@ namespace App.Cryptography
                 switch (space)
                 {
                     case 0:
-                        aue = 1;
+                        probeRequest = 1;
                         break;
                     case 1:
-                        aue = 2;
+                        probeRequest = 2;
                         break;
                     case 2:
-                        aue = 3;
+                        probeRequest = 3;
                         break;
                 }
             }
@@ -2189,33 +2189,33 @@ namespace App.Cryptography
 
         public void DiscardKeys(int space)
         {
-            // The packets in flight for the discarded space go to aua.D so that it can account for
+            // The packets in flight for the discarded space go to congestionWindow.D so that it can account for
             // them.
-            var info = atx.S(space);
+            var info = lossRecovery.DiscardSpace(space);
 
-            aua.D(info);
+            congestionWindow.OnPacketsDiscarded(info);
 
             // Remove from packetList and waiting queue.
-            for (var i = e.Count - 1; i >= 0; i--)
+            for (var i = queuedPackets.Count - 1; i >= 0; i--)
             {
                 // Packets still waiting in e for that space are dropped with the keys.
-                var packet = (QuicPacket) e[i];
-                if (packet.Qp() == space)
+                var packet = (QuicPacket) queuedPackets[i];
+                if (packet.GetSpace() == space)
                 {
-                    e.RemoveAt(i);
+                    queuedPackets.RemoveAt(i);
                 }
             }
 
             if (space == 0)
             {
-                // auj stops later Initial packets from being processed. m does the same for
+                // initialKeysDiscarded stops later Initial packets from being processed. m does the same for
                 // Handshake packets.
-                auj = true;
+                initialKeysDiscarded = true;
                 LogVerbose("Discard Initial Key");
             }
             else if (space == 1)
             {
-                m = true;
+                handshakeKeysDiscarded = true;
                 LogVerbose("Discard Handshake Key");
             }
         }
@@ -2229,41 +2229,41 @@ namespace App.Cryptography
         {
             if (!forStream)
             {
-                QueuePendingFrame(new MaxDataFrame(aub.CurrentWindow()));
+                QueuePendingFrame(new MaxDataFrame(flowControl.CurrentWindow()));
             }
             else
             {
-                var stream = Y.O(streamId);
-                QueuePendingFrame(new MaxStreamDataFrame(streamId, stream.E().CurrentWindow()));
+                var stream = streamManager.Get(streamId);
+                QueuePendingFrame(new MaxStreamDataFrame(streamId, stream.GetFlowControl().CurrentWindow()));
             }
         }
 
         public void ApplyPeerTransportParams()
         {
-            g = atv.HH();
+            peerParameters = tls.GetPeerParameters();
 
-            LogVerbose("Transport Parameter (Peer): " + g);
+            LogVerbose("Transport Parameter (Peer): " + peerParameters);
 
-            aub.L(g.L);
+            flowControl.UpdateSendLimit(peerParameters.InitialMaxData);
 
             // The idle timeout is the smaller of the peer's and the local value. If either side is
-            // 0, auk becomes 0, and CheckIdleTimeout and the keep-alive in RunSender stay off. For
+            // 0, idleTimeoutMs becomes 0, and CheckIdleTimeout and the keep-alive in RunSender stay off. For
             // example, peer 30000 and local 10000 give 10000.
-            if (g.x != 0 || this.q.x != 0)
+            if (peerParameters.MaxIdleTimeout != 0 || this.localParameters.MaxIdleTimeout != 0)
             {
-                auk = g.x < this.q.x ? g.x : this.q.x;
+                idleTimeoutMs = peerParameters.MaxIdleTimeout < this.localParameters.MaxIdleTimeout ? peerParameters.MaxIdleTimeout : this.localParameters.MaxIdleTimeout;
             }
             else
             {
-                auk = 0;
+                idleTimeoutMs = 0;
             }
 
             // Local limits are applied to Y first, then the peer's.
-            Y.b(this.q.avl);
-            Y.K(this.q.p);
+            streamManager.SetLocalMaxBidi(this.localParameters.InitialMaxStreamsBidi);
+            streamManager.SetLocalMaxUni(this.localParameters.InitialMaxStreamsUni);
 
-            Y.R(g.avl);
-            Y.q(g.p);
+            streamManager.SetPeerMaxBidi(peerParameters.InitialMaxStreamsBidi);
+            streamManager.SetPeerMaxUni(peerParameters.InitialMaxStreamsUni);
         }
 
         public void FinishHandshake()
@@ -2280,19 +2280,19 @@ namespace App.Cryptography
 
         public void MarkHandshakeFinished()
         {
-            // auf is set before the Handshake key is discarded. From then on RunSender sends app
+            // handshakeFinished is set before the Handshake key is discarded. From then on RunSender sends app
             // data and the receive path stops queueing undecryptable packets.
-            auf = true;
+            handshakeFinished = true;
 
-            ava.w();
-            avb.w();
+            initialCrypto.Reset();
+            handshakeCrypto.Reset();
 
             DiscardKeys(1);
         }
 
         public void QueuePendingFrame(QuicFrame frame)
         {
-            aui.Add(frame);
+            pendingFrames.Add(frame);
         }
 
         public void OnKeyAvailable(int level)
@@ -2301,120 +2301,120 @@ namespace App.Cryptography
             {
                 LogDebug("Handshake key is available");
 
-                if (avc.Count > 0)
+                if (pendingHandshakeDatagrams.Count > 0)
                 {
-                    LogDebug("Pending Handshake packets count: " + avc.Count + ", try to decrypt them");
+                    LogDebug("Pending Handshake packets count: " + pendingHandshakeDatagrams.Count + ", try to decrypt them");
 
                     // Each stored datagram goes back through ReceivePacket. A failure in one is
                     // reported and does not stop the others. The list is cleared only after all
                     // have been tried.
-                    for (var i = 0; i < avc.Count; i++)
+                    for (var i = 0; i < pendingHandshakeDatagrams.Count; i++)
                     {
                         try
                         {
-                            ReceivePacket((byte[]) avc[i], GetRemoteAddressText(), GetRemotePort());
+                            ReceivePacket((byte[]) pendingHandshakeDatagrams[i], GetRemoteAddressText(), GetRemotePort());
 
-                            ((ConnectionBase) this).S();
+                            ((ConnectionBase) this).ThrowPendingException();
                         }
                         catch (Exception ex)
                         {
-                            HandleError(QuicException.V(ex), "Failed to parse the queued handshake packet: " + QuicException.L(ex));
+                            HandleError(ErrorCodeException.GetSocketErrorCode(ex), "Failed to parse the queued handshake packet: " + ErrorCodeException.MessageOf(ex));
                         }
                     }
 
-                    avc.Clear();
+                    pendingHandshakeDatagrams.Clear();
                 }
             }
             else if (level == 2)
             {
                 LogDebug("App key is available");
 
-                if (avd.Count > 0)
+                if (pendingAppDatagrams.Count > 0)
                 {
-                    LogDebug("Pending App packets count: " + avd.Count + ", try to decrypt them");
+                    LogDebug("Pending App packets count: " + pendingAppDatagrams.Count + ", try to decrypt them");
 
-                    for (var i = 0; i < avd.Count; i++)
+                    for (var i = 0; i < pendingAppDatagrams.Count; i++)
                     {
                         try
                         {
-                            ReceivePacket((byte[]) avd[i], GetRemoteAddressText(), GetRemotePort());
+                            ReceivePacket((byte[]) pendingAppDatagrams[i], GetRemoteAddressText(), GetRemotePort());
 
-                            ((ConnectionBase) this).S();
+                            ((ConnectionBase) this).ThrowPendingException();
                         }
                         catch (Exception ex)
                         {
-                            HandleError(QuicException.V(ex), "Failed to parse the queued App packet: " + QuicException.L(ex));
+                            HandleError(ErrorCodeException.GetSocketErrorCode(ex), "Failed to parse the queued App packet: " + ErrorCodeException.MessageOf(ex));
                         }
                     }
 
-                    avd.Clear();
+                    pendingAppDatagrams.Clear();
                 }
             }
         }
 
         void ScheduleStream(QuicStream stream)
         {
-            // auh keeps s free of duplicates. A stream id is added to s only when it is absent
-            // from auh.
-            if (DictionaryUtil.q(auh, stream.S()) == null)
+            // scheduledStreamIds keeps s free of duplicates. A stream id is added to s only when it is absent
+            // from scheduledStreamIds.
+            if (DictionaryUtil.GetEntry(scheduledStreamIds, stream.GetId()) == null)
             {
-                DictionaryUtil.M(auh, stream.S(), stream.S());
+                DictionaryUtil.SetEntry(scheduledStreamIds, stream.GetId(), stream.GetId());
 
-                s.Add(stream);
+                scheduledStreams.Add(stream);
             }
         }
 
         void ResetState()
         {
-            // The TLS session object is kept across resets and reset with HT(). Every other part
+            // The TLS session object is kept across resets and reset with Reset(). Every other part
             // of the protocol state is rebuilt.
-            if (atv == null)
+            if (tls == null)
             {
-                atv = new TlsSession(this);
+                tls = new TlsSession(this);
             }
             else
             {
-                atv.HT();
+                tls.Reset();
             }
 
-            g = null;
+            peerParameters = null;
 
-            atw = new CryptoKeys();
-            Y = new StreamManager(this);
-            atx = new LossRecovery(this);
-            aty = new PendingFrameQueue(this);
-            atz = new CongestionController();
-            aua = new PacingController(this);
-            // The connection window starts at auo and can grow up to aup. The defaults are 524288
+            connectionIds = new QuicConnectionIds();
+            streamManager = new StreamManager(this);
+            lossRecovery = new LossRecovery(this);
+            ackTracker = new AckTracker(this);
+            rttEstimator = new RttEstimator();
+            congestionWindow = new CongestionWindow(this);
+            // The connection window starts at initialConnectionWindow and can grow up to maxConnectionWindow. The defaults are 524288
             // and 15728640 bytes.
-            aub = new FlowControlledConnection(this, auo, aup);
+            flowControl = new FlowControlledConnection(this, initialConnectionWindow, maxConnectionWindow);
 
-            aue = 0;
+            probeRequest = 0;
 
-            auf = false;
-            aug = false;
-            auh = new System.Collections.Hashtable();
-            s = new ObjectList();
-            aui = new ObjectList();
-            e = new ObjectList();
+            handshakeFinished = false;
+            handshakeAckReceived = false;
+            scheduledStreamIds = new System.Collections.Hashtable();
+            scheduledStreams = new ObjectList();
+            pendingFrames = new ObjectList();
+            queuedPackets = new ObjectList();
 
-            auj = false;
-            m = false;
+            initialKeysDiscarded = false;
+            handshakeKeysDiscarded = false;
 
-            auk = -1;
-            aul = -1;
-            aum = -1;
+            idleTimeoutMs = -1;
+            lastReceiveTime = -1;
+            idleStart = -1;
 
-            // aun returns to ConnectionBase.ak, dropping any token received in a RETRY.
-            aun = ConnectionBase.ak;
+            // retryToken returns to ConnectionBase.NoBytes, dropping any retryWithoutTag received in a RETRY.
+            retryToken = ConnectionBase.NoBytes;
 
-            ava.w();
-            avb.w();
-            avc.Clear();
-            avd.Clear();
+            initialCrypto.Reset();
+            handshakeCrypto.Reset();
+            pendingHandshakeDatagrams.Clear();
+            pendingAppDatagrams.Clear();
         }
 
-        public virtual void OnConnectionClosed(int code, String message)
+        public virtual void OnConnected(int code, String message)
         {
             // do nothing
         }
@@ -2436,7 +2436,7 @@ namespace App.Cryptography
 
         public override void OnReadyToSend()
         {
-            K = true;
+            socketWritable = true;
         }
 
         public virtual void OnLog(int level, String message, String levelName)
@@ -2449,7 +2449,7 @@ namespace App.Cryptography
             // nothing
         }
 
-        public virtual void OnStreamReset(long streamId)
+        public virtual void OnStreamOpened(long streamId)
         {
             // nothing
         }
@@ -2469,7 +2469,7 @@ namespace App.Cryptography
             // nothing
         }
 
-        public virtual void OnHandshakeMessage(byte[] data, String first, String second, String third, bool[] result)
+        public virtual void OnSSLServerAuthentication(byte[] data, String first, String second, String third, bool[] result)
         {
             // nothing
         }

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace App.Cryptography {
 	interface IBufferView {
-		byte[] U();
+		byte[] GetArray();
 	}
 
 	/// <summary>A byte array read or written from a position, with QUIC variable-length integers.</summary>
@@ -17,34 +17,34 @@ namespace App.Cryptography {
 			Data = data;
 			Limit = data.Length;
 		}
-		byte[] IBufferView.U() {
+		byte[] IBufferView.GetArray() {
 			return Data;
 		}
 		/// <summary>Bytes left to read.</summary>
-		internal int P() {
+		internal int Remaining() {
 			return Limit - Position;
 		}
 		/// <summary>Empties the buffer for writing.</summary>
-		internal void As() {
+		internal void Reset() {
 			Position = 0;
 			Limit = Data.Length;
 		}
 		/// <summary>A copy of the bytes written.</summary>
-		internal byte[] g() {
+		internal byte[] ToArray() {
 			return PacketUtil.CopyRange(Data, 0, Position);
 		}
 		/// <summary>Count of the bytes written.</summary>
-		internal int w() {
+		internal int WrittenLength() {
 			return Position;
 		}
 		internal int ReadByte() {
 			if (Position >= Limit)
-				throw new QuicException(1010, "Truncated QUIC data.");
+				throw new ErrorCodeException(1010, "Truncated QUIC data.");
 			return Data[Position++];
 		}
 		internal byte[] ReadBytes(int count) {
 			if (count < 0 || count > Limit - Position)
-				throw new QuicException(1010, "Truncated QUIC data.");
+				throw new ErrorCodeException(1010, "Truncated QUIC data.");
 			byte[] bytes = PacketUtil.CopyRange(Data, Position, count);
 			Position += count;
 			return bytes;
@@ -87,14 +87,14 @@ namespace App.Cryptography {
 			this.body = body;
 		}
 		/// <summary>Frame type.</summary>
-		public int J() {
+		public int GetFrameType() {
 			return type;
 		}
 		/// <summary>Encoded size.</summary>
-		public int t() {
+		public int GetEncodedSize() {
 			if (scratch == null)
 				scratch = new PacketBuffer(new byte[65536]);
-			scratch.As();
+			scratch.Reset();
 			Write(scratch);
 			return scratch.Position;
 		}
@@ -117,7 +117,7 @@ namespace App.Cryptography {
 			switch (kind) {
 			case 0:
 				int count = 1;
-				while (input.P() > 0 && input.Data[input.Position] == 0) {
+				while (input.Remaining() > 0 && input.Data[input.Position] == 0) {
 					input.Position++;
 					count++;
 				}
@@ -131,7 +131,7 @@ namespace App.Cryptography {
 				return new ResetStreamFrame(input.ReadVarint(), input.ReadVarint(), input.ReadVarint());
 			case 5:
 				StopSendingFrame stop = new StopSendingFrame();
-				stop.s = input.ReadVarint();
+				stop.StreamId = input.ReadVarint();
 				stop.Error = input.ReadVarint();
 				return stop;
 			case 6:
@@ -148,7 +148,7 @@ namespace App.Cryptography {
 			case 0x13:
 				MaxStreamsFrame streams = new MaxStreamsFrame();
 				streams.type = kind;
-				streams.p = input.ReadVarint();
+				streams.Maximum = input.ReadVarint();
 				return streams;
 			case 0x14:
 				return new DataBlockedFrame(input.ReadVarint());
@@ -161,9 +161,9 @@ namespace App.Cryptography {
 				break;
 			case 0x18:
 				NewConnectionIdFrame newId = new NewConnectionIdFrame();
-				newId.s = input.ReadVarint();
+				newId.Sequence = input.ReadVarint();
 				input.ReadVarint();
-				newId.G = input.ReadBytes(input.ReadByte());
+				newId.ConnectionId = input.ReadBytes(input.ReadByte());
 				input.ReadBytes(16);
 				return newId;
 			case 0x1a:
@@ -175,15 +175,15 @@ namespace App.Cryptography {
 				long code = input.ReadVarint();
 				long frameType = kind == 0x1c ? input.ReadVarint() : 0;
 				byte[] reason = input.ReadBytes((int)input.ReadVarint());
-				ConnectionCloseInfo close = new ConnectionCloseInfo(kind, code, "", frameType);
-				close.B = reason;
+				ConnectionCloseFrame close = new ConnectionCloseFrame(kind, code, "", frameType);
+				close.Reason = reason;
 				return close;
 			case 0x1e:
 				break;
 			default:
 				if (kind >= 8 && kind <= 15)
 					return StreamFrame.Read(input, kind);
-				throw new QuicException(1007, "Unknown frame type 0x" + kind.ToString("x") + ".");
+				throw new ErrorCodeException(1007, "Unknown frame type 0x" + kind.ToString("x") + ".");
 			}
 			return new QuicFrame(kind, PacketUtil.CopyRange(input.Data, start + 1, input.Position - start - 1));
 		}
@@ -272,69 +272,69 @@ namespace App.Cryptography {
 	}
 
 	class ResetStreamFrame : QuicFrame {
-		internal long i, Error, FinalSize;
+		internal long StreamId, Error, FinalSize;
 		public ResetStreamFrame(long streamId, long error, long finalSize) {
 			type = 4;
-			i = streamId;
+			StreamId = streamId;
 			Error = error;
 			FinalSize = finalSize;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(4);
-			output.WriteVarint(i);
+			output.WriteVarint(StreamId);
 			output.WriteVarint(Error);
 			output.WriteVarint(FinalSize);
 		}
 	}
 
 	class StopSendingFrame : QuicFrame {
-		internal long s, Error;
+		internal long StreamId, Error;
 		public StopSendingFrame() {
 			type = 5;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(5);
-			output.WriteVarint(s);
+			output.WriteVarint(StreamId);
 			output.WriteVarint(Error);
 		}
 	}
 
 	class CryptoFrame : QuicFrame {
-		internal long s;
-		internal byte[] B;
+		internal long Offset;
+		internal byte[] Data;
 		public CryptoFrame(long offset, byte[] data) {
 			type = 6;
-			s = offset;
-			B = data;
+			Offset = offset;
+			Data = data;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(6);
-			output.WriteVarint(s);
-			output.WriteVarint(B.Length);
-			output.WriteBytes(B);
+			output.WriteVarint(Offset);
+			output.WriteVarint(Data.Length);
+			output.WriteBytes(Data);
 		}
 		public override string ToString() {
-			return "Crypto(offset " + s + ", " + B.Length + " bytes)";
+			return "Crypto(offset " + Offset + ", " + Data.Length + " bytes)";
 		}
 	}
 
 	/// <summary>STREAM: t the stream, L the offset, x the data, with the OFF and FIN bits.</summary>
 	class StreamFrame : QuicFrame {
-		internal long t, L;
-		internal byte[] x;
+		internal long StreamId, Offset;
+		internal byte[] Data;
 		internal bool HasOffset, Fin;
 		internal StreamFrame(long streamId, long offset, byte[] data, bool fin) {
-			t = streamId;
-			L = offset;
-			x = data;
+			StreamId = streamId;
+			Offset = offset;
+			Data = data;
 			HasOffset = offset > 0;
 			Fin = fin;
 			type = 8 | (HasOffset ? 4 : 0) | 2 | (fin ? 1 : 0);
 		}
-		public bool N() {
+		public bool IsOffsetPresent() {
 			return HasOffset;
 		}
-		public bool S() {
+		public bool IsFin() {
 			return Fin;
 		}
 		/// <summary>The encoded size of a frame of count bytes at offset (the length always on two bytes at most).</summary>
@@ -344,7 +344,7 @@ namespace App.Cryptography {
 		internal static StreamFrame Read(PacketBuffer input, int kind) {
 			long id = input.ReadVarint();
 			long offset = (kind & 4) != 0 ? input.ReadVarint() : 0;
-			int length = (kind & 2) != 0 ? (int)input.ReadVarint() : input.P();
+			int length = (kind & 2) != 0 ? (int)input.ReadVarint() : input.Remaining();
 			StreamFrame frame = new StreamFrame(id, offset, input.ReadBytes(length), (kind & 1) != 0);
 			frame.HasOffset = (kind & 4) != 0;
 			frame.type = kind;
@@ -352,45 +352,45 @@ namespace App.Cryptography {
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(type);
-			output.WriteVarint(t);
+			output.WriteVarint(StreamId);
 			if (HasOffset)
-				output.WriteVarint(L);
-			output.WriteVarint(x.Length);
-			output.WriteBytes(x);
+				output.WriteVarint(Offset);
+			output.WriteVarint(Data.Length);
+			output.WriteBytes(Data);
 		}
 		public override string ToString() {
-			return "Stream(" + t + ", offset " + L + ", " + x.Length + " bytes" + (Fin ? ", fin" : "") + ")";
+			return "Stream(" + StreamId + ", offset " + Offset + ", " + Data.Length + " bytes" + (Fin ? ", fin" : "") + ")";
 		}
 	}
 
 	class MaxDataFrame : QuicFrame {
-		internal long t;
+		internal long Maximum;
 		public MaxDataFrame(long max) {
 			type = 0x10;
-			t = max;
+			Maximum = max;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(type);
-			output.WriteVarint(t);
+			output.WriteVarint(Maximum);
 		}
 	}
 
 	class MaxStreamDataFrame : QuicFrame {
-		internal long p, K;
+		internal long StreamId, Maximum;
 		public MaxStreamDataFrame(long streamId, long max) {
 			type = 0x11;
-			p = streamId;
-			K = max;
+			StreamId = streamId;
+			Maximum = max;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(type);
-			output.WriteVarint(p);
-			output.WriteVarint(K);
+			output.WriteVarint(StreamId);
+			output.WriteVarint(Maximum);
 		}
 	}
 
 	class MaxStreamsFrame : QuicFrame {
-		internal long p;
+		internal long Maximum;
 	}
 
 	class DataBlockedFrame : QuicFrame {
@@ -406,47 +406,47 @@ namespace App.Cryptography {
 	}
 
 	class StreamDataBlockedFrame : QuicFrame {
-		internal long x, Limit;
+		internal long StreamId, Limit;
 		public StreamDataBlockedFrame(long streamId, long limit) {
 			type = 0x15;
-			x = streamId;
+			StreamId = streamId;
 			Limit = limit;
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(type);
-			output.WriteVarint(x);
+			output.WriteVarint(StreamId);
 			output.WriteVarint(Limit);
 		}
 	}
 
 	class NewConnectionIdFrame : QuicFrame {
-		internal long s;
-		internal byte[] G;
+		internal long Sequence;
+		internal byte[] ConnectionId;
 		public NewConnectionIdFrame() {
 			type = 0x18;
 		}
 	}
 
 	/// <summary>CONNECTION_CLOSE: 0x1c for transport errors (with the frame type), 0x1d for the application's.</summary>
-	class ConnectionCloseInfo : QuicFrame {
-		internal long G, FrameType;
-		internal byte[] B;
-		public ConnectionCloseInfo(int kind, long code, string reason, long frameType) {
+	class ConnectionCloseFrame : QuicFrame {
+		internal long ErrorCode, FrameType;
+		internal byte[] Reason;
+		public ConnectionCloseFrame(int kind, long code, string reason, long frameType) {
 			type = kind;
-			G = code;
-			B = Encoding.UTF8.GetBytes(reason ?? "");
+			ErrorCode = code;
+			Reason = Encoding.UTF8.GetBytes(reason ?? "");
 			FrameType = frameType;
 		}
-		internal string L() {
-			return "Connection closed by the peer, error " + G + (B.Length > 0 ? ": " + Encoding.UTF8.GetString(B) : "");
+		internal string GetPeerCloseMessage() {
+			return "Connection closed by the peer, error " + ErrorCode + (Reason.Length > 0 ? ": " + Encoding.UTF8.GetString(Reason) : "");
 		}
 		internal override void Write(PacketBuffer output) {
 			output.WriteVarint(type);
-			output.WriteVarint(G);
+			output.WriteVarint(ErrorCode);
 			if (type == 0x1c)
 				output.WriteVarint(FrameType);
-			output.WriteVarint(B.Length);
-			output.WriteBytes(B);
+			output.WriteVarint(Reason.Length);
+			output.WriteBytes(Reason);
 		}
 		internal override bool IsAckEliciting() {
 			return false;

@@ -16,40 +16,40 @@ namespace App.Cryptography {
 		internal int EncodedSize;
 
 		/// <summary>The header form and type bits of the next packet: 0xC0 Initial, 0xD0 0-RTT, 0xE0 Handshake, 0xF0 Retry, 0x40 1-RTT.</summary>
-		internal static int J(PacketBuffer input) {
+		internal static int PeekHeaderType(PacketBuffer input) {
 			int first = input.Data[input.Position];
 			return (first & 0x80) != 0 ? first & 0xf0 : first & 0xc0;
 		}
-		internal void w(long packetNumber) {
+		internal void SetPacketNumber(long packetNumber) {
 			number = packetNumber;
 		}
-		internal long L() {
+		internal long GetPacketNumber() {
 			return number;
 		}
-		internal void D(QuicFrame frame) {
+		internal void AddFrame(QuicFrame frame) {
 			frames.Add(frame);
 		}
-		internal ObjectList P() {
+		internal ObjectList GetFrames() {
 			return frames;
 		}
 		/// <summary>Packet number space: 0 Initial, 1 Handshake, 2 application data.</summary>
-		internal virtual int Qp() {
+		internal virtual int GetSpace() {
 			return 2;
 		}
-		internal int f() {
+		internal int GetFrameCount() {
 			return frames.Count;
 		}
-		internal bool O() {
+		internal bool IsAckEliciting() {
 			foreach (QuicFrame frame in frames)
 				if (frame.IsAckEliciting())
 					return true;
 			return false;
 		}
-		internal string c() {
+		internal string Describe() {
 			return GetType().Name + "(pn " + number + ")";
 		}
 		public override string ToString() {
-			StringBuilder text = new StringBuilder(c()).Append(':');
+			StringBuilder text = new StringBuilder(Describe()).Append(':');
 			foreach (QuicFrame frame in frames)
 				text.Append(' ').Append(frame);
 			return text.ToString();
@@ -62,10 +62,10 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Encodes the packet at the buffer's position and protects it with the keys of its space.</summary>
-		internal void o(PacketBuffer output, TlsSession tls) {
-			PacketProtection keys = tls.Keys(Qp(), true);
+		internal void Encode(PacketBuffer output, TlsSession tls) {
+			PacketProtection keys = tls.Keys(GetSpace(), true);
 			if (keys == null)
-				throw new QuicException(1011, "No keys to protect a " + GetType().Name + ".");
+				throw new ErrorCodeException(1011, "No keys to protect a " + GetType().Name + ".");
 			PacketBuffer payload = new PacketBuffer(new byte[output.Data.Length]);
 			foreach (QuicFrame frame in frames)
 				frame.Write(payload);
@@ -88,14 +88,14 @@ namespace App.Cryptography {
 			for (int i = 3; i >= 0; i--)
 				output.WriteByte((int)(number >> (8 * i)));
 			byte[] header = PacketUtil.CopyRange(output.Data, start, output.Position - start);
-			byte[] sealedPayload = keys.Seal(number, header, payload.g());
+			byte[] sealedPayload = keys.Seal(number, header, payload.ToArray());
 			output.WriteBytes(sealedPayload);
 			keys.ProtectHeader(output.Data, start, pnOffset, 4);
 			EncodedSize = output.Position - start;
 		}
 
 		/// <summary>Reads and decrypts the next packet of a datagram.</summary>
-		internal static QuicPacket w(PacketBuffer input, TlsSession tls) {
+		internal static QuicPacket Parse(PacketBuffer input, TlsSession tls) {
 			int start = input.Position;
 			int first = input.ReadByte();
 			QuicPacket packet;
@@ -110,7 +110,7 @@ namespace App.Cryptography {
 					packet = new VersionNegotiationPacket();
 				} else if ((first & 0x30) == 0x30) {
 					RetryPacket retry = new RetryPacket();
-					retry.Token = input.ReadBytes(input.P() - 16);
+					retry.Token = input.ReadBytes(input.Remaining() - 16);
 					retry.Tag = input.ReadBytes(16);
 					retry.Pseudo = PacketUtil.CopyRange(input.Data, start, input.Position - 16 - start);
 					packet = retry;
@@ -118,7 +118,7 @@ namespace App.Cryptography {
 					switch ((first >> 4) & 3) {
 					case 0:
 						packet = new InitialPacket();
-						((InitialPacket)packet).i(input.ReadBytes((int)input.ReadVarint()));
+						((InitialPacket)packet).SetToken(input.ReadBytes((int)input.ReadVarint()));
 						break;
 					case 1:
 						packet = new ZeroRttPacket();
@@ -130,7 +130,7 @@ namespace App.Cryptography {
 					end = (int)input.ReadVarint();
 					end += input.Position;
 					if (end > input.Limit)
-						throw new QuicException(1010, "Truncated QUIC packet.");
+						throw new ErrorCodeException(1010, "Truncated QUIC packet.");
 					packet.Unprotect(input, tls, start, end);
 				}
 				packet.Version = version;
@@ -145,9 +145,9 @@ namespace App.Cryptography {
 		}
 
 		void Unprotect(PacketBuffer input, TlsSession tls, int start, int end) {
-			PacketProtection keys = tls.Keys(Qp(), false);
+			PacketProtection keys = tls.Keys(GetSpace(), false);
 			if (keys == null)
-				throw new QuicException(1011, "No keys to read a " + GetType().Name + ".");
+				throw new ErrorCodeException(1011, "No keys to read a " + GetType().Name + ".");
 			int pnOffset = input.Position;
 			byte[] data = input.Data;
 			int pnLength = keys.ProtectHeader(data, start, pnOffset, -1);
@@ -159,7 +159,7 @@ namespace App.Cryptography {
 			byte[] plain = keys.Open(number, header, PacketUtil.CopyRange(data, pnOffset + pnLength, end - pnOffset - pnLength));
 			keys.Received(number);
 			PacketBuffer payload = new PacketBuffer(plain);
-			while (payload.P() > 0)
+			while (payload.Remaining() > 0)
 				frames.Add(QuicFrame.Parse(payload));
 			input.Position = end;
 		}
@@ -167,36 +167,36 @@ namespace App.Cryptography {
 
 	/// <summary>The long-header packets this endpoint sends, with their version and both connection IDs.</summary>
 	class LongHeaderPacket : QuicPacket {
-		internal void w(int version) {
+		internal void SetVersion(int version) {
 			Version = version;
 		}
 		/// <summary>Sets the source connection ID.</summary>
-		internal void D(byte[] scid) {
+		internal void SetSourceId(byte[] scid) {
 			Scid = scid;
 		}
 		/// <summary>Sets the destination connection ID.</summary>
-		internal void J(byte[] dcid) {
+		internal void SetDestinationId(byte[] dcid) {
 			Dcid = dcid;
 		}
 	}
 
 	class InitialPacket : LongHeaderPacket {
 		byte[] token = ConnectionBase.EmptyBytes;
-		internal override int Qp() {
+		internal override int GetSpace() {
 			return 0;
 		}
 		protected override int LongType {
 			get { return 0; }
 		}
-		internal void i(byte[] addressToken) {
+		internal void SetToken(byte[] addressToken) {
 			token = addressToken ?? ConnectionBase.EmptyBytes;
 		}
 		/// <summary>The sender's connection ID.</summary>
-		internal byte[] M() {
+		internal byte[] GetSourceId() {
 			return Scid;
 		}
 		/// <summary>The destination connection ID, from which the Initial keys come.</summary>
-		internal byte[] b() {
+		internal byte[] GetDestinationId() {
 			return Dcid;
 		}
 		protected override void WriteToken(PacketBuffer output) {
@@ -206,7 +206,7 @@ namespace App.Cryptography {
 	}
 
 	class HandshakePacket : LongHeaderPacket {
-		internal override int Qp() {
+		internal override int GetSpace() {
 			return 1;
 		}
 		protected override int LongType {
@@ -219,7 +219,7 @@ namespace App.Cryptography {
 
 	class OneRttPacket : QuicPacket {
 		/// <summary>Sets the destination connection ID.</summary>
-		internal void g(byte[] dcid) {
+		internal void SetDestinationId(byte[] dcid) {
 			Dcid = dcid;
 		}
 	}
@@ -230,17 +230,17 @@ namespace App.Cryptography {
 	/// <summary>Retry: the new connection ID, the token to repeat, and the integrity tag over the pseudo-packet.</summary>
 	class RetryPacket : QuicPacket {
 		internal byte[] Token, Tag, Pseudo;
-		internal byte[] M() {
+		internal byte[] GetSourceId() {
 			return Scid;
 		}
 		/// <summary>The packet without its tag, which the integrity tag covers after the original destination ID.</summary>
-		internal new byte[] O() {
+		internal byte[] GetPseudoPacket() {
 			return Pseudo;
 		}
-		internal byte[] E() {
+		internal byte[] GetTag() {
 			return Tag;
 		}
-		internal byte[] K() {
+		internal byte[] GetToken() {
 			return Token;
 		}
 	}

@@ -9,17 +9,17 @@ namespace App.Cryptography {
 	sealed class SentPacketInfo {
 		readonly QuicPacket packet;
 		/// <summary>Size in bytes.</summary>
-		internal long w;
+		internal long Size;
 		internal readonly long Number, TimeSent;
 		internal readonly bool InFlight;
 		internal SentPacketInfo(QuicPacket packet, long now) {
 			this.packet = packet;
-			w = packet.EncodedSize;
-			Number = packet.L();
+			Size = packet.EncodedSize;
+			Number = packet.GetPacketNumber();
 			TimeSent = now;
-			InFlight = packet.O();
+			InFlight = packet.IsAckEliciting();
 		}
-		internal QuicPacket O() {
+		internal QuicPacket GetPacket() {
 			return packet;
 		}
 	}
@@ -29,9 +29,9 @@ namespace App.Cryptography {
 		const int PacketThreshold = 3;
 		readonly QuicConnection connection;
 		/// <summary>Next packet number of the Initial, Handshake and application spaces.</summary>
-		internal long avu, H, D;
+		internal long NextInitialNumber, NextHandshakeNumber, NextAppNumber;
 		/// <summary>When the loss or probe timer fires (ms), 0 when unarmed.</summary>
-		internal long J;
+		internal long TimerDeadline;
 		readonly List<SentPacketInfo>[] sent = { new List<SentPacketInfo>(), new List<SentPacketInfo>(), new List<SentPacketInfo>() };
 		readonly long[] largestAcked = { -1, -1, -1 }, lossTime = new long[3], lastAckEliciting = new long[3];
 		int ptoCount;
@@ -40,19 +40,19 @@ namespace App.Cryptography {
 			this.connection = connection;
 		}
 		/// <summary>Records a packet just sent.</summary>
-		internal void N(QuicPacket packet) {
-			int space = packet.Qp();
-			SentPacketInfo info = new SentPacketInfo(packet, SystemClock.L());
-			sent[space].RemoveAll(old => old.O() == packet);
+		internal void OnPacketSent(QuicPacket packet) {
+			int space = packet.GetSpace();
+			SentPacketInfo info = new SentPacketInfo(packet, SystemClock.CurrentTimeMillis());
+			sent[space].RemoveAll(old => old.GetPacket() == packet);
 			sent[space].Add(info);
 			if (info.InFlight) {
 				lastAckEliciting[space] = info.TimeSent;
-				connection.MarkBytesAcked(info);
+				connection.AddBytesInFlight(info);
 			}
 			SetTimer();
 		}
 		/// <summary>Takes an ACK frame of a space: acknowledged packets, an RTT sample, and the packets it shows lost.</summary>
-		internal void U(int space, AckFrame ack, long now) {
+		internal void OnAckReceived(int space, AckFrame ack, long now) {
 			ObjectList acked = new ObjectList();
 			SentPacketInfo largest = null;
 			foreach (SentPacketInfo info in sent[space].ToArray())
@@ -67,10 +67,10 @@ namespace App.Cryptography {
 			largestAcked[space] = Math.Max(largestAcked[space], ack.Largest);
 			if (largest != null && largest.InFlight) {
 				TransportParameters peer = connection.GetPeerTransportParams();
-				long ackDelay = space == 2 ? Math.Min((ack.Delay << 3) / 1000, peer == null ? 25 : peer.n) : 0;
-				connection.GetCongestionController().Update(now - largest.TimeSent, ackDelay);
+				long ackDelay = space == 2 ? Math.Min((ack.Delay << 3) / 1000, peer == null ? 25 : peer.MaxAckDelay) : 0;
+				connection.GetRttEstimator().Update(now - largest.TimeSent, ackDelay);
 			}
-			connection.ProcessAckFrames(acked);
+			connection.ProcessAckedPackets(acked);
 			ObjectList lost = DetectLost(space, now);
 			if (lost.Count > 0)
 				connection.ProcessLostPackets(lost);
@@ -79,7 +79,7 @@ namespace App.Cryptography {
 		}
 		ObjectList DetectLost(int space, long now) {
 			ObjectList lost = new ObjectList();
-			CongestionController rtt = connection.GetCongestionController();
+			RttEstimator rtt = connection.GetRttEstimator();
 			long delay = Math.Max(9 * Math.Max(rtt.LatestRtt, rtt.SmoothedRtt) / 8, 1);
 			lossTime[space] = 0;
 			foreach (SentPacketInfo info in sent[space].ToArray()) {
@@ -97,20 +97,20 @@ namespace App.Cryptography {
 			return lost;
 		}
 		void SetTimer() {
-			J = 0;
+			TimerDeadline = 0;
 			for (int space = 0; space < 3; space++)
-				if (lossTime[space] > 0 && (J == 0 || lossTime[space] < J))
-					J = lossTime[space];
-			if (J > 0)
+				if (lossTime[space] > 0 && (TimerDeadline == 0 || lossTime[space] < TimerDeadline))
+					TimerDeadline = lossTime[space];
+			if (TimerDeadline > 0)
 				return;
 			int probe = ProbeSpace();
 			if (probe >= 0)
-				J = lastAckEliciting[probe] + ProbeTimeout(probe);
+				TimerDeadline = lastAckEliciting[probe] + ProbeTimeout(probe);
 		}
 		long ProbeTimeout(int space) {
 			TransportParameters peer = connection.GetPeerTransportParams();
-			long maxAckDelay = space == 2 && peer != null ? peer.n : 0;
-			return connection.GetCongestionController().N(maxAckDelay) << Math.Min(ptoCount, 16);
+			long maxAckDelay = space == 2 && peer != null ? peer.MaxAckDelay : 0;
+			return connection.GetRttEstimator().GetProbeTimeout(maxAckDelay) << Math.Min(ptoCount, 16);
 		}
 		/// <summary>The space whose probe timeout comes first, among those with ack-eliciting packets in flight; -1 for none.</summary>
 		int ProbeSpace() {
@@ -126,8 +126,8 @@ namespace App.Cryptography {
 			return best;
 		}
 		/// <summary>The timer fired: packets past the loss time are lost, else a probe is sent.</summary>
-		internal void b() {
-			long now = SystemClock.L();
+		internal void OnTimerFired() {
+			long now = SystemClock.CurrentTimeMillis();
 			for (int space = 0; space < 3; space++)
 				if (lossTime[space] > 0 && lossTime[space] <= now) {
 					ObjectList lost = DetectLost(space, now);
@@ -146,11 +146,11 @@ namespace App.Cryptography {
 			SetTimer();
 		}
 		/// <summary>Takes out the sent packets that carry data of a stream the peer asked to stop.</summary>
-		internal ObjectList b(long streamId) {
+		internal ObjectList TakeStreamPackets(long streamId) {
 			ObjectList found = new ObjectList();
 			foreach (SentPacketInfo info in sent[2].ToArray())
-				foreach (QuicFrame frame in info.O().P())
-					if (frame is StreamFrame && ((StreamFrame)frame).t == streamId) {
+				foreach (QuicFrame frame in info.GetPacket().GetFrames())
+					if (frame is StreamFrame && ((StreamFrame)frame).StreamId == streamId) {
 						sent[2].Remove(info);
 						found.Add(info);
 						break;
@@ -159,11 +159,11 @@ namespace App.Cryptography {
 			return found;
 		}
 		/// <summary>The oldest unacknowledged ack-eliciting packet of a space, to send again on a probe.</summary>
-		internal SentPacketInfo P(int space) {
+		internal SentPacketInfo GetProbeCandidate(int space) {
 			return sent[space].Find(info => info.InFlight);
 		}
 		/// <summary>Drops the packets of a space whose keys are discarded; returns those that were in flight.</summary>
-		internal ObjectList S(int space) {
+		internal ObjectList DiscardSpace(int space) {
 			ObjectList dropped = new ObjectList();
 			foreach (SentPacketInfo info in sent[space])
 				if (info.InFlight)
@@ -176,7 +176,7 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>The RTT estimate and the probe timeout it gives.</summary>
-	sealed class CongestionController {
+	sealed class RttEstimator {
 		internal long LatestRtt, SmoothedRtt = 333, MinRtt;
 		long variation = 333 / 2;
 		bool sampled;
@@ -195,57 +195,57 @@ namespace App.Cryptography {
 			SmoothedRtt = (7 * SmoothedRtt + adjusted) / 8;
 		}
 		/// <summary>The probe timeout (ms) with the peer's max_ack_delay.</summary>
-		internal long N(long maxAckDelay) {
+		internal long GetProbeTimeout(long maxAckDelay) {
 			return SmoothedRtt + Math.Max(4 * variation, 1) + maxAckDelay;
 		}
 	}
 
 	/// <summary>NewReno congestion control: the congestion window and the bytes in flight.</summary>
-	sealed class PacingController {
+	sealed class CongestionWindow {
 		const long MaxDatagram = 1200;
 		readonly QuicConnection connection;
 		long window = 10 * MaxDatagram, inFlight, threshold = long.MaxValue, recoveryStart;
 
-		public PacingController(QuicConnection connection) {
+		public CongestionWindow(QuicConnection connection) {
 			this.connection = connection;
 		}
 		/// <summary>Bytes the window still allows.</summary>
-		internal long y() {
+		internal long GetAvailable() {
 			return window - inFlight;
 		}
 		/// <summary>Packets lost: their bytes leave the flight, and a new loss halves the window.</summary>
-		internal void y(ObjectList lost) {
+		internal void OnPacketsLost(ObjectList lost) {
 			long latest = 0;
 			foreach (SentPacketInfo info in lost) {
-				inFlight -= info.w;
+				inFlight -= info.Size;
 				latest = Math.Max(latest, info.TimeSent);
 			}
 			if (latest > recoveryStart) {
-				recoveryStart = SystemClock.L();
+				recoveryStart = SystemClock.CurrentTimeMillis();
 				window = threshold = Math.Max(window / 2, 2 * MaxDatagram);
 				Log();
 			}
 		}
 		/// <summary>An ack-eliciting packet was sent.</summary>
-		internal void L(long bytes) {
+		internal void AddInFlight(long bytes) {
 			inFlight += bytes;
 		}
 		/// <summary>Packets acknowledged: the window grows, in slow start by their size.</summary>
-		internal void K(ObjectList acked) {
+		internal void OnPacketsAcked(ObjectList acked) {
 			foreach (SentPacketInfo info in acked) {
 				if (!info.InFlight)
 					continue;
-				inFlight -= info.w;
+				inFlight -= info.Size;
 				if (info.TimeSent <= recoveryStart)
 					continue;
-				window += window < threshold ? info.w : MaxDatagram * info.w / window;
+				window += window < threshold ? info.Size : MaxDatagram * info.Size / window;
 			}
 			Log();
 		}
 		/// <summary>Packets of a discarded space leave the flight.</summary>
-		internal void D(ObjectList discarded) {
+		internal void OnPacketsDiscarded(ObjectList discarded) {
 			foreach (SentPacketInfo info in discarded)
-				inFlight -= info.w;
+				inFlight -= info.Size;
 		}
 		void Log() {
 			if (connection.ShouldLogCongestion())
@@ -254,33 +254,33 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>The packet numbers received in each space and the ACK frames owed for them.</summary>
-	sealed class PendingFrameQueue {
+	sealed class AckTracker {
 		readonly QuicConnection connection;
 		readonly SortedSet<long>[] received = { new SortedSet<long>(), new SortedSet<long>(), new SortedSet<long>() };
 		readonly bool[] owed = new bool[3];
 		readonly long[] largestTime = new long[3];
 		long lastReceived;
 
-		public PendingFrameQueue(QuicConnection connection) {
+		public AckTracker(QuicConnection connection) {
 			this.connection = connection;
 		}
 		/// <summary>Records a received packet.</summary>
-		internal void x(QuicPacket packet) {
-			int space = packet.Qp();
+		internal void OnPacketReceived(QuicPacket packet) {
+			int space = packet.GetSpace();
 			if (space > 2)
 				return;
-			long now = SystemClock.L();
-			if (received[space].Count == 0 || packet.L() > received[space].Max)
+			long now = SystemClock.CurrentTimeMillis();
+			if (received[space].Count == 0 || packet.GetPacketNumber() > received[space].Max)
 				largestTime[space] = now;
-			received[space].Add(packet.L());
-			if (packet.O())
+			received[space].Add(packet.GetPacketNumber());
+			if (packet.IsAckEliciting())
 				owed[space] = true;
 			lastReceived = now;
 			if (connection.ShouldLogReceivedPackets())
-				connection.LogDebug("Received " + packet.c());
+				connection.LogDebug("Received " + packet.Describe());
 		}
 		/// <summary>An ACK frame for the space; when onlyIfOwed, only after an ack-eliciting packet came since the last one.</summary>
-		internal AckFrame O(int space, bool onlyIfOwed) {
+		internal AckFrame BuildAckFrame(int space, bool onlyIfOwed) {
 			if (received[space].Count == 0 || onlyIfOwed && !owed[space])
 				return null;
 			owed[space] = false;
@@ -299,15 +299,15 @@ namespace App.Cryptography {
 					break;
 			}
 			ack.Ranges.Add(new[] { low, high });
-			ack.Delay = space == 2 ? (SystemClock.L() - largestTime[space]) * 1000 >> 3 : 0;
+			ack.Delay = space == 2 ? (SystemClock.CurrentTimeMillis() - largestTime[space]) * 1000 >> 3 : 0;
 			return ack;
 		}
 		/// <summary>When the last packet came (ms), 0 before any.</summary>
-		internal long M() {
+		internal long GetLastReceiveTime() {
 			return lastReceived;
 		}
 		/// <summary>The peer has our ACK: the numbers it covered need no further acknowledgement.</summary>
-		internal void K(int space, AckFrame ack) {
+		internal void OnAckAcknowledged(int space, AckFrame ack) {
 			received[space].RemoveWhere(ack.Contains);
 		}
 	}

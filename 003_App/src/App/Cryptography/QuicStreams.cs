@@ -11,85 +11,85 @@ namespace App.Cryptography {
 	/// A the send limit the peer allows.
 	/// </summary>
 	class FlowControlBase {
-		protected internal long w, J, e, A;
-		protected internal QuicConnection awp;
+		protected internal long ReceiveLimit, ReceiveWindow, MaxReceiveWindow, SendLimit;
+		protected internal QuicConnection Connection;
 		long bytesSent, bytesRead, lastBlockedAt, epochStart, epochOffset;
 
 		public FlowControlBase(QuicConnection connection) {
-			awp = connection;
-			epochStart = SystemClock.L();
+			Connection = connection;
+			epochStart = SystemClock.CurrentTimeMillis();
 		}
 		/// <summary>Counts bytes received and delivered.</summary>
 		public virtual void UpdateReceiveWindow(long bytes) {
 			bytesRead += bytes;
 		}
 		/// <summary>Counts bytes sent.</summary>
-		public virtual void OnStreamAcked(long bytes) {
+		public virtual void AddBytesSent(long bytes) {
 			bytesSent += bytes;
 		}
 		/// <summary>The new receive limit to advertise when an update is due (growing the window if the peer sends fast), else 0.</summary>
-		public virtual long GetSendAllowance() {
-			if (!R())
+		public virtual long NextReceiveLimit() {
+			if (!IsReceiveUpdateDue())
 				return 0;
 			AdjustWindow();
-			w = bytesRead + J;
-			return w;
+			ReceiveLimit = bytesRead + ReceiveWindow;
+			return ReceiveLimit;
 		}
 		/// <summary>The bytes the peer still lets us send.</summary>
 		public virtual long GetMinSendLimit() {
-			return Qm();
+			return GetSendCredit();
 		}
 		/// <summary>An update of the receive limit is due: less than three quarters of the window are left.</summary>
-		internal bool R() {
-			return w - bytesRead <= J * 3 / 4;
+		internal bool IsReceiveUpdateDue() {
+			return ReceiveLimit - bytesRead <= ReceiveWindow * 3 / 4;
 		}
 		void AdjustWindow() {
-			long readInEpoch = bytesRead - epochOffset, rtt = awp.GetCongestionController().SmoothedRtt;
-			if (readInEpoch <= J / 4 || rtt == 0)
+			long readInEpoch = bytesRead - epochOffset, rtt = Connection.GetRttEstimator().SmoothedRtt;
+			if (readInEpoch <= ReceiveWindow / 4 || rtt == 0)
 				return;
-			long now = SystemClock.L();
-			if (now - epochStart < 4 * readInEpoch * rtt / J) {
-				long grown = Math.Min(2 * J, e);
-				if (grown > J)
-					h("Increasing receive window to " + grown);
-				J = grown;
+			long now = SystemClock.CurrentTimeMillis();
+			if (now - epochStart < 4 * readInEpoch * rtt / ReceiveWindow) {
+				long grown = Math.Min(2 * ReceiveWindow, MaxReceiveWindow);
+				if (grown > ReceiveWindow)
+					Log("Increasing receive window to " + grown);
+				ReceiveWindow = grown;
 			}
-			K(now);
+			StartTuningPeriod(now);
 		}
-		internal void h(string message) {
-			if (awp.ShouldLogFlowControl())
-				awp.LogDebug(ToString() + ": " + message);
+		internal void Log(string message) {
+			if (Connection.ShouldLogFlowControl())
+				Connection.LogDebug(ToString() + ": " + message);
 		}
 		/// <summary>Starts a new auto-tuning period.</summary>
-		internal void K(long now) {
+		internal void StartTuningPeriod(long now) {
 			epochStart = now;
 			epochOffset = bytesRead;
 		}
 		/// <summary>The peer raises the send limit (MAX_DATA, MAX_STREAM_DATA).</summary>
-		public void L(long max) {
-			if (max > A)
-				A = max;
+		public void UpdateSendLimit(long max) {
+			if (max > SendLimit)
+				SendLimit = max;
 		}
-		public long M() {
-			return A;
+		public long GetSendLimit() {
+			return SendLimit;
 		}
-		public long Qm() {
-			return Math.Max(0, A - bytesSent);
+		public long GetSendCredit() {
+			return Math.Max(0, SendLimit - bytesSent);
 		}
 		/// <summary>Newly blocked by the send limit: true once per limit.</summary>
-		public bool b() {
-			if (Qm() != 0 || A == lastBlockedAt)
+		public bool IsNewlyBlocked() {
+			if (GetSendCredit() != 0 || SendLimit == lastBlockedAt)
 				return false;
-			lastBlockedAt = A;
+			lastBlockedAt = SendLimit;
 			return true;
 		}
 		/// <summary>The receive limit to send in MAX_DATA or MAX_STREAM_DATA.</summary>
 		public long CurrentWindow() {
-			long update = GetSendAllowance();
-			return update > 0 ? update : w;
+			long update = NextReceiveLimit();
+			return update > 0 ? update : ReceiveLimit;
 		}
 		public override string ToString() {
-			return "send " + bytesSent + "/" + A + ", received " + bytesRead + "/" + w + " (window " + J + ")";
+			return "send " + bytesSent + "/" + SendLimit + ", received " + bytesRead + "/" + ReceiveLimit + " (window " + ReceiveWindow + ")";
 		}
 	}
 
@@ -104,7 +104,7 @@ namespace App.Cryptography {
 			this.connection = connection;
 		}
 		/// <summary>Opens a stream of this endpoint; null past the peer's limit.</summary>
-		internal QuicStream x(bool bidirectional, bool client) {
+		internal QuicStream OpenStream(bool bidirectional, bool client) {
 			long index = bidirectional ? openedBidi : openedUni;
 			if (index >= (bidirectional ? peerMaxBidi : peerMaxUni))
 				return null;
@@ -124,35 +124,35 @@ namespace App.Cryptography {
 			return stream;
 		}
 		/// <summary>Removes a finished stream.</summary>
-		internal void x(long id) {
+		internal void Remove(long id) {
 			streams.Remove(id);
 			closed[id] = true;
 		}
-		internal QuicStream O(long id) {
+		internal QuicStream Get(long id) {
 			return (QuicStream)streams[id];
 		}
-		internal ObjectList q() {
+		internal ObjectList GetAll() {
 			ObjectList list = new ObjectList();
 			list.AddRange(streams.Values);
 			return list;
 		}
-		internal void q(long max) {
+		internal void SetPeerMaxUni(long max) {
 			peerMaxUni = max;
 		}
-		internal void R(long max) {
+		internal void SetPeerMaxBidi(long max) {
 			peerMaxBidi = max;
 		}
-		internal long c() {
+		internal long GetPeerMaxBidi() {
 			return peerMaxBidi;
 		}
-		internal long E() {
+		internal long GetPeerMaxUni() {
 			return peerMaxUni;
 		}
-		internal bool a(long id) {
+		internal bool IsClosed(long id) {
 			return closed.ContainsKey(id);
 		}
 		/// <summary>A stream the peer opens with its first frame; null for one of ours that is not open or past our limit.</summary>
-		internal QuicStream t(long id) {
+		internal QuicStream AcceptRemoteStream(long id) {
 			if ((id & 1) == (connection.IsDetached() ? 0 : 1))
 				return null;
 			if ((id >> 2) >= ((id & 2) == 0 ? localMaxBidi : localMaxUni))
@@ -160,14 +160,14 @@ namespace App.Cryptography {
 			return Add(id);
 		}
 		/// <summary>Ends all streams.</summary>
-		internal void g() {
+		internal void RemoveAll() {
 			foreach (long id in new ArrayList(streams.Keys))
-				x(id);
+				Remove(id);
 		}
-		internal void b(long max) {
+		internal void SetLocalMaxBidi(long max) {
 			localMaxBidi = max;
 		}
-		internal void K(long max) {
+		internal void SetLocalMaxUni(long max) {
 			localMaxUni = max;
 		}
 	}
@@ -192,18 +192,18 @@ namespace App.Cryptography {
 			finSent = finAcked = !sends;
 			receiveDone = !receives;
 		}
-		internal long S() {
+		internal long GetId() {
 			return id;
 		}
-		internal FlowControlledStream E() {
+		internal FlowControlledStream GetFlowControl() {
 			return flow;
 		}
 		/// <summary>The stream is ending: reset, or its FIN sent and its receive side done.</summary>
-		internal bool a() {
+		internal bool IsEnding() {
 			return resetRequested || finSent && receiveDone;
 		}
 		/// <summary>The next STREAM frame of at most maxBytes: lost data first, then new data within the flow-control limits.</summary>
-		internal StreamFrame a(int maxBytes) {
+		internal StreamFrame NextFrame(int maxBytes) {
 			if (resetRequested)
 				return null;
 			if (resend.Count > 0) {
@@ -225,7 +225,7 @@ namespace App.Cryptography {
 				return null;
 			StreamFrame frame = new StreamFrame(id, sendOffset, Slice(sendOffset, size), sendFin);
 			sendOffset += size;
-			flow.OnStreamAcked(size);
+			flow.AddBytesSent(size);
 			if (sendFin)
 				finSent = true;
 			return frame;
@@ -234,7 +234,7 @@ namespace App.Cryptography {
 			return PacketUtil.CopyRange(sendData.GetBuffer(), (int)offset, count);
 		}
 		/// <summary>The frames that end a reset stream.</summary>
-		internal ObjectList D() {
+		internal ObjectList GetClosingFrames() {
 			ObjectList frames = new ObjectList();
 			if (resetRequested && !resetSent) {
 				frames.Add(new ResetStreamFrame(id, resetError, sendOffset));
@@ -243,72 +243,72 @@ namespace App.Cryptography {
 			return frames;
 		}
 		/// <summary>A STREAM frame of this stream was lost: its bytes go out again.</summary>
-		internal void D(StreamFrame lost) {
+		internal void OnFrameLost(StreamFrame lost) {
 			if (!resetRequested)
-				resend.Add(new[] { lost.L, lost.x.Length, lost.Fin ? 1L : 0L });
+				resend.Add(new[] { lost.Offset, lost.Data.Length, lost.Fin ? 1L : 0L });
 		}
 		/// <summary>Something is left to send.</summary>
-		internal bool M() {
+		internal bool HasDataToSend() {
 			return !resetRequested && (resend.Count > 0 || sendOffset < sendData.Length || finRequested && !finSent);
 		}
 		/// <summary>Takes a received STREAM frame; returns the bytes that now follow in order, or null.</summary>
-		internal byte[] M(StreamFrame frame) {
+		internal byte[] Receive(StreamFrame frame) {
 			if (frame.Fin)
-				finalSize = frame.L + frame.x.Length;
-			received.U(frame.L, frame.x);
-			byte[] ready = received.i();
-			if (finalSize >= 0 && received.M() >= finalSize)
+				finalSize = frame.Offset + frame.Data.Length;
+			received.Store(frame.Offset, frame.Data);
+			byte[] ready = received.TakeReady();
+			if (finalSize >= 0 && received.GetDeliveredLength() >= finalSize)
 				receiveDone = true;
 			return ready.Length > 0 ? ready : null;
 		}
 		/// <summary>A STREAM frame of this stream was acknowledged.</summary>
-		internal void q(StreamFrame acked) {
-			ackedBytes += acked.x.Length;
+		internal void OnFrameAcked(StreamFrame acked) {
+			ackedBytes += acked.Data.Length;
 			if (acked.Fin)
 				finAcked = true;
 		}
 		/// <summary>The send side can still be reset.</summary>
-		internal bool i() {
+		internal bool CanReset() {
 			return !resetRequested && !finAcked;
 		}
-		internal void i(long error) {
+		internal void Reset(long error) {
 			resetRequested = true;
 			resetError = error;
 			resend.Clear();
 		}
 		/// <summary>Keeps all data to send (a FIN after it when fin); flow control decides when it goes. N() tells how much was taken.</summary>
-		internal void O(byte[] data, int offset, int length, bool fin) {
+		internal void Write(byte[] data, int offset, int length, bool fin) {
 			if (resetRequested || finRequested)
-				throw new QuicException(202, "The stream is closed for sending.");
+				throw new ErrorCodeException(202, "The stream is closed for sending.");
 			taken = length;
 			sendData.Write(data, offset, taken);
 			finRequested = fin;
 		}
-		internal bool L() {
+		internal bool CanAcceptData() {
 			return sendData.Length - ackedBytes < SendBufferLimit;
 		}
-		internal int N() {
+		internal int GetBytesTaken() {
 			return taken;
 		}
 		/// <summary>Written data or its FIN are not yet acknowledged.</summary>
-		internal bool awx() {
+		internal bool HasUnackedData() {
 			return !resetRequested && (ackedBytes < sendData.Length || finRequested && !finAcked);
 		}
 		/// <summary>The peer reset its sending side.</summary>
-		internal void R(ResetStreamFrame frame) {
+		internal void OnPeerReset(ResetStreamFrame frame) {
 			receiveDone = true;
 			received.Drop();
 			connection.OnStreamAborted(id);
 		}
 		/// <summary>The peer asks us to stop sending: the stream is reset with its error code.</summary>
-		internal void b(StopSendingFrame frame) {
-			if (i()) {
-				i(frame.Error);
-				connection.QueuePendingFrame((QuicFrame)D()[0]);
+		internal void OnStopSending(StopSendingFrame frame) {
+			if (CanReset()) {
+				Reset(frame.Error);
+				connection.QueuePendingFrame((QuicFrame)GetClosingFrames()[0]);
 			}
 		}
 		/// <summary>0 open, 1 FIN sent, 2 all received, 3 both.</summary>
-		internal int c() {
+		internal int GetState() {
 			return (finSent ? 1 : 0) | (receiveDone ? 2 : 0);
 		}
 	}
@@ -318,14 +318,14 @@ namespace App.Cryptography {
 		readonly SortedDictionary<long, byte[]> chunks = new SortedDictionary<long, byte[]>();
 		long delivered;
 		/// <summary>Stores a CRYPTO frame's data: -1 when already had, 1 when a gap is before it, 0 when it continues the stream.</summary>
-		internal int U(long offset, byte[] data) {
+		internal int Store(long offset, byte[] data) {
 			if (offset + data.Length <= delivered || chunks.ContainsKey(offset) && chunks[offset].Length >= data.Length)
 				return -1;
 			chunks[offset] = data;
 			return offset > delivered ? 1 : 0;
 		}
 		/// <summary>The bytes now in order that were not handed out before.</summary>
-		internal byte[] i() {
+		internal byte[] TakeReady() {
 			MemoryStream ready = new MemoryStream();
 			while (chunks.Count > 0) {
 				long offset = 0;
@@ -346,10 +346,10 @@ namespace App.Cryptography {
 			return ready.ToArray();
 		}
 		/// <summary>Bytes handed out so far.</summary>
-		internal long M() {
+		internal long GetDeliveredLength() {
 			return delivered;
 		}
-		internal void w() {
+		internal void Reset() {
 			chunks.Clear();
 			delivered = 0;
 		}

@@ -38,7 +38,7 @@ namespace App.Cryptography {
 				int length = gcm.ProcessBytes(input, 0, input.Length, output, 0);
 				gcm.DoFinal(output, length);
 			} catch (InvalidCipherTextException) {
-				throw new QuicException(1012, "Packet authentication failed.");
+				throw new ErrorCodeException(1012, "Packet authentication failed.");
 			}
 			return output;
 		}
@@ -73,7 +73,7 @@ namespace App.Cryptography {
 		/// <summary>Applies header protection in place, or removes it when pnLength is -1 (the length then comes from the unmasked first byte); returns the packet number length.</summary>
 		internal int ProtectHeader(byte[] data, int start, int pnOffset, int pnLength) {
 			if (pnOffset + 20 > data.Length)
-				throw new QuicException(1010, "Packet too short for header protection.");
+				throw new ErrorCodeException(1010, "Packet too short for header protection.");
 			byte[] mask = new byte[16];
 			lock (headerCipher)
 				headerCipher.TransformBlock(data, pnOffset + 4, 16, mask, 0);
@@ -117,28 +117,28 @@ namespace App.Cryptography {
 
 		public TlsSession(QuicConnection connection) {
 			this.connection = connection;
-			HT();
+			Reset();
 		}
 		/// <summary>Server name sent in the server_name extension.</summary>
-		internal void w(string name) {
+		internal void SetServerName(string name) {
 			serverName = name;
 		}
-		internal Hashtable Hw() {
+		internal Hashtable GetNegotiatedInfo() {
 			return negotiated;
 		}
 		/// <summary>The Handshake keys are ready.</summary>
-		internal bool HD() {
+		internal bool HasHandshakeKeys() {
 			return readKeys[1] != null;
 		}
 		/// <summary>The 1-RTT keys are ready.</summary>
-		internal bool HJ() {
+		internal bool HasOneRttKeys() {
 			return readKeys[2] != null;
 		}
-		internal TransportParameters HH() {
+		internal TransportParameters GetPeerParameters() {
 			return peerParameters;
 		}
 		/// <summary>Forgets the handshake for a new connection.</summary>
-		internal void HT() {
+		internal void Reset() {
 			Array.Clear(readKeys, 0, 3);
 			Array.Clear(writeKeys, 0, 3);
 			transcript = new MemoryStream();
@@ -152,19 +152,19 @@ namespace App.Cryptography {
 			return (write ? writeKeys : readKeys)[space];
 		}
 		/// <summary>Derives the Initial keys from the client's first destination connection ID.</summary>
-		internal void D(byte[] dcid) {
+		internal void DeriveInitialKeys(byte[] dcid) {
 			byte[] initial = QuicHkdf.Extract(InitialSalt, dcid);
 			writeKeys[0] = new PacketProtection(QuicHkdf.ExpandLabel(initial, "client in", ConnectionBase.EmptyBytes, 32));
 			readKeys[0] = new PacketProtection(QuicHkdf.ExpandLabel(initial, "server in", ConnectionBase.EmptyBytes, 32));
 		}
 		/// <summary>The Retry integrity tag of the pseudo-packet: the original destination ID, then the Retry packet without its tag.</summary>
-		internal byte[] R(byte[] originalDcid, byte[] retryWithoutTag) {
-			return QuicHkdf.Gcm(true, RetryKey, RetryNonce, PacketUtil.iN(Vector(1, originalDcid), retryWithoutTag), ConnectionBase.EmptyBytes);
+		internal byte[] ComputeRetryTag(byte[] originalDcid, byte[] retryWithoutTag) {
+			return QuicHkdf.Gcm(true, RetryKey, RetryNonce, PacketUtil.Concat(Vector(1, originalDcid), retryWithoutTag), ConnectionBase.EmptyBytes);
 		}
 
 		/// <summary>The ClientHello carrying the transport parameters; it starts a new transcript.</summary>
-		internal byte[] L(TransportParameters parameters) {
-			HT();
+		internal byte[] BuildClientHello(TransportParameters parameters) {
+			Reset();
 			keyShare = new X25519PrivateKeyParameters(new SecureRandom());
 			MemoryStream body = new MemoryStream();
 			Put(body, 0x0303, 2);
@@ -178,13 +178,13 @@ namespace App.Cryptography {
 			System.Net.IPAddress literal;
 			if (!string.IsNullOrEmpty(serverName) && !System.Net.IPAddress.TryParse(serverName, out literal)) {
 				byte[] name = Encoding.ASCII.GetBytes(serverName);
-				Extension(extensions, 0, Vector(2, PacketUtil.iN(new byte[] { 0 }, Vector(2, name))));
+				Extension(extensions, 0, Vector(2, PacketUtil.Concat(new byte[] { 0 }, Vector(2, name))));
 			}
 			Extension(extensions, 10, Vector(2, new byte[] { 0, 0x1d }));
 			Extension(extensions, 13, Vector(2, new byte[] { 4, 3, 8, 4, 4, 1, 5, 3, 8, 5, 5, 1, 8, 6, 6, 1, 8, 7 }));
 			Extension(extensions, 16, Vector(2, Vector(1, Encoding.ASCII.GetBytes("h3"))));
 			Extension(extensions, 43, Vector(1, new byte[] { 3, 4 }));
-			Extension(extensions, 51, Vector(2, PacketUtil.iN(new byte[] { 0, 0x1d }, Vector(2, keyShare.GeneratePublicKey().GetEncoded()))));
+			Extension(extensions, 51, Vector(2, PacketUtil.Concat(new byte[] { 0, 0x1d }, Vector(2, keyShare.GeneratePublicKey().GetEncoded()))));
 			Extension(extensions, 0x39, parameters.Encode());
 			byte[] extensionBytes = extensions.ToArray();
 			Put(body, extensionBytes.Length, 2);
@@ -196,7 +196,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>Takes the server's CRYPTO bytes in order and handles each complete handshake message.</summary>
-		internal void J(byte[] data) {
+		internal void ReceiveCryptoData(byte[] data) {
 			pending.Write(data, 0, data.Length);
 			byte[] buffered = pending.ToArray();
 			int offset = 0;
@@ -244,7 +244,7 @@ namespace App.Cryptography {
 			default:
 				if (type == 4 && state == 6)
 					return;
-				throw new QuicException(1013, "Unexpected TLS handshake message " + type + ".");
+				throw new ErrorCodeException(1013, "Unexpected TLS handshake message " + type + ".");
 			}
 			transcript.Write(message, 0, message.Length);
 		}
@@ -253,11 +253,11 @@ namespace App.Cryptography {
 			body.Position += 2;
 			byte[] random = body.ReadBytes(32);
 			if (PacketUtil.BytesEqual(random, HelloRetryRandom))
-				throw new QuicException(1013, "The server asked for a HelloRetryRequest, which is not supported.");
+				throw new ErrorCodeException(1013, "The server asked for a HelloRetryRequest, which is not supported.");
 			body.ReadBytes(body.ReadByte());
 			int suite = Read(body, 2);
 			if (suite != 0x1301)
-				throw new QuicException(1013, "The server chose an unsupported cipher suite 0x" + suite.ToString("x4") + ".");
+				throw new ErrorCodeException(1013, "The server chose an unsupported cipher suite 0x" + suite.ToString("x4") + ".");
 			body.ReadByte();
 			byte[] shared = null;
 			int end = Read(body, 2) + body.Position;
@@ -275,7 +275,7 @@ namespace App.Cryptography {
 					body.ReadBytes(length);
 			}
 			if (shared == null)
-				throw new QuicException(1013, "The ServerHello has no key share.");
+				throw new ErrorCodeException(1013, "The ServerHello has no key share.");
 			byte[] zeros = new byte[32];
 			byte[] early = QuicHkdf.Extract(zeros, zeros);
 			handshakeSecret = QuicHkdf.Extract(DeriveSecret(early, "derived", ConnectionBase.EmptyBytes), shared);
@@ -307,7 +307,7 @@ namespace App.Cryptography {
 					negotiated["ALPN"] = Encoding.ASCII.GetString(data, 3, data[2]);
 			}
 			if (peerParameters == null)
-				throw new QuicException(1013, "The server sent no QUIC transport parameters.");
+				throw new ErrorCodeException(1013, "The server sent no QUIC transport parameters.");
 		}
 
 		void Certificate(PacketBuffer body) {
@@ -327,9 +327,9 @@ namespace App.Cryptography {
 			} catch (Exception ex) {
 				status = "The certificate could not be checked: " + ex.Message;
 			}
-			connection.OnHandshakeMessage(der, serverCertificate.SubjectDN.ToString(), serverCertificate.IssuerDN.ToString(), status, accept);
+			connection.OnSSLServerAuthentication(der, serverCertificate.SubjectDN.ToString(), serverCertificate.IssuerDN.ToString(), status, accept);
 			if (!accept[0])
-				throw new QuicException(1014, "Server certificate rejected: " + status);
+				throw new ErrorCodeException(1014, "Server certificate rejected: " + status);
 		}
 
 		static bool MatchesName(X509Certificate2 certificate, string name) {
@@ -351,7 +351,7 @@ namespace App.Cryptography {
 			case 0x0501: algorithm = "SHA384WITHRSA"; break;
 			case 0x0601: algorithm = "SHA512WITHRSA"; break;
 			case 0x0807: algorithm = "Ed25519"; break;
-			default: throw new QuicException(1013, "Unsupported signature scheme 0x" + scheme.ToString("x4") + ".");
+			default: throw new ErrorCodeException(1013, "Unsupported signature scheme 0x" + scheme.ToString("x4") + ".");
 			}
 			byte[] content = new byte[64 + 34 + transcriptHash.Length];
 			for (int i = 0; i < 64; i++)
@@ -362,13 +362,13 @@ namespace App.Cryptography {
 			signer.Init(false, serverCertificate.GetPublicKey());
 			signer.BlockUpdate(content, 0, content.Length);
 			if (!signer.VerifySignature(signature))
-				throw new QuicException(1014, "The server's CertificateVerify signature is wrong.");
+				throw new ErrorCodeException(1014, "The server's CertificateVerify signature is wrong.");
 		}
 
 		void Finished(PacketBuffer body, byte[] transcriptHash) {
 			byte[] verify = body.ReadBytes(32);
 			if (!PacketUtil.BytesEqual(verify, FinishedMac(serverHandshakeSecret, transcriptHash)))
-				throw new QuicException(1014, "The server's Finished message is wrong.");
+				throw new ErrorCodeException(1014, "The server's Finished message is wrong.");
 			byte[] hash = QuicHkdf.Hash(transcript.ToArray());
 			byte[] master = QuicHkdf.Extract(DeriveSecret(handshakeSecret, "derived", ConnectionBase.EmptyBytes), new byte[32]);
 			writeKeys[2] = new PacketProtection(QuicHkdf.ExpandLabel(master, "c ap traffic", hash, 32));
@@ -410,41 +410,41 @@ namespace App.Cryptography {
 			output.Write(data, 0, data.Length);
 		}
 		static byte[] Message(int type, byte[] body) {
-			return PacketUtil.iN(new[] { (byte)type }, Vector(3, body));
+			return PacketUtil.Concat(new[] { (byte)type }, Vector(3, body));
 		}
 	}
 
 	/// <summary>The QUIC transport parameters (RFC 9000 section 18), this endpoint's or the peer's.</summary>
 	sealed class TransportParameters {
 		/// <summary>initial_max_stream_data for each kind of stream.</summary>
-		internal int s = 512 * 1024;
+		internal int InitialMaxStreamData = 512 * 1024;
 		/// <summary>max_idle_timeout in milliseconds, 0 for none.</summary>
-		internal int x;
+		internal int MaxIdleTimeout;
 		/// <summary>initial_source_connection_id.</summary>
-		internal byte[] I;
+		internal byte[] InitialSourceConnectionId;
 		/// <summary>initial_max_data.</summary>
-		internal long L = 512 * 1024;
+		internal long InitialMaxData = 512 * 1024;
 		/// <summary>initial_max_streams_bidi and initial_max_streams_uni.</summary>
-		internal long avl = 100, p = 100;
+		internal long InitialMaxStreamsBidi = 100, InitialMaxStreamsUni = 100;
 		/// <summary>max_ack_delay in milliseconds.</summary>
-		internal long n = 25;
+		internal long MaxAckDelay = 25;
 		/// <summary>The peer's initial_max_stream_data_bidi_local, _bidi_remote and _uni.</summary>
 		internal long BidiLocal, BidiRemote, Uni;
 
 		internal byte[] Encode() {
 			PacketBuffer output = new PacketBuffer(new byte[256]);
-			Parameter(output, 0x01, x);
-			Parameter(output, 0x04, L);
-			Parameter(output, 0x05, s);
-			Parameter(output, 0x06, s);
-			Parameter(output, 0x07, s);
-			Parameter(output, 0x08, avl);
-			Parameter(output, 0x09, p);
-			Parameter(output, 0x0b, n);
+			Parameter(output, 0x01, MaxIdleTimeout);
+			Parameter(output, 0x04, InitialMaxData);
+			Parameter(output, 0x05, InitialMaxStreamData);
+			Parameter(output, 0x06, InitialMaxStreamData);
+			Parameter(output, 0x07, InitialMaxStreamData);
+			Parameter(output, 0x08, InitialMaxStreamsBidi);
+			Parameter(output, 0x09, InitialMaxStreamsUni);
+			Parameter(output, 0x0b, MaxAckDelay);
 			output.WriteVarint(0x0f);
-			output.WriteVarint(I.Length);
-			output.WriteBytes(I);
-			return output.g();
+			output.WriteVarint(InitialSourceConnectionId.Length);
+			output.WriteBytes(InitialSourceConnectionId);
+			return output.ToArray();
 		}
 		static void Parameter(PacketBuffer output, int id, long value) {
 			output.WriteVarint(id);
@@ -453,55 +453,55 @@ namespace App.Cryptography {
 		}
 		internal static TransportParameters Decode(byte[] data) {
 			TransportParameters peer = new TransportParameters();
-			peer.L = peer.avl = peer.p = 0;
+			peer.InitialMaxData = peer.InitialMaxStreamsBidi = peer.InitialMaxStreamsUni = 0;
 			PacketBuffer input = new PacketBuffer(data);
-			while (input.P() > 0) {
+			while (input.Remaining() > 0) {
 				long id = input.ReadVarint();
 				PacketBuffer value = new PacketBuffer(input.ReadBytes((int)input.ReadVarint()));
 				switch ((int)Math.Min(id, 0x100)) {
-				case 0x01: peer.x = (int)value.ReadVarint(); break;
-				case 0x04: peer.L = value.ReadVarint(); break;
+				case 0x01: peer.MaxIdleTimeout = (int)value.ReadVarint(); break;
+				case 0x04: peer.InitialMaxData = value.ReadVarint(); break;
 				case 0x05: peer.BidiLocal = value.ReadVarint(); break;
 				case 0x06: peer.BidiRemote = value.ReadVarint(); break;
 				case 0x07: peer.Uni = value.ReadVarint(); break;
-				case 0x08: peer.avl = value.ReadVarint(); break;
-				case 0x09: peer.p = value.ReadVarint(); break;
-				case 0x0b: peer.n = value.ReadVarint(); break;
-				case 0x0f: peer.I = value.Data; break;
+				case 0x08: peer.InitialMaxStreamsBidi = value.ReadVarint(); break;
+				case 0x09: peer.InitialMaxStreamsUni = value.ReadVarint(); break;
+				case 0x0b: peer.MaxAckDelay = value.ReadVarint(); break;
+				case 0x0f: peer.InitialSourceConnectionId = value.Data; break;
 				}
 			}
 			return peer;
 		}
 		public override string ToString() {
-			return "max_idle_timeout=" + x + ", initial_max_data=" + L + ", initial_max_stream_data=" + s + "/" + BidiLocal + "/" + BidiRemote + "/" + Uni + ", initial_max_streams=" + avl + "/" + p + ", max_ack_delay=" + n;
+			return "max_idle_timeout=" + MaxIdleTimeout + ", initial_max_data=" + InitialMaxData + ", initial_max_stream_data=" + InitialMaxStreamData + "/" + BidiLocal + "/" + BidiRemote + "/" + Uni + ", initial_max_streams=" + InitialMaxStreamsBidi + "/" + InitialMaxStreamsUni + ", max_ack_delay=" + MaxAckDelay;
 		}
 	}
 
 	/// <summary>The connection IDs: this endpoint's source ID, the peer's current one and the first destination ID.</summary>
-	sealed class CryptoKeys {
+	sealed class QuicConnectionIds {
 		readonly byte[] source = CryptoHelpers.GenerateRandomBytes(QuicPacket.LocalCidLength), original = CryptoHelpers.GenerateRandomBytes(8);
 		byte[] destination;
 		readonly Hashtable peerIds = new Hashtable();
-		public CryptoKeys() {
+		public QuicConnectionIds() {
 			destination = original;
 		}
 		/// <summary>This endpoint's connection ID.</summary>
-		internal byte[] D() {
+		internal byte[] GetSourceId() {
 			return source;
 		}
 		/// <summary>The peer's connection ID, the destination of the packets sent.</summary>
-		internal byte[] V() {
+		internal byte[] GetDestinationId() {
 			return destination;
 		}
-		internal void D(byte[] peerId) {
+		internal void SetDestinationId(byte[] peerId) {
 			destination = peerId;
 		}
 		/// <summary>A further ID the peer offers (NEW_CONNECTION_ID) by sequence number.</summary>
-		internal void D(long sequence, byte[] peerId) {
+		internal void AddPeerId(long sequence, byte[] peerId) {
 			peerIds[sequence] = peerId;
 		}
 		/// <summary>The destination ID of the first Initial.</summary>
-		internal byte[] y() {
+		internal byte[] GetOriginalDestinationId() {
 			return original;
 		}
 	}

@@ -138,11 +138,11 @@ namespace App.Cryptography
                 throw new CryptographicException("RSA parameters not set (public key data missing).");
             }
             BigNumber input = new BigNumber(1, data);
-            byte[] result = CryptoHelpers.ToUnsignedBytes(input.K(this.exponent, this.modulus));
+            byte[] result = CryptoHelpers.ToUnsignedBytes(input.ModPow(this.exponent, this.modulus));
             if (result.Length < KeySizeValue / 8) 
             {
                 byte[] padded = new byte[KeySizeValue / 8];
-                DictionaryUtil.c(result, 0, padded, padded.Length - result.Length, result.Length);
+                DictionaryUtil.ArrayCopy(result, 0, padded, padded.Length - result.Length, result.Length);
                 result = padded;
             }
             return result;
@@ -158,17 +158,17 @@ namespace App.Cryptography
             byte[] result;
             if (this.exponentP != null && this.exponentQ != null && this.primeP != null && this.primeQ != null && this.inverseQ != null) 
             {
-                BigNumber resultP = input.K(this.exponentP, this.primeP);
-                BigNumber resultQ = input.K(this.exponentQ, this.primeQ);
-                BigNumber difference = resultP.E(resultQ);
-                BigNumber h = difference.V(this.inverseQ).P(this.primeP);
-                BigNumber product = this.primeQ.V(h);
-                BigNumber combined = resultQ.S(product);
-                result = combined.S();
+                BigNumber resultP = input.ModPow(this.exponentP, this.primeP);
+                BigNumber resultQ = input.ModPow(this.exponentQ, this.primeQ);
+                BigNumber difference = resultP.Subtract(resultQ);
+                BigNumber h = difference.Multiply(this.inverseQ).Mod(this.primeP);
+                BigNumber product = this.primeQ.Multiply(h);
+                BigNumber combined = resultQ.Add(product);
+                result = combined.ToByteArray();
             }
             else if (this.privateExponent != null && this.modulus != null) 
             {
-                result = input.K(this.privateExponent, this.modulus).S();
+                result = input.ModPow(this.privateExponent, this.modulus).ToByteArray();
             }
             else 
             {
@@ -199,7 +199,7 @@ namespace App.Cryptography
                 hash = ResolveHashAlgorithm(hashAlgorithm);
                 hashLength = CryptoHelpers.GetHashSize(hash) / 8;
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (keyLength < 2 * hashLength + 2) 
             {
                 throw new CryptographicException("RSA key too short.");
@@ -212,11 +212,11 @@ namespace App.Cryptography
             byte[] encoded = new byte[keyLength];
             Array.Copy(decrypted, 0, encoded, keyLength - decrypted.Length, decrypted.Length);
             Mgf1Generator mgf = new Mgf1Generator();
-            if (!PacketUtil.uh(mgfHashName)) 
+            if (!PacketUtil.HasNoText(mgfHashName)) 
             {
                 try 
                 {
-                    mgf.g(mgfHashName);
+                    mgf.SetHashName(mgfHashName);
                 }
                 catch (Exception ex) 
                 {
@@ -225,13 +225,13 @@ namespace App.Cryptography
             }
             byte[] dataBlock = new byte[keyLength - hashLength - 1];
             Array.Copy(encoded, hashLength + 1, dataBlock, 0, keyLength - hashLength - 1);
-            byte[] seedMask = mgf.r(dataBlock, hashLength);
+            byte[] seedMask = mgf.GenerateMask(dataBlock, hashLength);
             byte[] seed = new byte[hashLength];
             for (int i = 0; i < hashLength; i++) 
             {
                 seed[i] = (byte)(encoded[i + 1] ^ seedMask[i]);
             }
-            byte[] dataBlockMask = mgf.r(seed, dataBlock.Length);
+            byte[] dataBlockMask = mgf.GenerateMask(seed, dataBlock.Length);
             for (int i = 0; i < dataBlock.Length; i++) 
             {
                 dataBlock[i] ^= dataBlockMask[i];
@@ -302,7 +302,7 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (keyLength < 11) 
             {
                 throw new CryptographicException("RSA key too short to decrypt message.");
@@ -362,7 +362,7 @@ namespace App.Cryptography
                 hash = ResolveHashAlgorithm(hashAlgorithm);
                 hashLength = CryptoHelpers.GetHashSize(hash) / 8;
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (data.Length > keyLength - 2 * hashLength - 2) 
             {
                 throw new CryptographicException("Message too long.");
@@ -423,11 +423,11 @@ namespace App.Cryptography
             dataBlock[offset++] = 1;
             Array.Copy(data, 0, dataBlock, offset, data.Length);
             Mgf1Generator mgf = new Mgf1Generator();
-            if (!PacketUtil.uh(mgfHashName)) 
+            if (!PacketUtil.HasNoText(mgfHashName)) 
             {
                 try 
                 {
-                    mgf.g(mgfHashName);
+                    mgf.SetHashName(mgfHashName);
                 }
                 catch (Exception ex) 
                 {
@@ -435,12 +435,12 @@ namespace App.Cryptography
                 }
             }
             byte[] seed = CryptoHelpers.GenerateRandomBytes(hashLength);
-            byte[] dataBlockMask = mgf.r(seed, dataBlock.Length);
+            byte[] dataBlockMask = mgf.GenerateMask(seed, dataBlock.Length);
             for (int i = 0; i < dataBlock.Length; i++) 
             {
                 dataBlock[i] ^= dataBlockMask[i];
             }
-            byte[] seedMask = mgf.r(dataBlock, hashLength);
+            byte[] seedMask = mgf.GenerateMask(dataBlock, hashLength);
             for (int i = 0; i < hashLength; i++) 
             {
                 seed[i] ^= seedMask[i];
@@ -460,7 +460,7 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (data.Length > keyLength - 11) 
             {
                 throw new CryptographicException("Message too long.");
@@ -528,7 +528,7 @@ namespace App.Cryptography
                 throw new CryptographicException("Missing RSA parameter: Modulus.");
             }
             newModulus = new BigNumber(1, parameters.Modulus);
-            if (newModulus.Equals(BigNumber.aau)) 
+            if (newModulus.Equals(BigNumber.Zero)) 
             {
                 throw new CryptographicException("Invalid RSA parameter: Modulus cannot be zero.");
             }
@@ -539,7 +539,7 @@ namespace App.Cryptography
             if (parameters.Exponent != null) 
             {
                 newExponent = new BigNumber(1, parameters.Exponent);
-                if (newExponent.Equals(BigNumber.aau)) 
+                if (newExponent.Equals(BigNumber.Zero)) 
                 {
                     throw new CryptographicException("Invalid RSA parameter: Exponent cannot be zero.");
                 }
@@ -547,16 +547,16 @@ namespace App.Cryptography
             if (parameters.D != null) 
             {
                 newPrivateExponent = new BigNumber(1, parameters.D);
-                if (newPrivateExponent.Equals(BigNumber.aau)) 
+                if (newPrivateExponent.Equals(BigNumber.Zero)) 
                 {
                     throw new CryptographicException("Invalid RSA paramete: D cannot be zero.");
                 }
             }
-            if (this.enforceKeySizes && !CryptoHelpers.IsValidKeySize(LegalKeySizesValue, newModulus.i())) 
+            if (this.enforceKeySizes && !CryptoHelpers.IsValidKeySize(LegalKeySizesValue, newModulus.BitLength())) 
             {
                 CryptoHelpers.ThrowInvalidKeySize(LegalKeySizesValue);
             }
-            KeySizeValue = newModulus.i();
+            KeySizeValue = newModulus.BitLength();
             this.ClearKeyData();
             this.modulus = newModulus;
             this.exponent = newExponent;
@@ -575,7 +575,7 @@ namespace App.Cryptography
             }
             else if (this.privateExponent != null && this.primeP != null) 
             {
-                this.exponentP = this.privateExponent.P(this.primeP.E(BigNumber.aav));
+                this.exponentP = this.privateExponent.Mod(this.primeP.Subtract(BigNumber.One));
             }
             if (parameters.DQ != null && parameters.DQ.Length > 0) 
             {
@@ -583,7 +583,7 @@ namespace App.Cryptography
             }
             else if (this.privateExponent != null && this.primeQ != null) 
             {
-                this.exponentQ = this.privateExponent.P(this.primeQ.E(BigNumber.aav));
+                this.exponentQ = this.privateExponent.Mod(this.primeQ.Subtract(BigNumber.One));
             }
             if (parameters.InverseQ != null && parameters.InverseQ.Length > 0) 
             {
@@ -591,7 +591,7 @@ namespace App.Cryptography
             }
             else if (this.primeP != null && this.primeQ != null) 
             {
-                this.inverseQ = this.primeQ.t(this.primeP);
+                this.inverseQ = this.primeQ.ModInverse(this.primeP);
             }
         }
         private byte[] SignPkcs1(byte[] hash, byte[] prefix) 
@@ -608,7 +608,7 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (keyLength < prefix.Length + hash.Length + 11) 
             {
                 throw new CryptographicException("RSA key too short to sign message.");
@@ -661,9 +661,9 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            byte[] encoded = this.EncodePss(hash, hashAlgorithm, mgfHashName, this.modulus.i() - 1, saltLength);
+            byte[] encoded = this.EncodePss(hash, hashAlgorithm, mgfHashName, this.modulus.BitLength() - 1, saltLength);
             byte[] signature = this.ApplyPrivateKey(encoded);
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             return this.LeftPad(signature, keyLength);
         }
         private byte[] EncodePss(byte[] hash, object hashAlgorithm, string mgfHashName, int encodedBits, int saltLength) 
@@ -693,13 +693,13 @@ namespace App.Cryptography
             Mgf1Generator mgf = new Mgf1Generator();
             try 
             {
-                mgf.g(mgfHashName);
+                mgf.SetHashName(mgfHashName);
             }
             catch (Exception ex) 
             {
                 throw new CryptographicException(ex.Message);
             }
-            byte[] mask = mgf.r(digest, dataBlockLength);
+            byte[] mask = mgf.GenerateMask(digest, dataBlockLength);
             byte[] dataBlock = new byte[dataBlockLength];
             dataBlock[dataBlockLength - saltLength - 1] = 1;
             Array.Copy(salt, 0, dataBlock, dataBlockLength - saltLength, saltLength);
@@ -707,7 +707,7 @@ namespace App.Cryptography
             {
                 dataBlock[i] ^= mask[i];
             }
-            int topBits = (this.modulus.i() - 1) & 7;
+            int topBits = (this.modulus.BitLength() - 1) & 7;
             if (topBits > 0) 
             {
                 dataBlock[0] &= (byte)(255 >> (8 - topBits));
@@ -757,13 +757,13 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (signature.Length != keyLength) 
             {
                 throw new CryptographicException("Invalid signature.");
             }
             byte[] decrypted = this.ApplyPublicKey(signature);
-            return this.VerifyPssEncoding(hash, this.LeftPad(decrypted, keyLength), hashAlgorithm, mgfHashName, this.modulus.i() - 1, saltLength);
+            return this.VerifyPssEncoding(hash, this.LeftPad(decrypted, keyLength), hashAlgorithm, mgfHashName, this.modulus.BitLength() - 1, saltLength);
         }
         private bool VerifyPssEncoding(byte[] hash, byte[] encoded, object hashAlgorithm, string mgfHashName, int encodedBits, int saltLength) 
         {
@@ -782,7 +782,7 @@ namespace App.Cryptography
             {
                 return false;
             }
-            int topBits = (this.modulus.i() - 1) & 7;
+            int topBits = (this.modulus.BitLength() - 1) & 7;
             if ((encoded[0] & (255 << topBits)) != 0) 
             {
                 return false;
@@ -795,13 +795,13 @@ namespace App.Cryptography
             Mgf1Generator mgf = new Mgf1Generator();
             try 
             {
-                mgf.g(mgfHashName);
+                mgf.SetHashName(mgfHashName);
             }
             catch (Exception ex) 
             {
                 throw new CryptographicException(ex.Message);
             }
-            byte[] mask = mgf.r(digest, dataBlockLength);
+            byte[] mask = mgf.GenerateMask(digest, dataBlockLength);
             byte[] dataBlock = new byte[dataBlockLength];
             for (int i = 0; i < dataBlockLength; i++) 
             {
@@ -860,7 +860,7 @@ namespace App.Cryptography
             {
                 throw new CryptographicException("RSA parameters not set.");
             }
-            int keyLength = (this.modulus.i() + 7) / 8;
+            int keyLength = (this.modulus.BitLength() + 7) / 8;
             if (keyLength < prefix.Length + hash.Length + 11) 
             {
                 throw new CryptographicException("RSA key too short to decrypt message.");
@@ -930,34 +930,34 @@ namespace App.Cryptography
         {
             this.exponent = new BigNumber("65537");
             SecureRandomSource random = new SecureRandomSource();
-            BigNumber two = BigNumber.c(2L);
-            BigNumber lowerBase = BigNumber.c(182L);
-            BigNumber lower = lowerBase.a(KeySizeValue / 2 - 8);
-            BigNumber upper = two.K(KeySizeValue / 2).E(BigNumber.aav);
-            this.primeP = CryptoHelpers.GenerateRandomBigInteger(lower, upper, BigNumber.aau, BigNumber.aav, random);
+            BigNumber two = BigNumber.ValueOf(2L);
+            BigNumber lowerBase = BigNumber.ValueOf(182L);
+            BigNumber lower = lowerBase.ShiftLeft(KeySizeValue / 2 - 8);
+            BigNumber upper = two.Pow(KeySizeValue / 2).Subtract(BigNumber.One);
+            this.primeP = CryptoHelpers.GenerateRandomBigInteger(lower, upper, BigNumber.Zero, BigNumber.One, random);
             while (true) 
             {
                 this.primeQ = new BigNumber(KeySizeValue / 2, 100, random);
-                if (this.primeP.lD(this.primeQ) < 0) 
+                if (this.primeP.CompareTo(this.primeQ) < 0) 
                 {
                     BigNumber swap = this.primeP;
                     this.primeP = this.primeQ;
                     this.primeQ = swap;
                 }
-                this.modulus = this.primeP.V(this.primeQ);
-                if (this.modulus.i() != KeySizeValue) 
+                this.modulus = this.primeP.Multiply(this.primeQ);
+                if (this.modulus.BitLength() != KeySizeValue) 
                 {
                     continue;
                 }
-                BigNumber pMinusOne = this.primeP.E(BigNumber.aav);
-                BigNumber qMinusOne = this.primeQ.E(BigNumber.aav);
-                BigNumber phi = pMinusOne.V(qMinusOne);
-                if (this.exponent.b(phi).Equals(BigNumber.aav)) 
+                BigNumber pMinusOne = this.primeP.Subtract(BigNumber.One);
+                BigNumber qMinusOne = this.primeQ.Subtract(BigNumber.One);
+                BigNumber phi = pMinusOne.Multiply(qMinusOne);
+                if (this.exponent.Gcd(phi).Equals(BigNumber.One)) 
                 {
-                    this.privateExponent = this.exponent.t(phi);
-                    this.exponentP = this.exponent.t(pMinusOne);
-                    this.exponentQ = this.exponent.t(qMinusOne);
-                    this.inverseQ = this.primeQ.t(this.primeP);
+                    this.privateExponent = this.exponent.ModInverse(phi);
+                    this.exponentP = this.exponent.ModInverse(pMinusOne);
+                    this.exponentQ = this.exponent.ModInverse(qMinusOne);
+                    this.inverseQ = this.primeQ.ModInverse(this.primeP);
                     break;
                 }
             }
@@ -970,26 +970,26 @@ namespace App.Cryptography
             {
                 this.primeP = new BigNumber(KeySizeValue / 2, 100, random);
                 this.primeQ = new BigNumber(KeySizeValue / 2, 100, random);
-                if (this.primeP.lD(this.primeQ) < 0) 
+                if (this.primeP.CompareTo(this.primeQ) < 0) 
                 {
                     BigNumber swap = this.primeP;
                     this.primeP = this.primeQ;
                     this.primeQ = swap;
                 }
-                this.modulus = this.primeP.V(this.primeQ);
-                if (this.modulus.i() == KeySizeValue) 
+                this.modulus = this.primeP.Multiply(this.primeQ);
+                if (this.modulus.BitLength() == KeySizeValue) 
                 {
-                    BigNumber pMinusOne = this.primeP.E(BigNumber.aav);
-                    BigNumber qMinusOne = this.primeQ.E(BigNumber.aav);
-                    BigNumber phi = pMinusOne.V(qMinusOne);
-                    if (this.exponent.b(phi).Equals(BigNumber.aav)) 
+                    BigNumber pMinusOne = this.primeP.Subtract(BigNumber.One);
+                    BigNumber qMinusOne = this.primeQ.Subtract(BigNumber.One);
+                    BigNumber phi = pMinusOne.Multiply(qMinusOne);
+                    if (this.exponent.Gcd(phi).Equals(BigNumber.One)) 
                     {
-                        this.privateExponent = this.exponent.t(phi);
-                        this.exponentP = this.exponent.t(pMinusOne);
-                        this.exponentQ = this.exponent.t(qMinusOne);
-                        this.inverseQ = this.primeQ.t(this.primeP);
+                        this.privateExponent = this.exponent.ModInverse(phi);
+                        this.exponentP = this.exponent.ModInverse(pMinusOne);
+                        this.exponentQ = this.exponent.ModInverse(qMinusOne);
+                        this.inverseQ = this.primeQ.ModInverse(this.primeP);
                     }
-                    if (this.privateExponent != null && (this.privateExponent.i() + 7) / 8 == KeySizeValue / 8) 
+                    if (this.privateExponent != null && (this.privateExponent.BitLength() + 7) / 8 == KeySizeValue / 8) 
                     {
                         break;
                     }

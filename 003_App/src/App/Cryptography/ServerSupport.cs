@@ -10,22 +10,22 @@ namespace App.Cryptography {
 	/// <summary>The connection events of a ConnectionServer; every call names the connection by its id ("0" for the server itself).</summary>
 	interface IServerObserver {
 		/// <summary>A client asks to connect; accept[0] holds the verdict of the allow and block lists and may be changed.</summary>
-		void H(string host, int port, bool[] accept);
+		void OnConnectionRequest(string host, int port, bool[] accept);
 		/// <summary>The connection reports its connect result (code 0 = connected).</summary>
-		void w(string connectionId, int code, string description);
+		void OnConnected(string connectionId, int code, string description);
 		/// <summary>The connection is ready to send more data.</summary>
-		void w(string connectionId);
+		void OnReadyToSend(string connectionId);
 		/// <summary>Data came in; lineComplete is false for a part of a longer line.</summary>
-		void D(string connectionId, byte[] data, bool lineComplete);
+		void OnDataIn(string connectionId, byte[] data, bool lineComplete);
 		/// <summary>The connection has closed and left the server.</summary>
-		void J(string connectionId, int code, string description);
-		void L(string connectionId, int level, string message);
+		void OnDisconnected(string connectionId, int code, string description);
+		void OnError(string connectionId, int code, string description);
 	}
 
 	/// <summary>The certificate and log events of a ConnectionServer's connections.</summary>
 	interface IServerEventSink {
-		void l(string connectionId, string message);
-		void m(string connectionId, byte[] certificate, string subject, string issuer, string status, bool[] accept);
+		void OnLog(string connectionId, string message);
+		void OnCertificate(string connectionId, byte[] certificate, string subject, string issuer, string status, bool[] accept);
 		void Q(string connectionId, string entity, string distinguishing, int[] lineRange, string[] xPaths, string[] xsls, string[] xsltParams);
 	}
 
@@ -56,12 +56,12 @@ namespace App.Cryptography {
 		protected internal abstract bool TryAcceptConnection(Socket socket);
 
 		/// <summary>An error while taking over a client is recorded as the last error; the accept loop goes on.</summary>
-		protected internal void h(Exception error) {
+		protected internal void RecordAcceptError(Exception error) {
 			SetLastError(error);
 		}
 
 		/// <summary>The port after current in ports (the first when current is not among them); -1 when the list is empty.</summary>
-		protected internal int q(int[] ports, int current) {
+		protected internal int NextAlternatePort(int[] ports, int current) {
 			if (ports == null || ports.Length == 0)
 				return -1;
 			int at = Array.IndexOf(ports, current);
@@ -70,12 +70,12 @@ namespace App.Cryptography {
 	}
 
 	partial class ConnectionServer {
-		int maxConnections, dhGroupBits, idleTimeout, logLevel, connectionTimeout, maxLineLength;
+		int maxConnections, dhGroupBits, defaultIdleTimeout, logLevel, defaultConnectionTimeout, defaultMaxLineLength;
 		Hashtable connections;
-		ObjectList pendingRemovals;
+		ObjectList connectedIds;
 		string allowedClients = "", blockedClients = "";
-		byte[] keyData;
-		bool enabled, isStopping, isActive, I, l;
+		byte[] defaultEol;
+		bool defaultSingleLineMode, isStopping, sslNegotiated, I, l;
 		SecurityContext securityContext;
 		IServerObserver socketObserver;
 		IServerEventSink eventSink;
@@ -88,33 +88,33 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>The ALPN protocols the server offers; each accepted connection takes them over.</summary>
-		object ay {
+		object AlpnProtocols {
 			get { return ApplyOption(new ConfigRequest("ALPNExtension")); }
 		}
 	}
 
 	sealed partial class WebServer {
 		bool running;
-		readonly OAuthFlow M;
+		readonly OAuthFlow flow;
 		/// <summary>The request line being collected.</summary>
-		readonly CharBuffer F = new CharBuffer();
+		readonly CharBuffer requestLine = new CharBuffer();
 
 		/// <summary>The web server of an OAuthFlow, which receives the request paths.</summary>
 		public WebServer(OAuthFlow owner, object context) : base(null, context) {
-			M = owner;
+			flow = owner;
 		}
 	}
 
 	sealed partial class SocketConnection {
 		ConnectionServer handler;
-		string target;
+		string connectionId;
 		int handshakeStage;
-		bool isActive;
+		bool sslNegotiated;
 		byte[] N;
 
 		/// <summary>The lock this connection shares with its server.</summary>
-		internal object g() {
-			return R;
+		internal object GetSharedLock() {
+			return SharedLock;
 		}
 	}
 
@@ -133,105 +133,105 @@ namespace App.Cryptography {
 
 	abstract partial class ConnectionBase {
 		/// <summary>IdleTimeout in seconds.</summary>
-		internal int t() {
+		internal int GetIdleTimeout() {
 			return IdleTimeout;
 		}
-		internal void bp(int seconds) {
+		internal void SetIdleTimeout(int seconds) {
 			IdleTimeout = seconds;
 		}
 		/// <summary>The ALPN protocols offered in the TLS handshake.</summary>
-		internal void M(object protocols) {
+		internal void SetOfferedAlpnProtocols(object protocols) {
 			ApplyOption(new ConfigRequest("ALPNExtension=" + protocols));
 		}
-		internal const int bd = TicksPerSecond;
-		internal object bg {
+		internal const int MillisecondsPerSecond = TicksPerSecond;
+		internal object CurrentEventThread {
 			get { return EventThread; }
 		}
 		/// <summary>The thread that receives events.</summary>
-		internal object o() {
+		internal object GetEventThread() {
 			return EventThread;
 		}
-		internal void N(object thread) {
+		internal void SetEventThread(object thread) {
 			EventThread = thread;
 		}
 		/// <summary>Sets the culture name (O) events run under.</summary>
-		internal void o(string name) {
+		internal void SetCultureName(string name) {
 			cultureName = name ?? "";
 		}
 		/// <summary>Sets the UI culture name (Y) events run under.</summary>
-		internal void I(string name) {
+		internal void SetUICultureName(string name) {
 			uiCultureName = name ?? "";
 		}
 		/// <summary>Parses a whole number; error 201 when the text is not one.</summary>
-		internal int t(string value) {
+		internal int ParseInt(string value) {
 			int result;
 			if (!int.TryParse((value ?? "").Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result))
-				throw new QuicException(201, "Invalid number: " + value);
+				throw new ErrorCodeException(201, "Invalid number: " + value);
 			return result;
 		}
 	}
 
 	sealed partial class ConfigRequest {
 		/// <summary>The connection id or index given in brackets after the name ("Name[id]"), or "".</summary>
-		internal string f() {
+		internal string GetArgument() {
 			return argument;
 		}
-		internal int y() {
+		internal int ParseIndex() {
 			int index;
 			return int.TryParse(argument, out index) ? index : -1;
 		}
-		internal string w() {
-			return L();
+		internal string GetStringValue() {
+			return GetValueText();
 		}
 	}
 
 	static partial class DictionaryUtil {
-		internal static int K(Hashtable table) {
+		internal static int CountOf(Hashtable table) {
 			return table.Count;
 		}
-		internal static IEnumerator N(Hashtable table) {
+		internal static IEnumerator KeysOf(Hashtable table) {
 			return table.Keys.GetEnumerator();
 		}
 		/// <summary>The addresses of a host name; none when it does not resolve.</summary>
-		internal static string[] R(string host) {
+		internal static string[] GetHostAddresses(string host) {
 			try {
 				return Array.ConvertAll(Dns.GetHostAddresses(host), address => address.ToString());
 			} catch (SocketException) {
 				return new string[0];
 			}
 		}
-		internal static string V(Socket socket) {
+		internal static string GetLocalHost(Socket socket) {
 			return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
 		}
-		internal static int a(Socket socket) {
+		internal static int GetLocalPort(Socket socket) {
 			return ((IPEndPoint)socket.LocalEndPoint).Port;
 		}
-		internal static string a() {
+		internal static string GetHostName() {
 			return Dns.GetHostName();
 		}
-		internal static string f(Socket socket) {
+		internal static string GetPeerHost(Socket socket) {
 			return GetRemoteHost(socket);
 		}
-		internal static int x(Socket socket) {
+		internal static int GetPeerPort(Socket socket) {
 			return GetRemotePort(socket);
 		}
 	}
 
 	static partial class PacketUtil {
-		internal static string M(string text) {
+		internal static string NormalizeText(string text) {
 			return Normalize(text);
 		}
-		internal static string[] P(string text, string separator) {
+		internal static string[] SplitOn(string text, string separator) {
 			return Split(text, separator, false);
 		}
-		internal static byte[] id(string text, string charset) {
+		internal static byte[] ToCharsetBytes(string text, string charset) {
 			return Encode(text, charset);
 		}
 	}
 
 	static class HostMatcher {
 		/// <summary>Whether host matches pattern, in which * stands for any run of characters and ? for one; case is ignored.</summary>
-		internal static bool D(string host, string pattern) {
+		internal static bool Matches(string host, string pattern) {
 			string expression = "^" + System.Text.RegularExpressions.Regex.Escape(pattern.Trim()).Replace("\\*", ".*").Replace("\\?", ".") + "$";
 			return System.Text.RegularExpressions.Regex.IsMatch(host ?? "", expression, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 		}
@@ -239,7 +239,7 @@ namespace App.Cryptography {
 
 	static class LocalAddressProvider {
 		/// <summary>The first IPv4 address of this host that is not loopback, else the loopback address.</summary>
-		internal static IPAddress w() {
+		internal static IPAddress GetDefaultAddress() {
 			try {
 				foreach (IPAddress address in Dns.GetHostAddresses(Dns.GetHostName()))
 					if (address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address))
@@ -253,7 +253,7 @@ namespace App.Cryptography {
 	/// <summary>The library-wide switch for diagnostic logging, on while any server logs (LogLevel above 0).</summary>
 	static class LogWriter {
 		internal static bool Enabled;
-		internal static void XX(bool on) {
+		internal static void SetEnabled(bool on) {
 			Enabled = on;
 		}
 	}

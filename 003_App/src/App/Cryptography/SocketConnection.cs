@@ -19,116 +19,116 @@ namespace App.Cryptography {
 		/// Connection for one accepted client socket; each callback forwards to the owning server,
 		/// keyed by the endpoint string given here.
 		/// </summary>
-		internal SocketConnection(ConnectionServer server, Socket socket, Object mutex, string endpoint) : base(null, socket, mutex) {
+		internal SocketConnection(ConnectionServer server, Socket socket, Object context, string endpoint) : base(null, socket, context) {
 			handler = null;
 			handshakeStage = 0;
-			isActive = false;
-			target = null;
-			N = ConnectionBase.ak;
+			sslNegotiated = false;
+			connectionId = null;
+			N = ConnectionBase.NoBytes;
 			this.handler = server;
-			target = endpoint;
+			connectionId = endpoint;
 		}
 
 #endregion
 
 #region Public methods
 		
-		public void SetLabel(string hostName) {
+		public void SetCipherSuites(string cipherSuites) {
 			if (socket.GetSecureChannel() != null) {
-				socket.GetSecureChannel().SetExpectedHostName(hostName);
+				socket.GetSecureChannel().SetCipherSuites(cipherSuites);
 			}
 		}
 
-		public string GetLabel() {
+		public string GetCipherSuites() {
 			if (socket.GetSecureChannel() != null) {
-				return ((TlsConnection)socket.GetSecureChannel()).GetExpectedHostName();
+				return ((TlsConnection)socket.GetSecureChannel()).GetCipherSuites();
 			}
 			// Without a TLS layer the label reads as "*".
 			return "*";
 		}
 
-		public override void OnSslStateChanged(bool value) {
-			isActive = value;
+		public override void SetRequireClientCertificate(bool value) {
+			sslNegotiated = value;
 		}
 
-		public override bool IsSslNegotiated() {
-			bool value = isActive;
+		public override bool GetRequireClientCertificate() {
+			bool value = sslNegotiated;
 			return value;
 		}
 
 		public void Dispatch(ByteSource source) {
-			this.ReceiveStream(source);
+			this.SendStream(source);
 		}
 
-		public override void OnReady() {
+		public override void OnSslStartModeChanged() {
 			// When a SOCKS version is set, the next incoming message is checked against the
 			// four-byte pattern in NotifyData.
-			handshakeStage = IsSocksVersionSet() ? 16 : 0;
+			handshakeStage = IsSslEnabled() ? 16 : 0;
 		}
 
-		public override void NotifyStatus(int errorCode, String errorMessage) {
-			handler.DropConnection(target, errorCode, errorMessage);
+		public override void NotifyConnected(int code, String description) {
+			handler.OnConnectionConnected(connectionId, code, description);
 		}
 
-		public override void NotifyClosed() {
-			handler.RemoveFromQueue(target);
+		public override void NotifyReadyToSend() {
+			handler.OnConnectionReadyToSend(connectionId);
 		}
 
-		public override void NotifyData(byte[] buffer, bool isText) {
-			// A four-byte message starting 20,0,0,12 right after OnReady armed the flag is
+		public override void NotifyData(byte[] data, bool lineComplete) {
+			// A four-byte message starting 20,0,0,12 right after OnSslStartModeChanged armed the flag is
 			// swallowed instead of passed on. Any other data clears the flag, so only the first
 			// message is checked. A message of fewer than four bytes is passed on.
-			bool compatMessage  = handshakeStage > 0 && buffer.Length >= 4 && (buffer[0] == 20 && buffer[1] == 0 && buffer[2] == 0 && buffer[3] == 12);
+			bool compatMessage  = handshakeStage > 0 && data.Length >= 4 && (data[0] == 20 && data[1] == 0 && data[2] == 0 && data[3] == 12);
 			if (compatMessage) {
 				handshakeStage = 0;
 			} else {
 				handshakeStage = 0;
-				handler.SendToConnection(target, buffer, isText);
+				handler.OnConnectionDataIn(connectionId, data, lineComplete);
 			}
 		}
 
-		public override void NotifyDisconnectResult(int controlNumber, String controlText) {
-			handler.FinishConnection(target, controlNumber, controlText);
+		public override void NotifyDisconnectResult(int code, String description) {
+			handler.OnConnectionDisconnected(connectionId, code, description);
 		}
 
-		public override void OnError(int traceLevel, String traceMessage){
-			handler.LogConnection(target, traceLevel, traceMessage);
+		public override void OnError(int code, String description){
+			handler.OnConnectionError(connectionId, code, description);
 		}
 
-		public override void ValidateServerCertificate(byte[] buffer, String mimeType, String suggestedFilename, String suggestedCharSet,
-			bool[] flags) {
-				handler.NotifyTransfer(target, buffer, mimeType, suggestedFilename, suggestedCharSet, flags);
+		public override void ValidateServerCertificate(byte[] certData, String subject, String issuer, String status,
+			bool[] accept) {
+				handler.NotifyCertificate(connectionId, certData, subject, issuer, status, accept);
 		}
 
 		/// <summary>
 		/// destEndpoint is ignored; the transfer is always reported under this connection's own
 		/// endpoint.
 		/// </summary>
-		public void SendRecord(String destEndpoint, byte[] buffer,
-			String mimeType, String suggestedFilename, String suggestedCharSet, bool[] flags) {
-				handler.NotifyTransfer(target, buffer, mimeType, suggestedFilename, suggestedCharSet, flags);
+		public void SendRecord(String destEndpoint, byte[] certificate,
+			String subject, String issuer, String status, bool[] accept) {
+				handler.NotifyCertificate(connectionId, certificate, subject, issuer, status, accept);
 		}
 
-		public override void LogInfo(String entityName) {
-			handler.WriteEvent(target, entityName);
+		public override void LogInfo(String message) {
+			handler.NotifyConnectionLog(connectionId, message);
 		}
 
 		/// <summary>
 		/// destEndpoint is ignored; the event is written under this connection's endpoint.
 		/// </summary>
-		public void SendText(String destEndpoint, String entityName) {
-			handler.WriteEvent(target, entityName);
+		public void SendText(String destEndpoint, String message) {
+			handler.NotifyConnectionLog(connectionId, message);
 		}
 
 		public void SendEnvelope(String destEndpoint, String entityName, String distinguishing, int[] lineRange,
 			String[] XPaths, String[] XSLs, String[] XSLTPs) {
-				handler.NotifyRequest(target, entityName, distinguishing, lineRange, XPaths,
+				handler.NotifyRequest(connectionId, entityName, distinguishing, lineRange, XPaths,
 					XSLs, XSLTPs);
 		}
 
 		public object Clone() {
 			// Cloning always fails with error 702.
-			throw new QuicException(702, "Clone is not supported by Connection.");
+			throw new ErrorCodeException(702, "Clone is not supported by Connection.");
 		}
 
 #endregion

@@ -84,42 +84,42 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>
-	/// Received bytes collect in biw from biy (first undelivered) to bja (end); biz is where the
-	/// search for the line end resumes. With a TLS channel raw reads go to bjv and the channel's
-	/// plaintext is pulled into biw. Every member runs under the shared lock R.
+	/// Received bytes collect in receiveBuffer from readStart (first undelivered) to readEnd (end); scanFrom is where the
+	/// search for the line end resumes. With a TLS channel raw reads go to rawBuffer and the channel's
+	/// plaintext is pulled into receiveBuffer. Every member runs under the shared lock R.
 	/// </summary>
 	abstract partial class SocketConnectionBase : ConnectionBase {
 		static readonly byte[] Lf = { 10 };
-		protected internal ProxiedSocket s;
-		protected Socket bir, bis;
-		protected byte[] biw = new byte[65536], bjv = new byte[65536], bix;
-		protected int biy, biz, bja, bjb, G;
-		protected long m, bjq;
-		protected bool F;
-		protected bool bit, biu, biv, bjc, bjf, r;
-		protected object bjd;
-		protected QuicException bje;
-		protected TlsConnectionBase bju;
+		protected internal ProxiedSocket Owner;
+		protected Socket socket, pendingSocket;
+		protected byte[] receiveBuffer = new byte[65536], rawBuffer = new byte[65536], pieceBuffer;
+		protected int readStart, scanFrom, readEnd, connectState, lastSendCount;
+		protected long totalBytesSent, lastSendTime;
+		protected bool readyToReceive;
+		protected bool writable, blockingMode, biv, sending, bjf, r;
+		protected object sendingThread;
+		protected ErrorCodeException pendingError;
+		protected TlsConnectionBase secureChannel;
 		byte[] eol = EmptyBytes;
 		int maxLineLength = 2048;
 		bool singleLineMode, receiving, eof, delivering, plainReadPending, handshakeComplete;
 		bool forceDisconnect, gracefulSslShutdown, ignoreResetErrors, mustUseThreadPool, shareLocalPort, useHttpPolicyFile;
 		long maxTransferRate, rateWindowStart, rateWindowBytes;
-		QuicException closeError;
+		ErrorCodeException closeError;
 
 		protected SocketConnectionBase(ProxiedSocket owner, Socket accepted, object context) : base(context) {
-			s = owner;
-			bis = accepted;
+			Owner = owner;
+			pendingSocket = accepted;
 			InitContext(context ?? owner.SyncRoot);
 		}
 
 		public abstract void BeginReceive();
-		public abstract void SendData(byte[] data, int offset, int size, int evt, bool blocking);
+		public abstract void SendData(byte[] data, int offset, int size, int mode, bool blocking);
 		protected abstract void ConnectSocket();
 		protected abstract void DisconnectSocket();
 
 		public override void OnError(int code, string message) {
-			s.OnError(code, message);
+			Owner.OnError(code, message);
 		}
 		public override void ReleaseReferences(bool disposing) {
 			Close(disposing);
@@ -127,78 +127,78 @@ namespace App.Cryptography {
 		}
 		/// <summary>Closes the channel and the socket without raising events.</summary>
 		public virtual void Close(bool disposing) {
-			lock (R) {
+			lock (SharedLock) {
 				CloseChannel(false);
 				DisconnectSocket();
 			}
 		}
 
 		public void AttachSocket(Socket socket) {
-			bis = socket;
+			pendingSocket = socket;
 		}
 		public void ChangeConnection(bool connect, bool blocking) {
-			lock (R) {
+			lock (SharedLock) {
 				if (connect) {
-					bje = closeError = null;
+					pendingError = closeError = null;
 					eof = plainReadPending = handshakeComplete = false;
-					biy = biz = bja = 0;
-					bju = null;
+					readStart = scanFrom = readEnd = 0;
+					secureChannel = null;
 					ConnectSocket();
 				} else
-					mQ(gracefulSslShutdown, false);
+					CloseAndNotify(gracefulSslShutdown, false);
 			}
 		}
 		public object GetConnectionToken() {
-			return bir;
+			return socket;
 		}
 		public TlsConnectionBase GetSecureChannel() {
-			return bju;
+			return secureChannel;
 		}
-		/// <summary>Puts a TLS channel under the connection and starts its handshake; a read already pending lands in biw as raw bytes.</summary>
+		/// <summary>Puts a TLS channel under the connection and starts its handshake; a read already pending lands in receiveBuffer as raw bytes.</summary>
 		public void SetSecureChannel(TlsConnectionBase channel) {
-			lock (R) {
-				plainReadPending = !F;
+			lock (SharedLock) {
+				plainReadPending = !readyToReceive;
 				handshakeComplete = false;
-				bju = channel;
+				secureChannel = channel;
 				if (channel == null)
 					return;
 				channel.Start(this);
-				if (F)
+				if (readyToReceive)
 					BeginReceive();
 			}
 		}
 		public void SetHandshakeComplete(bool value) {
-			lock (R) {
+			lock (SharedLock) {
 				handshakeComplete = value;
 				if (value)
-					FQ();
+					ProcessReceived();
 			}
 		}
 		public Hashtable GetSslInfo() {
-			return bju == null ? null : bju.GetInfo();
+			return secureChannel == null ? null : secureChannel.GetInfo();
 		}
 		public byte[] GetEol() {
 			return eol;
 		}
 		public void SetEol(byte[] value) {
 			eol = value ?? EmptyBytes;
-			biz = biy;
+			scanFrom = readStart;
 		}
 		public bool GetSingleLineMode() {
 			return singleLineMode;
 		}
 		public void SetSingleLineMode(bool value) {
 			singleLineMode = value;
-			biz = biy;
+			scanFrom = readStart;
 		}
 		public void SetMaxLineLength(int value) {
 			maxLineLength = value;
 		}
 		public void SetReceiving(bool value) {
-			lock (R) {
+			lock (SharedLock) {
 				receiving = value;
 				if (value)
-					FQ();
+					ProcessReceived();
 			}
 		}
 		public void Write(byte[] data, int offset, int length) {
@@ -206,32 +206,32 @@ namespace App.Cryptography {
 		}
 		/// <summary>Sends through the TLS channel when there is one; mode 1 raises no DataOut report.</summary>
 		public void WriteChunk(byte[] data, int offset, int length, int mode) {
-			TlsConnectionBase channel = bju;
+			TlsConnectionBase channel = secureChannel;
 			if (channel == null) {
-				SendData(data, offset, length, mode, biu);
+				SendData(data, offset, length, mode, blockingMode);
 				return;
 			}
 			channel.Write(data, offset, length);
 			if (mode != 1)
-				mF(length, PacketUtil.CopyRange(data, offset, length));
+				ReportDataOut(length, PacketUtil.CopyRange(data, offset, length));
 		}
 		/// <summary>Sends bytes as they are, past any TLS channel (proxy handshakes, TLS records).</summary>
 		public void SendRaw(byte[] data) {
 			SendData(data, 0, data.Length, 1, true);
 		}
 		public int GetPendingBytes() {
-			lock (R) {
-				int pending = bja - biy;
+			lock (SharedLock) {
+				int pending = readEnd - readStart;
 				try {
-					if (bir != null)
-						pending += bir.Available;
+					if (socket != null)
+						pending += socket.Available;
 				} catch (SocketException) {
 				}
 				return pending;
 			}
 		}
 		public void PollEvents() {
-			FQ();
+			ProcessReceived();
 		}
 		public bool GetForceDisconnect() {
 			return forceDisconnect;
@@ -276,47 +276,47 @@ namespace App.Cryptography {
 			useHttpPolicyFile = value;
 		}
 
-		/// <summary>A receive has completed with n bytes (0 = the peer closed, bje = receive error).</summary>
-		protected void f(int n) {
-			F = true;
-			if (bje != null) {
-				QuicException error = bje;
-				bje = null;
+		/// <summary>A receive has completed with n bytes (0 = the peer closed, pendingError = receive error).</summary>
+		protected void OnReceiveCompleted(int count) {
+			readyToReceive = true;
+			if (pendingError != null) {
+				ErrorCodeException error = pendingError;
+				pendingError = null;
 				if (closeError == null)
 					closeError = error;
 				eof = true;
-			} else if (n <= 0)
+			} else if (count <= 0)
 				eof = true;
 			else {
-				bool plain = bju == null || plainReadPending;
-				s.A(1, plain ? biw : bjv, plain ? bja : 0, n);
-				if (bju == null)
-					bja += n;
+				bool plain = secureChannel == null || plainReadPending;
+				Owner.RecordData(1, plain ? receiveBuffer : rawBuffer, plain ? readEnd : 0, count);
+				if (secureChannel == null)
+					readEnd += count;
 				else
-					bju.Feed(plain ? biw : bjv, plain ? bja : 0, n);
+					secureChannel.Feed(plain ? receiveBuffer : rawBuffer, plain ? readEnd : 0, count);
 			}
 			plainReadPending = false;
-			if (eof && bju != null)
-				bju.EndOfInput();
-			FQ();
+			if (eof && secureChannel != null)
+				secureChannel.EndOfInput();
+			ProcessReceived();
 		}
 		/// <summary>Delivers what is buffered while receiving is on, then reads on; after the end of input it closes once all is delivered.</summary>
-		protected void FQ() {
-			if (bir == null)
+		protected void ProcessReceived() {
+			if (socket == null)
 				return;
 			Deliver();
-			if (bir == null)
+			if (socket == null)
 				return;
 			if (eof) {
-				if (bju != null && !bju.InputClosed)
+				if (secureChannel != null && !secureChannel.InputClosed)
 					return;
-				if (bja > biy || bju != null && bju.Qr())
+				if (readEnd > readStart || secureChannel != null && secureChannel.HasPlaintext())
 					return;
 				// The peer left before the owner's proxy or TLS handshake ended (state 1).
-				if (closeError == null && !s.IsConnected() && !s.IsConnecting() && !s.IsDisconnected())
-					closeError = new QuicException(32000, "Remote host disconnected during connection setup.");
-				mQ(false, false);
-			} else if (F && (bju != null || receiving))
+				if (closeError == null && !Owner.IsConnected() && !Owner.IsDisconnecting() && !Owner.IsDisconnected())
+					closeError = new ErrorCodeException(32000, "Remote host disconnected during connection setup.");
+				CloseAndNotify(false, false);
+			} else if (readyToReceive && (secureChannel != null || receiving))
 				BeginReceive();
 		}
 		void Deliver() {
@@ -326,19 +326,19 @@ namespace App.Cryptography {
 			try {
 				byte[] piece;
 				bool complete;
-				while (receiving && bir != null) {
-					if (bju != null && handshakeComplete)
-						while (bju.Qr() && L() > 0) {
-							int count = bju.I(biw, bja, biw.Length - bja);
-							s.A(1, biw, bja, count);
-							bja += count;
+				while (receiving && socket != null) {
+					if (secureChannel != null && handshakeComplete)
+						while (secureChannel.HasPlaintext() && MakeRoom() > 0) {
+							int count = secureChannel.ReadPlaintext(receiveBuffer, readEnd, receiveBuffer.Length - readEnd);
+							Owner.RecordData(1, receiveBuffer, readEnd, count);
+							readEnd += count;
 						}
 					if (!NextPiece(out piece, out complete))
 						break;
-					s.ProcessIncoming(piece, complete);
+					Owner.ProcessIncoming(piece, complete);
 				}
 			} catch (Exception ex) {
-				closeError = ex as QuicException ?? new QuicException(ex);
+				closeError = ex as ErrorCodeException ?? new ErrorCodeException(ex);
 				eof = true;
 			} finally {
 				delivering = false;
@@ -348,156 +348,156 @@ namespace App.Cryptography {
 		bool NextPiece(out byte[] piece, out bool complete) {
 			piece = null;
 			complete = false;
-			int available = bja - biy, max = maxLineLength > 0 ? maxLineLength : int.MaxValue;
+			int available = readEnd - readStart, max = maxLineLength > 0 ? maxLineLength : int.MaxValue;
 			if (available <= 0)
 				return false;
 			int count = Math.Min(available, max), skip = 0;
 			byte[] end = singleLineMode ? Lf : eol;
 			if (end.Length > 0) {
-				int at = IndexOf(end, Math.Max(biz, biy));
-				if (at >= 0 && at - biy <= max) {
-					count = at - biy;
+				int at = IndexOf(end, Math.Max(scanFrom, readStart));
+				if (at >= 0 && at - readStart <= max) {
+					count = at - readStart;
 					skip = end.Length;
 					complete = true;
-					if (singleLineMode && count > 0 && biw[at - 1] == 13) {
+					if (singleLineMode && count > 0 && receiveBuffer[at - 1] == 13) {
 						count--;
 						skip++;
 					}
-				} else if (available < max && !eof && !(biy == 0 && bja == biw.Length)) {
-					biz = Math.Max(biy, bja - end.Length + 1);
+				} else if (available < max && !eof && !(readStart == 0 && readEnd == receiveBuffer.Length)) {
+					scanFrom = Math.Max(readStart, readEnd - end.Length + 1);
 					return false;
 				} else
-					count = Math.Min(count, biw.Length);
+					count = Math.Min(count, receiveBuffer.Length);
 			}
-			if (s.reduceMemoryAllocation && bix != null && count <= bix.Length) {
-				Buffer.BlockCopy(biw, biy, bix, 0, count);
-				s.bufferChunkSize = count;
-				piece = bix;
+			if (Owner.reduceMemoryAllocation && pieceBuffer != null && count <= pieceBuffer.Length) {
+				Buffer.BlockCopy(receiveBuffer, readStart, pieceBuffer, 0, count);
+				Owner.bufferChunkSize = count;
+				piece = pieceBuffer;
 			} else
-				piece = PacketUtil.CopyRange(biw, biy, count);
-			biy += count + skip;
-			biz = biy;
+				piece = PacketUtil.CopyRange(receiveBuffer, readStart, count);
+			readStart += count + skip;
+			scanFrom = readStart;
 			return true;
 		}
 		int IndexOf(byte[] pattern, int from) {
-			for (int i = from; i <= bja - pattern.Length; i++) {
+			for (int i = from; i <= readEnd - pattern.Length; i++) {
 				int j = 0;
-				while (j < pattern.Length && biw[i + j] == pattern[j])
+				while (j < pattern.Length && receiveBuffer[i + j] == pattern[j])
 					j++;
 				if (j == pattern.Length)
 					return i;
 			}
 			return -1;
 		}
-		/// <summary>Free room at the end of biw, after moving undelivered bytes to the front.</summary>
-		protected int L() {
-			if (biy > 0) {
-				Buffer.BlockCopy(biw, biy, biw, 0, bja - biy);
-				bja -= biy;
-				biz -= biy;
-				biy = 0;
+		/// <summary>Free room at the end of receiveBuffer, after moving undelivered bytes to the front.</summary>
+		protected int MakeRoom() {
+			if (readStart > 0) {
+				Buffer.BlockCopy(receiveBuffer, readStart, receiveBuffer, 0, readEnd - readStart);
+				readEnd -= readStart;
+				scanFrom -= readStart;
+				readStart = 0;
 			}
-			return biw.Length - bja;
+			return receiveBuffer.Length - readEnd;
 		}
-		protected int N(int position, int count) {
+		protected int Advance(int position, int count) {
 			return position + count;
 		}
 		/// <summary>The TLS channel has new plaintext.</summary>
 		internal void OnChannelData() {
-			lock (R)
-				FQ();
+			lock (SharedLock)
+				ProcessReceived();
 		}
 		/// <summary>The TLS channel has no more input; an error replaces the clean end.</summary>
-		internal void OnChannelClosed(QuicException error) {
-			lock (R) {
+		internal void OnChannelClosed(ErrorCodeException error) {
+			lock (SharedLock) {
 				if (error != null && closeError == null)
 					closeError = error;
 				eof = true;
-				FQ();
+				ProcessReceived();
 			}
 		}
 		/// <summary>Closes the connection and tells the owner; quiet skips the owner.</summary>
-		protected void mQ(bool graceful, bool quiet) {
-			QuicException error = closeError;
+		protected void CloseAndNotify(bool graceful, bool quiet) {
+			ErrorCodeException error = closeError;
 			closeError = null;
-			bool open = bir != null;
+			bool open = socket != null;
 			if (open && !quiet)
-				s.OnClosing(error);
+				Owner.OnClosing(error);
 			CloseChannel(graceful && open);
 			DisconnectSocket();
 			eof = false;
 			if (!quiet)
-				s.OnConnectFailed(error);
-			DictionaryUtil.J(R);
+				Owner.OnConnectFailed(error);
+			DictionaryUtil.J(SharedLock);
 		}
 		void CloseChannel(bool graceful) {
-			TlsConnectionBase channel = bju;
-			bju = null;
+			TlsConnectionBase channel = secureChannel;
+			secureChannel = null;
 			handshakeComplete = false;
 			if (channel != null)
-				channel.Close(graceful && bir != null);
+				channel.Close(graceful && socket != null);
 		}
 		/// <summary>The socket is connected: the owner starts its proxy or TLS handshake or reports the connection.</summary>
-		protected new void S() {
-			s.OnConnected(null);
+		protected void OnSocketConnected() {
+			Owner.OnConnected(null);
 		}
-		protected void y(QuicException error) {
-			s.OnConnected(error ?? new QuicException(32000, "Could not establish connection."));
+		protected void ReportConnectFailure(ErrorCodeException error) {
+			Owner.OnConnected(error ?? new ErrorCodeException(32000, "Could not establish connection."));
 		}
-		protected void i() {
+		protected void CloseQuietly() {
 			CloseChannel(false);
 			DisconnectSocket();
 		}
-		protected bool V() {
-			return bir != null;
+		protected bool HasSocket() {
+			return socket != null;
 		}
-		protected bool g() {
-			return bir != null && bir.Connected;
+		protected bool IsSocketConnected() {
+			return socket != null && socket.Connected;
 		}
-		protected void X(QuicException error) {
+		protected void RecordCloseError(ErrorCodeException error) {
 			if (closeError == null)
 				closeError = error;
 		}
 		/// <summary>Binding from the privileged ports 512-999 is not asked for: no setting of these classes turns it on.</summary>
-		protected bool XQ() {
+		protected bool UsePrivilegedPort() {
 			return false;
 		}
-		protected bool Xe() {
+		protected bool IgnoresResetErrors() {
 			return ignoreResetErrors;
 		}
-		protected bool Xz() {
+		protected bool SharesLocalPort() {
 			return shareLocalPort;
 		}
 		/// <summary>The socket can take data again.</summary>
-		protected void FG() {
-			s.TryFinishConnect();
+		protected void OnWritable() {
+			Owner.TryFinishConnect();
 		}
 		/// <summary>A send failed and the socket was closed.</summary>
-		protected void FG(QuicException error) {
+		protected void OnSendFailed(ErrorCodeException error) {
 			CloseChannel(false);
-			s.OnClosing(error);
-			s.OnConnectFailed(error);
+			Owner.OnClosing(error);
+			Owner.OnConnectFailed(error);
 		}
 		/// <summary>A send would block: not ready to send until the socket is writable.</summary>
-		protected void K() {
-			s.ClearEolFlag();
+		protected void OnSendWouldBlock() {
+			Owner.ClearReadyToSend();
 		}
-		protected void mF(int count, byte[] data) {
-			s.NotifyRawData(2, data);
+		protected void ReportDataOut(int count, byte[] data) {
+			Owner.NotifyRawData(2, data);
 		}
 		/// <summary>With MaxTransferRate set, waits until this second's byte budget allows another send.</summary>
-		protected void q() {
+		protected void ThrottleSend() {
 			if (maxTransferRate <= 0)
 				return;
 			for (; ; ) {
-				long now = SystemClock.L();
+				long now = SystemClock.CurrentTimeMillis();
 				if (now - rateWindowStart >= 1000) {
 					rateWindowStart = now;
-					rateWindowBytes = m;
+					rateWindowBytes = totalBytesSent;
 				}
-				if (m - rateWindowBytes < maxTransferRate)
+				if (totalBytesSent - rateWindowBytes < maxTransferRate)
 					return;
-				DictionaryUtil.c(R, (int)Math.Max(1, rateWindowStart + 1000 - now));
+				DictionaryUtil.c(SharedLock, (int)Math.Max(1, rateWindowStart + 1000 - now));
 			}
 		}
 	}
@@ -520,16 +520,16 @@ namespace App.Cryptography {
 		public void QueueCertificate(byte[] certData, string subject, string issuer, string status, bool[] accept) {
 			Add(() => owner.ValidateServerCertificate(certData, subject, issuer, status, accept));
 		}
-		public void QueueConnectResult(QuicException error) {
+		public void QueueConnectResult(ErrorCodeException error) {
 			Add(() => owner.NotifyConnectResult(error));
 		}
-		public void QueueDisconnected(QuicException error) {
+		public void QueueDisconnected(ErrorCodeException error) {
 			Add(() => owner.NotifyDisconnected(error));
 		}
-		public void QueueSslHandshakeDone(QuicException error) {
+		public void QueueSslHandshakeDone(ErrorCodeException error) {
 			Add(() => owner.OnSslHandshakeDone(error));
 		}
-		public void QueueStatus(string message, QuicException error) {
+		public void QueueStatus(string message, ErrorCodeException error) {
 			Add(() => owner.LogEvent(message, error));
 		}
 		/// <summary>Raises the queued events in order; each leaves the queue once raised, so IsDone means all are through.</summary>

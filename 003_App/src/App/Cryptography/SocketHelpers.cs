@@ -10,16 +10,16 @@ namespace App.Cryptography {
 	static partial class PacketUtil {
 		static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 		internal static bool IsEmpty(string text) {
-			return uh(text);
+			return HasNoText(text);
 		}
 		internal static bool EqualsIgnoreCase(string a, string b) {
-			return iy(a, b);
+			return SameIgnoreCase(a, b);
 		}
 		internal static string Substring(string text, int start, int end) {
-			return CJ(text, start, end);
+			return SubstringRange(text, start, end);
 		}
 		internal static string SubstringFrom(string text, int start) {
-			return ii(text, start);
+			return Tail(text, start);
 		}
 		/// <summary>Null becomes "", and spaces around are dropped.</summary>
 		internal static string Normalize(string text) {
@@ -52,7 +52,7 @@ namespace App.Cryptography {
 			return DictionaryUtil.GetEncoding(charset).GetBytes(text ?? "");
 		}
 		internal static string Decode(byte[] data, string charset) {
-			return ig(data, charset);
+			return DecodeString(data, charset);
 		}
 		/// <summary>Base64 text of data, as bytes.</summary>
 		internal static byte[] ToBase64(byte[] data) {
@@ -63,7 +63,7 @@ namespace App.Cryptography {
 			return BytesToString(Convert.FromBase64String((token ?? "").Trim()));
 		}
 		internal static byte[] CopyRange(byte[] data, int offset, int count) {
-			return J(data, offset, count);
+			return SubArray(data, offset, count);
 		}
 		internal static byte[] CopyBytes(byte[] data) {
 			return data == null ? ConnectionBase.EmptyBytes : (byte[])data.Clone();
@@ -78,7 +78,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Same certificate: equal encodings, or equal DER after decoding a PEM or base64 form.</summary>
 		internal static bool CertificatesMatch(byte[] a, byte[] b) {
-			return BytesEqual(CertificateChecker.K(a), CertificateChecker.K(b));
+			return BytesEqual(CertificateChecker.ToDer(a), CertificateChecker.ToDer(b));
 		}
 		internal static string HexByte(byte value) {
 			return value.ToString("x2");
@@ -140,7 +140,7 @@ namespace App.Cryptography {
 			Wait(monitor, milliseconds);
 		}
 		/// <summary>The host's address of the asked family (IPv6 or IPv4); error 101 when it has none.</summary>
-		internal static IPAddress L(string host, bool ipv6) {
+		internal static IPAddress ResolveAddress(string host, bool ipv6) {
 			IPAddress address;
 			AddressFamily family = ipv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
 			if (IPAddress.TryParse(host, out address) && address.AddressFamily == family)
@@ -148,27 +148,27 @@ namespace App.Cryptography {
 			foreach (IPAddress candidate in Dns.GetHostAddresses(host))
 				if (candidate.AddressFamily == family)
 					return candidate;
-			throw new QuicException(101, "No " + (ipv6 ? "IPv6" : "IPv4") + " address for host " + host + ".");
+			throw new ErrorCodeException(101, "No " + (ipv6 ? "IPv6" : "IPv4") + " address for host " + host + ".");
 		}
 		internal static string ResolveHost(string host, bool ipv6) {
-			return L(host, ipv6).ToString();
+			return ResolveAddress(host, ipv6).ToString();
 		}
 	}
 
 	static partial class SystemClock {
 		internal static void Copy(Array source, int sourceIndex, Array destination, int destinationIndex, int length) {
-			U(source, sourceIndex, destination, destinationIndex, length);
+			CopyArray(source, sourceIndex, destination, destinationIndex, length);
 		}
 		/// <summary>Milliseconds since 1970 (UTC).</summary>
-		internal static long L() {
+		internal static long CurrentTimeMillis() {
 			return (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond;
 		}
 		internal static long Now() {
-			return L();
+			return CurrentTimeMillis();
 		}
 	}
 
-	sealed partial class IntegrityVerifier {
+	sealed partial class GrowableByteBuffer {
 		int limit;
 		/// <summary>Caps the content; a write past it fails with error 0. 0 means no cap.</summary>
 		internal void SetLimit(int value) {
@@ -176,7 +176,7 @@ namespace App.Cryptography {
 		}
 		internal void Write(byte[] data, int offset, int count) {
 			if (limit > 0 && bytes.Length + count > limit)
-				throw new QuicException(0, "The data exceeds the limit of " + limit + " bytes.");
+				throw new ErrorCodeException(0, "The data exceeds the limit of " + limit + " bytes.");
 			bytes.Write(data, offset, count);
 		}
 		internal void Append(byte[] data) {
@@ -203,7 +203,7 @@ namespace App.Cryptography {
 			return PacketUtil.CopyRange(bytes.GetBuffer(), start, end - start);
 		}
 		/// <summary>Drops bytes [start..end) and returns this buffer.</summary>
-		internal IntegrityVerifier RemoveRange(int start, int end) {
+		internal GrowableByteBuffer RemoveRange(int start, int end) {
 			byte[] rest = PacketUtil.CopyRange(bytes.GetBuffer(), end, (int)bytes.Length - end);
 			bytes.SetLength(start);
 			bytes.Write(rest, 0, rest.Length);
@@ -221,18 +221,18 @@ namespace App.Cryptography {
 		}
 	}
 
-	partial class QuicException {
+	partial class ErrorCodeException {
 		public int GetCode() {
-			return M();
+			return GetErrorCode();
 		}
 		public string GetDescription() {
 			return Message;
 		}
 		public static string Describe(Exception ex) {
-			return L(ex);
+			return MessageOf(ex);
 		}
 		/// <summary>The socket error code of ex (Windows numbering, such as 10061 for refused), else 0.</summary>
-		public static int V(Exception ex) {
+		public static int GetSocketErrorCode(Exception ex) {
 			SocketException socketError = ex as SocketException;
 			return socketError == null ? 0 : (int)socketError.SocketErrorCode;
 		}
@@ -240,35 +240,35 @@ namespace App.Cryptography {
 
 	sealed partial class ConfigRequest {
 		internal bool NameIs(string name) {
-			return t(name);
+			return NameEquals(name);
 		}
 		internal string GetName() {
 			return Name;
 		}
 		internal bool IsQuery() {
-			return g();
+			return IsGetRequest();
 		}
 		internal bool GetBool() {
-			return q();
+			return ParseBool();
 		}
 		internal int GetInt() {
-			return P();
+			return ParseInt();
 		}
 		internal long GetLong() {
-			return long.Parse(L().Trim(), System.Globalization.CultureInfo.InvariantCulture);
+			return long.Parse(GetValueText().Trim(), System.Globalization.CultureInfo.InvariantCulture);
 		}
 		internal string GetString() {
-			return L();
+			return GetValueText();
 		}
 		internal string GetRawValue() {
-			return L();
+			return GetValueText();
 		}
 	}
 
 	/// <summary>Base of the NTLM provider, with the runtime probes the socket classes use.</summary>
 	abstract partial class NtlmProviderBase {
 		/// <summary>Framework generation: 6 from .NET Framework 4.6 on (Array.Empty exists), 5 before; the major version on later runtimes.</summary>
-		internal static int O() {
+		internal static int GetFrameworkGeneration() {
 			if (Environment.Version.Major >= 5)
 				return Environment.Version.Major;
 			return typeof(Array).GetMethod("Empty") != null ? 6 : 5;
@@ -280,7 +280,7 @@ namespace App.Cryptography {
 
 	sealed partial class PathTokenizer {
 		internal bool HasMore() {
-			return J();
+			return HasMoreTokens();
 		}
 	}
 

@@ -15,107 +15,107 @@ namespace App.Cryptography {
       }
     }
 
-    public override void OnConnectionClosed(int code, string reason) {
+    public override void OnConnected(int code, string reason) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.d(code, reason);
+        handler.RaiseConnected(code, reason);
       }
     }
 
     public override void OnTraceEvent(string name, int level, string message) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.B(name, level, message);
+        handler.RaiseTrace(name, level, message);
       }
     }
 
     public override void OnDisconnected(int code, string reason) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.C(code, reason);
+        handler.RaiseDisconnected(code, reason);
       }
     }
 
     public override void ReportError(int code, string message) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.j(code, message);
+        handler.RaiseError(code, message);
       }
     }
 
     public override void OnLog(int level, string category, string message) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.k(level, category, message);
+        handler.RaiseLog(level, category, message);
       }
     }
 
     public override void OnStreamAborted(long streamId) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.Ap(streamId);
+        handler.RaiseStreamReset(streamId);
       }
     }
 
-    public override void OnStreamReset(long streamId) {
+    public override void OnStreamOpened(long streamId) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.Am(streamId);
+        handler.RaiseStreamOpened(streamId);
       }
     }
 
     public override void OnStreamData(long streamId, byte[] buffer, int offset, int count) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.v(streamId, buffer, offset, count);
+        handler.RaiseStreamData(streamId, buffer, offset, count);
       }
     }
 
     public override void OnStreamClosed(long streamId) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.AA(streamId);
+        handler.RaiseStreamClosed(streamId);
       }
     }
 
     public override void OnAlertMessage(string message) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.G(message);
+        handler.RaiseAlert(message);
       }
     }
 
-    public override void OnHandshakeMessage(byte[] data, string info, string detail, string extra, bool[] result) {
+    public override void OnSSLServerAuthentication(byte[] data, string info, string detail, string extra, bool[] result) {
       bool noHandler = handler == null;
       if (!noHandler) {
-        handler.p(data, info, detail, extra, result);
+        handler.RaiseSSLServerAuthentication(data, info, detail, extra, result);
       }
     }
   }
 
   internal sealed class FlowControlledConnection : FlowControlBase {
     public FlowControlledConnection(QuicConnection connection, long initialWindow, long maxWindow) : base(connection) {
-      base.w = initialWindow;
-      J = initialWindow;
-      e = maxWindow;
+      base.ReceiveLimit = initialWindow;
+      ReceiveWindow = initialWindow;
+      MaxReceiveWindow = maxWindow;
     }
     public override void UpdateReceiveWindow(long bytes) {
       base.UpdateReceiveWindow(bytes);
-      bool skip = !R();
+      bool skip = !IsReceiveUpdateDue();
       if (!skip) {
-        h("On should update receive window");
-        awp.SendFlowControlUpdate(false, -1L);
+        Log("On should update receive window");
+        Connection.SendFlowControlUpdate(false, -1L);
       }
     }
-    public override long GetSendAllowance() {
-      long allowance = base.GetSendAllowance();
+    public override long NextReceiveLimit() {
+      long allowance = base.NextReceiveLimit();
       return allowance;
     }
     public void ExpandWindow(long size) {
-      bool noGrowth = size <= J;
+      bool noGrowth = size <= ReceiveWindow;
       if (!noGrowth) {
-        J = System.Math.Min(size, e);
-        K(SystemClock.L());
+        ReceiveWindow = System.Math.Min(size, MaxReceiveWindow);
+        StartTuningPeriod(SystemClock.CurrentTimeMillis());
       }
     }
     public override string ToString() {
@@ -136,43 +136,43 @@ namespace App.Cryptography {
       this.connectionWindow = connection.GetFlowController();
       this.streamId = id;
       finished = false;
-      w = initialWindow;
-      J = initialWindow;
-      e = maxWindow;
-      A = limit;
+      ReceiveLimit = initialWindow;
+      ReceiveWindow = initialWindow;
+      MaxReceiveWindow = maxWindow;
+      SendLimit = limit;
     }
     public override void UpdateReceiveWindow(long bytes) {
       base.UpdateReceiveWindow(bytes);
-      bool skip = !IsWindowOpen();
+      bool skip = !NeedsWindowUpdate();
       if (!skip) {
-        h("On should update receive window");
-        awp.SendFlowControlUpdate(true, this.streamId);
+        Log("On should update receive window");
+        Connection.SendFlowControlUpdate(true, this.streamId);
       }
       this.connectionWindow.UpdateReceiveWindow(bytes);
     }
-    public override void OnStreamAcked(long bytes) {
-      base.OnStreamAcked(bytes);
-      this.connectionWindow.OnStreamAcked(bytes);
+    public override void AddBytesSent(long bytes) {
+      base.AddBytesSent(bytes);
+      this.connectionWindow.AddBytesSent(bytes);
     }
     public override long GetMinSendLimit() {
       long limit = System.Math.Min(base.GetMinSendLimit(), this.connectionWindow.GetMinSendLimit());
       return limit;
     }
-    public bool IsWindowOpen() {
-      bool open = !finished && base.R();
+    public bool NeedsWindowUpdate() {
+      bool open = !finished && base.IsReceiveUpdateDue();
       return open;
     }
-    public override long GetSendAllowance() {
+    public override long NextReceiveLimit() {
       long previousWindow, allowance, result;
       bool active = !finished;
       if (!active) {
         result = 0L;
       } else {
-        previousWindow = J;
-        allowance = base.GetSendAllowance();
-        bool notGrown = J <= previousWindow;
+        previousWindow = ReceiveWindow;
+        allowance = base.NextReceiveLimit();
+        bool notGrown = ReceiveWindow <= previousWindow;
         if (!notGrown) {
-          this.connectionWindow.ExpandWindow((long)(1.5 * J));
+          this.connectionWindow.ExpandWindow((long)(1.5 * ReceiveWindow));
         }
         result = allowance;
       }
@@ -193,8 +193,8 @@ namespace App.Cryptography {
   internal sealed class InitialPacketRouter : BaseConnection {
     public override void ProcessInitialPacket(byte[] packet, string host, int port) {
       string key = string.Concat(host, ":", port);
-      lock (((ConnectionBase)this).R) {
-        if (Y.ContainsKey(key)) {
+      lock (((ConnectionBase)this).SharedLock) {
+        if (Connections.ContainsKey(key)) {
           GetConnection(key).ReceivePacket(packet, host, port);
           return;
         }
@@ -208,7 +208,7 @@ namespace App.Cryptography {
         if (!accepted[0]) {
           return;
         }
-        DictionaryUtil.M(Y, key, connection);
+        DictionaryUtil.SetEntry(Connections, key, connection);
         connection.ReceivePacket(packet, host, port);
       }
     }
@@ -219,11 +219,11 @@ namespace App.Cryptography {
     }
 
     protected internal ServerConnection GetConnection(string key) {
-      object found = DictionaryUtil.q(Y, key);
+      object found = DictionaryUtil.GetEntry(Connections, key);
       ServerConnection connection;
       bool exists = !(found == null);
       if (!exists) {
-        throw new QuicException(1008, "Invalid connectionID.");
+        throw new ErrorCodeException(1008, "Invalid connectionID.");
       }
       connection = (ServerConnection)found;
       return connection;
@@ -234,7 +234,7 @@ namespace App.Cryptography {
       return connection;
     }
 
-    public void HandlePacket(byte[] packet, string host, int port) {
+    public void SendPacketTo(byte[] packet, string host, int port) {
       this.SetRemoteHost(host);
       SetRemotePort(port);
       this.Send(packet);

@@ -28,8 +28,8 @@ namespace App.Cryptography
         /// Default buffers depend on NtlmProviderBase.O(): 64 KB when it is below 6, otherwise 1 MB
         /// for receive and 256 KB for send.
         /// </summary>
-        private int receiveBufferSize = NtlmProviderBase.O() < 6 ? 65536 : 1048576;
-        private int sendBufferSize = NtlmProviderBase.O() < 6 ? 65536 : 262144;
+        private int receiveBufferSize = NtlmProviderBase.GetFrameworkGeneration() < 6 ? 65536 : 1048576;
+        private int sendBufferSize = NtlmProviderBase.GetFrameworkGeneration() < 6 ? 65536 : 262144;
         private bool lingerEnabled = true;
         private int lingerTime = 0;
         private bool debugEnabled = false;
@@ -54,19 +54,19 @@ namespace App.Cryptography
 
         public string GetRemoteHost()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 // Once a socket exists, the actual endpoint is reported instead of the name that
                 // was set.
-                if (bir != null && bir.RemoteEndPoint != null)
+                if (socket != null && socket.RemoteEndPoint != null)
                 {
                     try
                     {
-                        return ((IPEndPoint)bir.RemoteEndPoint).Address.ToString();
+                        return ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
                     }
                     catch (Exception e)
                     {
-                        throw new QuicException(e);
+                        throw new ErrorCodeException(e);
                     }
                 }
 
@@ -76,11 +76,11 @@ namespace App.Cryptography
 
         public void SetRemoteHost(string remoteHost)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null)
+                if (socket != null)
                 {
-                    throw new QuicException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
+                    throw new ErrorCodeException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
                 }
 
                 // Null is stored as empty, and empty means the remote is cleared with no lookup.
@@ -96,14 +96,14 @@ namespace App.Cryptography
                     remoteResolveToken = new object();
                     try
                     {
-                        s.ResetConnectPhase();
+                        Owner.ResetConnectPhase();
                         ThreadPool.QueueUserWorkItem(resolveRemoteCallback, remoteResolveToken);
                         // The name is resolved on a pool thread while this thread pumps s.e();
                         // ResolveRemoteHost sets remoteAddress and pulses R. The loop ends only
                         // when an address is set, even if resolution fails.
                         while (remoteAddress == null)
                         {
-                            s.e();
+                            Owner.PumpEvents();
                         }
                     }
                     finally
@@ -128,17 +128,17 @@ namespace App.Cryptography
 
         public int GetRemotePort()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.RemoteEndPoint != null)
+                if (socket != null && socket.RemoteEndPoint != null)
                 {
                     try
                     {
-                        return ((IPEndPoint)bir.RemoteEndPoint).Port;
+                        return ((IPEndPoint)socket.RemoteEndPoint).Port;
                     }
                     catch (Exception e)
                     {
-                        throw new QuicException(e);
+                        throw new ErrorCodeException(e);
                     }
                 }
 
@@ -148,17 +148,17 @@ namespace App.Cryptography
 
         public string GetLocalHost()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.LocalEndPoint != null)
+                if (socket != null && socket.LocalEndPoint != null)
                 {
                     try
                     {
-                        return ((IPEndPoint)bir.LocalEndPoint).Address.ToString();
+                        return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
                     }
                     catch (Exception e)
                     {
-                        throw new QuicException(e);
+                        throw new ErrorCodeException(e);
                     }
                 }
 
@@ -174,11 +174,11 @@ namespace App.Cryptography
 
         public void SetLocalHost(string localHost)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null)
+                if (socket != null)
                 {
-                    throw new QuicException(1119, "Cannot change the LocalHost at this time. A connection is in progress.");
+                    throw new ErrorCodeException(1119, "Cannot change the LocalHost at this time. A connection is in progress.");
                 }
 
                 if (localHost == null)
@@ -194,13 +194,13 @@ namespace App.Cryptography
                     localResolveToken = new object();
                     try
                     {
-                        s.ResetConnectPhase();
+                        Owner.ResetConnectPhase();
                         ThreadPool.QueueUserWorkItem(resolveLocalCallback, localResolveToken);
                         // This loop also ends when resolution stores an error in x, so a failed
                         // local lookup returns with localAddress still null.
-                        while (localAddress == null && ((ConnectionBase)s).x == null)
+                        while (localAddress == null && ((ConnectionBase)Owner).LookupError == null)
                         {
-                            s.e();
+                            Owner.PumpEvents();
                         }
                     }
                     finally
@@ -213,17 +213,17 @@ namespace App.Cryptography
 
         public int GetLocalPort()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.LocalEndPoint != null)
+                if (socket != null && socket.LocalEndPoint != null)
                 {
                     try
                     {
-                        return ((IPEndPoint)bir.LocalEndPoint).Port;
+                        return ((IPEndPoint)socket.LocalEndPoint).Port;
                     }
                     catch (Exception e)
                     {
-                        throw new QuicException(e);
+                        throw new ErrorCodeException(e);
                     }
                 }
 
@@ -233,26 +233,26 @@ namespace App.Cryptography
 
         public void SetRemotePort(int remotePort)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir == null)
+                if (socket == null)
                     this.remotePort = remotePort;
                 else
                 {
                     string message = "Cannot change the RemotePort at this time. A connection is in progress.";
-                    throw new QuicException(100, message);
+                    throw new ErrorCodeException(100, message);
                 }
             }
         }
 
         public void SetLocalPort(int localPort)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null)
+                if (socket != null)
                 {
                     string message = "Cannot change the LocalPort at this time. A connection is in progress.";
-                    throw new QuicException(106, message);
+                    throw new ErrorCodeException(106, message);
                 }
                 this.localPort = localPort;
             }
@@ -291,38 +291,38 @@ namespace App.Cryptography
 
         public int GetReceiveBufferLength()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                return biw.Length;
+                return receiveBuffer.Length;
             }
         }
 
         public void ResizeReceiveBuffer(int newSize)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 // The receive arrays are replaced here, so this is refused while connected to keep
                 // reads in flight off freed arrays.
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
-                    throw new QuicException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
+                    throw new ErrorCodeException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
                 }
 
-                if (bir != null)
+                if (socket != null)
                 {
-                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
                 }
                 receiveBufferSize = newSize;
-                biw = new byte[newSize];
-                bjv = new byte[newSize];
+                receiveBuffer = new byte[newSize];
+                rawBuffer = new byte[newSize];
             }
         }
 
         public void SetReceiveBufferSize(int newSize)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
                     try
                     {
@@ -330,7 +330,7 @@ namespace App.Cryptography
                         // ApplySocketOptions.
                         if (newSize > 2048)
                         {
-                            bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
+                            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, newSize);
                         }
                     }
                     catch { }
@@ -341,7 +341,7 @@ namespace App.Cryptography
 
         public int GetReceiveBufferSize()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return receiveBufferSize;
             }
@@ -349,15 +349,15 @@ namespace App.Cryptography
 
         public void SetSendBufferSize(int newSize)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
                     try
                     {
                         if (newSize > 2048)
                         {
-                            bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, newSize);
+                            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, newSize);
                         }
                     }
                     catch { }
@@ -368,7 +368,7 @@ namespace App.Cryptography
 
         public int GetSendBufferSize()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return sendBufferSize;
             }
@@ -376,41 +376,41 @@ namespace App.Cryptography
 
         public void SetOutOfBandInline(bool inline)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (!V())
+                if (!HasSocket())
                 {
                     return;
                 }
                 try
                 {
-                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, inline ? (1) : (0));
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, inline ? (1) : (0));
                 }
                 catch (Exception e)
                 {
                     string message = "Could not set OutOfBand: " + e.Message;
-                    throw new QuicException(202, message);
+                    throw new ErrorCodeException(202, message);
                 }
             }
         }
 
         public bool GetOutOfBandInline()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (!V())
+                if (!HasSocket())
                 {
                     return false;
                 }
-                return (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline) != 0;
+                return (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline) != 0;
             }
         }
 
         public void SetLingerEnabled(bool enabled)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
                     try
                     {
@@ -436,7 +436,7 @@ namespace App.Cryptography
                             LingerOption lingerOpt = new LingerOption(true, 0);
                             linger = lingerOpt;
                         }
-                        bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
+                        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
                     }
                     catch { }
                 }
@@ -447,7 +447,7 @@ namespace App.Cryptography
 
         public bool GetLingerEnabled()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return lingerEnabled;
             }
@@ -461,7 +461,7 @@ namespace App.Cryptography
 
         public int GetLingerTime()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return lingerTime;
             }
@@ -469,27 +469,27 @@ namespace App.Cryptography
 
         public void SetKeepAlive(bool keepAlive)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
                     try
                     {
-                        // KeepAliveValues takes three 32-bit values: on flag, idle time and
+                        // KeepAliveValues takes three 32-writable values: on flag, idle time and
                         // interval in ms. A zero time gives 7200000 (two hours) and a zero
                         // interval gives 1000. Without D() or a custom value, only the plain
                         // on/off option is set.
-                        if (ConnectionBase.D() && keepAlive && (keepAliveTime > 0 || keepAliveInterval > 0))
+                        if (ConnectionBase.IsWindowsNT() && keepAlive && (keepAliveTime > 0 || keepAliveInterval > 0))
                         {
                             byte[] bytes = new byte[12];
                             BitConverter.GetBytes((uint)(keepAlive ? 1 : 0)).CopyTo(bytes, 0);
                             BitConverter.GetBytes((uint)(keepAliveTime > 0 ? keepAliveTime : 7200000)).CopyTo(bytes, 4);
                             BitConverter.GetBytes((uint)(keepAliveInterval > 0 ? keepAliveInterval : 1000)).CopyTo(bytes, 8);
-                            bir.IOControl(IOControlCode.KeepAliveValues, bytes, null);
+                            socket.IOControl(IOControlCode.KeepAliveValues, bytes, null);
                         }
                         else
                         {
-                        bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, keepAlive ? (1) : (0));
+                        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, keepAlive ? (1) : (0));
                         }
                     }
                     catch { }
@@ -501,7 +501,7 @@ namespace App.Cryptography
 
         public bool GetKeepAlive()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return keepAliveEnabled;
             }
@@ -509,18 +509,18 @@ namespace App.Cryptography
 
         public void SetKeepAliveTime(int time)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 keepAliveTime = time;
                 // Setting a time above zero also turns keep-alive on; a zero keeps the current
-                // enabled state.
+                // defaultSingleLineMode state.
                 SetKeepAlive(time > 0 || keepAliveInterval > 0 || keepAliveEnabled);
             }
         }
 
         public int GetKeepAliveTime()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return keepAliveTime;
             }
@@ -528,7 +528,7 @@ namespace App.Cryptography
 
         public void SetKeepAliveInterval(int time)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 keepAliveInterval = time;
                 SetKeepAlive(keepAliveTime > 0 || time > 0 || keepAliveEnabled);
@@ -537,7 +537,7 @@ namespace App.Cryptography
 
         public int GetKeepAliveInterval()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return keepAliveInterval;
             }
@@ -545,13 +545,13 @@ namespace App.Cryptography
 
         public void SetDebug(bool debug)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null && bir.Connected)
+                if (socket != null && socket.Connected)
                 {
                     try
                     {
-                        bir.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debug);
+                        socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debug);
                     }
                     catch { }
                 }
@@ -562,7 +562,7 @@ namespace App.Cryptography
 
         public bool GetDebug()
         {
-            lock (R)
+            lock (SharedLock)
             {
                 return debugEnabled;
             }
@@ -570,77 +570,77 @@ namespace App.Cryptography
 
         public void SetBlocking(bool blocking)
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (V())
+                if (HasSocket())
                 {
-                    bir.Blocking = blocking;
+                    socket.Blocking = blocking;
                 }
 
-                biu = blocking;
+                blockingMode = blocking;
             }
         }
 
         public bool GetBlocking()
         {
-            lock (R)
+            lock (SharedLock)
             {
-                if (bir != null)
+                if (socket != null)
                 {
-                    return bir.Blocking;
+                    return socket.Blocking;
                 }
 
-                return biu;
+                return blockingMode;
             }
         }
 
         public bool IsConnected()
         {
-            return g();
+            return IsSocketConnected();
         }
 
         public override void BeginReceive()
         {
             // F stays true only while no receive is pending, so at most one BeginReceive runs at a
             // time.
-            if (!F)
+            if (!readyToReceive)
             {
                 return;
             }
-            int bufLen = L();
+            int bufLen = MakeRoom();
             if (bufLen <= 0)
             {
                 return;
             }
-            F = false;
-            byte[] buf = biw;
-            int offset = bja;
-            if (bju != null)
+            readyToReceive = false;
+            byte[] buf = receiveBuffer;
+            int offset = readEnd;
+            if (secureChannel != null)
             {
-                // When bju already holds processed data, it is delivered at once without a socket
-                // read, and FQ() schedules the next receive.
-                if (bju.Qr())
+                // When secureChannel already holds processed data, it is delivered at once without a socket
+                // read, and ProcessReceived() schedules the next receive.
+                if (secureChannel.HasPlaintext())
                 {
-                    int bytes = bju.I(buf, offset, bufLen);
-                    s.A(1, buf, offset, bytes);
-                    bja = N(bja, bytes);
-                    F = true;
-                    FQ();
+                    int bytes = secureChannel.ReadPlaintext(buf, offset, bufLen);
+                    Owner.RecordData(1, buf, offset, bytes);
+                    readEnd = Advance(readEnd, bytes);
+                    readyToReceive = true;
+                    ProcessReceived();
                     return;
                 }
-                // With bju present, raw bytes go to the separate bjv buffer from offset 0, so biw
+                // With secureChannel present, raw bytes go to the separate rawBuffer buffer from offset 0, so receiveBuffer
                 // keeps only processed data.
-                buf = bjv;
+                buf = rawBuffer;
                 offset = 0;
-                bufLen = bjv.Length;
+                bufLen = rawBuffer.Length;
             }
             try
             {
-                bir.BeginReceive(buf, offset, bufLen, SocketFlags.None, receiveCallback, bir);
+                socket.BeginReceive(buf, offset, bufLen, SocketFlags.None, receiveCallback, socket);
             }
             catch (Exception ex)
             {
-                X(new QuicException(ex));
+                RecordCloseError(new ErrorCodeException(ex));
                 try
                 {
                     // If the read cannot start but the connection still stands and bjf is set, r
@@ -651,7 +651,7 @@ namespace App.Cryptography
                     }
                     else
                     {
-                        mQ(false, false);
+                        CloseAndNotify(false, false);
                     }
                 }
                 catch { }
@@ -660,82 +660,82 @@ namespace App.Cryptography
 
         public void SendOutOfBandData(byte[] data)
         {
-            if (data != null && data.Length > 0 && V())
+            if (data != null && data.Length > 0 && HasSocket())
             {
                 try
                 {
-                    bir.Send(data, 0, data.Length, SocketFlags.OutOfBand);
+                    socket.Send(data, 0, data.Length, SocketFlags.OutOfBand);
                 }
                 catch (Exception ex)
                 {
                     string message = "Error sending TCP urgent data: " + ex.Message;
-                    throw new QuicException(0, message);
+                    throw new ErrorCodeException(0, message);
                 }
             }
         }
 
-        public override void SendData(byte[] data, int offset, int size, int evt, bool blocking)
+        public override void SendData(byte[] data, int offset, int size, int mode, bool blocking)
         {
             // G counts the bytes sent by this call and starts at zero for each call.
-            G = 0;
+            lastSendCount = 0;
             try
             {
-                bjc = true;
-                bjd = DictionaryUtil.O();
-                Socket lastSocket = bir;
+                sending = true;
+                sendingThread = DictionaryUtil.O();
+                Socket lastSocket = socket;
                 while (size > 0)
                 {
-                    lock (R)
+                    lock (SharedLock)
                     {
                         // Waits for writability only in blocking mode and only while the same
-                        // socket is in use; a pending error in bje or a socket swap ends the wait
+                        // socket is in use; a pending error in pendingError or a socket swap ends the wait
                         // at once.
-                        while (bje == null && blocking && bir != null && lastSocket == bir)
+                        while (pendingError == null && blocking && socket != null && lastSocket == socket)
                         {
-                            if (bir.Poll(SelectTimeout, SelectMode.SelectWrite))
+                            if (socket.Poll(SelectTimeout, SelectMode.SelectWrite))
                             {
                                 break;
                             }
                             if (this.SendTimeout > 0)
                             {
-                                s.WaitForTimeout(this.SendTimeout);
+                                Owner.WaitForTimeout(this.SendTimeout);
                             }
                             else
                             {
-                                s.e();
+                                Owner.PumpEvents();
                             }
                         }
-                        if (bje != null)
+                        if (pendingError != null)
                         {
-                            throw bje;
+                            throw pendingError;
                         }
-                        q();
+                        ThrottleSend();
                         // If the socket was closed or replaced while waiting, the send must not go
                         // to a new connection halfway through the data.
-                        if (lastSocket != bir || bir == null)
+                        if (lastSocket != socket || socket == null)
                         {
-                            throw new QuicException(1117, "Action impossible while not connected.");
+                            throw new ErrorCodeException(1117, "Action impossible while not connected.");
                         }
                     }
                     int bytes;
                     try
                     {
-                        bytes = bir.Send(data, offset, size, SocketFlags.None);
-                        s.W(bytes);
-                        if (evt != 1)
+                        bytes = socket.Send(data, offset, size, SocketFlags.None);
+                        Owner.RecordBytesSent(bytes);
+                        if (mode != 1)
                         {
                             // Only the bytes actually sent are passed on; a partial send of 10
                             // bytes from a 100 byte buffer reports a copy of those 10 bytes.
-                            byte[] data2 = (bytes < data.Length ? PacketUtil.J(data, offset, bytes) : data);
-                            mF(bytes, data2);
+                            byte[] sent = (bytes < data.Length ? PacketUtil.SubArray(data, offset, bytes) : data);
+                            ReportDataOut(bytes, sent);
                         }
-                        G += bytes;
+                        lastSendCount += bytes;
                         offset += bytes;
                         size -= bytes;
-                        lock (R)
+                        lock (SharedLock)
                         {
-                            bjq = SystemClock.L();
-                            m += bytes;
+                            lastSendTime = SystemClock.CurrentTimeMillis();
+                            totalBytesSent += bytes;
                         }
                         // In non-blocking mode a single partial send is enough; the count sent so
                         // far is left in G.
@@ -749,38 +749,38 @@ namespace App.Cryptography
                         // Error 10035 is the would-block case on a non-blocking socket; any other
                         // error drops the connection and is rethrown, while would-block hands the
                         // wait to PollWritable.
-                        if (!(ex is SocketException) || QuicException.V(ex) != 10035)
+                        if (!(ex is SocketException) || ErrorCodeException.GetSocketErrorCode(ex) != 10035)
                         {
-                            QuicException err = new QuicException(ex);
-                            lock (R)
+                            ErrorCodeException error = new ErrorCodeException(ex);
+                            lock (SharedLock)
                             {
-                                bjc = false;
-                                if (bir != null && bir.Connected)
+                                sending = false;
+                                if (socket != null && socket.Connected)
                                 {
                                     DisconnectSocket();
-                                    FG(err);
+                                    OnSendFailed(error);
                                 }
                             }
-                            throw err;
+                            throw error;
                         }
-                        lock (R)
+                        lock (SharedLock)
                         {
                             // The state snapshot carries the current socket so PollWritable can
                             // stop if the connection is replaced while it waits.
-                            ConnectionWaitState pollState = new ConnectionWaitState(bir, blocking);
+                            ConnectionWaitState pollState = new ConnectionWaitState(socket, blocking);
                             ThreadPool.QueueUserWorkItem(pollWriteCallback, pollState);
                             if (!blocking)
                             {
-                                K();
-                                throw new QuicException(135, "Operation would block.");
+                                OnSendWouldBlock();
+                                throw new ErrorCodeException(135, "Operation would block.");
                             }
-                            // PollWritable sets bit once the socket can accept data; bit is
+                            // PollWritable sets writable once the socket can accept data; writable is
                             // cleared here so the next would-block waits again.
-                            while (!bit)
+                            while (!writable)
                             {
                                 try
                                 {
-                                    s.e();
+                                    Owner.PumpEvents();
                                 }
                                 catch (Exception e)
                                 {
@@ -791,35 +791,35 @@ namespace App.Cryptography
                                     throw e;
                                 }
                             }
-                            bit = false;
+                            writable = false;
                         }
                     }
                 }
                 // After a full send the socket is taken as writable again, so the next send does
                 // not block waiting for a poll result.
-                bit = true;
+                writable = true;
             }
             finally
             {
-                bjc = false;
-                bjd = null;
+                sending = false;
+                sendingThread = null;
             }
         }
 
         protected override void ConnectSocket()
         {
-            ((ConnectionBase)s).x = null;
-            biy = biz = bja = 0;
-            bjb = 0;
+            ((ConnectionBase)Owner).LookupError = null;
+            readStart = scanFrom = readEnd = 0;
+            connectState = 0;
             if (remoteAddress == null)
             {
-                if (!s.NeedsFirewall())
+                if (!Owner.NeedsFirewall())
                 {
-                    throw new QuicException(102, "The RemoteHost address is invalid.");
+                    throw new ErrorCodeException(102, "The RemoteHost address is invalid.");
                 }
                 else
                 {
-                    throw new QuicException(102, "The FirewallHost address is invalid.");
+                    throw new ErrorCodeException(102, "The FirewallHost address is invalid.");
                 }
             }
             if (localAddress == null)
@@ -837,19 +837,19 @@ namespace App.Cryptography
                 localAddress = IPAddress.IPv6Any;
             }
 
-            // A socket handed in through bis is used as it is and skips family selection and the
+            // A socket handed in through pendingSocket is used as it is and skips family selection and the
             // ReuseAddress option.
-            if (bis != null)
+            if (pendingSocket != null)
             {
-                bir = bis;
-                bis = null;
+                socket = pendingSocket;
+                pendingSocket = null;
             }
             else
             {
                 // Happy Eyeballs
                 if (GetIPVersion() == 3)
                 {
-                    s.NotifyProgress(3, "HappyEyeballs: Local Address: " + localHostName + ", Remote Address: " + remoteHostName, "Info");
+                    Owner.NotifyProgress(3, "HappyEyeballs: Local Address: " + localHostName + ", Remote Address: " + remoteHostName, "Info");
                     dualStackConnector.SetHosts(localHostName, remoteHostName);
                     // A cached success with bound addresses reuses the addresses of the earlier
                     // connect; with numeric hosts only the IP family decision is kept and the
@@ -861,141 +861,141 @@ namespace App.Cryptography
                             remoteAddress = dualStackConnector.GetBoundRemoteAddress();
                             localAddress = dualStackConnector.GetBoundLocalAddress();
                         }
-                        s.NotifyProgress(3, "HappyEyeballs: Connect to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4"), "Info");
+                        Owner.NotifyProgress(3, "HappyEyeballs: Connect to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4"), "Info");
                     }
                     else
                     {
                         // The trial connect goes over IPv6; a null result falls back to resolving
                         // both hosts again with DictionaryUtil.L(..., false), and a failure there
                         // leaves the earlier addresses in place.
-                        bir = dualStackConnector.TryConnect(localPort, remotePort, Xz());
-                        if (bir == null)
+                        socket = dualStackConnector.TryConnect(localPort, remotePort, SharesLocalPort());
+                        if (socket == null)
                         {
-                            s.NotifyProgress(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
+                            Owner.NotifyProgress(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
                             try
                             {
-                                IPAddress Local = PacketUtil.uh(localHostName) ? IPAddress.Any : DictionaryUtil.L(localHostName, false);
-                                IPAddress Remote = DictionaryUtil.L(remoteHostName, false);
-                                remoteAddress = Remote;
+                                IPAddress Local = PacketUtil.HasNoText(localHostName) ? IPAddress.Any : DictionaryUtil.ResolveAddress(localHostName, false);
+                                IPAddress resolvedRemote = DictionaryUtil.ResolveAddress(remoteHostName, false);
+                                remoteAddress = resolvedRemote;
                                 localAddress = Local;
                             }
                             catch (Exception) { }
                         }
                         else
                         {
-                            s.NotifyProgress(3, "HappyEyeballs: Connected to remote host with IPv6 successfully", "Info");
+                            Owner.NotifyProgress(3, "HappyEyeballs: Connected to remote host with IPv6 successfully", "Info");
                         }
                     }
                 }
                 // A new socket is made unless the trial connect already returned a connected one.
-                if (bir == null || !bir.Connected)
+                if (socket == null || !socket.Connected)
                 {
-                    bir = new Socket(remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                    socket = new Socket(remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 }
-                if (Xz())
+                if (SharesLocalPort())
                 {
-                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 }
             }
             // A connected trial socket goes straight to OnConnected; any other socket is bound and
             // connected on a pool thread so the caller is not blocked.
-            if (!bir.Connected)
+            if (!socket.Connected)
             {
-                ThreadPool.QueueUserWorkItem(connectCallback, bir);
+                ThreadPool.QueueUserWorkItem(connectCallback, socket);
             }
             else
             {
-                OnConnected(bir);
+                OnConnected(socket);
             }
         }
 
         private void ConnectWorker(object state)
         {
-            // OnConnected clears bje once it has reported a failed connect, so the Happy Eyeballs
+            // OnConnected clears pendingError once it has reported a failed connect, so the Happy Eyeballs
             // check below reads the error kept here.
-            QuicException connectError = null;
-            lock (R)
+            ErrorCodeException connectError = null;
+            lock (SharedLock)
             {
                 // A connect queued for an earlier socket is dropped if the socket has since been
                 // replaced or closed.
-                if (state != bir)
+                if (state != socket)
                     return;
                 connectPending = true;
             }
             try
             {
-                if (!bir.Connected)
+                if (!socket.Connected)
                 {
-                    if (localPort == 0 && XQ())
+                    if (localPort == 0 && UsePrivilegedPort())
                     {
                         bool bound = false;
-                        // With no local port and XQ() set, binding tries ports from a start
+                        // With no local port and UsePrivilegedPort() set, binding tries ports from a start
                         // between 512 and 811 (time modulo 300) up to 999; a start of 700 gives at
                         // most 300 tries, from 700 to 999.
-                        int port = 512 + (int)(SystemClock.L() % 300);
+                        int port = 512 + (int)(SystemClock.CurrentTimeMillis() % 300);
                         while (!bound && port < 1000)
                         {
                             try
                             {
-                                bir.Bind(new IPEndPoint(localAddress, port));
+                                socket.Bind(new IPEndPoint(localAddress, port));
                                 bound = true;
                             }
                             catch (SocketException)
                             {
                                 // address in use...
-                                s.W(0);
+                                Owner.RecordBytesSent(0);
                             }
                             ++port;
                         }
                         if (!bound)
                         {
-                            bje = new QuicException(5001, "All addresses are in use at this moment.");
+                            pendingError = new ErrorCodeException(5001, "All addresses are in use at this moment.");
                         }
                     }
                     else
                     {
                         try
                         {
-                            bir.Bind(new IPEndPoint(localAddress, localPort));
+                            socket.Bind(new IPEndPoint(localAddress, localPort));
                         }
                         catch (Exception ex)
                         {
                             // A bind failure on port 0 is ignored when ConnectionBase.w() holds,
-                            // so Connect can still bind implicitly; an explicit local port must
+                            // so Disconnect can still bind implicitly; an explicit local port must
                             // bind or the connect fails.
-                            if (!ConnectionBase.w() || localPort != 0)
+                            if (!ConnectionBase.IsMono() || localPort != 0)
                             {
                                 if (localPort == 0)
                                 {
-                                    bje = new QuicException(ex, 5001, String.Format("Could not bind to LocalAddress ({0}). Error: {1}", localAddress, ex.Message));
+                                    pendingError = new ErrorCodeException(ex, 5001, String.Format("Could not bind to LocalAddress ({0}). Error: {1}", localAddress, ex.Message));
                                 }
                                 else
                                 {
-                                    bje = new QuicException(ex, 5001, String.Format("Could not bind to LocalAddress or LocalPort ({0}:{1}). Error: {2}", localAddress, localPort, ex.Message));
+                                    pendingError = new ErrorCodeException(ex, 5001, String.Format("Could not bind to LocalAddress or LocalPort ({0}:{1}). Error: {2}", localAddress, localPort, ex.Message));
                                 }
                             }
                         }
                     }
-                    // Connect is attempted only when binding set no error; a failure is stored in
-                    // bje and reported through OnConnected instead of being thrown on the pool
+                    // Disconnect is attempted only when binding set no error; a failure is stored in
+                    // pendingError and reported through OnConnected instead of being thrown on the pool
                     // thread.
-                    if (bje == null)
+                    if (pendingError == null)
                     {
                         try
                         {
-                            bir.Connect(new IPEndPoint(remoteAddress, remotePort));
+                            socket.Connect(new IPEndPoint(remoteAddress, remotePort));
                         }
                         catch (Exception ex)
                         {
-                            bje = new QuicException(ex, 700, "Connection failed: " + ex.Message);
+                            pendingError = new ErrorCodeException(ex, 700, "Connection failed: " + ex.Message);
                         }
                     }
                 }
                 // The spare buffer is allocated only when reduceMemoryAllocation is set, and it
                 // matches the receive buffer length.
-                bix = s.reduceMemoryAllocation ? new byte[biw.Length] : null;
-                connectError = bje;
-                OnConnected(bir);
+                pieceBuffer = Owner.reduceMemoryAllocation ? new byte[receiveBuffer.Length] : null;
+                connectError = pendingError;
+                OnConnected(socket);
             }
             catch
             {
@@ -1009,12 +1009,12 @@ namespace App.Cryptography
                 {
                     dualStackConnector.SetSucceeded(true);
                     dualStackConnector.SetIPv6Connected(remoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
-                    s.NotifyProgress(3, "HappyEyeballs: Connected to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4") + " successfully", "Info");
+                    Owner.NotifyProgress(3, "HappyEyeballs: Connected to remote host with " + (dualStackConnector.IsIPv6Connected() ? "IPv6" : "IPv4") + " successfully", "Info");
                     
                 }
                 else
                 {
-                    s.NotifyProgress(3, "Failed to connect to the remote host", "Info");                
+                    Owner.NotifyProgress(3, "Failed to connect to the remote host", "Info");                
                     dualStackConnector.Reset();
                 }
             }
@@ -1022,16 +1022,16 @@ namespace App.Cryptography
 
         private void ApplySocketOptions()
         {
-            bir.Blocking = biu;
+            socket.Blocking = blockingMode;
             try
             {
-                bir.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debugEnabled ? 1 : 0);
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debugEnabled ? 1 : 0);
             }
             catch
             {
                 try
                 {
-                    debugEnabled = ((int)bir.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) == 1);
+                    debugEnabled = ((int)socket.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) == 1);
                 }
                 catch
                 {
@@ -1045,7 +1045,7 @@ namespace App.Cryptography
             {
                 try
                 {
-                    keepAliveEnabled = ((int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive) == 1);
+                    keepAliveEnabled = ((int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive) == 1);
                 }
                 catch
                 {
@@ -1055,14 +1055,14 @@ namespace App.Cryptography
             {
                 if (receiveBufferSize > 2048)
                 {
-                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, receiveBufferSize);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, receiveBufferSize);
                 }
             }
             catch
             {
                 try
                 {
-                    receiveBufferSize = (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer);
+                    receiveBufferSize = (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer);
                 }
                 catch
                 {
@@ -1072,14 +1072,14 @@ namespace App.Cryptography
             {
                 if (sendBufferSize > 2048)
                 {
-                    bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, sendBufferSize);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, sendBufferSize);
                 }
             }
             catch
             {
                 try
                 {
-                    sendBufferSize = (int)bir.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer);
+                    sendBufferSize = (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer);
                 }
                 catch
                 {
@@ -1107,7 +1107,7 @@ namespace App.Cryptography
                     LingerOption lingerOpt = new LingerOption(true, 0);
                     linger = lingerOpt;
                 }
-                bir.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, linger);
             }
             catch
             {
@@ -1115,101 +1115,101 @@ namespace App.Cryptography
         }
         protected override void DisconnectSocket()
         {
-            F = biv = false;
-            if (bir != null)
+            readyToReceive = biv = false;
+            if (socket != null)
             {
                 // A socket still inside ConnectWorker is only closed, not shut down, because
-                // Shutdown on an unconnected socket would fail.
-                if (!connectPending || bir.Connected)
+                // SetDefaultSingleLineMode on an unconnected socket would fail.
+                if (!connectPending || socket.Connected)
                 {
                     try
                     {
                         // Receive is shut down first so no more data is read while a send from
                         // another thread finishes, and Send is shut down only after that send has
                         // drained.
-                        bir.Shutdown(SocketShutdown.Receive);
+                        socket.Shutdown(SocketShutdown.Receive);
                     }
                     catch (Exception e)
                     {
-                        X(new QuicException(e));
+                        RecordCloseError(new ErrorCodeException(e));
                     }
-                    // Waits only while a send is in flight on a different thread (bjd holds the
+                    // Waits only while a send is in flight on a different thread (sendingThread holds the
                     // sending thread's id from DictionaryUtil.O()), so a send on the calling
-                    // thread cannot deadlock the shutdown; the loop also stops once bjb leaves the
+                    // thread cannot deadlock the shutdown; the loop also stops once connectState leaves the
                     // 1 state set in OnConnected.
-                    while ((bjd != DictionaryUtil.O()) && bjc && bjb != 0 && bjb != 2)
+                    while ((sendingThread != DictionaryUtil.O()) && sending && connectState != 0 && connectState != 2)
                     {
-                        s.e();
+                        Owner.PumpEvents();
                     }
                     try
                     {
-                        bir.Shutdown(SocketShutdown.Send);
+                        socket.Shutdown(SocketShutdown.Send);
                     }
                     catch (Exception e)
                     {
-                        X(new QuicException(e));
+                        RecordCloseError(new ErrorCodeException(e));
                     }
                 }
                 try
                 {
-                    bir.Close();
+                    socket.Close();
                 }
                 catch (Exception e)
                 {
-                    X(new QuicException(e));
+                    RecordCloseError(new ErrorCodeException(e));
                 }
-                bir = null;
+                socket = null;
             }
-            biy = biz = bja = 0;
-            bjb = 0;
+            readStart = scanFrom = readEnd = 0;
+            connectState = 0;
         }
 
         private void ResolveLocalHost(object state)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 if (state != localResolveToken)
                     return;
                 try
                 {
-                    IPHostEntry Entry = Dns.GetHostEntry(localHostName);
+                    IPHostEntry entry = Dns.GetHostEntry(localHostName);
                     // The first address is the fallback; the loop prefers the first one of the
                     // family chosen by isIPv6. An empty list throws and is stored as the error.
-                    localAddress = Entry.AddressList[0];
-                    for (int i = 0; i < Entry.AddressList.Length; i++)
+                    localAddress = entry.AddressList[0];
+                    for (int i = 0; i < entry.AddressList.Length; i++)
                     {
-                        if ((int)Entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
+                        if ((int)entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
                         {
-                            localAddress = Entry.AddressList[i];
+                            localAddress = entry.AddressList[i];
                             break;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    ((ConnectionBase)s).x = new QuicException(e);
+                    ((ConnectionBase)Owner).LookupError = new ErrorCodeException(e);
                 }
                 localResolveToken = null;
                 // Pulses waiters on R so the thread pumping in SetLocalHost sees the result.
-                DictionaryUtil.J(R);
+                DictionaryUtil.J(SharedLock);
             }
         }
 
         private void ResolveRemoteHost(object state)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 if (state != remoteResolveToken)
                     return;
                 try
                 {
-                    IPHostEntry Entry = Dns.GetHostEntry(remoteHostName);
-                    remoteAddress = Entry.AddressList[0];
-                    for (int i = 0; i < Entry.AddressList.Length; i++)
+                    IPHostEntry entry = Dns.GetHostEntry(remoteHostName);
+                    remoteAddress = entry.AddressList[0];
+                    for (int i = 0; i < entry.AddressList.Length; i++)
                     {
-                        if ((int)Entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
+                        if ((int)entry.AddressList[i].AddressFamily == ((isIPv6) ? (int)AddressFamily.InterNetworkV6 : (int)AddressFamily.InterNetwork))
                         {
-                            remoteAddress = Entry.AddressList[i];
+                            remoteAddress = entry.AddressList[i];
                             break;
                         }
                     }
@@ -1226,69 +1226,69 @@ namespace App.Cryptography
                 }
                 catch (Exception e)
                 {
-                    ((ConnectionBase)s).x = new QuicException(e);
+                    ((ConnectionBase)Owner).LookupError = new ErrorCodeException(e);
                 }
-                DictionaryUtil.J(R);
+                DictionaryUtil.J(SharedLock);
             }
         }
 
         private void OnReceive(IAsyncResult state)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 try
                 {
-                    if (!PacketUtil.uh(((ServerContext)s).Y()))
-                        Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((ServerContext)s).Y());
-                    if (!PacketUtil.uh(s.O()))
-                        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(s.O());
+                    if (!PacketUtil.HasNoText(((ServerContext)Owner).GetUICultureName()))
+                        Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((ServerContext)Owner).GetUICultureName());
+                    if (!PacketUtil.HasNoText(Owner.GetCultureName()))
+                        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(Owner.GetCultureName());
                 }
                 catch { }
                 // Completions from an earlier socket are ignored once the connection has been
                 // replaced.
-                if (state.AsyncState != bir)
+                if (state.AsyncState != socket)
                     return; 
                 int bytes = 0;
                 try
                 {
-                    bytes = bir.EndReceive(state);
+                    bytes = socket.EndReceive(state);
                 }
                 catch (Exception ex)
                 {
-                    // Abort and reset errors are dropped when Xe() holds and no send is in
+                    // Abort and reset errors are dropped when IgnoresResetErrors() holds and no send is in
                     // progress, so a peer close is treated as a normal end; f then gets 0 bytes.
-                    if (Xe() && ex is SocketException)
+                    if (IgnoresResetErrors() && ex is SocketException)
                     {
-                        switch (QuicException.V(ex))
+                        switch (ErrorCodeException.GetSocketErrorCode(ex))
                         {
                             case 995: // WSAEOPERATIONABORTED
                             case 10052: // WSAENETRESET
                             case 10053: // WSAECONNABORTED
                             case 10054: // WSAECONNRESET
-                                if (!bjc)
+                                if (!sending)
                                     ex = null;
                                 break;
                         }
                     }
                     if (ex != null)
                     {
-                        bje = new QuicException(ex);
+                        pendingError = new ErrorCodeException(ex);
                     }
                 }
                 
-                f(bytes);
+                OnReceiveCompleted(bytes);
             }
         }
 
         private void PollWritable(object state)
         {
-            lock (R)
+            lock (SharedLock)
             {
                 ConnectionWaitState waitState = (ConnectionWaitState)state;
                 Object connection = waitState.Socket;
-                while (!bit)
+                while (!writable)
                 {
-                    if (bir == null || connection != bir)
+                    if (socket == null || connection != socket)
                     {
                         return;
                     }
@@ -1296,30 +1296,30 @@ namespace App.Cryptography
                     {
                         // Each pass polls for up to 1000 microseconds and then waits on R for 10
                         // ms, so the thread in SendData can run between polls.
-                        bit = bir.Poll(1000, SelectMode.SelectWrite);
-                        DictionaryUtil.c(R, 10);
+                        writable = socket.Poll(1000, SelectMode.SelectWrite);
+                        DictionaryUtil.c(SharedLock, 10);
                         if (!waitState.pollable)
                         {
-                            s.WaitForTimeout(1);
+                            Owner.WaitForTimeout(1);
                         }
                     }
                     catch (Exception)
                     {
                     }
                 }
-                // The socket may have been replaced during the wait, so bit is not set for a
+                // The socket may have been replaced during the wait, so writable is not set for a
                 // socket that is gone.
-                if (connection != bir)
+                if (connection != socket)
                 {
                     return;
                 }
-                bit = true;
+                writable = true;
                 // When the sender is no longer waiting, FG() raises the writable notice here.
                 if (!waitState.pollable)
                 {
-                    FG();
+                    OnWritable();
                 }
-                DictionaryUtil.J(R);
+                DictionaryUtil.J(SharedLock);
             }
         }
 
@@ -1327,53 +1327,53 @@ namespace App.Cryptography
         {
             try
             {
-                lock (R)
+                lock (SharedLock)
                 {
                     connectPending = false;
-                    if (bir != null && bir.Connected)
+                    if (socket != null && socket.Connected)
                     {
                         // Options are applied only once the socket is connected, because the
                         // setters in this class skip the socket until then.
                         ApplySocketOptions();
-                        bjb = 1;
-                        bit = F = true;
+                        connectState = 1;
+                        writable = readyToReceive = true;
                         try
                         {
-                            S();
+                            OnSocketConnected();
                         }
-                        catch (QuicException e)
+                        catch (ErrorCodeException e)
                         {
                             // Error 303 with a configured path that does not exist closes the
                             // connection and reports the error instead of rethrowing it.
-                            if (e.M() == 303 && ((ServerContext)s).S().Length > 0 && !File.Exists(((ServerContext)s).S()))
+                            if (e.GetErrorCode() == 303 && ((ServerContext)Owner).GetConnectFilePath().Length > 0 && !File.Exists(((ServerContext)Owner).GetConnectFilePath()))
                             {
                                 try
                                 {
-                                    i();
+                                    CloseQuietly();
                                 }
                                 catch { }
-                                y(e);
+                                ReportConnectFailure(e);
                                 return;
                             }
                             throw e;
                         }
                         // If the socket changed during S(), the callback belongs to an old
                         // connection and must not start reading.
-                        if (state != bir)
+                        if (state != socket)
                         {
                             return;
                         }
-                        FQ();
+                        ProcessReceived();
                     }
                     else
                     {
                         // A connect that failed closes the connection and reports the error stored
                         // by ConnectWorker, then clears it for the next attempt.
-                        i();
-                        y(bje);
-                        bje = null;
+                        CloseQuietly();
+                        ReportConnectFailure(pendingError);
+                        pendingError = null;
                     }
-                    DictionaryUtil.J(R);
+                    DictionaryUtil.J(SharedLock);
                 }
             }
             catch { }
@@ -1422,17 +1422,17 @@ namespace App.Cryptography
             {
                 return this.succeeded;
             }
-            public void SetSucceeded(bool Ready)
+            public void SetSucceeded(bool value)
             {
-                this.succeeded = Ready;
+                this.succeeded = value;
             }
             public bool IsIPv6Connected()
             {
                 return this.ipv6Connected;
             }
-            public void SetIPv6Connected(bool V6Worked)
+            public void SetIPv6Connected(bool value)
             {
-                this.ipv6Connected = V6Worked;
+                this.ipv6Connected = value;
             }
             public System.Net.IPAddress GetBoundLocalAddress()
             {
@@ -1442,36 +1442,36 @@ namespace App.Cryptography
             {
                 return this.BoundRemoteAddress;
             }
-            public void SetHosts(string LocalAddress, string RemoteAddress)
+            public void SetHosts(string localAddress, string remoteAddress)
             {
                 // Cached addresses and results are kept while the same host pair is asked for
                 // again and are cleared when either host changes.
-                if (!this.requestedLocal.Equals(LocalAddress) || !this.requestedRemote.Equals(RemoteAddress))
+                if (!this.requestedLocal.Equals(localAddress) || !this.requestedRemote.Equals(remoteAddress))
                 {
-                    this.requestedLocal = LocalAddress;
-                    this.requestedRemote = RemoteAddress;
+                    this.requestedLocal = localAddress;
+                    this.requestedRemote = remoteAddress;
                     this.BoundLocalAddress = null;
                     this.BoundRemoteAddress = null;
 
-                    bool IsRequestLocalAll = (LocalAddress.Length == 0);
-                    bool IsRequestLocalV6 = IsV6(LocalAddress);
-                    bool IsRequestLocalV4 = IsV4(LocalAddress);
-                    bool IsRequestRemoteV6 = IsV6(RemoteAddress);
-                    bool IsRequestRemoteV4 = IsV4(RemoteAddress);
+                    bool anyLocal = (localAddress.Length == 0);
+                    bool localIsV6 = IsV6(localAddress);
+                    bool localIsV4 = IsV4(localAddress);
+                    bool remoteIsV6 = IsV6(remoteAddress);
+                    bool remoteIsV4 = IsV4(remoteAddress);
 
                     // A blank local host with a numeric remote, or a given local host with any
                     // numeric address, needs no trial; the family follows the remote literal.
-                    if (IsRequestLocalAll && (IsRequestRemoteV6 || IsRequestRemoteV4))
+                    if (anyLocal && (remoteIsV6 || remoteIsV4))
                     {
                         this.succeeded = true;
-                        this.ipv6Connected = IsRequestRemoteV6;
+                        this.ipv6Connected = remoteIsV6;
                         return;
                     }
 
-                    if (!IsRequestLocalAll && (IsRequestLocalV6 || IsRequestLocalV4 || IsRequestRemoteV6 || IsRequestRemoteV4))
+                    if (!anyLocal && (localIsV6 || localIsV4 || remoteIsV6 || remoteIsV4))
                     {
                         this.succeeded = true;
-                        this.ipv6Connected = IsRequestRemoteV6;
+                        this.ipv6Connected = remoteIsV6;
                         return;
                     }
 
@@ -1488,30 +1488,30 @@ namespace App.Cryptography
                 this.requestedLocal = "";
                 this.requestedRemote = "";
             }
-            public System.Net.Sockets.Socket TryConnect(int LocalPort, int RemotePort, bool ReuseLocalAddresses)
+            public System.Net.Sockets.Socket TryConnect(int localPort, int remotePort, bool reuseAddress)
             {
                 // The trial binds to the IPv6 wildcard unless a local host is given; the true flag
                 // passed to DictionaryUtil.L asks for IPv6 resolution.
-                IPAddress LocalIPAddress = System.Net.IPAddress.IPv6Any;
-                IPAddress RemoteIPAddress = null;
-                Socket Connection = null;
+                IPAddress localAddress = System.Net.IPAddress.IPv6Any;
+                IPAddress remoteAddress = null;
+                Socket connection = null;
                 try
                 {
-                    if (!PacketUtil.uh(this.requestedLocal))
-                        LocalIPAddress = DictionaryUtil.L(this.requestedLocal, true);
-                    RemoteIPAddress = DictionaryUtil.L(this.requestedRemote, true);
-                    Connection = new Socket(RemoteIPAddress.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
-                    if (ReuseLocalAddresses)
+                    if (!PacketUtil.HasNoText(this.requestedLocal))
+                        localAddress = DictionaryUtil.ResolveAddress(this.requestedLocal, true);
+                    remoteAddress = DictionaryUtil.ResolveAddress(this.requestedRemote, true);
+                    connection = new Socket(remoteAddress.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                    if (reuseAddress)
                     {
-                        Connection.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, 1);
+                        connection.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, 1);
                     }
-                    Connection.Bind(new IPEndPoint(LocalIPAddress, LocalPort));
-                    Connection.Connect(new IPEndPoint(RemoteIPAddress, RemotePort));
+                    connection.Bind(new IPEndPoint(localAddress, localPort));
+                    connection.Connect(new IPEndPoint(remoteAddress, remotePort));
                     this.ipv6Connected = true;
                     this.succeeded = true;
-                    this.BoundLocalAddress = LocalIPAddress;
-                    this.BoundRemoteAddress = RemoteIPAddress;
-                    return Connection;
+                    this.BoundLocalAddress = localAddress;
+                    this.BoundRemoteAddress = remoteAddress;
+                    return connection;
                 }
                 catch (Exception)
                 {
@@ -1521,31 +1521,31 @@ namespace App.Cryptography
                 }
                 return null;
             }
-            private bool IsV6(string IPAddress)
+            private bool IsV6(string address)
             {
-                if (IPAddress.Length == 0)
+                if (address.Length == 0)
                 {
                     return false;
                 }
-                IPAddress IP = null;
-                if (!System.Net.IPAddress.TryParse(IPAddress, out IP))
+                IPAddress parsed = null;
+                if (!System.Net.IPAddress.TryParse(address, out parsed))
                 {
                     return false;
                 }
-                return (IP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
+                return (parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
             }
-            private bool IsV4(string IPAddress)
+            private bool IsV4(string address)
             {
-                if (IPAddress.Length == 0)
+                if (address.Length == 0)
                 {
                     return false;
                 }
-                IPAddress IP = null;
-                if (!System.Net.IPAddress.TryParse(IPAddress, out IP))
+                IPAddress parsed = null;
+                if (!System.Net.IPAddress.TryParse(address, out parsed))
                 {
                     return false;
                 }
-                return (IP.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                return (parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
         }
     }

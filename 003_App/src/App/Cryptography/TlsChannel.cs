@@ -10,8 +10,8 @@ using System.Threading.Tasks;
 
 namespace App.Cryptography {
 	/// <summary>
-	/// A TLS channel on a socket connection: ciphertext from the socket is fed in, SslStream runs the
-	/// handshake and decrypts on a worker thread, plaintext waits until the connection pulls it (Qr/I),
+	/// A TLS channel on a owner connection: ciphertext from the owner is fed in, SslStream runs the
+	/// handshake and decrypts on a worker thread, plaintext waits until the connection pulls it (HasPlaintext/I),
 	/// and records go out through the connection's SendRaw.
 	/// </summary>
 	abstract class TlsConnectionBase : ConnectionBase {
@@ -36,8 +36,8 @@ namespace App.Cryptography {
 			if (owner != null)
 				owner.OnError(code, message);
 		}
-		public void SetStateSinks(ProxiedSocket socket) {
-			owner = socket;
+		public void SetOwner(ProxiedSocket owner) {
+			this.owner = owner;
 		}
 		/// <summary>The own certificate: the server certificate in server mode, the client certificate otherwise.</summary>
 		public void SetLocalCertificate(Certificate certificate) {
@@ -63,11 +63,11 @@ namespace App.Cryptography {
 			enableResumption = value;
 		}
 		/// <summary>Whether the own certificate's chain is sent.</summary>
-		public void SetIsClosed(bool value) {
+		public void SetIncludeChain(bool value) {
 			includeChain = value;
 		}
-		/// <summary>The enabled cipher suites ("*" = the provider's defaults).</summary>
-		public void SetExpectedHostName(string suites) {
+		/// <summary>The defaultSingleLineMode cipher suites ("*" = the provider's defaults).</summary>
+		public void SetCipherSuites(string suites) {
 			cipherSuites = suites ?? "*";
 		}
 		public void SetEnableExtendedMasterSecret(bool value) {
@@ -77,7 +77,7 @@ namespace App.Cryptography {
 			ocspResponderUrl = url ?? "";
 		}
 		/// <summary>Endpoint channel binding of the session (for NTLM extended protection), or null.</summary>
-		public object GetNullState() {
+		public object GetChannelBinding() {
 			try {
 				return ssl == null ? null : ssl.TransportContext.GetChannelBinding(System.Security.Authentication.ExtendedProtection.ChannelBindingKind.Endpoint);
 			} catch (Exception) {
@@ -108,12 +108,12 @@ namespace App.Cryptography {
 			this.connection = connection;
 			AttachContext(connection.SyncRoot);
 			pipe = new ChannelPipe(connection);
-			Thread worker = new Thread(Run);
+			Thread worker = new Thread(RunHandshakeAndRead);
 			worker.IsBackground = true;
 			worker.Start();
 		}
-		void Run() {
-			QuicException failure = null;
+		void RunHandshakeAndRead() {
+			ErrorCodeException failure = null;
 			try {
 				ssl = new SslStream(pipe, false, Validate, SelectCertificate);
 				X509CertificateCollection own = new X509CertificateCollection();
@@ -124,32 +124,32 @@ namespace App.Cryptography {
 				else
 					ssl.AuthenticateAsServer(localCertificate == null ? null : localCertificate.X509, requireClientCertificate, (SslProtocols)protocolFlags, checkRevocation);
 			} catch (Exception ex) {
-				failure = LastError ?? new QuicException(ex, 273, "SSL handshake failed: " + ex.Message);
+				failure = LastError ?? new ErrorCodeException(ex, 273, "SSL handshake failed: " + ex.Message);
 			}
-			lock (R) {
+			lock (SharedLock) {
 				if (closing)
 					return;
 				SetLastError(failure);
 				if (failure == null)
 					connection.SetHandshakeComplete(true);
 				owner.OnSslHandshakeDone(failure);
-				DictionaryUtil.J(R);
+				DictionaryUtil.J(SharedLock);
 			}
 			if (failure != null)
 				return;
-			QuicException readError = null;
+			ErrorCodeException readError = null;
 			try {
 				byte[] buffer = new byte[16384];
 				for (int count; (count = ssl.Read(buffer, 0, buffer.Length)) > 0;) {
-					lock (R) {
+					lock (SharedLock) {
 						plaintext.Write(buffer, 0, count);
 					}
 					connection.OnChannelData();
 				}
 			} catch (Exception ex) {
-				readError = new QuicException(ex);
+				readError = new ErrorCodeException(ex);
 			}
-			lock (R) {
+			lock (SharedLock) {
 				InputClosed = true;
 				if (!closing)
 					connection.OnChannelClosed(readError);
@@ -162,10 +162,10 @@ namespace App.Cryptography {
 			if (certificate == null)
 				return false;
 			bool[] accept = { errors == SslPolicyErrors.None };
-			lock (R)
+			lock (SharedLock)
 				owner.OnCertificate(certificate.GetRawCertData(), certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
 			if (!accept[0])
-				SetLastError(new QuicException(270, "Could not authenticate the server certificate: " + errors + "."));
+				SetLastError(new ErrorCodeException(270, "Could not authenticate the server certificate: " + errors + "."));
 			return accept[0];
 		}
 		X509Certificate SelectCertificate(object sender, string target, X509CertificateCollection local, X509Certificate remote, string[] issuers) {
@@ -178,11 +178,11 @@ namespace App.Cryptography {
 			pipe.End();
 		}
 		/// <summary>Plaintext is waiting.</summary>
-		internal bool Qr() {
+		internal bool HasPlaintext() {
 			return plaintext.Length > plaintextRead;
 		}
 		/// <summary>Moves waiting plaintext into buffer; returns the count.</summary>
-		internal int I(byte[] buffer, int offset, int count) {
+		internal int ReadPlaintext(byte[] buffer, int offset, int count) {
 			int n = (int)Math.Min(count, plaintext.Length - plaintextRead);
 			Buffer.BlockCopy(plaintext.GetBuffer(), plaintextRead, buffer, offset, n);
 			plaintextRead += n;
@@ -194,17 +194,17 @@ namespace App.Cryptography {
 		}
 		internal void Write(byte[] data, int offset, int count) {
 			if (ssl == null || !ssl.IsAuthenticated)
-				throw new QuicException(1117, "SSL is not negotiated.");
+				throw new ErrorCodeException(1117, "SSL is not negotiated.");
 			Task write = ssl.WriteAsync(data, offset, count);
 			if (!Await(write, System.Threading.Timeout.Infinite))
-				throw new QuicException(write.Exception.InnerException);
+				throw new ErrorCodeException(write.Exception.InnerException);
 		}
-		/// <summary>Waits for the TLS layer's task with the shared lock released, as the task sends through the socket, which takes that lock.</summary>
+		/// <summary>Waits for the TLS layer's task with the shared lock released, as the task sends through the owner, which takes that lock.</summary>
 		bool Await(Task task, int milliseconds) {
 			long end = SystemClock.Now() + milliseconds;
-			lock (R)
+			lock (SharedLock)
 				while (!task.IsCompleted && (milliseconds < 0 || SystemClock.Now() < end))
-					Monitor.Wait(R, 10);
+					Monitor.Wait(SharedLock, 10);
 			return task.IsCompleted && !task.IsFaulted && !task.IsCanceled;
 		}
 		/// <summary>Stops the channel; graceful first sends the TLS close alert.</summary>
@@ -219,7 +219,7 @@ namespace App.Cryptography {
 				pipe.End();
 		}
 
-		/// <summary>The stream SslStream runs on: reads wait for fed ciphertext, writes go straight to the socket.</summary>
+		/// <summary>The stream SslStream runs on: reads wait for fed ciphertext, writes go straight to the owner.</summary>
 		sealed class ChannelPipe : Stream {
 			readonly SocketConnectionBase connection;
 			readonly MemoryStream input = new MemoryStream();
@@ -308,7 +308,7 @@ namespace App.Cryptography {
 			string[] names = PacketUtil.Split(value ?? "", ",", true);
 			foreach (string name in names)
 				if (!known(name.ToLowerInvariant()))
-					throw new QuicException(202, "Invalid " + setting + " value: " + name + ".");
+					throw new ErrorCodeException(202, "Invalid " + setting + " value: " + name + ".");
 			return string.Join(",", names);
 		}
 		public static string ValidateNamedGroups(string value, bool tls13) {
@@ -324,52 +324,52 @@ namespace App.Cryptography {
 		public static string ValidateTls13SignatureAlgorithms(string value) {
 			return ValidateList(value, "TLS13SignatureAlgorithms", name => Array.IndexOf(Schemes13, name) >= 0);
 		}
-		void Set(string name, object value) {
+		void SetOption(string name, object value) {
 			options[name] = value;
 		}
 		public void SetUseExplicitNonce(bool value) {
-			Set("AllowPlatformAES", value);
+			SetOption("AllowPlatformAES", value);
 		}
 		public void SetSignatureAlgorithmList(string value) {
-			Set("TLS12SignatureAlgorithms", value);
+			SetOption("TLS12SignatureAlgorithms", value);
 		}
 		public void SetNamedGroupList(string value) {
-			Set("TLS12SupportedGroups", value);
+			SetOption("TLS12SupportedGroups", value);
 		}
 		public void SetTls13SignatureSchemes(string value) {
-			Set("TLS13SignatureAlgorithms", value);
+			SetOption("TLS13SignatureAlgorithms", value);
 		}
 		public void SetTls13Groups(string value) {
-			Set("TLS13SupportedGroups", value);
+			SetOption("TLS13SupportedGroups", value);
 		}
 		public void SetDefaultKeyShareGroups(string value) {
-			Set("TLS13KeyShareGroups", value);
+			SetOption("TLS13KeyShareGroups", value);
 		}
 		/// <summary>ALPN names to offer.</summary>
 		public void SetServerNameList(string value) {
-			Set("ALPN", value);
+			SetOption("ALPN", value);
 		}
 		public void SetExtraExtensions(byte[] value) {
-			Set("SSLExtensions", value);
+			SetOption("SSLExtensions", value);
 		}
 		public void SetAllowInsecureCiphers(bool value) {
-			Set("AllowWeakDHKeys", value);
+			SetOption("AllowWeakDHKeys", value);
 		}
 		public void SetRsaKeyBits(int value) {
-			Set("DHGroupBits", value);
+			SetOption("DHGroupBits", value);
 		}
 		/// <summary>CA bundle files, separated by ';'.</summary>
 		public void SetRequiredSubject(string value) {
-			Set("CACertFilePaths", value);
+			SetOption("CACertFilePaths", value);
 		}
 		public void SetLogMessages(bool value) {
-			Set("LogSSLPackets", value);
+			SetOption("LogSSLPackets", value);
 		}
 		public void SetCertificateChainPath(string value) {
-			Set("SSLCACerts", value);
+			SetOption("SSLCACerts", value);
 		}
 		public void SetVerificationPolicy(SslCertFilter filter) {
-			Set("Filter", filter);
+			SetOption("Filter", filter);
 			if (filter != null && (filter.CheckCrl > 0 || filter.CheckOcsp > 0))
 				checkRevocation = true;
 		}
@@ -377,12 +377,12 @@ namespace App.Cryptography {
 			checkRevocation = value;
 		}
 		public void SetKeyLogFile(string value) {
-			Set("SSLKeyLogFile", value);
+			SetOption("SSLKeyLogFile", value);
 		}
 		public string GetAlpnProtocols() {
 			return NegotiatedAlpn();
 		}
-		public string GetExpectedHostName() {
+		public string GetCipherSuites() {
 			return cipherSuites;
 		}
 	}

@@ -27,8 +27,8 @@ namespace App.Cryptography
 		private string localHost = "";
 		private int localPort = 0;
 		private bool active = false;
-		private int inBufferSize = ((NtlmProviderBase.O() < 6) ? 65536 : 0);
-		private int outBufferSize = ((NtlmProviderBase.O() < 6) ? 65536 : 0);
+		private int inBufferSize = ((NtlmProviderBase.GetFrameworkGeneration() < 6) ? 65536 : 0);
+		private int outBufferSize = ((NtlmProviderBase.GetFrameworkGeneration() < 6) ? 65536 : 0);
 		private bool eventsEnabled = true;
 		private bool connectOnBind = false;
 		private bool dontRoute = false;
@@ -68,7 +68,7 @@ namespace App.Cryptography
 
 		#region Constructors
 
-		internal UdpSocketComponent(object _owner) : base(_owner)
+		internal UdpSocketComponent(object owner) : base(owner)
 		{
 			localHostResolvedCallback = new AsyncCallback(OnLocalHostResolved);
 			remoteHostResolvedCallback = new AsyncCallback(OnRemoteHostResolved);
@@ -92,8 +92,8 @@ namespace App.Cryptography
 			localHost = "";
 			localPort = 0;
 			active = false;
-			inBufferSize = ((NtlmProviderBase.O() < 6) ? 65536 : 0);
-			outBufferSize = ((NtlmProviderBase.O() < 6) ? 65536 : 0);
+			inBufferSize = ((NtlmProviderBase.GetFrameworkGeneration() < 6) ? 65536 : 0);
+			outBufferSize = ((NtlmProviderBase.GetFrameworkGeneration() < 6) ? 65536 : 0);
 			eventsEnabled = true;
 			connectOnBind = false;
 			dontRoute = false;
@@ -126,7 +126,7 @@ namespace App.Cryptography
 		public override void ReleaseReferences(bool active)
 		{
 			base.ReleaseReferences(active);
-			if (ConnectionBase.D() && nativeHandle != IntPtr.Zero)
+			if (ConnectionBase.IsWindowsNT() && nativeHandle != IntPtr.Zero)
 			{
 				QosHelper.ReleaseQosHandle(ref nativeHandle);
 			}
@@ -136,11 +136,11 @@ namespace App.Cryptography
 		protected internal override string ApplyOption(ConfigRequest configProp)
 		{
 			string result;
-			if (configProp.t("MaxPacketSize") || configProp.t("MaxMessageSize"))
+			if (configProp.NameEquals("MaxPacketSize") || configProp.NameEquals("MaxMessageSize"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetMaxPacketSize(configProp.P());
+					SetMaxPacketSize(configProp.ParseInt());
 					result = "";
 				}
 				else
@@ -148,11 +148,11 @@ namespace App.Cryptography
 					result = GetMaxPacketSize().ToString();
 				}
 			}
-			else if (configProp.t("InBufferSize"))
+			else if (configProp.NameEquals("InBufferSize"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetInBufferSize(configProp.P());
+					SetInBufferSize(configProp.ParseInt());
 					result = "";
 				}
 				else
@@ -160,11 +160,11 @@ namespace App.Cryptography
 					result = GetInBufferSize().ToString();
 				}
 			}
-			else if (configProp.t("OutBufferSize"))
+			else if (configProp.NameEquals("OutBufferSize"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetOutBufferSize(configProp.P());
+					SetOutBufferSize(configProp.ParseInt());
 					result = "";
 				}
 				else
@@ -172,35 +172,35 @@ namespace App.Cryptography
 					result = GetOutBufferSize().ToString();
 				}
 			}
-			else if (configProp.t("AbsoluteTimeout"))
+			else if (configProp.NameEquals("AbsoluteTimeout"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					t(configProp.q());
+					SetAbsoluteTimeout(configProp.ParseBool());
 					result = "";
 				}
 				else
 				{
-					result = B().ToString();
+					result = GetAbsoluteTimeout().ToString();
 				}
 			}
-			else if (configProp.t("TimeToLive"))
+			else if (configProp.NameEquals("TimeToLive"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetTimeToLive(configProp.P());
+					SetTimeToLive(configProp.ParseInt());
 					result = "";
 				}
 				else
 				{
-					result = GetReuseAddress().ToString();
+					result = GetTimeToLive().ToString();
 				}
 			}
-			else if (configProp.t("QOSFlags"))
+			else if (configProp.NameEquals("QOSFlags"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetQosFlags(configProp.P());
+					SetQosFlags(configProp.ParseInt());
 					result = "";
 				}
 				else
@@ -208,11 +208,11 @@ namespace App.Cryptography
 					result = GetTypeOfService().ToString();
 				}
 			}
-			else if (configProp.t("ShareLocalPort"))
+			else if (configProp.NameEquals("ShareLocalPort"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetReuseAllowed(configProp.q());
+					SetReuseAllowed(configProp.ParseBool());
 					result = "";
 				}
 				else
@@ -220,11 +220,11 @@ namespace App.Cryptography
 					result = IsReuseAllowed().ToString();
 				}
 			}
-			else if (configProp.t("SocketHandle"))
+			else if (configProp.NameEquals("SocketHandle"))
 			{
-				if (!configProp.g())
+				if (!configProp.IsGetRequest())
 				{
-					SetSocket(configProp.L());
+					SetSocket(configProp.GetValueText());
 					result = "";
 				}
 				else
@@ -232,85 +232,85 @@ namespace App.Cryptography
 					result = string.Concat(GetSocket());
 				}
 			}
-			else if (configProp.t("UseIPv6"))
+			else if (configProp.NameEquals("UseIPv6"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = useIPv6.ToString();
 				}
 				else
 				{
-					if (configProp.L().Trim().Equals(2.ToString()))
+					if (configProp.GetValueText().Trim().Equals(2.ToString()))
 					{
 						useIPv6 = true;
 						ipVersionSetting = 2;
 					}
 					else
 					{
-						useIPv6 = configProp.q();
+						useIPv6 = configProp.ParseBool();
 						ipVersionSetting = (useIPv6 ? 1 : 0);
 					}
 					result = "";
 				}
 			}
-			else if (configProp.t("QOSTrafficType"))
+			else if (configProp.NameEquals("QOSTrafficType"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = qosTrafficType.ToString();
 				}
 				else
 				{
-					if (!ConnectionBase.D())
+					if (!ConnectionBase.IsWindowsNT())
 					{
-						throw new QuicException(702, "QOSTrafficType is not supported on this operating system.");
+						throw new ErrorCodeException(702, "QOSTrafficType is not supported on this operating system.");
 					}
-					if (PacketUtil.iy(configProp.L(), "BestEffort"))
+					if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "BestEffort"))
 					{
 						qosTrafficType = 0;
 					}
-					else if (PacketUtil.iy(configProp.L(), "Background"))
+					else if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "Background"))
 					{
 						qosTrafficType = 1;
 					}
-					else if (PacketUtil.iy(configProp.L(), "ExcellentEffort"))
+					else if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "ExcellentEffort"))
 					{
 						qosTrafficType = 2;
 					}
-					else if (PacketUtil.iy(configProp.L(), "AudioVideo"))
+					else if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "AudioVideo"))
 					{
 						qosTrafficType = 3;
 					}
-					else if (PacketUtil.iy(configProp.L(), "Voice"))
+					else if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "Voice"))
 					{
 						qosTrafficType = 4;
 					}
-					else if (PacketUtil.iy(configProp.L(), "Control"))
+					else if (PacketUtil.SameIgnoreCase(configProp.GetValueText(), "Control"))
 					{
 						qosTrafficType = 5;
 					}
 					else
 					{
-						qosTrafficType = (short)configProp.P();
+						qosTrafficType = (short)configProp.ParseInt();
 					}
 					result = "";
 				}
 			}
-			else if (configProp.t("CaptureIPPacketInfo"))
+			else if (configProp.NameEquals("CaptureIPPacketInfo"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = (capturePacketInfo ? "True" : "False");
 				}
 				else
 				{
-					capturePacketInfo = configProp.q();
+					capturePacketInfo = configProp.ParseBool();
 					result = "";
 				}
 			}
-			else if (configProp.t("DestinationAddress"))
+			else if (configProp.NameEquals("DestinationAddress"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = ((destinationAddress == null) ? "" : destinationAddress.ToString());
 				}
@@ -319,91 +319,91 @@ namespace App.Cryptography
 					result = "";
 				}
 			}
-			else if (configProp.t("QOSDSCPValue"))
+			else if (configProp.NameEquals("QOSDSCPValue"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = qosDscpValue.ToString();
 				}
 				else
 				{
-					if (!ConnectionBase.D())
+					if (!ConnectionBase.IsWindowsNT())
 					{
-						throw new QuicException(702, "QOSDSCPValue is not supported on this operating system.");
+						throw new ErrorCodeException(702, "QOSDSCPValue is not supported on this operating system.");
 					}
-					qosDscpValue = configProp.P();
+					qosDscpValue = configProp.ParseInt();
 					result = "";
 				}
 			}
-			else if (configProp.t("LocalHost"))
+			else if (configProp.NameEquals("LocalHost"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = GetLocalHostAddress();
 				}
 				else
 				{
-					SetLocalHost(configProp.L());
+					SetLocalHost(configProp.GetValueText());
 					result = "";
 				}
 			}
-			else if (configProp.t("LocalPort"))
+			else if (configProp.NameEquals("LocalPort"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = GetLocalPort().ToString();
 				}
 				else
 				{
-					SetLocalPort(configProp.P());
+					SetLocalPort(configProp.ParseInt());
 					result = "";
 				}
 			}
-			else if (configProp.t("LogLevel"))
+			else if (configProp.NameEquals("LogLevel"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = GetLogLevel().ToString();
 				}
 				else
 				{
-					SetLogLevel(configProp.P());
+					SetLogLevel(configProp.ParseInt());
 					result = "";
 				}
 			}
-			else if (configProp.t("AddressFamily"))
+			else if (configProp.NameEquals("AddressFamily"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = ((int)addressFamily).ToString();
 				}
 				else
 				{
-					addressFamily = (AddressFamily)configProp.P();
+					addressFamily = (AddressFamily)configProp.ParseInt();
 					result = "";
 				}
 			}
-			else if (configProp.t("DontFragment"))
+			else if (configProp.NameEquals("DontFragment"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = (dontFragment ? "True" : "False");
 				}
 				else
 				{
-					dontFragment = configProp.q();
+					dontFragment = configProp.ParseBool();
 					result = "";
 				}
 			}
-			else if (configProp.t("DelayHostResolution"))
+			else if (configProp.NameEquals("DelayHostResolution"))
 			{
-				if (configProp.g())
+				if (configProp.IsGetRequest())
 				{
 					result = (delayHostResolution ? "True" : "False");
 				}
 				else
 				{
-					delayHostResolution = configProp.q();
+					delayHostResolution = configProp.ParseBool();
 					result = "";
 				}
 			}
@@ -415,27 +415,27 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetSocket(object _soc)
+		internal void SetSocket(object socket)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
 					CloseSocket();
 				}
-				ActiveSocket = (Socket)_soc;
+				ActiveSocket = (Socket)socket;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -448,13 +448,13 @@ namespace App.Cryptography
 		}
 
 
-		public virtual void Send(byte[] _b)
+		public virtual void Send(byte[] data)
 		{
-			SendBytes(_b, 0, _b.Length);
+			SendBytes(data, 0, data.Length);
 		}
 
 
-		internal virtual int GetReuseAddress()
+		internal virtual int GetTimeToLive()
 		{
 			int result;
 			if (active)
@@ -472,20 +472,20 @@ namespace App.Cryptography
 		}
 
 
-		internal virtual void SetTimeToLive(int v)
+		internal virtual void SetTimeToLive(int ttl)
 		{
-			timeToLive = ((v >= 0 && v <= 255) ? v : 255);
+			timeToLive = ((ttl >= 0 && ttl <= 255) ? ttl : 255);
 			string str;
-			if (active && v != 0)
+			if (active && ttl != 0)
 			{
 				try
 				{
-					ActiveSocket.SetSocketOption((ActiveSocket.AddressFamily == AddressFamily.InterNetworkV6) ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, v);
+					ActiveSocket.SetSocketOption((ActiveSocket.AddressFamily == AddressFamily.InterNetworkV6) ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ttl);
 				}
 				catch (Exception ex)
 				{
-					str = "Could not set TimetoLive: " + QuicException.L(ex);
-					throw new QuicException(700, str);
+					str = "Could not set TimetoLive: " + ErrorCodeException.MessageOf(ex);
+					throw new ErrorCodeException(700, str);
 				}
 			}
 		}
@@ -509,20 +509,20 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetQosFlags(int _flags)
+		internal void SetQosFlags(int flags)
 		{
-			typeOfService = _flags;
+			typeOfService = flags;
 			string str;
 			if (active)
 			{
 				try
 				{
-					ActiveSocket.SetSocketOption((ActiveSocket.AddressFamily == AddressFamily.InterNetworkV6) ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.TypeOfService, _flags);
+					ActiveSocket.SetSocketOption((ActiveSocket.AddressFamily == AddressFamily.InterNetworkV6) ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.TypeOfService, flags);
 				}
 				catch (Exception ex)
 				{
-					str = "Could not set QOSFlags: " + QuicException.L(ex);
-					throw new QuicException(700, str);
+					str = "Could not set QOSFlags: " + ErrorCodeException.MessageOf(ex);
+					throw new ErrorCodeException(700, str);
 				}
 			}
 		}
@@ -531,10 +531,10 @@ namespace App.Cryptography
 		internal override void ResetConnection()
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				base.ResetConnection();
 				CloseSocket();
 			}
@@ -543,7 +543,7 @@ namespace App.Cryptography
 				bool condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -561,21 +561,21 @@ namespace App.Cryptography
 		}
 
 
-		public virtual void SetActive(bool pActive)
+		public virtual void SetActive(bool activate)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				condition = !pActive;
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				condition = !activate;
 				if (!condition)
 				{
 					condition = !IsActive();
 					if (!condition)
 					{
-						throw new QuicException(104, "Control is already Active.");
+						throw new ErrorCodeException(104, "Control is already Active.");
 					}
 					OpenSocket();
 				}
@@ -587,14 +587,14 @@ namespace App.Cryptography
 						CloseSocket();
 					}
 				}
-				active = pActive;
+				active = activate;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -604,10 +604,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			bool result;
-			object obj3 = null;
+			object lockObject = null;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				result = active;
 			}
 			finally
@@ -615,7 +615,7 @@ namespace App.Cryptography
 				bool condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 			return result;
@@ -699,7 +699,7 @@ namespace App.Cryptography
 			}
 			catch
 			{
-				timeToLive = GetReuseAddress();
+				timeToLive = GetTimeToLive();
 			}
 			condition = !((int)ActiveSocket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast) == 0);
 			if (!(condition == IsBroadcast()))
@@ -718,7 +718,7 @@ namespace App.Cryptography
 		protected IPAddress FindLinkLocalAddress()
 		{
 			long num = (RemoteAddress == null) ? 0L : RemoteAddress.ScopeId;
-			ArrayList arrayList = NetworkAddressList.w(true);
+			ArrayList arrayList = NetworkAddressList.GetLocalAddresses(true);
 			bool condition;
 			IPAddress result;
 			if (num > 0L)
@@ -753,7 +753,7 @@ namespace App.Cryptography
 				}
 			}
 			string str2 = "Could not find a valid IPv6 link local address.";
-			throw new QuicException(118, str2);
+			throw new ErrorCodeException(118, str2);
 		}
 
 
@@ -786,13 +786,13 @@ namespace App.Cryptography
 					if (!condition)
 					{
 						string str = "RemotePort can't be zero. Please specify a valid service port number.";
-						throw new QuicException(116, str);
+						throw new ErrorCodeException(116, str);
 					}
 					RemoteEndPoint = new IPEndPoint(RemoteAddress, remotePort);
 				}
 				else
 				{
-					throw new QuicException(102, "The RemoteHost address is invalid.");
+					throw new ErrorCodeException(102, "The RemoteHost address is invalid.");
 				}
 			}
 		}
@@ -925,7 +925,7 @@ namespace App.Cryptography
 			catch (Exception innerException)
 			{
 				CloseSocket();
-				throw new QuicException(innerException);
+				throw new ErrorCodeException(innerException);
 			}
 		}
 
@@ -955,27 +955,27 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetConnectOnBind(bool _connect)
+		internal void SetConnectOnBind(bool connect)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
-					throw new QuicException(117, "Cannot change the property while control is Active.");
+					throw new ErrorCodeException(117, "Cannot change the property while control is Active.");
 				}
-				connectOnBind = _connect;
+				connectOnBind = connect;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -988,27 +988,27 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetMaxPacketSize(int _maxPacketSize)
+		internal void SetMaxPacketSize(int size)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
-					throw new QuicException(112, "Cannot change the MaxPacketSize while control is Active.");
+					throw new ErrorCodeException(112, "Cannot change the MaxPacketSize while control is Active.");
 				}
-				maxPacketSize = _maxPacketSize;
+				maxPacketSize = size;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1021,44 +1021,44 @@ namespace App.Cryptography
 		}
 
 
-		public virtual void SendBytes(byte[] _b, int _offset, int _count)
+		public virtual void SendBytes(byte[] data, int offset, int count)
 		{
-			bool condition = _b == null || _count == 0;
+			bool condition = data == null || count == 0;
 			if (!condition)
 			{
 				bool lockTaken = false;
-				object obj3 = null;
+				object lockObject = null;
 				try
 				{
-					Monitor.Enter(obj3 = R, ref lockTaken);
+					Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 					condition = readyToSend;
 					if (!condition)
 					{
-						throw new QuicException(135, "Operation would block.");
+						throw new ErrorCodeException(135, "Operation would block.");
 					}
 					condition = active;
 					if (!condition)
 					{
-						throw new QuicException(109, "Control must be Active for this operation.");
+						throw new ErrorCodeException(109, "Control must be Active for this operation.");
 					}
 					try
 					{
 						readyToSend = false;
 						ResolveRemoteEndPoint();
-						ActiveSocket.SendTo(_b, _offset, _count, SocketFlags.None, RemoteEndPoint);
-						W(_count);
+						ActiveSocket.SendTo(data, offset, count, SocketFlags.None, RemoteEndPoint);
+						RecordBytesSent(count);
 						readyToSend = true;
 					}
 					catch (Exception innerException)
 					{
-						condition = !(innerException is SocketException && QuicException.V(innerException) == 10035);
+						condition = !(innerException is SocketException && ErrorCodeException.GetSocketErrorCode(innerException) == 10035);
 						if (!condition)
 						{
 							ThreadPool.QueueUserWorkItem(sendReadyCallback, ActiveSocket);
-							throw new QuicException(135, "Operation would block.");
+							throw new ErrorCodeException(135, "Operation would block.");
 						}
 						readyToSend = true;
-						throw new QuicException(innerException);
+						throw new ErrorCodeException(innerException);
 					}
 				}
 				finally
@@ -1066,37 +1066,37 @@ namespace App.Cryptography
 					condition = !lockTaken;
 					if (!condition)
 					{
-						Monitor.Exit(obj3);
+						Monitor.Exit(lockObject);
 					}
 				}
 			}
 		}
 
 
-		private void WaitUntilWritable(object _soc)
+		private void WaitUntilWritable(object socket)
 		{
-			bool condition = !(ActiveSocket != null && _soc == ActiveSocket);
+			bool condition = !(ActiveSocket != null && socket == ActiveSocket);
 			if (condition)
 			{
 				return;
 			}
-			while (!readyToSend && _soc == ActiveSocket)
+			while (!readyToSend && socket == ActiveSocket)
 			{
 				try
 				{
 					readyToSend = ActiveSocket.Poll(10000, SelectMode.SelectWrite);
-					T(1);
+					WaitThenRaiseLookupError(1);
 				}
 				catch (Exception)
 				{
 				}
 			}
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				condition = (_soc != ActiveSocket);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				condition = (socket != ActiveSocket);
 				if (!condition)
 				{
 					readyToSend = true;
@@ -1107,7 +1107,7 @@ namespace App.Cryptography
 					catch
 					{
 					}
-					DictionaryUtil.J(R);
+					DictionaryUtil.J(SharedLock);
 				}
 			}
 			finally
@@ -1115,18 +1115,18 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		public virtual void SendData(byte[] _b)
+		public virtual void SendData(byte[] data)
 		{
-			bool condition = _b != null && _b.Length != 0;
+			bool condition = data != null && data.Length != 0;
 			if (condition)
 			{
-				SendBytes(_b, 0, _b.Length);
+				SendBytes(data, 0, data.Length);
 			}
 		}
 
@@ -1138,9 +1138,9 @@ namespace App.Cryptography
 		}
 
 
-		public void SetReuseAllowed(bool _share)
+		public void SetReuseAllowed(bool allowed)
 		{
-			reuseAddress = _share;
+			reuseAddress = allowed;
 		}
 
 
@@ -1151,45 +1151,45 @@ namespace App.Cryptography
 		}
 
 
-		public override void SetLogLevel(int _level)
+		public override void SetLogLevel(int level)
 		{
-			LogLevel = _level;
+			LogLevel = level;
 		}
 
 
-		internal void SetInBufferSize(int _n)
+		internal void SetInBufferSize(int size)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
 					try
 					{
-						condition = (_n <= 2048);
+						condition = (size <= 2048);
 						if (!condition)
 						{
-							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, _n);
+							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, size);
 						}
 					}
 					catch (Exception ex)
 					{
-						string message = "Could not set InBufferSize: " + QuicException.L(ex);
-						throw new QuicException(700, message);
+						string message = "Could not set InBufferSize: " + ErrorCodeException.MessageOf(ex);
+						throw new ErrorCodeException(700, message);
 					}
 				}
-				inBufferSize = _n;
+				inBufferSize = size;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1202,39 +1202,39 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetOutBufferSize(int _n)
+		internal void SetOutBufferSize(int size)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
 					try
 					{
-						condition = (_n <= 2048);
+						condition = (size <= 2048);
 						if (!condition)
 						{
-							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, _n);
+							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, size);
 						}
 					}
 					catch (Exception ex)
 					{
-						string message = "Could not set OutBufferSize: " + QuicException.L(ex);
-						throw new QuicException(700, message);
+						string message = "Could not set OutBufferSize: " + ErrorCodeException.MessageOf(ex);
+						throw new ErrorCodeException(700, message);
 					}
 				}
-				outBufferSize = _n;
+				outBufferSize = size;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1247,33 +1247,33 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetLocalHost(string _host)
+		internal void SetLocalHost(string host)
 		{
-			SetLocalHostInternal(_host);
+			SetLocalHostInternal(host);
 		}
 
 
-		internal void SetLocalHostInternal(string _host)
+		internal void SetLocalHostInternal(string host)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
-					throw new QuicException(107, "Cannot change the LocalHost while control is Active.");
+					throw new ErrorCodeException(107, "Cannot change the LocalHost while control is Active.");
 				}
 				resolveRequestId++;
 				LocalAddress = null;
 				LocalEndPoint = null;
-				localHost = ((_host != null) ? _host : "");
+				localHost = ((host != null) ? host : "");
 				condition = (localHost.Length == 0);
 				if (!condition)
 				{
-					condition = !IPAddress.TryParse(_host, out LocalAddress);
+					condition = !IPAddress.TryParse(host, out LocalAddress);
 					if (!condition)
 					{
 						if (ipVersionSetting == 2)
@@ -1287,7 +1287,7 @@ namespace App.Cryptography
 						Dns.BeginGetHostEntry(localHost, localHostResolvedCallback, resolveRequestId);
 						while (LocalAddress == null)
 						{
-							T(100);
+							WaitThenRaiseLookupError(100);
 						}
 					}
 				}
@@ -1297,33 +1297,33 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		internal void OnLocalHostResolved(IAsyncResult ar)
+		internal void OnLocalHostResolved(IAsyncResult asyncResult)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				condition = resolveRequestId.Equals(ar.AsyncState);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				condition = resolveRequestId.Equals(asyncResult.AsyncState);
 				if (condition)
 				{
 					try
 					{
-						IPHostEntry iPHostEntry = Dns.EndGetHostEntry(ar);
-						ApplyLocalHostEntry(iPHostEntry);
+						IPHostEntry hostEntry = Dns.EndGetHostEntry(asyncResult);
+						ApplyLocalHostEntry(hostEntry);
 					}
 					catch (Exception ex)
 					{
-						base.x = new QuicException(ex);
+						base.LookupError = new ErrorCodeException(ex);
 					}
-					DictionaryUtil.J(R);
+					DictionaryUtil.J(SharedLock);
 				}
 			}
 			finally
@@ -1331,21 +1331,21 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		private void ApplyLocalHostEntry(IPHostEntry _iphe)
+		private void ApplyLocalHostEntry(IPHostEntry hostEntry)
 		{
-			LocalAddress = _iphe.AddressList[0];
-			for (int i = 0; i < _iphe.AddressList.Length; i++)
+			LocalAddress = hostEntry.AddressList[0];
+			for (int i = 0; i < hostEntry.AddressList.Length; i++)
 			{
-				bool condition = _iphe.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
+				bool condition = hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
 				if (condition)
 				{
-					LocalAddress = _iphe.AddressList[i];
+					LocalAddress = hostEntry.AddressList[i];
 					break;
 				}
 			}
@@ -1361,11 +1361,11 @@ namespace App.Cryptography
 		internal string GetLocalHostAddress()
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			string result;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				if (active && ActiveSocket != null)
 				{
 					result = ((IPEndPoint)ActiveSocket.LocalEndPoint).Address.ToString();
@@ -1380,35 +1380,35 @@ namespace App.Cryptography
 				bool condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 			return result;
 		}
 
 
-		internal void SetLocalPort(int _port)
+		internal void SetLocalPort(int port)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active;
 				if (!condition)
 				{
-					throw new QuicException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
+					throw new ErrorCodeException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
 				}
 				LocalEndPoint = null;
-				localPort = _port;
+				localPort = port;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1418,10 +1418,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			int result;
-			object obj3 = null;
+			object lockObject = null;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				if (active)
 				{
 					result = ((IPEndPoint)ActiveSocket.LocalEndPoint).Port;
@@ -1436,7 +1436,7 @@ namespace App.Cryptography
 				bool condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 			return result;
@@ -1449,39 +1449,39 @@ namespace App.Cryptography
 		}
 
 
-		public virtual void SetRemoteHost(string _host)
+		public virtual void SetRemoteHost(string host)
 		{
 			bool condition = !delayHostResolution;
 			if (!condition)
 			{
-				remoteHost = ((_host != null) ? _host : "");
+				remoteHost = ((host != null) ? host : "");
 				RemoteAddress = null;
 				RemoteEndPoint = null;
 			}
 			else
 			{
-				SetRemoteHostInternal(_host);
+				SetRemoteHostInternal(host);
 			}
 		}
 
 
-		public virtual void SetRemoteHostInternal(string _host)
+		public virtual void SetRemoteHostInternal(string host)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active || !connectOnBind;
 				if (!condition)
 				{
-					throw new QuicException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
+					throw new ErrorCodeException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
 				}
 				resolveRequestId++;
 				RemoteAddress = null;
 				RemoteEndPoint = null;
-				remoteHost = ((_host != null) ? _host : "");
+				remoteHost = ((host != null) ? host : "");
 				lastRemoteHost = remoteHost;
 				if (remoteHost.Length == 0)
 				{
@@ -1495,7 +1495,7 @@ namespace App.Cryptography
 						ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 0);
 					}
 				}
-				if (_host.Equals("255.255.255.255"))
+				if (host.Equals("255.255.255.255"))
 				{
 					RemoteAddress = IPAddress.Broadcast;
 					if (ActiveSocket != null)
@@ -1520,11 +1520,11 @@ namespace App.Cryptography
 					}
 					return;
 				}
-				base.x = null;
+				base.LookupError = null;
 				Dns.BeginGetHostEntry(remoteHost, remoteHostResolvedCallback, resolveRequestId);
-				while (RemoteAddress == null && base.x == null)
+				while (RemoteAddress == null && base.LookupError == null)
 				{
-					T(100);
+					WaitThenRaiseLookupError(100);
 				}
 			}
 			finally
@@ -1532,33 +1532,33 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		internal void OnRemoteHostResolved(IAsyncResult ar)
+		internal void OnRemoteHostResolved(IAsyncResult asyncResult)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				condition = resolveRequestId.Equals(ar.AsyncState);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				condition = resolveRequestId.Equals(asyncResult.AsyncState);
 				if (condition)
 				{
 					try
 					{
-						IPHostEntry hostent = Dns.EndGetHostEntry(ar);
-						ApplyRemoteHostEntry(hostent);
+						IPHostEntry hostEntry = Dns.EndGetHostEntry(asyncResult);
+						ApplyRemoteHostEntry(hostEntry);
 					}
 					catch (Exception ex)
 					{
-						base.x = new QuicException(ex);
+						base.LookupError = new ErrorCodeException(ex);
 					}
-					DictionaryUtil.J(R);
+					DictionaryUtil.J(SharedLock);
 				}
 			}
 			finally
@@ -1566,20 +1566,20 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		private void ApplyRemoteHostEntry(IPHostEntry _iphe)
+		private void ApplyRemoteHostEntry(IPHostEntry hostEntry)
 		{
-			for (int i = 0; i < _iphe.AddressList.Length; i++)
+			for (int i = 0; i < hostEntry.AddressList.Length; i++)
 			{
-				bool condition = _iphe.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
+				bool condition = hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
 				if (condition)
 				{
-					RemoteAddress = _iphe.AddressList[i];
+					RemoteAddress = hostEntry.AddressList[i];
 					break;
 				}
 			}
@@ -1596,7 +1596,7 @@ namespace App.Cryptography
 			bool condition3 = RemoteAddress == null;
 			if (condition3)
 			{
-				throw new QuicException(102, (useIPv6 ? "IPv6 address" : "Address") + " not found for specified host.");
+				throw new ErrorCodeException(102, (useIPv6 ? "IPv6 address" : "Address") + " not found for specified host.");
 			}
 			remoteHost = RemoteAddress.ToString();
 		}
@@ -1623,28 +1623,28 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetRemotePort(int _port)
+		internal void SetRemotePort(int port)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
 				condition = !active || !connectOnBind;
 				if (!condition)
 				{
-					throw new QuicException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
+					throw new ErrorCodeException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
 				}
 				RemoteEndPoint = null;
-				remotePort = _port;
+				remotePort = port;
 			}
 			finally
 			{
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1669,22 +1669,22 @@ namespace App.Cryptography
 		}
 
 
-		public virtual void SetEventsEnabled(bool _ima)
+		public virtual void SetEventsEnabled(bool enabled)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				eventsEnabled = _ima;
-				DictionaryUtil.J(R);
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				eventsEnabled = enabled;
+				DictionaryUtil.J(SharedLock);
 			}
 			finally
 			{
 				bool condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
@@ -1733,22 +1733,22 @@ namespace App.Cryptography
 				}
 				catch (Exception innerException)
 				{
-					QuicException error = new QuicException(innerException);
-					OnError(error.M(), error.GetDescription());
+					ErrorCodeException error = new ErrorCodeException(innerException);
+					OnError(error.GetErrorCode(), error.GetDescription());
 				}
 			}
 		}
 
 
-		private void OnReceiveComplete(IAsyncResult _ar)
+		private void OnReceiveComplete(IAsyncResult asyncResult)
 		{
 			bool lockTaken = false;
-			object obj3 = null;
+			object lockObject = null;
 			bool condition;
 			try
 			{
-				Monitor.Enter(obj3 = R, ref lockTaken);
-				if (_ar.AsyncState != ActiveSocket)
+				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				if (asyncResult.AsyncState != ActiveSocket)
 				{
 					return;
 				}
@@ -1759,29 +1759,29 @@ namespace App.Cryptography
 					{
 						SocketFlags socketFlags = SocketFlags.None;
 						IPPacketInformation ipPacketInformation;
-						num = ActiveSocket.EndReceiveMessageFrom(_ar, ref socketFlags, ref ReceiveEndPoint, out ipPacketInformation);
+						num = ActiveSocket.EndReceiveMessageFrom(asyncResult, ref socketFlags, ref ReceiveEndPoint, out ipPacketInformation);
 						destinationAddress = ipPacketInformation.Address;
 					}
 					else
 					{
-						num = ActiveSocket.EndReceiveFrom(_ar, ref ReceiveEndPoint);
+						num = ActiveSocket.EndReceiveFrom(asyncResult, ref ReceiveEndPoint);
 					}
 					while (!eventsEnabled)
 					{
-						DictionaryUtil.c(R, 100);
-						if (_ar.AsyncState != ActiveSocket)
+						DictionaryUtil.c(SharedLock, 100);
+						if (asyncResult.AsyncState != ActiveSocket)
 						{
 							return;
 						}
 					}
 					byte[] array = new byte[num];
 					Array.Copy(receiveBuffer, 0, array, 0, num);
-					W(num);
+					RecordBytesSent(num);
 					IPEndPoint iPEndPoint = (IPEndPoint)ReceiveEndPoint;
 					string address = iPEndPoint.Address.ToString();
 					int port = iPEndPoint.Port;
 					OnDataReceived(array, address, port);
-					if (_ar.AsyncState != ActiveSocket)
+					if (asyncResult.AsyncState != ActiveSocket)
 					{
 						return;
 					}
@@ -1813,19 +1813,19 @@ namespace App.Cryptography
 				condition = !lockTaken;
 				if (!condition)
 				{
-					Monitor.Exit(obj3);
+					Monitor.Exit(lockObject);
 				}
 			}
 		}
 
 
-		public virtual void RaiseError(int _ecode, string _emsg)
+		public virtual void RaiseError(int code, string message)
 		{
-			OnError(_ecode, _emsg);
+			OnError(code, message);
 		}
 
 
-		public virtual void OnDataReceived(byte[] _b, string _address, int _port)
+		public virtual void OnDataReceived(byte[] data, string address, int port)
 		{
 		}
 

@@ -21,17 +21,17 @@ namespace App.Cryptography {
 			StopTimer();
 		}
 		/// <summary>AbsoluteTimeout: the deadline of a blocking operation is kept across its steps.</summary>
-		internal void t(bool absolute) {
+		internal void SetAbsoluteTimeout(bool absolute) {
 			KeepDeadline = absolute;
 		}
-		internal bool B() {
+		internal bool GetAbsoluteTimeout() {
 			return KeepDeadline;
 		}
 	}
 
 	static class NetworkAddressList {
 		/// <summary>The addresses of the local interfaces, IPv6 or IPv4 ones.</summary>
-		internal static ArrayList w(bool ipv6) {
+		internal static ArrayList GetLocalAddresses(bool ipv6) {
 			ArrayList addresses = new ArrayList();
 			AddressFamily family = ipv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
 			foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
@@ -45,9 +45,9 @@ namespace App.Cryptography {
 	/// <summary>UdpSocketComponent under the names the QUIC classes use for its events and calls.</summary>
 	internal class BaseConnection : UdpSocketComponent {
 		/// <summary>The router's connections by "host:port".</summary>
-		protected Hashtable Y = new Hashtable();
+		protected Hashtable Connections = new Hashtable();
 		/// <summary>The sender thread runs in the background, so it never keeps the process alive.</summary>
-		protected bool H = true;
+		protected bool UseBackgroundThreads = true;
 
 		public BaseConnection(object owner, object context) : base(context ?? new object()) {
 		}
@@ -77,10 +77,10 @@ namespace App.Cryptography {
 		}
 		public virtual void ReportError(int code, string message) {
 		}
-		internal void h(Exception error) {
-			QuicException wrapped = error as QuicException ?? new QuicException(error);
+		internal void ReportException(Exception error) {
+			ErrorCodeException wrapped = error as ErrorCodeException ?? new ErrorCodeException(error);
 			SetLastError(wrapped);
-			ReportError(wrapped.M(), wrapped.Message);
+			ReportError(wrapped.GetErrorCode(), wrapped.Message);
 		}
 	}
 }

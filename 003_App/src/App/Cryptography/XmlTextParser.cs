@@ -1,6 +1,6 @@
 namespace App.Cryptography {
 	sealed class XmlTextParser: ConnectionBase {
-		static AttributePattern DeclarationAttributePattern=new AttributePattern("(\\w*)=(\"|')?((?:(?<=')[^']*)|(?:(?<=\")[^\"]*)|[\\w]*)\\2?");
+		static RegexPattern DeclarationAttributePattern=new RegexPattern("(\\w*)=(\"|')?((?:(?<=')[^']*)|(?:(?<=\")[^\"]*)|[\\w]*)\\2?");
 		public static byte[] CharClassTable=new byte[65536];
 		NamespaceScope namespaceScope;
 		ElementNode lastResolvedNode;
@@ -16,8 +16,8 @@ namespace App.Cryptography {
 		int entityEnd;
 		int elementStart;
 		/// <summary>
-		/// Builds the shared character-class bit table, indexed by UTF-16 code unit. Bit 1 marks
-		/// whitespace, bit 2 marks characters that may start a name, and bit 4 marks characters
+		/// Builds the shared character-class writable table, indexed by UTF-16 code unit. Bit 1 marks
+		/// whitespace, writable 2 marks characters that may start a name, and writable 4 marks characters
 		/// allowed inside a name, as the scanner's checks use them. Name-start entries get 6 so
 		/// they also count as name characters.
 		/// </summary>
@@ -129,93 +129,93 @@ namespace App.Cryptography {
 		/// it. Unknown names go to the base class.
 		/// </summary>
 		protected internal override string ApplyOption(ConfigRequest option) {
-			if(option.t("IgnoreBadAttributePrefixes")) {
-				if(option.g())
+			if(option.NameEquals("IgnoreBadAttributePrefixes")) {
+				if(option.IsGetRequest())
 					return ""+GetIgnoreBadAttributePrefixes();
 				else
-					SetIgnoreBadAttributePrefixes(option.q());
-			} else if(option.t("IgnoreBadElementPrefixes")) {
-				if(option.g())
+					SetIgnoreBadAttributePrefixes(option.ParseBool());
+			} else if(option.NameEquals("IgnoreBadElementPrefixes")) {
+				if(option.IsGetRequest())
 					return ""+GetIgnoreBadElementPrefixes();
 				else
-					SetIgnoreBadElementPrefixes(option.q());
-			} else if(option.t("CacheContent")) {
-				if(option.g())
+					SetIgnoreBadElementPrefixes(option.ParseBool());
+			} else if(option.NameEquals("CacheContent")) {
+				if(option.IsGetRequest())
 					return ""+GetCaptureText();
 				else
-					SetCaptureText(option.q());
-			} else if(option.t("DisableEvalEntityEvent")) {
-				if(option.g())
+					SetCaptureText(option.ParseBool());
+			} else if(option.NameEquals("DisableEvalEntityEvent")) {
+				if(option.IsGetRequest())
 					return ""+GetDisableEvalEntityEvent();
 				else
-					SetDisableEvalEntityEvent(option.q());
-			} else if(option.t("HTMLComments")) {
-				if(option.g())
+					SetDisableEvalEntityEvent(option.ParseBool());
+			} else if(option.NameEquals("HTMLComments")) {
+				if(option.IsGetRequest())
 					return ""+htmlComments;
 				else
-					htmlComments=option.q();
-			} else if(option.t("ResolveXPathOnSet")) {
-				if(option.g())
+					htmlComments=option.ParseBool();
+			} else if(option.NameEquals("ResolveXPathOnSet")) {
+				if(option.IsGetRequest())
 					return ""+resolveXPathOnSet;
 				else
-					resolveXPathOnSet=option.q();
-			} else if(option.t("CustomNamespace")) {
-				if(option.g())
+					resolveXPathOnSet=option.ParseBool();
+			} else if(option.NameEquals("CustomNamespace")) {
+				if(option.IsGetRequest())
 					return "";
 				else
-					DeclareCustomNamespace(option.L());
-			} else if(option.t("PreserveWhitespace")) {
-				if(option.g())
+					DeclareCustomNamespace(option.GetValueText());
+			} else if(option.NameEquals("PreserveWhitespace")) {
+				if(option.IsGetRequest())
 					return ""+preserveWhitespace;
 				else
-					preserveWhitespace=option.q();
-			} else if(option.t("ErrorOnEmptyAttr")) {
-				if(option.g())
+					preserveWhitespace=option.ParseBool();
+			} else if(option.NameEquals("ErrorOnEmptyAttr")) {
+				if(option.IsGetRequest())
 					return ""+errorOnEmptyAttr;
 				else
-					errorOnEmptyAttr=option.q();
-			} else if(option.t("HasXPath") && !option.g())
-				return ""+NodeExists(option.L());
-			else if(option.t("CheckPendingException")) {
-				if(option.g())
+					errorOnEmptyAttr=option.ParseBool();
+			} else if(option.NameEquals("HasXPath") && !option.IsGetRequest())
+				return ""+NodeExists(option.GetValueText());
+			else if(option.NameEquals("CheckPendingException")) {
+				if(option.IsGetRequest())
 					return ""+checkPendingException;
 				else
-					checkPendingException=option.q();
-			} else if(option.t("AllowLeadingDigit")) {
-				if(option.g())
+					checkPendingException=option.ParseBool();
+			} else if(option.NameEquals("AllowLeadingDigit")) {
+				if(option.IsGetRequest())
 					return ""+GetAllowLeadingDigit();
 				else
-					SetAllowLeadingDigit(option.q());
-			} else if(option.t("XContents") && option.g())
+					SetAllowLeadingDigit(option.ParseBool());
+			} else if(option.NameEquals("XContents") && option.IsGetRequest())
 				return GetCurrentValue();
-			else if(option.t("RawText") && option.g())
+			else if(option.NameEquals("RawText") && option.IsGetRequest())
 				return GetTextContent();
-			else if(option.t("StringProcessingOptions")) {
-				if(option.g())
-					return ""+GetElementOffset();
+			else if(option.NameEquals("StringProcessingOptions")) {
+				if(option.IsGetRequest())
+					return ""+GetStringProcessingOptions();
 				else
-					this.SetElementOffset(option.P());
-			} else if(option.t("CurrentElementOffset") && option.g()) {
+					this.SetStringProcessingOptions(option.ParseInt());
+			} else if(option.NameEquals("CurrentElementOffset") && option.IsGetRequest()) {
 				// Without caching, the offset adds the characters already dropped from the buffer,
 				// so it stays absolute over the whole input.
 				if(!cacheContent)
 					return ""+(discardedCount+elementStart);
 				return ""+elementStart;
-			} else if(option.t("ValidateLessThanSign")) {
-				if(option.g())
+			} else if(option.NameEquals("ValidateLessThanSign")) {
+				if(option.IsGetRequest())
 					return ""+validateLessThan;
 				else
-					validateLessThan=option.q();
-			} else if(option.t("AllowReservedCharacters")) {
-				if(option.g())
+					validateLessThan=option.ParseBool();
+			} else if(option.NameEquals("AllowReservedCharacters")) {
+				if(option.IsGetRequest())
 					return allowReservedCharacters?"True":"False";
 				else
-					allowReservedCharacters=option.q();
-			} else if(option.t("TreatEntityAsText")) {
-				if(option.g())
+					allowReservedCharacters=option.ParseBool();
+			} else if(option.NameEquals("TreatEntityAsText")) {
+				if(option.IsGetRequest())
 					return ""+this.GetTreatEntityAsText();
 				else
-					this.SetTreatEntityAsText(option.q());
+					this.SetTreatEntityAsText(option.ParseBool());
 			} else
 				return base.ApplyOption(option);
 			return "";
@@ -232,33 +232,33 @@ namespace App.Cryptography {
 		protected internal void SetDisableEvalEntityEvent(bool value) {
 			disableEvalEntityEvent=value;
 		}
-		protected internal int GetElementOffset() {
+		protected internal int GetStringProcessingOptions() {
 			return stringOptions;
 		}
-		protected internal void SetElementOffset(int value) {
+		protected internal void SetStringProcessingOptions(int value) {
 			stringOptions=value;
 		}
 		/// <summary>
-		/// Takes "prefix:uri". While elements are open it fills the URI into names that have this
-		/// prefix and no URI yet. Otherwise it adds the declaration to the scope. Text without ':'
+		/// Takes "uri:uri". While elements are open it fills the URI into names that have this
+		/// uri and no URI yet. Otherwise it adds the declaration to the scope. Text without ':'
 		/// is ignored.
 		/// </summary>
 		public void DeclareCustomNamespace(string value) {
 			int colon=value.IndexOf(":", System.StringComparison.Ordinal);
 			if(colon>-1) {
-				var prefix=PacketUtil.CJ(value, 0, colon);
-				var uri=PacketUtil.ii(value, colon+1);
+				var prefix=PacketUtil.SubstringRange(value, 0, colon);
+				var uri=PacketUtil.Tail(value, colon+1);
 				NamespaceDeclaration declaration=new NamespaceDeclaration(uri, prefix);
 				if(recordNamespaces)
 					NamespaceDeclarations.Add(declaration);
 				int pending=elementNameStack.Count;
 				if(pending>0)
 					foreach(QualifiedName name in elementNameStack) {
-						if(name.X.Equals(prefix)&&name.k.Equals(""))
-							name.k=uri;
+						if(name.Prefix.Equals(prefix)&&name.NamespaceUri.Equals(""))
+							name.NamespaceUri=uri;
 					}
 				else
-					namespaceScope.c(declaration);
+					namespaceScope.Declare(declaration);
 			}
 		}
 		public void SetIgnoreBadAttributePrefixes(bool value) {
@@ -276,7 +276,7 @@ namespace App.Cryptography {
 		public string GetTextContent() {
 			return InputBuffer.ToString(rawStart, rawEnd-rawStart);
 		}
-		public string GetNameText() {
+		public string GetPendingText() {
 			return InputBuffer.ToString(textStart, textEnd-textStart);
 		}
 		public string GetValueText() {
@@ -289,8 +289,8 @@ namespace App.Cryptography {
 		public string GetValueOrBuffer() {
 			if(hasEntityValue) {
 				if(tokenStart<tokenEnd)
-					attributeValue.Fu(InputBuffer.ToString(tokenStart, tokenEnd-tokenStart));
-				return attributeValue.g();
+					attributeValue.Append(InputBuffer.ToString(tokenStart, tokenEnd-tokenStart));
+				return attributeValue.GetText();
 			} else if(tokenEnd<=tokenStart)
 				return "";
 			return InputBuffer.ToString(tokenStart, tokenEnd-tokenStart);
@@ -323,14 +323,14 @@ namespace App.Cryptography {
 			entityStart=0;
 			entityEnd=0;
 			OpenElements.Clear();
-			namespaceScope.P();
+			namespaceScope.Reset();
 			RootNode=null;
 			CurrentNode=null;
 			Attributes.Clear();
 			NamespaceDeclarations.Clear();
 			nameTable=new NameTable();
 			InputBuffer=new System.Text.StringBuilder();
-			this.L("utf-8");
+			this.SetCharset("utf-8");
 		}
 		public void FinishParsing() {
 			CompleteDocument(true);
@@ -347,15 +347,15 @@ namespace App.Cryptography {
 		void ReadDeclaration(ByteSource source) {
 			detectedEncoding="";
 			bool hasTwoByteMark=false;
-			IntegrityVerifier header=new IntegrityVerifier();
-			int first=source.AG()&255;
-			int second=source.AG()&255;
-			int third=source.AG()&255;
+			GrowableByteBuffer header=new GrowableByteBuffer();
+			int first=source.ReadNext()&255;
+			int second=source.ReadNext()&255;
+			int third=source.ReadNext()&255;
 			// With a three-byte UTF-8 mark the fourth byte is never read, and nothing is fed here.
 			if(first==0xEF&&second==0xBB&&third==0xBF)
 				detectedEncoding="UTF-8";
 			else {
-				int fourth=source.AG()&255;
+				int fourth=source.ReadNext()&255;
 				if(first==0x00&&second==0x00&&third==0xFE&&fourth==0xFF)
 					detectedEncoding="UTF-32BE";
 				else if(first==0xFF&&second==0xFE&&third==0x00&&fourth==0x00)
@@ -367,14 +367,14 @@ namespace App.Cryptography {
 					detectedEncoding="UTF-16LE";
 					hasTwoByteMark=true;
 				}
-				if(!PacketUtil.uh(detectedEncoding)) {
+				if(!PacketUtil.HasNoText(detectedEncoding)) {
 					// A UTF-32 mark, or a mark with no detected encoding, returns after up to four
 					// bytes have been read. Those bytes are neither replayed nor parsed.
 					if(!hasTwoByteMark)
 						return;
 					// After a UTF-16 mark, bytes three and four are already the first character of
 					// the document and must be kept.
-					header.i(new byte[] {(byte)third, (byte)fourth});
+					header.AppendBytes(new byte[] {(byte)third, (byte)fourth});
 				} else {
 					if(first==0x00&&second==0x3C&&third==0x00&&fourth==0x3F)
 						detectedEncoding="UTF-16BE";
@@ -382,18 +382,18 @@ namespace App.Cryptography {
 						detectedEncoding="UTF-16LE";
 					else
 						detectedEncoding="UTF-8";
-					header.i(new byte[] {(byte)first, (byte)second, (byte)third, (byte)fourth});
+					header.AppendBytes(new byte[] {(byte)first, (byte)second, (byte)third, (byte)fourth});
 				}
 				byte current=0;
 				do {
-					current=(byte)(source.AG()&255);
-					header.q(current);
-				} while(current!=62&&source.AT()>0);
-				string declaration=PacketUtil.ig(header.J(), detectedEncoding);
+					current=(byte)(source.ReadNext()&255);
+					header.AppendByte(current);
+				} while(current!=62&&source.Available()>0);
+				string declaration=PacketUtil.DecodeString(header.GetBytes(), detectedEncoding);
 				// A multi-byte encoding may need more bytes before the decoded text ends in '>'.
-				while(!declaration.EndsWith(">", System.StringComparison.Ordinal)&&source.AT()>0) {
-					header.q((byte)(source.AG()&255));
-					declaration=PacketUtil.ig(header.J(), detectedEncoding);
+				while(!declaration.EndsWith(">", System.StringComparison.Ordinal)&&source.Available()>0) {
+					header.AppendByte((byte)(source.ReadNext()&255));
+					declaration=PacketUtil.DecodeString(header.GetBytes(), detectedEncoding);
 				}
 				this.AppendText(declaration);
 			}
@@ -410,8 +410,8 @@ namespace App.Cryptography {
 			try {
 				source=new FileStreamSource(path);
 				ReadDeclaration(source);
-				this.L(detectedEncoding);
-				reader=DictionaryUtil.b(new StreamByteSource(source), this.V());
+				this.SetCharset(detectedEncoding);
+				reader=DictionaryUtil.OpenReader(new StreamByteSource(source), this.GetCharsetName());
 				char[] chunk=new char[10000];
 				int count=0;
 				while((count=reader.Read(chunk, 0, chunk.Length))>0) {
@@ -423,14 +423,14 @@ namespace App.Cryptography {
 					}
 					Process(position+count);
 					if(checkPendingException)
-						this.S();
+						this.ThrowPendingException();
 				}
 				// After a full parse with a tree, the root is selected as the current node.
 				if(RootNode!=null) {
 					this.ValidateXPath("/");
 				}
 			} catch(System.IO.IOException ex) {
-				throw new QuicException(ex, 303, "Could not parse XML file: "+QuicException.L(ex));
+				throw new ErrorCodeException(ex, 303, "Could not parse XML file: "+ErrorCodeException.MessageOf(ex));
 			} finally {
 				if(reader!=null) {
 					try {
@@ -441,7 +441,7 @@ namespace App.Cryptography {
 				// The byte source is closed directly only when no reader took ownership of it.
 				if(reader==null&&source!=null) {
 					try {
-						source.Au();
+						source.CloseSource();
 					} catch(System.Exception) {
 					}
 				}
@@ -484,7 +484,7 @@ namespace App.Cryptography {
 		/// Tree building forces strict parsing and content caching, because node offsets index into
 		/// the uncompacted buffer. Turning it off also stops caching.
 		/// </summary>
-		public void SetFragmentMode(bool value) {
+		public void SetBuildDom(bool value) {
 			buildDom=value;
 			if(value) {
 				strictMode=true;
@@ -545,22 +545,22 @@ namespace App.Cryptography {
 			FlushText(2);
 			if(strictMode) {
 				if(OpenElements.Count>0)
-					throw new QuicException(206, "Document contains unbalanced elements.");
+					throw new ErrorCodeException(206, "Document contains unbalanced elements.");
 			}
 			if(buildDom) {
 				if(requireDom&&CurrentNode==null)
-					throw new QuicException(210, "DOM tree unavailable: no XML markup was found in input text.");
+					throw new ErrorCodeException(210, "DOM tree unavailable: no XML markup was found in input text.");
 			}
 			if(state!=0&&state!=8)
-				throw new QuicException(205, "Invalid end state for parser.");
+				throw new ErrorCodeException(205, "Invalid end state for parser.");
 			if(strictMode&&!markupFound)
-				throw new QuicException(205, "no XML markup was found in input text.");
+				throw new ErrorCodeException(205, "no XML markup was found in input text.");
 			markupFound=false;
 		}
 		public string GetCurrentValue() {
 			if(CurrentNode==null||!cacheContent)
 				return"";
-			return this.GetSlice(CurrentNode.bfi, CurrentNode.j);
+			return this.GetSlice(CurrentNode.ContentStart, CurrentNode.ContentEnd);
 		}
 		public string GetSlice(int start, int end) {
 			string text=InputBuffer.ToString(start, end-start);
@@ -570,7 +570,7 @@ namespace App.Cryptography {
 			if(CurrentNode==null)
 				return"";
 			else
-				return CurrentNode.X.ToString();
+				return CurrentNode.Text.ToString();
 		}
 		public bool NodeExists(string path) {
 			if(path==null||path.Equals("")||path.Equals("."))
@@ -595,7 +595,7 @@ namespace App.Cryptography {
 				absolute=false;
 				if(path.StartsWith("/", System.StringComparison.Ordinal)) {
 					absolute=true;
-					path=PacketUtil.ii(path, 1);
+					path=PacketUtil.Tail(path, 1);
 				}
 				node=null;
 				if(!absolute&&CurrentNode!=null)
@@ -603,8 +603,8 @@ namespace App.Cryptography {
 				else
 					node=RootNode;
 				tokens=new PathTokenizer(path, "/");
-				if(tokens.J()&&node!=null)
-					node=node.N(tokens, absolute);
+				if(tokens.HasMoreTokens()&&node!=null)
+					node=node.Resolve(tokens, absolute);
 				lastResolvedNode=node;
 				return node;
 			}
@@ -614,7 +614,7 @@ namespace App.Cryptography {
 				return;
 			else {
 				if(!SelectPath(path))
-					throw new QuicException(207, "Invalid XPath.");
+					throw new ErrorCodeException(207, "Invalid XPath.");
 			}
 		}
 		/// <summary>
@@ -626,14 +626,14 @@ namespace App.Cryptography {
 				return false;
 			else {
 				if(RootNode==null)
-					throw new QuicException(210, "DOM tree unavailable (set BuildDOM to true and reparse).");
+					throw new ErrorCodeException(210, "DOM tree unavailable (set BuildDOM to true and reparse).");
 				ElementNode node=ResolvePath(path);
 				if(node!=null) {
 					CurrentNode=node;
-					Attributes=CurrentNode.bfg;
-					NamespaceDeclarations=CurrentNode.H;
+					Attributes=CurrentNode.Attributes;
+					NamespaceDeclarations=CurrentNode.Namespaces;
 					if(resolveXPathOnSet)
-						path=node.y();
+						path=node.GetPath();
 					currentPath=path;
 				}
 				return node!=null;
@@ -647,13 +647,13 @@ namespace App.Cryptography {
 				return;
 			NotifyText(text);
 			if(buildDom&&CurrentNode!=null)
-				CurrentNode.X+=text;
+				CurrentNode.Text+=text;
 			rawStart=rawEnd;
 			textStart=textEnd;
 		}
 		/// <summary>
 		/// Sends pending text from textStart to textEnd. Mode 0 sends it as text and mode 1 as an
-		/// entity reference. Mode 2 sends trailing whitespace separately through NotifyEntityRef,
+		/// entity reference. Mode 2 sends trailing whitespace separately through NotifyWhitespace,
 		/// unless whitespace is preserved. Mode 3 holds back trailing whitespace and leaves
 		/// textStart at it, so the next flush still includes it.
 		/// </summary>
@@ -668,13 +668,13 @@ namespace App.Cryptography {
 			} else {
 				switch(mode) {
 					case (0):
-						text=GetNameText();
+						text=GetPendingText();
 						NotifyText(text);
 						if(buildDom&&CurrentNode!=null)
-							CurrentNode.X+=text;
+							CurrentNode.Text+=text;
 						break;
 					case (1):
-						this.NotifyEntityRef(GetNameText());
+						this.NotifyWhitespace(GetPendingText());
 						break;
 					case (2):
 						last=textEnd;
@@ -686,10 +686,10 @@ namespace App.Cryptography {
 							text=InputBuffer.ToString(textStart, last-textStart);
 							NotifyText(text);
 							if(buildDom&&CurrentNode!=null)
-								CurrentNode.X+=text;
+								CurrentNode.Text+=text;
 						}
 						if(last<textEnd)
-							this.NotifyEntityRef(InputBuffer.ToString(last, textEnd-last));
+							this.NotifyWhitespace(InputBuffer.ToString(last, textEnd-last));
 						break;
 					case (3):
 						last=textEnd;
@@ -700,7 +700,7 @@ namespace App.Cryptography {
 							NotifyText(text);
 							rawStart=rawEnd;
 							if(buildDom&&CurrentNode!=null)
-								CurrentNode.X+=text;
+								CurrentNode.Text+=text;
 						}
 						textStart=last;
 						return;
@@ -717,21 +717,21 @@ namespace App.Cryptography {
 		void DecodeEntity(System.Text.StringBuilder buffer, int start, int end, CharBuffer output) {
 			int length=end-start;
 			if(length==2&&buffer[start]=='l'&&buffer[start+1]=='t')
-				output.Fu('<');
+				output.Append('<');
 			else if(length==2&&buffer[start]=='g'&&buffer[start+1]=='t')
-				output.Fu('>');
+				output.Append('>');
 			else if(length==3&&buffer[start]=='a'&&buffer[start+1]=='m'&&buffer[start+2]=='p')
-				output.Fu('&');
+				output.Append('&');
 			else if(length==4&&buffer[start]=='a'&&buffer[start+1]=='p'&&buffer[start+2]=='o'&&buffer[start+3]=='s')
-				output.Fu('\'');
+				output.Append('\'');
 			else if(length==4&&buffer[start]=='q'&&buffer[start+1]=='u'&&buffer[start+2]=='o'&&buffer[start+3]=='t')
-				output.Fu('"');
+				output.Append('"');
 			else if(length>0&&buffer[start]=='#') {
 				try {
 					if(buffer[start+1]=='x') {
-						output.Fu((char)PacketUtil.uL(buffer.ToString(start+2, end-(start+2))));
+						output.Append((char)PacketUtil.ParseHex(buffer.ToString(start+2, end-(start+2))));
 					} else {
-						output.Fu((char)int.Parse(buffer.ToString(start+1, end-(start+1))));
+						output.Append((char)int.Parse(buffer.ToString(start+1, end-(start+1))));
 					}
 				} catch(System.Exception) {
 				}
@@ -744,41 +744,41 @@ namespace App.Cryptography {
 			if(buildDom||stringOptions==1) {
 				this.DecodeEntity(InputBuffer, entityStart, entityEnd, result);
 			}
-			if(result.y()==0) {
+			if(result.GetLength()==0) {
 				string entity=GetBufferRange(entityStart, entityEnd);
 				// An empty name, as in "& ", means a bare ampersand. It is rejected outside
 				// lenient mode.
-				if(!this.IsLenient()&&PacketUtil.uh(entity))
-					throw new QuicException(204, "Unescaped character "+InputBuffer[entityStart-1]+" in the XML");
-				result.Fu('&');
-				result.Fu(entity);
+				if(!this.IsLenient()&&PacketUtil.HasNoText(entity))
+					throw new ErrorCodeException(204, "Unescaped character "+InputBuffer[entityStart-1]+" in the XML");
+				result.Append('&');
+				result.Append(entity);
 				if(terminator==';')
-					result.Fu(terminator);
+					result.Append(terminator);
 			}
 			// The listener may replace the expansion through the one-element array passed to it.
 			if(!disableEvalEntityEvent) {
 				string name=GetBufferRange(entityStart, entityEnd);
 				this.ExpandCustomEntity(name, result);
 			}
-			string text=result.g();
+			string text=result.GetText();
 			return text;
 		}
 		void EndElementName() {
-			elementName=nameTable.O(InputBuffer, tokenStart, tokenEnd);
+			elementName=nameTable.Intern(InputBuffer, tokenStart, tokenEnd);
 			tokenStart=position;
 			this.attributeName="";
 			if(strictMode) {
-				namespaceScope.S();
+				namespaceScope.PushScope();
 				OpenElements.Add(elementName);
 			}
 		}
 		void EndAttributeName() {
-			this.attributeName=nameTable.O(InputBuffer, tokenStart, tokenEnd);
+			this.attributeName=nameTable.Intern(InputBuffer, tokenStart, tokenEnd);
 			tokenStart=position;
 		}
 		/// <summary>
 		/// In strict mode an xmlns or xmlns:p attribute declares a namespace rather than being
-		/// stored. Attributes already read on this tag that use that prefix get the URI filled in
+		/// stored. Attributes already read on this tag that use that uri get the URI filled in
 		/// afterwards, so declaration order within a tag does not matter.
 		/// </summary>
 		void EndAttribute() {
@@ -786,31 +786,31 @@ namespace App.Cryptography {
 				string prefix="";
 				int colon=this.attributeName.IndexOf(":", System.StringComparison.Ordinal);
 				if(colon>0)
-					prefix=PacketUtil.ii(this.attributeName, colon+1);
+					prefix=PacketUtil.Tail(this.attributeName, colon+1);
 				string uri=this.GetValueText();
 				NamespaceDeclaration declaration=new NamespaceDeclaration(uri, prefix);
 				if(recordNamespaces)
 					NamespaceDeclarations.Add(declaration);
-				namespaceScope.c(declaration);
+				namespaceScope.Declare(declaration);
 				for(int i=0; i<Attributes.Count; ++i) {
 					AttributeInfo attribute=(AttributeInfo)Attributes[i];
-					if(attribute!=null&&prefix.Equals(attribute.D()))
-						attribute.J(uri);
+					if(attribute!=null&&prefix.Equals(attribute.GetPrefix()))
+						attribute.SetNamespaceUri(uri);
 				}
 				NotifyNamespace(prefix, uri);
 			} else {
 				if(streamAttributes)
-					NotifyProcessingInstruction(this.attributeName, this.GetValueOrBuffer());
+					NotifyAttribute(this.attributeName, this.GetValueOrBuffer());
 				else {
 					QualifiedName name=null;
-					// A prefix that cannot be resolved still keeps the attribute under its
+					// A uri that cannot be resolved still keeps the attribute under its
 					// unqualified name.
 					try {
 						name=QualifyAttributeName(this.attributeName);
-					} catch(QuicException) {
+					} catch(ErrorCodeException) {
 						name=new QualifiedName(this.attributeName);
 					}
-					AddAttribute(name.C, name.k, name.X, this.GetValueOrBuffer());
+					AddAttribute(name.LocalName, name.NamespaceUri, name.Prefix, this.GetValueOrBuffer());
 				}
 			}
 			this.attributeName="";
@@ -828,20 +828,20 @@ namespace App.Cryptography {
 		/// </summary>
 		void EmitStartElement(bool empty) {
 			QualifiedName name;
-			if(elementName.Length==6&&PacketUtil.iy("SCRIPT", elementName))
+			if(elementName.Length==6&&PacketUtil.SameIgnoreCase("SCRIPT", elementName))
 				inScript=true;
 			if(buildDom||strictMode) {
 				if(strictMode)
 					name=this.ResolveElementName(elementName, true);
 				else
 					name=new QualifiedName(KeepPrefixes?elementName:StripPrefix(elementName));
-				NotifyStartElement(name.k, name.C, elementName, empty);
+				NotifyStartElement(name.NamespaceUri, name.LocalName, elementName, empty);
 				if(buildDom) {
 					CurrentNode=new ElementNode(CurrentNode, name, Attributes, NamespaceDeclarations, elementStart, position);
-					if(CurrentNode.g()==null)
+					if(CurrentNode.GetParent()==null)
 						RootNode=CurrentNode;
 					else
-						CurrentNode.g().g(CurrentNode);
+						CurrentNode.GetParent().AddChild(CurrentNode);
 					// A path resolved earlier to nothing is forgotten, because the new node may
 					// now match it.
 					if(lastResolvedNode==null&&lastResolvedPath!=null&&lastResolvedPath.Length>0)
@@ -857,8 +857,8 @@ namespace App.Cryptography {
 		/// </summary>
 		void EmitEndElement(bool empty) {
 			FlushText(0);
-			string name=empty?elementName:nameTable.O(InputBuffer, tokenStart, tokenEnd);
-			if(inScript&&PacketUtil.iy(name, "SCRIPT"))
+			string name=empty?elementName:nameTable.Intern(InputBuffer, tokenStart, tokenEnd);
+			if(inScript&&PacketUtil.SameIgnoreCase(name, "SCRIPT"))
 				inScript=false;
 			if(buildDom||strictMode) {
 				QualifiedName qualified;
@@ -867,45 +867,45 @@ namespace App.Cryptography {
 				else
 					qualified=new QualifiedName(KeepPrefixes?name:StripPrefix(name));
 				if(buildDom&&CurrentNode!=null) {
-					CurrentNode.bfh=position;
+					CurrentNode.End=position;
 					if(empty)
-						CurrentNode.j=CurrentNode.bfi;
+						CurrentNode.ContentEnd=CurrentNode.ContentStart;
 					else
-						CurrentNode.j=elementStart;
+						CurrentNode.ContentEnd=elementStart;
 					// An element holding only whitespace keeps it as its text when whitespace is
 					// preserved. Otherwise it would have no text.
-					if(preserveWhitespace&&CurrentNode.x().Length==0) {
-						if(CurrentNode.j>CurrentNode.bfi) {
+					if(preserveWhitespace&&CurrentNode.GetText().Length==0) {
+						if(CurrentNode.ContentEnd>CurrentNode.ContentStart) {
 							bool allWhitespace=true;
-							for(int i=CurrentNode.bfi; i<CurrentNode.j; ++i) {
+							for(int i=CurrentNode.ContentStart; i<CurrentNode.ContentEnd; ++i) {
 								if(((charClasses[InputBuffer[i]]&1)==0))
 									allWhitespace=false;
 							}
 							if(allWhitespace) {
-								string content=this.GetSlice(CurrentNode.bfi, CurrentNode.j);
-								CurrentNode.R(content);
+								string content=this.GetSlice(CurrentNode.ContentStart, CurrentNode.ContentEnd);
+								CurrentNode.SetText(content);
 							}
 						}
 					}
 				}
-				ElementNode parent=CurrentNode==null?null:CurrentNode.g();
-				NotifyEndElement(qualified.k, qualified.C, name, empty);
+				ElementNode parent=CurrentNode==null?null:CurrentNode.GetParent();
+				NotifyEndElement(qualified.NamespaceUri, qualified.LocalName, name, empty);
 				if(buildDom&&parent!=null)
 					CurrentNode=parent;
 				if(strictMode) {
 					// In strict mode the end tag must match the innermost open element.
-					if(OpenElements.IsEmpty()||!name.Equals(ListHelper.M(OpenElements)))
-						throw new QuicException(201, "Unbalanced element tag: "+name);
+					if(OpenElements.IsEmpty()||!name.Equals(ListHelper.LastOrNull(OpenElements)))
+						throw new ErrorCodeException(201, "Unbalanced element tag: "+name);
 					OpenElements.RemoveAt(OpenElements.Count-1);
-					System.Collections.Generic.IList<NamespaceDeclaration> declared=namespaceScope.N();
+					System.Collections.Generic.IList<NamespaceDeclaration> declared=namespaceScope.InnermostDeclarations();
 					if(declared!=null) {
 						NamespaceDeclaration declaration=null;
 						for(int i=0; i<declared.Count; ++i) {
 							declaration=declared[i];
-							NotifyNamespaceEnd(declaration.L());
+							NotifyNamespaceEnd(declaration.GetUri());
 						}
 					}
-					namespaceScope.b();
+					namespaceScope.PopScope();
 				}
 			} else {
 				NotifyEndElement("", KeepPrefixes?name:StripPrefix(name), name, empty);
@@ -927,19 +927,19 @@ namespace App.Cryptography {
 				declaration="";
 			int space=declaration.IndexOf(" ", System.StringComparison.Ordinal);
 			if(space>-1) {
-				string rest=PacketUtil.ii(declaration, space+1);
-				CipherInfo match=DeclarationAttributePattern.M(rest);
-				if(match.M()) {
+				string rest=PacketUtil.Tail(declaration, space+1);
+				RegexMatch match=DeclarationAttributePattern.Match(rest);
+				if(match.Succeeded()) {
 					do {
-						string name=match.O(1);
-						string value=match.O(3);
-						if(PacketUtil.iy(name, "encoding"))
+						string name=match.GroupValue(1);
+						string value=match.GroupValue(3);
+						if(PacketUtil.SameIgnoreCase(name, "encoding"))
 							detectedEncoding=value;
 						if(streamAttributes)
-							NotifyProcessingInstruction(name, value);
+							NotifyAttribute(name, value);
 						else
 							Attributes.Add(new AttributeInfo(name, "", "", value));
-					} while(match.x());
+					} while(match.NextMatch());
 				}
 			}
 			NotifyXmlDeclaration(declaration);
@@ -957,10 +957,10 @@ namespace App.Cryptography {
 			string keyword=this.GetValueText();
 			string content="";
 			if(textEnd>textStart)
-				content=GetNameText();
+				content=GetPendingText();
 			NotifyCData(keyword.Trim(), content);
 			if(buildDom&&keyword.Equals("CDATA")&&CurrentNode!=null)
-				CurrentNode.X+=content;
+				CurrentNode.Text+=content;
 			rawStart=rawEnd;
 			textStart=position;
 			tokenStart=position;
@@ -980,9 +980,9 @@ namespace App.Cryptography {
 					// unbalanced tag.
 					qualified=elementNameStack.Peek();
 				} catch(System.Exception) {
-					throw new QuicException(201, "Unbalanced element tag: "+name);
+					throw new ErrorCodeException(201, "Unbalanced element tag: "+name);
 				}
-				if(qualified.O.Equals(name))
+				if(qualified.FullName.Equals(name))
 					elementNameStack.Pop();
 				else
 					qualified=QualifyElementName(name);
@@ -995,8 +995,8 @@ namespace App.Cryptography {
 			string localName=null;
 			string prefix=null;
 			if(colon>0) {
-				localName=PacketUtil.ii(fullName, colon+1);
-				prefix=PacketUtil.CJ(fullName, 0, colon);
+				localName=PacketUtil.Tail(fullName, colon+1);
+				prefix=PacketUtil.SubstringRange(fullName, 0, colon);
 			} else {
 				localName=fullName;
 				prefix="";
@@ -1006,40 +1006,40 @@ namespace App.Cryptography {
 			return qualified;
 		}
 		/// <summary>
-		/// An unknown prefix gives error 202. With IgnoreBadElementPrefixes it is only reported to
+		/// An unknown uri gives error 202. With IgnoreBadElementPrefixes it is only reported to
 		/// the listener and the URI is empty.
 		/// </summary>
 		string LookupElementNamespace(string prefix) {
-			NamespaceDeclaration declaration=namespaceScope.L(prefix);
+			NamespaceDeclaration declaration=namespaceScope.Lookup(prefix);
 			if(declaration==null) {
 				string message="Unknown element prefix (can't find namespace).";
 				if(this.GetIgnoreBadElementPrefixes())
 					OnError(202, message);
 				else
-					throw new QuicException(202, message);
+					throw new ErrorCodeException(202, message);
 				return"";
 			} else
-				return declaration.L();
+				return declaration.GetUri();
 		}
 		string LookupAttributeNamespace(string prefix) {
 			if(prefix==null||prefix.Length==0)
 				return"";
-			NamespaceDeclaration declaration=namespaceScope.L(prefix);
+			NamespaceDeclaration declaration=namespaceScope.Lookup(prefix);
 			if(declaration==null) {
 				string message="Unknown attribute prefix (can't find namespace).";
 				if(this.GetIgnoreBadAttributePrefixes())
 					OnError(203, message);
 				else
-					throw new QuicException(203, message);
+					throw new ErrorCodeException(203, message);
 				return"";
 			} else
-				return declaration.L();
+				return declaration.GetUri();
 		}
 		string StripPrefix(string name) {
 			int colon=name.IndexOf(':');
 			string localName=null;
 			if(colon>0)
-				localName=PacketUtil.ii(name, colon+1);
+				localName=PacketUtil.Tail(name, colon+1);
 			else
 				localName=name;
 			return localName;
@@ -1075,8 +1075,8 @@ namespace App.Cryptography {
 				entityEnd=entityEnd<rawStart?0:entityEnd-rawStart;
 				// Only the open element's content start is shifted. Offsets kept by already closed
 				// nodes still point into the old buffer.
-				if(preserveWhitespace&&buildDom&&CurrentNode!=null&&CurrentNode.j==0&&CurrentNode.bfi>=rawStart)
-					CurrentNode.bfi-=rawStart;
+				if(preserveWhitespace&&buildDom&&CurrentNode!=null&&CurrentNode.ContentEnd==0&&CurrentNode.ContentStart>=rawStart)
+					CurrentNode.ContentStart-=rawStart;
 				rawStart=0;
 			}
 		}
@@ -1086,13 +1086,13 @@ namespace App.Cryptography {
 			string prefix="";
 			int colon=name.IndexOf(':');
 			if(colon>0) {
-				prefix=PacketUtil.CJ(name, 0, colon);
-				// The "xml" URI set here is overwritten by the lookup below, so an "xml:" prefix
+				prefix=PacketUtil.SubstringRange(name, 0, colon);
+				// The "xml" URI set here is overwritten by the lookup below, so an "xml:" uri
 				// still has to be found in the scope.
 				if(prefix.Equals("xml")) {
 					uri="http://www.w3.org/XML/1998/namespace";
 				}
-				localName=PacketUtil.ii(name, colon+1);
+				localName=PacketUtil.Tail(name, colon+1);
 			}
 			uri=LookupAttributeNamespace(prefix);
 			QualifiedName qualified=new QualifiedName(prefix, localName, uri, name);
@@ -1105,7 +1105,7 @@ namespace App.Cryptography {
 		void Process(int end) {
 			Scan(end);
 			if(checkPendingException)
-				this.S();
+				this.ThrowPendingException();
 		}
 		/// <summary>
 		/// Resumable state machine over InputBuffer from position up to end. Every inner loop
@@ -1218,9 +1218,9 @@ namespace App.Cryptography {
 							entityEnd=position-1;
 							resolved=this.ResolveEntity(ch);
 							if(tokenEnd>tokenStart) {
-								attributeValue.Fu(GetBufferRange(tokenStart, tokenEnd));
+								attributeValue.Append(GetBufferRange(tokenStart, tokenEnd));
 							}
-							attributeValue.Fu(resolved);
+							attributeValue.Append(resolved);
 							tokenStart=tokenEnd=entityEnd;
 							state=7;
 							if(ch!=';')
@@ -1231,7 +1231,7 @@ namespace App.Cryptography {
 						}
 						break;
 					// Entity inside a single-quoted value. Text scanned before the '&' is moved
-					// into attributeValue first, so the final value is that prefix followed by the
+					// into attributeValue first, so the final value is that uri followed by the
 					// expansion.
 					case (16):
 						while(true) {
@@ -1244,8 +1244,8 @@ namespace App.Cryptography {
 							rawEnd=position;
 							entityEnd=position-1;
 							resolved=this.ResolveEntity(ch);
-							attributeValue.Fu(GetBufferRange(tokenStart, tokenEnd));
-							attributeValue.Fu(resolved);
+							attributeValue.Append(GetBufferRange(tokenStart, tokenEnd));
+							attributeValue.Append(resolved);
 							tokenStart=tokenEnd=entityEnd;
 							state=11;
 							if(ch!=';')
@@ -1267,8 +1267,8 @@ namespace App.Cryptography {
 							rawEnd=position;
 							entityEnd=position-1;
 							resolved=this.ResolveEntity(ch);
-							attributeValue.Fu(GetBufferRange(tokenStart, tokenEnd));
-							attributeValue.Fu(resolved);
+							attributeValue.Append(GetBufferRange(tokenStart, tokenEnd));
+							attributeValue.Append(resolved);
 							tokenStart=tokenEnd=entityEnd;
 							state=12;
 							if(ch!=';')
@@ -1338,7 +1338,7 @@ namespace App.Cryptography {
 							}
 						}
 						if(ch!='>')
-							throw new QuicException(204, "Invalid XML: extra characters in comment declaration.");
+							throw new ErrorCodeException(204, "Invalid XML: extra characters in comment declaration.");
 						rawEnd=position;
 						// tokenEnd=position-3 leaves the closing "-->" out of the comment text.
 						tokenEnd=position-3;
@@ -1479,7 +1479,7 @@ namespace App.Cryptography {
 								state=0;
 								position--;
 								if(!IsLenient()&&validateLessThan&&InputBuffer[position-1]=='<') {
-									throw new QuicException(204, "Unescaped character < in the XML");
+									throw new ErrorCodeException(204, "Unescaped character < in the XML");
 								}
 								break;
 							}
@@ -1548,7 +1548,7 @@ namespace App.Cryptography {
 							state=8;
 						} else {
 							if(!IsLenient()&&(charClasses[ch]&2)==0)
-								throw new QuicException(204, "Invalid character "+ch+" used as the Attribute Name");
+								throw new ErrorCodeException(204, "Invalid character "+ch+" used as the Attribute Name");
 							tokenStart=position-1;
 							state=4;
 						}
@@ -1583,7 +1583,7 @@ namespace App.Cryptography {
 						break;
 					case (18):
 						if(strictMode)
-							throw new QuicException(204, "Invalid XML markup.");
+							throw new ErrorCodeException(204, "Invalid XML markup.");
 						else if(ch=='>')
 							state=0;
 						break;
@@ -1619,7 +1619,7 @@ namespace App.Cryptography {
 							}
 							// Outside lenient mode, attribute names may only hold name characters.
 							if(!IsLenient()&&((charClasses[ch]&4)==0))
-								throw new QuicException(204, "Invalid character "+ch+" used as the Attribute Name");
+								throw new ErrorCodeException(204, "Invalid character "+ch+" used as the Attribute Name");
 							if(position==end)
 								return;
 							ch=InputBuffer[position++];
@@ -1665,7 +1665,7 @@ namespace App.Cryptography {
 						switch(ch) {
 							case ('>'):
 								if(strictMode)
-									throw new QuicException(204, "Invalid XML markup.");
+									throw new ErrorCodeException(204, "Invalid XML markup.");
 								rawEnd=position;
 								tokenEnd=position-1;
 								this.EndAttribute();
@@ -1687,7 +1687,7 @@ namespace App.Cryptography {
 								state=15;
 								entityStart=position;
 								hasEntityValue=true;
-								attributeValue.y(0);
+								attributeValue.SetLength(0);
 								break;
 							default:
 								tokenStart=position-1;
@@ -1701,7 +1701,7 @@ namespace App.Cryptography {
 							if(ch=='&') {
 								if(!hasEntityValue) {
 									hasEntityValue=true;
-									attributeValue.y(0);
+									attributeValue.SetLength(0);
 								}
 								tokenEnd=position-1;
 								state=15;
@@ -1742,7 +1742,7 @@ namespace App.Cryptography {
 							if(ch=='&'&&!treatEntityAsText) {
 								if(!hasEntityValue) {
 									hasEntityValue=true;
-									attributeValue.y(0);
+									attributeValue.SetLength(0);
 								}
 								tokenEnd=position-1;
 								entityStart=position;
@@ -1765,7 +1765,7 @@ namespace App.Cryptography {
 							if(ch=='&'&&!treatEntityAsText) {
 								if(!hasEntityValue) {
 									hasEntityValue=true;
-									attributeValue.y(0);
+									attributeValue.SetLength(0);
 								}
 								tokenEnd=position-1;
 								entityStart=position;
@@ -1793,65 +1793,65 @@ namespace App.Cryptography {
 		void EnsureOwnCharClasses() {
 			if(charClasses==CharClassTable) {
 				charClasses=new byte[CharClassTable.Length];
-				SystemClock.U(CharClassTable, 0, charClasses, 0, CharClassTable.Length);
+				SystemClock.CopyArray(CharClassTable, 0, charClasses, 0, CharClassTable.Length);
 			}
 		}
 		public void NotifyText(string text) {
 			if(sink!=null)
-				sink.X(text);
+				sink.OnText(text);
 		}
 		public void NotifyNamespace(string prefix, string uri) {
 			if(sink!=null)
-				sink.l(prefix, uri);
+				sink.OnNamespaceDeclared(prefix, uri);
 		}
-		public void NotifyNamespaceEnd(string prefix) {
+		public void NotifyNamespaceEnd(string uri) {
 			if(sink!=null)
-				sink.L(prefix);
+				sink.OnNamespaceEnd(uri);
 		}
-		public void NotifyEntityRef(string text) {
+		public void NotifyWhitespace(string text) {
 			if(sink!=null)
-				sink.K(text);
+				sink.OnWhitespace(text);
 		}
 		/// <summary>
 		/// Without a listener the expansion is left as it is.
 		/// </summary>
 		public void ExpandCustomEntity(string name, CharBuffer value) {
 			if(sink!=null) {
-				string[] expansion=new string[1] {value.g()};
-				sink.O(name, expansion);
-				value.y(0);
-				value.Fu(expansion[0]);
+				string[] expansion=new string[1] {value.GetText()};
+				sink.OnEvalEntity(name, expansion);
+				value.SetLength(0);
+				value.Append(expansion[0]);
 			}
 		}
 		public void NotifyStartElement(string namespaceUri, string localName, string qualifiedName, bool empty) {
 			if(sink!=null)
-				sink.i(namespaceUri, localName, qualifiedName, empty);
+				sink.OnStartElement(namespaceUri, localName, qualifiedName, empty);
 		}
 		public void NotifyEndElement(string namespaceUri, string localName, string qualifiedName, bool empty) {
 			if(sink!=null)
-				sink.F(namespaceUri, localName, qualifiedName, empty);
+				sink.OnEndElement(namespaceUri, localName, qualifiedName, empty);
 		}
-		public void NotifyProcessingInstruction(string name, string value) {
+		public void NotifyAttribute(string name, string value) {
 		}
 		public void NotifyXmlDeclaration(string text) {
 			if(sink!=null)
-				sink.B(text);
+				sink.OnXmlDeclaration(text);
 		}
 		public void NotifyComment(string text) {
 			if(sink!=null)
-				sink.s(text);
+				sink.OnComment(text);
 		}
 		public void NotifyCData(string keyword, string text) {
 			if(sink!=null)
-				sink.I(keyword, text);
+				sink.OnCData(keyword, text);
 		}
 		public void NotifyDirective(string text) {
 			if(sink!=null)
-				sink.h(text);
+				sink.OnDirective(text);
 		}
 		public override void OnError(int code, string message) {
 			if(sink!=null)
-				sink.u(code, message);
+				sink.OnError(code, message);
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace App.Cryptography
 {
 	internal sealed class BerCodec
 	{
-		protected internal byte[] Buffer = ConnectionBase.ak;
+		protected internal byte[] Buffer = ConnectionBase.NoBytes;
 		protected internal int Position = 0;
 		private int skipPosition = 0;
 		private int skipCount = 0;
@@ -20,7 +20,7 @@ namespace App.Cryptography
 		protected internal bool ParentIndefinite = false;
 		protected internal bool IsEndOfContents = false;
 		private int tag = 0;
-		private Hwi output = null;
+		private ByteOutputBuffer output = null;
 		protected internal BerCodec Parent = null;
 		// if true, the length of a constructed value is written in definite form
 		internal bool PreferDefiniteLength = true;
@@ -54,8 +54,8 @@ namespace App.Cryptography
 
 		internal void Reset()
 		{
-			output = new Hwi();
-			Buffer = ConnectionBase.ak;
+			output = new ByteOutputBuffer();
+			Buffer = ConnectionBase.NoBytes;
 			tag = 0;
 			Parent = null;
 			Position = 0;
@@ -125,9 +125,9 @@ namespace App.Cryptography
 					result = false;
 				}
 			}
-			catch(QuicException ex)
+			catch(ErrorCodeException ex)
 			{
-				if(ex.M() == 447)
+				if(ex.GetErrorCode() == 447)
 				{
 					// no more data
 					result = false;
@@ -150,7 +150,7 @@ namespace App.Cryptography
 			Length -= Position;
 			byte[] old = Buffer;
 			Buffer = new byte[Length];
-			SystemClock.U(old, Position, Buffer, 0, Length);
+			SystemClock.CopyArray(old, Position, Buffer, 0, Length);
 			Position = 0;
 		}
 
@@ -160,11 +160,11 @@ namespace App.Cryptography
 
 			if(Position + ContentLength > Buffer.Length)
 			{
-				throw new QuicException(447, "No more data.");
+				throw new ErrorCodeException(447, "No more data.");
 			}
 
 			byte[] content = new byte[ContentLength];
-			SystemClock.U(Buffer, Position, content, 0, ContentLength);
+			SystemClock.CopyArray(Buffer, Position, content, 0, ContentLength);
 
 			Buffer = content;
 			Length = ContentLength;
@@ -200,7 +200,7 @@ namespace App.Cryptography
 				// the start of the buffer up to it.
 				SkipValues(1);
 				slice = new byte[skipPosition];
-				SystemClock.U(Buffer, 0, slice, 0, slice.Length);
+				SystemClock.CopyArray(Buffer, 0, slice, 0, slice.Length);
 				// Removes the returned bytes so the next call starts at the following value.
 				Compact();
 				skipPosition = Position;
@@ -246,7 +246,7 @@ namespace App.Cryptography
 				{
 					if(ReadByte() != 0)
 					{
-						throw new QuicException(446, "Error decoding.");
+						throw new ErrorCodeException(446, "Error decoding.");
 					}
 				}
 				byteCount = 4;
@@ -285,7 +285,7 @@ namespace App.Cryptography
 		{
 			if(!IsExhausted())
 			{
-				throw new QuicException(446, "Error decoding.");
+				throw new ErrorCodeException(446, "Error decoding.");
 			}
 
 			if(ParentIndefinite)
@@ -308,40 +308,40 @@ namespace App.Cryptography
 			{
 				if(Position + ContentLength > Buffer.Length)
 				{
-					throw new QuicException(447, "No more data.");
+					throw new ErrorCodeException(447, "No more data.");
 				}
 
 				result = new byte[ContentLength];
-				SystemClock.U(Buffer, Position, result, 0, ContentLength);
+				SystemClock.CopyArray(Buffer, Position, result, 0, ContentLength);
 				Position += ContentLength;
 			}
 			else
 			{
 				if((Identifier & 0x20) == 0)
 				{
-					throw new QuicException(446, "Error decoding.");
+					throw new ErrorCodeException(446, "Error decoding.");
 				}
 
 				if(!HasStackRoom())
 				{
-					throw new QuicException(446, "Error decoding.");
+					throw new ErrorCodeException(446, "Error decoding.");
 				}
 
 				// indefinite length: gather the contained values into one block
 				Position -= 2;
 				BerCodec constructed = BeginConstructed();
-				IntegrityVerifier collected = new IntegrityVerifier();
+				GrowableByteBuffer collected = new GrowableByteBuffer();
 
 				// Each contained value is read as a whole (nested indefinite values are gathered
 				// again) and the pieces are joined in order.
 				while(!constructed.IsExhausted())
 				{
-					collected.i(constructed.ReadValueBytes());
+					collected.AppendBytes(constructed.ReadValueBytes());
 				}
 
 				constructed.EndConstructed();
 
-				result = collected.J();
+				result = collected.GetBytes();
 			}
 
 			return result;
@@ -354,16 +354,16 @@ namespace App.Cryptography
 
 			if(ContentLength == 0 || value.Length == 0 || value[0] > 7)
 			{
-				throw new QuicException(446, "Error decoding.");
+				throw new ErrorCodeException(446, "Error decoding.");
 			}
 
 			if(value.Length == 1)
 			{
-				return ConnectionBase.ak;
+				return ConnectionBase.NoBytes;
 			}
 
 			byte[] result = new byte[value.Length - 1];
-			SystemClock.U(value, 1, result, 0, result.Length);
+			SystemClock.CopyArray(value, 1, result, 0, result.Length);
 			return result;
 		}
 
@@ -403,14 +403,14 @@ namespace App.Cryptography
 				{
 					if(remaining <= 0)
 					{
-						throw new QuicException(446, "Error decoding.");
+						throw new ErrorCodeException(446, "Error decoding.");
 					}
 					octet = ReadByte();
-					// Stops before the next 7-bit shift could carry bits out of the top of the
+					// Stops before the next 7-writable shift could carry bits out of the top of the
 					// int.
 					if((value & 0xFE000000L) != 0)
 					{
-						throw new QuicException(446, "Error decoding: subidentifier too long.");
+						throw new ErrorCodeException(446, "Error decoding: subidentifier too long.");
 					}
 					value = (value << 7) + (octet & ~0x80);
 					remaining--;
@@ -420,13 +420,13 @@ namespace App.Cryptography
 				// Slot 0 is kept for the first arc, so at most 254 subidentifiers fit.
 				if(count == 255)
 				{
-					throw new QuicException(446, "Error decoding: MaxObjID value (" + 255 + ") has been reached.");
+					throw new ErrorCodeException(446, "Error decoding: MaxObjID value (" + 255 + ") has been reached.");
 				}
 				values[count++] = value;
 			}
 
 			int[] result = new int[count];
-			SystemClock.U(values, 0, result, 0, count);
+			SystemClock.CopyArray(values, 0, result, 0, count);
 			// The first subidentifier holds two arcs as first*40+second; for example 42 splits
 			// into 1 and 2.
 			value = result[1];
@@ -447,7 +447,7 @@ namespace App.Cryptography
 
 			if((Identifier & 0x1F) == 0x1F)
 			{
-				throw new QuicException(305, "Unsupported version.");
+				throw new ErrorCodeException(305, "Unsupported version.");
 			}
 
 			ReadLength();
@@ -456,7 +456,7 @@ namespace App.Cryptography
 		internal void ReadLength()
 		{
 			int lengthByte = ReadByte();
-			// End-of-contents is a 00 00 pair; the constructed bit (0x20) is ignored in both
+			// End-of-contents is a 00 00 pair; the constructed writable (0x20) is ignored in both
 			// bytes.
 			IsEndOfContents = ((Identifier & ~0x20) == 0) && ((lengthByte & ~0x20) == 0);
 			if(IsEndOfContents)
@@ -477,7 +477,7 @@ namespace App.Cryptography
 				}
 				if(lengthByte > 4) // lengths must fit in an int
 				{
-					throw new QuicException(446, "Error decoding.");
+					throw new ErrorCodeException(446, "Error decoding.");
 				}
 				ContentLength = 0;
 				for(int i = 0; i < lengthByte; i++)
@@ -491,10 +491,10 @@ namespace App.Cryptography
 				ContentLength = lengthByte;
 			}
 
-			// A four-byte length with the top bit set turns negative in an int and is refused.
+			// A four-byte length with the top writable set turns negative in an int and is refused.
 			if(ContentLength < 0)
 			{
-				throw new QuicException(446, "Error decoding.");
+				throw new ErrorCodeException(446, "Error decoding.");
 			}
 		}
 
@@ -507,7 +507,7 @@ namespace App.Cryptography
 			}
 			else
 			{
-				throw new QuicException(447, "No more data.");
+				throw new ErrorCodeException(447, "No more data.");
 			}
 			return result;
 		}
@@ -521,7 +521,7 @@ namespace App.Cryptography
 			}
 			else
 			{
-				throw new QuicException(447, "No more data.");
+				throw new ErrorCodeException(447, "No more data.");
 			}
 			return result;
 		}
@@ -550,7 +550,7 @@ namespace App.Cryptography
 
 		internal BerCodec()
 		{
-			output = new Hwi();
+			output = new ByteOutputBuffer();
 		}
 
 		internal static int[] ParseOid(string text)
@@ -575,11 +575,11 @@ namespace App.Cryptography
 				}
 				if(start != end)
 				{
-					values[count++] = (int) long.Parse(PacketUtil.CJ(text, start, end));
+					values[count++] = (int) long.Parse(PacketUtil.SubstringRange(text, start, end));
 				}
 			}
 			int[] result = new int[count];
-			SystemClock.U(values, 0, result, 0, count);
+			SystemClock.CopyArray(values, 0, result, 0, count);
 			return result;
 		}
 
@@ -593,16 +593,16 @@ namespace App.Cryptography
 		{
 			if(value.LengthOverhead > 0)
 			{
-				ExtraLength = value.LengthOverhead + (int)(output.N());
+				ExtraLength = value.LengthOverhead + (int)(output.GetLength());
 			}
 
 			try
 			{
-				output.mW(value.Content);
+				output.Write(value.Content);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -610,11 +610,11 @@ namespace App.Cryptography
 		{
 			try
 			{
-				output.mW(data);
+				output.Write(data);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -640,11 +640,11 @@ namespace App.Cryptography
 			try
 			{
 				WriteHeader(output, tagValue, 1);
-				output.mW(value ? 0xFF : 0x00);
+				output.WriteByte(value ? 0xFF : 0x00);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -690,7 +690,7 @@ namespace App.Cryptography
 			// drop leading bytes that only repeat the sign
 			long mask = 0xFF800000L;
 			int count = 4;
-			// Each loop drops one byte that only repeats the sign bit of the next one, keeping at
+			// Each loop drops one byte that only repeats the sign writable of the next one, keeping at
 			// least one byte; for example 127 is written as 7F, 128 as 00 80, and -1 as FF.
 			while((((value & mask) == 0) || ((value & mask) == mask)) && count > 1)
 			{
@@ -704,12 +704,12 @@ namespace App.Cryptography
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 
 			while(count > 0)
 			{
-				output.mW((int) ((byte) ((value >> 24) & 0xFF)));
+				output.WriteByte((int) ((byte) ((value >> 24) & 0xFF)));
 				value <<= 8;
 				count--;
 			}
@@ -719,17 +719,17 @@ namespace App.Cryptography
 		{
 			if(data == null)
 			{
-				throw new QuicException(445, "Error encoding.");
+				throw new ErrorCodeException(445, "Error encoding.");
 			}
 
 			try
 			{
 				WriteHeader(output, tagValue, data.Length);
-				output.mW(data);
+				output.Write(data);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -738,28 +738,28 @@ namespace App.Cryptography
 			WriteBitStringContent(data, 2);
 		}
 
-		// prefixes a zero byte when the first byte has its high bit set
+		// prefixes a zero byte when the first byte has its high writable set
 		internal void WriteBitStringContent(byte[] data, int tagValue)
 		{
 			if(data == null)
 			{
-				throw new QuicException(445, "Error encoding.");
+				throw new ErrorCodeException(445, "Error encoding.");
 			}
 
-			// A one-byte value is never padded, even when its high bit is set.
+			// A one-byte value is never padded, even when its high writable is set.
 			bool padded = data.Length > 1 && ((data[0] & 0xFF) >= 128);
 			try
 			{
 				WriteHeader(output, tagValue, data.Length + (padded ? 1 : 0));
 				if(padded)
 				{
-					output.mW(0);
+					output.WriteByte(0);
 				}
-				output.mW(data);
+				output.Write(data);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -767,12 +767,12 @@ namespace App.Cryptography
 		{
 			if(data == null || data.Length == 0)
 			{
-				throw new QuicException(445, "Error encoding.");
+				throw new ErrorCodeException(445, "Error encoding.");
 			}
 
 			byte[] padded = new byte[data.Length + 1];
 			padded[0] = 0;
-			SystemClock.U(data, 0, padded, 1, data.Length);
+			SystemClock.CopyArray(data, 0, padded, 1, data.Length);
 			WriteTaggedBytes(padded, tagValue);
 		}
 
@@ -781,7 +781,7 @@ namespace App.Cryptography
 		{
 			if(data == null || data.Length == 0 || data[0] > 7)
 			{
-				throw new QuicException(445, "Error encoding.");
+				throw new ErrorCodeException(445, "Error encoding.");
 			}
 
 			WriteTaggedBytes(data, tagValue);
@@ -795,7 +795,7 @@ namespace App.Cryptography
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -803,30 +803,30 @@ namespace App.Cryptography
 		{
 			int count = values.Length;
 			int index = 0;
-			Hwi encoded = new Hwi();
+			ByteOutputBuffer encoded = new ByteOutputBuffer();
 			if(count < 2)
 			{
 				// With fewer than two arcs, a single zero byte stands for the first subidentifier.
-				encoded.mW(0);
+				encoded.WriteByte(0);
 				index++;
 			}
 			else
 			{
-				encoded.mW(values[0] * 40 + values[1]);
+				encoded.WriteByte(values[0] * 40 + values[1]);
 				index += 2;
 			}
 
 			while(index < count)
 			{
 				uint subId = (uint) values[index++];
-				// Values below 127 fit in one octet with the high bit clear.
+				// Values below 127 fit in one octet with the high writable clear.
 				if(subId < 127u)
 				{
-					encoded.mW((long)subId);
+					encoded.WriteByte((long)subId);
 				}
 				else
 				{
-					// find the highest 7-bit group that holds set bits
+					// find the highest 7-writable group that holds set bits
 					uint mask = 0x7Fu;
 					int shift = 0;
 					uint probe = 0x7Fu;
@@ -844,29 +844,29 @@ namespace App.Cryptography
 
 					while(mask != 0x7Fu)
 					{
-						// The mask keeps 7-bit groups aligned; 0x1E00000 is the group just below
+						// The mask keeps 7-writable groups aligned; 0x1E00000 is the group just below
 						// the top one, widened to seven bits here.
 						if(mask == 0x1E00000u)
 						{
 							mask = 0xFE00000u;
 						}
-						encoded.mW((long)((subId & mask) >> shift | 0x80u));
+						encoded.WriteByte((long)((subId & mask) >> shift | 0x80u));
 						mask >>= 7;
 						shift -= 7;
 					}
-					encoded.mW((long)(subId & mask));
+					encoded.WriteByte((long)(subId & mask));
 				}
 			}
 
-			byte[] content = encoded.P();
+			byte[] content = encoded.ToArray();
 			try
 			{
 				WriteHeader(output, tagValue, content.Length);
-				output.mW(content);
+				output.Write(content);
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -876,36 +876,36 @@ namespace App.Cryptography
 			{
 				if(child.tag != 0)
 				{
-					WriteHeader(output, child.tag, (int)child.output.N());
+					WriteHeader(output, child.tag, (int)child.output.GetLength());
 				}
-				output.mW(child.output.P());
+				output.Write(child.output.ToArray());
 			}
 			catch(IOException ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
-		private static void WriteHeader(Hwi target, int tagValue, int length)
+		private static void WriteHeader(ByteOutputBuffer target, int tagValue, int length)
 		{
-			target.mW(tagValue);
+			target.WriteByte(tagValue);
 			WriteLengthBytes(target, length);
 		}
 
 		// tag followed by the indefinite length marker
-		private static void WriteIndefiniteHeader(Hwi target, int tagValue)
+		private static void WriteIndefiniteHeader(ByteOutputBuffer target, int tagValue)
 		{
-			target.mW(tagValue);
-			target.mW(128);
+			target.WriteByte(tagValue);
+			target.WriteByte(128);
 		}
 
-		private static void WriteLengthBytes(Hwi target, int length)
+		private static void WriteLengthBytes(ByteOutputBuffer target, int length)
 		{
-			// Short form holds 0 to 127; longer lengths use a count byte with the high bit set,
+			// Short form holds 0 to 127; longer lengths use a count byte with the high writable set,
 			// then big-endian bytes, for example 300 becomes 82 01 2C.
 			if(length < 0x80)
 			{
-				target.mW(length);
+				target.WriteByte(length);
 			}
 			else
 			{
@@ -917,10 +917,10 @@ namespace App.Cryptography
 						byteCount = i + 1;
 					}
 				}
-				target.mW(byteCount | 0x80);
+				target.WriteByte(byteCount | 0x80);
 				for(int i = byteCount; i > 0; i--)
 				{
-					target.mW((long)((length >> (8 * i - 8)) & 0xFF));
+					target.WriteByte((long)((length >> (8 * i - 8)) & 0xFF));
 				}
 			}
 		}
@@ -942,7 +942,7 @@ namespace App.Cryptography
 			EncodedValue result = new EncodedValue();
 			if(tag != 0)
 			{
-				Hwi encoded = new Hwi();
+				ByteOutputBuffer encoded = new ByteOutputBuffer();
 
 				try
 				{
@@ -956,26 +956,26 @@ namespace App.Cryptography
 					}
 					else
 					{
-						WriteHeader(encoded, tag, (int)output.N());
+						WriteHeader(encoded, tag, (int)output.GetLength());
 					}
 
-					encoded.mW(output.P());
+					encoded.Write(output.ToArray());
 					if(result.LengthOverhead != 0)
 					{
 						// end of contents
-						encoded.mW(new byte[2]);
+						encoded.Write(new byte[2]);
 					}
 
-					result.Content = encoded.P();
+					result.Content = encoded.ToArray();
 				}
 				catch(IOException ex)
 				{
-					throw new QuicException(ex);
+					throw new ErrorCodeException(ex);
 				}
 			}
 			else
 			{
-				result.Content = output.P();
+				result.Content = output.ToArray();
 				result.LengthOverhead = ExtraLength;
 			}
 			return result;
@@ -1121,12 +1121,12 @@ namespace App.Cryptography
 			int[] totalEnd = new int[1];
 			if (!this.TryParseElement(Position, Length, tag, contentStart, contentEnd, headerStart, totalEnd))
 			{
-				throw new QuicException(446, "No more data.");
+				throw new ErrorCodeException(446, "No more data.");
 			}
 			// The element must fill the buffer exactly; trailing bytes count as an error.
 			if (totalEnd[0] != Length)
 			{
-				throw new QuicException(446, "Too much data.");
+				throw new ErrorCodeException(446, "Too much data.");
 			}
 			Identifier = tag[0];
 			if ((Identifier & 32) == 32) // constructed
@@ -1138,11 +1138,11 @@ namespace App.Cryptography
 				{
 					if (!this.TryParseElement(pos, limit, tag, contentStart, contentEnd, headerStart, totalEnd))
 					{
-						throw new QuicException(446, "No more data.");
+						throw new ErrorCodeException(446, "No more data.");
 					}
 					// Each child gets its own copy of its full encoding, header included, so it
 					// can be decoded on its own.
-					BerCodec child = new BerCodec(PacketUtil.J(Buffer, headerStart[0], totalEnd[0] - headerStart[0]));
+					BerCodec child = new BerCodec(PacketUtil.SubArray(Buffer, headerStart[0], totalEnd[0] - headerStart[0]));
 					child.Identifier = tag[0];
 					children.Add(child);
 					pos = totalEnd[0];
@@ -1207,7 +1207,7 @@ namespace App.Cryptography
 				// Unlike the static check, this version throws instead of returning false.
 				if (lengthByte > 4)
 				{
-					throw new QuicException(446, "Error decoding.");
+					throw new ErrorCodeException(446, "Error decoding.");
 				}
 				if (lengthByte == 0)
 				{
@@ -1231,7 +1231,7 @@ namespace App.Cryptography
 			}
 			if (length < 0)
 			{
-				throw new QuicException(446, "Error decoding.");
+				throw new ErrorCodeException(446, "Error decoding.");
 			}
 			contentStart[0] = pos;
 			if (indefinite)
@@ -1305,16 +1305,16 @@ namespace App.Cryptography
 		{
 			// The header offset is saved so EndTagged can later fill in the length once the
 			// content is known.
-			PushLengthOffset((int)(output.N()));
+			PushLengthOffset((int)(output.GetLength()));
 			try
 			{
 				// Writes the tag with a placeholder indefinite-length byte; EndTagged overwrites
 				// it or adds end-of-contents.
-				output.mW(new byte[]{(byte) tagValue, (byte) 0x80});
+				output.Write(new byte[]{(byte) tagValue, (byte) 0x80});
 			}
 			catch (Exception ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -1331,20 +1331,20 @@ namespace App.Cryptography
 				try
 				{
 					// end of contents
-					output.mW(new byte[2]);
+					output.Write(new byte[2]);
 					return;
 				}
 				catch (Exception ex)
 				{
-					throw new QuicException(ex);
+					throw new ErrorCodeException(ex);
 				}
 			}
 
 			// The content begins right after the two header bytes written by BeginTagged.
 			int contentStart = offset + 2;
-			int total = (int) output.N();
+			int total = (int) output.GetLength();
 			int contentLength = total - contentStart;
-			byte[] encoded = output.P();
+			byte[] encoded = output.ToArray();
 			// Under 128 the placeholder byte is replaced in place; otherwise the length bytes are
 			// inserted after it and all later bytes move along.
 			if(contentLength < 128)
@@ -1364,20 +1364,20 @@ namespace App.Cryptography
 				}
 				encoded[offset + 1] = (byte) (count | 128);
 				byte[] expanded = new byte[encoded.Length + count];
-				SystemClock.U(encoded, 0, expanded, 0, offset + 2);
-				SystemClock.U(lengthBytes, 4 - count, expanded, offset + 2, count);
-				SystemClock.U(encoded, offset + 2, expanded, offset + 2 + count, encoded.Length - offset - 2);
+				SystemClock.CopyArray(encoded, 0, expanded, 0, offset + 2);
+				SystemClock.CopyArray(lengthBytes, 4 - count, expanded, offset + 2, count);
+				SystemClock.CopyArray(encoded, offset + 2, expanded, offset + 2 + count, encoded.Length - offset - 2);
 				encoded = expanded;
 			}
 			// The writer is emptied and the patched buffer is written back in full.
-			output.S();
+			output.Reset();
 			try
 			{
-				output.mW(encoded);
+				output.Write(encoded);
 			}
 			catch(Exception ex)
 			{
-				throw new QuicException(ex);
+				throw new ErrorCodeException(ex);
 			}
 		}
 
@@ -1409,9 +1409,9 @@ namespace App.Cryptography
 		{
 			if(lengthOffsets.Count <= 0)
 			{
-				throw new QuicException(445, "Asn encoding error.");
+				throw new ErrorCodeException(445, "Asn encoding error.");
 			}
-			int offset = (int) ListHelper.M(lengthOffsets);
+			int offset = (int) ListHelper.LastOrNull(lengthOffsets);
 			lengthOffsets.RemoveAt(lengthOffsets.Count - 1);
 			return offset;
 		}

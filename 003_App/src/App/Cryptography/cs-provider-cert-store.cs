@@ -116,7 +116,7 @@ internal void SetKeyType(int value){
 	// Only key types 1 and 2 are accepted. Any other value throws and leaves the current type
 	// unchanged.
 	if (value != 2 && value != 1) {
-		throw new QuicException(202, "KeyType must be either 1 or 2.");
+		throw new ErrorCodeException(202, "KeyType must be either 1 or 2.");
 	}
 	keyType = value;
 }
@@ -260,7 +260,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		} else {
 			byte[] encoded = null;
 			// A usage value of 0 stores null, which removes the key usage extension. Any other
-			// value is encoded in two bytes as a DER bit string.
+			// value is encoded in two bytes as a DER writable string.
 			if (setting.IntValue() != 0) {
 				DerBitString bits = new DerBitString();
 				bits.Value = PacketUtil.IntToBytes(setting.IntValue(), 2);
@@ -366,7 +366,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		// JWK properties are stored on the certificate itself, so setting one requires a
 		// certificate.
 		if (certificate == null) {
-			throw new QuicException(202, "Cert must be set before attempting to set this configuration setting.");
+			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
 		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_alg", setting.RawValue());
 	} else if (setting.Is("JWKKeyId")) {
@@ -374,7 +374,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_2_kid");
 		}
 		if (certificate == null) {
-			throw new QuicException(202, "Cert must be set before attempting to set this configuration setting.");
+			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
 		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_kid", setting.RawValue());
 	} else if (setting.Is("JWKKeyOps")) {
@@ -382,7 +382,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_1_key_ops");
 		}
 		if (certificate == null) {
-			throw new QuicException(202, "Cert must be set before attempting to set this configuration setting.");
+			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
 		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_1_key_ops", setting.RawValue());
 	} else if (setting.Is("JWKUse")) {
@@ -390,7 +390,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_2_use");
 		}
 		if (certificate == null) {
-			throw new QuicException(202, "Cert must be set before attempting to set this configuration setting.");
+			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
 		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_use", setting.RawValue());
 	} else if (setting.Is("JWKExportX5C")) {
@@ -409,17 +409,17 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		if (setting.IsGet()) {
 			// The key is first imported and checked for a private part. Only then is any earlier
 			// CSRKey replaced, so an invalid value leaves the previous key in place.
-			EcPrivateKey existing = keys.Find("CSRKey");
+			NamedKeyPair existing = keys.Find("CSRKey");
 			return (existing == null) ? "" : CertificateChecker.ExportKey(existing);
 		}
-		EcPrivateKey key = new EcPrivateKey();
+		NamedKeyPair key = new NamedKeyPair();
 		try {
 			CertificateChecker.ImportKey(key, setting.RawValue());
 		} catch (System.Exception ex) {
-			throw new QuicException(202, "Invalid key: " + QuicException.GetMessage(ex));
+			throw new ErrorCodeException(202, "Invalid key: " + ErrorCodeException.GetMessage(ex));
 		}
 		if (!key.HasPrivateKey()) {
-			throw new QuicException(202, "Invalid key. Private key is required.");
+			throw new ErrorCodeException(202, "Invalid key. Private key is required.");
 		}
 		keys.Remove("CSRKey");
 		key.SetName("CSRKey");
@@ -458,7 +458,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		}
 	} else if (setting.Is("CertCustomExtensionCritical")) {
 		if (setting.Index() > customExtensions.GetCount()) {
-			throw new QuicException(202, "Index out of Extensions boundary");
+			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
 		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
 		if (setting.IsGet()) {
@@ -467,7 +467,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		extension.SetCritical(setting.BoolValue());
 	} else if (setting.Is("CertCustomExtensionOID")) {
 		if (setting.Index() > customExtensions.GetCount()) {
-			throw new QuicException(202, "Index out of Extensions boundary");
+			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
 		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
 		if (setting.IsGet()) {
@@ -476,7 +476,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		extension.SetOid(setting.RawValue());
 	} else if (setting.Is("CertCustomExtensionValue")) {
 		if (setting.Index() > customExtensions.GetCount()) {
-			throw new QuicException(202, "Index out of Extensions boundary");
+			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
 		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
 		if (setting.IsGet()) {
@@ -603,7 +603,7 @@ private void ResetState(){
 }
 internal string EnumerateCurrentUserStores(){
 	if (!ConnectionBase.IsWindows()) {
-		throw new QuicException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
+		throw new ErrorCodeException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
 	}
 	output = new System.IO.StringWriter();
 	if (CanUseNativeStore()) {
@@ -612,7 +612,7 @@ internal string EnumerateCurrentUserStores(){
 		if (!CryptoApi.EnumSystemStore(65536, System.IntPtr.Zero, System.IntPtr.Zero, storeCallback)) {
 			RecordNativeError();
 			string message = string.Format("Error enumerating certificate stores: {0}", CryptoApi.GetLastErrorMessage());
-			throw new QuicException(279, message);
+			throw new ErrorCodeException(279, message);
 		}
 	} else {
 		EnumerateRegistryStores(Microsoft.Win32.Registry.CurrentUser);
@@ -621,7 +621,7 @@ internal string EnumerateCurrentUserStores(){
 }
 internal string EnumerateLocalMachineStores(){
 	if (!ConnectionBase.IsWindows()) {
-		throw new QuicException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
+		throw new ErrorCodeException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
 	}
 	output = new System.IO.StringWriter();
 	if (CanUseNativeStore()) {
@@ -630,7 +630,7 @@ internal string EnumerateLocalMachineStores(){
 		if (!CryptoApi.EnumSystemStore(131072, System.IntPtr.Zero, System.IntPtr.Zero, storeCallback)) {
 			RecordNativeError();
 			string message = string.Format("Error enumerating certificate stores: {0}", CryptoApi.GetLastErrorMessage());
-			throw new QuicException(279, message);
+			throw new ErrorCodeException(279, message);
 		}
 	} else {
 		EnumerateRegistryStores(Microsoft.Win32.Registry.LocalMachine);
@@ -658,7 +658,7 @@ internal string ListCertificates(){
 	// location, and the session is closed even if listing fails.
 	if (storeType == 20 || storeType == 23) {
 		if (!ConnectionBase.IsWindows()) {
-			throw new QuicException(702, "PKCS11 is not supported in no-Windows platform.");
+			throw new ErrorCodeException(702, "PKCS11 is not supported in no-Windows platform.");
 		}
 		Pkcs11Session session = new Pkcs11Session(null, new object());
 		try {
@@ -703,7 +703,7 @@ private IKeyStore OpenStore(){
 	} else if (storeType == 3 || storeType == 2) {
 		store = new Pkcs12Store();
 	} else {
-		throw new QuicException(271, "Store type not supported.");
+		throw new ErrorCodeException(271, "Store type not supported.");
 	}
 	store.Open(storeType, storeContent, storePassword);
 	LogInfo("Successfully opened certificate store.");
@@ -741,7 +741,7 @@ internal bool IsTrustFrameworkAvailable(){
 internal string CheckCertificateStatus(){
 	if (certificate == null) {
 		string message = "A certificate must be specified prior to this operation.";
-		throw new QuicException(272, message);
+		throw new ErrorCodeException(272, message);
 	}
 	output = new System.IO.StringWriter();
 	int status = 0, info = 0;
@@ -764,8 +764,8 @@ internal string CheckCertificateStatus(){
 				status = (result == 1 || result == 4) ? 0 : result;
 			} else if (System.Environment.OSVersion.Platform == System.PlatformID.Unix && caFilePaths != null) {
 				string[] paths = caFilePaths.Split(new char[]{ ';' });
-				for (int p = 0; p < paths.Length; p++) {
-					string path = paths[p];
+				for (int pathIndex = 0; pathIndex < paths.Length; pathIndex++) {
+					string path = paths[pathIndex];
 					FileHandle file = new FileHandle(path);
 					if (!file.Exists()) {
 						continue;
@@ -806,7 +806,7 @@ internal string CheckCertificateStatus(){
 							match = bundle.SelectCertificate(cert.GetSubject(), ConnectionBase.EmptyBytes);
 						} catch {
 						}
-						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && IntegrityVerifier.AreEqual(cert.GetRawData(), match.GetRawData())) {
+						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && GrowableByteBuffer.AreEqual(cert.GetRawData(), match.GetRawData())) {
 							status = 0;
 							break;
 						}
@@ -844,7 +844,7 @@ internal string CheckCertificateStatus(){
 					"CA"
 				};
 			}
-			// Any chain member whose validity status is nonzero adds bit 1, independent of the
+			// Any chain member whose validity status is nonzero adds writable 1, independent of the
 			// store search below.
 			for (int i = 0; i < chain.Length; i++) {
 				if (chain[i].GetValidityStatus() != 0) {
@@ -862,8 +862,8 @@ internal string CheckCertificateStatus(){
 					0
 				};
 			}
-			for (int l = 0; l < locations.Length; l++) {
-				int location = locations[l];
+			for (int locationIndex = 0; locationIndex < locations.Length; locationIndex++) {
+				int location = locations[locationIndex];
 				bool found = false;
 				for (int i = 0; i < storeNames.Length; i++) {
 					// One store object is reopened for each store name and closed in the finally
@@ -871,7 +871,7 @@ internal string CheckCertificateStatus(){
 					systemStore.Open(location, PacketUtil.GetBytes(storeNames[i]), "");
 					try {
 						CertificateInfo match = systemStore.SelectCertificate(root.GetSubject(), ConnectionBase.EmptyBytes);
-						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && IntegrityVerifier.AreEqual(root.GetRawData(), match.GetRawData())) {
+						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && GrowableByteBuffer.AreEqual(root.GetRawData(), match.GetRawData())) {
 							status &= ~32;
 							found = true;
 							break;

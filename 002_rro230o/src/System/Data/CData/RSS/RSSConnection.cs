@@ -10,7 +10,7 @@ namespace System.Data.CData.RSS {
 	[Designer(typeof(RSSConnectionDesigner)), ToolboxItem(typeof(RSSConnectionToolboxItem))]
 	public sealed class RSSConnection : DbConnection {
 		private RSSConnectionStringBuilder builder = new RSSConnectionStringBuilder();
-		private XR connection;
+		private FeedConnection connection;
 		private IDataAccess access;
 
 		public RSSConnection() { }
@@ -37,8 +37,8 @@ namespace System.Data.CData.RSS {
 		/// </summary>
 		public override void Open() {
 			if (connection != null) return;
-			XR opened = new XR(builder);
-			access = KiD.A(opened, YW.sh(opened.GetConnectionProperty("supportenhancedsql"), true) ? DataAccessOptions.EnhancedQuery : DataAccessOptions.None);
+			FeedConnection opened = new FeedConnection(builder);
+			access = FeedEngine.CreateDataAccess(opened, EngineUtil.ParseBool(opened.GetConnectionProperty("supportenhancedsql"), true) ? DataAccessOptions.EnhancedQuery : DataAccessOptions.None);
 			connection = opened;
 			OnStateChange(new StateChangeEventArgs(ConnectionState.Closed, ConnectionState.Open));
 		}
@@ -52,8 +52,8 @@ namespace System.Data.CData.RSS {
 
 		/// <summary>Checks that the feed can be read; fails with "Connection failed" when it cannot.</summary>
 		public void TestConnection() {
-			XR test = connection ?? new XR(builder);
-			TbV.Run(test, "TESTCONNECTION", TbV.FeedInput(test), null);
+			FeedConnection test = connection ?? new FeedConnection(builder);
+			FeedDataAccess.Run(test, "TESTCONNECTION", FeedDataAccess.FeedInput(test), null);
 		}
 
 		public override void ChangeDatabase(string databaseName) { throw new NotSupportedException("A feed connection has one database."); }

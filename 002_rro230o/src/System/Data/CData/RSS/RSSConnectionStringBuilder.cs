@@ -18,7 +18,7 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 {
 	#region Field
 	private string _platform;
-	private VVE _platPropertyManager;
+	private PlatformPropertyManager _platPropertyManager;
 	private Dictionary<string, string> _undocumentedProperties;
 	private List<string> _providerUndocumentedPropertyList;
 	#endregion
@@ -52,7 +52,7 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 
 	#region Internal Property
 	[Browsable(false)]
-	internal VVE PropertyManagerInternal
+	internal PlatformPropertyManager PropertyManagerInternal
 	{
 		get
 		{
@@ -60,7 +60,7 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 			// has no effect on an instance whose manager already exists.
 			if (_platPropertyManager == null)
 			{
-				_platPropertyManager = VVE.A(_platform);
+				_platPropertyManager = PlatformPropertyManager.ForPlatform(_platform);
 			}
 			return _platPropertyManager;
 		}
@@ -77,14 +77,14 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 	public string ConnectionString {
 		get
 		{
-			oR ret = new oR();
+			ConnectionStringWriter ret = new ConnectionStringWriter();
 			foreach (string keyword in Keys)
 			{
 					string keywordStr = keyword.ToLowerInvariant();
 					object val;
 					if (ShouldSerialize(keywordStr) && TryGetValue(keywordStr, out val))
 					{
-						ret.I(keywordStr, (this[keywordStr] == null ? null : Convert.ToString(this[keywordStr],CultureInfo.InvariantCulture)));
+						ret.Add(keywordStr, (this[keywordStr] == null ? null : Convert.ToString(this[keywordStr],CultureInfo.InvariantCulture)));
 					}
 			}
 			// Undocumented values are appended after the documented ones, in the order of the
@@ -94,10 +94,10 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 				string keywordStr = d.ToLowerInvariant();
 				if (UndocumentedProperties.ContainsKey(keywordStr))
 				{
-					ret.I(keywordStr, UndocumentedProperties[keywordStr]);
+					ret.Add(keywordStr, UndocumentedProperties[keywordStr]);
 				}
 			}
-			string connectStr = ret.R();
+			string connectStr = ret.GetConnectionString();
 			return connectStr;
 		}
 		set
@@ -110,16 +110,16 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 			}
 			else
 			{
-				og PropertyMangerExternal = new og(value);
-				oR PropertyMangerInternal = new oR();
-				op kv;
+				ConnectionStringReader reader = new ConnectionStringReader(value);
+				ConnectionStringWriter writer = new ConnectionStringWriter();
+				ConnectionStringPair pair;
 				// Pairs are read one at a time until R returns null. Each is re-added in the order
 				// read, and the rebuilt string is what the base class stores.
-				while((kv = PropertyMangerExternal.R()) != null)
+				while((pair = reader.ReadPair()) != null)
 				{
-					PropertyMangerInternal.I(kv.R, kv.T);
+					writer.Add(pair.Key, pair.Value);
 				}
-				base.ConnectionString = PropertyMangerInternal.R();
+				base.ConnectionString = writer.GetConnectionString();
 			}
 		}
 	}
@@ -143,12 +143,12 @@ public string AuthScheme
 	// must stay identical.
 	get
 	{
-		string v = (string)PropertyManagerInternal.K;
+		string v = (string)PropertyManagerInternal.AuthScheme;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.K = value;
+		PropertyManagerInternal.AuthScheme = value;
 		SetValue("Auth Scheme", value);
 	}
 }
@@ -166,12 +166,12 @@ public string AuthToken
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.q;
+		string v = (string)PropertyManagerInternal.AuthToken;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.q = value;
+		PropertyManagerInternal.AuthToken = value;
 		SetValue("Auth Token", value);
 	}
 }
@@ -189,12 +189,12 @@ public bool AutoCache
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.O;
+		bool v = (bool)PropertyManagerInternal.AutoCache;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.O = value;
+		PropertyManagerInternal.AutoCache = value;
 		SetValue("Auto Cache", value);
 	}
 }
@@ -212,12 +212,12 @@ public int BatchSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.E;
+		int v = (int)PropertyManagerInternal.BatchSize;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.E = value;
+		PropertyManagerInternal.BatchSize = value;
 		SetValue("Batch Size", value);
 	}
 }
@@ -235,12 +235,12 @@ public string BrowsableSchemas
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.U;
+		string v = (string)PropertyManagerInternal.BrowsableSchemas;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.U = value;
+		PropertyManagerInternal.BrowsableSchemas = value;
 		SetValue("Browsable Schemas", value);
 	}
 }
@@ -258,12 +258,12 @@ public string CacheConnection
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.p;
+		string v = (string)PropertyManagerInternal.CacheConnection;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.p = value;
+		PropertyManagerInternal.CacheConnection = value;
 		SetValue("Cache Connection", value);
 	}
 }
@@ -282,12 +282,12 @@ public string CacheLocation
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.d;
+		string v = (string)PropertyManagerInternal.CacheLocation;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.d = value;
+		PropertyManagerInternal.CacheLocation = value;
 		SetValue("Cache Location", value);
 	}
 }
@@ -305,12 +305,12 @@ public bool CacheMetadata
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.g;
+		bool v = (bool)PropertyManagerInternal.CacheMetadata;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.g = value;
+		PropertyManagerInternal.CacheMetadata = value;
 		SetValue("Cache Metadata", value);
 	}
 }
@@ -328,12 +328,12 @@ public string CacheProvider
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.glx;
+		string v = (string)PropertyManagerInternal.CacheProvider;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.glx = value;
+		PropertyManagerInternal.CacheProvider = value;
 		SetValue("Cache Provider", value);
 	}
 }
@@ -351,12 +351,12 @@ public int CacheTolerance
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.gly;
+		int v = (int)PropertyManagerInternal.CacheTolerance;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gly = value;
+		PropertyManagerInternal.CacheTolerance = value;
 		SetValue("Cache Tolerance", value);
 	}
 }
@@ -374,12 +374,12 @@ public int ConnectionLifeTime
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.L;
+		int v = (int)PropertyManagerInternal.ConnectionLifeTime;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.L = value;
+		PropertyManagerInternal.ConnectionLifeTime = value;
 		SetValue("Connection Life Time", value);
 	}
 }
@@ -398,12 +398,12 @@ public string FirewallPassword
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.i;
+		string v = (string)PropertyManagerInternal.FirewallPassword;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.i = value;
+		PropertyManagerInternal.FirewallPassword = value;
 		SetValue("Firewall Password", value);
 	}
 }
@@ -421,12 +421,12 @@ public int FirewallPort
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.a;
+		int v = (int)PropertyManagerInternal.FirewallPort;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.a = value;
+		PropertyManagerInternal.FirewallPort = value;
 		SetValue("Firewall Port", value);
 	}
 }
@@ -444,12 +444,12 @@ public string FirewallServer
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.glz;
+		string v = (string)PropertyManagerInternal.FirewallServer;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.glz = value;
+		PropertyManagerInternal.FirewallServer = value;
 		SetValue("Firewall Server", value);
 	}
 }
@@ -469,12 +469,12 @@ public string FirewallType
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.y;
+		string v = (string)PropertyManagerInternal.FirewallType;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.y = value;
+		PropertyManagerInternal.FirewallType = value;
 		SetValue("Firewall Type", value);
 	}
 }
@@ -492,12 +492,12 @@ public string FirewallUser
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.x;
+		string v = (string)PropertyManagerInternal.FirewallUser;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.x = value;
+		PropertyManagerInternal.FirewallUser = value;
 		SetValue("Firewall User", value);
 	}
 }
@@ -517,12 +517,12 @@ public string Format
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.f;
+		string v = (string)PropertyManagerInternal.Format;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.f = value;
+		PropertyManagerInternal.Format = value;
 		SetValue("Format", value);
 	}
 }
@@ -542,12 +542,12 @@ public string GenerateSchemaFiles
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.c;
+		string v = (string)PropertyManagerInternal.GenerateSchemaFiles;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.c = value;
+		PropertyManagerInternal.GenerateSchemaFiles = value;
 		SetValue("Generate Schema Files", value);
 	}
 }
@@ -566,12 +566,12 @@ public string Location
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.T;
+		string v = (string)PropertyManagerInternal.Location;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.T = value;
+		PropertyManagerInternal.Location = value;
 		SetValue("Location", value);
 	}
 }
@@ -590,12 +590,12 @@ public string Logfile
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.m;
+		string v = (string)PropertyManagerInternal.Logfile;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.m = value;
+		PropertyManagerInternal.Logfile = value;
 		SetValue("Logfile", value);
 	}
 }
@@ -613,12 +613,12 @@ public string LogModules
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.J;
+		string v = (string)PropertyManagerInternal.LogModules;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.J = value;
+		PropertyManagerInternal.LogModules = value;
 		SetValue("Log Modules", value);
 	}
 }
@@ -636,12 +636,12 @@ public int MaxLogFileCount
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.I;
+		int v = (int)PropertyManagerInternal.MaxLogFileCount;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.I = value;
+		PropertyManagerInternal.MaxLogFileCount = value;
 		SetValue("Max Log File Count", value);
 	}
 }
@@ -659,12 +659,12 @@ public string MaxLogFileSize
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.N;
+		string v = (string)PropertyManagerInternal.MaxLogFileSize;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.N = value;
+		PropertyManagerInternal.MaxLogFileSize = value;
 		SetValue("Max Log File Size", value);
 	}
 }
@@ -682,12 +682,12 @@ public int MaxRows
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.gma;
+		int v = (int)PropertyManagerInternal.MaxRows;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gma = value;
+		PropertyManagerInternal.MaxRows = value;
 		SetValue("Max Rows", value);
 	}
 }
@@ -705,12 +705,12 @@ public bool Offline
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.t;
+		bool v = (bool)PropertyManagerInternal.Offline;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.t = value;
+		PropertyManagerInternal.Offline = value;
 		SetValue("Offline", value);
 	}
 }
@@ -728,12 +728,12 @@ public string Other
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.V;
+		string v = (string)PropertyManagerInternal.Other;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.V = value;
+		PropertyManagerInternal.Other = value;
 		SetValue("Other", value);
 	}
 }
@@ -751,12 +751,12 @@ public int PoolIdleTimeout
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.j;
+		int v = (int)PropertyManagerInternal.PoolIdleTimeout;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.j = value;
+		PropertyManagerInternal.PoolIdleTimeout = value;
 		SetValue("Pool Idle Timeout", value);
 	}
 }
@@ -774,12 +774,12 @@ public int PoolMaxSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.gmb;
+		int v = (int)PropertyManagerInternal.PoolMaxSize;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gmb = value;
+		PropertyManagerInternal.PoolMaxSize = value;
 		SetValue("Pool Max Size", value);
 	}
 }
@@ -797,12 +797,12 @@ public int PoolMinSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.gmc;
+		int v = (int)PropertyManagerInternal.PoolMinSize;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gmc = value;
+		PropertyManagerInternal.PoolMinSize = value;
 		SetValue("Pool Min Size", value);
 	}
 }
@@ -820,12 +820,12 @@ public int PoolWaitTime
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.M;
+		int v = (int)PropertyManagerInternal.PoolWaitTime;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.M = value;
+		PropertyManagerInternal.PoolWaitTime = value;
 		SetValue("Pool Wait Time", value);
 	}
 }
@@ -845,12 +845,12 @@ public string ProxyAuthScheme
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.B;
+		string v = (string)PropertyManagerInternal.ProxyAuthScheme;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.B = value;
+		PropertyManagerInternal.ProxyAuthScheme = value;
 		SetValue("Proxy Auth Scheme", value);
 	}
 }
@@ -868,12 +868,12 @@ public bool ProxyAutoDetect
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.u;
+		bool v = (bool)PropertyManagerInternal.ProxyAutoDetect;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.u = value;
+		PropertyManagerInternal.ProxyAutoDetect = value;
 		SetValue("Proxy Auto Detect", value);
 	}
 }
@@ -891,12 +891,12 @@ public string ProxyExceptions
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.gmd;
+		string v = (string)PropertyManagerInternal.ProxyExceptions;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gmd = value;
+		PropertyManagerInternal.ProxyExceptions = value;
 		SetValue("Proxy Exceptions", value);
 	}
 }
@@ -915,12 +915,12 @@ public string ProxyPassword
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.gme;
+		string v = (string)PropertyManagerInternal.ProxyPassword;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gme = value;
+		PropertyManagerInternal.ProxyPassword = value;
 		SetValue("Proxy Password", value);
 	}
 }
@@ -938,12 +938,12 @@ public int ProxyPort
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.G;
+		int v = (int)PropertyManagerInternal.ProxyPort;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.G = value;
+		PropertyManagerInternal.ProxyPort = value;
 		SetValue("Proxy Port", value);
 	}
 }
@@ -961,12 +961,12 @@ public string ProxyServer
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.h;
+		string v = (string)PropertyManagerInternal.ProxyServer;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.h = value;
+		PropertyManagerInternal.ProxyServer = value;
 		SetValue("Proxy Server", value);
 	}
 }
@@ -986,12 +986,12 @@ public string ProxySSLType
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.S;
+		string v = (string)PropertyManagerInternal.ProxySSLType;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.S = value;
+		PropertyManagerInternal.ProxySSLType = value;
 		SetValue("Proxy SSL Type", value);
 	}
 }
@@ -1009,12 +1009,12 @@ public string ProxyUser
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.w;
+		string v = (string)PropertyManagerInternal.ProxyUser;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.w = value;
+		PropertyManagerInternal.ProxyUser = value;
 		SetValue("Proxy User", value);
 	}
 }
@@ -1032,12 +1032,12 @@ public string PseudoColumns
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.o;
+		string v = (string)PropertyManagerInternal.PseudoColumns;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.o = value;
+		PropertyManagerInternal.PseudoColumns = value;
 		SetValue("Pseudo Columns", value);
 	}
 }
@@ -1079,12 +1079,12 @@ public string SSLServerCert
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Z;
+		string v = (string)PropertyManagerInternal.SSLServerCert;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.Z = value;
+		PropertyManagerInternal.SSLServerCert = value;
 		SetValue("SSL Server Cert", value);
 	}
 }
@@ -1102,12 +1102,12 @@ public string Tables
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.qK;
+		string v = (string)PropertyManagerInternal.Tables;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.qK = value;
+		PropertyManagerInternal.Tables = value;
 		SetValue("Tables", value);
 	}
 }
@@ -1125,12 +1125,12 @@ public int Timeout
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.gmf;
+		int v = (int)PropertyManagerInternal.Timeout;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gmf = value;
+		PropertyManagerInternal.Timeout = value;
 		SetValue("Timeout", value);
 	}
 }
@@ -1150,12 +1150,12 @@ public string URI
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.qq;
+		string v = (string)PropertyManagerInternal.URI;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.qq = value;
+		PropertyManagerInternal.URI = value;
 		SetValue("URI", value);
 	}
 }
@@ -1173,12 +1173,12 @@ public bool UseConnectionPooling
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.gmg;
+		bool v = (bool)PropertyManagerInternal.UseConnectionPooling;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.gmg = value;
+		PropertyManagerInternal.UseConnectionPooling = value;
 		SetValue("Use Connection Pooling", value);
 	}
 }
@@ -1196,12 +1196,12 @@ public string UserDefinedViews
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.qU;
+		string v = (string)PropertyManagerInternal.UserDefinedViews;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.qU = value;
+		PropertyManagerInternal.UserDefinedViews = value;
 		SetValue("User Defined Views", value);
 	}
 }
@@ -1219,12 +1219,12 @@ public string Verbosity
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.qp;
+		string v = (string)PropertyManagerInternal.Verbosity;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.qp = value;
+		PropertyManagerInternal.Verbosity = value;
 		SetValue("Verbosity", value);
 	}
 }
@@ -1242,12 +1242,12 @@ public string Views
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.qd;
+		string v = (string)PropertyManagerInternal.Views;
 		return v;
 	}
 	set
 	{
-		PropertyManagerInternal.qd = value;
+		PropertyManagerInternal.Views = value;
 		SetValue("Views", value);
 	}
 }
@@ -1291,7 +1291,7 @@ public string Views
 	public override void Clear()
 	{
 		base.Clear();
-		PropertyManagerInternal.zx();
+		PropertyManagerInternal.SetDefaults();
 		_undocumentedProperties = null;
 	}
 	
@@ -1303,7 +1303,7 @@ public string Views
 			// read-only. Callers that cast it cannot add keywords.
 			if (_validKeyWords == null) 
 			{
-				List<string> validKeyWordList = PropertyManagerInternal.zb();
+				List<string> validKeyWordList = PropertyManagerInternal.GetPropertyNames();
 				_validKeyWords = new ReadOnlyCollection<string>(validKeyWordList.ToArray());
 			}
 			ICollection collection = _validKeyWords;
@@ -1315,8 +1315,8 @@ public string Views
 	{ 
 		bool ret;
 		// Both removals must succeed for the result to be true. If base.Remove returns false, the
-		// manager's zh is never called because of short-circuit evaluation.
-		if (base.Remove(key) && PropertyManagerInternal.zh(key))
+		// manager's ResetProperty is never called because of short-circuit evaluation.
+		if (base.Remove(key) && PropertyManagerInternal.ResetProperty(key))
 		{
 			ret = true;
 		}
@@ -1332,7 +1332,7 @@ public string Views
 		bool ret;
 		// The manager is asked first. Only keywords it does not recognise fall back to the base
 		// dictionary.
-		if (PropertyManagerInternal.zm(keyword)) 
+		if (PropertyManagerInternal.HasProperty(keyword)) 
 		{
 			ret = true;
 		}
@@ -1396,7 +1396,7 @@ public string Views
 	/// </summary>
 	private Exception InvalidKeyword(string keyword)
 	{
-		string exceptionMessage = oQ.E("Keyword not supported: '{0}'", new object[] { keyword });
+		string exceptionMessage = EngineErrors.Format("Keyword not supported: '{0}'", new object[] { keyword });
 		Exception ret = new ArgumentException(exceptionMessage);
 		return ret;
 	}
@@ -1425,7 +1425,7 @@ public string Views
 		bool ret;
 		// Documented keywords are resolved by the manager before the undocumented list is
 		// consulted.
-		if (PropertyManagerInternal.tV(key, out value))
+		if (PropertyManagerInternal.TryGetProperty(key, out value))
 		{
 			ret = true;
 		}
@@ -1653,13 +1653,13 @@ public string Views
 		// Once the manager accepts the value, the base dictionary is updated under the manager's
 		// normalized name rather than under the spelling the caller used. This keeps a single base
 		// entry per keyword.
-		if (PropertyManagerInternal.tr(key, value))
+		if (PropertyManagerInternal.TrySetProperty(key, value))
 		{
-			string normalizedPropertyName = PropertyManagerInternal.zt(key);
+			string normalizedPropertyName = PropertyManagerInternal.GetDisplayName(key);
 
-			// When YW.Lv holds for the normalized name, failure is reported and the base
-			// dictionary is left unchanged, even though tr has already accepted the value.
-			if (YW.Lv(normalizedPropertyName))
+			// When EngineUtil.IsEmpty holds for the normalized name, failure is reported and the base
+			// dictionary is left unchanged, even though TrySetProperty has already accepted the value.
+			if (EngineUtil.IsEmpty(normalizedPropertyName))
 			{
 				ret = false;
 			}

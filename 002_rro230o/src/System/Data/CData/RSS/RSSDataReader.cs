@@ -53,7 +53,7 @@ namespace System.Data.CData.RSS {
 			throw new IndexOutOfRangeException("No column named " + name + ".");
 		}
 
-		public override string GetDataTypeName(int ordinal) { return TVU.Name(Columns[ordinal].GetDataType()); }
+		public override string GetDataTypeName(int ordinal) { return DataTypes.Name(Columns[ordinal].GetDataType()); }
 
 		public override Type GetFieldType(int ordinal) {
 			switch (Columns[ordinal].GetDataType()) {

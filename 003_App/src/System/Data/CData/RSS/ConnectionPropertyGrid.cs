@@ -15,7 +15,7 @@ namespace System.Data.CData.RSS {
 	}
 
 	internal static class ConnectionPropertyGridBinder {
-		public static void D(ConnectionPropertyGrid grid, RSSConnectionStringBuilder builder) {
+		public static void Bind(ConnectionPropertyGrid grid, RSSConnectionStringBuilder builder) {
 			grid.SelectedObject = new ConnectionPropertyView(builder, grid.Categories);
 		}
 

@@ -61,26 +61,26 @@ namespace System.Data.CData.RSS {
       // The type is assumed to have at least one constructor, and the first one must take only the
       // service provider.
       ConstructorInfo ctor = type.GetConstructors()[0];
-      object obj = ctor.Invoke(new object[] { serviceProvider });
-      int cnt = (int)type.GetMethod("GetConnectionCount").Invoke(obj, null);
-      MethodInfo gcn = type.GetMethod("GetConnectionName");
-      MethodInfo gp = type.GetMethod("GetProvider");
-      MethodInfo gcs = type.GetMethod("GetConnectionString");
+      object manager = ctor.Invoke(new object[] { serviceProvider });
+      int cnt = (int)type.GetMethod("GetConnectionCount").Invoke(manager, null);
+      MethodInfo getConnectionName = type.GetMethod("GetConnectionName");
+      MethodInfo getProvider = type.GetMethod("GetProvider");
+      MethodInfo getConnectionString = type.GetMethod("GetConnectionString");
 
-      List<ConnectionInfo> ci = new List<ConnectionInfo>();
+      List<ConnectionInfo> connections = new List<ConnectionInfo>();
       if (cnt > 0) {
         for (int i = 0; i < cnt; i++) {
           try {
-            string s1 = (string)gcs.Invoke(obj, new object[] { i });
-            string s2 = (string)gp.Invoke(obj, new object[] { i });
-            string s3 = (string)gcn.Invoke(obj, new object[] { i });
-            if (providerName.Equals(s2)) {
-              ci.Add(new ConnectionInfo(s3, s1));
+            string connectionString = (string)getConnectionString.Invoke(manager, new object[] { i });
+            string provider = (string)getProvider.Invoke(manager, new object[] { i });
+            string connectionName = (string)getConnectionName.Invoke(manager, new object[] { i });
+            if (providerName.Equals(provider)) {
+              connections.Add(new ConnectionInfo(connectionName, connectionString));
             }
           } catch (Exception) { }
         }
       }
-      return ci;
+      return connections;
     }
 
     /// <summary>

@@ -17,9 +17,9 @@ namespace System.Data.CData.RSS {
     public void OnConnectionString(object sender, EventArgs e) {
       using RSSConnectionStringEditor editor = new RSSConnectionStringEditor(Component.Site);
       editor.Site = Component.Site;
-      RSSConnectionStringBuilder cnc = new RSSConnectionStringBuilder();
-      cnc.ConnectionString = (Component as System.Data.Common.DbConnection).ConnectionString;
-      editor.ConnectionStringBuilder = cnc;
+      RSSConnectionStringBuilder builder = new RSSConnectionStringBuilder();
+      builder.ConnectionString = (Component as System.Data.Common.DbConnection).ConnectionString;
+      editor.ConnectionStringBuilder = builder;
       if (editor.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
         TypeDescriptor.GetProperties(Component)["ConnectionString"].SetValue(Component, editor.ConnectionStringBuilder.ConnectionString);
       }

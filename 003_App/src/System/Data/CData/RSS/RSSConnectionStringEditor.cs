@@ -56,14 +56,14 @@ namespace System.Data.CData.RSS
                 this.builder = value;
                 this.builder.BrowsableConnectionString = false;
                 //设置PropertyGrid内容       
-                ConnectionPropertyGridBinder.D(this.propertyGrid1, this.builder);
+                ConnectionPropertyGridBinder.Bind(this.propertyGrid1, this.builder);
             }
         }
         private void LoadCCProperty()
         {
             // The cast throws if the "ado" resource holds a value that is not a string.
-            string directoryPath = (string)new System.Resources.ResourceManager("HierarchyData", typeof(RSSConnectionStringEditor).Assembly).GetObject("ado");
-            propertyGrid1.Oj(directoryPath);
+            string hierarchy = (string)new System.Resources.ResourceManager("HierarchyData", typeof(RSSConnectionStringEditor).Assembly).GetObject("ado");
+            propertyGrid1.Oj(hierarchy);
             propertyGrid1.E(false);
         }
 
@@ -116,7 +116,7 @@ namespace System.Data.CData.RSS
         {
             try
             {
-                // The form is disabled during the blocking test and re-enabled in finally, even
+                // The form is disabled during the blocking test and re-defaultSingleLineMode in finally, even
                 // when Open or TestConnection throws. If no builder was assigned, ToString throws
                 // and the failure is reported the same way.
                 this.Enabled = false;

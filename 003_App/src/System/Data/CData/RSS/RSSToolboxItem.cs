@@ -88,11 +88,11 @@ namespace System.Data.CData.RSS {
       container.Add((IComponent)adapter.DeleteCommand, DesignUtil.UniqueCommandName(container, prefix + "DeleteCommand"));
 
       // Adds a project reference to the provider assembly so the generated code compiles.
-      ITypeResolutionService trs = (ITypeResolutionService)host.GetService(typeof(ITypeResolutionService));
+      ITypeResolutionService typeResolver = (ITypeResolutionService)host.GetService(typeof(ITypeResolutionService));
 
       Assembly asm = adapter.GetType().Module.Assembly;
-      if (trs != null) {
-        trs.ReferenceAssembly(asm.GetName());
+      if (typeResolver != null) {
+        typeResolver.ReferenceAssembly(asm.GetName());
       }
 
       // The adapter is added after its commands, so the wizard sees a sited adapter whose commands

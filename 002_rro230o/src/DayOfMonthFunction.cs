@@ -1,0 +1,18 @@
+using System;
+using EvdeFen.Sql;
+
+namespace rro230o {
+	/// <summary>
+	/// Returns the day part of a DateTime value.
+	/// </summary>
+	class DayOfMonthFunction : ScalarFunction {
+		private DayFunction dayFunction;
+		public DayOfMonthFunction() : base("DAYOFMONTH", 11, 1, 1) {
+			dayFunction = new DayFunction();
+		}
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			var result = dayFunction.Evaluate(context, args);
+			return result;
+		}
+	}
+}

@@ -1,0 +1,18 @@
+// FLOOR: the largest integer not greater than a number.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class FloorFunction : ScalarFunction {
+		public FloorFunction() : base("FLOOR", 8, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			if (IsNull(args[0])) {
+				return null;
+			}
+			double x = ValueConverter.GetValueAsDouble(args[0], 0);
+			return Math.Floor(x);
+		}
+	}
+}

@@ -1,0 +1,18 @@
+// HOUR: the hour (0-23) of a date.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class HourFunction : ScalarFunction {
+		public HourFunction() : base("HOUR", 11, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			if (IsNull(args[0])) {
+				return null;
+			}
+			DateTimeValue date = ValueConverter.GetValueAsRSBDateTime(args[0], new DateTimeValue());
+			return date.GetHour();
+		}
+	}
+}

@@ -1,0 +1,17 @@
+// LOWER: text in lower case.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class LowerFunction : ScalarFunction {
+		public LowerFunction() : base("LOWER", 16, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			if (IsNull(args[0])) {
+				return null;
+			}
+			return ValueConverter.GetValueAsString(args[0], "").ToLowerInvariant();
+		}
+	}
+}

@@ -1,0 +1,18 @@
+// MONTHNAME: the name of the month of a date.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class MonthNameFunction : ScalarFunction {
+		public MonthNameFunction() : base("MONTHNAME", 16, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			if (IsNull(args[0])) {
+				return null;
+			}
+			DateTimeValue date = ValueConverter.GetValueAsRSBDateTime(args[0], new DateTimeValue());
+			return date.Format("MMMM");
+		}
+	}
+}

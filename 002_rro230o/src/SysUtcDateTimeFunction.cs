@@ -1,0 +1,14 @@
+// SYSUTCDATETIME: the current UTC date and time.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class SysUtcDateTimeFunction : ScalarFunction {
+		public SysUtcDateTimeFunction() : base("SYSUTCDATETIME", 6, 0, 0) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			return new DateTimeValue(DateTime.UtcNow);
+		}
+	}
+}

@@ -1,8 +1,0 @@
-// LTRIM: text without leading spaces (or the characters given as second argument).
-namespace rro230o {
-	class Taa : TrimFunction {
-		public Taa() : base("LTRIM") { }
-
-		protected override string Cut(string text, char[] characters) { return text.TrimStart(characters); }
-	}
-}

@@ -1,8 +1,0 @@
-// RTRIM: text without trailing spaces (or the characters given as second argument).
-namespace rro230o {
-	class TiW : TrimFunction {
-		public TiW() : base("RTRIM") { }
-
-		protected override string Cut(string text, char[] characters) { return text.TrimEnd(characters); }
-	}
-}

@@ -1,0 +1,17 @@
+// UPPER: text in upper case.
+namespace rro230o {
+	using System;
+	using EvdeFen.Sql;
+
+	class UpperFunction : ScalarFunction {
+		public UpperFunction() : base("UPPER", 16, 1, 1) { }
+
+		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
+			CheckArgumentCount(args);
+			if (IsNull(args[0])) {
+				return null;
+			}
+			return ValueConverter.GetValueAsString(args[0], "").ToUpperInvariant();
+		}
+	}
+}
