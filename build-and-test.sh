@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 dotnet build RssProvider.csproj -nologo -v q
 dotnet build examples/Example.csproj -nologo -v q
 dotnet build examples/DesignHost/DesignHost.csproj -nologo -v q
-dotnet build 001_MibeNia/MibeNia.csproj -nologo -v q
+dotnet build MibeNia/MibeNia.csproj -nologo -v q
 dotnet build tests/Tests.csproj -nologo -v q
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)

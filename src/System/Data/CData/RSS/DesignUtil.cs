@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
-using System.Data;
-using System.Data.Common;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
 using System.Reflection;

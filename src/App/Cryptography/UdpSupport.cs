@@ -2,7 +2,6 @@
 // and BaseConnection: UdpSocketComponent seen under the names QuicConnection and InitialPacketRouter use.
 using System;
 using System.Collections;
-using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 

@@ -2,11 +2,8 @@ using System;
 using System.Net;
 using System.IO;
 using System.Net.Sockets;
-using System.Security;
 using System.Threading;
-using System.Diagnostics;
 using System.Collections.Generic;
-using System.Security.Permissions;
 using System.Text;
 
 namespace App.Cryptography

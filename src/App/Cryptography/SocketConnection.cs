@@ -1,12 +1,5 @@
 using System;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Data.CData.RSS;
-using System.Data.Common;
-using System.Resources;
 
 namespace App.Cryptography {
 #region SocketConnection class

@@ -2,7 +2,6 @@
 // X.509 field readers its subclasses use, and the store interfaces and records CertificateManager works with.
 using System;
 using System.IO;
-using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Pkcs;

@@ -1,7 +1,6 @@
 // The other half of Ed448Core: arithmetic in GF(p), p = 2^448 - 2^224 - 1, the X448 ladder (RFC 7748), the
 // curve's constants (RFC 8032 5.2), the point types and the tables built from the base point on first use.
 using System;
-using System.Security.Cryptography;
 
 namespace App.Cryptography
 {

@@ -3,9 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 
 namespace App.Cryptography {
 #region ListenerBase class

@@ -1,6 +1,5 @@
 using System;
 
-using EvdeFen;
 using EvdeFen.Sql;
 
 namespace rro230o

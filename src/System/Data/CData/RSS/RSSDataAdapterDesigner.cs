@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.ComponentModel.Design;
-using System.Data;
 using System.Windows.Forms;
 
 namespace System.Data.CData.RSS {

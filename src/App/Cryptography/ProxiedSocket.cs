@@ -1,4 +1,3 @@
-using nsoftware.Sys.Internal.Public;
 
 namespace App.Cryptography {
 	internal class ProxiedSocket : ServerContext, IConnectionSink {

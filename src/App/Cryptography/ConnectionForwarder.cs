@@ -1,8 +1,4 @@
 using System;
-using System.Windows.Forms;
-using Microsoft.VisualStudio.Data.Services;
-using System.Data.Common;
-using System.Windows.Forms.Design;
 namespace App.Cryptography {
   internal sealed class ConnectionForwarder : QuicConnection {
     private ConnectionHandler handler;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.ComponentModel.Design;
-using System.Data;
 using System.Data.Common;
 
 namespace System.Data.CData.RSS {

@@ -1,11 +1,6 @@
 using System; 
 using System.Security.Cryptography; 
-using System.Windows.Forms; 
 using System.Globalization;
-using System.Security.AccessControl; 
-using System.Security.Principal; 
-using Microsoft.Win32; 
-using App.Cryptography;
 
 namespace App.Cryptography
 {

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
-using System.Drawing.Design;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
-using System.Windows.Forms.Design;
 
 namespace App.Cryptography
 {

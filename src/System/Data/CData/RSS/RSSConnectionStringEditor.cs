@@ -1,13 +1,6 @@
-using System.Data.CData.RSS;
-using System.ComponentModel;
-using System.Data;
-using System.Data.Common;
-using System.Drawing;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using System.Reflection;
 
-using App.Cryptography;
 
 
 

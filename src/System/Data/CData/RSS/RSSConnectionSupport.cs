@@ -3,7 +3,6 @@ using Microsoft.VisualStudio.Data.Framework.AdoDotNet;
 using Microsoft.VisualStudio.Data.Services.SupportEntities;
 using System.Collections.Generic;
 using System;
-using System.Data;
 
 namespace System.Data.CData.RSS {
 
