@@ -13,8 +13,7 @@ internal sealed class ConstantColumnNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement);
     }
 }
 }

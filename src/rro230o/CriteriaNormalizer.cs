@@ -20,8 +20,7 @@ internal sealed class CriteriaNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement);
     }
 }
 }

@@ -21,8 +21,7 @@ internal sealed class CriteriaWithNotNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement);
     }
 }
 }

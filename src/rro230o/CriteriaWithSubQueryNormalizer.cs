@@ -16,8 +16,7 @@ internal sealed class CriteriaWithSubQueryNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement);
     }
 }
 }

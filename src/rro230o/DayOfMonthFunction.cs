@@ -11,8 +11,7 @@ namespace rro230o {
 			dayFunction = new DayFunction();
 		}
 		public override object Evaluate(FunctionEvaluationContext context, object[] args) {
-			var result = dayFunction.Evaluate(context, args);
-			return result;
+			return dayFunction.Evaluate(context, args);
 		}
 	}
 }

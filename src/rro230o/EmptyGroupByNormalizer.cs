@@ -12,8 +12,7 @@ internal sealed class EmptyGroupByNormalizer : StatementNormalizer {
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
         // Applies only to a valid query whose GROUP BY exists and has exactly one entry.
-        bool result = StatementNormalizer.IsValidQuery(statement) && ((EvdeFen.Sql.SqlQueryStatement)statement).GetGroupBy() != null && ((EvdeFen.Sql.SqlQueryStatement)statement).GetGroupBy().Size() == 1;
-        return result;
+        return StatementNormalizer.IsValidQuery(statement) && ((EvdeFen.Sql.SqlQueryStatement)statement).GetGroupBy() != null && ((EvdeFen.Sql.SqlQueryStatement)statement).GetGroupBy().Size() == 1;
     }
 }
 }

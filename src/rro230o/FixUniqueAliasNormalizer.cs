@@ -18,8 +18,7 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement);
     }
     
     /// <summary>
@@ -41,7 +40,7 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
 
     /// <summary>
     /// Columns are visited from last to first, and each is compared with all other columns,
-    /// including ones already renamed. For example, if StringHelper.Y matches only equal aliases, three
+    /// including ones already renamed. For example, if StringHelper.EqualsIgnoreCase matches only equal aliases, three
     /// columns aliased "a" with no table become "a", "a1", "a2": the last one counts 2 matches, the
     /// middle one counts 1 because "a2" no longer matches, and the first counts none.
     /// </summary>

@@ -5,7 +5,7 @@ namespace rro230o {
 	class FunctionRegistry {
 		private static ComparerMap<string, IFunction> functions;
 
-		// The type initializer fills the registry once, before any thread's call to B can see it.
+		// The type initializer fills the registry once, before any thread's call to GetFunctions can see it.
 		static FunctionRegistry() { GetFunctions(); }
 	
 		public static ComparerMap<string, IFunction> GetFunctions() {

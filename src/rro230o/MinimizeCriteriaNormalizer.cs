@@ -26,8 +26,7 @@ internal sealed class MinimizeCriteriaNormalizer : StatementNormalizer {
     }
 
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = StatementNormalizer.IsValidQuery(statement) || StatementNormalizer.IsValidModification(statement);
-        return result;
+        return StatementNormalizer.IsValidQuery(statement) || StatementNormalizer.IsValidModification(statement);
     }
 }
 }

@@ -19,8 +19,7 @@ internal sealed class OperationExpressionNormalizer : StatementNormalizer {
     /// table.
     /// </summary>
     protected internal override bool CanApply(EvdeFen.Sql.SqlStatement statement) {
-        bool result = (statement is EvdeFen.Sql.SqlQueryStatement) || (statement is EvdeFen.Sql.SqlUpdateStatement);
-        return result;
+        return (statement is EvdeFen.Sql.SqlQueryStatement) || (statement is EvdeFen.Sql.SqlUpdateStatement);
     }
 }
 }

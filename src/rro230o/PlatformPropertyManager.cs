@@ -1,4 +1,4 @@
-// PlatformPropertyManager: the connection-property manager of a platform; one field per builder property, and the factory A.
+// PlatformPropertyManager: the connection-property manager of a platform; one field per builder property, and the factory ForPlatform.
 using System;
 using System.Collections.Generic;
 

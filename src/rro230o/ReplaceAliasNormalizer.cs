@@ -18,7 +18,7 @@ namespace rro230o {
 			foreach (string pair in pairs.Split(',')) names[pair.Split('=')[0]] = pair.Split('=')[1];
 		}
 
-		/// <summary>H: the synonyms of the core SQL functions; R: those and the common vendor ones.</summary>
+		/// <summary>Core: the synonyms of the core SQL functions; Full: those and the common vendor ones.</summary>
 		internal static readonly FunctionSynonyms Core = new FunctionSynonyms("CHARACTER_LENGTH=CHAR_LENGTH,LCASE=LOWER,UCASE=UPPER,SUBSTR=SUBSTRING");
 		internal static readonly FunctionSynonyms Full = new FunctionSynonyms("CHARACTER_LENGTH=CHAR_LENGTH,LCASE=LOWER,UCASE=UPPER,SUBSTR=SUBSTRING,LENGTH=LEN,NOW=GETDATE,SYSDATE=GETDATE,POW=POWER,CURDATE=CURRENT_DATE,CURTIME=CURRENT_TIME,UTC_TIMESTAMP=GETUTCDATE");
 

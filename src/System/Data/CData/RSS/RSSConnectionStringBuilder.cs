@@ -97,8 +97,7 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 					ret.Add(keywordStr, UndocumentedProperties[keywordStr]);
 				}
 			}
-			string connectStr = ret.GetConnectionString();
-			return connectStr;
+			return ret.GetConnectionString();
 		}
 		set
 		{
@@ -113,7 +112,7 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 				ConnectionStringReader reader = new ConnectionStringReader(value);
 				ConnectionStringWriter writer = new ConnectionStringWriter();
 				ConnectionStringPair pair;
-				// Pairs are read one at a time until R returns null. Each is re-added in the order
+				// Pairs are read one at a time until ReadPair returns null. Each is re-added in the order
 				// read, and the rebuilt string is what the base class stores.
 				while((pair = reader.ReadPair()) != null)
 				{
@@ -137,14 +136,13 @@ public class RSSConnectionStringBuilder : DbConnectionStringBuilder
 [TypeConverter(typeof(System.Data.CData.RSS.RSSConnectionStringBuilderConverter))]
 public string AuthScheme
 {
-	// Every typed property follows the same pattern. The getter reads from the manager and casts
-	// to the declared type. The setter writes to the manager first, then mirrors the value into
+	// Every typed property follows the same pattern. The getter returns the manager field of
+	// the declared type. The setter writes to the manager first, then mirrors the value into
 	// the base dictionary under the DisplayName text, so that name and the key passed to SetValue
 	// must stay identical.
 	get
 	{
-		string v = (string)PropertyManagerInternal.AuthScheme;
-		return v;
+		return PropertyManagerInternal.AuthScheme;
 	}
 	set
 	{
@@ -166,8 +164,7 @@ public string AuthToken
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.AuthToken;
-		return v;
+		return PropertyManagerInternal.AuthToken;
 	}
 	set
 	{
@@ -189,8 +186,7 @@ public bool AutoCache
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.AutoCache;
-		return v;
+		return PropertyManagerInternal.AutoCache;
 	}
 	set
 	{
@@ -212,8 +208,7 @@ public int BatchSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.BatchSize;
-		return v;
+		return PropertyManagerInternal.BatchSize;
 	}
 	set
 	{
@@ -235,8 +230,7 @@ public string BrowsableSchemas
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.BrowsableSchemas;
-		return v;
+		return PropertyManagerInternal.BrowsableSchemas;
 	}
 	set
 	{
@@ -258,8 +252,7 @@ public string CacheConnection
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.CacheConnection;
-		return v;
+		return PropertyManagerInternal.CacheConnection;
 	}
 	set
 	{
@@ -282,8 +275,7 @@ public string CacheLocation
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.CacheLocation;
-		return v;
+		return PropertyManagerInternal.CacheLocation;
 	}
 	set
 	{
@@ -305,8 +297,7 @@ public bool CacheMetadata
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.CacheMetadata;
-		return v;
+		return PropertyManagerInternal.CacheMetadata;
 	}
 	set
 	{
@@ -328,8 +319,7 @@ public string CacheProvider
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.CacheProvider;
-		return v;
+		return PropertyManagerInternal.CacheProvider;
 	}
 	set
 	{
@@ -351,8 +341,7 @@ public int CacheTolerance
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.CacheTolerance;
-		return v;
+		return PropertyManagerInternal.CacheTolerance;
 	}
 	set
 	{
@@ -374,8 +363,7 @@ public int ConnectionLifeTime
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.ConnectionLifeTime;
-		return v;
+		return PropertyManagerInternal.ConnectionLifeTime;
 	}
 	set
 	{
@@ -398,8 +386,7 @@ public string FirewallPassword
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.FirewallPassword;
-		return v;
+		return PropertyManagerInternal.FirewallPassword;
 	}
 	set
 	{
@@ -421,8 +408,7 @@ public int FirewallPort
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.FirewallPort;
-		return v;
+		return PropertyManagerInternal.FirewallPort;
 	}
 	set
 	{
@@ -444,8 +430,7 @@ public string FirewallServer
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.FirewallServer;
-		return v;
+		return PropertyManagerInternal.FirewallServer;
 	}
 	set
 	{
@@ -469,8 +454,7 @@ public string FirewallType
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.FirewallType;
-		return v;
+		return PropertyManagerInternal.FirewallType;
 	}
 	set
 	{
@@ -492,8 +476,7 @@ public string FirewallUser
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.FirewallUser;
-		return v;
+		return PropertyManagerInternal.FirewallUser;
 	}
 	set
 	{
@@ -517,8 +500,7 @@ public string Format
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Format;
-		return v;
+		return PropertyManagerInternal.Format;
 	}
 	set
 	{
@@ -542,8 +524,7 @@ public string GenerateSchemaFiles
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.GenerateSchemaFiles;
-		return v;
+		return PropertyManagerInternal.GenerateSchemaFiles;
 	}
 	set
 	{
@@ -566,8 +547,7 @@ public string Location
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Location;
-		return v;
+		return PropertyManagerInternal.Location;
 	}
 	set
 	{
@@ -590,8 +570,7 @@ public string Logfile
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Logfile;
-		return v;
+		return PropertyManagerInternal.Logfile;
 	}
 	set
 	{
@@ -613,8 +592,7 @@ public string LogModules
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.LogModules;
-		return v;
+		return PropertyManagerInternal.LogModules;
 	}
 	set
 	{
@@ -636,8 +614,7 @@ public int MaxLogFileCount
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.MaxLogFileCount;
-		return v;
+		return PropertyManagerInternal.MaxLogFileCount;
 	}
 	set
 	{
@@ -659,8 +636,7 @@ public string MaxLogFileSize
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.MaxLogFileSize;
-		return v;
+		return PropertyManagerInternal.MaxLogFileSize;
 	}
 	set
 	{
@@ -682,8 +658,7 @@ public int MaxRows
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.MaxRows;
-		return v;
+		return PropertyManagerInternal.MaxRows;
 	}
 	set
 	{
@@ -705,8 +680,7 @@ public bool Offline
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.Offline;
-		return v;
+		return PropertyManagerInternal.Offline;
 	}
 	set
 	{
@@ -728,8 +702,7 @@ public string Other
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Other;
-		return v;
+		return PropertyManagerInternal.Other;
 	}
 	set
 	{
@@ -751,8 +724,7 @@ public int PoolIdleTimeout
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.PoolIdleTimeout;
-		return v;
+		return PropertyManagerInternal.PoolIdleTimeout;
 	}
 	set
 	{
@@ -774,8 +746,7 @@ public int PoolMaxSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.PoolMaxSize;
-		return v;
+		return PropertyManagerInternal.PoolMaxSize;
 	}
 	set
 	{
@@ -797,8 +768,7 @@ public int PoolMinSize
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.PoolMinSize;
-		return v;
+		return PropertyManagerInternal.PoolMinSize;
 	}
 	set
 	{
@@ -820,8 +790,7 @@ public int PoolWaitTime
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.PoolWaitTime;
-		return v;
+		return PropertyManagerInternal.PoolWaitTime;
 	}
 	set
 	{
@@ -845,8 +814,7 @@ public string ProxyAuthScheme
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxyAuthScheme;
-		return v;
+		return PropertyManagerInternal.ProxyAuthScheme;
 	}
 	set
 	{
@@ -868,8 +836,7 @@ public bool ProxyAutoDetect
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.ProxyAutoDetect;
-		return v;
+		return PropertyManagerInternal.ProxyAutoDetect;
 	}
 	set
 	{
@@ -891,8 +858,7 @@ public string ProxyExceptions
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxyExceptions;
-		return v;
+		return PropertyManagerInternal.ProxyExceptions;
 	}
 	set
 	{
@@ -915,8 +881,7 @@ public string ProxyPassword
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxyPassword;
-		return v;
+		return PropertyManagerInternal.ProxyPassword;
 	}
 	set
 	{
@@ -938,8 +903,7 @@ public int ProxyPort
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.ProxyPort;
-		return v;
+		return PropertyManagerInternal.ProxyPort;
 	}
 	set
 	{
@@ -961,8 +925,7 @@ public string ProxyServer
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxyServer;
-		return v;
+		return PropertyManagerInternal.ProxyServer;
 	}
 	set
 	{
@@ -986,8 +949,7 @@ public string ProxySSLType
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxySSLType;
-		return v;
+		return PropertyManagerInternal.ProxySSLType;
 	}
 	set
 	{
@@ -1009,8 +971,7 @@ public string ProxyUser
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.ProxyUser;
-		return v;
+		return PropertyManagerInternal.ProxyUser;
 	}
 	set
 	{
@@ -1032,8 +993,7 @@ public string PseudoColumns
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.PseudoColumns;
-		return v;
+		return PropertyManagerInternal.PseudoColumns;
 	}
 	set
 	{
@@ -1079,8 +1039,7 @@ public string SSLServerCert
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.SSLServerCert;
-		return v;
+		return PropertyManagerInternal.SSLServerCert;
 	}
 	set
 	{
@@ -1102,8 +1061,7 @@ public string Tables
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Tables;
-		return v;
+		return PropertyManagerInternal.Tables;
 	}
 	set
 	{
@@ -1125,8 +1083,7 @@ public int Timeout
 {
 	get
 	{
-		int v = (int)PropertyManagerInternal.Timeout;
-		return v;
+		return PropertyManagerInternal.Timeout;
 	}
 	set
 	{
@@ -1150,8 +1107,7 @@ public string URI
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.URI;
-		return v;
+		return PropertyManagerInternal.URI;
 	}
 	set
 	{
@@ -1173,8 +1129,7 @@ public bool UseConnectionPooling
 {
 	get
 	{
-		bool v = (bool)PropertyManagerInternal.UseConnectionPooling;
-		return v;
+		return PropertyManagerInternal.UseConnectionPooling;
 	}
 	set
 	{
@@ -1196,8 +1151,7 @@ public string UserDefinedViews
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.UserDefinedViews;
-		return v;
+		return PropertyManagerInternal.UserDefinedViews;
 	}
 	set
 	{
@@ -1219,8 +1173,7 @@ public string Verbosity
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Verbosity;
-		return v;
+		return PropertyManagerInternal.Verbosity;
 	}
 	set
 	{
@@ -1242,8 +1195,7 @@ public string Views
 {
 	get
 	{
-		string v = (string)PropertyManagerInternal.Views;
-		return v;
+		return PropertyManagerInternal.Views;
 	}
 	set
 	{
@@ -1306,8 +1258,7 @@ public string Views
 				List<string> validKeyWordList = PropertyManagerInternal.GetPropertyNames();
 				_validKeyWords = new ReadOnlyCollection<string>(validKeyWordList.ToArray());
 			}
-			ICollection collection = _validKeyWords;
-			return collection;
+			return _validKeyWords;
 		}
 	}
 	
@@ -1384,8 +1335,7 @@ public string Views
 			}
 		}
 
-		string ret = platform;
-		return ret;
+		return platform;
 	}
 	#endregion
 	
@@ -1397,8 +1347,7 @@ public string Views
 	private Exception InvalidKeyword(string keyword)
 	{
 		string exceptionMessage = EngineErrors.Format("Keyword not supported: '{0}'", new object[] { keyword });
-		Exception ret = new ArgumentException(exceptionMessage);
-		return ret;
+		return new ArgumentException(exceptionMessage);
 	}
 	#endregion
 	
@@ -1632,8 +1581,7 @@ public string Views
 			"validatestoredprocedureparameters",
 			"webservertimeout"
 		};
-		List<string> ret = new List<string>((string[])array);
-		return ret;
+		return new List<string>(array);
 	}
 	
 	#region SetterHelpers
