@@ -169,7 +169,7 @@ namespace App.Cryptography {
 			key.Private = parameters;
 		}
 
-		/// <summary>The key for the key provider asked for (n of the store); BouncyCastle's serves every provider here.</summary>
+		/// <summary>The key for the key provider asked for (KeyProvider of the store); BouncyCastle's serves every provider here.</summary>
 		internal static NamedKeyPair ForProvider(NamedKeyPair key, int provider) {
 			return key;
 		}
@@ -245,7 +245,7 @@ namespace App.Cryptography {
 		}
 
 		static readonly string[] UsageNames = { "digitalSignature", "nonRepudiation", "keyEncipherment", "dataEncipherment", "keyAgreement", "keyCertSign", "cRLSign", "encipherOnly", "decipherOnly" };
-		/// <summary>The flag of each usage name: the KeyUsage writable string's first octet in bits 0-7, its second in 8-15.</summary>
+		/// <summary>The flag of each usage name: the KeyUsage bit string's first octet in bits 0-7, its second in 8-15.</summary>
 		internal static readonly int[] UsageFlags = { 0x80, 0x40, 0x20, 0x10, 0x08, 0x04, 0x02, 0x01, 0x8000 };
 
 		/// <summary>The KeyUsage bits as one int (0x80 digitalSignature … 0x8000 decipherOnly); 0 without the extension.</summary>

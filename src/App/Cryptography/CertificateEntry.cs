@@ -22,36 +22,30 @@ namespace App.Cryptography
 
 		public string GetMd5Thumbprint()
 		{
-		 string result;
 		 // An empty string means not yet computed; with no certificate the cache stays empty.
 		 if (Md5Cache.Length == 0 && Certificate != null)
 		 {
 		  Md5Cache = CertificateChecker.Thumbprint("MD5", Certificate.GetEncoded());
 		 }
-		 result = Md5Cache;
-		 return result;
+		 return Md5Cache;
 		}
 
 		public string GetSha1Thumbprint()
 		{
-		 string result;
 		 if (Sha1Cache.Length == 0 && Certificate != null)
 		 {
 		  Sha1Cache = CertificateChecker.Thumbprint("SHA1", Certificate.GetEncoded());
 		 }
-		 result = Sha1Cache;
-		 return result;
+		 return Sha1Cache;
 		}
 
 		public string GetSha256Thumbprint()
 		{
-		 string result;
 		 if (Sha256Cache.Length == 0 && Certificate != null)
 		 {
 		  Sha256Cache = CertificateChecker.Thumbprint("SHA256", Certificate.GetEncoded());
 		 }
-		 result = Sha256Cache;
-		 return result;
+		 return Sha256Cache;
 		}
 
 		public CertificateEntry()

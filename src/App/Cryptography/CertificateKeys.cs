@@ -124,7 +124,7 @@ namespace App.Cryptography {
 		internal void SetCritical(bool value) { critical = value; }
 	}
 
-	/// <summary>A BIT STRING of named bits: ParseValue the bytes, Encode() its DER (trailing zero bits left out).</summary>
+	/// <summary>A BIT STRING of named bits: Value the bytes, Encode() its DER (trailing zero bits left out).</summary>
 	sealed class DerBitString {
 		internal byte[] Value = ConnectionBase.EmptyBytes;
 		internal byte[] Encode() {
@@ -139,8 +139,8 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>
-	/// The PKCS#12 key derivation (RFC 7292 B.2, BouncyCastle's generator): S salt, x hash name, L password; x(iterations, n) gives key bytes,
-	/// C(iterations, n) IV bytes. The password is a BMPString with its NUL terminator ("" the terminator alone); "\0"
+	/// The PKCS#12 key derivation (RFC 7292 B.2, BouncyCastle's generator): SetSalt the salt, SetHashName the hash name, SetPassword the password; DeriveKey(iterations, n) gives key bytes,
+	/// DeriveIv(iterations, n) IV bytes. The password is a BMPString with its NUL terminator ("" the terminator alone); "\0"
 	/// stands for no password at all (no bytes), the other form an empty password takes in PFX files.
 	/// </summary>
 	sealed class KeyDerivator {

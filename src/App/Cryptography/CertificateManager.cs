@@ -52,8 +52,7 @@ private sealed class StoreCacheEntry{
 	public StoreCacheEntry() { }
 }
 internal bool CanUseNativeStore(){
-	bool result = ConnectionBase.IsWindows() && ConnectionBase.UseNativeApi && !ManagedMode;
-	return result;
+	return ConnectionBase.IsWindows() && ConnectionBase.UseNativeApi && !ManagedMode;
 }
 /// <summary>
 /// The delegate is held in a field so it outlives the native enumeration call that invokes it.
@@ -95,22 +94,19 @@ internal void SetStorePassword(string value){
 	storePassword = value;
 }
 internal int ValidityDays(){
-	int result = validityDays;
-	return result;
+	return validityDays;
 }
 internal void SetValidityDays(int value){
 	validityDays = value;
 }
 internal int KeyLength(){
-	int result = keyLength;
-	return result;
+	return keyLength;
 }
 internal void SetKeyLength(int value){
 	keyLength = value;
 }
 internal int KeyType(){
-	int result = keyType;
-	return result;
+	return keyType;
 }
 internal void SetKeyType(int value){
 	// Only key types 1 and 2 are accepted. Any other value throws and leaves the current type
@@ -121,8 +117,7 @@ internal void SetKeyType(int value){
 	keyType = value;
 }
 internal string CryptoProvider(){
-	string result = cryptoProvider;
-	return result;
+	return cryptoProvider;
 }
 internal void SetCryptoProvider(string value){
 	cryptoProvider = value;
@@ -138,15 +133,13 @@ internal void SetSignatureAlgorithm(string value){
 	signatureAlgorithm = (value != null) ? value : "";
 }
 internal string SignatureAlgorithm(){
-	string result = signatureAlgorithm;
-	return result;
+	return signatureAlgorithm;
 }
 internal void SetPublicKeyAlgorithm(string value){
 	publicKeyAlgorithm = (value != null) ? value : "";
 }
 internal string PublicKeyAlgorithm(){
-	string result = publicKeyAlgorithm;
-	return result;
+	return publicKeyAlgorithm;
 }
 internal void SetCaFilePaths(string value){
 	caFilePaths = value;
@@ -260,7 +253,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		} else {
 			byte[] encoded = null;
 			// A usage value of 0 stores null, which removes the key usage extension. Any other
-			// value is encoded in two bytes as a DER writable string.
+			// value is encoded in two bytes as a DER bit string.
 			if (setting.IntValue() != 0) {
 				DerBitString bits = new DerBitString();
 				bits.Value = PacketUtil.IntToBytes(setting.IntValue(), 2);
@@ -731,12 +724,10 @@ internal void GetHandleInfo(ref int errorStatus, ref int infoStatus){
 	}
 }
 internal int EvaluateClientTrust(byte[][] chain){
-	int result = nsoftware.Sys.Internal.Public.CFLib.ClientTrustEvaluate(chain);
-	return result;
+	return nsoftware.Sys.Internal.Public.CFLib.ClientTrustEvaluate(chain);
 }
 internal bool IsTrustFrameworkAvailable(){
-	bool result = nsoftware.Sys.Internal.Public.CFLib.IsCFAvailable();
-	return result;
+	return nsoftware.Sys.Internal.Public.CFLib.IsCFAvailable();
 }
 internal string CheckCertificateStatus(){
 	if (certificate == null) {
@@ -844,7 +835,7 @@ internal string CheckCertificateStatus(){
 					"CA"
 				};
 			}
-			// Any chain member whose validity status is nonzero adds writable 1, independent of the
+			// Any chain member whose validity status is nonzero adds bit 1, independent of the
 			// store search below.
 			for (int i = 0; i < chain.Length; i++) {
 				if (chain[i].GetValidityStatus() != 0) {
@@ -904,8 +895,7 @@ internal string CheckCertificateStatus(){
 /// </summary>
 private bool OnStoreEnumerated(IntPtr storeName, uint flags, IntPtr storeInfo, IntPtr reserved, IntPtr argument){
 	WriteLine(Marshal.PtrToStringUni(storeName));
-	bool result = (base.LastError == null);
-	return result;
+	return base.LastError == null;
 }
 /// <summary>
 /// Statuses are written in hexadecimal. For example, status 33 appears as 21.

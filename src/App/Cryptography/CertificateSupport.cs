@@ -30,7 +30,7 @@ namespace App.Cryptography {
 		internal static string ToHex(byte[] data, int offset, int count) {
 			return ToHex(SubArray(data, offset, count));
 		}
-		/// <summary>The low length bytes of value, least significant first (so key usage flags become their writable string bytes).</summary>
+		/// <summary>The low length bytes of value, least significant first (so key usage flags become their bit string bytes).</summary>
 		internal static byte[] IntToBytes(int value, int length) {
 			byte[] bytes = new byte[length];
 			for (int i = 0; i < length; i++, value >>= 8)

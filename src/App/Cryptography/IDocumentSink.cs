@@ -1,8 +1,8 @@
-// Receiver of XmlTextParser's events; attributes of a start tag are read with GetAttributes() inside i().
+// Receiver of XmlTextParser's events; attributes of a start tag are read with GetAttributes() inside OnStartElement().
 namespace App.Cryptography {
 	interface IDocumentSink {
 		void OnText(string text); // character data, possibly in several pieces
-		void OnWhitespace(string text); // whitespace around markup, or a raw entity reference
+		void OnWhitespace(string text); // whitespace around markup
 		void OnComment(string text); // comment
 		void OnCData(string keyword, string text); // "<![keyword[text]]>", keyword "CDATA" for CDATA sections
 		void OnDirective(string text); // directive such as DOCTYPE

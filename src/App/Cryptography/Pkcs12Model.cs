@@ -1,11 +1,11 @@
 // The PKCS#12, PKCS#7, PKCS#8 and PKCS#1 structures Pkcs12Store and Pkcs7FileStore read, on BouncyCastle's ASN.1
-// types; each L(byte[]) parses its structure, and a fault in the encoding is error 446 like BerCodec's.
+// types; each Decode(byte[]) parses its structure, and a fault in the encoding is error 446 like BerCodec's.
 using System;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 
 namespace App.Cryptography {
-	/// <summary>One encoded value: C its content octets, Tag its tag number, K() its whole encoding.</summary>
+	/// <summary>One encoded value: Content its content octets, Tag its tag number, GetEncoding() its whole encoding.</summary>
 	sealed class Asn1Element {
 		internal byte[] Content = ConnectionBase.EmptyBytes;
 		internal int Tag;
@@ -48,7 +48,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>An AlgorithmIdentifier: i the algorithm, s its parameters (null when absent).</summary>
+	/// <summary>An AlgorithmIdentifier: Oid the algorithm, Parameters its parameters (null when absent).</summary>
 	sealed class AlgorithmId {
 		internal OidValue Oid = new OidValue();
 		internal Asn1Element Parameters;
@@ -64,12 +64,12 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A content whose kind is told by its class: x.</summary>
+	/// <summary>A content whose kind is told by its class: Value.</summary>
 	sealed class ContentValue {
 		internal object Value;
 	}
 
-	/// <summary>The attributes of a bag: c an ObjectList of Attribute.</summary>
+	/// <summary>The attributes of a bag: Items an ObjectList of Attribute.</summary>
 	sealed class AttributeSet {
 		internal ObjectList Items = new ObjectList();
 	}
@@ -85,7 +85,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A PKCS#9 bag attribute: w its type, Values its values.</summary>
+	/// <summary>A PKCS#9 bag attribute: Type its type, Values its values.</summary>
 	sealed class Attribute {
 		internal OidValue Type = new OidValue();
 		internal AttributeValues Values = new AttributeValues();
@@ -104,7 +104,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A PFX: f its authSafe content.</summary>
+	/// <summary>A PFX: AuthSafe its authSafe content.</summary>
 	sealed class AuthSafeReader {
 		internal ContentInfoReader AuthSafe;
 		internal void Decode(byte[] data) {
@@ -112,7 +112,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A PKCS#7 ContentInfo; g.x is DataContent, EncryptedDataContent (encrypted data) or SignedDataContent, else null.</summary>
+	/// <summary>A PKCS#7 ContentInfo; Content.Value is DataContent, EncryptedDataContent (encrypted data) or SignedDataContent, else null.</summary>
 	sealed class ContentInfoReader {
 		internal ContentValue Content = new ContentValue();
 		internal void Decode(byte[] data) {
@@ -145,23 +145,23 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>id-data: C the octets.</summary>
+	/// <summary>id-data: Octets the octets.</summary>
 	sealed class DataContent {
 		internal byte[] Octets = ConnectionBase.EmptyBytes;
 	}
 
-	/// <summary>The encrypted content of an EncryptedData: Algorithm the algorithm, p the encrypted octets.</summary>
+	/// <summary>The encrypted content of an EncryptedData: Algorithm the algorithm, EncryptedContent the encrypted octets.</summary>
 	sealed class EncryptedContentValue {
 		internal AlgorithmId Algorithm = new AlgorithmId();
 		internal OctetStringValue EncryptedContent = new OctetStringValue();
 	}
 
-	/// <summary>id-encryptedData: o its encrypted content.</summary>
+	/// <summary>id-encryptedData: EncryptedContentInfo its encrypted content.</summary>
 	sealed class EncryptedDataContent {
 		internal EncryptedContentValue EncryptedContentInfo = new EncryptedContentValue();
 	}
 
-	/// <summary>Parsed items in order: w() the count, L(i) the i-th.</summary>
+	/// <summary>Parsed items in order: GetCount() the count, ItemAt(i) the i-th.</summary>
 	class ItemList {
 		protected readonly ObjectList items = new ObjectList();
 		internal int GetCount() {
@@ -179,7 +179,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>id-signedData: o its certificate set.</summary>
+	/// <summary>id-signedData: Certificates its certificate set.</summary>
 	sealed class SignedDataContent {
 		internal CertificateSet Certificates = new CertificateSet();
 	}
@@ -202,7 +202,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A SafeBag: p.x is X509CertBag, EncryptedKeyBag or PlainKeyBag (null for other bags), w its attributes.</summary>
+	/// <summary>A SafeBag: BagValue.Value is X509CertBag, EncryptedKeyBag or PlainKeyBag (null for other bags), Attributes its attributes.</summary>
 	sealed class SafeBagItem {
 		internal ContentValue BagValue = new ContentValue();
 		internal AttributeSet Attributes = new AttributeSet();
@@ -240,19 +240,19 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A CertBag: w the certificate type, CertValue.x its OctetStringValue.</summary>
+	/// <summary>A CertBag: CertId the certificate type, CertValue.Value its OctetStringValue.</summary>
 	sealed class X509CertBag {
 		internal OidValue CertId = new OidValue();
 		internal ContentValue CertValue = new ContentValue();
 	}
 
-	/// <summary>A PKCS8ShroudedKeyBag: w the encryption algorithm, EncryptedData the encrypted PrivateKeyInfo.</summary>
+	/// <summary>A PKCS8ShroudedKeyBag: Algorithm the encryption algorithm, EncryptedData the encrypted PrivateKeyInfo.</summary>
 	sealed class EncryptedKeyBag {
 		internal AlgorithmId Algorithm = new AlgorithmId();
 		internal OctetStringValue EncryptedData = new OctetStringValue();
 	}
 
-	/// <summary>A PKCS#8 PrivateKeyInfo: w version, Algorithm algorithm, PrivateKey the private key octets, PublicKey the encoded [1] public key (or null).</summary>
+	/// <summary>A PKCS#8 PrivateKeyInfo: Version version, Algorithm algorithm, PrivateKey the private key octets, PublicKey the encoded [1] public key (or null).</summary>
 	class PrivateKeyInfo {
 		internal IntValue Version = new IntValue();
 		internal AlgorithmId Algorithm = new AlgorithmId();
@@ -280,7 +280,7 @@ namespace App.Cryptography {
 	sealed class PlainKeyBag : PrivateKeyInfo {
 	}
 
-	/// <summary>pkcs-12PbeParams: w the salt, Iterations the iteration count.</summary>
+	/// <summary>pkcs-12PbeParams: Salt the salt, Iterations the iteration count.</summary>
 	sealed class Pkcs12PbeParams {
 		internal OctetStringValue Salt = new OctetStringValue();
 		internal IntValue Iterations = new IntValue();
@@ -291,7 +291,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A PKCS#1 RSAPrivateKey: Modulus n, PublicExponent e, D d, J p, Prime2 q, r dp, F dq, B qinv.</summary>
+	/// <summary>A PKCS#1 RSAPrivateKey: Modulus n, PublicExponent e, PrivateExponent d, Prime1 p, Prime2 q, Exponent1 dp, Exponent2 dq, Coefficient qinv.</summary>
 	sealed class RsaKeyFields {
 		internal OctetStringValue Modulus, PublicExponent, PrivateExponent, Prime1, Prime2, Exponent1, Exponent2, Coefficient;
 		internal void Decode(byte[] data) {
@@ -310,7 +310,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>DSA domain parameters: w p, Q q, D g.</summary>
+	/// <summary>DSA domain parameters: P p, Q q, G g.</summary>
 	sealed class DsaKeyParams {
 		internal OctetStringValue P, Q, G;
 		internal void Decode(byte[] data) {
@@ -321,7 +321,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>A DSA private key: the INTEGER x as C.</summary>
+	/// <summary>A DSA private key: the INTEGER x as X.</summary>
 	sealed class DsaPrivateKey {
 		internal byte[] X = ConnectionBase.EmptyBytes;
 		internal void Decode(byte[] data) {
@@ -329,7 +329,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>An X.509 certificate as parsed: L parses the DER, w() gives it back.</summary>
+	/// <summary>An X.509 certificate as parsed: Decode parses the DER, GetEncoded() gives it back.</summary>
 	sealed class X509Cert {
 		byte[] encoded = ConnectionBase.EmptyBytes;
 		internal X509CertificateStructure Structure;

@@ -518,8 +518,7 @@ namespace App.Cryptography
 
 		public override bool HasPrivateKeyFor(string certId)
 		{
-			SafeBagEntry entry = FindKeyEntry(certId);
-			return entry != null;
+			return FindKeyEntry(certId) != null;
 		}
 
 		public override string GetFriendlyName(string id)

@@ -24,7 +24,7 @@ namespace App.Cryptography
 		{
 			string path;
             // Store type 11 means data holds a file name; the bytes are swapped for the file
-            // contents entries any PEM check.
+            // contents before any PEM check.
             if (storeType == 11)
             {
                 path = PacketUtil.Utf8String(data);
@@ -64,7 +64,7 @@ namespace App.Cryptography
 					throw new ErrorCodeException(0, "Cannot find '-----END PKCS7-----' in the P7B file.");
 				}
 				// stop is the index of the end marker, so step back one to reach the last body
-				// byte entries trimming line breaks.
+				// byte before trimming line breaks.
 				stop--;
 				while (stop >= 0 && (data[stop] == 13 || data[stop] == 10))
 				{
@@ -94,8 +94,7 @@ namespace App.Cryptography
                             text = text.Replace("\r", "").Replace("\n", "").Replace("\t", "").Replace(" ", "");
                             try
                             {
-                                byte[] decoded = PacketUtil.DecodeBase64(text);
-                                data = decoded;
+                                data = PacketUtil.DecodeBase64(text);
                             }
                             catch (Exception)
                             {
@@ -136,7 +135,7 @@ namespace App.Cryptography
 	    }
 
 		/// <summary>
-		/// Reorders the chain in place into a chain: the issuers found are put entries the first
+		/// Reorders the list in place into a chain: the issuers found are put before the first
 		/// entry, and then the certificates it issued are put after it. Entries that link to
 		/// neither end follow the chain in their order.
 		/// </summary>
@@ -189,8 +188,8 @@ namespace App.Cryptography
 		}
 
 		/// <summary>
-		/// Removes and returns the first entry in chain that links to x. When findIssuer is true it
-		/// looks for x's issuer, otherwise for a certificate x issued. Returns null when nothing
+		/// Removes and returns the first entry in list that links to entry. When findIssuer is true it
+		/// looks for entry's issuer, otherwise for a certificate entry issued. Returns null when nothing
 		/// matches.
 		/// </summary>
 		private CertificateEntry TakeLinkedCertificate(CertificateEntry entry, ObjectList list, bool findIssuer)
@@ -301,7 +300,7 @@ namespace App.Cryptography
 			{
 				throw new ErrorCodeException(272, "Cannot find specified certificate.");
 			}
-			// The chosen certificate's subject and a property of the current are kept in the
+			// The chosen certificate's subject and a property of the result are kept in the
 			// store's state for later calls.
 			SelectedThumbprint = result.GetSha1();
 			return result;

@@ -74,8 +74,8 @@ namespace App.Cryptography {
 	}
 
 	/// <summary>
-	/// A store of certificates: F password, s source (bytes or file name), X store type, Entries the CertificateEntry list,
-	/// SelectedSubject the selected subject, SelectedThumbprint the selected SHA-1 thumbprint, n the key provider asked for. Store types 2/3 go to
+	/// A store of certificates: Password the password, SourceData the source (bytes or file name), StoreType the store type, Entries the CertificateEntry list,
+	/// SelectedSubject the selected subject, SelectedThumbprint the selected SHA-1 thumbprint, KeyProvider the key provider asked for. Store types 2/3 go to
 	/// LoadPkcs12, 11/12 to LoadPkcs7, the others to the PEM/DER reader here (even types from 6 on name a file).
 	/// </summary>
 	class PkcsStoreBase : IKeyStore, IDisposable {

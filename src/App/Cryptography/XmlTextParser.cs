@@ -16,8 +16,8 @@ namespace App.Cryptography {
 		int entityEnd;
 		int elementStart;
 		/// <summary>
-		/// Builds the shared character-class writable table, indexed by UTF-16 code unit. Bit 1 marks
-		/// whitespace, writable 2 marks characters that may start a name, and writable 4 marks characters
+		/// Builds the shared character-class bit table, indexed by UTF-16 code unit. Bit 1 marks
+		/// whitespace, bit 2 marks characters that may start a name, and bit 4 marks characters
 		/// allowed inside a name, as the scanner's checks use them. Name-start entries get 6 so
 		/// they also count as name characters.
 		/// </summary>
@@ -239,8 +239,8 @@ namespace App.Cryptography {
 			stringOptions=value;
 		}
 		/// <summary>
-		/// Takes "uri:uri". While elements are open it fills the URI into names that have this
-		/// uri and no URI yet. Otherwise it adds the declaration to the scope. Text without ':'
+		/// Takes "prefix:uri". While elements are open it fills the URI into names that have this
+		/// prefix and no URI yet. Otherwise it adds the declaration to the scope. Text without ':'
 		/// is ignored.
 		/// </summary>
 		public void DeclareCustomNamespace(string value) {
@@ -296,8 +296,7 @@ namespace App.Cryptography {
 			return InputBuffer.ToString(tokenStart, tokenEnd-tokenStart);
 		}
 		public string GetBufferRange(int start, int end) {
-			string text=InputBuffer.ToString(start, end-start);
-			return text;
+			return InputBuffer.ToString(start, end-start);
 		}
 		void Initialize() {
 			OpenElements=new ObjectList();
@@ -563,8 +562,7 @@ namespace App.Cryptography {
 			return this.GetSlice(CurrentNode.ContentStart, CurrentNode.ContentEnd);
 		}
 		public string GetSlice(int start, int end) {
-			string text=InputBuffer.ToString(start, end-start);
-			return text;
+			return InputBuffer.ToString(start, end-start);
 		}
 		public string GetCurrentNodeText() {
 			if(CurrentNode==null)
@@ -652,8 +650,8 @@ namespace App.Cryptography {
 			textStart=textEnd;
 		}
 		/// <summary>
-		/// Sends pending text from textStart to textEnd. Mode 0 sends it as text and mode 1 as an
-		/// entity reference. Mode 2 sends trailing whitespace separately through NotifyWhitespace,
+		/// Sends pending text from textStart to textEnd. Mode 0 sends it as text and mode 1 as
+		/// whitespace. Mode 2 sends trailing whitespace separately through NotifyWhitespace,
 		/// unless whitespace is preserved. Mode 3 holds back trailing whitespace and leaves
 		/// textStart at it, so the next flush still includes it.
 		/// </summary>
@@ -760,8 +758,7 @@ namespace App.Cryptography {
 				string name=GetBufferRange(entityStart, entityEnd);
 				this.ExpandCustomEntity(name, result);
 			}
-			string text=result.GetText();
-			return text;
+			return result.GetText();
 		}
 		void EndElementName() {
 			elementName=nameTable.Intern(InputBuffer, tokenStart, tokenEnd);
@@ -778,7 +775,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>
 		/// In strict mode an xmlns or xmlns:p attribute declares a namespace rather than being
-		/// stored. Attributes already read on this tag that use that uri get the URI filled in
+		/// stored. Attributes already read on this tag that use that prefix get the URI filled in
 		/// afterwards, so declaration order within a tag does not matter.
 		/// </summary>
 		void EndAttribute() {
@@ -803,7 +800,7 @@ namespace App.Cryptography {
 					NotifyAttribute(this.attributeName, this.GetValueOrBuffer());
 				else {
 					QualifiedName name=null;
-					// A uri that cannot be resolved still keeps the attribute under its
+					// A prefix that cannot be resolved still keeps the attribute under its
 					// unqualified name.
 					try {
 						name=QualifyAttributeName(this.attributeName);
@@ -1002,11 +999,10 @@ namespace App.Cryptography {
 				prefix="";
 			}
 			string uri=this.LookupElementNamespace(prefix);
-			QualifiedName qualified=new QualifiedName(prefix, localName, uri, name);
-			return qualified;
+			return new QualifiedName(prefix, localName, uri, name);
 		}
 		/// <summary>
-		/// An unknown uri gives error 202. With IgnoreBadElementPrefixes it is only reported to
+		/// An unknown prefix gives error 202. With IgnoreBadElementPrefixes it is only reported to
 		/// the listener and the URI is empty.
 		/// </summary>
 		string LookupElementNamespace(string prefix) {
@@ -1087,7 +1083,7 @@ namespace App.Cryptography {
 			int colon=name.IndexOf(':');
 			if(colon>0) {
 				prefix=PacketUtil.SubstringRange(name, 0, colon);
-				// The "xml" URI set here is overwritten by the lookup below, so an "xml:" uri
+				// The "xml" URI set here is overwritten by the lookup below, so an "xml:" prefix
 				// still has to be found in the scope.
 				if(prefix.Equals("xml")) {
 					uri="http://www.w3.org/XML/1998/namespace";
@@ -1095,8 +1091,7 @@ namespace App.Cryptography {
 				localName=PacketUtil.Tail(name, colon+1);
 			}
 			uri=LookupAttributeNamespace(prefix);
-			QualifiedName qualified=new QualifiedName(prefix, localName, uri, name);
-			return qualified;
+			return new QualifiedName(prefix, localName, uri, name);
 		}
 		/// <summary>
 		/// Drives the scanner over newly appended characters up to end, then lets the base class
@@ -1231,7 +1226,7 @@ namespace App.Cryptography {
 						}
 						break;
 					// Entity inside a single-quoted value. Text scanned before the '&' is moved
-					// into attributeValue first, so the final value is that uri followed by the
+					// into attributeValue first, so the final value is that prefix followed by the
 					// expansion.
 					case (16):
 						while(true) {

@@ -25,20 +25,17 @@ namespace System.Data.CData.RSS {
 
     public static Form GetDataAdapterWizard(IServiceProvider serviceProvider, IDbDataAdapter adapter) {
       Type wizard = GetVSType("Microsoft.VSDesigner.Data.VS.DataAdapterWizard");
-      Form form = (Form)Activator.CreateInstance(wizard, new object[] { serviceProvider, adapter });
-      return form;
+      return (Form)Activator.CreateInstance(wizard, new object[] { serviceProvider, adapter });
     }
 
     public static Form GetSchemaGenDialog(IServiceProvider serviceProvider) {
       Type type = GetVSType("Microsoft.VSDesigner.Data.VS.SchemaGeneratorDialog");
-      Form form = (Form)Activator.CreateInstance(type, serviceProvider);
-      return form;
+      return (Form)Activator.CreateInstance(type, serviceProvider);
     }
 
     public static Form GetPreviewDialog(IServiceProvider serviceProvider, object obj) {
       Type type = GetVSType("Microsoft.VSDesigner.Data.VS.DataPreviewDialog");
-      Form form = (Form)Activator.CreateInstance(type, new object[] { serviceProvider, obj });
-      return form;
+      return (Form)Activator.CreateInstance(type, new object[] { serviceProvider, obj });
     }
 
     public static void ShowIncorrectVersionMessage(IWin32Window parentWindowHandle) {

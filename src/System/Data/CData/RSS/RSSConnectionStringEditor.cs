@@ -109,7 +109,7 @@ namespace System.Data.CData.RSS
         {
             try
             {
-                // The form is disabled during the blocking test and re-defaultSingleLineMode in finally, even
+                // The form is disabled during the blocking test and re-enabled in finally, even
                 // when Open or TestConnection throws. If no builder was assigned, ToString throws
                 // and the failure is reported the same way.
                 this.Enabled = false;
