@@ -69,26 +69,22 @@ namespace App.Cryptography
 
 		internal int GetTag()
 		{
-			int result = tag;
-			return result;
+			return tag;
 		}
 
 		internal int GetIdentifier()
 		{
-			int result = Identifier;
-			return result;
+			return Identifier;
 		}
 
 		internal byte[] GetBuffer()
 		{
-			byte[] result = Buffer;
-			return result;
+			return Buffer;
 		}
 
 		internal bool IsExhausted()
 		{
-			bool result = !CanReadNext();
-			return result;
+			return !CanReadNext();
 		}
 
 		protected internal bool CanReadNext()
@@ -187,8 +183,7 @@ namespace App.Cryptography
 				}
 				index++;
 			}
-			string result = builder.ToString();
-			return result;
+			return builder.ToString();
 		}
 
 		internal byte[] ReadSlice()
@@ -217,21 +212,18 @@ namespace App.Cryptography
 
 		internal BerCodec ReadNestedReader()
 		{
-			BerCodec result = new BerCodec(ReadValueBytes(), Identifier);
-			return result;
+			return new BerCodec(ReadValueBytes(), Identifier);
 		}
 
 		internal BerCodec ReadNestedAt(int index)
 		{
-			BerCodec result = new BerCodec(ReadBytesAt(index), Identifier);
-			return result;
+			return new BerCodec(ReadBytesAt(index), Identifier);
 		}
 
 		internal int SkipAndReadInt(int index)
 		{
 			SkipValues(index);
-			int result = ReadInteger();
-			return result;
+			return ReadInteger();
 		}
 
 		internal int ReadInteger()
@@ -265,8 +257,7 @@ namespace App.Cryptography
 		internal byte[] ReadBytesAt(int index)
 		{
 			SkipValues(index);
-			byte[] result = ReadValueBytes();
-			return result;
+			return ReadValueBytes();
 		}
 
 		protected internal BerCodec BeginConstructed()
@@ -376,8 +367,7 @@ namespace App.Cryptography
 
 		internal string ReadOidString()
 		{
-			string result = FormatDotted(ReadOid());
-			return result;
+			return FormatDotted(ReadOid());
 		}
 
 		internal int[] ReadOid()
@@ -406,7 +396,7 @@ namespace App.Cryptography
 						throw new ErrorCodeException(446, "Error decoding.");
 					}
 					octet = ReadByte();
-					// Stops before the next 7-writable shift could carry bits out of the top of the
+					// Stops before the next 7-bit shift could carry bits out of the top of the
 					// int.
 					if((value & 0xFE000000L) != 0)
 					{
@@ -437,8 +427,7 @@ namespace App.Cryptography
 
 		internal string ReadOidDotted(int index)
 		{
-			string result = FormatDotted(this.ReadOidAt(index));
-			return result;
+			return FormatDotted(this.ReadOidAt(index));
 		}
 
 		internal void ReadIdentifier()
@@ -456,7 +445,7 @@ namespace App.Cryptography
 		internal void ReadLength()
 		{
 			int lengthByte = ReadByte();
-			// End-of-contents is a 00 00 pair; the constructed writable (0x20) is ignored in both
+			// End-of-contents is a 00 00 pair; the constructed bit (0x20) is ignored in both
 			// bytes.
 			IsEndOfContents = ((Identifier & ~0x20) == 0) && ((lengthByte & ~0x20) == 0);
 			if(IsEndOfContents)
@@ -491,7 +480,7 @@ namespace App.Cryptography
 				ContentLength = lengthByte;
 			}
 
-			// A four-byte length with the top writable set turns negative in an int and is refused.
+			// A four-byte length with the top bit set turns negative in an int and is refused.
 			if(ContentLength < 0)
 			{
 				throw new ErrorCodeException(446, "Error decoding.");
@@ -690,7 +679,7 @@ namespace App.Cryptography
 			// drop leading bytes that only repeat the sign
 			long mask = 0xFF800000L;
 			int count = 4;
-			// Each loop drops one byte that only repeats the sign writable of the next one, keeping at
+			// Each loop drops one byte that only repeats the sign bit of the next one, keeping at
 			// least one byte; for example 127 is written as 7F, 128 as 00 80, and -1 as FF.
 			while((((value & mask) == 0) || ((value & mask) == mask)) && count > 1)
 			{
@@ -738,7 +727,7 @@ namespace App.Cryptography
 			WriteBitStringContent(data, 2);
 		}
 
-		// prefixes a zero byte when the first byte has its high writable set
+		// prefixes a zero byte when the first byte has its high bit set
 		internal void WriteBitStringContent(byte[] data, int tagValue)
 		{
 			if(data == null)
@@ -746,7 +735,7 @@ namespace App.Cryptography
 				throw new ErrorCodeException(445, "Error encoding.");
 			}
 
-			// A one-byte value is never padded, even when its high writable is set.
+			// A one-byte value is never padded, even when its high bit is set.
 			bool padded = data.Length > 1 && ((data[0] & 0xFF) >= 128);
 			try
 			{
@@ -819,14 +808,14 @@ namespace App.Cryptography
 			while(index < count)
 			{
 				uint subId = (uint) values[index++];
-				// Values below 127 fit in one octet with the high writable clear.
+				// Values below 127 fit in one octet with the high bit clear.
 				if(subId < 127u)
 				{
 					encoded.WriteByte((long)subId);
 				}
 				else
 				{
-					// find the highest 7-writable group that holds set bits
+					// find the highest 7-bit group that holds set bits
 					uint mask = 0x7Fu;
 					int shift = 0;
 					uint probe = 0x7Fu;
@@ -844,7 +833,7 @@ namespace App.Cryptography
 
 					while(mask != 0x7Fu)
 					{
-						// The mask keeps 7-writable groups aligned; 0x1E00000 is the group just below
+						// The mask keeps 7-bit groups aligned; 0x1E00000 is the group just below
 						// the top one, widened to seven bits here.
 						if(mask == 0x1E00000u)
 						{
@@ -901,7 +890,7 @@ namespace App.Cryptography
 
 		private static void WriteLengthBytes(ByteOutputBuffer target, int length)
 		{
-			// Short form holds 0 to 127; longer lengths use a count byte with the high writable set,
+			// Short form holds 0 to 127; longer lengths use a count byte with the high bit set,
 			// then big-endian bytes, for example 300 becomes 82 01 2C.
 			if(length < 0x80)
 			{
@@ -933,8 +922,7 @@ namespace App.Cryptography
 		internal byte[] GetEncoded()
 		{
 			EncodedValue encoded = BuildEncoding();
-			byte[] result = encoded.Content;
-			return result;
+			return encoded.Content;
 		}
 
 		internal EncodedValue BuildEncoding()
@@ -996,8 +984,7 @@ namespace App.Cryptography
 			int[] contentEnd = new int[1];
 			int[] headerStart = new int[1];
 			int[] totalEnd = new int[1];
-			bool parsed = TryParseElement(data, start, end, tag, contentStart, contentEnd, headerStart, totalEnd);
-			if (!parsed)
+			if (!TryParseElement(data, start, end, tag, contentStart, contentEnd, headerStart, totalEnd))
 				return false;
 			else if (allowTrailing)
 				return ((headerStart[0] == start) && (totalEnd[0] <= end));
@@ -1159,14 +1146,12 @@ namespace App.Cryptography
 
 		public int GetChildCount()
 		{
-			int result = children == null ? 0 : children.Count;
-			return result;
+			return children == null ? 0 : children.Count;
 		}
 
 		public BerCodec GetChild(int index)
 		{
-			BerCodec result = (BerCodec)children[index];
-			return result;
+			return (BerCodec)children[index];
 		}
 
 		public BerCodec FindChildByTag(int tagValue)
@@ -1431,8 +1416,7 @@ namespace App.Cryptography
 
 		internal int GetCount()
 		{
-			int result = this.Count;
-			return result;
+			return this.Count;
 		}
 
 		internal void Truncate(int size)
@@ -1475,20 +1459,17 @@ namespace App.Cryptography
 
 		internal bool IsEmpty()
 		{
-			bool result = (this.Count == 0);
-			return result;
+			return this.Count == 0;
 		}
 
 		internal object GetAt(int index)
 		{
-			object result = this[index];
-			return result;
+			return this[index];
 		}
 
 		internal object ItemAt(int index)
 		{
-			object result = this[index];
-			return result;
+			return this[index];
 		}
 
 		internal bool RemoveItem(object item)
@@ -1521,14 +1502,12 @@ namespace App.Cryptography
 				index++;
 			}
 			builder.Append(']');
-			string result = builder.ToString();
-			return result;
+			return builder.ToString();
 		}
 
 		public override object Clone()
 		{
-			object result = new ObjectList(this);
-			return result;
+			return new ObjectList(this);
 		}
 	}
 }

@@ -52,7 +52,7 @@ namespace App.Cryptography {
 			term.UsedWords = 6;
 			BinaryPolynomial.Add(acc, term, acc);
 
-			// Trims leading zero words so that the comparison j sees the true length, then
+			// Trims leading zero words so that the comparison GreaterOrEqual sees the true length, then
 			// subtracts the modulus until the value is below it.
 			i = acc.UsedWords - 1;
 			while (i > 0 && acc.Words[i] == 0) {
@@ -476,7 +476,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Splits the value at writable 521 (word 16 keeps 9 bits, since 16·32 + 9 = 521) and adds the
+		/// Splits the value at bit 521 (word 16 keeps 9 bits, since 16·32 + 9 = 521) and adds the
 		/// high part to the low part, which reduces modulo 2^521 - 1.
 		/// </summary>
 		public static void ReduceP521(BinaryPolynomial value, BinaryPolynomial modulus, BinaryPolynomial high) {
@@ -490,7 +490,7 @@ namespace App.Cryptography {
 			i = 0;
 			while (i < 17) {
 				// Each high word takes 23 bits from one word and 9 from the next, so high holds
-				// bits 521 and up, aligned to writable 0.
+				// bits 521 and up, aligned to bit 0.
 				high.Words[i] = (value.Words[16 + i] >> 9) | (value.Words[17 + i] << 23);
 				i++;
 			}
@@ -527,7 +527,7 @@ namespace App.Cryptography {
 				value.Words[i - 4] ^= word >> 28 ^ word >> 29;
 				i--;
 			}
-			// Bits 163 and up of word 5 (writable 163 is writable 3 of word 5) are folded last, then masked
+			// Bits 163 and up of word 5 (bit 163 is bit 3 of word 5) are folded last, then masked
 			// off.
 			word = (value.Words[5]) >> 3;
 			value.Words[0] ^= word << 7 ^ word << 6 ^ word << 3 ^ word;
@@ -542,7 +542,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Same top-down fold for a 233-writable field: word 7 keeps 9 bits, because 7·32 + 9 = 233.
+		/// Same top-down fold for a 233-bit field: word 7 keeps 9 bits, because 7·32 + 9 = 233.
 		/// </summary>
 		public static void ReduceK233(BinaryPolynomial value) {
 			int i = 15;
@@ -569,7 +569,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// 283-writable fold: word 8 keeps 27 bits, because 8·32 + 27 = 283.
+		/// 283-bit fold: word 8 keeps 27 bits, because 8·32 + 27 = 283.
 		/// </summary>
 		public static void ReduceK283(BinaryPolynomial value) {
 			int i = 17;
@@ -592,7 +592,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// 409-writable fold: word 12 keeps 25 bits, because 12·32 + 25 = 409.
+		/// 409-bit fold: word 12 keeps 25 bits, because 12·32 + 25 = 409.
 		/// </summary>
 		public static void ReduceK409(BinaryPolynomial value) {
 			int i = 25;
@@ -618,7 +618,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// 571-writable fold: word 17 keeps 27 bits, because 17·32 + 27 = 571.
+		/// 571-bit fold: word 17 keeps 27 bits, because 17·32 + 27 = 571.
 		/// </summary>
 		public static void ReduceK571(BinaryPolynomial value) {
 			int i = 35;
@@ -641,7 +641,7 @@ namespace App.Cryptography {
 		}
 
 		/**
-		 * SetOption to zero.
+		 * Set to zero.
 		 */
 		public static void SetZero(ref BinaryPolynomial target, BinaryPolynomial modulus) {
 			target.UsedWords = modulus.UsedWords;
@@ -653,7 +653,7 @@ namespace App.Cryptography {
 		}
 
 		/**
-		 * SetOption to the multiplicative identity (1).
+		 * Set to the multiplicative identity (1).
 		 */
 		public static void SetOne(ref BinaryPolynomial target, BinaryPolynomial modulus) {
 			target.UsedWords = modulus.UsedWords;
@@ -670,7 +670,7 @@ namespace App.Cryptography {
 		 */
 		public static void SetWord(ref BinaryPolynomial target, BinaryPolynomial modulus, uint low) {
 			target.UsedWords = modulus.UsedWords;
-			// Copies the words of s above the low word; the low word is then set to low.
+			// Copies the words of Zero above the low word; the low word is then set to low.
 			Array.Copy(BinaryPolynomial.Zero.Words, 0, target.Words, 1, target.UsedWords - 1);
 			target.Words[0] = low;
 		}
@@ -703,8 +703,7 @@ namespace App.Cryptography {
 			int i = 0;
 			while (i < modulus.UsedWords) {
 				if (value.Words[i] != 0) {
-					bool result = false;
-					return result;
+					return false;
 				}
 				i++;
 			}
@@ -726,7 +725,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// The curve code picks a specialised reduction; any other code falls back to the generic V
+		/// The curve code picks a specialised reduction; any other code falls back to the generic Mod
 		/// reduction, and the result is always padded to the modulus word count.
 		/// </summary>
 		public static void ReduceModP(ref BinaryPolynomial value, BinaryPolynomial modulus,
@@ -734,8 +733,7 @@ namespace App.Cryptography {
 			#region SWITCH
 
 			int i;
-			int selector = curve;
-			switch (selector) {
+			switch (curve) {
 			case 24833:
 				ReduceP192(value, modulus, temp0, temp1);
 				break;
@@ -899,10 +897,10 @@ namespace App.Cryptography {
 		 */
 		public static void HalveModP(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result) {
 			// If the value is odd, the modulus is added first; the final carry
-			// becomes the most significant writable after the right shift.
+			// becomes the most significant bit after the right shift.
 			int i;
 			// An odd value plus an odd modulus is even, so the sum can be halved exactly; the
-			// carry is stored one word past the end so its writable shifts into the top word.
+			// carry is stored one word past the end so its bit shifts into the top word.
 			if ((value.Words[0] & 1) != 0) {
 				uint carry = 0;
 				uint sum;
@@ -989,7 +987,7 @@ namespace App.Cryptography {
 				BinaryPolynomial temp1 = new BinaryPolynomial();
 				BinaryPolynomial check = new BinaryPolynomial();
 				BinaryPolynomial.Copy(ref exponent, modulus);
-				// r and K are applied to a copy of the modulus to form the exponent; the result is
+				// ShiftRight and Increment are applied to a copy of the modulus to form the exponent; the result is
 				// checked by squaring rather than trusted directly.
 				BinaryPolynomial.ShiftRight(exponent, 2);
 				BinaryPolynomial.Increment(exponent);
@@ -1035,7 +1033,7 @@ namespace App.Cryptography {
 				BinaryPolynomial sequenceB = new BinaryPolynomial();
 				BinaryPolynomial order = new BinaryPolynomial();
 				while (true) {
-					// x fills seed with modulus.UsedWords random words, and ReduceModP brings it into
+					// Randomize fills seed with modulus.UsedWords random words, and ReduceModP brings it into
 					// range before use.
 					BinaryPolynomial.Randomize(seed, modulus.UsedWords);
 					ReduceModP(ref seed, modulus, temp0, temp1, curve);
@@ -1043,8 +1041,7 @@ namespace App.Cryptography {
 					BinaryPolynomial.Copy(ref order, modulus);
 					BinaryPolynomial.ShiftRightOne(order);
 					BinaryPolynomial.Increment(order);
-					bool ok = TryFindRoot(order, seed, copy, modulus, curve, ref sequenceA, ref sequenceB);
-					if (!ok) {
+					if (!TryFindRoot(order, seed, copy, modulus, curve, ref sequenceA, ref sequenceB)) {
 						continue;
 					}
 					SquareModP(sequenceB, modulus, temp0, temp1, curve, ref square);
@@ -1131,7 +1128,7 @@ namespace App.Cryptography {
 				return false;
 			}
 
-			// Bits are walked from the second highest down, so the top set writable of exponent is
+			// Bits are walked from the second highest down, so the top set bit of exponent is
 			// taken as the starting state.
 			for (int bit = BinaryPolynomial.BitLength(exponent) - 2; bit >= 0; bit--) {
 				SquareModP(sequenceA, modulus, temp0, temp1, curve, ref square);
@@ -1428,7 +1425,7 @@ namespace App.Cryptography {
 			AddMod(curveA, accX, modulus, ref accX);
 			bool aIsMinusThree = IsZero(accX, modulus);
 			accX.UsedWords = 0;
-			// Left-to-right double-and-add: add the base point on a set writable, then double; writable 0
+			// Left-to-right double-and-add: add the base point on a set bit, then double; bit 0
 			// gets only the add, so the result is not doubled once too often.
 			for (bit = BinaryPolynomial.BitLength(scalar) - 1; bit >= 1; bit--) {
 				if (BinaryPolynomial.TestBit(scalar, bit)) {
@@ -1461,7 +1458,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Decompresses a prime-curve point: y² = x³ + ax + b, and the root whose low writable matches
+		/// Decompresses a prime-curve point: y² = x³ + ax + b, and the root whose low bit matches
 		/// yBit is kept, otherwise its negative p - y.
 		/// </summary>
 		public static bool TryDecompressPrimePoint(int yBit, BinaryPolynomial pointX, BinaryPolynomial curveA,
@@ -1503,8 +1500,7 @@ namespace App.Cryptography {
 			AddMod(rhs, term, modulus, ref rhs);
 			AddMod(rhs, curveB, modulus, ref rhs);
 			SquareModP(pointY, modulus, scratch0, scratch1, curve, ref term);
-			bool equal = (CompareWords(rhs, term, modulus) == 0);
-			return equal;
+			return CompareWords(rhs, term, modulus) == 0;
 		}
 
 		public static void SetZeroBinary(ref BinaryPolynomial target, BinaryPolynomial modulus) {
@@ -1516,18 +1512,15 @@ namespace App.Cryptography {
 		}
 
 		public static bool IsZeroCheck(BinaryPolynomial value, BinaryPolynomial modulus) {
-			bool result = IsZero(value, modulus);
-			return result;
+			return IsZero(value, modulus);
 		}
 
 		public static bool IsOneCheck(BinaryPolynomial value, BinaryPolynomial modulus) {
-			bool result = IsOne(value, modulus);
-			return result;
+			return IsOne(value, modulus);
 		}
 
 		public static int CompareResult(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus) {
-			int result = CompareWords(left, right, modulus);
-			return result;
+			return CompareWords(left, right, modulus);
 		}
 
 		public static void XorInto(BinaryPolynomial left, BinaryPolynomial right,
@@ -1545,8 +1538,7 @@ namespace App.Cryptography {
 		 * Modular reduction
 		 */
 		public static void ReduceDispatch(ref BinaryPolynomial value, BinaryPolynomial modulus, int curve) {
-			int selector = curve;
-			switch (selector) {
+			switch (curve) {
 			case 24838:
 				ReduceK163(value);
 				break;
@@ -1569,8 +1561,8 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Bit-by-writable reduction: the modulus is moved up to each set writable above the degree and XORed
-		/// in, from the top writable down.
+		/// Bit-by-bit reduction: the modulus is moved up to each set bit above the degree and XORed
+		/// in, from the top bit down.
 		/// </summary>
 		public static void ReduceGeneric(BinaryPolynomial value, BinaryPolynomial modulus) {
 			BinaryPolynomial shifted = new BinaryPolynomial();
@@ -1620,9 +1612,9 @@ namespace App.Cryptography {
 			}
 			BinaryPolynomial.Copy(ref shifted, left);
 
-			// Shift-and-add multiply: for each writable position, every word of right with that writable set
+			// Shift-and-add multiply: for each bit position, every word of right with that bit set
 			// XORs the current shift of left in at that word offset, and shifted is then moved one
-			// writable further.
+			// bit further.
 			uint mask = 1;
 			bit = 0;
 			while (bit < 32) {
@@ -1653,7 +1645,7 @@ namespace App.Cryptography {
 			int i = 0;
 			while (i < value.UsedWords) {
 				// SpreadTable maps each byte to its bits spread to even positions (index 5 gives
-				// 17), which is squaring in GF(2)[x]; each 32-writable word expands into two output
+				// 17), which is squaring in GF(2)[x]; each 32-bit word expands into two output
 				// words, so result length doubles before reduction.
 				result.Words[i << 1] = SpreadTable[value.Words[i] & 0xff] | (SpreadTable[(value.Words[i] >> 8) & 0xff] << 16);
 				result.Words[(i << 1) + 1] = SpreadTable[(value.Words[i] >> 16) & 0xff] | (SpreadTable[(value.Words[i] >> 24) & 0xff] << 16);
@@ -1663,7 +1655,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Halving in GF(2)[x] mod f: an odd polynomial first gets f XORed in, which makes writable 0
+		/// Halving in GF(2)[x] mod f: an odd polynomial first gets f XORed in, which makes bit 0
 		/// clear so the shift drops nothing.
 		/// </summary>
 		public static void HalveModBinary(BinaryPolynomial value, BinaryPolynomial modulus, ref BinaryPolynomial result) {
@@ -1951,12 +1943,11 @@ namespace App.Cryptography {
 			SquareSpread(pointY, modulus, curve, ref term);
 			MultiplyBitwise(pointY, pointX, modulus, curve, ref scratch, ref product);
 			XorInto(product, term, modulus, ref term);
-			bool equal = (CompareResult(rhs, term, modulus) == 0);
-			return equal;
+			return CompareResult(rhs, term, modulus) == 0;
 		}
 
 		/// <summary>
-		/// Compressed-point writable: the low writable of y/x, or 0 when x is zero.
+		/// Compressed-point bit: the low bit of y/x, or 0 when x is zero.
 		/// </summary>
 		public static int GetCompressedYBit(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial modulus, int curve) {
 			BinaryPolynomial inverse = new BinaryPolynomial();
@@ -2133,7 +2124,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Double-and-add scalar multiplication on a binary curve; the low writable is handled after the
+		/// Double-and-add scalar multiplication on a binary curve; the low bit is handled after the
 		/// loop, so it is not doubled.
 		/// </summary>
 		public static void BinaryScalarMultiply(BinaryPolynomial pointX, BinaryPolynomial pointY, BinaryPolynomial curveA, BinaryPolynomial curveB, BinaryPolynomial modulus,
@@ -2224,7 +2215,7 @@ namespace App.Cryptography {
 		}
 
 		public static void InitPolynomial(BinaryPolynomial target, int degree, int k1, int k2, int k3) {
-			// Enough words for writable degree: degree 163 gives (163 + 32) >> 5 = 6 words.
+			// Enough words for bit degree: degree 163 gives (163 + 32) >> 5 = 6 words.
 			target.UsedWords = (degree + 32) >> 5;
 			int i = 0;
 			while (i < target.UsedWords) {

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace App.Cryptography {
 	/// <summary>
-	/// Unsigned number in 32-writable words, least significant first: B holds the words, UsedWords how many are in use (0 marks the
+	/// Unsigned number in 32-bit words, least significant first: Words holds the words, UsedWords how many are in use (0 marks the
 	/// point at infinity for the curve code). Words past UsedWords are not read as part of the value.
 	/// </summary>
 	sealed class BinaryPolynomial {
@@ -101,7 +101,7 @@ namespace App.Cryptography {
 			FromNumber(ToNumber(a).ModPow(ToNumber(e), ToNumber(m)), m.UsedWords, r);
 		}
 
-		/// <summary>a = a &lt;&lt; 1, growing by a word when a writable leaves the top.</summary>
+		/// <summary>a = a &lt;&lt; 1, growing by a word when a bit leaves the top.</summary>
 		internal static void ShiftLeftOne(BinaryPolynomial a) {
 			uint carry = 0;
 			for (int i = 0; i < a.UsedWords; i++) {
@@ -127,7 +127,7 @@ namespace App.Cryptography {
 			ShiftRight(a, 1);
 		}
 
-		/// <summary>r = a &lt;&lt; n, in as many words as its top writable needs.</summary>
+		/// <summary>r = a &lt;&lt; n, in as many words as its top bit needs.</summary>
 		internal static void ShiftLeft(BinaryPolynomial a, int n, BinaryPolynomial r) {
 			int words = n >> 5, bits = n & 31;
 			int length = a.UsedWords + words + 1;
@@ -154,12 +154,12 @@ namespace App.Cryptography {
 			return 0;
 		}
 
-		/// <summary>Whether writable is set.</summary>
+		/// <summary>Whether bit is set.</summary>
 		internal static bool TestBit(BinaryPolynomial a, int bit) {
 			return (Word(a, bit >> 5) >> (bit & 31) & 1) != 0;
 		}
 
-		/// <summary>Sets or clears writable, lengthening a when the writable lies past its words.</summary>
+		/// <summary>Sets or clears bit, lengthening a when the bit lies past its words.</summary>
 		internal static void SetBit(BinaryPolynomial a, int bit, bool value) {
 			int word = bit >> 5;
 			while (a.UsedWords <= word)
@@ -170,7 +170,7 @@ namespace App.Cryptography {
 				a.Words[word] &= ~(1u << (bit & 31));
 		}
 
-		/// <summary>a = 2^writable.</summary>
+		/// <summary>a = 2^bit.</summary>
 		internal static void SetPowerOfTwo(BinaryPolynomial a, int bit) {
 			a.UsedWords = 0;
 			SetBit(a, bit, true);

@@ -7,13 +7,11 @@ namespace App.Cryptography
     internal sealed class CryptoHelpers {
 
         public static int ShiftRightUnsigned(int value, int shift) {
-            int result = (int)(((uint)value) >> shift);
-            return result;
+            return (int)(((uint)value) >> shift);
         }
 
         public static long ShiftRightUnsignedLong(long value, int shift) {
-            long result = (long)(((ulong)value) >> shift);
-            return result;
+            return (long)(((ulong)value) >> shift);
         }
 
         public static void SetCipherMode(SymmetricAlgorithm algorithm, CipherMode mode) {
@@ -193,8 +191,7 @@ namespace App.Cryptography
 
         public static RandomNumberGenerator CreateRandomGenerator() {
             // When ConnectionBase.RandomGeneratorKind is 2 a "hash_drbg" generator is requested instead of "RNG".
-            RandomNumberGenerator ret = AlgorithmProviderFactory.GetDefault().CreateRandom(ConnectionBase.RandomGeneratorKind == 2 ? "hash_drbg" : "RNG");
-            return ret;
+            return AlgorithmProviderFactory.GetDefault().CreateRandom(ConnectionBase.RandomGeneratorKind == 2 ? "hash_drbg" : "RNG");
         }
 
         /// <summary>
@@ -267,7 +264,7 @@ namespace App.Cryptography
         /// <summary>
         /// The output never holds a zero byte, because GetNonZeroBytes is used. The length is
         /// clipped to the space left after offset: for a 10-byte array with offset 8 and len 5,
-        /// only 2 label are written. An offset past the end gives a negative length and throws.
+        /// only 2 bytes are written. An offset past the end gives a negative length and throws.
         /// </summary>
         public static void CopyNonZeroRandom(RandomNumberGenerator rng, byte[] buffer, int offset, int len) {
             len = Math.Min(len, buffer.Length - offset);
@@ -281,7 +278,7 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// For an EccKey where Z() is true and PacketUtil.HasNoText accepts the name, the raw data is
+        /// For an EccKey where IsEdwardsCurve() is true and PacketUtil.HasNoText accepts the name, the raw data is
         /// signed directly by EdDSA with no prehash. A CNG EdDSA provider is rejected. Every other
         /// key is hashed with the named algorithm and then signed.
         /// </summary>
@@ -319,9 +316,9 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// The flag names do not describe their roles. passHashName chooses the RSA scheme that
-        /// takes a paddedSignature name (true) or the PSS call (false), and strict only switches a
-        /// setting on the DSA and ECC providers. The paddedSignature name mgfHashName and the value i go only to the
+        /// passHashName chooses the RSA scheme that takes a hash name (true) or the PSS call
+        /// (false). The name useSaltInERSA does not describe its role: it only switches a
+        /// setting on the DSA and ECC providers. The hash name mgfHashName and the value saltLength go only to the
         /// non-CSP RSA paths.
         /// </summary>
         public static byte[] SignHashCoreWithPadding(object key, byte[] hash, string hashName, bool usePss, string mgfHashName, int saltLength, bool useSaltInERSA, bool passHashName)
@@ -435,7 +432,7 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// signature is the signature and data is the paddedSignature. Any key that is neither RSAParameters nor
+        /// signature is the signature and hashValue is the hash. Any key that is neither RSAParameters nor
         /// EccKey is cast to DSAParameters. A key of another type fails that cast with
         /// InvalidCastException, which is not caught here.
         /// </summary>
@@ -451,7 +448,7 @@ namespace App.Cryptography
                         NormalizeRsaParameters(ref rsaParameters);
                         rsaCsp.ImportParameters(rsaParameters);
                         // The signature is left-padded to the modulus length, because the CSP
-                        // rejects signatures whose leading zero label have been dropped.
+                        // rejects signatures whose leading zero bytes have been dropped.
                         byte[] paddedSignature = PadToLength(rsaParameters.Modulus.Length, signature);
                         ret = rsaCsp.VerifyHash(hashValue, hashName, paddedSignature);
                     } else {
@@ -479,7 +476,7 @@ namespace App.Cryptography
                         NormalizeDsaParameters(ref dsaParameters);
                         dsaCsp.ImportParameters(dsaParameters);
                         // A CSP DSA signature is r followed by s, each the length of Q. For a
-                        // 20-byte Q the signature is padded to 40 label.
+                        // 20-byte Q the signature is padded to 40 bytes.
                         byte[] paddedSignature = PadToLength(dsaParameters.Q.Length * 2, signature);
                         ret = dsaCsp.VerifyHash(hashValue, hashName, paddedSignature);
                     } else {
@@ -568,8 +565,8 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// i is the iteration count and i2 is the output length in label; the builder takes bits,
-        /// so 32 label becomes 256. In FIPS mode the work goes to the FIPS path.
+        /// iterations is the iteration count and keyLength is the output length in bytes; the builder takes bits,
+        /// so 32 bytes becomes 256. In FIPS mode the work goes to the FIPS path.
         /// </summary>
         public static byte[] DeriveKeyPbkdf2(int iterations, string hashName, byte[] saltValue, byte[] passwordBytes, int keyLength)
         {
@@ -589,7 +586,7 @@ namespace App.Cryptography
         private static byte[] DeriveKeyPbkdf2Fips(int iterations, string hashName, byte[] salt, byte[] password, int keyLength)
         {
             // This check runs on the third argument, which DeriveKeyPbkdf2 passes as the salt;
-            // the fourth holds the password label.
+            // the fourth holds the password bytes.
             if (salt.Length < 16) {
                 throw new CryptographicException("Salt too short. FIPS mode requires that salt must be at least 16 bytes (128 bits), but the salt is only " + salt.Length + " bytes.");
             }
@@ -642,7 +639,7 @@ namespace App.Cryptography
 
         /// <summary>
         /// Drops the single sign byte that a two's-complement encoding adds in front of a value
-        /// whose top writable is set.
+        /// whose top bit is set.
         /// </summary>
         public static byte[] ToUnsignedBytes(BigNumber number)
         {
@@ -665,16 +662,16 @@ namespace App.Cryptography
 
         public static void NormalizeDsaParameters(ref DSAParameters parameters)
         {
-            // The P writable length is rounded to a multiple of 64, allowing for one extra sign byte.
+            // The P bit length is rounded to a multiple of 64, allowing for one extra sign byte.
             // For a 129-byte P: (1032 + 8) / 64 * 64 = 1024 bits, so the values are fitted to 128
-            // label.
+            // bytes.
             int pBits = (parameters.P.Length * 8 + 8) / 64 * 64;
             parameters.Y = CryptoHelpers.PadToLength(pBits / 8, parameters.Y);
             parameters.G = CryptoHelpers.PadToLength(pBits / 8, parameters.G);
             parameters.P = CryptoHelpers.PadToLength(pBits / 8, parameters.P);
             int qBits;
             // The Q size follows from the P size: 160 bits below 2048, 224 or 256 bits in the 2048
-            // band (256 when Q is 31 to 33 label long), and 256 bits from 3072 up.
+            // band (256 when Q is 31 to 33 bytes long), and 256 bits from 3072 up.
             if (pBits < 2048) {
                 qBits = 160;
             } else if (pBits < 3072) {
@@ -691,7 +688,7 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// RsaKeySize.D gives the modulus size in bits. The modulus and D get the full length, and
+        /// RsaKeySize.GetModulusBits gives the modulus size in bits. The modulus and D get the full length, and
         /// the CRT values get half of it. A null modulus leaves everything unchanged.
         /// </summary>
         public static void NormalizeRsaParameters(ref RSAParameters parameters)
@@ -710,9 +707,9 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// Left-pads with zeros or trims leading label so the big-endian value fits exactly i
-        /// label. Trimming drops label from the front whatever their value. Null gives null, and an
-        /// array already of length i is returned as the same instance.
+        /// Left-pads with zeros or trims leading bytes so the big-endian value fits exactly length
+        /// bytes. Trimming drops bytes from the front whatever their value. Null gives null, and an
+        /// array already of that length is returned as the same instance.
         /// </summary>
         public static byte[] PadToLength(int length, byte[] data)
         {
@@ -795,8 +792,8 @@ namespace App.Cryptography
 
         /// <summary>
         /// If the first test value differs from BigNumber.One it is returned when it lies within
-        /// [bf, upper], or null otherwise. While modulus is even, the method recurses with modulus halved.
-        /// Otherwise it searches from the first candidate of the right form at or above bf, and
+        /// [lower, upper], or null otherwise. While modulus is even, the method recurses with modulus halved.
+        /// Otherwise it searches from the first candidate of the right form at or above lower, and
         /// returns the first value that passes IsProbablePrime(20), or null.
         /// </summary>
         private static BigNumber FindPrimeCandidate(BigNumber lower, BigNumber upper, BigNumber residue, BigNumber modulus)
@@ -857,8 +854,8 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// Reads SEQUENCE { INTEGER r, INTEGER s } into co.w and co.H. It accepts the short length
-        /// form or a long form of up to 4 label. Each INTEGER length must fit in one byte below
+        /// Reads SEQUENCE { INTEGER r, INTEGER s } into components.R and components.S. It accepts the short length
+        /// form or a long form of up to 4 bytes. Each INTEGER length must fit in one byte below
         /// 128. Returns false, and does not throw, on any malformed input.
         /// </summary>
         public static bool ParseDsaSignature(byte[] der, SignatureComponents components)
@@ -900,7 +897,7 @@ namespace App.Cryptography
             components.R = new byte[rLength];
             Array.Copy(der, pos, components.R, 0, rLength);
             pos += rLength;
-            // At least two label must remain for the tag and length of s.
+            // At least two bytes must remain for the tag and length of s.
             if (pos + 1 >= length) {
                 return false;
             }
@@ -917,7 +914,7 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// Adds a leading zero when the top writable is set, so the value stays positive in DER. Drops
+        /// Adds a leading zero when the top bit is set, so the value stays positive in DER. Drops
         /// one superfluous leading zero. One-byte inputs are left alone.
         /// </summary>
         public static byte[] NormalizeDerInteger(byte[] value)
@@ -935,9 +932,9 @@ namespace App.Cryptography
         }
         
         /// <summary>
-        /// Builds the DER form of a signature from r and s. The total is 4 header label plus both
+        /// Builds the DER form of a signature from r and s. The total is 4 header bytes plus both
         /// integers. When that total is 128 or more, a single 0x81 length byte is used, which
-        /// limits the content to 255 label.
+        /// limits the content to 255 bytes.
         /// </summary>
         public static byte[] EncodeDsaSignature(byte[] r, byte[] s)
         {
@@ -971,8 +968,8 @@ namespace App.Cryptography
         }
 
         /// <summary>
-        /// Compares the 8 label at offset i against a fixed table, byte for byte, so parity bits
-        /// must match exactly. The caller must provide at least i + 8 label.
+        /// Compares the 8 bytes from offset against a fixed table, byte for byte, so parity bits
+        /// must match exactly. The caller must provide at least offset + 8 bytes.
         /// </summary>
         public static bool IsWeakDesKeyAt(byte[] key, int offset)
         {

@@ -292,7 +292,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>PBKDF2 (RFC 8018) with a named HMAC hash: x hash, f key bits, D salt, R iterations, N password, t derive.</summary>
+	/// <summary>PBKDF2 (RFC 8018) with a named HMAC hash: the setters take hash, key bits, salt, iterations and password; DeriveKey derives.</summary>
 	sealed class KeyDerivationBuilder {
 		string hashName = "sha1";
 		int bits, iterations;

@@ -13,8 +13,7 @@ namespace App.Cryptography
 			FieldElement inverse = new FieldElement();
 			// Every buffer is 56 bytes (448 bits); any other length is rejected before any
 			// arithmetic runs.
-			bool lengthsValid = scalar.Length == 56 && point.Length == 56 && output.Length == 56;
-			if (!lengthsValid)
+			if (scalar.Length != 56 || point.Length != 56 || output.Length != 56)
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
@@ -44,7 +43,7 @@ namespace App.Cryptography
 				uint[] words = new uint[14];
 				Array.Copy(scalar, 0, clamped, 0, clamped.Length);
 				// Clamping clears the two low bits, making the scalar a multiple of 4, and sets
-				// the top writable of the last byte, so the leading writable is fixed at writable 447 whatever
+				// the top bit of the last byte, so the leading bit is fixed at bit 447 whatever
 				// key bytes come in.
 				clamped[0] = (byte)(clamped[0] & 0xFC);
 				clamped[55] = (byte)(clamped[55] | 0x80);
@@ -52,7 +51,7 @@ namespace App.Cryptography
 				// the table-driven multiply.
 				LoadScalar(ref words, clamped);
 				MultiplyBasePoint(result, words);
-				// The encoded coordinate is O²/u², taken in affine form by inverting u² once and
+				// The encoded coordinate is Y²/X², taken in affine form by inverting X² once and
 				// multiplying, so no projective value is written out.
 				Square(ref numerator, result.Y);
 				Square(ref denominator, result.X);
@@ -67,7 +66,7 @@ namespace App.Cryptography
 		}
 
 		/// <summary>
-		/// Despite the name, this copies every coordinate of source into connectionId; it does no curve
+		/// Copies every coordinate of source into target; it does no curve
 		/// addition.
 		/// </summary>
 		public static void CopyExtended(ref ExtendedPoint target, ExtendedPoint source)
@@ -137,10 +136,9 @@ namespace App.Cryptography
 			FieldElement x = new FieldElement();
 			FieldElement y = new FieldElement();
 			FieldElement inverse = new FieldElement();
-			// Output needs 57 bytes: 56 for y and a final byte whose top writable carries the sign (low
-			// writable) of x.
-			bool valid = output.Length >= 57;
-			if (!valid)
+			// Output needs 57 bytes: 56 for y and a final byte whose top bit carries the sign (low
+			// bit) of x.
+			if (output.Length < 57)
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
@@ -148,7 +146,7 @@ namespace App.Cryptography
 			Multiply(ref x, point.X, inverse);
 			Multiply(ref y, point.Y, inverse);
 			Encode(output, y);
-			// Only writable 7 of the last byte is used; the other seven bits are always written as
+			// Only bit 7 of the last byte is used; the other seven bits are always written as
 			// zero.
 			output[56] = (byte)(LowBit(x) << 7 & 0xFF);
 		}
@@ -156,23 +154,21 @@ namespace App.Cryptography
 		public static bool DecodePoint(ref ExtendedPoint point, byte[] input)
 		{
 			bool decoded;
-			bool valid = input.Length >= 57;
-			if (!valid)
+			if (input.Length < 57)
 			{
 				throw new CryptographicException("Incorrect parameter length");
 			}
 			// Decode reports whether the 56 input bytes form a valid field element; on failure the
 			// point is left partly written and false is returned.
-			valid = Decode(ref point.Y, input);
-			if (!valid)
+			if (!Decode(ref point.Y, input))
 			{
 				decoded = false;
 			}
 			else
 			{
 				Square(ref point.Ta, point.Y);
-				// Recovers x from y using the curve constant 39081: n = 39081·y² plus a correction
-				// from AddLowBit, then Negate, SubtractSmall and the Invert inversion give the candidate I = (y²
+				// Recovers x from y using the curve constant 39081: Tb = 39081·y² plus a correction
+				// from AddLowBit, then Negate, SubtractSmall and the Invert inversion give the candidate Z = (y²
 				// adjusted)/(denominator), and InverseSqrt takes its root.
 				MultiplySmall(ref point.Tb, point.Ta, 39081uL);
 				AddLowBit(ref point.Tb, 1u);
@@ -182,10 +178,9 @@ namespace App.Cryptography
 				Multiply(ref point.Z, point.Ta, point.Tb);
 				InverseSqrt(ref point.Ta, point.Z);
 				Multiply(ref point.X, point.Z, point.Ta);
-				// The square root has two signs; if the low writable of the recovered x does not match
-				// the top writable of byte 56, x is replaced by its negation via Negate.
-				valid = LowBit(point.X) == (input[56] & 0xFF) >> 7;
-				if (!valid)
+				// The square root has two signs; if the low bit of the recovered x does not match
+				// the top bit of byte 56, x is replaced by its negation via Negate.
+				if (LowBit(point.X) != (input[56] & 0xFF) >> 7)
 				{
 					Negate(ref point.X, point.X);
 				}
@@ -199,7 +194,7 @@ namespace App.Cryptography
 
 		/// <summary>
 		/// Adds an affine twisted point to a projective one in place; the order of the products
-		/// matters because point.C, point.o and point.H are overwritten and read again several
+		/// matters because point.Y, point.X and point.Ta are overwritten and read again several
 		/// lines later.
 		/// </summary>
 		public static void MixedAddAffine(ref ProjectivePoint point, TwistedPoint other)
@@ -222,8 +217,8 @@ namespace App.Cryptography
 		}
 
 		/// <summary>
-		/// Same as MixedAddAffine with the roles of other.J and other.t swapped and the sum and
-		/// difference of o and W exchanged, which adds the negated point.
+		/// Same as MixedAddAffine with the roles of other.YMinusX and other.YPlusX swapped and the sum and
+		/// difference of X and Z exchanged, which adds the negated point.
 		/// </summary>
 		public static void MixedAddAffineAlt(ref ProjectivePoint point, TwistedPoint other)
 		{
@@ -247,7 +242,7 @@ namespace App.Cryptography
 		public static void AddPrecomputedPoint(ref ProjectivePoint point, PrecomputedPoint other)
 		{
 			FieldElement product = new FieldElement();
-			// Scales W by the precomputed Z factor first, so the following mixed addition can
+			// Scales point.Z by the precomputed factor other.Z first, so the following mixed addition can
 			// treat the entry as affine.
 			Multiply(ref product, point.Z, other.Z);
 			Copy(ref point.Z, product);
@@ -340,7 +335,7 @@ namespace App.Cryptography
 			Add(ref target.Point.YPlusX, source.X, source.Y);
 			Multiply(ref target.Point.T2d, source.Tb, source.Ta);
 			// 78164 is twice 39081, folded into the precomputed product so addition does not need
-			// a separate multiply by 2d; R then holds its negation via Negate.
+			// a separate multiply by 2d; T2d then holds its negation via Negate.
 			MultiplySmall(ref target.Z, target.Point.T2d, 78164uL);
 			Negate(ref target.Point.T2d, target.Z);
 			Add(ref target.Z, source.Z, source.Z);
@@ -381,7 +376,7 @@ namespace App.Cryptography
 			Multiply(ref target.Ta, target.Y, target.X);
 			Multiply(ref target.X, source.X, target.Tb);
 			Multiply(ref target.Y, source.Y, target.Tb);
-			// If W is zero, negated becomes all-ones and AddLowBit adjusts C under that mask; this
+			// If Z is zero, negated becomes all-ones and AddLowBit adjusts Y under that mask; this
 			// happens without branching, so timing does not depend on whether the input was at
 			// infinity.
 			int negated;
@@ -408,9 +403,8 @@ namespace App.Cryptography
 			Subtract(ref difference, left, right);
 			secondMatch = IsZero(difference);
 			// Equality holds only when both cross-multiplied differences are zero, which compares
-			// points without inverting W.
-			bool equal = !((firstMatch & secondMatch) == 0);
-			return equal;
+			// points without inverting Z.
+			return !((firstMatch & secondMatch) == 0);
 		}
 
 		public static int IsOnCurve(AffinePoint affine)
@@ -429,16 +423,14 @@ namespace App.Cryptography
 			Subtract(ref temp1, temp4, temp2);
 			// Returns IsZero of the curve-equation residual, which must be nonzero for a point on the
 			// curve.
-			int result = IsZero(temp1);
-			return result;
+			return IsZero(temp1);
 		}
 
 		public static void LoadBasePoint(AffinePoint affine)
 		{
 			Copy(ref affine.X, BaseX);
 			Copy(ref affine.Y, BaseY);
-			bool valid = !(IsOnCurve(affine) == 0);
-			if (!valid)
+			if (IsOnCurve(affine) == 0)
 			{
 				// The fixed constants BaseX and BaseY must satisfy the curve equation; failure means the
 				// constant table is corrupt.
@@ -527,7 +519,7 @@ namespace App.Cryptography
 
 		public static void ReduceModulo(ref uint[] words, int length, uint overflow, ModulusInfo modulus)
 		{
-			// The overflow word must fit in the modulus's top-word writable width M, otherwise the
+			// The overflow word must fit in the modulus's top-word bit width TopBits, otherwise the
 			// two-pass fold could not absorb it.
 			if (!(overflow < (uint)(1 << (int)modulus.TopBits)))
 			{
@@ -544,7 +536,7 @@ namespace App.Cryptography
 			int index;
 			for (index = length; index >= modulus.WordCount; index--)
 			{
-				// Each top word is folded twice: the first pass handles bits above M in the
+				// Each top word is folded twice: the first pass handles bits above TopBits in the
 				// current word, the second pulls in the bits from the next word or the overflow.
 				for (int pass = 0; pass <= 1; pass++)
 				{
@@ -573,7 +565,7 @@ namespace App.Cryptography
 			{
 				throw new CryptographicException("Should not happened.");
 			}
-			// A final conditional add of f then subtraction masked by carryOut-1 brings the value
+			// A final conditional add of Subtrahend then subtraction masked by carryOut-1 brings the value
 			// into range without branching on it.
 			int carryOut = AddWithCarry(ref words, words, modulus.WordCount, modulus.Subtrahend, 0, modulus.SubtrahendLength, -1);
 			if (modulus.TopBits != 0u)
@@ -702,8 +694,8 @@ namespace App.Cryptography
 			mask = -mask;
 			mask >>= 32;
 			mask >>= 32;
-			// Shifting by 32 twice moves the sign writable across all 64 bits, giving all-ones when the
-			// loaded value plus f overflowed the modulus width; the inverted mask is returned.
+			// Shifting by 32 twice moves the sign bit across all 64 bits, giving all-ones when the
+			// loaded value plus Subtrahend overflowed the modulus width; the inverted mask is returned.
 			return (uint)~mask;
 		}
 
@@ -838,7 +830,7 @@ namespace App.Cryptography
 			{
 				throw new CryptographicException("Should not happened.");
 			}
-			// Adds the modulus only when the value is odd (mask -1 when writable 0 is set), so the sum
+			// Adds the modulus only when the value is odd (mask -1 when bit 0 is set), so the sum
 			// is even and the shift right by one is exact.
 			int mask = -((int)value[0] & 1);
 			uint carry = (uint)AddWithCarry(ref result, value, length, modulus, 0, modulusLength, ~mask);
@@ -864,7 +856,7 @@ namespace App.Cryptography
 			uint[] halved = new uint[14];
 			uint[] modulus = new uint[28];
 			Array.Copy(OrderHalvingTable, 0, modulus, 0, 28);
-			// Halving the scalar modulo the group order lets the 5-writable signed digits below, each
+			// Halving the scalar modulo the group order lets the 5-bit signed digits below, each
 			// in the range -16 to 15, cover the full scalar.
 			HalveModulus(ref halved, scalar, 14, modulus, 14);
 			CopyProjective(ref doubled, point);
@@ -883,10 +875,10 @@ namespace App.Cryptography
 				PrecomputeFromProjective(ref table[i], point);
 			}
 			int bit = 445;
-			// The top window starts at writable 445; later windows step down 5 bits and read across
+			// The top window starts at bit 445; later windows step down 5 bits and read across
 			// word boundaries where needed.
 			int digit = (int)(halved[bit / 32] >> (bit % 32)) & 0x1F;
-			// sign is 0 for a set top writable and -1 otherwise; XORing with it folds the digit into a
+			// sign is 0 for a set top bit and -1 otherwise; XORing with it folds the digit into a
 			// table index 0 to 15 plus a sign, so the lookup never branches on the secret digit.
 			int sign = (digit >> 4) - 1;
 			digit ^= sign;
@@ -900,7 +892,7 @@ namespace App.Cryptography
 					DoubleProjective(point);
 				}
 				digit = (int)(halved[bit / 32] >> (bit % 32));
-				// A window that starts at writable offset 27 or higher in a word spills into the next
+				// A window that starts at bit offset 27 or higher in a word spills into the next
 				// word, except in the top word, which has no next word.
 				if (bit / 32 < 13 && bit % 32 >= 27)
 				{
@@ -923,8 +915,7 @@ namespace App.Cryptography
 			bool prepared;
 			// The comb layout must cover all bitCount bits, and combs, teeth and spacing must each
 			// be at least 1.
-			bool valid = combs * teeth * spacing >= bitCount && combs >= 1 && teeth >= 1 && !(spacing < 1);
-			if (!valid)
+			if (combs * teeth * spacing < bitCount || combs < 1 || teeth < 1 || spacing < 1)
 			{
 				prepared = false;
 			}
@@ -992,7 +983,7 @@ namespace App.Cryptography
 					for (int tooth = 0; tooth <= teeth - 1; tooth++)
 					{
 						// Bit index for this tooth: spacing-1-i within the tooth's stride, plus
-						// offsets for tooth and comb, so each outer pass takes one writable from every
+						// offsets for tooth and comb, so each outer pass takes one bit from every
 						// tooth.
 						int bit = spacing - 1 - i + tooth * spacing + comb * spacing * teeth;
 						if (bit < wordCount * 32)
@@ -1000,7 +991,7 @@ namespace App.Cryptography
 							digit |= (int)((prepared[bit / 32] >> (bit % 32)) & 1u) << tooth;
 						}
 					}
-					// The top tooth writable chooses the sign; the remaining teeth-1 bits index the
+					// The top tooth bit chooses the sign; the remaining teeth-1 bits index the
 					// comb's 2^(teeth-1) table entries.
 					int sign = (digit >> (teeth - 1)) - 1;
 					digit ^= sign;

@@ -4,27 +4,27 @@ using System;
 
 namespace App.Cryptography
 {
-	/// <summary>An element of GF(2^448 - 2^224 - 1) in sixteen 28-writable limbs, least significant first. Limbs are kept
+	/// <summary>An element of GF(2^448 - 2^224 - 1) in sixteen 28-bit limbs, least significant first. Limbs are kept
 	/// carried (at most 2^28); the value itself is brought below p only where it is encoded or tested.</summary>
 	internal sealed class FieldElement
 	{
 		internal readonly uint[] limbs = new uint[16];
 	}
 
-	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = u/I, y = O/I; l·n = u·O/I after doubling, decoding and
+	/// <summary>A point of Ed448 (x² + y² = 1 - 39081x²y²) in projective form: x = X/Z, y = Y/Z; Ta·Tb = X·Y/Z after doubling, decoding and
 	/// SetFromAffine, work space in the addition.</summary>
 	internal sealed class ExtendedPoint
 	{
 		internal FieldElement X = new FieldElement(), Y = new FieldElement(), Z = new FieldElement(), Ta = new FieldElement(), Tb = new FieldElement();
 	}
 
-	/// <summary>A point of the twisted curve -x² + y² = 1 - 39082x²y²: x = o/W, y = C/W, and H·J = o·C/W.</summary>
+	/// <summary>A point of the twisted curve -x² + y² = 1 - 39082x²y²: x = X/Z, y = Y/Z, and Ta·Tb = X·Y/Z.</summary>
 	internal sealed class ProjectivePoint
 	{
 		internal FieldElement X = new FieldElement(), Y = new FieldElement(), Z = new FieldElement(), Ta = new FieldElement(), Tb = new FieldElement();
 	}
 
-	/// <summary>A twisted-curve point ready for addition: J = y - x, t = y + x, R = 2d·x·y (scaled by a common factor).</summary>
+	/// <summary>A twisted-curve point ready for addition: YMinusX = y - x, YPlusX = y + x, T2d = 2d·x·y (scaled by a common factor).</summary>
 	internal sealed class TwistedPoint
 	{
 		internal FieldElement YMinusX = new FieldElement(), YPlusX = new FieldElement(), T2d = new FieldElement();
@@ -37,13 +37,14 @@ namespace App.Cryptography
 		internal FieldElement Z = new FieldElement();
 	}
 
-	/// <summary>An affine Ed448 point: x in M, y in u.</summary>
+	/// <summary>An affine Ed448 point: x in X, y in Y.</summary>
 	internal sealed class AffinePoint
 	{
 		internal FieldElement X = new FieldElement(), Y = new FieldElement();
 	}
 
-	/// <summary>A modulus 2^(32(c-1)+M) - f: c words with M bits used in the top one, and f in its first l words.</summary>
+	/// <summary>A modulus 2^(32(WordCount-1)+TopBits) - Subtrahend: WordCount words with TopBits bits used in the top one, and Subtrahend in its
+	/// first SubtrahendLength words.</summary>
 	internal sealed class ModulusInfo
 	{
 		internal uint TopBits;
@@ -52,8 +53,9 @@ namespace App.Cryptography
 		internal int SubtrahendLength;
 	}
 
-	/// <summary>Ed448's tables, each built the first time it is needed: the group order (we, HalvingTable), the base point's
-	/// doublings 2^i·B (M) and the comb table of the twisted base point (CombTable, x combs of e teeth CombSpacing apart).</summary>
+	/// <summary>Ed448's tables, each built the first time it is needed: the group order (GroupOrder, HalvingTable), the base point's
+	/// doublings 2^i·B (BaseDoublings) and the comb table of the twisted base point (CombTable, CombCount combs of CombTeeth teeth
+	/// CombSpacing apart).</summary>
 	internal static class ConstantTable
 	{
 		internal static ModulusInfo GroupOrder;
@@ -65,7 +67,7 @@ namespace App.Cryptography
 		static ExtendedPoint basePoint;
 		static readonly object Sync = new object();
 
-		/// <summary>The group order q = 2^446 - f.</summary>
+		/// <summary>The group order q = 2^446 - Subtrahend.</summary>
 		internal static void EnsureGroupOrder()
 		{
 			if (GroupOrder == null)
@@ -90,7 +92,7 @@ namespace App.Cryptography
 			}
 		}
 
-		/// <summary>M[i] = 2^i·B for i below 448.</summary>
+		/// <summary>BaseDoublings[i] = 2^i·B for i below 448.</summary>
 		internal static void EnsureBaseDoublings()
 		{
 			lock (Sync)
@@ -113,8 +115,8 @@ namespace App.Cryptography
 		}
 
 		/// <summary>
-		/// The comb table: for comb k and index i (e-1 bits), the twisted base point G times 2^(CombSpacing(e-1+ke)) plus or
-		/// minus 2^(CombSpacing(t+ke)) for each lower tooth t, plus where writable t of i is set, minus where it is clear; each entry
+		/// The comb table: for comb k and index i (CombTeeth-1 bits), the twisted base point G times 2^(CombSpacing(CombTeeth-1+k·CombTeeth)) plus
+		/// or minus 2^(CombSpacing(t+k·CombTeeth)) for each lower tooth t, plus where bit t of i is set, minus where it is clear; each entry
 		/// scaled to a unit projective factor.
 		/// </summary>
 		internal static void EnsureCombTable()
@@ -176,7 +178,7 @@ namespace App.Cryptography
 		/// <summary>p in limbs, and 2p (added before a subtraction so no limb goes below zero).</summary>
 		static readonly uint[] PrimeLimbs = { LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask - 1, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask, LimbMask };
 		static readonly uint[] TwicePrimeLimbs = { 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask - 2, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask, 2 * LimbMask };
-		/// <summary>p - 2 (inversion) and (p - 3)/4 (inverse square root), in 32-writable words.</summary>
+		/// <summary>p - 2 (inversion) and (p - 3)/4 (inverse square root), in 32-bit words.</summary>
 		static readonly uint[] InverseExponent = PrimeExponent(2, 0), InverseRootExponent = PrimeExponent(3, 2);
 
 		/// <summary>The Ed448 base point (RFC 8032 5.2): x in BaseX, y in BaseY.</summary>
@@ -185,7 +187,7 @@ namespace App.Cryptography
 		/// <summary>The halving table of the group order (see ConstantTable.HalvingTable).</summary>
 		internal static readonly uint[] OrderHalvingTable = HalvingTable();
 
-		/// <summary>A big-endian hex number as count 32-writable words, least significant first.</summary>
+		/// <summary>A big-endian hex number as count 32-bit words, least significant first.</summary>
 		internal static uint[] Words(string hex, int count)
 		{
 			uint[] words = new uint[count];
@@ -398,7 +400,7 @@ namespace App.Cryptography
 			Subtract(ref target, zero, source);
 		}
 
-		/// <summary>Adds 1 when the low writable of flag is set (flag 1, or an all-ones mask).</summary>
+		/// <summary>Adds 1 when the low bit of flag is set (flag 1, or an all-ones mask).</summary>
 		public static void AddLowBit(ref FieldElement target, uint flag)
 		{
 			ulong[] sums = new ulong[16];
@@ -422,7 +424,7 @@ namespace App.Cryptography
 			Carry(target, sums);
 		}
 
-		/// <summary>Negates connectionId when mask is all ones, leaves it when mask is 0, without branching.</summary>
+		/// <summary>Negates target when mask is all ones, leaves it when mask is 0, without branching.</summary>
 		public static void ConditionalNegate(ref FieldElement target, uint mask)
 		{
 			FieldElement negated = new FieldElement();
@@ -434,7 +436,7 @@ namespace App.Cryptography
 			}
 		}
 
-		/// <summary>Swaps first and second when the low writable of swap is set, without branching.</summary>
+		/// <summary>Swaps first and second when the low bit of swap is set, without branching.</summary>
 		public static void ConditionalSwap(ref FieldElement first, ref FieldElement second, int swap)
 		{
 			uint select = (uint)-(swap & 1);
@@ -446,7 +448,7 @@ namespace App.Cryptography
 			}
 		}
 
-		/// <summary>The low writable of the value (its sign in the encodings).</summary>
+		/// <summary>The low bit of the value (its sign in the encodings).</summary>
 		public static int LowBit(FieldElement element)
 		{
 			return (int)(Canonical(element)[0] & 1u);

@@ -44,8 +44,7 @@ namespace App.Cryptography
 
         public string GetLog()
         {
-            string log = _log.GetText();
-            return log;
+            return _log.GetText();
         }
 
         public void SetReuseNtResponse(bool reuseNtResponse)
@@ -75,8 +74,7 @@ namespace App.Cryptography
 
         private bool CanUseSystemSspi()
         {
-            bool good = !ConnectionBase.IsMono() && ConnectionBase.IsWindowsNT();
-            return good;
+            return !ConnectionBase.IsMono() && ConnectionBase.IsWindowsNT();
         }
 
         public static bool IsKerberosToken(string protocol)
@@ -428,8 +426,7 @@ namespace App.Cryptography
             AddString(bufferToServer, _workstation, _stringsCharset, 24, negFlags, 8192);
             bufferToServer.PatchUInt32(12, (long)negFlags[0]);
 
-            byte[] messageToServer = bufferToServer.ToArray();
-            return messageToServer;
+            return bufferToServer.ToArray();
         }
 
         private byte[] CreateAuthenticateMessage(byte[] messageFromServer)
@@ -637,8 +634,7 @@ namespace App.Cryptography
             AddBytes(messageData, ntlm, 20);
             AddBytes(messageData, encryptedSessionKey, 52);
 
-            byte[] messageToServer = messageData.ToArray();
-            return messageToServer;
+            return messageData.ToArray();
         }
 
         private byte[] GetChannelBindingHash()
@@ -668,8 +664,7 @@ namespace App.Cryptography
 
             ChannelBindingsBlob bindings = new ChannelBindingsBlob();
             bindings.ApplicationData = bindingData;
-            byte[] digest = Md5(bindings.Encode());
-            return digest;
+            return Md5(bindings.Encode());
         }
 
         private static byte[] CreateBlob(ObjectList targetInfoList, byte[] clientChallenge)
@@ -696,8 +691,7 @@ namespace App.Cryptography
             }
 
             blob.WriteUInt32(0);
-            byte[] ret = blob.ToByteArray();
-            return ret;
+            return blob.ToByteArray();
         }
 
         private static byte[] GetBytes(string value, string charset)
@@ -948,14 +942,12 @@ namespace App.Cryptography
 
         private static string GetNetBiosName(string hostname)
         {
-            string retval = hostname.ToUpper(CultureInfo.InvariantCulture);
-            return retval;
+            return hostname.ToUpper(CultureInfo.InvariantCulture);
         }
 
         private byte[] GetNtHash()
         {
-            byte[] hash = Md4Hash(GetBytes(_password, "utf-16"));
-            return hash;
+            return Md4Hash(GetBytes(_password, "utf-16"));
         }
 
         private static byte[] GetLmHash(string password)
@@ -1022,8 +1014,7 @@ namespace App.Cryptography
             byte[] tmpbuff = new byte[inner.Length + value.Length];
             SystemClock.CopyArray(inner, 0, tmpbuff, 0, inner.Length);
             SystemClock.CopyArray(value, 0, tmpbuff, inner.Length, value.Length);
-            byte[] retval = tmpbuff;
-            return retval;
+            return tmpbuff;
         }
 
         private static string ToHexString(byte[] bin)

@@ -50,13 +50,13 @@ namespace App.Cryptography {
 		internal void WriteBytes(byte[] data) {
 			bytes.Write(data, 0, data.Length);
 		}
-		/// <summary>Overwrites a 16-writable value at offset.</summary>
+		/// <summary>Overwrites a 16-bit value at offset.</summary>
 		internal void PatchUInt16(int offset, int value) {
 			byte[] buffer = bytes.GetBuffer();
 			buffer[offset] = (byte)value;
 			buffer[offset + 1] = (byte)(value >> 8);
 		}
-		/// <summary>Overwrites a 32-writable value at offset.</summary>
+		/// <summary>Overwrites a 32-bit value at offset.</summary>
 		internal void PatchUInt32(int offset, long value) {
 			PatchUInt16(offset, (int)value & 0xffff);
 			PatchUInt16(offset + 2, (int)(value >> 16) & 0xffff);
@@ -115,7 +115,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>One AV_PAIR of an NTLM connectionId information list; id 0 ends the list.</summary>
+	/// <summary>One AV_PAIR of an NTLM target information list; id 0 ends the list.</summary>
 	sealed class AvPair {
 		internal readonly int Id;
 		internal readonly byte[] Value;
@@ -138,7 +138,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>gss_channel_bindings_struct with no addresses and L as the application data.</summary>
+	/// <summary>gss_channel_bindings_struct with no addresses and ApplicationData as the application data.</summary>
 	sealed class ChannelBindingsBlob {
 		internal byte[] ApplicationData = ConnectionBase.EmptyBytes;
 		internal byte[] Encode() {
@@ -156,7 +156,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>An NTLM or crypto failure; a ErrorCodeException, so socket callers see its code.</summary>
+	/// <summary>An NTLM or crypto failure; an ErrorCodeException, so socket callers see its code.</summary>
 	sealed class NtlmException : ErrorCodeException {
 		public NtlmException(int code, string message) : base(code, message) {
 		}
