@@ -5,85 +5,73 @@ namespace App.Cryptography {
 
     public ConnectionForwarder(object owner, object syncRoot) : base(owner, syncRoot, null) {
       handler = null;
-      bool notHandler = !(owner is ConnectionHandler);
-      if (!notHandler) {
+      if (owner is ConnectionHandler) {
         handler = (ConnectionHandler)owner;
       }
     }
 
     public override void OnConnected(int code, string reason) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseConnected(code, reason);
       }
     }
 
     public override void OnTraceEvent(string name, int level, string message) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseTrace(name, level, message);
       }
     }
 
     public override void OnDisconnected(int code, string reason) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseDisconnected(code, reason);
       }
     }
 
     public override void ReportError(int code, string message) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseError(code, message);
       }
     }
 
     public override void OnLog(int level, string category, string message) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseLog(level, category, message);
       }
     }
 
     public override void OnStreamAborted(long streamId) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseStreamReset(streamId);
       }
     }
 
     public override void OnStreamOpened(long streamId) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseStreamOpened(streamId);
       }
     }
 
     public override void OnStreamData(long streamId, byte[] buffer, int offset, int count) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseStreamData(streamId, buffer, offset, count);
       }
     }
 
     public override void OnStreamClosed(long streamId) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseStreamClosed(streamId);
       }
     }
 
     public override void OnAlertMessage(string message) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseAlert(message);
       }
     }
 
     public override void OnSSLServerAuthentication(byte[] data, string info, string detail, string extra, bool[] result) {
-      bool noHandler = handler == null;
-      if (!noHandler) {
+      if (handler != null) {
         handler.RaiseSSLServerAuthentication(data, info, detail, extra, result);
       }
     }
@@ -97,26 +85,22 @@ namespace App.Cryptography {
     }
     public override void UpdateReceiveWindow(long bytes) {
       base.UpdateReceiveWindow(bytes);
-      bool skip = !IsReceiveUpdateDue();
-      if (!skip) {
+      if (IsReceiveUpdateDue()) {
         Log("On should update receive window");
         Connection.SendFlowControlUpdate(false, -1L);
       }
     }
     public override long NextReceiveLimit() {
-      long allowance = base.NextReceiveLimit();
-      return allowance;
+      return base.NextReceiveLimit();
     }
     public void ExpandWindow(long size) {
-      bool noGrowth = size <= ReceiveWindow;
-      if (!noGrowth) {
+      if (size > ReceiveWindow) {
         ReceiveWindow = System.Math.Min(size, MaxReceiveWindow);
         StartTuningPeriod(SystemClock.CurrentTimeMillis());
       }
     }
     public override string ToString() {
-      string text = string.Concat("Connection ", base.ToString());
-      return text;
+      return string.Concat("Connection ", base.ToString());
     }
   }
 
@@ -139,8 +123,7 @@ namespace App.Cryptography {
     }
     public override void UpdateReceiveWindow(long bytes) {
       base.UpdateReceiveWindow(bytes);
-      bool skip = !NeedsWindowUpdate();
-      if (!skip) {
+      if (NeedsWindowUpdate()) {
         Log("On should update receive window");
         Connection.SendFlowControlUpdate(true, this.streamId);
       }
@@ -151,23 +134,19 @@ namespace App.Cryptography {
       this.connectionWindow.AddBytesSent(bytes);
     }
     public override long GetMinSendLimit() {
-      long limit = System.Math.Min(base.GetMinSendLimit(), this.connectionWindow.GetMinSendLimit());
-      return limit;
+      return System.Math.Min(base.GetMinSendLimit(), this.connectionWindow.GetMinSendLimit());
     }
     public bool NeedsWindowUpdate() {
-      bool open = !finished && base.IsReceiveUpdateDue();
-      return open;
+      return !finished && base.IsReceiveUpdateDue();
     }
     public override long NextReceiveLimit() {
       long previousWindow, allowance, result;
-      bool active = !finished;
-      if (!active) {
+      if (finished) {
         result = 0L;
       } else {
         previousWindow = ReceiveWindow;
         allowance = base.NextReceiveLimit();
-        bool notGrown = ReceiveWindow <= previousWindow;
-        if (!notGrown) {
+        if (ReceiveWindow > previousWindow) {
           this.connectionWindow.ExpandWindow((long)(1.5 * ReceiveWindow));
         }
         result = allowance;
@@ -175,14 +154,12 @@ namespace App.Cryptography {
       return result;
     }
     public override string ToString() {
-      string text;
       object[] parts = new object[4];
       parts[0] = "StreamID(";
       parts[1] = this.streamId;
       parts[2] = "), ";
       parts[3] = base.ToString();
-      text = string.Concat(parts);
-      return text;
+      return string.Concat(parts);
     }
   }
 
@@ -210,24 +187,19 @@ namespace App.Cryptography {
     }
 
     protected internal override string ApplyOption(ConfigRequest request) {
-      string id = base.ApplyOption(request);
-      return id;
+      return base.ApplyOption(request);
     }
 
     protected internal ServerConnection GetConnection(string key) {
       object found = DictionaryUtil.GetEntry(Connections, key);
-      ServerConnection connection;
-      bool exists = !(found == null);
-      if (!exists) {
+      if (found == null) {
         throw new ErrorCodeException(1008, "Invalid connectionID.");
       }
-      connection = (ServerConnection)found;
-      return connection;
+      return (ServerConnection)found;
     }
 
     private ServerConnection CreateConnection(string key) {
-      ServerConnection connection = new ServerConnection(null, new object(), this, key);
-      return connection;
+      return new ServerConnection(null, new object(), this, key);
     }
 
     public void SendPacketTo(byte[] packet, string host, int port) {

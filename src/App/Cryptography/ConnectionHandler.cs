@@ -23,7 +23,7 @@ namespace App.Cryptography {
 		public void SendData(long streamId, byte[] data, bool fin) {
 			connection.QueueStreamData(streamId, data, 0, data.Length, fin);
 		}
-		/// <summary>Reads ("Name") or sets ("Name=ParseValue") a setting.</summary>
+		/// <summary>Reads ("Name") or sets ("Name=Value") a setting.</summary>
 		public string Config(string setting) {
 			return connection.ApplyOption(new ConfigRequest(setting));
 		}

@@ -75,8 +75,7 @@ namespace App.Cryptography
 
         public ObjectList GetOpenStreams()
         {
-            ObjectList streams = streamManager.GetAll();
-            return streams;
+            return streamManager.GetAll();
         }
 
         public bool IsConnected()
@@ -130,7 +129,7 @@ namespace App.Cryptography
 
         public long OpenStream()
         {
-            // useBidirectionalStream chooses between a bidirectional and a unidirectional stream. Y.x returns null
+            // useBidirectionalStream chooses between a bidirectional and a unidirectional stream. streamManager.OpenStream returns null
             // once the stream limit is reached.
             QuicStream stream = streamManager.OpenStream(useBidirectionalStream, IsDetached());
 
@@ -457,8 +456,8 @@ namespace App.Cryptography
 
                         ResetState();
 
-                        // The connect deadline defaults to 60000 ms. ConnectionTimeout (defaultConnectionTimeout, in
-                        // seconds) takes precedence, then GetTimeout(). For example, defaultConnectionTimeout = 5 gives
+                        // The connect deadline defaults to 60000 ms. ConnectionTimeout (connectionTimeout, in
+                        // seconds) takes precedence, then GetTimeout(). For example, connectionTimeout = 5 gives
                         // 5000 ms.
                         var deadline = SystemClock.CurrentTimeMillis() + 60000;
 
@@ -490,8 +489,8 @@ namespace App.Cryptography
                             PumpEvents();
                         }
 
-                        // On timeout the connection stays in its handshake state. The next Disconnect
-                        // calls ResetFlowState again.
+                        // On timeout the connection stays in its handshake state. The next Connect
+                        // calls ResetState again.
                         if (!IsConnected())
                         {
                             throw new ErrorCodeException(201, "Connection timeout");
@@ -541,8 +540,8 @@ namespace App.Cryptography
 
                         if (stream.CanReset())
                         {
-                            // A stream for which i() is true is reset with the code, and the
-                            // method waits until the stream leaves Y.
+                            // A stream for which CanReset() is true is reset with the code, and the
+                            // method waits until the stream leaves streamManager.
                             stream.Reset(resetErrorCode);
 
                             ScheduleStream(stream);
@@ -586,7 +585,7 @@ namespace App.Cryptography
                     catch (ErrorCodeException ex)
                     {
                         // Code 135 means the stream cannot take more data yet. The loop repeats
-                        // e() until stream.L() is true, then counts what N() reports.
+                        // PumpEvents() until stream.CanAcceptData() is true, then counts what GetBytesTaken() reports.
                         if (ex.GetErrorCode() != 135)
                         {
                             throw ex;
@@ -598,8 +597,8 @@ namespace App.Cryptography
                         }
                     }
 
-                    // sentLen grows by stream.N() after each attempt. The outer loop ends once
-                    // everything is written, or a() is true, and HasUnackedData() is false.
+                    // sentLen grows by stream.GetBytesTaken() after each attempt. The outer loop ends once
+                    // everything is written, or IsEnding() is true, and HasUnackedData() is false.
                     sentLen += stream.GetBytesTaken();
                 }
                 else if (stream.HasUnackedData())
@@ -649,8 +648,8 @@ namespace App.Cryptography
                     return;
                 }
 
-                // The wait after sending CONNECTION_CLOSE is three times the value rttEstimator.N returns
-                // for the peer parameter n. It is passed 0 before the peer's transport parameters
+                // The wait after sending CONNECTION_CLOSE is three times the value rttEstimator.GetProbeTimeout returns
+                // for the peer parameter MaxAckDelay. It is passed 0 before the peer's transport parameters
                 // arrive.
                 long delay = 3L * rttEstimator.GetProbeTimeout(GetPeerTransportParams() == null ? 0 : GetPeerTransportParams().MaxAckDelay); // At least 3 times of pto
 
@@ -741,16 +740,16 @@ namespace App.Cryptography
                     return;
                 }
 
-                // Replacing lossRecovery on RETRY also restarts the NextInitialNumber, H and D counters used as packet
+                // Replacing lossRecovery on RETRY also restarts the NextInitialNumber, NextHandshakeNumber and NextAppNumber counters used as packet
                 // numbers.
                 lossRecovery = new LossRecovery(this);
 
                 connectionIds.SetDestinationId(retryPacket.GetSourceId());
 
-                // retryToken becomes the retryWithoutTag written into every later Initial by BuildInitialPacket.
+                // retryToken becomes the token written into every later Initial by BuildInitialPacket.
                 retryToken = retryPacket.GetToken();
 
-                // State 2 makes SendCryptoData rebuild the first Initial carrying the new retryWithoutTag.
+                // State 2 makes SendCryptoData rebuild the first Initial carrying the new token.
                 state = 2;
                 SendCryptoData(null);
 
@@ -820,7 +819,7 @@ namespace App.Cryptography
                     case 5: // STOP_SENDING
                     {
                         StopSendingFrame stopFrame = (StopSendingFrame) frame;
-                        // lossRecovery.b returns the sent packets tied to this stream. They are passed to
+                        // lossRecovery.TakeStreamPackets returns the sent packets tied to this stream. They are passed to
                         // ProcessAckedPackets as acknowledged, which updates congestionWindow and the stream state
                         // for each one.
                         ObjectList sentPackets = lossRecovery.TakeStreamPackets(stopFrame.StreamId);
@@ -837,7 +836,7 @@ namespace App.Cryptography
 
                         stream.OnStopSending(stopFrame);
 
-                        // Unscheduling on STOP_SENDING clears both scheduledStreamIds and s, keeping them in
+                        // Unscheduling on STOP_SENDING clears both scheduledStreamIds and scheduledStreams, keeping them in
                         // step.
                         scheduledStreamIds.Remove(stream.GetId());
                         for (var i = 0; i < scheduledStreams.Count; i++)
@@ -879,7 +878,7 @@ namespace App.Cryptography
                                 tls.ReceiveCryptoData(cryptoData);
 
                                 // OnKeyAvailable(1) runs once all Initial crypto bytes have been
-                                // read, that is, when initialCrypto.M() equals the length just returned.
+                                // read, that is, when initialCrypto.GetDeliveredLength() equals the length just returned.
                                 // This replays the queued Handshake datagrams.
                                 if (packet is InitialPacket && initialCrypto.GetDeliveredLength() == cryptoData.Length)
                                 {
@@ -967,8 +966,8 @@ namespace App.Cryptography
                             stream.GetFlowControl().UpdateReceiveWindow(streamFrame.Data.Length);
                         }
 
-                        // The frame with the FIN writable, or the data that fills the last gap before it,
-                        // closes and removes the stream when c() reports 3.
+                        // The frame with the FIN bit, or the data that fills the last gap before it,
+                        // closes and removes the stream when GetState() reports 3.
                         if (streamFrame.IsFin() || streamFrame.Data.Length > 0)
                         {
                             if (stream.GetState() == 3)
@@ -1024,8 +1023,8 @@ namespace App.Cryptography
                     {
                         MaxStreamsFrame maxStreamsFrame = (MaxStreamsFrame) frame;
 
-                        // Type 19 follows the same rule against Y.E() and updates the limit
-                        // through Y.q.
+                        // Type 19 follows the same rule against streamManager.GetPeerMaxUni() and updates the limit
+                        // through streamManager.SetPeerMaxUni.
                         if (maxStreamsFrame.Maximum > streamManager.GetPeerMaxUni())
                         {
                             streamManager.SetPeerMaxUni(maxStreamsFrame.Maximum);
@@ -1039,7 +1038,7 @@ namespace App.Cryptography
                     }
                     case 20: // DATA_BLOCKED
                     {
-                        // A MAX_DATA update is queued only when flowControl.R() is true.
+                        // A MAX_DATA update is queued only when flowControl.IsReceiveUpdateDue() is true.
                         if (flowControl.IsReceiveUpdateDue())
                         {
                             SendFlowControlUpdate(false, -1);
@@ -1133,7 +1132,7 @@ namespace App.Cryptography
                 }
             }
 
-            // ackTracker.x records the packet only after all of its frames have been handled.
+            // ackTracker.OnPacketReceived records the packet only after all of its frames have been handled.
             ackTracker.OnPacketReceived(packet);
 
             // Every processed packet restarts the idle period. It also sets lastReceiveTime, which lets the
@@ -1211,7 +1210,7 @@ namespace App.Cryptography
 
         void StopSenderThread()
         {
-            // Setting state to 0 ends RunSender's loop. The method then repeats e() under the lock
+            // Setting state to 0 ends RunSender's loop. The method then repeats PumpEvents() under the lock
             // until RunSender clears senderThread on exit.
             state = 0;
 
@@ -1313,14 +1312,14 @@ namespace App.Cryptography
                 return 0;
             }
 
-            // A value of 0 from ackTracker.M() means no reference time yet, so the full 20 ms is used.
+            // A value of 0 from ackTracker.GetLastReceiveTime() means no reference time yet, so the full 20 ms is used.
             long last = ackTracker.GetLastReceiveTime();
             if (last == 0)
             {
                 return 20;
             }
 
-            // The sender waits at most 20 ms, and less when the time since ackTracker.M() is shorter.
+            // The sender waits at most 20 ms, and less when the time since ackTracker.GetLastReceiveTime() is shorter.
             // Before the handshake finishes the wait is 0, so the loop runs again at once.
             return (int) System.Math.Min(20, SystemClock.CurrentTimeMillis() - last);
         }
@@ -1389,7 +1388,7 @@ namespace App.Cryptography
 
         bool SendHandshakeSpace(int space, bool force)
         {
-            // A packet already waiting in e for this space is sent before any PTO resend is built.
+            // A packet already waiting in queuedPackets for this space is sent before any PTO resend is built.
             var index = FindPacketIndex(queuedPackets, space);
 
             if (index < 0)
@@ -1399,15 +1398,15 @@ namespace App.Cryptography
                     return false;
                 }
 
-                // With nothing queued, a forced send resends a packet from lossRecovery.P(space) under a
-                // new packet number. If lossRecovery.P returns null, there is nothing to resend.
+                // With nothing queued, a forced send resends a packet from lossRecovery.GetProbeCandidate(space) under a
+                // new packet number. If lossRecovery.GetProbeCandidate returns null, there is nothing to resend.
                 var info = lossRecovery.GetProbeCandidate(space);
                 if (info == null)
                 {
                     return false;
                 }
 
-                // The new packet is appended at index e.Count, so the lookup below picks it up.
+                // The new packet is appended at index queuedPackets.Count, so the lookup below picks it up.
                 index = queuedPackets.Count;
 
                 var frames = info.GetPacket().GetFrames();
@@ -1465,7 +1464,7 @@ namespace App.Cryptography
         OneRttPacket CollectAppPacket()
         {
             // Each 1-RTT packet carries at most 1200 bytes of frames, and less when the window
-            // from congestionWindow.y() is smaller.
+            // from congestionWindow.GetAvailable() is smaller.
             var maxBytes = 1200;
 
             int usedBytes = 0;
@@ -1557,7 +1556,7 @@ namespace App.Cryptography
                     }
                     else if (stream.IsEnding())
                     {
-                        // A stream with no data frame left but a true a() gets its closing frames
+                        // A stream with no data frame left but a true IsEnding() gets its closing frames
                         // sent and is then reported closed and removed.
                         var closingFrames = stream.GetClosingFrames();
 
@@ -1573,7 +1572,7 @@ namespace App.Cryptography
                         streamManager.Remove(stream.GetId());
                     }
 
-                    // A stream stays scheduled while a() is false and M() is true, or while a() is
+                    // A stream stays scheduled while IsEnding() is false and HasDataToSend() is true, or while IsEnding() is
                     // true and it just produced a frame. Otherwise its scheduledStreamIds entry is dropped so
                     // that ScheduleStream can add it again later.
                     if ((!stream.IsEnding() && stream.HasDataToSend()) || (stream.IsEnding() && streamFrame != null))
@@ -1652,11 +1651,11 @@ namespace App.Cryptography
             if (!handshakeFinished)
             {
                 // Before the handshake finishes, Initial and Handshake ACKs become standalone
-                // packets in e. An app-space ACK is always queued as a frame instead.
+                // packets in queuedPackets. An app-space ACK is always queued as a frame instead.
                 var first = ackTracker.BuildAckFrame(0, true);
                 if (first != null)
                 {
-                    // ackTracker.O is called with true here, as in SendCryptoData and BuildOneRttPacket.
+                    // ackTracker.BuildAckFrame is called with true here, as in SendCryptoData and BuildOneRttPacket.
                     queuedPackets.Add(BuildInitialAckPacket((QuicFrame) first));
                 }
 
@@ -1676,7 +1675,7 @@ namespace App.Cryptography
 
         void CheckLossTimer()
         {
-            // lossRecovery.J is a time in clock milliseconds. A value of 0 or less means no loss timer is
+            // lossRecovery.TimerDeadline is a time in clock milliseconds. A value of 0 or less means no loss timer is
             // set.
             if (lossRecovery.TimerDeadline > 0 && SystemClock.CurrentTimeMillis() > lossRecovery.TimerDeadline)
             {
@@ -1713,7 +1712,7 @@ namespace App.Cryptography
                     // Padding brings the frames to 1200 bytes in total. For example, a 300-byte
                     // crypto payload plus a 20-byte ACK gives 1200 - 300 - 20 = 880 padding bytes.
                     // This branch runs for state 1 and state 2, so a RETRY causes the Initial to
-                    // be rebuilt with the new retryWithoutTag.
+                    // be rebuilt with the new token.
                     frames.Add(new PaddingFrame(1200 - clientHello.Length - (ackFrame == null ? 0 : ackFrame.GetEncodedSize())));
 
                     var initialPacket = BuildInitialPacket(frames);
@@ -1771,12 +1770,12 @@ namespace App.Cryptography
         {
             try
             {
-                // G is one 1500-byte buffer shared by every send. It is reset and refilled for
+                // sendBuffer is one 1500-byte buffer shared by every send. It is reset and refilled for
                 // each packet.
                 sendBuffer.Reset();
                 packet.Encode(sendBuffer, tls);
 
-                // lossRecovery.N records the packet before it reaches the wire or the router.
+                // lossRecovery.OnPacketSent records the packet before it reaches the wire or the router.
                 lossRecovery.OnPacketSent(packet);
 
                 if (GetLogLevel() >= 2)
@@ -1797,7 +1796,7 @@ namespace App.Cryptography
                     {
                         try
                         {
-                            // After a send fails with 135, K stays false until OnReadyToSend sets
+                            // After a send fails with 135, socketWritable stays false until OnReadyToSend sets
                             // it. Only then is the same buffer sent again.
                             while (!socketWritable)
                             {
@@ -1820,7 +1819,7 @@ namespace App.Cryptography
                     }
                 }
 
-                // Only the first send for which packet.O() is true after a receive restarts the
+                // Only the first send for which packet.IsAckEliciting() is true after a receive restarts the
                 // idle clock. Setting lastReceiveTime to 0 stops later sends from pushing it further.
                 if (lastReceiveTime > 0 && packet.IsAckEliciting())
                 {
@@ -1891,8 +1890,7 @@ namespace App.Cryptography
             // 25-byte ACK gets 1175 padding bytes.
             frames.Add(new PaddingFrame(1200 - ackFrame.GetEncodedSize()));
 
-            var packet = BuildInitialPacket(frames);
-            return packet;
+            return BuildInitialPacket(frames);
         }
 
         InitialPacket BuildInitialPacket(ObjectList frames)
@@ -1924,8 +1922,7 @@ namespace App.Cryptography
             ObjectList frames = new ObjectList();
             frames.Add(ackFrame);
 
-            var packet = BuildHandshakePacket(frames);
-            return packet;
+            return BuildHandshakePacket(frames);
         }
 
         HandshakePacket BuildHandshakePacket(ObjectList frames)
@@ -1958,8 +1955,7 @@ namespace App.Cryptography
             ObjectList frames = new ObjectList();
             frames.Add(frame);
 
-            var packet = BuildOneRttPacket(frames);
-            return packet;
+            return BuildOneRttPacket(frames);
         }
 
         OneRttPacket BuildOneRttPacket(ObjectList frames)
@@ -2107,7 +2103,7 @@ namespace App.Cryptography
                 }
                 else if (packet is HandshakePacket)
                 {
-                    // A lost Handshake packet is resent whole under a new number from H.
+                    // A lost Handshake packet is resent whole under a new number from NextHandshakeNumber.
                     packet.SetPacketNumber(lossRecovery.NextHandshakeNumber++);
 
                     queuedPackets.Add(packet);
@@ -2185,7 +2181,7 @@ namespace App.Cryptography
 
         public void DiscardKeys(int space)
         {
-            // The packets in flight for the discarded space go to congestionWindow.D so that it can account for
+            // The packets in flight for the discarded space go to congestionWindow.OnPacketsDiscarded so that it can account for
             // them.
             var info = lossRecovery.DiscardSpace(space);
 
@@ -2194,7 +2190,7 @@ namespace App.Cryptography
             // Remove from packetList and waiting queue.
             for (var i = queuedPackets.Count - 1; i >= 0; i--)
             {
-                // Packets still waiting in e for that space are dropped with the keys.
+                // Packets still waiting in queuedPackets for that space are dropped with the keys.
                 var packet = (QuicPacket) queuedPackets[i];
                 if (packet.GetSpace() == space)
                 {
@@ -2204,7 +2200,7 @@ namespace App.Cryptography
 
             if (space == 0)
             {
-                // initialKeysDiscarded stops later Initial packets from being processed. m does the same for
+                // initialKeysDiscarded stops later Initial packets from being processed. handshakeKeysDiscarded does the same for
                 // Handshake packets.
                 initialKeysDiscarded = true;
                 LogVerbose("Discard Initial Key");
@@ -2243,7 +2239,7 @@ namespace App.Cryptography
             flowControl.UpdateSendLimit(peerParameters.InitialMaxData);
 
             // The idle timeout is the smaller of the peer's and the local value. If either side is
-            // 0, idleTimeoutMs becomes 0, and CheckIdleTimeout and the keep-alive in RunSender stay off. For
+            // 0, idleTimeoutMs becomes 0, and WaitForTimeout's idle check and the keep-alive in RunSender stay off. For
             // example, peer 30000 and local 10000 give 10000.
             if (peerParameters.MaxIdleTimeout != 0 || this.localParameters.MaxIdleTimeout != 0)
             {
@@ -2254,7 +2250,7 @@ namespace App.Cryptography
                 idleTimeoutMs = 0;
             }
 
-            // Local limits are applied to Y first, then the peer's.
+            // Local limits are applied to streamManager first, then the peer's.
             streamManager.SetLocalMaxBidi(this.localParameters.InitialMaxStreamsBidi);
             streamManager.SetLocalMaxUni(this.localParameters.InitialMaxStreamsUni);
 
@@ -2350,7 +2346,7 @@ namespace App.Cryptography
 
         void ScheduleStream(QuicStream stream)
         {
-            // scheduledStreamIds keeps s free of duplicates. A stream id is added to s only when it is absent
+            // scheduledStreamIds keeps scheduledStreams free of duplicates. A stream id is added to scheduledStreams only when it is absent
             // from scheduledStreamIds.
             if (DictionaryUtil.GetEntry(scheduledStreamIds, stream.GetId()) == null)
             {
@@ -2401,7 +2397,7 @@ namespace App.Cryptography
             lastReceiveTime = -1;
             idleStart = -1;
 
-            // retryToken returns to ConnectionBase.NoBytes, dropping any retryWithoutTag received in a RETRY.
+            // retryToken returns to ConnectionBase.NoBytes, dropping any token received in a RETRY.
             retryToken = ConnectionBase.NoBytes;
 
             initialCrypto.Reset();

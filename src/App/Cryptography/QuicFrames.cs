@@ -318,7 +318,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>STREAM: t the stream, L the offset, x the data, with the OFF and FIN bits.</summary>
+	/// <summary>STREAM: StreamId the stream, Offset the offset, Data the data, with the OFF and FIN bits.</summary>
 	class StreamFrame : QuicFrame {
 		internal long StreamId, Offset;
 		internal byte[] Data;

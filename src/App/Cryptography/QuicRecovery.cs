@@ -24,7 +24,7 @@ namespace App.Cryptography {
 		}
 	}
 
-	/// <summary>Loss detection: the sent packets of each space, the loss and probe timeout timer (J), the next packet numbers.</summary>
+	/// <summary>Loss detection: the sent packets of each space, the loss and probe timeout timer (TimerDeadline), the next packet numbers.</summary>
 	sealed class LossRecovery {
 		const int PacketThreshold = 3;
 		readonly QuicConnection connection;

@@ -7,8 +7,8 @@ using System.IO;
 
 namespace App.Cryptography {
 	/// <summary>
-	/// One flow-control window: w the receive limit advertised, J the receive window size (grown by auto-tuning up to e),
-	/// A the send limit the peer allows.
+	/// One flow-control window: ReceiveLimit the receive limit advertised, ReceiveWindow the receive window size (grown by auto-tuning up to MaxReceiveWindow),
+	/// SendLimit the send limit the peer allows.
 	/// </summary>
 	class FlowControlBase {
 		protected internal long ReceiveLimit, ReceiveWindow, MaxReceiveWindow, SendLimit;
@@ -276,7 +276,7 @@ namespace App.Cryptography {
 			resetError = error;
 			resend.Clear();
 		}
-		/// <summary>Keeps all data to send (a FIN after it when fin); flow control decides when it goes. N() tells how much was taken.</summary>
+		/// <summary>Keeps all data to send (a FIN after it when fin); flow control decides when it goes. GetBytesTaken() tells how much was taken.</summary>
 		internal void Write(byte[] data, int offset, int length, bool fin) {
 			if (resetRequested || finRequested)
 				throw new ErrorCodeException(202, "The stream is closed for sending.");

@@ -419,12 +419,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					CloseSocket();
 				}
@@ -432,8 +430,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -443,8 +440,7 @@ namespace App.Cryptography
 
 		internal object GetSocket()
 		{
-			object socket = ActiveSocket;
-			return socket;
+			return ActiveSocket;
 		}
 
 
@@ -540,8 +536,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				bool condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -565,15 +560,12 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !activate;
-				if (!condition)
+				if (activate)
 				{
-					condition = !IsActive();
-					if (!condition)
+					if (IsActive())
 					{
 						throw new ErrorCodeException(104, "Control is already Active.");
 					}
@@ -581,8 +573,7 @@ namespace App.Cryptography
 				}
 				else
 				{
-					condition = !IsActive();
-					if (!condition)
+					if (IsActive())
 					{
 						CloseSocket();
 					}
@@ -591,8 +582,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -612,8 +602,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				bool condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -624,11 +613,9 @@ namespace App.Cryptography
 
 		protected virtual void ApplySocketOptions()
 		{
-			bool condition;
 			try
 			{
-				condition = (inBufferSize > 2048);
-				if (condition)
+				if (inBufferSize > 2048)
 				{
 					ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, inBufferSize);
 				}
@@ -645,8 +632,7 @@ namespace App.Cryptography
 			}
 			try
 			{
-				condition = (outBufferSize > 2048);
-				if (condition)
+				if (outBufferSize > 2048)
 				{
 					ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, outBufferSize);
 				}
@@ -663,8 +649,7 @@ namespace App.Cryptography
 			}
 			try
 			{
-				condition = dontRoute;
-				if (condition)
+				if (dontRoute)
 				{
 					ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, dontRoute);
 				}
@@ -701,8 +686,7 @@ namespace App.Cryptography
 			{
 				timeToLive = GetTimeToLive();
 			}
-			condition = !((int)ActiveSocket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast) == 0);
-			if (!(condition == IsBroadcast()))
+			if (((int)ActiveSocket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast) != 0) != IsBroadcast())
 			{
 				ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, IsBroadcast() ? 1 : 0);
 			}
@@ -719,15 +703,13 @@ namespace App.Cryptography
 		{
 			long num = (RemoteAddress == null) ? 0L : RemoteAddress.ScopeId;
 			ArrayList arrayList = NetworkAddressList.GetLocalAddresses(true);
-			bool condition;
 			IPAddress result;
 			if (num > 0L)
 			{
 				for (int i = 0; i < arrayList.Count; i++)
 				{
 					IPAddress iPAddress = (IPAddress)arrayList[i];
-					condition = (num == iPAddress.ScopeId);
-					if (condition)
+					if (num == iPAddress.ScopeId)
 					{
 						result = iPAddress;
 						return result;
@@ -740,11 +722,9 @@ namespace App.Cryptography
 				{
 					IPAddress iPAddress = (IPAddress)arrayList[i];
 					string str = iPAddress.ToString();
-					condition = str.StartsWith("f", StringComparison.Ordinal);
-					if (condition)
+					if (str.StartsWith("f", StringComparison.Ordinal))
 					{
-						condition = (str.EndsWith("::1", StringComparison.Ordinal) || str.IndexOf("::1%", StringComparison.Ordinal) > -1 || str.StartsWith("fe80::5efe", StringComparison.Ordinal));
-						if (!condition)
+						if (!(str.EndsWith("::1", StringComparison.Ordinal) || str.IndexOf("::1%", StringComparison.Ordinal) > -1 || str.StartsWith("fe80::5efe", StringComparison.Ordinal)))
 						{
 							result = iPAddress;
 							return result;
@@ -771,19 +751,15 @@ namespace App.Cryptography
 
 		protected virtual void ResolveRemoteEndPoint()
 		{
-			bool condition = RemoteEndPoint != null;
-			if (!condition)
+			if (RemoteEndPoint == null)
 			{
-				condition = delayHostResolution;
-				if (condition)
+				if (delayHostResolution)
 				{
 					SetRemoteHostInternal(remoteHost);
 				}
-				condition = (RemoteAddress == null);
-				if (!condition)
+				if (RemoteAddress != null)
 				{
-					condition = (remotePort != 0);
-					if (!condition)
+					if (remotePort == 0)
 					{
 						string str = "RemotePort can't be zero. Please specify a valid service port number.";
 						throw new ErrorCodeException(116, str);
@@ -837,15 +813,13 @@ namespace App.Cryptography
 
 		protected virtual SocketType GetSocketType()
 		{
-			SocketType result = SocketType.Dgram;
-			return result;
+			return SocketType.Dgram;
 		}
 
 
 		protected virtual ProtocolType GetProtocolType()
 		{
-			ProtocolType result = ProtocolType.Udp;
-			return result;
+			return ProtocolType.Udp;
 		}
 
 
@@ -932,8 +906,7 @@ namespace App.Cryptography
 
 		protected virtual void CloseSocket()
 		{
-			bool condition = ActiveSocket == null;
-			if (!condition)
+			if (ActiveSocket != null)
 			{
 				try
 				{
@@ -959,12 +932,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					throw new ErrorCodeException(117, "Cannot change the property while control is Active.");
 				}
@@ -972,8 +943,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -983,8 +953,7 @@ namespace App.Cryptography
 
 		internal bool GetConnectOnBind()
 		{
-			bool result = connectOnBind;
-			return result;
+			return connectOnBind;
 		}
 
 
@@ -992,12 +961,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					throw new ErrorCodeException(112, "Cannot change the MaxPacketSize while control is Active.");
 				}
@@ -1005,8 +972,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1016,28 +982,24 @@ namespace App.Cryptography
 
 		internal int GetMaxPacketSize()
 		{
-			int result = maxPacketSize;
-			return result;
+			return maxPacketSize;
 		}
 
 
 		public virtual void SendBytes(byte[] data, int offset, int count)
 		{
-			bool condition = data == null || count == 0;
-			if (!condition)
+			if (data != null && count != 0)
 			{
 				bool lockTaken = false;
 				object lockObject = null;
 				try
 				{
 					Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-					condition = readyToSend;
-					if (!condition)
+					if (!readyToSend)
 					{
 						throw new ErrorCodeException(135, "Operation would block.");
 					}
-					condition = active;
-					if (!condition)
+					if (!active)
 					{
 						throw new ErrorCodeException(109, "Control must be Active for this operation.");
 					}
@@ -1051,8 +1013,7 @@ namespace App.Cryptography
 					}
 					catch (Exception innerException)
 					{
-						condition = !(innerException is SocketException && ErrorCodeException.GetSocketErrorCode(innerException) == 10035);
-						if (!condition)
+						if (innerException is SocketException && ErrorCodeException.GetSocketErrorCode(innerException) == 10035)
 						{
 							ThreadPool.QueueUserWorkItem(sendReadyCallback, ActiveSocket);
 							throw new ErrorCodeException(135, "Operation would block.");
@@ -1063,8 +1024,7 @@ namespace App.Cryptography
 				}
 				finally
 				{
-					condition = !lockTaken;
-					if (!condition)
+					if (lockTaken)
 					{
 						Monitor.Exit(lockObject);
 					}
@@ -1075,8 +1035,7 @@ namespace App.Cryptography
 
 		private void WaitUntilWritable(object socket)
 		{
-			bool condition = !(ActiveSocket != null && socket == ActiveSocket);
-			if (condition)
+			if (!(ActiveSocket != null && socket == ActiveSocket))
 			{
 				return;
 			}
@@ -1096,8 +1055,7 @@ namespace App.Cryptography
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = (socket != ActiveSocket);
-				if (!condition)
+				if (socket == ActiveSocket)
 				{
 					readyToSend = true;
 					try
@@ -1112,8 +1070,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1123,8 +1080,7 @@ namespace App.Cryptography
 
 		public virtual void SendData(byte[] data)
 		{
-			bool condition = data != null && data.Length != 0;
-			if (condition)
+			if (data != null && data.Length != 0)
 			{
 				SendBytes(data, 0, data.Length);
 			}
@@ -1133,8 +1089,7 @@ namespace App.Cryptography
 
 		public bool IsReuseAllowed()
 		{
-			bool result = reuseAddress;
-			return result;
+			return reuseAddress;
 		}
 
 
@@ -1146,8 +1101,7 @@ namespace App.Cryptography
 
 		public override int GetLogLevel()
 		{
-			int result = LogLevel;
-			return result;
+			return LogLevel;
 		}
 
 
@@ -1161,17 +1115,14 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					try
 					{
-						condition = (size <= 2048);
-						if (!condition)
+						if (size > 2048)
 						{
 							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, size);
 						}
@@ -1186,8 +1137,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1197,8 +1147,7 @@ namespace App.Cryptography
 
 		internal int GetInBufferSize()
 		{
-			int result = inBufferSize;
-			return result;
+			return inBufferSize;
 		}
 
 
@@ -1206,17 +1155,14 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					try
 					{
-						condition = (size <= 2048);
-						if (!condition)
+						if (size > 2048)
 						{
 							ActiveSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendBuffer, size);
 						}
@@ -1231,8 +1177,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1242,8 +1187,7 @@ namespace App.Cryptography
 
 		internal int GetOutBufferSize()
 		{
-			int result = outBufferSize;
-			return result;
+			return outBufferSize;
 		}
 
 
@@ -1257,12 +1201,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					throw new ErrorCodeException(107, "Cannot change the LocalHost while control is Active.");
 				}
@@ -1270,11 +1212,9 @@ namespace App.Cryptography
 				LocalAddress = null;
 				LocalEndPoint = null;
 				localHost = ((host != null) ? host : "");
-				condition = (localHost.Length == 0);
-				if (!condition)
+				if (localHost.Length != 0)
 				{
-					condition = !IPAddress.TryParse(host, out LocalAddress);
-					if (!condition)
+					if (IPAddress.TryParse(host, out LocalAddress))
 					{
 						if (ipVersionSetting == 2)
 						{
@@ -1294,8 +1234,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1307,12 +1246,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = resolveRequestId.Equals(asyncResult.AsyncState);
-				if (condition)
+				if (resolveRequestId.Equals(asyncResult.AsyncState))
 				{
 					try
 					{
@@ -1328,8 +1265,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1342,15 +1278,13 @@ namespace App.Cryptography
 			LocalAddress = hostEntry.AddressList[0];
 			for (int i = 0; i < hostEntry.AddressList.Length; i++)
 			{
-				bool condition = hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
-				if (condition)
+				if (hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork))
 				{
 					LocalAddress = hostEntry.AddressList[i];
 					break;
 				}
 			}
-			bool condition2 = ipVersionSetting == 2;
-			if (condition2)
+			if (ipVersionSetting == 2)
 			{
 				useIPv6 = (LocalAddress.AddressFamily == AddressFamily.InterNetworkV6);
 			}
@@ -1377,8 +1311,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				bool condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1391,12 +1324,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active;
-				if (!condition)
+				if (active)
 				{
 					throw new ErrorCodeException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
 				}
@@ -1405,8 +1336,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1433,8 +1363,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				bool condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1451,8 +1380,7 @@ namespace App.Cryptography
 
 		public virtual void SetRemoteHost(string host)
 		{
-			bool condition = !delayHostResolution;
-			if (!condition)
+			if (delayHostResolution)
 			{
 				remoteHost = ((host != null) ? host : "");
 				RemoteAddress = null;
@@ -1469,12 +1397,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active || !connectOnBind;
-				if (!condition)
+				if (active && connectOnBind)
 				{
 					throw new ErrorCodeException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
 				}
@@ -1529,8 +1455,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1542,12 +1467,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = resolveRequestId.Equals(asyncResult.AsyncState);
-				if (condition)
+				if (resolveRequestId.Equals(asyncResult.AsyncState))
 				{
 					try
 					{
@@ -1563,8 +1486,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1576,25 +1498,21 @@ namespace App.Cryptography
 		{
 			for (int i = 0; i < hostEntry.AddressList.Length; i++)
 			{
-				bool condition = hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork);
-				if (condition)
+				if (hostEntry.AddressList[i].AddressFamily == (useIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork))
 				{
 					RemoteAddress = hostEntry.AddressList[i];
 					break;
 				}
 			}
-			bool condition2 = ipVersionSetting == 2 && RemoteAddress != null;
-			if (condition2)
+			if (ipVersionSetting == 2 && RemoteAddress != null)
 			{
 				useIPv6 = (RemoteAddress.AddressFamily == AddressFamily.InterNetworkV6);
-				condition2 = (LocalAddress != null && LocalAddress.AddressFamily != RemoteAddress.AddressFamily);
-				if (condition2)
+				if (LocalAddress != null && LocalAddress.AddressFamily != RemoteAddress.AddressFamily)
 				{
 					LocalAddress = null;
 				}
 			}
-			bool condition3 = RemoteAddress == null;
-			if (condition3)
+			if (RemoteAddress == null)
 			{
 				throw new ErrorCodeException(102, (useIPv6 ? "IPv6 address" : "Address") + " not found for specified host.");
 			}
@@ -1604,22 +1522,19 @@ namespace App.Cryptography
 
 		internal string GetRemoteHostName()
 		{
-			string result = remoteHost;
-			return result;
+			return remoteHost;
 		}
 
 
 		internal string GetLastRemoteHost()
 		{
-			string result = lastRemoteHost;
-			return result;
+			return lastRemoteHost;
 		}
 
 
 		public string GetRemoteAddressText()
 		{
-			string result = (ReceiveEndPoint != null) ? ((IPEndPoint)ReceiveEndPoint).Address.ToString() : remoteHost;
-			return result;
+			return (ReceiveEndPoint != null) ? ((IPEndPoint)ReceiveEndPoint).Address.ToString() : remoteHost;
 		}
 
 
@@ -1627,12 +1542,10 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
-				condition = !active || !connectOnBind;
-				if (!condition)
+				if (active && connectOnBind)
 				{
 					throw new ErrorCodeException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
 				}
@@ -1641,8 +1554,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1652,8 +1564,7 @@ namespace App.Cryptography
 
 		internal int GetRemotePort()
 		{
-			int result = remotePort;
-			return result;
+			return remotePort;
 		}
 
 
@@ -1681,8 +1592,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				bool condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
@@ -1692,15 +1602,13 @@ namespace App.Cryptography
 
 		public virtual bool IsEventsEnabled()
 		{
-			bool result = GetEventsEnabled();
-			return result;
+			return GetEventsEnabled();
 		}
 
 
 		public virtual bool GetEventsEnabled()
 		{
-			bool result = eventsEnabled;
-			return result;
+			return eventsEnabled;
 		}
 
 
@@ -1711,8 +1619,7 @@ namespace App.Cryptography
 			{
 				try
 				{
-					bool condition = !useIPv6;
-					if (!condition)
+					if (useIPv6)
 					{
 						ReceiveEndPoint = new IPEndPoint(IPAddress.IPv6Any, 0);
 					}
@@ -1720,8 +1627,7 @@ namespace App.Cryptography
 					{
 						ReceiveEndPoint = new IPEndPoint(IPAddress.Any, 0);
 					}
-					condition = !capturePacketInfo;
-					if (!condition)
+					if (capturePacketInfo)
 					{
 						ActiveSocket.BeginReceiveMessageFrom(receiveBuffer, 0, maxPacketSize, SocketFlags.None, ref ReceiveEndPoint, receiveCallback, ActiveSocket);
 					}
@@ -1744,7 +1650,6 @@ namespace App.Cryptography
 		{
 			bool lockTaken = false;
 			object lockObject = null;
-			bool condition;
 			try
 			{
 				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
@@ -1788,8 +1693,7 @@ namespace App.Cryptography
 				}
 				catch (Exception innerException)
 				{
-					condition = !(innerException is SocketException);
-					if (!condition)
+					if (innerException is SocketException)
 					{
 						int errorCode = ((SocketException)innerException).ErrorCode;
 						switch (errorCode)
@@ -1810,8 +1714,7 @@ namespace App.Cryptography
 			}
 			finally
 			{
-				condition = !lockTaken;
-				if (!condition)
+				if (lockTaken)
 				{
 					Monitor.Exit(lockObject);
 				}
