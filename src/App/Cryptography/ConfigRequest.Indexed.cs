@@ -1,4 +1,4 @@
-// The names CertificateManager reads a ConfigRequest by; an indexed setting is "Name[index]" or "Name[index]=ParseValue".
+// The names CertificateManager reads a ConfigRequest by; an indexed setting is "Name[index]" or "Name[index]=Value".
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
 		/// <summary>The name (its "[index]" the constructor keeps apart).</summary>

@@ -1,4 +1,4 @@
-// One configuration request, "Name" to read an option or "Name=ParseValue" to set it.
+// One configuration request, "Name" to read an option or "Name=Value" to set it.
 namespace App.Cryptography {
 	sealed partial class ConfigRequest {
 		internal readonly string Name;

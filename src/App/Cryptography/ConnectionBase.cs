@@ -6,7 +6,7 @@ namespace App.Cryptography {
 		internal static byte[] NoBytes {
 			get { return EmptyBytes; }
 		}
-		/// <summary>An exception caught in a callback, raised on the caller's thread by S().</summary>
+		/// <summary>An exception caught in a callback, raised on the caller's thread by ThrowPendingException().</summary>
 		protected internal System.Exception PendingException;
 		protected ConnectionBase(object owner) {
 		}

@@ -54,11 +54,9 @@ namespace App.Cryptography {
     /// true if the object is being disposed explicitly.
     /// </param>
     public override void ReleaseReferences(bool disposing) {
-      // Connections are dropped only on explicit disposal and when the F collect is not set;
+      // Connections are dropped only on explicit disposal and when the IsDisposed flag is not set;
       // finalizer-driven disposal skips this.
-      bool flag = !disposing || ((ConnectionBase)this).IsDisposed;
-
-      if (!flag) {
+      if (disposing && !((ConnectionBase)this).IsDisposed) {
         DisconnectAll();
       }
 
@@ -75,7 +73,7 @@ namespace App.Cryptography {
     }
 
     /// <summary>
-    /// Sends certificate to the specified connection.
+    /// Sends data to the specified connection.
     /// </summary>
     /// <param name="connectionId"></param>
     /// <param name="data"></param>
@@ -84,7 +82,7 @@ namespace App.Cryptography {
     }
 
     /// <summary>
-    /// Queues certificate for the specified connection.
+    /// Queues data for the specified connection.
     /// </summary>
     /// <param name="connectionId"></param>
     /// <param name="data"></param>
@@ -93,7 +91,7 @@ namespace App.Cryptography {
     }
 
     /// <summary>
-    /// Sends text certificate to the specified connection.
+    /// Sends text data to the specified connection.
     /// </summary>
     /// <param name="connectionId"></param>
     /// <param name="text"></param>
@@ -113,7 +111,7 @@ namespace App.Cryptography {
     /// Disconnects all sockets attached to this server.
     /// </summary>
     public virtual void DisconnectAll() {
-      // The stopping collect is set under the shared lock so a issuer concurrent call returns at once
+      // The stopping flag is set under the shared lock so a second concurrent call returns at once
       // instead of tearing down twice.
       lock (((ConnectionBase)this).SharedLock) {
         if (isStopping)
@@ -161,7 +159,7 @@ namespace App.Cryptography {
         connectedIds.Clear();
       }
       finally {
-        // The collect is always cleared, even on failure, so a later stop can run again.
+        // The flag is always cleared, even on failure, so a later stop can run again.
         isStopping = false;
       }
     }
@@ -171,8 +169,7 @@ namespace App.Cryptography {
     }
 
     public override bool GetRequireClientCertificate() {
-      bool active = sslNegotiated;
-      return active;
+      return sslNegotiated;
     }
 
     /// <summary>
@@ -323,8 +320,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public byte[] GetDefaultEol() {
-      byte[] result = defaultEol;
-      return result;
+      return defaultEol;
     }
 
     /// <summary>
@@ -332,8 +328,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public bool GetDefaultSingleLineMode() {
-      bool result = defaultSingleLineMode;
-      return result;
+      return defaultSingleLineMode;
     }
 
     /// <summary>
@@ -349,8 +344,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public string GetAllowedClients() {
-      string result = allowedClients;
-      return result;
+      return allowedClients;
     }
 
     /// <summary>
@@ -367,8 +361,7 @@ namespace App.Cryptography {
     /// <returns></returns>
     public string GetBlockedClients() {
       lock (((ConnectionBase)this).SharedLock) {
-        string result = blockedClients;
-        return result;
+        return blockedClients;
       }
     }
 
@@ -387,8 +380,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public int GetLogLevel() {
-      int result = logLevel;
-      return result;
+      return logLevel;
     }
 
     /// <summary>
@@ -405,8 +397,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public int GetDefaultConnectionTimeout() {
-      int timeout = defaultConnectionTimeout;
-      return timeout;
+      return defaultConnectionTimeout;
     }
 
     /// <summary>
@@ -422,8 +413,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public virtual int GetDefaultIdleTimeout() {
-      int result = defaultIdleTimeout;
-      return result;
+      return defaultIdleTimeout;
     }
 
     /// <summary>
@@ -439,8 +429,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public int GetDefaultMaxLineLength() {
-      int result = defaultMaxLineLength;
-      return result;
+      return defaultMaxLineLength;
     }
 
     /// <summary>
@@ -467,7 +456,7 @@ namespace App.Cryptography {
       // Certificate, TLS 1.3 and cipher checks run only when starting and only when
       // IsSslEnabled is true; stopping never throws here.
       if (start && IsSslEnabled()) {
-        // make sure the engine has a valid certificate before we message...
+        // make sure the engine has a valid certificate before we start...
         if (GetServerCertificate() == null) {
           string message = "A valid certificate is required before the server can be activated.";
           throw new ErrorCodeException(282, message);
@@ -497,7 +486,7 @@ namespace App.Cryptography {
       // by the block and allow lists only; the limit applies through HasCapacity, which the
       // listener base consults.
       bool[] allowed = new bool[] { connections.Count < maxConnections };
-      // A host on both lists is refused, because the block check runs subject and short-circuits the
+      // A host on both lists is refused, because the block check runs first and short-circuits the
       // allow check.
       allowed[0] = !IsAddressBlocked(DictionaryUtil.GetPeerHost(socket))
       && IsAddressAllowed(DictionaryUtil.GetPeerHost(socket));
@@ -574,9 +563,7 @@ namespace App.Cryptography {
         ThreadPool.QueueUserWorkItem(new WaitCallback(RunConnection), connection);
       }
 
-      bool result = allowed[0];
-      
-      return result;
+      return allowed[0];
     }
 
     /// <summary>
@@ -683,8 +670,7 @@ namespace App.Cryptography {
       if (entry == null)
         throw new ErrorCodeException(126, "Invalid connectionID.");
 
-      ProxiedSocket connection = (ProxiedSocket) entry;
-      return connection;
+      return (ProxiedSocket) entry;
     }
 
 
@@ -835,7 +821,7 @@ namespace App.Cryptography {
     }
 
     /// <summary>
-    /// Reports certificate sent or received by a connection.
+    /// Reports data sent or received by a connection.
     /// </summary>
     /// <param name="connectionId"></param>
     /// <param name="data"></param>
@@ -845,7 +831,7 @@ namespace App.Cryptography {
     }
 
     /// <summary>
-    /// This method is called when a connection's certificate needs to be reported.
+    /// This method is called when a connection's data needs to be reported.
     /// </summary>
     /// <param name="connectionId"></param>
     /// <param name="data"></param>
@@ -1024,13 +1010,12 @@ namespace App.Cryptography {
 
     // returns whether or not requests are collected.
     public bool IsRunning() {
-      bool result = running;
-      return result;
+      return running;
     }
 
     // starts the server
     public void StartServer(string host, int port) {
-      // Stopping subject lets StartServer be called again on a running server.
+      // Stopping first lets StartServer be called again on a running server.
       StopServer();
 
       ResetConnectPhase();
@@ -1089,7 +1074,7 @@ namespace App.Cryptography {
                       return;
                   }
             }
-            // Non-GET certificate and parsed requests both clear the buffer before the next chunk.
+            // Non-GET data and parsed requests both clear the buffer before the next chunk.
             requestLine.Clear();
           }
         }          
@@ -1101,8 +1086,7 @@ namespace App.Cryptography {
     /// </summary>
     protected internal override bool HasCapacity()
     {
-        bool flag = true;
-        return flag;
+        return true;
     }
 
     protected internal override void NotifyAccept(string host, int port, bool[] allowed) {

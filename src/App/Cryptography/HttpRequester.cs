@@ -272,7 +272,7 @@ namespace App.Cryptography {
 			return null;
 		}
 
-		/// <summary>Raises the cookie hook with a SetOption-Cookie value's name, value, expiry, domain, path and secure flag.</summary>
+		/// <summary>Raises the cookie hook with a Set-Cookie value's name, value, expiry, domain, path and secure flag.</summary>
 		void ParseSetCookie(string header) {
 			string[] parts = header.Split(';');
 			int equals = parts[0].IndexOf('=');

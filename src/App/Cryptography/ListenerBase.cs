@@ -53,7 +53,7 @@ namespace App.Cryptography {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
-				// The port is fixed once bound; the check and the change happen under the lock R.
+				// The port is fixed once bound; the check and the change happen under the lock SharedLock.
 				if (listening) {
 					throw new ErrorCodeException(106, "Cannot change LocalPort when Listening is true.");
 				}
@@ -139,8 +139,7 @@ namespace App.Cryptography {
 		}
 
 		protected internal virtual string GetDefaultHost() {
-			string returnValue = DictionaryUtil.GetHostName();
-			return returnValue;
+			return DictionaryUtil.GetHostName();
 		}
 
 		public void SetExclusiveAddress(bool value) {
@@ -148,13 +147,11 @@ namespace App.Cryptography {
 		}
 
 		public bool GetExclusiveAddress() {
-			bool returnValue = exclusiveAddress;
-			return returnValue;
+			return exclusiveAddress;
 		}
 
 		public bool IsListening() {
-			bool returnValue = listening;
-			return returnValue;
+			return listening;
 		}
 
 		public virtual void SetListening(bool serve) {
@@ -226,7 +223,7 @@ namespace App.Cryptography {
 				}
 				try {
 					try {
-						// Dual-stack is defaultSingleLineMode only for an IPv6 address when GetIPVersion()
+						// Dual-stack is enabled only for an IPv6 address when GetIPVersion()
 						// returns 2; failures here are ignored and the socket stays as created.
 						if (localAddr.AddressFamily == AddressFamily.InterNetworkV6 &&
 							GetIPVersion() == 2) {
@@ -253,7 +250,7 @@ namespace App.Cryptography {
 					throw new ErrorCodeException((exc is System.Net.Sockets.SocketException ? ErrorCodeException.GetSocketErrorCode(exc) : 0), sslError);
 				}
 				if (alternatePorts != null && alternatePorts.Length > 0) {
-					// With alternate ports configured, the first bind attempt uses the port q
+					// With alternate ports configured, the first bind attempt uses the port NextAlternatePort
 					// picks from the list, not the configured LocalPort.
 					this.localPort = NextAlternatePort(alternatePorts, this.localPort);
 					localPort = this.localPort;
@@ -268,13 +265,13 @@ namespace App.Cryptography {
 					} catch (Exception exc) {
 						int errorCode = ErrorCodeException.GetSocketErrorCode(exc);
 						sslError = "Could not bind server socket: " + ErrorCodeException.MessageOf(exc);
-						// The next port comes from q over alternatePorts; -1 means none are left,
+						// The next port comes from NextAlternatePort over alternatePorts; -1 means none are left,
 						// and the bind error is then thrown.
 						if (alternatePorts == null || !(alternatePorts.Length > 0) || (this.localPort = NextAlternatePort(alternatePorts, this.localPort)) == -1) {
 							this.listenSocket = null;
 							throw new ErrorCodeException(errorCode, sslError);
 						} else {
-							// If q hands back the port it started from, every alternate has been
+							// If NextAlternatePort hands back the port it started from, every alternate has been
 							// tried, so the loop ends with the last bind error.
 							if (this.localPort == lastLocalPort) { // Tracked so that we dont loop infinitely.
 								this.listenSocket = null;
@@ -336,7 +333,7 @@ namespace App.Cryptography {
 				DictionaryUtil.J(((ConnectionBase)this).SharedLock);
 				if (waitForThreadPoolCleanup && listenerThread != Thread.CurrentThread) {
 					// The accept thread clears listenerThread when it exits; waiting here while
-					// holding R relies on DictionaryUtil.c releasing R, otherwise the thread could
+					// holding SharedLock relies on DictionaryUtil.c releasing it, otherwise the thread could
 					// never take the lock. A handler on the accept thread does not wait for itself:
 					// the accept loop clears its state once the handler returns.
 					while (listenerThread != null) {
@@ -364,7 +361,7 @@ namespace App.Cryptography {
 #pragma warning disable 0618
 					System.Threading.Monitor.Enter(this2, ref lckd2);
 #pragma warning restore 0618
-					// listening is checked again under the lock so a SetDefaultSingleLineMode that ran between
+					// listening is checked again under the lock so a Shutdown that ran between
 					// loop passes stops the loop before it calls Accept.
 					if (!listening) {
 						break;
@@ -457,7 +454,7 @@ namespace App.Cryptography {
 #pragma warning restore 0618
 				}
 			}
-			// Cleared last, outside the lock, to release a SetDefaultSingleLineMode that is waiting for the thread
+			// Cleared last, outside the lock, to release a Shutdown that is waiting for the thread
 			// to exit.
 			listenerThread = null;
 		}

@@ -348,9 +348,7 @@ namespace App.Cryptography {
 
 		public override void AttachContext(object context) {
 			base.AttachContext(context);
-			bool flag;
-			flag = socket == null || !(socket is ConnectionBase);
-			if (!(flag)) {
+			if (socket != null && socket is ConnectionBase) {
 				((ConnectionBase) socket).AttachContext(context);
 			}
 		}
@@ -413,13 +411,11 @@ namespace App.Cryptography {
 		}
 
 		public string GetNegotiatedAlpn() {
-			string result = negotiatedAlpn;
-			return result;
+			return negotiatedAlpn;
 		}
 
 		public bool GetLogSslPackets() {
-			bool result = logSslPackets;
-			return result;
+			return logSslPackets;
 		}
 
 		public void SetLogSslPackets(bool value) {
@@ -427,8 +423,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetNtlmLog() {
-			string result = ntlm.GetLog();
-			return result;
+			return ntlm.GetLog();
 		}
 
 		/// <summary>
@@ -1538,13 +1533,11 @@ namespace App.Cryptography {
 		}
 
 		internal bool IsBlocking() {
-			bool result = socket.GetBlocking();
-			return result;
+			return socket.GetBlocking();
 		}
 
 		internal bool GetForceDisconnectOnSslExpired() {
-			bool result = socket.GetForceDisconnect();
-			return result;
+			return socket.GetForceDisconnect();
 		}
 
 		internal void SetForceDisconnectOnSslExpired(bool value) {
@@ -1556,13 +1549,11 @@ namespace App.Cryptography {
 		}
 
 		public virtual int GetConnectionTimeout() {
-			int result = connectionTimeout;
-			return result;
+			return connectionTimeout;
 		}
 
 		public string GetTls12SupportedGroups() {
-			string result = tls12SupportedGroups;
-			return result;
+			return tls12SupportedGroups;
 		}
 
 		public void SetTls12SupportedGroups(string value) {
@@ -1570,8 +1561,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetTls13SigAlgorithms() {
-			string result = tls13SignatureAlgorithms;
-			return result;
+			return tls13SignatureAlgorithms;
 		}
 
 		public void SetTls13SigAlgorithms(string value) {
@@ -1579,8 +1569,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetTls13KeyShareGroups() {
-			string result = tls13KeyShareGroups;
-			return result;
+			return tls13KeyShareGroups;
 		}
 
 		public void SetTls13KeyShareGroups(string value) {
@@ -1588,8 +1577,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetTls13SupportedGroups() {
-			string result = tls13SupportedGroups;
-			return result;
+			return tls13SupportedGroups;
 		}
 
 		public void SetTls13SupportedGroups(string value) {
@@ -1597,8 +1585,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetServerCaCerts() {
-			string result = serverCaCerts;
-			return result;
+			return serverCaCerts;
 		}
 
 		public void SetServerCaCerts(string value) {
@@ -1606,8 +1593,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetAllowWeakDhKeys() {
-			bool result = allowWeakDhKeys;
-			return result;
+			return allowWeakDhKeys;
 		}
 
 		public void SetAllowWeakDhKeys(bool value) {
@@ -1619,8 +1605,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetNtlmV2() {
-			bool result = useNtlmV2;
-			return result;
+			return useNtlmV2;
 		}
 
 		public void SetUseIPv6(bool value) {
@@ -1628,13 +1613,11 @@ namespace App.Cryptography {
 		}
 
 		public bool GetUseIPv6() {
-			bool result = socket.GetUseIPv6();
-			return result;
+			return socket.GetUseIPv6();
 		}
 
 		public int GetIPVersion() {
-			int result = socket.GetIPVersion();
-			return result;
+			return socket.GetIPVersion();
 		}
 
 		public void SetIPVersion(int value) {
@@ -1642,8 +1625,7 @@ namespace App.Cryptography {
 		}
 
 		public string GetHttpErrorEncoding() {
-			string result = httpErrorEncoding;
-			return result;
+			return httpErrorEncoding;
 		}
 
 		public void SetMaskSensitive(bool value) {
@@ -1651,13 +1633,11 @@ namespace App.Cryptography {
 		}
 
 		public virtual bool GetMaskSensitive() {
-			bool result = maskSensitive;
-			return result;
+			return maskSensitive;
 		}
 
 		public string GetSslKeyLogFile() {
-			string result = sslKeyLogFile;
-			return result;
+			return sslKeyLogFile;
 		}
 
 		public void SetSslKeyLogFile(string value) {
@@ -1665,8 +1645,7 @@ namespace App.Cryptography {
 		}
 
 		public SslCertFilter GetSslCertFilter() {
-			SslCertFilter result = certFilter;
-			return result;
+			return certFilter;
 		}
 
 		public void SetSslCertFilter(SslCertFilter value) {
@@ -1675,9 +1654,7 @@ namespace App.Cryptography {
 
 		internal override void OnDisconnected() {
 			base.OnDisconnected();
-			bool flag;
-			flag = !(EventThread == null);
-			if (!(flag)) {
+			if (EventThread == null) {
 				eventRouter.Dispatch();
 			}
 		}
@@ -1773,8 +1750,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetCloseStreamAfterTransfer() {
-			bool result = closeStreamAfterTransfer;
-			return result;
+			return closeStreamAfterTransfer;
 		}
 
 		public void SetCloseStreamAfterTransfer(bool value) {
@@ -1782,8 +1758,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetSingleLineMode() {
-			bool result = singleLineMode;
-			return result;
+			return singleLineMode;
 		}
 
 		/// <summary>
@@ -1845,8 +1820,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetUseSocksBind() {
-			bool result = useSocksBind;
-			return result;
+			return useSocksBind;
 		}
 
 		public void SetProxyExceptions(string value) {
@@ -1854,13 +1828,11 @@ namespace App.Cryptography {
 		}
 
 		public string GetProxyExceptions() {
-			string result = proxyExceptions;
-			return result;
+			return proxyExceptions;
 		}
 
 		public virtual string GetKerberosSpn() {
-			string result = kerberosSpn;
-			return result;
+			return kerberosSpn;
 		}
 
 		/// <summary>
@@ -1873,8 +1845,7 @@ namespace App.Cryptography {
 		}
 
 		public void SetIncludeCertChain(bool value) {
-			bool flag = !(UsesInternalSecurityApi());
-			if (!(flag)) {
+			if (UsesInternalSecurityApi()) {
 				includeCertChainInternal = value;
 			} else {
 				includeCertChain = value;
@@ -1888,8 +1859,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetReuseSslSession() {
-			bool result = reuseSslSession;
-			return result;
+			return reuseSslSession;
 		}
 
 		public void SetReuseSslSession(bool value) {
@@ -1925,8 +1895,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual int GetSslStartMode() {
-			int result = sslStartMode;
-			return result;
+			return sslStartMode;
 		}
 
 		public bool IsSslEnabled() {
@@ -1943,8 +1912,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetSslClientMode() {
-			bool result = sslClientMode;
-			return result;
+			return sslClientMode;
 		}
 
 		public void SetSslClientMode(bool value) {
@@ -1952,8 +1920,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetEnableRenegotiation() {
-			bool result = this.enableRenegotiation;
-			return result;
+			return this.enableRenegotiation;
 		}
 
 		public void SetEnableRenegotiation(bool value) {
@@ -1965,13 +1932,11 @@ namespace App.Cryptography {
 		}
 
 		public bool GetAllowPlatformAes() {
-			bool result = this.allowPlatformAes;
-			return result;
+			return this.allowPlatformAes;
 		}
 
 		public bool GetUseDefaultCredentials() {
-			bool result = useDefaultCredentials;
-			return result;
+			return useDefaultCredentials;
 		}
 
 		public void SetUseDefaultCredentials(bool value) {
@@ -1983,23 +1948,19 @@ namespace App.Cryptography {
 		}
 
 		public virtual Certificate GetTrustedServerCertificate() {
-			Certificate result = trustedServerCertificate;
-			return result;
+			return trustedServerCertificate;
 		}
 
 		public Certificate GetTrustedCertificate() {
-			Certificate result = trustedServerCertificate;
-			return result;
+			return trustedServerCertificate;
 		}
 
 		public virtual Certificate GetServerCertificate() {
-			Certificate result = serverCertificate;
-			return result;
+			return serverCertificate;
 		}
 
 		public int GetSslProvider() {
-			int result = sslProvider;
-			return result;
+			return sslProvider;
 		}
 
 		/// <summary>
@@ -2061,8 +2022,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				sslProviderName = PacketUtil.Normalize(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2071,8 +2031,7 @@ namespace App.Cryptography {
 		public string GetSslProviderName() {
 			string result;
 			// "*" means "let the platform choose", and is reported by that provider's name.
-			bool flag = !sslProviderName.Equals("*");
-			if (!(flag)) {
+			if (sslProviderName.Equals("*")) {
 				result = "Microsoft Unified Security Protocol Provider";
 			} else {
 				result = sslProviderName;
@@ -2116,8 +2075,7 @@ namespace App.Cryptography {
 
 		public string GetSslProviderLabel() {
 			string result;
-			bool flag = !UsesInternalSecurityApi();
-			if (!(flag)) {
+			if (UsesInternalSecurityApi()) {
 				result = "Internal";
 			} else {
 				result = GetSslProviderName();
@@ -2131,8 +2089,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetAcceptAnyServerCert() {
-			bool result = acceptAnyServerCert;
-			return result;
+			return acceptAnyServerCert;
 		}
 
 		public virtual void SetRequireClientCertificate(bool value) {
@@ -2144,8 +2101,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual Certificate GetCurrentCertificate() {
-			Certificate result = currentCertificate;
-			return result;
+			return currentCertificate;
 		}
 
 		public void SetCipherStrength(int value) {
@@ -2153,13 +2109,11 @@ namespace App.Cryptography {
 		}
 
 		public int GetCipherStrength() {
-			int result = cipherStrength;
-			return result;
+			return cipherStrength;
 		}
 
 		public string GetSslAlgorithms() {
-			string result = sslAlgorithms;
-			return result;
+			return sslAlgorithms;
 		}
 
 		public void SetSslAlgorithms(string value) {
@@ -2167,12 +2121,11 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// Options writable 2 follows whether both bits of 12288 (0x3000) are set. For example, 4032
+		/// Options bit 2 follows whether both bits of 12288 (0x3000) are set. For example, 4032
 		/// leaves it clear, and 4032 | 12288 sets it.
 		/// </summary>
 		public void SetSslEnabledProtocols(int value) {
-			bool flag = !((value & 12288) == 12288);
-			if (!(flag)) {
+			if ((value & 12288) == 12288) {
 				Options |= 2;
 			} else {
 				Options &= ~2;
@@ -2182,8 +2135,7 @@ namespace App.Cryptography {
 		}
 
 		public int GetSslEnabledProtocols() {
-			int result = enabledProtocols;
-			return result;
+			return enabledProtocols;
 		}
 
 		public void SetSecurityFlags(int value) {
@@ -2191,8 +2143,7 @@ namespace App.Cryptography {
 		}
 
 		public int GetSecurityFlags() {
-			int result = securityFlags;
-			return result;
+			return securityFlags;
 		}
 
 		/// <summary>
@@ -2315,8 +2266,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual FirewallSettings GetFirewallSettings() {
-			FirewallSettings result = firewall;
-			return result;
+			return firewall;
 		}
 
 		/// <summary>
@@ -2357,8 +2307,7 @@ namespace App.Cryptography {
 		}
 
 		public byte[] GetConnectPayload() {
-			byte[] result = connectPayload;
-			return result;
+			return connectPayload;
 		}
 
 		/// <summary>
@@ -2434,8 +2383,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				result = connectionState == 2 && boundLocalHost.Length > 0 ? boundLocalHost : socket.GetLocalHost();
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2477,8 +2425,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				result = connectionState == 2 && boundLocalPort != 0 ? boundLocalPort : socket.GetLocalPort();
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2510,8 +2457,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual string GetRemoteHost() {
-			string result = remoteHost;
-			return result;
+			return remoteHost;
 		}
 
 		/// <summary>
@@ -2520,8 +2466,7 @@ namespace App.Cryptography {
 		public string GetRemoteAddress() {
 			string result;
 			try {
-				bool flag = socket == null;
-				if (!(flag)) {
+				if (socket != null) {
 					result = socket.GetRemoteHost();
 					goto L_1;
 				}
@@ -2558,8 +2503,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual int GetRemotePort() {
-			int result = remotePort;
-			return result;
+			return remotePort;
 		}
 
 		internal override void ResetConnectPhase() {
@@ -2682,7 +2626,7 @@ namespace App.Cryptography {
 						firewall.SetEnabled(!excluded);
 					}
 
-					// With an active firewall the TCP connectionId is the proxy, and
+					// With an active firewall the TCP target is the proxy, and
 					// remoteHost/remotePort travel inside the proxy handshake instead.
 					flag = !NeedsFirewall();
 					if (!(flag)) {
@@ -2871,18 +2815,15 @@ namespace App.Cryptography {
 		}
 
 		public bool IsDisconnected() {
-			bool result = connectionState == 0;
-			return result;
+			return connectionState == 0;
 		}
 
 		public virtual bool IsConnected() {
-			bool result = connectionState == 2;
-			return result;
+			return connectionState == 2;
 		}
 
 		public bool IsDisconnecting() {
-			bool result = connectionState == 3;
-			return result;
+			return connectionState == 3;
 		}
 
 		public virtual void StopReading() {
@@ -2918,8 +2859,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetReadEnabled() {
-			bool result = readEnabled;
-			return result;
+			return readEnabled;
 		}
 
 		/// <summary>
@@ -2947,8 +2887,7 @@ namespace App.Cryptography {
 		}
 
 		public byte[] GetEol() {
-			byte[] result = eol;
-			return result;
+			return eol;
 		}
 
 		public virtual void SendFile(string path) {
@@ -3061,8 +3000,7 @@ namespace App.Cryptography {
 		}
 
 		public void SendNonEmpty(byte[] data) {
-			bool flag = data != null && data.Length != 0;
-			if (!(flag)) {
+			if (data == null || data.Length == 0) {
 				return;
 			}
 
@@ -3203,8 +3141,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual bool IsReadyToSend() {
-			bool result = readyToSend;
-			return result;
+			return readyToSend;
 		}
 
 		public void SetMaxLineLength(int value) {
@@ -3215,21 +3152,18 @@ namespace App.Cryptography {
 				maxLineLength = value;
 				socket.SetMaxLineLength(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public int GetMaxLineLength() {
-			int result = maxLineLength;
-			return result;
+			return maxLineLength;
 		}
 
 		public bool GetUseHttpPolicyFile() {
-			bool result = socket.GetUseHttpPolicyFile();
-			return result;
+			return socket.GetUseHttpPolicyFile();
 		}
 
 		public void SetUseHttpPolicyFile(bool value) {
@@ -3239,8 +3173,7 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetUseHttpPolicyFile(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -3253,16 +3186,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetLingerEnabled(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public bool GetLinger() {
-			bool result = socket.GetLingerEnabled();
-			return result;
+			return socket.GetLingerEnabled();
 		}
 
 		public void SetLingerTime(int value) {
@@ -3272,16 +3203,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetLingerTime(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public int GetLingerTime() {
-			int result = socket.GetLingerTime();
-			return result;
+			return socket.GetLingerTime();
 		}
 
 		public void SetTcpNoDelay(bool value) {
@@ -3291,16 +3220,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetDebug(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public bool GetTcpNoDelay() {
-			bool result = socket.GetDebug();
-			return result;
+			return socket.GetDebug();
 		}
 
 		public virtual void SetTcpKeepAlive(bool value) {
@@ -3310,16 +3237,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetKeepAlive(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public virtual bool IsTcpKeepAlive() {
-			bool result = socket.GetKeepAlive();
-			return result;
+			return socket.GetKeepAlive();
 		}
 
 		public void SetKeepAliveTime(int value) {
@@ -3329,16 +3254,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetKeepAliveTime(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public int GetKeepAliveTime() {
-			int result = socket.GetKeepAliveTime();
-			return result;
+			return socket.GetKeepAliveTime();
 		}
 
 		public virtual void SetKeepAliveInterval(int value) {
@@ -3348,16 +3271,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetKeepAliveInterval(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public virtual int GetKeepAliveInterval() {
-			int result = socket.GetKeepAliveInterval();
-			return result;
+			return socket.GetKeepAliveInterval();
 		}
 
 		public virtual void SetInBufferSize(int value) {
@@ -3367,16 +3288,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetReceiveBufferSize(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public int GetInBufferSize() {
-			int result = socket.GetReceiveBufferSize();
-			return result;
+			return socket.GetReceiveBufferSize();
 		}
 
 		public virtual void SetOutBufferSize(int value) {
@@ -3386,16 +3305,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetSendBufferSize(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		public int GetOutBufferSize() {
-			int result = socket.GetSendBufferSize();
-			return result;
+			return socket.GetSendBufferSize();
 		}
 
 		internal void SetMaxTransferRate(long value) {
@@ -3405,16 +3322,14 @@ namespace App.Cryptography {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				socket.SetMaxTransferRate(value);
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 		}
 
 		internal long GetMaxTransferRate() {
-			long result = socket.GetMaxTransferRate();
-			return result;
+			return socket.GetMaxTransferRate();
 		}
 
 		/// <summary>
@@ -3426,7 +3341,7 @@ namespace App.Cryptography {
 		}
 
 		/// <summary>
-		/// WithoutTrueConditions only when a firewall exists, its type is not 0, and it was not disabled by
+		/// True only when a firewall exists, its type is not 0, and it was not disabled by
 		/// ProxyExceptionsList.
 		/// </summary>
 		public bool NeedsFirewall() {
@@ -3437,8 +3352,7 @@ namespace App.Cryptography {
 		private string BuildUserAgentHeader() {
 			string userAgent = firewall.GetUserAgent();
 			string header;
-			bool flag = PacketUtil.IsEmpty(userAgent);
-			if (!(flag)) {
+			if (!PacketUtil.IsEmpty(userAgent)) {
 				header = "User-Agent: " + userAgent + "\r\n";
 			} else {
 				header = "";
@@ -3454,7 +3368,7 @@ namespace App.Cryptography {
 		/// </summary>
 		private void SendHttpConnect() {
 			string request, authorization;
-			// HTTP/1.0 is used for every CONNECT form here, and the connectionId is always host:port.
+			// HTTP/1.0 is used for every CONNECT form here, and the target is always host:port.
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\n";
 			authorization = firewall.GetAuthorization();
 			bool flag = authorization.Length <= 0;
@@ -3592,8 +3506,7 @@ namespace App.Cryptography {
 			string request;
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\nProxy-Authorization: " + GetProxyAuthScheme() + " " + token + "\r\nProxy-Connection: Keep-Alive\r\n" + BuildUserAgentHeader() + "\r\n";
 			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
-			bool flag = connectPayload.Length <= 0;
-			if (!(flag)) {
+			if (connectPayload.Length > 0) {
 				this.SendRaw(connectPayload);
 			}
 
@@ -3604,8 +3517,7 @@ namespace App.Cryptography {
 			string request;
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\nHost: " + remoteHost + ":" + remotePort + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + BuildUserAgentHeader() + "\r\n";
 			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
-			bool flag = connectPayload.Length <= 0;
-			if (!(flag)) {
+			if (connectPayload.Length > 0) {
 				this.SendRaw(connectPayload);
 			}
 
@@ -4008,8 +3920,7 @@ namespace App.Cryptography {
 			// be resolved locally first, because this request only carries a 4-byte address. If
 			// resolution fails, the connect fails with a firewall error instead of sending a
 			// malformed request.
-			bool flag = address[0] == 1;
-			if (!(flag)) {
+			if (address[0] != 1) {
 				try {
 					remoteHost = DictionaryUtil.ResolveHost(remoteHost, GetUseIPv6());
 					address = this.EncodeSocksAddress(remoteHost);
@@ -4037,8 +3948,7 @@ namespace App.Cryptography {
 			string detail;
 			// 90 is the SOCKS4 granted code. Codes 91 to 93 map to socks4Errors[1..3]. Anything
 			// else falls outside the table and is reported as "<not known>".
-			bool flag = !(data[1] == 90);
-			if (!(flag)) {
+			if (data[1] == 90) {
 				OnTunnelEstablished();
 			} else {
 				try {
@@ -4152,11 +4062,10 @@ namespace App.Cryptography {
 			// status, reserved, address type and the first address byte. ReadSocks5AddressType
 			// then sets how many bytes remain.
 			socket.SetMaxLineLength(5);
-			bool flag = !(useSocksBind);
 			// With FirewallListener (useSocksBind) set, a BIND is sent instead of a CONNECT. The
 			// local and remote endpoints are cleared so that ProcessSocks5Address can fill them
 			// from the two BIND replies.
-			if (!(flag)) {
+			if (useSocksBind) {
 				boundLocalHost = "";
 				boundLocalPort = 0;
 				remoteHost = "";
@@ -4224,8 +4133,7 @@ namespace App.Cryptography {
 
 			// The partial address is kept only for BIND. A null socksBoundAddress later tells
 			// ProcessSocks5Address to finish the tunnel without parsing.
-			bool flag = !useSocksBind;
-			if (!(flag)) {
+			if (useSocksBind) {
 				socksBoundAddress = prefix;
 			}
 
@@ -4641,8 +4549,7 @@ namespace App.Cryptography {
 		/// Close handling runs only for an established connection.
 		/// </summary>
 		internal void OnClosing(ErrorCodeException error) {
-			bool flag = !(connectionState == 2);
-			if (!(flag)) {
+			if (connectionState == 2) {
 				HandleClose(error);
 			}
 		}
@@ -4875,8 +4782,7 @@ namespace App.Cryptography {
 			bool isServer;
 			int[] version;
 			bool result;
-			bool flag = ConnectionBase.IsPlatformApiAvailable();
-			if (!(flag)) {
+			if (!ConnectionBase.IsPlatformApiAvailable()) {
 				result = false;
 			} else {
 				isServer = CryptoApi.IsServerEdition();
@@ -4938,8 +4844,7 @@ namespace App.Cryptography {
 
 		private void OnTunnelEstablished() {
 			ClearLastError();
-			bool flag = !(NeedsFirewall());
-			if (!(flag)) {
+			if (NeedsFirewall()) {
 				LogEvent("Firewall connection complete.", null);
 			}
 
@@ -5022,8 +4927,7 @@ namespace App.Cryptography {
 		L_0: ;
 			DictionaryUtil.Wait(((ConnectionBase) this).SyncRoot, 20);
 		L_1: ;
-			bool flag = base.LastError == null && !(eventRouter.IsDone());
-			if (flag) {
+			if (base.LastError == null && !eventRouter.IsDone()) {
 				goto L_0;
 			}
 
@@ -5092,8 +4996,7 @@ namespace App.Cryptography {
 
 				ReleaseResources();
 			} finally {
-				bool flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -5256,8 +5159,7 @@ namespace App.Cryptography {
 		}
 
 		internal void OnSslNegotiated(ErrorCodeException error, object state, object context) {
-			bool flag = !(error == null);
-			if (!(flag)) {
+			if (error == null) {
 				LogEvent("SSL handshake complete.", base.LastError);
 			} else {
 				SetLastError(error);
@@ -5373,22 +5275,19 @@ namespace App.Cryptography {
 		}
 
 		public virtual void NotifyConnected(int code, string description) {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnConnected(code, description);
 			}
 		}
 
 		public virtual void NotifyConnectionStatus(string message, int code, string description, string detail) {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnConnectionStatus(message, code, description);
 			}
 		}
 
 		public virtual void NotifyData(byte[] data, bool lineComplete) {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnDataIn(data, lineComplete);
 			}
 		}
@@ -5397,22 +5296,19 @@ namespace App.Cryptography {
 		}
 
 		public override void OnError(int code, string description) {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnError(code, description);
 			}
 		}
 
 		public virtual void NotifyReadyToSend() {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnReadyToSend();
 			}
 		}
 
 		public virtual void NotifyDisconnectResult(int code, string description) {
-			bool flag = listener == null;
-			if (!(flag)) {
+			if (listener != null) {
 				listener.OnDisconnected(code, description);
 			}
 		}

@@ -8,8 +8,7 @@ namespace App.Cryptography
 	{
 		public static void UpdateQos(Socket socket, Socket remoteSocket, ref IntPtr qosHandle, short trafficType, ref int flowId, int flags)
 		{
-			bool nothingRequested = trafficType == 0 && flags == 0;
-			if (!nothingRequested)
+			if (trafficType != 0 || flags != 0)
 			{
 				// Only reached when a traffic type or flags are set; with both zero no
 				// quality-of-service call is made and the handle and flow id are left unchanged.
@@ -19,8 +18,7 @@ namespace App.Cryptography
 
 		public static void ReleaseQosHandle(ref IntPtr qosHandle)
 		{
-			bool noHandle = !(qosHandle != IntPtr.Zero);
-			if (!noHandle)
+			if (qosHandle != IntPtr.Zero)
 			{
 				nsoftware.Sys.Internal.Public.NSSystem.QOSCloseHandle(qosHandle);
 				// Zeroing the handle makes a repeated release a no-op instead of closing it twice.

@@ -154,11 +154,11 @@ namespace App.Cryptography {
 		internal void SetEventThread(object thread) {
 			EventThread = thread;
 		}
-		/// <summary>Sets the culture name (O) events run under.</summary>
+		/// <summary>Sets the culture name (GetCultureName) events run under.</summary>
 		internal void SetCultureName(string name) {
 			cultureName = name ?? "";
 		}
-		/// <summary>Sets the UI culture name (Y) events run under.</summary>
+		/// <summary>Sets the UI culture name (GetUICultureName) events run under.</summary>
 		internal void SetUICultureName(string name) {
 			uiCultureName = name ?? "";
 		}

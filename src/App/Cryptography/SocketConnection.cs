@@ -36,7 +36,7 @@ namespace App.Cryptography {
 			if (socket.GetSecureChannel() != null) {
 				return ((TlsConnection)socket.GetSecureChannel()).GetCipherSuites();
 			}
-			// Without a TLS layer the label reads as "*".
+			// Without a TLS layer the cipher suites read as "*".
 			return "*";
 		}
 
@@ -45,8 +45,7 @@ namespace App.Cryptography {
 		}
 
 		public override bool GetRequireClientCertificate() {
-			bool value = sslNegotiated;
-			return value;
+			return sslNegotiated;
 		}
 
 		public void Dispatch(ByteSource source) {
@@ -54,7 +53,7 @@ namespace App.Cryptography {
 		}
 
 		public override void OnSslStartModeChanged() {
-			// When a SOCKS version is set, the next incoming message is checked against the
+			// When SSL is enabled, the next incoming message is checked against the
 			// four-byte pattern in NotifyData.
 			handshakeStage = IsSslEnabled() ? 16 : 0;
 		}

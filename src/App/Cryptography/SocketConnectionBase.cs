@@ -86,7 +86,7 @@ namespace App.Cryptography {
 	/// <summary>
 	/// Received bytes collect in receiveBuffer from readStart (first undelivered) to readEnd (end); scanFrom is where the
 	/// search for the line end resumes. With a TLS channel raw reads go to rawBuffer and the channel's
-	/// plaintext is pulled into receiveBuffer. Every member runs under the shared lock R.
+	/// plaintext is pulled into receiveBuffer. Every member runs under the shared lock SharedLock.
 	/// </summary>
 	abstract partial class SocketConnectionBase : ConnectionBase {
 		static readonly byte[] Lf = { 10 };

@@ -22,7 +22,7 @@ namespace App.Cryptography
         private string localHostName = "";
         private int localPort = 0;
         /// <summary>
-        /// Default buffers depend on NtlmProviderBase.O(): 64 KB when it is below 6, otherwise 1 MB
+        /// Default buffers depend on NtlmProviderBase.GetFrameworkGeneration(): 64 KB when it is below 6, otherwise 1 MB
         /// for receive and 256 KB for send.
         /// </summary>
         private int receiveBufferSize = NtlmProviderBase.GetFrameworkGeneration() < 6 ? 65536 : 1048576;
@@ -95,8 +95,8 @@ namespace App.Cryptography
                     {
                         Owner.ResetConnectPhase();
                         ThreadPool.QueueUserWorkItem(resolveRemoteCallback, remoteResolveToken);
-                        // The name is resolved on a pool thread while this thread pumps s.e();
-                        // ResolveRemoteHost sets remoteAddress and pulses R. The loop ends only
+                        // The name is resolved on a pool thread while this thread pumps Owner.PumpEvents();
+                        // ResolveRemoteHost sets remoteAddress and pulses SharedLock. The loop ends only
                         // when an address is set, even if resolution fails.
                         while (remoteAddress == null)
                         {
@@ -193,7 +193,7 @@ namespace App.Cryptography
                     {
                         Owner.ResetConnectPhase();
                         ThreadPool.QueueUserWorkItem(resolveLocalCallback, localResolveToken);
-                        // This loop also ends when resolution stores an error in x, so a failed
+                        // This loop also ends when resolution stores an error in LookupError, so a failed
                         // local lookup returns with localAddress still null.
                         while (localAddress == null && ((ConnectionBase)Owner).LookupError == null)
                         {
@@ -472,9 +472,9 @@ namespace App.Cryptography
                 {
                     try
                     {
-                        // KeepAliveValues takes three 32-writable values: on flag, idle time and
+                        // KeepAliveValues takes three 32-bit values: on flag, idle time and
                         // interval in ms. A zero time gives 7200000 (two hours) and a zero
-                        // interval gives 1000. Without D() or a custom value, only the plain
+                        // interval gives 1000. Without IsWindowsNT() or a custom value, only the plain
                         // on/off option is set.
                         if (ConnectionBase.IsWindowsNT() && keepAlive && (keepAliveTime > 0 || keepAliveInterval > 0))
                         {
@@ -510,7 +510,7 @@ namespace App.Cryptography
             {
                 keepAliveTime = time;
                 // Setting a time above zero also turns keep-alive on; a zero keeps the current
-                // defaultSingleLineMode state.
+                // enabled state.
                 SetKeepAlive(time > 0 || keepAliveInterval > 0 || keepAliveEnabled);
             }
         }
@@ -598,7 +598,7 @@ namespace App.Cryptography
 
         public override void BeginReceive()
         {
-            // F stays true only while no receive is pending, so at most one BeginReceive runs at a
+            // readyToReceive stays true only while no receive is pending, so at most one BeginReceive runs at a
             // time.
             if (!readyToReceive)
             {
@@ -673,7 +673,7 @@ namespace App.Cryptography
 
         public override void SendData(byte[] data, int offset, int size, int mode, bool blocking)
         {
-            // G counts the bytes sent by this call and starts at zero for each call.
+            // lastSendCount counts the bytes sent by this call and starts at zero for each call.
             lastSendCount = 0;
             try
             {
@@ -735,7 +735,7 @@ namespace App.Cryptography
                             totalBytesSent += bytes;
                         }
                         // In non-blocking mode a single partial send is enough; the count sent so
-                        // far is left in G.
+                        // far is left in lastSendCount.
                         if (!blocking)
                         {
                             break;
@@ -863,7 +863,7 @@ namespace App.Cryptography
                     else
                     {
                         // The trial connect goes over IPv6; a null result falls back to resolving
-                        // both hosts again with DictionaryUtil.L(..., false), and a failure there
+                        // both hosts again with DictionaryUtil.ResolveAddress(..., false), and a failure there
                         // leaves the earlier addresses in place.
                         socket = dualStackConnector.TryConnect(localPort, remotePort, SharesLocalPort());
                         if (socket == null)
@@ -957,8 +957,8 @@ namespace App.Cryptography
                         }
                         catch (Exception ex)
                         {
-                            // A bind failure on port 0 is ignored when ConnectionBase.w() holds,
-                            // so Disconnect can still bind implicitly; an explicit local port must
+                            // A bind failure on port 0 is ignored when ConnectionBase.IsMono() holds,
+                            // so Connect can still bind implicitly; an explicit local port must
                             // bind or the connect fails.
                             if (!ConnectionBase.IsMono() || localPort != 0)
                             {
@@ -973,7 +973,7 @@ namespace App.Cryptography
                             }
                         }
                     }
-                    // Disconnect is attempted only when binding set no error; a failure is stored in
+                    // Connect is attempted only when binding set no error; a failure is stored in
                     // pendingError and reported through OnConnected instead of being thrown on the pool
                     // thread.
                     if (pendingError == null)
@@ -1116,7 +1116,7 @@ namespace App.Cryptography
             if (socket != null)
             {
                 // A socket still inside ConnectWorker is only closed, not shut down, because
-                // SetDefaultSingleLineMode on an unconnected socket would fail.
+                // Shutdown on an unconnected socket would fail.
                 if (!connectPending || socket.Connected)
                 {
                     try
@@ -1187,7 +1187,7 @@ namespace App.Cryptography
                     ((ConnectionBase)Owner).LookupError = new ErrorCodeException(e);
                 }
                 localResolveToken = null;
-                // Pulses waiters on R so the thread pumping in SetLocalHost sees the result.
+                // Pulses waiters on SharedLock so the thread pumping in SetLocalHost sees the result.
                 DictionaryUtil.J(SharedLock);
             }
         }
@@ -1253,7 +1253,7 @@ namespace App.Cryptography
                 catch (Exception ex)
                 {
                     // Abort and reset errors are dropped when IgnoresResetErrors() holds and no send is in
-                    // progress, so a peer close is treated as a normal end; f then gets 0 bytes.
+                    // progress, so a peer close is treated as a normal end; OnReceiveCompleted then gets 0 bytes.
                     if (IgnoresResetErrors() && ex is SocketException)
                     {
                         switch (ErrorCodeException.GetSocketErrorCode(ex))
@@ -1291,7 +1291,7 @@ namespace App.Cryptography
                     }
                     try
                     {
-                        // Each pass polls for up to 1000 microseconds and then waits on R for 10
+                        // Each pass polls for up to 1000 microseconds and then waits on SharedLock for 10
                         // ms, so the thread in SendData can run between polls.
                         writable = socket.Poll(1000, SelectMode.SelectWrite);
                         DictionaryUtil.c(SharedLock, 10);
@@ -1311,7 +1311,7 @@ namespace App.Cryptography
                     return;
                 }
                 writable = true;
-                // When the sender is no longer waiting, FG() raises the writable notice here.
+                // When the sender is no longer waiting, OnWritable() raises the writable notice here.
                 if (!waitState.pollable)
                 {
                     OnWritable();
@@ -1354,7 +1354,7 @@ namespace App.Cryptography
                             }
                             throw e;
                         }
-                        // If the socket changed during S(), the callback belongs to an old
+                        // If the socket changed during OnSocketConnected(), the callback belongs to an old
                         // connection and must not start reading.
                         if (state != socket)
                         {
@@ -1488,7 +1488,7 @@ namespace App.Cryptography
             public System.Net.Sockets.Socket TryConnect(int localPort, int remotePort, bool reuseAddress)
             {
                 // The trial binds to the IPv6 wildcard unless a local host is given; the true flag
-                // passed to DictionaryUtil.L asks for IPv6 resolution.
+                // passed to DictionaryUtil.ResolveAddress asks for IPv6 resolution.
                 IPAddress localAddress = System.Net.IPAddress.IPv6Any;
                 IPAddress remoteAddress = null;
                 Socket connection = null;

@@ -10,8 +10,8 @@ using System.Threading.Tasks;
 
 namespace App.Cryptography {
 	/// <summary>
-	/// A TLS channel on a owner connection: ciphertext from the owner is fed in, SslStream runs the
-	/// handshake and decrypts on a worker thread, plaintext waits until the connection pulls it (HasPlaintext/I),
+	/// A TLS channel on a socket connection: ciphertext from the owner is fed in, SslStream runs the
+	/// handshake and decrypts on a worker thread, plaintext waits until the connection pulls it (HasPlaintext/ReadPlaintext),
 	/// and records go out through the connection's SendRaw.
 	/// </summary>
 	abstract class TlsConnectionBase : ConnectionBase {
@@ -66,7 +66,7 @@ namespace App.Cryptography {
 		public void SetIncludeChain(bool value) {
 			includeChain = value;
 		}
-		/// <summary>The defaultSingleLineMode cipher suites ("*" = the provider's defaults).</summary>
+		/// <summary>The enabled cipher suites ("*" = the provider's defaults).</summary>
 		public void SetCipherSuites(string suites) {
 			cipherSuites = suites ?? "*";
 		}
