@@ -116,7 +116,7 @@ public class QuicTests {
 		public object Connection {
 			get { return typeof(ConnectionHandler).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
 		}
-		/// <summary>Stops the sender thread a failed Disconnect leaves polling for a next Disconnect.</summary>
+		/// <summary>Stops the sender thread a failed Connect leaves polling for a next Connect.</summary>
 		public void StopSender() {
 			typeof(QuicConnection).GetMethod("StopSenderThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Connection, null);
 		}

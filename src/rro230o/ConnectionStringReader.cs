@@ -47,7 +47,7 @@ namespace rro230o {
 		}
 	}
 
-	/// <summary>One key=value pair: R is the key, T the value.</summary>
+	/// <summary>One key=value pair: Key is the key, Value the value.</summary>
 	class ConnectionStringPair {
 		public readonly string Key, Value;
 		public ConnectionStringPair(string key, string value) { Key = key; Value = value; }

@@ -76,7 +76,7 @@ namespace rro230o
 	      content = EngineUtil.UnescapeXml(content);
 	    
 
-	    // Local files are read whole and passed straight to o, skipping the transfer pipeline.
+	    // Local files are read whole and passed straight to DeliverContent, skipping the transfer pipeline.
 	    this.DeliverContent(content);
 	    
 	    this.FlushListener();
@@ -131,7 +131,7 @@ namespace rro230o
     }
     finally
     {
-      // Always releases the transfer and flushes the listener; a stored error N is rethrown only
+      // Always releases the transfer and flushes the listener; a stored Error is rethrown only
       // when nothing else failed.
       this.Release();
       this.FlushListener();
@@ -274,9 +274,7 @@ namespace rro230o
 
   protected internal override String DetectEncoding (byte[] data, String defaultEncoding, bool[] hasMark, int[] offset)
   {
-    String encoding = DetectXmlEncoding (data, defaultEncoding, hasMark, offset);
-
-    return encoding;
+    return DetectXmlEncoding (data, defaultEncoding, hasMark, offset);
   }
   }
 
@@ -300,7 +298,7 @@ namespace rro230o
   {
     base.OnHeader (name, value);
 
-    // Repeated headers are joined with commas, except SetOption-Cookie; keys are stored lowercase.
+    // Repeated headers are joined with commas, except Set-Cookie; keys are stored lowercase.
     if (!EngineUtil.EqualsIgnoreCase (name, "Set-Cookie"))
     {
       if (this.headers.ContainsKey (name.ToLower()))

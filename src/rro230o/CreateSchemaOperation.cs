@@ -179,8 +179,7 @@ namespace rro230o
       for (position = length; position < width; position++)
 	builder.Append (" ");
 
-      string result = builder.ToString();
-      return result;
+      return builder.ToString();
     }
 
     IndexedList<SchemaColumn> columns = new IndexedList<SchemaColumn>();

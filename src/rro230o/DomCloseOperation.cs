@@ -9,7 +9,7 @@ namespace rro230o
     }
 
   /// <summary>
-  /// Closing needs an explicit handle; an empty one is rejected before DomHandles.R is called.
+  /// Closing needs an explicit handle; an empty one is rejected before DomHandles.Close is called.
   /// </summary>
   public void Run(OperationContext context) {
       var handle = context.GetInput ("handle");

@@ -13,7 +13,7 @@ namespace rro230o {
 		/// <summary>The message of an error, falling back to its type name.</summary>
 		public static string ErrorMessage(Exception e) { return string.IsNullOrEmpty(e.Message) ? e.GetType().Name : e.Message; }
 
-		/// <summary>WithoutTrueConditions when the text is null or empty.</summary>
+		/// <summary>True when the text is null or empty.</summary>
 		public static bool IsEmpty(string s) { return string.IsNullOrEmpty(s); }
 
 		/// <summary>The key a property is looked up under in a property map.</summary>

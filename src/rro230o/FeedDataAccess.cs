@@ -143,7 +143,7 @@ namespace rro230o {
 		}
 
 		/// <summary>
-		/// A feed date: RFC-822 as RSS writes it (the FeedEngine.s pattern, with zones such as +0000, GMT or
+		/// A feed date: RFC-822 as RSS writes it (the FeedEngine.DateFormats pattern, with zones such as +0000, GMT or
 		/// EST) or ISO 8601 as ATOM writes it, read as DateTimeValue reads dates; the result is in UTC when the text
 		/// names a zone.
 		/// </summary>

@@ -47,16 +47,12 @@ namespace rro230o
       var baseAccess = new FeedDataAccess (connection, null);
       var innerAccess = new SystemTablesDataAccess (connection, baseAccess);
       var queryAccess = new QueryDataAccess (connection, innerAccess);
-      var access = new NormalizingDataAccess (connection, queryAccess);
-
-      return access;
+      return new NormalizingDataAccess (connection, queryAccess);
     }
 
     var plainBase = new FeedDataAccess (connection, null);
     var plainInner = new SystemTablesDataAccess (connection, plainBase);
-    var plainAccess = new NormalizingDataAccess (connection, plainInner);
-
-    return plainAccess;
+    return new NormalizingDataAccess (connection, plainInner);
   }
   }
 }

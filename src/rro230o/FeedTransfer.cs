@@ -18,7 +18,7 @@ namespace rro230o {
 		}
 	}
 
-	/// <summary>Receives the characters of a transfer: h starts, Write and P deliver, m ends.</summary>
+	/// <summary>Receives the characters of a transfer: Begin starts, Write delivers, Finish ends.</summary>
 	interface ICharSink {
 		void Write(char[] buffer);
 		void Write(char[] buffer, int start, int count);
@@ -26,7 +26,7 @@ namespace rro230o {
 		void Finish();
 	}
 
-	/// <summary>A content listener: E takes whole content, P flushes, v gives the content type.</summary>
+	/// <summary>A content listener: WriteText takes whole content, Flush flushes, SetContentType gives the content type.</summary>
 	interface IContentListener : ICharSink {
 		void WriteText(string content);
 		void Flush();
@@ -52,7 +52,7 @@ namespace rro230o {
 		public object GetRequest() { return Request; }
 	}
 
-	/// <summary>A transfer's connectionId: its character sink and its request.</summary>
+	/// <summary>A transfer's target: its character sink and its request.</summary>
 	class TransferTarget {
 		internal readonly ICharSink Sink;
 		internal readonly AttributeItem Request;
@@ -90,7 +90,7 @@ namespace rro230o {
 
 		internal ContentReader(TransferHandler handler) { this.handler = handler; }
 
-		/// <summary>Reads the request's content and hands it, decoded, to the connectionId's sink.</summary>
+		/// <summary>Reads the request's content and hands it, decoded, to the target's sink.</summary>
 		public void Read(TransferTarget target) {
 			string uri = target.Request.Get("URI");
 			FeedSourceKind kind = FeedSources.GetKind(uri, null);

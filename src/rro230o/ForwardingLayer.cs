@@ -3,19 +3,18 @@ namespace rro230o {
 		public void gz(bool value) => Inner.gz(value);
 		public void zw(bool value) => Inner.zw(value);
 		/// <summary>
-		/// Runs the base eU before forwarding to i.
+		/// Runs the base eU before forwarding to Inner.
 		/// </summary>
 		public override void eU() {
 			base.eU();
 			Inner.eU();
 		}
 		/// <summary>
-		/// Before forwarding the new connectionId, releases the handle in j if one is held, then zeroes j
+		/// Before forwarding the new target, releases the Handle if one is held, then zeroes it
 		/// so a repeated call skips the release.
 		/// </summary>
 		public void SetTarget(IHandleOwner target) {
-			bool noHandle = Handle == 0L;
-			if (!noHandle) {
+			if (Handle != 0L) {
 				GCHandleUtil.Free(Handle);
 				HandleOwner.DropHandle(Handle);
 				Inner.zS(Handle);

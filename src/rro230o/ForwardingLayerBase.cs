@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 
 namespace rro230o {
 	/// <summary>
-	/// The base of a forwarding layer: i is the layer it forwards to, j a handle it holds (0 when
-	/// none) and a the owner that the handle is released from.
+	/// The base of a forwarding layer: Inner is the layer it forwards to, Handle a handle it holds (0 when
+	/// none) and HandleOwner the owner that the handle is released from.
 	/// </summary>
 	internal abstract class ForwardingLayerBase {
 		internal IForwardedCalls Inner;
@@ -32,7 +32,7 @@ namespace rro230o {
 		void N();
 	}
 	/// <summary>
-	/// The owner of a layer's handle: W drops a handle that was released.
+	/// The owner of a layer's handle: DropHandle drops a handle that was released.
 	/// </summary>
 	internal interface IHandleOwner {
 		void DropHandle(long handle);

@@ -55,10 +55,9 @@ namespace rro230o
 
         public bool Matches(string name)
         {
-            // The full path is passed to StringHelper.Y as the second argument, the reverse of the key and
+            // The full path is passed to StringHelper.EqualsIgnoreCase as the second argument, the reverse of the key and
             // name checks.
-            bool matches = (StringHelper.EqualsIgnoreCase(Key, name) || StringHelper.EqualsIgnoreCase(Name, name) || StringHelper.EqualsIgnoreCase(name, GetPath()));
-            return matches;
+            return StringHelper.EqualsIgnoreCase(Key, name) || StringHelper.EqualsIgnoreCase(Name, name) || StringHelper.EqualsIgnoreCase(name, GetPath());
         }
     }
 }

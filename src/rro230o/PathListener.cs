@@ -10,7 +10,7 @@ namespace rro230o {
 		private XmlTextParser parser;
 		private readonly List<string> path = new List<string>();
 		private readonly List<StringBuilder> texts = new List<StringBuilder>();
-		/// <summary>SetOption once the op has all it wants: the rest of the content is ignored.</summary>
+		/// <summary>Set once the op has all it wants: the rest of the content is ignored.</summary>
 		protected bool stopped;
 
 		protected PathListener() { Begin(); }

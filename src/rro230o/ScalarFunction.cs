@@ -18,7 +18,7 @@ namespace rro230o {
 
 		public virtual bool IsServerSideFunction() { return false; }
 
-		// WithoutTrueConditions for a function whose argument is a whole expression to evaluate (EXPR overrides it).
+		// True for a function whose argument is a whole expression to evaluate (EXPR overrides it).
 		public virtual bool IsExpressionFunction() { return false; }
 
 		public virtual IFunctionArg Prepare(IFunctionArg[] args) {

@@ -54,7 +54,7 @@ internal sealed class SqlNormalizer {
     /// <summary>
     /// The order of these checks fixes the execution order. Moving a check changes results because
     /// later steps rewrite what earlier ones produced. The implicit-join options exclude each
-    /// other: only the first defaultSingleLineMode one in the order Comma, Natural, Cross, Inner is added. For
+    /// other: only the first enabled one in the order Comma, Natural, Cross, Inner is added. For
     /// example, with Comma and Inner both on, only Comma is added.
     /// </summary>
     private void RegisterNormalizers(EvdeFen.Sql.NormalizationOption option) {
@@ -118,7 +118,7 @@ internal sealed class SqlNormalizer {
         if (option.NormalizeTableExprWithQuery()) {
             AddNormalizer(EvdeFen.Sql.NormalizationOptions.TableExprWithQuery);
         }
-        // RemoveDistinctIfColumnUnique is also checked earlier, so when defaultSingleLineMode its step is added
+        // RemoveDistinctIfColumnUnique is also checked earlier, so when enabled its step is added
         // at both positions and runs twice.
         if (option.NormalizeRemoveDistinctIfColumnUnique()) {
             AddNormalizer(EvdeFen.Sql.NormalizationOptions.RemoveDistinctIfColumnUnique);

@@ -268,7 +268,7 @@ namespace rro230o {
 			return found == null ? null : found.Select(c => c.GetColumnName()).ToList();
 		}
 
-		/// <summary>WithoutTrueConditions when a FROM item of the query has the column, false when none has, null when that is unknown.</summary>
+		/// <summary>True when a FROM item of the query has the column, false when none has, null when that is unknown.</summary>
 		internal static bool? IsSource(SqlSelectStatement q, string name, IDataMetadata metadata) {
 			foreach (SqlTable t in Leaves(q.GetTable())) {
 				List<string> names = Columns(t, metadata);

@@ -37,7 +37,7 @@ internal abstract class StatementNormalizer {
     }
 
     /// <summary>
-    /// WithoutTrueConditions only for a query statement that has at least one column and a table.
+    /// True only for a query statement that has at least one column and a table.
     /// </summary>
     protected internal static bool IsValidQuery(EvdeFen.Sql.SqlStatement statement) {
         bool result;

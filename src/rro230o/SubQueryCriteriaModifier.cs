@@ -51,7 +51,7 @@ namespace rro230o {
 			return e;
 		}
 
-		/// <summary>WithoutTrueConditions when every column an expression reads names a table the sub-query does not have.</summary>
+		/// <summary>True when every column an expression reads names a table the sub-query does not have.</summary>
 		private static bool Outer(SqlExpression e, SqlSelectStatement sub) {
 			List<string> inner = Leaves(sub.GetTable()).Select(Name).ToList();
 			bool outer = !HasSubQuery(e);

@@ -1,4 +1,4 @@
-// NormalizationOptions (the normalization steps) and NormalizationOption, the set of defaultSingleLineMode steps SqlNormalizer reads.
+// NormalizationOptions (the normalization steps) and NormalizationOption, the set of enabled steps SqlNormalizer reads.
 namespace EvdeFen.Sql {
 	public enum NormalizationOptions {
 		ImplicitCommaJoin, ImplicitNaturalJoin, ImplicitCrossJoin, ImplicitInnerJoin, ConcatFlatten, OperationExpression, AnonymousAlias,

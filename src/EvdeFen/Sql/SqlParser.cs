@@ -13,7 +13,7 @@ namespace EvdeFen.Sql {
 		};
 		private static readonly string[] NiladicFunctions = { "CURRENT_TIMESTAMP", "CURRENT_DATE", "CURRENT_TIME" };
 
-		// SetOption instead of throwing when the text does not parse; GetStatement() then throws it.
+		// Set instead of throwing when the text does not parse; GetStatement() then throws it.
 		public Exception failedParseException;
 		private SqlStatement statement;
 		private List<Token> tokens;

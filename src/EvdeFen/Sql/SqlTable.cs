@@ -27,7 +27,7 @@ namespace EvdeFen.Sql {
 		public string GetAlias() { return alias; }
 		public void SetAlias(string alias) { this.alias = alias; }
 		public SqlSelectStatement GetQuery() { return query; }
-		// WithoutTrueConditions for a table read from the data source (not a sub-query, not a join).
+		// True for a table read from the data source (not a sub-query, not a join).
 		public virtual bool IsSourceTable() { return query == null; }
 	}
 
