@@ -34,13 +34,13 @@ namespace App.Cryptography {
 		public EcdsaCngAlgorithm() {
 			throw CryptoApi.CngUnavailable();
 		}
-		internal object K(bool includePrivate) { throw CryptoApi.CngUnavailable(); }
-		internal void q(EccKey key) { throw CryptoApi.CngUnavailable(); }
-		internal void mH(int option) { throw CryptoApi.CngUnavailable(); }
-		internal void t(int keySize) { throw CryptoApi.CngUnavailable(); }
-		internal byte[] y(byte[] hash) { throw CryptoApi.CngUnavailable(); }
-		internal bool H(byte[] hash, byte[] signature) { throw CryptoApi.CngUnavailable(); }
-		internal byte[] r(EccKey peer, int kdf, byte[] a, byte[] b, byte[] c) { throw CryptoApi.CngUnavailable(); }
+		internal object ExportKey(bool includePrivate) { throw CryptoApi.CngUnavailable(); }
+		internal void ImportKey(EccKey key) { throw CryptoApi.CngUnavailable(); }
+		internal void SetOption(int option) { throw CryptoApi.CngUnavailable(); }
+		internal void SetKeySize(int keySize) { throw CryptoApi.CngUnavailable(); }
+		internal byte[] SignHash(byte[] hash) { throw CryptoApi.CngUnavailable(); }
+		internal bool VerifyHash(byte[] hash, byte[] signature) { throw CryptoApi.CngUnavailable(); }
+		internal byte[] DeriveSecret(EccKey peer, int kdf, byte[] a, byte[] b, byte[] c) { throw CryptoApi.CngUnavailable(); }
 	}
 
 	/// <summary>DSA through Windows CNG.</summary>
@@ -48,10 +48,10 @@ namespace App.Cryptography {
 		public DsaWrapperAlgorithm() {
 			throw CryptoApi.CngUnavailable();
 		}
-		internal object mQ(bool includePrivate) { throw CryptoApi.CngUnavailable(); }
-		internal void mX(DSAParameters parameters) { throw CryptoApi.CngUnavailable(); }
-		internal void w(int option) { throw CryptoApi.CngUnavailable(); }
-		internal byte[] g(byte[] hash, string hashName) { throw CryptoApi.CngUnavailable(); }
-		internal bool U(byte[] hash, string hashName, byte[] signature) { throw CryptoApi.CngUnavailable(); }
+		internal object ExportKey(bool includePrivate) { throw CryptoApi.CngUnavailable(); }
+		internal void ImportKey(DSAParameters parameters) { throw CryptoApi.CngUnavailable(); }
+		internal void SetOption(int option) { throw CryptoApi.CngUnavailable(); }
+		internal byte[] SignHash(byte[] hash, string hashName) { throw CryptoApi.CngUnavailable(); }
+		internal bool VerifyHash(byte[] hash, string hashName, byte[] signature) { throw CryptoApi.CngUnavailable(); }
 	}
 }

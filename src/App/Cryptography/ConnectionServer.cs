@@ -21,7 +21,7 @@ namespace App.Cryptography {
       maxConnections = 100000;
 
       isStopping = false;
-      sslNegotiated = false;
+      requireClientCertificate = false;
       securityContext = new SecurityContext();
       dhGroupBits = 2048;
       connections = new Hashtable();
@@ -165,11 +165,11 @@ namespace App.Cryptography {
     }
 
     public override void SetRequireClientCertificate(bool value) {
-      sslNegotiated = value;
+      requireClientCertificate = value;
     }
 
     public override bool GetRequireClientCertificate() {
-      return sslNegotiated;
+      return requireClientCertificate;
     }
 
     /// <summary>

@@ -79,11 +79,11 @@ namespace App.Cryptography
             } else if (algorithm is DSACryptoServiceProvider) {
                 parameters = ((DSACryptoServiceProvider)algorithm).ExportParameters(includePrivate);
             } else if (algorithm is EcdsaCngAlgorithm) {
-                parameters = ((EcdsaCngAlgorithm)algorithm).K(includePrivate);
+                parameters = ((EcdsaCngAlgorithm)algorithm).ExportKey(includePrivate);
             } else if (algorithm is RsaProvider) {
                 parameters = ((RsaProvider)algorithm).ExportParameters(includePrivate);
             } else if (algorithm is DsaWrapperAlgorithm) {
-                parameters = ((DsaWrapperAlgorithm)algorithm).mQ(includePrivate);
+                parameters = ((DsaWrapperAlgorithm)algorithm).ExportKey(includePrivate);
             } else if (algorithm is ParameterExportAlgorithm) {
                 parameters = ((ParameterExportAlgorithm)algorithm).ExportKeyParameters(includePrivate);
             } else if (algorithm is EcdsaManagedAlgorithm) {
@@ -358,9 +358,9 @@ namespace App.Cryptography
                     ret = dsaCsp.SignHash(hash, hashName);
                 } else {
                     DsaWrapperAlgorithm dsaWrapper = (DsaWrapperAlgorithm)algorithm;
-                    dsaWrapper.mX((DSAParameters)key);
-                    if (useSaltInERSA) dsaWrapper.w(1);
-                    ret = dsaWrapper.g(hash, hashName);
+                    dsaWrapper.ImportKey((DSAParameters)key);
+                    if (useSaltInERSA) dsaWrapper.SetOption(1);
+                    ret = dsaWrapper.SignHash(hash, hashName);
                 }
             } else if (key is EccKey) {
                 EccKey eccKey = (EccKey)key;
@@ -374,9 +374,9 @@ namespace App.Cryptography
                 }
                 if (algorithm is EcdsaCngAlgorithm) {
                     EcdsaCngAlgorithm cngAlgorithm = (EcdsaCngAlgorithm)algorithm;
-                    cngAlgorithm.q(eccKey);
-                    if (useSaltInERSA) cngAlgorithm.mH(1);
-                    ret = cngAlgorithm.y(hash);
+                    cngAlgorithm.ImportKey(eccKey);
+                    if (useSaltInERSA) cngAlgorithm.SetOption(1);
+                    ret = cngAlgorithm.SignHash(hash);
                 } else {
                     EcdsaManagedAlgorithm managedAlgorithm = (EcdsaManagedAlgorithm)algorithm;
                     managedAlgorithm.ImportKey(eccKey);
@@ -461,8 +461,8 @@ namespace App.Cryptography
                     AsymmetricAlgorithm algorithm = CreateAsymmetricAlgorithm(((EccKey)key).IsEdwardsCurve() ? "EdDSA" : "ECDSA");
                     if (algorithm is EcdsaCngAlgorithm) {
                         EcdsaCngAlgorithm cngAlgorithm = (EcdsaCngAlgorithm)algorithm;
-                        cngAlgorithm.q((EccKey)key);
-                        ret = cngAlgorithm.H(hashValue, signature);
+                        cngAlgorithm.ImportKey((EccKey)key);
+                        ret = cngAlgorithm.VerifyHash(hashValue, signature);
                     } else {
                         EcdsaManagedAlgorithm managedAlgorithm = (EcdsaManagedAlgorithm)algorithm;
                         managedAlgorithm.ImportKey((EccKey)key);
@@ -481,8 +481,8 @@ namespace App.Cryptography
                         ret = dsaCsp.VerifyHash(hashValue, hashName, paddedSignature);
                     } else {
                         DsaWrapperAlgorithm dsaWrapper = (DsaWrapperAlgorithm)algorithm;
-                        dsaWrapper.mX((DSAParameters) key);
-                        ret = dsaWrapper.U(hashValue, hashName, signature);
+                        dsaWrapper.ImportKey((DSAParameters) key);
+                        ret = dsaWrapper.VerifyHash(hashValue, hashName, signature);
                     }
                 }
             } catch (CryptographicException) {
@@ -613,8 +613,8 @@ namespace App.Cryptography
             }
             if (ConnectionBase.FipsMode) {
                 EcdsaCngAlgorithm cngAlgorithm = new EcdsaCngAlgorithm();
-                cngAlgorithm.q(privateKey);
-                secret = cngAlgorithm.r(peerKey, 99, null, null, null);
+                cngAlgorithm.ImportKey(privateKey);
+                secret = cngAlgorithm.DeriveSecret(peerKey, 99, null, null, null);
             } else {
                 secret = EcdsaManagedAlgorithm.DeriveSharedSecret(privateKey.GetPrivateKey(), peerKey, false);
             }
@@ -627,8 +627,8 @@ namespace App.Cryptography
             object key;
             if (algorithm is EcdsaCngAlgorithm) {
                 EcdsaCngAlgorithm cngAlgorithm = (EcdsaCngAlgorithm)algorithm;
-                cngAlgorithm.t(keySize);
-                key = cngAlgorithm.K(true);
+                cngAlgorithm.SetKeySize(keySize);
+                key = cngAlgorithm.ExportKey(true);
             } else {
                 EcdsaManagedAlgorithm managedAlgorithm = (EcdsaManagedAlgorithm)algorithm;
                 managedAlgorithm.SetKeySize(keySize);

@@ -3218,7 +3218,7 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				socket.SetDebug(value);
+				socket.SetNoDelay(value);
 			} finally {
 				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
@@ -3227,7 +3227,7 @@ namespace App.Cryptography {
 		}
 
 		public bool GetTcpNoDelay() {
-			return socket.GetDebug();
+			return socket.GetNoDelay();
 		}
 
 		public virtual void SetTcpKeepAlive(bool value) {

@@ -75,7 +75,7 @@ namespace App.Cryptography {
 		ObjectList connectedIds;
 		string allowedClients = "", blockedClients = "";
 		byte[] defaultEol;
-		bool defaultSingleLineMode, isStopping, sslNegotiated, I, l;
+		bool defaultSingleLineMode, isStopping, requireClientCertificate, I, l;
 		SecurityContext securityContext;
 		IServerObserver socketObserver;
 		IServerEventSink eventSink;
@@ -109,7 +109,7 @@ namespace App.Cryptography {
 		ConnectionServer handler;
 		string connectionId;
 		int handshakeStage;
-		bool sslNegotiated;
+		bool requireClientCertificate;
 		byte[] N;
 
 		/// <summary>The lock this connection shares with its server.</summary>

@@ -15,7 +15,7 @@ namespace App.Cryptography {
 		internal SocketConnection(ConnectionServer server, Socket socket, Object context, string endpoint) : base(null, socket, context) {
 			handler = null;
 			handshakeStage = 0;
-			sslNegotiated = false;
+			requireClientCertificate = false;
 			connectionId = null;
 			N = ConnectionBase.NoBytes;
 			this.handler = server;
@@ -41,11 +41,11 @@ namespace App.Cryptography {
 		}
 
 		public override void SetRequireClientCertificate(bool value) {
-			sslNegotiated = value;
+			requireClientCertificate = value;
 		}
 
 		public override bool GetRequireClientCertificate() {
-			return sslNegotiated;
+			return requireClientCertificate;
 		}
 
 		public void Dispatch(ByteSource source) {

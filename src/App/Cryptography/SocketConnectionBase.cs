@@ -54,8 +54,8 @@ namespace App.Cryptography {
 		void SetUseHttpPolicyFile(bool value);
 		bool GetBlocking();
 		void SetBlocking(bool value);
-		bool GetDebug();
-		void SetDebug(bool value);
+		bool GetNoDelay();
+		void SetNoDelay(bool value);
 		int GetIPVersion();
 		void SetIPVersion(int value);
 		bool GetUseIPv6();

@@ -29,7 +29,7 @@ namespace App.Cryptography
         private int sendBufferSize = NtlmProviderBase.GetFrameworkGeneration() < 6 ? 65536 : 262144;
         private bool lingerEnabled = true;
         private int lingerTime = 0;
-        private bool debugEnabled = false;
+        private bool noDelay = false;
         private bool keepAliveEnabled = false;
         private int keepAliveTime = 0;
         private int keepAliveInterval = 0;
@@ -540,7 +540,7 @@ namespace App.Cryptography
             }
         }
 
-        public void SetDebug(bool debug)
+        public void SetNoDelay(bool noDelay)
         {
             lock (SharedLock)
             {
@@ -548,20 +548,20 @@ namespace App.Cryptography
                 {
                     try
                     {
-                        socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debug);
+                        socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, noDelay);
                     }
                     catch { }
                 }
 
-                debugEnabled = debug;
+                this.noDelay = noDelay;
             }
         }
 
-        public bool GetDebug()
+        public bool GetNoDelay()
         {
             lock (SharedLock)
             {
-                return debugEnabled;
+                return noDelay;
             }
         }
 
@@ -1022,13 +1022,13 @@ namespace App.Cryptography
             socket.Blocking = blockingMode;
             try
             {
-                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, debugEnabled ? 1 : 0);
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, noDelay ? 1 : 0);
             }
             catch
             {
                 try
                 {
-                    debugEnabled = ((int)socket.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) == 1);
+                    noDelay = ((int)socket.GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) == 1);
                 }
                 catch
                 {
