@@ -235,7 +235,7 @@ public class CertificateStoreTests : IDisposable {
 			manager.ApplyOption(new ConfigRequest(setting));
 			return 0;
 		} catch (ErrorCodeException error) {
-			return error.GetCode();
+			return error.GetErrorCode();
 		}
 	}
 

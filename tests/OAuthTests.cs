@@ -108,7 +108,7 @@ public class OAuthTests {
 		OAuthFlow flow = Flow(server + "/token");
 		flow.SetServerAuthURL(server + "/device");
 		flow.SetClientProfile(2);
-		Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetCode());
+		Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetErrorCode());
 		Assert.Equal("WXYZ", flow.ApplyOption(new ConfigRequest("DeviceUserCode")));
 		Assert.Equal("Bearer " + Jwt, flow.GetBearerHeader());
 		Assert.Equal(3, requests.Count);
@@ -149,7 +149,7 @@ public class OAuthTests {
 			flow.BuildAuthorizationUrl();
 		}
 		if (!accepted) {
-			Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetCode());
+			Assert.Equal(809, Assert.Throws<ErrorCodeException>(() => flow.GetBearerHeader()).GetErrorCode());
 			return;
 		}
 		Assert.Equal("Bearer " + Jwt, flow.GetBearerHeader());

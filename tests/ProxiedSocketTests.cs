@@ -168,7 +168,7 @@ public class ProxiedSocketTests {
 		Assert.Equal("world", socket.ReadUntil(0, null));
 		socket.SetEol(ConnectionBase.EmptyBytes);
 		socket.SetMaxLineLength(4);
-		socket.SendBytes(Encoding.ASCII.GetBytes("0123456789"));
+		socket.SendNonEmpty(Encoding.ASCII.GetBytes("0123456789"));
 		Assert.Equal("0123", socket.ReadUntil(4, null));
 		Assert.Equal("456789", socket.ReadUntil(6, null));
 	}
@@ -201,12 +201,12 @@ public class ProxiedSocketTests {
 		socket.ConnectToHost("127.0.0.1", EchoPort);
 		Assert.True(socket.IsReadyToSend());
 		AssertEchoes(socket);
-		Assert.Equal(118, ConnectFails(NewSocket(firewallType, proxyPort, "eve"), EchoPort).GetCode());
+		Assert.Equal(118, ConnectFails(NewSocket(firewallType, proxyPort, "eve"), EchoPort).GetErrorCode());
 	}
 
 	[Fact]
 	public void ConnectProxyErrorStatusFails() {
-		Assert.Equal(118, ConnectFails(NewSocket(1, BusyProxyPort), EchoPort).GetCode());
+		Assert.Equal(118, ConnectFails(NewSocket(1, BusyProxyPort), EchoPort).GetErrorCode());
 	}
 
 	[Theory]
@@ -227,10 +227,10 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket();
 		socket.SetSslStartMode(1);
 		socket.SetTrustedServerCertificate(new Certificate(OtherCert.RawData));
-		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetCode());
+		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetErrorCode());
 		socket = NewSocket();
 		socket.SetSslStartMode(1);
-		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetCode());
+		Assert.Equal(270, ConnectFails(socket, TlsEchoPort).GetErrorCode());
 	}
 
 	[Fact]
@@ -239,12 +239,12 @@ public class ProxiedSocketTests {
 		closed.Start();
 		int port = ((IPEndPoint)closed.LocalEndpoint).Port;
 		closed.Stop();
-		Assert.Equal(700, ConnectFails(NewSocket(), port).GetCode());
+		Assert.Equal(700, ConnectFails(NewSocket(), port).GetErrorCode());
 		// Dual stack (IP version 3): the failed connect is reported as a failure, not a success.
 		ProgressSocket dual = new ProgressSocket();
 		dual.OnBytesSent(20);
 		dual.SetIPVersion(3);
-		Assert.Equal(700, ConnectFails(dual, port).GetCode());
+		Assert.Equal(700, ConnectFails(dual, port).GetErrorCode());
 		Func<string> result = () => { lock (dual.Progress) return dual.Progress.Find(m => m.StartsWith("Failed") || m.EndsWith("successfully")); };
 		for (int i = 0; i < 200 && result() == null; i++)
 			Thread.Sleep(50);
@@ -253,7 +253,7 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket();
 		socket.ConnectToHost("127.0.0.1", closingPort);
 		Assert.Equal("bye", socket.ReadUntil(0, null));
-		Assert.Equal(32000, Assert.Throws<ErrorCodeException>(() => socket.ReadUntil(0, null)).GetCode());
+		Assert.Equal(32000, Assert.Throws<ErrorCodeException>(() => socket.ReadUntil(0, null)).GetErrorCode());
 	}
 
 	[Fact]
@@ -261,7 +261,7 @@ public class ProxiedSocketTests {
 		ProxiedSocket socket = NewSocket(3, SilentPort);
 		socket.OnBytesSent(1);
 		DateTime start = DateTime.UtcNow;
-		Assert.Equal(301, ConnectFails(socket, EchoPort).GetCode());
+		Assert.Equal(301, ConnectFails(socket, EchoPort).GetErrorCode());
 		Assert.InRange((DateTime.UtcNow - start).TotalSeconds, 0.8, 4);
 	}
 }

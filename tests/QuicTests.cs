@@ -32,8 +32,8 @@ public class QuicTests {
 	[Fact]
 	public void UdpComponentsExchangeDatagramsBothWays() {
 		Udp a = new Udp(), b = new Udp();
-		a.SetLocalHost("127.0.0.1");
-		b.SetLocalHost("127.0.0.1");
+		a.SetLocalHostInternal("127.0.0.1");
+		b.SetLocalHostInternal("127.0.0.1");
 		a.Start();
 		b.Start();
 		try {

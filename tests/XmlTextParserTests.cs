@@ -47,7 +47,7 @@ public class XmlTextParserTests
 		for (int i = 0; i < xml.Length; i += chunk)
 		{
 			var part = xml.Substring(i, System.Math.Min(chunk, xml.Length - i));
-			if (i % 2 == 0) p.AppendChars(part.ToCharArray(), 0, part.Length); else p.WriteText(part);
+			if (i % 2 == 0) p.AppendChars(part.ToCharArray(), 0, part.Length); else p.AppendText(part);
 		}
 		p.FinishParsing();
 		return (p, sink);
@@ -153,7 +153,7 @@ public class XmlTextParserTests
 			p.ParseSource(path);
 			Assert.Equal("caf\u00e9", p.ResolvePath("/rss/t").GetText());
 			System.IO.File.WriteAllBytes(path, System.Text.Encoding.Unicode.GetPreamble().Concat(System.Text.Encoding.Unicode.GetBytes("<rss><t>\u00e9t\u00e9</t></rss>")).ToArray());
-			p.Reset();
+			p.ResetParser();
 			p.ParseSource(path);
 			Assert.Equal("\u00e9t\u00e9", p.ResolvePath("/rss/t").GetText());
 		}

@@ -92,7 +92,7 @@ namespace rro230o {
 			foreach (Property property in properties) {
 				if (!values.ContainsKey(EngineUtil.LookupKey(property.Name))) {
 					object value = property.Field.GetValue(this);
-					values.Put(EngineUtil.StoreKey(property.Name), value == null ? null : value.ToString());
+					values.Put(EngineUtil.LookupKey(property.Name), value == null ? null : value.ToString());
 				}
 			}
 		}

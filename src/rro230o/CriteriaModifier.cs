@@ -79,8 +79,8 @@ namespace rro230o {
 			return StatementModifier.Map(e, x => {
 				SqlGeneralColumn r = StatementModifier.Ref(x);
 				if (r == null || r.GetTable() != null) return x;
-				SqlColumn item = q.GetColumns().FirstOrDefault(c => !(c is SqlWildcardColumn) && StatementModifier.Ref(c) == null && StringHelper.EqualsIgnoreCase(c.GetAlias(), r.GetColumnName()));
-				if (item == null || (!aggregates && StatementModifier.HasAggregate(item)) || StatementModifier.Any(item, y => StatementModifier.Ref(y) != null && StringHelper.EqualsIgnoreCase(StatementModifier.Ref(y).GetColumnName(), r.GetColumnName()))) return x;
+				SqlColumn item = q.GetColumns().FirstOrDefault(c => !(c is SqlWildcardColumn) && StatementModifier.Ref(c) == null && EngineUtil.EqualsIgnoreCase(c.GetAlias(), r.GetColumnName()));
+				if (item == null || (!aggregates && StatementModifier.HasAggregate(item)) || StatementModifier.Any(item, y => StatementModifier.Ref(y) != null && EngineUtil.EqualsIgnoreCase(StatementModifier.Ref(y).GetColumnName(), r.GetColumnName()))) return x;
 				if (!aggregates && StatementModifier.IsSource(q, r.GetColumnName(), metadata) != false) return x;
 				return StatementModifier.Copy(item);
 			});

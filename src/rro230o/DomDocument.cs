@@ -17,7 +17,7 @@ namespace rro230o {
 			AttributeItem input = new AttributeItem();
 			input.Set(kind == 1 ? "uri" : "text", source);
 			input.Set("filelocation", context.GetInput("filelocation"));
-			new Loader(this).Load(context.Child(input, null));
+			new Loader(this).LoadContent(context.Child(input, null));
 			Parser.SelectPath("/" + Parser.RootNode.Name.FullName);
 		}
 
@@ -36,12 +36,11 @@ namespace rro230o {
 		private sealed class Loader : ContentLoader, IContentListener {
 			private readonly DomDocument document;
 			internal Loader(DomDocument document) { this.document = document; Listener = this; }
-			internal void Load(OperationContext context) { LoadContent(context); }
 			public void Write(char[] buffer) { document.Parser.AppendChars(buffer, 0, buffer.Length); }
 			public void Write(char[] buffer, int start, int count) { document.Parser.AppendChars(buffer, start, count); }
 			public void Begin() { }
 			public void Finish() { }
-			public void WriteText(string content) { document.Parser.WriteText(content); }
+			public void WriteText(string content) { document.Parser.AppendText(content); }
 			public void Flush() { document.Parser.FinishParsing(); }
 			public void SetContentType(string contentType) { }
 		}

@@ -24,7 +24,7 @@ namespace rro230o
     
     if (context.GetInputCount ("repeatelement") > 0)
     {
-      bool recurse = EngineUtil.ParseBoolSetting (context.GetInput ("recursenodes"), false);
+      bool recurse = EngineUtil.ParseBool (context.GetInput ("recursenodes"), false);
       
     for (int index = 0; index < context.GetInputCount ("repeatelement"); index++)
     {

@@ -12,7 +12,7 @@ namespace rro230o
 
     public void Run(OperationContext context)
     {
-      bool recurse = EngineUtil.ParseBoolSetting(context.GetInput("recursenodes"), false);
+      bool recurse = EngineUtil.ParseBool(context.GetInput("recursenodes"), false);
       string xpath = context.GetInput("xpath");
 
       string handle;

@@ -19,9 +19,6 @@ namespace rro230o {
 		/// <summary>The key a property is looked up under in a property map.</summary>
 		public static string LookupKey(string name) { return name.ToLowerInvariant(); }
 
-		/// <summary>The key a property is stored under in a property map.</summary>
-		public static string StoreKey(string name) { return LookupKey(name); }
-
 		/// <summary>Equality ignoring case.</summary>
 		public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 
@@ -111,9 +108,6 @@ namespace rro230o {
 
 		/// <summary>Text escaped for XML.</summary>
 		public static string EscapeXml(string text) { return System.Security.SecurityElement.Escape(text); }
-
-		/// <summary>A boolean setting, as ParseBool reads it.</summary>
-		public static bool ParseBoolSetting(string value, bool defaultValue) { return ParseBool(value, defaultValue); }
 
 		/// <summary>The entries whose names match a "prefix*" pattern, named without the prefix.</summary>
 		public static OrderedMap SelectByPrefix(OrderedMap all, string pattern) {

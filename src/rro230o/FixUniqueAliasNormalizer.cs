@@ -40,7 +40,7 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
 
     /// <summary>
     /// Columns are visited from last to first, and each is compared with all other columns,
-    /// including ones already renamed. For example, if StringHelper.EqualsIgnoreCase matches only equal aliases, three
+    /// including ones already renamed. For example, if EngineUtil.EqualsIgnoreCase matches only equal aliases, three
     /// columns aliased "a" with no table become "a", "a1", "a2": the last one counts 2 matches, the
     /// middle one counts 1 because "a2" no longer matches, and the first counts none.
     /// </summary>
@@ -65,13 +65,13 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
                                 // Columns without an alias do not count as duplicates.
                                 if (other.GetAlias() != null) {
                                     bool same = false;
-                                    if (StringHelper.EqualsIgnoreCase(alias, other.GetAlias())) {
+                                    if (EngineUtil.EqualsIgnoreCase(alias, other.GetAlias())) {
                                         // When both columns name a table, their table aliases must
                                         // match as well.
                                         if (other.GetTable() != null && column.GetTable() != null) {
                                             string otherTableAlias = other.GetTable().GetAlias();
                                             string tableAlias = column.GetTable().GetAlias();
-                                            if (StringHelper.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
+                                            if (EngineUtil.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
                                                 same = true;
                                             }
                                         } else {
@@ -80,14 +80,14 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
                                             if (other.GetTable() != null) {
                                                 string otherTableAlias = other.GetTable().GetAlias();
                                                 string tableAlias = table.GetAlias();
-                                                if (StringHelper.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
+                                                if (EngineUtil.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
                                                     same = true;
                                                 }
                                             } else {
                                                 if (column.GetTable() != null) {
                                                     string otherTableAlias = column.GetTable().GetAlias();
                                                     string tableAlias = table.GetAlias();
-                                                    if (StringHelper.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
+                                                    if (EngineUtil.EqualsIgnoreCase(otherTableAlias, tableAlias)) {
                                                         same = true;
                                                     }
                                                 } else {
@@ -112,7 +112,7 @@ internal sealed class FixUniqueAliasNormalizer : StatementNormalizer {
                         // The suffix grows past an alias already in use, e.g. "a", "a", "a1"
                         // become "a", "a2", "a1".
                         for (int otherIndex = 0; otherIndex < columns.Size(); otherIndex++) {
-                            if (otherIndex != index && StringHelper.EqualsIgnoreCase(newAlias, columns.Get(otherIndex).GetAlias())) {
+                            if (otherIndex != index && EngineUtil.EqualsIgnoreCase(newAlias, columns.Get(otherIndex).GetAlias())) {
                                 newAlias = alias + ++count;
                                 otherIndex = -1;
                             }

@@ -178,7 +178,7 @@ namespace rro230o {
 	internal sealed class DummyTableNormalizer : StatementNormalizer {
 		public DummyTableNormalizer(IList<Exception> errors) : base(NormalizationOptions.DummyTable, null, errors) { }
 
-		private static bool IsDual(SqlTable t) { return t != null && t.IsSourceTable() && t.GetCatalog() == null && t.GetSchema() == null && StringHelper.EqualsIgnoreCase(t.GetName(), "DUAL"); }
+		private static bool IsDual(SqlTable t) { return t != null && t.IsSourceTable() && t.GetCatalog() == null && t.GetSchema() == null && EngineUtil.EqualsIgnoreCase(t.GetName(), "DUAL"); }
 
 		protected internal override bool CanApply(SqlStatement statement) { return statement is SqlSelectStatement && StatementModifier.Nested(statement).Any(s => IsDual(s.GetTable())); }
 

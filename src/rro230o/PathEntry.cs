@@ -55,9 +55,9 @@ namespace rro230o
 
         public bool Matches(string name)
         {
-            // The full path is passed to StringHelper.EqualsIgnoreCase as the second argument, the reverse of the key and
+            // The full path is passed to EngineUtil.EqualsIgnoreCase as the second argument, the reverse of the key and
             // name checks.
-            return StringHelper.EqualsIgnoreCase(Key, name) || StringHelper.EqualsIgnoreCase(Name, name) || StringHelper.EqualsIgnoreCase(name, GetPath());
+            return EngineUtil.EqualsIgnoreCase(Key, name) || EngineUtil.EqualsIgnoreCase(Name, name) || EngineUtil.EqualsIgnoreCase(name, GetPath());
         }
     }
 }

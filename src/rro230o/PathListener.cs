@@ -40,7 +40,7 @@ namespace rro230o {
 		public void Finish() { }
 
 		public void WriteText(string content) {
-			if (!stopped) parser.WriteText(content);
+			if (!stopped) parser.AppendText(content);
 		}
 
 		public void Flush() {

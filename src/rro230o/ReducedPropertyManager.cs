@@ -569,52 +569,52 @@ namespace rro230o{
 		 /// <summary>
 		 /// Fills in only the keys that are missing, so values already in properties win over this
 		 /// object's current values. The presence check goes through EngineUtil.LookupKey and the insert through
-		 /// EngineUtil.StoreKey, each taking the compact name.
+		 /// EngineUtil.LookupKey, each taking the compact name.
 		 /// </summary>
 		 public override void  AddMissingValues  (OrderedMap properties)
 		{
 			bool present  = properties.ContainsKey(EngineUtil.LookupKey("AuthScheme"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("AuthScheme"), this.AuthScheme.ToString());
+			properties.Put(EngineUtil.LookupKey("AuthScheme"), this.AuthScheme.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("AuthToken"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("AuthToken"), AuthToken.ToString());
+			properties.Put(EngineUtil.LookupKey("AuthToken"), AuthToken.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("BrowsableSchemas"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("BrowsableSchemas"), BrowsableSchemas.ToString());
+			properties.Put(EngineUtil.LookupKey("BrowsableSchemas"), BrowsableSchemas.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("Format"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("Format"), Format.ToString());
+			properties.Put(EngineUtil.LookupKey("Format"), Format.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("MaxRows"));
 
 			// Integer settings are written as text, for example the default -1 becomes "-1" and 60
 			// becomes "60".
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("MaxRows"), MaxRows.ToString());
+			properties.Put(EngineUtil.LookupKey("MaxRows"), MaxRows.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("PseudoColumns"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("PseudoColumns"), this.PseudoColumns.ToString());
+			properties.Put(EngineUtil.LookupKey("PseudoColumns"), this.PseudoColumns.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("SSLServerCert"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("SSLServerCert"), this.SSLServerCert.ToString());
+			properties.Put(EngineUtil.LookupKey("SSLServerCert"), this.SSLServerCert.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("Timeout"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("Timeout"), Timeout.ToString());
+			properties.Put(EngineUtil.LookupKey("Timeout"), Timeout.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("URI"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("URI"), URI.ToString());
+			properties.Put(EngineUtil.LookupKey("URI"), URI.ToString());
 			present  = properties.ContainsKey(EngineUtil.LookupKey("Verbosity"));
 
 			if(!present)
-			properties.Put(EngineUtil.StoreKey("Verbosity"), Verbosity.ToString());
+			properties.Put(EngineUtil.LookupKey("Verbosity"), Verbosity.ToString());
 		}
 
 		#endregion // Members

@@ -62,7 +62,7 @@ namespace rro230o {
 			if (!q.IsDistinct() || q.GetGroupBy().Size() > 0 || q.GetHaving() != null || columns.Any(c => c is SqlWildcardColumn || StatementModifier.HasAggregate(c))) return;
 			List<string> texts = columns.Select(c => StatementModifier.Copy(c).ToString()).ToList();
 			if (!q.GetOrderBy().All(o => o.GetExpression() is SqlConstantColumn || texts.Contains(o.GetExpression().ToString())
-				|| (StatementModifier.Ref(o.GetExpression()) != null && columns.Any(c => StringHelper.EqualsIgnoreCase(c.GetAlias(), StatementModifier.Ref(o.GetExpression()).GetColumnName()))))) return;
+				|| (StatementModifier.Ref(o.GetExpression()) != null && columns.Any(c => EngineUtil.EqualsIgnoreCase(c.GetAlias(), StatementModifier.Ref(o.GetExpression()).GetColumnName()))))) return;
 			q.SetGroupBy(new SqlCollection<SqlExpression>(columns.Select(StatementModifier.Copy)));
 			q.SetDistinct(false);
 		}
@@ -74,7 +74,7 @@ namespace rro230o {
 
 		protected override void Change(SqlSelectStatement q) {
 			SqlFormulaColumn count = q.GetColumns().Size() == 1 ? q.GetColumns().Get(0) as SqlFormulaColumn : null;
-			if (count == null || !count.IsDistinct() || !StringHelper.EqualsIgnoreCase(count.GetFunctionName(), "COUNT") || count.GetParameters().Size() != 1 || count.GetOverClause() != null
+			if (count == null || !count.IsDistinct() || !EngineUtil.EqualsIgnoreCase(count.GetFunctionName(), "COUNT") || count.GetParameters().Size() != 1 || count.GetOverClause() != null
 				|| q.GetTable() == null || q.GetGroupBy().Size() > 0 || q.GetHaving() != null) return;
 			SqlSelectStatement inner = new SqlSelectStatement();
 			inner.SetDistinct(true);
@@ -118,7 +118,7 @@ namespace rro230o {
 			SqlTable t = q.GetTable();
 			if (!q.IsDistinct() || t == null || !t.IsSourceTable() || q.GetGroupBy().Size() > 0 || Metadata == null) return;
 			ColumnInfo[] columns = Metadata.GetColumns(t.GetCatalog(), t.GetSchema(), t.GetName());
-			if (columns != null && q.GetColumns().Any(c => StatementModifier.Ref(c) != null && columns.Any(k => k.IsKey() && StringHelper.EqualsIgnoreCase(k.GetColumnName(), c.GetColumnName()))))
+			if (columns != null && q.GetColumns().Any(c => StatementModifier.Ref(c) != null && columns.Any(k => k.IsKey() && EngineUtil.EqualsIgnoreCase(k.GetColumnName(), c.GetColumnName()))))
 				q.SetDistinct(false);
 		}
 	}
@@ -151,7 +151,7 @@ namespace rro230o {
 
 		private static bool IsConcat(SqlExpression e) {
 			SqlFormulaColumn f = e as SqlFormulaColumn;
-			return f != null && StringHelper.EqualsIgnoreCase(f.GetFunctionName(), "CONCAT") && f.GetOverClause() == null && !f.IsDistinct();
+			return f != null && EngineUtil.EqualsIgnoreCase(f.GetFunctionName(), "CONCAT") && f.GetOverClause() == null && !f.IsDistinct();
 		}
 
 		protected override void Change(SqlSelectStatement q) {
@@ -176,7 +176,7 @@ namespace rro230o {
 					columns.Add(c);
 					continue;
 				}
-				foreach (SqlTable t in leaves.Where(x => c.GetTable() == null || StringHelper.EqualsIgnoreCase(StatementModifier.Name(c.GetTable()), StatementModifier.Name(x)))) {
+				foreach (SqlTable t in leaves.Where(x => c.GetTable() == null || EngineUtil.EqualsIgnoreCase(StatementModifier.Name(c.GetTable()), StatementModifier.Name(x)))) {
 					List<string> names = StatementModifier.Columns(t, Metadata);
 					if (names == null || (EngineUtil.IsEmpty(StatementModifier.Name(t)) && leaves.Count > 1)) return;
 					foreach (string name in names) columns.Add(new SqlGeneralColumn(EngineUtil.IsEmpty(StatementModifier.Name(t)) ? null : new SqlTable(StatementModifier.Name(t)), name, null, null));
@@ -212,9 +212,9 @@ namespace rro230o {
 			Func<SqlExpression, SqlExpression> replace = x => {
 				SqlGeneralColumn r = StatementModifier.Ref(x);
 				if (r == null || r.GetTable() != null) return x;
-				SqlColumn item = q.GetColumns().FirstOrDefault(c => !(c is SqlWildcardColumn) && StringHelper.EqualsIgnoreCase(c.GetAlias(), r.GetColumnName()));
+				SqlColumn item = q.GetColumns().FirstOrDefault(c => !(c is SqlWildcardColumn) && EngineUtil.EqualsIgnoreCase(c.GetAlias(), r.GetColumnName()));
 				SqlGeneralColumn same = item == null ? null : StatementModifier.Ref(item);
-				if (item == null || (same != null && same.GetTable() == null && StringHelper.EqualsIgnoreCase(same.GetColumnName(), r.GetColumnName()))) return x;
+				if (item == null || (same != null && same.GetTable() == null && EngineUtil.EqualsIgnoreCase(same.GetColumnName(), r.GetColumnName()))) return x;
 				if (group && (StatementModifier.HasAggregate(item) || StatementModifier.IsSource(q, r.GetColumnName(), Metadata) != false)) return x;
 				return StatementModifier.Copy(item);
 			};
@@ -229,7 +229,7 @@ namespace rro230o {
 
 		protected override void Change(SqlSelectStatement q) {
 			Func<SqlExpression, SqlExpression> byAlias = e => {
-				SqlColumn item = q.GetColumns().FirstOrDefault(c => !EngineUtil.IsEmpty(c.GetAlias()) && !(c is SqlWildcardColumn) && StringHelper.EqualsIgnoreCase(StatementModifier.Copy(c).ToString(), e.ToString()));
+				SqlColumn item = q.GetColumns().FirstOrDefault(c => !EngineUtil.IsEmpty(c.GetAlias()) && !(c is SqlWildcardColumn) && EngineUtil.EqualsIgnoreCase(StatementModifier.Copy(c).ToString(), e.ToString()));
 				return item == null ? e : new SqlGeneralColumn(null, item.GetAlias(), null, null);
 			};
 			if (Option == NormalizationOptions.ReplaceByAliasInGroupBy) q.SetGroupBy(new SqlCollection<SqlExpression>(q.GetGroupBy().Select(byAlias)));
@@ -246,7 +246,7 @@ namespace rro230o {
 				SqlGeneralColumn r = StatementModifier.Ref(x);
 				SqlTable owner = r == null ? null : StatementModifier.Owner(q, r, Metadata);
 				List<string> names = owner == null ? null : StatementModifier.Columns(owner, Metadata);
-				string name = names == null ? null : names.FirstOrDefault(n => StringHelper.EqualsIgnoreCase(n, r.GetColumnName()));
+				string name = names == null ? null : names.FirstOrDefault(n => EngineUtil.EqualsIgnoreCase(n, r.GetColumnName()));
 				return name == null || name == r.GetColumnName() ? x : new SqlGeneralColumn(r.GetTable(), name, r.GetAlias(), null);
 			});
 		}
@@ -282,7 +282,7 @@ namespace rro230o {
 				if (c is SqlWildcardColumn) continue;
 				SqlExpression r = StatementModifier.Map(c, x => {
 					SqlGeneralColumn g = StatementModifier.Ref(x);
-					SqlColumn item = g == null || g.GetTable() != null ? null : columns.Take(at).FirstOrDefault(p => !(p is SqlWildcardColumn) && StringHelper.EqualsIgnoreCase(p.GetAlias(), g.GetColumnName()));
+					SqlColumn item = g == null || g.GetTable() != null ? null : columns.Take(at).FirstOrDefault(p => !(p is SqlWildcardColumn) && EngineUtil.EqualsIgnoreCase(p.GetAlias(), g.GetColumnName()));
 					return item == null || StatementModifier.IsSource(q, g.GetColumnName(), Metadata) != false ? x : StatementModifier.Copy(item);
 				});
 				if (r != c) columns.Set(index, StatementModifier.AsColumn(r, c.GetAlias() ?? StatementModifier.Label(c, index + 1)));

@@ -252,7 +252,7 @@ namespace rro230o {
 					continue;
 				}
 				foreach (SqlTable t in Leaves(q.GetTable())) {
-					if (c.GetTable() != null && !StringHelper.EqualsIgnoreCase(Name(c.GetTable()), Name(t))) continue;
+					if (c.GetTable() != null && !EngineUtil.EqualsIgnoreCase(Name(c.GetTable()), Name(t))) continue;
 					List<string> names = Columns(t, metadata);
 					if (names == null) return null;
 					result.AddRange(names);
@@ -273,7 +273,7 @@ namespace rro230o {
 			foreach (SqlTable t in Leaves(q.GetTable())) {
 				List<string> names = Columns(t, metadata);
 				if (names == null) return null;
-				if (names.Any(n => StringHelper.EqualsIgnoreCase(n, name))) return true;
+				if (names.Any(n => EngineUtil.EqualsIgnoreCase(n, name))) return true;
 			}
 			return false;
 		}
@@ -283,11 +283,11 @@ namespace rro230o {
 			SqlTable found = null;
 			foreach (SqlTable t in Leaves(q.GetTable())) {
 				bool match;
-				if (c.GetTable() != null) match = StringHelper.EqualsIgnoreCase(Name(c.GetTable()), Name(t));
+				if (c.GetTable() != null) match = EngineUtil.EqualsIgnoreCase(Name(c.GetTable()), Name(t));
 				else {
 					List<string> names = Columns(t, metadata);
 					if (names == null) return null;
-					match = names.Any(n => StringHelper.EqualsIgnoreCase(n, c.GetColumnName()));
+					match = names.Any(n => EngineUtil.EqualsIgnoreCase(n, c.GetColumnName()));
 				}
 				if (!match) continue;
 				if (found != null) return null;

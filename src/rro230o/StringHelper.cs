@@ -2,8 +2,6 @@
 
 namespace rro230o {
 	static partial class StringHelper {
-		public static bool EqualsIgnoreCase(string a, string b) { return EngineUtil.EqualsIgnoreCase(a, b); }
-
 		/// <summary>The text from begin up to, not including, end.</summary>
 		public static string Slice(string text, int begin, int end) { return text.Substring(begin, end - begin); }
 	}

@@ -57,7 +57,7 @@ namespace rro230o {
 			bool outer = !HasSubQuery(e);
 			Visit(e, x => {
 				SqlGeneralColumn r = Ref(x);
-				if (r != null && (r.GetTable() == null || inner.Any(n => StringHelper.EqualsIgnoreCase(n, Name(r.GetTable()))))) outer = false;
+				if (r != null && (r.GetTable() == null || inner.Any(n => EngineUtil.EqualsIgnoreCase(n, Name(r.GetTable()))))) outer = false;
 			});
 			return outer && Any(e, x => Ref(x) != null);
 		}

@@ -13,7 +13,7 @@ namespace rro230o {
 			List<string> used = Nested(statement).SelectMany(s => Leaves(s.GetTable())).Select(Name).Where(n => n != null).ToList();
 			foreach (SqlTable t in Leaves(statement.GetTable()).Where(x => x.GetQuery() != null && EngineUtil.IsEmpty(x.GetAlias()))) {
 				int n = 1;
-				while (used.Any(u => StringHelper.EqualsIgnoreCase(u, "T" + n))) n++;
+				while (used.Any(u => EngineUtil.EqualsIgnoreCase(u, "T" + n))) n++;
 				t.SetAlias("T" + n);
 				used.Add("T" + n);
 			}
@@ -60,15 +60,15 @@ namespace rro230o {
 			Func<SqlExpression, SqlExpression> swap = x => {
 				SqlGeneralColumn r = Ref(x);
 				if (r == null) return x;
-				int at = labels.FindIndex(l => StringHelper.EqualsIgnoreCase(l, r.GetColumnName()));
-				if (r.GetTable() == null && at < 0 && grouping && aliases.Any(a => StringHelper.EqualsIgnoreCase(a, r.GetColumnName())) && IsSource(d, r.GetColumnName(), metadata) == false) return x;
-				if ((r.GetTable() != null && !StringHelper.EqualsIgnoreCase(Name(r.GetTable()), name)) || at < 0 || labels.FindLastIndex(l => StringHelper.EqualsIgnoreCase(l, r.GetColumnName())) != at) ok = false;
+				int at = labels.FindIndex(l => EngineUtil.EqualsIgnoreCase(l, r.GetColumnName()));
+				if (r.GetTable() == null && at < 0 && grouping && aliases.Any(a => EngineUtil.EqualsIgnoreCase(a, r.GetColumnName())) && IsSource(d, r.GetColumnName(), metadata) == false) return x;
+				if ((r.GetTable() != null && !EngineUtil.EqualsIgnoreCase(Name(r.GetTable()), name)) || at < 0 || labels.FindLastIndex(l => EngineUtil.EqualsIgnoreCase(l, r.GetColumnName())) != at) ok = false;
 				return ok ? Copy(d.GetColumns().Get(at)) : x;
 			};
 			SqlCollection<SqlColumn> columns = new SqlCollection<SqlColumn>();
 			foreach (SqlColumn c in q.GetColumns()) {
 				if (c is SqlWildcardColumn) {
-					if (c.GetTable() != null && !StringHelper.EqualsIgnoreCase(Name(c.GetTable()), name)) return;
+					if (c.GetTable() != null && !EngineUtil.EqualsIgnoreCase(Name(c.GetTable()), name)) return;
 					for (int index = 0; index < labels.Count; index++) columns.Add(Named(Copy(d.GetColumns().Get(index)), null, labels[index], columns.Size() + 1));
 				} else columns.Add(Named(Map(c, swap), c.GetAlias(), Label(c, columns.Size() + 1), columns.Size() + 1));
 			}
@@ -134,9 +134,9 @@ namespace rro230o {
 		private static void Unique(List<string> names, Action<int, string> rename) {
 			for (int index = 1; index < names.Count; index++) {
 				string name = names[index];
-				if (EngineUtil.IsEmpty(name) || !names.Take(index).Any(n => StringHelper.EqualsIgnoreCase(n, name))) continue;
+				if (EngineUtil.IsEmpty(name) || !names.Take(index).Any(n => EngineUtil.EqualsIgnoreCase(n, name))) continue;
 				int n = 1;
-				while (names.Any(x => StringHelper.EqualsIgnoreCase(x, name + n))) n++;
+				while (names.Any(x => EngineUtil.EqualsIgnoreCase(x, name + n))) n++;
 				names[index] = name + n;
 				rename(index, name + n);
 			}

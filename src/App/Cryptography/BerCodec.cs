@@ -9,7 +9,7 @@ namespace App.Cryptography
 {
 	internal sealed class BerCodec
 	{
-		protected internal byte[] Buffer = ConnectionBase.NoBytes;
+		protected internal byte[] Buffer = ConnectionBase.EmptyBytes;
 		protected internal int Position = 0;
 		private int skipPosition = 0;
 		private int skipCount = 0;
@@ -55,7 +55,7 @@ namespace App.Cryptography
 		internal void Reset()
 		{
 			output = new ByteOutputBuffer();
-			Buffer = ConnectionBase.NoBytes;
+			Buffer = ConnectionBase.EmptyBytes;
 			tag = 0;
 			Parent = null;
 			Position = 0;
@@ -332,7 +332,7 @@ namespace App.Cryptography
 
 				constructed.EndConstructed();
 
-				result = collected.GetBytes();
+				result = collected.ToArray();
 			}
 
 			return result;
@@ -350,7 +350,7 @@ namespace App.Cryptography
 
 			if(value.Length == 1)
 			{
-				return ConnectionBase.NoBytes;
+				return ConnectionBase.EmptyBytes;
 			}
 
 			byte[] result = new byte[value.Length - 1];
@@ -647,11 +647,6 @@ namespace App.Cryptography
 			BeginTagged(tagValue);
 			WriteBoolean(value);
 			EndTagged();
-		}
-
-		internal void WriteBytes(byte[] data, int tagValue)
-		{
-			WriteTaggedBytes(data, tagValue);
 		}
 
 		internal void WriteNull()
@@ -1373,12 +1368,7 @@ namespace App.Cryptography
 
 		public void EndSequence()
 		{
-			EndTaggedMode(false);
-		}
-
-		public void EndTaggedMode(bool indefinite)
-		{
-			EndTaggedWithLength(indefinite);
+			EndTaggedWithLength(false);
 		}
 
 		private void PushLengthOffset(int offset)
@@ -1463,11 +1453,6 @@ namespace App.Cryptography
 		}
 
 		internal object GetAt(int index)
-		{
-			return this[index];
-		}
-
-		internal object ItemAt(int index)
 		{
 			return this[index];
 		}

@@ -1503,26 +1503,6 @@ namespace App.Cryptography {
 			return CompareWords(rhs, term, modulus) == 0;
 		}
 
-		public static void SetZeroBinary(ref BinaryPolynomial target, BinaryPolynomial modulus) {
-			SetZero(ref target, modulus);
-		}
-
-		public static void SetOneBinary(ref BinaryPolynomial target, BinaryPolynomial modulus) {
-			SetOne(ref target, modulus);
-		}
-
-		public static bool IsZeroCheck(BinaryPolynomial value, BinaryPolynomial modulus) {
-			return IsZero(value, modulus);
-		}
-
-		public static bool IsOneCheck(BinaryPolynomial value, BinaryPolynomial modulus) {
-			return IsOne(value, modulus);
-		}
-
-		public static int CompareResult(BinaryPolynomial left, BinaryPolynomial right, BinaryPolynomial modulus) {
-			return CompareWords(left, right, modulus);
-		}
-
 		public static void XorInto(BinaryPolynomial left, BinaryPolynomial right,
 			BinaryPolynomial modulus, ref BinaryPolynomial result) {
 			result.UsedWords = modulus.UsedWords;
@@ -1601,7 +1581,7 @@ namespace App.Cryptography {
 		public static void MultiplyBitwise(BinaryPolynomial left, BinaryPolynomial right,
 			BinaryPolynomial modulus, int curve, ref BinaryPolynomial shifted, ref BinaryPolynomial result) {
 
-			SetZeroBinary(ref result, modulus);
+			SetZero(ref result, modulus);
 			// The product of two polynomials of left.UsedWords words needs up to twice as many words; the
 			// extra word absorbs bits shifted out while shifted grows in the loop below.
 			result.UsedWords = (left.UsedWords << 1) + 1;
@@ -1692,9 +1672,9 @@ namespace App.Cryptography {
 			BinaryPolynomial.Copy(ref v, modulus); // v = m
 			BinaryPolynomial.Copy(ref x1, value); // x1 = X
 			x1.UsedWords = modulus.UsedWords;
-			SetZeroBinary(ref x2, modulus); // x2 = 0
+			SetZero(ref x2, modulus); // x2 = 0
 
-			while (!IsOneCheck(u, modulus) && !IsOneCheck(v, modulus)) {
+			while (!IsOne(u, modulus) && !IsOne(v, modulus)) {
 				while ((u.Words[0] & 1) == 0) {
 					HalveModBinary(u, modulus, ref u);
 					HalveModBinary(x1, modulus, ref x1);
@@ -1705,7 +1685,7 @@ namespace App.Cryptography {
 				}
 				// Comparing the word values as integers keeps the larger operand on the left, so
 				// XOR lowers the degree of one side each round.
-				if (CompareResult(u, v, modulus) == 1) {
+				if (CompareWords(u, v, modulus) == 1) {
 					XorInto(u, v, modulus, ref u);
 					XorInto(x1, x2, modulus, ref x1);
 				} else {
@@ -1713,7 +1693,7 @@ namespace App.Cryptography {
 					XorInto(x2, x1, modulus, ref x2);
 				}
 			}
-			if (IsOneCheck(u, modulus)) {
+			if (IsOne(u, modulus)) {
 				BinaryPolynomial.Copy(ref result, x1); // x = x1
 			} else {
 				BinaryPolynomial.Copy(ref result, x2); // x = x2
@@ -1728,10 +1708,10 @@ namespace App.Cryptography {
 
 			BinaryPolynomial.Copy(ref x1, value); // x1 = a
 			BinaryPolynomial.Copy(ref x2, modulus); // x2 = m
-			SetOneBinary(ref y1, modulus);  // y1 = 1
-			SetZeroBinary(ref y2, modulus);   // y2 = 0
+			SetOne(ref y1, modulus);  // y1 = 1
+			SetZero(ref y2, modulus);   // y2 = 0
 
-			while (!IsOneCheck(x1, modulus) && !IsOneCheck(x2, modulus)) {
+			while (!IsOne(x1, modulus) && !IsOne(x2, modulus)) {
 				while ((x1.Words[0] & 1) == 0) {
 					HalveModBinary(x1, modulus, ref x1);
 					HalveModBinary(y1, modulus, ref y1);
@@ -1740,7 +1720,7 @@ namespace App.Cryptography {
 					HalveModBinary(x2, modulus, ref x2);
 					HalveModBinary(y2, modulus, ref y2);
 				}
-				if (CompareResult(x1, x2, modulus) == 1) {
+				if (CompareWords(x1, x2, modulus) == 1) {
 					XorInto(x1, x2, modulus, ref x1);
 					XorInto(y1, y2, modulus, ref y1);
 				} else {
@@ -1748,7 +1728,7 @@ namespace App.Cryptography {
 					XorInto(y2, y1, modulus, ref y2);
 				}
 			}
-			if (IsOneCheck(x1, modulus)) {
+			if (IsOne(x1, modulus)) {
 				BinaryPolynomial.Copy(ref result, y1);
 			} else {
 				BinaryPolynomial.Copy(ref result, y2);
@@ -1809,7 +1789,7 @@ namespace App.Cryptography {
 				HalfTrace(value, modulus, curve, ref solution);
 				SquareSpread(solution, modulus, curve, ref tau);
 				XorInto(tau, solution, modulus, ref tau);
-				if (CompareResult(value, tau, modulus) == 0) {
+				if (CompareWords(value, tau, modulus) == 0) {
 					BinaryPolynomial.Copy(ref result, solution);
 					return true;
 				}
@@ -1823,7 +1803,7 @@ namespace App.Cryptography {
 				while (true) {
 					BinaryPolynomial.Randomize(tau, modulus.UsedWords);
 					ReduceDispatch(ref tau, modulus, curve);
-					SetZeroBinary(ref solution, modulus);
+					SetZero(ref solution, modulus);
 					BinaryPolynomial.Copy(ref accumulator, value);
 
 					for (int i = 1; i <= degree - 1; i++) {
@@ -1835,13 +1815,13 @@ namespace App.Cryptography {
 						XorInto(square, value, modulus, ref accumulator);
 					}
 					// A nonzero trace means z² + z = value has no solution.
-					if (!IsZeroCheck(accumulator, modulus)) {
+					if (!IsZero(accumulator, modulus)) {
 						return false;
 					}
 					SquareSpread(solution, modulus, curve, ref scratch);
 					XorInto(scratch, solution, modulus, ref scratch);
 
-					if (!IsZeroCheck(scratch, modulus)) {
+					if (!IsZero(scratch, modulus)) {
 						BinaryPolynomial.Copy(ref result, solution);
 						return true;
 					}
@@ -1875,8 +1855,8 @@ namespace App.Cryptography {
 			slope = new BinaryPolynomial();
 			scratch = new BinaryPolynomial();
 
-			if (CompareResult(x1, x2, modulus) == 0) {
-				if (CompareResult(y1, y2, modulus) == 0) {
+			if (CompareWords(x1, x2, modulus) == 0) {
+				if (CompareWords(y1, y2, modulus) == 0) {
 					BinaryAffineDouble(x1, y1, curveA, modulus, curve, ref resultX, ref resultY);
 				} else {
 					resultX.UsedWords = 0;
@@ -1904,7 +1884,7 @@ namespace App.Cryptography {
 			int curve, ref BinaryPolynomial resultX, ref BinaryPolynomial resultY) {
 			BinaryPolynomial slope, slopeSquared, scratch;
 
-			if (pointX.UsedWords == 0 || IsZeroCheck(pointX, modulus)) {
+			if (pointX.UsedWords == 0 || IsZero(pointX, modulus)) {
 				resultX.UsedWords = 0;
 				return;
 			}
@@ -1943,7 +1923,7 @@ namespace App.Cryptography {
 			SquareSpread(pointY, modulus, curve, ref term);
 			MultiplyBitwise(pointY, pointX, modulus, curve, ref scratch, ref product);
 			XorInto(product, term, modulus, ref term);
-			return CompareResult(rhs, term, modulus) == 0;
+			return CompareWords(rhs, term, modulus) == 0;
 		}
 
 		/// <summary>
@@ -1955,7 +1935,7 @@ namespace App.Cryptography {
 			BinaryPolynomial product = new BinaryPolynomial();
 
 			int parity;
-			if (IsZeroCheck(pointX, modulus)) {
+			if (IsZero(pointX, modulus)) {
 				parity = 0;
 				return parity;
 			}
@@ -1974,7 +1954,7 @@ namespace App.Cryptography {
 			BinaryPolynomial beta = new BinaryPolynomial();
 			BinaryPolynomial root, scratch;
 
-			if (IsZeroCheck(pointX, modulus)) {
+			if (IsZero(pointX, modulus)) {
 				BinaryPolynomial.SetPowerOfTwo(beta, BinaryPolynomial.BitLength(modulus) - 1);
 				ExponentiateBits(curveB, beta, modulus, curve, ref result);
 				return true;
@@ -1992,7 +1972,7 @@ namespace App.Cryptography {
 				if ((int)(root.Words[0] & 1) == yBit) {
 					MultiplyBitwise(root, pointX, modulus, curve, ref scratch, ref result);
 				} else {
-					SetOneBinary(ref beta, modulus);
+					SetOne(ref beta, modulus);
 					XorInto(root, beta, modulus, ref root);
 					MultiplyBitwise(root, pointX, modulus, curve, ref scratch, ref result);
 				}
@@ -2025,10 +2005,10 @@ namespace App.Cryptography {
 			MultiplyBitwise(curveB, t0, modulus, curve, ref scratch, ref t2);
 			XorInto(resultX, t2, modulus, ref resultX);
 			SquareSpread(pointY, modulus, curve, ref t1);
-			if (IsOneCheck(curveA, modulus)) {
+			if (IsOne(curveA, modulus)) {
 				XorInto(t1, resultZ, modulus, ref t1);
 			} else {
-				if (!IsZeroCheck(curveA, modulus)) {
+				if (!IsZero(curveA, modulus)) {
 					MultiplyBitwise(curveA, resultZ, modulus, curve, ref scratch, ref t0);
 					XorInto(t1, t0, modulus, ref t1);
 				}
@@ -2057,7 +2037,7 @@ namespace App.Cryptography {
 			if (x1.UsedWords == 0) {
 				BinaryPolynomial.Copy(ref resultX, x2);
 				BinaryPolynomial.Copy(ref resultY, y2);
-				SetOneBinary(ref resultZ, modulus);
+				SetOne(ref resultZ, modulus);
 				return;
 			}
 
@@ -2073,9 +2053,9 @@ namespace App.Cryptography {
 			MultiplyBitwise(z1, resultX, modulus, curve, ref scratch, ref t0);
 			MultiplyBitwise(t1, y2, modulus, curve, ref scratch, ref t2);
 			XorInto(y1, t2, modulus, ref resultY);
-			if (IsZeroCheck(resultX, modulus)) {
-				if (IsZeroCheck(resultY, modulus)) {
-					SetOneBinary(ref t0, modulus);
+			if (IsZero(resultX, modulus)) {
+				if (IsZero(resultY, modulus)) {
+					SetOne(ref t0, modulus);
 					LopezDahabDouble(x2, y2, t0, curveA, curveB, modulus, curve, ref resultX, ref resultY, ref resultZ);
 				} else {
 					resultX.UsedWords = 0;
@@ -2085,10 +2065,10 @@ namespace App.Cryptography {
 
 			SquareSpread(t0, modulus, curve, ref resultZ);
 			MultiplyBitwise(t0, resultY, modulus, curve, ref scratch, ref t2);
-			if (IsOneCheck(curveA, modulus)) {
+			if (IsOne(curveA, modulus)) {
 				XorInto(t0, t1, modulus, ref t0);
 			} else {
-				if (!IsZeroCheck(curveA, modulus)) {
+				if (!IsZero(curveA, modulus)) {
 					MultiplyBitwise(t1, curveA, modulus, curve, ref scratch, ref t3);
 					XorInto(t0, t3, modulus, ref t0);
 				}
@@ -2166,7 +2146,7 @@ namespace App.Cryptography {
 			} else {
 
 				resultX.UsedWords = 0;
-				SetZeroBinary(ref resultY, modulus);
+				SetZero(ref resultY, modulus);
 			}
 		}
 

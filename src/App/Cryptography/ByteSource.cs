@@ -5,16 +5,9 @@ namespace App.Cryptography {
 		public ByteSource(System.IO.Stream inner) {
 			this.inner = inner;
 		}
-		/// <summary>The next byte, or -1 at the end.</summary>
-		internal int ReadNext() {
-			return inner.ReadByte();
-		}
 		/// <summary>Bytes that can still be read without blocking, 0 when unknown.</summary>
 		internal int Available() {
 			return inner.CanSeek ? (int)System.Math.Min(int.MaxValue, System.Math.Max(0, inner.Length - inner.Position)) : 0;
-		}
-		internal void CloseSource() {
-			Dispose();
 		}
 		public override int ReadByte() => inner.ReadByte();
 		public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);

@@ -53,7 +53,7 @@ namespace App.Cryptography {
 			internal static StoreSelection Select(int storeType, byte[] store, string password, string subject) {
 				if (storeType == 20 || storeType == 23) {
 					Pkcs11Session session = new Pkcs11Session(null, new object());
-					session.Open(PacketUtil.GetString(store), password);
+					session.Open(PacketUtil.Utf8String(store), password);
 					session.Close();
 				}
 				PkcsStoreBase keyStore = storeType == 2 || storeType == 3 ? new Pkcs12Store() : storeType == 11 || storeType == 12 ? new Pkcs7FileStore() : storeType == 0 || storeType == 1 ? new SystemCertStore() : new PkcsStoreBase();
@@ -220,11 +220,6 @@ namespace App.Cryptography {
 
 		public Hashtable GetProperties() {
 			return properties;
-		}
-
-		/// <summary>The native certificate context; Zero where there is none.</summary>
-		public IntPtr GetContextHandle() {
-			return GetHandle();
 		}
 	}
 }

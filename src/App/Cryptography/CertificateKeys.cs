@@ -184,9 +184,6 @@ namespace App.Cryptography {
 		internal bool FileExists() {
 			return File.Exists(path);
 		}
-		internal bool Exists() {
-			return FileExists();
-		}
 		internal string GetPath() {
 			return path;
 		}

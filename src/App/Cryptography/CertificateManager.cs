@@ -52,7 +52,7 @@ private sealed class StoreCacheEntry{
 	public StoreCacheEntry() { }
 }
 internal bool CanUseNativeStore(){
-	return ConnectionBase.IsWindows() && ConnectionBase.UseNativeApi && !ManagedMode;
+	return ConnectionBase.IsWindowsNT() && ConnectionBase.UseNativeApi && !ManagedMode;
 }
 /// <summary>
 /// The delegate is held in a field so it outlives the native enumeration call that invokes it.
@@ -70,7 +70,7 @@ internal CertificateManager (object events, object owner, bool managedMode): bas
 		listener = (ICertificateListener) events;
 	}
 	ManagedMode = managedMode;
-	if (!managedMode && ConnectionBase.IsWindows()) {
+	if (!managedMode && ConnectionBase.IsWindowsNT()) {
 		InitializeStoreCallback();
 	}
 	ResetState();
@@ -88,7 +88,7 @@ internal void SetStoreContent(byte[] value){
 	SetStoreContent(value, 0, value.Length);
 }
 internal void SetStoreContent(byte[] value, int offset, int length){
-	storeContent = PacketUtil.Copy(value, offset, length);
+	storeContent = PacketUtil.SubArray(value, offset, length);
 }
 internal void SetStorePassword(string value){
 	storePassword = value;
@@ -147,93 +147,93 @@ internal void SetCaFilePaths(string value){
 protected internal override string ApplyOption(ConfigRequest setting){
 	byte[] extensionValue;
 	bool editable;
-	if (setting.Is("CertValidityTime")) {
-		if (setting.IsGet()) {
+	if (setting.NameEquals("CertValidityTime")) {
+		if (setting.IsGetRequest()) {
 			return "" + ValidityDays();
 		}
-		SetValidityDays(setting.IntValue());
-	} else if (setting.Is("CertValidityOffset")) {
-		if (setting.IsGet()) {
+		SetValidityDays(setting.ParseInt());
+	} else if (setting.NameEquals("CertValidityOffset")) {
+		if (setting.IsGetRequest()) {
 			return "" + validityOffset;
 		}
-		validityOffset = setting.IntValue();
-	} else if (setting.Is("CertKeyLength")) {
-		if (setting.IsGet()) {
+		validityOffset = setting.ParseInt();
+	} else if (setting.NameEquals("CertKeyLength")) {
+		if (setting.IsGetRequest()) {
 			return "" + KeyLength();
 		}
-		SetKeyLength(setting.IntValue());
-	} else if (setting.Is("CSP")) {
-		if (setting.IsGet()) {
+		SetKeyLength(setting.ParseInt());
+	} else if (setting.NameEquals("CSP")) {
+		if (setting.IsGetRequest()) {
 			return CryptoProvider();
 		}
-		SetCryptoProvider(setting.Value());
-	} else if (setting.Is("CertKeyType")) {
-		if (setting.IsGet()) {
+		SetCryptoProvider(setting.GetValueText());
+	} else if (setting.NameEquals("CertKeyType")) {
+		if (setting.IsGetRequest()) {
 			return "" + KeyType();
 		}
-		SetKeyType(setting.IntValue());
-	} else if (setting.Is("CertFriendlyName")) {
-		if (setting.IsGet() && certificate != null) {
+		SetKeyType(setting.ParseInt());
+	} else if (setting.NameEquals("CertFriendlyName")) {
+		if (setting.IsGetRequest() && certificate != null) {
 			return certificate.GetFriendlyName();
 		}
-	} else if (setting.Is("CertificateOutputFormat")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("CertificateOutputFormat")) {
+		if (setting.IsGetRequest()) {
 			return certificateOutputFormat;
 		}
-		certificateOutputFormat = setting.RawValue();
-	} else if (setting.Is("ExportFormat")) {
-		if (setting.IsGet()) {
+		certificateOutputFormat = setting.GetValueText();
+	} else if (setting.NameEquals("ExportFormat")) {
+		if (setting.IsGetRequest()) {
 			return exportFormat;
 		}
-		exportFormat = setting.RawValue();
+		exportFormat = setting.GetValueText();
 		exportFormatSet = true;
-	} else if (setting.Is("CertComment")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("CertComment")) {
+		if (setting.IsGetRequest()) {
 			return certComment;
 		}
-		certComment = setting.Value();
-	} else if (setting.Is("ImportCertAction")) {
-		if (setting.IsGet()) {
+		certComment = setting.GetValueText();
+	} else if (setting.NameEquals("ImportCertAction")) {
+		if (setting.IsGetRequest()) {
 			return "" + importCertAction;
 		}
-		importCertAction = setting.IntValue();
-	} else if (setting.Is("CertSignatureAlgorithm")) {
-		if (setting.IsGet()) {
+		importCertAction = setting.ParseInt();
+	} else if (setting.NameEquals("CertSignatureAlgorithm")) {
+		if (setting.IsGetRequest()) {
 			return SignatureAlgorithm();
 		}
-		SetSignatureAlgorithm(setting.Value());
-	} else if (setting.Is("CertPublicKeyAlgorithm")) {
-		if (setting.IsGet()) {
+		SetSignatureAlgorithm(setting.GetValueText());
+	} else if (setting.NameEquals("CertPublicKeyAlgorithm")) {
+		if (setting.IsGetRequest()) {
 			return PublicKeyAlgorithm();
 		}
-		SetPublicKeyAlgorithm(setting.Value());
-	} else if (setting.Is("ReplaceKey")) {
-		if (setting.IsGet()) {
+		SetPublicKeyAlgorithm(setting.GetValueText());
+	} else if (setting.NameEquals("ReplaceKey")) {
+		if (setting.IsGetRequest()) {
 			return "" + replaceKey;
 		}
-		replaceKey = setting.BoolValue();
-	} else if (setting.Is("KeyFormat")) {
-		if (setting.IsGet()) {
+		replaceKey = setting.ParseBool();
+	} else if (setting.NameEquals("KeyFormat")) {
+		if (setting.IsGetRequest()) {
 			return "" + CertificateChecker.KeyFormat;
 		}
-		CertificateChecker.KeyFormat = setting.IntValue();
-	} else if (setting.Is("RequestSubjectAltNames")) {
-		if (setting.IsGet()) {
+		CertificateChecker.KeyFormat = setting.ParseInt();
+	} else if (setting.NameEquals("RequestSubjectAltNames")) {
+		if (setting.IsGetRequest()) {
 			return requestSubjectAltNames;
 		}
-		requestSubjectAltNames = setting.RawValue();
-	} else if (setting.Is("RequestUsageFlags")) {
-		if (setting.IsGet()) {
+		requestSubjectAltNames = setting.GetValueText();
+	} else if (setting.NameEquals("RequestUsageFlags")) {
+		if (setting.IsGetRequest()) {
 			return "" + requestUsageFlags;
 		}
-		requestUsageFlags = setting.IntValue();
-	} else if (setting.Is("RequestExtendedKeyUsage")) {
-		if (setting.IsGet()) {
+		requestUsageFlags = setting.ParseInt();
+	} else if (setting.NameEquals("RequestExtendedKeyUsage")) {
+		if (setting.IsGetRequest()) {
 			return requestExtendedKeyUsage;
 		}
-		requestExtendedKeyUsage = setting.RawValue();
-	} else if (setting.Is("CertUsageFlags")) {
-		if (setting.IsGet()) {
+		requestExtendedKeyUsage = setting.GetValueText();
+	} else if (setting.NameEquals("CertUsageFlags")) {
+		if (setting.IsGetRequest()) {
 			// Without a certificate, key usage and the other extension settings below are read
 			// from and written to the custom extension list, which applies to certificates
 			// generated later.
@@ -246,7 +246,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			// state is restored even if the setter throws.
 			try {
 				certificate.SetEditable(true);
-				certificate.SetUsageFlags(setting.IntValue());
+				certificate.SetUsageFlags(setting.ParseInt());
 			} finally {
 				certificate.SetEditable(editable);
 			}
@@ -254,15 +254,15 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			byte[] encoded = null;
 			// A usage value of 0 stores null, which removes the key usage extension. Any other
 			// value is encoded in two bytes as a DER bit string.
-			if (setting.IntValue() != 0) {
+			if (setting.ParseInt() != 0) {
 				DerBitString bits = new DerBitString();
-				bits.Value = PacketUtil.IntToBytes(setting.IntValue(), 2);
+				bits.Value = PacketUtil.IntToBytes(setting.ParseInt(), 2);
 				encoded = bits.Encode();
 			}
 			SetExtension("2.5.29.15", encoded);
 		}
-	} else if (setting.Is("CertUsage")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("CertUsage")) {
+		if (setting.IsGetRequest()) {
 			extensionValue = certificate != null ? certificate.GetExtension("2.5.29.15") : GetExtension("2.5.29.15");
 			return CertificateChecker.KeyUsageToString(CertificateChecker.DecodeKeyUsage(extensionValue));
 		}
@@ -270,13 +270,13 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			editable = certificate.IsEditable();
 			try {
 				certificate.SetEditable(true);
-				certificate.SetUsage(setting.Value());
+				certificate.SetUsage(setting.GetValueText());
 			} finally {
 				certificate.SetEditable(editable);
 			}
 		} else {
 			byte[] encoded = null;
-			int usage = CertificateChecker.KeyUsageFromString(setting.Value());
+			int usage = CertificateChecker.KeyUsageFromString(setting.GetValueText());
 			if (usage != 0) {
 				DerBitString bits = new DerBitString();
 				bits.Value = PacketUtil.IntToBytes(usage, 2);
@@ -284,8 +284,8 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			}
 			SetExtension("2.5.29.15", encoded);
 		}
-	} else if (setting.Is("SubjectAltNames") || setting.Is("CertSubjectAltNames")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("SubjectAltNames") || setting.NameEquals("CertSubjectAltNames")) {
+		if (setting.IsGetRequest()) {
 			extensionValue = certificate != null ? certificate.GetExtension("2.5.29.17") : GetExtension("2.5.29.17");
 			return extensionValue == null ? "" : CertificateChecker.DecodeSubjectAltNames(extensionValue);
 		}
@@ -293,18 +293,18 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			editable = certificate.IsEditable();
 			try {
 				certificate.SetEditable(true);
-				certificate.SetSubjectAltNames(setting.Value());
+				certificate.SetSubjectAltNames(setting.GetValueText());
 			} finally {
 				certificate.SetEditable(editable);
 			}
 		} else {
 			// An empty value removes the subject alternative names extension instead of encoding
 			// an empty list.
-			byte[] encoded = PacketUtil.IsNullOrEmpty(setting.Value()) ? null : CertificateChecker.EncodeSubjectAltNames(setting.Value()).Encode();
+			byte[] encoded = PacketUtil.HasNoText(setting.GetValueText()) ? null : CertificateChecker.EncodeSubjectAltNames(setting.GetValueText()).Encode();
 			SetExtension("2.5.29.17", encoded);
 		}
-	} else if (setting.Is("CertExtendedKeyUsage")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("CertExtendedKeyUsage")) {
+		if (setting.IsGetRequest()) {
 			extensionValue = certificate != null ? certificate.GetExtension("2.5.29.37") : GetExtension("2.5.29.37");
 			return CertificateChecker.DecodeExtendedKeyUsage(extensionValue);
 		}
@@ -312,16 +312,16 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			editable = certificate.IsEditable();
 			try {
 				certificate.SetEditable(true);
-				certificate.SetExtendedKeyUsage(setting.Value());
+				certificate.SetExtendedKeyUsage(setting.GetValueText());
 			} finally {
 				certificate.SetEditable(editable);
 			}
 		} else {
-			byte[] encoded = PacketUtil.IsNullOrEmpty(setting.Value()) ? null : CertificateChecker.EncodeExtendedKeyUsage(setting.Value());
+			byte[] encoded = PacketUtil.HasNoText(setting.GetValueText()) ? null : CertificateChecker.EncodeExtendedKeyUsage(setting.GetValueText());
 			SetExtension("2.5.29.37", encoded);
 		}
-	} else if (setting.Is("BasicConstraints")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("BasicConstraints")) {
+		if (setting.IsGetRequest()) {
 			extensionValue = certificate != null ? certificate.GetExtension("2.5.29.19") : GetExtension("2.5.29.19");
 			string constraints;
 			if (extensionValue != null) {
@@ -337,23 +337,23 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			editable = certificate.IsEditable();
 			try {
 				certificate.SetEditable(true);
-				certificate.SetExtension("2.5.29.19", PacketUtil.FromHex(setting.RawValue()));
+				certificate.SetExtension("2.5.29.19", PacketUtil.FromHex(setting.GetValueText()));
 			} finally {
 				certificate.SetEditable(editable);
 			}
 		} else {
-			SetExtension("2.5.29.19", PacketUtil.FromHex(setting.RawValue()));
+			SetExtension("2.5.29.19", PacketUtil.FromHex(setting.GetValueText()));
 		}
-	} else if (setting.Is("CertIsGenerated") && setting.IsGet()) {
+	} else if (setting.NameEquals("CertIsGenerated") && setting.IsGetRequest()) {
 		return "" + (certificate != null && certificate.IsGenerated());
-	} else if (setting.Is("ExportedCert")) {
+	} else if (setting.NameEquals("ExportedCert")) {
 		// Binary exported data is encoded as text before it is returned. Data that is already text
 		// is returned as it is.
 		return PacketUtil.BytesToString(PacketUtil.IsBinary(exportedCert) ? PacketUtil.EncodeBytes(8, exportedCert) : exportedCert);
-	} else if (setting.Is("SavedCert") && setting.IsGet()) {
+	} else if (setting.NameEquals("SavedCert") && setting.IsGetRequest()) {
 		return PacketUtil.BytesToString(PacketUtil.IsBinary(exportedCert) ? PacketUtil.EncodeBytes(8, exportedCert) : exportedCert);
-	} else if (setting.Is("JWKAlgorithm")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("JWKAlgorithm")) {
+		if (setting.IsGetRequest()) {
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_2_alg");
 		}
 		// JWK properties are stored on the certificate itself, so setting one requires a
@@ -361,45 +361,45 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		if (certificate == null) {
 			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
-		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_alg", setting.RawValue());
-	} else if (setting.Is("JWKKeyId")) {
-		if (setting.IsGet()) {
+		DictionaryUtil.SetEntry(certificate.GetProperties(), "JWK_2_alg", setting.GetValueText());
+	} else if (setting.NameEquals("JWKKeyId")) {
+		if (setting.IsGetRequest()) {
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_2_kid");
 		}
 		if (certificate == null) {
 			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
-		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_kid", setting.RawValue());
-	} else if (setting.Is("JWKKeyOps")) {
-		if (setting.IsGet()) {
+		DictionaryUtil.SetEntry(certificate.GetProperties(), "JWK_2_kid", setting.GetValueText());
+	} else if (setting.NameEquals("JWKKeyOps")) {
+		if (setting.IsGetRequest()) {
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_1_key_ops");
 		}
 		if (certificate == null) {
 			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
-		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_1_key_ops", setting.RawValue());
-	} else if (setting.Is("JWKUse")) {
-		if (setting.IsGet()) {
+		DictionaryUtil.SetEntry(certificate.GetProperties(), "JWK_1_key_ops", setting.GetValueText());
+	} else if (setting.NameEquals("JWKUse")) {
+		if (setting.IsGetRequest()) {
 			return (certificate == null) ? "" : (string) DictionaryUtil.GetValue(certificate.GetProperties(), "JWK_2_use");
 		}
 		if (certificate == null) {
 			throw new ErrorCodeException(202, "Cert must be set before attempting to set this configuration setting.");
 		}
-		DictionaryUtil.SetValue(certificate.GetProperties(), "JWK_2_use", setting.RawValue());
-	} else if (setting.Is("JWKExportX5C")) {
-		if (setting.IsGet()) {
+		DictionaryUtil.SetEntry(certificate.GetProperties(), "JWK_2_use", setting.GetValueText());
+	} else if (setting.NameEquals("JWKExportX5C")) {
+		if (setting.IsGetRequest()) {
 			return "" + jwkExportX5C;
 		}
-		jwkExportX5C = setting.BoolValue();
-	} else if (setting.Is("CACertFilePaths")) {
-		if (setting.IsGet()) {
+		jwkExportX5C = setting.ParseBool();
+	} else if (setting.NameEquals("CACertFilePaths")) {
+		if (setting.IsGetRequest()) {
 			return caFilePaths;
 		}
-		caFilePaths = setting.RawValue();
-	} else if (setting.Is("ImportCertFormat") && setting.IsGet()) {
+		caFilePaths = setting.GetValueText();
+	} else if (setting.NameEquals("ImportCertFormat") && setting.IsGetRequest()) {
 		return "";
-	} else if (setting.Is("CSRKey")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("CSRKey")) {
+		if (setting.IsGetRequest()) {
 			// The key is first imported and checked for a private part. Only then is any earlier
 			// CSRKey replaced, so an invalid value leaves the previous key in place.
 			NamedKeyPair existing = keys.Find("CSRKey");
@@ -407,9 +407,9 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		}
 		NamedKeyPair key = new NamedKeyPair();
 		try {
-			CertificateChecker.ImportKey(key, setting.RawValue());
+			CertificateChecker.ImportKey(key, setting.GetValueText());
 		} catch (System.Exception ex) {
-			throw new ErrorCodeException(202, "Invalid key: " + ErrorCodeException.GetMessage(ex));
+			throw new ErrorCodeException(202, "Invalid key: " + ErrorCodeException.MessageOf(ex));
 		}
 		if (!key.HasPrivateKey()) {
 			throw new ErrorCodeException(202, "Invalid key. Private key is required.");
@@ -417,96 +417,96 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		keys.Remove("CSRKey");
 		key.SetName("CSRKey");
 		keys.Add(key);
-	} else if (setting.Is("CreatedKey") && setting.IsGet()) {
+	} else if (setting.NameEquals("CreatedKey") && setting.IsGetRequest()) {
 		if (!keys.HasKeys()) {
 			return "";
 		}
 		// The private key and the public key of the most recently added key are returned, joined
 		// by CRLF.
 		return CertificateChecker.ExportPrivateKey(keys.LastKey(), "") + "\r\n" + CertificateChecker.ExportPublicKey(keys.LastKey());
-	} else if (setting.Is("LogLevel")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("LogLevel")) {
+		if (setting.IsGetRequest()) {
 			return "" + logLevel;
 		}
-		logLevel = setting.IntValue();
-	} else if (setting.Is("EncodeExportedCert")) {
-		if (setting.IsGet()) {
+		logLevel = setting.ParseInt();
+	} else if (setting.NameEquals("EncodeExportedCert")) {
+		if (setting.IsGetRequest()) {
 			return "" + encodeExportedCert;
 		}
-		encodeExportedCert = setting.BoolValue();
-	} else if (setting.Is("ImportCertStoreType")) {
-		if (setting.IsGet()) {
+		encodeExportedCert = setting.ParseBool();
+	} else if (setting.NameEquals("ImportCertStoreType")) {
+		if (setting.IsGetRequest()) {
 			return "" + importCertStoreType;
 		}
-		importCertStoreType = setting.IntValue();
-	} else if (setting.Is("CertCustomExtensionCount")) {
-		if (setting.IsGet()) {
+		importCertStoreType = setting.ParseInt();
+	} else if (setting.NameEquals("CertCustomExtensionCount")) {
+		if (setting.IsGetRequest()) {
 			return "" + customExtensions.GetCount();
 		}
 		// Setting the count discards every custom extension, including ones added through the
 		// extension settings above, and creates that many empty entries.
 		customExtensions.Clear();
-		for (int i = 0; i < setting.IntValue(); i++) {
+		for (int i = 0; i < setting.ParseInt(); i++) {
 			customExtensions.Add(new CertExtension());
 		}
-	} else if (setting.Is("CertCustomExtensionCritical")) {
+	} else if (setting.NameEquals("CertCustomExtensionCritical")) {
 		if (setting.Index() > customExtensions.GetCount()) {
 			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
-		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
-		if (setting.IsGet()) {
+		CertExtension extension = (CertExtension) customExtensions.GetAt(setting.Index());
+		if (setting.IsGetRequest()) {
 			return "" + extension.IsCritical();
 		}
-		extension.SetCritical(setting.BoolValue());
-	} else if (setting.Is("CertCustomExtensionOID")) {
+		extension.SetCritical(setting.ParseBool());
+	} else if (setting.NameEquals("CertCustomExtensionOID")) {
 		if (setting.Index() > customExtensions.GetCount()) {
 			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
-		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
-		if (setting.IsGet()) {
+		CertExtension extension = (CertExtension) customExtensions.GetAt(setting.Index());
+		if (setting.IsGetRequest()) {
 			return extension.GetOid();
 		}
-		extension.SetOid(setting.RawValue());
-	} else if (setting.Is("CertCustomExtensionValue")) {
+		extension.SetOid(setting.GetValueText());
+	} else if (setting.NameEquals("CertCustomExtensionValue")) {
 		if (setting.Index() > customExtensions.GetCount()) {
 			throw new ErrorCodeException(202, "Index out of Extensions boundary");
 		}
-		CertExtension extension = (CertExtension) customExtensions.ItemAt(setting.Index());
-		if (setting.IsGet()) {
+		CertExtension extension = (CertExtension) customExtensions.GetAt(setting.Index());
+		if (setting.IsGetRequest()) {
 			return PacketUtil.ToHex(extension.GetValue());
 		}
-		extension.SetValue(PacketUtil.FromHex(setting.RawValue()));
-	} else if (setting.Is("X509Algorithm") && setting.IsGet()) {
+		extension.SetValue(PacketUtil.FromHex(setting.GetValueText()));
+	} else if (setting.NameEquals("X509Algorithm") && setting.IsGetRequest()) {
 		if (certificate != null) {
 			return certificate.GetX509Algorithm();
 		}
-	} else if (setting.Is("X509SignatureAlgorithm") && setting.IsGet()) {
+	} else if (setting.NameEquals("X509SignatureAlgorithm") && setting.IsGetRequest()) {
 		if (certificate != null) {
 			return certificate.GetX509SignatureAlgorithm();
 		}
-	} else if (setting.Is("SearchMachineStore")) {
-		if (setting.IsGet()) {
+	} else if (setting.NameEquals("SearchMachineStore")) {
+		if (setting.IsGetRequest()) {
 			return "" + searchMachineStore;
 		}
-		searchMachineStore = setting.BoolValue();
-	} else if (ConnectionBase.IsWindows() && setting.Is("PKCS11DllPath")) {
+		searchMachineStore = setting.ParseBool();
+	} else if (ConnectionBase.IsWindowsNT() && setting.NameEquals("PKCS11DllPath")) {
 		// The token session is created on first access to the DLL path and shares the connection's
 		// sync root.
 		if (pkcs11 == null) {
 			pkcs11 = new Pkcs11Session(null, base.SyncRoot);
 		}
-		if (setting.IsGet()) {
+		if (setting.IsGetRequest()) {
 			return pkcs11.GetDllPath();
 		}
-		pkcs11.SetDllPath(setting.RawValue());
-	} else if (ConnectionBase.IsWindows() && setting.Is("PKCS11CheckSlotEvent")) {
+		pkcs11.SetDllPath(setting.GetValueText());
+	} else if (ConnectionBase.IsWindowsNT() && setting.NameEquals("PKCS11CheckSlotEvent")) {
 		// Before a DLL path has been set there is no session, so slot queries return an empty
 		// string.
 		if (pkcs11 == null) {
 			return "";
 		}
 		return "" + pkcs11.CheckSlotEvent();
-	} else if (ConnectionBase.IsWindows() && setting.Is("PKCS11ListSlots")) {
+	} else if (ConnectionBase.IsWindowsNT() && setting.NameEquals("PKCS11ListSlots")) {
 		if (pkcs11 == null) {
 			return "";
 		}
@@ -519,16 +519,16 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			slots = "" + slots + slot.SlotId + ";" + slot.SlotDescription + ";" + slot.Manufacturer + ";" + slot.TokenLabel + ";" + slot.TokenModel + ";" + slot.TokenSerial + ";" + slot.TokenFlags + "\r\n";
 		}
 		return slots;
-	} else if (ConnectionBase.IsWindows() && setting.Is("PKCS11ParseStore")) {
+	} else if (ConnectionBase.IsWindowsNT() && setting.NameEquals("PKCS11ParseStore")) {
 		// The value is expected as hex data and a second field separated by a semicolon. The
 		// result is the DLL path and slot id recorded in the parsed certificate's properties.
-		string storeValue = setting.RawValue();
+		string storeValue = setting.GetValueText();
 		string[] parts = PacketUtil.Split(storeValue, ";");
 		Certificate parsed = new Certificate(20, PacketUtil.FromHex(parts[0]), parts[1], "*");
 		string dllPath = (string) DictionaryUtil.GetValue(parsed.GetProperties(), "PKCS11_DLL_PATH");
 		int slotId = (int) DictionaryUtil.GetValue(parsed.GetProperties(), "PKCS11_SLOT_ID");
 		return dllPath + ";" + slotId;
-	} else if (setting.Is("HasOCSP") && setting.IsGet()) {
+	} else if (setting.NameEquals("HasOCSP") && setting.IsGetRequest()) {
 		// With no certificate set, HasOCSP reports true. With one, it reports whether the
 		// authority information access extension is present and not empty.
 		bool hasOcsp = certificate == null;
@@ -537,7 +537,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			hasOcsp = extensionValue != null && extensionValue.Length > 0;
 		}
 		return "" + hasOcsp;
-	} else if (setting.Is("HasCRL") && setting.IsGet()) {
+	} else if (setting.NameEquals("HasCRL") && setting.IsGetRequest()) {
 		// With no certificate set, HasCRL reports true. With one, it reports whether the CRL
 		// distribution points extension is present and not empty.
 		bool hasCrl = certificate == null;
@@ -546,7 +546,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 			hasCrl = extensionValue != null && extensionValue.Length > 0;
 		}
 		return "" + hasCrl;
-	} else if (setting.Is("CheckOCSP")) {
+	} else if (setting.NameEquals("CheckOCSP")) {
 		ObjectList chainList = new ObjectList();
 		try {
 			// Failure to build the chain is ignored, and the check runs with whatever chain
@@ -558,7 +558,7 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		} catch (System.Exception) {
 		}
 		CertificateChecker.CheckOcsp(certificate, certificate, chainList, "", true);
-	} else if (setting.Is("CheckCRL")) {
+	} else if (setting.NameEquals("CheckCRL")) {
 		ObjectList chainList = new ObjectList();
 		try {
 			Certificate[] chain = certificate.GetChain();
@@ -572,9 +572,6 @@ protected internal override string ApplyOption(ConfigRequest setting){
 		return base.ApplyOption(setting);
 	}
 	return "";
-}
-internal void Reset(){
-	ResetState();
 }
 /// <summary>
 /// Each reset picks a new key container name from the current tick count, so keys generated after a
@@ -595,7 +592,7 @@ private void ResetState(){
 	}
 }
 internal string EnumerateCurrentUserStores(){
-	if (!ConnectionBase.IsWindows()) {
+	if (!ConnectionBase.IsWindowsNT()) {
 		throw new ErrorCodeException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
 	}
 	output = new System.IO.StringWriter();
@@ -613,7 +610,7 @@ internal string EnumerateCurrentUserStores(){
 	return output.ToString();
 }
 internal string EnumerateLocalMachineStores(){
-	if (!ConnectionBase.IsWindows()) {
+	if (!ConnectionBase.IsWindowsNT()) {
 		throw new ErrorCodeException(702, "Functionality not available on " + NtlmProviderBase.GetPlatformName() + ".");
 	}
 	output = new System.IO.StringWriter();
@@ -650,15 +647,15 @@ internal string ListCertificates(){
 	// Types 20 and 23 are read from a hardware token. The store content is taken as the token
 	// location, and the session is closed even if listing fails.
 	if (storeType == 20 || storeType == 23) {
-		if (!ConnectionBase.IsWindows()) {
+		if (!ConnectionBase.IsWindowsNT()) {
 			throw new ErrorCodeException(702, "PKCS11 is not supported in no-Windows platform.");
 		}
 		Pkcs11Session session = new Pkcs11Session(null, new object());
 		try {
-			session.Open(PacketUtil.GetString(storeContent), storePassword);
+			session.Open(PacketUtil.Utf8String(storeContent), storePassword);
 			ObjectList certificates = session.GetCertificates();
 			for (int i = 0; i < certificates.GetCount(); i++) {
-				Certificate cert = (Certificate) certificates.ItemAt(i);
+				Certificate cert = (Certificate) certificates.GetAt(i);
 				LogCertificateDetails(cert.GetCertData(), cert.GetSubject(), cert.GetIssuer(), cert.GetSerialNumber(), cert.HasPrivateKey());
 			}
 		} finally {
@@ -708,7 +705,7 @@ private IKeyStore OpenStore(){
 /// </summary>
 internal void GetHandleInfo(ref int errorStatus, ref int infoStatus){
 	IntPtr chainContext = System.IntPtr.Zero;
-	IntPtr handle = certificate.GetContextHandle();
+	IntPtr handle = certificate.GetHandle();
 	CryptoApi.TrustStatus trust;
 	if (handle != System.IntPtr.Zero) {
 		try {
@@ -743,7 +740,7 @@ internal string CheckCertificateStatus(){
 		// Bit 32 starts set on every non-native path and is cleared only when a trusted anchor is
 		// found. Any other outcome leaves it set.
 		status = 32;
-		if (!ConnectionBase.IsWindows()) {
+		if (!ConnectionBase.IsWindowsNT()) {
 			if (IsTrustFrameworkAvailable()) {
 				byte[][] rawChain = new byte[chain.Length][];
 				for (int i = 0; i < chain.Length; i++) {
@@ -758,7 +755,7 @@ internal string CheckCertificateStatus(){
 				for (int pathIndex = 0; pathIndex < paths.Length; pathIndex++) {
 					string path = paths[pathIndex];
 					FileHandle file = new FileHandle(path);
-					if (!file.Exists()) {
+					if (!file.FileExists()) {
 						continue;
 					}
 					PkcsStoreBase bundle = null;
@@ -774,7 +771,7 @@ internal string CheckCertificateStatus(){
 						}
 						if (bundle == null) {
 							bundle = new PkcsStoreBase();
-							bundle.Open(6, PacketUtil.GetBytes(path), null);
+							bundle.Open(6, PacketUtil.ToUtf8Bytes(path), null);
 							StoreCacheEntry created = new StoreCacheEntry();
 							created.Store = bundle;
 							created.Fingerprint = file.LastWriteTime();
@@ -797,7 +794,7 @@ internal string CheckCertificateStatus(){
 							match = bundle.SelectCertificate(cert.GetSubject(), ConnectionBase.EmptyBytes);
 						} catch {
 						}
-						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && GrowableByteBuffer.AreEqual(cert.GetRawData(), match.GetRawData())) {
+						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && PacketUtil.BytesEqual(cert.GetRawData(), match.GetRawData())) {
 							status = 0;
 							break;
 						}
@@ -859,10 +856,10 @@ internal string CheckCertificateStatus(){
 				for (int i = 0; i < storeNames.Length; i++) {
 					// One store object is reopened for each store name and closed in the finally
 					// block, so a failed lookup still releases it before the next name.
-					systemStore.Open(location, PacketUtil.GetBytes(storeNames[i]), "");
+					systemStore.Open(location, PacketUtil.ToUtf8Bytes(storeNames[i]), "");
 					try {
 						CertificateInfo match = systemStore.SelectCertificate(root.GetSubject(), ConnectionBase.EmptyBytes);
-						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && GrowableByteBuffer.AreEqual(root.GetRawData(), match.GetRawData())) {
+						if (match != null && !string.IsNullOrEmpty(match.GetSubject()) && PacketUtil.BytesEqual(root.GetRawData(), match.GetRawData())) {
 							status &= ~32;
 							found = true;
 							break;
@@ -940,8 +937,8 @@ internal void LogEntry(int level, string message, string category){
 /// </summary>
 public void LogCertificateFile(byte[] content, string label){
 	if (logLevel >= 3) {
-		if (System.IO.File.Exists(PacketUtil.GetString(content))) {
-			content = CertificateChecker.ReadFileBytes(PacketUtil.GetString(content));
+		if (System.IO.File.Exists(PacketUtil.Utf8String(content))) {
+			content = CertificateChecker.ReadFileBytes(PacketUtil.Utf8String(content));
 		}
 		if (PacketUtil.IsBinary(content)) {
 			content = PacketUtil.EncodeBytes(1, content);
@@ -973,7 +970,7 @@ private void SetExtension(string oid, byte[] value){
 		CertExtension extension = (CertExtension) customExtensions.GetAt(i);
 		if (oid.Equals(extension.GetOid())) {
 			if (value != null && value.Length != 0) {
-				((CertExtension) customExtensions.ItemAt(i)).SetValue(value);
+				((CertExtension) customExtensions.GetAt(i)).SetValue(value);
 			} else {
 				customExtensions.RemoveAtIndex(i);
 			}
@@ -988,7 +985,7 @@ private void SetExtension(string oid, byte[] value){
 /// </summary>
 private byte[] GetExtension(string oid){
 	for (int i = 0; i < customExtensions.GetCount(); i++) {
-		CertExtension extension = (CertExtension) customExtensions.ItemAt(i);
+		CertExtension extension = (CertExtension) customExtensions.GetAt(i);
 		if (oid.Equals(extension.GetOid())) {
 			return extension.GetValue();
 		}

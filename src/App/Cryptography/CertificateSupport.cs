@@ -5,26 +5,8 @@ using System.Text;
 
 namespace App.Cryptography {
 	static partial class PacketUtil {
-		internal static string GetString(byte[] data) {
-			return Utf8String(data);
-		}
-		internal static byte[] GetBytes(string text) {
-			return ToUtf8Bytes(text);
-		}
-		internal static bool IsNullOrEmpty(string text) {
-			return HasNoText(text);
-		}
-		internal static byte[] Copy(byte[] data, int offset, int length) {
-			return SubArray(data, offset, length);
-		}
 		internal static string[] Split(string text, string separator) {
 			return text.Split(new[] { separator }, StringSplitOptions.None);
-		}
-		internal static byte[] CloneBytes(byte[] data) {
-			return CopyBytes(data);
-		}
-		internal static bool ArraysEqual(byte[] a, byte[] b) {
-			return BytesEqual(a, b);
 		}
 		/// <summary>Hex (lower case) of count bytes from offset.</summary>
 		internal static string ToHex(byte[] data, int offset, int count) {
@@ -104,27 +86,11 @@ namespace App.Cryptography {
 		internal static bool RangeEquals(byte[] a, int aOffset, byte[] b, int bOffset, int count) {
 			return aOffset >= 0 && bOffset >= 0 && aOffset + count <= a.Length && bOffset + count <= b.Length && PacketUtil.BytesEqual(PacketUtil.SubArray(a, aOffset, count), PacketUtil.SubArray(b, bOffset, count));
 		}
-		/// <summary>Index of the first occurrence of pattern in data, -1 if none.</summary>
-		internal static int IndexOf(byte[] data, byte[] pattern) {
-			return ByteBuffer.IndexOf(data, pattern);
-		}
-		internal static bool AreEqual(byte[] a, byte[] b) {
-			return PacketUtil.BytesEqual(a, b);
-		}
-	}
-
-	static partial class DictionaryUtil {
-		internal static void SetValue(Hashtable table, string key, object value) {
-			SetEntry(table, key, value);
-		}
 	}
 
 	partial class ErrorCodeException {
 		/// <summary>Wraps another error under a new message, keeping its code.</summary>
 		public ErrorCodeException(Exception inner, string message) : this(inner, inner is ErrorCodeException ? ((ErrorCodeException)inner).GetErrorCode() : 0, message) {
-		}
-		public static string GetMessage(Exception ex) {
-			return MessageOf(ex);
 		}
 	}
 
@@ -133,9 +99,6 @@ namespace App.Cryptography {
 		internal static bool UseNativeApi = true;
 		/// <summary>Trust only the Root store when checking a chain on Windows without the native chain engine.</summary>
 		internal static bool RootStoreOnly;
-		internal static bool IsWindows() {
-			return IsWindowsNT();
-		}
 		internal static bool UseRootStoreOnly() {
 			return RootStoreOnly;
 		}

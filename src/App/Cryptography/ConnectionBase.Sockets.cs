@@ -44,9 +44,6 @@ namespace App.Cryptography {
 		public object SyncRoot {
 			get { return syncRoot ?? (syncRoot = this); }
 		}
-		public object SharedLock {
-			get { return SyncRoot; }
-		}
 		protected void InitContext(object context) {
 			syncRoot = context ?? this;
 		}
@@ -59,9 +56,6 @@ namespace App.Cryptography {
 		}
 		public string GetUICultureName() {
 			return uiCultureName;
-		}
-		public string GetCharset() {
-			return GetCharsetName();
 		}
 		public int GetTimeout() {
 			return Timeout;
@@ -97,7 +91,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Starts the deadline of a blocking operation: now plus Timeout seconds, none when Timeout is 0.</summary>
 		public void StartTimeout() {
-			Deadline = Timeout > 0 ? SystemClock.Now() + Timeout * (long)TicksPerSecond : 0;
+			Deadline = Timeout > 0 ? SystemClock.CurrentTimeMillis() + Timeout * (long)TicksPerSecond : 0;
 			TimedOut = false;
 		}
 		internal virtual void ResetConnectPhase() {
@@ -107,7 +101,7 @@ namespace App.Cryptography {
 			Deadline = 0;
 		}
 		public void MarkActivity() {
-			LastActivity = SystemClock.Now();
+			LastActivity = SystemClock.CurrentTimeMillis();
 		}
 		internal void RecordBytesSent(int bytes) {
 			MarkActivity();
@@ -118,7 +112,7 @@ namespace App.Cryptography {
 		/// <summary>Waits on the shared lock up to milliseconds (released meanwhile); error 301 once the deadline or the wait itself has run out.</summary>
 		internal virtual void WaitForTimeout(int milliseconds) {
 			if (Deadline != 0) {
-				long left = Deadline - SystemClock.Now();
+				long left = Deadline - SystemClock.CurrentTimeMillis();
 				if (left < milliseconds)
 					milliseconds = (int)left;
 			}
@@ -145,9 +139,6 @@ namespace App.Cryptography {
 			if (LastError != null && LastError != before)
 				throw LastError;
 		}
-		internal void PumpEvents() {
-			DoEvents();
-		}
 		/// <summary>Runs after a timed operation ends.</summary>
 		internal virtual void OnDisconnected() {
 			TimedOut = false;
@@ -155,9 +146,6 @@ namespace App.Cryptography {
 		public void HandleClose(ErrorCodeException error) {
 			if (error != null)
 				SetLastError(error);
-		}
-		public void ProcessPendingEvents() {
-			ThrowPendingException();
 		}
 		public virtual void CloseInternal() {
 			ReleaseResources();

@@ -2,10 +2,6 @@
 namespace App.Cryptography {
 	abstract partial class ConnectionBase {
 		string charset = "utf-8";
-		/// <summary>The empty byte array, EmptyBytes.</summary>
-		internal static byte[] NoBytes {
-			get { return EmptyBytes; }
-		}
 		/// <summary>An exception caught in a callback, raised on the caller's thread by ThrowPendingException().</summary>
 		protected internal System.Exception PendingException;
 		protected ConnectionBase(object owner) {

@@ -12,7 +12,7 @@ namespace App.Cryptography {
 
     public override void OnConnected(int code, string reason) {
       if (handler != null) {
-        handler.RaiseConnected(code, reason);
+        handler.OnConnected(code, reason);
       }
     }
 
@@ -24,31 +24,31 @@ namespace App.Cryptography {
 
     public override void OnDisconnected(int code, string reason) {
       if (handler != null) {
-        handler.RaiseDisconnected(code, reason);
+        handler.OnDisconnected(code, reason);
       }
     }
 
     public override void ReportError(int code, string message) {
       if (handler != null) {
-        handler.RaiseError(code, message);
+        handler.OnError(code, message);
       }
     }
 
     public override void OnLog(int level, string category, string message) {
       if (handler != null) {
-        handler.RaiseLog(level, category, message);
+        handler.OnLog(level, category, message);
       }
     }
 
     public override void OnStreamAborted(long streamId) {
       if (handler != null) {
-        handler.RaiseStreamReset(streamId);
+        handler.OnStreamReset(streamId);
       }
     }
 
     public override void OnStreamOpened(long streamId) {
       if (handler != null) {
-        handler.RaiseStreamOpened(streamId);
+        handler.OnStreamOpened(streamId);
       }
     }
 
@@ -60,7 +60,7 @@ namespace App.Cryptography {
 
     public override void OnStreamClosed(long streamId) {
       if (handler != null) {
-        handler.RaiseStreamClosed(streamId);
+        handler.OnStreamClosed(streamId);
       }
     }
 
@@ -72,7 +72,7 @@ namespace App.Cryptography {
 
     public override void OnSSLServerAuthentication(byte[] data, string info, string detail, string extra, bool[] result) {
       if (handler != null) {
-        handler.RaiseSSLServerAuthentication(data, info, detail, extra, result);
+        handler.OnSSLServerAuthentication(data, info, detail, extra, result);
       }
     }
   }
@@ -166,7 +166,7 @@ namespace App.Cryptography {
   internal sealed class InitialPacketRouter : BaseConnection {
     public override void ProcessInitialPacket(byte[] packet, string host, int port) {
       string key = string.Concat(host, ":", port);
-      lock (((ConnectionBase)this).SharedLock) {
+      lock (((ConnectionBase)this).SyncRoot) {
         if (Connections.ContainsKey(key)) {
           GetConnection(key).ReceivePacket(packet, host, port);
           return;

@@ -28,38 +28,14 @@ namespace App.Cryptography {
 			return connection.ApplyOption(new ConfigRequest(setting));
 		}
 
-		internal void RaiseConnected(int code, string description) {
-			OnConnected(code, description);
-		}
 		internal void RaiseTrace(string name, int level, string message) {
 			OnLog(level, name + ": " + message, "TRACE");
 		}
-		internal void RaiseDisconnected(int code, string description) {
-			OnDisconnected(code, description);
-		}
-		internal void RaiseError(int code, string description) {
-			OnError(code, description);
-		}
-		internal void RaiseLog(int level, string message, string type) {
-			OnLog(level, message, type);
-		}
-		internal void RaiseStreamReset(long streamId) {
-			OnStreamReset(streamId);
-		}
-		internal void RaiseStreamOpened(long streamId) {
-			OnStreamOpened(streamId);
-		}
 		internal void RaiseStreamData(long streamId, byte[] data, int offset, int count) {
-			OnStreamData(streamId, PacketUtil.CopyRange(data, offset, count));
-		}
-		internal void RaiseStreamClosed(long streamId) {
-			OnStreamClosed(streamId);
+			OnStreamData(streamId, PacketUtil.SubArray(data, offset, count));
 		}
 		internal void RaiseAlert(string message) {
 			OnLog(1, message, "ALERT");
-		}
-		internal void RaiseSSLServerAuthentication(byte[] certificate, string subject, string issuer, string status, bool[] accept) {
-			OnSSLServerAuthentication(certificate, subject, issuer, status, accept);
 		}
 
 		public virtual void OnConnected(int code, string description) {

@@ -26,7 +26,7 @@ namespace App.Cryptography {
       dhGroupBits = 2048;
       connections = new Hashtable();
       connectedIds = new ObjectList();
-      defaultEol = ConnectionBase.NoBytes;
+      defaultEol = ConnectionBase.EmptyBytes;
       defaultSingleLineMode = false;
       logLevel = 0;
       defaultConnectionTimeout = 0;
@@ -87,7 +87,7 @@ namespace App.Cryptography {
     /// <param name="connectionId"></param>
     /// <param name="data"></param>
     public void QueueBytes(object connectionId, byte[] data) {
-      GetConnection(connectionId).SendBytes(data);
+      GetConnection(connectionId).SendNonEmpty(data);
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ namespace App.Cryptography {
     /// <param name="connectionId"></param>
     /// <param name="text"></param>
     public virtual void SendString(object connectionId, string text) {
-      QueueBytes(connectionId, PacketUtil.ToCharsetBytes(text, ((ConnectionBase)this).GetCharsetName()));
+      QueueBytes(connectionId, PacketUtil.Encode(text, ((ConnectionBase)this).GetCharsetName()));
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ namespace App.Cryptography {
     public virtual void DisconnectAll() {
       // The stopping flag is set under the shared lock so a second concurrent call returns at once
       // instead of tearing down twice.
-      lock (((ConnectionBase)this).SharedLock) {
+      lock (((ConnectionBase)this).SyncRoot) {
         if (isStopping)
           return;
 
@@ -131,7 +131,7 @@ namespace App.Cryptography {
         // Pending removals are drained until their count catches up with the table size before the
         // forced close begins.
         while (connectedIds.Count < DictionaryUtil.CountOf(connections))
-          PumpEvents();
+          DoEvents();
 
         // Keys are iterated over a copy because closing a connection removes it from the live
         // table during the loop.
@@ -141,7 +141,7 @@ namespace App.Cryptography {
         while (keys.MoveNext()) {
           object key = keys.Current;
           object entry = null;
-          lock (((ConnectionBase)this).SharedLock) {
+          lock (((ConnectionBase)this).SyncRoot) {
             // The live table is checked again under the lock, since a connection may have left
             // after the copy was taken.
             entry = DictionaryUtil.GetEntry(connections, key);
@@ -154,7 +154,7 @@ namespace App.Cryptography {
         // After forcing closes, this waits until every connection has removed itself; it does not
         // return while any entry remains.
         while (DictionaryUtil.CountOf(connections) > 0)
-          PumpEvents();
+          DoEvents();
 
         connectedIds.Clear();
       }
@@ -232,7 +232,7 @@ namespace App.Cryptography {
           if (setting.IsGetRequest())
             return GetSslAlgorithms();
 
-          SetSslAlgorithms(setting.GetStringValue());
+          SetSslAlgorithms(setting.GetValueText());
         }
       }
       else if (setting.NameEquals("SSLSecurityFlags")) {
@@ -304,7 +304,7 @@ namespace App.Cryptography {
         if (!PacketUtil.HasNoText(setting.GetArgument())) {
 
           ProxiedSocket connection = GetConnection(setting.GetArgument());
-          return connection.ApplyOption(new ConfigRequest(setting.K()));
+          return connection.ApplyOption(new ConfigRequest(setting.GetName()));
         }
       }
       else {
@@ -360,7 +360,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <returns></returns>
     public string GetBlockedClients() {
-      lock (((ConnectionBase)this).SharedLock) {
+      lock (((ConnectionBase)this).SyncRoot) {
         return blockedClients;
       }
     }
@@ -370,7 +370,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <param name="value"></param>
     public void SetBlockedClients(string value) {
-      lock (((ConnectionBase)this).SharedLock) {
+      lock (((ConnectionBase)this).SyncRoot) {
         blockedClients = value;
       }
     }
@@ -488,12 +488,12 @@ namespace App.Cryptography {
       bool[] allowed = new bool[] { connections.Count < maxConnections };
       // A host on both lists is refused, because the block check runs first and short-circuits the
       // allow check.
-      allowed[0] = !IsAddressBlocked(DictionaryUtil.GetPeerHost(socket))
-      && IsAddressAllowed(DictionaryUtil.GetPeerHost(socket));
+      allowed[0] = !IsAddressBlocked(DictionaryUtil.GetRemoteHost(socket))
+      && IsAddressAllowed(DictionaryUtil.GetRemoteHost(socket));
 
       // The observer receives the same array and may flip allowed[0], so its decision overrides
       // both lists.
-      NotifyAccept(DictionaryUtil.GetPeerHost(socket), DictionaryUtil.GetPeerPort(socket), allowed);
+      NotifyAccept(DictionaryUtil.GetRemoteHost(socket), DictionaryUtil.GetRemotePort(socket), allowed);
 
       if (allowed[0]) {
         // The session ID joins the socket hash code with the clock value, so the same socket
@@ -610,7 +610,7 @@ namespace App.Cryptography {
     /// <param name="sessionID"></param>
     /// <returns></returns>
     protected internal virtual ProxiedSocket CreateConnection(Socket socket, string sessionID) {
-      SocketConnection connection = new SocketConnection(this, socket, ((ConnectionBase)this).SharedLock, sessionID);
+      SocketConnection connection = new SocketConnection(this, socket, ((ConnectionBase)this).SyncRoot, sessionID);
       connection.SetCredentials(securityContext);
 
       return connection;
@@ -622,7 +622,7 @@ namespace App.Cryptography {
     /// </summary>
     /// <param name="value"></param>
     public void SetMaxConnections(int value) {
-      lock (((ConnectionBase)this).SharedLock) {
+      lock (((ConnectionBase)this).SyncRoot) {
         maxConnections = value;
       }
     }
@@ -634,7 +634,7 @@ namespace App.Cryptography {
     public int GetMaxConnections() {
       bool lockTaken = false;
       int result;
-      object syncRoot = ((ConnectionBase)this).SharedLock;
+      object syncRoot = ((ConnectionBase)this).SyncRoot;
       try {
         Monitor.Enter(syncRoot, ref lockTaken);
         result = maxConnections;
@@ -656,7 +656,7 @@ namespace App.Cryptography {
       object entry = null;
       
       bool lockTaken = false;
-      object syncRoot = ((ConnectionBase)this).SharedLock;
+      object syncRoot = ((ConnectionBase)this).SyncRoot;
       try {
         Monitor.Enter(syncRoot, ref lockTaken);
         entry = DictionaryUtil.GetEntry(connections, connectionId);
@@ -798,12 +798,12 @@ namespace App.Cryptography {
       // code removes it right after the observer is told.
       if (connections.ContainsKey(connectionId)) {
         if (code == 0)
-          lock (((ConnectionBase)this).SharedLock)
+          lock (((ConnectionBase)this).SyncRoot)
             connectedIds.Add(connectionId);
 
         NotifyClientConnected((string) connectionId, code, description);
 
-        lock (((ConnectionBase)this).SharedLock)
+        lock (((ConnectionBase)this).SyncRoot)
           if (code != 0 && connections.ContainsKey(connectionId))
             connections.Remove(connectionId);
       }
@@ -853,7 +853,7 @@ namespace App.Cryptography {
       if (connections.ContainsKey(connectionId)) {
         NotifyClientDisconnected((string) connectionId, code, description);
         bool lockTaken = false;
-        object syncRoot = ((ConnectionBase)this).SharedLock;
+        object syncRoot = ((ConnectionBase)this).SyncRoot;
         try {
           Monitor.Enter(syncRoot, ref lockTaken);
           if (connectedIds.Contains(connectionId))
@@ -986,14 +986,14 @@ namespace App.Cryptography {
 
     public override void LogEvent(int level, string message, string details) {
       if (logger != null)
-        logger.LogAt(level, "[Kerberos] " + message, "Kerberos");
+        logger.RaiseLog(level, "[Kerberos] " + message, "Kerberos");
     }
 
     public override void LogDetail(int direction, string description) {
       // Detail messages always log at level 3 regardless of the given code, which appears as the
       // direction.
       if (logger != null)
-        logger.LogAt(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
+        logger.RaiseLog(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
     }
 
     public void Detach() {
@@ -1045,7 +1045,7 @@ namespace App.Cryptography {
       // long as disconnection takes.
       while (!IsDisconnected())
       {
-          flow.PumpEvents();
+          flow.DoEvents();
           WaitForTimeout(20);
       }
 
@@ -1065,7 +1065,7 @@ namespace App.Cryptography {
             if (requestLine.StartsWith("GET ")) {
                   // The request needs more than five characters and a space after index 5, so "GET
                   // /a HTTP" yields "/a"; a GET without that is dropped.
-                  if (requestLine.CurrentLength() > 5 && requestLine.IndexOf(" ", 5) >= 0) {
+                  if (requestLine.GetLength() > 5 && requestLine.IndexOf(" ", 5) >= 0) {
                       requestLine.KeepRange(4, requestLine.LastIndexOf(" "));
               
                       flow.HandleRedirectRequest(connectionId, requestLine.GetText());

@@ -212,7 +212,7 @@ namespace App.Cryptography
         }
 
         public static HashAlgorithm CreateNamedHashAlgorithm(string name) {
-            return AlgorithmProviderFactory.GetDefault().CreateNamedHash(name);
+            return AlgorithmProviderFactory.GetDefault().CreateHash(name);
         }
 
         public static byte[] ComputeNamedHash(string hashName, byte[] data, int offset, int count) {

@@ -62,9 +62,6 @@ namespace App.Cryptography {
 				default: throw Unsupported("Hash", name);
 			}
 		}
-		internal HashAlgorithm CreateNamedHash(string name) {
-			return CreateHash(name);
-		}
 		internal KeyedHashAlgorithm CreateKeyedHash(string name) {
 			switch ((name ?? "").ToLowerInvariant()) {
 				case "hmacmd5": return new HMACMD5();

@@ -943,7 +943,7 @@ namespace App.Cryptography
 				{
 					work[i] = 0u;
 				}
-				HalveModulus(ref result, work, length, ConstantTable.HalvingTable, 14);
+				HalveModulus(ref result, work, length, Ed448Core.OrderHalvingTable, 14);
 				prepared = true;
 			}
 			return prepared;

@@ -53,7 +53,7 @@ namespace App.Cryptography
 		internal int SubtrahendLength;
 	}
 
-	/// <summary>Ed448's tables, each built the first time it is needed: the group order (GroupOrder, HalvingTable), the base point's
+	/// <summary>Ed448's tables, each built the first time it is needed: the group order (GroupOrder, Ed448Core.OrderHalvingTable), the base point's
 	/// doublings 2^i·B (BaseDoublings) and the comb table of the twisted base point (CombTable, CombCount combs of CombTeeth teeth
 	/// CombSpacing apart).</summary>
 	internal static class ConstantTable
@@ -62,8 +62,6 @@ namespace App.Cryptography
 		internal static ExtendedPoint[] BaseDoublings;
 		internal static TwistedPoint[] CombTable;
 		internal static int CombCount = 5, CombTeeth = 5, CombSpacing = 18;
-		/// <summary>The halving table: zero in the first 14 words, the group order in the next 14.</summary>
-		internal static readonly uint[] HalvingTable = Ed448Core.OrderHalvingTable;
 		static ExtendedPoint basePoint;
 		static readonly object Sync = new object();
 
@@ -184,7 +182,7 @@ namespace App.Cryptography
 		/// <summary>The Ed448 base point (RFC 8032 5.2): x in BaseX, y in BaseY.</summary>
 		internal static readonly FieldElement BaseX = FromHex("4f1970c66bed0ded221d15a622bf36da9e146570470f1767ea6de324a3d3a46412ae1af72ab66511433b80e18b00938e2626a82bc70cc05e");
 		internal static readonly FieldElement BaseY = FromHex("693f46716eb6bc248876203756c9c7624bea73736ca3984087789c1e05a0c2d73ad3ff1ce67c39c4fdbd132c4ed7c8ad9808795bf230fa14");
-		/// <summary>The halving table of the group order (see ConstantTable.HalvingTable).</summary>
+		/// <summary>The halving table of the group order (see HalvingTable()).</summary>
 		internal static readonly uint[] OrderHalvingTable = HalvingTable();
 
 		/// <summary>A big-endian hex number as count 32-bit words, least significant first.</summary>

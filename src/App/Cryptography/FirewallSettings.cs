@@ -195,7 +195,7 @@ namespace App.Cryptography {
 		/// a leading "." for a domain and its hosts, an optional ":port", and "&lt;local&gt;" for names without a dot.
 		/// </summary>
 		public static bool IsBypassed(string list, string host, int port, string scheme) {
-			if (PacketUtil.IsEmpty(list) || PacketUtil.IsEmpty(host))
+			if (PacketUtil.HasNoText(list) || PacketUtil.HasNoText(host))
 				return false;
 			foreach (string item in list.Split(';', ','))
 				if (Matches(item.Trim(), host, port))

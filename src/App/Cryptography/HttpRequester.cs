@@ -122,10 +122,10 @@ namespace App.Cryptography {
 				if (method == "POST")
 					request.Append("Content-Type: ").Append(contentType.Length > 0 ? contentType : "application/x-www-form-urlencoded").Append("\r\nContent-Length: ").Append(body.Length).Append("\r\n");
 				request.Append("\r\n");
-				SendBytes(PacketUtil.ToBytes(request.ToString()));
+				SendNonEmpty(PacketUtil.ToBytes(request.ToString()));
 				if (body.Length > 0) {
 					RaiseStartTransfer(0);
-					SendBytes(body);
+					SendNonEmpty(body);
 					RaiseTransfer(0, body.Length, 100, body);
 					RaiseEndTransfer(0);
 				}
@@ -161,7 +161,7 @@ namespace App.Cryptography {
 			if (wanted == null || name.Length == 0)
 				return false;
 			foreach (KeyValuePair<string, string> pair in ResponseHeaders) {
-				if (!PacketUtil.EqualsIgnoreCase(pair.Key, header) || !pair.Value.StartsWith(wanted, StringComparison.OrdinalIgnoreCase))
+				if (!PacketUtil.SameIgnoreCase(pair.Key, header) || !pair.Value.StartsWith(wanted, StringComparison.OrdinalIgnoreCase))
 					continue;
 				string token = pair.Value.Substring(wanted.Length).Trim();
 				if (scheme == 1) {
@@ -233,7 +233,7 @@ namespace App.Cryptography {
 					string name = HttpHeaderParser.GetHeaderName(line), value = HttpHeaderParser.GetHeaderValue(line);
 					ResponseHeaders.Add(new KeyValuePair<string, string>(name, value));
 					RaiseHeader(name, value);
-					if (PacketUtil.EqualsIgnoreCase(name, "Set-Cookie"))
+					if (PacketUtil.SameIgnoreCase(name, "Set-Cookie"))
 						ParseSetCookie(value);
 				}
 			} while (statusCode / 100 == 1);
@@ -257,7 +257,7 @@ namespace App.Cryptography {
 			transferStarted = false;
 			expected = -1;
 			response = body.ToArray();
-			if (toClose || status[0] == "HTTP/1.0" && !PacketUtil.EqualsIgnoreCase(connection, "keep-alive") || PacketUtil.EqualsIgnoreCase(connection, "close")) {
+			if (toClose || status[0] == "HTTP/1.0" && !PacketUtil.SameIgnoreCase(connection, "keep-alive") || PacketUtil.SameIgnoreCase(connection, "close")) {
 				if (IsConnected())
 					ConnectInternal(false);
 				connectedTo = null;
@@ -267,7 +267,7 @@ namespace App.Cryptography {
 		/// <summary>The value of the last response's header, or null.</summary>
 		internal string Header(string name) {
 			foreach (KeyValuePair<string, string> pair in ResponseHeaders)
-				if (PacketUtil.EqualsIgnoreCase(pair.Key, name))
+				if (PacketUtil.SameIgnoreCase(pair.Key, name))
 					return pair.Value;
 			return null;
 		}
@@ -281,13 +281,13 @@ namespace App.Cryptography {
 			for (int i = 1; i < parts.Length; i++) {
 				int at = parts[i].IndexOf('=');
 				string name = (at < 0 ? parts[i] : parts[i].Substring(0, at)).Trim(), value = at < 0 ? "" : parts[i].Substring(at + 1).Trim();
-				if (PacketUtil.EqualsIgnoreCase(name, "expires"))
+				if (PacketUtil.SameIgnoreCase(name, "expires"))
 					expires = value;
-				else if (PacketUtil.EqualsIgnoreCase(name, "domain"))
+				else if (PacketUtil.SameIgnoreCase(name, "domain"))
 					domain = value;
-				else if (PacketUtil.EqualsIgnoreCase(name, "path"))
+				else if (PacketUtil.SameIgnoreCase(name, "path"))
 					path = value;
-				else if (PacketUtil.EqualsIgnoreCase(name, "secure"))
+				else if (PacketUtil.SameIgnoreCase(name, "secure"))
 					secure = true;
 			}
 			RaiseSetCookie(equals < 0 ? parts[0].Trim() : parts[0].Substring(0, equals).Trim(), equals < 0 ? "" : parts[0].Substring(equals + 1).Trim(), expires, domain, path, secure);
@@ -314,13 +314,8 @@ namespace App.Cryptography {
 			Disconnect();
 		}
 
-		/// <summary>Writes a line to the component's log (the Log hook).</summary>
-		public void LogAt(int level, string message, string type) {
-			RaiseLog(level, message, type);
-		}
-
 		public override void NotifyProgress(int level, string message, string category) {
-			LogAt(level, message, category);
+			RaiseLog(level, message, category);
 		}
 		public override void NotifyConnected(int code, string description) {
 			base.NotifyConnected(code, description);
@@ -431,7 +426,7 @@ namespace App.Cryptography {
 				if (!transferStarted)
 					RaiseStartTransfer(1);
 				transferStarted = true;
-				RaiseTransfer(1, body.Length, expected > 0 ? (int)(100 * body.Length / expected) : 0, PacketUtil.CopyRange(inbox, head, count));
+				RaiseTransfer(1, body.Length, expected > 0 ? (int)(100 * body.Length / expected) : 0, PacketUtil.SubArray(inbox, head, count));
 				head += count;
 				if (length > 0)
 					length -= count;

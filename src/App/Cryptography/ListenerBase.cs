@@ -48,12 +48,12 @@ namespace App.Cryptography {
 
 		public override void SetLocalPort( int newLocalPort) {
 			bool locked = false;
-			object syncRoot = ((ConnectionBase)this).SharedLock;
+			object syncRoot = ((ConnectionBase)this).SyncRoot;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(syncRoot, ref locked);
 #pragma warning restore 0618
-				// The port is fixed once bound; the check and the change happen under the lock SharedLock.
+				// The port is fixed once bound; the check and the change happen under the lock SyncRoot.
 				if (listening) {
 					throw new ErrorCodeException(106, "Cannot change LocalPort when Listening is true.");
 				}
@@ -67,7 +67,7 @@ namespace App.Cryptography {
 
 		public override void SetLocalHost(string newLocalHost) {
 			bool locked = false;
-			object syncRoot = ((ConnectionBase)this).SharedLock;
+			object syncRoot = ((ConnectionBase)this).SyncRoot;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(syncRoot, ref locked);
@@ -76,7 +76,7 @@ namespace App.Cryptography {
 					throw new ErrorCodeException(107, "Cannot change LocalHost when Listening is true.");
 				}
 				localHost = newLocalHost;
-				socket.SetLocalHost(PacketUtil.NormalizeText(newLocalHost));
+				socket.SetLocalHost(PacketUtil.Normalize(newLocalHost));
 			} finally {
 				if (locked) {
 					System.Threading.Monitor.Exit(syncRoot);
@@ -87,7 +87,7 @@ namespace App.Cryptography {
 		public override int GetLocalPort() {
 			bool locked = false;
 			int returnValue;
-			object syncRoot = ((ConnectionBase)this).SharedLock;
+			object syncRoot = ((ConnectionBase)this).SyncRoot;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(syncRoot, ref locked);
@@ -107,7 +107,7 @@ namespace App.Cryptography {
 
 		public override string GetLocalHost() {
 			string returnValue;
-			object syncRoot = ((ConnectionBase)this).SharedLock;
+			object syncRoot = ((ConnectionBase)this).SyncRoot;
 			bool locked = false;
 			try {
 #pragma warning disable 0618
@@ -311,7 +311,7 @@ namespace App.Cryptography {
 
 		protected internal virtual void Shutdown(bool waitForThreadPoolCleanup) {
 			bool locked = false;
-			object syncRoot = ((ConnectionBase)this).SharedLock;
+			object syncRoot = ((ConnectionBase)this).SyncRoot;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(syncRoot, ref locked);
@@ -330,14 +330,14 @@ namespace App.Cryptography {
 					} catch (IOException exc) {
 					}
 				}
-				DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+				DictionaryUtil.PulseAll(((ConnectionBase)this).SyncRoot);
 				if (waitForThreadPoolCleanup && listenerThread != Thread.CurrentThread) {
 					// The accept thread clears listenerThread when it exits; waiting here while
-					// holding SharedLock relies on DictionaryUtil.c releasing it, otherwise the thread could
+					// holding SyncRoot relies on DictionaryUtil.Wait releasing it, otherwise the thread could
 					// never take the lock. A handler on the accept thread does not wait for itself:
 					// the accept loop clears its state once the handler returns.
 					while (listenerThread != null) {
-						DictionaryUtil.c(((ConnectionBase)this).SharedLock, 20);
+						DictionaryUtil.Wait(((ConnectionBase)this).SyncRoot, 20);
 					}
 				}
 			} finally {
@@ -355,7 +355,7 @@ namespace App.Cryptography {
 				Socket tempSocket;
 				string errorMessage;
 				bool locked = false;
-				object this2 = ((ConnectionBase)this).SharedLock;
+				object this2 = ((ConnectionBase)this).SyncRoot;
 				bool lckd2 = false;
 				try {
 #pragma warning disable 0618
@@ -409,7 +409,7 @@ namespace App.Cryptography {
 								if (!listening) {
 									listenSocket = null;
 									listenerThread = null;
-									DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+									DictionaryUtil.PulseAll(((ConnectionBase)this).SyncRoot);
 									return;
 								}
 							} catch (Exception exc) {
@@ -423,7 +423,7 @@ namespace App.Cryptography {
 								}
 								errorMessage = "Listening error: " + ErrorCodeException.MessageOf(exc);
 								OnError(0, errorMessage);
-								RecordAcceptError(exc);
+								SetLastError(exc);
 							}
 						}
 					} finally {
@@ -440,13 +440,13 @@ namespace App.Cryptography {
 				}
 			}
 			bool l3 = false;
-			object this3 = ((ConnectionBase)this).SharedLock;
+			object this3 = ((ConnectionBase)this).SyncRoot;
 			try {
 #pragma warning disable 0618
 				System.Threading.Monitor.Enter(this3, ref l3);
 #pragma warning restore 0618
 				listenSocket = null;
-				DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+				DictionaryUtil.PulseAll(((ConnectionBase)this).SyncRoot);
 			} finally {
 				if (l3) {
 #pragma warning disable 0618

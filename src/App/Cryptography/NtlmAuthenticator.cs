@@ -209,7 +209,7 @@ namespace App.Cryptography
                     return token;
                 }
 
-                return NtlmProviderBase.EmptyBytes;
+                return ConnectionBase.EmptyBytes;
             }
             finally
             {
@@ -525,7 +525,7 @@ namespace App.Cryptography
             byte[] hash = GetNtHash();
 
             byte[] ntlm = null, lm = null;
-            byte[] encryptedSessionKey = NtlmProviderBase.EmptyBytes;
+            byte[] encryptedSessionKey = ConnectionBase.EmptyBytes;
             byte[] sessionKey = null;
 
             /* Determine the appropriate response keys to return to the server. */
@@ -649,14 +649,14 @@ namespace App.Cryptography
             {
                 HashAlgorithm sha256 = CryptoHelpers.CreateHashAlgorithm("sha256");
                 sha256.Initialize();
-                certificateHash = sha256.ComputeHash(_serverCertificate.GetDerBytes());
+                certificateHash = sha256.ComputeHash(_serverCertificate.GetEncoded());
             }
             catch (CryptographicException e)
             {
                 throw new NtlmException(e);
             }
 
-            byte[] prefix = PacketUtil.ToLatin1Bytes("tls-server-end-point:");
+            byte[] prefix = PacketUtil.ToBytes("tls-server-end-point:");
 
             byte[] bindingData = new byte[prefix.Length + certificateHash.Length];
             SystemClock.CopyArray(prefix, 0, bindingData, 0, prefix.Length);
@@ -691,7 +691,7 @@ namespace App.Cryptography
             }
 
             blob.WriteUInt32(0);
-            return blob.ToByteArray();
+            return blob.ToArray();
         }
 
         private static byte[] GetBytes(string value, string charset)
@@ -1024,7 +1024,7 @@ namespace App.Cryptography
                 return string.Empty;
             }
 
-            return PacketUtil.Latin1String(PacketUtil.ToHexBytes(bin, false));
+            return PacketUtil.BytesToString(PacketUtil.ToHexBytes(bin, false));
         }
 
         internal static void LogToken(byte[] token, CharBuffer log)
@@ -1066,12 +1066,12 @@ namespace App.Cryptography
 
                         LogStringField("Target Name", buffer, targetNameOffset, targetNameLen, targetNameMaxLen, charset, log);
                         byte[] challenge = buffer.ReadBytes(8);
-                        log.Append("\tChallenge: ").Append(PacketUtil.Latin1String(HexEncoder.ToHexBytes(challenge, true))).Append("\r\n");
+                        log.Append("\tChallenge: ").Append(PacketUtil.BytesToString(PacketUtil.ToHexBytes(challenge, true))).Append("\r\n");
 
                         if ((flags & 0x4000) == 0x4000)
                         {
                             byte[] serverContext = buffer.ReadBytes(8);
-                            log.Append("\tReserved: ").Append(PacketUtil.Latin1String(HexEncoder.ToHexBytes(serverContext, true))).Append("\r\n");
+                            log.Append("\tReserved: ").Append(PacketUtil.BytesToString(PacketUtil.ToHexBytes(serverContext, true))).Append("\r\n");
                         }
 
                         if ((flags & 0x800000) == 0x800000)
@@ -1115,7 +1115,7 @@ namespace App.Cryptography
                                             break;
                                     }
 
-                                    string subItemValue = PacketUtil.DecodeCharset(item.Value, "utf-16");
+                                    string subItemValue = PacketUtil.DecodeString(item.Value, "utf-16");
                                     if (item.Id == 7)
                                     {
                                         NtlmMessage itemBuffer = new NtlmBuffer(item.Encode());
@@ -1380,7 +1380,7 @@ namespace App.Cryptography
             if (len > 0)
             {
                 byte[] data = responseBuffer.GetBytesAt(offset, len < maxLength ? len : maxLength);
-                log.Append("\t" + name + ": ").Append(PacketUtil.Latin1String(PacketUtil.ToGroupedHexBytes(8, data, true))).Append("\r\n");
+                log.Append("\t" + name + ": ").Append(PacketUtil.BytesToString(PacketUtil.ToGroupedHexBytes(8, data, true))).Append("\r\n");
             }
         }
 
@@ -1414,7 +1414,7 @@ namespace App.Cryptography
                 {
                     log.Append("use-session-key(").Append((apOption[apOption.Length - 4] & 0x40) == 0x40 ? "1" : "0").Append(") ");
                     log.Append("mutual-required(").Append((apOption[apOption.Length - 4] & 0x20) == 0x20 ? "1" : "0").Append(") ");
-                    log.Append(PacketUtil.Latin1String(PacketUtil.ToGroupedHexBytes(8, apOption, true))).Append("\r\n");
+                    log.Append(PacketUtil.BytesToString(PacketUtil.ToGroupedHexBytes(8, apOption, true))).Append("\r\n");
                 }
                 else
                 {

@@ -110,9 +110,6 @@ namespace App.Cryptography {
 		}
 		public NtlmBuffer(byte[] data) : base(data) {
 		}
-		internal byte[] ToByteArray() {
-			return ToArray();
-		}
 	}
 
 	/// <summary>One AV_PAIR of an NTLM target information list; id 0 ends the list.</summary>
@@ -134,7 +131,7 @@ namespace App.Cryptography {
 			buffer.WriteUInt16(Id);
 			buffer.WriteUInt16(Value.Length);
 			buffer.WriteBytes(Value);
-			return buffer.ToByteArray();
+			return buffer.ToArray();
 		}
 	}
 
@@ -147,7 +144,7 @@ namespace App.Cryptography {
 				buffer.WriteUInt32(0);
 			buffer.WriteUInt32(ApplicationData.Length);
 			buffer.WriteBytes(ApplicationData);
-			return buffer.ToByteArray();
+			return buffer.ToArray();
 		}
 	}
 
@@ -173,13 +170,6 @@ namespace App.Cryptography {
 		}
 	}
 
-	sealed partial class Certificate {
-		/// <summary>The DER encoding, as hashed for the tls-server-end-point channel binding.</summary>
-		internal byte[] GetDerBytes() {
-			return GetEncoded();
-		}
-	}
-
 	sealed partial class CharBuffer {
 		internal CharBuffer Append(object value) {
 			text.Append(value);
@@ -194,13 +184,6 @@ namespace App.Cryptography {
 		internal static int RandomGeneratorKind;
 	}
 
-	abstract partial class NtlmProviderBase {
-		/// <summary>The empty byte array, ConnectionBase.EmptyBytes.</summary>
-		internal static byte[] EmptyBytes {
-			get { return ConnectionBase.EmptyBytes; }
-		}
-	}
-
 	static partial class PacketUtil {
 		/// <summary>Base64 or base64url text decoded.</summary>
 		internal static byte[] DecodeBase64(string base64) {
@@ -212,20 +195,11 @@ namespace App.Cryptography {
 			Buffer.BlockCopy(second, 0, joined, first.Length, second.Length);
 			return joined;
 		}
-		internal static byte[] ToLatin1Bytes(string text) {
-			return ToBytes(text);
-		}
 		internal static byte[] ToUtf8Bytes(string text) {
 			return Encoding.UTF8.GetBytes(text);
 		}
 		internal static string Utf8String(byte[] data) {
 			return Encoding.UTF8.GetString(data);
-		}
-		internal static string Latin1String(byte[] data) {
-			return BytesToString(data);
-		}
-		internal static string DecodeCharset(byte[] data, string charset) {
-			return Decode(data, charset);
 		}
 		internal static string FormatHex32(int value) {
 			return "0x" + value.ToString("X8");
@@ -240,12 +214,6 @@ namespace App.Cryptography {
 			for (int at = 0; at < data.Length; at += group)
 				text.Append(at == 0 ? "" : " ").Append(ToHex(SubArray(data, at, Math.Min(group, data.Length - at))));
 			return ToBytes(upper ? text.ToString().ToUpperInvariant() : text.ToString());
-		}
-	}
-
-	static class HexEncoder {
-		internal static byte[] ToHexBytes(byte[] data, bool upper) {
-			return PacketUtil.ToHexBytes(data, upper);
 		}
 	}
 

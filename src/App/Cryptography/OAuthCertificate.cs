@@ -7,9 +7,6 @@ namespace App.Cryptography {
 		/// <summary>As the byte[] form, with the store (a file name, or the data of a PFX or P7B blob one byte per character, or PEM text) given as text.</summary>
 		public Certificate(int storeType, string store, string password, string subject) : this(storeType, storeType == 3 || storeType == 12 ? PacketUtil.ToBytes(store) : PacketUtil.ToUtf8Bytes(store ?? ""), password, subject) {
 		}
-		internal byte[] GetDerEncoding() {
-			return GetEncoded();
-		}
 	}
 
 	static partial class CertificateChecker {

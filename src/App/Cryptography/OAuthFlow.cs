@@ -135,7 +135,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     } finally {
       if (stream != null) {
         try {
-          stream.CloseSource();
+          stream.Dispose();
         } catch (Exception) {
         }
         stream = null;
@@ -204,9 +204,9 @@ internal sealed partial class OAuthFlow : HttpRequester {
         try {
           stream = new FileStreamSource(file);
           while ((count = stream.ReadChunk(chunk)) > 0) {
-            buffer.WriteBytes(chunk, 0, count);
+            buffer.Write(chunk, 0, count);
           }
-          stream.CloseSource();
+          stream.Dispose();
         }
         catch (Exception) {
           throw new ErrorCodeException(305, "Could not read file (" + file.GetPath() + ").");
@@ -214,17 +214,17 @@ internal sealed partial class OAuthFlow : HttpRequester {
         finally {
           if (stream != null) {
             try {
-              stream.CloseSource();
+              stream.Dispose();
             }
             catch (Exception) {
             }
           }
         }
         if (source.EndsWith(".svg", StringComparison.Ordinal)) {
-          result = PacketUtil.Utf8String(buffer.GetBytes());
+          result = PacketUtil.Utf8String(buffer.ToArray());
         }
         else {
-          string encoded = PacketUtil.ToBase64Text(buffer.GetBytes());
+          string encoded = PacketUtil.ToBase64String(buffer.ToArray());
           result = "<img src=\"data:image/png;base64," + encoded + "\" />";
         }
       }
@@ -398,7 +398,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
 
   private void SplitInto(string text, string separator, StringList target) {
     PathTokenizer splitter = new PathTokenizer(text, separator);
-    while (splitter.HasMore()) {
+    while (splitter.HasMoreTokens()) {
       target.Add(splitter.Next());
     }
   }
@@ -406,7 +406,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   private void WaitSeconds(int seconds) {
     FileTimeValue deadline = new FileTimeValue().AddSeconds(seconds);
     while (!cancelled && deadline.MillisecondsSince(FileTimeValue.Now()) > 0) {
-      PumpEvents();
+      DoEvents();
     }
   }
 
@@ -648,7 +648,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   private void PostTokenRequest(string url, string body, bool checkError) {
     ErrorCodeException error = null;
     try {
-      SetPostData(PacketUtil.TextToBytes(body));
+      SetPostData(PacketUtil.ToUtf8Bytes(body));
       SetContentType("application/x-www-form-urlencoded");
       SetUrl(url);
       ExecuteAction(2);
@@ -689,7 +689,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       if (name.Equals("access_token")) {
         SetAccessToken(param.GetValue());
         string[] parts = PacketUtil.SplitOn(accessToken, ".");
-        if (parts.Length == 3 && PacketUtil.IsBase64Text(PacketUtil.ToLatin1Bytes(parts[1]))) {
+        if (parts.Length == 3 && PacketUtil.IsBase64Text(PacketUtil.ToBytes(parts[1]))) {
           if (parts[1].Length % 4 == 2) {
             parts[1] = parts[1] + "==";
           }
@@ -697,7 +697,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
             parts[1] = parts[1] + "=";
           }
           try {
-            jwtPayload = PacketUtil.BytesToText(PacketUtil.DecodeBase64(parts[1]));
+            jwtPayload = PacketUtil.Utf8String(PacketUtil.DecodeBase64(parts[1]));
           }
           catch (Exception) {
             continue;
@@ -771,11 +771,11 @@ internal sealed partial class OAuthFlow : HttpRequester {
     if (((ListenerBase)EmbeddedServer).IsListening()) {
       EmbeddedServer.SetRunning(true);
       if (browserResponseTimeout > 0) {
-        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * TicksPerSecond;
       }
       while (EmbeddedServer.IsRunning() && !cancelled) {
-        PumpEvents();
-        EmbeddedServer.PumpEvents();
+        DoEvents();
+        EmbeddedServer.DoEvents();
         if (cancelled) {
           EmbeddedServer.SetRunning(false);
         }
@@ -842,7 +842,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     AppendJsonField("alg", jwtAlgorithm, buffer);
     if (jwtServiceProvider == 1) {
       Certificate certificate = new Certificate(jwtCertStoreType, jwtCertStore, jwtCertStorePassword, jwtCertSubject);
-      AppendJsonField("x5t", PacketUtil.ToBase64String(PacketUtil.Sha1(certificate.GetDerEncoding())), buffer);
+      AppendJsonField("x5t", PacketUtil.ToBase64String(PacketUtil.Sha1(certificate.GetEncoded())), buffer);
     }
     EndJson(buffer);
     jwt = PacketUtil.EncodeTextWithMode(14, buffer.GetText());
@@ -905,11 +905,11 @@ internal sealed partial class OAuthFlow : HttpRequester {
     if (((ListenerBase)EmbeddedServer).IsListening()) {
       EmbeddedServer.SetRunning(true);
       if (browserResponseTimeout > 0) {
-        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * TicksPerSecond;
       }
       while (EmbeddedServer.IsRunning() && !cancelled) {
-        PumpEvents();
-        EmbeddedServer.PumpEvents();
+        DoEvents();
+        EmbeddedServer.DoEvents();
         if (cancelled) {
           EmbeddedServer.SetRunning(false);
         }
@@ -1018,7 +1018,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     byte[] signature = null;
     try {
       Certificate certificate = new Certificate(storeType, store, password, subject);
-      signature = CryptoHelpers.SignData(CertificateChecker.GetRsaSigningKey(certificate), PacketUtil.TextToBytes(data), "sha256");
+      signature = CryptoHelpers.SignData(CertificateChecker.GetRsaSigningKey(certificate), PacketUtil.ToUtf8Bytes(data), "sha256");
     }
     catch (Exception e) {
       throw new ErrorCodeException(e, 815, "The JWT signature operation failed: " + ErrorCodeException.MessageOf(e));
@@ -1234,7 +1234,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
           url.AppendChar('&');
         }
       }
-      url.TruncateTo(url.CurrentLength() - 1);
+      url.SetLength(url.GetLength() - 1);
       result = url.GetText();
     } else {
       if (IsEmpty(serverAuthUrl)) {
@@ -1279,7 +1279,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
             url.AppendChar('&');
           }
         }
-        url.TruncateTo(url.CurrentLength() - 1);
+        url.SetLength(url.GetLength() - 1);
         result = url.GetText();
       }
     }
@@ -1315,7 +1315,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   /// </summary>
   public override void ResetFlow() {
     ResetFlowState();
-    SetPostData(ConnectionBase.NoBytes);
+    SetPostData(ConnectionBase.EmptyBytes);
     base.ExecuteAction(4);
   }
 
@@ -1336,7 +1336,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     ErrorCodeException error = null;
 
     try {
-      SetPostData(ConnectionBase.NoBytes);
+      SetPostData(ConnectionBase.EmptyBytes);
       SetUrl(tokenInfoUrl + "?access_token=" + GetAccessToken());
       ExecuteAction(1);
     }
@@ -1437,7 +1437,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       if (setting.IsGetRequest()) {
         return tokenInfoUrl ?? "";
       }
-      tokenInfoUrl = setting.GetStringValue();
+      tokenInfoUrl = setting.GetValueText();
     }
     else if (setting.NameEquals("ValidateToken")) {
       ValidateAccessToken();
@@ -1675,70 +1675,70 @@ internal sealed partial class OAuthFlow : HttpRequester {
       if (setting.IsGetRequest()) {
         return successHeading;
       }
-      successHeading = setting.GetStringValue();
+      successHeading = setting.GetValueText();
       successPage = "";
     }
     else if (setting.NameEquals("ResponseSuccessMessage")) {
       if (setting.IsGetRequest()) {
         return successMessage;
       }
-      successMessage = setting.GetStringValue();
+      successMessage = setting.GetValueText();
       successPage = "";
     }
     else if (setting.NameEquals("ResponseFailureHeading")) {
       if (setting.IsGetRequest()) {
         return failureHeading;
       }
-      failureHeading = setting.GetStringValue();
+      failureHeading = setting.GetValueText();
       failurePage = "";
     }
     else if (setting.NameEquals("ResponseFailureMessage")) {
       if (setting.IsGetRequest()) {
         return failureMessage;
       }
-      failureMessage = setting.GetStringValue();
+      failureMessage = setting.GetValueText();
       failurePage = "";
     }
     else if (setting.NameEquals("ResponseHelpURL")) {
       if (setting.IsGetRequest()) {
         return helpUrl;
       }
-      helpUrl = setting.GetStringValue();
+      helpUrl = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("ResponseLicenseURL")) {
       if (setting.IsGetRequest()) {
         return licenseUrl;
       }
-      licenseUrl = setting.GetStringValue();
+      licenseUrl = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("ResponseCompanyURL")) {
       if (setting.IsGetRequest()) {
         return companyUrl;
       }
-      companyUrl = setting.GetStringValue();
+      companyUrl = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("ResponseProductURL")) {
       if (setting.IsGetRequest()) {
         return productUrl;
       }
-      productUrl = setting.GetStringValue();
+      productUrl = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("ResponseProductImage")) {
       if (setting.IsGetRequest()) {
         return productImage;
       }
-      productImage = setting.GetStringValue();
+      productImage = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("ResponseCompanyImage")) {
       if (setting.IsGetRequest()) {
         return companyImage;
       }
-      companyImage = setting.GetStringValue();
+      companyImage = setting.GetValueText();
       ResetResponsePages();
     }
     else if (setting.NameEquals("Microsoft365AdminConsentTenant") && setting.IsGetRequest()) {
@@ -1754,7 +1754,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       if (setting.IsGetRequest()) {
         return username;
       }
-      username = setting.GetStringValue();
+      username = setting.GetValueText();
     }
     else if (setting.NameEquals("IncludeClientCredsInBody")) {
       if (setting.IsGetRequest()) {
@@ -1780,19 +1780,19 @@ internal sealed partial class OAuthFlow : HttpRequester {
       base.WaitForTimeout(timeout);
     }
     finally {
-      if ((object)DictionaryUtil.O() == (object)CurrentEventThread && !requestHandoff.IsIdle()) {
+      if ((object)DictionaryUtil.CurrentThread() == (object)EventThread && !requestHandoff.IsIdle()) {
         requestHandoff.AnswerQueued();
       }
     }
   }
 
   private void WaitForRequestHandled() {
-    lock (((ConnectionBase)this).SharedLock) {
-      DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+    lock (((ConnectionBase)this).SyncRoot) {
+      DictionaryUtil.PulseAll(((ConnectionBase)this).SyncRoot);
       while (!requestHandoff.IsIdle()) {
-        DictionaryUtil.c(((ConnectionBase)this).SharedLock, 20);
+        DictionaryUtil.Wait(((ConnectionBase)this).SyncRoot, 20);
       }
-      DictionaryUtil.J(((ConnectionBase)this).SharedLock);
+      DictionaryUtil.PulseAll(((ConnectionBase)this).SyncRoot);
     }
   }
 
@@ -1987,7 +1987,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   internal void HandleRedirectRequest(string connectionId, string request) {
-    if (!(CurrentEventThread == null || (object)DictionaryUtil.O() == (object)CurrentEventThread)) {
+    if (!(EventThread == null || (object)DictionaryUtil.CurrentThread() == (object)EventThread)) {
       requestHandoff.Enqueue(connectionId, request);
       WaitForRequestHandled();
       return;
@@ -2058,7 +2058,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
           "</HTML>";
         string resolverResponse = "HTTP/1.1 200 OK\r\nContent-Length: " + resolverPage.Length + "\r\nContent-Type: text/html\r\n";
         resolverResponse = resolverResponse + "\r\n" + resolverPage;
-        EmbeddedServer.SendBytes((object)connectionId, PacketUtil.ToLatin1Bytes(resolverResponse));
+        EmbeddedServer.SendBytes((object)connectionId, PacketUtil.ToBytes(resolverResponse));
         return;
       }
 
@@ -2128,7 +2128,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
       response = response + "Content-Length: " + body[0].Length + "\r\n";
     }
     response = response + "\r\n" + body[0];
-    EmbeddedServer.SendBytes((object)connectionId, PacketUtil.TextToBytes(response));
+    EmbeddedServer.SendBytes((object)connectionId, PacketUtil.ToUtf8Bytes(response));
     EmbeddedServer.CloseConnection((object)connectionId);
 
     if (!notFound) {

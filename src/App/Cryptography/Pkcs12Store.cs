@@ -38,7 +38,7 @@ namespace App.Cryptography
 			Password = password;
 			// The password, source bytes and store type are kept so that Save can write back to
 			// the same file or buffer.
-			SourceData = PacketUtil.CloneBytes(data);
+			SourceData = PacketUtil.CopyBytes(data);
 			StoreType = storeType;
 			if (storeType == 2)
 			{
@@ -173,7 +173,7 @@ namespace App.Cryptography
 					}
 					if (oid.Equals("1.2.840.113549.1.9.20") && value.Tag == 30)
 					{
-						string text = PacketUtil.DecodeCharset(content, "UTF-16BE");
+						string text = PacketUtil.DecodeString(content, "UTF-16BE");
 						// Trailing NUL characters are removed from the decoded UTF-16BE name.
 						while (text.Length > 0 && text[text.Length - 1] == '\0')
 						{
@@ -203,7 +203,7 @@ namespace App.Cryptography
 						found = entry;
 					}
 				}
-				if (PacketUtil.ArraysEqual(derData, this.GetEncoded(entry.Certificate)))
+				if (PacketUtil.BytesEqual(derData, this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}
@@ -397,9 +397,9 @@ namespace App.Cryptography
 						}
 						else
 						{
-							// For an unknown PBE OID the shared value ConnectionBase.NoBytes is
+							// For an unknown PBE OID the shared value ConnectionBase.EmptyBytes is
 							// returned instead of decrypted data.
-							result = ConnectionBase.NoBytes;
+							result = ConnectionBase.EmptyBytes;
 						}
 					}
 				}
@@ -438,7 +438,7 @@ namespace App.Cryptography
 				byte[] data = BuildPrivateKeyInfo(entry.EncryptedKeyBag, entry.PlainKeyBag);
 				if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1") || keyAlgorithmOid.Equals("1.2.840.10040.4.1") || keyAlgorithmOid.Equals("1.2.840.10045.2.1") || keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 				{
-					return PacketUtil.Latin1String(PacketUtil.ToPem(data, "PRIVATE KEY"));
+					return PacketUtil.BytesToString(PacketUtil.ToPem(data, "PRIVATE KEY"));
 				}
 				return "";
 			}
@@ -463,34 +463,34 @@ namespace App.Cryptography
 			keyAlgorithmOid = keyInfo.Algorithm.Oid.Value;
 			if (keyAlgorithmOid.Equals("1.2.840.113549.1.1.1"))
 			{
-				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
+				byte[] keyData = PacketUtil.CopyBytes(keyInfo.PrivateKey.Value);
 				keyInfo = new PrivateKeyInfo();
 				keyInfo.Version.Value = 0;
 				keyInfo.Algorithm.Oid.Value = keyAlgorithmOid;
 				keyInfo.PrivateKey.Value = keyData;
-				return PacketUtil.CloneBytes(keyInfo.Encode());
+				return PacketUtil.CopyBytes(keyInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10040.4.1"))
 			{
-				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
+				byte[] keyData = PacketUtil.CopyBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo dsaInfo = new PrivateKeyInfo();
 				dsaInfo.Version.Value = 0;
 				dsaInfo.Algorithm = keyInfo.Algorithm;
 				dsaInfo.PrivateKey.Value = keyData;
-				return PacketUtil.CloneBytes(dsaInfo.Encode());
+				return PacketUtil.CopyBytes(dsaInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.2.840.10045.2.1"))
 			{
-				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
+				byte[] keyData = PacketUtil.CopyBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo ecInfo = new PrivateKeyInfo();
 				ecInfo.Version.Value = 0;
 				ecInfo.Algorithm = keyInfo.Algorithm;
 				ecInfo.PrivateKey.Value = keyData;
-				return PacketUtil.CloneBytes(ecInfo.Encode());
+				return PacketUtil.CopyBytes(ecInfo.Encode());
 			}
 			if (keyAlgorithmOid.Equals("1.3.101.112") || keyAlgorithmOid.Equals("1.3.101.113"))
 			{
-				byte[] keyData = PacketUtil.CloneBytes(keyInfo.PrivateKey.Value);
+				byte[] keyData = PacketUtil.CopyBytes(keyInfo.PrivateKey.Value);
 				PrivateKeyInfo edInfo = new PrivateKeyInfo();
 				// Ed25519/Ed448 keys use PrivateKeyInfo version 1 together with the public key. If
 				// the key has no public key, one is derived from the private key and written with
@@ -506,11 +506,11 @@ namespace App.Cryptography
 					eccKey.PrivateKey = privateKey.ReadValueBytes();
 					eccKey.ComputePublicKey();
 					BerCodec publicKey = new BerCodec();
-					publicKey.WriteBytes(eccKey.PublicKey, 129);
+					publicKey.WriteTaggedBytes(eccKey.PublicKey, 129);
 					keyInfo.PublicKey = publicKey.GetEncoded();
 				}
 				edInfo.PublicKey = keyInfo.PublicKey;
-				return PacketUtil.CloneBytes(edInfo.Encode());
+				return PacketUtil.CopyBytes(edInfo.Encode());
 			}
 			// Returns null for any other key algorithm.
 			return null;
@@ -706,7 +706,7 @@ namespace App.Cryptography
 						found = entry;
 					}
 				}
-				if (PacketUtil.ArraysEqual(derData, this.GetEncoded(entry.Certificate)))
+				if (PacketUtil.BytesEqual(derData, this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}
@@ -751,7 +751,7 @@ namespace App.Cryptography
 	                    writer.Close();
 	                    break;
 	                default:
-	                    this.SourceData = PacketUtil.CloneBytes(pfx);
+	                    this.SourceData = PacketUtil.CopyBytes(pfx);
 	                    break;
 	            }
 	        }

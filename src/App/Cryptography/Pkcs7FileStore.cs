@@ -47,8 +47,8 @@ namespace App.Cryptography
 
             byte[] beginMarker;
             byte[] endMarker;
-            beginMarker = PacketUtil.ToLatin1Bytes("-----BEGIN PKCS7-----");
-            endMarker = PacketUtil.ToLatin1Bytes("-----END PKCS7-----");
+            beginMarker = PacketUtil.ToBytes("-----BEGIN PKCS7-----");
+            endMarker = PacketUtil.ToBytes("-----END PKCS7-----");
 			// PEM form: the base64 body lies between the markers with leading and trailing CR/LF
 			// removed.
 			if (GrowableByteBuffer.RangeEquals(beginMarker, 0, data, 0, beginMarker.Length))
@@ -58,7 +58,7 @@ namespace App.Cryptography
 				{
 					start++;
 				}
-                int stop = GrowableByteBuffer.IndexOf(data, endMarker);
+                int stop = ByteBuffer.IndexOf(data, endMarker);
 				if (stop < 0)
 				{
 					throw new ErrorCodeException(0, "Cannot find '-----END PKCS7-----' in the P7B file.");
@@ -267,7 +267,7 @@ namespace App.Cryptography
 						}
 					}
 				}
-				if (PacketUtil.ArraysEqual(CertificateChecker.ToDer(certData), this.GetEncoded(entry.Certificate)))
+				if (PacketUtil.BytesEqual(CertificateChecker.ToDer(certData), this.GetEncoded(entry.Certificate)))
 				{
 					found = entry;
 				}

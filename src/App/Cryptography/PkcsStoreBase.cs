@@ -94,7 +94,7 @@ namespace App.Cryptography {
 		public virtual void Open(int storeType, byte[] data, string password) {
 			Close();
 			Password = password ?? "";
-			SourceData = PacketUtil.CloneBytes(data);
+			SourceData = PacketUtil.CopyBytes(data);
 			StoreType = storeType;
 			if (storeType == 2 || storeType == 3)
 				LoadPkcs12(storeType, data, Password);
@@ -121,7 +121,7 @@ namespace App.Cryptography {
 
 		void LoadPem(int storeType, byte[] data) {
 			if (Array.IndexOf(FileTypes, storeType) >= 0) {
-				string path = PacketUtil.GetString(data);
+				string path = PacketUtil.Utf8String(data);
 				if (!File.Exists(path))
 					throw new ErrorCodeException(303, "Could not open file (" + path + ").");
 				data = CertificateChecker.ReadFileIfExists(path);
@@ -187,7 +187,7 @@ namespace App.Cryptography {
 			for (int i = 0; i < Entries.Count; i++) {
 				CertificateEntry entry = (CertificateEntry)Entries[i];
 				string subject = CertificateChecker.NormalizeName(GetSubject(entry.Certificate));
-				if (PacketUtil.ArraysEqual(CertificateChecker.ToDer(derData), GetEncoded(entry.Certificate)))
+				if (PacketUtil.BytesEqual(CertificateChecker.ToDer(derData), GetEncoded(entry.Certificate)))
 					return entry;
 				if (subjectDN.Equals("*") || PacketUtil.SameIgnoreCase(subject, CertificateChecker.NormalizeName(subjectDN)))
 					exact = entry;
@@ -268,7 +268,7 @@ namespace App.Cryptography {
 
 		public virtual string GetPrivateKeyPem(string certId) {
 			byte[] key = KeyFor(certId);
-			return key == null ? "" : PacketUtil.Latin1String(PacketUtil.ToPem(key, "PRIVATE KEY"));
+			return key == null ? "" : PacketUtil.BytesToString(PacketUtil.ToPem(key, "PRIVATE KEY"));
 		}
 
 		public virtual string GetFriendlyName(string id) {
@@ -363,8 +363,8 @@ namespace App.Cryptography {
 		public override void Open(int storeType, byte[] data, string password) {
 			Close();
 			StoreType = storeType;
-			SourceData = PacketUtil.CloneBytes(data);
-			System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(PacketUtil.GetString(data), storeType == 1 ? System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine : System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+			SourceData = PacketUtil.CopyBytes(data);
+			System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(PacketUtil.Utf8String(data), storeType == 1 ? System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine : System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
 			try {
 				store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
 				foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 certificate in store.Certificates) {
@@ -385,7 +385,7 @@ namespace App.Cryptography {
 		public override void Open(int storeType, byte[] data, string password) {
 			Close();
 			StoreType = storeType;
-			foreach (byte[] certificate in CryptoApi.ReadSystemStore(storeType, PacketUtil.GetString(data)))
+			foreach (byte[] certificate in CryptoApi.ReadSystemStore(storeType, PacketUtil.Utf8String(data)))
 				Add(X509Cert.Parse(certificate));
 		}
 	}

@@ -435,164 +435,164 @@ namespace App.Cryptography {
 			System.Collections.Hashtable sslInfo;
 			string result;
 			bool flag;
-			flag = !setting.NameIs("Domain");
+			flag = !setting.NameEquals("Domain");
 			if (!(flag)) {
-				flag = !setting.IsQuery();
+				flag = !setting.IsGetRequest();
 				if (!(flag)) {
 					result = domain;
 					goto L_1;
 				}
 
-				domain = setting.GetRawValue();
+				domain = setting.GetValueText();
 			} else {
 
-				flag = !setting.NameIs("ShareLocalPort");
+				flag = !setting.NameEquals("ShareLocalPort");
 				if (!(flag)) {
-					flag = !setting.IsQuery();
+					flag = !setting.IsGetRequest();
 					if (!(flag)) {
 						result = string.Concat(socket.GetShareLocalPort());
 						goto L_1;
 					}
 
-					socket.SetShareLocalPort(setting.GetBool());
+					socket.SetShareLocalPort(setting.ParseBool());
 				} else {
 
-					flag = !setting.NameIs("LocalHost");
+					flag = !setting.NameEquals("LocalHost");
 					if (!(flag)) {
-						flag = !setting.IsQuery();
+						flag = !setting.IsGetRequest();
 						if (!(flag)) {
 							result = GetLocalHost();
 							goto L_1;
 						}
 
-						SetLocalHost(setting.GetString());
+						SetLocalHost(setting.GetValueText());
 					} else {
 
-						flag = !setting.NameIs("LocalPort");
+						flag = !setting.NameEquals("LocalPort");
 						if (!(flag)) {
-							flag = !setting.IsQuery();
+							flag = !setting.IsGetRequest();
 							if (!(flag)) {
 								result = string.Concat(GetLocalPort());
 								goto L_1;
 							}
 
-							SetLocalPort(setting.GetInt());
+							SetLocalPort(setting.ParseInt());
 						} else {
 
-							flag = !setting.NameIs("FirewallData");
+							flag = !setting.NameEquals("FirewallData");
 							if (!(flag)) {
-								flag = !setting.IsQuery();
+								flag = !setting.IsGetRequest();
 								if (!(flag)) {
 									result = PacketUtil.BytesToString(GetConnectPayload());
 									goto L_1;
 								}
 
-								SetConnectPayloadBytes(PacketUtil.ToBytes(setting.GetRawValue()));
+								SetConnectPayloadBytes(PacketUtil.ToBytes(setting.GetValueText()));
 							} else {
 
-								flag = !setting.NameIs("FirewallListener");
+								flag = !setting.NameEquals("FirewallListener");
 								if (!(flag)) {
-									flag = !setting.IsQuery();
+									flag = !setting.IsGetRequest();
 									if (!(flag)) {
 										result = string.Concat(GetUseSocksBind());
 										goto L_1;
 									}
 
-									SetUseSocksBind(setting.GetBool());
+									SetUseSocksBind(setting.ParseBool());
 								} else {
 
-									flag = !setting.NameIs("SingleLineMode");
+									flag = !setting.NameEquals("SingleLineMode");
 									if (!(flag)) {
-										flag = !setting.IsQuery();
+										flag = !setting.IsGetRequest();
 										if (!(flag)) {
 											result = string.Concat(GetSingleLineMode());
 											goto L_1;
 										}
 
-										SetSingleLineMode(setting.GetBool());
+										SetSingleLineMode(setting.ParseBool());
 									} else {
 
-										flag = !setting.NameIs("TcpNoDelay");
+										flag = !setting.NameEquals("TcpNoDelay");
 										if (!(flag)) {
-											flag = !setting.IsQuery();
+											flag = !setting.IsGetRequest();
 											if (!(flag)) {
 												result = string.Concat(GetTcpNoDelay());
 												goto L_1;
 											}
 
-											SetTcpNoDelay(setting.GetBool());
+											SetTcpNoDelay(setting.ParseBool());
 										} else {
 
-											flag = !setting.NameIs("InBufferSize");
+											flag = !setting.NameEquals("InBufferSize");
 											if (!(flag)) {
-												flag = !setting.IsQuery();
+												flag = !setting.IsGetRequest();
 												if (!(flag)) {
 													result = string.Concat(GetInBufferSize());
 													goto L_1;
 												}
 
-												SetInBufferSize(setting.GetInt());
+												SetInBufferSize(setting.ParseInt());
 											} else {
 
-												flag = !setting.NameIs("OutBufferSize");
+												flag = !setting.NameEquals("OutBufferSize");
 												if (!(flag)) {
-													flag = !setting.IsQuery();
+													flag = !setting.IsGetRequest();
 													if (!(flag)) {
 														result = string.Concat(GetOutBufferSize());
 														goto L_1;
 													}
 
-													SetOutBufferSize(setting.GetInt());
+													SetOutBufferSize(setting.ParseInt());
 												} else {
 
-													flag = !setting.NameIs("MaxLineLength");
+													flag = !setting.NameEquals("MaxLineLength");
 													if (!(flag)) {
-														flag = !setting.IsQuery();
+														flag = !setting.IsGetRequest();
 														if (!(flag)) {
 															result = string.Concat(GetMaxLineLength());
 															goto L_1;
 														}
 
-														SetMaxLineLength(setting.GetInt());
+														SetMaxLineLength(setting.ParseInt());
 													} else {
 
-														flag = !setting.NameIs("UseHTTPPolicyFileMethod");
+														flag = !setting.NameEquals("UseHTTPPolicyFileMethod");
 														if (!(flag)) {
-															flag = !setting.IsQuery();
+															flag = !setting.IsGetRequest();
 															if (!(flag)) {
 																result = string.Concat(GetUseHttpPolicyFile());
 																goto L_1;
 															}
 
-															SetUseHttpPolicyFile(setting.GetBool());
+															SetUseHttpPolicyFile(setting.ParseBool());
 														} else {
 
 															// Both names address the same flag.
-															flag = !setting.NameIs("hf13FireConnectionStatusFromMainThread") && !setting.NameIs("SynchronizeConnectionStatusEvent");
+															flag = !setting.NameEquals("hf13FireConnectionStatusFromMainThread") && !setting.NameEquals("SynchronizeConnectionStatusEvent");
 															if (!(flag)) {
-																flag = !setting.IsQuery();
+																flag = !setting.IsGetRequest();
 																if (!(flag)) {
 																	result = string.Concat(syncStatusEvents);
 																	goto L_1;
 																}
 
-																syncStatusEvents = setting.GetBool();
+																syncStatusEvents = setting.ParseBool();
 															} else {
 
-																flag = !setting.NameIs("HF12FireFromMasterThread");
+																flag = !setting.NameEquals("HF12FireFromMasterThread");
 																if (!(flag)) {
-																	flag = !setting.IsQuery();
+																	flag = !setting.IsGetRequest();
 																	if (!(flag)) {
 																		result = string.Concat(GetFireFromMainThread());
 																		goto L_1;
 																	}
 
-																	SetFireFromMainThread(setting.GetBool());
+																	SetFireFromMainThread(setting.ParseBool());
 																} else {
 
-																	flag = !setting.NameIs("UseIPv6");
+																	flag = !setting.NameEquals("UseIPv6");
 																	if (!(flag)) {
-																		flag = !setting.IsQuery();
+																		flag = !setting.IsGetRequest();
 																		if (!(flag)) {
 																			result = string.Concat(GetUseIPv6());
 																			goto L_1;
@@ -601,18 +601,18 @@ namespace App.Cryptography {
 																		// A value of "2" or "3" goes to SetIPVersion.
 																		// Any other value is read as a boolean for
 																		// SetUseIPv6. A query always returns GetUseIPv6.
-																		flag = !setting.GetString().Trim().Equals(string.Concat(2)) && !setting.GetString().Trim().Equals(string.Concat(3));
+																		flag = !setting.GetValueText().Trim().Equals(string.Concat(2)) && !setting.GetValueText().Trim().Equals(string.Concat(3));
 																		if (!(flag)) {
-																			SetIPVersion(setting.GetInt());
+																			SetIPVersion(setting.ParseInt());
 																		} else {
 
-																			SetUseIPv6(setting.GetBool());
+																			SetUseIPv6(setting.ParseBool());
 																		}
 																	} else {
 
-																		flag = !setting.NameIs("MaxTransferRate");
+																		flag = !setting.NameEquals("MaxTransferRate");
 																		if (!(flag)) {
-																			flag = !setting.IsQuery();
+																			flag = !setting.IsGetRequest();
 																			if (!(flag)) {
 																				result = string.Concat(GetMaxTransferRate());
 																				goto L_1;
@@ -621,542 +621,542 @@ namespace App.Cryptography {
 																			SetMaxTransferRate(setting.GetLong());
 																		} else {
 
-																			flag = !setting.NameIs("RaiseProxyReadErrors");
+																			flag = !setting.NameEquals("RaiseProxyReadErrors");
 																			if (!(flag)) {
-																				flag = !setting.IsQuery();
+																				flag = !setting.IsGetRequest();
 																				if (!(flag)) {
 																					result = string.Concat(raiseProxyReadErrors);
 																					goto L_1;
 																				}
 
-																				raiseProxyReadErrors = setting.GetBool();
+																				raiseProxyReadErrors = setting.ParseBool();
 																			} else {
 
-																				flag = !setting.NameIs("RecvBufferSize");
+																				flag = !setting.NameEquals("RecvBufferSize");
 																				if (!(flag)) {
 																					// RecvBufferSize assumes the socket is a
 																					// TcpConnection.
 																					tcp = (TcpConnection) socket;
-																					flag = !setting.IsQuery();
+																					flag = !setting.IsGetRequest();
 																					if (!(flag)) {
 																						result = string.Concat(tcp.GetReceiveBufferLength());
 																						goto L_1;
 																					}
 
-																					tcp.ResizeReceiveBuffer(setting.GetInt());
+																					tcp.ResizeReceiveBuffer(setting.ParseInt());
 																				} else {
 
-																					flag = !setting.NameIs("IgnoreResetErrors");
+																					flag = !setting.NameEquals("IgnoreResetErrors");
 																					if (!(flag)) {
-																						flag = !setting.IsQuery();
+																						flag = !setting.IsGetRequest();
 																						if (!(flag)) {
 																							result = string.Concat(socket.GetIgnoreResetErrors());
 																							goto L_1;
 																						}
 
-																						socket.SetIgnoreResetErrors(setting.GetBool());
+																						socket.SetIgnoreResetErrors(setting.ParseBool());
 																					} else {
 
-																						flag = !setting.NameIs("MustUseThreadPool");
+																						flag = !setting.NameEquals("MustUseThreadPool");
 																						if (!(flag)) {
-																							flag = !setting.IsQuery();
+																							flag = !setting.IsGetRequest();
 																							if (!(flag)) {
 																								result = string.Concat(socket.GetMustUseThreadPool());
 																								goto L_1;
 																							}
 
-																							socket.SetMustUseThreadPool(setting.GetBool());
+																							socket.SetMustUseThreadPool(setting.ParseBool());
 																						} else {
 
-																							flag = !setting.NameIs("Blocking");
+																							flag = !setting.NameEquals("Blocking");
 																							if (!(flag)) {
-																								flag = !setting.IsQuery();
+																								flag = !setting.IsGetRequest();
 																								if (!(flag)) {
 																									result = string.Concat(socket.GetBlocking());
 																									goto L_1;
 																								}
 
-																								socket.SetBlocking(setting.GetBool());
+																								socket.SetBlocking(setting.ParseBool());
 																							} else {
 
-																								flag = !setting.NameIs("ForceDisconnectOnSSLExpiredContext");
+																								flag = !setting.NameEquals("ForceDisconnectOnSSLExpiredContext");
 																								if (!(flag)) {
-																									flag = !setting.IsQuery();
+																									flag = !setting.IsGetRequest();
 																									if (!(flag)) {
 																										result = string.Concat(GetForceDisconnectOnSslExpired());
 																										goto L_1;
 																									}
 
-																									SetForceDisconnectOnSslExpired(setting.GetBool());
+																									SetForceDisconnectOnSslExpired(setting.ParseBool());
 																								} else {
 
-																									flag = !setting.NameIs("CertChainFlags");
+																									flag = !setting.NameEquals("CertChainFlags");
 																									if (!(flag)) {
-																										flag = !setting.IsQuery();
+																										flag = !setting.IsGetRequest();
 																										if (!(flag)) {
 																											result = string.Concat(certChainFlags);
 																											goto L_1;
 																										}
 
-																										certChainFlags = setting.GetInt();
+																										certChainFlags = setting.ParseInt();
 																									} else {
 
-																										flag = !setting.NameIs("GracefullyShutDownSSL");
+																										flag = !setting.NameEquals("GracefullyShutDownSSL");
 																										if (!(flag)) {
-																											flag = !setting.IsQuery();
+																											flag = !setting.IsGetRequest();
 																											if (!(flag)) {
 																												result = string.Concat(socket.GetGracefulSslShutdown());
 																												goto L_1;
 																											}
 
-																											socket.SetGracefulSslShutdown(setting.GetBool());
+																											socket.SetGracefulSslShutdown(setting.ParseBool());
 																										} else {
 
-																											flag = !setting.NameIs("SSLAlgorithmList");
+																											flag = !setting.NameEquals("SSLAlgorithmList");
 																											if (!(flag)) {
-																												flag = !setting.IsQuery();
+																												flag = !setting.IsGetRequest();
 																												if (!(flag)) {
 																													result = GetSslAlgorithms();
 																													goto L_1;
 																												}
 
-																												SetSslAlgorithms(setting.GetRawValue());
+																												SetSslAlgorithms(setting.GetValueText());
 																											} else {
 
-																												flag = !setting.NameIs("SSLSecurityFlags");
+																												flag = !setting.NameEquals("SSLSecurityFlags");
 																												if (!(flag)) {
-																													flag = !setting.IsQuery();
+																													flag = !setting.IsGetRequest();
 																													if (!(flag)) {
 																														result = string.Concat(GetSecurityFlags());
 																														goto L_1;
 																													}
 
-																													SetSecurityFlags(setting.GetInt());
+																													SetSecurityFlags(setting.ParseInt());
 																												} else {
 
 																													// Query only. With no authenticator yet the answer
 																													// is "".
-																													flag = !setting.NameIs("CurrentNTLMUser") || !setting.IsQuery();
+																													flag = !setting.NameEquals("CurrentNTLMUser") || !setting.IsGetRequest();
 																													if (!(flag)) {
 																														result = ntlm == null ? "" : ntlm.GetSystemUserName();
 																														goto L_1;
 																													}
 
-																													flag = !setting.NameIs("TLS12SignatureAlgorithms");
+																													flag = !setting.NameEquals("TLS12SignatureAlgorithms");
 																													if (!(flag)) {
-																														flag = !setting.IsQuery();
+																														flag = !setting.IsGetRequest();
 																														if (!(flag)) {
 																															result = tls12SignatureAlgorithms;
 																															goto L_1;
 																														}
 
-																														tls12SignatureAlgorithms = TlsConnection.ValidateTls12SignatureAlgorithms(setting.GetString());
+																														tls12SignatureAlgorithms = TlsConnection.ValidateTls12SignatureAlgorithms(setting.GetValueText());
 																													} else {
 
-																														flag = !setting.NameIs("ALPNExtension");
+																														flag = !setting.NameEquals("ALPNExtension");
 																														if (!(flag)) {
-																															flag = !setting.IsQuery();
+																															flag = !setting.IsGetRequest();
 																															if (!(flag)) {
 																																result = alpnProtocols;
 																																goto L_1;
 																															}
 
-																															alpnProtocols = setting.GetString();
+																															alpnProtocols = setting.GetValueText();
 																														} else {
 
-																															flag = !setting.NameIs("SSLExtensions");
+																															flag = !setting.NameEquals("SSLExtensions");
 																															if (!(flag)) {
-																																flag = !setting.IsQuery();
+																																flag = !setting.IsGetRequest();
 																																if (!(flag)) {
 																																	result = PacketUtil.ToHex(sslExtensions) ?? "";
 																																	goto L_1;
 																																}
 
-																																sslExtensions = PacketUtil.FromHex(setting.GetString());
+																																sslExtensions = PacketUtil.FromHex(setting.GetValueText());
 																															} else {
 
-																																flag = !setting.NameIs("AllowWeakDHKeys");
+																																flag = !setting.NameEquals("AllowWeakDHKeys");
 																																if (!(flag)) {
-																																	flag = !setting.IsQuery();
+																																	flag = !setting.IsGetRequest();
 																																	if (!(flag)) {
 																																		result = string.Concat(allowWeakDhKeys);
 																																		goto L_1;
 																																	}
 
-																																	allowWeakDhKeys = setting.GetBool();
+																																	allowWeakDhKeys = setting.ParseBool();
 																																} else {
 
-																																	flag = !setting.NameIs("SSLIncludeCertChain");
+																																	flag = !setting.NameEquals("SSLIncludeCertChain");
 																																	if (!(flag)) {
-																																		flag = !setting.IsQuery();
+																																		flag = !setting.IsGetRequest();
 																																		if (!(flag)) {
 																																			result = string.Concat(GetIncludeCertChain());
 																																			goto L_1;
 																																		}
 
-																																		SetIncludeCertChain(setting.GetBool());
+																																		SetIncludeCertChain(setting.ParseBool());
 																																	} else {
 
-																																		flag = !setting.NameIs("SSLEnabledCipherSuites");
+																																		flag = !setting.NameEquals("SSLEnabledCipherSuites");
 																																		if (!(flag)) {
-																																			flag = !setting.IsQuery();
+																																			flag = !setting.IsGetRequest();
 																																			if (!(flag)) {
 																																				result = GetSslAlgorithms();
 																																				goto L_1;
 																																			}
 
-																																			SetSslAlgorithms(setting.GetRawValue());
+																																			SetSslAlgorithms(setting.GetValueText());
 																																		} else {
 
-																																			flag = !setting.NameIs("ReuseSSLSession");
+																																			flag = !setting.NameEquals("ReuseSSLSession");
 																																			if (!(flag)) {
-																																				flag = !setting.IsQuery();
+																																				flag = !setting.IsGetRequest();
 																																				if (!(flag)) {
 																																					result = string.Concat(GetReuseSslSession());
 																																					goto L_1;
 																																				}
 
-																																				SetReuseSslSession(setting.GetBool());
+																																				SetReuseSslSession(setting.ParseBool());
 																																			} else {
 
-																																				flag = !setting.NameIs("SSLProvider");
+																																				flag = !setting.NameEquals("SSLProvider");
 																																				if (!(flag)) {
-																																					flag = !setting.IsQuery();
+																																					flag = !setting.IsGetRequest();
 																																					if (!(flag)) {
 																																						result = GetSslProviderLabel() ?? "";
 																																						goto L_1;
 																																					}
 
-																																					SetSslProviderByName(setting.GetString());
+																																					SetSslProviderByName(setting.GetValueText());
 																																				} else {
 
-																																					flag = !setting.NameIs("SSLCipherStrength");
+																																					flag = !setting.NameEquals("SSLCipherStrength");
 																																					if (!(flag)) {
-																																						flag = !setting.IsQuery();
+																																						flag = !setting.IsGetRequest();
 																																						if (!(flag)) {
 																																							result = string.Concat(GetCipherStrength());
 																																							goto L_1;
 																																						}
 
-																																						SetCipherStrength(setting.GetInt());
+																																						SetCipherStrength(setting.ParseInt());
 																																					} else {
 
-																																						flag = !setting.NameIs("SSLEnabledProtocols");
+																																						flag = !setting.NameEquals("SSLEnabledProtocols");
 																																						if (!(flag)) {
-																																							flag = !setting.IsQuery();
+																																							flag = !setting.IsGetRequest();
 																																							if (!(flag)) {
 																																								result = string.Concat(GetSslEnabledProtocols());
 																																								goto L_1;
 																																							}
 
-																																							SetSslEnabledProtocols(setting.GetInt());
+																																							SetSslEnabledProtocols(setting.ParseInt());
 																																						} else {
 
-																																							flag = !setting.NameIs("SSLClientMode");
+																																							flag = !setting.NameEquals("SSLClientMode");
 																																							if (!(flag)) {
-																																								flag = !setting.IsQuery();
+																																								flag = !setting.IsGetRequest();
 																																								if (!(flag)) {
 																																									result = string.Concat(GetSslClientMode());
 																																									goto L_1;
 																																								}
 
-																																								SetSslClientMode(setting.GetBool());
+																																								SetSslClientMode(setting.ParseBool());
 																																							} else {
 
-																																								flag = !setting.NameIs("SSLKeyLogFile");
+																																								flag = !setting.NameEquals("SSLKeyLogFile");
 																																								if (!(flag)) {
-																																									flag = !setting.IsQuery();
+																																									flag = !setting.IsGetRequest();
 																																									if (!(flag)) {
 																																										result = sslKeyLogFile;
 																																										goto L_1;
 																																									}
 
-																																									sslKeyLogFile = setting.GetString();
+																																									sslKeyLogFile = setting.GetValueText();
 																																								} else {
 
-																																									flag = !setting.NameIs("UseDefaultCredentials");
+																																									flag = !setting.NameEquals("UseDefaultCredentials");
 																																									if (!(flag)) {
-																																										flag = !setting.IsQuery();
+																																										flag = !setting.IsGetRequest();
 																																										if (!(flag)) {
 																																											result = string.Concat(GetUseDefaultCredentials());
 																																											goto L_1;
 																																										}
 
-																																										SetUseDefaultCredentials(setting.GetBool());
+																																										SetUseDefaultCredentials(setting.ParseBool());
 																																									} else {
 
-																																										flag = !setting.NameIs("AcceptAnyServerCert");
+																																										flag = !setting.NameEquals("AcceptAnyServerCert");
 																																										if (!(flag)) {
-																																											flag = !setting.IsQuery();
+																																											flag = !setting.IsGetRequest();
 																																											if (!(flag)) {
 																																												result = string.Concat(GetAcceptAnyServerCert());
 																																												goto L_1;
 																																											}
 
-																																											SetAcceptAnyServerCert(setting.GetBool());
+																																											SetAcceptAnyServerCert(setting.ParseBool());
 																																										} else {
 
-																																											flag = !setting.NameIs("SSLEnableRenegotiation");
+																																											flag = !setting.NameEquals("SSLEnableRenegotiation");
 																																											if (!(flag)) {
-																																												flag = !setting.IsQuery();
+																																												flag = !setting.IsGetRequest();
 																																												if (!(flag)) {
 																																													result = string.Concat(GetEnableRenegotiation());
 																																													goto L_1;
 																																												}
 
-																																												SetEnableRenegotiation(setting.GetBool());
+																																												SetEnableRenegotiation(setting.ParseBool());
 																																											} else {
 
-																																												flag = !setting.NameIs("ExtendedProtection");
+																																												flag = !setting.NameEquals("ExtendedProtection");
 																																												if (!(flag)) {
-																																													flag = !setting.IsQuery();
+																																													flag = !setting.IsGetRequest();
 																																													if (!(flag)) {
 																																														result = string.Concat(extendedProtection);
 																																														goto L_1;
 																																													}
 
-																																													extendedProtection = setting.GetBool();
+																																													extendedProtection = setting.ParseBool();
 																																												} else {
 
 																																													// The firewall is recreated here for each Firewall*
 																																													// name, because SetFirewallSettings(null) may have
 																																													// cleared it.
-																																													flag = !setting.NameIs("FirewallAutoDetect");
+																																													flag = !setting.NameEquals("FirewallAutoDetect");
 																																													if (!(flag)) {
 																																														flag = !(firewall == null);
 																																														if (!(flag)) {
 																																															firewall = new FirewallSettings();
 																																														}
 
-																																														flag = !setting.IsQuery();
+																																														flag = !setting.IsGetRequest();
 																																														if (!(flag)) {
 																																															result = string.Concat(firewall.GetAutoDetect());
 																																															goto L_1;
 																																														}
 
-																																														firewall.SetAutoDetect(setting.GetBool());
+																																														firewall.SetAutoDetect(setting.ParseBool());
 																																													} else {
 
-																																														flag = !setting.NameIs("FirewallType");
+																																														flag = !setting.NameEquals("FirewallType");
 																																														if (!(flag)) {
 																																															flag = !(firewall == null);
 																																															if (!(flag)) {
 																																																firewall = new FirewallSettings();
 																																															}
 
-																																															flag = !setting.IsQuery();
+																																															flag = !setting.IsGetRequest();
 																																															if (!(flag)) {
 																																																result = string.Concat(firewall.GetFirewallType());
 																																																goto L_1;
 																																															}
 
-																																															firewall.SetFirewallType(setting.GetInt());
+																																															firewall.SetFirewallType(setting.ParseInt());
 																																														} else {
 
-																																															flag = !setting.NameIs("FirewallHost");
+																																															flag = !setting.NameEquals("FirewallHost");
 																																															if (!(flag)) {
 																																																flag = !(firewall == null);
 																																																if (!(flag)) {
 																																																	firewall = new FirewallSettings();
 																																																}
 
-																																																flag = !setting.IsQuery();
+																																																flag = !setting.IsGetRequest();
 																																																if (!(flag)) {
 																																																	result = firewall.GetHost();
 																																																	goto L_1;
 																																																}
 
-																																																firewall.SetHost(setting.GetString());
+																																																firewall.SetHost(setting.GetValueText());
 																																															} else {
 
-																																																flag = !setting.NameIs("FirewallPort");
+																																																flag = !setting.NameEquals("FirewallPort");
 																																																if (!(flag)) {
 																																																	flag = !(firewall == null);
 																																																	if (!(flag)) {
 																																																		firewall = new FirewallSettings();
 																																																	}
 
-																																																	flag = !setting.IsQuery();
+																																																	flag = !setting.IsGetRequest();
 																																																	if (!(flag)) {
 																																																		result = string.Concat(firewall.GetPort());
 																																																		goto L_1;
 																																																	}
 
-																																																	firewall.SetPort(setting.GetInt());
+																																																	firewall.SetPort(setting.ParseInt());
 																																																} else {
 
-																																																	flag = !setting.NameIs("FirewallUser");
+																																																	flag = !setting.NameEquals("FirewallUser");
 																																																	if (!(flag)) {
 																																																		flag = !(firewall == null);
 																																																		if (!(flag)) {
 																																																			firewall = new FirewallSettings();
 																																																		}
 
-																																																		flag = !setting.IsQuery();
+																																																		flag = !setting.IsGetRequest();
 																																																		if (!(flag)) {
 																																																			result = firewall.GetUser();
 																																																			goto L_1;
 																																																		}
 
-																																																		firewall.SetUser(setting.GetString());
+																																																		firewall.SetUser(setting.GetValueText());
 																																																	} else {
 
-																																																		flag = !setting.NameIs("FirewallPassword");
+																																																		flag = !setting.NameEquals("FirewallPassword");
 																																																		if (!(flag)) {
 																																																			flag = !(firewall == null);
 																																																			if (!(flag)) {
 																																																				firewall = new FirewallSettings();
 																																																			}
 
-																																																			flag = !setting.IsQuery();
+																																																			flag = !setting.IsGetRequest();
 																																																			if (!(flag)) {
 																																																				result = firewall.GetPassword();
 																																																				goto L_1;
 																																																			}
 
-																																																			firewall.SetPassword(setting.GetString());
+																																																			firewall.SetPassword(setting.GetValueText());
 																																																		} else {
 
-																																																			flag = !setting.NameIs("FirewallAuthorization");
+																																																			flag = !setting.NameEquals("FirewallAuthorization");
 																																																			if (!(flag)) {
 																																																				flag = !(firewall == null);
 																																																				if (!(flag)) {
 																																																					firewall = new FirewallSettings();
 																																																				}
 
-																																																				flag = !setting.IsQuery();
+																																																				flag = !setting.IsGetRequest();
 																																																				if (!(flag)) {
 																																																					result = firewall.GetAuthorization();
 																																																					goto L_1;
 																																																				}
 
-																																																				firewall.SetAuthorization(setting.GetString());
+																																																				firewall.SetAuthorization(setting.GetValueText());
 																																																			} else {
 
-																																																				flag = !setting.NameIs("CloseStreamAfterTransfer");
+																																																				flag = !setting.NameEquals("CloseStreamAfterTransfer");
 																																																				if (!(flag)) {
-																																																					flag = !setting.IsQuery();
+																																																					flag = !setting.IsGetRequest();
 																																																					if (!(flag)) {
 																																																						result = string.Concat(closeStreamAfterTransfer);
 																																																						goto L_1;
 																																																					}
 
-																																																					closeStreamAfterTransfer = setting.GetBool();
+																																																					closeStreamAfterTransfer = setting.ParseBool();
 																																																				} else {
 
-																																																					flag = !setting.NameIs("UseSystemSSPI");
+																																																					flag = !setting.NameEquals("UseSystemSSPI");
 																																																					if (!(flag)) {
-																																																						flag = !setting.IsQuery();
+																																																						flag = !setting.IsGetRequest();
 																																																						if (!(flag)) {
 																																																							result = string.Concat(useSystemSspi);
 																																																							goto L_1;
 																																																						}
 
-																																																						useSystemSspi = setting.GetBool();
+																																																						useSystemSspi = setting.ParseBool();
 																																																					} else {
 
-																																																						flag = !setting.NameIs("KerberosSPN");
+																																																						flag = !setting.NameEquals("KerberosSPN");
 																																																						if (!(flag)) {
-																																																							flag = !setting.IsQuery();
+																																																							flag = !setting.IsGetRequest();
 																																																							if (!(flag)) {
 																																																								result = kerberosSpn;
 																																																								goto L_1;
 																																																							}
 
-																																																							kerberosSpn = setting.GetString();
+																																																							kerberosSpn = setting.GetValueText();
 																																																						} else {
 
-																																																							flag = !setting.NameIs("TCPKeepAlive");
+																																																							flag = !setting.NameEquals("TCPKeepAlive");
 																																																							if (!(flag)) {
-																																																								flag = !setting.IsQuery();
+																																																								flag = !setting.IsGetRequest();
 																																																								if (!(flag)) {
 																																																									result = string.Concat(IsTcpKeepAlive());
 																																																									goto L_1;
 																																																								}
 
-																																																								SetTcpKeepAlive(setting.GetBool());
+																																																								SetTcpKeepAlive(setting.ParseBool());
 																																																							} else {
 
-																																																								flag = !setting.NameIs("KeepAliveTime");
+																																																								flag = !setting.NameEquals("KeepAliveTime");
 																																																								if (!(flag)) {
-																																																									flag = !setting.IsQuery();
+																																																									flag = !setting.IsGetRequest();
 																																																									if (!(flag)) {
 																																																										result = string.Concat(GetKeepAliveTime());
 																																																										goto L_1;
 																																																									}
 
-																																																									SetKeepAliveTime(setting.GetInt());
+																																																									SetKeepAliveTime(setting.ParseInt());
 																																																								} else {
 
-																																																									flag = !setting.NameIs("KeepAliveInterval");
+																																																									flag = !setting.NameEquals("KeepAliveInterval");
 																																																									if (!(flag)) {
-																																																										flag = !setting.IsQuery();
+																																																										flag = !setting.IsGetRequest();
 																																																										if (!(flag)) {
 																																																											result = string.Concat(GetKeepAliveInterval());
 																																																											goto L_1;
 																																																										}
 
-																																																										SetKeepAliveInterval(setting.GetInt());
+																																																										SetKeepAliveInterval(setting.ParseInt());
 																																																									} else {
 
-																																																										flag = !setting.NameIs("LingerTime");
+																																																										flag = !setting.NameEquals("LingerTime");
 																																																										if (!(flag)) {
-																																																											flag = !setting.IsQuery();
+																																																											flag = !setting.IsGetRequest();
 																																																											if (!(flag)) {
 																																																												result = string.Concat(GetLingerTime());
 																																																												goto L_1;
 																																																											}
 
-																																																											SetLingerTime(setting.GetInt());
+																																																											SetLingerTime(setting.ParseInt());
 																																																										} else {
 
-																																																											flag = !setting.NameIs("Linger");
+																																																											flag = !setting.NameEquals("Linger");
 																																																											if (!(flag)) {
-																																																												flag = !setting.IsQuery();
+																																																												flag = !setting.IsGetRequest();
 																																																												if (!(flag)) {
 																																																													result = string.Concat(GetLinger());
 																																																													goto L_1;
 																																																												}
 
-																																																												SetLinger(setting.GetBool());
+																																																												SetLinger(setting.ParseBool());
 																																																											} else {
 
-																																																												flag = !setting.NameIs("NoLMResponseNTLMv1");
+																																																												flag = !setting.NameEquals("NoLMResponseNTLMv1");
 																																																												if (!(flag)) {
-																																																													flag = !setting.IsQuery();
+																																																													flag = !setting.IsGetRequest();
 																																																													if (!(flag)) {
 																																																														result = string.Concat(noLmResponse);
 																																																														goto L_1;
 																																																													}
 
-																																																													noLmResponse = setting.GetBool();
+																																																													noLmResponse = setting.ParseBool();
 																																																												} else {
 
-																																																													flag = !setting.NameIs("UseNTLMV2");
+																																																													flag = !setting.NameEquals("UseNTLMV2");
 																																																													if (!(flag)) {
-																																																														flag = !setting.IsQuery();
+																																																														flag = !setting.IsGetRequest();
 																																																														if (!(flag)) {
 																																																															result = string.Concat(GetNtlmV2());
 																																																															goto L_1;
 																																																														}
 
-																																																														SetNtlmV2(setting.GetBool());
+																																																														SetNtlmV2(setting.ParseBool());
 																																																													} else {
 
-																																																														flag = !setting.NameIs("KerberosKDC");
+																																																														flag = !setting.NameEquals("KerberosKDC");
 																																																														if (!(flag)) {
-																																																															flag = !setting.IsQuery();
+																																																															flag = !setting.IsGetRequest();
 																																																															if (!(flag)) {
 																																																																result = kerberosKdc;
 																																																																goto L_1;
 																																																															}
 
-																																																															kerberosKdc = setting.GetString();
+																																																															kerberosKdc = setting.GetValueText();
 																																																														} else {
 
 																																																															// Query only. Before any NTLM or Negotiate exchange,
 																																																															// the answer falls through to "".
-																																																															flag = !setting.NameIs("KerberosLog") && !setting.NameIs("NegotiateLog") || !setting.IsQuery();
+																																																															flag = !setting.NameEquals("KerberosLog") && !setting.NameEquals("NegotiateLog") || !setting.IsGetRequest();
 																																																															if (!(flag)) {
 																																																																flag = ntlm == null;
 																																																																if (!(flag)) {
@@ -1165,207 +1165,207 @@ namespace App.Cryptography {
 																																																																}
 																																																															} else {
 
-																																																																flag = !setting.NameIs("HTTPErrorEncoding");
+																																																																flag = !setting.NameEquals("HTTPErrorEncoding");
 																																																																if (!(flag)) {
-																																																																	flag = !setting.IsQuery();
+																																																																	flag = !setting.IsGetRequest();
 																																																																	if (!(flag)) {
 																																																																		result = httpErrorEncoding;
 																																																																		goto L_1;
 																																																																	}
 
-																																																																	httpErrorEncoding = setting.GetString();
+																																																																	httpErrorEncoding = setting.GetValueText();
 																																																																} else {
 
-																																																																	flag = !setting.NameIs("ConnectionTimeout");
+																																																																	flag = !setting.NameEquals("ConnectionTimeout");
 																																																																	if (!(flag)) {
-																																																																		flag = !setting.IsQuery();
+																																																																		flag = !setting.IsGetRequest();
 																																																																		if (!(flag)) {
 																																																																			result = string.Concat(connectionTimeout);
 																																																																			goto L_1;
 																																																																		}
 
-																																																																		connectionTimeout = setting.GetInt();
+																																																																		connectionTimeout = setting.ParseInt();
 																																																																	} else {
 
-																																																																		flag = !setting.NameIs("CACertFilePaths");
+																																																																		flag = !setting.NameEquals("CACertFilePaths");
 																																																																		if (!(flag)) {
-																																																																			flag = !setting.IsQuery();
+																																																																			flag = !setting.IsGetRequest();
 																																																																			if (!(flag)) {
 																																																																				result = caCertFilePaths ?? "";
 																																																																				goto L_1;
 																																																																			}
 
-																																																																			caCertFilePaths = setting.GetRawValue();
+																																																																			caCertFilePaths = setting.GetValueText();
 																																																																		} else {
 
-																																																																			flag = !setting.NameIs("TLS13SignatureAlgorithms");
+																																																																			flag = !setting.NameEquals("TLS13SignatureAlgorithms");
 																																																																			if (!(flag)) {
-																																																																				flag = !setting.IsQuery();
+																																																																				flag = !setting.IsGetRequest();
 																																																																				if (!(flag)) {
 																																																																					result = tls13SignatureAlgorithms;
 																																																																					goto L_1;
 																																																																				}
 
-																																																																				tls13SignatureAlgorithms = TlsConnection.ValidateTls13SignatureAlgorithms(setting.GetString());
+																																																																				tls13SignatureAlgorithms = TlsConnection.ValidateTls13SignatureAlgorithms(setting.GetValueText());
 																																																																			} else {
 
-																																																																				flag = !setting.NameIs("TLS13KeyShareGroups");
+																																																																				flag = !setting.NameEquals("TLS13KeyShareGroups");
 																																																																				if (!(flag)) {
-																																																																					flag = !setting.IsQuery();
+																																																																					flag = !setting.IsGetRequest();
 																																																																					if (!(flag)) {
 																																																																						result = tls13KeyShareGroups;
 																																																																						goto L_1;
 																																																																					}
 
-																																																																					tls13KeyShareGroups = TlsConnection.ValidateNamedGroups(setting.GetString(), true);
+																																																																					tls13KeyShareGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), true);
 																																																																				} else {
 
-																																																																					flag = !setting.NameIs("TLS13SupportedGroups");
+																																																																					flag = !setting.NameEquals("TLS13SupportedGroups");
 																																																																					if (!(flag)) {
-																																																																						flag = !setting.IsQuery();
+																																																																						flag = !setting.IsGetRequest();
 																																																																						if (!(flag)) {
 																																																																							result = tls13SupportedGroups;
 																																																																							goto L_1;
 																																																																						}
 
-																																																																						tls13SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetString(), true);
+																																																																						tls13SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), true);
 																																																																					} else {
 
-																																																																						flag = !setting.NameIs("TLS12SupportedGroups");
+																																																																						flag = !setting.NameEquals("TLS12SupportedGroups");
 																																																																						if (!(flag)) {
-																																																																							flag = !setting.IsQuery();
+																																																																							flag = !setting.IsGetRequest();
 																																																																							if (!(flag)) {
 																																																																								result = tls12SupportedGroups;
 																																																																								goto L_1;
 																																																																							}
 
-																																																																							tls12SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetString(), false);
+																																																																							tls12SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), false);
 																																																																						} else {
 
-																																																																							flag = !setting.NameIs("LogSSLPackets");
+																																																																							flag = !setting.NameEquals("LogSSLPackets");
 																																																																							if (!(flag)) {
-																																																																								flag = !setting.IsQuery();
+																																																																								flag = !setting.IsGetRequest();
 																																																																								if (!(flag)) {
 																																																																									result = string.Concat(logSslPackets);
 																																																																									goto L_1;
 																																																																								}
 
-																																																																								logSslPackets = setting.GetBool();
+																																																																								logSslPackets = setting.ParseBool();
 																																																																							} else {
 
-																																																																								flag = !setting.NameIs("SSLDebugEnabled");
+																																																																								flag = !setting.NameEquals("SSLDebugEnabled");
 																																																																								if (!(flag)) {
-																																																																									flag = !setting.IsQuery();
+																																																																									flag = !setting.IsGetRequest();
 																																																																									if (!(flag)) {
 																																																																										result = string.Concat(sslDebugEnabled);
 																																																																										goto L_1;
 																																																																									}
 
-																																																																									sslDebugEnabled = setting.GetBool();
+																																																																									sslDebugEnabled = setting.ParseBool();
 																																																																								} else {
 
-																																																																									flag = !setting.NameIs("ProxyExceptionsList");
+																																																																									flag = !setting.NameEquals("ProxyExceptionsList");
 																																																																									if (!(flag)) {
-																																																																										flag = !setting.IsQuery();
+																																																																										flag = !setting.IsGetRequest();
 																																																																										if (!(flag)) {
 																																																																											result = GetProxyExceptions();
 																																																																											goto L_1;
 																																																																										}
 
-																																																																										SetProxyExceptions(setting.GetRawValue());
+																																																																										SetProxyExceptions(setting.GetValueText());
 																																																																									} else {
 
-																																																																										flag = !setting.NameIs("MaskSensitive");
+																																																																										flag = !setting.NameEquals("MaskSensitive");
 																																																																										if (!(flag)) {
-																																																																											flag = !setting.IsQuery();
+																																																																											flag = !setting.IsGetRequest();
 																																																																											if (!(flag)) {
 																																																																												result = string.Concat(GetMaskSensitive());
 																																																																												goto L_1;
 																																																																											}
 
-																																																																											SetMaskSensitive(setting.GetBool());
+																																																																											SetMaskSensitive(setting.ParseBool());
 																																																																										} else {
 
-																																																																											flag = !setting.NameIs("AllowPlatformAES");
+																																																																											flag = !setting.NameEquals("AllowPlatformAES");
 																																																																											if (!(flag)) {
-																																																																												flag = !setting.IsQuery();
+																																																																												flag = !setting.IsGetRequest();
 																																																																												if (!(flag)) {
 																																																																													result = string.Concat(allowPlatformAes);
 																																																																													goto L_1;
 																																																																												}
 
-																																																																												allowPlatformAes = setting.GetBool();
+																																																																												allowPlatformAes = setting.ParseBool();
 																																																																											} else {
 
-																																																																												flag = !setting.NameIs("ReduceMemoryAllocation");
+																																																																												flag = !setting.NameEquals("ReduceMemoryAllocation");
 																																																																												if (!(flag)) {
-																																																																													flag = !setting.IsQuery();
+																																																																													flag = !setting.IsGetRequest();
 																																																																													if (!(flag)) {
 																																																																														result = string.Concat(reduceMemoryAllocation);
 																																																																														goto L_1;
 																																																																													}
 
-																																																																													reduceMemoryAllocation = setting.GetBool();
+																																																																													reduceMemoryAllocation = setting.ParseBool();
 																																																																												} else {
 
-																																																																													flag = !setting.NameIs("CACerts") && !setting.NameIs("SSLCACerts");
+																																																																													flag = !setting.NameEquals("CACerts") && !setting.NameEquals("SSLCACerts");
 																																																																													if (!(flag)) {
-																																																																														flag = !setting.IsQuery();
+																																																																														flag = !setting.IsGetRequest();
 																																																																														if (!(flag)) {
 																																																																															result = caCerts;
 																																																																															goto L_1;
 																																																																														}
 
-																																																																														caCerts = setting.GetRawValue();
+																																																																														caCerts = setting.GetValueText();
 																																																																													} else {
 
-																																																																														flag = !setting.NameIs("SSLServerCACerts");
+																																																																														flag = !setting.NameEquals("SSLServerCACerts");
 																																																																														if (!(flag)) {
-																																																																															flag = !setting.IsQuery();
+																																																																															flag = !setting.IsGetRequest();
 																																																																															if (!(flag)) {
 																																																																																result = serverCaCerts;
 																																																																																goto L_1;
 																																																																															}
 
-																																																																															serverCaCerts = setting.GetRawValue();
+																																																																															serverCaCerts = setting.GetValueText();
 																																																																														} else {
 
-																																																																															flag = !setting.NameIs("SSLExcludedCACerts");
+																																																																															flag = !setting.NameEquals("SSLExcludedCACerts");
 																																																																															if (!(flag)) {
-																																																																																flag = !setting.IsQuery();
+																																																																																flag = !setting.IsGetRequest();
 																																																																																if (!(flag)) {
 																																																																																	result = certFilter.ExcludedCaCerts;
 																																																																																	goto L_1;
 																																																																																}
 
-																																																																																certFilter.ExcludedCaCerts = setting.GetRawValue();
+																																																																																certFilter.ExcludedCaCerts = setting.GetValueText();
 																																																																															} else {
 
-																																																																																flag = !setting.NameIs("CheckCRL") && !setting.NameIs("SSLCheckCRL");
+																																																																																flag = !setting.NameEquals("CheckCRL") && !setting.NameEquals("SSLCheckCRL");
 																																																																																if (!(flag)) {
-																																																																																	flag = !setting.IsQuery();
+																																																																																	flag = !setting.IsGetRequest();
 																																																																																	if (!(flag)) {
 																																																																																		result = string.Concat(certFilter.CheckCrl);
 																																																																																		goto L_1;
 																																																																																	}
 
-																																																																																	certFilter.CheckCrl = setting.GetInt();
+																																																																																	certFilter.CheckCrl = setting.ParseInt();
 																																																																																} else {
 
-																																																																																	flag = !setting.NameIs("CheckOCSP") && !setting.NameIs("SSLCheckOCSP");
+																																																																																	flag = !setting.NameEquals("CheckOCSP") && !setting.NameEquals("SSLCheckOCSP");
 																																																																																	if (!(flag)) {
-																																																																																		flag = !setting.IsQuery();
+																																																																																		flag = !setting.IsGetRequest();
 																																																																																		if (!(flag)) {
 																																																																																			result = string.Concat(certFilter.CheckOcsp);
 																																																																																			goto L_1;
 																																																																																		}
 
-																																																																																		certFilter.CheckOcsp = setting.GetInt();
+																																																																																		certFilter.CheckOcsp = setting.ParseInt();
 																																																																																	} else {
 
 																																																																																		// Query only. The address comes from the socket, not
 																																																																																		// from the RemoteHost setting.
-																																																																																		flag = !setting.NameIs("RemoteHostIP") || !setting.IsQuery();
+																																																																																		flag = !setting.NameEquals("RemoteHostIP") || !setting.IsGetRequest();
 																																																																																		if (!(flag)) {
 																																																																																			result = GetRemoteAddress();
 																																																																																			goto L_1;
@@ -1375,7 +1375,7 @@ namespace App.Cryptography {
 																																																																																		// info table, and "" is returned when no table
 																																																																																		// exists. SSLNegotiatedCipherEncAlg is answered from
 																																																																																		// the SSLNegotiatedCipher entry.
-																																																																																		flag = !setting.IsQuery() || !setting.NameIs("SSLNegotiatedVersion") && !setting.NameIs("SSLNegotiatedCipher") && !setting.NameIs("SSLNegotiatedCipherEncAlg") && !setting.NameIs("SSLNegotiatedCipherSuite") && !setting.NameIs("SSLNegotiatedKeySize") && !setting.NameIs("SSLNegotiatedKeyExchange") && !setting.NameIs("SSLNegotiatedKeyExchangeSize");
+																																																																																		flag = !setting.IsGetRequest() || !setting.NameEquals("SSLNegotiatedVersion") && !setting.NameEquals("SSLNegotiatedCipher") && !setting.NameEquals("SSLNegotiatedCipherEncAlg") && !setting.NameEquals("SSLNegotiatedCipherSuite") && !setting.NameEquals("SSLNegotiatedKeySize") && !setting.NameEquals("SSLNegotiatedKeyExchange") && !setting.NameEquals("SSLNegotiatedKeyExchangeSize");
 																																																																																		if (!(flag)) {
 																																																																																			sslInfo = null;
 																																																																																			flag = socket == null;
@@ -1389,7 +1389,7 @@ namespace App.Cryptography {
 																																																																																				goto L_1;
 																																																																																			}
 
-																																																																																			flag = !setting.NameIs("SSLNegotiatedCipherEncAlg") || !sslInfo.ContainsKey("SSLNegotiatedCipher");
+																																																																																			flag = !setting.NameEquals("SSLNegotiatedCipherEncAlg") || !sslInfo.ContainsKey("SSLNegotiatedCipher");
 																																																																																			if (!(flag)) {
 																																																																																				result = (string) DictionaryUtil.GetValue(sslInfo, "SSLNegotiatedCipher");
 																																																																																				goto L_1;
@@ -1405,37 +1405,37 @@ namespace App.Cryptography {
 																																																																																			goto L_1;
 																																																																																		}
 
-																																																																																		flag = !setting.NameIs("IgnoreUnsupportedTLSVersions");
+																																																																																		flag = !setting.NameEquals("IgnoreUnsupportedTLSVersions");
 																																																																																		if (!(flag)) {
-																																																																																			flag = !setting.IsQuery();
+																																																																																			flag = !setting.IsGetRequest();
 																																																																																			if (!(flag)) {
 																																																																																				result = string.Concat(ignoreUnsupportedTlsVersions);
 																																																																																				goto L_1;
 																																																																																			}
 
-																																																																																			ignoreUnsupportedTlsVersions = setting.GetBool();
+																																																																																			ignoreUnsupportedTlsVersions = setting.ParseBool();
 																																																																																		} else {
 
-																																																																																			flag = !setting.NameIs("SSLUseExtendedMasterSecret");
+																																																																																			flag = !setting.NameEquals("SSLUseExtendedMasterSecret");
 																																																																																			if (!(flag)) {
-																																																																																				flag = !setting.IsQuery();
+																																																																																				flag = !setting.IsGetRequest();
 																																																																																				if (!(flag)) {
 																																																																																					result = string.Concat(certFilter.UseExtendedMasterSecret);
 																																																																																					goto L_1;
 																																																																																				}
 
-																																																																																				certFilter.UseExtendedMasterSecret = setting.GetBool();
+																																																																																				certFilter.UseExtendedMasterSecret = setting.ParseBool();
 																																																																																			} else {
 
-																																																																																				flag = !setting.NameIs("SSLRequireReuseSSLSession");
+																																																																																				flag = !setting.NameEquals("SSLRequireReuseSSLSession");
 																																																																																				if (!(flag)) {
-																																																																																					flag = !setting.IsQuery();
+																																																																																					flag = !setting.IsGetRequest();
 																																																																																					if (!(flag)) {
 																																																																																						result = string.Concat(certFilter.RequireSessionReuse);
 																																																																																						goto L_1;
 																																																																																					}
 
-																																																																																					certFilter.RequireSessionReuse = setting.GetBool();
+																																																																																					certFilter.RequireSessionReuse = setting.ParseBool();
 																																																																																				} else {
 
 																																																																																					result = base.ApplyOption(setting);
@@ -1671,7 +1671,7 @@ namespace App.Cryptography {
 				base.WaitForTimeout(milliseconds);
 				flag = IdleTimeout <= 0 || LastActivity <= 0 || !IsConnected();
 				if (!(flag)) {
-					remaining = LastActivity + IdleTimeout * TicksPerSecond - SystemClock.Now();
+					remaining = LastActivity + IdleTimeout * TicksPerSecond - SystemClock.CurrentTimeMillis();
 					flag = remaining > 0;
 					if (!(flag)) {
 						ConnectCore(false, false);
@@ -1695,7 +1695,7 @@ namespace App.Cryptography {
 					}
 
 					eventRouter.Dispatch();
-					((ConnectionBase) this).ProcessPendingEvents();
+					((ConnectionBase) this).ThrowPendingException();
 				}
 
 			}
@@ -1951,10 +1951,6 @@ namespace App.Cryptography {
 			return trustedServerCertificate;
 		}
 
-		public Certificate GetTrustedCertificate() {
-			return trustedServerCertificate;
-		}
-
 		public virtual Certificate GetServerCertificate() {
 			return serverCertificate;
 		}
@@ -2051,13 +2047,13 @@ namespace App.Cryptography {
 			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = !PacketUtil.EqualsIgnoreCase(value, "Internal");
+				flag = !PacketUtil.SameIgnoreCase(value, "Internal");
 				if (!(flag)) {
 					ConnectionBase.UsePlatformSecurity = false;
 					return;
 				}
 
-				flag = !PacketUtil.EqualsIgnoreCase(value, "InternalThisInstance");
+				flag = !PacketUtil.SameIgnoreCase(value, "InternalThisInstance");
 				if (!(flag)) {
 					base.SetUseInternalSecurityApi(true);
 					return;
@@ -2249,20 +2245,8 @@ namespace App.Cryptography {
 			return result;
 		}
 
-		public virtual void SendPayload(byte[] data) {
-			SendNonEmpty(data);
-		}
-
-		public virtual void SendBytes(byte[] data) {
-			SendNonEmpty(data);
-		}
-
-		public virtual void SendRange(byte[] data, int offset, int length) {
-			SendInternal(data, offset, length);
-		}
-
 		public virtual void SendText(string text) {
-			SendNonEmpty(PacketUtil.Encode(text, GetCharset()));
+			SendNonEmpty(PacketUtil.Encode(text, GetCharsetName()));
 		}
 
 		public virtual FirewallSettings GetFirewallSettings() {
@@ -2326,7 +2310,7 @@ namespace App.Cryptography {
 						connectPayload = ConnectionBase.EmptyBytes;
 					} else {
 						connectPayload = new byte[length];
-						SystemClock.Copy(data, offset, connectPayload, 0, length);
+						SystemClock.CopyArray(data, offset, connectPayload, 0, length);
 					}
 				} else {
 					throw new ErrorCodeException(211, "Action impossible in control's present state.");
@@ -2773,20 +2757,20 @@ namespace App.Cryptography {
 			if (!(flag)) {
 				// For "https=proxy:8080" the host is "proxy", taken between "=" and the first ":",
 				// and the port is 8080. Only the first colon is used.
-				socksHost = PacketUtil.Substring(entry, equalsAt + 1, colonAt);
+				socksHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
 				// int.Parse throws on a non-numeric port. Detection does not catch it, so the
 				// connect fails.
-				socksPort = int.Parse(PacketUtil.SubstringFrom(entry, colonAt + 1).Trim());
+				socksPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 			} else {
 				flag = equalsAt <= -1 || colonAt <= -1 || !entry.StartsWith("https=", System.StringComparison.Ordinal);
 				if (!(flag)) {
-					httpsHost = PacketUtil.Substring(entry, equalsAt + 1, colonAt);
-					httpsPort = int.Parse(PacketUtil.SubstringFrom(entry, colonAt + 1).Trim());
+					httpsHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
+					httpsPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 				}
 			}
 
 		L_1: ;
-			flag = entries.HasMore();
+			flag = entries.HasMoreTokens();
 			if (flag) {
 				goto L_0;
 			}
@@ -2896,7 +2880,7 @@ namespace App.Cryptography {
 				fileBytesSent = 0;
 				SendFromStream(new StreamByteSource(new FileStreamSource(path)), true);
 			} catch (System.IO.IOException ex) {
-				string message = "Could not open file: " + ErrorCodeException.Describe(ex);
+				string message = "Could not open file: " + ErrorCodeException.MessageOf(ex);
 				throw new ErrorCodeException(303, message);
 			}
 		}
@@ -2972,7 +2956,7 @@ namespace App.Cryptography {
 
 				} catch (System.IO.IOException ex) {
 					error = ex;
-					throw new ErrorCodeException(305, "Cannot read from stream: " + ErrorCodeException.Describe(error));
+					throw new ErrorCodeException(305, "Cannot read from stream: " + ErrorCodeException.MessageOf(error));
 				}
 
 			} finally {
@@ -3352,7 +3336,7 @@ namespace App.Cryptography {
 		private string BuildUserAgentHeader() {
 			string userAgent = firewall.GetUserAgent();
 			string header;
-			if (!PacketUtil.IsEmpty(userAgent)) {
+			if (!PacketUtil.HasNoText(userAgent)) {
 				header = "User-Agent: " + userAgent + "\r\n";
 			} else {
 				header = "";
@@ -3423,10 +3407,10 @@ namespace App.Cryptography {
 						if (!(flag)) {
 							OnTunnelEstablished();
 						} else {
-							throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
+							throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.DecodeString(proxyStatusLine, httpErrorEncoding) + ".");
 						}
 					} catch (System.Exception ) {
-						throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.Decode(proxyStatusLine, httpErrorEncoding) + ".");
+						throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.DecodeString(proxyStatusLine, httpErrorEncoding) + ".");
 					}
 				}
 			}
@@ -3435,7 +3419,7 @@ namespace App.Cryptography {
 			if (!(flag)) {
 				OnDataReceived(data);
 			} else {
-				OnDataReceived(PacketUtil.CopyRange(data, 0, dataLength));
+				OnDataReceived(PacketUtil.SubArray(data, 0, dataLength));
 			}
 		}
 
@@ -3472,7 +3456,7 @@ namespace App.Cryptography {
 
 			try {
 				ntlm.SetReuseNtResponse(noLmResponse);
-				challengeBytes = PacketUtil.ToByteArray(PacketUtil.DecodeToken(challenge));
+				challengeBytes = PacketUtil.ToBytes(PacketUtil.DecodeToken(challenge));
 				tokenBytes = ntlm.GetAuthenticationToken(scheme, user, domain, password, host, challengeBytes, GetChannelBindingState());
 				flag = !(tokenBytes == null);
 				if (!(flag)) {
@@ -3480,12 +3464,12 @@ namespace App.Cryptography {
 					goto L_1;
 				}
 
-				encoded = PacketUtil.AsString(PacketUtil.ToBase64(tokenBytes));
+				encoded = PacketUtil.BytesToString(PacketUtil.ToBase64(tokenBytes));
 				// Line breaks from the base64 encoder are removed, because the token must fit on
 				// one header line.
 				result = encoded.Replace("\r\n", "");
 			} catch (System.Exception ex) {
-				throw new ErrorCodeException(0, ErrorCodeException.Describe(ex));
+				throw new ErrorCodeException(0, ErrorCodeException.MessageOf(ex));
 			}
 
 		L_1: ;
@@ -3549,11 +3533,11 @@ namespace App.Cryptography {
 			int step = firewallStep;
 			switch (step) {
 			case 1:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				firstSpace = line.IndexOf(" ", System.StringComparison.Ordinal);
 				secondSpace = line.IndexOf(" ", firstSpace + 1, System.StringComparison.Ordinal);
-				status = PacketUtil.Substring(line, firstSpace + 1, secondSpace);
-				reason = PacketUtil.SubstringFrom(line, secondSpace + 1);
+				status = PacketUtil.SubstringRange(line, firstSpace + 1, secondSpace);
+				reason = PacketUtil.Tail(line, secondSpace + 1);
 				code = int.Parse(status.Trim());
 				// 401 and 407 both lead to the challenge path. A 2xx reply means the proxy needed
 				// no authentication. Anything else closes and throws error 118.
@@ -3592,7 +3576,7 @@ namespace App.Cryptography {
 				}
 				break;
 			case 2:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				// An empty line ends the headers. A chunked body moves to step 7 to read a hex
 				// size line. Otherwise raw mode reads Content-Length bytes in step 3.
 				flag = !(line.Length == 0);
@@ -3610,13 +3594,13 @@ namespace App.Cryptography {
 
 				name = HttpHeaderParser.GetHeaderName(line);
 				value = HttpHeaderParser.GetHeaderValue(line);
-				flag = !PacketUtil.EqualsIgnoreCase(name, "Content-Length");
+				flag = !PacketUtil.SameIgnoreCase(name, "Content-Length");
 				if (!(flag)) {
 					contentLength = int.Parse(value.Trim());
 					contentRead = 0;
 					chunked = false;
 				} else {
-					flag = !PacketUtil.EqualsIgnoreCase(name, "Proxy-Authenticate");
+					flag = !PacketUtil.SameIgnoreCase(name, "Proxy-Authenticate");
 					if (!(flag)) {
 						// Only a challenge whose scheme is "digest" is parsed. Other
 						// Proxy-Authenticate headers are skipped.
@@ -3625,9 +3609,9 @@ namespace App.Cryptography {
 							digest.ParseChallenge(value);
 						}
 					} else {
-						flag = !PacketUtil.EqualsIgnoreCase(name, "Transfer-Encoding");
+						flag = !PacketUtil.SameIgnoreCase(name, "Transfer-Encoding");
 						if (!(flag)) {
-							flag = value.Length <= 0 || !PacketUtil.EqualsIgnoreCase(value, "Chunked");
+							flag = value.Length <= 0 || !PacketUtil.SameIgnoreCase(value, "Chunked");
 							if (!(flag)) {
 								chunked = true;
 							}
@@ -3639,7 +3623,7 @@ namespace App.Cryptography {
 				try {
 					// Chunk sizes are hex. For example, "1a" means 26 bytes. Size 0 is the last
 					// chunk, so raw mode is set and the handshake goes to step 4.
-					contentLength = int.Parse(lineBuffer.ToText().Trim(), System.Globalization.NumberStyles.HexNumber);
+					contentLength = int.Parse(lineBuffer.GetString().Trim(), System.Globalization.NumberStyles.HexNumber);
 					contentRead = 0;
 					flag = contentLength == 0;
 					if (!(flag)) {
@@ -3650,7 +3634,7 @@ namespace App.Cryptography {
 						firewallStep = 4;
 					}
 				} catch (System.Exception ex) {
-					throw new ErrorCodeException(118, "Failed to parse trunked length: " + ErrorCodeException.Describe(ex));
+					throw new ErrorCodeException(118, "Failed to parse trunked length: " + ErrorCodeException.MessageOf(ex));
 				}
 				break;
 			case 3:
@@ -3700,16 +3684,16 @@ namespace App.Cryptography {
 				firewallStep = 5;
 				break;
 			case 5:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				firstSpace = line.IndexOf(" ", System.StringComparison.Ordinal);
 				secondSpace = line.IndexOf(" ", firstSpace + 1, System.StringComparison.Ordinal);
-				status = PacketUtil.Substring(line, firstSpace + 1, secondSpace);
-				reason = PacketUtil.SubstringFrom(line, secondSpace + 1);
+				status = PacketUtil.SubstringRange(line, firstSpace + 1, secondSpace);
+				reason = PacketUtil.Tail(line, secondSpace + 1);
 				// Only the first character of the status is checked. Any 2xx opens the tunnel.
 				flag = status[0] == '2';
 				if (!(flag)) {
 					ConnectCore(false, false);
-					OnError(118, authBuffer.ToText());
+					OnError(118, authBuffer.GetString());
 					message = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
 					throw new ErrorCodeException(118, message);
 				}
@@ -3748,11 +3732,11 @@ namespace App.Cryptography {
 			int step = firewallStep;
 			switch (step) {
 			case 1:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				firstSpace = line.IndexOf(" ", System.StringComparison.Ordinal);
 				secondSpace = line.IndexOf(" ", firstSpace + 1, System.StringComparison.Ordinal);
-				status = PacketUtil.Substring(line, firstSpace + 1, secondSpace);
-				reason = PacketUtil.SubstringFrom(line, secondSpace + 1);
+				status = PacketUtil.SubstringRange(line, firstSpace + 1, secondSpace);
+				reason = PacketUtil.Tail(line, secondSpace + 1);
 				code = int.Parse(status.Trim());
 				switch (code) {
 				case 401:
@@ -3783,27 +3767,27 @@ namespace App.Cryptography {
 				firewallStep = status[0] == '2' ? 5 : 2;
 				goto L_2;
 			case 2:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				name = HttpHeaderParser.GetHeaderName(line);
 				value = HttpHeaderParser.GetHeaderValue(line);
-				flag = !PacketUtil.EqualsIgnoreCase(name, "Content-Length");
+				flag = !PacketUtil.SameIgnoreCase(name, "Content-Length");
 				if (!(flag)) {
 					contentLength = int.Parse(value.Trim());
 					contentRead = 0;
 				} else {
-					flag = !PacketUtil.EqualsIgnoreCase(name, "Proxy-Authenticate");
+					flag = !PacketUtil.SameIgnoreCase(name, "Proxy-Authenticate");
 					if (!(flag)) {
 						scheme = GetProxyAuthScheme();
 						// The challenge data starts after the scheme name and one space. For
 						// example, "NTLM TlRM..." yields "TlRM...".
 						flag = value.Length <= (scheme.Length + 1);
 						if (!(flag)) {
-							authBuffer.SetText(PacketUtil.SubstringFrom(value, scheme.Length + 1));
+							authBuffer.SetText(PacketUtil.Tail(value, scheme.Length + 1));
 						}
 					} else {
-						flag = !PacketUtil.EqualsIgnoreCase(name, "Transfer-Encoding");
+						flag = !PacketUtil.SameIgnoreCase(name, "Transfer-Encoding");
 						if (!(flag)) {
-							flag = value.Length <= 0 || !PacketUtil.EqualsIgnoreCase(value, "Chunked");
+							flag = value.Length <= 0 || !PacketUtil.SameIgnoreCase(value, "Chunked");
 							if (!(flag)) {
 								chunked = true;
 							}
@@ -3845,7 +3829,7 @@ namespace App.Cryptography {
 						goto L_2;
 					}
 
-					token = this.GetNtlmToken(GetProxyAuthScheme(), firewall.GetUser(), firewall.GetPassword(), GetRemoteHost(), authBuffer.ToText());
+					token = this.GetNtlmToken(GetProxyAuthScheme(), firewall.GetUser(), firewall.GetPassword(), GetRemoteHost(), authBuffer.GetString());
 					parts = new object[11];
 					parts[0] = "CONNECT ";
 					parts[1] = GetRemoteHost();
@@ -3870,7 +3854,7 @@ namespace App.Cryptography {
 			case 6:
 				flag = lineBuffer.Length() <= 0;
 				if (!(flag)) {
-					contentLength = int.Parse(lineBuffer.ToText().Trim(), System.Globalization.NumberStyles.HexNumber);
+					contentLength = int.Parse(lineBuffer.GetString().Trim(), System.Globalization.NumberStyles.HexNumber);
 					contentRead = 0;
 					firewallStep = 3;
 					socket.SetEol(ConnectionBase.EmptyBytes);
@@ -3880,15 +3864,15 @@ namespace App.Cryptography {
 				lineBuffer.Clear();
 				goto L_2;
 			case 4:
-				line = lineBuffer.ToText();
+				line = lineBuffer.GetString();
 				firstSpace = line.IndexOf(" ", System.StringComparison.Ordinal);
 				secondSpace = line.IndexOf(" ", firstSpace + 1, System.StringComparison.Ordinal);
-				status = PacketUtil.Substring(line, firstSpace + 1, secondSpace);
-				reason = PacketUtil.SubstringFrom(line, secondSpace + 1);
+				status = PacketUtil.SubstringRange(line, firstSpace + 1, secondSpace);
+				reason = PacketUtil.Tail(line, secondSpace + 1);
 				flag = status[0] == '2';
 				if (!(flag)) {
 					ConnectCore(false, false);
-					OnError(118, authBuffer.ToText());
+					OnError(118, authBuffer.GetString());
 					message = "Firewall error after NTLM authentication. Expected a status code beginning with 2 but got: " + status + " " + reason;
 					throw new ErrorCodeException(118, message);
 				}
@@ -3938,8 +3922,8 @@ namespace App.Cryptography {
 			// The port goes out high byte first. For example, 8080 (0x1F90) is sent as 0x1F, 0x90.
 			request[2] = (byte) (remotePort >> 8);
 			request[3] = (byte) (remotePort & 0xff);
-			SystemClock.Copy(address, 1, request, 4, 4);
-			SystemClock.Copy(user, 0, request, 8, user.Length);
+			SystemClock.CopyArray(address, 1, request, 4, 4);
+			SystemClock.CopyArray(user, 0, request, 8, user.Length);
 			request[request.Length - 1] = 0;
 			this.SendRaw(request);
 		}
@@ -3976,9 +3960,9 @@ namespace App.Cryptography {
 			request[5] = 0;
 			request[6] = 0;
 			request[7] = 1;
-			SystemClock.Copy(user, 0, request, 8, user.Length);
+			SystemClock.CopyArray(user, 0, request, 8, user.Length);
 			request[8 + user.Length] = 0;
-			SystemClock.Copy(host, 0, request, 9 + user.Length, hostLength);
+			SystemClock.CopyArray(host, 0, request, 9 + user.Length, hostLength);
 			request[request.Length - 1] = 0;
 			this.SendRaw(request);
 		}
@@ -4004,9 +3988,9 @@ namespace App.Cryptography {
 			byte[] request = new byte[3 + user.Length + password.Length];
 			request[0] = 1;
 			request[1] = (byte) user.Length;
-			SystemClock.Copy(user, 0, request, 2, user.Length);
+			SystemClock.CopyArray(user, 0, request, 2, user.Length);
 			request[2 + user.Length] = (byte) password.Length;
-			SystemClock.Copy(password, 0, request, 3 + user.Length, password.Length);
+			SystemClock.CopyArray(password, 0, request, 3 + user.Length, password.Length);
 			this.SendRaw(request);
 		}
 
@@ -4035,7 +4019,7 @@ namespace App.Cryptography {
 			}
 
 		L_1: ;
-			flag = labels.HasMore();
+			flag = labels.HasMoreTokens();
 			if (flag) {
 				goto L_0;
 			}
@@ -4049,7 +4033,7 @@ namespace App.Cryptography {
 				address = new byte[hostLength + 2];
 				address[0] = 3;
 				address[1] = hostLength;
-				SystemClock.Copy(PacketUtil.ToBytes(host), 0, address, 2, hostLength);
+				SystemClock.CopyArray(PacketUtil.ToBytes(host), 0, address, 2, hostLength);
 			}
 
 			result = address;
@@ -4083,7 +4067,7 @@ namespace App.Cryptography {
 			request[0] = 5;
 			request[1] = 1;
 			request[2] = 0;
-			SystemClock.Copy(address, 0, request, 3, addressLength);
+			SystemClock.CopyArray(address, 0, request, 3, addressLength);
 			request[3 + addressLength] = (byte) (remotePort >> 8);
 			request[4 + addressLength] = (byte) (remotePort & 0xff);
 			this.SendRaw(request);
@@ -4098,7 +4082,7 @@ namespace App.Cryptography {
 			request[0] = 5;
 			request[1] = 2;
 			request[2] = 0;
-			SystemClock.Copy(address, 0, request, 3, addressLength);
+			SystemClock.CopyArray(address, 0, request, 3, addressLength);
 			request[3 + addressLength] = 0;
 			request[4 + addressLength] = 0;
 			this.SendRaw(request);
@@ -4414,7 +4398,7 @@ namespace App.Cryptography {
 							if (!(flag)) {
 								readResult = lineBuffer.GetString();
 							} else {
-								readResult = PacketUtil.Decode(lineBuffer.ToArray(), readEncoding);
+								readResult = PacketUtil.DecodeString(lineBuffer.ToArray(), readEncoding);
 							}
 
 							lineBuffer.Clear();
@@ -4652,7 +4636,7 @@ namespace App.Cryptography {
 					channel.SetProtocolFlags(enabledProtocols);
 					// The server name is SSLServerName when set, else the remote host. In server
 					// mode the local host is used.
-					channel.SetServerName(sslClientMode ? (PacketUtil.IsEmpty(sslServerName) ? GetRemoteHost() : sslServerName) : GetLocalHost());
+					channel.SetServerName(sslClientMode ? (PacketUtil.HasNoText(sslServerName) ? GetRemoteHost() : sslServerName) : GetLocalHost());
 					channel.SetEnableResumption(reuseSslSession);
 					channel.SetIncludeChain(useInternal ? includeCertChainInternal : includeCertChain);
 					channel.SetCipherSuites(sslAlgorithms);
@@ -4661,11 +4645,11 @@ namespace App.Cryptography {
 					socket.SetSecureChannel(channel);
 					flag = timeoutSeconds <= 0;
 					if (!(flag)) {
-						deadline = SystemClock.Now() + (timeoutSeconds * 1000);
+						deadline = SystemClock.CurrentTimeMillis() + (timeoutSeconds * 1000);
 						initialState = connectionState;
 						goto L_1;
 					L_0:
-						WaitForTimeout((int) (deadline - SystemClock.Now()));
+						WaitForTimeout((int) (deadline - SystemClock.CurrentTimeMillis()));
 					L_1: ;
 						flag = connectPhase != 3 && connectionState == initialState;
 						if (flag) {
@@ -4804,7 +4788,7 @@ namespace App.Cryptography {
 			int index;
 			bool valid;
 			uint cipherId;
-			bool flag = !PacketUtil.EqualsIgnoreCase(suites.Trim(), "*");
+			bool flag = !PacketUtil.SameIgnoreCase(suites.Trim(), "*");
 			if (!(flag)) {
 				return;
 			}
@@ -5002,10 +4986,6 @@ namespace App.Cryptography {
 			}
 		}
 
-		internal void LogMessage(string message) {
-			LogInfo(message);
-		}
-
 		public virtual void OnSslStartModeChanged() {
 		}
 
@@ -5026,10 +5006,6 @@ namespace App.Cryptography {
 			}
 		}
 
-		internal void OnCertificate(byte[] certData, string subject, string issuer, string status, bool[] accept) {
-			ValidateServerCertificate(certData, subject, issuer, status, accept);
-		}
-
 		/// <summary>
 		/// accept is a one-element in/out flag.
 		/// </summary>
@@ -5048,7 +5024,7 @@ namespace App.Cryptography {
 				eventRouter.QueueCertificate(certData, subject, issuer, status, accept);
 				WaitForEvents();
 			} else {
-				trusted = GetTrustedCertificate();
+				trusted = GetTrustedServerCertificate();
 				received = new Certificate(certData);
 				flag = !acceptAnyServerCert;
 				if (!(flag)) {
@@ -5214,7 +5190,7 @@ namespace App.Cryptography {
 				if (!(flag)) {
 					NotifyConnectionStatus(message, 0, "OK", "");
 				} else {
-					NotifyConnectionStatus(message, error.GetCode(), error.GetDescription(), "");
+					NotifyConnectionStatus(message, error.GetErrorCode(), error.GetDescription(), "");
 				}
 			}
 		}
@@ -5242,7 +5218,7 @@ namespace App.Cryptography {
 					// TryFinishConnect raises it again once a blocked send can go on.
 					RaiseReadyToSend();
 				} else {
-					NotifyConnected(error.GetCode(), error.GetDescription());
+					NotifyConnected(error.GetErrorCode(), error.GetDescription());
 				}
 			}
 		}
@@ -5269,7 +5245,7 @@ namespace App.Cryptography {
 				if (!(flag)) {
 					NotifyDisconnectResult(0, "OK");
 				} else {
-					NotifyDisconnectResult(error.GetCode(), error.GetDescription());
+					NotifyDisconnectResult(error.GetErrorCode(), error.GetDescription());
 				}
 			}
 		}

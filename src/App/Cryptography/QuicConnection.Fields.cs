@@ -74,10 +74,4 @@ namespace App.Cryptography {
 			table[key] = value;
 		}
 	}
-
-	sealed partial class ConfigRequest {
-		internal string K() {
-			return Name;
-		}
-	}
 }

@@ -39,7 +39,7 @@ namespace App.Cryptography
             idleTimeoutMs = -1;
             lastReceiveTime = -1;
             idleStart = -1;
-            retryToken = ConnectionBase.NoBytes;
+            retryToken = ConnectionBase.EmptyBytes;
             // The window defaults in bytes are 524288 for the connection start, 15728640 for its
             // maximum, 524288 for a stream start and 6291456 for a stream maximum.
             initialConnectionWindow = 512 * 1024;
@@ -359,12 +359,12 @@ namespace App.Cryptography
                     return (String) DictionaryUtil.GetEntry(sslInfo, "SSLNegotiatedCipher");
                 }
 
-                if (!sslInfo.ContainsKey(request.K()))
+                if (!sslInfo.ContainsKey(request.GetName()))
                 {
                     return "";
                 }
 
-                return (String) DictionaryUtil.GetEntry(sslInfo, request.K());
+                return (String) DictionaryUtil.GetEntry(sslInfo, request.GetName());
             }
             else
             {
@@ -399,14 +399,14 @@ namespace App.Cryptography
                             int headType = QuicPacket.PeekHeaderType(buffer);
                             if (headType == 0xE0 && !tls.HasHandshakeKeys())
                             {
-                                pendingHandshakeDatagrams.Add(PacketUtil.CloneBytes(data));
+                                pendingHandshakeDatagrams.Add(PacketUtil.CopyBytes(data));
                                 LogDebug("Queueing handshake packet (" + data.Length + "bytes) for later decryption");
 
                                 break;
                             }
                             else if (headType == 0x40 && !tls.HasOneRttKeys())
                             {
-                                pendingAppDatagrams.Add(PacketUtil.CloneBytes(data));
+                                pendingAppDatagrams.Add(PacketUtil.CopyBytes(data));
                                 LogDebug("Queueing app packet (" + data.Length + "bytes) for later decryption");
 
                                 break;
@@ -439,7 +439,7 @@ namespace App.Cryptography
 
         void DoAction(int action)
         {
-            lock (((ConnectionBase) this).SharedLock)
+            lock (((ConnectionBase) this).SyncRoot)
             {
                 StartTimeout();
 
@@ -486,7 +486,7 @@ namespace App.Cryptography
 
                         while (!IsConnected() && SystemClock.CurrentTimeMillis() < deadline)
                         {
-                            PumpEvents();
+                            DoEvents();
                         }
 
                         // On timeout the connection stays in its handshake state. The next Connect
@@ -547,7 +547,7 @@ namespace App.Cryptography
                             ScheduleStream(stream);
                             while (streamManager.Get(stream.GetId()) != null)
                             {
-                                PumpEvents();
+                                DoEvents();
                             }
                         }
 
@@ -585,7 +585,7 @@ namespace App.Cryptography
                     catch (ErrorCodeException ex)
                     {
                         // Code 135 means the stream cannot take more data yet. The loop repeats
-                        // PumpEvents() until stream.CanAcceptData() is true, then counts what GetBytesTaken() reports.
+                        // DoEvents() until stream.CanAcceptData() is true, then counts what GetBytesTaken() reports.
                         if (ex.GetErrorCode() != 135)
                         {
                             throw ex;
@@ -593,7 +593,7 @@ namespace App.Cryptography
 
                         while (!stream.CanAcceptData())
                         {
-                            PumpEvents();
+                            DoEvents();
                         }
                     }
 
@@ -603,7 +603,7 @@ namespace App.Cryptography
                 }
                 else if (stream.HasUnackedData())
                 {
-                    PumpEvents();
+                    DoEvents();
                 }
                 else
                 {
@@ -664,7 +664,7 @@ namespace App.Cryptography
 
                 while (SystemClock.CurrentTimeMillis() < deadline)
                 {
-                    PumpEvents();
+                    DoEvents();
                 }
             }
             finally
@@ -1210,15 +1210,15 @@ namespace App.Cryptography
 
         void StopSenderThread()
         {
-            // Setting state to 0 ends RunSender's loop. The method then repeats PumpEvents() under the lock
+            // Setting state to 0 ends RunSender's loop. The method then repeats DoEvents() under the lock
             // until RunSender clears senderThread on exit.
             state = 0;
 
-            lock (((ConnectionBase) this).SharedLock)
+            lock (((ConnectionBase) this).SyncRoot)
             {
                 while (senderThread != null)
                 {
-                    PumpEvents();
+                    DoEvents();
                 }
             }
         }
@@ -1228,7 +1228,7 @@ namespace App.Cryptography
             // The sender runs until StopSenderThread sets state to 0.
             while (state != 0)
             {
-                lock (((ConnectionBase) this).SharedLock)
+                lock (((ConnectionBase) this).SyncRoot)
                 {
                     QueueBlockedFrames();
                     QueueAckFrames();
@@ -1292,7 +1292,7 @@ namespace App.Cryptography
                         {
                             // Waiting on the shared lock object lets DoAction and the receive path
                             // run between sender passes.
-                            DictionaryUtil.c(((ConnectionBase) this).SharedLock, wait);
+                            DictionaryUtil.Wait(((ConnectionBase) this).SyncRoot, wait);
                         }
                     }
                 }
@@ -1800,7 +1800,7 @@ namespace App.Cryptography
                             // it. Only then is the same buffer sent again.
                             while (!socketWritable)
                             {
-                                PumpEvents();
+                                DoEvents();
                             }
 
                             SendBytes(((IBufferView) sendBuffer).GetArray(), 0, sendBuffer.WrittenLength());
@@ -2149,7 +2149,7 @@ namespace App.Cryptography
 
         public void RequestProbe(int space, bool force)
         {
-            lock (((ConnectionBase) this).SharedLock)
+            lock (((ConnectionBase) this).SyncRoot)
             {
                 // An app-space probe is accepted only when forced. Spaces 0 and 1 may be probed
                 // either way.
@@ -2397,8 +2397,8 @@ namespace App.Cryptography
             lastReceiveTime = -1;
             idleStart = -1;
 
-            // retryToken returns to ConnectionBase.NoBytes, dropping any token received in a RETRY.
-            retryToken = ConnectionBase.NoBytes;
+            // retryToken returns to ConnectionBase.EmptyBytes, dropping any token received in a RETRY.
+            retryToken = ConnectionBase.EmptyBytes;
 
             initialCrypto.Reset();
             handshakeCrypto.Reset();

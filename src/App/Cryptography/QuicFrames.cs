@@ -31,7 +31,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>A copy of the bytes written.</summary>
 		internal byte[] ToArray() {
-			return PacketUtil.CopyRange(Data, 0, Position);
+			return PacketUtil.SubArray(Data, 0, Position);
 		}
 		/// <summary>Count of the bytes written.</summary>
 		internal int WrittenLength() {
@@ -45,7 +45,7 @@ namespace App.Cryptography {
 		internal byte[] ReadBytes(int count) {
 			if (count < 0 || count > Limit - Position)
 				throw new ErrorCodeException(1010, "Truncated QUIC data.");
-			byte[] bytes = PacketUtil.CopyRange(Data, Position, count);
+			byte[] bytes = PacketUtil.SubArray(Data, Position, count);
 			Position += count;
 			return bytes;
 		}
@@ -185,7 +185,7 @@ namespace App.Cryptography {
 					return StreamFrame.Read(input, kind);
 				throw new ErrorCodeException(1007, "Unknown frame type 0x" + kind.ToString("x") + ".");
 			}
-			return new QuicFrame(kind, PacketUtil.CopyRange(input.Data, start + 1, input.Position - start - 1));
+			return new QuicFrame(kind, PacketUtil.SubArray(input.Data, start + 1, input.Position - start - 1));
 		}
 	}
 

@@ -87,7 +87,7 @@ namespace App.Cryptography {
 			int pnOffset = output.Position;
 			for (int i = 3; i >= 0; i--)
 				output.WriteByte((int)(number >> (8 * i)));
-			byte[] header = PacketUtil.CopyRange(output.Data, start, output.Position - start);
+			byte[] header = PacketUtil.SubArray(output.Data, start, output.Position - start);
 			byte[] sealedPayload = keys.Seal(number, header, payload.ToArray());
 			output.WriteBytes(sealedPayload);
 			keys.ProtectHeader(output.Data, start, pnOffset, 4);
@@ -112,7 +112,7 @@ namespace App.Cryptography {
 					RetryPacket retry = new RetryPacket();
 					retry.Token = input.ReadBytes(input.Remaining() - 16);
 					retry.Tag = input.ReadBytes(16);
-					retry.Pseudo = PacketUtil.CopyRange(input.Data, start, input.Position - 16 - start);
+					retry.Pseudo = PacketUtil.SubArray(input.Data, start, input.Position - 16 - start);
 					packet = retry;
 				} else {
 					switch ((first >> 4) & 3) {
@@ -155,8 +155,8 @@ namespace App.Cryptography {
 			for (int i = 0; i < pnLength; i++)
 				truncated = truncated << 8 | data[pnOffset + i];
 			number = keys.ExpandPacketNumber(truncated, pnLength);
-			byte[] header = PacketUtil.CopyRange(data, start, pnOffset + pnLength - start);
-			byte[] plain = keys.Open(number, header, PacketUtil.CopyRange(data, pnOffset + pnLength, end - pnOffset - pnLength));
+			byte[] header = PacketUtil.SubArray(data, start, pnOffset + pnLength - start);
+			byte[] plain = keys.Open(number, header, PacketUtil.SubArray(data, pnOffset + pnLength, end - pnOffset - pnLength));
 			keys.Received(number);
 			PacketBuffer payload = new PacketBuffer(plain);
 			while (payload.Remaining() > 0)

@@ -231,7 +231,7 @@ namespace App.Cryptography {
 			return frame;
 		}
 		byte[] Slice(long offset, int count) {
-			return PacketUtil.CopyRange(sendData.GetBuffer(), (int)offset, count);
+			return PacketUtil.SubArray(sendData.GetBuffer(), (int)offset, count);
 		}
 		/// <summary>The frames that end a reset stream.</summary>
 		internal ObjectList GetClosingFrames() {

@@ -204,7 +204,7 @@ namespace App.Cryptography {
 				int length = buffered[offset + 1] << 16 | buffered[offset + 2] << 8 | buffered[offset + 3];
 				if (buffered.Length - offset < 4 + length)
 					break;
-				byte[] message = PacketUtil.CopyRange(buffered, offset, 4 + length);
+				byte[] message = PacketUtil.SubArray(buffered, offset, 4 + length);
 				offset += 4 + length;
 				Handle(message);
 			}

@@ -55,11 +55,6 @@ namespace App.Cryptography {
 		/// <summary>Takes over an accepted socket; false closes it.</summary>
 		protected internal abstract bool TryAcceptConnection(Socket socket);
 
-		/// <summary>An error while taking over a client is recorded as the last error; the accept loop goes on.</summary>
-		protected internal void RecordAcceptError(Exception error) {
-			SetLastError(error);
-		}
-
 		/// <summary>The port after current in ports (the first when current is not among them); -1 when the list is empty.</summary>
 		protected internal int NextAlternatePort(int[] ports, int current) {
 			if (ports == null || ports.Length == 0)
@@ -114,7 +109,7 @@ namespace App.Cryptography {
 
 		/// <summary>The lock this connection shares with its server.</summary>
 		internal object GetSharedLock() {
-			return SharedLock;
+			return SyncRoot;
 		}
 	}
 
@@ -142,10 +137,6 @@ namespace App.Cryptography {
 		/// <summary>The ALPN protocols offered in the TLS handshake.</summary>
 		internal void SetOfferedAlpnProtocols(object protocols) {
 			ApplyOption(new ConfigRequest("ALPNExtension=" + protocols));
-		}
-		internal const int MillisecondsPerSecond = TicksPerSecond;
-		internal object CurrentEventThread {
-			get { return EventThread; }
 		}
 		/// <summary>The thread that receives events.</summary>
 		internal object GetEventThread() {
@@ -180,9 +171,6 @@ namespace App.Cryptography {
 			int index;
 			return int.TryParse(argument, out index) ? index : -1;
 		}
-		internal string GetStringValue() {
-			return GetValueText();
-		}
 	}
 
 	static partial class DictionaryUtil {
@@ -209,23 +197,11 @@ namespace App.Cryptography {
 		internal static string GetHostName() {
 			return Dns.GetHostName();
 		}
-		internal static string GetPeerHost(Socket socket) {
-			return GetRemoteHost(socket);
-		}
-		internal static int GetPeerPort(Socket socket) {
-			return GetRemotePort(socket);
-		}
 	}
 
 	static partial class PacketUtil {
-		internal static string NormalizeText(string text) {
-			return Normalize(text);
-		}
 		internal static string[] SplitOn(string text, string separator) {
 			return Split(text, separator, false);
-		}
-		internal static byte[] ToCharsetBytes(string text, string charset) {
-			return Encode(text, charset);
 		}
 	}
 

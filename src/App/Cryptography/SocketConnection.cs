@@ -17,7 +17,7 @@ namespace App.Cryptography {
 			handshakeStage = 0;
 			requireClientCertificate = false;
 			connectionId = null;
-			N = ConnectionBase.NoBytes;
+			N = ConnectionBase.EmptyBytes;
 			this.handler = server;
 			connectionId = endpoint;
 		}
@@ -46,10 +46,6 @@ namespace App.Cryptography {
 
 		public override bool GetRequireClientCertificate() {
 			return requireClientCertificate;
-		}
-
-		public void Dispatch(ByteSource source) {
-			this.SendStream(source);
 		}
 
 		public override void OnSslStartModeChanged() {

@@ -86,7 +86,7 @@ namespace App.Cryptography {
 	/// <summary>
 	/// Received bytes collect in receiveBuffer from readStart (first undelivered) to readEnd (end); scanFrom is where the
 	/// search for the line end resumes. With a TLS channel raw reads go to rawBuffer and the channel's
-	/// plaintext is pulled into receiveBuffer. Every member runs under the shared lock SharedLock.
+	/// plaintext is pulled into receiveBuffer. Every member runs under the shared lock SyncRoot.
 	/// </summary>
 	abstract partial class SocketConnectionBase : ConnectionBase {
 		static readonly byte[] Lf = { 10 };
@@ -127,7 +127,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Closes the channel and the socket without raising events.</summary>
 		public virtual void Close(bool disposing) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				CloseChannel(false);
 				DisconnectSocket();
 			}
@@ -137,7 +137,7 @@ namespace App.Cryptography {
 			pendingSocket = socket;
 		}
 		public void ChangeConnection(bool connect, bool blocking) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				if (connect) {
 					pendingError = closeError = null;
 					eof = plainReadPending = handshakeComplete = false;
@@ -156,7 +156,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Puts a TLS channel under the connection and starts its handshake; a read already pending lands in receiveBuffer as raw bytes.</summary>
 		public void SetSecureChannel(TlsConnectionBase channel) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				plainReadPending = !readyToReceive;
 				handshakeComplete = false;
 				secureChannel = channel;
@@ -168,7 +168,7 @@ namespace App.Cryptography {
 			}
 		}
 		public void SetHandshakeComplete(bool value) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				handshakeComplete = value;
 				if (value)
 					ProcessReceived();
@@ -195,7 +195,7 @@ namespace App.Cryptography {
 			maxLineLength = value;
 		}
 		public void SetReceiving(bool value) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				receiving = value;
 				if (value)
 					ProcessReceived();
@@ -213,14 +213,14 @@ namespace App.Cryptography {
 			}
 			channel.Write(data, offset, length);
 			if (mode != 1)
-				ReportDataOut(length, PacketUtil.CopyRange(data, offset, length));
+				ReportDataOut(length, PacketUtil.SubArray(data, offset, length));
 		}
 		/// <summary>Sends bytes as they are, past any TLS channel (proxy handshakes, TLS records).</summary>
 		public void SendRaw(byte[] data) {
 			SendData(data, 0, data.Length, 1, true);
 		}
 		public int GetPendingBytes() {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				int pending = readEnd - readStart;
 				try {
 					if (socket != null)
@@ -374,7 +374,7 @@ namespace App.Cryptography {
 				Owner.bufferChunkSize = count;
 				piece = pieceBuffer;
 			} else
-				piece = PacketUtil.CopyRange(receiveBuffer, readStart, count);
+				piece = PacketUtil.SubArray(receiveBuffer, readStart, count);
 			readStart += count + skip;
 			scanFrom = readStart;
 			return true;
@@ -404,12 +404,12 @@ namespace App.Cryptography {
 		}
 		/// <summary>The TLS channel has new plaintext.</summary>
 		internal void OnChannelData() {
-			lock (SharedLock)
+			lock (SyncRoot)
 				ProcessReceived();
 		}
 		/// <summary>The TLS channel has no more input; an error replaces the clean end.</summary>
 		internal void OnChannelClosed(ErrorCodeException error) {
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				if (error != null && closeError == null)
 					closeError = error;
 				eof = true;
@@ -428,7 +428,7 @@ namespace App.Cryptography {
 			eof = false;
 			if (!quiet)
 				Owner.OnConnectFailed(error);
-			DictionaryUtil.J(SharedLock);
+			DictionaryUtil.PulseAll(SyncRoot);
 		}
 		void CloseChannel(bool graceful) {
 			TlsConnectionBase channel = secureChannel;
@@ -462,12 +462,6 @@ namespace App.Cryptography {
 		protected bool UsePrivilegedPort() {
 			return false;
 		}
-		protected bool IgnoresResetErrors() {
-			return ignoreResetErrors;
-		}
-		protected bool SharesLocalPort() {
-			return shareLocalPort;
-		}
 		/// <summary>The socket can take data again.</summary>
 		protected void OnWritable() {
 			Owner.TryFinishConnect();
@@ -497,7 +491,7 @@ namespace App.Cryptography {
 				}
 				if (totalBytesSent - rateWindowBytes < maxTransferRate)
 					return;
-				DictionaryUtil.c(SharedLock, (int)Math.Max(1, rateWindowStart + 1000 - now));
+				DictionaryUtil.Wait(SyncRoot, (int)Math.Max(1, rateWindowStart + 1000 - now));
 			}
 		}
 	}
@@ -512,7 +506,7 @@ namespace App.Cryptography {
 		void Add(Action action) {
 			lock (queue)
 				queue.Enqueue(action);
-			DictionaryUtil.J(owner.SyncRoot);
+			DictionaryUtil.PulseAll(owner.SyncRoot);
 		}
 		public void QueueLog(string message) {
 			Add(() => owner.LogInfo(message));
@@ -546,7 +540,7 @@ namespace App.Cryptography {
 				} finally {
 					lock (queue)
 						queue.Dequeue();
-					DictionaryUtil.J(owner.SyncRoot);
+					DictionaryUtil.PulseAll(owner.SyncRoot);
 				}
 			}
 		}

@@ -9,18 +9,6 @@ using System.Threading;
 namespace App.Cryptography {
 	static partial class PacketUtil {
 		static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
-		internal static bool IsEmpty(string text) {
-			return HasNoText(text);
-		}
-		internal static bool EqualsIgnoreCase(string a, string b) {
-			return SameIgnoreCase(a, b);
-		}
-		internal static string Substring(string text, int start, int end) {
-			return SubstringRange(text, start, end);
-		}
-		internal static string SubstringFrom(string text, int start) {
-			return Tail(text, start);
-		}
 		/// <summary>Null becomes "", and spaces around are dropped.</summary>
 		internal static string Normalize(string text) {
 			return text == null ? "" : text.Trim();
@@ -36,23 +24,14 @@ namespace App.Cryptography {
 		internal static byte[] ToBytes(string text) {
 			return Latin1.GetBytes(text ?? "");
 		}
-		internal static byte[] ToByteArray(string text) {
-			return ToBytes(text);
-		}
 		internal static string BytesToString(byte[] data) {
 			return Latin1.GetString(data ?? ConnectionBase.EmptyBytes);
-		}
-		internal static string AsString(byte[] data) {
-			return BytesToString(data);
 		}
 		internal static string GetAscii(byte[] data, int offset, int count) {
 			return Encoding.ASCII.GetString(data, offset, count);
 		}
 		internal static byte[] Encode(string text, string charset) {
 			return DictionaryUtil.GetEncoding(charset).GetBytes(text ?? "");
-		}
-		internal static string Decode(byte[] data, string charset) {
-			return DecodeString(data, charset);
 		}
 		/// <summary>Base64 text of data, as bytes.</summary>
 		internal static byte[] ToBase64(byte[] data) {
@@ -61,9 +40,6 @@ namespace App.Cryptography {
 		/// <summary>Decodes a base64 token to a byte-per-character string; "" stays "".</summary>
 		internal static string DecodeToken(string token) {
 			return BytesToString(Convert.FromBase64String((token ?? "").Trim()));
-		}
-		internal static byte[] CopyRange(byte[] data, int offset, int count) {
-			return SubArray(data, offset, count);
 		}
 		internal static byte[] CopyBytes(byte[] data) {
 			return data == null ? ConnectionBase.EmptyBytes : (byte[])data.Clone();
@@ -112,9 +88,6 @@ namespace App.Cryptography {
 		internal static object CurrentThread() {
 			return Thread.CurrentThread;
 		}
-		internal static object O() {
-			return CurrentThread();
-		}
 		internal static string GetRemoteHost(Socket socket) {
 			return ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
 		}
@@ -128,16 +101,10 @@ namespace App.Cryptography {
 			lock (monitor)
 				Monitor.PulseAll(monitor);
 		}
-		internal static void J(object monitor) {
-			PulseAll(monitor);
-		}
 		/// <summary>Waits on the monitor up to milliseconds; the lock is taken if the caller does not hold it.</summary>
 		internal static void Wait(object monitor, int milliseconds) {
 			lock (monitor)
 				Monitor.Wait(monitor, Math.Max(0, milliseconds));
-		}
-		internal static void c(object monitor, int milliseconds) {
-			Wait(monitor, milliseconds);
 		}
 		/// <summary>The host's address of the asked family (IPv6 or IPv4); error 101 when it has none.</summary>
 		internal static IPAddress ResolveAddress(string host, bool ipv6) {
@@ -156,15 +123,9 @@ namespace App.Cryptography {
 	}
 
 	static partial class SystemClock {
-		internal static void Copy(Array source, int sourceIndex, Array destination, int destinationIndex, int length) {
-			CopyArray(source, sourceIndex, destination, destinationIndex, length);
-		}
 		/// <summary>Milliseconds since 1970 (UTC).</summary>
 		internal static long CurrentTimeMillis() {
 			return (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond;
-		}
-		internal static long Now() {
-			return CurrentTimeMillis();
 		}
 	}
 
@@ -200,20 +161,17 @@ namespace App.Cryptography {
 		}
 		/// <summary>Bytes [start..end).</summary>
 		internal byte[] Slice(int start, int end) {
-			return PacketUtil.CopyRange(bytes.GetBuffer(), start, end - start);
+			return PacketUtil.SubArray(bytes.GetBuffer(), start, end - start);
 		}
 		/// <summary>Drops bytes [start..end) and returns this buffer.</summary>
 		internal GrowableByteBuffer RemoveRange(int start, int end) {
-			byte[] rest = PacketUtil.CopyRange(bytes.GetBuffer(), end, (int)bytes.Length - end);
+			byte[] rest = PacketUtil.SubArray(bytes.GetBuffer(), end, (int)bytes.Length - end);
 			bytes.SetLength(start);
 			bytes.Write(rest, 0, rest.Length);
 			return this;
 		}
 		internal string GetString() {
 			return PacketUtil.BytesToString(ToArray());
-		}
-		internal string ToText() {
-			return GetString();
 		}
 		internal void SetText(string text) {
 			Clear();
@@ -222,14 +180,8 @@ namespace App.Cryptography {
 	}
 
 	partial class ErrorCodeException {
-		public int GetCode() {
-			return GetErrorCode();
-		}
 		public string GetDescription() {
 			return Message;
-		}
-		public static string Describe(Exception ex) {
-			return MessageOf(ex);
 		}
 		/// <summary>The socket error code of ex (Windows numbering, such as 10061 for refused), else 0.</summary>
 		public static int GetSocketErrorCode(Exception ex) {
@@ -239,29 +191,11 @@ namespace App.Cryptography {
 	}
 
 	sealed partial class ConfigRequest {
-		internal bool NameIs(string name) {
-			return NameEquals(name);
-		}
 		internal string GetName() {
 			return Name;
 		}
-		internal bool IsQuery() {
-			return IsGetRequest();
-		}
-		internal bool GetBool() {
-			return ParseBool();
-		}
-		internal int GetInt() {
-			return ParseInt();
-		}
 		internal long GetLong() {
 			return long.Parse(GetValueText().Trim(), System.Globalization.CultureInfo.InvariantCulture);
-		}
-		internal string GetString() {
-			return GetValueText();
-		}
-		internal string GetRawValue() {
-			return GetValueText();
 		}
 	}
 
@@ -275,12 +209,6 @@ namespace App.Cryptography {
 		}
 		internal static string GetPlatformName() {
 			return Environment.OSVersion.VersionString;
-		}
-	}
-
-	sealed partial class PathTokenizer {
-		internal bool HasMore() {
-			return HasMoreTokens();
 		}
 	}
 

@@ -51,7 +51,7 @@ namespace App.Cryptography
 
         public string GetRemoteHost()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 // Once a socket exists, the actual endpoint is reported instead of the name that
                 // was set.
@@ -73,7 +73,7 @@ namespace App.Cryptography
 
         public void SetRemoteHost(string remoteHost)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null)
                 {
@@ -95,12 +95,12 @@ namespace App.Cryptography
                     {
                         Owner.ResetConnectPhase();
                         ThreadPool.QueueUserWorkItem(resolveRemoteCallback, remoteResolveToken);
-                        // The name is resolved on a pool thread while this thread pumps Owner.PumpEvents();
-                        // ResolveRemoteHost sets remoteAddress and pulses SharedLock. The loop ends only
+                        // The name is resolved on a pool thread while this thread pumps Owner.DoEvents();
+                        // ResolveRemoteHost sets remoteAddress and pulses SyncRoot. The loop ends only
                         // when an address is set, even if resolution fails.
                         while (remoteAddress == null)
                         {
-                            Owner.PumpEvents();
+                            Owner.DoEvents();
                         }
                     }
                     finally
@@ -125,7 +125,7 @@ namespace App.Cryptography
 
         public int GetRemotePort()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.RemoteEndPoint != null)
                 {
@@ -145,7 +145,7 @@ namespace App.Cryptography
 
         public string GetLocalHost()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.LocalEndPoint != null)
                 {
@@ -171,7 +171,7 @@ namespace App.Cryptography
 
         public void SetLocalHost(string localHost)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null)
                 {
@@ -197,7 +197,7 @@ namespace App.Cryptography
                         // local lookup returns with localAddress still null.
                         while (localAddress == null && ((ConnectionBase)Owner).LookupError == null)
                         {
-                            Owner.PumpEvents();
+                            Owner.DoEvents();
                         }
                     }
                     finally
@@ -210,7 +210,7 @@ namespace App.Cryptography
 
         public int GetLocalPort()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.LocalEndPoint != null)
                 {
@@ -230,7 +230,7 @@ namespace App.Cryptography
 
         public void SetRemotePort(int remotePort)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket == null)
                     this.remotePort = remotePort;
@@ -244,7 +244,7 @@ namespace App.Cryptography
 
         public void SetLocalPort(int localPort)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null)
                 {
@@ -288,7 +288,7 @@ namespace App.Cryptography
 
         public int GetReceiveBufferLength()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return receiveBuffer.Length;
             }
@@ -296,7 +296,7 @@ namespace App.Cryptography
 
         public void ResizeReceiveBuffer(int newSize)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 // The receive arrays are replaced here, so this is refused while connected to keep
                 // reads in flight off freed arrays.
@@ -317,7 +317,7 @@ namespace App.Cryptography
 
         public void SetReceiveBufferSize(int newSize)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.Connected)
                 {
@@ -338,7 +338,7 @@ namespace App.Cryptography
 
         public int GetReceiveBufferSize()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return receiveBufferSize;
             }
@@ -346,7 +346,7 @@ namespace App.Cryptography
 
         public void SetSendBufferSize(int newSize)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.Connected)
                 {
@@ -365,7 +365,7 @@ namespace App.Cryptography
 
         public int GetSendBufferSize()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return sendBufferSize;
             }
@@ -373,7 +373,7 @@ namespace App.Cryptography
 
         public void SetOutOfBandInline(bool inline)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (!HasSocket())
                 {
@@ -393,7 +393,7 @@ namespace App.Cryptography
 
         public bool GetOutOfBandInline()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (!HasSocket())
                 {
@@ -405,7 +405,7 @@ namespace App.Cryptography
 
         public void SetLingerEnabled(bool enabled)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.Connected)
                 {
@@ -444,7 +444,7 @@ namespace App.Cryptography
 
         public bool GetLingerEnabled()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return lingerEnabled;
             }
@@ -458,7 +458,7 @@ namespace App.Cryptography
 
         public int GetLingerTime()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return lingerTime;
             }
@@ -466,7 +466,7 @@ namespace App.Cryptography
 
         public void SetKeepAlive(bool keepAlive)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.Connected)
                 {
@@ -498,7 +498,7 @@ namespace App.Cryptography
 
         public bool GetKeepAlive()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return keepAliveEnabled;
             }
@@ -506,7 +506,7 @@ namespace App.Cryptography
 
         public void SetKeepAliveTime(int time)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 keepAliveTime = time;
                 // Setting a time above zero also turns keep-alive on; a zero keeps the current
@@ -517,7 +517,7 @@ namespace App.Cryptography
 
         public int GetKeepAliveTime()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return keepAliveTime;
             }
@@ -525,7 +525,7 @@ namespace App.Cryptography
 
         public void SetKeepAliveInterval(int time)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 keepAliveInterval = time;
                 SetKeepAlive(keepAliveTime > 0 || time > 0 || keepAliveEnabled);
@@ -534,7 +534,7 @@ namespace App.Cryptography
 
         public int GetKeepAliveInterval()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return keepAliveInterval;
             }
@@ -542,7 +542,7 @@ namespace App.Cryptography
 
         public void SetNoDelay(bool noDelay)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null && socket.Connected)
                 {
@@ -559,7 +559,7 @@ namespace App.Cryptography
 
         public bool GetNoDelay()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 return noDelay;
             }
@@ -567,7 +567,7 @@ namespace App.Cryptography
 
         public void SetBlocking(bool blocking)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (HasSocket())
                 {
@@ -580,7 +580,7 @@ namespace App.Cryptography
 
         public bool GetBlocking()
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (socket != null)
                 {
@@ -589,11 +589,6 @@ namespace App.Cryptography
 
                 return blockingMode;
             }
-        }
-
-        public bool IsConnected()
-        {
-            return IsSocketConnected();
         }
 
         public override void BeginReceive()
@@ -642,7 +637,7 @@ namespace App.Cryptography
                 {
                     // If the read cannot start but the connection still stands and bjf is set, r
                     // marks it for a later retry instead of closing.
-                    if (bjf && IsConnected())
+                    if (bjf && IsSocketConnected())
                     {
                         r = true;
                     }
@@ -678,11 +673,11 @@ namespace App.Cryptography
             try
             {
                 sending = true;
-                sendingThread = DictionaryUtil.O();
+                sendingThread = DictionaryUtil.CurrentThread();
                 Socket lastSocket = socket;
                 while (size > 0)
                 {
-                    lock (SharedLock)
+                    lock (SyncRoot)
                     {
                         // Waits for writability only in blocking mode and only while the same
                         // socket is in use; a pending error in pendingError or a socket swap ends the wait
@@ -699,7 +694,7 @@ namespace App.Cryptography
                             }
                             else
                             {
-                                Owner.PumpEvents();
+                                Owner.DoEvents();
                             }
                         }
                         if (pendingError != null)
@@ -729,7 +724,7 @@ namespace App.Cryptography
                         lastSendCount += bytes;
                         offset += bytes;
                         size -= bytes;
-                        lock (SharedLock)
+                        lock (SyncRoot)
                         {
                             lastSendTime = SystemClock.CurrentTimeMillis();
                             totalBytesSent += bytes;
@@ -749,7 +744,7 @@ namespace App.Cryptography
                         if (!(ex is SocketException) || ErrorCodeException.GetSocketErrorCode(ex) != 10035)
                         {
                             ErrorCodeException error = new ErrorCodeException(ex);
-                            lock (SharedLock)
+                            lock (SyncRoot)
                             {
                                 sending = false;
                                 if (socket != null && socket.Connected)
@@ -760,7 +755,7 @@ namespace App.Cryptography
                             }
                             throw error;
                         }
-                        lock (SharedLock)
+                        lock (SyncRoot)
                         {
                             // The state snapshot carries the current socket so PollWritable can
                             // stop if the connection is replaced while it waits.
@@ -777,7 +772,7 @@ namespace App.Cryptography
                             {
                                 try
                                 {
-                                    Owner.PumpEvents();
+                                    Owner.DoEvents();
                                 }
                                 catch (Exception e)
                                 {
@@ -865,7 +860,7 @@ namespace App.Cryptography
                         // The trial connect goes over IPv6; a null result falls back to resolving
                         // both hosts again with DictionaryUtil.ResolveAddress(..., false), and a failure there
                         // leaves the earlier addresses in place.
-                        socket = dualStackConnector.TryConnect(localPort, remotePort, SharesLocalPort());
+                        socket = dualStackConnector.TryConnect(localPort, remotePort, GetShareLocalPort());
                         if (socket == null)
                         {
                             Owner.NotifyProgress(3, "HappyEyeballs: Failed to connected to remote host with IPv6", "Info");
@@ -889,7 +884,7 @@ namespace App.Cryptography
                 {
                     socket = new Socket(remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 }
-                if (SharesLocalPort())
+                if (GetShareLocalPort())
                 {
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 }
@@ -911,7 +906,7 @@ namespace App.Cryptography
             // OnConnected clears pendingError once it has reported a failed connect, so the Happy Eyeballs
             // check below reads the error kept here.
             ErrorCodeException connectError = null;
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 // A connect queued for an earlier socket is dropped if the socket has since been
                 // replaced or closed.
@@ -1131,12 +1126,12 @@ namespace App.Cryptography
                         RecordCloseError(new ErrorCodeException(e));
                     }
                     // Waits only while a send is in flight on a different thread (sendingThread holds the
-                    // sending thread's id from DictionaryUtil.O()), so a send on the calling
+                    // sending thread's id from DictionaryUtil.CurrentThread()), so a send on the calling
                     // thread cannot deadlock the shutdown; the loop also stops once connectState leaves the
                     // 1 state set in OnConnected.
-                    while ((sendingThread != DictionaryUtil.O()) && sending && connectState != 0 && connectState != 2)
+                    while ((sendingThread != DictionaryUtil.CurrentThread()) && sending && connectState != 0 && connectState != 2)
                     {
-                        Owner.PumpEvents();
+                        Owner.DoEvents();
                     }
                     try
                     {
@@ -1163,7 +1158,7 @@ namespace App.Cryptography
 
         private void ResolveLocalHost(object state)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (state != localResolveToken)
                     return;
@@ -1187,14 +1182,14 @@ namespace App.Cryptography
                     ((ConnectionBase)Owner).LookupError = new ErrorCodeException(e);
                 }
                 localResolveToken = null;
-                // Pulses waiters on SharedLock so the thread pumping in SetLocalHost sees the result.
-                DictionaryUtil.J(SharedLock);
+                // Pulses waiters on SyncRoot so the thread pumping in SetLocalHost sees the result.
+                DictionaryUtil.PulseAll(SyncRoot);
             }
         }
 
         private void ResolveRemoteHost(object state)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 if (state != remoteResolveToken)
                     return;
@@ -1225,13 +1220,13 @@ namespace App.Cryptography
                 {
                     ((ConnectionBase)Owner).LookupError = new ErrorCodeException(e);
                 }
-                DictionaryUtil.J(SharedLock);
+                DictionaryUtil.PulseAll(SyncRoot);
             }
         }
 
         private void OnReceive(IAsyncResult state)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 try
                 {
@@ -1252,9 +1247,9 @@ namespace App.Cryptography
                 }
                 catch (Exception ex)
                 {
-                    // Abort and reset errors are dropped when IgnoresResetErrors() holds and no send is in
+                    // Abort and reset errors are dropped when GetIgnoreResetErrors() holds and no send is in
                     // progress, so a peer close is treated as a normal end; OnReceiveCompleted then gets 0 bytes.
-                    if (IgnoresResetErrors() && ex is SocketException)
+                    if (GetIgnoreResetErrors() && ex is SocketException)
                     {
                         switch (ErrorCodeException.GetSocketErrorCode(ex))
                         {
@@ -1279,7 +1274,7 @@ namespace App.Cryptography
 
         private void PollWritable(object state)
         {
-            lock (SharedLock)
+            lock (SyncRoot)
             {
                 ConnectionWaitState waitState = (ConnectionWaitState)state;
                 Object connection = waitState.Socket;
@@ -1291,10 +1286,10 @@ namespace App.Cryptography
                     }
                     try
                     {
-                        // Each pass polls for up to 1000 microseconds and then waits on SharedLock for 10
+                        // Each pass polls for up to 1000 microseconds and then waits on SyncRoot for 10
                         // ms, so the thread in SendData can run between polls.
                         writable = socket.Poll(1000, SelectMode.SelectWrite);
-                        DictionaryUtil.c(SharedLock, 10);
+                        DictionaryUtil.Wait(SyncRoot, 10);
                         if (!waitState.pollable)
                         {
                             Owner.WaitForTimeout(1);
@@ -1316,7 +1311,7 @@ namespace App.Cryptography
                 {
                     OnWritable();
                 }
-                DictionaryUtil.J(SharedLock);
+                DictionaryUtil.PulseAll(SyncRoot);
             }
         }
 
@@ -1324,7 +1319,7 @@ namespace App.Cryptography
         {
             try
             {
-                lock (SharedLock)
+                lock (SyncRoot)
                 {
                     connectPending = false;
                     if (socket != null && socket.Connected)
@@ -1370,7 +1365,7 @@ namespace App.Cryptography
                         ReportConnectFailure(pendingError);
                         pendingError = null;
                     }
-                    DictionaryUtil.J(SharedLock);
+                    DictionaryUtil.PulseAll(SyncRoot);
                 }
             }
             catch { }

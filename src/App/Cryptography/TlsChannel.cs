@@ -126,14 +126,14 @@ namespace App.Cryptography {
 			} catch (Exception ex) {
 				failure = LastError ?? new ErrorCodeException(ex, 273, "SSL handshake failed: " + ex.Message);
 			}
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				if (closing)
 					return;
 				SetLastError(failure);
 				if (failure == null)
 					connection.SetHandshakeComplete(true);
 				owner.OnSslHandshakeDone(failure);
-				DictionaryUtil.J(SharedLock);
+				DictionaryUtil.PulseAll(SyncRoot);
 			}
 			if (failure != null)
 				return;
@@ -141,7 +141,7 @@ namespace App.Cryptography {
 			try {
 				byte[] buffer = new byte[16384];
 				for (int count; (count = ssl.Read(buffer, 0, buffer.Length)) > 0;) {
-					lock (SharedLock) {
+					lock (SyncRoot) {
 						plaintext.Write(buffer, 0, count);
 					}
 					connection.OnChannelData();
@@ -149,7 +149,7 @@ namespace App.Cryptography {
 			} catch (Exception ex) {
 				readError = new ErrorCodeException(ex);
 			}
-			lock (SharedLock) {
+			lock (SyncRoot) {
 				InputClosed = true;
 				if (!closing)
 					connection.OnChannelClosed(readError);
@@ -162,8 +162,8 @@ namespace App.Cryptography {
 			if (certificate == null)
 				return false;
 			bool[] accept = { errors == SslPolicyErrors.None };
-			lock (SharedLock)
-				owner.OnCertificate(certificate.GetRawCertData(), certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
+			lock (SyncRoot)
+				owner.ValidateServerCertificate(certificate.GetRawCertData(), certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
 			if (!accept[0])
 				SetLastError(new ErrorCodeException(270, "Could not authenticate the server certificate: " + errors + "."));
 			return accept[0];
@@ -201,10 +201,10 @@ namespace App.Cryptography {
 		}
 		/// <summary>Waits for the TLS layer's task with the shared lock released, as the task sends through the owner, which takes that lock.</summary>
 		bool Await(Task task, int milliseconds) {
-			long end = SystemClock.Now() + milliseconds;
-			lock (SharedLock)
-				while (!task.IsCompleted && (milliseconds < 0 || SystemClock.Now() < end))
-					Monitor.Wait(SharedLock, 10);
+			long end = SystemClock.CurrentTimeMillis() + milliseconds;
+			lock (SyncRoot)
+				while (!task.IsCompleted && (milliseconds < 0 || SystemClock.CurrentTimeMillis() < end))
+					Monitor.Wait(SyncRoot, 10);
 			return task.IsCompleted && !task.IsFaulted && !task.IsCanceled;
 		}
 		/// <summary>Stops the channel; graceful first sends the TLS close alert.</summary>
@@ -257,7 +257,7 @@ namespace App.Cryptography {
 			public override void Write(byte[] buffer, int offset, int count) {
 				if (ended)
 					throw new IOException("The connection is closed.");
-				connection.SendRaw(PacketUtil.CopyRange(buffer, offset, count));
+				connection.SendRaw(PacketUtil.SubArray(buffer, offset, count));
 			}
 			public override void Flush() {
 			}

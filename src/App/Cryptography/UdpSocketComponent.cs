@@ -343,7 +343,7 @@ namespace App.Cryptography
 				}
 				else
 				{
-					SetLocalHost(configProp.GetValueText());
+					SetLocalHostInternal(configProp.GetValueText());
 					result = "";
 				}
 			}
@@ -421,7 +421,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					CloseSocket();
@@ -530,7 +530,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				base.ResetConnection();
 				CloseSocket();
 			}
@@ -562,7 +562,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (activate)
 				{
 					if (IsActive())
@@ -597,7 +597,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				result = active;
 			}
 			finally
@@ -850,15 +850,15 @@ namespace App.Cryptography
 					{
 						if (remoteHost.Equals("127.0.0.1") || remoteHost.Equals("localhost"))
 						{
-							SetLocalHost("127.0.0.1");
+							SetLocalHostInternal("127.0.0.1");
 						}
 						else if (useIPv6 && (remoteHost.Equals("::1") || remoteHost.Equals("0:0:0:0:0:0:0:1")))
 						{
-							SetLocalHost("::1");
+							SetLocalHostInternal("::1");
 						}
 						else
 						{
-							SetLocalHost(GetLocalHostName());
+							SetLocalHostInternal(GetLocalHostName());
 						}
 					}
 					if (LocalAddress == null)
@@ -934,7 +934,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					throw new ErrorCodeException(117, "Cannot change the property while control is Active.");
@@ -963,7 +963,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					throw new ErrorCodeException(112, "Cannot change the MaxPacketSize while control is Active.");
@@ -994,7 +994,7 @@ namespace App.Cryptography
 				object lockObject = null;
 				try
 				{
-					Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+					Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 					if (!readyToSend)
 					{
 						throw new ErrorCodeException(135, "Operation would block.");
@@ -1054,7 +1054,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (socket == ActiveSocket)
 				{
 					readyToSend = true;
@@ -1065,7 +1065,7 @@ namespace App.Cryptography
 					catch
 					{
 					}
-					DictionaryUtil.J(SharedLock);
+					DictionaryUtil.PulseAll(SyncRoot);
 				}
 			}
 			finally
@@ -1117,7 +1117,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					try
@@ -1157,7 +1157,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					try
@@ -1191,19 +1191,13 @@ namespace App.Cryptography
 		}
 
 
-		internal void SetLocalHost(string host)
-		{
-			SetLocalHostInternal(host);
-		}
-
-
 		internal void SetLocalHostInternal(string host)
 		{
 			bool lockTaken = false;
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					throw new ErrorCodeException(107, "Cannot change the LocalHost while control is Active.");
@@ -1248,7 +1242,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (resolveRequestId.Equals(asyncResult.AsyncState))
 				{
 					try
@@ -1260,7 +1254,7 @@ namespace App.Cryptography
 					{
 						base.LookupError = new ErrorCodeException(ex);
 					}
-					DictionaryUtil.J(SharedLock);
+					DictionaryUtil.PulseAll(SyncRoot);
 				}
 			}
 			finally
@@ -1299,7 +1293,7 @@ namespace App.Cryptography
 			string result;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active && ActiveSocket != null)
 				{
 					result = ((IPEndPoint)ActiveSocket.LocalEndPoint).Address.ToString();
@@ -1326,7 +1320,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					throw new ErrorCodeException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
@@ -1351,7 +1345,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active)
 				{
 					result = ((IPEndPoint)ActiveSocket.LocalEndPoint).Port;
@@ -1399,7 +1393,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active && connectOnBind)
 				{
 					throw new ErrorCodeException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
@@ -1469,7 +1463,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (resolveRequestId.Equals(asyncResult.AsyncState))
 				{
 					try
@@ -1481,7 +1475,7 @@ namespace App.Cryptography
 					{
 						base.LookupError = new ErrorCodeException(ex);
 					}
-					DictionaryUtil.J(SharedLock);
+					DictionaryUtil.PulseAll(SyncRoot);
 				}
 			}
 			finally
@@ -1544,7 +1538,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (active && connectOnBind)
 				{
 					throw new ErrorCodeException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
@@ -1586,9 +1580,9 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				eventsEnabled = enabled;
-				DictionaryUtil.J(SharedLock);
+				DictionaryUtil.PulseAll(SyncRoot);
 			}
 			finally
 			{
@@ -1597,12 +1591,6 @@ namespace App.Cryptography
 					Monitor.Exit(lockObject);
 				}
 			}
-		}
-
-
-		public virtual bool IsEventsEnabled()
-		{
-			return GetEventsEnabled();
 		}
 
 
@@ -1652,7 +1640,7 @@ namespace App.Cryptography
 			object lockObject = null;
 			try
 			{
-				Monitor.Enter(lockObject = SharedLock, ref lockTaken);
+				Monitor.Enter(lockObject = SyncRoot, ref lockTaken);
 				if (asyncResult.AsyncState != ActiveSocket)
 				{
 					return;
@@ -1673,7 +1661,7 @@ namespace App.Cryptography
 					}
 					while (!eventsEnabled)
 					{
-						DictionaryUtil.c(SharedLock, 100);
+						DictionaryUtil.Wait(SyncRoot, 100);
 						if (asyncResult.AsyncState != ActiveSocket)
 						{
 							return;
@@ -1702,10 +1690,10 @@ namespace App.Cryptography
 							case 10038:
 								break;
 							case 10054:
-								RaiseError(errorCode, "Destination unreachable (service unavailable?).");
+								OnError(errorCode, "Destination unreachable (service unavailable?).");
 								break;
 							default:
-								RaiseError(errorCode, "Winsock error in recv(): " + innerException.Message);
+								OnError(errorCode, "Winsock error in recv(): " + innerException.Message);
 								break;
 						}
 					}
@@ -1719,12 +1707,6 @@ namespace App.Cryptography
 					Monitor.Exit(lockObject);
 				}
 			}
-		}
-
-
-		public virtual void RaiseError(int code, string message)
-		{
-			OnError(code, message);
 		}
 
 

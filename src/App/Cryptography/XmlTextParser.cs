@@ -334,9 +334,6 @@ namespace App.Cryptography {
 		public void FinishParsing() {
 			CompleteDocument(true);
 		}
-		public void WriteText(string text) {
-			this.AppendText(text);
-		}
 		/// <summary>
 		/// Sniffs the encoding from the first bytes. A UTF-8, UTF-32 or UTF-16 byte order mark is
 		/// checked first; otherwise the encoding comes from how "&lt;?" is laid out in the first
@@ -347,14 +344,14 @@ namespace App.Cryptography {
 			detectedEncoding="";
 			bool hasTwoByteMark=false;
 			GrowableByteBuffer header=new GrowableByteBuffer();
-			int first=source.ReadNext()&255;
-			int second=source.ReadNext()&255;
-			int third=source.ReadNext()&255;
+			int first=source.ReadByte()&255;
+			int second=source.ReadByte()&255;
+			int third=source.ReadByte()&255;
 			// With a three-byte UTF-8 mark the fourth byte is never read, and nothing is fed here.
 			if(first==0xEF&&second==0xBB&&third==0xBF)
 				detectedEncoding="UTF-8";
 			else {
-				int fourth=source.ReadNext()&255;
+				int fourth=source.ReadByte()&255;
 				if(first==0x00&&second==0x00&&third==0xFE&&fourth==0xFF)
 					detectedEncoding="UTF-32BE";
 				else if(first==0xFF&&second==0xFE&&third==0x00&&fourth==0x00)
@@ -385,14 +382,14 @@ namespace App.Cryptography {
 				}
 				byte current=0;
 				do {
-					current=(byte)(source.ReadNext()&255);
+					current=(byte)(source.ReadByte()&255);
 					header.AppendByte(current);
 				} while(current!=62&&source.Available()>0);
-				string declaration=PacketUtil.DecodeString(header.GetBytes(), detectedEncoding);
+				string declaration=PacketUtil.DecodeString(header.ToArray(), detectedEncoding);
 				// A multi-byte encoding may need more bytes before the decoded text ends in '>'.
 				while(!declaration.EndsWith(">", System.StringComparison.Ordinal)&&source.Available()>0) {
-					header.AppendByte((byte)(source.ReadNext()&255));
-					declaration=PacketUtil.DecodeString(header.GetBytes(), detectedEncoding);
+					header.AppendByte((byte)(source.ReadByte()&255));
+					declaration=PacketUtil.DecodeString(header.ToArray(), detectedEncoding);
 				}
 				this.AppendText(declaration);
 			}
@@ -440,17 +437,11 @@ namespace App.Cryptography {
 				// The byte source is closed directly only when no reader took ownership of it.
 				if(reader==null&&source!=null) {
 					try {
-						source.CloseSource();
+						source.Dispose();
 					} catch(System.Exception) {
 					}
 				}
 			}
-		}
-		public void Reset() {
-			ResetParser();
-		}
-		public bool PathExists(string path) {
-			return NodeExists(path);
 		}
 		public void SetCaptureText(bool value) {
 			cacheContent=value;
@@ -529,7 +520,7 @@ namespace App.Cryptography {
 			currentPath="";
 			lastResolvedPath="";
 			lastResolvedNode=null;
-			WriteText("");
+			AppendText("");
 			markupFound=false;
 		}
 		/// <summary>
@@ -559,10 +550,7 @@ namespace App.Cryptography {
 		public string GetCurrentValue() {
 			if(CurrentNode==null||!cacheContent)
 				return"";
-			return this.GetSlice(CurrentNode.ContentStart, CurrentNode.ContentEnd);
-		}
-		public string GetSlice(int start, int end) {
-			return InputBuffer.ToString(start, end-start);
+			return this.GetBufferRange(CurrentNode.ContentStart, CurrentNode.ContentEnd);
 		}
 		public string GetCurrentNodeText() {
 			if(CurrentNode==null)
@@ -879,7 +867,7 @@ namespace App.Cryptography {
 									allWhitespace=false;
 							}
 							if(allWhitespace) {
-								string content=this.GetSlice(CurrentNode.ContentStart, CurrentNode.ContentEnd);
+								string content=this.GetBufferRange(CurrentNode.ContentStart, CurrentNode.ContentEnd);
 								CurrentNode.SetText(content);
 							}
 						}

@@ -64,9 +64,6 @@ namespace App.Cryptography {
 		internal void AppendByte(byte value) {
 			bytes.WriteByte(value);
 		}
-		internal byte[] GetBytes() {
-			return bytes.ToArray();
-		}
 	}
 	/// <summary>Java-style tokenizer: splits text at any of the delimiter characters, skipping empty pieces.</summary>
 	sealed partial class PathTokenizer {
