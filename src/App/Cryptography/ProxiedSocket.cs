@@ -229,16 +229,13 @@ namespace App.Cryptography {
 			sslStartMode = 3;
 			eventRouter = new EventRouter(this);
 			socket = new TcpConnection(this, acceptedSocket, context);
-			bool flag;
-			flag = acceptedSocket == null;
-			if (!(flag)) {
+			if (acceptedSocket != null) {
 				remoteHost = DictionaryUtil.GetRemoteHost(acceptedSocket);
 				remotePort = DictionaryUtil.GetRemotePort(acceptedSocket);
 			}
 			// ExtendedProtection defaults to on only for Windows NT versions above 6.0, that is
 			// 6.1 or any major version above 6. ResetFlowState sets it back to false.
-			flag = System.Environment.OSVersion.Platform != System.PlatformID.Win32NT || System.Environment.OSVersion.Version.Major <= 6 && (System.Environment.OSVersion.Version.Major != 6 || !(System.Environment.OSVersion.Version.Minor > 0));
-			if (!(flag)) {
+			if (!(System.Environment.OSVersion.Platform != System.PlatformID.Win32NT || System.Environment.OSVersion.Version.Major <= 6 && (System.Environment.OSVersion.Version.Major != 6 || !(System.Environment.OSVersion.Version.Minor > 0)))) {
 				extendedProtection = true;
 			}
 		}
@@ -358,13 +355,10 @@ namespace App.Cryptography {
 		/// its interface is implemented.
 		/// </summary>
 		public virtual void SetEventTarget(object target) {
-			bool flag;
-			flag = !(target is IConnectionListener);
-			if (!(flag)) {
+			if (target is IConnectionListener) {
 				listener = (IConnectionListener) target;
 			}
-			flag = !(target is IConnectionSink);
-			if (!(flag)) {
+			if (target is IConnectionSink) {
 				sink = (IConnectionSink) target;
 			}
 		}
@@ -379,9 +373,7 @@ namespace App.Cryptography {
 		/// socket and the last replaced TLS session are disposed on every path.
 		/// </summary>
 		public override void ReleaseReferences(bool disposing) {
-			bool flag;
-			flag = !disposing || ((ConnectionBase) this).IsDisposed;
-			if (!(flag)) {
+			if (disposing && !(((ConnectionBase) this).IsDisposed)) {
 				try {
 					ConnectCore(false, false);
 				} catch (System.Exception) {
@@ -389,13 +381,11 @@ namespace App.Cryptography {
 				eventRouter = null;
 			}
 
-			flag = socket == null || !(socket is System.IDisposable);
-			if (!(flag)) {
+			if (socket != null && socket is System.IDisposable) {
 				((System.IDisposable) socket).Dispose();
 			}
 
-			flag = !(previousSession is System.IDisposable);
-			if (!(flag)) {
+			if (previousSession is System.IDisposable) {
 				((System.IDisposable) previousSession).Dispose();
 			}
 
@@ -434,11 +424,8 @@ namespace App.Cryptography {
 			TcpConnection tcp;
 			System.Collections.Hashtable sslInfo;
 			string result;
-			bool flag;
-			flag = !setting.NameEquals("Domain");
-			if (!(flag)) {
-				flag = !setting.IsGetRequest();
-				if (!(flag)) {
+			if (setting.NameEquals("Domain")) {
+				if (setting.IsGetRequest()) {
 					result = domain;
 					goto L_1;
 				}
@@ -446,10 +433,8 @@ namespace App.Cryptography {
 				domain = setting.GetValueText();
 			} else {
 
-				flag = !setting.NameEquals("ShareLocalPort");
-				if (!(flag)) {
-					flag = !setting.IsGetRequest();
-					if (!(flag)) {
+				if (setting.NameEquals("ShareLocalPort")) {
+					if (setting.IsGetRequest()) {
 						result = string.Concat(socket.GetShareLocalPort());
 						goto L_1;
 					}
@@ -457,10 +442,8 @@ namespace App.Cryptography {
 					socket.SetShareLocalPort(setting.ParseBool());
 				} else {
 
-					flag = !setting.NameEquals("LocalHost");
-					if (!(flag)) {
-						flag = !setting.IsGetRequest();
-						if (!(flag)) {
+					if (setting.NameEquals("LocalHost")) {
+						if (setting.IsGetRequest()) {
 							result = GetLocalHost();
 							goto L_1;
 						}
@@ -468,10 +451,8 @@ namespace App.Cryptography {
 						SetLocalHost(setting.GetValueText());
 					} else {
 
-						flag = !setting.NameEquals("LocalPort");
-						if (!(flag)) {
-							flag = !setting.IsGetRequest();
-							if (!(flag)) {
+						if (setting.NameEquals("LocalPort")) {
+							if (setting.IsGetRequest()) {
 								result = string.Concat(GetLocalPort());
 								goto L_1;
 							}
@@ -479,10 +460,8 @@ namespace App.Cryptography {
 							SetLocalPort(setting.ParseInt());
 						} else {
 
-							flag = !setting.NameEquals("FirewallData");
-							if (!(flag)) {
-								flag = !setting.IsGetRequest();
-								if (!(flag)) {
+							if (setting.NameEquals("FirewallData")) {
+								if (setting.IsGetRequest()) {
 									result = PacketUtil.BytesToString(GetConnectPayload());
 									goto L_1;
 								}
@@ -490,10 +469,8 @@ namespace App.Cryptography {
 								SetConnectPayloadBytes(PacketUtil.ToBytes(setting.GetValueText()));
 							} else {
 
-								flag = !setting.NameEquals("FirewallListener");
-								if (!(flag)) {
-									flag = !setting.IsGetRequest();
-									if (!(flag)) {
+								if (setting.NameEquals("FirewallListener")) {
+									if (setting.IsGetRequest()) {
 										result = string.Concat(GetUseSocksBind());
 										goto L_1;
 									}
@@ -501,10 +478,8 @@ namespace App.Cryptography {
 									SetUseSocksBind(setting.ParseBool());
 								} else {
 
-									flag = !setting.NameEquals("SingleLineMode");
-									if (!(flag)) {
-										flag = !setting.IsGetRequest();
-										if (!(flag)) {
+									if (setting.NameEquals("SingleLineMode")) {
+										if (setting.IsGetRequest()) {
 											result = string.Concat(GetSingleLineMode());
 											goto L_1;
 										}
@@ -512,10 +487,8 @@ namespace App.Cryptography {
 										SetSingleLineMode(setting.ParseBool());
 									} else {
 
-										flag = !setting.NameEquals("TcpNoDelay");
-										if (!(flag)) {
-											flag = !setting.IsGetRequest();
-											if (!(flag)) {
+										if (setting.NameEquals("TcpNoDelay")) {
+											if (setting.IsGetRequest()) {
 												result = string.Concat(GetTcpNoDelay());
 												goto L_1;
 											}
@@ -523,10 +496,8 @@ namespace App.Cryptography {
 											SetTcpNoDelay(setting.ParseBool());
 										} else {
 
-											flag = !setting.NameEquals("InBufferSize");
-											if (!(flag)) {
-												flag = !setting.IsGetRequest();
-												if (!(flag)) {
+											if (setting.NameEquals("InBufferSize")) {
+												if (setting.IsGetRequest()) {
 													result = string.Concat(GetInBufferSize());
 													goto L_1;
 												}
@@ -534,10 +505,8 @@ namespace App.Cryptography {
 												SetInBufferSize(setting.ParseInt());
 											} else {
 
-												flag = !setting.NameEquals("OutBufferSize");
-												if (!(flag)) {
-													flag = !setting.IsGetRequest();
-													if (!(flag)) {
+												if (setting.NameEquals("OutBufferSize")) {
+													if (setting.IsGetRequest()) {
 														result = string.Concat(GetOutBufferSize());
 														goto L_1;
 													}
@@ -545,10 +514,8 @@ namespace App.Cryptography {
 													SetOutBufferSize(setting.ParseInt());
 												} else {
 
-													flag = !setting.NameEquals("MaxLineLength");
-													if (!(flag)) {
-														flag = !setting.IsGetRequest();
-														if (!(flag)) {
+													if (setting.NameEquals("MaxLineLength")) {
+														if (setting.IsGetRequest()) {
 															result = string.Concat(GetMaxLineLength());
 															goto L_1;
 														}
@@ -556,10 +523,8 @@ namespace App.Cryptography {
 														SetMaxLineLength(setting.ParseInt());
 													} else {
 
-														flag = !setting.NameEquals("UseHTTPPolicyFileMethod");
-														if (!(flag)) {
-															flag = !setting.IsGetRequest();
-															if (!(flag)) {
+														if (setting.NameEquals("UseHTTPPolicyFileMethod")) {
+															if (setting.IsGetRequest()) {
 																result = string.Concat(GetUseHttpPolicyFile());
 																goto L_1;
 															}
@@ -568,10 +533,8 @@ namespace App.Cryptography {
 														} else {
 
 															// Both names address the same flag.
-															flag = !setting.NameEquals("hf13FireConnectionStatusFromMainThread") && !setting.NameEquals("SynchronizeConnectionStatusEvent");
-															if (!(flag)) {
-																flag = !setting.IsGetRequest();
-																if (!(flag)) {
+															if (setting.NameEquals("hf13FireConnectionStatusFromMainThread") || setting.NameEquals("SynchronizeConnectionStatusEvent")) {
+																if (setting.IsGetRequest()) {
 																	result = string.Concat(syncStatusEvents);
 																	goto L_1;
 																}
@@ -579,10 +542,8 @@ namespace App.Cryptography {
 																syncStatusEvents = setting.ParseBool();
 															} else {
 
-																flag = !setting.NameEquals("HF12FireFromMasterThread");
-																if (!(flag)) {
-																	flag = !setting.IsGetRequest();
-																	if (!(flag)) {
+																if (setting.NameEquals("HF12FireFromMasterThread")) {
+																	if (setting.IsGetRequest()) {
 																		result = string.Concat(GetFireFromMainThread());
 																		goto L_1;
 																	}
@@ -590,10 +551,8 @@ namespace App.Cryptography {
 																	SetFireFromMainThread(setting.ParseBool());
 																} else {
 
-																	flag = !setting.NameEquals("UseIPv6");
-																	if (!(flag)) {
-																		flag = !setting.IsGetRequest();
-																		if (!(flag)) {
+																	if (setting.NameEquals("UseIPv6")) {
+																		if (setting.IsGetRequest()) {
 																			result = string.Concat(GetUseIPv6());
 																			goto L_1;
 																		}
@@ -601,8 +560,7 @@ namespace App.Cryptography {
 																		// A value of "2" or "3" goes to SetIPVersion.
 																		// Any other value is read as a boolean for
 																		// SetUseIPv6. A query always returns GetUseIPv6.
-																		flag = !setting.GetValueText().Trim().Equals(string.Concat(2)) && !setting.GetValueText().Trim().Equals(string.Concat(3));
-																		if (!(flag)) {
+																		if (setting.GetValueText().Trim().Equals(string.Concat(2)) || setting.GetValueText().Trim().Equals(string.Concat(3))) {
 																			SetIPVersion(setting.ParseInt());
 																		} else {
 
@@ -610,10 +568,8 @@ namespace App.Cryptography {
 																		}
 																	} else {
 
-																		flag = !setting.NameEquals("MaxTransferRate");
-																		if (!(flag)) {
-																			flag = !setting.IsGetRequest();
-																			if (!(flag)) {
+																		if (setting.NameEquals("MaxTransferRate")) {
+																			if (setting.IsGetRequest()) {
 																				result = string.Concat(GetMaxTransferRate());
 																				goto L_1;
 																			}
@@ -621,10 +577,8 @@ namespace App.Cryptography {
 																			SetMaxTransferRate(setting.GetLong());
 																		} else {
 
-																			flag = !setting.NameEquals("RaiseProxyReadErrors");
-																			if (!(flag)) {
-																				flag = !setting.IsGetRequest();
-																				if (!(flag)) {
+																			if (setting.NameEquals("RaiseProxyReadErrors")) {
+																				if (setting.IsGetRequest()) {
 																					result = string.Concat(raiseProxyReadErrors);
 																					goto L_1;
 																				}
@@ -632,13 +586,11 @@ namespace App.Cryptography {
 																				raiseProxyReadErrors = setting.ParseBool();
 																			} else {
 
-																				flag = !setting.NameEquals("RecvBufferSize");
-																				if (!(flag)) {
+																				if (setting.NameEquals("RecvBufferSize")) {
 																					// RecvBufferSize assumes the socket is a
 																					// TcpConnection.
 																					tcp = (TcpConnection) socket;
-																					flag = !setting.IsGetRequest();
-																					if (!(flag)) {
+																					if (setting.IsGetRequest()) {
 																						result = string.Concat(tcp.GetReceiveBufferLength());
 																						goto L_1;
 																					}
@@ -646,10 +598,8 @@ namespace App.Cryptography {
 																					tcp.ResizeReceiveBuffer(setting.ParseInt());
 																				} else {
 
-																					flag = !setting.NameEquals("IgnoreResetErrors");
-																					if (!(flag)) {
-																						flag = !setting.IsGetRequest();
-																						if (!(flag)) {
+																					if (setting.NameEquals("IgnoreResetErrors")) {
+																						if (setting.IsGetRequest()) {
 																							result = string.Concat(socket.GetIgnoreResetErrors());
 																							goto L_1;
 																						}
@@ -657,10 +607,8 @@ namespace App.Cryptography {
 																						socket.SetIgnoreResetErrors(setting.ParseBool());
 																					} else {
 
-																						flag = !setting.NameEquals("MustUseThreadPool");
-																						if (!(flag)) {
-																							flag = !setting.IsGetRequest();
-																							if (!(flag)) {
+																						if (setting.NameEquals("MustUseThreadPool")) {
+																							if (setting.IsGetRequest()) {
 																								result = string.Concat(socket.GetMustUseThreadPool());
 																								goto L_1;
 																							}
@@ -668,10 +616,8 @@ namespace App.Cryptography {
 																							socket.SetMustUseThreadPool(setting.ParseBool());
 																						} else {
 
-																							flag = !setting.NameEquals("Blocking");
-																							if (!(flag)) {
-																								flag = !setting.IsGetRequest();
-																								if (!(flag)) {
+																							if (setting.NameEquals("Blocking")) {
+																								if (setting.IsGetRequest()) {
 																									result = string.Concat(socket.GetBlocking());
 																									goto L_1;
 																								}
@@ -679,10 +625,8 @@ namespace App.Cryptography {
 																								socket.SetBlocking(setting.ParseBool());
 																							} else {
 
-																								flag = !setting.NameEquals("ForceDisconnectOnSSLExpiredContext");
-																								if (!(flag)) {
-																									flag = !setting.IsGetRequest();
-																									if (!(flag)) {
+																								if (setting.NameEquals("ForceDisconnectOnSSLExpiredContext")) {
+																									if (setting.IsGetRequest()) {
 																										result = string.Concat(GetForceDisconnectOnSslExpired());
 																										goto L_1;
 																									}
@@ -690,10 +634,8 @@ namespace App.Cryptography {
 																									SetForceDisconnectOnSslExpired(setting.ParseBool());
 																								} else {
 
-																									flag = !setting.NameEquals("CertChainFlags");
-																									if (!(flag)) {
-																										flag = !setting.IsGetRequest();
-																										if (!(flag)) {
+																									if (setting.NameEquals("CertChainFlags")) {
+																										if (setting.IsGetRequest()) {
 																											result = string.Concat(certChainFlags);
 																											goto L_1;
 																										}
@@ -701,10 +643,8 @@ namespace App.Cryptography {
 																										certChainFlags = setting.ParseInt();
 																									} else {
 
-																										flag = !setting.NameEquals("GracefullyShutDownSSL");
-																										if (!(flag)) {
-																											flag = !setting.IsGetRequest();
-																											if (!(flag)) {
+																										if (setting.NameEquals("GracefullyShutDownSSL")) {
+																											if (setting.IsGetRequest()) {
 																												result = string.Concat(socket.GetGracefulSslShutdown());
 																												goto L_1;
 																											}
@@ -712,10 +652,8 @@ namespace App.Cryptography {
 																											socket.SetGracefulSslShutdown(setting.ParseBool());
 																										} else {
 
-																											flag = !setting.NameEquals("SSLAlgorithmList");
-																											if (!(flag)) {
-																												flag = !setting.IsGetRequest();
-																												if (!(flag)) {
+																											if (setting.NameEquals("SSLAlgorithmList")) {
+																												if (setting.IsGetRequest()) {
 																													result = GetSslAlgorithms();
 																													goto L_1;
 																												}
@@ -723,10 +661,8 @@ namespace App.Cryptography {
 																												SetSslAlgorithms(setting.GetValueText());
 																											} else {
 
-																												flag = !setting.NameEquals("SSLSecurityFlags");
-																												if (!(flag)) {
-																													flag = !setting.IsGetRequest();
-																													if (!(flag)) {
+																												if (setting.NameEquals("SSLSecurityFlags")) {
+																													if (setting.IsGetRequest()) {
 																														result = string.Concat(GetSecurityFlags());
 																														goto L_1;
 																													}
@@ -736,16 +672,13 @@ namespace App.Cryptography {
 
 																													// Query only. With no authenticator yet the answer
 																													// is "".
-																													flag = !setting.NameEquals("CurrentNTLMUser") || !setting.IsGetRequest();
-																													if (!(flag)) {
+																													if (setting.NameEquals("CurrentNTLMUser") && setting.IsGetRequest()) {
 																														result = ntlm == null ? "" : ntlm.GetSystemUserName();
 																														goto L_1;
 																													}
 
-																													flag = !setting.NameEquals("TLS12SignatureAlgorithms");
-																													if (!(flag)) {
-																														flag = !setting.IsGetRequest();
-																														if (!(flag)) {
+																													if (setting.NameEquals("TLS12SignatureAlgorithms")) {
+																														if (setting.IsGetRequest()) {
 																															result = tls12SignatureAlgorithms;
 																															goto L_1;
 																														}
@@ -753,10 +686,8 @@ namespace App.Cryptography {
 																														tls12SignatureAlgorithms = TlsConnection.ValidateTls12SignatureAlgorithms(setting.GetValueText());
 																													} else {
 
-																														flag = !setting.NameEquals("ALPNExtension");
-																														if (!(flag)) {
-																															flag = !setting.IsGetRequest();
-																															if (!(flag)) {
+																														if (setting.NameEquals("ALPNExtension")) {
+																															if (setting.IsGetRequest()) {
 																																result = alpnProtocols;
 																																goto L_1;
 																															}
@@ -764,10 +695,8 @@ namespace App.Cryptography {
 																															alpnProtocols = setting.GetValueText();
 																														} else {
 
-																															flag = !setting.NameEquals("SSLExtensions");
-																															if (!(flag)) {
-																																flag = !setting.IsGetRequest();
-																																if (!(flag)) {
+																															if (setting.NameEquals("SSLExtensions")) {
+																																if (setting.IsGetRequest()) {
 																																	result = PacketUtil.ToHex(sslExtensions) ?? "";
 																																	goto L_1;
 																																}
@@ -775,10 +704,8 @@ namespace App.Cryptography {
 																																sslExtensions = PacketUtil.FromHex(setting.GetValueText());
 																															} else {
 
-																																flag = !setting.NameEquals("AllowWeakDHKeys");
-																																if (!(flag)) {
-																																	flag = !setting.IsGetRequest();
-																																	if (!(flag)) {
+																																if (setting.NameEquals("AllowWeakDHKeys")) {
+																																	if (setting.IsGetRequest()) {
 																																		result = string.Concat(allowWeakDhKeys);
 																																		goto L_1;
 																																	}
@@ -786,10 +713,8 @@ namespace App.Cryptography {
 																																	allowWeakDhKeys = setting.ParseBool();
 																																} else {
 
-																																	flag = !setting.NameEquals("SSLIncludeCertChain");
-																																	if (!(flag)) {
-																																		flag = !setting.IsGetRequest();
-																																		if (!(flag)) {
+																																	if (setting.NameEquals("SSLIncludeCertChain")) {
+																																		if (setting.IsGetRequest()) {
 																																			result = string.Concat(GetIncludeCertChain());
 																																			goto L_1;
 																																		}
@@ -797,10 +722,8 @@ namespace App.Cryptography {
 																																		SetIncludeCertChain(setting.ParseBool());
 																																	} else {
 
-																																		flag = !setting.NameEquals("SSLEnabledCipherSuites");
-																																		if (!(flag)) {
-																																			flag = !setting.IsGetRequest();
-																																			if (!(flag)) {
+																																		if (setting.NameEquals("SSLEnabledCipherSuites")) {
+																																			if (setting.IsGetRequest()) {
 																																				result = GetSslAlgorithms();
 																																				goto L_1;
 																																			}
@@ -808,10 +731,8 @@ namespace App.Cryptography {
 																																			SetSslAlgorithms(setting.GetValueText());
 																																		} else {
 
-																																			flag = !setting.NameEquals("ReuseSSLSession");
-																																			if (!(flag)) {
-																																				flag = !setting.IsGetRequest();
-																																				if (!(flag)) {
+																																			if (setting.NameEquals("ReuseSSLSession")) {
+																																				if (setting.IsGetRequest()) {
 																																					result = string.Concat(GetReuseSslSession());
 																																					goto L_1;
 																																				}
@@ -819,10 +740,8 @@ namespace App.Cryptography {
 																																				SetReuseSslSession(setting.ParseBool());
 																																			} else {
 
-																																				flag = !setting.NameEquals("SSLProvider");
-																																				if (!(flag)) {
-																																					flag = !setting.IsGetRequest();
-																																					if (!(flag)) {
+																																				if (setting.NameEquals("SSLProvider")) {
+																																					if (setting.IsGetRequest()) {
 																																						result = GetSslProviderLabel() ?? "";
 																																						goto L_1;
 																																					}
@@ -830,10 +749,8 @@ namespace App.Cryptography {
 																																					SetSslProviderByName(setting.GetValueText());
 																																				} else {
 
-																																					flag = !setting.NameEquals("SSLCipherStrength");
-																																					if (!(flag)) {
-																																						flag = !setting.IsGetRequest();
-																																						if (!(flag)) {
+																																					if (setting.NameEquals("SSLCipherStrength")) {
+																																						if (setting.IsGetRequest()) {
 																																							result = string.Concat(GetCipherStrength());
 																																							goto L_1;
 																																						}
@@ -841,10 +758,8 @@ namespace App.Cryptography {
 																																						SetCipherStrength(setting.ParseInt());
 																																					} else {
 
-																																						flag = !setting.NameEquals("SSLEnabledProtocols");
-																																						if (!(flag)) {
-																																							flag = !setting.IsGetRequest();
-																																							if (!(flag)) {
+																																						if (setting.NameEquals("SSLEnabledProtocols")) {
+																																							if (setting.IsGetRequest()) {
 																																								result = string.Concat(GetSslEnabledProtocols());
 																																								goto L_1;
 																																							}
@@ -852,10 +767,8 @@ namespace App.Cryptography {
 																																							SetSslEnabledProtocols(setting.ParseInt());
 																																						} else {
 
-																																							flag = !setting.NameEquals("SSLClientMode");
-																																							if (!(flag)) {
-																																								flag = !setting.IsGetRequest();
-																																								if (!(flag)) {
+																																							if (setting.NameEquals("SSLClientMode")) {
+																																								if (setting.IsGetRequest()) {
 																																									result = string.Concat(GetSslClientMode());
 																																									goto L_1;
 																																								}
@@ -863,10 +776,8 @@ namespace App.Cryptography {
 																																								SetSslClientMode(setting.ParseBool());
 																																							} else {
 
-																																								flag = !setting.NameEquals("SSLKeyLogFile");
-																																								if (!(flag)) {
-																																									flag = !setting.IsGetRequest();
-																																									if (!(flag)) {
+																																								if (setting.NameEquals("SSLKeyLogFile")) {
+																																									if (setting.IsGetRequest()) {
 																																										result = sslKeyLogFile;
 																																										goto L_1;
 																																									}
@@ -874,10 +785,8 @@ namespace App.Cryptography {
 																																									sslKeyLogFile = setting.GetValueText();
 																																								} else {
 
-																																									flag = !setting.NameEquals("UseDefaultCredentials");
-																																									if (!(flag)) {
-																																										flag = !setting.IsGetRequest();
-																																										if (!(flag)) {
+																																									if (setting.NameEquals("UseDefaultCredentials")) {
+																																										if (setting.IsGetRequest()) {
 																																											result = string.Concat(GetUseDefaultCredentials());
 																																											goto L_1;
 																																										}
@@ -885,10 +794,8 @@ namespace App.Cryptography {
 																																										SetUseDefaultCredentials(setting.ParseBool());
 																																									} else {
 
-																																										flag = !setting.NameEquals("AcceptAnyServerCert");
-																																										if (!(flag)) {
-																																											flag = !setting.IsGetRequest();
-																																											if (!(flag)) {
+																																										if (setting.NameEquals("AcceptAnyServerCert")) {
+																																											if (setting.IsGetRequest()) {
 																																												result = string.Concat(GetAcceptAnyServerCert());
 																																												goto L_1;
 																																											}
@@ -896,10 +803,8 @@ namespace App.Cryptography {
 																																											SetAcceptAnyServerCert(setting.ParseBool());
 																																										} else {
 
-																																											flag = !setting.NameEquals("SSLEnableRenegotiation");
-																																											if (!(flag)) {
-																																												flag = !setting.IsGetRequest();
-																																												if (!(flag)) {
+																																											if (setting.NameEquals("SSLEnableRenegotiation")) {
+																																												if (setting.IsGetRequest()) {
 																																													result = string.Concat(GetEnableRenegotiation());
 																																													goto L_1;
 																																												}
@@ -907,10 +812,8 @@ namespace App.Cryptography {
 																																												SetEnableRenegotiation(setting.ParseBool());
 																																											} else {
 
-																																												flag = !setting.NameEquals("ExtendedProtection");
-																																												if (!(flag)) {
-																																													flag = !setting.IsGetRequest();
-																																													if (!(flag)) {
+																																												if (setting.NameEquals("ExtendedProtection")) {
+																																													if (setting.IsGetRequest()) {
 																																														result = string.Concat(extendedProtection);
 																																														goto L_1;
 																																													}
@@ -921,15 +824,12 @@ namespace App.Cryptography {
 																																													// The firewall is recreated here for each Firewall*
 																																													// name, because SetFirewallSettings(null) may have
 																																													// cleared it.
-																																													flag = !setting.NameEquals("FirewallAutoDetect");
-																																													if (!(flag)) {
-																																														flag = !(firewall == null);
-																																														if (!(flag)) {
+																																													if (setting.NameEquals("FirewallAutoDetect")) {
+																																														if (firewall == null) {
 																																															firewall = new FirewallSettings();
 																																														}
 
-																																														flag = !setting.IsGetRequest();
-																																														if (!(flag)) {
+																																														if (setting.IsGetRequest()) {
 																																															result = string.Concat(firewall.GetAutoDetect());
 																																															goto L_1;
 																																														}
@@ -937,15 +837,12 @@ namespace App.Cryptography {
 																																														firewall.SetAutoDetect(setting.ParseBool());
 																																													} else {
 
-																																														flag = !setting.NameEquals("FirewallType");
-																																														if (!(flag)) {
-																																															flag = !(firewall == null);
-																																															if (!(flag)) {
+																																														if (setting.NameEquals("FirewallType")) {
+																																															if (firewall == null) {
 																																																firewall = new FirewallSettings();
 																																															}
 
-																																															flag = !setting.IsGetRequest();
-																																															if (!(flag)) {
+																																															if (setting.IsGetRequest()) {
 																																																result = string.Concat(firewall.GetFirewallType());
 																																																goto L_1;
 																																															}
@@ -953,15 +850,12 @@ namespace App.Cryptography {
 																																															firewall.SetFirewallType(setting.ParseInt());
 																																														} else {
 
-																																															flag = !setting.NameEquals("FirewallHost");
-																																															if (!(flag)) {
-																																																flag = !(firewall == null);
-																																																if (!(flag)) {
+																																															if (setting.NameEquals("FirewallHost")) {
+																																																if (firewall == null) {
 																																																	firewall = new FirewallSettings();
 																																																}
 
-																																																flag = !setting.IsGetRequest();
-																																																if (!(flag)) {
+																																																if (setting.IsGetRequest()) {
 																																																	result = firewall.GetHost();
 																																																	goto L_1;
 																																																}
@@ -969,15 +863,12 @@ namespace App.Cryptography {
 																																																firewall.SetHost(setting.GetValueText());
 																																															} else {
 
-																																																flag = !setting.NameEquals("FirewallPort");
-																																																if (!(flag)) {
-																																																	flag = !(firewall == null);
-																																																	if (!(flag)) {
+																																																if (setting.NameEquals("FirewallPort")) {
+																																																	if (firewall == null) {
 																																																		firewall = new FirewallSettings();
 																																																	}
 
-																																																	flag = !setting.IsGetRequest();
-																																																	if (!(flag)) {
+																																																	if (setting.IsGetRequest()) {
 																																																		result = string.Concat(firewall.GetPort());
 																																																		goto L_1;
 																																																	}
@@ -985,15 +876,12 @@ namespace App.Cryptography {
 																																																	firewall.SetPort(setting.ParseInt());
 																																																} else {
 
-																																																	flag = !setting.NameEquals("FirewallUser");
-																																																	if (!(flag)) {
-																																																		flag = !(firewall == null);
-																																																		if (!(flag)) {
+																																																	if (setting.NameEquals("FirewallUser")) {
+																																																		if (firewall == null) {
 																																																			firewall = new FirewallSettings();
 																																																		}
 
-																																																		flag = !setting.IsGetRequest();
-																																																		if (!(flag)) {
+																																																		if (setting.IsGetRequest()) {
 																																																			result = firewall.GetUser();
 																																																			goto L_1;
 																																																		}
@@ -1001,15 +889,12 @@ namespace App.Cryptography {
 																																																		firewall.SetUser(setting.GetValueText());
 																																																	} else {
 
-																																																		flag = !setting.NameEquals("FirewallPassword");
-																																																		if (!(flag)) {
-																																																			flag = !(firewall == null);
-																																																			if (!(flag)) {
+																																																		if (setting.NameEquals("FirewallPassword")) {
+																																																			if (firewall == null) {
 																																																				firewall = new FirewallSettings();
 																																																			}
 
-																																																			flag = !setting.IsGetRequest();
-																																																			if (!(flag)) {
+																																																			if (setting.IsGetRequest()) {
 																																																				result = firewall.GetPassword();
 																																																				goto L_1;
 																																																			}
@@ -1017,15 +902,12 @@ namespace App.Cryptography {
 																																																			firewall.SetPassword(setting.GetValueText());
 																																																		} else {
 
-																																																			flag = !setting.NameEquals("FirewallAuthorization");
-																																																			if (!(flag)) {
-																																																				flag = !(firewall == null);
-																																																				if (!(flag)) {
+																																																			if (setting.NameEquals("FirewallAuthorization")) {
+																																																				if (firewall == null) {
 																																																					firewall = new FirewallSettings();
 																																																				}
 
-																																																				flag = !setting.IsGetRequest();
-																																																				if (!(flag)) {
+																																																				if (setting.IsGetRequest()) {
 																																																					result = firewall.GetAuthorization();
 																																																					goto L_1;
 																																																				}
@@ -1033,10 +915,8 @@ namespace App.Cryptography {
 																																																				firewall.SetAuthorization(setting.GetValueText());
 																																																			} else {
 
-																																																				flag = !setting.NameEquals("CloseStreamAfterTransfer");
-																																																				if (!(flag)) {
-																																																					flag = !setting.IsGetRequest();
-																																																					if (!(flag)) {
+																																																				if (setting.NameEquals("CloseStreamAfterTransfer")) {
+																																																					if (setting.IsGetRequest()) {
 																																																						result = string.Concat(closeStreamAfterTransfer);
 																																																						goto L_1;
 																																																					}
@@ -1044,10 +924,8 @@ namespace App.Cryptography {
 																																																					closeStreamAfterTransfer = setting.ParseBool();
 																																																				} else {
 
-																																																					flag = !setting.NameEquals("UseSystemSSPI");
-																																																					if (!(flag)) {
-																																																						flag = !setting.IsGetRequest();
-																																																						if (!(flag)) {
+																																																					if (setting.NameEquals("UseSystemSSPI")) {
+																																																						if (setting.IsGetRequest()) {
 																																																							result = string.Concat(useSystemSspi);
 																																																							goto L_1;
 																																																						}
@@ -1055,10 +933,8 @@ namespace App.Cryptography {
 																																																						useSystemSspi = setting.ParseBool();
 																																																					} else {
 
-																																																						flag = !setting.NameEquals("KerberosSPN");
-																																																						if (!(flag)) {
-																																																							flag = !setting.IsGetRequest();
-																																																							if (!(flag)) {
+																																																						if (setting.NameEquals("KerberosSPN")) {
+																																																							if (setting.IsGetRequest()) {
 																																																								result = kerberosSpn;
 																																																								goto L_1;
 																																																							}
@@ -1066,10 +942,8 @@ namespace App.Cryptography {
 																																																							kerberosSpn = setting.GetValueText();
 																																																						} else {
 
-																																																							flag = !setting.NameEquals("TCPKeepAlive");
-																																																							if (!(flag)) {
-																																																								flag = !setting.IsGetRequest();
-																																																								if (!(flag)) {
+																																																							if (setting.NameEquals("TCPKeepAlive")) {
+																																																								if (setting.IsGetRequest()) {
 																																																									result = string.Concat(IsTcpKeepAlive());
 																																																									goto L_1;
 																																																								}
@@ -1077,10 +951,8 @@ namespace App.Cryptography {
 																																																								SetTcpKeepAlive(setting.ParseBool());
 																																																							} else {
 
-																																																								flag = !setting.NameEquals("KeepAliveTime");
-																																																								if (!(flag)) {
-																																																									flag = !setting.IsGetRequest();
-																																																									if (!(flag)) {
+																																																								if (setting.NameEquals("KeepAliveTime")) {
+																																																									if (setting.IsGetRequest()) {
 																																																										result = string.Concat(GetKeepAliveTime());
 																																																										goto L_1;
 																																																									}
@@ -1088,10 +960,8 @@ namespace App.Cryptography {
 																																																									SetKeepAliveTime(setting.ParseInt());
 																																																								} else {
 
-																																																									flag = !setting.NameEquals("KeepAliveInterval");
-																																																									if (!(flag)) {
-																																																										flag = !setting.IsGetRequest();
-																																																										if (!(flag)) {
+																																																									if (setting.NameEquals("KeepAliveInterval")) {
+																																																										if (setting.IsGetRequest()) {
 																																																											result = string.Concat(GetKeepAliveInterval());
 																																																											goto L_1;
 																																																										}
@@ -1099,10 +969,8 @@ namespace App.Cryptography {
 																																																										SetKeepAliveInterval(setting.ParseInt());
 																																																									} else {
 
-																																																										flag = !setting.NameEquals("LingerTime");
-																																																										if (!(flag)) {
-																																																											flag = !setting.IsGetRequest();
-																																																											if (!(flag)) {
+																																																										if (setting.NameEquals("LingerTime")) {
+																																																											if (setting.IsGetRequest()) {
 																																																												result = string.Concat(GetLingerTime());
 																																																												goto L_1;
 																																																											}
@@ -1110,10 +978,8 @@ namespace App.Cryptography {
 																																																											SetLingerTime(setting.ParseInt());
 																																																										} else {
 
-																																																											flag = !setting.NameEquals("Linger");
-																																																											if (!(flag)) {
-																																																												flag = !setting.IsGetRequest();
-																																																												if (!(flag)) {
+																																																											if (setting.NameEquals("Linger")) {
+																																																												if (setting.IsGetRequest()) {
 																																																													result = string.Concat(GetLinger());
 																																																													goto L_1;
 																																																												}
@@ -1121,10 +987,8 @@ namespace App.Cryptography {
 																																																												SetLinger(setting.ParseBool());
 																																																											} else {
 
-																																																												flag = !setting.NameEquals("NoLMResponseNTLMv1");
-																																																												if (!(flag)) {
-																																																													flag = !setting.IsGetRequest();
-																																																													if (!(flag)) {
+																																																												if (setting.NameEquals("NoLMResponseNTLMv1")) {
+																																																													if (setting.IsGetRequest()) {
 																																																														result = string.Concat(noLmResponse);
 																																																														goto L_1;
 																																																													}
@@ -1132,10 +996,8 @@ namespace App.Cryptography {
 																																																													noLmResponse = setting.ParseBool();
 																																																												} else {
 
-																																																													flag = !setting.NameEquals("UseNTLMV2");
-																																																													if (!(flag)) {
-																																																														flag = !setting.IsGetRequest();
-																																																														if (!(flag)) {
+																																																													if (setting.NameEquals("UseNTLMV2")) {
+																																																														if (setting.IsGetRequest()) {
 																																																															result = string.Concat(GetNtlmV2());
 																																																															goto L_1;
 																																																														}
@@ -1143,10 +1005,8 @@ namespace App.Cryptography {
 																																																														SetNtlmV2(setting.ParseBool());
 																																																													} else {
 
-																																																														flag = !setting.NameEquals("KerberosKDC");
-																																																														if (!(flag)) {
-																																																															flag = !setting.IsGetRequest();
-																																																															if (!(flag)) {
+																																																														if (setting.NameEquals("KerberosKDC")) {
+																																																															if (setting.IsGetRequest()) {
 																																																																result = kerberosKdc;
 																																																																goto L_1;
 																																																															}
@@ -1156,19 +1016,15 @@ namespace App.Cryptography {
 
 																																																															// Query only. Before any NTLM or Negotiate exchange,
 																																																															// the answer falls through to "".
-																																																															flag = !setting.NameEquals("KerberosLog") && !setting.NameEquals("NegotiateLog") || !setting.IsGetRequest();
-																																																															if (!(flag)) {
-																																																																flag = ntlm == null;
-																																																																if (!(flag)) {
+																																																															if (!(!setting.NameEquals("KerberosLog") && !setting.NameEquals("NegotiateLog") || !setting.IsGetRequest())) {
+																																																																if (ntlm != null) {
 																																																																	result = ntlm.GetLog();
 																																																																	goto L_1;
 																																																																}
 																																																															} else {
 
-																																																																flag = !setting.NameEquals("HTTPErrorEncoding");
-																																																																if (!(flag)) {
-																																																																	flag = !setting.IsGetRequest();
-																																																																	if (!(flag)) {
+																																																																if (setting.NameEquals("HTTPErrorEncoding")) {
+																																																																	if (setting.IsGetRequest()) {
 																																																																		result = httpErrorEncoding;
 																																																																		goto L_1;
 																																																																	}
@@ -1176,10 +1032,8 @@ namespace App.Cryptography {
 																																																																	httpErrorEncoding = setting.GetValueText();
 																																																																} else {
 
-																																																																	flag = !setting.NameEquals("ConnectionTimeout");
-																																																																	if (!(flag)) {
-																																																																		flag = !setting.IsGetRequest();
-																																																																		if (!(flag)) {
+																																																																	if (setting.NameEquals("ConnectionTimeout")) {
+																																																																		if (setting.IsGetRequest()) {
 																																																																			result = string.Concat(connectionTimeout);
 																																																																			goto L_1;
 																																																																		}
@@ -1187,10 +1041,8 @@ namespace App.Cryptography {
 																																																																		connectionTimeout = setting.ParseInt();
 																																																																	} else {
 
-																																																																		flag = !setting.NameEquals("CACertFilePaths");
-																																																																		if (!(flag)) {
-																																																																			flag = !setting.IsGetRequest();
-																																																																			if (!(flag)) {
+																																																																		if (setting.NameEquals("CACertFilePaths")) {
+																																																																			if (setting.IsGetRequest()) {
 																																																																				result = caCertFilePaths ?? "";
 																																																																				goto L_1;
 																																																																			}
@@ -1198,10 +1050,8 @@ namespace App.Cryptography {
 																																																																			caCertFilePaths = setting.GetValueText();
 																																																																		} else {
 
-																																																																			flag = !setting.NameEquals("TLS13SignatureAlgorithms");
-																																																																			if (!(flag)) {
-																																																																				flag = !setting.IsGetRequest();
-																																																																				if (!(flag)) {
+																																																																			if (setting.NameEquals("TLS13SignatureAlgorithms")) {
+																																																																				if (setting.IsGetRequest()) {
 																																																																					result = tls13SignatureAlgorithms;
 																																																																					goto L_1;
 																																																																				}
@@ -1209,10 +1059,8 @@ namespace App.Cryptography {
 																																																																				tls13SignatureAlgorithms = TlsConnection.ValidateTls13SignatureAlgorithms(setting.GetValueText());
 																																																																			} else {
 
-																																																																				flag = !setting.NameEquals("TLS13KeyShareGroups");
-																																																																				if (!(flag)) {
-																																																																					flag = !setting.IsGetRequest();
-																																																																					if (!(flag)) {
+																																																																				if (setting.NameEquals("TLS13KeyShareGroups")) {
+																																																																					if (setting.IsGetRequest()) {
 																																																																						result = tls13KeyShareGroups;
 																																																																						goto L_1;
 																																																																					}
@@ -1220,10 +1068,8 @@ namespace App.Cryptography {
 																																																																					tls13KeyShareGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), true);
 																																																																				} else {
 
-																																																																					flag = !setting.NameEquals("TLS13SupportedGroups");
-																																																																					if (!(flag)) {
-																																																																						flag = !setting.IsGetRequest();
-																																																																						if (!(flag)) {
+																																																																					if (setting.NameEquals("TLS13SupportedGroups")) {
+																																																																						if (setting.IsGetRequest()) {
 																																																																							result = tls13SupportedGroups;
 																																																																							goto L_1;
 																																																																						}
@@ -1231,10 +1077,8 @@ namespace App.Cryptography {
 																																																																						tls13SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), true);
 																																																																					} else {
 
-																																																																						flag = !setting.NameEquals("TLS12SupportedGroups");
-																																																																						if (!(flag)) {
-																																																																							flag = !setting.IsGetRequest();
-																																																																							if (!(flag)) {
+																																																																						if (setting.NameEquals("TLS12SupportedGroups")) {
+																																																																							if (setting.IsGetRequest()) {
 																																																																								result = tls12SupportedGroups;
 																																																																								goto L_1;
 																																																																							}
@@ -1242,10 +1086,8 @@ namespace App.Cryptography {
 																																																																							tls12SupportedGroups = TlsConnection.ValidateNamedGroups(setting.GetValueText(), false);
 																																																																						} else {
 
-																																																																							flag = !setting.NameEquals("LogSSLPackets");
-																																																																							if (!(flag)) {
-																																																																								flag = !setting.IsGetRequest();
-																																																																								if (!(flag)) {
+																																																																							if (setting.NameEquals("LogSSLPackets")) {
+																																																																								if (setting.IsGetRequest()) {
 																																																																									result = string.Concat(logSslPackets);
 																																																																									goto L_1;
 																																																																								}
@@ -1253,10 +1095,8 @@ namespace App.Cryptography {
 																																																																								logSslPackets = setting.ParseBool();
 																																																																							} else {
 
-																																																																								flag = !setting.NameEquals("SSLDebugEnabled");
-																																																																								if (!(flag)) {
-																																																																									flag = !setting.IsGetRequest();
-																																																																									if (!(flag)) {
+																																																																								if (setting.NameEquals("SSLDebugEnabled")) {
+																																																																									if (setting.IsGetRequest()) {
 																																																																										result = string.Concat(sslDebugEnabled);
 																																																																										goto L_1;
 																																																																									}
@@ -1264,10 +1104,8 @@ namespace App.Cryptography {
 																																																																									sslDebugEnabled = setting.ParseBool();
 																																																																								} else {
 
-																																																																									flag = !setting.NameEquals("ProxyExceptionsList");
-																																																																									if (!(flag)) {
-																																																																										flag = !setting.IsGetRequest();
-																																																																										if (!(flag)) {
+																																																																									if (setting.NameEquals("ProxyExceptionsList")) {
+																																																																										if (setting.IsGetRequest()) {
 																																																																											result = GetProxyExceptions();
 																																																																											goto L_1;
 																																																																										}
@@ -1275,10 +1113,8 @@ namespace App.Cryptography {
 																																																																										SetProxyExceptions(setting.GetValueText());
 																																																																									} else {
 
-																																																																										flag = !setting.NameEquals("MaskSensitive");
-																																																																										if (!(flag)) {
-																																																																											flag = !setting.IsGetRequest();
-																																																																											if (!(flag)) {
+																																																																										if (setting.NameEquals("MaskSensitive")) {
+																																																																											if (setting.IsGetRequest()) {
 																																																																												result = string.Concat(GetMaskSensitive());
 																																																																												goto L_1;
 																																																																											}
@@ -1286,10 +1122,8 @@ namespace App.Cryptography {
 																																																																											SetMaskSensitive(setting.ParseBool());
 																																																																										} else {
 
-																																																																											flag = !setting.NameEquals("AllowPlatformAES");
-																																																																											if (!(flag)) {
-																																																																												flag = !setting.IsGetRequest();
-																																																																												if (!(flag)) {
+																																																																											if (setting.NameEquals("AllowPlatformAES")) {
+																																																																												if (setting.IsGetRequest()) {
 																																																																													result = string.Concat(allowPlatformAes);
 																																																																													goto L_1;
 																																																																												}
@@ -1297,10 +1131,8 @@ namespace App.Cryptography {
 																																																																												allowPlatformAes = setting.ParseBool();
 																																																																											} else {
 
-																																																																												flag = !setting.NameEquals("ReduceMemoryAllocation");
-																																																																												if (!(flag)) {
-																																																																													flag = !setting.IsGetRequest();
-																																																																													if (!(flag)) {
+																																																																												if (setting.NameEquals("ReduceMemoryAllocation")) {
+																																																																													if (setting.IsGetRequest()) {
 																																																																														result = string.Concat(reduceMemoryAllocation);
 																																																																														goto L_1;
 																																																																													}
@@ -1308,10 +1140,8 @@ namespace App.Cryptography {
 																																																																													reduceMemoryAllocation = setting.ParseBool();
 																																																																												} else {
 
-																																																																													flag = !setting.NameEquals("CACerts") && !setting.NameEquals("SSLCACerts");
-																																																																													if (!(flag)) {
-																																																																														flag = !setting.IsGetRequest();
-																																																																														if (!(flag)) {
+																																																																													if (setting.NameEquals("CACerts") || setting.NameEquals("SSLCACerts")) {
+																																																																														if (setting.IsGetRequest()) {
 																																																																															result = caCerts;
 																																																																															goto L_1;
 																																																																														}
@@ -1319,10 +1149,8 @@ namespace App.Cryptography {
 																																																																														caCerts = setting.GetValueText();
 																																																																													} else {
 
-																																																																														flag = !setting.NameEquals("SSLServerCACerts");
-																																																																														if (!(flag)) {
-																																																																															flag = !setting.IsGetRequest();
-																																																																															if (!(flag)) {
+																																																																														if (setting.NameEquals("SSLServerCACerts")) {
+																																																																															if (setting.IsGetRequest()) {
 																																																																																result = serverCaCerts;
 																																																																																goto L_1;
 																																																																															}
@@ -1330,10 +1158,8 @@ namespace App.Cryptography {
 																																																																															serverCaCerts = setting.GetValueText();
 																																																																														} else {
 
-																																																																															flag = !setting.NameEquals("SSLExcludedCACerts");
-																																																																															if (!(flag)) {
-																																																																																flag = !setting.IsGetRequest();
-																																																																																if (!(flag)) {
+																																																																															if (setting.NameEquals("SSLExcludedCACerts")) {
+																																																																																if (setting.IsGetRequest()) {
 																																																																																	result = certFilter.ExcludedCaCerts;
 																																																																																	goto L_1;
 																																																																																}
@@ -1341,10 +1167,8 @@ namespace App.Cryptography {
 																																																																																certFilter.ExcludedCaCerts = setting.GetValueText();
 																																																																															} else {
 
-																																																																																flag = !setting.NameEquals("CheckCRL") && !setting.NameEquals("SSLCheckCRL");
-																																																																																if (!(flag)) {
-																																																																																	flag = !setting.IsGetRequest();
-																																																																																	if (!(flag)) {
+																																																																																if (setting.NameEquals("CheckCRL") || setting.NameEquals("SSLCheckCRL")) {
+																																																																																	if (setting.IsGetRequest()) {
 																																																																																		result = string.Concat(certFilter.CheckCrl);
 																																																																																		goto L_1;
 																																																																																	}
@@ -1352,10 +1176,8 @@ namespace App.Cryptography {
 																																																																																	certFilter.CheckCrl = setting.ParseInt();
 																																																																																} else {
 
-																																																																																	flag = !setting.NameEquals("CheckOCSP") && !setting.NameEquals("SSLCheckOCSP");
-																																																																																	if (!(flag)) {
-																																																																																		flag = !setting.IsGetRequest();
-																																																																																		if (!(flag)) {
+																																																																																	if (setting.NameEquals("CheckOCSP") || setting.NameEquals("SSLCheckOCSP")) {
+																																																																																		if (setting.IsGetRequest()) {
 																																																																																			result = string.Concat(certFilter.CheckOcsp);
 																																																																																			goto L_1;
 																																																																																		}
@@ -1365,8 +1187,7 @@ namespace App.Cryptography {
 
 																																																																																		// Query only. The address comes from the socket, not
 																																																																																		// from the RemoteHost setting.
-																																																																																		flag = !setting.NameEquals("RemoteHostIP") || !setting.IsGetRequest();
-																																																																																		if (!(flag)) {
+																																																																																		if (setting.NameEquals("RemoteHostIP") && setting.IsGetRequest()) {
 																																																																																			result = GetRemoteAddress();
 																																																																																			goto L_1;
 																																																																																		}
@@ -1375,28 +1196,23 @@ namespace App.Cryptography {
 																																																																																		// info table, and "" is returned when no table
 																																																																																		// exists. SSLNegotiatedCipherEncAlg is answered from
 																																																																																		// the SSLNegotiatedCipher entry.
-																																																																																		flag = !setting.IsGetRequest() || !setting.NameEquals("SSLNegotiatedVersion") && !setting.NameEquals("SSLNegotiatedCipher") && !setting.NameEquals("SSLNegotiatedCipherEncAlg") && !setting.NameEquals("SSLNegotiatedCipherSuite") && !setting.NameEquals("SSLNegotiatedKeySize") && !setting.NameEquals("SSLNegotiatedKeyExchange") && !setting.NameEquals("SSLNegotiatedKeyExchangeSize");
-																																																																																		if (!(flag)) {
+																																																																																		if (!(!setting.IsGetRequest() || !setting.NameEquals("SSLNegotiatedVersion") && !setting.NameEquals("SSLNegotiatedCipher") && !setting.NameEquals("SSLNegotiatedCipherEncAlg") && !setting.NameEquals("SSLNegotiatedCipherSuite") && !setting.NameEquals("SSLNegotiatedKeySize") && !setting.NameEquals("SSLNegotiatedKeyExchange") && !setting.NameEquals("SSLNegotiatedKeyExchangeSize"))) {
 																																																																																			sslInfo = null;
-																																																																																			flag = socket == null;
-																																																																																			if (!(flag)) {
+																																																																																			if (socket != null) {
 																																																																																				sslInfo = ((TcpConnection) socket).GetSslInfo();
 																																																																																			}
 
-																																																																																			flag = !(sslInfo == null);
-																																																																																			if (!(flag)) {
+																																																																																			if (sslInfo == null) {
 																																																																																				result = "";
 																																																																																				goto L_1;
 																																																																																			}
 
-																																																																																			flag = !setting.NameEquals("SSLNegotiatedCipherEncAlg") || !sslInfo.ContainsKey("SSLNegotiatedCipher");
-																																																																																			if (!(flag)) {
+																																																																																			if (setting.NameEquals("SSLNegotiatedCipherEncAlg") && sslInfo.ContainsKey("SSLNegotiatedCipher")) {
 																																																																																				result = (string) DictionaryUtil.GetValue(sslInfo, "SSLNegotiatedCipher");
 																																																																																				goto L_1;
 																																																																																			}
 
-																																																																																			flag = sslInfo.ContainsKey(setting.GetName());
-																																																																																			if (!(flag)) {
+																																																																																			if (!sslInfo.ContainsKey(setting.GetName())) {
 																																																																																				result = "";
 																																																																																				goto L_1;
 																																																																																			}
@@ -1405,10 +1221,8 @@ namespace App.Cryptography {
 																																																																																			goto L_1;
 																																																																																		}
 
-																																																																																		flag = !setting.NameEquals("IgnoreUnsupportedTLSVersions");
-																																																																																		if (!(flag)) {
-																																																																																			flag = !setting.IsGetRequest();
-																																																																																			if (!(flag)) {
+																																																																																		if (setting.NameEquals("IgnoreUnsupportedTLSVersions")) {
+																																																																																			if (setting.IsGetRequest()) {
 																																																																																				result = string.Concat(ignoreUnsupportedTlsVersions);
 																																																																																				goto L_1;
 																																																																																			}
@@ -1416,10 +1230,8 @@ namespace App.Cryptography {
 																																																																																			ignoreUnsupportedTlsVersions = setting.ParseBool();
 																																																																																		} else {
 
-																																																																																			flag = !setting.NameEquals("SSLUseExtendedMasterSecret");
-																																																																																			if (!(flag)) {
-																																																																																				flag = !setting.IsGetRequest();
-																																																																																				if (!(flag)) {
+																																																																																			if (setting.NameEquals("SSLUseExtendedMasterSecret")) {
+																																																																																				if (setting.IsGetRequest()) {
 																																																																																					result = string.Concat(certFilter.UseExtendedMasterSecret);
 																																																																																					goto L_1;
 																																																																																				}
@@ -1427,10 +1239,8 @@ namespace App.Cryptography {
 																																																																																				certFilter.UseExtendedMasterSecret = setting.ParseBool();
 																																																																																			} else {
 
-																																																																																				flag = !setting.NameEquals("SSLRequireReuseSSLSession");
-																																																																																				if (!(flag)) {
-																																																																																					flag = !setting.IsGetRequest();
-																																																																																					if (!(flag)) {
+																																																																																				if (setting.NameEquals("SSLRequireReuseSSLSession")) {
+																																																																																					if (setting.IsGetRequest()) {
 																																																																																						result = string.Concat(certFilter.RequireSessionReuse);
 																																																																																						goto L_1;
 																																																																																					}
@@ -1665,15 +1475,13 @@ namespace App.Cryptography {
 		/// </summary>
 		internal override void WaitForTimeout(int milliseconds) {
 			long remaining;
-			bool lockTaken, flag;
+			bool lockTaken;
 			object syncRoot = default(object);
 			try {
 				base.WaitForTimeout(milliseconds);
-				flag = IdleTimeout <= 0 || LastActivity <= 0 || !IsConnected();
-				if (!(flag)) {
+				if (!(IdleTimeout <= 0) && !(LastActivity <= 0) && IsConnected()) {
 					remaining = LastActivity + IdleTimeout * TicksPerSecond - SystemClock.CurrentTimeMillis();
-					flag = remaining > 0;
-					if (!(flag)) {
+					if (!(remaining > 0)) {
 						ConnectCore(false, false);
 					}
 				}
@@ -1681,15 +1489,13 @@ namespace App.Cryptography {
 			} finally {
 				// Only the event thread polls the socket and dispatches queued events. Other
 				// threads would otherwise run listener code outside the event thread.
-				flag = !(DictionaryUtil.CurrentThread() == EventThread);
-				if (!(flag)) {
+				if (DictionaryUtil.CurrentThread() == EventThread) {
 					lockTaken = false;
 					try {
 						System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 						socket.PollEvents();
 					} finally {
-						flag = !lockTaken;
-						if (!(flag)) {
+						if (lockTaken) {
 							System.Threading.Monitor.Exit(syncRoot);
 						}
 					}
@@ -1713,27 +1519,23 @@ namespace App.Cryptography {
 		L_0: ;
 			bool pollLockTaken;
 			bool lockTaken = false;
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				DictionaryUtil.Wait(((ConnectionBase) this).SyncRoot, 20);
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
 
 			remaining -= 20;
-			flag = !(DictionaryUtil.CurrentThread() == EventThread);
-			if (!(flag)) {
+			if (DictionaryUtil.CurrentThread() == EventThread) {
 				pollLockTaken = false;
 				try {
 					System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref pollLockTaken);
 					socket.PollEvents();
 				} finally {
-					flag = !pollLockTaken;
-					if (!(flag)) {
+					if (pollLockTaken) {
 						System.Threading.Monitor.Exit(syncRoot);
 					}
 				}
@@ -1742,8 +1544,7 @@ namespace App.Cryptography {
 			}
 
 		L_1: ;
-			flag = remaining > 0 && (IsConnected() || firewall != null && firewall.IsActive());
-			if (flag) {
+			if (remaining > 0 && (IsConnected() || firewall != null && firewall.IsActive())) {
 				goto L_0;
 			}
 
@@ -1770,24 +1571,20 @@ namespace App.Cryptography {
 			bool connected;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				singleLineMode = value;
-				flag = !value || !keepReading;
-				if (!(flag)) {
+				if (value && keepReading) {
 					SetReadEnabled(false);
 				}
 
 				connected = connectionState == 2;
-				flag = !connected;
-				if (!(flag)) {
+				if (connected) {
 					socket.SetSingleLineMode(value);
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -1797,22 +1594,19 @@ namespace App.Cryptography {
 		public void SetUseSocksBind(bool value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				// States 0 and 3 are the only ones that allow endpoint and proxy settings to
 				// change. The same rule guards the other setters that throw error 211 or 100 to
 				// 107.
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
 					useSocksBind = value;
 				} else {
 					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -1872,23 +1666,19 @@ namespace App.Cryptography {
 		public virtual void SetSslStartMode(int value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 1 && connectionState != 2;
-				if (!(flag)) {
+				if (connectionState == 1 || connectionState == 2) {
 					throw new ErrorCodeException(212, "Action impossible while connected.");
 				}
 
-				flag = value == sslStartMode;
-				if (!(flag)) {
+				if (value != sslStartMode) {
 					sslStartMode = value;
 					this.OnSslStartModeChanged();
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -1964,19 +1754,15 @@ namespace App.Cryptography {
 		/// must be 0 to 2, and 1 is refused unless platform security is in use.
 		/// </summary>
 		public void SetSslProvider(int value) {
-			bool flag;
-			flag = !(value == sslProvider);
-			if (!(flag)) {
+			if (value == sslProvider) {
 				return;
 			}
 
-			flag = ConnectionBase.UsePlatformSecurity || !(value == 1);
-			if (!(flag)) {
+			if (!ConnectionBase.UsePlatformSecurity && value == 1) {
 				throw new ErrorCodeException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
 			}
 
-			flag = value >= 0 && !(value > 2);
-			if (!(flag)) {
+			if (!(value >= 0) || value > 2) {
 				throw new ErrorCodeException(202, "Invalid value for SSLProvider");
 			}
 
@@ -1988,21 +1774,16 @@ namespace App.Cryptography {
 		/// key, must not be PKCS#11, and must carry certificate data or a handle.
 		/// </summary>
 		public virtual void SetServerCertificate(Certificate value) {
-			bool flag;
-			flag = value == null;
-			if (!(flag)) {
-				flag = value.HasPrivateKey();
-				if (!(flag)) {
+			if (value != null) {
+				if (!value.HasPrivateKey()) {
 					throw new ErrorCodeException(223, "SSLCert must have a private key.");
 				}
 
-				flag = !value.IsPkcs11();
-				if (!(flag)) {
+				if (value.IsPkcs11()) {
 					throw new ErrorCodeException(702, "PKCS11 certificates are not yet supported for this operation.");
 				}
 
-				flag = value.HasCertificateData() || !(value.GetHandle() == System.IntPtr.Zero);
-				if (!(flag)) {
+				if (!value.HasCertificateData() && value.GetHandle() == System.IntPtr.Zero) {
 					throw new ErrorCodeException(281, "SSLCert must have an X509 certificate.");
 				}
 
@@ -2044,17 +1825,14 @@ namespace App.Cryptography {
 		public void SetSslProviderByName(string value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = !PacketUtil.SameIgnoreCase(value, "Internal");
-				if (!(flag)) {
+				if (PacketUtil.SameIgnoreCase(value, "Internal")) {
 					ConnectionBase.UsePlatformSecurity = false;
 					return;
 				}
 
-				flag = !PacketUtil.SameIgnoreCase(value, "InternalThisInstance");
-				if (!(flag)) {
+				if (PacketUtil.SameIgnoreCase(value, "InternalThisInstance")) {
 					base.SetUseInternalSecurityApi(true);
 					return;
 				}
@@ -2062,8 +1840,7 @@ namespace App.Cryptography {
 				ConnectionBase.UsePlatformSecurity = true;
 				SetSslProviderName(value);
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2175,18 +1952,15 @@ namespace App.Cryptography {
 		public virtual void BindSocket(System.Net.Sockets.Socket value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState == 0;
-				if (!(flag)) {
+				if (connectionState != 0) {
 					throw new ErrorCodeException(211, "Action impossible in control's present state.");
 				}
 
 				socket.AttachSocket(value);
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2212,9 +1986,7 @@ namespace App.Cryptography {
 		/// </summary>
 		internal string ReadUntil(int length, string encoding) {
 			string result;
-			bool flag;
-			flag = connectionState == 2;
-			if (!(flag)) {
+			if (connectionState != 2) {
 				throw new ErrorCodeException(1117, "Action impossible while not connected.");
 			}
 
@@ -2227,15 +1999,13 @@ namespace App.Cryptography {
 			SetReadEnabled(true);
 			goto L_1;
 		L_0: ;
-			flag = IsConnected();
-			if (!(flag)) {
+			if (!IsConnected()) {
 				throw ((base.LastError == null) ? new ErrorCodeException(32000, "Connection closed.") : base.LastError);
 			}
 
 			DoEvents();
 		L_1: ;
-			flag = readResult == null;
-			if (flag) {
+			if (readResult == null) {
 				goto L_0;
 			}
 
@@ -2261,13 +2031,10 @@ namespace App.Cryptography {
 		public virtual void SetFirewallSettings(FirewallSettings value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
-					flag = value == null;
-					if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
+					if (value != null) {
 						try {
 							firewall = (FirewallSettings) (value.Clone());
 						} catch (System.Exception ) {
@@ -2283,8 +2050,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2300,13 +2066,10 @@ namespace App.Cryptography {
 		public void SetConnectPayload(byte[] data, int offset, int length) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
-					flag = !(data == null);
-					if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
+					if (data == null) {
 						connectPayload = ConnectionBase.EmptyBytes;
 					} else {
 						connectPayload = new byte[length];
@@ -2317,8 +2080,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2335,11 +2097,9 @@ namespace App.Cryptography {
 			string message;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
 					boundLocalHost = value;
 					socket.SetLocalHost(PacketUtil.Normalize(value));
 				} else {
@@ -2348,8 +2108,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2379,11 +2138,9 @@ namespace App.Cryptography {
 			string message;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
 					socket.SetLocalPort(value);
 				} else {
 					message = "Cannot change the LocalPort at this time. A connection is in progress.";
@@ -2391,8 +2148,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2421,11 +2177,9 @@ namespace App.Cryptography {
 			string message;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
 					remoteHost = PacketUtil.Normalize(value);
 				} else {
 					message = "Cannot change the RemoteHost at this time. A connection is in progress.";
@@ -2433,8 +2187,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2467,11 +2220,9 @@ namespace App.Cryptography {
 			string message;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState != 0 && connectionState != 3;
-				if (!(flag)) {
+				if (connectionState == 0 || connectionState == 3) {
 					remotePort = value;
 				} else {
 					message = "Cannot change the RemotePort at this time. A connection is in progress.";
@@ -2479,8 +2230,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2503,27 +2253,22 @@ namespace App.Cryptography {
 			bool useTimeout, resetTimer;
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				useTimeout = Timeout > 0 || connect && connectionTimeout > 0;
 				// The timer is reset only when no deadline is running. A call nested inside
 				// another timed operation then keeps the outer deadline.
 				resetTimer = useTimeout && Deadline == 0;
-				flag = !connect;
-				if (!(flag)) {
-					flag = !(connectionState == 1);
-					if (!(flag)) {
+				if (connect) {
+					if (connectionState == 1) {
 						throw new ErrorCodeException(1105, "Already connecting. If you want to reconnect, close the current connection first.");
 					}
 
-					flag = !(connectionState == 2);
-					if (!(flag)) {
+					if (connectionState == 2) {
 						throw new ErrorCodeException(104, "Already connected. If you want to reconnect, close the current connection first.");
 					}
 
-					flag = !(resetTimer);
-					if (!(flag)) {
+					if (resetTimer) {
 						ResetConnectPhase();
 					} else {
 						connectPhase = 0;
@@ -2533,21 +2278,18 @@ namespace App.Cryptography {
 				try {
 					ConnectCore(connect, useTimeout);
 				} finally {
-					flag = !(resetTimer);
-					if (!(flag)) {
+					if (resetTimer) {
 						// Clearing the deadline ends this timed operation. A timeout raises the
 						// disconnect event only after ConnectCore has unwound.
 						Deadline = 0L;
-						flag = !(TimedOut);
-						if (!(flag)) {
+						if (TimedOut) {
 							OnDisconnected();
 						}
 					}
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2564,36 +2306,29 @@ namespace App.Cryptography {
 			int initialState;
 			ErrorCodeException error;
 			bool wasConnected;
-			bool flag = !connect || !blocking;
-			if (!(flag)) {
-				flag = connectionTimeout <= 0;
-				if (!(flag)) {
+			if (connect && blocking) {
+				if (!(connectionTimeout <= 0)) {
 					Timeout = connectionTimeout;
 					restoreTimeout = true;
 				}
 
-				flag = Timeout <= 0;
-				if (!(flag)) {
+				if (!(Timeout <= 0)) {
 					ResetConnectPhase();
 				}
 
 			} else {
-				flag = connect || !blocking || !(Timeout > 0);
-				if (!(flag)) {
+				if (!connect && blocking && Timeout > 0) {
 					StartTimeout();
 				}
 			}
 
 			try {
-				flag = !connect;
-				if (!(flag)) {
+				if (connect) {
 					ResolveSslStartMode();
 					// System proxy detection runs only when FirewallAutoDetect is on, no host/port
 					// was set explicitly, and the connection is not already up.
-					flag = IsConnected() || firewall == null || !firewall.GetAutoDetect() || firewall.HasExplicitSettings();
-					if (!(flag)) {
-						flag = ProxyChecker.IsBypassed(remoteHost, remotePort, (string) null);
-						if (!(flag)) {
+					if (!IsConnected() && firewall != null && firewall.GetAutoDetect() && !firewall.HasExplicitSettings()) {
+						if (!ProxyChecker.IsBypassed(remoteHost, remotePort, (string) null)) {
 							DetectSystemProxy();
 						} else {
 							// A host on the bypass list sets the type to 0 (no firewall) for this
@@ -2605,15 +2340,13 @@ namespace App.Cryptography {
 					// Hosts matching ProxyExceptionsList keep the firewall settings but disable
 					// them for this connect. NeedsFirewall then returns false.
 					excluded = ProxyChecker.IsBypassed(GetProxyExceptions(), remoteHost, remotePort, (string) null);
-					flag = firewall == null;
-					if (!(flag)) {
+					if (firewall != null) {
 						firewall.SetEnabled(!excluded);
 					}
 
 					// With an active firewall the TCP target is the proxy, and
 					// remoteHost/remotePort travel inside the proxy handshake instead.
-					flag = !NeedsFirewall();
-					if (!(flag)) {
+					if (NeedsFirewall()) {
 						socket.SetRemoteHost(firewall.GetHost());
 						socket.SetRemotePort(firewall.GetPort());
 					} else {
@@ -2632,8 +2365,7 @@ namespace App.Cryptography {
 				} else {
 					// Disconnecting an already disconnected object only tells the socket to close
 					// and returns. It raises no events.
-					flag = !(connectionState == 0);
-					if (!(flag)) {
+					if (connectionState == 0) {
 						socket.ChangeConnection(false, false);
 						return;
 					}
@@ -2653,8 +2385,7 @@ namespace App.Cryptography {
 					throw error;
 				}
 
-				flag = !(connectMode == 1);
-				if (!(flag)) {
+				if (connectMode == 1) {
 					goto L_1;
 				L_0: ;
 					try {
@@ -2667,28 +2398,24 @@ namespace App.Cryptography {
 						wasConnected = connectionState == 2;
 						connectionState = 0;
 						socket.ChangeConnection(false, false);
-						flag = !wasConnected;
-						if (!(flag)) {
+						if (wasConnected) {
 							NotifyDisconnected(error);
 						}
 
 						throw error;
 					}
 				L_1: ;
-					flag = initialState == connectionState || negotiating;
-					if (flag) {
+					if (initialState == connectionState || negotiating) {
 						goto L_0;
 					}
 				}
 
 			} finally {
-				flag = !restoreTimeout;
-				if (!(flag)) {
+				if (restoreTimeout) {
 					Timeout = savedTimeout;
 					// The saved deadline is restored only when KeepDeadline is set. Otherwise the
 					// deadline left by the connect stays.
-					flag = !(KeepDeadline);
-					if (!(flag)) {
+					if (KeepDeadline) {
 						Deadline = savedDeadline;
 					}
 				}
@@ -2706,16 +2433,12 @@ namespace App.Cryptography {
 			int socksPort, httpsPort;
 			string entry;
 			int equalsAt, colonAt;
-			bool flag;
-			flag = !ConnectionBase.IsMacOS();
-			if (!(flag)) {
-				flag = !IsCfAvailable();
-				if (!(flag)) {
+			if (ConnectionBase.IsMacOS()) {
+				if (IsCfAvailable()) {
 					proxyHost = "";
 					proxyPort = -1;
 					GetMacProxy("https://" + remoteHost, ref proxyHost, ref proxyPort);
-					flag = proxyHost.Length <= 0 || !(proxyPort > -1);
-					if (!(flag)) {
+					if (!(proxyHost.Length <= 0) && proxyPort > -1) {
 						firewall.SetHost(proxyHost);
 						firewall.SetPort(proxyPort);
 						firewall.SetFirewallType(1);
@@ -2728,8 +2451,7 @@ namespace App.Cryptography {
 					parts[2] = ":";
 					parts[3] = remotePort;
 					GetMacProxy(string.Concat(parts), ref proxyHost, ref proxyPort);
-					flag = proxyHost.Length <= 0 || !(proxyPort > -1);
-					if (!(flag)) {
+					if (!(proxyHost.Length <= 0) && proxyPort > -1) {
 						firewall.SetHost(proxyHost);
 						firewall.SetPort(proxyPort);
 						firewall.SetFirewallType(3);
@@ -2738,8 +2460,7 @@ namespace App.Cryptography {
 				}
 			}
 
-			flag = ProxyChecker.HasSystemProxy(raiseProxyReadErrors);
-			if (!(flag)) {
+			if (!ProxyChecker.HasSystemProxy(raiseProxyReadErrors)) {
 				return;
 			}
 
@@ -2753,8 +2474,7 @@ namespace App.Cryptography {
 			entry = entries.Next();
 			equalsAt = entry.IndexOf("=", System.StringComparison.Ordinal);
 			colonAt = entry.IndexOf(":", System.StringComparison.Ordinal);
-			flag = equalsAt <= -1 || colonAt <= -1 || !entry.StartsWith("socks=", System.StringComparison.Ordinal);
-			if (!(flag)) {
+			if (!(equalsAt <= -1) && !(colonAt <= -1) && entry.StartsWith("socks=", System.StringComparison.Ordinal)) {
 				// For "https=proxy:8080" the host is "proxy", taken between "=" and the first ":",
 				// and the port is 8080. Only the first colon is used.
 				socksHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
@@ -2762,29 +2482,25 @@ namespace App.Cryptography {
 				// connect fails.
 				socksPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 			} else {
-				flag = equalsAt <= -1 || colonAt <= -1 || !entry.StartsWith("https=", System.StringComparison.Ordinal);
-				if (!(flag)) {
+				if (!(equalsAt <= -1) && !(colonAt <= -1) && entry.StartsWith("https=", System.StringComparison.Ordinal)) {
 					httpsHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
 					httpsPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 				}
 			}
 
 		L_1: ;
-			flag = entries.HasMoreTokens();
-			if (flag) {
+			if (entries.HasMoreTokens()) {
 				goto L_0;
 			}
 
 			// Firewall type 1 is HTTP CONNECT and type 3 is SOCKS5, as dispatched in OnConnected.
 			// Without a usable entry the type is left unchanged.
-			flag = httpsHost.Length <= 0 || !(httpsPort > -1);
-			if (!(flag)) {
+			if (!(httpsHost.Length <= 0) && httpsPort > -1) {
 				firewall.SetHost(httpsHost);
 				firewall.SetPort(httpsPort);
 				firewall.SetFirewallType(1);
 			} else {
-				flag = socksHost.Length <= 0 || !(socksPort > -1);
-				if (!(flag)) {
+				if (!(socksHost.Length <= 0) && socksPort > -1) {
 					firewall.SetHost(socksHost);
 					firewall.SetPort(socksPort);
 					firewall.SetFirewallType(3);
@@ -2825,18 +2541,15 @@ namespace App.Cryptography {
 		public virtual void SetReadEnabled(bool value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				readEnabled = value;
-				flag = !(connectionState == 2);
-				if (!(flag)) {
+				if (connectionState == 2) {
 					socket.SetReceiving(value);
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2853,18 +2566,15 @@ namespace App.Cryptography {
 		public void SetEol(byte[] value) {
 			bool lockTaken = false;
 			object syncRoot = default(object);
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				eol = PacketUtil.CopyBytes(value);
-				flag = !(connectionState == 2);
-				if (!(flag)) {
+				if (connectionState == 2) {
 					socket.SetEol(eol);
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -2900,17 +2610,14 @@ namespace App.Cryptography {
 			int count;
 			bool lockTaken;
 			System.IO.IOException error;
-			bool flag;
 			try {
 				try {
-					flag = socket.GetBlocking() || this.GetTimeout() != 0;
-					if (!(flag)) {
+					if (!socket.GetBlocking() && this.GetTimeout() == 0) {
 						throw new ErrorCodeException(702, "This operation cannot be performed in a non-blocking manner.");
 					}
 
 					resetTimer = Timeout > 0 && Deadline == 0;
-					flag = !(resetTimer);
-					if (!(flag)) {
+					if (resetTimer) {
 						ResetConnectPhase();
 					}
 
@@ -2923,32 +2630,27 @@ namespace App.Cryptography {
 						try {
 							System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 							SendChunksDefault(buffer, 0, count, 1);
-							flag = !(sendingFile);
-							if (!(flag)) {
+							if (sendingFile) {
 								// While a file is being sent, the running byte count is what
 								// GetBytesAvailable reports.
 								fileBytesSent += count;
 							}
 
 						} finally {
-							flag = !lockTaken;
-							if (!(flag)) {
+							if (lockTaken) {
 								System.Threading.Monitor.Exit(syncRoot);
 							}
 						}
 
 					L_1: ;
-						flag = (count = source.Read(buffer, 0, buffer.Length)) > 0;
-						if (flag) {
+						if ((count = source.Read(buffer, 0, buffer.Length)) > 0) {
 							goto L_0;
 						}
 
 					} finally {
-						flag = !(resetTimer);
-						if (!(flag)) {
+						if (resetTimer) {
 							Deadline = 0L;
-							flag = !(TimedOut);
-							if (!(flag)) {
+							if (TimedOut) {
 								OnDisconnected();
 							}
 						}
@@ -2961,8 +2663,7 @@ namespace App.Cryptography {
 
 			} finally {
 				try {
-					flag = !closeSource || source == null;
-					if (!(flag)) {
+					if (closeSource && source != null) {
 						source.Close();
 					}
 
@@ -3046,13 +2747,11 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			int count;
 			bool lockTaken = false;
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				goto L_1;
 			L_0: ;
-				flag = connectionState == 2;
-				if (!(flag)) {
+				if (connectionState != 2) {
 					throw new ErrorCodeException(1117, "Action impossible while not connected.");
 				}
 
@@ -3061,14 +2760,12 @@ namespace App.Cryptography {
 				offset += count;
 				length -= count;
 			L_1: ;
-				flag = length > 0;
-				if (flag) {
+				if (length > 0) {
 					goto L_0;
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -3091,31 +2788,26 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			bool lockTaken = false;
 			int result;
-			bool flag;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
-				flag = connectionState == 2;
-				if (!(flag)) {
+				if (connectionState != 2) {
 					result = 0;
 					goto L_1;
 				}
 
-				flag = !(sendingFile);
-				if (!(flag)) {
+				if (sendingFile) {
 					result = fileBytesSent;
 					goto L_1;
 				}
 
-				flag = GetTimeout() == 0;
-				if (!(flag)) {
+				if (GetTimeout() != 0) {
 					result = 0;
 					goto L_1;
 				}
 
 				result = socket.GetPendingBytes();
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -3355,8 +3047,7 @@ namespace App.Cryptography {
 			// HTTP/1.0 is used for every CONNECT form here, and the target is always host:port.
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\n";
 			authorization = firewall.GetAuthorization();
-			bool flag = authorization.Length <= 0;
-			if (!(flag)) {
+			if (!(authorization.Length <= 0)) {
 				// The authorization value is sent as is after "Basic", so it must already be in
 				// the encoded form the proxy expects.
 				request += "Proxy-Authorization: Basic " + authorization + "\r\n";
@@ -3364,8 +3055,7 @@ namespace App.Cryptography {
 
 			request += BuildUserAgentHeader();
 			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
-			flag = connectPayload.Length <= 0;
-			if (!(flag)) {
+			if (!(connectPayload.Length <= 0)) {
 				this.SendRaw(connectPayload);
 			}
 
@@ -3379,16 +3069,13 @@ namespace App.Cryptography {
 		private void ProcessHttpProxyResponse(byte[] data, bool lineComplete) {
 			int dataLength = data.Length;
 			int length;
-			bool flag = !(proxyStatusLine == null);
-			if (!(flag)) {
-				flag = !lineComplete;
-				if (!(flag)) {
+			if (proxyStatusLine == null) {
+				if (lineComplete) {
 					authBuffer.AppendRange(data, 0, data.Length);
 					length = authBuffer.Length();
 					// A trailing CR is dropped from both the stored line and the copy handed to
 					// RaiseStartTransfer.
-					flag = !(authBuffer.ByteAt(length - 1) == '\r');
-					if (!(flag)) {
+					if (authBuffer.ByteAt(length - 1) == '\r') {
 						length--;
 						dataLength--;
 					}
@@ -3400,11 +3087,9 @@ namespace App.Cryptography {
 			} else {
 				// Only an empty line, or one starting with CR, counts as the end of the headers.
 				// Other header lines are ignored.
-				flag = !lineComplete || (data.Length != 0 && data[0] != '\r');
-				if (!(flag)) {
+				if (lineComplete && (data.Length == 0 || data[0] == '\r')) {
 					try {
-						flag = !(proxyStatusLine[9] == '2');
-						if (!(flag)) {
+						if (proxyStatusLine[9] == '2') {
 							OnTunnelEstablished();
 						} else {
 							throw new ErrorCodeException(118, "Firewall error. " + PacketUtil.DecodeString(proxyStatusLine, httpErrorEncoding) + ".");
@@ -3415,8 +3100,7 @@ namespace App.Cryptography {
 				}
 			}
 
-			flag = !(dataLength == data.Length);
-			if (!(flag)) {
+			if (dataLength == data.Length) {
 				OnDataReceived(data);
 			} else {
 				OnDataReceived(PacketUtil.SubArray(data, 0, dataLength));
@@ -3447,8 +3131,7 @@ namespace App.Cryptography {
 		internal string GetNtlmToken(string scheme, string user, string password, string host, string challenge) {
 			byte[] challengeBytes, tokenBytes;
 			string encoded, result;
-			bool flag = !(ntlm == null);
-			if (!(flag)) {
+			if (ntlm == null) {
 				ntlm = new NtlmAuthenticator(false, useSystemSspi, extendedProtection);
 				ntlm.SetUseNtlmV2(GetNtlmV2());
 				ntlm.SetChannelBindings(GetCurrentCertificate());
@@ -3458,8 +3141,7 @@ namespace App.Cryptography {
 				ntlm.SetReuseNtResponse(noLmResponse);
 				challengeBytes = PacketUtil.ToBytes(PacketUtil.DecodeToken(challenge));
 				tokenBytes = ntlm.GetAuthenticationToken(scheme, user, domain, password, host, challengeBytes, GetChannelBindingState());
-				flag = !(tokenBytes == null);
-				if (!(flag)) {
+				if (tokenBytes == null) {
 					result = "";
 					goto L_1;
 				}
@@ -4003,12 +3685,10 @@ namespace App.Cryptography {
 		L_0: ;
 			byte hostLength;
 			byte[] result;
-			bool flag;
 			try {
 				// A fifth label, or a label that is not a number, sets index to 6. Index 6 means
 				// "treat as a name", and so does index 1, where no label was read.
-				flag = index > 4;
-				if (!(flag)) {
+				if (!(index > 4)) {
 					address[index++] = (byte) int.Parse(labels.Next().Trim());
 				} else {
 					index = 6;
@@ -4019,14 +3699,12 @@ namespace App.Cryptography {
 			}
 
 		L_1: ;
-			flag = labels.HasMoreTokens();
-			if (flag) {
+			if (labels.HasMoreTokens()) {
 				goto L_0;
 			}
 
 		L_2: ;
-			flag = index != 1 && index != 6;
-			if (!(flag)) {
+			if (index == 1 || index == 6) {
 				// The length byte is the host's character count. Only ASCII names give a byte
 				// count equal to it.
 				hostLength = (byte) host.Length;
@@ -4133,15 +3811,13 @@ namespace App.Cryptography {
 		/// </summary>
 		private void ProcessSocks5Address(byte[] data) {
 			int port, index;
-			bool flag = !(socksBoundAddress == null);
-			if (!(flag)) {
+			if (socksBoundAddress == null) {
 				OnTunnelEstablished();
 			} else {
 				try {
 					// A trailing "." means IPv4. The first octet is already in the prefix, and the
 					// other three are the first bytes here, so the port starts at index 3.
-					flag = !socksBoundAddress.EndsWith(".", System.StringComparison.Ordinal);
-					if (!(flag)) {
+					if (socksBoundAddress.EndsWith(".", System.StringComparison.Ordinal)) {
 						ProxiedSocket self = this;
 						object prefix = self.socksBoundAddress;
 						object[] parts = new object[6];
@@ -4156,8 +3832,7 @@ namespace App.Cryptography {
 					} else {
 						// An empty prefix means a host name. The data holds the name followed by a
 						// 2-byte port, so the port starts at data.Length - 2.
-						flag = !(socksBoundAddress.Length == 0);
-						if (!(flag)) {
+						if (socksBoundAddress.Length == 0) {
 							index = data.Length - 2;
 							socksBoundAddress = PacketUtil.GetAscii(data, 0, index);
 						} else {
@@ -4168,15 +3843,13 @@ namespace App.Cryptography {
 							goto L_1;
 						L_0: ;
 							socksBoundAddress += PacketUtil.HexByte(data[index]);
-							flag = index >= 14;
-							if (!(flag)) {
+							if (!(index >= 14)) {
 								socksBoundAddress += ":";
 							}
 
 							index++;
 						L_1: ;
-							flag = index < 15;
-							if (flag) {
+							if (index < 15) {
 								goto L_0;
 							}
 						}
@@ -4190,8 +3863,7 @@ namespace App.Cryptography {
 
 				// boundLocalHost is empty only on the first BIND reply, because SendSocks5Request
 				// cleared it.
-				flag = boundLocalHost.Length == 0;
-				if (!(flag)) {
+				if (boundLocalHost.Length != 0) {
 					remoteHost = socksBoundAddress;
 					remotePort = port;
 					OnTunnelEstablished();
@@ -4213,23 +3885,19 @@ namespace App.Cryptography {
 		private void ProcessSocks5Response(byte[] data, bool lineComplete) {
 			string detail;
 			int step = firewallStep;
-			bool flag;
 			switch (step) {
 			case 1:
 				// The second byte of the method reply is the chosen method. 2 requires credentials
 				// next. 0 goes straight to the request. 255 means no offered method was accepted.
-				flag = !(data[1] == 2);
-				if (!(flag)) {
+				if (data[1] == 2) {
 					firewallStep = 2;
 					SendSocks5Credentials();
 				} else {
-					flag = !(data[1] == 0);
-					if (!(flag)) {
+					if (data[1] == 0) {
 						firewallStep = 3;
 						SendSocks5Request();
 					} else {
-						flag = !(data[1] == 255);
-						if (!(flag)) {
+						if (data[1] == 255) {
 							firewallStep = 0;
 							throw new ErrorCodeException(118, "Firewall error. Authentication method not accepted by server.");
 						} else {
@@ -4239,8 +3907,7 @@ namespace App.Cryptography {
 				}
 				break;
 			case 2:
-				flag = !(data[1] == 0);
-				if (!(flag)) {
+				if (data[1] == 0) {
 					firewallStep = 3;
 					SendSocks5Request();
 				} else {
@@ -4248,8 +3915,7 @@ namespace App.Cryptography {
 				}
 				break;
 			case 3:
-				flag = !(data[1] == 0);
-				if (!(flag)) {
+				if (data[1] == 0) {
 					ReadSocks5AddressType(data[3], data[4]);
 				} else {
 					try {
@@ -4286,8 +3952,7 @@ namespace App.Cryptography {
 		/// Called when the TCP connect finishes.
 		/// </summary>
 		internal void OnConnected(ErrorCodeException error) {
-			bool flag = error == null;
-			if (!(flag)) {
+			if (error != null) {
 				LogEvent("Remote host disconnected.", error);
 				SetLastError(error);
 				NotifyConnectResult(error);
@@ -4295,8 +3960,7 @@ namespace App.Cryptography {
 				ClearLastError();
 				MarkActivity();
 				try {
-					flag = firewall != null && firewall.GetFirewallType() != 0 && firewall.IsEnabled();
-					if (!(flag)) {
+					if (firewall == null || firewall.GetFirewallType() == 0 || !firewall.IsEnabled()) {
 						OnTunnelEstablished();
 					} else {
 						savedSingleLineMode = socket.GetSingleLineMode();
@@ -4358,8 +4022,7 @@ namespace App.Cryptography {
 					SetLastError(ex);
 					// Only a blocking connect resets the state here. The ConnectCore wait loop
 					// watches the state and would otherwise keep waiting.
-					flag = !(connectMode == 1);
-					if (!(flag)) {
+					if (connectMode == 1) {
 						connectionState = 0;
 					}
 
@@ -4377,25 +4040,20 @@ namespace App.Cryptography {
 		internal void ProcessIncoming(byte[] data, bool lineComplete) {
 			bool connected;
 			object connectionToken;
-			bool flag = base.LastError != null;
-			if (!(flag)) {
+			if (base.LastError == null) {
 				connected = connectionState == 2;
-				flag = !(connected);
-				if (!(flag)) {
+				if (connected) {
 					// A null readResult means ReadUntil is waiting.
-					flag = !(readResult == null);
-					if (!(flag)) {
+					if (readResult == null) {
 						// With ReduceMemoryAllocation set, bufferChunkSize decides how many bytes
 						// of the array are valid, not data.Length.
 						lineBuffer.Write(data, 0, reduceMemoryAllocation ? bufferChunkSize : (data.Length));
 						// The read completes when a full line arrives or readLength bytes have
 						// been buffered. Completing it stops further reads until ReadUntil is
 						// called again.
-						flag = !lineComplete && (readLength <= 0 || lineBuffer.Length() < readLength);
-						if (!(flag)) {
+						if (lineComplete || !(readLength <= 0) && !(lineBuffer.Length() < readLength)) {
 							SetReadEnabled(false);
-							flag = !(readEncoding == null);
-							if (!(flag)) {
+							if (readEncoding == null) {
 								readResult = lineBuffer.GetString();
 							} else {
 								readResult = PacketUtil.DecodeString(lineBuffer.ToArray(), readEncoding);
@@ -4407,8 +4065,7 @@ namespace App.Cryptography {
 						}
 					} else {
 						try {
-							flag = outputStream == null;
-							if (!(flag)) {
+							if (outputStream != null) {
 								outputStream.Write(data, 0, reduceMemoryAllocation ? bufferChunkSize : data.Length);
 							}
 						} catch (System.Exception ex) {
@@ -4416,16 +4073,14 @@ namespace App.Cryptography {
 						}
 					}
 
-					flag = frameSize > 0;
-					if (!(flag)) {
+					if (!(frameSize > 0)) {
 						NotifyData(data, lineComplete);
 					} else {
 						this.DeliverFrames(data, 0, reduceMemoryAllocation ? bufferChunkSize : data.Length, lineComplete);
 					}
 				} else {
 					try {
-						flag = firewall != null && firewall.GetFirewallType() != 0 && firewall.IsEnabled();
-						if (!(flag)) {
+						if (firewall == null || firewall.GetFirewallType() == 0 || !firewall.IsEnabled()) {
 							// Data can arrive before NotifyConnectResult marks the connection up.
 							// This waits in 100 ms steps, then reprocesses the data once
 							// connected. It gives up if the underlying connection token changes or
@@ -4434,15 +4089,13 @@ namespace App.Cryptography {
 							goto L_1;
 						L_0:
 							DictionaryUtil.Wait(((ConnectionBase) this).SyncRoot, 100);
-							flag = !(connectionState == 2);
-							if (!(flag)) {
+							if (connectionState == 2) {
 								ProcessIncoming(data, lineComplete);
 								goto L_2;
 							}
 
 						L_1:
-							flag = connectionToken == socket.GetConnectionToken() && !(connectionState == 3);
-							if (flag) {
+							if (connectionToken == socket.GetConnectionToken() && !(connectionState == 3)) {
 								goto L_0;
 							}
 
@@ -4451,8 +4104,7 @@ namespace App.Cryptography {
 							// HTTP CONNECT replies are passed on inside ProcessHttpProxyResponse,
 							// after the trailing CR is trimmed. The other proxy types pass the raw
 							// bytes on here.
-							flag = firewall.GetFirewallType() == 1;
-							if (!(flag)) {
+							if (firewall.GetFirewallType() != 1) {
 								OnDataReceived(data);
 							}
 
@@ -4485,8 +4137,7 @@ namespace App.Cryptography {
 					L_3: ;
 					} catch (ErrorCodeException ex) {
 						SetLastError(ex);
-						flag = !(connectMode == 1);
-						if (!(flag)) {
+						if (connectMode == 1) {
 							connectionState = 0;
 						}
 
@@ -4506,25 +4157,21 @@ namespace App.Cryptography {
 		/// Raised when the connect or the connection ends.
 		/// </summary>
 		internal void OnConnectFailed(ErrorCodeException error) {
-			bool flag = error == null;
-			if (!(flag)) {
+			if (error != null) {
 				SetLastError(error);
 			}
 
 			StopTimer();
 			connectPhase = 0;
-			flag = !(connectionState == 1);
-			if (!(flag)) {
+			if (connectionState == 1) {
 				NotifyConnectResult(base.LastError == null ? new ErrorCodeException(32000, "Could not establish connection.") : base.LastError);
 			} else {
-				flag = connectionState == 0;
-				if (!(flag)) {
+				if (connectionState != 0) {
 					NotifyDisconnected(base.LastError);
 				}
 			}
 
-			flag = firewall == null;
-			if (!(flag)) {
+			if (firewall != null) {
 				firewall.SetConnected(false);
 			}
 		}
@@ -4544,13 +4191,11 @@ namespace App.Cryptography {
 		/// </summary>
 		internal void TryFinishConnect() {
 			bool ready = connectionState == 2;
-			bool flag = !(sslStartMode == 1);
-			if (!(flag)) {
+			if (sslStartMode == 1) {
 				ready = connectPhase == 3;
 			}
 
-			flag = !(ready);
-			if (!(flag)) {
+			if (ready) {
 				RaiseReadyToSend();
 			}
 		}
@@ -4572,7 +4217,7 @@ namespace App.Cryptography {
 			PlatformSslStream platformStream;
 			TlsConnection tlsConnection;
 			bool lockTaken = false;
-			bool result, flag;
+			bool result;
 			try {
 				System.Threading.Monitor.Enter(syncRoot = ((ConnectionBase) this).SyncRoot, ref lockTaken);
 				ConfigureSslProvider();
@@ -4580,10 +4225,8 @@ namespace App.Cryptography {
 				try {
 					negotiating = true;
 					channel = null;
-					flag = useInternal;
-					if (!(flag)) {
-						flag = ConnectionBase.IsPlatformApiAvailable();
-						if (!(flag)) {
+					if (!useInternal) {
+						if (!ConnectionBase.IsPlatformApiAvailable()) {
 							throw new ErrorCodeException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
 						}
 
@@ -4592,8 +4235,7 @@ namespace App.Cryptography {
 						((PlatformSslStream) channel).SetCertFilter(certFilter);
 						// The platform stream reuses only an SslSessionKey. A session object from
 						// the internal stack is dropped, because it cannot be resumed here.
-						flag = session == null || session is SslSessionKey;
-						if (!(flag)) {
+						if (session != null && !(session is SslSessionKey)) {
 							session = null;
 						}
 
@@ -4619,8 +4261,7 @@ namespace App.Cryptography {
 						((TlsConnection) channel).SetKeyLogFile(sslKeyLogFile);
 						// The internal stack reuses only a SessionState session, for the same
 						// reason.
-						flag = session == null || session is SessionState;
-						if (!(flag)) {
+						if (session != null && !(session is SessionState)) {
 							session = null;
 						}
 
@@ -4643,34 +4284,28 @@ namespace App.Cryptography {
 					channel.SetEnableExtendedMasterSecret(enableRenegotiation);
 					channel.SetOcspResponderUrl(serverCaCerts);
 					socket.SetSecureChannel(channel);
-					flag = timeoutSeconds <= 0;
-					if (!(flag)) {
+					if (!(timeoutSeconds <= 0)) {
 						deadline = SystemClock.CurrentTimeMillis() + (timeoutSeconds * 1000);
 						initialState = connectionState;
 						goto L_1;
 					L_0:
 						WaitForTimeout((int) (deadline - SystemClock.CurrentTimeMillis()));
 					L_1: ;
-						flag = connectPhase != 3 && connectionState == initialState;
-						if (flag) {
+						if (connectPhase != 3 && connectionState == initialState) {
 							goto L_0;
 						}
 
 						// A drop to state 0 during the wait raises the channel's own error when it
 						// has one, otherwise a generic disconnect error.
-						flag = !(connectionState == 0);
-						if (!(flag)) {
-							flag = useInternal;
-							if (!(flag)) {
+						if (connectionState == 0) {
+							if (!useInternal) {
 								platformStream = (PlatformSslStream) channel;
-								flag = ((ConnectionBase) platformStream).GetLastError() == null;
-								if (!(flag)) {
+								if (((ConnectionBase) platformStream).GetLastError() != null) {
 									throw ((ConnectionBase) platformStream).GetLastError();
 								}
 							} else {
 								tlsConnection = (TlsConnection) channel;
-								flag = tlsConnection.LastError == null;
-								if (!(flag)) {
+								if (tlsConnection.LastError != null) {
 									throw tlsConnection.LastError;
 								}
 							}
@@ -4678,8 +4313,7 @@ namespace App.Cryptography {
 							throw new ErrorCodeException(32000, "Remote host disconnected during SSL negotiation.");
 						}
 
-						flag = useInternal;
-						if (!(flag)) {
+						if (!useInternal) {
 							// After the handshake, the negotiated ALPN value is stored in
 							// negotiatedAlpn.
 							negotiatedAlpn = ((PlatformSslStream) channel).GetNegotiatedAlpn();
@@ -4695,8 +4329,7 @@ namespace App.Cryptography {
 				}
 
 			} finally {
-				flag = !lockTaken;
-				if (!(flag)) {
+				if (lockTaken) {
 					System.Threading.Monitor.Exit(syncRoot);
 				}
 			}
@@ -4710,52 +4343,42 @@ namespace App.Cryptography {
 		/// </summary>
 		public void ConfigureSslProvider() {
 			bool tls13Available;
-			bool flag = ConnectionBase.UsePlatformSecurity || !(sslProvider == 1);
-			if (!(flag)) {
+			if (!ConnectionBase.UsePlatformSecurity && sslProvider == 1) {
 				throw new ErrorCodeException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
 			}
 
 			tls13Available = false;
-			flag = sslProvider != 1 || !((GetSslEnabledProtocols() & 12288) == 12288);
-			if (!(flag)) {
+			if (sslProvider == 1 && (GetSslEnabledProtocols() & 12288) == 12288) {
 				// tls13Support is static. -1 means "not probed yet", so the OS is probed once per
 				// process.
-				flag = tls13Support >= 0;
-				if (!(flag)) {
+				if (!(tls13Support >= 0)) {
 					tls13Support = IsTls13Supported() ? 1 : 0;
 				}
 
-				flag = !(tls13Support == 1);
-				if (!(flag)) {
+				if (tls13Support == 1) {
 					tls13Available = true;
 				} else {
-					flag = ignoreUnsupportedTlsVersions;
-					if (!(flag)) {
+					if (!ignoreUnsupportedTlsVersions) {
 						throw new ErrorCodeException(202, "TLS1.3 is not supported on the current version of Windows.");
 					}
 				}
 			}
 
-			flag = !(sslProvider == 0);
-			if (!(flag)) {
-				flag = (Options & 8) != 0;
-				if (!(flag)) {
+			if (sslProvider == 0) {
+				if ((Options & 8) == 0) {
 				} else {
 					Options &= ~8;
 				}
 			} else {
-				flag = !(sslProvider == 1);
-				if (!(flag)) {
+				if (sslProvider == 1) {
 					base.SetUseInternalSecurityApi(false);
 					// -10 is ~9, which clears Options bits 1 and 8 together.
 					Options &= -10;
-					flag = !(tls13Available);
-					if (!(flag)) {
+					if (tls13Available) {
 						SetPlatformFlags(0);
 					}
 				} else {
-					flag = !(sslProvider == 2);
-					if (!(flag)) {
+					if (sslProvider == 2) {
 						Options |= 8;
 					}
 				}
@@ -4788,8 +4411,7 @@ namespace App.Cryptography {
 			int index;
 			bool valid;
 			uint cipherId;
-			bool flag = !PacketUtil.SameIgnoreCase(suites.Trim(), "*");
-			if (!(flag)) {
+			if (PacketUtil.SameIgnoreCase(suites.Trim(), "*")) {
 				return;
 			}
 
@@ -4798,12 +4420,10 @@ namespace App.Cryptography {
 			goto L_1;
 		L_0: ;
 			valid = true;
-			flag = !useInternal;
-			if (!(flag)) {
+			if (useInternal) {
 				valid = CipherSuite.Find(names[index], ConnectionBase.CipherConfig) > 0;
 			} else {
-				flag = ConnectionBase.IsPlatformApiAvailable();
-				if (!(flag)) {
+				if (!ConnectionBase.IsPlatformApiAvailable()) {
 					throw new ErrorCodeException(702, "Functionality not available on " + App.Cryptography.NtlmProviderBase.GetPlatformName() + ".");
 				}
 
@@ -4812,15 +4432,13 @@ namespace App.Cryptography {
 				valid = TryParseCipher(names[index].ToUpper(), ref cipherId);
 			}
 
-			flag = valid;
-			if (!(flag)) {
+			if (!valid) {
 				throw new ErrorCodeException(202, "Invalid SSLEnabledCipherSuites Value: " + names[index] + ".");
 			}
 
 			index++;
 		L_1: ;
-			flag = index < names.Length;
-			if (flag) {
+			if (index < names.Length) {
 				goto L_0;
 			}
 
@@ -4846,8 +4464,7 @@ namespace App.Cryptography {
 				// The TLS wait is Timeout while a deadline is running, otherwise 20 seconds. A
 				// positive ConnectionTimeout overrides both.
 				int timeoutSeconds = Deadline != 0 ? Timeout : 20;
-				bool flag = GetConnectionTimeout() > 0;
-				if (!(flag)) {
+				if (!(GetConnectionTimeout() > 0)) {
 				} else {
 					timeoutSeconds = GetConnectionTimeout();
 				}
@@ -4880,8 +4497,7 @@ namespace App.Cryptography {
 				}
 
 			L_0: ;
-				flag = !succeeded;
-				if (!(flag)) {
+				if (succeeded) {
 					// Line settings are restored before the connect event, so the first data the
 					// caller sees uses its own framing.
 					RestoreLineSettings();
@@ -4924,8 +4540,7 @@ namespace App.Cryptography {
 			framing = true;
 			try {
 				byte[] frame;
-				bool flag = data != null && length > 0;
-				if (!(flag)) {
+				if (data == null || !(length > 0)) {
 				} else {
 					// The third argument of AppendRange is an end index, not a count, hence offset
 					// + length.
@@ -4934,12 +4549,10 @@ namespace App.Cryptography {
 
 				goto L_1;
 			L_0: ;
-				flag = frameSize > 0;
-				if (!(flag)) {
+				if (!(frameSize > 0)) {
 					data = frameBuffer.ToArray();
 					frameBuffer.Clear();
-					flag = !(reduceMemoryAllocation);
-					if (!(flag)) {
+					if (reduceMemoryAllocation) {
 						// Under ReduceMemoryAllocation, listeners read bufferChunkSize as the
 						// valid length, so it is updated for each delivered frame.
 						bufferChunkSize = data.Length;
@@ -4949,8 +4562,7 @@ namespace App.Cryptography {
 				} else {
 					frame = frameBuffer.Slice(0, frameSize);
 					frameBuffer = frameBuffer.RemoveRange(0, frameSize);
-					flag = !(reduceMemoryAllocation);
-					if (!(flag)) {
+					if (reduceMemoryAllocation) {
 						bufferChunkSize = frame.Length;
 					}
 
@@ -4958,8 +4570,7 @@ namespace App.Cryptography {
 				}
 
 			L_1: ;
-				flag = frameBuffer.Length() >= frameSize && frameBuffer.Length() > 0;
-				if (flag) {
+				if (frameBuffer.Length() >= frameSize && frameBuffer.Length() > 0) {
 					goto L_0;
 				}
 
@@ -4994,13 +4605,11 @@ namespace App.Cryptography {
 		/// delivered it.
 		/// </summary>
 		public virtual void LogInfo(string message) {
-			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
-			if (!(flag)) {
+			if (EventThread != null && DictionaryUtil.CurrentThread() != EventThread) {
 				eventRouter.QueueLog(message);
 				WaitForEvents();
 			} else {
-				flag = sink == null;
-				if (!(flag)) {
+				if (sink != null) {
 					sink.LogInfo(message);
 				}
 			}
@@ -5019,19 +4628,16 @@ namespace App.Cryptography {
 
 			Certificate trusted, received;
 			byte[] encoded;
-			bool flag = onEventThread;
-			if (!(flag)) {
+			if (!onEventThread) {
 				eventRouter.QueueCertificate(certData, subject, issuer, status, accept);
 				WaitForEvents();
 			} else {
 				trusted = GetTrustedServerCertificate();
 				received = new Certificate(certData);
-				flag = !acceptAnyServerCert;
-				if (!(flag)) {
+				if (acceptAnyServerCert) {
 					accept[0] = true;
 				} else {
-					flag = trusted == null;
-					if (!(flag)) {
+					if (trusted != null) {
 						encoded = trusted.GetEncoded();
 						bool skipTrusted;
 						if (!accept[0]) {
@@ -5040,12 +4646,10 @@ namespace App.Cryptography {
 							skipTrusted = true;
 						}
 
-						flag = skipTrusted;
-						if (!(flag)) {
+						if (!skipTrusted) {
 							// A stored certificate equal to ProtocolConstants.AnyCertificate
 							// accepts any server certificate instead of being compared.
-							flag = !PacketUtil.BytesEqual(encoded, ProtocolConstants.AnyCertificate);
-							if (!(flag)) {
+							if (PacketUtil.BytesEqual(encoded, ProtocolConstants.AnyCertificate)) {
 								accept[0] = true;
 							} else {
 								accept[0] = PacketUtil.CertificatesMatch(encoded, received.GetEncoded());
@@ -5061,13 +4665,10 @@ namespace App.Cryptography {
 					skipRemote = true;
 				}
 
-				flag = skipRemote;
-				if (!(flag)) {
+				if (!skipRemote) {
 					encoded = remoteCertificate.GetEncoded();
-					flag = encoded.Length <= 0;
-					if (!(flag)) {
-						flag = !PacketUtil.BytesEqual(encoded, ProtocolConstants.AnyCertificate);
-						if (!(flag)) {
+					if (!(encoded.Length <= 0)) {
+						if (PacketUtil.BytesEqual(encoded, ProtocolConstants.AnyCertificate)) {
 							accept[0] = true;
 						} else {
 							accept[0] = PacketUtil.CertificatesMatch(encoded, received.GetEncoded());
@@ -5077,8 +4678,7 @@ namespace App.Cryptography {
 
 				// currentCertificate records every received certificate, accepted or not.
 				currentCertificate = received;
-				flag = sink == null;
-				if (!(flag)) {
+				if (sink != null) {
 					sink.ValidateServerCertificate(certData, subject, issuer, status, accept);
 				}
 			}
@@ -5090,22 +4690,17 @@ namespace App.Cryptography {
 		/// </summary>
 		public virtual void OnSslHandshakeDone(ErrorCodeException error) {
 			object newSession;
-			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
-			if (!(flag)) {
+			if (EventThread != null && DictionaryUtil.CurrentThread() != EventThread) {
 				eventRouter.QueueSslHandshakeDone(error);
 				WaitForEvents();
 			} else {
-				flag = !(error == null);
-				if (!(flag)) {
+				if (error == null) {
 					LogEvent("SSL handshake complete.", base.LastError);
-					flag = socket.GetSecureChannel() != null;
-					if (!(flag)) {
+					if (socket.GetSecureChannel() == null) {
 					} else {
 						newSession = socket.GetSecureChannel().GetResumableSession();
-						flag = newSession == null || newSession.Equals(session);
-						if (!(flag)) {
-							flag = !(previousSession is System.IDisposable);
-							if (!(flag)) {
+						if (newSession != null && !newSession.Equals(session)) {
+							if (previousSession is System.IDisposable) {
 								((System.IDisposable) previousSession).Dispose();
 							}
 
@@ -5125,8 +4720,7 @@ namespace App.Cryptography {
 
 				// A connect event is raised for failures, or when the state is already 2. A
 				// success before the connection is marked up does not raise one.
-				flag = connectionState != 2 && error == null;
-				if (!(flag)) {
+				if (connectionState == 2 || error != null) {
 					NotifyConnectResult(error);
 				}
 
@@ -5151,8 +4745,7 @@ namespace App.Cryptography {
 		/// </summary>
 		internal void FinishSslNegotiation(ErrorCodeException error, object state, object context, bool notify) {
 			ErrorCodeException closeError;
-			bool flag = base.LastError != null;
-			if (!(flag)) {
+			if (base.LastError == null) {
 				socket.SetHandshakeComplete(true);
 				socket.BeginReceive();
 			} else {
@@ -5163,8 +4756,7 @@ namespace App.Cryptography {
 				}
 			}
 
-			flag = connectionState != 2 && error == null;
-			if (!(flag)) {
+			if (connectionState == 2 || error != null) {
 				NotifyConnectResult(error);
 			}
 
@@ -5181,13 +4773,11 @@ namespace App.Cryptography {
 		/// SynchronizeConnectionStatusEvent is on. Otherwise they are raised on the calling thread.
 		/// </summary>
 		public void LogEvent(string message, ErrorCodeException error) {
-			bool flag = !syncStatusEvents || EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
-			if (!(flag)) {
+			if (syncStatusEvents && EventThread != null && DictionaryUtil.CurrentThread() != EventThread) {
 				eventRouter.QueueStatus(message, error);
 				WaitForEvents();
 			} else {
-				flag = !(error == null);
-				if (!(flag)) {
+				if (error == null) {
 					NotifyConnectionStatus(message, 0, "OK", "");
 				} else {
 					NotifyConnectionStatus(message, error.GetErrorCode(), error.GetDescription(), "");
@@ -5200,19 +4790,16 @@ namespace App.Cryptography {
 		/// connect result. Off the event thread it is queued, and the caller waits.
 		/// </summary>
 		public void NotifyConnectResult(ErrorCodeException error) {
-			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
-			if (!(flag)) {
+			if (EventThread != null && DictionaryUtil.CurrentThread() != EventThread) {
 				eventRouter.QueueConnectResult(error);
 				WaitForEvents();
 			} else {
 				connectionState = error == null ? 2 : 0;
-				flag = firewall == null;
-				if (!(flag)) {
+				if (firewall != null) {
 					firewall.SetConnected(connectionState == 2);
 				}
 
-				flag = !(error == null);
-				if (!(flag)) {
+				if (error == null) {
 					NotifyConnected(0, "OK");
 					// The ready event follows every successful connect, direct or tunnelled.
 					// TryFinishConnect raises it again once a blocked send can go on.
@@ -5228,21 +4815,18 @@ namespace App.Cryptography {
 		/// object.
 		/// </summary>
 		public void NotifyDisconnected(ErrorCodeException error) {
-			bool flag = EventThread == null || DictionaryUtil.CurrentThread() == EventThread;
-			if (!(flag)) {
+			if (EventThread != null && DictionaryUtil.CurrentThread() != EventThread) {
 				eventRouter.QueueDisconnected(error);
 				WaitForEvents();
 			} else {
 				connectPhase = 0;
 				connectionState = 0;
-				flag = firewall == null;
-				if (!(flag)) {
+				if (firewall != null) {
 					firewall.SetConnected(false);
 				}
 
 				LogEvent("Remote host disconnected.", error);
-				flag = !(error == null);
-				if (!(flag)) {
+				if (error == null) {
 					NotifyDisconnectResult(0, "OK");
 				} else {
 					NotifyDisconnectResult(error.GetErrorCode(), error.GetDescription());
