@@ -186,7 +186,7 @@ public class EllipticCurveTests {
 			bcl.ImportParameters(second);
 			Assert.Equal(message, rsa.DecryptWithPadding(bcl.Encrypt(message, false), false, null, null, null));
 		}
-		// A generated 1024-writable key exports its modulus in 128 bytes, as the other fields, unsigned.
+		// A generated 1024-bit key exports its modulus in 128 bytes, as the other fields, unsigned.
 		Assert.Equal(128, new RsaProvider().ExportParameters(false).Modulus.Length);
 		// A size fixed by a step of 0, as DES gives its key sizes.
 		Assert.True(CryptoHelpers.IsValidKeySize(new[] { new KeySizes(64, 64, 0) }, 64));

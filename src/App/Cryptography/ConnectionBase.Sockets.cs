@@ -12,7 +12,7 @@ namespace App.Cryptography {
 		public static bool UsePlatformSecurity = true;
 		/// <summary>Extra cipher-suite names (an IDictionary of name to id) that CipherSuite.Find also accepts.</summary>
 		public static object CipherConfig;
-		public const int TicksPerSecond = 1000;
+		public const int MillisecondsPerSecond = 1000;
 
 		object syncRoot;
 		string cultureName = Thread.CurrentThread.CurrentCulture.Name, uiCultureName = Thread.CurrentThread.CurrentUICulture.Name;
@@ -91,7 +91,7 @@ namespace App.Cryptography {
 		}
 		/// <summary>Starts the deadline of a blocking operation: now plus Timeout seconds, none when Timeout is 0.</summary>
 		public void StartTimeout() {
-			Deadline = Timeout > 0 ? SystemClock.CurrentTimeMillis() + Timeout * (long)TicksPerSecond : 0;
+			Deadline = Timeout > 0 ? SystemClock.CurrentTimeMillis() + Timeout * (long)MillisecondsPerSecond : 0;
 			TimedOut = false;
 		}
 		internal virtual void ResetConnectPhase() {

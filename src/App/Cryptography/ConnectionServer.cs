@@ -611,7 +611,7 @@ namespace App.Cryptography {
     /// <returns></returns>
     protected internal virtual ProxiedSocket CreateConnection(Socket socket, string sessionID) {
       SocketConnection connection = new SocketConnection(this, socket, ((ConnectionBase)this).SyncRoot, sessionID);
-      connection.SetCredentials(securityContext);
+      connection.SetSecurityContext(securityContext);
 
       return connection;
     }
@@ -848,7 +848,7 @@ namespace App.Cryptography {
     /// <param name="code"></param>
     /// <param name="description"></param>
     public void OnConnectionDisconnected(object connectionId, int code, string description) {
-      // OnConnectionDisconnected removes the entry under the lock and also clears it from connectedIds,
+      // Removes the entry under the lock and also clears it from connectedIds,
       // which the stop loops count on.
       if (connections.ContainsKey(connectionId)) {
         NotifyClientDisconnected((string) connectionId, code, description);
@@ -990,8 +990,7 @@ namespace App.Cryptography {
     }
 
     public override void LogDetail(int direction, string description) {
-      // Detail messages always log at level 3 regardless of the given code, which appears as the
-      // direction.
+      // Detail messages always log at level 3; the direction is logged as Direction.
       if (logger != null)
         logger.RaiseLog(3, "[Kerberos] Direction: " + direction + ", Description: " + description, "Kerberos");
     }

@@ -160,7 +160,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
   }
 
   public bool IsComplete() {
-    return qp;
+    return complete;
   }
 
   public string GetSuccessPage() {
@@ -273,7 +273,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     state = "";
     responseType = "";
     qm = false;
-    qp = true;
+    complete = true;
     encodeBearerToken = true;
     allowLaunchBrowser = true;
     pkceChallengeEncoding = 0;
@@ -771,7 +771,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     if (((ListenerBase)EmbeddedServer).IsListening()) {
       EmbeddedServer.SetRunning(true);
       if (browserResponseTimeout > 0) {
-        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * TicksPerSecond;
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
       }
       while (EmbeddedServer.IsRunning() && !cancelled) {
         DoEvents();
@@ -905,7 +905,7 @@ internal sealed partial class OAuthFlow : HttpRequester {
     if (((ListenerBase)EmbeddedServer).IsListening()) {
       EmbeddedServer.SetRunning(true);
       if (browserResponseTimeout > 0) {
-        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * TicksPerSecond;
+        browserDeadline = SystemClock.CurrentTimeMillis() + browserResponseTimeout * MillisecondsPerSecond;
       }
       while (EmbeddedServer.IsRunning() && !cancelled) {
         DoEvents();

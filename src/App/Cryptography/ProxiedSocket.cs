@@ -234,8 +234,8 @@ namespace App.Cryptography {
 				remotePort = DictionaryUtil.GetRemotePort(acceptedSocket);
 			}
 			// ExtendedProtection defaults to on only for Windows NT versions above 6.0, that is
-			// 6.1 or any major version above 6. ResetFlowState sets it back to false.
-			if (!(System.Environment.OSVersion.Platform != System.PlatformID.Win32NT || System.Environment.OSVersion.Version.Major <= 6 && (System.Environment.OSVersion.Version.Major != 6 || !(System.Environment.OSVersion.Version.Minor > 0)))) {
+			// 6.1 or any major version above 6. ResetState sets it back to false.
+			if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT && (System.Environment.OSVersion.Version.Major > 6 || System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor > 0)) {
 				extendedProtection = true;
 			}
 		}
@@ -1479,9 +1479,9 @@ namespace App.Cryptography {
 			object syncRoot = default(object);
 			try {
 				base.WaitForTimeout(milliseconds);
-				if (!(IdleTimeout <= 0) && !(LastActivity <= 0) && IsConnected()) {
-					remaining = LastActivity + IdleTimeout * TicksPerSecond - SystemClock.CurrentTimeMillis();
-					if (!(remaining > 0)) {
+				if (IdleTimeout > 0 && LastActivity > 0 && IsConnected()) {
+					remaining = LastActivity + IdleTimeout * MillisecondsPerSecond - SystemClock.CurrentTimeMillis();
+					if (remaining <= 0) {
 						ConnectCore(false, false);
 					}
 				}
@@ -1510,11 +1510,11 @@ namespace App.Cryptography {
 
 		/// <summary>
 		/// Pumps events in 20 ms waits while the connection, or an active firewall handshake, is
-		/// up. The countdown starts at Timeout times TicksPerSecond and drops by 20 per pass.
+		/// up. The countdown starts at Timeout times MillisecondsPerSecond and drops by 20 per pass.
 		/// </summary>
 		protected internal void WaitWhileConnected() {
 			object syncRoot = default(object);
-			int remaining = GetTimeout() * TicksPerSecond;
+			int remaining = GetTimeout() * MillisecondsPerSecond;
 			goto L_1;
 		L_0: ;
 			bool pollLockTaken;
@@ -1634,8 +1634,7 @@ namespace App.Cryptography {
 		/// read or written.
 		/// </summary>
 		public bool GetIncludeCertChain() {
-			bool result = UsesInternalSecurityApi() ? includeCertChainInternal : includeCertChain;
-			return result;
+			return UsesInternalSecurityApi() ? includeCertChainInternal : includeCertChain;
 		}
 
 		public void SetIncludeCertChain(bool value) {
@@ -1689,8 +1688,7 @@ namespace App.Cryptography {
 		}
 
 		public bool IsSslEnabled() {
-			bool result = !(sslStartMode == 3);
-			return result;
+			return sslStartMode != 3;
 		}
 
 		/// <summary>
@@ -1762,7 +1760,7 @@ namespace App.Cryptography {
 				throw new ErrorCodeException(202, "The value set for SSLProvider is not compatible with the value set for UseInternalSecurityAPI");
 			}
 
-			if (!(value >= 0) || value > 2) {
+			if (value < 0 || value > 2) {
 				throw new ErrorCodeException(202, "Invalid value for SSLProvider");
 			}
 
@@ -1869,8 +1867,7 @@ namespace App.Cryptography {
 		}
 
 		public virtual bool GetRequireClientCertificate() {
-			bool result = false;
-			return result;
+			return false;
 		}
 
 		public virtual Certificate GetCurrentCertificate() {
@@ -1941,11 +1938,10 @@ namespace App.Cryptography {
 		}
 
 		public static bool TryParseCipher(string name, ref uint cipherId) {
-			bool result = CryptoApi.TryGetCipherId(name, ref cipherId);
-			return result;
+			return CryptoApi.TryGetCipherId(name, ref cipherId);
 		}
 
-		public void SetCredentials(SecurityContext value) {
+		public void SetSecurityContext(SecurityContext value) {
 			securityContext = value;
 		}
 
@@ -2307,12 +2303,12 @@ namespace App.Cryptography {
 			ErrorCodeException error;
 			bool wasConnected;
 			if (connect && blocking) {
-				if (!(connectionTimeout <= 0)) {
+				if (connectionTimeout > 0) {
 					Timeout = connectionTimeout;
 					restoreTimeout = true;
 				}
 
-				if (!(Timeout <= 0)) {
+				if (Timeout > 0) {
 					ResetConnectPhase();
 				}
 
@@ -2438,7 +2434,7 @@ namespace App.Cryptography {
 					proxyHost = "";
 					proxyPort = -1;
 					GetMacProxy("https://" + remoteHost, ref proxyHost, ref proxyPort);
-					if (!(proxyHost.Length <= 0) && proxyPort > -1) {
+					if (proxyHost.Length > 0 && proxyPort > -1) {
 						firewall.SetHost(proxyHost);
 						firewall.SetPort(proxyPort);
 						firewall.SetFirewallType(1);
@@ -2451,7 +2447,7 @@ namespace App.Cryptography {
 					parts[2] = ":";
 					parts[3] = remotePort;
 					GetMacProxy(string.Concat(parts), ref proxyHost, ref proxyPort);
-					if (!(proxyHost.Length <= 0) && proxyPort > -1) {
+					if (proxyHost.Length > 0 && proxyPort > -1) {
 						firewall.SetHost(proxyHost);
 						firewall.SetPort(proxyPort);
 						firewall.SetFirewallType(3);
@@ -2474,7 +2470,7 @@ namespace App.Cryptography {
 			entry = entries.Next();
 			equalsAt = entry.IndexOf("=", System.StringComparison.Ordinal);
 			colonAt = entry.IndexOf(":", System.StringComparison.Ordinal);
-			if (!(equalsAt <= -1) && !(colonAt <= -1) && entry.StartsWith("socks=", System.StringComparison.Ordinal)) {
+			if (equalsAt > -1 && colonAt > -1 && entry.StartsWith("socks=", System.StringComparison.Ordinal)) {
 				// For "https=proxy:8080" the host is "proxy", taken between "=" and the first ":",
 				// and the port is 8080. Only the first colon is used.
 				socksHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
@@ -2482,7 +2478,7 @@ namespace App.Cryptography {
 				// connect fails.
 				socksPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 			} else {
-				if (!(equalsAt <= -1) && !(colonAt <= -1) && entry.StartsWith("https=", System.StringComparison.Ordinal)) {
+				if (equalsAt > -1 && colonAt > -1 && entry.StartsWith("https=", System.StringComparison.Ordinal)) {
 					httpsHost = PacketUtil.SubstringRange(entry, equalsAt + 1, colonAt);
 					httpsPort = int.Parse(PacketUtil.Tail(entry, colonAt + 1).Trim());
 				}
@@ -2495,12 +2491,12 @@ namespace App.Cryptography {
 
 			// Firewall type 1 is HTTP CONNECT and type 3 is SOCKS5, as dispatched in OnConnected.
 			// Without a usable entry the type is left unchanged.
-			if (!(httpsHost.Length <= 0) && httpsPort > -1) {
+			if (httpsHost.Length > 0 && httpsPort > -1) {
 				firewall.SetHost(httpsHost);
 				firewall.SetPort(httpsPort);
 				firewall.SetFirewallType(1);
 			} else {
-				if (!(socksHost.Length <= 0) && socksPort > -1) {
+				if (socksHost.Length > 0 && socksPort > -1) {
 					firewall.SetHost(socksHost);
 					firewall.SetPort(socksPort);
 					firewall.SetFirewallType(3);
@@ -3021,8 +3017,7 @@ namespace App.Cryptography {
 		/// ProxyExceptionsList.
 		/// </summary>
 		public bool NeedsFirewall() {
-			bool result = firewall != null && firewall.GetFirewallType() != 0 && firewall.IsEnabled();
-			return result;
+			return firewall != null && firewall.GetFirewallType() != 0 && firewall.IsEnabled();
 		}
 
 		private string BuildUserAgentHeader() {
@@ -3047,7 +3042,7 @@ namespace App.Cryptography {
 			// HTTP/1.0 is used for every CONNECT form here, and the target is always host:port.
 			request = "CONNECT " + remoteHost + ":" + remotePort + " HTTP/1.0\r\n";
 			authorization = firewall.GetAuthorization();
-			if (!(authorization.Length <= 0)) {
+			if (authorization.Length > 0) {
 				// The authorization value is sent as is after "Basic", so it must already be in
 				// the encoded form the proxy expects.
 				request += "Proxy-Authorization: Basic " + authorization + "\r\n";
@@ -3055,7 +3050,7 @@ namespace App.Cryptography {
 
 			request += BuildUserAgentHeader();
 			this.SendRaw(PacketUtil.ToBytes(request.ToString()));
-			if (!(connectPayload.Length <= 0)) {
+			if (connectPayload.Length > 0) {
 				this.SendRaw(connectPayload);
 			}
 
@@ -3074,7 +3069,7 @@ namespace App.Cryptography {
 					authBuffer.AppendRange(data, 0, data.Length);
 					length = authBuffer.Length();
 					// A trailing CR is dropped from both the stored line and the copy handed to
-					// RaiseStartTransfer.
+					// OnDataReceived.
 					if (authBuffer.ByteAt(length - 1) == '\r') {
 						length--;
 						dataLength--;
@@ -3112,8 +3107,7 @@ namespace App.Cryptography {
 		/// handshake code.
 		/// </summary>
 		private string GetProxyAuthScheme() {
-			string result = firewall.GetFirewallType() == 4 ? "NTLM" : "Negotiate";
-			return result;
+			return firewall.GetFirewallType() == 4 ? "NTLM" : "Negotiate";
 		}
 
 		/// <summary>
@@ -3121,8 +3115,7 @@ namespace App.Cryptography {
 		/// none.
 		/// </summary>
 		private object GetChannelBindingState() {
-			object result = socket.GetSecureChannel() == null ? null : socket.GetSecureChannel().GetChannelBinding();
-			return result;
+			return socket.GetSecureChannel() == null ? null : socket.GetSecureChannel().GetChannelBinding();
 		}
 
 		/// <summary>
@@ -3322,7 +3315,7 @@ namespace App.Cryptography {
 			case 3:
 				contentRead += data.Length;
 				// For a fixed-length body, stay in step 3 until contentRead reaches contentLength.
-				flag = chunked || !(contentRead < contentLength);
+				flag = chunked || contentRead >= contentLength;
 				if (!(flag)) {
 					break;
 				}
@@ -3505,7 +3498,7 @@ namespace App.Cryptography {
 					socket.SetSingleLineMode(true);
 					// A chunked body that has just finished one chunk goes back for the next size
 					// line. Only the final state sends the token.
-					flag = !chunked || !(contentLength > 0);
+					flag = !chunked || contentLength <= 0;
 					if (!(flag)) {
 						firewallStep = 6;
 						goto L_2;
@@ -3688,7 +3681,7 @@ namespace App.Cryptography {
 			try {
 				// A fifth label, or a label that is not a number, sets index to 6. Index 6 means
 				// "treat as a name", and so does index 1, where no label was read.
-				if (!(index > 4)) {
+				if (index <= 4) {
 					address[index++] = (byte) int.Parse(labels.Next().Trim());
 				} else {
 					index = 6;
@@ -3843,7 +3836,7 @@ namespace App.Cryptography {
 							goto L_1;
 						L_0: ;
 							socksBoundAddress += PacketUtil.HexByte(data[index]);
-							if (!(index >= 14)) {
+							if (index < 14) {
 								socksBoundAddress += ":";
 							}
 
@@ -4051,7 +4044,7 @@ namespace App.Cryptography {
 						// The read completes when a full line arrives or readLength bytes have
 						// been buffered. Completing it stops further reads until ReadUntil is
 						// called again.
-						if (lineComplete || !(readLength <= 0) && !(lineBuffer.Length() < readLength)) {
+						if (lineComplete || readLength > 0 && lineBuffer.Length() >= readLength) {
 							SetReadEnabled(false);
 							if (readEncoding == null) {
 								readResult = lineBuffer.GetString();
@@ -4073,7 +4066,7 @@ namespace App.Cryptography {
 						}
 					}
 
-					if (!(frameSize > 0)) {
+					if (frameSize <= 0) {
 						NotifyData(data, lineComplete);
 					} else {
 						this.DeliverFrames(data, 0, reduceMemoryAllocation ? bufferChunkSize : data.Length, lineComplete);
@@ -4284,7 +4277,7 @@ namespace App.Cryptography {
 					channel.SetEnableExtendedMasterSecret(enableRenegotiation);
 					channel.SetOcspResponderUrl(serverCaCerts);
 					socket.SetSecureChannel(channel);
-					if (!(timeoutSeconds <= 0)) {
+					if (timeoutSeconds > 0) {
 						deadline = SystemClock.CurrentTimeMillis() + (timeoutSeconds * 1000);
 						initialState = connectionState;
 						goto L_1;
@@ -4351,7 +4344,7 @@ namespace App.Cryptography {
 			if (sslProvider == 1 && (GetSslEnabledProtocols() & 12288) == 12288) {
 				// tls13Support is static. -1 means "not probed yet", so the OS is probed once per
 				// process.
-				if (!(tls13Support >= 0)) {
+				if (tls13Support < 0) {
 					tls13Support = IsTls13Supported() ? 1 : 0;
 				}
 
@@ -4464,7 +4457,7 @@ namespace App.Cryptography {
 				// The TLS wait is Timeout while a deadline is running, otherwise 20 seconds. A
 				// positive ConnectionTimeout overrides both.
 				int timeoutSeconds = Deadline != 0 ? Timeout : 20;
-				if (!(GetConnectionTimeout() > 0)) {
+				if (GetConnectionTimeout() <= 0) {
 				} else {
 					timeoutSeconds = GetConnectionTimeout();
 				}
@@ -4540,7 +4533,7 @@ namespace App.Cryptography {
 			framing = true;
 			try {
 				byte[] frame;
-				if (data == null || !(length > 0)) {
+				if (data == null || length <= 0) {
 				} else {
 					// The third argument of AppendRange is an end index, not a count, hence offset
 					// + length.
@@ -4549,7 +4542,7 @@ namespace App.Cryptography {
 
 				goto L_1;
 			L_0: ;
-				if (!(frameSize > 0)) {
+				if (frameSize <= 0) {
 					data = frameBuffer.ToArray();
 					frameBuffer.Clear();
 					if (reduceMemoryAllocation) {
@@ -4667,7 +4660,7 @@ namespace App.Cryptography {
 
 				if (!skipRemote) {
 					encoded = remoteCertificate.GetEncoded();
-					if (!(encoded.Length <= 0)) {
+					if (encoded.Length > 0) {
 						if (PacketUtil.BytesEqual(encoded, ProtocolConstants.AnyCertificate)) {
 							accept[0] = true;
 						} else {
