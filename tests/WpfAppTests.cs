@@ -20,8 +20,7 @@ public class WpfAppTests
 		string obj = Path.Combine(Root, "MibeNia", "obj", "Debug", "net8.0-windows");
 		// WPF resolves a relative StartupUri against App's markup base: the folder of App's own BAML
 		// when App.g.cs loads it, else the resources' root.
-		Match load = Regex.Match(File.ReadAllText(Path.Combine(obj, "src", "App.g.cs")), @"LoadComponent\(this, new System\.Uri\(""/MibeNia;component/([^""]*)""");
-		string baseFolder = load.Success ? load.Groups[1].Value.Substring(0, load.Groups[1].Value.LastIndexOf('/') + 1) : "";
+		string baseFolder = Regex.Match(File.ReadAllText(Path.Combine(obj, "src", "App.g.cs")), @"LoadComponent\(this, new System\.Uri\(""/MibeNia;component/(.*/)?[^/""]*""").Groups[1].Value;
 		string baml = (baseFolder + Path.ChangeExtension(startup, ".baml")).ToLowerInvariant();
 		using (var reader = new ResourceReader(Path.Combine(obj, "MibeNia.g.resources")))
 		{
